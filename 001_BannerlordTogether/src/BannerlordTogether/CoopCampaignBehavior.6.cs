@@ -1,0 +1,8 @@
+using TaleWorlds.CampaignSystem;
+
+namespace BannerlordTogether
+{
+    public partial class CoopCampaignBehavior : CampaignBehaviorBase
+    {
+    }
+}

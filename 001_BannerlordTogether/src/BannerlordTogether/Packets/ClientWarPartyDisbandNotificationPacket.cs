@@ -1,0 +1,12 @@
+namespace BannerlordTogether.Packets
+{
+    public struct ClientWarPartyDisbandNotificationPacket
+    {
+        /// <summary>
+        /// This names the party by the WorldPartySyncId returned when it was created.
+        /// </summary>
+        public ulong WorldPartySyncId;
+        public string Reason;
+        public string CompanionHeroId;
+    }
+}

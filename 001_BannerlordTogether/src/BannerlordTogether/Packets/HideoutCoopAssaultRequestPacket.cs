@@ -1,0 +1,8 @@
+namespace BannerlordTogether.Packets
+{
+    public struct HideoutCoopAssaultRequestPacket
+    {
+        public string SettlementStringId;
+        public bool IsAmbush;
+    }
+}

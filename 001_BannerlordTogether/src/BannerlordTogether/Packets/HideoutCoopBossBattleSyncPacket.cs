@@ -1,0 +1,7 @@
+namespace BannerlordTogether.Packets
+{
+    public struct HideoutCoopBossBattleSyncPacket
+    {
+        public bool IsAmbush;
+    }
+}

@@ -1,0 +1,8 @@
+namespace BannerlordTogether.Packets
+{
+    public struct HideoutCoopMenuPresencePacket
+    {
+        public string SettlementStringId;
+        public bool Present;
+    }
+}

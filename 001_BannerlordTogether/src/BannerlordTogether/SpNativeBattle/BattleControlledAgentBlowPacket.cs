@@ -1,0 +1,39 @@
+namespace BannerlordTogether.SpNativeBattle
+{
+    public struct BattleControlledAgentBlowPacket
+    {
+        public string BattleId;
+        /// <summary>
+        /// SequenceNumber orders blows.
+        /// </summary>
+        public ushort SequenceNumber;
+
+        public byte AttackerPlayerId;
+        public byte VictimPlayerId;
+        public ushort AttackerAgentIndex;
+        public ushort VictimAgentIndex;
+        public float GlobalX;
+        public float GlobalY;
+        public float GlobalZ;
+        public float DirectionX;
+        public float DirectionY;
+        public float DirectionZ;
+        public float SwingX;
+        public float SwingY;
+        public float SwingZ;
+        public float BaseMagnitude;
+        public float DefenderStunPeriod;
+        public int BlowFlags;
+        public sbyte BoneIndex;
+        public sbyte VictimBodyPart;
+        public byte StrikeType;
+        public byte AttackType;
+        public byte DamageType;
+        public int InflictedDamage;
+
+        /// <summary>
+        /// LocalFatal records whether the blow was fatal on the sending side.
+        /// </summary>
+        public bool LocalFatal;
+    }
+}

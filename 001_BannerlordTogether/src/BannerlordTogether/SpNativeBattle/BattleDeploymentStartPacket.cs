@@ -1,0 +1,7 @@
+namespace BannerlordTogether.SpNativeBattle
+{
+    public struct BattleDeploymentStartPacket
+    {
+        public string BattleId;
+    }
+}

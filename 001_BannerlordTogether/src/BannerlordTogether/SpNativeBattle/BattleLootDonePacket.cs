@@ -1,0 +1,8 @@
+namespace BannerlordTogether.SpNativeBattle
+{
+    public struct BattleLootDonePacket
+    {
+        public string BattleId;
+        public byte PlayerId;
+    }
+}

@@ -1,0 +1,52 @@
+namespace Diagnostics
+{
+    /// <summary>
+    /// Short-name facade that forwards every call to DiagnosticLog2, so the disable flag, lazy
+    /// initialization and redaction apply the same way.
+    /// </summary>
+    internal static class DiagnosticLog
+    {
+        /// <summary>
+        /// Truncates the current role's log file, discarding what was already written.
+        /// </summary>
+        internal static void Initialize()
+        {
+            DiagnosticLog2.InitializeLog();
+        }
+
+        internal static void Info(string message)
+        {
+            DiagnosticLog2.WriteInfo(message);
+        }
+
+        internal static void Warning(string message)
+        {
+            DiagnosticLog2.WriteWarning(message);
+        }
+
+        internal static void Error(string message)
+        {
+            DiagnosticLog2.WriteError(message);
+        }
+
+        internal static void Write(SlotKind severity, string message)
+        {
+            DiagnosticLog2.Write(severity, message);
+        }
+
+        internal static void Line(string message)
+        {
+            DiagnosticLog2.WriteLine(message);
+        }
+
+        internal static bool IsVerboseLoggingOn()
+        {
+            return DiagnosticLog2.IsVerboseEnabled();
+        }
+
+        internal static void Verbose(string message)
+        {
+            DiagnosticLog2.WriteVerbose(message);
+        }
+    }
+}

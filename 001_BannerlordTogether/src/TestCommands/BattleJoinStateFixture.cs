@@ -1,0 +1,92 @@
+using System;
+using BannerlordTogether.Marriage;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Settlements.Workshops;
+
+namespace TestCommands
+{
+    internal static partial class BattleJoinStateFixture
+    {
+        /// <summary>
+        /// Every member is static, so this state is shared process-wide and persists from one test
+        /// run to the next until it is explicitly overwritten.
+        /// </summary>
+        private static bool hasPendingUpdate;
+        private static int snapshotSequence;
+        private static int lastIndex;
+        /// <summary>
+        /// BasePriceScale and BaseCostScale are separate constants that both equal 20, so either
+        /// can be changed without affecting the other.
+        /// </summary>
+        private const float BasePriceScale = 20f;
+        private const float BaseCostScale = 20f;
+        private const float MinimumMultiplier = 2f;
+        private static bool driverArmed;
+        private static float driverSecondsLeft;
+        private static float accumulatedTime;
+        private static int itemCount;
+        private static Random driverRandom;
+        private static SpouseMigrationResult stockData;
+        private static bool isInitialized;
+        private static PreflightPlan context;
+        private static PreflightNotice handler;
+        private static bool isPaused;
+        private static LeaveDecision productionData;
+        private static LeavePreview orderData;
+        private static bool workshopFixtureActive;
+        private static Workshop fixtureWorkshop;
+        private static Hero fixtureWorkshopOwner;
+        private static WorkshopType fixtureWorkshopType;
+        private static int fixtureWorkshopCapital;
+        private static int goldBeforeSale;
+        private static int goldAfterSale;
+        private static int queueLength;
+        private static bool hasBuyer;
+        private static int capacity;
+        private static int capitalAfter;
+        private static int dayCounter;
+        private static int incomeAfter;
+        private static bool fiefFixtureActive;
+        private static Settlement fiefSettlement;
+        private static Clan clan;
+        private static Hero fiefPreviousGovernor;
+        private static bool fiefNativeAction;
+        private static Settlement lastSettlement;
+        private static Clan previousClan;
+        private static Hero previousOwner;
+        private static bool kingdomFixtureActive;
+        private static Kingdom fixtureKingdom;
+        private static Kingdom previousKingdom;
+        private static Clan partnerClan;
+        private static bool isSuspended;
+        private static int previousMercenaryMultiplier;
+        private static CampaignTime previousStayUntil;
+        private static CampaignTime endTime;
+        private static float previousInfluence;
+        private static uint previousColor;
+        private static uint previousColor2;
+        private static bool canBuild;
+        private static bool canSell;
+        private static int maxLevel;
+        /// <summary>
+        /// HashMaskA, HashMaskB and BadStateBattleId are consecutive values, so changing one of
+        /// them can make it equal to another.
+        /// </summary>
+        private const uint HashSeedBase = 1507460152u;
+        private const uint HashMaskA = 3806658561u;
+        private const uint HashMaskB = 3806658562u;
+        private const uint BadStateBattleId = 3806658563u;
+        private static uint activeBattleId;
+        private static bool fixtureLoaded;
+        private static int fixtureMemberBefore;
+        private static int fixturePrisonerBefore;
+        private static int fixtureMemberCount;
+        private static int fixturePrisonerCount;
+        private static int maxStock;
+        private static int minStock;
+        private static bool HasCachedResult;
+        private static OperationStatus CachedResult;
+        private const string ClientCraftTestKey = "bt_clientcraft_test";
+    }
+}
