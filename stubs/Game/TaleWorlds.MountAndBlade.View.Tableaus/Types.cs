@@ -1,0 +1,39 @@
+// Stand-in for the game's API: the types of TaleWorlds.MountAndBlade.View.Tableaus that the modules use (members still to fill).
+namespace TaleWorlds.MountAndBlade.View.Tableaus
+{
+    public class CharacterCreationState
+    {
+    }
+
+    public class FileDriver
+    {
+    }
+
+    public class FileHelper
+    {
+    }
+
+    public class ImageIdentifier
+    {
+    }
+
+    public class LoadResult
+    {
+    }
+
+    public class PlatformFilePath
+    {
+    }
+
+    public class SandBoxSaveHelper
+    {
+    }
+
+    public class SaveGameFileInfo
+    {
+    }
+
+    public class ThumbnailCacheManager
+    {
+    }
+}
