@@ -13,10 +13,6 @@ namespace SandBox
     {
     }
 
-    public class MBSaveLoad
-    {
-    }
-
     public class SandBoxGameManager
     {
     }

@@ -5,10 +5,6 @@ namespace TaleWorlds.CampaignSystem.GameState
     {
     }
 
-    public class GameState
-    {
-    }
-
     public class InventoryState
     {
     }

@@ -79,27 +79,11 @@ namespace TaleWorlds.Core
         Ranged,
     }
 
-    public class Game
-    {
-    }
-
-    public class GameStateManager
-    {
-    }
-
-    public class InquiryElement
-    {
-    }
-
     public class ItemObject
     {
     }
 
     public class ItemRosterElement
-    {
-    }
-
-    public class MBInformationManager
     {
     }
 
@@ -110,10 +94,6 @@ namespace TaleWorlds.Core
     }
 
     public class MissionResult
-    {
-    }
-
-    public class MultiSelectionInquiryData
     {
     }
 

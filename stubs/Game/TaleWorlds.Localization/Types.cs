@@ -1,15 +1,7 @@
 // Stand-in for the game's API: the types of TaleWorlds.Localization that the modules use (members still to fill).
 namespace TaleWorlds.Localization
 {
-    public class GameTexts
-    {
-    }
-
     public class HeroCreator
-    {
-    }
-
-    public class TextObject
     {
     }
 

@@ -5,31 +5,7 @@ namespace TaleWorlds.MountAndBlade.View.Tableaus
     {
     }
 
-    public class FileDriver
-    {
-    }
-
-    public class FileHelper
-    {
-    }
-
-    public class ImageIdentifier
-    {
-    }
-
-    public class LoadResult
-    {
-    }
-
-    public class PlatformFilePath
-    {
-    }
-
     public class SandBoxSaveHelper
-    {
-    }
-
-    public class SaveGameFileInfo
     {
     }
 

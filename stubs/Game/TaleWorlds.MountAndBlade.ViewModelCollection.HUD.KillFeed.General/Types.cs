@@ -5,10 +5,6 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
     {
     }
 
-    public class MBBindingList
-    {
-    }
-
     public class OrderOfBattleCampaignBehavior
     {
     }

@@ -131,10 +131,6 @@ namespace TaleWorlds.MountAndBlade
     {
     }
 
-    public class Mat3
-    {
-    }
-
     public class Mission
     {
     }

@@ -25,14 +25,6 @@ namespace TaleWorlds.ObjectSystem
     {
     }
 
-    public class MBObjectBase
-    {
-    }
-
-    public class MBObjectManager
-    {
-    }
-
     public class WeaponData
     {
     }
