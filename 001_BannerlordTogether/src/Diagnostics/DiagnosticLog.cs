@@ -48,5 +48,25 @@ namespace Diagnostics
         {
             DiagnosticLog2.WriteVerbose(message);
         }
+
+        // Other names the callers use for the writers above.
+        internal static void Write(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void Log(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void LogToFile(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void LogThrottled(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void ExpectedOnce(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void Always(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void b(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void C(string message) => DiagnosticLog2.WriteLine(message);
+        internal static void Important(string message) => DiagnosticLog2.WriteInfo(message);
+        internal static void Warn(string message) => DiagnosticLog2.WriteWarning(message);
+        internal static void Debug(string message) => DiagnosticLog2.WriteVerbose(message);
+        internal static void LogDebug(string message) => DiagnosticLog2.WriteVerbose(message);
+        internal static void LogVerbose(string message) => DiagnosticLog2.WriteVerbose(message);
+        internal static void WriteVerbose(string message) => DiagnosticLog2.WriteVerbose(message);
+        internal static void Trace(string message) => DiagnosticLog2.WriteVerbose(message);
+        internal static bool IsVerbose() => DiagnosticLog2.IsVerboseEnabled();
+        internal static bool IsEnabled() => DiagnosticLog2.IsVerboseEnabled();
+        internal static bool IsVerboseEnabled() => DiagnosticLog2.IsVerboseEnabled();
     }
 }

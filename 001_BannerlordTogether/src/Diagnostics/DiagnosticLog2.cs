@@ -56,7 +56,7 @@ namespace Diagnostics
                 // entries, including those written before an explicit call. Failures are ignored
                 // but logFilePath stays set, so later writes fail silently instead of retrying
                 // initialization.
-                File.WriteAllText(logFilePath, header);
+                System.IO.File.WriteAllText(logFilePath, header);
             }
             catch { }
         }
@@ -91,7 +91,7 @@ namespace Diagnostics
                 // Any exception, including one thrown during the directory search, yields null so
                 // the caller falls back.
                 string subModulePath = string.IsNullOrWhiteSpace(moduleRoot) ? FindSubModulePath() : Path.Combine(moduleRoot, "SubModule.xml");
-                if (string.IsNullOrWhiteSpace(subModulePath) || !File.Exists(subModulePath))
+                if (string.IsNullOrWhiteSpace(subModulePath) || !System.IO.File.Exists(subModulePath))
                 {
                     return null;
                 }
@@ -127,7 +127,7 @@ namespace Diagnostics
             for (int depth = 0; depth < maxDepth && !string.IsNullOrWhiteSpace(directory); depth++)
             {
                 string candidate = Path.Combine(directory, "SubModule.xml");
-                if (File.Exists(candidate))
+                if (System.IO.File.Exists(candidate))
                 {
                     return candidate;
                 }
@@ -159,7 +159,7 @@ namespace Diagnostics
             {
                 // Opens and closes the file for each entry, producing "[HH:mm:ss.fff] message".
                 // Write errors are swallowed here.
-                File.AppendAllText(logFilePath, $"[{DateTime.Now:HH:mm:ss.fff}] {redacted}\n");
+                System.IO.File.AppendAllText(logFilePath, $"[{DateTime.Now:HH:mm:ss.fff}] {redacted}\n");
             }
             catch { }
         }
@@ -209,7 +209,7 @@ namespace Diagnostics
 
             try
             {
-                File.AppendAllText(logFilePath, $"[{DateTime.Now:HH:mm:ss.fff}] [{label}] {redacted}\n");
+                System.IO.File.AppendAllText(logFilePath, $"[{DateTime.Now:HH:mm:ss.fff}] [{label}] {redacted}\n");
             }
             catch { }
         }
@@ -311,5 +311,86 @@ namespace Diagnostics
             if (!IsVerboseEnabled()) return;
             Write(SlotKind.Value3, message);
         }
+
+        // Other names the callers use for the writers above.
+        internal static void A() => InitializeLog();
+        internal static void A(SlotKind severity, string message) => Write(severity, message);
+        internal static void Write(string message) => WriteLine(message);
+        internal static void Info(string message) => WriteInfo(message);
+        internal static void LogInfo(string message) => WriteInfo(message);
+        internal static void InfoState(string message) => WriteInfo(message);
+        internal static void Notice(string message) => WriteInfo(message);
+        internal static void Status(string message) => WriteInfo(message);
+        internal static void Important(string message) => WriteInfo(message);
+        internal static void Report(string message) => WriteInfo(message);
+        internal static void LogMilestone(string message) => WriteInfo(message);
+        internal static void Warn(string message) => WriteWarning(message);
+        internal static void Warning(string message) => WriteWarning(message);
+        internal static void WarnState(string message) => WriteWarning(message);
+        internal static void Error(string message) => WriteError(message);
+        internal static void Debug(string message) => WriteVerbose(message);
+        internal static void LogDebug(string message) => WriteVerbose(message);
+        internal static void WriteDebug(string message) => WriteVerbose(message);
+        internal static void DebugMsg(string message) => WriteVerbose(message);
+        internal static void DebugMessage(string message) => WriteVerbose(message);
+        internal static void DebugLog(string message) => WriteVerbose(message);
+        internal static void DebugMsgVerbose(string message) => WriteVerbose(message);
+        internal static void DebugThrottled(string message) => WriteVerbose(message);
+        internal static void DebugHostOnly(string message) => WriteVerbose(message);
+        internal static void DebugSpNativeBattleDiag(string message) => WriteVerbose(message);
+        internal static void Trace(string message) => WriteVerbose(message);
+        internal static void TraceMessage(string message) => WriteVerbose(message);
+        internal static void Verbose(string message) => WriteVerbose(message);
+        internal static void LogVerbose(string message) => WriteVerbose(message);
+        internal static void LogSiegeVerbose(string message) => WriteVerbose(message);
+        internal static void LogLow(string message) => WriteVerbose(message);
+        internal static void Workshop(string message) => WriteWorkshop(message);
+        internal static void Log(string message) => WriteLine(message);
+        internal static void LogToFile(string message) => WriteLine(message);
+        internal static void LogFile(string message) => WriteLine(message);
+        internal static void File(string message) => WriteLine(message);
+        internal static void Print(string message) => WriteLine(message);
+        internal static void PrintRateLimited(string message) => WriteLine(message);
+        internal static void Raw(string message) => WriteLine(message);
+        internal static void Runtime(string message) => WriteLine(message);
+        internal static void LogHostility(string message) => WriteLine(message);
+        internal static void LogHostOnly(string message) => WriteLine(message);
+        internal static void LogHigh(string message) => WriteLine(message);
+        internal static void LogResync(string message) => WriteLine(message);
+        internal static void LogSkip(string message) => WriteLine(message);
+        internal static void LogSiege(string message) => WriteLine(message);
+        internal static void LogDiag(string message) => WriteLine(message);
+        internal static void LogDiagnostic(string message) => WriteLine(message);
+        internal static void WriteDiagnostic(string message) => WriteLine(message);
+        internal static void Diagnostic(string message) => WriteLine(message);
+        internal static void DiagnosticOnly(string message) => WriteLine(message);
+        internal static void Expected(string message) => WriteLine(message);
+        internal static void Background(string message) => WriteLine(message);
+        internal static void Native(string message) => WriteLine(message);
+        internal static void Normal(string message) => WriteLine(message);
+        internal static void Proof(string message) => WriteLine(message);
+        internal static void Boot(string message) => WriteLine(message);
+        internal static void SafeActionLog(string message) => WriteLine(message);
+        internal static void Siege(string message) => WriteLine(message);
+        internal static void MergedSiege(string message) => WriteLine(message);
+        internal static void Raid(string message) => WriteLine(message);
+        internal static void B(string message) => WriteLine(message);
+        internal static void C(string message) => WriteLine(message);
+        internal static void D(string message) => WriteLine(message);
+        internal static void F(string message) => WriteLine(message);
+        internal static void G(string message) => WriteLine(message);
+        internal static void H(string message) => WriteLine(message);
+        internal static void e(string message) => WriteLine(message);
+        internal static void bjw(string message) => WriteLine(message);
+        internal static bool B() => IsVerboseEnabled();
+        internal static bool Brief() => IsVerboseEnabled();
+        internal static bool Enabled() => IsVerboseEnabled();
+        internal static bool IsEnabled() => IsVerboseEnabled();
+        internal static bool IsVerbose() => IsVerboseEnabled();
+        internal static bool IsDebugEnabled() => IsVerboseEnabled();
+        internal static bool IsDetailEnabled() => IsVerboseEnabled();
+        internal static bool IsDiagnosticLoggingEnabled() => IsVerboseEnabled();
+        internal static bool IsExtendedLoggingEnabled() => IsVerboseEnabled();
+        internal static bool IsVerboseBattleDiagnosticsEnabled() => IsVerboseEnabled();
     }
 }
