@@ -12,4 +12,3 @@ using TaleWorlds.Library;
 using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.SaveSystem;
-using BannerlordTogether.General.MapSkin;
