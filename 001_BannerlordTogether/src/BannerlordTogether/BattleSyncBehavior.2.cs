@@ -815,7 +815,7 @@ namespace BannerlordTogether
 
             // Only AI-only field and siege battles are broadcast. Battles involving a local player
             // go through their own start path.
-            if (ClassifyLocalConflictParticipation(mapEvent).IsLocalPlayerInvolved)
+            if (ClassifyLocalConflictParticipation(mapEvent).IsHidden)
             {
                 return false;
             }

@@ -135,7 +135,7 @@ namespace BannerlordTogether
             /// <summary>
             /// This is derived from Side and is not stored, so it can never disagree with Side.
             /// </summary>
-            public bool IsPlayerSide { get { return Side == BattleSide.PlayerSide2; } }
+            public bool IsPlayerSide { get { return Side == BattleSide.Start; } }
             public BattleSide Side { get { return side3; } }
             public string Name { get { return name; } }
             public bool IsLeader { get { return isLeader; } }

@@ -16,16 +16,16 @@ namespace BannerlordTogether
     {
         /// <summary>
         /// Bit flags, so one deferred cleanup entry can combine several actions, for example
-        /// Attacker | Ghost = 5. Each value must stay a distinct power of two.
+        /// ClearMapEventSide | Quarantine = 5. Each value must stay a distinct power of two.
         /// </summary>
         [Flags]
         private enum CleanupAction
         {
-            None = 0,
-            Attacker = 1,
-            Defender = 2,
-            Ghost = 4,
-            Reserve = 8
+            None2 = 0,
+            ClearMapEventSide = 1,
+            ZeroRoster = 2,
+            Quarantine = 4,
+            DestroyParty = 8
         }
 
         /// <summary>
@@ -142,21 +142,21 @@ namespace BannerlordTogether
         }
 
         /// <summary>
-        /// Bookkeeping for cleanup that waits until later; Flags says which CleanupAction bits
+        /// Bookkeeping for cleanup that waits until later; Actions2 says which CleanupAction bits
         /// still apply to this battle.
         /// </summary>
         private struct DeferredCleanupEntry
         {
-            public CleanupAction Flags;
-            public DateTime StartTime;
-            public DateTime LastTime;
-            public DateTime EndTime;
-            public DateTime SyncTime;
-            public TimeSpan Duration;
-            public uint BattleId;
-            public MapEvent MapEvent;
-            public bool IsActive;
-            public string SettlementId;
+            public CleanupAction Actions2;
+            public DateTime CreatedUtc;
+            public DateTime LastRunUtc;
+            public DateTime ForceAfterUtc;
+            public DateTime LastAttemptUtc;
+            public TimeSpan RetryInterval;
+            public uint ExpectedBattleId;
+            public MapEvent StaleMapEvent;
+            public bool RequireStaleGuard;
+            public string Contexts;
         }
 
         private struct BattleManifest
@@ -204,6 +204,61 @@ namespace BannerlordTogether
 
         private sealed partial class HostAiEventEvidenceEnumerator : IEnumerable<HostAiEventEvidenceEntry>, IEnumerable, IEnumerator<HostAiEventEvidenceEntry>, IDisposable, IEnumerator
         {
+            private int state;
+
+            private HostAiEventEvidenceEntry current;
+
+            private readonly int initialThreadId;
+
+            /// <summary>
+            /// The running EnumerateHostAiEventEvidence sequence; this enumerator yields its entries.
+            /// </summary>
+            private IEnumerator<HostAiEventEvidenceEntry> evidenceEnumerator;
+
+            [DebuggerHidden]
+            public HostAiEventEvidenceEnumerator(int state)
+            {
+                this.state = state;
+                initialThreadId = Environment.CurrentManagedThreadId;
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                switch (state)
+                {
+                    case 0:
+                        state = -1;
+                        evidenceEnumerator = EnumerateHostAiEventEvidence().GetEnumerator();
+                        state = -3;
+                        break;
+                    case 1:
+                        state = -3;
+                        break;
+                    default:
+                        return false;
+                }
+                if (evidenceEnumerator.MoveNext())
+                {
+                    current = evidenceEnumerator.Current;
+                    state = 1;
+                    return true;
+                }
+                ((IDisposable)this).Dispose();
+                return false;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                // Only states -3 and 1 hold a live inner enumerator.
+                if (state == -3 || state == 1)
+                {
+                    Abort();
+                }
+                evidenceEnumerator = null;
+                state = -1;
+            }
+
             /// <summary>
             /// Puts the enumerator into its in-loop state and releases the inner evidence
             /// enumerator, if one was ever created.

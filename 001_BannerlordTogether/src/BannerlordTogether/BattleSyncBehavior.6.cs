@@ -323,25 +323,25 @@ namespace BannerlordTogether
                 return;
             }
             BattleSideInfo participation = ClassifyLocalConflictParticipation(mapEvent);
-            if (participation.IsActive())
+            if (participation.IsActive)
             {
                 DiagnosticLog.Write(
                     "[MERGED SIEGE] Client: ignored local merged siege assault start " +
-                    $"settlement={participation.Name()} " +
+                    $"settlement={participation.Name} " +
                     $"mapEvent={mapEvent.StringId} " +
-                    $"context={participation.Side()} reason=host-authority-waiting");
+                    $"context={participation.Side} reason=host-authority-waiting");
                 return;
             }
-            if (CoopSession.IsClient && participation.Side() == BattleSide.End)
+            if (CoopSession.IsClient && participation.Side == BattleSide.End)
             {
                 DiagnosticLog.Write(
                     "[CLIENT ARMY] Ignored associated local map-event start " +
                     $"mapEvent={mapEvent.StringId} " +
-                    $"settlement={ValueOrNone(participation.Name())} " +
-                    $"context={participation.Side()} reason=await-host-authority");
+                    $"settlement={ValueOrNone(participation.Name)} " +
+                    $"context={participation.Side} reason=await-host-authority");
                 return;
             }
-            bool local = participation.IsHidden();
+            bool local = participation.IsHidden;
             if (!local && !CoopSession.IsHost)
             {
                 return;
@@ -360,8 +360,8 @@ namespace BannerlordTogether
             string ownRole = CoopSession.IsHost ? "HOST" : "CLIENT";
             DiagnosticLog.Write(
                 $"[{ownRole}] OnMapEventStarted id={battleId} player={local} " +
-                $"direct={participation.IsLeader()} context={participation.Side()} " +
-                $"settlement={ValueOrNone(participation.Name())}");
+                $"direct={participation.IsLeader} context={participation.Side} " +
+                $"settlement={ValueOrNone(participation.Name)}");
             // The local player's BattleStart is held back so that parties joining nearby on the
             // same tick are included; it is sent later by SendLocalBattleStartIfPending.
             if (local)
@@ -452,7 +452,7 @@ namespace BannerlordTogether
                 return;
             }
 
-            if (ClassifyLocalConflictParticipation(mapEvent).IsHidden())
+            if (ClassifyLocalConflictParticipation(mapEvent).IsHidden)
             {
                 LogBattleLifecycleVerbose(
                     (CoopSession.IsHost ? "HOST" : "CLIENT") + ":OnMapEventEnded",
@@ -520,7 +520,7 @@ namespace BannerlordTogether
             DiagnosticLog.Write(
                 $"[CLIENT] LocalMapEventEndedAfterRemoteFinalize battleId={battleId} " +
                 $"source={source} skippedLocalComplete=True");
-            if (ClassifyLocalConflictParticipation(mapEvent).IsHidden())
+            if (ClassifyLocalConflictParticipation(mapEvent).IsHidden)
             {
                 LogBattleLifecycleVerbose(
                     "CLIENT:LocalMapEventEndedAfterRemoteFinalize:" + source,
@@ -584,7 +584,7 @@ namespace BannerlordTogether
                 _pending.Remove(battleId);
                 DiagnosticLog.Write(
                     $"[CLIENT MERGE] Suppress local completion during host takeover battleId={battleId} source={source}");
-                if (participation.IsHidden())
+                if (participation.IsHidden)
                 {
                     LogBattleLifecycleVerbose("CLIENT:SuppressLocalComplete:" + source, battleId, mapEvent);
                 }
@@ -645,7 +645,7 @@ namespace BannerlordTogether
                 }
             }
 
-            bool trackedClientBattle = participation.IsHidden();
+            bool trackedClientBattle = participation.IsHidden;
             ReleaseBattleSimIgnore(battleId);
             // When a committed takeover ends with a winner, the local freeze is released and the
             // remote lifecycle state is cleared before the shared teardown below.
@@ -675,7 +675,7 @@ namespace BannerlordTogether
             if (CoopSession.IsHost)
             {
                 var siegeSync = SiegeSyncBehavior.Instance;
-                siegeSync?.NoteMergedSiegeBattleCompleted(participation.Name(), battleId, source);
+                siegeSync?.NoteMergedSiegeBattleCompleted(participation.Name, battleId, source);
             }
         }
     }
