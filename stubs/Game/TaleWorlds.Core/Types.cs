@@ -18,21 +18,9 @@ namespace TaleWorlds.Core
         Unconscious,
     }
 
-    public class Banner
-    {
-    }
-
-    public class BasicBattleAgentOrigin
-    {
-    }
-
     public enum BlowFlags
     {
         ShrugOff,
-    }
-
-    public class BodyProperties
-    {
     }
 
     public enum BoneBodyPartType
@@ -49,26 +37,10 @@ namespace TaleWorlds.Core
         ShoulderRight,
     }
 
-    public class CharacterAttribute
-    {
-    }
-
     public enum DamageTypes
     {
         Blunt,
         Cut,
-    }
-
-    public class Equipment
-    {
-    }
-
-    public class EquipmentElement
-    {
-    }
-
-    public class FaceGen
-    {
     }
 
     public enum FormationClass
@@ -79,39 +51,15 @@ namespace TaleWorlds.Core
         Ranged,
     }
 
-    public class ItemObject
-    {
-    }
-
-    public class ItemRosterElement
-    {
-    }
-
     public enum MissionMode
     {
         Deployment,
         StartUp,
     }
 
-    public class MissionResult
-    {
-    }
-
-    public class SkillObject
-    {
-    }
-
     public enum StrikeType
     {
         Swing,
         Thrust,
-    }
-
-    public struct UniqueTroopDescriptor
-    {
-    }
-
-    public class WeaponComponentData
-    {
     }
 }

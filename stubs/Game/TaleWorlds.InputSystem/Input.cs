@@ -19,6 +19,7 @@ namespace TaleWorlds.InputSystem
     {
         public static bool IsKeyPressed(InputKey key) => false;
         public static bool IsKeyDown(InputKey key) => false;
+        public static bool IsGameKeyDown(int gameKey) => false;
     }
 
     /// <summary>A named set of hot keys.</summary>

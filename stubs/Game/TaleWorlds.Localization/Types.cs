@@ -4,8 +4,4 @@ namespace TaleWorlds.Localization
     public class HeroCreator
     {
     }
-
-    public class WeaponDesign
-    {
-    }
 }

@@ -71,10 +71,6 @@ namespace TaleWorlds.MountAndBlade
     {
     }
 
-    public class EquipmentIndex
-    {
-    }
-
     public struct FiringOrder
     {
     }

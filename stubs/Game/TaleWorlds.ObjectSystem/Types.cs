@@ -4,36 +4,4 @@ namespace TaleWorlds.ObjectSystem
     public class ColumnFormation
     {
     }
-
-    public class Crafting
-    {
-    }
-
-    public class CraftingPiece
-    {
-    }
-
-    public class CraftingTemplate
-    {
-    }
-
-    public class ItemModifier
-    {
-    }
-
-    public class MBAgentVisuals
-    {
-    }
-
-    public class WeaponData
-    {
-    }
-
-    public class WeaponDesignElement
-    {
-    }
-
-    public class WeaponStatsData
-    {
-    }
 }

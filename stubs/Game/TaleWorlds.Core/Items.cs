@@ -1,0 +1,65 @@
+// Stand-in for the game's API: items and what they are made of.
+using TaleWorlds.CampaignSystem.ViewModelCollection.KingdomManagement.Diplomacy;
+using TaleWorlds.Localization;
+using TaleWorlds.ObjectSystem;
+
+namespace TaleWorlds.Core
+{
+    public class ItemObject : MBObjectBase
+    {
+        public ItemObject()
+        {
+        }
+
+        public ItemObject(string stringId)
+            : base(stringId)
+        {
+        }
+
+        public TextObject Name { get; set; }
+        public BasicCultureObject Culture { get; set; }
+        public WeaponDesign WeaponDesign { get; set; }
+        public bool IsCraftedByPlayer { get; set; }
+        public bool IsReady { get; set; }
+
+        /// <summary>Marks a freshly generated item as crafted by the player.</summary>
+        public static void InitAsPlayerCraftedItem(ref ItemObject itemObject)
+        {
+            itemObject.IsCraftedByPlayer = true;
+        }
+    }
+
+    public class WeaponComponentData
+    {
+        public bool IsRangedWeapon { get; set; }
+        public bool IsConsumable { get; set; }
+    }
+
+    public class SkillObject : MBObjectBase
+    {
+        public SkillObject()
+        {
+        }
+
+        public SkillObject(string stringId)
+            : base(stringId)
+        {
+        }
+
+        public TextObject Name { get; set; }
+    }
+
+    public class CharacterAttribute : MBObjectBase
+    {
+        public CharacterAttribute()
+        {
+        }
+
+        public CharacterAttribute(string stringId)
+            : base(stringId)
+        {
+        }
+
+        public TextObject Name { get; set; }
+    }
+}

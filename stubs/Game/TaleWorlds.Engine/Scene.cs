@@ -1,0 +1,77 @@
+// Stand-in for the game's API: a 3D scene: its entities and weather. Nothing is rendered.
+using System;
+using System.Collections.Generic;
+using TaleWorlds.Library;
+
+namespace TaleWorlds.Engine
+{
+    public class Scene
+    {
+        private readonly List<GameEntity> _entities = new List<GameEntity>();
+        private float _rainDensity;
+        private float _snowDensity;
+
+        public float TimeOfDay { get; set; }
+        public string AtmosphereName { get; private set; }
+
+        public void AddEntity(GameEntity entity)
+        {
+            if (entity != null && !_entities.Contains(entity))
+            {
+                _entities.Add(entity);
+            }
+        }
+
+        public IEnumerable<GameEntity> FindEntitiesWithTag(string tag)
+        {
+            foreach (GameEntity entity in _entities)
+            {
+                if (entity.HasTag(tag))
+                {
+                    yield return entity;
+                }
+            }
+        }
+
+        public void SetAtmosphereWithName(string name)
+        {
+            AtmosphereName = name;
+        }
+
+        public float GetRainDensity() => _rainDensity;
+        public void SetRainDensity(float density) => _rainDensity = density;
+        public float GetSnowDensity() => _snowDensity;
+        public void SetSnowDensity(float density) => _snowDensity = density;
+    }
+
+    /// <summary>A point of a scene's walkable ground.</summary>
+    public struct WorldPosition
+    {
+        public enum WorldPositionEnforcedCache
+        {
+            None,
+            NavMeshVec3,
+            GroundVec3,
+        }
+
+        private readonly Vec3 _position;
+
+        public WorldPosition(Scene scene, UIntPtr navMesh, Vec3 position, bool hasValidZ)
+        {
+            Scene = scene;
+            _position = position;
+        }
+
+        public Scene Scene { get; }
+
+        public Vec3 GetGroundVec3() => _position;
+        public Vec2 AsVec2 => _position.AsVec2;
+    }
+
+    public static class SoundEvent
+    {
+        public static void PlaySound2D(string soundPath)
+        {
+        }
+    }
+}
