@@ -44,17 +44,17 @@ namespace Authority
     internal enum FormKind : byte
     {
         Value0,
-        Value1,
+        Dormant,
         Value2
     }
 
     /// <summary>
-    /// Unassigned is 0, the default for a field that was never set.
+    /// Value0 (unassigned) is 0, the default for a field that was never set.
     /// </summary>
     internal enum LayerKind : byte
     {
-        Unassigned,
-        Host2,
+        Value0,
+        Value1,
         Value2
     }
 

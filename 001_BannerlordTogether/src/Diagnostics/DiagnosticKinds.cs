@@ -44,9 +44,9 @@ namespace Diagnostics
     /// </summary>
     internal enum SideKind
     {
-        Attacker2,
-        Defender2,
-        Observer
+        Value0,
+        Value1,
+        Value2
     }
 
     internal enum TierKind
@@ -81,11 +81,11 @@ namespace Diagnostics
     /// </summary>
     internal enum OrderKind
     {
-        Attach,
-        Skip2,
+        Value0,
+        Value1,
         Value2,
-        ForeignSide,
-        CannotJoin
+        Value3,
+        Value4
     }
 
     internal enum PhaseKind

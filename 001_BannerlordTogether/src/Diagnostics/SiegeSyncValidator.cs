@@ -15,28 +15,28 @@ internal static class SiegeSyncValidator
         bool isDefenderInsideMerged;
         PartyFlags policy;
         PartySnapshot hostAlignment, remoteAlignment;
-        ParticipantState state = current.Options;
+        ParticipantState state = current.Options();
         phase = state.Side;
         // A locked status is reported ahead of everything else, before the settlement is even
         // checked.
-        if (current.IsLocked)
+        if (current.IsLocked())
         {
             return Invalid(SizeKind.Value16, phase);
         }
 
-        if (!current.IsActive)
+        if (!current.IsActive())
         {
             return Invalid(SizeKind.Value1, phase);
         }
 
-        string settlementId = expected.Title;
-        state = current.Options;
+        string settlementId = expected.Title();
+        state = current.Options();
         if (!string.Equals(settlementId, state.LocalSettlementId, StringComparison.Ordinal))
         {
             return Invalid(SizeKind.Value2, phase);
         }
 
-        if (IsSiegePhase(expected.Target) && phase == PhaseKind.Value0)
+        if (IsSiegePhase(expected.Target()) && phase == PhaseKind.Value0)
         {
             return Invalid(SizeKind.Value3, phase);
         }
@@ -44,30 +44,30 @@ internal static class SiegeSyncValidator
         isDefenderInsideMerged = IsDefenderInsideMerged(in expected);
         // The siege event id is compared only when both sides have one and the defender is not
         // merged inside the settlement.
-        if (!string.IsNullOrEmpty(expected.Note) && !string.IsNullOrEmpty(current.Banner) && !isDefenderInsideMerged && !string.Equals(expected.Note, current.Banner, StringComparison.Ordinal))
+        if (!string.IsNullOrEmpty(expected.Note()) && !string.IsNullOrEmpty(current.Banner()) && !isDefenderInsideMerged && !string.Equals(expected.Note(), current.Banner(), StringComparison.Ordinal))
         {
             return Invalid(SizeKind.Value17, phase);
         }
 
-        if (expected.Target == PhaseKind.Value2 && phase != PhaseKind.Value2)
+        if (expected.Target() == PhaseKind.Value2 && phase != PhaseKind.Value2)
         {
             return Invalid(SizeKind.Value5, phase);
         }
 
         // Zero on either side means unknown, so only two non-zero strengths that differ are
         // treated as a mismatch.
-        if (expected.Seed != 0 && current.Strength != 0 && expected.Seed != current.Strength)
+        if (expected.Seed() != 0 && current.Strength() != 0 && expected.Seed() != current.Strength())
         {
             return Invalid(SizeKind.Value6, phase);
         }
 
         bool tolerated;
-        if (expected.Target != phase)
+        if (expected.Target() != phase)
         {
             // A merged defender inside the settlement may show side Value0 or Value1 without being
             // treated as a phase change.
             tolerated = isDefenderInsideMerged && (phase == PhaseKind.Value0 || phase == PhaseKind.Value1);
-            if (!tolerated && IsPreAssaultToAssault(expected.Target, phase))
+            if (!tolerated && IsPreAssaultToAssault(expected.Target(), phase))
             {
                 return Transition(SizeKind.Value4, phase);
             }
@@ -78,10 +78,10 @@ internal static class SiegeSyncValidator
             }
         }
 
-        if (expected.Origin != QueueKind.Value0)
+        if (expected.Origin() != QueueKind.Value0)
         {
-            state = current.Options;
-            if (state.Phase != expected.Origin)
+            state = current.Options();
+            if (state.Phase != expected.Origin())
             {
                 return Invalid(SizeKind.Value8, phase);
             }
@@ -91,40 +91,40 @@ internal static class SiegeSyncValidator
         // The host participant is checked with timing 1 and the remote participant with timing 2;
         // DescribeAlignments uses the same values.
         int hostTiming = 1;
-        PartyIdentity expectedParty = expected.Attacker;
-        PartyIdentity currentParty = current.Host;
-        hostAlignment = AlignmentChecker.Check((TimingKind)hostTiming, in expectedParty, in currentParty, current.IsReady, current.IsHidden, in policy);
+        PartyIdentity expectedParty = expected.Attacker();
+        PartyIdentity currentParty = current.Host();
+        hostAlignment = AlignmentChecker.Check((TimingKind)hostTiming, in expectedParty, in currentParty, current.IsReady(), current.IsHidden(), in policy);
         if (hostAlignment.HasState)
         {
             return Invalid(hostAlignment.State, phase);
         }
 
         int remoteTiming = 2;
-        expectedParty = expected.Defender;
-        currentParty = current.Guest;
-        remoteAlignment = AlignmentChecker.Check((TimingKind)remoteTiming, in expectedParty, in currentParty, current.IsPaused, current.IsSynced, in policy);
+        expectedParty = expected.Defender();
+        currentParty = current.Guest();
+        remoteAlignment = AlignmentChecker.Check((TimingKind)remoteTiming, in expectedParty, in currentParty, current.IsPaused(), current.IsSynced(), in policy);
         if (remoteAlignment.HasState)
         {
             return Invalid(remoteAlignment.State, phase);
         }
 
-        expectedParty = expected.Observer;
+        expectedParty = expected.Observer();
         // An expected observer needs a current escort, reported as leader-missing, and then an
         // identity match.
         if (!expectedParty.IsEmpty)
         {
-            expectedParty = current.Escort;
+            expectedParty = current.Escort();
             if (expectedParty.IsEmpty)
             {
                 return Invalid(SizeKind.Value11, phase);
             }
         }
 
-        expectedParty = expected.Observer;
+        expectedParty = expected.Observer();
         if (!expectedParty.IsEmpty)
         {
-            expectedParty = expected.Observer;
-            currentParty = current.Escort;
+            expectedParty = expected.Observer();
+            currentParty = current.Escort();
             if (!expectedParty.MatchesIdentity(in currentParty))
             {
                 return Invalid(SizeKind.Value10, phase);
@@ -132,47 +132,47 @@ internal static class SiegeSyncValidator
         }
 
         // Route Value0 means no role was recorded, so the role check is skipped.
-        if (expected.Route != RegionKind.Value0)
+        if (expected.Route() != RegionKind.Value0)
         {
-            RegionKind route = expected.Route;
-            state = current.Options;
+            RegionKind route = expected.Route();
+            state = current.Options();
             if (route != state.Role)
             {
                 return Invalid(SizeKind.Value10, phase);
             }
         }
 
-        if (!string.IsNullOrEmpty(expected.Code) && !string.IsNullOrEmpty(current.Faction) && !string.Equals(expected.Code, current.Faction, StringComparison.Ordinal))
+        if (!string.IsNullOrEmpty(expected.Code()) && !string.IsNullOrEmpty(current.Faction()) && !string.Equals(expected.Code(), current.Faction(), StringComparison.Ordinal))
         {
             return Invalid(SizeKind.Value15, phase);
         }
 
-        // When Schedule is set, a lease label is compared even when current.Culture is empty,
+        // When Schedule is set, a lease label is compared even when current.Culture() is empty,
         // unlike the owner check above it.
-        if (expected.Schedule != 0 && !string.IsNullOrEmpty(expected.Label) && !string.Equals(expected.Label, current.Culture, StringComparison.Ordinal))
+        if (expected.Schedule() != 0 && !string.IsNullOrEmpty(expected.Label()) && !string.Equals(expected.Label(), current.Culture(), StringComparison.Ordinal))
         {
             return Invalid(SizeKind.Value14, phase);
         }
 
         // Expiry applies only when a duration, a saved time and a live time are all set. For
         // example, 30 s of lease with 45 s elapsed gives lease-expired.
-        if (expected.Duration > TimeSpan.Zero)
+        if (expected.Duration() > TimeSpan.Zero)
         {
-            DateTime updated = expected.Updated;
+            DateTime updated = expected.Updated();
             DateTime empty;
             empty = default;
             if (updated != empty)
             {
-                DateTime timestamp = current.Timestamp;
+                DateTime timestamp = current.Timestamp();
                 empty = default;
-                if (timestamp != empty && current.Timestamp - expected.Updated > expected.Duration)
+                if (timestamp != empty && current.Timestamp() - expected.Updated() > expected.Duration())
                 {
                     return Invalid(SizeKind.Value13, phase);
                 }
             }
         }
 
-        if (!string.IsNullOrEmpty(expected.Token) && !current.IsOnline)
+        if (!string.IsNullOrEmpty(expected.Token()) && !current.IsOnline())
         {
             return Invalid(SizeKind.Value12, phase);
         }
@@ -235,13 +235,13 @@ internal static class SiegeSyncValidator
         PartyFlags policy = PolicyBuilder.Create(in expected, in current);
         int hostTiming = 1;
         PartySnapshot hostAlignment, remoteAlignment;
-        PartyIdentity expectedParty = expected.Attacker;
-        PartyIdentity currentParty = current.Host;
-        hostAlignment = AlignmentChecker.Check((TimingKind)hostTiming, in expectedParty, in currentParty, current.IsReady, current.IsHidden, in policy);
+        PartyIdentity expectedParty = expected.Attacker();
+        PartyIdentity currentParty = current.Host();
+        hostAlignment = AlignmentChecker.Check((TimingKind)hostTiming, in expectedParty, in currentParty, current.IsReady(), current.IsHidden(), in policy);
         int remoteTiming = 2;
-        expectedParty = expected.Defender;
-        currentParty = current.Guest;
-        remoteAlignment = AlignmentChecker.Check((TimingKind)remoteTiming, in expectedParty, in currentParty, current.IsPaused, current.IsSynced, in policy);
+        expectedParty = expected.Defender();
+        currentParty = current.Guest();
+        remoteAlignment = AlignmentChecker.Check((TimingKind)remoteTiming, in expectedParty, in currentParty, current.IsPaused(), current.IsSynced(), in policy);
         return "host=" + FormatAlignment(in hostAlignment) + " remote=" + FormatAlignment(in remoteAlignment);
     }
 
@@ -259,26 +259,26 @@ internal static class SiegeSyncValidator
     {
         // Ready participants are required in every case except a merged defender inside the
         // settlement.
-        return expected.Mode != MergedSiegeMode.DefenderInsideSettlement || !(expected.Destination == QualityKind.Value4);
+        return expected.Mode() != MergedSiegeMode.DefenderInsideSettlement || !(expected.Destination() == QualityKind.Value4);
     }
 
     private static bool IsDefenderInsideMerged(in SiegeRecord expected)
     {
-        return expected.Mode == MergedSiegeMode.DefenderInsideSettlement && expected.Destination == QualityKind.Value4;
+        return expected.Mode() == MergedSiegeMode.DefenderInsideSettlement && expected.Destination() == QualityKind.Value4;
     }
 
     private static bool EnforcesSideLegality(in SiegeRecord expected, in SiegeStatus current)
     {
         // Side legality is never enforced for a defender inside the settlement, and not for mode 0
         // when either battle scope is Value1 or Value2.
-        if (expected.Mode == MergedSiegeMode.DefenderInsideSettlement)
+        if (expected.Mode() == MergedSiegeMode.DefenderInsideSettlement)
         {
             return false;
         }
 
-        if (expected.Mode == 0)
+        if (expected.Mode() == 0)
         {
-            if (IsBattleScope(expected.Battle) || IsBattleScope(current.Encounter))
+            if (IsBattleScope(expected.Battle()) || IsBattleScope(current.Encounter()))
             {
                 return false;
             }

@@ -113,80 +113,190 @@ internal readonly struct PartyIdentity
 
 internal struct SiegeRecord
 {
-	public string Title { get; set; }
+	private string title;
+	private BannerlordTogether.MergedSiegeMode mode;
+	private PhaseKind target;
+	private QueueKind origin;
+	private QualityKind destination;
+	private RegionKind route;
+	private global::Authority.ScopeKind battle;
+	private PartyIdentity attacker;
+	private PartyIdentity defender;
+	private PartyIdentity observer;
+	private string note;
+	private uint seed;
+	private string code;
+	private string label;
+	private RankKind schedule;
+	private string token;
+	private DateTime created;
+	private DateTime updated;
+	private TimeSpan duration;
 
-	public BannerlordTogether.MergedSiegeMode Mode { get; set; }
+	public string Title() => title;
 
-	public PhaseKind Target { get; set; }
+	public void SetTitle(string value) => title = value;
 
-	public QueueKind Origin { get; set; }
+	public BannerlordTogether.MergedSiegeMode Mode() => mode;
 
-	public QualityKind Destination { get; set; }
+	public void SetMode(BannerlordTogether.MergedSiegeMode value) => mode = value;
 
-	public RegionKind Route { get; set; }
+	public PhaseKind Target() => target;
 
-	public global::Authority.ScopeKind Battle { get; set; }
+	public void SetTarget(PhaseKind value) => target = value;
 
-	public PartyIdentity Attacker { get; set; }
+	public QueueKind Origin() => origin;
 
-	public PartyIdentity Defender { get; set; }
+	public void SetOrigin(QueueKind value) => origin = value;
 
-	public PartyIdentity Observer { get; set; }
+	public QualityKind Destination() => destination;
 
-	public string Note { get; set; }
+	public void SetDestination(QualityKind value) => destination = value;
 
-	public uint Seed { get; set; }
+	public RegionKind Route() => route;
 
-	public string Code { get; set; }
+	public void SetRoute(RegionKind value) => route = value;
 
-	public string Label { get; set; }
+	public global::Authority.ScopeKind Battle() => battle;
 
-	public RankKind Schedule { get; set; }
+	public void SetBattle(global::Authority.ScopeKind value) => battle = value;
 
-	public string Token { get; set; }
+	public PartyIdentity Attacker() => attacker;
 
-	public DateTime Created { get; set; }
+	public void SetAttacker(PartyIdentity value) => attacker = value;
 
-	public DateTime Updated { get; set; }
+	public PartyIdentity Defender() => defender;
 
-	public TimeSpan Duration { get; set; }
+	public void SetDefender(PartyIdentity value) => defender = value;
+
+	public PartyIdentity Observer() => observer;
+
+	public void SetObserver(PartyIdentity value) => observer = value;
+
+	public string Note() => note;
+
+	public void SetNote(string value) => note = value;
+
+	public uint Seed() => seed;
+
+	public void SetSeed(uint value) => seed = value;
+
+	public string Code() => code;
+
+	public void SetCode(string value) => code = value;
+
+	public string Label() => label;
+
+	public void SetLabel(string value) => label = value;
+
+	public RankKind Schedule() => schedule;
+
+	public void SetSchedule(RankKind value) => schedule = value;
+
+	public string Token() => token;
+
+	public void SetToken(string value) => token = value;
+
+	public DateTime Created() => created;
+
+	public void SetCreated(DateTime value) => created = value;
+
+	public DateTime Updated() => updated;
+
+	public void SetUpdated(DateTime value) => updated = value;
+
+	public TimeSpan Duration() => duration;
+
+	public void SetDuration(TimeSpan value) => duration = value;
 }
 
 internal struct SiegeStatus
 {
-	public ParticipantState Options { get; set; }
+	private ParticipantState options;
+	private bool isActive;
+	private bool isLocked;
+	private PartyIdentity host;
+	private PartyIdentity guest;
+	private PartyIdentity escort;
+	private bool isReady;
+	private bool isPaused;
+	private bool isHidden;
+	private bool isSynced;
+	private global::Authority.ScopeKind encounter;
+	private string banner;
+	private uint strength;
+	private string faction;
+	private string culture;
+	private bool isOnline;
+	private DateTime timestamp;
 
-	public bool IsActive { get; set; }
+	public ParticipantState Options() => options;
 
-	public bool IsLocked { get; set; }
+	public void SetOptions(ParticipantState value) => options = value;
 
-	public PartyIdentity Host { get; set; }
+	public bool IsActive() => isActive;
 
-	public PartyIdentity Guest { get; set; }
+	public void SetActive(bool value) => isActive = value;
 
-	public PartyIdentity Escort { get; set; }
+	public bool IsLocked() => isLocked;
 
-	public bool IsReady { get; set; }
+	public void SetLocked(bool value) => isLocked = value;
 
-	public bool IsPaused { get; set; }
+	public PartyIdentity Host() => host;
 
-	public bool IsHidden { get; set; }
+	public void SetHost(PartyIdentity value) => host = value;
 
-	public bool IsSynced { get; set; }
+	public PartyIdentity Guest() => guest;
 
-	public global::Authority.ScopeKind Encounter { get; set; }
+	public void SetGuest(PartyIdentity value) => guest = value;
 
-	public string Banner { get; set; }
+	public PartyIdentity Escort() => escort;
 
-	public uint Strength { get; set; }
+	public void SetEscort(PartyIdentity value) => escort = value;
 
-	public string Faction { get; set; }
+	public bool IsReady() => isReady;
 
-	public string Culture { get; set; }
+	public void SetReady(bool value) => isReady = value;
 
-	public bool IsOnline { get; set; }
+	public bool IsPaused() => isPaused;
 
-	public DateTime Timestamp { get; set; }
+	public void SetPaused(bool value) => isPaused = value;
+
+	public bool IsHidden() => isHidden;
+
+	public void SetHidden(bool value) => isHidden = value;
+
+	public bool IsSynced() => isSynced;
+
+	public void SetSynced(bool value) => isSynced = value;
+
+	public global::Authority.ScopeKind Encounter() => encounter;
+
+	public void SetEncounter(global::Authority.ScopeKind value) => encounter = value;
+
+	public string Banner() => banner;
+
+	public void SetBanner(string value) => banner = value;
+
+	public uint Strength() => strength;
+
+	public void SetStrength(uint value) => strength = value;
+
+	public string Faction() => faction;
+
+	public void SetFaction(string value) => faction = value;
+
+	public string Culture() => culture;
+
+	public void SetCulture(string value) => culture = value;
+
+	public bool IsOnline() => isOnline;
+
+	public void SetOnline(bool value) => isOnline = value;
+
+	public DateTime Timestamp() => timestamp;
+
+	public void SetTimestamp(DateTime value) => timestamp = value;
 }
 
 internal readonly struct SiegeParticipant

@@ -643,7 +643,7 @@ namespace Spectating
             DiagnosticLog2.Log($"[BT SPECTATOR] Drained {drained} buffered spawn packet(s)");
         }
 
-        private static void HandleBattleResult(BattleResultPacket packet)
+        private static void HandleBattleResult(SpNativeBattle.BattleResultPacket packet)
         {
             DiagnosticLog2.Log($"[BT SPECTATOR] Battle result received battleId={packet.BattleId ?? "(none)"}; closing observer mission");
             EndObserverOrClear("spectator BattleResult", "result");

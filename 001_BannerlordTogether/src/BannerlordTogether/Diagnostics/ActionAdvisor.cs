@@ -20,7 +20,7 @@ internal static class ActionAdvisor
             {
                 // A phase change counts as an active-assault transition only when the live side is
                 // Value2.
-                if (current.Options.Side == PhaseKind.Value2)
+                if (current.Options().Side == PhaseKind.Value2)
                 {
                     return new PartyLabels("transition-active-assault", "pre-assault-became-active-assault");
                 }

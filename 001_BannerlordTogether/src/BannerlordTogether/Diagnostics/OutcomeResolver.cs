@@ -8,7 +8,7 @@ internal static class OutcomeResolver
     /// </summary>
     internal static TierKind Resolve(in SiegeRecord expected, in SiegeStatus current, in SiegeParticipant validation)
     {
-        if (expected.Destination != QualityKind.Value1)
+        if (expected.Destination() != QualityKind.Value1)
         {
             return TierKind.Value0;
         }
@@ -29,7 +29,7 @@ internal static class OutcomeResolver
             case SizeKind.Value5:
                 // A phase or battle change with an expected assault phase of Value2 gets its own
                 // tier, Value3.
-                if (expected.Target == PhaseKind.Value2)
+                if (expected.Target() == PhaseKind.Value2)
                 {
                     return TierKind.Value3;
                 }

@@ -828,7 +828,7 @@ namespace BannerlordTogether.Network
         // ─── Cohesive-army snapshot (T0187) ──────────────────────────────
         public static byte[] SerializeArmySnapshot(ArmySnapshot snap)
         {
-            var w = CreateWriter(PacketType.ArmySnapshot);
+            var w = CreateWriter(PacketType.ArmyBatch);
             w.Put(snap.SequenceNumber);
             w.Put(snap.IsPartial);
             int n = snap.Armies?.Length ?? 0;
@@ -968,15 +968,15 @@ namespace BannerlordTogether.Network
         {
             var w = CreateWriter(PacketType.PlayerArmyIntent);
             // The wire order is intent id, three kind bytes, merge, context, then leader and
-            // member refs. Each ref carries the same nine fields as the army snapshot refs.
+            // member refs, each a full battle party ref as DeserializePlayerArmyIntent reads it.
             w.Put(p.IntentId);
             w.Put((byte)p.ActionKind);
             w.Put((byte)p.LeaderKind);
             w.Put((byte)p.MemberKind);
             w.Put(p.Merge);
             w.Put(p.Context ?? "");
-            WriteArmyPartyRef(w, p.LeaderPartyRef);
-            WriteArmyPartyRef(w, p.MemberPartyRef);
+            PutBattlePartyRef(w, p.LeaderPartyRef);
+            PutBattlePartyRef(w, p.MemberPartyRef);
             return w.CopyData();
         }
     }

@@ -68,20 +68,6 @@ namespace BannerlordTogether.Network {
             };
         }
 
-        private static int ReadElementCount(NetDataReader r) {
-            // The count is a 4-byte int, matching the w.Put(int) used for every array length in
-            // this file. If a writer switches to a smaller prefix, every reader of that array
-            // breaks.
-            int n = r.GetInt();
-            // Each element takes at least one byte on the wire, so a count larger than the bytes
-            // left can't be valid. Rejecting it here stops a corrupt or hostile count from
-            // allocating a huge array before any element is read. For example, with 10 bytes left,
-            // a count of 1000000 throws, while 0 gives an empty array.
-            if (n < 0 || n > r.AvailableBytes)
-                throw new FormatException("Element count out of range: " + n);
-            return n;
-        }
-
         // BanditSpawn (type 60)
         private static void WriteBanditSpawn(NetDataWriter w, BanditSpawnPacket p) {
             w.Put(p.StringId ?? "");
@@ -178,7 +164,7 @@ namespace BannerlordTogether.Network {
 
         // Workshop packets (types 24, 27)
         public static byte[] SerializeWorkshopPacket(BannerlordTogether.Packets.WorkshopPacket pkt) {
-            NetDataWriter w = CreateWriter(PacketType.Workshop);
+            NetDataWriter w = CreateWriter(PacketType.WorkshopChanged);
             w.Put(pkt.SettlementStringId ?? "");
             w.Put(pkt.WorkshopIndex);
             w.Put(pkt.WorkshopTypeStringId ?? "");
@@ -264,7 +250,7 @@ namespace BannerlordTogether.Network {
 
         // Caravan packets (types 25, 26, 119)
         public static byte[] SerializeCaravanSpawn(BannerlordTogether.Packets.CaravanSpawnPacket pkt) {
-            NetDataWriter w = CreateWriter(PacketType.CaravanSpawn);
+            NetDataWriter w = CreateWriter(PacketType.CaravanSpawned);
             // The caravan spawn carries only owner, home and two flags. Everything else about the
             // caravan is decided by the receiver.
             w.Put(pkt.OwnerHeroStringId ?? "");
@@ -285,7 +271,7 @@ namespace BannerlordTogether.Network {
         }
 
         public static byte[] SerializeCaravanDisband(BannerlordTogether.Packets.CaravanDisbandPacket pkt) {
-            NetDataWriter w = CreateWriter(PacketType.CaravanDisband);
+            NetDataWriter w = CreateWriter(PacketType.CaravanDisbanded);
             w.Put(pkt.OwnerHeroStringId ?? "");
             w.Put(pkt.HomeSettlementStringId ?? "");
             return w.CopyData();

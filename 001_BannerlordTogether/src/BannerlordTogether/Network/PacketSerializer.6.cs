@@ -38,7 +38,7 @@ namespace BannerlordTogether.Network
 
         public static byte[] SerializeQuestConflict(BannerlordTogether.Packets.QuestConflictPacket pkt)
         {
-            var w = CreateWriter(PacketType.QuestConflict);
+            var w = CreateWriter(PacketType.QuestConflictNotify);
             w.Put(pkt.NotableHeroId ?? "");
             return w.CopyData();
         }

@@ -858,7 +858,7 @@ namespace BannerlordTogether.Network
             };
         }
 
-        private static void WritePartyRefs(LiteNetLib.Utils.NetDataWriter w, BattleLink.BattlePartyRef[] refs)
+        private static void WritePartyRefs(LiteNetLib.Utils.NetDataWriter w, BattlePartyRef[] refs)
         {
             // A null array becomes count 0 and is read back as an empty array.
             int count = refs?.Length ?? 0;
@@ -869,7 +869,7 @@ namespace BannerlordTogether.Network
         private static BattlePartyRef[] ReadPartyRefs(LiteNetLib.Utils.NetDataReader r)
         {
             int count = ReadCount(r);
-            var arr = new BattleLink.BattlePartyRef[count];
+            var arr = new BattlePartyRef[count];
             for (int i = 0; i < count; i++) arr[i] = GetBattlePartyRef(r);
             return arr;
         }
@@ -912,16 +912,6 @@ namespace BannerlordTogether.Network
             // implicitly meant. GetBool on an empty buffer would read past the end instead.
             if (r.AvailableBytes < 1) return false;
             return r.GetBool();
-        }
-
-        // Every serialized element occupies at least one byte, so a count can never
-        // exceed the bytes still left in the packet.
-        private static int ReadCount(LiteNetLib.Utils.NetDataReader r)
-        {
-            int count = r.GetInt();
-            if (count < 0 || count > r.AvailableBytes)
-                throw new InvalidDataException("Element count " + count + " does not fit the remaining packet data.");
-            return count;
         }
     }
 }

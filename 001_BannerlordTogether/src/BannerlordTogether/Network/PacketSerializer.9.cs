@@ -255,7 +255,7 @@ namespace BannerlordTogether.Network
         /// </summary>
         public static byte[] SerializeHideoutStage(HideoutStagePacket p)
         {
-            NetDataWriter writer = CreateWriter(Network.PacketType.HideoutStage);
+            NetDataWriter writer = CreateWriter(Network.PacketType.HideoutStageSync);
             writer.Put(p.BattleId ?? "");
             writer.Put(p.Kind);
             writer.Put(p.IsAmbush);

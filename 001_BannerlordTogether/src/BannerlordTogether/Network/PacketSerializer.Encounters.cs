@@ -27,7 +27,7 @@ namespace BannerlordTogether.Network
             var r = CreateReader(data);
             var p = new EncounterHoldPacket { IsActive = r.GetBool(), PlayerPartyId = r.GetString() };
             // ReadElementCount rejects a negative count or one larger than the bytes left, so a
-            // corrupt packet throws FormatException instead of allocating a huge array.
+            // corrupt packet throws InvalidDataException instead of allocating a huge array.
             int count = ReadElementCount(r);
             p.Parties = new BattlePartyRef[count];
             for (int i = 0; i < count; i++)
@@ -126,7 +126,7 @@ namespace BannerlordTogether.Network
 
         public static byte[] SerializeHeroCaptivity(HeroCaptivityPacket p)
         {
-            var w = CreateWriter(PacketType.HeroCaptivityChanged);
+            var w = CreateWriter(PacketType.HeroCaptivity);
             w.Put(p.HeroId ?? "");
             w.Put(p.IsPrisoner);
             PutBattlePartyRef(w, p.CaptorParty);
@@ -246,17 +246,6 @@ namespace BannerlordTogether.Network
             var counts = new int[count];
             for (int i = 0; i < count; i++) { ids[i] = r.GetString(); counts[i] = r.GetInt(); }
             return new TroopRosterSnapshot { TroopTypeIds = ids, Counts = counts };
-        }
-
-        // Every element takes at least one byte, so a count can never exceed the bytes left.
-        private static int ReadElementCount(NetDataReader r)
-        {
-            int count = r.GetInt();
-            // For example, with 10 bytes left a count of 11 is rejected, because even one-byte
-            // elements could not fit.
-            if (count < 0 || count > r.AvailableBytes)
-                throw new System.FormatException("Invalid element count: " + count);
-            return count;
         }
 
         // ── Battle merge packets ───────────────────────────────────────────────
@@ -438,9 +427,7 @@ namespace BannerlordTogether.Network
 
         public static byte[] SerializeClientBattleJoinAbort(ClientBattleJoinAbortPacket p)
         {
-            // This uses the BattleMergeEntryAbort packet type, not a ClientBattleJoin one; the
-            // dispatcher must route that type here.
-            var w = CreateWriter(PacketType.BattleMergeEntryAbort);
+            var w = CreateWriter(PacketType.ClientBattleJoinAbort);
             w.Put(p.BattleId);
             w.Put(p.Reason ?? "");
             return w.CopyData();

@@ -726,7 +726,7 @@ namespace BannerlordTogether.Network
             return w.CopyData();
         }
 
-        public static byte[] SerializeSpNativeBattleResult(BattleResultPacket p)
+        public static byte[] SerializeSpNativeBattleResult(SpNativeBattle.BattleResultPacket p)
         {
             NetDataWriter w = CreateWriter(PacketType.SpNativeBattleResult);
             w.Put(p.BattleId ?? "");
@@ -759,10 +759,10 @@ namespace BannerlordTogether.Network
             return w.CopyData();
         }
 
-        public static BattleResultPacket DeserializeSpNativeBattleResult(byte[] data)
+        public static SpNativeBattle.BattleResultPacket DeserializeSpNativeBattleResult(byte[] data)
         {
             NetDataReader r = CreateReader(data);
-            var p = new BattleResultPacket
+            var p = new SpNativeBattle.BattleResultPacket
             {
                 BattleId = r.GetString(),
                 Outcome = r.GetByte(),

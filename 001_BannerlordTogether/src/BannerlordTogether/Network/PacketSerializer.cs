@@ -782,7 +782,7 @@ namespace BannerlordTogether.Network
         /// </summary>
         public static byte[] SerializePlayerClanIdentitySnapshot(PlayerClanIdentitySnapshotPacket pkt)
         {
-            var writer = CreateWriter(PacketType.PlayerClanIdentitySnapshot);
+            var writer = CreateWriter(PacketType.PlayerClanIdentity);
             writer.Put(pkt.SequenceNumber);
             writer.Put(pkt.Slot);
             writer.Put(pkt.PlayerHeroId ?? "");

@@ -27,7 +27,7 @@ namespace BannerlordTogether.Network
                 || typeByte == 245
                 || typeByte == 246
                 || typeByte == 249
-                || typeByte == (byte)Network.PacketType.HideoutStage
+                || typeByte == (byte)Network.PacketType.HideoutStageSync
                 || typeByte == (byte)Network.PacketType.HideoutCoopMenuPresence
                 || typeByte == (byte)Network.PacketType.HideoutCoopAssaultRequest
                 || typeByte == (byte)Network.PacketType.HideoutCoopStartTroopSelection
