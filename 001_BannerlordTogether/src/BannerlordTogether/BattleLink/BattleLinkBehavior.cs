@@ -15,6 +15,7 @@ using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
+using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.BattleLink
 {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using TaleWorlds.Library;
-using BannerlordTogether.General;
 using BattleLinkCommonSvMp;
 using Diagnostics;
 

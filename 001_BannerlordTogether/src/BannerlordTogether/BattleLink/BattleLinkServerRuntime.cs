@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using TaleWorlds.Library;
-using BannerlordTogether.General;
 using Diagnostics;
 
 namespace BannerlordTogether.BattleLink

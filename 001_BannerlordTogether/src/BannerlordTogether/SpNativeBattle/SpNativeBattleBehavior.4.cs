@@ -280,7 +280,7 @@ namespace BannerlordTogether.SpNativeBattle
             // start that yields a lord's hall mission; other mission kinds leave the latch armed.
             if (CoopSession.IsTestMode && _e2eForceNextLordsHallEmptyDefenderRoster)
             {
-                if (packet.MissionKind == (byte)SpNativeMissionKind.LordsHallAssault)
+                if (packet.MissionKind == (byte)SpNativeMissionKind.SiegeLordsHall)
                 {
                     _e2eForceNextLordsHallEmptyDefenderRoster = false;
                     // Only positive counts are summed for the log; a null count array logs 0.
@@ -303,8 +303,8 @@ namespace BannerlordTogether.SpNativeBattle
             // Every siege start must produce a siege or lord's hall mission kind; any other kind
             // would open a scene that does not match the MapEvent.
             if (isSiegeAssault &&
-                packet.MissionKind != (byte)SpNativeMissionKind.SiegeAssault &&
-                packet.MissionKind != (byte)SpNativeMissionKind.LordsHallAssault)
+                packet.MissionKind != (byte)SpNativeMissionKind.SiegeWithDeployment &&
+                packet.MissionKind != (byte)SpNativeMissionKind.SiegeLordsHall)
             {
                 AbortLiveBattleStart(
                     battleId,
@@ -346,8 +346,8 @@ namespace BannerlordTogether.SpNativeBattle
             // battle gate, after a full siege sync to the same peer, so the siege state reaches
             // them before the scene identity.
             bool requireSpectatorSetupAck =
-                packet.MissionKind == (byte)SpNativeMissionKind.SiegeAssault ||
-                packet.MissionKind == (byte)SpNativeMissionKind.LordsHallAssault;
+                packet.MissionKind == (byte)SpNativeMissionKind.SiegeWithDeployment ||
+                packet.MissionKind == (byte)SpNativeMissionKind.SiegeLordsHall;
             // The active identity is stored before sending, so later handlers for this battle can
             // read it.
             _activeHostSceneIdentity = packet;

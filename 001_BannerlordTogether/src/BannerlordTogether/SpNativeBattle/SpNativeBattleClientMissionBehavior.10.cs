@@ -185,7 +185,7 @@ namespace BannerlordTogether.SpNativeBattle
                 BattleId = CoopSession.SpNativeBattleId ?? "",
                 PlayerId = 1,
                 Side = side,
-                CommandTeamRole = (byte)SpNativeCommandTeamRole.GameplayClient,
+                CommandTeamRole = (byte)SpNativeCommandTeamRole.GameplayClientCommand,
                 AllowedFormationMask = 0,
                 IsArmyCommandMode = IsLocalArmyCommandModeLikely(),
                 IsPlayerGeneral = false,
@@ -208,7 +208,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return;
             }
 
-            if (packet.CommandTeamRole != (byte)SpNativeCommandTeamRole.GameplayClient)
+            if (packet.CommandTeamRole != (byte)SpNativeCommandTeamRole.GameplayClientCommand)
             {
                 DiagnosticLog2.Debug($"[CLIENT SPNATIVE COMMAND] rejected assignment role=" +
                           $"{(SpNativeCommandTeamRole)packet.CommandTeamRole} " +
@@ -418,7 +418,7 @@ namespace BannerlordTogether.SpNativeBattle
             byte side = SideByteForTeam(source);
             if (!TeamRouter.TryResolveCommandTeam(
                     mission,
-                    (byte)SpNativeCommandTeamRole.RemoteHost,
+                    (byte)SpNativeCommandTeamRole.HostPlayerCommand,
                     side,
                     out Team target,
                     out string route)

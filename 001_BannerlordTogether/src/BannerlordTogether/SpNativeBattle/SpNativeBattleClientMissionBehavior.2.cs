@@ -43,7 +43,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
     {
         // Default outputs: hostIndex uses ushort.MaxValue as the no-index value, the same value
         // MarkSpectatorControlledHostAgent ignores.
-        role = KillFeedRole.Scripted;
+        role = KillFeedRole.None;
         hostIndex = ushort.MaxValue;
         source = "none";
         if (affectorAgent == null ||
@@ -57,7 +57,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // troop is always reported as Spectator even when a player id is also mapped.
         if (_spectatorControlledHostAgentIndices.Contains(hostIndex))
         {
-            role = KillFeedRole.Spectator;
+            role = KillFeedRole.MasterProxy;
             source = string.Concat(
                 "client-spectator-control-label");
             return true;
@@ -73,11 +73,11 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         switch (controllingPlayerId)
         {
             case 0:
-                role = KillFeedRole.Host;
+                role = KillFeedRole.CounterControlledPlayer;
                 source = "client-controlling-player-host";
                 return true;
             case 1:
-                role = KillFeedRole.Peer;
+                role = KillFeedRole.Player;
                 source = "client-controlling-player-gameplay-client";
                 return true;
             default:

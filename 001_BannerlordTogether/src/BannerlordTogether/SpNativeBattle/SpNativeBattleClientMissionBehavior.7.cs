@@ -87,7 +87,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "DismountForce.SetMountAgent(null)",
                     rider,
                     pending.RiderHostIndex,
-                    force: true);
+                    eager: true);
                 SetMountAgentMethod.Invoke(rider, new object[] { null });
                 if (!rider.HasMount) {
                     // The Dismount event flag is cleared once the rider is off, so a leftover
@@ -212,7 +212,7 @@ namespace BannerlordTogether.SpNativeBattle {
                         rider,
                         pending.RiderHostIndex,
                         "",
-                        force: true);
+                        eager: true);
                     rider.SetActionChannel(
                         0,
                         ActionIndexCache.act_none,
@@ -469,39 +469,39 @@ namespace BannerlordTogether.SpNativeBattle {
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 NativeBreadcrumbs.LogBefore(
                     "client",
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 visuals.SetWieldedWeaponIndices(primaryWielded, offhandWielded);
                 NativeBreadcrumbs.LogAfter(
                     "client",
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 NativeBreadcrumbs.LogBefore(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 visuals.LazyUpdateAgentRendererData();
                 NativeBreadcrumbs.LogAfter(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
+                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
                 if (CoopSession.EnableSpNativeWieldVisualSuccessLogging) {
                     DiagnosticLog2.Debug(
                         $"[CLIENT SPNATIVE WIELD-VIS] hostIdx={hostIndex} source={source} " +
@@ -515,7 +515,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "Wield.Visuals.Refresh",
                     agent,
                     hostIndex,
-                    "result=exception type=" + ex.GetType().Name + " source=" + source, force: true);
+                    "result=exception type=" + ex.GetType().Name + " source=" + source, eager: true);
                 DiagnosticLog2.Debug(
                     $"[CLIENT SPNATIVE WIELD-VIS] hostIdx={hostIndex} source={source} " +
                     $"SetWieldedWeaponIndices failed: {ex.Message}");

@@ -308,7 +308,7 @@ namespace BannerlordTogether.SpNativeBattle
                         // It needs a snapshot with at least one troop type. Otherwise the clamped
                         // incremental path below is used.
                         if (_ownedRosterBaseline != null
-                            && _ownedRosterBaseline.GetTroopTypeCount() > 0)
+                            && _ownedRosterBaseline.TroopTypeCount > 0)
                         {
                             string totalSource = "host-packet";
                             int localTotalBefore = -1;
@@ -348,18 +348,18 @@ namespace BannerlordTogether.SpNativeBattle
                                 packetTotal = normalizedTotal;
                                 localTotalBefore = preTravelLocalTotal;
                             }
-                            else if (postClientLocalHashes.GetTotalNumber() >= 0)
+                            else if (postClientLocalHashes.TotalNumber >= 0)
                             {
                                 // Estimates local casualties as the men lost plus the newly
                                 // wounded, each clamped at 0. Example: baseline 50 men with 3
                                 // wounded, now 42 men with 7 wounded, gives 8 + 4 = 12.
                                 localTotalBefore = Math.Max(
                                         0,
-                                        _ownedRosterBaseline.GetTotalNumber() - postClientLocalHashes.GetTotalNumber())
+                                        _ownedRosterBaseline.TotalNumber - postClientLocalHashes.TotalNumber)
                                     + Math.Max(
                                         0,
-                                        postClientLocalHashes.GetTotalWounded()
-                                        - _ownedRosterBaseline.GetTotalWounded());
+                                        postClientLocalHashes.TotalWounded
+                                        - _ownedRosterBaseline.TotalWounded);
                             }
 
                             result = ApplyAuthoritativeCasualtiesToRosterFromBaseline(
@@ -536,8 +536,8 @@ namespace BannerlordTogether.SpNativeBattle
                 LocalCount = CasualtyCalculator.GetTotal(woundedEntries),
                 Pending = liveXpByTroop != null ? liveXpByTroop.Count : 0,
                 PendingBaseline = liveXpByTroop != null ? liveXpByTroop.Sum(pair => xpDelta.CalculateXpGain(pair)) : 0,
-                Previous = baseline.GetTotalNumber(),
-                PreviousBaseline = baseline.GetTotalWounded(),
+                Previous = baseline.TotalNumber,
+                PreviousBaseline = baseline.TotalWounded,
                 Missing = roster.TotalManCount,
                 Extra = roster.TotalWounded
             };

@@ -500,8 +500,8 @@ namespace BannerlordTogether.SpNativeBattle
             _pendingOwnedRosterBaseline = null;
             DiagnosticLog2.Debug(
                 $"[CLIENT SPNATIVE END] owned roster baseline armed " +
-                $"types={_ownedRosterBaseline.GetTroopTypeCount()} total={_ownedRosterBaseline.GetTotalNumber()} " +
-                $"wounded={_ownedRosterBaseline.GetTotalWounded()}");
+                $"types={_ownedRosterBaseline.TroopTypeCount} total={_ownedRosterBaseline.TotalNumber} " +
+                $"wounded={_ownedRosterBaseline.TotalWounded}");
             _hasHostCommandAssignment = false;
             _hostCommandAssignmentArmyMode = false;
             _hostApprovedCommandMask = 0;

@@ -550,9 +550,9 @@ namespace BannerlordTogether.SpNativeBattle {
                 "[CLIENT SPNATIVE END] owned roster baseline captured reason=" + reason + " " +
                 string.Format(
                     "types={0} total={1} ",
-                    _pendingOwnedRosterBaseline.GetTroopTypeCount(),
-                    _pendingOwnedRosterBaseline.GetTotalNumber()) +
-                string.Format("wounded={0}", _pendingOwnedRosterBaseline.GetTotalWounded()));
+                    _pendingOwnedRosterBaseline.TroopTypeCount,
+                    _pendingOwnedRosterBaseline.TotalNumber) +
+                string.Format("wounded={0}", _pendingOwnedRosterBaseline.TotalWounded));
         }
 
         public TaleWorlds.MountAndBlade.Agent GetAgentByHostIndex(ushort idx)

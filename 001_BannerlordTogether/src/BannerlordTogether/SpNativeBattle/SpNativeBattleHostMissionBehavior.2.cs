@@ -724,7 +724,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             Agent clientAgent = _clientControlledAgent;
             byte side = (byte)((clientAgent?.Team?.Side ?? Mission?.PlayerTeam?.Side ?? BattleSideEnum.Attacker) == BattleSideEnum.Defender ? 1 : 0);
-            const byte role = (byte)SpNativeCommandTeamRole.Both;
+            const byte role = (byte)SpNativeCommandTeamRole.GameplayClientCommand;
 
             ushort mask = 0;
             bool isGeneral = false;

@@ -8,6 +8,7 @@ using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TestCommands;
+using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle
 {

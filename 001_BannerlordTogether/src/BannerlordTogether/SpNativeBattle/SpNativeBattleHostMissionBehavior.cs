@@ -195,7 +195,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         internal bool TryClassifyKillFeedKiller(Agent affectorAgent, out KillFeedRole role, out ushort hostIndex, out string source)
         {
-            role = KillFeedRole.MR;
+            role = KillFeedRole.None;
             hostIndex = ushort.MaxValue;
             source = "none";
             if (affectorAgent == null) return false;
@@ -204,7 +204,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (affectorAgent.Index >= 0) hostIndex = (ushort)affectorAgent.Index;
             if (affectorAgent == _clientControlledAgent)
             {
-                role = KillFeedRole.MS;
+                role = KillFeedRole.CounterControlledPlayer;
                 source = "host-client-controlled-agent";
                 return true;
             }
@@ -213,13 +213,13 @@ namespace BannerlordTogether.SpNativeBattle
             if (hostIndex != ushort.MaxValue &&
                 TryGetSpectatorStateForHostIndex(hostIndex, out ignoredPeerId, out ignoredState))
             {
-                role = KillFeedRole.Ms;
+                role = KillFeedRole.MasterProxy;
                 source = "host-spectator-control";
                 return true;
             }
             if (affectorAgent == TaleWorlds.MountAndBlade.Mission.Current?.MainAgent)
             {
-                role = KillFeedRole.Mr;
+                role = KillFeedRole.Player;
                 source = "host-main-agent";
                 return true;
             }

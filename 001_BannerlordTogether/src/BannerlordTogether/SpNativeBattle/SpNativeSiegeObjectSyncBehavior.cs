@@ -12,6 +12,7 @@ using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.FormationAI;
 using TaleWorlds.MountAndBlade.Missions;
+using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle
 {
