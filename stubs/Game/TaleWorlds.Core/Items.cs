@@ -21,12 +21,22 @@ namespace TaleWorlds.Core
         public WeaponDesign WeaponDesign { get; set; }
         public bool IsCraftedByPlayer { get; set; }
         public bool IsReady { get; set; }
+        public bool NotMerchandise { get; set; }
+        public bool IsBannerItem { get; set; }
+
+        /// <summary>Set on mounts only.</summary>
+        public HorseComponent HorseComponent { get; set; }
 
         /// <summary>Marks a freshly generated item as crafted by the player.</summary>
         public static void InitAsPlayerCraftedItem(ref ItemObject itemObject)
         {
             itemObject.IsCraftedByPlayer = true;
         }
+    }
+
+    /// <summary>What makes an item a mount.</summary>
+    public class HorseComponent
+    {
     }
 
     public class WeaponComponentData

@@ -48,6 +48,11 @@ namespace TaleWorlds.Library
             return new Color(Part(0), Part(2), Part(4), hex.Length == 8 ? Part(6) : 1f);
         }
 
+        public static bool operator ==(Color a, Color b) => a.Red == b.Red && a.Green == b.Green && a.Blue == b.Blue && a.Alpha == b.Alpha;
+        public static bool operator !=(Color a, Color b) => !(a == b);
+
+        public override bool Equals(object obj) => obj is Color c && this == c;
+        public override int GetHashCode() => System.HashCode.Combine(Red, Green, Blue, Alpha);
         public override string ToString() => "(" + Red + ", " + Green + ", " + Blue + ", " + Alpha + ")";
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's API: on-screen messages and inquiries. Nothing is drawn; whoever shows them
 // (the launcher) subscribes to the events and answers an inquiry through the actions it carries.
 using System;
+using System.Runtime.CompilerServices;
 
 namespace TaleWorlds.Library
 {
@@ -99,6 +100,7 @@ namespace TaleWorlds.Library
         /// <summary>Raised when all shown messages are cleared.</summary>
         public static event Action MessagesHidden;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DisplayMessage(InformationMessage message)
         {
             MessageDisplayed?.Invoke(message);

@@ -12,7 +12,7 @@ namespace TaleWorlds.Library
         public static float Cos(float value) => (float)System.Math.Cos(value);
         public static float Sin(float value) => (float)System.Math.Sin(value);
         public static float Sqrt(float value) => (float)System.Math.Sqrt(value);
-        public static float Lerp(float from, float to, float amount) => from + (to - from) * amount;
+        public static float Lerp(float valueFrom, float valueTo, float amount, float minimumDifference = 1e-5f) => System.Math.Abs(valueTo - valueFrom) < minimumDifference ? valueTo : valueFrom + (valueTo - valueFrom) * amount;
         public static float Max(float a, float b) => System.Math.Max(a, b);
         public static int Max(int a, int b) => System.Math.Max(a, b);
         public static float Min(float a, float b) => System.Math.Min(a, b);

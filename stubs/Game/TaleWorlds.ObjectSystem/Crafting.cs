@@ -1,6 +1,5 @@
 // Stand-in for the game's API: weapon crafting: templates, pieces, designs and the items made from them.
 using System;
-using System.Collections.Generic;
 using TaleWorlds.CampaignSystem.ViewModelCollection.KingdomManagement.Diplomacy;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
@@ -67,6 +66,9 @@ namespace TaleWorlds.ObjectSystem
         /// <summary>Every template registered with the object manager.</summary>
         public static MBReadOnlyList<CraftingTemplate> All => MBObjectManager.Instance.GetObjectTypeList<CraftingTemplate>();
 
+        /// <summary>The pieces a weapon of this template can be made of.</summary>
+        public MBList<CraftingPiece> Pieces { get; } = new MBList<CraftingPiece>();
+
         /// <summary>The piece types the template is built from, in build order; none means all are used.</summary>
         public CraftingPiece.PieceTypes[] BuildOrders { get; set; }
 
@@ -115,16 +117,15 @@ namespace TaleWorlds.ObjectSystem
         public TextObject CraftedWeaponName { get; }
         public WeaponDesign CurrentWeaponDesign { get; private set; }
 
-        /// <summary>Starts a design from the first registered piece of each type the template uses.</summary>
+        /// <summary>Starts a design from the template's first piece of each type it uses.</summary>
         public void Init()
         {
             var pieces = new WeaponDesignElement[PieceTypeCount];
-            List<CraftingPiece> registered = MBObjectManager.Instance.GetObjectTypeList<CraftingPiece>();
             for (int i = 0; i < PieceTypeCount; i++)
             {
                 var pieceType = (CraftingPiece.PieceTypes)i;
                 CraftingPiece piece = CurrentCraftingTemplate.IsPieceTypeUsable(pieceType)
-                    ? registered.Find(p => p.IsValid && p.PieceType == pieceType)
+                    ? CurrentCraftingTemplate.Pieces.Find(p => p.IsValid && p.PieceType == pieceType)
                     : null;
                 pieces[i] = piece != null ? WeaponDesignElement.CreateUsablePiece(piece) : WeaponDesignElement.GetInvalidPieceForType(pieceType);
             }

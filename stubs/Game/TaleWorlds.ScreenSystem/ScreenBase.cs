@@ -2,6 +2,7 @@
 // so the top screen can be asked for and ticked.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using TaleWorlds.InputSystem;
 using TaleWorlds.Localization;
 
@@ -118,7 +119,7 @@ namespace TaleWorlds.ScreenSystem
             }
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void OnGameWindowFocusChange(bool focusGained)
         {
         }
