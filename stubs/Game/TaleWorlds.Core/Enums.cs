@@ -1,60 +1,63 @@
-// Stand-in for the game's API: the types of TaleWorlds.Core that the modules use (members still to fill).
+// Stand-in for the game's API: the enumerations of TaleWorlds.Core that the modules use.
+using System;
+
 namespace TaleWorlds.Core
 {
     public enum AgentControllerType
     {
-        AI,
         None,
+        AI,
         Player,
     }
 
     public enum AgentState
     {
-        Active,
-        Deleted,
-        Killed,
         None,
+        Active,
         Routed,
         Unconscious,
+        Killed,
+        Deleted,
     }
 
+    [Flags]
     public enum BlowFlags
     {
-        ShrugOff,
+        ShrugOff = 1,
     }
 
     public enum BoneBodyPartType
     {
-        Abdomen,
-        ArmLeft,
-        ArmRight,
-        Chest,
+        None = -1,
         Head,
-        Legs,
         Neck,
-        None,
+        Chest,
+        Abdomen,
         ShoulderLeft,
         ShoulderRight,
+        ArmLeft,
+        ArmRight,
+        Legs,
     }
 
     public enum DamageTypes
     {
-        Blunt,
         Cut,
+        Blunt,
     }
 
     public enum FormationClass
     {
-        Cavalry,
-        HorseArcher,
         Infantry,
         Ranged,
+        Cavalry,
+        HorseArcher,
     }
 
     public enum MissionMode
     {
-        Deployment,
         StartUp,
+        Deployment,
     }
 
     public enum StrikeType
