@@ -493,7 +493,7 @@ namespace TestCommands
             if (!string.IsNullOrEmpty(invalid))
             {
                 reply = MakeStatus("invalid");
-                reply.Error = invalid;
+                reply.ObservedValue = invalid;
                 return true;
             }
 
@@ -510,7 +510,7 @@ namespace TestCommands
                 reply = MakeStatus("ok");
                 // Ruling clan ids may be null and print as empty, so the detail still forms even
                 // for a kingdom without a ruling clan.
-                reply.Error =
+                reply.ObservedValue =
                     $"playerKingdom={playerKingdom?.StringId};" +
                     $"playerRulingClan={playerKingdom?.RulingClan?.StringId};" +
                     $"targetKingdom={targetKingdom.StringId};" +
@@ -519,7 +519,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 reply = MakeStatus("exception");
-                reply.Error = $"{ex.GetType().Name}:{ex.Message}";
+                reply.ObservedValue = $"{ex.GetType().Name}:{ex.Message}";
             }
 
             return true;
@@ -564,14 +564,14 @@ namespace TestCommands
             if (cb == null)
             {
                 reply = MakeStatus("invalid");
-                reply.Error = "CraftingCampaignBehavior missing";
+                reply.ObservedValue = "CraftingCampaignBehavior missing";
                 return true;
             }
             var n = CountNonDefaultPieces(cb, out var sample);
             // Both 0 and -1 report "absent"; the count in the detail tells them apart.
             reply = MakeStatus(n > 0 ? "present" : "absent");
-            reply.Error = $"nonDefaultOpened={n};sample={sample}";
-            DiagnosticLog2.Write("[CRAFTING-UNLOCK] probe smithing_unlock_state -> " + reply.Status + " (" + reply.Error + ")");
+            reply.ObservedValue = $"nonDefaultOpened={n};sample={sample}";
+            DiagnosticLog2.Write("[CRAFTING-UNLOCK] probe smithing_unlock_state -> " + reply.RawValue + " (" + reply.ObservedValue + ")");
             return true;
         }
 
@@ -649,11 +649,11 @@ namespace TestCommands
             // The count is taken after seeding, so it reflects the state the caller will observe.
             int totalAfter = CountNonDefaultPieces(cb, out var sampleAfter);
             reply = MakeStatus("seeded");
-            reply.Error =
+            reply.ObservedValue =
                 $"index={index};seededId={piece.StringId};template={template.StringId};" +
                 $"alreadyOpen={alreadyOpen};nonDefaultOpened={totalAfter};" +
                 $"sample={sampleAfter}";
-            DiagnosticLog2.Write($"[CRAFTING-UNLOCK] seed {keyLabel} -> seeded ({reply.Error})");
+            DiagnosticLog2.Write($"[CRAFTING-UNLOCK] seed {keyLabel} -> seeded ({reply.ObservedValue})");
             return true;
         }
 
@@ -682,7 +682,7 @@ namespace TestCommands
             if (cb == null)
             {
                 reply = MakeStatus("invalid");
-                reply.Error = "CraftingCampaignBehavior missing";
+                reply.ObservedValue = "CraftingCampaignBehavior missing";
                 return true;
             }
             bool open = false;
@@ -696,8 +696,8 @@ namespace TestCommands
                 open = dict != null && dict.TryGetValue(tpl, out var parts) && parts != null && parts.Contains(piece);
             }
             reply = MakeStatus(open ? "open" : "closed");
-            reply.Error = $"primaryPiece={id};open={open}";
-            DiagnosticLog2.Write("[CRAFTING-UNLOCK] probe smithing_primary_piece_state -> " + reply.Status + " (" + reply.Error + ")");
+            reply.ObservedValue = $"primaryPiece={id};open={open}";
+            DiagnosticLog2.Write("[CRAFTING-UNLOCK] probe smithing_primary_piece_state -> " + reply.RawValue + " (" + reply.ObservedValue + ")");
             return true;
         }
 
@@ -743,15 +743,15 @@ namespace TestCommands
                         PieceScales = scales,
                     });
                 reply = MakeStatus(resolved ? "ok" : "fail");
-                reply.Error =
+                reply.ObservedValue =
                     $"testId={itemId};template={template.StringId};pieces={pieceIds.Length};resolved={resolved}";
-                DiagnosticLog2.Write("[CRAFTED-REPL] probe -> " + reply.Status + " (" + reply.Error + ")");
+                DiagnosticLog2.Write("[CRAFTED-REPL] probe -> " + reply.RawValue + " (" + reply.ObservedValue + ")");
             }
             catch (Exception ex)
             {
                 reply = MakeStatus("exception");
-                reply.Error = ex.GetType().Name + ":" + ex.Message;
-                DiagnosticLog2.Write("[CRAFTED-REPL] probe EXCEPTION " + reply.Error);
+                reply.ObservedValue = ex.GetType().Name + ":" + ex.Message;
+                DiagnosticLog2.Write("[CRAFTED-REPL] probe EXCEPTION " + reply.ObservedValue);
             }
             // Always returns true. Success or failure is carried in the status: "no-template",
             // "ok", "fail" or "exception".

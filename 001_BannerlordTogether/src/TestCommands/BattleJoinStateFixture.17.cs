@@ -62,17 +62,17 @@ namespace TestCommands
                 // still reported.
                 BannerlordTogether.CraftedItemReplicationBehavior.Instance?.SendDefinition(definition);
                 result = k("replicated");
-                result.LT = string.Format(
+                result.ObservedValue = string.Format(
                     "itemId={0};pieces={1};localResolved={2}",
                     definition.ItemId,
                     definition.PieceIds?.Length ?? 0,
                     localResolved);
-                global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] test replicate -> " + result.LT);
+                global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] test replicate -> " + result.ObservedValue);
             }
             catch (Exception ex)
             {
                 result = k("exception");
-                result.LT = ex.GetType().Name + ":" + ex.Message;
+                result.ObservedValue = ex.GetType().Name + ":" + ex.Message;
             }
             // Exceptions are reported through result rather than the return value, so callers must
             // inspect result to tell success from failure.
@@ -86,8 +86,8 @@ namespace TestCommands
         {
             ItemObject item = MBObjectManager.Instance.GetObject<ItemObject>(ClientCraftTestKey);
             result = k((object)item != null ? "resolved" : "missing");
-            result.LT = "item=" + (item?.StringId ?? "null");
-            global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] host resolves test craft -> " + result.Ls);
+            result.ObservedValue = "item=" + (item?.StringId ?? "null");
+            global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] host resolves test craft -> " + result.RawValue);
             return true;
         }
 
@@ -103,7 +103,7 @@ namespace TestCommands
             if (craftingBehavior == null)
             {
                 result = k("invalid");
-                result.LT = "CraftingCampaignBehavior missing";
+                result.ObservedValue = "CraftingCampaignBehavior missing";
                 return true;
             }
             MethodInfo dailyTick = typeof(CraftingCampaignBehavior).GetMethod(
@@ -121,7 +121,7 @@ namespace TestCommands
             if (dailyTick == null || initializeLists == null || heroSettlementField == null || partySettlementField == null)
             {
                 result = k("invalid");
-                result.LT = string.Format(
+                result.ObservedValue = string.Format(
                     "reflection missing dailyTick={0};",
                     dailyTick != null ? 1 : 0)
                     + string.Format("initialize={0};", initializeLists != null ? 1 : 0)
@@ -143,7 +143,7 @@ namespace TestCommands
                     out string captureError))
             {
                 result = k("invalid");
-                result.LT = captureError;
+                result.ObservedValue = captureError;
                 return true;
             }
             // Towns are sorted by StringId so the same town is chosen on every run and every peer,
@@ -202,7 +202,7 @@ namespace TestCommands
                     if (!townOrders.Value.Slots.Any(p0 => p0 != null))
                     {
                         result = k("invalid");
-                        result.LT = "failed to create deterministic crafting orders town=" + town.StringId;
+                        result.ObservedValue = "failed to create deterministic crafting orders town=" + town.StringId;
                         return true;
                     }
                     // Seeded after order creation, so only DailyTick consumes the fixed sequence.
@@ -224,7 +224,7 @@ namespace TestCommands
                     dailyTick.Invoke(craftingBehavior, Array.Empty<object>());
 
                     result = k("safe");
-                    result.LT = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
+                    result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + string.Format("seed={0};result=completed", seed);
                     // Only the first qualifying town is probed; returning here still runs the
@@ -234,7 +234,7 @@ namespace TestCommands
                 catch (TargetInvocationException invocationEx) when (invocationEx.InnerException != null)
                 {
                     result = k("exception");
-                    result.LT = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
+                    result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + "invalid=order-owner-current-settlement-null;ex="
                         + invocationEx.InnerException.GetType().Name + ":" + invocationEx.InnerException.Message;
@@ -243,7 +243,7 @@ namespace TestCommands
                 catch (Exception ex)
                 {
                     result = k("exception");
-                    result.LT = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
+                    result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + "invalid=order-owner-current-settlement-null;ex="
                         + ex.GetType().Name + ":" + ex.Message;
@@ -271,7 +271,7 @@ namespace TestCommands
             // Reached only when no town has a hero or party leader in it; nothing was changed in
             // that case.
             result = k("invalid");
-            result.LT = "no town with crafting order owner candidates found";
+            result.ObservedValue = "no town with crafting order owner candidates found";
             return true;
         }
 
@@ -287,13 +287,13 @@ namespace TestCommands
             if (remoteClan == null)
             {
                 result = k("invalid");
-                result.LT = "remote synthetic clan not found";
+                result.ObservedValue = "remote synthetic clan not found";
                 return true;
             }
             if (!global::BannerlordTogether.Marriage.RemoteClanSync.IsRemoteKey(remoteClan.StringId))
             {
                 result = k("invalid");
-                result.LT = "remote clan is not synthetic id=" + remoteClan.StringId;
+                result.ObservedValue = "remote clan is not synthetic id=" + remoteClan.StringId;
                 return true;
             }
             FieldInfo midSettlementField = typeof(Clan).GetField(
@@ -302,7 +302,7 @@ namespace TestCommands
             if (midSettlementField == null)
             {
                 result = k("invalid");
-                result.LT = "reflection missing Clan._midSettlement";
+                result.ObservedValue = "reflection missing Clan._midSettlement";
                 return true;
             }
             // Ordinal ordering picks the same fief on every machine. The player clan and the
@@ -318,7 +318,7 @@ namespace TestCommands
             if (fief?.OwnerClan?.Kingdom == null)
             {
                 result = k("invalid");
-                result.LT = "no clean non-player kingdom fief found";
+                result.ObservedValue = "no clean non-player kingdom fief found";
                 return true;
             }
             Kingdom targetKingdom = fief.OwnerClan.Kingdom;
@@ -362,7 +362,7 @@ namespace TestCommands
                 if (!candidateIncluded && neutral)
                 {
                     result = k("safe");
-                    result.LT = "path=SettlementClaimantDecision.DetermineSupport->"
+                    result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                         + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                         + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
                         + "remoteClan=" + remoteClan.StringId + ";"
@@ -370,7 +370,7 @@ namespace TestCommands
                     return true;
                 }
                 result = k(candidateIncluded ? "candidate-included" : "support-non-neutral");
-                result.LT = "path=SettlementClaimantDecision.DetermineSupport->"
+                result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
                     + "remoteClan=" + remoteClan.StringId + ";"
@@ -385,7 +385,7 @@ namespace TestCommands
             catch (NullReferenceException nullEx)
             {
                 result = k("exception");
-                result.LT = "path=SettlementClaimantDecision.DetermineSupport->"
+                result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
                     + "remoteClan=" + remoteClan.StringId + ";remoteFactionMid="
@@ -396,7 +396,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 result = k("exception");
-                result.LT = "path=SettlementClaimantDecision.DetermineSupport->"
+                result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
                     + "remoteClan=" + remoteClan.StringId + ";remoteFactionMid="
@@ -449,14 +449,14 @@ namespace TestCommands
             if (!BannerlordTogether.CoopSession.IsClient)
             {
                 result = k("invalid");
-                result.LT = "client-only probe";
+                result.ObservedValue = "client-only probe";
                 CacheResult(result);
                 return true;
             }
             if (Campaign.Current == null || MobileParty.MainParty == null)
             {
                 result = k("invalid");
-                result.LT = "campaign or main party missing";
+                result.ObservedValue = "campaign or main party missing";
                 CacheResult(result);
                 return true;
             }
@@ -464,7 +464,7 @@ namespace TestCommands
             if (battleSync == null)
             {
                 result = k("invalid");
-                result.LT = "battle sync behavior not active";
+                result.ObservedValue = "battle sync behavior not active";
                 CacheResult(result);
                 return true;
             }
@@ -483,7 +483,7 @@ namespace TestCommands
             if (!badCreated || !protectedCreated)
             {
                 result = k("invalid");
-                result.LT = "createBad=" + badCreateDetail + ";createProtected=" + protectedCreateDetail;
+                result.ObservedValue = "createBad=" + badCreateDetail + ";createProtected=" + protectedCreateDetail;
                 RemoveLordShell(badParty, badHero);
                 RemoveLordShell(protectedParty, protectedHero);
                 CacheResult(result);
@@ -508,14 +508,14 @@ namespace TestCommands
                 if (!badQuarantined || !protectedQuarantined)
                 {
                     result = k("invalid");
-                    result.LT = "quarantineBad=" + badQuarantineDetail + ";quarantineProtected=" + protectedQuarantineDetail;
+                    result.ObservedValue = "quarantineBad=" + badQuarantineDetail + ";quarantineProtected=" + protectedQuarantineDetail;
                     CacheResult(result);
                     return true;
                 }
                 if (!RunQuarantineWatchdog(battleSync, out string watchdogDetail))
                 {
                     result = k("invalid");
-                    result.LT = "watchdog=" + watchdogDetail;
+                    result.ObservedValue = "watchdog=" + watchdogDetail;
                     CacheResult(result);
                     return true;
                 }
@@ -543,19 +543,19 @@ namespace TestCommands
                 if (badCleaned && protectedActive && protectedHasLeader && protectedHasMembers && protectedFrozen && protectedTracked)
                 {
                     result = k("safe");
-                    result.LT = detail + ";result=safe";
+                    result.ObservedValue = detail + ";result=safe";
                     CacheResult(result);
                     return true;
                 }
                 result = k("stale");
-                result.LT = detail;
+                result.ObservedValue = detail;
                 CacheResult(result);
                 return true;
             }
             catch (Exception ex)
             {
                 result = k("exception");
-                result.LT = "ex=" + ex.GetType().Name + ":" + ex.Message;
+                result.ObservedValue = "ex=" + ex.GetType().Name + ":" + ex.Message;
                 CacheResult(result);
                 return true;
             }

@@ -389,7 +389,7 @@ namespace TestCommands
             status=Status("probed");
             // Invariant culture with "0.###" keeps the detail parseable across locales. For
             // example, 1234.5678 becomes "1234.568".
-            status.Detail=
+            status.ObservedValue=
                 "probed;result="+goldChange.ResultNumber.ToString("0.###", CultureInfo.InvariantCulture);
             return true;
         }
@@ -440,7 +440,7 @@ namespace TestCommands
                 .ToList();
 
             status=Status("applied");
-            status.Detail=
+            status.ObservedValue=
                 "result="+goldChange.ResultNumber.ToString("0.###", CultureInfo.InvariantCulture)+";delta="+delta+";gold="+goldBefore+"->"+goldAfter+";"
                 +"localSlot="+localSlot+";tracked="+trackedParties.Count+";parties="+string.Join("|",trackedParties);
             return true;
@@ -480,14 +480,14 @@ namespace TestCommands
             if(goldAfter!=goldBefore)
             {
                 status=Status("changed");
-                status.Detail=
+                status.ObservedValue=
                     "changed;before="+goldBefore+";after="+goldAfter+";gold="+gold;
                 error="bare caravan income packet changed main hero gold";
                 return false;
             }
 
             status=Status("ignored");
-            status.Detail=
+            status.ObservedValue=
                 "ignored;before="+goldBefore+";after="+goldAfter+";gold="+gold;
             return true;
         }
@@ -542,7 +542,7 @@ namespace TestCommands
             if(goldAfter!=goldBefore)
             {
                 status=Status("changed");
-                status.Detail=
+                status.ObservedValue=
                     "changed;before="+goldBefore+";after="+goldAfter+";syncId="+probeSyncId;
                 error="sync-id caravan finance packet changed main hero gold";
                 return false;
@@ -554,14 +554,14 @@ namespace TestCommands
                 ||income!=123||expense!=-45||ownerIncome!=67||wage!=89||!isSnapshot)
             {
                 status=Status("missing");
-                status.Detail=
+                status.ObservedValue=
                     "missing;syncId="+probeSyncId+";income="+income+";expense="+expense+";ownerIncome="+ownerIncome+";wage="+wage+";snapshot="+(isSnapshot?1:0);
                 error="sync-id caravan finance packet did not reach client proxy";
                 return false;
             }
 
             status=Status("recorded");
-            status.Detail=
+            status.ObservedValue=
                 "recorded;syncId="+probeSyncId+";income="+income+";expense="+expense+";ownerIncome="+ownerIncome+";wage="+wage+";before="+goldBefore+";after="+goldAfter;
             return true;
         }
@@ -686,7 +686,7 @@ namespace TestCommands
                     : "unexpected-finance-state";
 
             status=Status(outcome);
-            status.Detail=
+            status.ObservedValue=
                 outcome+";syncId="+syncId+";party="+caravan.StringId+";snapshotVisibleRead="+(snapshotVisibleRead?1:0)+";snapshotVisibleIncome="+snapshotVisibleIncome+";snapshotPayableRead="+(snapshotPayableRead?1:0)+";snapshotPayableIncome="+snapshotPayableIncome+";deltaVisibleRead="+(deltaVisibleRead?1:0)+";deltaVisibleIncome="+deltaVisibleIncome+";deltaPayableRead="+(deltaPayableRead?1:0)+";deltaPayableIncome="+deltaPayableIncome+";secondPayableRead="+(secondPayableRead?1:0)+";secondPayableIncome="+secondPayableIncome+";ownerRead="+(ownerRead?1:0)+";ownerIncome="+ownerIncome+";wageRead="+(wageRead?1:0)+";wage="+wage;
             return true;
         }

@@ -680,7 +680,7 @@ namespace TestCommands
         /// </summary>
         private static string GetSidecarPath()
         {
-            string directoryName = Path.GetDirectoryName(TestResultLogger.A());
+            string directoryName = Path.GetDirectoryName(TestResultLogger.GetOutputPath());
             if (string.IsNullOrWhiteSpace(directoryName))
             {
                 directoryName = Path.Combine(Environment.CurrentDirectory, "test-results");
@@ -776,20 +776,20 @@ namespace TestCommands
             return true;
         }
 
-        private static bool SetWorkshopWarehouseInputs(bool enabled, float ratio, out string message, out CommandResult cp)
+        private static bool SetWorkshopWarehouseInputs(bool enabled, float ratio, out string message, out OperationStatus cp)
         {
             message = "";
             Workshop workshop;
             if (!BattleJoinStateFixture.GetWorkshopFixture(out workshop, out cp))
             {
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             IWorkshopWarehouseCampaignBehavior campaignBehavior = Campaign.Current?.GetCampaignBehavior<IWorkshopWarehouseCampaignBehavior>();
             if (campaignBehavior == null)
             {
                 cp = BattleJoinStateFixture.Failure("workshop warehouse behavior not active");
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             campaignBehavior.SetIsGettingInputsFromWarehouse(workshop, enabled);
@@ -801,20 +801,20 @@ namespace TestCommands
         /// Drives the warehouse settings through the clan-finance view model, as the UI does,
         /// instead of calling the behaviour directly.
         /// </summary>
-        private static bool SetWarehouseFromClanFinance(bool enabled, float ratio, out string message, out CommandResult cp)
+        private static bool SetWarehouseFromClanFinance(bool enabled, float ratio, out string message, out OperationStatus cp)
         {
             message = "";
             Workshop workshop;
             if (!BattleJoinStateFixture.GetWorkshopFixture(out workshop, out cp))
             {
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             IWorkshopWarehouseCampaignBehavior campaignBehavior = Campaign.Current?.GetCampaignBehavior<IWorkshopWarehouseCampaignBehavior>();
             if (campaignBehavior == null)
             {
                 cp = BattleJoinStateFixture.Failure("workshop warehouse behavior not active");
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinance.ClanFinanceWorkshopItemVM clanFinanceWorkshopItemVM = new TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinance.ClanFinanceWorkshopItemVM(workshop, delegate (TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinance.ClanFinanceWorkshopItemVM _)
@@ -844,7 +844,7 @@ namespace TestCommands
             if (num < 0)
             {
                 cp = BattleJoinStateFixture.Failure(string.Format("warehouse ratio '{0:0.###}' is not exposed by ClanFinanceWorkshopItemVM", ratio));
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             // Setting SelectedIndex applies the ratio through the selector.
@@ -857,20 +857,20 @@ namespace TestCommands
         /// Changes the production type either through the view model's non-public handler, as the
         /// manage-workshop popup does, or through the campaign action directly.
         /// </summary>
-        private static bool ChangeWorkshopType(string toType, bool uiPath, out string message, out CommandResult cp)
+        private static bool ChangeWorkshopType(string toType, bool uiPath, out string message, out OperationStatus cp)
         {
             message = "";
             Workshop workshop;
             if (!BattleJoinStateFixture.GetWorkshopFixture(out workshop, out cp))
             {
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             WorkshopType @object = MBObjectManager.Instance.GetObject<WorkshopType>(toType);
             if (@object == null || @object.IsHidden)
             {
                 cp = BattleJoinStateFixture.Failure("workshop type '" + toType + "' not available");
-                message = cp.Lt;
+                message = cp.FailureReason;
                 return false;
             }
             if (uiPath)
@@ -886,7 +886,7 @@ namespace TestCommands
                 if (method == null)
                 {
                     cp = BattleJoinStateFixture.Failure("ClanFinanceWorkshopItemVM.OnManageWorkshopDone not found");
-                    message = cp.Lt;
+                    message = cp.FailureReason;
                     return false;
                 }
                 // The handler is invoked with a list holding the chosen type and an empty

@@ -21,12 +21,12 @@ namespace TestCommands
         private static bool ExecuteAddItemTest(
             BannerlordTogether.Testing.TestCommandPacket command,
             out string summary,
-            out CommandResult result)
+            out OperationStatus result)
         {
             summary = "";
             if (!GetWorkshopWarehouseRoster(out var roster, out result))
             {
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -41,7 +41,7 @@ namespace TestCommands
             if (item == null)
             {
                 result = Fail($"item '{itemId}' not found");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -56,7 +56,7 @@ namespace TestCommands
             if (after < before + expected)
             {
                 result = Fail($"warehouse roster add for '{itemId}' observed {before}->{after}, expected at least {before + expected}");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -75,7 +75,7 @@ namespace TestCommands
 
         private static bool GetMainHeroWarehouseRoster(
             out ItemRoster roster,
-            out CommandResult result)
+            out OperationStatus result)
         {
             roster = null;
             var workshop = Hero.MainHero?.OwnedWorkshops?.FirstOrDefault();
@@ -90,7 +90,7 @@ namespace TestCommands
 
         private static bool GetWorkshopWarehouseRoster(
             out ItemRoster roster,
-            out CommandResult result)
+            out OperationStatus result)
         {
             roster = null;
             if (!GetWorkshopFixture(out var workshop, out result))
@@ -102,7 +102,7 @@ namespace TestCommands
         private static bool FindSettlementWarehouseRoster(
             Settlement settlement,
             out ItemRoster roster,
-            out CommandResult result)
+            out OperationStatus result)
         {
             roster = null;
             var behavior = TaleWorlds.CampaignSystem.Campaign.Current?
@@ -165,19 +165,19 @@ namespace TestCommands
 
         private static bool ExecuteSellWorkshopTest(
             out string summary,
-            out CommandResult result)
+            out OperationStatus result)
         {
             summary = "";
             if (!GetWorkshopFixture(out var workshop, out result))
             {
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
             if (workshop.Owner != Hero.MainHero)
             {
                 result = Fail($"workshop fixture owner is '{workshop.Owner?.StringId}', expected main hero");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -188,7 +188,7 @@ namespace TestCommands
             if (sell == null)
             {
                 result = Fail("ClanFinanceWorkshopItemVM.ExecuteSellWorkshop not found");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -322,12 +322,12 @@ namespace TestCommands
 
         private static bool RunDailyWorkshopTick(
             out string summary,
-            out CommandResult result)
+            out OperationStatus result)
         {
             summary = "";
             if (!GetWorkshopFixture(out var workshop, out result))
             {
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -335,7 +335,7 @@ namespace TestCommands
             if (town == null)
             {
                 result = Fail("workshop town not available");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -343,7 +343,7 @@ namespace TestCommands
             if (campaign == null)
             {
                 result = Fail("campaign not active");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -351,7 +351,7 @@ namespace TestCommands
             if (behavior == null)
             {
                 result = Fail("workshop warehouse behavior not active");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -364,7 +364,7 @@ namespace TestCommands
             if (method == null)
             {
                 result = Fail($"DailyTickTown not found on {behaviorType.FullName}");
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -380,13 +380,13 @@ namespace TestCommands
             {
                 result = Fail(tie.InnerException?.GetBaseException().Message
                                ?? tie.GetBaseException().Message);
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
             catch (Exception ex)
             {
                 result = Fail(ex.GetBaseException().Message);
-                summary = result.Detail;
+                summary = result.ObservedValue;
                 return false;
             }
 
@@ -399,7 +399,7 @@ namespace TestCommands
                 $"income={dayCounter}->{incomeAfter};" +
                 $"profit={workshop.ProfitMade};expense={workshop.Expense}";
             result = Pass("ticked");
-            result.Observed = tickSummary;
+            result.ObservedValue = tickSummary;
             return true;
         }
 

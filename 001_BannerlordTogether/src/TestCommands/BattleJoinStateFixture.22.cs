@@ -252,7 +252,7 @@ namespace TestCommands
 			return num;
 		}
 
-		private static bool TrySendCaravanIntent(out ProbeResult snapshot, out string error)
+		private static bool TrySendCaravanIntent(out OperationStatus snapshot, out string error)
 		{
 			// The snapshot is filled even when the call fails early, so callers always get a
 			// value.
@@ -305,11 +305,11 @@ namespace TestCommands
 				return false;
 			}
 			snapshot = E2EClientActionWithStatus("sent");
-			snapshot.TargetClanHeroIds = string.Format("sent;leader={0};home={1};template={2};cost={3}", obj.StringId, settlement2.StringId, partyTemplateObject.StringId, valueOrDefault);
+			snapshot.ObservedValue = string.Format("sent;leader={0};home={1};template={2};cost={3}", obj.StringId, settlement2.StringId, partyTemplateObject.StringId, valueOrDefault);
 			return true;
 		}
 
-		private static bool TrySendWarPartyIntent(out ProbeResult snapshot, out string error)
+		private static bool TrySendWarPartyIntent(out OperationStatus snapshot, out string error)
 		{
 			snapshot = E2EClientAction("");
 			error = "";
@@ -365,7 +365,7 @@ namespace TestCommands
 			// follows.
 			val.SetMoveModeHold();
 			snapshot = E2EClientActionWithStatus("sent");
-			snapshot.TargetClanHeroIds = $"sent;leader={hero2.StringId};party={val.StringId};mode={clanMode}";
+			snapshot.ObservedValue = $"sent;leader={hero2.StringId};party={val.StringId};mode={clanMode}";
 			return true;
 		}
 

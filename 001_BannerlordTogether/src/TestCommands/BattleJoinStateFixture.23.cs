@@ -336,12 +336,12 @@ namespace TestCommands
             if (!ok)
             {
                 message = string.IsNullOrEmpty(enterFailure)
-                    ? "hideout menu not active: " + result.LT
-                    : "hideout menu not active after enter failure '" + enterFailure + "': " + result.LT;
+                    ? "hideout menu not active: " + result.ObservedValue
+                    : "hideout menu not active after enter failure '" + enterFailure + "': " + result.ObservedValue;
                 return false;
             }
 
-            DiagnosticLog2.B("[BT TEST] Entered hideout menu for test " + result.LT);
+            DiagnosticLog2.B("[BT TEST] Entered hideout menu for test " + result.ObservedValue);
             return true;
         }
 

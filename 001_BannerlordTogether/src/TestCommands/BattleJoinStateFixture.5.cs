@@ -19,7 +19,7 @@ namespace TestCommands
     {
         internal static bool VerifyPartyMapHealthVerdict(
             BannerlordTogether.Testing.TestCommandPacket command,
-            ProbeResult result)
+            OperationStatus result)
         {
             // This returns true only to report a failure. It applies only to the all-party health
             // verdict key, and a command that allows a mismatch is never reported as failing.
@@ -29,9 +29,9 @@ namespace TestCommands
                 return false;
             }
 
-            // DetailA wins over StateLabel. If both are null or blank, the verdict is blank and
+            // The verdict text wins over the detail. If both are null or blank, the verdict is blank and
             // nothing is reported.
-            string verdict = result.DetailA ?? result.StateLabel ?? "";
+            string verdict = result.RawValue ?? result.ObservedValue ?? "";
             return !string.IsNullOrWhiteSpace(verdict) &&
                    !string.Equals(verdict, "match", StringComparison.Ordinal);
         }
@@ -42,7 +42,7 @@ namespace TestCommands
             PlayerArmyPlayerKind target,
             bool includeCompanions,
             string openMenu,
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -136,7 +136,7 @@ namespace TestCommands
         /// </summary>
         private static bool PrepareGhostRaidWar(
             string villageId,
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -187,7 +187,7 @@ namespace TestCommands
         /// </summary>
         private static bool StartVillageRaidAsClient(
             string villageId,
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -266,7 +266,7 @@ namespace TestCommands
         /// </summary>
         private static bool StartVillageRaidDefense(
             string villageId,
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -366,7 +366,7 @@ namespace TestCommands
 
         private static bool ClearVillageRaid(
             string villageId,
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -477,7 +477,7 @@ namespace TestCommands
         }
 
         private static bool StartStaleEncounterSmoke(
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -550,7 +550,7 @@ namespace TestCommands
         }
 
         private static bool ProbeShadowBattleScene(
-            out ProbeResult result,
+            out OperationStatus result,
             out string error)
         {
             result = TestResult("");
@@ -638,7 +638,7 @@ namespace TestCommands
         /// mission flags are 0 when clear, and the encounter and mapEventSide flags are 1 when
         /// state is present.
         /// </summary>
-        private static ProbeResult CaptureSpNativeState()
+        private static OperationStatus CaptureSpNativeState()
         {
             MobileParty main = MobileParty.MainParty;
             bool mainFree = !CoopSession.InSpNativeBattle;
@@ -677,15 +677,15 @@ namespace TestCommands
         /// Both the preflight cleanup marker and a fully clear state are needed for status 1. Only
         /// the clear-state detail label is copied into the detail.
         /// </summary>
-        internal static ProbeResult VerifyKeepDefenderCleanup()
+        internal static OperationStatus VerifyKeepDefenderCleanup()
         {
-            ProbeResult neutral = CaptureSpNativeState();
+            OperationStatus neutral = CaptureSpNativeState();
             bool markerObserved = SpNativeBattleBehavior.E2EClientKeepDefenderPreflightCleanupObserved;
-            bool neutralCleared = neutral.Status == 1;
+            bool neutralCleared = neutral.IntValue == 1;
             string detail =
                 $"marker={(markerObserved ? 1 : 0)};" +
                 "cleanupDetail=" + SpNativeBattleBehavior.E2EClientKeepDefenderPreflightCleanupDetail +
-                ";clear=" + neutral.StateLabel;
+                ";clear=" + neutral.ObservedValue;
             return TestResult((markerObserved && neutralCleared) ? 1 : 0, detail);
         }
 

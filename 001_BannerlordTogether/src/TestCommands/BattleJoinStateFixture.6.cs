@@ -295,7 +295,7 @@ namespace TestCommands
                     result = BattleJoinStateFixture.TextResult(BattleJoinStateFixture.ComputeGarrisonHash(settlement));
                     // The detail is set after the hash result is built, so the snapshot travels
                     // alongside the hash text.
-                    result.Detail = BattleJoinStateFixture.BuildSettlementSnapshot(settlement, packet.AuxValue);
+                    result.ObservedValue = BattleJoinStateFixture.BuildSettlementSnapshot(settlement, packet.AuxValue);
                     return true;
                 case "settlement_garrison_total_wage":
                     result = BattleJoinStateFixture.ValueResult(

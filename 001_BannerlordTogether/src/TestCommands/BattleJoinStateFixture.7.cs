@@ -27,7 +27,7 @@ namespace TestCommands
 {
     internal static partial class BattleJoinStateFixture
     {
-        private static bool HandleCommand(TestCommandPacket request, out ProbeResult result)
+        private static bool HandleCommand(TestCommandPacket request, out OperationStatus result)
         {
             var campaign = TaleWorlds.CampaignSystem.Campaign.Current;
             if (campaign == null)
@@ -292,7 +292,7 @@ namespace TestCommands
                     return true;
                 case "spnative_live_siege_deployment_preflight_status":
                     result = Text(SpNativeSiegeObjectSyncBehavior.E2ELastDeploymentPreflightStatus ?? "");
-                    result.Text = SpNativeSiegeObjectSyncBehavior.E2ELastDeploymentPreflightDetail ?? "";
+                    result.ObservedValue = SpNativeSiegeObjectSyncBehavior.E2ELastDeploymentPreflightDetail ?? "";
                     return true;
                 case "spnative_live_siege_lords_hall_scene_active":
                     var lordsHallMission = Mission.Current;
@@ -1034,7 +1034,7 @@ namespace TestCommands
                     {
                         return false;
                     }
-                    result = Ok(1, result.Text);
+                    result = Ok(1, result.ObservedValue);
                     return true;
                 case "local_player_first_workshop_warehouse_roster_item_count":
                     if (!GetMainHeroWarehouseRoster(out var localWarehouseRosterItemWorkshop, out result))
@@ -1121,7 +1121,7 @@ namespace TestCommands
                     return true;
                 case "local_player_clan_kingdom_service_state":
                     result = Text(GetPlayerClanRole());
-                    result.Text = "kingdom=" + Clan.PlayerClan?.Kingdom?.StringId + ";fixture=" + fixtureRole;
+                    result.ObservedValue = "kingdom=" + Clan.PlayerClan?.Kingdom?.StringId + ";fixture=" + fixtureRole;
                     return true;
                 case "shared_clan_fief_fixture_asset_id":
                     result = Text(fiefFixtureSummary);
@@ -1409,7 +1409,7 @@ namespace TestCommands
                     {
                         return false;
                     }
-                    result = Ok(1, result.Text);
+                    result = Ok(1, result.ObservedValue);
                     return true;
                 case "shared_clan_workshop_fixture_warehouse_roster_stack_count":
                     if (!GetWorkshopWarehouseRoster(out var fixtureWorkshopForWarehouseRoster, out result))
@@ -1799,7 +1799,7 @@ namespace TestCommands
                     var currentGold = Hero.MainHero?.Gold ?? 0;
                     var goldDelta = currentGold - goldBaseline;
                     result = Ok(goldDelta < 0 ? 1 : 0);
-                    result.Text = $"key={goldKey};baseline={goldBaseline};current={currentGold};delta={goldDelta}";
+                    result.ObservedValue = $"key={goldKey};baseline={goldBaseline};current={currentGold};delta={goldDelta}";
                     return true;
                 case "local_player_clan_renown":
                     result = Ok(Clan.PlayerClan?.Renown ?? 0f);
@@ -1816,7 +1816,7 @@ namespace TestCommands
                     }
                     var localName = Clan.PlayerClan?.Name?.ToString() ?? "";
                     result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanName(), StringComparison.Ordinal) ? 1 : 0);
-                    result.Text = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName();
+                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName();
                     return true;
                 case "local_player_clan_tier_matches_remote_snapshot":
                     var tierSync = ClanModeSyncBehavior.Instance;
@@ -1828,7 +1828,7 @@ namespace TestCommands
                     var localTier = Clan.PlayerClan?.Tier ?? 0;
                     var expectedTier = tierSync.RemoteSnapshot.Tier();
                     result = Ok(localTier == expectedTier ? 1 : 0);
-                    result.Text = localTier.ToString(CultureInfo.InvariantCulture) + "|expected:" + expectedTier.ToString(CultureInfo.InvariantCulture);
+                    result.ObservedValue = localTier.ToString(CultureInfo.InvariantCulture) + "|expected:" + expectedTier.ToString(CultureInfo.InvariantCulture);
                     return true;
                 case "local_player_clan_renown_matches_remote_snapshot":
                     var renownSync = ClanModeSyncBehavior.Instance;
@@ -1841,7 +1841,7 @@ namespace TestCommands
                     var expectedRenown = renownSync.RemoteSnapshot.Strength();
                     var renownMatches = Math.Abs(localRenown - expectedRenown) <= Math.Max(request.Tolerance, 0.01f);
                     result = Ok(renownMatches ? 1 : 0);
-                    result.Text = localRenown.ToString("0.###", CultureInfo.InvariantCulture) + "|expected:" + expectedRenown.ToString("0.###", CultureInfo.InvariantCulture);
+                    result.ObservedValue = localRenown.ToString("0.###", CultureInfo.InvariantCulture) + "|expected:" + expectedRenown.ToString("0.###", CultureInfo.InvariantCulture);
                     return true;
                 case "local_player_clan_name_matches_dormant_baseline":
                     var nameBaselineSync = ClanModeSyncBehavior.Instance;
@@ -1859,7 +1859,7 @@ namespace TestCommands
                     }
                     var localNameNow = Clan.PlayerClan?.Name?.ToString() ?? "";
                     result = Ok(string.Equals(localNameNow, nameBaseline.ClanName(), StringComparison.Ordinal) ? 1 : 0);
-                    result.Text = localNameNow + "|expected:" + nameBaseline.ClanName();
+                    result.ObservedValue = localNameNow + "|expected:" + nameBaseline.ClanName();
                     return true;
                 case "local_player_clan_tier_matches_dormant_baseline":
                     var tierBaselineSync = ClanModeSyncBehavior.Instance;
@@ -1877,7 +1877,7 @@ namespace TestCommands
                     }
                     var localTierNow = Clan.PlayerClan?.Tier ?? 0;
                     result = Ok(localTierNow == tierBaseline.Tier() ? 1 : 0);
-                    result.Text = localTierNow.ToString(CultureInfo.InvariantCulture)
+                    result.ObservedValue = localTierNow.ToString(CultureInfo.InvariantCulture)
                         + "|expected:" + tierBaseline.Tier().ToString(CultureInfo.InvariantCulture);
                     return true;
                 case "local_player_clan_renown_matches_dormant_baseline":
@@ -1899,7 +1899,7 @@ namespace TestCommands
                     var renownBaselineMatches = Math.Abs(localRenownNow - expectedRenownBaseline)
                         <= Math.Max(request.Tolerance, 0.01f);
                     result = Ok(renownBaselineMatches ? 1 : 0);
-                    result.Text = localRenownNow.ToString("0.###", CultureInfo.InvariantCulture)
+                    result.ObservedValue = localRenownNow.ToString("0.###", CultureInfo.InvariantCulture)
                         + "|expected:" + expectedRenownBaseline.ToString("0.###", CultureInfo.InvariantCulture);
                     return true;
                 case "local_player_clan_leader_id":

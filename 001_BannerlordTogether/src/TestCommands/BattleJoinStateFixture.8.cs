@@ -28,7 +28,7 @@ namespace TestCommands
         /// the active state to confirm it really left. Returns false with a reason in au when
         /// nothing closable is active, the party screen is not in loot mode, or the close throws.
         /// </summary>
-        private static bool TryCloseActiveStateScreen(out ProbeResult at, out string au)
+        private static bool TryCloseActiveStateScreen(out OperationStatus at, out string au)
         {
             at = L("");
             au = "";
@@ -102,7 +102,7 @@ namespace TestCommands
         /// screen, then known menu options. It returns true on the first thing it handles and also
         /// when nothing is left. It fails only on an error or while a mission is still running.
         /// </summary>
-        private static bool TryCloseAnyPostBattleScreen(out ProbeResult at, out string au)
+        private static bool TryCloseAnyPostBattleScreen(out OperationStatus at, out string au)
         {
             at = L("");
             au = "";
@@ -200,7 +200,7 @@ namespace TestCommands
         /// returns true as a no-op, so the random driver keeps running. Only bad payloads and
         /// exceptions return false.
         /// </summary>
-        private static bool TryApplyRandomOrder(string at, out ProbeResult au, out string av)
+        private static bool TryApplyRandomOrder(string at, out OperationStatus au, out string av)
         {
             au = L("");
             av = "";
@@ -363,7 +363,7 @@ namespace TestCommands
         /// and compares active enemy and friendly counts before and after. It fails if fewer kills
         /// happened than requested; au still carries the achieved count.
         /// </summary>
-        private static bool TryRunHostKillProbe(int at, out ProbeResult au, out string av)
+        private static bool TryRunHostKillProbe(int at, out OperationStatus au, out string av)
         {
             au = L("");
             av = "";
@@ -508,16 +508,16 @@ namespace TestCommands
             Random input = driverRandom ?? new Random(Environment.TickCount);
             driverRandom = input;
             string post = BuildRandomOrderPayload(input);
-            ProbeResult result;
+            OperationStatus result;
             string err;
             if (!TryApplyRandomOrder(post, out result, out err))
             {
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order driver pulse failed role=" + DescribeRole() + ";payload=" + post + ";error=" + err + ";observed=" + result.LT);
+                DiagnosticLog2.D("[BT TEST] SP-native random battle order driver pulse failed role=" + DescribeRole() + ";payload=" + post + ";error=" + err + ";observed=" + result.ObservedValue);
             }
             else
             {
                 DiagnosticLog2.D("[BT TEST] SP-native random battle order driver pulse " +
-                    string.Format("role={0};pulse={1};payload={2};observed={3}", DescribeRole(), itemCount + 1, post, result.LT));
+                    string.Format("role={0};pulse={1};payload={2};observed={3}", DescribeRole(), itemCount + 1, post, result.ObservedValue));
             }
             // The pulse counter advances even when the order failed, so logged pulse numbers stay
             // sequential.
@@ -531,7 +531,7 @@ namespace TestCommands
         /// "seconds" sets its lifetime (default 7200, at least 30). "seed" fixes the random
         /// sequence.
         /// </summary>
-        private static bool ArmOrderDriver(string at, out ProbeResult au, out string av)
+        private static bool ArmOrderDriver(string at, out OperationStatus au, out string av)
         {
             au = L("");
             av = "";
@@ -756,7 +756,7 @@ namespace TestCommands
         /// queue and expects the native party loot screen to open. It records fixture state for
         /// VerifyRewardReconciliation.
         /// </summary>
-        private static bool StartRewardReconciliationFixture(out ProbeResult at, out string au)
+        private static bool StartRewardReconciliationFixture(out OperationStatus at, out string au)
         {
             at = L("");
             au = "";
@@ -871,7 +871,7 @@ namespace TestCommands
         /// (reward) roster to the right (party) roster using native commands. Passes only if the
         /// right side grows by exactly 1 each, e.g. 3-&gt;4 members and 0-&gt;1 prisoners.
         /// </summary>
-        private static bool VerifyRewardReconciliation(out ProbeResult at, out string au)
+        private static bool VerifyRewardReconciliation(out OperationStatus at, out string au)
         {
             at = L("");
             au = "";

@@ -58,7 +58,7 @@ namespace TestCommands
                 // If no party resolves, the mappings are dropped and the probe is re-run. The
                 // command then succeeds only if the mirror already reads as "missing", so
                 // repeating it is harmless.
-                return string.Equals(result.Value, "missing", StringComparison.Ordinal);
+                return string.Equals(result.RawValue, "missing", StringComparison.Ordinal);
             }
 
             if (!CanRemoveLordParty(party, rawTargetHeroId, out error))
@@ -123,9 +123,9 @@ namespace TestCommands
             result = ResolvePartyProbe(partyId, heroId);
             // Removal counts only when the probe reports "missing". Any other resolution is
             // returned as an error, with the probe summary attached.
-            if (!string.Equals(result.Value, "missing", StringComparison.Ordinal))
+            if (!string.Equals(result.RawValue, "missing", StringComparison.Ordinal))
             {
-                error = "lord party mirror still resolves after removal: " + result.Summary;
+                error = "lord party mirror still resolves after removal: " + result.ObservedValue;
                 return false;
             }
 
@@ -805,7 +805,7 @@ namespace TestCommands
                 // A failed precondition still returns true with an "invalid" category. The caller
                 // reads the category, and false is never returned from this method.
                 result = ResultString("invalid");
-                result.Detail = "peace-support precondition failed: " + invalid;
+                result.ObservedValue = "peace-support precondition failed: " + invalid;
                 return true;
             }
 
@@ -816,7 +816,7 @@ namespace TestCommands
             if (!FactionManager.IsAtWarAgainstFaction(playerClan, targetKingdom))
             {
                 result = ResultString("invalid");
-                result.Detail =
+                result.ObservedValue =
                     "peace-support precondition failed: player clan is not at war with target=" +
                     targetKingdom.StringId;
                 return true;
@@ -838,7 +838,7 @@ namespace TestCommands
                 if (method == null)
                 {
                     result = ResultString("invalid");
-                    result.Detail =
+                    result.ObservedValue =
                         "KingdomDiplomacyVM.CalculatePeaceSupport reflection target missing";
                     return true;
                 }
@@ -853,7 +853,7 @@ namespace TestCommands
                 int support = supportObj is int value ? value : int.MinValue;
                 string category = support == 0 ? "neutral" : "nonneutral";
                 result = ResultString(category);
-                result.Detail =
+                result.ObservedValue =
                     "path=KingdomDiplomacyVM.CalculatePeaceSupport;" +
                     "uiWarItem=selected-before-invalid;" +
                     "invalid=player-kingdom-ruling-clan-null;" +
@@ -865,7 +865,7 @@ namespace TestCommands
             catch (TargetInvocationException tex) when (tex.InnerException != null)
             {
                 result = ResultString("exception");
-                result.Detail =
+                result.ObservedValue =
                     "path=KingdomDiplomacyVM.CalculatePeaceSupport;" +
                     "uiWarItem=selected-before-invalid;" +
                     "invalid=player-kingdom-ruling-clan-null;" +
@@ -876,7 +876,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 result = ResultString("exception");
-                result.Detail =
+                result.ObservedValue =
                     "path=KingdomDiplomacyVM.CalculatePeaceSupport;" +
                     "uiWarItem=selected-before-invalid;" +
                     "invalid=player-kingdom-ruling-clan-null;" +

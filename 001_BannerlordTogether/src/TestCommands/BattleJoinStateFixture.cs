@@ -73,7 +73,6 @@ namespace TestCommands
         /// HashMaskA, HashMaskB and BadStateBattleId are consecutive values, so changing one of
         /// them can make it equal to another.
         /// </summary>
-        private const uint HashSeedBase = 1507460152u;
         private const uint HashMaskA = 3806658561u;
         private const uint HashMaskB = 3806658562u;
         private const uint BadStateBattleId = 3806658563u;
@@ -85,8 +84,5 @@ namespace TestCommands
         private static int fixturePrisonerCount;
         private static int maxStock;
         private static int minStock;
-        private static bool HasCachedResult;
-        private static OperationStatus CachedResult;
-        private const string ClientCraftTestKey = "bt_clientcraft_test";
     }
 }

@@ -334,8 +334,8 @@ internal static class ClientMissionOpener
 		{
 			return;
 		}
-		ProbeResult result = BattleJoinStateFixture.VerifyKeepDefenderCleanup();
-		bool passed = result.Lr == 1;
+		OperationStatus result = BattleJoinStateFixture.VerifyKeepDefenderCleanup();
+		bool passed = result.IntValue == 1;
 		CoopClient client = CoopSession.Client;
 		if (client != null)
 		{
@@ -344,11 +344,11 @@ internal static class ClientMissionOpener
 			testReportPacket.Passed = passed;
 			testReportPacket.Phase = "client-keep-preflight";
 			testReportPacket.ExpectedValue = "1";
-			testReportPacket.ObservedValue = result.LT ?? "";
-			testReportPacket.FailReason = (passed ? "" : (result.Lt ?? "client keep preflight cleanup marker/state missing"));
+			testReportPacket.ObservedValue = result.ObservedValue ?? "";
+			testReportPacket.FailReason = (passed ? "" : (result.FailureReason ?? "client keep preflight cleanup marker/state missing"));
 			client.SendTestReport(testReportPacket);
 		}
-		DiagnosticLog2.D("[BT TEST] SpNativeLiveSiegeKeepPreflightCleanup_ClientStateClearAfterPreflightAbort: immediate keep preflight cleanup report " + $"passed={(passed ? 1 : 0)} observed={result.LT ?? ""}");
+		DiagnosticLog2.D("[BT TEST] SpNativeLiveSiegeKeepPreflightCleanup_ClientStateClearAfterPreflightAbort: immediate keep preflight cleanup report " + $"passed={(passed ? 1 : 0)} observed={result.ObservedValue ?? ""}");
 	}
 
 	/// <summary>

@@ -29,7 +29,7 @@ namespace TestCommands
 {
     internal static partial class BattleJoinStateFixture
     {
-        private static bool TryApplyFastOutcomeBias(out CommandResult code, out string message)
+        private static bool TryApplyFastOutcomeBias(out OperationStatus code, out string message)
         {
             code = Fail("");
             message = "";
@@ -164,7 +164,7 @@ namespace TestCommands
             return after < before;
         }
 
-        private static bool TryContinueResultMenu(TestCommandPacket cmd, out CommandResult code, out string message)
+        private static bool TryContinueResultMenu(TestCommandPacket cmd, out OperationStatus code, out string message)
         {
             code = Fail("");
             message = "";
@@ -501,7 +501,7 @@ namespace TestCommands
             return value is bool flag && flag;
         }
 
-        private static bool TryClearBattleJoinFixture(TestCommandPacket cmd, out CommandResult code, out string message)
+        private static bool TryClearBattleJoinFixture(TestCommandPacket cmd, out OperationStatus code, out string message)
         {
             code = Fail("");
             message = "";

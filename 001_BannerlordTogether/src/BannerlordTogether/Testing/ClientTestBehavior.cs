@@ -87,7 +87,7 @@ namespace BannerlordTogether.Testing
             // TimeoutSeconds below.
             _elapsed += dt;
 
-            bool targetExists = BattleJoinStateFixture.ResolveByTargetKind(_activeCommand, out ProbeResult observation);
+            bool targetExists = BattleJoinStateFixture.ResolveByTargetKind(_activeCommand, out OperationStatus observation);
             // A match is checked before the health verdict, so a matching observation passes even
             // if the verdict check would also fire.
             if (targetExists && BattleJoinStateFixture.Evaluate(_activeCommand, observation))
@@ -134,7 +134,7 @@ namespace BannerlordTogether.Testing
         {
             // Passes only when ApplyMutation reports success; otherwise observeFail becomes the
             // reported reason.
-            if (BattleJoinStateFixture.ApplyMutation(cmd, out ProbeResult observation, out string observeFail))
+            if (BattleJoinStateFixture.ApplyMutation(cmd, out OperationStatus observation, out string observeFail))
             {
                 Pass(cmd, observation.ObservedValue, "mutate");
             }
@@ -181,7 +181,7 @@ namespace BannerlordTogether.Testing
             };
             CoopSession.Client?.SendTestReport(report);
             InformationManager.DisplayMessage(new InformationMessage(
-                ReportEntryFactory.Create(cmd.TestId, reason
+                ReportEntryFactory.BuildOutcomeLine(cmd.TestId, reason
                 + " | expected=" + expected + " observed=" + observed), Colors.Red));
         }
 

@@ -1,8 +1,4 @@
 using BannerlordTogether;
-using BannerlordTogether.General;
-using BannerlordTogether.Networking.Client;
-using BannerlordTogether.Networking.Server;
-using BannerlordTogether.States.Core;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.MapEvents;

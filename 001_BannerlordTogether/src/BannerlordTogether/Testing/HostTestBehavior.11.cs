@@ -1,15 +1,5 @@
 using BannerlordTogether;
-using BannerlordTogether.AdminKit;
-using BannerlordTogether.General;
-using BannerlordTogether.General.CustomSingleplayer;
-using BannerlordTogether.Helpers;
 using BannerlordTogether.Network;
-using BannerlordTogether.Network.Messages.FromClient;
-using BannerlordTogether.Network.Messages.FromClient.LobbyHost;
-using BannerlordTogether.Network.Messages.FromServer.LobbyClient;
-using BannerlordTogether.Network.Messages.FromServer.LobbyClient.LobbyState;
-using BannerlordTogether.Patches.MultiplayerPatches;
-using BannerlordTogether.ViewModelMixin;
 using Helpers;
 using NetworkMessages.FromServer;
 using TaleWorlds.CampaignSystem;

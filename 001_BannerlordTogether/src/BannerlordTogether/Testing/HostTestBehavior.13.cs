@@ -1,6 +1,5 @@
 using BannerlordTogether;
 using BannerlordTogether.Diagnostics;
-using BannerlordTogether.Encounters;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.Core;
 using TaleWorlds.Library;

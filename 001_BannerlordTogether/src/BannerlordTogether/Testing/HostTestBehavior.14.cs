@@ -10,18 +10,6 @@ using TaleWorlds.Core;
 using TaleWorlds.Engine;
 using TaleWorlds.Library;
 using Authority;
-using BannerlordTogether.General;
-using BannerlordTogether.Patches.AI.Common;
-using BannerlordTogether.Workshops;
-using BannerlordTogether.Workshops.Trade;
-using BannerlordTogether.Patches.Encounter;
-using BannerlordTogether.Patches.Inventory;
-using BannerlordTogether.Patches.Recruit;
-using BannerlordTogether.Patches.Smithing;
-using BannerlordTogether.Patches.Disable;
-using BannerlordTogether.Patches.Inventory.Caravan.Common;
-using BannerlordTogether.Patches.Relation;
-using BannerlordTogether.Quests.Common;
 
 namespace BannerlordTogether.Testing;
 

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using BannerlordTogether.Network.Data.Sync;
-using BannerlordTogether.System;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;

@@ -1,7 +1,3 @@
-using BannerlordTogether.General;
-using BannerlordTogether.Networking;
-using BannerlordTogether.Networking.Client;
-using BannerlordTogether.Networking.Data;
 using TaleWorlds.CampaignSystem;
 
 namespace BannerlordTogether.Testing

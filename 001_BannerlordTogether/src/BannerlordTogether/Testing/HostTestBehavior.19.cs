@@ -1,5 +1,3 @@
-using BannerlordTogether.Coop;
-using BannerlordTogether.Networking;
 using TaleWorlds.CampaignSystem;
 
 namespace BannerlordTogether.Testing

@@ -1,5 +1,4 @@
 using System;
-using BannerlordTogether.General;
 using BannerlordTogether.Patches;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;

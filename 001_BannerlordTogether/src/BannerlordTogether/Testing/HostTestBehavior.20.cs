@@ -1,4 +1,3 @@
-using BannerlordTogether.Input;
 using BannerlordTogether.Marriage;
 using BannerlordTogether.UI;
 using System.Linq;

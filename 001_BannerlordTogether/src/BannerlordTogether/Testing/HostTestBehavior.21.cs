@@ -1,6 +1,4 @@
 using System;
-using BannerlordTogether.Networking;
-using BannerlordTogether.Networking.Generic;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements.Buildings;

@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using BannerlordTogether.Logging;
-using BannerlordTogether.Networking;
-using BannerlordTogether.UI.Gauntlet;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.ComponentInterfaces;
 using TaleWorlds.CampaignSystem.GameMenus;

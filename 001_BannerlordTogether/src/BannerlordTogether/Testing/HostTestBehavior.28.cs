@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BannerlordTogether.General;
 using BannerlordTogether.Network;
 using BannerlordTogether.Patches;
 using TaleWorlds.CampaignSystem;

@@ -11,12 +11,7 @@ using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.ObjectSystem;
 using Helpers;
-using BannerlordTogether.Diplomacy;
-using BannerlordTogether.General;
-using BannerlordTogether.Ghosts;
 using BannerlordTogether.Patches;
-using BannerlordTogether.Networking;
-using BannerlordTogether.Persistence;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.Core;
 

@@ -1,8 +1,5 @@
 using BannerlordTogether;
-using BannerlordTogether.Coop;
-using BannerlordTogether.General;
 using BannerlordTogether.Patches;
-using BannerlordTogether.Systems.Appearance;
 using Steamworks;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
@@ -20,7 +17,6 @@ using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.View;
 using TaleWorlds.MountAndBlade.View.MissionViews;
-using BattleLinkCommonSvMp.Messages;
 
 
 namespace BannerlordTogether.Testing

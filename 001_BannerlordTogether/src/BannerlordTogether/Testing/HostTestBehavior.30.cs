@@ -1,10 +1,5 @@
 using System;
 using System.Linq;
-using BannerlordTogether.Core;
-using BannerlordTogether.Diplomacy;
-using BannerlordTogether.Settlements;
-using BannerlordTogether.Workshops;
-using BannerlordTogether.General;
 using BannerlordTogether.Network;
 using LiteNetLib;
 using TaleWorlds.CampaignSystem;

@@ -1,4 +1,3 @@
-using BannerlordTogether.LoadBalancer;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

@@ -1,9 +1,6 @@
 using System;
 using System.Globalization;
-using BannerlordTogether.General;
 using BannerlordTogether.Patches;
-using BannerlordTogether.Patches.Native;
-using BannerlordTogether.UI.Localization;
 using TaleWorlds.CampaignSystem;
 
 namespace BannerlordTogether.Testing

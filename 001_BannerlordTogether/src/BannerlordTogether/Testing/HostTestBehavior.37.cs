@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using BannerlordTogether.Diagnostics;
-using BannerlordTogether.Network.Shared;
-using BannerlordTogether.Warband;
 using TaleWorlds.Core;
 using TaleWorlds.CampaignSystem;
 

@@ -1,14 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using BannerlordTogether.Coop.Core;
-using BannerlordTogether.Core.Network;
-using BannerlordTogether.Missions;
-using BannerlordTogether.Players;
-using BannerlordTogether.SPNativeMap;
-using BannerlordTogether.World.Bandits;
-using BannerlordTogether.World.Notables;
-using BannerlordTogether.World.Factions;
 using Diagnostics;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;

@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using HarmonyLib;
-using BannerlordTogether.General;
 using BannerlordTogether.Packets;
-using BannerlordTogether.Quests;
-using BannerlordTogether.Villages;
-using BannerlordTogether.Voice;
-using BannerlordTogether.Warfare;
 using TaleWorlds.ObjectSystem;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
@@ -41,22 +36,10 @@ using TaleWorlds.MountAndBlade.View.MissionViews;
 using TaleWorlds.MountAndBlade.ViewModelCollection;
 using TaleWorlds.MountAndBlade.ViewModelCollection.MPLobby.Multiplayer;
 using TaleWorlds.MountAndBlade.GauntletUI;
-using BannerlordTogether.Abilities;
 using TaleWorlds.MountAndBlade.Missions.Handlers;
 using TaleWorlds.SaveSystem;
 using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade.CampaignBehaviors;
-using BannerlordTogether.Testing.TestsWarfare;
-using BannerlordTogether.Testing.TestsSceneNotifications;
-using BannerlordTogether.Testing.TestsLobby;
-using BannerlordTogether.Testing.TestsVoice;
-using BannerlordTogether.Testing.TestsVillages;
-using BannerlordTogether.Testing.TestsTournaments;
-using BannerlordTogether.Testing.TestsParties;
-using BannerlordTogether.Testing.TestsDuel;
-using BannerlordTogether.Testing.TestsClan;
-using BannerlordTogether.Testing.TestsCharacterCreation;
-using BannerlordTogether.Testing.TestsEscapeMenu;
 
 namespace BannerlordTogether.Testing
 {

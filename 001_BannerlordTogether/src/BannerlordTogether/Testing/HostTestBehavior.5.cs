@@ -1,9 +1,5 @@
 using System.Linq;
-using BannerlordTogether.Networking;
 using BannerlordTogether.UI;
-using BannerlordTogether.World;
-using BannerlordTogether.Mod.Common.Networking.Packets.Sync;
-using BannerlordTogether.General;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CharacterCreationContent;

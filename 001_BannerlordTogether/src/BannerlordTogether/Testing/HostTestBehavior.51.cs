@@ -563,8 +563,8 @@ namespace BannerlordTogether.Testing
                     // The ordinal comparison against "marked" is the only success test. Any other
                     // status counts as a failure, and LT and Lt are reported as the actual value
                     // and the error.
-                    ProbeResult marked = BattleJoinStateFixture.K(marker);
-                    if (string.Equals(marked.Ls, "marked", StringComparison.Ordinal))
+                    OperationStatus marked = BattleJoinStateFixture.K(marker);
+                    if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                     {
                         Host.RecordPass(
                             testId,
@@ -581,8 +581,8 @@ namespace BannerlordTogether.Testing
                             expectedMarker,
                             "host-log-marker",
                             "marked",
-                            marked.LT,
-                            marked.Lt
+                            marked.ObservedValue,
+                            marked.FailureReason
                         );
                     }
 
@@ -862,8 +862,8 @@ namespace BannerlordTogether.Testing
                         Key = "write_bt_log_marker",
                         ExpectedString = "marked",
                     };
-                    ProbeResult marked = BattleJoinStateFixture.K(marker);
-                    if (string.Equals(marked.Ls, "marked", StringComparison.Ordinal))
+                    OperationStatus marked = BattleJoinStateFixture.K(marker);
+                    if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                     {
                         Host.RecordPass(
                             testId,
@@ -880,8 +880,8 @@ namespace BannerlordTogether.Testing
                             expectedMarker,
                             "host-log-marker",
                             "marked",
-                            marked.LT,
-                            marked.Lt
+                            marked.ObservedValue,
+                            marked.FailureReason
                         );
                     }
 
@@ -989,8 +989,8 @@ namespace BannerlordTogether.Testing
                     Prefix,
                     target.SettlementId
                 );
-                ProbeResult marked = BattleJoinStateFixture.K(marker);
-                if (string.Equals(marked.Ls, "marked", StringComparison.Ordinal))
+                OperationStatus marked = BattleJoinStateFixture.K(marker);
+                if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                 {
                     Host.RecordPass(
                         testId,
@@ -1007,8 +1007,8 @@ namespace BannerlordTogether.Testing
                         expectedMarker,
                         "host-log-marker",
                         "marked",
-                        marked.LT,
-                        marked.Lt
+                        marked.ObservedValue,
+                        marked.FailureReason
                     );
                 }
 

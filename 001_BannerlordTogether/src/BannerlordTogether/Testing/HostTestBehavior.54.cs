@@ -20,10 +20,6 @@ using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.View;
 using TaleWorlds.MountAndBlade.View.Screens;
 using TaleWorlds.InputSystem;
-using BannerlordTogether.General;
-using BannerlordTogether.General.Patches;
-using BannerlordTogether.Quests;
-using BannerlordTogether.Villages;
 
 namespace BannerlordTogether.Testing
 {

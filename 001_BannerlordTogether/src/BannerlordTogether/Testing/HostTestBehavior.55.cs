@@ -615,8 +615,8 @@ namespace BannerlordTogether.Testing
                     string clientReason = "SP-native siege invoke did not produce a live battle; skipping client deployment wait";
                     // Two entries are written, a note and then a SKIPPED report row with empty
                     // value columns. The log is then flushed before the run moves on.
-                    Owner._log.Add(global::TestCommands.ReportEntryFactory.a(siegeTestId, clientReason));
-                    Owner._log.Add(global::TestCommands.ReportEntryFactory.A(siegeTestId,
+                    Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildOutcomeLine(siegeTestId, clientReason));
+                    Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildTestLine(siegeTestId,
                         "SKIPPED", "", "", "", "", "", clientReason));
                     Owner.FlushLog();
                     Owner.RunNextStep();
@@ -650,8 +650,8 @@ namespace BannerlordTogether.Testing
                     }
 
                     string clientReason = "SP-native siege invoke did not produce a live battle; skipping client deployment preflight wait";
-                    Owner._log.Add(global::TestCommands.ReportEntryFactory.a(siegeTestId, clientReason));
-                    Owner._log.Add(global::TestCommands.ReportEntryFactory.A(siegeTestId,
+                    Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildOutcomeLine(siegeTestId, clientReason));
+                    Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildTestLine(siegeTestId,
                         "SKIPPED", "", "", "", "", "", clientReason));
                     Owner.FlushLog();
                     Owner.RunNextStep();
@@ -691,7 +691,7 @@ namespace BannerlordTogether.Testing
                 // _waitMode, with the elapsed time reset and a 4-second timeout, so the next step
                 // comes from that loop.
                 Owner._currentTestId = TestIdPrefix + "_DeploymentScreenshotWindow";
-                Owner._waitMode = HostTestBehavior.WaitMode.aeQ;
+                Owner._waitMode = HostTestBehavior.WaitMode.AttackerNodeReady;
                 Owner._elapsed = 0f;
                 Owner._timeout = 4f;
                 InformationManager.DisplayMessage(new InformationMessage("[BT TEST] " + Owner._currentTestId + ": waiting 4s...", Colors.Cyan));
@@ -730,8 +730,8 @@ namespace BannerlordTogether.Testing
                 // toward the total.
                 string clientDeployTestId = TestIdPrefix + "_ClientDeploymentStarted";
                 string clientDeploySkipReason = "soak suite verifies client DeploymentStart from logs instead of client report during large battle";
-                Owner._log.Add(global::TestCommands.ReportEntryFactory.a(clientDeployTestId, clientDeploySkipReason));
-                Owner._log.Add(global::TestCommands.ReportEntryFactory.A(clientDeployTestId,
+                Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildOutcomeLine(clientDeployTestId, clientDeploySkipReason));
+                Owner._log.Add(global::TestCommands.ReportEntryFactory.BuildTestLine(clientDeployTestId,
                     "SKIPPED", "", "", "", "", "", clientDeploySkipReason));
                 Owner.FlushLog();
                 Owner.RunNextStep();

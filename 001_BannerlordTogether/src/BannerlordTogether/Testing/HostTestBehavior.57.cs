@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using BannerlordTogether.Patches;
 using BannerlordTogether.SpNativeBattle;
-using BattleLink.Messages;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.Encounters;
@@ -16,7 +15,6 @@ using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.ObjectSystem;
-using TWCommon.Messages.Request.Campaign;
 
 namespace BannerlordTogether.Testing
 {
@@ -27,12 +25,8 @@ namespace BannerlordTogether.Testing
         /// the ghost merge and expects the host to enter the SP-native live battle. Any early
         /// failure is recorded and the suite moves on to the next step.
         /// </summary>
-        private sealed class HideoutEntryHostStartLiveBattleStep
+        private sealed partial class HideoutEntryHostStartLiveBattleStep
         {
-            public string BaseTestId;
-
-            public HostTestBehavior Behavior;
-
             internal void Execute()
             {
                 string testId = BaseTestId + "_HostStartsHideoutLiveBattle";
@@ -617,7 +611,7 @@ namespace BannerlordTogether.Testing
             internal void Execute()
             {
                 Behavior._currentTestId = TestId;
-                Behavior._waitMode = WaitMode.Delay;
+                Behavior._waitMode = WaitMode.AttackerNodeReady;
                 Behavior._elapsed = 0f;
                 Behavior._timeout = Timeout;
                 InformationManager.DisplayMessage(new InformationMessage($"[BT TEST] {TestId}: waiting {Timeout:0.#}s...", Colors.Cyan));

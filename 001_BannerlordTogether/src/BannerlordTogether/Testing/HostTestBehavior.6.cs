@@ -1,11 +1,7 @@
 using System.Linq;
 using System.Xml.Serialization;
 using BannerlordTogether;
-using BannerlordTogether.Coop;
-using BannerlordTogether.Encounters;
-using BannerlordTogether.General;
 using BannerlordTogether.Patches;
-using BannerlordTogether.Villages;
 using HarmonyLib;
 using LiteNetLib;
 using LiteNetLib.Utils;

@@ -1,10 +1,4 @@
 using BannerlordTogether;
-using BannerlordTogether.Coordinator;
-using BannerlordTogether.General;
-using BannerlordTogether.QuestCompat;
-using BannerlordTogether.SharedClanParties;
-using BannerlordTogether.SharedControl;
-using BannerlordTogether.SharedControl.Presentation;
 using BannerlordTogether.UI;
 using Helpers;
 using TaleWorlds.CampaignSystem;

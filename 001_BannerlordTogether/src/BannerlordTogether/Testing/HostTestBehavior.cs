@@ -244,9 +244,9 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         {
             // SourceJson wins when present; otherwise the garrison finance snapshot is logged. If
             // resolution fails the snapshot stays empty but the line is still written.
-            snapshotJson = string.IsNullOrWhiteSpace(result.SourceJson)
-                ? result.GarrisonFinanceSnapshotJson
-                : result.SourceJson;
+            snapshotJson = string.IsNullOrWhiteSpace(result.ObservedValue)
+                ? result.RawValue
+                : result.ObservedValue;
         }
 
         DiagnosticLog2.Write(

@@ -29,7 +29,7 @@ namespace BannerlordTogether.Testing
             }
         }
 
-        internal static string A() => GetPath();
+        internal static string GetOutputPath() => GetPath();
 
         private static string GetPath()
         {
