@@ -6,7 +6,6 @@ using TaleWorlds.Core.ImageIdentifiers;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
 using BannerlordTogether;
-using BannerlordTogether.General.MapSkin;
 
 namespace BannerlordTogether
 {

@@ -3,7 +3,6 @@ using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.ObjectSystem;
 using TaleWorlds.Localization;
-using BannerlordTogether.General;
 
 namespace BannerlordTogether
 {

@@ -591,5 +591,11 @@ namespace BannerlordTogether
                 DefenderParties = context.DefenderParties ?? Array.Empty<BattlePartyRef>()
             };
         }
+
+        private static bool PartyBaseMatchesPartyId(PartyBase party, string partyId)
+        {
+            return party != null &&
+                   string.Equals(party.MobileParty?.StringId ?? party.Settlement?.StringId, partyId, StringComparison.Ordinal);
+        }
     }
 }

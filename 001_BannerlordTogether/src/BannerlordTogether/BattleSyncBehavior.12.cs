@@ -265,7 +265,7 @@ namespace BannerlordTogether
             }
 
             bool detachedGhost = false;
-            MobileParty ghostParty = this.FindGhostParty("");
+            MobileParty ghostParty = FindGhostParty("");
             // The ghost is detached only if it is still on this map event; a ghost attached
             // elsewhere stays untouched.
             if (ghostParty?.Party?.MapEventSide?.MapEvent == mapEvent)
@@ -619,9 +619,9 @@ namespace BannerlordTogether
             {
                 foreach (BattlePartyRef reference in packet.AttackerParties)
                 {
-                    // Null refs yield an empty id instead of being dropped, keeping one entry per
+                    // A ref without a party id yields an empty id instead of being dropped, keeping one entry per
                     // reference.
-                    yield return reference?.PartyId ?? string.Empty;
+                    yield return reference.PartyId ?? string.Empty;
                 }
             }
 
@@ -629,7 +629,7 @@ namespace BannerlordTogether
             {
                 foreach (BattlePartyRef reference in packet.DefenderParties)
                 {
-                    yield return reference?.PartyId ?? string.Empty;
+                    yield return reference.PartyId ?? string.Empty;
                 }
             }
         }
@@ -638,7 +638,7 @@ namespace BannerlordTogether
         {
             foreach (BattlePartyRef reference in refs ?? Array.Empty<BattlePartyRef>())
             {
-                yield return reference?.PartyId ?? string.Empty;
+                yield return reference.PartyId ?? string.Empty;
             }
         }
 

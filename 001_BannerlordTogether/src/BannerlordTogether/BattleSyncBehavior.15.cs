@@ -104,7 +104,7 @@ namespace BannerlordTogether
 
         private static IEnumerable<MobileParty> GetTrackedBattleParties(uint battleId)
         {
-            foreach (string partyId in GetTrackedBattlePartyIds(battleId))
+            foreach (string partyId in BattleMembership.GetPartiesOf(battleId))
             {
                 // Linear search per id; parties that are gone from the campaign are silently
                 // skipped.
@@ -413,6 +413,149 @@ namespace BannerlordTogether
                 return false;
             TroopRoster roster = main.MemberRoster;
             return roster != null && roster.GetTroopRoster().Any(element => element.Character?.HeroObject == hero);
+        }
+
+        /// <summary>
+        /// A battle matters to the local player when a player party is recorded for it, the
+        /// player is involved in it remotely, or it is the battle the client is merged into,
+        /// taking over or waiting on.
+        /// </summary>
+        private bool IsPlayerRelevantBattle(uint battleId)
+        {
+            return battleId != 0 &&
+                   (_battlePlayerPartyIds.ContainsKey(battleId) ||
+                    _playerInvolvedRemoteBattles.Contains(battleId) ||
+                    _clientTakeoverBattles.Contains(battleId) ||
+                    _clientAwaitingHostTakeoverBattleIds.Contains(battleId) ||
+                    (_mergedClientParticipating && _mergedClientBattleId == battleId));
+        }
+
+        /// <summary>
+        /// Each phase is logged once per battle, whatever the verbose setting.
+        /// </summary>
+        private void LogCriticalBattleTransition(string phase, uint battleId, string detail, SlotKind severity)
+        {
+            string role = Diagnostics.LogEventDeduper.ResolveRoleName(CoopSession.IsHost, CoopSession.IsClient, CoopSession.IsSpectator);
+            if (!_criticalTransitionLogGate.TryRecordEvent(role, battleId, phase))
+                return;
+            DiagnosticLog2.Write(severity, $"[BATTLE CRITICAL] role={role} phase={phase} battleId={battleId} {detail}");
+        }
+
+        private void LogBattleResultReceived(BattleResultPacket packet, string tag)
+        {
+            _battleResultReceiveSummary.Record(
+                packet.BattleId.ToString(),
+                tag,
+                $"partial={packet.IsPartialResult}|clientParticipated={packet.ClientParticipated}",
+                $"battleId={packet.BattleId} outcomes={packet.Parties?.Length ?? 0}");
+        }
+
+        private void LogBattleLifecycleVerbose(string phase, uint battleId, MapEvent mapEvent)
+        {
+            if (!DiagnosticLog.IsVerbose())
+                return;
+            DiagnosticLog.WriteVerbose(
+                $"[BATTLE LIFECYCLE] phase={phase} battleId={battleId} mapEvent={mapEvent?.StringId ?? "none"} " +
+                $"remoteAuthority={_remoteAuthorityBattles.Contains(battleId)} pendingResult={_pendingResults.ContainsKey(battleId)} " +
+                $"receivedEnd={_receivedBattleEnds.Contains(battleId)} finalized={_finalizedRemoteBattles.Contains(battleId)} " +
+                $"members={BattleMembership.GetPartiesOf(battleId).Count()}");
+        }
+
+        /// <summary>
+        /// Forgets everything the remote battle lifecycle kept for this id. With
+        /// preserveReleaseTombstones the id is kept as finalized, so late packets for it are seen as
+        /// released and dropped.
+        /// </summary>
+        private void ClearRemoteBattleLifecycleState(uint battleId, bool preserveReleaseTombstones = false)
+        {
+            bool hadRemoteAuthority = _remoteAuthorityBattles.Remove(battleId);
+            bool hadPendingResult = _pendingResults.Remove(battleId);
+            bool hadReceivedEnd = _receivedBattleEnds.Remove(battleId);
+            _playerInvolvedRemoteBattles.Remove(battleId);
+            _outOfOrderBattleEnds.Remove(battleId);
+            _clientUnsafeRemoteBattleFinalizeLogged.Remove(battleId);
+            _clientUnsafeRemoteBattleFinalizeReasonByBattle.Remove(battleId);
+            _clientUnsafeRemoteBattleFinalizeFirstUtcByBattle.Remove(battleId);
+            _clientTakeoverPrematureNoWinnerFinalizations.Remove(battleId);
+            _battlePlayerPartyIds.Remove(battleId);
+            _battleAttackerPartyIds.Remove(battleId);
+            _battleDefenderPartyIds.Remove(battleId);
+            _battleTypesById.Remove(battleId);
+            _clientRemoteBattleEvidenceById.Remove(battleId);
+            _pending.Remove(battleId);
+            if (preserveReleaseTombstones)
+                _finalizedRemoteBattles.Add(battleId);
+            else
+                _finalizedRemoteBattles.Remove(battleId);
+            _remoteBattleLifecycleClearSummary.Record(
+                battleId.ToString(),
+                CoopSession.IsHost ? "HOST" : "CLIENT",
+                $"tombstone={preserveReleaseTombstones}",
+                $"battleId={battleId} remoteAuthority={hadRemoteAuthority} pendingResult={hadPendingResult} receivedEnd={hadReceivedEnd}");
+        }
+
+        /// <summary>
+        /// Host only. A ghost merge armed within GhostMergeTtlSeconds is added to the player map
+        /// event that is already running; an older one is dropped.
+        /// </summary>
+        private void TryConsumePendingGhostMergeOnActivePlayerMapEvent(string source)
+        {
+            if (!CoopSession.IsHost || _pendingGhostMergeBattleId == 0u)
+                return;
+            MapEvent mapEvent = MapEvent.PlayerMapEvent;
+            if (mapEvent == null || mapEvent.IsFinalized)
+                return;
+
+            var ageSec = (DateTime.UtcNow - _pendingGhostMergeArmedUtc).TotalSeconds;
+            if (ageSec > GhostMergeTtlSeconds)
+            {
+                DiagnosticLog.Write(
+                    $"[HOST MERGE] {source}: discarding stale pending merge " +
+                    $"clientBattle={_pendingGhostMergeBattleId} age={ageSec:F1}s");
+                _pendingGhostMergeBattleId = 0u;
+                return;
+            }
+
+            // The pending id is cleared before the adds run, so it is consumed only once.
+            uint consumedMergeId = _pendingGhostMergeBattleId;
+            _pendingGhostMergeBattleId = 0u;
+            _battleIds.TryGetValue(mapEvent, out uint battleId);
+            bool mainAdded = TryAddGhostToMapEvent(mapEvent, battleId);
+            TryAddPendingTakeoverEnemyPartiesToMapEvent(mapEvent, battleId, consumedMergeId);
+            TryAddPendingTakeoverFriendlyPartiesToMapEvent(mapEvent, battleId, consumedMergeId);
+            DiagnosticLog.Write(
+                $"[HOST MERGE] {source}: consumed pending merge clientBattle={consumedMergeId} " +
+                $"age={ageSec:F1}s battle={battleId} mapEvent={mapEvent.StringId} added={mainAdded}");
+        }
+
+        private void EnterClientHostTakeoverWait(uint battleId)
+        {
+            _clientAwaitingHostTakeoverBattleIds.Add(battleId);
+            MapEvent mapEvent = MapEvent.PlayerMapEvent ?? MobileParty.MainParty?.MapEvent;
+            if (mapEvent != null)
+                _clientAwaitingHostTakeoverMapEvents[battleId] = mapEvent;
+            DiagnosticLog.Info($"[CLIENT MERGE] Host takeover wait entered battleId={battleId} mapEvent={mapEvent?.StringId ?? "none"}");
+        }
+
+        private void ExitClientHostTakeoverWait(uint battleId, string reason)
+        {
+            bool wasWaiting = _clientAwaitingHostTakeoverBattleIds.Remove(battleId);
+            _clientAwaitingHostTakeoverMapEvents.Remove(battleId);
+            ClearClientMergedFieldBattleWaitPanel(battleId, reason);
+            DiagnosticLog.Info($"[CLIENT MERGE] Host takeover wait exited battleId={battleId} reason={reason} wasWaiting={wasWaiting}");
+        }
+
+        private void LogClientTakeoverEncounterSnapshot(string phase, uint battleId, MapEvent mapEvent, MobileParty encounteredParty, string detail)
+        {
+            if (!CoopSession.IsClient)
+                return;
+            DiagnosticLog.Info(
+                $"[CLIENT TAKEOVER SNAPSHOT] phase={phase} battleId={battleId} " +
+                $"encounterActive={PlayerEncounter.IsActive} encounterBattle={PlayerEncounter.Battle?.StringId ?? "none"} " +
+                $"playerMapEvent={MapEvent.PlayerMapEvent?.StringId ?? "none"} mainMapEvent={MobileParty.MainParty?.MapEvent?.StringId ?? "none"} " +
+                $"mapEvent={mapEvent?.StringId ?? "none"} encountered={encounteredParty?.StringId ?? "none"} " +
+                $"encounteredMapEvent={encounteredParty?.MapEvent?.StringId ?? "none"} menu={GetCurrentMenuId() ?? "none"} detail=" +
+                SanitizeDiagnosticDetail(detail));
         }
     }
 }

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Authority;
-using BannerlordTogether.Encounter;
-using BannerlordTogether.General;
-using BattleLinkCommonSvMp.Battle;
 using Diagnostics;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.ComponentInterfaces;
@@ -73,7 +70,7 @@ namespace BannerlordTogether
             // Ids are tried highest first, so when a party sits in several tracked battles the
             // newest taken-over one is released. Battles not taken over locally are never
             // candidates.
-            battleId = candidateBattleIds.FirstOrDefault(id => _clientRemoteAuthorityBattleTakenOverLocally.Contains(id));
+            battleId = candidateBattleIds.FirstOrDefault(id => _remoteAuthorityBattles.Contains(id));
             if (battleId == 0)
             {
                 reason = "no-active-remote-authority trackedBattleIds=" +
@@ -165,7 +162,7 @@ namespace BannerlordTogether
             ReleaseClientTakeoverLocalFreeze(
                 battleId,
                 "emergency-host-free-map-sync",
-                restorePresentation: false);
+                requestRethink: false);
             ClearRemoteBattleLifecycleState(battleId, preserveReleaseTombstones: true);
             BattleMembership.RemoveBattle(battleId);
 
@@ -536,6 +533,7 @@ namespace BannerlordTogether
             // The freeze is refreshed first, so everything later in this tick sees the current
             // frozen party set.
             RefreshHostMissionFreeze();
+            FlushQueuedTakeoverTelemetry();
             TickClientMergedFieldBattleWaitPanel(now);
             FlushPendingLocalBattleStarts();
             RefreshHostAiBattleManifests(now);
@@ -851,6 +849,18 @@ namespace BannerlordTogether
                 $"[HOST AI BATTLE MANIFEST] Send battleId={battleId} source={source} " +
                 $"attackers={pkt.AttackerParties.Length} defenders={pkt.DefenderParties.Length}");
             SendBattleStart(pkt);
+        }
+
+        /// <summary>
+        /// True when the host's AI event evidence for the party is no older than maxAge and names
+        /// this battle, or names no battle at all.
+        /// </summary>
+        private bool HasFreshClientRemoteHostAiEventEvidence(string partyId, uint battleId, TimeSpan maxAge)
+        {
+            return !string.IsNullOrEmpty(partyId) &&
+                   _clientHostAiEventEvidenceByPartyId.TryGetValue(partyId, out var info) &&
+                   (info.Evidence.BattleId == 0 || info.Evidence.BattleId == battleId) &&
+                   DateTime.UtcNow - info.Time <= maxAge;
         }
     }
 }

@@ -269,7 +269,7 @@ namespace BannerlordTogether
             uint battleId,
             MobileParty encounteredParty)
         {
-            if (!IsCoopSessionActive || !CoopSession.IsClient)
+            if (!CoopSession.IsActive || !CoopSession.IsClient)
                 return false;
 
             DiagnosticLog.Log(
@@ -317,7 +317,7 @@ namespace BannerlordTogether
                     battleId,
                     encounteredParty,
                     "client-takeover-awaiting-host-ack",
-                    allowBattleInterruption: true))
+                    allowFinish: true))
             {
                 // Both the pending request and the adoption shell made above are rolled back, so a
                 // failed clear leaves no half-started takeover.
@@ -374,7 +374,7 @@ namespace BannerlordTogether
                     packet.BattleId,
                     encounteredParty,
                     "client-takeover-host-ack-before-adoption",
-                    allowBattleInterruption: false))
+                    allowFinish: false))
             {
                 AbortClientBattleJoinAfterHostAck(
                     packet.BattleId,
@@ -772,7 +772,7 @@ namespace BannerlordTogether
             ReleaseClientTakeoverLocalFreeze(
                 battleId,
                 reason,
-                recordFreeFrontier: false);
+                requestRethink: false);
             SendClientBattleJoinAbort(battleId, reason);
             DiagnosticLog.Log(
                 $"[CLIENT TAKEOVER] Join surface aborted battleId={battleId} reason={reason}");

@@ -22,11 +22,9 @@ using TaleWorlds.MountAndBlade.View;
 using TaleWorlds.MountAndBlade.View.Screens;
 using TaleWorlds.ScreenSystem;
 using TaleWorlds.InputSystem;
-using BannerlordTogether.Battle;
 using BannerlordTogether.Network;
 using BannerlordTogether.Patches;
 using BannerlordTogether.UI;
-using BannerlordTogether.Networking;
 using BannerlordTogether.Diagnostics;
 using Diagnostics;
 using HarmonyLib;
@@ -388,7 +386,7 @@ namespace BannerlordTogether
                 bool coordinatorLaunchPending =
                     ClientAiBattleJoinCoordinator.IsJoinSurfaceLaunchPending(battleId) ||
                     ClientAiBattleJoinCoordinator.IsLocalBattleJoinInProgress(battleId);
-                bool hostBattlePresent = Battle.BattleSessionRegistry.GetBattle(battleId) != null;
+                bool hostBattlePresent = BattleMembership.AllBattles().Contains(battleId);
                 string encounteredPartyId = GetPendingOrCurrentBattleJoinEncounteredPartyId(battleId);
                 // Marked whenever any launch trace or local map event exists. The marker's text is
                 // built from the battle id and the reason, with a null reason becoming empty.
@@ -782,8 +780,33 @@ namespace BannerlordTogether
             return (fallbackPartyIds ?? Array.Empty<string>())
                 .Select(FindMobilePartyById)
                 .Where(party => party != null)
-                .Select(party => new BattlePartyRef(party.StringId, 1, battleSide))
+                .Select(party => new BattlePartyRef { PartyId = party.StringId, MemberCount = 1, BattleSide = battleSide })
                 .ToArray();
+        }
+
+        /// <summary>
+        /// Telemetry that reads campaign state must run on the campaign thread. Off that thread the
+        /// replay is queued for the next tick and false is returned; on it, true.
+        /// </summary>
+        private bool TryQueueTakeoverTelemetryFromMainThread(string eventName, string queuedMessage, Action replay)
+        {
+            if (_campaignThreadId == 0 || Environment.CurrentManagedThreadId == _campaignThreadId)
+            {
+                return true;
+            }
+
+            _queuedTakeoverTelemetry.Enqueue(replay);
+            DiagnosticLog.Info(queuedMessage + " event=" + eventName);
+            return false;
+        }
+
+        private void FlushQueuedTakeoverTelemetry()
+        {
+            _campaignThreadId = Environment.CurrentManagedThreadId;
+            while (_queuedTakeoverTelemetry.TryDequeue(out Action replay))
+            {
+                replay();
+            }
         }
     }
 }

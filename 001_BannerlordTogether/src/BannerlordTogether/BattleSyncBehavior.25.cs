@@ -672,5 +672,26 @@ namespace BannerlordTogether
             ApplyEncounterRequestNow(packet);
         }
 
+        /// <summary>
+        /// Carries a rejected join request's details into TelemetryLog.SafeInvoke.
+        /// </summary>
+        private sealed class JoinRejectedReporter
+        {
+            public uint BattleId;
+            public string Reason;
+            public string BattleType;
+            public string SettlementId;
+            public BattlePartyRef[] AttackerRefs;
+            public BattlePartyRef[] DefenderRefs;
+
+            public void ReportJoinRejected()
+            {
+                DiagnosticLog.Info(
+                    $"[BATTLE JOIN] Rejected battleId={BattleId} reason={Reason ?? string.Empty} " +
+                    $"type={BattleType ?? "none"} settlement={ValueOrNone(SettlementId)} " +
+                    "attackers=" + string.Join(",", GetPacketPartyIds(AttackerRefs)) + " " +
+                    "defenders=" + string.Join(",", GetPacketPartyIds(DefenderRefs)));
+            }
+        }
     }
 }

@@ -485,7 +485,7 @@ namespace BannerlordTogether
             // though grace has begun.
             var heldIds = new HashSet<string>(
                 (_encounterHoldRefs ?? Array.Empty<BattlePartyRef>())
-                    .Select(x => x.PartyStringId)
+                    .Select(x => x.PartyId)
                     .Where(id => !string.IsNullOrEmpty(id)),
                 StringComparer.Ordinal);
             if (heldIds.Count == 0) return;

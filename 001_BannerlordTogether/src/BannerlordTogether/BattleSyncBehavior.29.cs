@@ -1141,5 +1141,63 @@ namespace BannerlordTogether
                 return ((IEnumerable<MobileParty>)this).GetEnumerator();
             }
         }
+
+        /// <summary>
+        /// The verdict of DeferredCleanupPolicy: Value0 forces the cleanup now, Value1 holds the
+        /// entry for a later pass, Value2 drops it as obsolete.
+        /// </summary>
+        private readonly struct DeferredCleanupDecision
+        {
+            private readonly Authority.StageKind stage;
+            private readonly string reason;
+
+            public DeferredCleanupDecision(Authority.StageKind stage, string reason)
+            {
+                this.stage = stage;
+                this.reason = reason ?? "";
+            }
+
+            public Authority.StageKind GetStage()
+            {
+                return stage;
+            }
+
+            public string GetReason()
+            {
+                return reason;
+            }
+        }
+
+        /// <summary>
+        /// Decides what a deferred cleanup whose force time has come should do. The checks run in
+        /// order and the first that applies wins.
+        /// </summary>
+        private static class DeferredCleanupPolicy
+        {
+            internal static DeferredCleanupDecision Decide(
+                uint expectedBattleId,
+                uint[] activeRemoteBattleIds,
+                bool mapEventFrozenOrHeld,
+                bool mapEventChanged)
+            {
+                activeRemoteBattleIds = activeRemoteBattleIds ?? Array.Empty<uint>();
+                // The party has moved on to another map event, so the cleanup recorded for the old
+                // one no longer applies.
+                if (mapEventChanged)
+                    return new DeferredCleanupDecision(Authority.StageKind.Value2, "map-event-changed");
+                // The battle the cleanup waits for is still live on the host.
+                if (expectedBattleId != 0 && activeRemoteBattleIds.Contains(expectedBattleId))
+                    return new DeferredCleanupDecision(Authority.StageKind.Value1, "expected-battle-active");
+                if (mapEventFrozenOrHeld)
+                    return new DeferredCleanupDecision(Authority.StageKind.Value1, "map-event-frozen-or-held");
+                // The party already belongs to a different live remote battle; cleaning it up
+                // would tear that battle apart.
+                if (activeRemoteBattleIds.Length > 0)
+                    return expectedBattleId != 0
+                        ? new DeferredCleanupDecision(Authority.StageKind.Value2, "party-in-other-active-battle")
+                        : new DeferredCleanupDecision(Authority.StageKind.Value1, "active-remote-battle");
+                return new DeferredCleanupDecision(Authority.StageKind.Value0, "force");
+            }
+        }
     }
 }

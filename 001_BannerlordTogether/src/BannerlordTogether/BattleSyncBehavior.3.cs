@@ -454,7 +454,7 @@ namespace BannerlordTogether
                     ReleaseHostClientTakeoverFreeze(
                         kvp.Key,
                         $"adoption-timeout:{kvp.Value.Session}",
-                        releaseParties: false);
+                        preserveTakeoverTracking: false);
                 }
 
                 DiagnosticLog.Info($"[BATTLE ADOPT] BattleAdoptionTimeoutFinalize battleId={kvp.Key} kind={kvp.Value.Session} age={ageSec:F1}s");
@@ -515,7 +515,7 @@ namespace BannerlordTogether
                 ReleaseHostClientTakeoverFreeze(
                     battleId,
                     "watchdog-remote-out-of-battle",
-                    releaseParties: false);
+                    preserveTakeoverTracking: false);
             }
         }
 
@@ -567,7 +567,7 @@ namespace BannerlordTogether
 
                 // Records a first-seen time for battles that have none, without refreshing the
                 // time of existing evidence, so the age below is not reset.
-                NoteClientRemoteBattleEvidence(battleId, "reconcile-discovered", now, refreshEvidenceTime: false);
+                NoteClientRemoteBattleEvidence(battleId, "reconcile-discovered", now, refreshExisting: false);
                 if (!_clientRemoteBattleEvidenceById.TryGetValue(battleId, out ClientRemoteBattleEvidence evidence))
                 {
                     continue;
@@ -748,7 +748,7 @@ namespace BannerlordTogether
             }
 
             string[] freshEvidencePartyIds = trackedPartyIds
-                .Where(partyId => HasFreshHostAiEventEvidenceForParty(partyId, now))
+                .Where(partyId => HasFreshClientHostAiEventEvidence(partyId, now))
                 .ToArray();
             if (freshEvidencePartyIds.Length > 0)
             {
@@ -768,8 +768,8 @@ namespace BannerlordTogether
             ReleaseClientTakeoverLocalFreeze(
                 battleId,
                 "stale-remote-battle-reconcile",
-                releaseParties: false);
-            ClearRemoteBattleLifecycleState(battleId, invokeChangedCallback: true);
+                requestRethink: false);
+            ClearRemoteBattleLifecycleState(battleId, preserveReleaseTombstones: true);
             BattleMembership.RemoveBattle(battleId);
             reason = "cleared";
             return true;
@@ -812,6 +812,98 @@ namespace BannerlordTogether
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// The client counts a manifest it received within ClientRemoteHostBattleManifestMaxAge;
+        /// the host counts a party whose battle it is still rebroadcasting manifests for.
+        /// </summary>
+        private bool HasFreshManifestForParty(string partyId, DateTime now)
+        {
+            if (string.IsNullOrEmpty(partyId))
+            {
+                return false;
+            }
+
+            if (_clientRemoteHostBattleManifestByPartyId.TryGetValue(partyId, out var manifest) &&
+                now - manifest.Time <= ClientRemoteHostBattleManifestMaxAge)
+            {
+                return true;
+            }
+
+            return BattleMembership.GetBattlesOf(partyId).Any(_nextHostAiBattleManifestRefreshUtc.ContainsKey);
+        }
+
+        /// <summary>
+        /// Builds the evidence entry for one party on one side, or a default entry (no party id)
+        /// when the party is missing, inactive, the player's own, a ghost or a co-op party.
+        /// </summary>
+        private static HostAiEventEvidenceEntry BuildHostAiEventEvidenceEntryForParty(
+            MapEvent mapEvent,
+            MapEventSide side,
+            MobileParty party)
+        {
+            if (mapEvent == null || side == null || party == null || string.IsNullOrEmpty(party.StringId) ||
+                party == MobileParty.MainParty || party.IsMainParty ||
+                CoopSession.GhostPartyIds.Contains(party.StringId) ||
+                party.PartyComponent is CoopPartyComponent || !party.IsActive || party.Party == null || !party.Party.IsActive)
+            {
+                return default;
+            }
+
+            return new HostAiEventEvidenceEntry
+            {
+                PartyId = party.StringId,
+                LeaderHeroId = global::Authority.PartyIdResolver.ResolvePartyId(party),
+                EventType = (byte)mapEvent.EventType,
+                Side = (byte)side.MissionSide,
+                SettlementId = GetBattleStartSettlementId(mapEvent),
+                BattleId = Instance != null && Instance.TryGetTrackedBattleId(mapEvent, out uint battleId) ? battleId : 0u,
+                X = party.Position.X,
+                Y = party.Position.Y,
+                DistanceToHostPlayer = DistanceToParty(party, MobileParty.MainParty),
+                DistanceToClientPlayer = DistanceToParty(party, CoopCampaignBehavior.Instance?.RemoteGhostParty)
+            };
+        }
+
+        /// <summary>
+        /// Carries the per-battle side, type and player records of an adopted remote battle over to
+        /// the local battle id.
+        /// </summary>
+        private void MoveBattleMetadata(uint oldBattleId, uint newBattleId)
+        {
+            MoveBattleEntry(_battleAttackerPartyIds, oldBattleId, newBattleId);
+            MoveBattleEntry(_battleDefenderPartyIds, oldBattleId, newBattleId);
+            MoveBattleEntry(_battleTypesById, oldBattleId, newBattleId);
+            MoveBattleEntry(_battlePlayerPartyIds, oldBattleId, newBattleId);
+            MoveBattleEntry(_clientRemoteBattleEvidenceById, oldBattleId, newBattleId);
+        }
+
+        private static void MoveBattleEntry<T>(Dictionary<uint, T> entries, uint oldBattleId, uint newBattleId)
+        {
+            if (entries.TryGetValue(oldBattleId, out T value))
+            {
+                entries.Remove(oldBattleId);
+                entries[newBattleId] = value;
+            }
+        }
+
+        /// <summary>
+        /// The remote battle now lives on as the local battle, so its pending result is dropped and
+        /// its id kept as released. Membership that did not move is removed with it.
+        /// </summary>
+        private void DropSupersededRemoteBattleResult(uint oldBattleId, uint newBattleId, bool moved, string reason)
+        {
+            bool hadResult = _pendingResults.ContainsKey(oldBattleId);
+            ClearRemoteBattleLifecycleState(oldBattleId, preserveReleaseTombstones: true);
+            if (!moved)
+            {
+                BattleMembership.RemoveBattle(oldBattleId);
+            }
+
+            DiagnosticLog.Info(
+                $"[BATTLE ADOPT] DropSupersededRemoteBattleResult oldBattle={oldBattleId} newBattle={newBattleId} " +
+                $"moved={moved} hadResult={hadResult} reason={reason}");
         }
     }
 }

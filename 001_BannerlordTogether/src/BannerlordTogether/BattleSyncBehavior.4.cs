@@ -40,7 +40,7 @@ public partial class BattleSyncBehavior : CampaignBehaviorBase
             string menuId = GetCurrentMenuId();
             // A null hold array is treated as empty, so the key and the holdIds field stay well
             // defined when no refs are passed.
-            string holdIds = FormatIdList((holdRefs ?? Array.Empty<BattlePartyRef>()).Select(r => r.StringId));
+            string holdIds = FormatIdList((holdRefs ?? Array.Empty<BattlePartyRef>()).Select(r => r.PartyId));
             // The throttle key includes every logged identifier, so a change in menu, party,
             // settlement or hold list logs at once instead of waiting out the 5 second window.
             string key = phase + "|" +
@@ -516,5 +516,53 @@ public partial class BattleSyncBehavior : CampaignBehaviorBase
             "[CLIENT TAKEOVER] Completing committed local takeover after result commit " +
             $"battleId={battleId} source={source} winner={mapEvent.WinningSide}");
         CompleteLocalBattle(mapEvent, battleId, source);
+    }
+
+    private static string DescribePartyBrief(string label, MobileParty? party)
+    {
+        if (party == null)
+        {
+            return label + "=none";
+        }
+
+        return label + "=" + (party.StringId ?? "none") +
+            "(active=" + (party.IsActive ? 1 : 0) +
+            ",mapEvent=" + (party.MapEvent?.StringId ?? "none") +
+            ",settlement=" + (party.CurrentSettlement?.StringId ?? "none") +
+            ",army=" + (party.Army?.LeaderParty?.StringId ?? "none") +
+            "," + $"members={party.MemberRoster?.TotalManCount ?? 0}," +
+            $"healthy={party.MemberRoster?.TotalHealthyCount ?? 0})";
+    }
+
+    private static string DescribeMapEventBrief(string label, MapEvent? mapEvent)
+    {
+        if (mapEvent == null)
+        {
+            return label + "=none";
+        }
+
+        return label + "=" + (mapEvent.StringId ?? "none") +
+            "(type=" + mapEvent.EventType +
+            ",settlement=" + (mapEvent.MapEventSettlement?.StringId ?? "none") +
+            ",finalized=" + (mapEvent.IsFinalized ? 1 : 0) +
+            ",attackers=" + (mapEvent.AttackerSide?.Parties?.Count ?? 0) +
+            ",defenders=" + (mapEvent.DefenderSide?.Parties?.Count ?? 0) + ")";
+    }
+
+    /// <summary>
+    /// Groups mission agents by the mobile party they fight for; agents with no party origin
+    /// share the "none" key.
+    /// </summary>
+    private static string DescribeAgentMobilePartyOwner(Agent agent)
+    {
+        return (agent?.Origin?.BattleCombatant as PartyBase)?.MobileParty?.StringId ?? "none";
+    }
+
+    private static string DescribeAgentSiegeTraceBrief(Agent agent)
+    {
+        return (agent.Name ?? "?") + "#" + agent.Index +
+            "(troop=" + (agent.Character?.StringId ?? "none") +
+            ",hero=" + (agent.IsHero ? 1 : 0) +
+            ",hp=" + agent.Health.ToString("F0") + ")";
     }
 }

@@ -702,5 +702,20 @@ namespace BannerlordTogether
                 $"reason={reason} stillInFrozenEvent={stillInFrozenEvent} " +
                 $"activeTrackedBattles={activeTrackedBattles} activeMapEventBattleId={activeMapEventBattleId}");
         }
+
+        /// <summary>
+        /// Adds a settlement party (militia or garrison) to the snapshot and to the battle's
+        /// membership. Missing or inactive parties are skipped.
+        /// </summary>
+        private static void AddPartyToBattleSnapshot(MobileParty party, ref EventRecord snapshot)
+        {
+            if (party == null || !party.IsActive || string.IsNullOrEmpty(party.StringId))
+            {
+                return;
+            }
+
+            BattleMembership.AddParty(snapshot.BattleId, party);
+            snapshot.PartyIds.Add(party.StringId);
+        }
     }
 }

@@ -276,7 +276,7 @@ namespace BannerlordTogether
 
             var refs = (packet.AttackerParties ?? Array.Empty<BattlePartyRef>())
                 .Concat(packet.DefenderParties ?? Array.Empty<BattlePartyRef>())
-                .Where(r => !string.IsNullOrEmpty(r.PartyId) || !string.IsNullOrEmpty(r.HeroId))
+                .Where(r => !string.IsNullOrEmpty(r.PartyId) || !string.IsNullOrEmpty(r.LeaderHeroId))
                 .ToArray();
             // A manifest with no usable ids changes nothing, not even the evidence timestamps.
             if (refs.Length == 0)
@@ -546,12 +546,12 @@ namespace BannerlordTogether
             }
 
             var attackerIds = (packet.AttackerParties ?? Array.Empty<BattlePartyRef>())
-                .Select(r => r.PartyId ?? r.HeroId)
+                .Select(r => r.PartyId ?? r.LeaderHeroId)
                 .Where(id => !string.IsNullOrEmpty(id))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();
             var defenderIds = (packet.DefenderParties ?? Array.Empty<BattlePartyRef>())
-                .Select(r => r.PartyId ?? r.HeroId)
+                .Select(r => r.PartyId ?? r.LeaderHeroId)
                 .Where(id => !string.IsNullOrEmpty(id))
                 .Distinct(StringComparer.Ordinal)
                 .ToArray();

@@ -387,7 +387,7 @@ namespace BannerlordTogether
             // Candidates are limited to parties already tracked for this battle, excluding the
             // main party.
             List<MobileParty> candidates = BattleMembership.GetPartiesOf(battleId)
-                .Select(ResolvePartyById)
+                .Select(FindMobilePartyById)
                 .Where(p => p != null && !p.IsMainParty)
                 .ToList();
             resolved = candidates.FirstOrDefault(p => PartyMatches(p, r));
@@ -401,7 +401,7 @@ namespace BannerlordTogether
             {
                 if (IsBanditLikeRef(r))
                 {
-                    resolved = FindNearestPartyCandidate(r.X, r.Y, candidates, 4f, requireBanditLike: true);
+                    resolved = FindNearestPartyCandidate(r.X, r.Y, candidates, 4f, banditOnly: true);
                     if (resolved != null)
                     {
                         matchMethod = $"resolved-by-bandit-position(found={resolved.StringId})";
@@ -413,7 +413,7 @@ namespace BannerlordTogether
                         r.Y,
                         Campaign.Current?.MobileParties,
                         6f,
-                        requireBanditLike: true);
+                        banditOnly: true);
                     if (resolved != null)
                     {
                         matchMethod = $"resolved-by-bandit-position-global(found={resolved.StringId})";
@@ -739,6 +739,25 @@ namespace BannerlordTogether
             }
 
             DiagnosticLog2.Info($"  FreezeNearHostPlayerBattle: frozen={frozenHostile}");
+        }
+
+        /// <summary>
+        /// A tracked party matches a ref by string id or, failing that, by the ref's leader hero.
+        /// </summary>
+        private static bool PartyMatches(MobileParty party, BattlePartyRef r)
+        {
+            if (party == null)
+            {
+                return false;
+            }
+
+            if (!string.IsNullOrEmpty(r.PartyId) && string.Equals(party.StringId, r.PartyId, StringComparison.Ordinal))
+            {
+                return true;
+            }
+
+            return !string.IsNullOrEmpty(r.LeaderHeroId) &&
+                   string.Equals(party.LeaderHero?.StringId, r.LeaderHeroId, StringComparison.Ordinal);
         }
     }
 }

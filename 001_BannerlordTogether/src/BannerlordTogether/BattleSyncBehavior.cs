@@ -223,6 +223,8 @@ namespace BannerlordTogether
         private const float FrozenPartyWatchdogOrphanHours = 12f;
         private const uint PartySyncStaleMapEventSideE2EBattleId = 3806658562;
         private bool _isInitiatingClientBattle;
+        private int _campaignThreadId;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<Action> _queuedTakeoverTelemetry = new System.Collections.Concurrent.ConcurrentQueue<Action>();
         private const float PeaceGraceHours = 6f;
         public static BattleSyncBehavior Instance { get; private set; }
 

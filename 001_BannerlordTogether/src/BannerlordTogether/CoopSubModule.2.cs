@@ -134,14 +134,14 @@ namespace BannerlordTogether
 
                             if (modeId == "steam-invite")
                             {
-                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.FriendsOnly, "");
+                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.FriendsOnly, "");
                                 return;
                             }
                         }
 
                         // Reached for Direct IP, and also when nothing was selected, in which case
                         // hostMode is the default enum value.
-                        ShowHostCampaignSourcePrompt(hostMode, NetworkDefaults.FriendsOnly, "");
+                        ShowHostCampaignSourcePrompt(hostMode, LobbyVisibility.FriendsOnly, "");
                     },
                     null,
                     "",
@@ -164,7 +164,7 @@ namespace BannerlordTogether
                     {
                         // A null password from the inquiry becomes an empty string, which means no
                         // password.
-                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.Public, password ?? "");
+                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.Public, password ?? "");
                     },
                     () =>
                     {
@@ -194,12 +194,12 @@ namespace BannerlordTogether
 
         private void StartHostMenuFlow(CoopHostMode hostMode)
         {
-            StartHostMenuFlow(hostMode, NetworkDefaults.FriendsOnly, "");
+            StartHostMenuFlow(hostMode, LobbyVisibility.FriendsOnly, "");
         }
 
         private void ShowHostCampaignSourcePrompt(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             var options = new List<InquiryElement>
@@ -244,7 +244,7 @@ namespace BannerlordTogether
                 false);
         }
 
-        private void StartHostMenuFlow(CoopHostMode hostMode, NetworkDefaults steamLobbyVisibility, string lobbyPassword)
+        private void StartHostMenuFlow(CoopHostMode hostMode, LobbyVisibility steamLobbyVisibility, string lobbyPassword)
         {
             // The network session starts before the save picker opens. If the picker is then
             // dismissed without loading, the host is left listening with no campaign, and
@@ -261,7 +261,7 @@ namespace BannerlordTogether
 
         private void BeginHostNetworkSession(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             CoopSession.SharedSaveMode = true;
@@ -283,7 +283,7 @@ namespace BannerlordTogether
                 // the host stays on Direct IP, and no lobby is advertised that clients could not
                 // reach.
                 var steamRelayStarted = CoopSession.Server?.StartSteamRelay() == true;
-                var steamVisibilityDescription = steamLobbyVisibility == NetworkDefaults.Public
+                var steamVisibilityDescription = steamLobbyVisibility == LobbyVisibility.Public
                     ? "public Steam lobby"
                     : "Steam invite lobby";
                 if (steamRelayStarted)
@@ -327,7 +327,7 @@ namespace BannerlordTogether
 
         private void StartFreshSandboxHostFlow(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             // A stale host session that has no save is cleared so that a fresh sandbox can be

@@ -10,8 +10,6 @@ using TaleWorlds.ScreenSystem;
 using SandBox;
 using BannerlordTogether.Testing;
 using DiagnosticLog2 = Diagnostics.DiagnosticLog2;
-using ReportEntryFactory = TestCommands.ReportEntryFactory;
-using NetworkDefaults = Spectating.NetworkDefaults;
 
 namespace BannerlordTogether {
     public partial class CoopSubModule : MBSubModuleBase

@@ -117,7 +117,7 @@ namespace BannerlordTogether
         private sealed class FreshSandboxHostStart
         {
             public CoopHostMode HostMode;
-            public NetworkDefaults LobbyInfo;
+            public LobbyVisibility LobbyInfo;
             public bool UseSavedSession;
             public bool IsSpectator;
             public string SessionName = "";

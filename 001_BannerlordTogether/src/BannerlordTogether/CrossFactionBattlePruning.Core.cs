@@ -598,5 +598,51 @@ namespace BannerlordTogether
                 + string.Format("frozen={0}", global::Diagnostics.BattleMembership.IsExcluded(party.StringId)));
             return true;
         }
+
+        /// <summary>
+        /// Adds a hold ref for a party other than the player's own or a ghost. A side read from the
+        /// map event replaces whatever was recorded; any other side only fills an entry that is
+        /// new or whose side is still unknown (255).
+        /// </summary>
+        private static void AddPartyRefIfEligible(MobileParty party, bool sideFromMapEvent, byte battleSide, ref EncounterHoldBuildContext context)
+        {
+            if (party == null || !party.IsActive || string.IsNullOrEmpty(party.StringId) ||
+                party == MobileParty.MainParty || party.IsMainParty ||
+                CoopSession.GhostPartyIds.Contains(party.StringId))
+            {
+                return;
+            }
+
+            if (!sideFromMapEvent &&
+                context.PartiesById.TryGetValue(party.StringId, out BattlePartyRef existing) &&
+                existing.BattleSide != 255)
+            {
+                return;
+            }
+
+            context.PartiesById[party.StringId] = BuildPartyRef(party, battleSide);
+        }
+
+        /// <summary>
+        /// Adds the parties that travel with the encountered party: its army and the parties
+        /// attached to it.
+        /// </summary>
+        private static void AddPartyGroupRefs(MobileParty encountered, byte battleSide, ref EncounterHoldBuildContext context)
+        {
+            if (encountered == null)
+            {
+                return;
+            }
+
+            foreach (MobileParty member in encountered.Army?.Parties ?? Enumerable.Empty<MobileParty>())
+            {
+                AddPartyRefIfEligible(member, false, battleSide, ref context);
+            }
+
+            foreach (MobileParty attached in encountered.AttachedParties ?? Enumerable.Empty<MobileParty>())
+            {
+                AddPartyRefIfEligible(attached, false, battleSide, ref context);
+            }
+        }
     }
 }

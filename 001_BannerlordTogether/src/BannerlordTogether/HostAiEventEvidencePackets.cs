@@ -24,4 +24,21 @@ public struct HostAiEventEvidenceEntry
     /// </summary>
     public float DistanceToHostPlayer;
     public float DistanceToClientPlayer;
+
+    /// <summary>
+    /// Set only on entries built for an eligible party; a default entry has no party id.
+    /// </summary>
+    public bool HasPlayerCoopAuthoritatableAiEventEvidence => !string.IsNullOrEmpty(PartyId);
+
+    public HostAiEventEvidencePartyKind PartyKind =>
+        EventType != (byte)MapEvent.BattleTypes.Raid ? HostAiEventEvidencePartyKind.Other
+        : Side == (byte)BattleSideEnum.Attacker ? HostAiEventEvidencePartyKind.RaidAttacker
+        : HostAiEventEvidencePartyKind.RaidDefender;
+}
+
+public enum HostAiEventEvidencePartyKind : byte
+{
+    Other,
+    RaidAttacker,
+    RaidDefender
 }

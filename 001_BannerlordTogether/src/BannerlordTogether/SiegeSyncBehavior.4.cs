@@ -1,7 +1,6 @@
 using Authority;
 using BannerlordTogether.Diagnostics;
 using BannerlordTogether.Patches;
-using BannerlordTogether.Roster;
 using Diagnostics;
 using HarmonyLib;
 using System;
