@@ -31,7 +31,7 @@ internal static class CaravanFinanceCache
 
     private static readonly Dictionary<ulong, CaravanFinanceEntry> entries = new Dictionary<ulong, CaravanFinanceEntry>();
 
-    internal static void ApplyPacket(CaravanIncomePacket packet)
+    internal static void ApplyCaravanFinance(CaravanIncomePacket packet)
     {
         // Sync id 0 never enters the cache.
         if (packet.WorldPartySyncId == 0UL)

@@ -17,18 +17,18 @@ namespace Authority
         public string DisplayName { get; set; } = "";
         public int Gold { get; set; }
         public int ClanTier { get; set; }
-        public string SerializedHero { get; set; } = "";
-        public string PlayerName { get; set; } = "";
-        public string ClanName { get; set; } = "";
-        public bool IsCustom { get; set; }
+        public string HeroData { get; set; } = "";
+        public string PlayerState { get; set; } = "";
+        public string UnsafePlayerState { get; set; } = "";
+        public bool RestoreSuppressed { get; set; }
         public bool IsRequested { get; set; }
-        public bool HasSerializedHero => !string.IsNullOrWhiteSpace(SerializedHero);
-        public bool HasPlayerName => !string.IsNullOrWhiteSpace(PlayerName);
+        public bool HasHeroData() => !string.IsNullOrWhiteSpace(HeroData);
+        public bool HasPlayerState => !string.IsNullOrWhiteSpace(PlayerState);
         /// <summary>
         /// A pending request on its own marks the slot occupied, before any hero or player state
         /// exists.
         /// </summary>
-        public bool IsOccupied => HasSerializedHero || HasPlayerName || IsRequested;
+        public bool IsOccupied => HasHeroData() || HasPlayerState || IsRequested;
 
         /// <summary>
         /// Copies every property. All of them are strings or value types, so the copy shares no
@@ -42,10 +42,10 @@ namespace Authority
             h.DisplayName = DisplayName;
             h.Gold = Gold;
             h.ClanTier = ClanTier;
-            h.SerializedHero = SerializedHero;
-            h.PlayerName = PlayerName;
-            h.ClanName = ClanName;
-            h.IsCustom = IsCustom;
+            h.HeroData = HeroData;
+            h.PlayerState = PlayerState;
+            h.UnsafePlayerState = UnsafePlayerState;
+            h.RestoreSuppressed = RestoreSuppressed;
             h.IsRequested = IsRequested;
             return h;
         }
@@ -85,17 +85,17 @@ namespace Authority
             lockedBy = lockHeroId;
         }
 
-        public string SlotId => slotId;
-        public int Index => index;
-        public string DisplayName => displayName;
-        public int Gold => gold;
-        public int ClanTier => clanTier;
-        public bool IsOccupied => isOccupied;
+        public string A() => slotId;
+        public int a() => index;
+        public string B() => displayName;
+        public int b() => gold;
+        public int C() => clanTier;
+        public bool c() => isOccupied;
         public bool IsRequested => isRequested;
-        public bool IsCustom => isCustom;
-        public bool HasClanName => hasClanName;
-        public bool IsLocked => isLocked;
-        public int LockedBy => lockedBy;
+        public bool d() => isCustom;
+        public bool E() => hasClanName;
+        public bool e() => isLocked;
+        public int F() => lockedBy;
     }
 
     internal sealed class ClientRoster
@@ -107,15 +107,15 @@ namespace Authority
             this.slots = NormalizeSlots(slots);
             // The requested selection survives only if it names a slot that exists after
             // normalization. Otherwise, including for null, nothing is selected.
-            SelectedSlotId = this.slots.Any(slot => string.Equals(slot.SlotId, selectedSlotId, StringComparison.Ordinal)) ? selectedSlotId : "";
+            ActiveSlotId = this.slots.Any(slot => string.Equals(slot.SlotId, selectedSlotId, StringComparison.Ordinal)) ? selectedSlotId : "";
         }
-        public string SelectedSlotId { get; private set; }
+        public string ActiveSlotId { get; private set; }
         public IReadOnlyList<RosterSlot> Slots => slots;
-        public static ClientRoster CreateEmpty() { return new ClientRoster(); }
+        public static ClientRoster EmptyState() { return new ClientRoster(); }
 
-        public static ClientRoster CreateFromInput(string serializedHero, string playerName, string clanName, bool isCustom)
+        public static ClientRoster FromLegacy(string serializedHero, string playerName, string clanName, bool isCustom)
         {
-            var roster = CreateEmpty();
+            var roster = EmptyState();
             // Input that is all blank and not custom yields six empty slots with no selection.
             if (string.IsNullOrWhiteSpace(serializedHero) &&
                 string.IsNullOrWhiteSpace(playerName) &&
@@ -124,26 +124,26 @@ namespace Authority
                 return roster;
 
             var slot = roster.slots[0];
-            slot.SerializedHero = serializedHero ?? "";
-            slot.PlayerName = playerName ?? "";
-            slot.ClanName = clanName ?? "";
-            slot.IsCustom = isCustom;
-            // Must run after SerializedHero is set, because the name is decoded from it.
+            slot.HeroData = serializedHero ?? "";
+            slot.PlayerState = playerName ?? "";
+            slot.UnsafePlayerState = clanName ?? "";
+            slot.RestoreSuppressed = isCustom;
+            // Must run after HeroData is set, because the name is decoded from it.
             slot.DisplayName = ResolveDisplayName(slot);
-            // PlayerName holds the encoded player state. If it does not decode, Gold and ClanTier
+            // PlayerState holds the encoded player state. If it does not decode, Gold and ClanTier
             // stay 0.
-            slot.Gold = TryDecodePlayerState(slot.PlayerName, out var data) ? data.HeroGold : 0;
-            slot.ClanTier = TryDecodePlayerState(slot.PlayerName, out data) ? data.PlayerClanTier : 0;
-            roster.SelectedSlotId = slot.SlotId;
+            slot.Gold = TryDecodePlayerState(slot.PlayerState, out var data) ? data.HeroGold : 0;
+            slot.ClanTier = TryDecodePlayerState(slot.PlayerState, out data) ? data.PlayerClanTier : 0;
+            roster.ActiveSlotId = slot.SlotId;
             return roster;
         }
-        public bool TrySelectSlot(string slotId,
+        public bool TrySelectActiveSlot(string slotId,
                       IReadOnlyDictionary<string, int> locksBySlotId,
                       int requesterId,
                       out string error)
         {
             error = "";
-            if (!TryFindSlot(slotId, out var slot))
+            if (!TryGetSlot(slotId, out var slot))
             {
                 error = "slot-not-found";
                 return false;
@@ -160,25 +160,25 @@ namespace Authority
             }
 
             // Selecting does not check whether the slot is occupied or requested.
-            SelectedSlotId = slotId;
+            ActiveSlotId = slotId;
             return true;
         }
-        public bool TryGetSelectedSlot(out RosterSlot slot) { return TryFindSlot(SelectedSlotId, out slot); }
-        public bool TryFindSlot(string slotId, out RosterSlot slot)
+        public bool TryGetActiveSlot(out RosterSlot slot) { return TryGetSlot(ActiveSlotId, out slot); }
+        public bool TryGetSlot(string slotId, out RosterSlot slot)
         {
             slot = slots.FirstOrDefault(candidate => string.Equals(candidate.SlotId, slotId, StringComparison.Ordinal));
             return slot != null;
         }
 
         // Stores the serialized hero creation data and clears the pending request.
-        public bool TrySetHeroCreation(string slotId, HeroCreationDataPacket creation)
+        public bool TrySetHeroData(string slotId, HeroCreationDataPacket creation)
         {
-            if (!TryFindSlot(slotId, out var slot))
+            if (!TryGetSlot(slotId, out var slot))
                 return false;
 
             // Stored as Base64 of the serialized packet, the form TryDecodeHeroCreation reads
             // back.
-            slot.SerializedHero = System.Convert.ToBase64String(BannerlordTogether.Network.PacketSerializer
+            slot.HeroData = System.Convert.ToBase64String(BannerlordTogether.Network.PacketSerializer
                 .SerializeHeroCreationData(creation));
             // The display name prefers FullName, then ShortName, and otherwise keeps the current
             // one.
@@ -190,24 +190,24 @@ namespace Authority
         // Stores the client's player state snapshot in the slot.
         public bool TrySetPlayerState(string slotId, ClientPlayerStateDataPacket state)
         {
-            if (!TryFindSlot(slotId, out var slot))
+            if (!TryGetSlot(slotId, out var slot))
                 return false;
 
-            var name = slot.PlayerName;
-            var culture = slot.ClanName;
-            var banner = slot.IsCustom;
+            var name = slot.PlayerState;
+            var culture = slot.UnsafePlayerState;
+            var banner = slot.RestoreSuppressed;
             PlayerStateRestorer.StoreSerializedState(state, ref name, ref culture, ref banner);
-            slot.PlayerName = name;
-            slot.ClanName = culture;
-            slot.IsCustom = banner;
+            slot.PlayerState = name;
+            slot.UnsafePlayerState = culture;
+            slot.RestoreSuppressed = banner;
             slot.Gold = state.HeroGold;
             slot.ClanTier = state.PlayerClanTier;
             return true;
         }
 
-        public bool TryRequestSlot(string slotId)
+        public bool TryMarkPendingCreation(string slotId)
         {
-            if (!TryFindSlot(slotId, out var slot))
+            if (!TryGetSlot(slotId, out var slot))
                 return false;
 
             slot.IsRequested = true;
@@ -217,10 +217,10 @@ namespace Authority
             return true;
         }
 
-        public bool TryCancelRequest(string slotId)
+        public bool TryClearPendingCreation(string slotId)
         {
             // Returns false when the slot is not currently requested.
-            if (!TryFindSlot(slotId, out var slot) || !slot.IsRequested)
+            if (!TryGetSlot(slotId, out var slot) || !slot.IsRequested)
                 return false;
 
             slot.IsRequested = false;
@@ -233,7 +233,7 @@ namespace Authority
             return true;
         }
 
-        public SlotSummary[] Snapshot(IReadOnlyDictionary<string, int> locksBySlotId = null)
+        public SlotSummary[] ListSummaries(IReadOnlyDictionary<string, int> locksBySlotId = null)
         {
             return slots.OrderBy(slot => slot.Index)
                 .Select(slot =>
@@ -247,8 +247,8 @@ namespace Authority
                     // stays blank.
                     return new SlotSummary(slot.SlotId, slot.Index, string.IsNullOrWhiteSpace(slot.DisplayName) && !slot.IsOccupied
                             ? "Create new character"
-                            : slot.DisplayName, slot.Gold, slot.ClanTier, slot.IsOccupied, slot.IsRequested, slot.IsCustom,
-                        !string.IsNullOrWhiteSpace(slot.ClanName), hasLock,
+                            : slot.DisplayName, slot.Gold, slot.ClanTier, slot.IsOccupied, slot.IsRequested, slot.RestoreSuppressed,
+                        !string.IsNullOrWhiteSpace(slot.UnsafePlayerState), hasLock,
                         hasLock ? lockHeroId : -1);
                 }).ToArray();
         }
@@ -289,7 +289,7 @@ namespace Authority
 
         private static string ResolveDisplayName(RosterSlot slot)
         {
-            if (TryDecodeHeroCreation(slot.SerializedHero, out var data))
+            if (TryDecodeHeroCreation(slot.HeroData, out var data))
                 return ResolveDisplayName(slot, data);
             return slot.DisplayName ?? "";
         }

@@ -48,7 +48,7 @@ namespace Authority
         {
             return new System.Collections.Generic.List<MenuOption>
             {
-                new MenuOption(ModuleKind.Value0, string.IsNullOrEmpty(sessionLabel) ? "Trade" : sessionLabel, isSessionReady, isSessionReady ? "" : pauseReason),
+                new MenuOption(ModuleKind.Unset, string.IsNullOrEmpty(sessionLabel) ? "Trade" : sessionLabel, isSessionReady, isSessionReady ? "" : pauseReason),
                 new MenuOption(ModuleKind.Value1, "Resync client from host save", isHost & canResyncClient,
                     !isHost ? "Only the host can resync the session." :
                     string.IsNullOrWhiteSpace(resyncReason) ? "The co-op session is not ready." : resyncReason),
@@ -81,7 +81,7 @@ namespace Authority
         {
             var actions = new System.Collections.Generic.List<MenuOption>
             {
-                new MenuOption(ModuleKind.Value0, string.IsNullOrEmpty(selfBadge) ? "Trade" : selfBadge, isSessionReady,
+                new MenuOption(ModuleKind.Unset, string.IsNullOrEmpty(selfBadge) ? "Trade" : selfBadge, isSessionReady,
                     isSessionReady ? "" : pauseReason),
                 new MenuOption(ModuleKind.Value3, isYieldAllowed ? "Disable client time controls" : "Allow client time controls", true, ""),
                 new MenuOption(ModuleKind.Value6, "Declare war", isWarAvailable, isWarAvailable ? "" : warAvailabilityReason),

@@ -30,11 +30,11 @@ internal readonly struct PartyBinding
     /// </summary>
     public string PartyKey()
     {
-        return Party().PartyKey();
+        return Party().PartyKey;
     }
 
     public string DisplayKey()
     {
-        return Party().DisplayKey();
+        return Party().DisplayKey;
     }
 }

@@ -55,122 +55,64 @@ internal readonly struct PartyInfo
         speed = recoveryMobilePartyX;
     }
 
-    public LayerKind Side()
-    {
-        return side;
-    }
+    public LayerKind Side => side;
 
-    public string HeroId()
-    {
-        return heroId;
-    }
+    public string HeroId => heroId;
 
-    public string HeroName()
-    {
-        return heroName;
-    }
+    public string a() => heroId;
 
-    public string PartyId()
-    {
-        return partyId;
-    }
+    public string HeroName => heroName;
 
-    public string PartyName()
-    {
-        return partyName;
-    }
+    public string PartyId => partyId;
 
-    public string ClanId()
-    {
-        return clanId;
-    }
+    public string PartyName => partyName;
 
-    public string ClanName()
-    {
-        return clanName;
-    }
+    public string ClanId => clanId;
 
-    public int Tier()
-    {
-        return tier;
-    }
+    public string ClanName => clanName;
 
-    public float Strength()
-    {
-        return strength;
-    }
+    public int Tier => tier;
 
-    public float Morale()
-    {
-        return morale;
-    }
+    public float Strength => strength;
 
-    public string CultureId()
-    {
-        return cultureId;
-    }
+    public float Morale => morale;
 
-    public string CultureName()
-    {
-        return cultureName;
-    }
+    public string CultureId => cultureId;
 
-    public string SettlementId()
-    {
-        return settlementId;
-    }
+    public string CultureName => cultureName;
 
-    public string SettlementName()
-    {
-        return settlementName;
-    }
+    public string SettlementId => settlementId;
 
-    public string PlaceId()
-    {
-        return placeId;
-    }
+    public string SettlementName => settlementName;
 
-    public string PlaceName()
-    {
-        return placeName;
-    }
+    public string PlaceId => placeId;
 
-    public uint Rank()
-    {
-        return rank;
-    }
+    public string PlaceName => placeName;
 
-    public uint RankPoints()
-    {
-        return rankPoints;
-    }
+    public uint Rank => rank;
 
-    public string Tag()
-    {
-        return tag;
-    }
+    public uint RankPoints => rankPoints;
 
-    public bool IsMounted()
-    {
-        return isMounted;
-    }
+    public string Tag => tag;
 
-    public float Speed()
-    {
-        return speed;
-    }
+    public bool IsMounted => isMounted;
+
+    public float Speed => speed;
 
     /// <summary>
     /// Falls back to PartyId when PartyName is blank.
     /// </summary>
-    public string PartyKey()
+    public string PartyKey
     {
-        if (string.IsNullOrWhiteSpace(PartyName()))
+        get
         {
-            return PartyId();
-        }
+            if (string.IsNullOrWhiteSpace(PartyName))
+            {
+                return PartyId;
+            }
 
-        return PartyName();
+            return PartyName;
+        }
     }
 
     /// <summary>
@@ -178,20 +120,23 @@ internal readonly struct PartyInfo
     /// both players' own factions from comparing equal. Example: side Value1 gives
     /// "Value1:player_faction".
     /// </summary>
-    public string DisplayKey()
+    public string DisplayKey
     {
-        string clanId = PartyKey();
-        if (string.IsNullOrWhiteSpace(clanId))
+        get
         {
-            return "";
-        }
+            string clanId = PartyKey;
+            if (string.IsNullOrWhiteSpace(clanId))
+            {
+                return "";
+            }
 
-        if (Side() == LayerKind.Value0 || !string.Equals(clanId, "player_faction", StringComparison.Ordinal))
-        {
-            return clanId;
-        }
+            if (Side == LayerKind.Value0 || !string.Equals(clanId, "player_faction", StringComparison.Ordinal))
+            {
+                return clanId;
+            }
 
-        return $"{Side()}:{clanId}";
+            return $"{Side}:{clanId}";
+        }
     }
 
     /// <summary>
@@ -201,26 +146,26 @@ internal readonly struct PartyInfo
     public string Serialize()
     {
         return string.Join("|",
-            Side(),
-            HeroId(),
-            HeroName(),
-            PartyId(),
-            PartyName(),
-            ClanId(),
-            ClanName(),
-            Tier(),
-            Strength().ToString("0.###"),
-            Morale().ToString("0.###"),
-            CultureId(),
-            CultureName(),
-            SettlementId(),
-            SettlementName(),
-            PlaceId(),
-            PlaceName(),
-            Rank(),
-            RankPoints(),
-            Tag(),
-            IsMounted() ? "1" : "0",
-            Speed().ToString("0.###"));
+            Side,
+            HeroId,
+            HeroName,
+            PartyId,
+            PartyName,
+            ClanId,
+            ClanName,
+            Tier,
+            Strength.ToString("0.###"),
+            Morale.ToString("0.###"),
+            CultureId,
+            CultureName,
+            SettlementId,
+            SettlementName,
+            PlaceId,
+            PlaceName,
+            Rank,
+            RankPoints,
+            Tag,
+            IsMounted ? "1" : "0",
+            Speed.ToString("0.###"));
     }
 }

@@ -13,7 +13,7 @@ namespace Authority
     internal static class PartyLookup
     {
         // Queues host metadata for an AI caravan created while processing a client request.
-        internal static void QueuePendingMetadata(Hero clientLeader, string hostOwner, string home, uint troopCount, int requestId)
+        internal static void RecordClientCaravanOwnershipForNextCreate(Hero clientLeader, string hostOwner, string home, uint troopCount, int requestId)
         {
             // A null leader drops the request silently and queues nothing.
             if (clientLeader == null)
@@ -31,13 +31,13 @@ namespace Authority
             // Overwrites any earlier metadata for the same party ID, so the last registration
             // wins.
             hostParties[party.StringId] = metadata;
-            DiagnosticLog2.WriteLine($"[CLIENT CARAVAN] RegisterHostParty party={party.StringId} ownerSlot={metadata.OwnerSlot} " +
+            DiagnosticLog2.WriteLine($"[CLIENT CARAVAN] RegisterHostParty party={party.StringId} ownerSlot={metadata.OwnerSlot()} " +
                        $"hostOwner={metadata.HostOwner} clientLeader={metadata.ClientLeader} " +
                        $"home={metadata.Home} request={metadata.Amount}");
         }
 
         // Resolves metadata by party ID first, then by owner and home for fresh caravans.
-        internal static bool TryGetCaravanMetadata(MobileParty party, out CaravanAsset metadata)
+        internal static bool TryGetClientCaravanMetadata(MobileParty party, out CaravanAsset metadata)
         {
             metadata = default(CaravanAsset);
             if (party == null)
@@ -70,13 +70,13 @@ namespace Authority
             return false;
         }
 
-        internal static bool HasCaravanMetadata(MobileParty party)
+        internal static bool IsVerifiedCaravan(MobileParty party)
         {
-            return TryGetCaravanMetadata(party, out _);
+            return TryGetClientCaravanMetadata(party, out _);
         }
 
         // Called before removing a claimed host party so metadata cannot outlive its caravan.
-        internal static void ForgetHostParty(MobileParty party)
+        internal static void ForgetParty(MobileParty party)
         {
             if (party == null)
                 return;
@@ -85,7 +85,7 @@ namespace Authority
             hostParties.Remove(party.StringId);
         }
 
-        internal static string ExportPersistentMetadata()
+        internal static string BuildClientCaravanMetadataSnapshot()
         {
             // Returns an empty string when there is no campaign or nothing is registered.
             if (Campaign.Current == null || hostParties.Count == 0)
@@ -111,7 +111,7 @@ namespace Authority
                 records.Add(FieldCodec.JoinFields(new[]
                 {
                     pair.Key,
-                    ((byte)metadata.OwnerSlot).ToString(),
+                    ((byte)metadata.OwnerSlot()).ToString(),
                     metadata.ClientLeader,
                     metadata.HostOwner,
                     metadata.Home,
@@ -123,7 +123,7 @@ namespace Authority
             return string.Join("\n", records);
         }
 
-        internal static int RestorePersistentMetadata(string records, string source)
+        internal static int ApplyClientCaravanMetadataSnapshot(string records, string source)
         {
             if (string.IsNullOrWhiteSpace(records) || Campaign.Current == null)
                 return 0;
@@ -152,7 +152,7 @@ namespace Authority
                 }
 
                 // Overwrites any entry already present, including one added by
-                // RecoverOrphanMetadata.
+                // AuditGeneratedCaravanOwnershipInvariant.
                 hostParties[party.StringId] = metadata.Metadata;
                 restored++;
             }
@@ -166,7 +166,7 @@ namespace Authority
 
         // Saved caravans can carry native caravan ownership without the client-leader ownership
         // sidecar. Reconstruct it only from the native caravan owner.
-        internal static int RecoverOrphanMetadata(string source)
+        internal static int AuditGeneratedCaravanOwnershipInvariant(string source)
         {
             // Only the host rebuilds metadata. Clients always get 0.
             if (!BannerlordTogether.CoopSession.IsHost || Campaign.Current == null)
@@ -209,6 +209,17 @@ namespace Authority
                 DiagnosticLog2.WriteLine($"[CLIENT CARAVAN] RecoverOrphanMetadata source={source} recovered={recovered}");
             return recovered;
         }
+
+        // Other names the callers use for the lookups above.
+        internal static bool A(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
+        internal static bool TryGetPlayerCaravan(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
+        internal static bool TryReadMetadata(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
+        internal static bool TryGetClaim(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
+        internal static bool TryGetClientSpawnedHostMetadata(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
+        internal static bool A(MobileParty party) => IsVerifiedCaravan(party);
+        internal static bool IsClientCaravan(MobileParty party) => IsVerifiedCaravan(party);
+        internal static bool IsClientCaravanParty(MobileParty party) => IsVerifiedCaravan(party);
+        internal static void a() => ResetState();
 
         internal static void ResetState()
         {
@@ -275,7 +286,7 @@ namespace Authority
                 this.requestId = requestId;
             }
 
-            public LayerKind OwnerSlot => role;
+            public LayerKind OwnerSlot() => role;
 
             public string ClientLeader => clientLeader;
 
@@ -286,6 +297,16 @@ namespace Authority
             public uint Amount => troopCount;
 
             public int Request => requestId;
+
+            // Other names the callers use for the fields above.
+            public LayerKind A() => role;
+            public LayerKind GetMode() => role;
+            public string a() => clientLeader;
+            public string LeaderHeroId() => clientLeader;
+            public string GetClientLeaderHeroId() => clientLeader;
+            public string ClientLeaderHeroId => clientLeader;
+            public string OwnerHeroId => hostOwner;
+            public string b() => home;
         }
 
         internal readonly struct CaravanRecord

@@ -87,19 +87,19 @@ namespace Authority
             string lordRegistrySuffix = "";
             if (!string.IsNullOrEmpty(leaderHeroId))
             {
-                lordRegistryFallback = PartyRegistry.FindMobileParty(leaderHeroId);
+                lordRegistryFallback = BannerlordTogether.Diagnostics.PartyRegistry.FindMobileParty(leaderHeroId);
                 if (lordRegistryFallback != null)
                     return new ResolutionResult(lordRegistryFallback, "resolved-by-lord-registry", "none", DescribeMatches(syncId, kind, stringId, leaderHeroId, caravanOwnerId, caravanHomeSettlementId, villageSettlementId, militiaSettlementId, false, false, true, false, false, false) + ";lordRegistryParty=" + lordRegistryFallback.StringId, syncKeysSummary, lordRegistryFallback, null);
 
-                PartyRegistry.RegistryEntry lordRegistry;
-                if (PartyRegistry.TryGetEntry(leaderHeroId, out lordRegistry))
+                BannerlordTogether.Diagnostics.PartyRegistry.RegistryEntry lordRegistry;
+                if (BannerlordTogether.Diagnostics.PartyRegistry.TryGetEntry(leaderHeroId, out lordRegistry))
                 {
                     // On a client, a lord registry entry that names a party which no longer
                     // resolves is dropped so later lookups fall through to the live scan.
                     if (CoopSession.IsClient && !string.IsNullOrEmpty(lordRegistry.Alias()))
                     {
-                        PartyRegistry.RegistryEntry cleared;
-                        PartyRegistry.TryRemoveEntry(leaderHeroId, out cleared);
+                        BannerlordTogether.Diagnostics.PartyRegistry.RegistryEntry cleared;
+                        BannerlordTogether.Diagnostics.PartyRegistry.TryRemoveEntry(leaderHeroId, out cleared);
                         global::Diagnostics.DiagnosticLog2.B("[LORDSYNC] healed stale registry hero=" + leaderHeroId + " staleParty=" + cleared.Alias());
                     }
 
@@ -253,8 +253,8 @@ namespace Authority
                 return "worldparty-kind-none";
             if (!string.IsNullOrEmpty(leaderHeroId))
             {
-                PartyRegistry.RegistryEntry lordEntry;
-                if (PartyRegistry.TryGetEntry(leaderHeroId, out lordEntry))
+                BannerlordTogether.Diagnostics.PartyRegistry.RegistryEntry lordEntry;
+                if (BannerlordTogether.Diagnostics.PartyRegistry.TryGetEntry(leaderHeroId, out lordEntry))
                     return "lord-registry-party-missing";
                 return "leaderhero-miss";
             }

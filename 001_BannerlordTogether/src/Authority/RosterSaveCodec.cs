@@ -45,7 +45,7 @@ namespace Authority
             }
 
             // The compact form keeps six slot records but blanks every slot except the active one,
-            // which trims names and party id lists while keeping the slot layout.
+            // which trims names and stored hero and player state while keeping the slot layout.
             string compact = EncodeForTradeProfile(RosterWithOnlyActiveSlot(roster));
             if (FitsInHumanClientStats(compact))
             {
@@ -53,7 +53,7 @@ namespace Authority
                     "[CLIENT ROSTER] Compacted save roster " +
                     "fullBytes=" + BinaryBase64FieldByteCount(encoded) + " " +
                     "compactBytes=" + BinaryBase64FieldByteCount(compact) + " " +
-                    "activeSlot=" + (roster.ActiveSlotKey ?? ""));
+                    "activeSlot=" + (roster.ActiveSlotId ?? ""));
                 return compact;
             }
 
@@ -61,7 +61,7 @@ namespace Authority
                 "[CLIENT ROSTER] Dropped oversized save roster " +
                 "fullBytes=" + BinaryBase64FieldByteCount(encoded) + " " +
                 "compactBytes=" + BinaryBase64FieldByteCount(compact) + " " +
-                "activeSlot=" + (roster.ActiveSlotKey ?? ""));
+                "activeSlot=" + (roster.ActiveSlotId ?? ""));
             return "";
         }
 
@@ -78,23 +78,23 @@ namespace Authority
                 // empty strings to avoid an exception.
                 w.Write(MagicBase64);
                 w.Write(VersionBase64);
-                w.Write(roster.ActiveSlotKey ?? "");
+                w.Write(roster.ActiveSlotId ?? "");
                 w.Write(roster.Slots.Count);
 
-                // Slots are written sorted by SlotIndex, so a decoded roster always lists them in
+                // Slots are written sorted by Index, so a decoded roster always lists them in
                 // index order whatever order they were held in.
-                foreach (var record in roster.Slots.OrderBy(x => x.SlotIndex))
+                foreach (var record in roster.Slots.OrderBy(x => x.Index))
                 {
-                    w.Write(record.SlotKey ?? "");
-                    w.Write(record.SlotIndex);
-                    w.Write(record.SanitizedName ?? "");
-                    w.Write(record.Level);
+                    w.Write(record.SlotId ?? "");
+                    w.Write(record.Index);
+                    w.Write(record.DisplayName ?? "");
                     w.Write(record.Gold);
-                    w.Write(record.PartyCharacterId ?? "");
-                    w.Write(record.PartyMemberCharacterIds ?? "");
-                    w.Write(record.PartyPrisonerCharacterIds ?? "");
-                    w.Write(record.NonCriticalStateDeferred);
-                    w.Write(record.RestoredMembersRemainPrisoners);
+                    w.Write(record.ClanTier);
+                    w.Write(record.HeroData ?? "");
+                    w.Write(record.PlayerState ?? "");
+                    w.Write(record.UnsafePlayerState ?? "");
+                    w.Write(record.RestoreSuppressed);
+                    w.Write(record.IsRequested);
                 }
 
                 return Convert.ToBase64String(ms.ToArray());
@@ -122,7 +122,7 @@ namespace Authority
         private static ClientRoster RosterWithOnlyActiveSlot(ClientRoster roster)
         {
             RosterSlot activeRecord;
-            if (!roster.TryGetActive(out activeRecord))
+            if (!roster.TryGetActiveSlot(out activeRecord))
             {
                 return ClientRoster.EmptyState();
             }
@@ -132,17 +132,17 @@ namespace Authority
             {
                 // Only the active slot keeps its data, cloned so the source roster is not changed;
                 // the others become placeholders keyed "slot-0" to "slot-5".
-                RosterSlot record = i == activeRecord.SlotIndex
+                RosterSlot record = i == activeRecord.Index
                     ? activeRecord.Clone()
                     : new RosterSlot
                     {
-                        SlotKey = "slot-" + i,
-                        SlotIndex = i
+                        SlotId = "slot-" + i,
+                        Index = i
                     };
                 slots.Add(record);
             }
 
-            return new ClientRoster(slots, activeRecord.SlotKey);
+            return new ClientRoster(slots, activeRecord.SlotId);
         }
 
         /// <summary>
@@ -177,16 +177,16 @@ namespace Authority
                     for (int i = 0; i < count; i++)
                     {
                         var record = new RosterSlot();
-                        record.SlotKey = r.ReadString();
-                        record.SlotIndex = r.ReadInt32();
-                        record.SanitizedName = r.ReadString();
-                        record.Level = r.ReadInt32();
+                        record.SlotId = r.ReadString();
+                        record.Index = r.ReadInt32();
+                        record.DisplayName = r.ReadString();
                         record.Gold = r.ReadInt32();
-                        record.PartyCharacterId = r.ReadString();
-                        record.PartyMemberCharacterIds = r.ReadString();
-                        record.PartyPrisonerCharacterIds = r.ReadString();
-                        record.NonCriticalStateDeferred = r.ReadBoolean();
-                        record.RestoredMembersRemainPrisoners = r.ReadBoolean();
+                        record.ClanTier = r.ReadInt32();
+                        record.HeroData = r.ReadString();
+                        record.PlayerState = r.ReadString();
+                        record.UnsafePlayerState = r.ReadString();
+                        record.RestoreSuppressed = r.ReadBoolean();
+                        record.IsRequested = r.ReadBoolean();
                         slots.Add(record);
                     }
 

@@ -1773,7 +1773,7 @@ namespace Authority
 
             if (!_hostWaitingCharacterSlot)
             {
-                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Unavailable, false, "Host is not waiting for character selection.");
+                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Busy, false, "Host is not waiting for character selection.");
                 return;
             }
 
@@ -1783,7 +1783,7 @@ namespace Authority
                 selection.RosterEpoch != _rosterEpoch ||
                 !string.Equals(selection.RosterHash ?? "", _rosterHash ?? "", StringComparison.Ordinal))
             {
-                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Stale, false, "Character list changed; choose again.");
+                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.StaleRoster, false, "Character list changed; choose again.");
                 SendCharacterRosterSummary("stale-selection");
                 return;
             }
@@ -1807,14 +1807,14 @@ namespace Authority
             // A slot already locked by the same peer may be picked again.
             if (slot.e() && slot.F() != peerId)
             {
-                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Unavailable, false, "Selected character is already taken.");
+                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Busy, false, "Selected character is already taken.");
                 SendCharacterRosterSummary("locked-selection");
                 return;
             }
 
             if (slot.E() || slot.d())
             {
-                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Unsafe, false, "Selected character is in an unsafe state.");
+                SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.UnsafeSlot, false, "Selected character is in an unsafe state.");
                 SendCharacterRosterSummary("unsafe-selection");
                 return;
             }

@@ -75,11 +75,11 @@ internal static class SyncSnapshotFactory
     private static SyncedIdentity ToIdentity(PartyInfo identity, ChannelKind authorityCampaignClanId)
     {
         return new SyncedIdentity(
-            identity.Side(),
-            identity.HeroId(),
-            identity.HeroName(),
-            identity.PartyKey(),
-            identity.DisplayKey(),
+            identity.Side,
+            identity.HeroId,
+            identity.HeroName,
+            identity.PartyKey,
+            identity.DisplayKey,
             authorityCampaignClanId);
     }
 
@@ -87,7 +87,7 @@ internal static class SyncSnapshotFactory
     {
         // The clan id is filled only on a Value2 status; in every other case it stays empty.
         string rejectedRemoteClanId = bootstrap.Status() == ScopeKind.Value2 && remoteClanIdentityAvailable
-            ? remoteIdentity.DisplayKey()
+            ? remoteIdentity.DisplayKey
             : "";
         LayerKind remoteReceivedRole = bootstrap.Status() == ScopeKind.Value2
             ? LayerKind.Value1
@@ -95,8 +95,8 @@ internal static class SyncSnapshotFactory
         return new ClanLinkState(
             bootstrap.Status(),
             rejectedRemoteClanId,
-            localClanIdentityAvailable ? localIdentity.Side() : LayerKind.Value0,
-            remoteClanIdentityAvailable ? remoteIdentity.Side() : LayerKind.Value0,
+            localClanIdentityAvailable ? localIdentity.Side : LayerKind.Value0,
+            remoteClanIdentityAvailable ? remoteIdentity.Side : LayerKind.Value0,
             remoteReceivedRole,
             bootstrap.Reason());
     }

@@ -14,8 +14,8 @@ internal static class ValidationRules
             return new ValidationResult(ScopeKind.Value3, "transition-in-progress");
         }
 
-        string localClanId = Normalize(localIdentity.DisplayKey());
-        string remoteClanId = Normalize(remoteIdentity.DisplayKey());
+        string localClanId = Normalize(localIdentity.DisplayKey);
+        string remoteClanId = Normalize(remoteIdentity.DisplayKey);
 
         if (string.IsNullOrEmpty(localClanId))
         {

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 namespace Diagnostics
 {
     /// <summary>
-    /// An immutable result of CleanupPolicy.Classify. IsMatch tells whether cleanup is allowed, and
+    /// An immutable result of CleanupPolicy.Apply. IsAllowed tells whether cleanup is allowed, and
     /// Reason gives the rule that decided it.
     /// </summary>
     internal readonly struct CleanupDecision
@@ -23,10 +23,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public bool IsMatch()
-        {
-            return isMatch;
-        }
+        public bool IsAllowed => isMatch;
 
         [SpecialName]
         public string Reason()
@@ -681,7 +678,7 @@ namespace Diagnostics
     }
 
     /// <summary>
-    /// A mutable set of flags that a caller fills in before classifying. It is passed to Classify
+    /// A mutable set of flags that a caller fills in before classifying. It is passed to Apply
     /// by `in`, and only the getters are readonly members, so reading facts there makes no
     /// defensive copy. Calling a setter on an `in` parameter changes a copy, not the caller's
     /// value.
@@ -718,7 +715,7 @@ namespace Diagnostics
         /// Each setter overwrites a single flag and leaves the others unchanged.
         /// </summary>
         [SpecialName]
-        public void IsClient(bool value)
+        public void SetIsClient(bool value)
         {
             isClient = value;
         }
@@ -730,7 +727,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsBanditLike(bool value)
+        public void SetIsDisposableKind(bool value)
         {
             isBanditLike = value;
         }
@@ -742,7 +739,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsMainParty(bool value)
+        public void SetIsMain(bool value)
         {
             isMainParty = value;
         }
@@ -754,7 +751,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsGhostOrCoop(bool value)
+        public void SetIsCoopParty(bool value)
         {
             isGhostOrCoop = value;
         }
@@ -766,7 +763,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsPatrolling(bool value)
+        public void SetActiveState(bool value)
         {
             isPatrolling = value;
         }
@@ -778,7 +775,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsStationed(bool value)
+        public void SetPartyActiveState(bool value)
         {
             isStationed = value;
         }
@@ -790,7 +787,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsInSettlement(bool value)
+        public void SetOnSettlement(bool value)
         {
             isInSettlement = value;
         }
@@ -802,7 +799,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsInMapEvent(bool value)
+        public void SetInBattle(bool value)
         {
             isInMapEvent = value;
         }
@@ -814,7 +811,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsMapEventSide(bool value)
+        public void SetHasMapEventSide(bool value)
         {
             isMapEventSide = value;
         }
@@ -826,7 +823,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsInBattle(bool value)
+        public void SetCounterpart(bool value)
         {
             isInBattle = value;
         }
@@ -838,7 +835,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsBattleGuard(bool value)
+        public void SetSettlementAssault(bool value)
         {
             isBattleGuard = value;
         }
@@ -850,7 +847,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsArmyMember(bool value)
+        public void SetInvolvedArmy(bool value)
         {
             isArmyMember = value;
         }
@@ -862,7 +859,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsAttached(bool value)
+        public void SetLinkedParty(bool value)
         {
             isAttached = value;
         }
@@ -874,7 +871,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsFollowingArmy(bool value)
+        public void SetHasDependents(bool value)
         {
             isFollowingArmy = value;
         }
@@ -886,7 +883,7 @@ namespace Diagnostics
         }
 
         [SpecialName]
-        public void IsBesiegerCamp(bool value)
+        public void SetOnBesiegerCamp(bool value)
         {
             isBesiegerCamp = value;
         }
@@ -905,7 +902,7 @@ namespace Diagnostics
         /// IsMainParty true give "not-client", not "main-party". A default CleanupFacts, with every
         /// flag false, is rejected as "not-client".
         /// </summary>
-        internal static CleanupDecision Classify(in CleanupFacts facts)
+        internal static CleanupDecision Apply(in CleanupFacts facts)
         {
             // Every other rule is skipped when not on a client, so this reason hides any later
             // one.
@@ -966,12 +963,12 @@ namespace Diagnostics
             }
             // This is reached only when the party is a client, bandit-like, neither the main party
             // nor ghost-or-coop, patrolling or stationed, and every later flag is false. It is the
-            // only path that returns IsMatch true.
+            // only path that returns IsAllowed true.
             return new CleanupDecision(true, "host-absent");
         }
 
         /// <summary>
-        /// Every rejection goes through here, so IsMatch is false for each reason except
+        /// Every rejection goes through here, so IsAllowed is false for each reason except
         /// "host-absent".
         /// </summary>
         private static CleanupDecision Reject(string reason)

@@ -16,7 +16,7 @@ namespace Diagnostics
         internal static BattleTakeoverManager Instance { get; private set; }
         private readonly Dictionary<uint, PendingJoinRequest> pendingRequests = new Dictionary<uint, PendingJoinRequest>();
         private readonly Dictionary<uint, DateTime> surfaceTimestamps = new Dictionary<uint, DateTime>();
-        private readonly HashSet<uint> committedBattles = new HashSet<uint>();
+        private readonly Dictionary<uint, DateTime> committedBattles = new Dictionary<uint, DateTime>();
         private readonly HashSet<uint> partialBattles = new HashSet<uint>();
         private readonly Dictionary<uint, JoinProbeRecord> probeRecords = new Dictionary<uint, JoinProbeRecord>();
 
@@ -252,12 +252,33 @@ namespace Diagnostics
                 return;
             }
 
-            committedBattles.Add(battleId);
+            committedBattles[battleId] = DateTime.UtcNow;
         }
 
         internal bool IsCommitted(uint battleId)
         {
-            return committedBattles.Contains(battleId);
+            return committedBattles.ContainsKey(battleId);
+        }
+
+        internal bool TryGetCommitTime(uint battleId, out DateTime committedAtUtc)
+        {
+            return committedBattles.TryGetValue(battleId, out committedAtUtc);
+        }
+
+        /// <summary>The local takeover holds from the armed join surface until it is committed.</summary>
+        internal bool IsLocalTakeoverFrozen(uint battleId)
+        {
+            return HasSurfaceTimestamp(battleId) || IsCommitted(battleId);
+        }
+
+        internal bool IsJoinSurfaceLaunchPending(uint battleId)
+        {
+            return HasSurfaceTimestamp(battleId);
+        }
+
+        internal bool IsLocalBattleJoinInProgress(uint battleId)
+        {
+            return ContainsPendingRequest(battleId);
         }
 
         internal void RemoveCommitted(uint battleId)
@@ -294,6 +315,13 @@ namespace Diagnostics
             RemoveSurfaceTimestamp(battleId);
             RemoveCommitted(battleId);
             RemovePartial(battleId);
+        }
+
+        /// <summary>Clears the pending request as well as the surface, committed and partial state.</summary>
+        internal void ClearBattle(uint battleId)
+        {
+            RemovePendingRequest(battleId);
+            ClearBattleState(battleId);
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace Diagnostics
         /// Builds a deterministic recipient list of party ids.
         /// Removes the source party and ghost parties.
         /// </summary>
-        public static string[] SelectParties(
+        public static string[] GetSameSideFriendlyCarryOverPartyIds(
             string sourcePartyId,
             IEnumerable<string> attackerIds,
             IEnumerable<string> defenderIds,
@@ -87,7 +87,7 @@ namespace Diagnostics
         /// attackers {p1,p2}, defenders {p3} gives [p3]. The anchor fallback always uses the
         /// anchor's own side.
         /// </summary>
-        public static string[] SelectParties(
+        public static string[] A(
             string sourcePartyId,
             IEnumerable<string> attackerIds,
             IEnumerable<string> defenderIds,

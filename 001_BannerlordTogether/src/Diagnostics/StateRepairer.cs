@@ -41,7 +41,7 @@ namespace Diagnostics
                 IList<MapEvent> mapEvents = GetMapEvents(campaign.MapEventManager);
                 if (mapEvents == null)
                 {
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "KnownBadStateRepairUnavailable " +
                         "reason=" + reason + " " +
                         "field=MapEventManager._mapEvents");
@@ -63,7 +63,7 @@ namespace Diagnostics
                     if (RemoveMapEvent(mapEvents, invalidMapEvent))
                     {
                         removedZombieMapEvents++;
-                        SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                        DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                             "RemovedZombieMapEvent " +
                             "reason=" + reason + " " +
                             string.Format(
@@ -83,7 +83,7 @@ namespace Diagnostics
                     resetVillages > 0 ||
                     repairedClans > 0)
                 {
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "KnownBadStateRepairSummary " +
                         "reason=" + reason + " " +
                         string.Format(
@@ -103,7 +103,7 @@ namespace Diagnostics
             {
                 // Any exception that reaches this point stops all later repair steps for this
                 // call. Only the base exception's message is logged.
-                SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                     "KnownBadStateRepairFailed " +
                     "reason=" + reason + " " +
                     "ex=" + ex.GetBaseException().Message);
@@ -166,7 +166,7 @@ namespace Diagnostics
                 if (changed)
                 {
                     repaired++;
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "SyntheticRemoteClanRepaired " +
                         "reason=" + reason + " " +
                         "clan=" + clan.StringId + " " +
@@ -334,7 +334,7 @@ namespace Diagnostics
                 if (RemoveMapEvent(mapEvents, entry.Item1))
                 {
                     removed++;
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "RemovedInvalidMapEvent " +
                         "reason=" + reason + " " +
                         "invalidReasons=" + string.Join(
@@ -567,7 +567,7 @@ namespace Diagnostics
                 }
                 catch (Exception ex)
                 {
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "ClearInvalidMapEventPartyBackrefFailed " +
                         string.Format(
                             "eventType={0} " +
@@ -686,14 +686,14 @@ namespace Diagnostics
                     // villages are still reset.
                     ChangeVillageStateAction.ApplyBySettingToNormal(settlement);
                     resetVillages++;
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "ResetStaleVillageRaidState " +
                         "reason=" + reason + " " +
                         "settlement=" + settlement.StringId);
                 }
                 catch (Exception ex)
                 {
-                    SaveRepairLog.Debug("[SAVE-REPAIR] " +
+                    DiagnosticLog2.Debug("[SAVE-REPAIR] " +
                         "ResetStaleVillageRaidStateFailed " +
                         "reason=" + reason + " " +
                         "settlement=" + settlement.StringId + " " +

@@ -219,7 +219,7 @@ namespace Spectating
             // The pending slot is cleared before validation, so a rejected packet is dropped for
             // good and never retried.
             s_pendingHostTrainingReward = null;
-            if (packet.Source != (byte)SpNativeBattle.BattleRewardSource.NativeTrainingPvp)
+            if (packet.Source != (byte)SpNativeBattle.BattleRewardSource.FriendlyPvpTraining)
             {
                 DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] pending training reward ignored reason=wrong-source " +
                            "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " applyReason=" + reason);
@@ -534,7 +534,7 @@ namespace Spectating
 
         private static SpNativeBattle.BattleRewardPacket BuildHostRewardPacket(MapEvent mapEvent, BattleSnapshot capture)
         {
-            var packet = CreatePacket(capture, SpNativeBattle.BattleRewardSource.NativePvp);
+            var packet = CreatePacket(capture, SpNativeBattle.BattleRewardSource.PartySizeShare);
             var party = ResolveGhostParty(capture.ghostPartyId);
             // The reward stays empty when the ghost party lost, cannot be found, or there were no
             // defeated parties.
@@ -701,7 +701,7 @@ namespace Spectating
             var lootRoster = BuildLootRoster(packet.Items, out var appliedItems);
             var memberRoster = BuildTroopRoster(packet.MemberRewards, out var appliedMembers);
             var prisonerRoster = BuildTroopRoster(packet.PrisonerRewards, out var appliedPrisoners);
-            var trainingPvpReward = packet.Source == (byte)SpNativeBattle.BattleRewardSource.NativeTrainingPvp;
+            var trainingPvpReward = packet.Source == (byte)SpNativeBattle.BattleRewardSource.FriendlyPvpTraining;
             var rewardLogPrefix = trainingPvpReward
                 ? "[CLIENT SPNATIVE PVP-XP]"
                 : "[CLIENT SPNATIVE REWARD]";

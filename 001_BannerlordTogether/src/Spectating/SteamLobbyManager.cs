@@ -38,13 +38,13 @@ internal static class SteamLobbyManager
     private static int nextBucket;
     private static string currentBucketLabel = "";
     private static DateTime nextOccupancyPublishUtc = DateTime.MinValue;
-    private static readonly List<LobbyInfo> bucketResults = [];
-    private static LobbyVisibility pendingVisibility = LobbyVisibility.FriendsOnly;
+    private static readonly List<SteamLobby> bucketResults = [];
+    private static NetworkDefaults pendingVisibility = NetworkDefaults.FriendsOnly;
     private static string pendingPassword = "";
     public static event Action<bool>? OnLobbyCreated;
-    public static event Action<LobbyInfo[]>? OnLobbyListReceived;
-    public static event Action<LobbyInfo[], int, int>? OnBucketProgress;
-    public static event Action<LobbyInfo>? OnLobbyEntered;
+    public static event Action<SteamLobby[]>? OnLobbyListReceived;
+    public static event Action<SteamLobby[], int, int>? OnBucketProgress;
+    public static event Action<SteamLobby>? OnLobbyEntered;
 
     private static bool joinAutoRole;
     private static bool pendingSupportsRelay;
@@ -95,7 +95,7 @@ internal static class SteamLobbyManager
         private set { isReady = value; }
     }
 
-    public static void CreateHostLobby(BannerlordTogether.CoopHostMode hostMode, LobbyVisibility visibility = LobbyVisibility.FriendsOnly, string password = "", bool supportsRelay = false)
+    public static void CreateHostLobby(BannerlordTogether.CoopHostMode hostMode, NetworkDefaults visibility = NetworkDefaults.FriendsOnly, string password = "", bool supportsRelay = false)
     {
         if (!IsReady)
         {
@@ -121,7 +121,7 @@ internal static class SteamLobbyManager
             PendingPassword = password ?? "";
             PendingSupportsRelay = supportsRelay;
             pendingLobbyOwned = true;
-            var call = SteamMatchmaking.CreateLobby(visibility == LobbyVisibility.Public ? ELobbyType.k_ELobbyTypePublic : ELobbyType.k_ELobbyTypeFriendsOnly, MaxLobbyMembers);
+            var call = SteamMatchmaking.CreateLobby(visibility == NetworkDefaults.Public ? ELobbyType.k_ELobbyTypePublic : ELobbyType.k_ELobbyTypeFriendsOnly, MaxLobbyMembers);
             createLobbyCall = CallResult<LobbyCreated_t>.Create(OnLobbyCreatedResult);
             createLobbyCall.Set(call);
             lobbyCreatedPending = false;
@@ -131,7 +131,7 @@ internal static class SteamLobbyManager
         catch (Exception ex)
         {
             DiagnosticLog2.Info("[HOST STEAM] Create lobby failed before callback. error=" + ex);
-            PendingVisibility = LobbyVisibility.FriendsOnly;
+            PendingVisibility = NetworkDefaults.FriendsOnly;
             PendingPassword = "";
             PendingSupportsRelay = false;
             pendingLobbyOwned = false;
@@ -143,7 +143,7 @@ internal static class SteamLobbyManager
     {
         if (!IsReady)
         {
-            OnLobbyListReceived?.Invoke(Array.Empty<LobbyInfo>());
+            OnLobbyListReceived?.Invoke(Array.Empty<SteamLobby>());
             return;
         }
 
@@ -161,7 +161,7 @@ internal static class SteamLobbyManager
         catch (Exception ex)
         {
             DiagnosticLog2.Info("[STEAM] Lobby query failed before callback. error=" + ex);
-            OnLobbyListReceived?.Invoke(Array.Empty<LobbyInfo>());
+            OnLobbyListReceived?.Invoke(Array.Empty<SteamLobby>());
         }
     }
 
@@ -169,7 +169,7 @@ internal static class SteamLobbyManager
     {
         if (!IsReady)
         {
-            OnLobbyListReceived?.Invoke(Array.Empty<LobbyInfo>());
+            OnLobbyListReceived?.Invoke(Array.Empty<SteamLobby>());
             return;
         }
 
@@ -217,7 +217,7 @@ internal static class SteamLobbyManager
             JoinAutoRole = autoJoinRole;
             pendingAutoJoinRole = false;
             DiagnosticLog2.Info("[CLIENT STEAM] Join lobby failed before callback lobby=" + lobbyId + " error=" + ex);
-            OnLobbyEntered?.Invoke(LobbyInfo.Empty);
+            OnLobbyEntered?.Invoke(SteamLobby.Empty);
         }
     }
 
@@ -255,7 +255,7 @@ internal static class SteamLobbyManager
         {
             lobbyCreateFailedPending = false;
             pendingLobbyId = default;
-            PendingVisibility = LobbyVisibility.FriendsOnly;
+            PendingVisibility = NetworkDefaults.FriendsOnly;
             PendingPassword = "";
             PendingSupportsRelay = false;
             pendingLobbyOwned = false;
@@ -305,7 +305,7 @@ internal static class SteamLobbyManager
         activeLobbyOwned = false;
         pendingLobbyOwned = false;
         nextOccupancyPublishUtc = DateTime.MinValue;
-        PendingVisibility = LobbyVisibility.FriendsOnly;
+        PendingVisibility = NetworkDefaults.FriendsOnly;
         PendingPassword = "";
         PendingSupportsRelay = false;
     }
@@ -413,12 +413,12 @@ internal static class SteamLobbyManager
         if (ioFailure)
         {
             DiagnosticLog2.Info("[STEAM] Lobby query IO failure.");
-            OnLobbyListReceived?.Invoke(Array.Empty<LobbyInfo>());
+            OnLobbyListReceived?.Invoke(Array.Empty<SteamLobby>());
             return;
         }
 
         var count = (int)callback.m_nLobbiesMatching;
-        var lobbies = new LobbyInfo[count];
+        var lobbies = new SteamLobby[count];
         for (var index = 0; index < count; index++)
         {
             var lobbyId = SteamMatchmaking.GetLobbyByIndex(index);
@@ -468,14 +468,14 @@ internal static class SteamLobbyManager
         if (ioFailure || callback.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
         {
             DiagnosticLog2.Info($"[CLIENT STEAM] Lobby join failed ioFailure={ioFailure} response={callback.m_EChatRoomEnterResponse}");
-            OnLobbyEntered?.Invoke(LobbyInfo.Empty);
+            OnLobbyEntered?.Invoke(SteamLobby.Empty);
             return;
         }
 
         currentLobbyId = new CSteamID(callback.m_ulSteamIDLobby);
         activeLobbyOwned = false;
         var lobby = ReadLobby(currentLobbyId);
-        DiagnosticLog2.Info($"[CLIENT STEAM] Joined lobby={lobby.LobbyId} supportsRelay={lobby.SupportsSteamRelay}");
+        DiagnosticLog2.Info($"[CLIENT STEAM] Joined lobby={lobby.LobbyId} supportsRelay={lobby.HasServer}");
         OnLobbyEntered?.Invoke(lobby);
     }
 
@@ -494,7 +494,7 @@ internal static class SteamLobbyManager
         SteamMatchmaking.SetLobbyData(currentLobbyId, LobbyGameKey, LobbyGameValue);
         SteamMatchmaking.SetLobbyData(currentLobbyId, "hostName", personaName);
         SteamMatchmaking.SetLobbyData(currentLobbyId, "lobbyName", lobbyName);
-        SteamMatchmaking.SetLobbyData(currentLobbyId, "visibility", PendingVisibility == LobbyVisibility.Public ? "public" : "friends");
+        SteamMatchmaking.SetLobbyData(currentLobbyId, "visibility", PendingVisibility == NetworkDefaults.Public ? "public" : "friends");
         var hostSteamId = SteamUser.GetSteamID().m_SteamID;
         SteamMatchmaking.SetLobbyData(currentLobbyId, "hostSteamId", hostSteamId.ToString(CultureInfo.InvariantCulture));
         PublishSearchShard(hostSteamId);
@@ -510,7 +510,7 @@ internal static class SteamLobbyManager
 
         DiagnosticLog2.Info($"[HOST STEAM] Lobby ready id={currentLobbyId.m_SteamID} visibility={PendingVisibility} hasPassword={!string.IsNullOrWhiteSpace(PendingPassword)} supportsRelay={PendingSupportsRelay} route=relay-only");
 
-        PendingVisibility = LobbyVisibility.FriendsOnly;
+        PendingVisibility = NetworkDefaults.FriendsOnly;
         PendingPassword = "";
         PendingSupportsRelay = false;
     }
@@ -563,7 +563,7 @@ internal static class SteamLobbyManager
         nextOccupancyPublishUtc = DateTime.UtcNow.AddSeconds(2);
     }
 
-    private static LobbyInfo ReadLobby(CSteamID lobbyId)
+    private static SteamLobby ReadLobby(CSteamID lobbyId)
     {
         var hostName = SteamMatchmaking.GetLobbyData(lobbyId, "hostName") ?? "";
         var lobbyName = SteamMatchmaking.GetLobbyData(lobbyId, "lobbyName") ?? "";
@@ -581,7 +581,7 @@ internal static class SteamLobbyManager
         var passwordHash = SteamMatchmaking.GetLobbyData(lobbyId, "passwordHash") ?? "";
         var memberCount = SteamMatchmaking.GetNumLobbyMembers(lobbyId);
         var maxMembers = SteamMatchmaking.GetLobbyMemberLimit(lobbyId);
-        return new LobbyInfo(
+        return new SteamLobby(
             lobbyId.m_SteamID,
             string.IsNullOrWhiteSpace(hostName) ? "Unknown Host" : hostName,
             string.IsNullOrWhiteSpace(lobbyName) ? (string.IsNullOrWhiteSpace(hostName) ? "Unknown Host" : hostName) + "'s lobby" : lobbyName,
@@ -602,7 +602,7 @@ internal static class SteamLobbyManager
         );
     }
 
-    public static bool VerifyPassword(LobbyInfo lobby, string? password)
+    public static bool VerifyPassword(SteamLobby lobby, string? password)
     {
         if (!lobby.HasPassword)
         {
@@ -763,11 +763,11 @@ internal static class SteamLobbyManager
         return bucket.ToString("00", CultureInfo.InvariantCulture);
     }
 
-    internal static LobbyInfo[] DistinctLobbies(IEnumerable<LobbyInfo> lobbies)
+    internal static SteamLobby[] DistinctLobbies(IEnumerable<SteamLobby> lobbies)
     {
-        var distinct = new List<LobbyInfo>();
+        var distinct = new List<SteamLobby>();
         var seen = new HashSet<ulong>();
-        foreach (var lobby in lobbies ?? Array.Empty<LobbyInfo>())
+        foreach (var lobby in lobbies ?? Array.Empty<SteamLobby>())
         {
             if (seen.Add(lobby.LobbyId))
             {
@@ -778,7 +778,7 @@ internal static class SteamLobbyManager
         return distinct.ToArray();
     }
 
-    private static LobbyVisibility PendingVisibility
+    private static NetworkDefaults PendingVisibility
     {
         get { return pendingVisibility; }
         set { pendingVisibility = value; }

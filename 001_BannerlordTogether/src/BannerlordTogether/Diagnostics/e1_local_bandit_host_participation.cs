@@ -144,28 +144,28 @@ namespace BannerlordTogether.Diagnostics
     internal static class OutcomeSelector
     {
         /// <summary>
-        /// Branches are checked top-down, so a non-client always gets BaseSingleplayer even if the
-        /// later flags are set.
+        /// Branches are checked top-down, so a non-client always gets Rejected_DisabledByHost even if
+        /// the later flags are set.
         /// </summary>
         internal static Outcome SelectOutcome(bool isMultiplayerClient, bool isNonMainParty, bool isGhostOrCoopSpectator, bool authoritativeControlAssertedLocally)
         {
             if (!isMultiplayerClient)
             {
-                return Outcome.BaseSingleplayer;
+                return Outcome.Rejected_DisabledByHost;
             }
             if (!isNonMainParty)
             {
-                return Outcome.MainParty;
+                return Outcome.Rejected_SessionNotReady;
             }
             if (isGhostOrCoopSpectator)
             {
-                return Outcome.GhostCoopSpectator;
+                return Outcome.Rejected_HostInBattle;
             }
             if (!authoritativeControlAssertedLocally)
             {
-                return Outcome.SuspendedNonAuthoritative;
+                return Outcome.Rejected_ClientNotMapState;
             }
-            return Outcome.AuthoritativeHostControlled;
+            return Outcome.Accepted;
         }
     }
 
@@ -173,12 +173,9 @@ namespace BannerlordTogether.Diagnostics
     {
         private readonly HashSet<PauseReason> _emittedEvents = new HashSet<PauseReason>();
 
-        public bool HasFlags
+        public bool HasFlags()
         {
-            get
-            {
-                return _emittedEvents.Count > 0;
-            }
+            return _emittedEvents.Count > 0;
         }
 
         public bool Contains(PauseReason reason)
@@ -220,7 +217,12 @@ namespace BannerlordTogether.Diagnostics
             return string.Join(",", list);
         }
 
-        public void Clear()
+        public string ActiveReasonList()
+        {
+            return Describe();
+        }
+
+        public void Reset()
         {
             _emittedEvents.Clear();
         }

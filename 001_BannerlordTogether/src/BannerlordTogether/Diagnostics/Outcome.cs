@@ -1,0 +1,12 @@
+namespace BannerlordTogether.Diagnostics
+{
+    /// <summary>What the host does with a client's time control command.</summary>
+    internal enum Outcome
+    {
+        Accepted,
+        Rejected_DisabledByHost,
+        Rejected_SessionNotReady,
+        Rejected_HostInBattle,
+        Rejected_ClientNotMapState
+    }
+}

@@ -1,0 +1,8 @@
+namespace Spectating;
+
+/// <summary>Who can find a hosted Steam lobby. FriendsOnly is 0, the default.</summary>
+internal enum NetworkDefaults
+{
+    FriendsOnly,
+    Public
+}
