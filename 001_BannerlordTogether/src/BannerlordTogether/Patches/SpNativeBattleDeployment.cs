@@ -574,7 +574,7 @@ namespace BannerlordTogether.Patches
             // mission as finished on this side. The host-sent result decides the end instead.
             missionResult = null;
             __result = false;
-            // The spawn binder is reset on every suppressed call, terminal or not.
+            // Every suppressed call is counted by the spawn binder, terminal or not.
             AgentSpawnBinder.Reset();
 
             string flags;

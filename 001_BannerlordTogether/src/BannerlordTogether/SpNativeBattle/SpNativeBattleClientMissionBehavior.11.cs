@@ -779,7 +779,7 @@ namespace BannerlordTogether.SpNativeBattle
                     {
                         countPayload = countPayloadArray[0];
                     }
-                    if (!TryExtractTransferCount(countPayload, out targetNumber))
+                    if (!SpNativeBattleHostMissionBehavior.TryExtractTransferCount(countPayload, out targetNumber))
                     {
                         DiagnosticLog2.LogDebug("[CLIENT SPNATIVE ORDER] skipping Transfer order: unsupported count " +
                                       "payload type=" + (delegateParams[1]?.GetType().Name ?? "null"));

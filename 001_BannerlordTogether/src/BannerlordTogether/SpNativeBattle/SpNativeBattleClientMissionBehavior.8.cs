@@ -239,8 +239,8 @@ namespace BannerlordTogether.SpNativeBattle
                 ClearLiveBattlePresentationCachesDuringDeployment("tick");
                 return;
             }
-            TickRyavnesFootLocomotionReplay();
-            TickRyavnesMountedLocomotionReplay();
+            TickTaldarixFootLocomotionReplay();
+            TickTaldarixMountedLocomotionReplay();
 
             // Apply the last replicated look angle to host-driven foot agents.
             // Skip the local main: the user's mouse drives their facing.
@@ -271,11 +271,11 @@ namespace BannerlordTogether.SpNativeBattle
                         _latestLookAngle.Remove(kv.Key);
                         continue;
                     }
-                    if (IsRyavnesFootLocomotionTarget(a, _clientOwnedAgents))
+                    if (IsTaldarixFootLocomotionTarget(a, _clientOwnedAgents))
                     {
                         continue;
                     }
-                    if (IsRyavnesMountedLocomotionTarget(kv.Key, a))
+                    if (IsTaldarixMountedLocomotionTarget(kv.Key, a))
                     {
                         continue;
                     }
@@ -323,11 +323,11 @@ namespace BannerlordTogether.SpNativeBattle
                     {
                         continue;
                     }
-                    if (IsRyavnesFootLocomotionTarget(a, _clientOwnedAgents))
+                    if (IsTaldarixFootLocomotionTarget(a, _clientOwnedAgents))
                     {
                         continue;
                     }
-                    if (IsRyavnesMountedLocomotionTarget(kv.Key, a))
+                    if (IsTaldarixMountedLocomotionTarget(kv.Key, a))
                     {
                         continue;
                     }
@@ -630,14 +630,14 @@ namespace BannerlordTogether.SpNativeBattle
             }
             _compositionDiagnosticAccumulator = 0f;
 
-            SideScoreboard model = AgentSpawnBinder.B();
+            SideScoreboard model = AgentSpawnBinder.GetSideScoreboard();
             if (model.LeftTotal == 0 || model.LeftTotal == _compositionDiagnosticLastTotal)
             {
                 return;
             }
 
             _compositionDiagnosticLastTotal = model.LeftTotal;
-            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.I());
+            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.GetSummary());
             if (model.LeftTotal != _nativeRosterDiagnosticLastMappedTotal)
             {
                 _nativeRosterDiagnosticLastMappedTotal = model.LeftTotal;

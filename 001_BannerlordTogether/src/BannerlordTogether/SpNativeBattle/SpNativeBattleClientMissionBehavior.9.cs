@@ -523,7 +523,7 @@ namespace BannerlordTogether.SpNativeBattle
             int localCasualtyTotal)
         {
             // Used only to total the live XP gain for the report.
-            LiveXpDeltaCalculator xpDelta = new LiveXpDeltaCalculator();
+            RosterHolder xpDelta = new RosterHolder();
             xpDelta.Roster = baseline;
 
             CasualtyApplyReport result = new CasualtyApplyReport
@@ -535,7 +535,7 @@ namespace BannerlordTogether.SpNativeBattle
                 HostCount = CasualtyCalculator.GetTotal(killedEntries),
                 LocalCount = CasualtyCalculator.GetTotal(woundedEntries),
                 Pending = liveXpByTroop != null ? liveXpByTroop.Count : 0,
-                PendingBaseline = liveXpByTroop != null ? liveXpByTroop.Sum(pair => xpDelta.CalculateXpGain(pair)) : 0,
+                PendingBaseline = liveXpByTroop != null ? liveXpByTroop.Sum(pair => xpDelta.ComputeXpGap(pair)) : 0,
                 Previous = baseline.TotalNumber,
                 PreviousBaseline = baseline.TotalWounded,
                 Missing = roster.TotalManCount,

@@ -280,7 +280,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// and 70000 becomes 65535. It returns false for null, or when the conversion throws on a
         /// non-numeric value or one outside the long range.
         /// </summary>
-        private static bool TryExtractTransferCount(object value, out ushort count)
+        internal static bool TryExtractTransferCount(object value, out ushort count)
         {
             count = 0;
             if (value == null)

@@ -560,17 +560,29 @@ namespace BannerlordTogether.SpNativeBattle
 
         private bool TryMergeIncomingStateEntry(BattleAgentStateEntry incoming, out BattleAgentStateEntry merged)
         {
+            return MergeStateEntry(_lastStateByHostIndex, incoming, out merged);
+        }
+
+        /// <summary>
+        /// Merges a partial host state entry into the last full entry cached for its agent; the
+        /// client mission behavior keeps its own cache and merges the same way.
+        /// </summary>
+        internal static bool MergeStateEntry(
+            Dictionary<ushort, BattleAgentStateEntry> lastStateByHostIndex,
+            BattleAgentStateEntry incoming,
+            out BattleAgentStateEntry merged)
+        {
             // Bits 1, 2, 4, 8, 16 and 32 select the six field groups merged below; 63 is all six
             // set (1+2+4+8+16+32).
             const int allFields = 63;
 
             // The first entry seen for an agent is stored whole and marked as complete, so later
             // partial entries always have a full base to merge into.
-            if (!_lastStateByHostIndex.TryGetValue(incoming.AgentIndex, out merged))
+            if (!lastStateByHostIndex.TryGetValue(incoming.AgentIndex, out merged))
             {
                 merged = incoming;
                 merged.FieldMask = allFields;
-                _lastStateByHostIndex[incoming.AgentIndex] = merged;
+                lastStateByHostIndex[incoming.AgentIndex] = merged;
                 return true;
             }
 
@@ -605,7 +617,6 @@ namespace BannerlordTogether.SpNativeBattle
                 merged.MovementFlags = incoming.MovementFlags;
                 merged.MoveInputX = incoming.MoveInputX;
                 merged.MoveInputY = incoming.MoveInputY;
-                merged.LookPitchQ = incoming.LookPitchQ;
                 merged.ActionStage = incoming.ActionStage;
             }
 
@@ -615,6 +626,7 @@ namespace BannerlordTogether.SpNativeBattle
                 merged.LookDirX = incoming.LookDirX;
                 merged.LookDirY = incoming.LookDirY;
                 merged.LookDirZ = incoming.LookDirZ;
+                merged.LookPitchQ = incoming.LookPitchQ;
             }
 
             // Movement policy
@@ -629,7 +641,7 @@ namespace BannerlordTogether.SpNativeBattle
             // The cached entry always carries the full mask, because every group has been filled
             // at least once by the first entry.
             merged.FieldMask = allFields;
-            _lastStateByHostIndex[incoming.AgentIndex] = merged;
+            lastStateByHostIndex[incoming.AgentIndex] = merged;
             return true;
         }
 
