@@ -13,7 +13,4 @@ namespace SandBox.Missions.MissionLogics.Hideout
     {
     }
 
-    public class MovementOrder
-    {
-    }
 }

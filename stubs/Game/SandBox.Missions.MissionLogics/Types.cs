@@ -9,7 +9,4 @@ namespace SandBox.Missions.MissionLogics
     {
     }
 
-    public class UsableMissionObject
-    {
-    }
 }

@@ -1,4 +1,11 @@
 // Stand-in for the game's API: the module entry point whose lifecycle the launcher calls.
+using System.Runtime.CompilerServices;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade.View.Screens;
+
+[assembly: InternalsVisibleTo("Launcher")]
+[assembly: InternalsVisibleTo("BannerlordTogether.Tests")]
+
 namespace TaleWorlds.MountAndBlade
 {
     public abstract class MBSubModuleBase
@@ -15,7 +22,19 @@ namespace TaleWorlds.MountAndBlade
         {
         }
 
+        protected internal virtual void OnGameStart(Game game, IGameStarter gameStarterObject)
+        {
+        }
+
         protected internal virtual void OnApplicationTick(float dt)
+        {
+        }
+
+        public virtual void OnGameEnd(Game game)
+        {
+        }
+
+        public virtual void OnBeforeMissionBehaviorInitialize(Mission mission)
         {
         }
     }

@@ -1,0 +1,474 @@
+// Stand-in for the game's API: a mission (battle, hideout, town walk) that holds its behaviors, agents,
+// teams and mission objects. Simulation, physics and rendering are not rebuilt.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.Core;
+using TaleWorlds.Engine;
+using TaleWorlds.Library;
+using TaleWorlds.ObjectSystem;
+
+namespace TaleWorlds.MountAndBlade
+{
+    public class Mission
+    {
+        /// <summary>A missile in flight.</summary>
+        public class Missile
+        {
+            public Missile(Mission mission, int index, GameEntity entity, Agent shooterAgent, MissionWeapon weapon, GameEntity ignoredEntity)
+            {
+                Mission = mission;
+                Index = index;
+                Entity = entity;
+                ShooterAgent = shooterAgent;
+                Weapon = weapon;
+                IgnoredEntity = ignoredEntity;
+            }
+
+            public Mission Mission { get; }
+            public int Index { get; }
+            public GameEntity Entity { get; }
+            public Agent ShooterAgent { get; }
+            public MissionWeapon Weapon { get; set; }
+            public GameEntity IgnoredEntity { get; }
+        }
+
+        private bool _canPlayerTakeControlOfAnotherAgentWhenDead;
+
+        private readonly MBList<MissionBehavior> _missionBehaviors = new MBList<MissionBehavior>();
+        private readonly MBList<Agent> _activeAgents = new MBList<Agent>();
+        private readonly MBList<Agent> _allAgents = new MBList<Agent>();
+        private readonly MBList<MissionObject> _missionObjects = new MBList<MissionObject>();
+        private readonly MBList<MissionObject> _activeMissionObjects = new MBList<MissionObject>();
+        private MBList<Missile> _missilesList = new MBList<Missile>();
+        private Dictionary<int, Missile> _missilesDictionary = new Dictionary<int, Missile>();
+        private int _nextAgentIndex;
+        private int _nextMissileIndex;
+
+        public static Mission Current { get; set; }
+
+        public Mission()
+        {
+        }
+
+        public Mission(MissionInitializerRecord rec, MissionState missionState)
+        {
+            InitializerRecord = rec;
+            SceneName = rec.SceneName;
+            SceneLevels = rec.SceneLevels;
+            MissionState = missionState;
+        }
+
+        public MissionInitializerRecord InitializerRecord { get; }
+        public MissionState MissionState { get; }
+        public string SceneName { get; set; }
+        public string SceneLevels { get; set; }
+        public Scene Scene { get; set; }
+        public MissionMode Mode { get; private set; } = MissionMode.StartUp;
+        public float CurrentTime { get; set; }
+        public bool IsLoadingFinished { get; set; } = true;
+        public bool MissionEnded { get; private set; }
+        public bool MissionIsEnding { get; private set; }
+        public MissionResult MissionResult { get; private set; }
+        public float NextCheckTimeEndMission { get; set; } = 10f;
+        public bool IsTeleportingAgents { get; set; }
+        public bool DoesMissionRequireCivilianEquipment { get; set; }
+        public Agent MainAgent { get; set; }
+        public TeamCollection Teams { get; } = new TeamCollection();
+        public Team PlayerTeam { get; set; }
+        public Team PlayerEnemyTeam => Teams.FirstOrDefault(team => PlayerTeam != null && team.IsEnemyOf(PlayerTeam));
+        public Team PlayerAllyTeam => Teams.FirstOrDefault(team => PlayerTeam != null && team != PlayerTeam && team.IsFriendOf(PlayerTeam));
+        public Team AttackerTeam => Teams.Attacker;
+        public Team DefenderTeam => Teams.Defender;
+        public MBBoundaryCollection Boundaries { get; } = new MBBoundaryCollection();
+        public IMissionRecorder Recorder { get; } = new MissionRecorder();
+        public MissionFocusableObjectInformationProvider FocusableObjectInformationProvider { get; } = new MissionFocusableObjectInformationProvider();
+        public MBReadOnlyList<MissionBehavior> MissionBehaviors => _missionBehaviors;
+        public MBReadOnlyList<Agent> Agents => _activeAgents;
+        public MBReadOnlyList<Agent> AllAgents => _allAgents;
+        public MBReadOnlyList<MissionObject> MissionObjects => _missionObjects;
+        public MBReadOnlyList<MissionObject> ActiveMissionObjects => _activeMissionObjects;
+        public MBReadOnlyList<Missile> MissilesList => _missilesList;
+
+        /// <summary>The active mounts that no one rides.</summary>
+        public MBReadOnlyList<Agent> MountsWithoutRiders
+        {
+            get
+            {
+                var mounts = new MBList<Agent>();
+                foreach (var agent in _activeAgents)
+                {
+                    if (agent.IsMount && agent.RiderAgent == null) mounts.Add(agent);
+                }
+                return mounts;
+            }
+        }
+
+        public bool CanPlayerTakeControlOfAnotherAgentWhenDead => _canPlayerTakeControlOfAnotherAgentWhenDead;
+
+        public void SetPlayerCanTakeControlOfAnotherAgentWhenDead()
+        {
+            _canPlayerTakeControlOfAnotherAgentWhenDead = true;
+        }
+
+        public void SetMissionMode(MissionMode newMode, bool atStart)
+        {
+            Mode = newMode;
+        }
+
+        public void AddMissionBehavior(MissionBehavior missionBehavior)
+        {
+            missionBehavior.Mission = this;
+            _missionBehaviors.Add(missionBehavior);
+            missionBehavior.OnBehaviorInitialize();
+        }
+
+        public void RemoveMissionBehavior(MissionBehavior missionBehavior)
+        {
+            if (_missionBehaviors.Remove(missionBehavior)) missionBehavior.OnRemoveBehavior();
+        }
+
+        public T GetMissionBehavior<T>() where T : class
+        {
+            foreach (var behavior in _missionBehaviors)
+            {
+                if (behavior is T found) return found;
+            }
+            return null;
+        }
+
+        public bool HasMissionBehavior<T>() where T : class => GetMissionBehavior<T>() != null;
+
+        public void AddMissionObject(MissionObject missionObject)
+        {
+            _missionObjects.Add(missionObject);
+            _activeMissionObjects.Add(missionObject);
+        }
+
+        /// <summary>Builds an agent from the build data, adds it to the mission and tells the behaviors.</summary>
+        public Agent SpawnAgent(AgentBuildData agentBuildData, bool spawnFromAgentVisuals = false)
+        {
+            var agent = new Agent(this, _nextAgentIndex++)
+            {
+                Character = agentBuildData.AgentCharacter,
+                Origin = agentBuildData.AgentOrigin,
+                Controller = agentBuildData.AgentController,
+                Formation = agentBuildData.AgentFormation,
+                SpawnEquipment = agentBuildData.AgentOverridenSpawnEquipment,
+                BodyPropertiesValue = agentBuildData.AgentBodyProperties,
+            };
+            if (agentBuildData.AgentInitialPositionSet) agent.Position = agentBuildData.AgentInitialPosition;
+            agent.SetTeam(agentBuildData.AgentTeam, false);
+            _allAgents.Add(agent);
+            _activeAgents.Add(agent);
+            if (agent.Controller == AgentControllerType.Player) MainAgent = agent;
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnAgentCreated(agent);
+                behavior.OnAgentBuild(agent, agentBuildData.AgentBanner);
+            }
+            return agent;
+        }
+
+        public Agent FindAgentWithIndex(int agentId)
+        {
+            foreach (var agent in _allAgents)
+            {
+                if (agent.Index == agentId) return agent;
+            }
+            return null;
+        }
+
+        /// <summary>Takes a killed, knocked out or routed agent off the active list and tells the behaviors.</summary>
+        public void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow killingBlow)
+        {
+            _activeAgents.Remove(affectedAgent);
+            if (MainAgent == affectedAgent) MainAgent = null;
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnAgentRemoved(affectedAgent, affectorAgent, agentState, killingBlow);
+            }
+        }
+
+        internal void RemoveAgent(Agent agent)
+        {
+            var wasActive = _activeAgents.Remove(agent);
+            _allAgents.Remove(agent);
+            if (MainAgent == agent) MainAgent = null;
+            if (wasActive)
+            {
+                foreach (var behavior in _missionBehaviors.ToList())
+                {
+                    behavior.OnAgentRemoved(agent, null, AgentState.Deleted, default);
+                }
+            }
+        }
+
+        public bool CanTakeControlOfAgent(Agent agentToTakeControlOf)
+        {
+            return agentToTakeControlOf != null && agentToTakeControlOf.IsActive() && agentToTakeControlOf.IsHuman
+                   && agentToTakeControlOf.Team == PlayerTeam;
+        }
+
+        public void TakeControlOfAgent(Agent agent)
+        {
+            if (MainAgent != null && MainAgent != agent) MainAgent.Controller = AgentControllerType.AI;
+            agent.Controller = AgentControllerType.Player;
+            MainAgent = agent;
+        }
+
+        /// <summary>The formation class a troop fights in: mounted archers, cavalry, archers or infantry.</summary>
+        public FormationClass GetAgentTroopClass(BattleSideEnum battleSide, BasicCharacterObject agentCharacter)
+        {
+            if (agentCharacter == null) return FormationClass.Infantry;
+            if (agentCharacter.IsMounted) return agentCharacter.IsRanged ? FormationClass.HorseArcher : FormationClass.Cavalry;
+            return agentCharacter.IsRanged ? FormationClass.Ranged : FormationClass.Infantry;
+        }
+
+        public MatrixFrame GetCameraFrame() => default;
+
+        public bool IsPositionInsideBoundaries(Vec2 position) => Boundaries.Count == 0 || Boundaries.IsInside(position);
+
+        public Vec2 GetClosestBoundaryPosition(Vec2 position) => position;
+
+        /// <summary>Kills the agents the flags name: every agent, the player's enemies, the mounts or the main agent.</summary>
+        public bool KillCheats(bool killAll, bool killEnemy, bool killHorse, bool killYourself)
+        {
+            var killed = false;
+            foreach (var agent in _activeAgents.ToList())
+            {
+                bool kill = killAll
+                            || (killYourself && agent == MainAgent)
+                            || (killHorse && agent.IsMount)
+                            || (killEnemy && agent.IsHuman && PlayerTeam != null && agent.Team != null && agent.Team.IsEnemyOf(PlayerTeam));
+                if (!kill) continue;
+                agent.MakeDead(true, ActionIndexCache.act_none);
+                killed = true;
+            }
+            return killed;
+        }
+
+        /// <summary>Adds a missile the shooter fired; flight and hits are not simulated.</summary>
+        public void AddCustomMissile(Agent shooterAgent, MissionWeapon missileWeapon, Vec3 position, Vec3 direction, Mat3 orientation, float baseSpeed, float speed, bool addRigidBody, MissionObject missionObjectToIgnore, int forcedMissileIndex = -1)
+        {
+            int index = forcedMissileIndex >= 0 ? forcedMissileIndex : _nextMissileIndex++;
+            var missile = new Missile(this, index, null, shooterAgent, missileWeapon, null);
+            _missilesList.Add(missile);
+            _missilesDictionary[index] = missile;
+        }
+
+        private int AddMissileAux(int forcedMissileIndex, bool isPrediction, Agent shooterAgent, WeaponData weaponData, WeaponStatsData[] weaponStatsData, float damageBonus, Vec3 position, Vec3 direction, Mat3 orientation, float baseSpeed, float speed, bool addRigidBody, WeakGameEntity gameEntityToIgnore, bool isPrimaryWeaponShot, out GameEntity missileEntity)
+        {
+            missileEntity = null;
+            return forcedMissileIndex >= 0 ? forcedMissileIndex : _nextMissileIndex++;
+        }
+
+        private int AddMissileSingleUsageAux(int forcedMissileIndex, bool isPrediction, Agent shooterAgent, WeaponData weaponData, WeaponStatsData weaponStatsData, float damageBonus, Vec3 position, Vec3 direction, Mat3 orientation, float baseSpeed, float speed, bool addRigidBody, WeakGameEntity gameEntityToIgnore, bool isPrimaryWeaponShot, out GameEntity missileEntity)
+        {
+            missileEntity = null;
+            return forcedMissileIndex >= 0 ? forcedMissileIndex : _nextMissileIndex++;
+        }
+
+        /// <summary>Called when an agent shoots; tells the behaviors.</summary>
+        public void OnAgentShootMissile(Agent shooterAgent, EquipmentIndex weaponIndex, Vec3 position, Vec3 velocity, Mat3 orientation, bool hasRigidBody, bool isPrimaryWeaponShot, int forcedMissileIndex)
+        {
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnAgentShootMissile(shooterAgent, weaponIndex, position, velocity, orientation, hasRigidBody, forcedMissileIndex);
+            }
+        }
+
+        public void OnObjectUsed(Agent userAgent, UsableMissionObject usedObject)
+        {
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnObjectUsed(userAgent, usedObject);
+            }
+        }
+
+        /// <summary>Ticks the behaviors and ends the mission when one of them is done.</summary>
+        public void Tick(float dt)
+        {
+            CurrentTime += dt;
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnMissionTick(dt);
+            }
+            if (CurrentTime >= NextCheckTimeEndMission && NextCheckTimeEndMission >= 0f) CheckMissionEnded();
+        }
+
+        private bool CheckMissionEnded()
+        {
+            NextCheckTimeEndMission = CurrentTime + 1f;
+            foreach (var behavior in _missionBehaviors)
+            {
+                if (behavior is MissionLogic logic && logic.MissionEnded(ref _pendingResult))
+                {
+                    MissionResult = _pendingResult;
+                    foreach (var other in _missionBehaviors.ToList())
+                    {
+                        other.OnMissionResultReady(MissionResult);
+                    }
+                    EndMission();
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        private MissionResult _pendingResult;
+
+        /// <summary>Ends the mission: each behavior is told, then the mission is no longer current.</summary>
+        public void EndMission()
+        {
+            if (MissionEnded || MissionIsEnding) return;
+            MissionIsEnding = true;
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnEndMissionInternal();
+            }
+            MissionEnded = true;
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnRemoveBehavior();
+            }
+            if (Current == this) Current = null;
+        }
+    }
+
+    /// <summary>The teams of a mission; the first team added on each side is that side's team.</summary>
+    public class TeamCollection : IEnumerable<Team>
+    {
+        private readonly List<Team> _teams = new List<Team>();
+
+        public int Count => _teams.Count;
+        public Team this[int index] => _teams[index];
+        public Team Attacker { get; private set; }
+        public Team Defender { get; private set; }
+
+        public Team Add(BattleSideEnum side, uint color = uint.MaxValue, uint color2 = uint.MaxValue, Banner banner = null, bool isPlayerGeneral = true, bool isPlayerDivision = false, bool isSettingRelations = true)
+        {
+            var team = new Team(_teams.Count, side, color, color2, banner);
+            foreach (var other in _teams)
+            {
+                if (other.Side != side) team.SetIsEnemyOf(other, true);
+            }
+            _teams.Add(team);
+            if (side == BattleSideEnum.Attacker && Attacker == null) Attacker = team;
+            if (side == BattleSideEnum.Defender && Defender == null) Defender = team;
+            return team;
+        }
+
+        public void Clear()
+        {
+            _teams.Clear();
+            Attacker = null;
+            Defender = null;
+        }
+
+        public IEnumerator<Team> GetEnumerator() => _teams.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>The areas the agents must stay within, by name.</summary>
+    public class MBBoundaryCollection
+    {
+        private readonly Dictionary<string, List<Vec2>> _boundaries = new Dictionary<string, List<Vec2>>();
+
+        public int Count => _boundaries.Count;
+
+        public void Add(string name, IEnumerable<Vec2> points)
+        {
+            _boundaries[name] = points.ToList();
+        }
+
+        public bool IsInside(Vec2 position) => true;
+
+        public void GetOrientedBoundariesBox(out Vec2 boxMinimum, out Vec2 boxMaximum, float rotationInRadians = 0f)
+        {
+            boxMinimum = default;
+            boxMaximum = default;
+        }
+    }
+
+    public interface IMissionRecorder
+    {
+        void StartRecording();
+        void RecordCurrentState();
+        void BackupRecordToFile(string fileName, string gameType, string sceneLevels);
+    }
+
+    /// <summary>The mission's replay recorder; nothing is recorded.</summary>
+    public class MissionRecorder : IMissionRecorder
+    {
+        public void StartRecording()
+        {
+        }
+
+        public void RecordCurrentState()
+        {
+        }
+
+        public void BackupRecordToFile(string fileName, string gameType, string sceneLevels)
+        {
+        }
+    }
+
+    /// <summary>Callbacks that add lines to the focused object's information.</summary>
+    public class MissionFocusableObjectInformationProvider
+    {
+        private readonly List<Delegate> _callbacks = new List<Delegate>();
+
+        public void AddInfoCallback(Delegate callback)
+        {
+            _callbacks.Add(callback);
+        }
+
+        public void RemoveInfoCallback(Delegate callback)
+        {
+            _callbacks.Remove(callback);
+        }
+    }
+
+    public static class MissionObjectExtensions
+    {
+        public static IEnumerable<T> FindAllWithType<T>(this IEnumerable<MissionObject> missionObjects) where T : MissionObject
+        {
+            return missionObjects.OfType<T>();
+        }
+    }
+
+    public struct MissionInitializerRecord
+    {
+        public string SceneName;
+        public string SceneLevels;
+        public int TerrainType;
+        public int DecalAtlasGroup;
+        public int RandomTerrainSeed;
+        public bool NeedsRandomTerrain;
+        public bool PlayingInCampaignMode;
+        public bool SceneHasMapPatch;
+        public Vec2 PatchCoordinates;
+        public Vec2 PatchEncounterDir;
+        public float DamageToFriendsMultiplier;
+        public float DamageFromPlayerToFriendsMultiplier;
+        public AtmosphereInfo AtmosphereOnCampaign;
+
+        public MissionInitializerRecord(string name)
+        {
+            this = default;
+            SceneName = name;
+            SceneLevels = string.Empty;
+            DamageToFriendsMultiplier = 1f;
+            DamageFromPlayerToFriendsMultiplier = 1f;
+        }
+    }
+
+    /// <summary>The game state that runs a mission.</summary>
+    public class MissionState : GameState
+    {
+        public Mission CurrentMission { get; set; }
+        public string MissionName { get; set; }
+    }
+}
