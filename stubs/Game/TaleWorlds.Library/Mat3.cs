@@ -24,18 +24,5 @@ namespace TaleWorlds.Library
             u = Vec3.CrossProduct(s, f);
             u.Normalize();
         }
-
-        public void RotateAboutUp(float radians)
-        {
-            float cos = MathF.Cos(radians);
-            float sin = MathF.Sin(radians);
-            Vec3 newS = s * cos + f * sin;
-            Vec3 newF = f * cos - s * sin;
-            s = newS;
-            f = newF;
-        }
-
-        public Vec3 TransformToParent(Vec3 v) => s * v.x + f * v.y + u * v.z;
-        public Vec3 TransformToLocal(Vec3 v) => new Vec3(Vec3.DotProduct(s, v), Vec3.DotProduct(f, v), Vec3.DotProduct(u, v));
     }
 }

@@ -13,8 +13,5 @@ namespace TaleWorlds.Library
             this.rotation = rotation;
             this.origin = origin;
         }
-
-        public Vec3 TransformToParent(Vec3 v) => rotation.TransformToParent(v) + origin;
-        public Vec3 TransformToLocal(Vec3 v) => rotation.TransformToLocal(v - origin);
     }
 }

@@ -7,9 +7,7 @@ namespace TaleWorlds.Library
         public float y;
 
         public static readonly Vec2 Zero = new Vec2(0f, 0f);
-        public static readonly Vec2 One = new Vec2(1f, 1f);
         public static readonly Vec2 Forward = new Vec2(0f, 1f);
-        public static readonly Vec2 Side = new Vec2(1f, 0f);
         public static readonly Vec2 Invalid = new Vec2(float.NaN, float.NaN);
 
         public Vec2(float x, float y)
@@ -26,15 +24,11 @@ namespace TaleWorlds.Library
 
         public float X => x;
         public float Y => y;
-        public bool IsValid => !float.IsNaN(x) && !float.IsNaN(y) && !float.IsInfinity(x) && !float.IsInfinity(y);
-        public bool IsNonZero => x != 0f || y != 0f;
         public float Length => MathF.Sqrt(x * x + y * y);
         public float LengthSquared => x * x + y * y;
-        public float RotationInRadians => (float)System.Math.Atan2(-x, y);
 
         public float Distance(Vec2 v) => (this - v).Length;
         public float DistanceSquared(Vec2 v) => (this - v).LengthSquared;
-        public float DotProduct(Vec2 v) => x * v.x + y * v.y;
 
         public static float DistanceSquared(Vec2 a, Vec2 b) => (a - b).LengthSquared;
         public static float DotProduct(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
@@ -63,11 +57,6 @@ namespace TaleWorlds.Library
             copy.Normalize();
             return copy;
         }
-
-        public Vec2 LeftVec() => new Vec2(-y, x);
-        public Vec2 RightVec() => new Vec2(y, -x);
-
-        public Vec3 ToVec3(float z = 0f) => new Vec3(x, y, z);
 
         public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
         public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);

@@ -9,11 +9,9 @@ namespace TaleWorlds.Library
         public float w;
 
         public static readonly Vec3 Zero = new Vec3(0f, 0f, 0f);
-        public static readonly Vec3 One = new Vec3(1f, 1f, 1f);
         public static readonly Vec3 Side = new Vec3(1f, 0f, 0f);
         public static readonly Vec3 Forward = new Vec3(0f, 1f, 0f);
         public static readonly Vec3 Up = new Vec3(0f, 0f, 1f);
-        public static readonly Vec3 Invalid = new Vec3(float.NaN, float.NaN, float.NaN);
 
         public Vec3(float x = 0f, float y = 0f, float z = 0f, float w = -1f)
         {
@@ -23,17 +21,7 @@ namespace TaleWorlds.Library
             this.w = w;
         }
 
-        public Vec3(Vec2 xy, float z = 0f, float w = -1f)
-            : this(xy.x, xy.y, z, w)
-        {
-        }
-
-        public float X => x;
-        public float Y => y;
-        public float Z => z;
         public Vec2 AsVec2 => new Vec2(x, y);
-        public bool IsValid => !float.IsNaN(x) && !float.IsNaN(y) && !float.IsNaN(z) && !float.IsInfinity(x) && !float.IsInfinity(y) && !float.IsInfinity(z);
-        public bool IsNonZero => x != 0f || y != 0f || z != 0f;
         public float Length => MathF.Sqrt(x * x + y * y + z * z);
         public float LengthSquared => x * x + y * y + z * z;
 
@@ -60,15 +48,6 @@ namespace TaleWorlds.Library
             }
             return length;
         }
-
-        public Vec3 NormalizedCopy()
-        {
-            Vec3 copy = this;
-            copy.Normalize();
-            return copy;
-        }
-
-        public static Vec3 Lerp(Vec3 from, Vec3 to, float amount) => from + (to - from) * amount;
 
         public static Vec3 operator +(Vec3 a, Vec3 b) => new Vec3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vec3 operator -(Vec3 a, Vec3 b) => new Vec3(a.x - b.x, a.y - b.y, a.z - b.z);
