@@ -1259,7 +1259,7 @@ namespace BannerlordTogether
                 // that are idle on the map. Everything else is owned by other sync paths or
                 // protected.
                 if (WorldPartyRegistry.IsTrackedKind(WorldPartyRegistry.GetPartyKind(party))) continue;
-                if (PartyRegistry.IsRegistered(party)) continue;
+                if (Diagnostics.PartyRegistry.IsRegistered(party)) continue;
                 if (party.LeaderHero != null) continue;
                 if (party.MapEvent != null) continue;
                 if (ShouldSuppressBattleTrackedMutation(party, "AiStaleDespawn")) continue;

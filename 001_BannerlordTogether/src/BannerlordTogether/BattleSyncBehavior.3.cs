@@ -905,5 +905,19 @@ namespace BannerlordTogether
                 $"[BATTLE ADOPT] DropSupersededRemoteBattleResult oldBattle={oldBattleId} newBattle={newBattleId} " +
                 $"moved={moved} hadResult={hadResult} reason={reason}");
         }
+
+        /// <summary>
+        /// Drops every battle adoption still waiting for a local map event, for a session reset or
+        /// a resync load.
+        /// </summary>
+        internal void ClearPendingBattleAdoptions()
+        {
+            int cleared = _pendingBattleAdoptions.Count;
+            _pendingBattleAdoptions.Clear();
+            if (cleared > 0)
+            {
+                DiagnosticLog.Info($"[BATTLE ADOPT] ClearPendingBattleAdoptions cleared={cleared}");
+            }
+        }
     }
 }

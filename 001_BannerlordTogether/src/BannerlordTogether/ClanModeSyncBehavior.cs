@@ -721,7 +721,7 @@ namespace BannerlordTogether
 
                 var verified = candidate.Kind == WorldPartyKind.Caravan
                     ? PartyLookup.IsVerifiedCaravan(party)
-                    : PartyRegistry.IsTracked(party);
+                    : Authority.PartyRegistry.IsTracked(party);
                 if (!verified)
                 {
                     skippedUnverified++;
@@ -2804,7 +2804,7 @@ namespace BannerlordTogether
 
                 var verified = candidate.Kind == WorldPartyKind.Caravan
                     ? PartyLookup.IsVerifiedCaravan(party)
-                    : PartyRegistry.IsTracked(party);
+                    : Authority.PartyRegistry.IsTracked(party);
                 if (!verified)
                 {
                     continue;
@@ -2968,7 +2968,7 @@ namespace BannerlordTogether
 
             var verified = kind switch
             {
-                WorldPartyKind.WarParty => PartyRegistry.IsTracked(party),
+                WorldPartyKind.WarParty => Authority.PartyRegistry.IsTracked(party),
                 WorldPartyKind.Caravan => PartyLookup.IsVerifiedCaravan(party),
                 _ => false,
             };

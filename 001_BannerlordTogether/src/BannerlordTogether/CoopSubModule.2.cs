@@ -268,7 +268,7 @@ namespace BannerlordTogether
             // When no campaign is loaded yet, the host waits for a save; when one is already
             // running, it counts as loaded straight away.
             CoopSession.State = Campaign.Current == null
-                ? CoopSessionState.Hosting_WaitingForSave
+                ? CoopSessionState.Hosting_NoSave
                 : CoopSessionState.Hosting_SaveLoaded;
             CoopSession.StartHost(hostMode);
             _windowTitleSet = false;
@@ -475,7 +475,7 @@ namespace BannerlordTogether
             // This overrides the waiting-for-save state that BeginHostNetworkSession may pick,
             // because the save now exists on disk.
             CoopSession.State = CoopSessionState.Hosting_SaveLoaded;
-            SetPaused(false, "SaveSync");
+            SetPaused(false, "SaveSync", true);
             InformationManager.DisplayMessage(new InformationMessage(
                 "[BT] Hosting ready. You can play while waiting for a client.",
                 Colors.Green));
@@ -593,8 +593,8 @@ namespace BannerlordTogether
             {
                 // The browser state is cleared before a new query, so results from an earlier
                 // search are not shown or paged.
-                _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
-                _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
+                _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
+                _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
                 _steamLobbyBrowserSearchQuery = "";
                 _steamLobbyBrowserPageIndex = 0;
                 _steamLobbyBrowserSearchInProgress = false;
@@ -617,8 +617,8 @@ namespace BannerlordTogether
             {
                 if (_steamInitialized)
                 {
-                    _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
-                    _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
+                    _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
+                    _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
                     _steamLobbyBrowserSearchQuery = "";
                     _steamLobbyBrowserPageIndex = 0;
                     _steamLobbyBrowserSearchInProgress = false;
@@ -792,6 +792,7 @@ namespace BannerlordTogether
         protected override void OnApplicationTick(float dt)
         {
             base.OnApplicationTick(dt);
+            _lastApplicationTickDt = dt;
             if (_isShuttingDown)
             {
                 return;

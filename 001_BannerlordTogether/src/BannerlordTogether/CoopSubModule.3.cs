@@ -10,6 +10,8 @@ using TaleWorlds.ScreenSystem;
 using SandBox;
 using BannerlordTogether.Testing;
 using DiagnosticLog2 = Diagnostics.DiagnosticLog2;
+using ReportEntryFactory = TestCommands.ReportEntryFactory;
+using LobbyVisibility = Spectating.LobbyVisibility;
 
 namespace BannerlordTogether {
     public partial class CoopSubModule : MBSubModuleBase
@@ -172,7 +174,7 @@ namespace BannerlordTogether {
             // Calls the host menu flow directly so the suite does not need to synthesize Gauntlet button clicks.
             try
             {
-                StartHostMenuFlow(CoopHostMode.DirectIp, NetworkDefaults.NewCampaignOption, "");
+                StartHostMenuFlow(CoopHostMode.DirectIp, LobbyVisibility.FriendsOnly, "");
             }
             catch (Exception ex)
             {

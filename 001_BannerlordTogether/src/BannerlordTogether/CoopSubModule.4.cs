@@ -775,7 +775,7 @@ namespace BannerlordTogether
                 // time control gate.
                 if (CoopSession.IsHost && TryBeginHostBattlePauseInput(out _))
                 {
-                    ToggleHostManualPause("Host", forcePause: true, broadcast: false);
+                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: false);
                     return;
                 }
 
@@ -786,12 +786,12 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
-                        broadcast: false, pause: true);
+                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
+                        toggleFastForward: false, togglePause: true);
                 }
                 else
                 {
-                    ToggleHostManualPause("Host", forcePause: true, broadcast: true);
+                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: true);
                 }
                 return;
             }
@@ -806,8 +806,8 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
-                        broadcast: false, pause: false);
+                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
+                        toggleFastForward: false, togglePause: false);
                     return;
                 }
 
@@ -824,12 +824,12 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
-                        broadcast: false, pause: true);
+                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
+                        toggleFastForward: false, togglePause: true);
                 }
                 else
                 {
-                    ToggleHostManualPause("Host", forcePause: true, broadcast: true);
+                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: true);
                 }
             }
         }
@@ -844,7 +844,7 @@ namespace BannerlordTogether
             bool wasPaused = CoopSession.IsPaused;
             bool wasFastForward = CoopSession.IsFastForward;
             bool hostRequestedPause = _pauseCoordinator.SetFlag(reason, paused);
-            bool effectivePaused = _pauseCoordinator.HasFlags();
+            bool effectivePaused = _pauseCoordinator.HasFlags;
             CoopSession.IsPaused = effectivePaused;
             if (effectivePaused)
             {
@@ -865,7 +865,7 @@ namespace BannerlordTogether
 
         /// <summary>
         /// Names are matched exactly, including case. Any unknown or null initiator, such as "Host"
-        /// or "Client", maps to ServerForced, so all of them share one flag.
+        /// or "Client", maps to ManualPause, so all of them share one flag.
         /// </summary>
         private static PauseReason MapPauseReason(string initiator)
         {
@@ -880,8 +880,8 @@ namespace BannerlordTogether
             if (string.Equals(initiator, "BothPlayersBattle", StringComparison.Ordinal))
                 return PauseReason.BothPlayersBattle;
             if (string.Equals(initiator, "Loot", StringComparison.Ordinal))
-                return PauseReason.Loot;
-            return PauseReason.ServerForced;
+                return PauseReason.LootHold;
+            return PauseReason.ManualPause;
         }
     }
 }

@@ -603,7 +603,7 @@ namespace BannerlordTogether
             _pauseCoordinator.SetFlag(PauseReason.ManualPause, false);
             // Paused stays true if any other pause reason is still set, so "normal speed" can
             // leave the game stopped while, for example, a battle hold is active.
-            CoopSession.IsPaused = _pauseCoordinator.HasFlags();
+            CoopSession.IsPaused = _pauseCoordinator.HasFlags;
             CoopSession.IsFastForward = false;
             ApplyTimeState(CoopSession.IsPaused, fastForward: false);
             BroadcastPauseState(initiator ?? "Host", force: true);
@@ -953,6 +953,78 @@ namespace BannerlordTogether
             // first time anyone asks.
             ClearRemoteClientBattlePresence("timeout");
             return false;
+        }
+
+        private static float _lastApplicationTickDt;
+
+        private static string GetCampaignTimeControlModeDiagnostic()
+        {
+            return Campaign.Current?.TimeControlMode.ToString() ?? "no-campaign";
+        }
+
+        /// <summary>
+        /// Folds the campaign's time control modes into stop, play and fast-forward.
+        /// </summary>
+        private static string GetCampaignSimpleTimeControlModeDiagnostic()
+        {
+            Campaign campaign = Campaign.Current;
+            if (campaign == null) return "no-campaign";
+            string mode = campaign.TimeControlMode.ToString();
+            if (mode.Contains("FastForward")) return "fast-forward";
+            return mode.Contains("Play") ? "play" : "stop";
+        }
+
+        /// <summary>
+        /// ApplyTimeState locks the mode exactly while the shared pause holds.
+        /// </summary>
+        private static string GetCampaignTimeControlLockDiagnostic()
+        {
+            if (Campaign.Current == null) return "no-campaign";
+            return CoopSession.IsPaused ? "locked" : "unlocked";
+        }
+
+        private static string GetCampaignDeltaTimeDiagnostic()
+        {
+            return _lastApplicationTickDt.ToString("F3", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private static string GetEncounterDiagnosticContext()
+        {
+            if (PlayerEncounter.Current == null) return "none";
+            return "battle=" + (PlayerEncounter.Battle?.StringId ?? "none") +
+                   ",settlement=" + (PlayerEncounter.EncounterSettlement?.StringId ?? "none");
+        }
+
+        private static string GetMainPartyMapEventDiagnosticContext()
+        {
+            return DescribeMapEventForDiagnostic(MobileParty.MainParty?.MapEvent);
+        }
+
+        private static string GetPlayerMapEventDiagnosticContext()
+        {
+            return DescribeMapEventForDiagnostic(MapEvent.PlayerMapEvent);
+        }
+
+        private static string DescribeMapEventForDiagnostic(MapEvent mapEvent)
+        {
+            if (mapEvent == null) return "none";
+            return (mapEvent.StringId ?? "none") + ":" + mapEvent.EventType;
+        }
+
+        /// <summary>
+        /// Short descriptions of the session and campaign state for the time-control logs.
+        /// </summary>
+        private static class BannerlordTogetherSaveState
+        {
+            internal static string GetCompactDiagnosticState()
+            {
+                return CoopSession.State + "/" + GetActiveStateName(GameStateManager.Current);
+            }
+
+            internal static string GetCompactActiveMenu()
+            {
+                return Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none";
+            }
         }
     }
 }

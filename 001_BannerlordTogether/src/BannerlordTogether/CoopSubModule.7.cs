@@ -13,8 +13,8 @@ namespace BannerlordTogether
     {
         private readonly HashSet<ulong> _steamPasswordApprovedLobbies = new HashSet<ulong>();
         private readonly HashSet<ulong> _steamSpectatorWarningApprovedLobbies = new HashSet<ulong>();
-        private SteamLobby[] _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
-        private SteamLobby[] _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
+        private LobbyInfo[] _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
+        private LobbyInfo[] _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
         private string _steamLobbyBrowserSearchQuery = "";
         private readonly List<string> _mainMenuHostSaveLoadCancelSuiteLog = new List<string>();
         private DateTime _nextDiscordPresenceRetryUtc = DateTime.UtcNow;
@@ -95,7 +95,7 @@ namespace BannerlordTogether
             "BannerlordTogether",
             "last_ip.txt");
 
-        private static void BeginSteamRelayConnect(SteamLobby lobby)
+        private static void BeginSteamRelayConnect(LobbyInfo lobby)
         {
             // Any requested role other than Spectator joins as a gameplay client, so an unset or
             // host role never reaches StartSteamClient.
@@ -108,9 +108,9 @@ namespace BannerlordTogether
             // State is set to waiting-for-save before the client starts, so anything the
             // connection raises at once already sees the client state.
             CoopSession.State = CoopSessionState.Client_WaitingSave;
-            // lobby.pt is passed through as it stands; the relay connection is keyed on it rather
+            // lobby.HostSteamId is passed through as it stands; the relay connection is keyed on it rather
             // than on an address.
-            CoopSession.StartSteamClient(lobby.pt, role);
+            CoopSession.StartSteamClient(lobby.HostSteamId, role);
             InformationManager.DisplayMessage(new InformationMessage("[BT] Connecting through Steam relay...", Colors.Green));
         }
 
@@ -132,6 +132,49 @@ namespace BannerlordTogether
             public int InactiveCount;
             public int SendCount;
             public int SuppressedCount;
+        }
+
+        /// <summary>
+        /// Debug lobby browser entries (Ctrl+Shift+L on the main menu). Their lobby ids sit in a
+        /// reserved top range that real Steam ids never reach, which is how they are told apart.
+        /// </summary>
+        private static class MockSteamLobbies
+        {
+            private const ulong MockLobbyIdBase = 0xFFFF000000000000UL;
+
+            internal static bool IsMock(LobbyInfo lobby)
+            {
+                return lobby.LobbyId >= MockLobbyIdBase;
+            }
+
+            internal static LobbyInfo[] CreateMocks(int count)
+            {
+                var lobbies = new LobbyInfo[Math.Max(0, count)];
+                for (int i = 0; i < lobbies.Length; i++)
+                {
+                    int gameplayPlayers = 1 + i % 2;
+                    int spectators = i % 10;
+                    lobbies[i] = new LobbyInfo(
+                        MockLobbyIdBase + (ulong)i,
+                        "Mock Host " + (i + 1),
+                        "Mock Lobby " + (i + 1),
+                        0UL,
+                        true,
+                        true,
+                        i % 7 == 0,
+                        gameplayPlayers + spectators,
+                        SpectatorWarningThreshold + 2,
+                        "",
+                        "",
+                        gameplayPlayers,
+                        2,
+                        spectators,
+                        SpectatorWarningThreshold,
+                        gameplayPlayers < 2,
+                        spectators < SpectatorWarningThreshold);
+                }
+                return lobbies;
+            }
         }
     }
 }

@@ -145,10 +145,10 @@ namespace BannerlordTogether
             if (!_steamInitialized)
                 return;
 
-            SteamLobbyManager.OnBucketProgress(OnSteamLobbyCreated);
-            SteamLobbyManager.OnBucketProgress(OnSteamLobbiesFound);
-            SteamLobbyManager.OnBucketProgress(OnSteamLobbyBucketQueryProgress);
-            SteamLobbyManager.OnBucketProgress(OnSteamLobbyJoined);
+            SteamLobbyManager.OnLobbyCreated += OnSteamLobbyCreated;
+            SteamLobbyManager.OnLobbyListReceived += OnSteamLobbiesFound;
+            SteamLobbyManager.OnBucketProgress += OnSteamLobbyBucketQueryProgress;
+            SteamLobbyManager.OnLobbyEntered += OnSteamLobbyJoined;
 
             if (CoopSession.IsHost && CoopSession.HostMode == CoopHostMode.Both)
             {
@@ -214,10 +214,10 @@ namespace BannerlordTogether
 
             if (_steamInitialized)
             {
-                SteamLobbyManager.RemoveCallback(OnSteamLobbyCreated);
-                SteamLobbyManager.RemoveCallback(OnSteamLobbiesFound);
-                SteamLobbyManager.RemoveCallback(OnSteamLobbyBucketQueryProgress);
-                SteamLobbyManager.RemoveCallback(OnSteamLobbyJoined);
+                SteamLobbyManager.OnLobbyCreated -= OnSteamLobbyCreated;
+                SteamLobbyManager.OnLobbyListReceived -= OnSteamLobbiesFound;
+                SteamLobbyManager.OnBucketProgress -= OnSteamLobbyBucketQueryProgress;
+                SteamLobbyManager.OnLobbyEntered -= OnSteamLobbyJoined;
                 SteamLobbyManager.Shutdown();
                 _steamInitialized = false;
             }

@@ -1623,7 +1623,7 @@ namespace BannerlordTogether
 
         private static bool IsPartyMapRewriteClientOwnedOrPlayerAsset(MobileParty party)
         {
-            if (PartyRegistry.IsTracked(party))
+            if (Authority.PartyRegistry.IsTracked(party))
                 return true;
 
             if (PartyLookup.A(party))

@@ -67,7 +67,7 @@ namespace BannerlordTogether
             ClientCaravanCreationBehavior.Instance?.RestorePersistentMetadataIfNeeded("world-full-sync");
             ClientWarPartyCreationBehavior.Instance?.RestorePersistentMetadataIfNeeded("world-full-sync");
             PartyLookup.AuditGeneratedCaravanOwnershipInvariant("world-full-sync");
-            PartyRegistry.RecoverOrphanMetadata("world-full-sync");
+            Authority.PartyRegistry.RecoverOrphanMetadata("world-full-sync");
 
             WorldPartyUpsertPacket[] parties = Campaign.Current.MobileParties
                 .Where(IsTrackedWorldParty)
@@ -94,7 +94,7 @@ namespace BannerlordTogether
             ClientCaravanCreationBehavior.Instance?.RestorePersistentMetadataIfNeeded("spectator-world-full-sync");
             ClientWarPartyCreationBehavior.Instance?.RestorePersistentMetadataIfNeeded("spectator-world-full-sync");
             PartyLookup.AuditGeneratedCaravanOwnershipInvariant("spectator-world-full-sync");
-            PartyRegistry.RecoverOrphanMetadata("spectator-world-full-sync");
+            Authority.PartyRegistry.RecoverOrphanMetadata("spectator-world-full-sync");
 
             var parties = Campaign.Current.MobileParties
                 .Where(IsTrackedWorldParty)
@@ -353,7 +353,7 @@ namespace BannerlordTogether
 
             DiagnosticLog2.Log($"[WORLDPARTY] Host remove syncId={syncId} kind={kind} debug={debug}");
             PartyLookup.ForgetParty(party);
-            PartyRegistry.RemoveParty(party);
+            Authority.PartyRegistry.RemoveParty(party);
             WorldPartyRegistry.RemoveEntry(syncId);
         }
 
@@ -459,7 +459,7 @@ namespace BannerlordTogether
                 }
                 case WorldPartyKind.WarParty:
                 {
-                    if (PartyRegistry.TryGetRecord(party, out var warRecord))
+                    if (Authority.PartyRegistry.TryGetRecord(party, out var warRecord))
                     {
                         packet.OwnerSlot = (byte)LayerKind.Value2;
                         packet.LeaderHeroId = PartyIdResolver.ResolvePartyId(party);
