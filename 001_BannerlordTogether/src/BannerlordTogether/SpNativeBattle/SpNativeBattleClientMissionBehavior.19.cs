@@ -623,7 +623,7 @@ namespace BannerlordTogether.SpNativeBattle
                         "client", "DismountIntent.TeleportCurrentMount", mount, packet.AgentIndex,
                         $"pos=({mountPosition.x:F1},{mountPosition.y:F1},{mountPosition.z:F1})", true);
                     mount.TeleportToPosition(mountPosition);
-                    StopAgentForDismount(mount, applySpeedLimit: true, applyMovementDirection: true);
+                    StopAgentForDismount(mount, pauseAi: true, clampSpeed: true);
                 }
 
                 LogDismountState("intent-before", packet.AgentIndex, rider);
@@ -720,7 +720,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"pos=({mountPosition.x:F1},{mountPosition.y:F1},{mountPosition.z:F1})", true);
                 mount.TeleportToPosition(mountPosition);
                 PrepareMountForRemount(mount);
-                RestoreAgentAfterDismountIntent(rider, applyMountSnapStats: false);
+                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
 
                 NativeBreadcrumbs.LogCall(
                     "client", "MountIntent.TeleportRider", rider, packet.AgentIndex,
@@ -856,7 +856,7 @@ namespace BannerlordTogether.SpNativeBattle
                     wieldState.ActiveWeaponIndex,
                     wieldState.VisualWeaponIndex,
                     "wield-packet-visual-only",
-                    debugLog: true);
+                    allowMissileDelay: true);
 
                 MirrorFiringOrderFromVisualPrimary(targetAgent, packet.AgentIndex, wieldState.ActiveWeaponIndex);
             }

@@ -987,6 +987,18 @@ namespace BannerlordTogether.SpNativeBattle
         }
 
         /// <summary>
+        /// Whose hit detection decides a blow on a body this client controls: the host's for blows
+        /// from the remote player, this client's own for blows from AI and troops.
+        /// </summary>
+        private static class HostBlowPolicy
+        {
+            public static bool ShouldApplyHostControlledAgentBlow(bool attackerIsRemotePlayerControlled)
+            {
+                return attackerIsRemotePlayerControlled;
+            }
+        }
+
+        /// <summary>
         /// Matches a hit against a recorded controlled-body hit: same attacker, victim and damage
         /// type within PvpReactionDuplicateSuppressSeconds of it.
         /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BannerlordTogether.Networking;
 using BannerlordTogether.Patches;
 using Diagnostics;
 using TestCommands;

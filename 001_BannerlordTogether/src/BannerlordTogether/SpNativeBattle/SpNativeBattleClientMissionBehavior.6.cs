@@ -764,7 +764,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             $"events={(uint)agent.EventControlFlags:X} {mountInfo}");
     }
 
-    private static void StopAgentForDismount(Agent agent, bool pauseAi, bool clampSpeed)
+    private static void StopAgentForDismount(Agent agent, bool pauseAi, bool clampSpeed = true)
     {
         NativeBreadcrumbs.LogCall(
             "client",

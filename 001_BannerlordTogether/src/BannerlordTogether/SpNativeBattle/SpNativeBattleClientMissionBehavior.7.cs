@@ -47,9 +47,9 @@ namespace BannerlordTogether.SpNativeBattle {
             // still have the horse after the rider has left it.
             var mount = rider.MountAgent ?? pending.Mount;
             pending.Mount = mount;
-            StopAgentForDismount(rider, isMount: false);
+            StopAgentForDismount(rider, pauseAi: false);
             if (mount != null && mount.IsActive()) {
-                StopAgentForDismount(mount, isMount: true);
+                StopAgentForDismount(mount, pauseAi: true);
             }
 
             if (mount != null && rider.HasMount && pending.LastDriftSec >= 0.1f) {
@@ -78,9 +78,9 @@ namespace BannerlordTogether.SpNativeBattle {
                     return false;
                 }
 
-                StopAgentForDismount(rider, isMount: false);
+                StopAgentForDismount(rider, pauseAi: false);
                 if (mount != null && mount.IsActive()) {
-                    StopAgentForDismount(mount, isMount: true);
+                    StopAgentForDismount(mount, pauseAi: true);
                 }
                 NativeBreadcrumbs.LogCall(
                     "client",
@@ -131,7 +131,7 @@ namespace BannerlordTogether.SpNativeBattle {
             bool riderPaused) {
             var rider = pending.Rider;
             try {
-                RestoreAgentAfterDismountIntent(rider, pausedForHide: riderPaused);
+                RestoreAgentAfterDismountIntent(rider, pauseAi: riderPaused);
             } catch (Exception ex) {
                 DiagnosticLog2.Debug(
                     $"[CLIENT SPNATIVE DISMOUNT] restore rider failed hostIdx={pending.RiderHostIndex}: {ex.Message}");
@@ -144,7 +144,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     // it is recorded as this rider's detached horse and pinned at its current
                     // position.
                     if (rider.HasMount) {
-                        RestoreAgentAfterDismountIntent(mount, pausedForHide: true);
+                        RestoreAgentAfterDismountIntent(mount, pauseAi: true);
                     } else {
                         _lastDetachedMountByRider[rider] = mount;
                         _detachedMountHoldPosition[mount] = mount.Position;
@@ -185,7 +185,7 @@ namespace BannerlordTogether.SpNativeBattle {
             if (pending.Attempts == 0) {
                 pending.Attempts = 1;
                 ReleaseMountForRemount(mount);
-                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
+                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "MountAttempt.TeleportRiderToAnchor",
@@ -293,8 +293,8 @@ namespace BannerlordTogether.SpNativeBattle {
                 // The horse is placed and unpaused before the rider is attached. The rider is
                 // teleported to its own anchor only after HasMount confirms the attach took.
                 mount.TeleportToPosition(pending.MountPosition);
-                RestoreAgentAfterDismountIntent(mount, pausedForHide: false);
-                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
+                RestoreAgentAfterDismountIntent(mount, pauseAi: false);
+                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "MountForce.SetMountAgent(mount)",
@@ -340,8 +340,8 @@ namespace BannerlordTogether.SpNativeBattle {
             try {
                 _lastDetachedMountByRider.Remove(rider);
                 _detachedMountHoldPosition.Remove(mount);
-                RestoreAgentAfterDismountIntent(mount, pausedForHide: false);
-                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
+                RestoreAgentAfterDismountIntent(mount, pauseAi: false);
+                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
                 if (rider.HasMount) {
                     EnsureMountedPuppetController(rider);
                     if (forceRecovery) {

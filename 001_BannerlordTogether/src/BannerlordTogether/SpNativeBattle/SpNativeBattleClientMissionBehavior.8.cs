@@ -157,7 +157,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // treated as completed and the rider is stopped in place.
                     if (!rider.HasMount)
                     {
-                        FinishPendingDismount(intent, "completed", stopAgent: true);
+                        FinishPendingDismount(intent, "completed", riderPaused: true);
                         toDrop.Add(rider);
                         continue;
                     }
@@ -171,7 +171,7 @@ namespace BannerlordTogether.SpNativeBattle
                         intent.Confirmed = true;
                         if (TryForceDetachDismount(intent, "retry-window"))
                         {
-                            FinishPendingDismount(intent, "force-completed", stopAgent: true);
+                            FinishPendingDismount(intent, "force-completed", riderPaused: true);
                             toDrop.Add(rider);
                             continue;
                         }
@@ -181,7 +181,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // gone, so a rider who is still mounted is left moving.
                     if (intent.StartedAtSec >= 4f)
                     {
-                        FinishPendingDismount(intent, "timeout", stopAgent: !rider.HasMount);
+                        FinishPendingDismount(intent, "timeout", riderPaused: !rider.HasMount);
                         toDrop.Add(rider);
                     }
                     else if (doPeriodicDiag)
@@ -223,7 +223,7 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                     else
                     {
-                        StopAgentForDismount(mount, keepCurrentPosition: true, resetMovementInput: true);
+                        StopAgentForDismount(mount, pauseAi: true, clampSpeed: true);
                     }
                 }
             }
@@ -533,7 +533,7 @@ namespace BannerlordTogether.SpNativeBattle
             try
             {
                 byte localPlayerId = LocalBattleControlPlayerId;
-                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.a(
+                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.BuildCombatPacket(
                     agent,
                     localPlayerId,
                     ++_clientPlayerCombatSequence);
@@ -682,13 +682,13 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 SendE2EReport(
                     prefix + "_ClientSceneActive",
-                    success: true,
-                    detail:
+                    passed: true,
+                    observed:
                         "inSpNative=" + (CoopSession.InSpNativeBattle ? "1" : "0") + ";" +
                         "mission=" + (Mission.Current != null ? "1" : "0") + ";" +
                         "missionName=" + Mission.Current?.SceneName,
-                    source: "client-mission",
-                    observedCount: "1");
+                    phase: "client-mission",
+                    expected: "1");
             }
 
             // Each side expects one leading agent plus both parties' troops, with negative
@@ -731,68 +731,68 @@ namespace BannerlordTogether.SpNativeBattle
             }
             SendE2EReport(
                 prefix + "_ClientSpawnComposition",
-                success: true,
-                detail: detail,
-                source: "client-mission",
-                observedCount: "1");
+                passed: true,
+                observed: detail,
+                phase: "client-mission",
+                expected: "1");
 
             CompanionIdentitySnapshot clientCompanionSnapshot = BuildClientOwnedCompanionIdentitySnapshot();
             SendE2EReport(
                 prefix + "_ClientOwnedCompanionAgentCount",
                 clientCompanionSnapshot.ReinforcementAttempts == expectedHostEnemy,
                 clientCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: expectedHostEnemy.ToString());
+                phase: "client-mission",
+                expected: expectedHostEnemy.ToString());
             SendE2EReport(
                 prefix + "_ClientOwnedCompanionDistinctHeroIds",
                 clientCompanionSnapshot.ReinforcementBound == expectedHostEnemy,
                 clientCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: expectedHostEnemy.ToString());
+                phase: "client-mission",
+                expected: expectedHostEnemy.ToString());
             SendE2EReport(
                 prefix + "_ClientOwnedCompanionNoRawDisplayNames",
                 clientCompanionSnapshot.ReplayAttempts == 0,
                 clientCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: "0");
+                phase: "client-mission",
+                expected: "0");
             SendE2EReport(
                 prefix + "_ClientOwnedCompanionNoDuplicateCharacterIds",
                 clientCompanionSnapshot.ReplayBound == 0,
                 clientCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: "0");
+                phase: "client-mission",
+                expected: "0");
             SendE2EReport(
                 prefix + "_ClientCompanionCountAfterSpawn",
                 clientCompanionSnapshot.LastSequence >= expectedHostEnemy,
                 clientCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: expectedHostEnemy.ToString());
+                phase: "client-mission",
+                expected: expectedHostEnemy.ToString());
 
             CompanionIdentitySnapshot hostCompanionSnapshot = BuildHostOwnedCompanionIdentitySnapshot();
             SendE2EReport(
                 prefix + "_HostOwnedCompanionAgentCount",
                 hostCompanionSnapshot.ReinforcementAttempts == expectedHostFriendly,
                 hostCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: expectedHostFriendly.ToString());
+                phase: "client-mission",
+                expected: expectedHostFriendly.ToString());
             SendE2EReport(
                 prefix + "_HostOwnedCompanionDistinctHeroIds",
                 hostCompanionSnapshot.ReinforcementBound == expectedHostFriendly,
                 hostCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: expectedHostFriendly.ToString());
+                phase: "client-mission",
+                expected: expectedHostFriendly.ToString());
             SendE2EReport(
                 prefix + "_HostOwnedCompanionNoRawDisplayNames",
                 hostCompanionSnapshot.ReplayAttempts == 0,
                 hostCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: "0");
+                phase: "client-mission",
+                expected: "0");
             SendE2EReport(
                 prefix + "_HostOwnedCompanionNoDuplicateCharacterIds",
                 hostCompanionSnapshot.ReplayBound == 0,
                 hostCompanionSnapshot.Note,
-                source: "client-mission",
-                observedCount: "0");
+                phase: "client-mission",
+                expected: "0");
         }
 
         /// <summary>
@@ -853,10 +853,10 @@ namespace BannerlordTogether.SpNativeBattle
 
                 SendE2EReport(
                     prefix + "_ClientSiegeDeploymentSceneActive",
-                    success: true,
-                    detail: detail,
-                    source: "client-mission",
-                    observedCount: "1");
+                    passed: true,
+                    observed: detail,
+                    phase: "client-mission",
+                    expected: "1");
             }
         }
 
@@ -926,10 +926,10 @@ namespace BannerlordTogether.SpNativeBattle
 
                 SendE2EReport(
                     prefix + "_ClientKeepSceneActive",
-                    success: true,
-                    detail: detail,
-                    source: "client-mission",
-                    observedCount: "1");
+                    passed: true,
+                    observed: detail,
+                    phase: "client-mission",
+                    expected: "1");
             }
         }
     }

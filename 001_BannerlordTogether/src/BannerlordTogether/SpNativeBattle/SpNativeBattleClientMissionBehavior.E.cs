@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
 using BannerlordTogether;
-using BannerlordTogether.Combat;
 using BannerlordTogether.Network;
 using Diagnostics;
 using Spectating;

@@ -335,7 +335,7 @@ namespace BannerlordTogether.SpNativeBattle
             _lastKnownHostHealthByAgentIndex.Clear();
             _pendingClientCommandTeamRelocations.Clear();
             _lastEquipmentSlotPopulatedByAgentSlot.Clear();
-            _casualtyLedger.a();
+            _casualtyLedger.Clear();
             _compositionDiagnosticAccumulator = 0f;
             _compositionDiagnosticLastTotal = 0;
             _lodDistanceDiagnosticAccumulator = 0f;
@@ -483,7 +483,7 @@ namespace BannerlordTogether.SpNativeBattle
             _completeMergedSiegeLordsHallSettlementId = null;
             _agentOwnerByIndex.Clear();
             _pendingClientCommandTeamRelocations.Clear();
-            _casualtyLedger.a();
+            _casualtyLedger.Clear();
             UnsubscribeOrderEvent();
             // Only this instance clears the static. A newer behaviour that has already registered
             // itself must not be unset by an older one shutting down.

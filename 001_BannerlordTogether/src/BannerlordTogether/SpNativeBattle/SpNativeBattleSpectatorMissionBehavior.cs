@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BattleLinkCommonSvMp;
 using BannerlordTogether.Diagnostics;
-using BannerlordTogether.Patching;
 using Diagnostics;
 using Spectating;
 using TestCommands;

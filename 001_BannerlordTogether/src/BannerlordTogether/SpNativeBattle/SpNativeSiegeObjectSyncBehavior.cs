@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using BannerlordTogether.Network;
-using BannerlordTogether.SpNativeDebug;
 using Diagnostics;
 using Spectating;
 using TaleWorlds.Core;
