@@ -16,16 +16,16 @@ namespace BannerlordTogether
     {
         /// <summary>
         /// Bit flags, so one deferred cleanup entry can combine several actions, for example
-        /// Attacker | Ghost = 5. Each value must stay a distinct power of two.
+        /// ClearMapEventSide | Quarantine = 5. Each value must stay a distinct power of two.
         /// </summary>
         [Flags]
         private enum CleanupAction
         {
-            None = 0,
-            Attacker = 1,
-            Defender = 2,
-            Ghost = 4,
-            Reserve = 8
+            None2 = 0,
+            ClearMapEventSide = 1,
+            ZeroRoster = 2,
+            Quarantine = 4,
+            DestroyParty = 8
         }
 
         /// <summary>
@@ -142,21 +142,21 @@ namespace BannerlordTogether
         }
 
         /// <summary>
-        /// Bookkeeping for cleanup that waits until later; Flags says which CleanupAction bits
+        /// Bookkeeping for cleanup that waits until later; Actions2 says which CleanupAction bits
         /// still apply to this battle.
         /// </summary>
         private struct DeferredCleanupEntry
         {
-            public CleanupAction Flags;
-            public DateTime StartTime;
-            public DateTime LastTime;
-            public DateTime EndTime;
-            public DateTime SyncTime;
-            public TimeSpan Duration;
-            public uint BattleId;
-            public MapEvent MapEvent;
-            public bool IsActive;
-            public string SettlementId;
+            public CleanupAction Actions2;
+            public DateTime CreatedUtc;
+            public DateTime LastRunUtc;
+            public DateTime ForceAfterUtc;
+            public DateTime LastAttemptUtc;
+            public TimeSpan RetryInterval;
+            public uint ExpectedBattleId;
+            public MapEvent StaleMapEvent;
+            public bool RequireStaleGuard;
+            public string Contexts;
         }
 
         private struct BattleManifest
@@ -204,6 +204,61 @@ namespace BannerlordTogether
 
         private sealed partial class HostAiEventEvidenceEnumerator : IEnumerable<HostAiEventEvidenceEntry>, IEnumerable, IEnumerator<HostAiEventEvidenceEntry>, IDisposable, IEnumerator
         {
+            private int state;
+
+            private HostAiEventEvidenceEntry current;
+
+            private readonly int initialThreadId;
+
+            /// <summary>
+            /// The running EnumerateHostAiEventEvidence sequence; this enumerator yields its entries.
+            /// </summary>
+            private IEnumerator<HostAiEventEvidenceEntry> evidenceEnumerator;
+
+            [DebuggerHidden]
+            public HostAiEventEvidenceEnumerator(int state)
+            {
+                this.state = state;
+                initialThreadId = Environment.CurrentManagedThreadId;
+            }
+
+            bool IEnumerator.MoveNext()
+            {
+                switch (state)
+                {
+                    case 0:
+                        state = -1;
+                        evidenceEnumerator = EnumerateHostAiEventEvidence().GetEnumerator();
+                        state = -3;
+                        break;
+                    case 1:
+                        state = -3;
+                        break;
+                    default:
+                        return false;
+                }
+                if (evidenceEnumerator.MoveNext())
+                {
+                    current = evidenceEnumerator.Current;
+                    state = 1;
+                    return true;
+                }
+                ((IDisposable)this).Dispose();
+                return false;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                // Only states -3 and 1 hold a live inner enumerator.
+                if (state == -3 || state == 1)
+                {
+                    Abort();
+                }
+                evidenceEnumerator = null;
+                state = -1;
+            }
+
             /// <summary>
             /// Puts the enumerator into its in-loop state and releases the inner evidence
             /// enumerator, if one was ever created.
@@ -1084,6 +1139,64 @@ namespace BannerlordTogether
             IEnumerator IEnumerable.GetEnumerator()
             {
                 return ((IEnumerable<MobileParty>)this).GetEnumerator();
+            }
+        }
+
+        /// <summary>
+        /// The verdict of DeferredCleanupPolicy: Value0 forces the cleanup now, Value1 holds the
+        /// entry for a later pass, Value2 drops it as obsolete.
+        /// </summary>
+        private readonly struct DeferredCleanupDecision
+        {
+            private readonly Authority.StageKind stage;
+            private readonly string reason;
+
+            public DeferredCleanupDecision(Authority.StageKind stage, string reason)
+            {
+                this.stage = stage;
+                this.reason = reason ?? "";
+            }
+
+            public Authority.StageKind GetStage()
+            {
+                return stage;
+            }
+
+            public string GetReason()
+            {
+                return reason;
+            }
+        }
+
+        /// <summary>
+        /// Decides what a deferred cleanup whose force time has come should do. The checks run in
+        /// order and the first that applies wins.
+        /// </summary>
+        private static class DeferredCleanupPolicy
+        {
+            internal static DeferredCleanupDecision Decide(
+                uint expectedBattleId,
+                uint[] activeRemoteBattleIds,
+                bool mapEventFrozenOrHeld,
+                bool mapEventChanged)
+            {
+                activeRemoteBattleIds = activeRemoteBattleIds ?? Array.Empty<uint>();
+                // The party has moved on to another map event, so the cleanup recorded for the old
+                // one no longer applies.
+                if (mapEventChanged)
+                    return new DeferredCleanupDecision(Authority.StageKind.Value2, "map-event-changed");
+                // The battle the cleanup waits for is still live on the host.
+                if (expectedBattleId != 0 && activeRemoteBattleIds.Contains(expectedBattleId))
+                    return new DeferredCleanupDecision(Authority.StageKind.Value1, "expected-battle-active");
+                if (mapEventFrozenOrHeld)
+                    return new DeferredCleanupDecision(Authority.StageKind.Value1, "map-event-frozen-or-held");
+                // The party already belongs to a different live remote battle; cleaning it up
+                // would tear that battle apart.
+                if (activeRemoteBattleIds.Length > 0)
+                    return expectedBattleId != 0
+                        ? new DeferredCleanupDecision(Authority.StageKind.Value2, "party-in-other-active-battle")
+                        : new DeferredCleanupDecision(Authority.StageKind.Value1, "active-remote-battle");
+                return new DeferredCleanupDecision(Authority.StageKind.Value0, "force");
             }
         }
     }
