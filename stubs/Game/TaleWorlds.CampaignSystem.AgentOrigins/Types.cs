@@ -1,28 +1,78 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.AgentOrigins that the modules use (members still to fill).
+// Stand-in for the game's API: where a mission agent comes from (a party or a plain character),
+// focusable objects and walking modes.
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.Core;
+using TaleWorlds.Localization;
+
 namespace TaleWorlds.CampaignSystem.AgentOrigins
 {
-    public class FocusableObjectInformation
-    {
-    }
-
     public enum HumanWalkingMovementMode
     {
         Walk,
+        Run,
     }
 
-    public interface IAgentOriginBase
-    {
-    }
-
+    /// <summary>Something an agent can focus on in a mission.</summary>
     public interface IFocusable
     {
     }
 
-    public class PartyAgentOrigin
+    /// <summary>The text shown for the focused object.</summary>
+    public class FocusableObjectInformation
     {
+        public bool IsActive { get; set; }
+        public TextObject PrimaryInteractionText { get; set; }
+        public TextObject SecondaryInteractionText { get; set; }
     }
 
-    public class SimpleAgentOrigin
+    /// <summary>Where a mission agent comes from.</summary>
+    public interface IAgentOriginBase
     {
+        BasicCharacterObject Troop { get; }
+        UniqueTroopDescriptor UniqueSeed { get; }
+        bool IsUnderPlayersCommand { get; }
+    }
+
+    /// <summary>An agent from a party's roster.</summary>
+    public class PartyAgentOrigin : IAgentOriginBase
+    {
+        private readonly PartyBase _party;
+        private readonly CharacterObject _troop;
+        private readonly int _rank;
+        private UniqueTroopDescriptor _descriptor;
+        private readonly bool _alwaysWounded;
+        private readonly bool _isUnderPlayersCommand;
+
+        public PartyAgentOrigin(PartyBase partyBase, CharacterObject character, int rank = -1, UniqueTroopDescriptor uniqueNo = default,
+            bool alwaysWounded = false, bool isUnderPlayersCommand = false)
+        {
+            _party = partyBase;
+            _troop = character;
+            _rank = rank;
+            _descriptor = uniqueNo;
+            _alwaysWounded = alwaysWounded;
+            _isUnderPlayersCommand = isUnderPlayersCommand;
+        }
+
+        public PartyBase Party => _party;
+        public BasicCharacterObject Troop => _troop;
+        public UniqueTroopDescriptor UniqueSeed => _descriptor;
+        public bool IsUnderPlayersCommand => _isUnderPlayersCommand;
+    }
+
+    /// <summary>An agent made from a character only.</summary>
+    public class SimpleAgentOrigin : IAgentOriginBase
+    {
+        private readonly BasicCharacterObject _troop;
+
+        public SimpleAgentOrigin(BasicCharacterObject character, int rank = -1, Banner banner = null, UniqueTroopDescriptor descriptor = default)
+        {
+            _troop = character;
+            UniqueSeed = descriptor;
+        }
+
+        public BasicCharacterObject Troop => _troop;
+        public UniqueTroopDescriptor UniqueSeed { get; private set; }
+        public bool IsUnderPlayersCommand => false;
     }
 }

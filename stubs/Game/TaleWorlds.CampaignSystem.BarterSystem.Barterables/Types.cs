@@ -1,7 +1,25 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.BarterSystem.Barterables that the modules use (members still to fill).
+// Stand-in for the game's API: the marriage barter between two heroes.
+using TaleWorlds.CampaignSystem.Actions;
+
 namespace TaleWorlds.CampaignSystem.BarterSystem.Barterables
 {
     public class MarriageBarterable
     {
+        public MarriageBarterable(Hero owner, Party.PartyBase ownerParty, Hero heroBeingProposedTo, Hero proposingHero)
+        {
+            OriginalOwner = owner;
+            HeroBeingProposedTo = heroBeingProposedTo;
+            ProposingHero = proposingHero;
+        }
+
+        public Hero OriginalOwner { get; private set; }
+        public Hero HeroBeingProposedTo { get; private set; }
+        public Hero ProposingHero { get; private set; }
+
+        /// <summary>The barter is accepted: the two heroes marry.</summary>
+        public void Apply()
+        {
+            MarriageAction.Apply(HeroBeingProposedTo, ProposingHero);
+        }
     }
 }

@@ -1,123 +1,391 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.CampaignBehaviors that the modules use (members still to fill).
+// Stand-in for the game's API: the game's campaign behaviors that the modules look up or patch. They hold
+// the state the modules read; their menus answer from that state; AI and economy are not simulated.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.CraftingSystem;
+using TaleWorlds.CampaignSystem.Election;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.GameMenus;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Roster;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Settlements.Workshops;
+using TaleWorlds.Core;
+using TaleWorlds.ObjectSystem;
+
 namespace TaleWorlds.CampaignSystem.CampaignBehaviors
 {
-    public class AiBehaviors
-    {
-    }
+    using SiegeEvent = TaleWorlds.CampaignSystem.Siege.SiegeEvent;
 
-    public class AllianceCampaignBehavior
-    {
-    }
-
-    public class BuildingsCampaignBehavior
-    {
-    }
-
-    public class CraftingCampaignBehavior
-    {
-    }
-
-    public class DesertionCampaignBehavior
-    {
-    }
-
-    public class EncounterGameMenuBehavior
-    {
-    }
-
-    public class FactionDiscontinuationCampaignBehavior
-    {
-    }
-
-    public class FoodConsumptionBehavior
-    {
-    }
-
-    public class GarrisonRecruitmentCampaignBehavior
-    {
-    }
-
-    public class GarrisonTroopsCampaignBehavior
-    {
-    }
-
-    public class HideoutCampaignBehavior
-    {
-    }
-
+    /// <summary>A workshop's warehouse use.</summary>
     public interface IWorkshopWarehouseCampaignBehavior
     {
+        bool IsGettingInputsFromWarehouse(Workshop workshop);
+        void SetIsGettingInputsFromWarehouse(Workshop workshop, bool isActive);
+        float GetStockProductionInWarehouseRatio(Workshop workshop);
+        void SetStockProductionInWarehouseRatio(Workshop workshop, float percentage);
+        float GetWarehouseItemRosterWeight(Settlement settlement);
     }
 
-    public class InfluenceGainCampaignBehavior
+    /// <summary>The alliances and calls to war between kingdoms.</summary>
+    public class AllianceCampaignBehavior : CampaignBehaviorBase, IAllianceCampaignBehavior
     {
+        private class Alliance
+        {
+            public Kingdom Kingdom1;
+            public Kingdom Kingdom2;
+            public CampaignTime EndTime;
+
+            public Alliance(Kingdom kingdom1, Kingdom kingdom2, CampaignTime endTime)
+            {
+                Kingdom1 = kingdom1;
+                Kingdom2 = kingdom2;
+                EndTime = endTime;
+            }
+        }
+
+        private class CallToWarAgreement
+        {
+            public Kingdom CallingKingdom;
+            public Kingdom CalledKingdom;
+            public Kingdom KingdomToCallToWarAgainst;
+            public CampaignTime EndTime;
+
+            public CallToWarAgreement(Kingdom callingKingdom, Kingdom calledKingdom, Kingdom kingdomToCallToWarAgainst, CampaignTime endTime)
+            {
+                CallingKingdom = callingKingdom;
+                CalledKingdom = calledKingdom;
+                KingdomToCallToWarAgainst = kingdomToCallToWarAgainst;
+                EndTime = endTime;
+            }
+        }
+
+        private List<Alliance> _alliances = new List<Alliance>();
+        private List<CallToWarAgreement> _callToWarAgreements = new List<CallToWarAgreement>();
+
+        public override void RegisterEvents() { }
+
+        public bool IsAllyWithKingdom(Kingdom kingdom1, Kingdom kingdom2) =>
+            _alliances.Any(a => a.EndTime.IsFuture && ((a.Kingdom1 == kingdom1 && a.Kingdom2 == kingdom2) || (a.Kingdom1 == kingdom2 && a.Kingdom2 == kingdom1)));
+
+        public void StartAlliance(Kingdom kingdom1, Kingdom kingdom2, CampaignTime endTime) { _alliances.Add(new Alliance(kingdom1, kingdom2, endTime)); }
     }
 
-    public class KingdomDecisionProposalBehavior
+    public class BuildingsCampaignBehavior : CampaignBehaviorBase
     {
+        private void DailyTickSettlement(Settlement settlement) { }
     }
 
-    public class LordDefectionCampaignBehavior
+    /// <summary>Smithing: the crafting orders of towns and the parts the player opened.</summary>
+    public class CraftingCampaignBehavior : CampaignBehaviorBase
     {
+        /// <summary>The order slots of a town.</summary>
+        public class CraftingOrderSlots
+        {
+            public const int MaxSlots = 6;
+
+            public CraftingOrderSlots() { Slots = new CraftingOrder[MaxSlots]; }
+
+            public CraftingOrder[] Slots { get; private set; }
+            public bool IsThereAvailableSlot() => Slots.Any(s => s == null);
+            public int GetAvailableSlot() => Array.FindIndex(Slots, s => s == null);
+            public void AddTownOrder(CraftingOrder order) { int i = GetAvailableSlot(); if (i >= 0) Slots[i] = order; }
+            public void RemoveTownOrder(CraftingOrder order) { int i = Array.IndexOf(Slots, order); if (i >= 0) Slots[i] = null; }
+        }
+
+        private Dictionary<Town, CraftingOrderSlots> _craftingOrders = new Dictionary<Town, CraftingOrderSlots>();
+        private Dictionary<CraftingTemplate, List<CraftingPiece>> _openedPartsDictionary = new Dictionary<CraftingTemplate, List<CraftingPiece>>();
+
+        public IReadOnlyDictionary<Town, CraftingOrderSlots> CraftingOrders => _craftingOrders;
+
+        public override void RegisterEvents() { }
+
+        /// <summary>Gives every town its order slots.</summary>
+        private void InitializeLists()
+        {
+            foreach (Town town in Town.AllTowns)
+                if (!_craftingOrders.ContainsKey(town)) _craftingOrders[town] = new CraftingOrderSlots();
+        }
+
+        /// <summary>Replaces each town's orders whose owner is gone; orders are not otherwise renewed.</summary>
+        private void DailyTick()
+        {
+            foreach (CraftingOrderSlots slots in _craftingOrders.Values)
+                for (int i = 0; i < slots.Slots.Length; i++)
+                    if (slots.Slots[i]?.OrderOwner != null && !slots.Slots[i].OrderOwner.IsAlive) slots.Slots[i] = null;
+        }
+
+        private void DailyTickSettlement(Settlement settlement) { }
+
+        /// <summary>An order of the owner's town in the slot.</summary>
+        public void CreateTownOrder(Hero orderOwner, int orderSlot)
+        {
+            Town town = (orderOwner?.CurrentSettlement ?? orderOwner?.StayingInSettlement ?? orderOwner?.PartyBelongedTo?.CurrentSettlement)?.Town;
+            if (town == null) return;
+            if (!_craftingOrders.TryGetValue(town, out CraftingOrderSlots slots))
+            {
+                slots = new CraftingOrderSlots();
+                _craftingOrders[town] = slots;
+            }
+            if (orderSlot < 0 || orderSlot >= slots.Slots.Length) return;
+            slots.Slots[orderSlot] = new CraftingOrder(orderOwner, orderSlot, MBRandom.RandomInt(1000));
+        }
+
+        private void OpenPart(CraftingPiece selectedPiece, CraftingTemplate craftingTemplate, bool showNotification = true)
+        {
+            if (selectedPiece == null || craftingTemplate == null) return;
+            if (!_openedPartsDictionary.TryGetValue(craftingTemplate, out List<CraftingPiece> parts))
+            {
+                parts = new List<CraftingPiece>();
+                _openedPartsDictionary[craftingTemplate] = parts;
+            }
+            if (!parts.Contains(selectedPiece)) parts.Add(selectedPiece);
+        }
+
+        public bool IsOpened(CraftingPiece craftingPiece, CraftingTemplate craftingTemplate) =>
+            craftingTemplate != null && _openedPartsDictionary.TryGetValue(craftingTemplate, out List<CraftingPiece> parts) && parts.Contains(craftingPiece);
     }
 
-    public class MilitiasCampaignBehavior
+    public class DesertionCampaignBehavior : CampaignBehaviorBase
     {
+        private void DailyTickParty(MobileParty mobileParty) { }
     }
 
-    public class PartyDiplomaticHandlerCampaignBehavior
+    /// <summary>The encounter menus.</summary>
+    public class EncounterGameMenuBehavior : CampaignBehaviorBase
     {
+        private void break_in_debrief_continue_on_consequence(MenuCallbackArgs args) { GameMenu.ExitToLast(); }
+        private void break_in_leave_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
+        private void break_in_menu_accept_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
+        private void game_menu_encounter_abandon_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
+        private void game_menu_encounter_leave_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
+
+        private void game_menu_encounter_interrupted_siege_preparations_join_defend_on_consequence(MenuCallbackArgs args)
+        {
+            PlayerEncounter.JoinBattle(BattleSideEnum.Defender);
+        }
+
+        private bool game_menu_join_siege_event_on_condition(MenuCallbackArgs args) =>
+            PlayerEncounter.EncounterSettlement?.SiegeEvent != null;
+
+        private void game_menu_join_siege_event_on_consequence(MenuCallbackArgs args) { PlayerEncounter.JoinBattle(BattleSideEnum.Attacker); }
+        private void game_menu_join_siege_event_on_defender_side_on_consequence(MenuCallbackArgs args) { PlayerEncounter.JoinBattle(BattleSideEnum.Defender); }
+        private void game_menu_join_siege_event_on_init(MenuCallbackArgs args) { }
+
+        private bool game_menu_siege_attacker_left_return_to_settlement_on_condition(MenuCallbackArgs args) =>
+            PlayerEncounter.EncounterSettlement != null && PlayerEncounter.EncounterSettlement.SiegeEvent == null;
+
+        private void game_menu_siege_attacker_left_return_to_settlement_on_consequence(MenuCallbackArgs args) { PlayerEncounter.EnterSettlement(); }
+
+        private bool menu_defender_siege_break_out_from_gate_on_condition(MenuCallbackArgs args) => MobileParty.MainParty?.CurrentSettlement?.IsUnderSiege ?? false;
+        private bool menu_defender_siege_break_out_from_port_on_condition(MenuCallbackArgs args) => (MobileParty.MainParty?.CurrentSettlement?.IsUnderSiege ?? false) && MobileParty.MainParty.CurrentSettlement.HasPort;
+        private bool menu_sally_out_from_gate_on_condition(MenuCallbackArgs args) => MobileParty.MainParty?.CurrentSettlement?.IsUnderSiege ?? false;
+        private bool menu_sally_out_from_port_on_condition(MenuCallbackArgs args) => (MobileParty.MainParty?.CurrentSettlement?.IsUnderSiege ?? false) && MobileParty.MainParty.CurrentSettlement.HasPort;
     }
 
-    public class PartyHealCampaignBehavior
+    public class FactionDiscontinuationCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents() { }
     }
 
-    public class PartyUpgraderCampaignBehavior
+    public class FoodConsumptionBehavior : CampaignBehaviorBase
     {
+        private void DailyTickParty(MobileParty party) { }
     }
 
-    public class PlayerTownVisitCampaignBehavior
+    public class GarrisonRecruitmentCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents() { }
     }
 
-    public class PregnancyCampaignBehavior
+    public class GarrisonTroopsCampaignBehavior : CampaignBehaviorBase
     {
+        private void OnNewGameCreatedPartialFollowUpEvent(CampaignGameStarter starter, int i) { }
+        private void OnSettlementEntered(MobileParty mobileParty, Settlement settlement, Hero hero) { }
+
+        private void OnSettlementOwnerChanged(Settlement settlement, bool openToClaim, Hero newOwner, Hero oldOwner, Hero capturerHero,
+            ChangeOwnerOfSettlementAction.ChangeOwnerOfSettlementDetail detail) { }
     }
 
-    public class PrisonerReleaseCampaignBehavior
+    /// <summary>The hideout menus: a hideout can be attacked at night, when it has bandits.</summary>
+    public class HideoutCampaignBehavior : CampaignBehaviorBase
     {
+        private static bool IsNight()
+        {
+            float hour = CampaignTime.Now.CurrentHourInDay;
+            var model = Campaign.Current?.Models?.HideoutModel;
+            int start = model?.CanAttackHideoutStartTime ?? 18;
+            int end = model?.CanAttackHideoutEndTime ?? 6;
+            return hour >= start || hour < end;
+        }
+
+        private static bool HasBandits() => Settlement.CurrentSettlement?.Hideout?.IsInfested ?? false;
+
+        private bool game_menu_assault_hideout_parties_on_condition(MenuCallbackArgs args) => HasBandits() && IsNight();
+        private bool game_menu_hideout_sneak_in_on_condition(MenuCallbackArgs args) => HasBandits() && IsNight();
+        private bool game_menu_send_troops_hideout_on_condition(MenuCallbackArgs args) => HasBandits() && IsNight();
+        private bool game_menu_wait_until_nightfall_on_condition(MenuCallbackArgs args) => HasBandits() && !IsNight();
     }
 
-    public class RebellionsCampaignBehavior
+    public class InfluenceGainCampaignBehavior : CampaignBehaviorBase
     {
+        private void OnPrisonerDonatedToSettlement(MobileParty donatingParty, FlattenedTroopRoster donatedPrisoners, Settlement donatedSettlement) { }
     }
 
-    public class RecruitPrisonersCampaignBehavior
+    public class KingdomDecisionProposalBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents() { }
     }
 
-    public class RecruitmentCampaignBehavior
+    public class LordDefectionCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents() { }
     }
 
-    public class RomanceCampaignBehavior
+    public class MilitiasCampaignBehavior : CampaignBehaviorBase
     {
+        private void OnAfterSiegeCompleted(Settlement siegeSettlement, MobileParty attackerParty, bool isWin, MapEvents.MapEvent.BattleTypes battleType) { }
+        private void OnNewGameCreatedPartialFollowUp(CampaignGameStarter starter, int i) { }
     }
 
-    public class SiegeEventCampaignBehavior
+    public class PartyDiplomaticHandlerCampaignBehavior : CampaignBehaviorBase
     {
+        /// <summary>A stance of the faction changed: its parties' battles are checked again; nothing to do
+        /// without battle simulation.</summary>
+        private void OnMapEventContinuityNeedsUpdate(IFaction faction) { }
     }
 
-    public class TownSecurityCampaignBehavior
+    public class PartyHealCampaignBehavior : CampaignBehaviorBase
     {
+        private void TryHealOrWoundParty(PartyBase partyBase, bool isCheckingForPlayerRelatedParty) { }
     }
 
-    public class VillageGoodProductionCampaignBehavior
+    public class PartyUpgraderCampaignBehavior : CampaignBehaviorBase
     {
+        private void DailyTickParty(MobileParty party) { }
     }
 
-    public class VillageHealCampaignBehavior
+    /// <summary>The menus of a town or village visit.</summary>
+    public class PlayerTownVisitCampaignBehavior : CampaignBehaviorBase
     {
+        private void game_menu_settlement_leave_on_consequence(MenuCallbackArgs args)
+        {
+            PlayerEncounter.LeaveSettlement();
+        }
+
+        private void game_menu_stop_waiting_at_village_on_consequence(MenuCallbackArgs args)
+        {
+            GameMenu.SwitchToMenu("village");
+        }
+    }
+
+    public class PregnancyCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
+    }
+
+    /// <summary>Releases prisoners of factions that are no longer enemies.</summary>
+    public class PrisonerReleaseCampaignBehavior : CampaignBehaviorBase
+    {
+        private void ClanChangedKingdom(Clan clan, Kingdom oldKingdom, Kingdom newKingdom, ChangeKingdomAction.ChangeKingdomActionDetail detail, bool showNotification = true)
+        {
+            ReleasePrisonersOfPeace(clan);
+        }
+
+        private void OnMakePeaceEvent(IFaction side1Faction, IFaction side2Faction, MakePeaceAction.MakePeaceDetail detail)
+        {
+            ReleasePrisonersOfPeace(side1Faction);
+            ReleasePrisonersOfPeace(side2Faction);
+        }
+
+        private static void ReleasePrisonersOfPeace(IFaction faction)
+        {
+            if (faction == null) return;
+            foreach (Hero hero in Hero.AllAliveHeroes.Where(h => h.IsPrisoner && h.MapFaction == faction.MapFaction).ToList())
+            {
+                IFaction captorFaction = hero.PartyBelongedToAsPrisoner?.MapFaction;
+                if (captorFaction != null && !FactionManager.IsAtWarAgainstFaction(captorFaction, hero.MapFaction))
+                    EndCaptivityAction.ApplyByPeace(hero);
+            }
+        }
+    }
+
+    public class RebellionsCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
+    }
+
+    public class RecruitPrisonersCampaignBehavior : CampaignBehaviorBase
+    {
+        /// <summary>A party turns prisoners of the troop into members.</summary>
+        private void RecruitPrisonersAi(MobileParty mobileParty, CharacterObject troop, int num, int conformityCost)
+        {
+            if (mobileParty == null || troop == null || num <= 0) return;
+            mobileParty.PrisonRoster.AddToCounts(troop, -num);
+            mobileParty.MemberRoster.AddToCounts(troop, num);
+        }
+    }
+
+    public class RecruitmentCampaignBehavior : CampaignBehaviorBase
+    {
+        private void OnTroopRecruited(Hero recruiter, Settlement settlement, Hero recruitmentSource, CharacterObject troop, int count) { }
+    }
+
+    public class RomanceCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
+
+        private void conversation_player_opens_courtship_on_consequence()
+        {
+            Hero partner = Hero.OneToOneConversationHero;
+            if (partner != null && Hero.MainHero != null)
+                ChangeRomanticStateAction.Apply(Hero.MainHero, partner, Romance.RomanceLevelEnum.CourtshipStarted);
+        }
+    }
+
+    /// <summary>The siege menus and the sides' tactics.</summary>
+    public class SiegeEventCampaignBehavior : CampaignBehaviorBase
+    {
+        private static SiegeEvent PlayerSiegeEvent => Siege.PlayerSiege.PlayerSiegeEvent ?? MobileParty.MainParty?.SiegeEvent;
+
+        private bool game_menu_siege_strategies_lead_assault_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent?.BesiegerCamp?.IsPreparationComplete ?? false;
+        private bool game_menu_siege_strategies_order_assault_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent?.BesiegerCamp?.IsPreparationComplete ?? false;
+        private bool menu_defender_side_request_audience_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent?.BesiegerCamp?.LeaderParty?.LeaderHero != null;
+        private bool menu_siege_leave_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent != null;
+        private bool menu_siege_strategies_passive_wait_leave_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent != null;
+
+        private void menu_siege_leave_on_consequence(MenuCallbackArgs args) { LeaveSiege(); }
+        private void menu_siege_strategies_passive_wait_leave_on_consequence(MenuCallbackArgs args) { LeaveSiege(); }
+
+        private static void LeaveSiege()
+        {
+            if (MobileParty.MainParty != null) MobileParty.MainParty.BesiegerCamp = null;
+            Siege.PlayerSiege.FinalizePlayerSiege();
+            PlayerEncounter.Finish();
+        }
+
+        private readonly Dictionary<(SiegeEvent, BattleSideEnum), int> _tactics = new Dictionary<(SiegeEvent, BattleSideEnum), int>();
+
+        private void SetDefaultTactics(SiegeEvent siegeEvent, BattleSideEnum side)
+        {
+            if (siegeEvent != null) _tactics[(siegeEvent, side)] = 0;
+        }
+    }
+
+    public class TownSecurityCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
+    }
+
+    public class VillageGoodProductionCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
+    }
+
+    public class VillageHealCampaignBehavior : CampaignBehaviorBase
+    {
+        public override void RegisterEvents() { }
     }
 }

@@ -1,19 +1,103 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.CharacterDevelopment that the modules use (members still to fill).
+// Stand-in for the game's API: skills, perks and skill leveling.
+using System.Linq;
+using TaleWorlds.CampaignSystem.Extensions;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.Core;
+using TaleWorlds.Library;
+using TaleWorlds.ObjectSystem;
+
 namespace TaleWorlds.CampaignSystem.CharacterDevelopment
 {
-    public class DefaultPerks
+    /// <summary>The game's skills, made once and kept in <see cref="All"/>.</summary>
+    public static class DefaultSkills
     {
+        private static readonly MBList<SkillObject> _all = new MBList<SkillObject>();
+
+        private static SkillObject Create(string id)
+        {
+            var skill = new SkillObject(id);
+            _all.Add(skill);
+            return skill;
+        }
+
+        public static readonly SkillObject OneHanded = Create("OneHanded");
+        public static readonly SkillObject TwoHanded = Create("TwoHanded");
+        public static readonly SkillObject Polearm = Create("Polearm");
+        public static readonly SkillObject Bow = Create("Bow");
+        public static readonly SkillObject Crossbow = Create("Crossbow");
+        public static readonly SkillObject Throwing = Create("Throwing");
+        public static readonly SkillObject Riding = Create("Riding");
+        public static readonly SkillObject Athletics = Create("Athletics");
+        public static readonly SkillObject Crafting = Create("Crafting");
+        public static readonly SkillObject Scouting = Create("Scouting");
+        public static readonly SkillObject Tactics = Create("Tactics");
+        public static readonly SkillObject Roguery = Create("Roguery");
+        public static readonly SkillObject Charm = Create("Charm");
+        public static readonly SkillObject Leadership = Create("Leadership");
+        public static readonly SkillObject Trade = Create("Trade");
+        public static readonly SkillObject Steward = Create("Steward");
+        public static readonly SkillObject Medicine = Create("Medicine");
+        public static readonly SkillObject Engineering = Create("Engineering");
+
+        public static MBReadOnlyList<SkillObject> All => _all;
     }
 
-    public class DefaultSkills
+    /// <summary>A perk of a skill.</summary>
+    public class PerkObject : MBObjectBase
     {
+        private static readonly MBList<PerkObject> _all = new MBList<PerkObject>();
+
+        public static MBReadOnlyList<PerkObject> All => _all;
+
+        public PerkObject(string stringId) : base(stringId) { }
+
+        public SkillObject Skill { get; private set; }
+        public float RequiredSkillValue { get; private set; }
+
+        internal static PerkObject Create(string stringId, SkillObject skill, float requiredSkillValue)
+        {
+            var perk = new PerkObject(stringId) { Skill = skill, RequiredSkillValue = requiredSkillValue };
+            _all.Add(perk);
+            return perk;
+        }
     }
 
-    public class PerkObject
+    /// <summary>The game's perks that the modules name.</summary>
+    public static class DefaultPerks
     {
+        public static class OneHanded
+        {
+            public static readonly PerkObject Trainer = PerkObject.Create("OneHandedTrainer", DefaultSkills.OneHanded, 100f);
+            public static readonly PerkObject UnwaveringDefense = PerkObject.Create("OneHandedUnwaveringDefense", DefaultSkills.OneHanded, 75f);
+        }
+
+        public static class TwoHanded
+        {
+            public static readonly PerkObject ThickHides = PerkObject.Create("TwoHandedThickHides", DefaultSkills.TwoHanded, 50f);
+        }
+
+        public static class Athletics
+        {
+            public static readonly PerkObject WellBuilt = PerkObject.Create("AthleticsWellBuilt", DefaultSkills.Athletics, 25f);
+            public static readonly PerkObject MightyBlow = PerkObject.Create("AthleticsMightyBlow", DefaultSkills.Athletics, 150f);
+        }
+
+        public static class Medicine
+        {
+            public static readonly PerkObject PreventiveMedicine = PerkObject.Create("MedicinePreventiveMedicine", DefaultSkills.Medicine, 25f);
+            public static readonly PerkObject FortitudeTonic = PerkObject.Create("MedicineFortitudeTonic", DefaultSkills.Medicine, 200f);
+            public static readonly PerkObject DoctorsOath = PerkObject.Create("MedicineDoctorsOath", DefaultSkills.Medicine, 250f);
+        }
     }
 
-    public class SkillLevelingManager
+    /// <summary>Skill experience from battles: the stand-in gives the troop's hero a little experience.</summary>
+    public static class SkillLevelingManager
     {
+        public static void OnBattleEnded(PartyBase party, CharacterObject troop, int excessXp)
+        {
+            Hero hero = troop?.HeroObject;
+            if (hero == null || excessXp <= 0) return;
+            hero.HeroDeveloper.AddSkillXp(DefaultSkills.Leadership, excessXp);
+        }
     }
 }

@@ -1,23 +1,208 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.GameMenus that the modules use (members still to fill).
+// Stand-in for the game's API: game menus, their options and callbacks, and the current menu context.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.Localization;
+
 namespace TaleWorlds.CampaignSystem.GameMenus
 {
+    public delegate void OnInitDelegate(MenuCallbackArgs args);
+
+    /// <summary>A game menu: its text, its init callback and its options.</summary>
     public class GameMenu
     {
+        public enum MenuOverlayType
+        {
+            None,
+            SettlementWithParties,
+            SettlementWithCharacters,
+            SettlementWithBoth,
+            Encounter,
+        }
+
+        [Flags]
+        public enum MenuFlags
+        {
+            None = 0,
+            AutoSelectFirst = 1,
+        }
+
+        private readonly List<GameMenuOption> _menuItems = new List<GameMenuOption>();
+
+        public GameMenu(string idString, string menuText, OnInitDelegate initDelegate, MenuOverlayType overlay, MenuFlags menuFlags, object relatedObject)
+        {
+            StringId = idString;
+            MenuTitle = new TextObject(menuText);
+            OnInit = initDelegate;
+            OverlayType = overlay;
+            Flags = menuFlags;
+            RelatedObject = relatedObject;
+        }
+
+        public string StringId { get; private set; }
+        public TextObject MenuTitle { get; private set; }
+        public OnInitDelegate OnInit { get; private set; }
+        public MenuOverlayType OverlayType { get; private set; }
+        public MenuFlags Flags { get; private set; }
+        public object RelatedObject { get; private set; }
+        public bool IsWaitActive { get; private set; }
+        public IEnumerable<GameMenuOption> MenuOptions => _menuItems;
+        public int MenuItemAmount => _menuItems.Count;
+
+        public void AddOption(GameMenuOption option, int index = -1)
+        {
+            if (index >= 0 && index <= _menuItems.Count) _menuItems.Insert(index, option);
+            else _menuItems.Add(option);
+        }
+
+        public GameMenuOption GetOption(string optionId) => _menuItems.FirstOrDefault(o => o.IdString == optionId);
+
+        public void StartWait() { IsWaitActive = true; }
+        public void EndWait() { IsWaitActive = false; }
+
+        /// <summary>Opens the menu on the current context (a new one when there is none) and runs its init.</summary>
+        public static void ActivateGameMenu(string menuId)
+        {
+            Campaign campaign = Campaign.Current;
+            if (campaign == null) return;
+            campaign.CurrentMenuContext = new MenuContext();
+            campaign.CurrentMenuContext.SwitchToMenu(menuId);
+        }
+
+        public static void SwitchToMenu(string menuId)
+        {
+            Campaign campaign = Campaign.Current;
+            if (campaign == null) return;
+            if (campaign.CurrentMenuContext == null) campaign.CurrentMenuContext = new MenuContext();
+            campaign.CurrentMenuContext.SwitchToMenu(menuId);
+        }
+
+        /// <summary>Closes the current menu.</summary>
+        public static void ExitToLast()
+        {
+            Campaign campaign = Campaign.Current;
+            if (campaign == null) return;
+            campaign.CurrentMenuContext = null;
+        }
     }
 
+    /// <summary>An option of a game menu.</summary>
     public class GameMenuOption
     {
+        public delegate bool OnConditionDelegate(MenuCallbackArgs args);
+        public delegate void OnConsequenceDelegate(MenuCallbackArgs args);
+
+        public enum LeaveType
+        {
+            Default,
+            Mission,
+            Submenu,
+            BribeAndEscape,
+            Escape,
+            Craft,
+            ForceToGiveGoods,
+            ForceToGiveTroops,
+            Bribe,
+            LeadAssault,
+            DonateTroops,
+            DonatePrisoners,
+            Conversation,
+            DefendAction,
+            Devastate,
+            Pillage,
+            ShowMercy,
+            Leave,
+            TakeToParty,
+            Trade,
+            Wait,
+            Continue,
+            HostileAction,
+            Surrender,
+            Recruit,
+            Manage,
+        }
+
+        public GameMenuOption(string idString, string text, OnConditionDelegate condition, OnConsequenceDelegate consequence, bool isLeave, bool isRepeatable, object relatedObject)
+        {
+            IdString = idString;
+            Text = new TextObject(text);
+            OnCondition = condition;
+            OnConsequence = consequence;
+            IsLeave = isLeave;
+            IsRepeatable = isRepeatable;
+            RelatedObject = relatedObject;
+        }
+
+        public string IdString { get; private set; }
+        public TextObject Text { get; private set; }
+        public OnConditionDelegate OnCondition { get; private set; }
+        public OnConsequenceDelegate OnConsequence { get; private set; }
+        public bool IsLeave { get; private set; }
+        public bool IsRepeatable { get; private set; }
+        public object RelatedObject { get; private set; }
+
+        public bool GetConditionsHold(MenuContext menuContext)
+        {
+            if (OnCondition == null) return true;
+            return OnCondition(new MenuCallbackArgs(menuContext, Text));
+        }
+
+        public void RunConsequence(MenuContext menuContext) { OnConsequence?.Invoke(new MenuCallbackArgs(menuContext, Text)); }
     }
 
+    /// <summary>What a menu callback is given and may change.</summary>
     public class MenuCallbackArgs
     {
+        public MenuCallbackArgs(MenuContext menuContext, TextObject text)
+        {
+            MenuContext = menuContext;
+            Text = text;
+            IsEnabled = true;
+        }
+
+        public MenuContext MenuContext { get; private set; }
+        public TextObject Text { get; private set; }
+        public bool IsEnabled { get; set; }
+        public TextObject Tooltip { get; set; }
+        public GameMenuOption.LeaveType optionLeaveType { get; set; }
     }
 
+    /// <summary>The menu being shown.</summary>
     public class MenuContext
     {
+        public GameMenu GameMenu { get; private set; }
+
+        /// <summary>Shows the registered menu of that id and runs its init callback.</summary>
+        public void SwitchToMenu(string menuId)
+        {
+            GameMenu menu = Campaign.Current?.GameMenuManager?.GetGameMenu(menuId);
+            GameMenu = menu;
+            menu?.OnInit?.Invoke(new MenuCallbackArgs(this, menu.MenuTitle));
+        }
+
+        public void Refresh() { Campaign.Current?.GameMenuManager?.RefreshMenuOptions(this); }
     }
 
-    public class TransientGovernorAction
+    /// <summary>The game menus registered by the game and the modules.</summary>
+    public class GameMenuManager
     {
+        private readonly Dictionary<string, GameMenu> _gameMenus = new Dictionary<string, GameMenu>();
+
+        public void AddGameMenu(GameMenu gameMenu)
+        {
+            if (gameMenu?.StringId != null) _gameMenus[gameMenu.StringId] = gameMenu;
+        }
+
+        public GameMenu GetGameMenu(string menuId) => menuId != null && _gameMenus.TryGetValue(menuId, out GameMenu menu) ? menu : null;
+
+        public IEnumerable<GameMenu> GameMenus => _gameMenus.Values;
+
+        /// <summary>Evaluates each option's condition for the context's menu.</summary>
+        public void RefreshMenuOptions(MenuContext menuContext)
+        {
+            GameMenu menu = menuContext?.GameMenu;
+            if (menu == null) return;
+            foreach (GameMenuOption option in menu.MenuOptions.ToList()) option.GetConditionsHold(menuContext);
+        }
     }
 }

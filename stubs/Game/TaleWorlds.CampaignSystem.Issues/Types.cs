@@ -1,7 +1,54 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.Issues that the modules use (members still to fill).
+// Stand-in for the game's API: issues (a notable's problem the player may solve) and their quests.
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.Localization;
+
 namespace TaleWorlds.CampaignSystem.Issues
 {
+    /// <summary>A quest given for an issue.</summary>
+    public class QuestBase
+    {
+        public QuestBase(string questId, Hero questGiver)
+        {
+            StringId = questId;
+            QuestGiver = questGiver;
+            IsOngoing = true;
+        }
+
+        public string StringId { get; private set; }
+        public Hero QuestGiver { get; private set; }
+        public bool IsOngoing { get; set; }
+    }
+
+    /// <summary>A notable's issue.</summary>
     public class IssueBase
     {
+        public enum IssueUpdateDetails
+        {
+            None,
+            PlayerStartedIssueQuestClassicSolution,
+            IssueFinishedWithSuccess,
+            IssueFinishedWithBetrayal,
+            IssueFail,
+            IssueCancel,
+            IssueTimedOut,
+            SentTroops,
+            PlayerSentTroopsToQuest,
+            IssueFinishedByAILord,
+        }
+
+        public IssueBase(Hero issueOwner)
+        {
+            IssueOwner = issueOwner;
+            IssueSettlement = issueOwner?.CurrentSettlement;
+        }
+
+        public Hero IssueOwner { get; private set; }
+        public Settlement IssueSettlement { get; set; }
+        public QuestBase IssueQuest { get; set; }
+        public TextObject Title { get; set; }
+        public bool IsSolvingWithQuest => IssueQuest != null && IssueQuest.IsOngoing;
+        public bool IsSolvingWithAlternative { get; set; }
+        public bool IsSolvingWithLordSolution { get; set; }
+        public bool IsOngoingWithoutQuest => !IsSolvingWithQuest && !IsSolvingWithAlternative && !IsSolvingWithLordSolution;
     }
 }

@@ -1,7 +1,37 @@
-// Stand-in for the game's API: the types of TaleWorlds.CampaignSystem.Settlements.Locations that the modules use (members still to fill).
+// Stand-in for the game's API: the locations of a settlement (center, lord's hall, ...) and their scenes.
+using System.Collections.Generic;
+using System.Linq;
+
 namespace TaleWorlds.CampaignSystem.Settlements.Locations
 {
+    /// <summary>A location of a settlement, with its scene name per upgrade level.</summary>
     public class Location
     {
+        private readonly Dictionary<int, string> _sceneNames = new Dictionary<int, string>();
+
+        public Location(string stringId) { StringId = stringId; }
+
+        public string StringId { get; private set; }
+
+        public string GetSceneName(int upgradeLevel) =>
+            _sceneNames.TryGetValue(upgradeLevel, out string name) ? name : _sceneNames.Values.FirstOrDefault() ?? "";
+
+        public void SetSceneName(int upgradeLevel, string sceneName) { _sceneNames[upgradeLevel] = sceneName; }
+    }
+
+    /// <summary>The locations of a settlement.</summary>
+    public class LocationComplex
+    {
+        private readonly List<Location> _locations = new List<Location>();
+
+        public static LocationComplex Current => Settlement.CurrentSettlement?.LocationComplex;
+
+        public IEnumerable<Location> GetListOfLocations() => _locations;
+
+        public Location GetLocationWithId(string id) => _locations.FirstOrDefault(l => l.StringId == id);
+
+        public void AddLocation(Location location) { if (location != null && !_locations.Contains(location)) _locations.Add(location); }
+
+        public string GetScene(string stringId, int upgradeLevel) => GetLocationWithId(stringId)?.GetSceneName(upgradeLevel) ?? "";
     }
 }

@@ -1,0 +1,341 @@
+// Stand-in for the game's API: parties on the campaign map. No pathfinding: a move order sets the
+// party's behavior and target, and the position changes only when set.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.Map;
+using TaleWorlds.CampaignSystem.MapEvents;
+using TaleWorlds.CampaignSystem.Party.PartyComponents;
+using TaleWorlds.CampaignSystem.Roster;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Siege;
+using TaleWorlds.Core;
+using TaleWorlds.Library;
+using TaleWorlds.Localization;
+using TaleWorlds.ObjectSystem;
+
+namespace TaleWorlds.CampaignSystem.Party
+{
+    using SiegeEvent = TaleWorlds.CampaignSystem.Siege.SiegeEvent;
+
+    public enum AiBehavior
+    {
+        None,
+        Hold,
+        GoToSettlement,
+        AssaultSettlement,
+        RaidSettlement,
+        BesiegeSettlement,
+        EngageParty,
+        JoinParty,
+        GoAroundParty,
+        GoToPoint,
+        FleeToPoint,
+        FleeToGate,
+        FleeToParty,
+        PatrolAroundPoint,
+        EscortParty,
+        DefendSettlement,
+        GoAttackNearbyParty,
+        MoveToNearestLandOrPort,
+    }
+
+    /// <summary>A party on the campaign map. Create with <see cref="CreateParty"/> or a component's factory.</summary>
+    public class MobileParty : MBObjectBase, IMapPoint
+    {
+        public enum NavigationType
+        {
+            None,
+            Default,
+            Naval,
+            All,
+        }
+
+        public static MobileParty MainParty { get; set; }
+
+        public static MBReadOnlyList<MobileParty> All => Campaign.Current?.MobileParties ?? new MBReadOnlyList<MobileParty>();
+        public static IEnumerable<MobileParty> AllLordParties => All.Where(p => p.IsLordParty);
+        public static IEnumerable<MobileParty> AllCaravanParties => All.Where(p => p.IsCaravan);
+        public static IEnumerable<MobileParty> AllBanditParties => All.Where(p => p.IsBandit);
+        public static IEnumerable<MobileParty> AllVillagerParties => All.Where(p => p.IsVillager);
+        public static IEnumerable<MobileParty> AllMilitiaParties => All.Where(p => p.IsMilitia);
+        public static IEnumerable<MobileParty> AllGarrisonParties => All.Where(p => p.IsGarrison);
+        public static IEnumerable<MobileParty> AllPatrolParties => All.Where(p => p.PatrolPartyComponent != null);
+
+        /// <summary>Creates a party with the component, registers it and raises MobilePartyCreated.</summary>
+        public static MobileParty CreateParty(string stringId, PartyComponent component, Action<MobileParty> delegateFunction = null)
+        {
+            var party = new MobileParty(stringId);
+            party.PartyComponent = component;
+            component?.InitializeInternal(party);
+            delegateFunction?.Invoke(party);
+            Campaign.Current?.AddMobileParty(party);
+            CampaignEventDispatcher.Instance.OnMobilePartyCreated(party);
+            return party;
+        }
+
+        private AiBehavior _defaultBehavior;
+        private Settlement _targetSettlement;
+        private MobileParty _targetParty;
+        private BesiegerCamp _besiegerCamp;
+        private bool _besiegerCampResetStarted;
+        private Army _army;
+        private CampaignTime _ignoredUntilTime;
+        private float _lastCalculatedSpeed = 1f;
+        private MobileParty _attachedTo;
+        private readonly MBList<MobileParty> _attachedParties = new MBList<MobileParty>();
+        private Clan _actualClan;
+        private Settlement _currentSettlement;
+        private bool _isActive = true;
+
+        public MobileParty() : this(null) { }
+
+        public MobileParty(string stringId) : base(stringId)
+        {
+            Party = new PartyBase(this);
+            Ai = new MobilePartyAi(this);
+            Position = CampaignVec2.Zero;
+            Bearing = new Vec2(1f, 0f);
+            IsVisible = true;
+        }
+
+        public PartyBase Party { get; private set; }
+        public MobilePartyAi Ai { get; private set; }
+        public PartyComponent PartyComponent { get; private set; }
+
+        public void SetPartyComponent(PartyComponent component)
+        {
+            PartyComponent = component;
+            component?.InitializeInternal(this);
+        }
+
+        public TextObject Name => PartyComponent?.Name ?? CustomName ?? new TextObject(StringId ?? "");
+        public TextObject CustomName { get; private set; }
+        public void SetCustomName(TextObject name) { CustomName = name; }
+        public TextObject GetName() => Name;
+        public override string ToString() => StringId ?? "";
+
+        public TroopRoster MemberRoster => Party.MemberRoster;
+        public TroopRoster PrisonRoster => Party.PrisonRoster;
+        public ItemRoster ItemRoster => Party.ItemRoster;
+
+        public Hero LeaderHero => PartyComponent?.Leader ?? Party.MemberRoster.GetCharacterAtIndexOrNull(0)?.HeroObject;
+        public Hero Owner => PartyComponent?.PartyOwner;
+
+        public void ChangePartyLeader(Hero newLeader)
+        {
+            PartyComponent?.ChangePartyLeader(newLeader);
+        }
+
+        /// <summary>Removes the leader hero from the party's lead; the hero leaves the party.</summary>
+        public void RemovePartyLeader()
+        {
+            Hero leader = LeaderHero;
+            if (leader == null) return;
+            PartyComponent?.ChangePartyLeader(null);
+            if (leader.PartyBelongedTo == this) leader.PartyBelongedTo = null;
+        }
+
+        public Clan ActualClan
+        {
+            get => _actualClan ?? (PartyComponent as WarPartyComponent)?.Clan ?? LeaderHero?.Clan ?? Owner?.Clan;
+            set => _actualClan = value;
+        }
+
+        public IFaction MapFaction => ActualClan?.MapFaction ?? (IFaction)HomeSettlement?.MapFaction;
+        public Settlement HomeSettlement => PartyComponent?.HomeSettlement;
+
+        public bool IsMainParty => this == MainParty;
+        public bool IsLordParty => PartyComponent is LordPartyComponent;
+        public bool IsCaravan => PartyComponent is CaravanPartyComponent;
+        public bool IsBandit => PartyComponent is BanditPartyComponent;
+        public bool IsBanditBossParty => (PartyComponent as BanditPartyComponent)?.IsBossParty ?? false;
+        public bool IsVillager => PartyComponent is VillagerPartyComponent;
+        public bool IsMilitia => PartyComponent is MilitiaPartyComponent;
+        public bool IsGarrison => PartyComponent is GarrisonPartyComponent;
+        public bool IsPatrolParty => PartyComponent is PatrolPartyComponent;
+        public CaravanPartyComponent CaravanPartyComponent => PartyComponent as CaravanPartyComponent;
+        public BanditPartyComponent BanditPartyComponent => PartyComponent as BanditPartyComponent;
+        public VillagerPartyComponent VillagerPartyComponent => PartyComponent as VillagerPartyComponent;
+        public PatrolPartyComponent PatrolPartyComponent => PartyComponent as PatrolPartyComponent;
+        public LordPartyComponent LordPartyComponent => PartyComponent as LordPartyComponent;
+        public WarPartyComponent WarPartyComponent => PartyComponent as WarPartyComponent;
+        public GarrisonPartyComponent GarrisonPartyComponent => PartyComponent as GarrisonPartyComponent;
+
+        public bool IsActive
+        {
+            get => _isActive;
+            set => _isActive = value;
+        }
+
+        public bool IsVisible { get; set; }
+        public bool IsInspected { get; set; }
+        public bool IsDisbanding { get; set; }
+        public bool IsCurrentlyUsedByAQuest { get; set; }
+        public bool IsEngaging => DefaultBehavior == AiBehavior.EngageParty || ShortTermBehavior == AiBehavior.EngageParty;
+        public bool ShouldBeIgnored => _ignoredUntilTime.IsFuture;
+
+        // Position and movement.
+        public CampaignVec2 Position { get; set; }
+        public Vec2 Position2D => Position.ToVec2();
+        public Vec2 GetPosition2D => Position.ToVec2();
+        public Vec2 Bearing { get; private set; }
+        public CampaignVec2 MoveTargetPoint { get; set; }
+        public CampaignVec2 NextTargetPosition { get; set; }
+        public CampaignVec2 TargetPosition { get; private set; }
+        public PathFaceRecord CurrentNavigationFace
+        {
+            get
+            {
+                CampaignVec2 position = Position;
+                return Campaign.Current?.MapSceneWrapper?.GetFaceIndex(ref position) ?? PathFaceRecord.NullFaceRecord;
+            }
+        }
+
+        public bool IsCurrentlyAtSea { get; set; }
+        public bool IsInRaftState { get; set; }
+        public bool HasLandNavigationCapability => NavigationCapability != NavigationType.Naval;
+        public NavigationType NavigationCapability { get; set; } = NavigationType.Default;
+        public float Speed => _lastCalculatedSpeed;
+
+        public AiBehavior DefaultBehavior => _defaultBehavior;
+        public AiBehavior ShortTermBehavior { get; private set; }
+        public Settlement TargetSettlement => _targetSettlement;
+        public MobileParty TargetParty => _targetParty;
+        public Settlement ShortTermTargetSettlement { get; private set; }
+        public MobileParty ShortTermTargetParty { get; private set; }
+
+        private void SetMove(AiBehavior behavior, Settlement settlement, MobileParty party, CampaignVec2 point)
+        {
+            _defaultBehavior = behavior;
+            _targetSettlement = settlement;
+            _targetParty = party;
+            ShortTermBehavior = behavior;
+            ShortTermTargetSettlement = settlement;
+            ShortTermTargetParty = party;
+            TargetPosition = point;
+            MoveTargetPoint = point;
+            Ai.AiBehaviorPartyBase = party?.Party ?? settlement?.Party;
+            Ai.AiBehaviorInteractable = party?.Party ?? settlement?.Party;
+        }
+
+        private void SetShortTermBehavior(AiBehavior newBehavior, IInteractablePoint interactablePoint)
+        {
+            ShortTermBehavior = newBehavior;
+            PartyBase target = interactablePoint as PartyBase;
+            ShortTermTargetParty = target?.MobileParty;
+            ShortTermTargetSettlement = target?.Settlement;
+            Ai.AiBehaviorInteractable = interactablePoint;
+        }
+
+        public void SetMoveModeHold() => SetMove(AiBehavior.Hold, null, null, Position);
+        public void SetMoveGoToPoint(CampaignVec2 point, NavigationType navigationType) => SetMove(AiBehavior.GoToPoint, null, null, point);
+        public void SetMoveGoToSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingThePort) => SetMove(AiBehavior.GoToSettlement, settlement, null, settlement?.GatePosition ?? Position);
+        public void SetMoveBesiegeSettlement(Settlement settlement, NavigationType navigationType) => SetMove(AiBehavior.BesiegeSettlement, settlement, null, settlement?.GatePosition ?? Position);
+        public void SetMoveRaidSettlement(Settlement settlement, NavigationType navigationType) => SetMove(AiBehavior.RaidSettlement, settlement, null, settlement?.GatePosition ?? Position);
+        public void SetMoveDefendSettlement(Settlement settlement, bool isTargetingPort, NavigationType navigationType) => SetMove(AiBehavior.DefendSettlement, settlement, null, settlement?.GatePosition ?? Position);
+        public void SetMoveEngageParty(MobileParty party, NavigationType navigationType) => SetMove(AiBehavior.EngageParty, null, party, party?.Position ?? Position);
+        public void SetMoveEscortParty(MobileParty mobileParty, NavigationType navigationType, bool isTargetingPort) => SetMove(AiBehavior.EscortParty, null, mobileParty, mobileParty?.Position ?? Position);
+        public void SetMovePatrolAroundPoint(CampaignVec2 point, NavigationType navigationType) => SetMove(AiBehavior.PatrolAroundPoint, null, null, point);
+        public void SetMovePatrolAroundSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingPort) => SetMove(AiBehavior.PatrolAroundPoint, settlement, null, settlement?.GatePosition ?? Position);
+
+        /// <summary>The game moves the party toward its target here; the stand-in keeps the position.</summary>
+        private void DoUpdatePosition() { }
+
+        public void IgnoreByOtherPartiesTill(CampaignTime time) { _ignoredUntilTime = time; }
+        public void IgnoreForHours(float hours) { _ignoredUntilTime = CampaignTime.HoursFromNow(hours); }
+
+        // Settlements, sieges, armies and battles.
+        public Settlement CurrentSettlement
+        {
+            get => _currentSettlement;
+            set
+            {
+                if (_currentSettlement == value) return;
+                _currentSettlement?.RemoveMobilePartyInternal(this);
+                _currentSettlement = value;
+                _currentSettlement?.AddMobilePartyInternal(this);
+                if (value != null) LastVisitedSettlement = value;
+            }
+        }
+
+        public Settlement LastVisitedSettlement { get; set; }
+        public Settlement BesiegedSettlement => _besiegerCamp?.SiegeEvent?.BesiegedSettlement;
+
+        public BesiegerCamp BesiegerCamp
+        {
+            get => _besiegerCamp;
+            set
+            {
+                if (_besiegerCamp == value) return;
+                _besiegerCamp?.RemovePartyInternal(this);
+                _besiegerCamp = value;
+                _besiegerCamp?.AddPartyInternal(this);
+            }
+        }
+
+        public SiegeEvent SiegeEvent => _besiegerCamp?.SiegeEvent ?? CurrentSettlement?.SiegeEvent;
+
+        public Army Army
+        {
+            get => _army;
+            set
+            {
+                if (_army == value) return;
+                Army old = _army;
+                _army = value;
+                old?.OnRemovePartyInternal(this);
+                value?.OnAddPartyInternal(this);
+            }
+        }
+
+        public MobileParty AttachedTo
+        {
+            get => _attachedTo;
+            set
+            {
+                if (_attachedTo == value) return;
+                _attachedTo?._attachedParties.Remove(this);
+                _attachedTo = value;
+                if (value != null && !value._attachedParties.Contains(this)) value._attachedParties.Add(this);
+            }
+        }
+
+        public MBReadOnlyList<MobileParty> AttachedParties => _attachedParties;
+
+        public MapEvent MapEvent => Party.MapEvent;
+        public MapEventSide MapEventSide
+        {
+            get => Party.MapEventSide;
+            set => Party.MapEventSide = value;
+        }
+
+        // Economy (read, not simulated).
+        public int PartyTradeGold { get; set; }
+        public float HasUnpaidWages { get; set; }
+        public int PaymentLimit { get; set; } = int.MaxValue;
+        public float Morale { get; set; } = 50f;
+        public float Food => ItemRoster.TotalFood;
+
+        public int TotalWage => Campaign.Current?.Models?.PartyWageModel?.GetTotalWage(this, false).RoundedResultNumber ?? 0;
+
+        public int GetAvailableWageBudget() => PaymentLimit == int.MaxValue ? int.MaxValue : Math.Max(0, PaymentLimit - TotalWage);
+        public bool HasLimitedWage() => PaymentLimit != int.MaxValue;
+        public void SetWagePaymentLimit(int paymentLimit) { PaymentLimit = paymentLimit; }
+
+        /// <summary>Takes the party off the map: out of its settlement, army and registry.</summary>
+        private void RemoveParty()
+        {
+            IsActive = false;
+            IsVisible = false;
+            CurrentSettlement = null;
+            Army = null;
+            AttachedTo = null;
+            BesiegerCamp = null;
+            Campaign.Current?.RemoveMobileParty(this);
+        }
+
+        internal void RemovePartyInternal() => RemoveParty();
+    }
+}

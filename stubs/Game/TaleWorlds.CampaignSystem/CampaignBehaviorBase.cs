@@ -1,0 +1,138 @@
+// Stand-in for the game's API: campaign behaviors, the game starter that adds them and their menus,
+// the save data store, campaign missions and default items.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.CampaignSystem.Conversation;
+using TaleWorlds.CampaignSystem.GameMenus;
+using TaleWorlds.CampaignSystem.Roster;
+using TaleWorlds.CampaignSystem.Settlements.Locations;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
+using TaleWorlds.MountAndBlade.View.Screens;
+using TaleWorlds.ObjectSystem;
+
+namespace TaleWorlds.CampaignSystem
+{
+    /// <summary>Reads or writes a behavior's saved values; the launcher gives one when it loads or saves.</summary>
+    public interface IDataStore
+    {
+        bool IsSaving { get; }
+        bool IsLoading { get; }
+        bool SyncData<T>(string key, ref T data);
+    }
+
+    /// <summary>A campaign behavior: it adds its event listeners in RegisterEvents and keeps its saved
+    /// values in SyncData.</summary>
+    public abstract class CampaignBehaviorBase
+    {
+        public string StringId => GetType().Name;
+
+        public virtual void RegisterEvents() { }
+
+        public virtual void SyncData(IDataStore dataStore) { }
+    }
+
+    /// <summary>What the game gives the modules to add their behaviors and menus to the campaign.</summary>
+    public class CampaignGameStarter : IGameStarter
+    {
+        private readonly List<CampaignBehaviorBase> _campaignBehaviors = new List<CampaignBehaviorBase>();
+        private readonly Campaign _campaign;
+
+        public CampaignGameStarter() : this(null) { }
+
+        /// <summary>A starter for the campaign (Campaign.Current when none is given).</summary>
+        public CampaignGameStarter(Campaign campaign) { _campaign = campaign; }
+
+        private Campaign TargetCampaign => _campaign ?? Campaign.Current;
+
+        public IEnumerable<CampaignBehaviorBase> CampaignBehaviors => _campaignBehaviors;
+
+        /// <summary>Adds the behavior to the campaign, which lets it register its events.</summary>
+        public void AddBehavior(CampaignBehaviorBase campaignBehavior)
+        {
+            if (campaignBehavior == null) return;
+            _campaignBehaviors.Add(campaignBehavior);
+            TargetCampaign?.AddCampaignBehavior(campaignBehavior);
+        }
+
+        public void RemoveBehaviors<T>() where T : CampaignBehaviorBase
+        {
+            _campaignBehaviors.RemoveAll(b => b is T);
+        }
+
+        public GameMenu AddGameMenu(string menuId, string menuText, OnInitDelegate initDelegate,
+            GameMenu.MenuOverlayType overlay = GameMenu.MenuOverlayType.None, GameMenu.MenuFlags menuFlags = GameMenu.MenuFlags.None, object relatedObject = null)
+        {
+            var menu = new GameMenu(menuId, menuText, initDelegate, overlay, menuFlags, relatedObject);
+            TargetCampaign?.GameMenuManager?.AddGameMenu(menu);
+            return menu;
+        }
+
+        public void AddGameMenuOption(string menuId, string optionId, string optionText, GameMenuOption.OnConditionDelegate condition,
+            GameMenuOption.OnConsequenceDelegate consequence, bool isLeave = false, int index = -1, bool isRepeatable = false, object relatedObject = null)
+        {
+            GameMenu menu = TargetCampaign?.GameMenuManager?.GetGameMenu(menuId);
+            menu?.AddOption(new GameMenuOption(optionId, optionText, condition, consequence, isLeave, isRepeatable, relatedObject), index);
+        }
+    }
+
+    /// <summary>The mission the campaign is in, if any.</summary>
+    public interface ICampaignMission
+    {
+        Location Location { get; }
+    }
+
+    /// <summary>Opens the campaign's missions. The game's sandbox gives one; the stand-in has none, so
+    /// the open calls return null unless the launcher sets <see cref="CampaignMission.MissionManager"/>.</summary>
+    public interface ICampaignMissionManager
+    {
+        IMission OpenBattleMission(MissionInitializerRecord rec);
+        IMission OpenBattleMission(string scene, bool usesTownDecalAtlas);
+        IMission OpenHideoutBattleMission(string scene, FlattenedTroopRoster playerTroops, bool isTutorial);
+        IMission OpenHideoutAmbushMission(string scene, FlattenedTroopRoster playerTroops, Location location);
+        IMission OpenSiegeLordsHallFightMission(string scene, FlattenedTroopRoster attackerPriorityList);
+        IMission OpenSiegeMissionWithDeployment(string scene, float[] wallHitPointsPercentages, bool hasAnySiegeTower,
+            List<MissionSiegeWeapon> siegeWeaponsOfAttackers, List<MissionSiegeWeapon> siegeWeaponsOfDefenders, bool isPlayerAttacker,
+            int sceneUpgradeLevel, bool isSallyOut, bool isReliefForceAttack);
+        IMission OpenConversationMission(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData,
+            string specialScene, string sceneLevels, bool isMultiAgentConversation);
+    }
+
+    public static class CampaignMission
+    {
+        public static ICampaignMission Current { get; set; }
+
+        public static ICampaignMissionManager MissionManager { get; set; }
+
+        public static IMission OpenBattleMission(MissionInitializerRecord rec) => MissionManager?.OpenBattleMission(rec);
+
+        public static IMission OpenBattleMission(string scene, bool usesTownDecalAtlas) => MissionManager?.OpenBattleMission(scene, usesTownDecalAtlas);
+
+        public static IMission OpenHideoutBattleMission(string scene, FlattenedTroopRoster playerTroops, bool isTutorial) =>
+            MissionManager?.OpenHideoutBattleMission(scene, playerTroops, isTutorial);
+
+        public static IMission OpenHideoutAmbushMission(string scene, FlattenedTroopRoster playerTroops, Location location) =>
+            MissionManager?.OpenHideoutAmbushMission(scene, playerTroops, location);
+
+        public static IMission OpenSiegeLordsHallFightMission(string scene, FlattenedTroopRoster attackerPriorityList) =>
+            MissionManager?.OpenSiegeLordsHallFightMission(scene, attackerPriorityList);
+
+        public static IMission OpenSiegeMissionWithDeployment(string scene, float[] wallHitPointsPercentages, bool hasAnySiegeTower,
+            List<MissionSiegeWeapon> siegeWeaponsOfAttackers, List<MissionSiegeWeapon> siegeWeaponsOfDefenders, bool isPlayerAttacker,
+            int sceneUpgradeLevel = 0, bool isSallyOut = false, bool isReliefForceAttack = false) =>
+            MissionManager?.OpenSiegeMissionWithDeployment(scene, wallHitPointsPercentages, hasAnySiegeTower, siegeWeaponsOfAttackers,
+                siegeWeaponsOfDefenders, isPlayerAttacker, sceneUpgradeLevel, isSallyOut, isReliefForceAttack);
+
+        public static IMission OpenConversationMission(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData,
+            string specialScene = "", string sceneLevels = "", bool isMultiAgentConversation = false) =>
+            MissionManager?.OpenConversationMission(playerCharacterData, conversationPartnerData, specialScene, sceneLevels, isMultiAgentConversation);
+    }
+
+    /// <summary>The trade goods the modules name.</summary>
+    public static class DefaultItems
+    {
+        public static ItemObject Grain { get; set; }
+        public static ItemObject Trash { get; set; }
+    }
+}
