@@ -57,6 +57,18 @@ namespace Helpers
         }
     }
 
+    public static class EquipmentHelper
+    {
+        /// <summary>The hero's battle or civilian equipment takes the items of the given equipment.</summary>
+        public static void AssignHeroEquipmentFromEquipment(Hero hero, Equipment equipment)
+        {
+            if (hero == null || equipment == null) return;
+            Equipment target = equipment.Type == Equipment.EquipmentType.Civilian ? hero.CivilianEquipment : hero.BattleEquipment;
+            if (target == null) return;
+            for (int i = 0; i < Equipment.SlotCount; i++) target[i] = equipment[i];
+        }
+    }
+
     public static class SettlementHelper
     {
         /// <summary>The daily change of the town's garrison; no recruiting is simulated.</summary>

@@ -31,6 +31,7 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         BasicCharacterObject Troop { get; }
         UniqueTroopDescriptor UniqueSeed { get; }
         bool IsUnderPlayersCommand { get; }
+        object BattleCombatant { get; }
     }
 
     /// <summary>An agent from a party's roster.</summary>
@@ -58,6 +59,7 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed => _descriptor;
         public bool IsUnderPlayersCommand => _isUnderPlayersCommand;
+        public object BattleCombatant => _party;
     }
 
     /// <summary>An agent made from a character only.</summary>
@@ -74,5 +76,6 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed { get; private set; }
         public bool IsUnderPlayersCommand => false;
+        public object BattleCombatant => null;
     }
 }

@@ -27,6 +27,10 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         float GetStockProductionInWarehouseRatio(Workshop workshop);
         void SetStockProductionInWarehouseRatio(Workshop workshop, float percentage);
         float GetWarehouseItemRosterWeight(Settlement settlement);
+        int GetInputCount(Workshop workshop);
+        int GetOutputCount(Workshop workshop);
+        GameComponents.ExplainedNumber GetInputDailyChange(Workshop workshop);
+        GameComponents.ExplainedNumber GetOutputDailyChange(Workshop workshop);
     }
 
     /// <summary>The alliances and calls to war between kingdoms.</summary>

@@ -66,7 +66,7 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
 
     public abstract class PartyWageModel
     {
-        public abstract ExplainedNumber GetTotalWage(MobileParty mobileParty, bool includeDescriptions = false);
+        public abstract ExplainedNumber GetTotalWage(MobileParty mobileParty, TroopRoster troopRoster, bool includeDescriptions = false);
     }
 
     public abstract class PartySpeedModel
@@ -121,7 +121,7 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
     {
         public virtual int CanAttackHideoutStartTime => 18;
         public virtual int CanAttackHideoutEndTime => 6;
-        public virtual float HideoutHiddenDuration => 24f;
+        public virtual CampaignTime HideoutHiddenDuration => CampaignTime.Days(1f);
     }
 
     public class EncounterModel

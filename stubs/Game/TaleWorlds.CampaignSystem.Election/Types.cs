@@ -36,6 +36,8 @@ namespace TaleWorlds.CampaignSystem.Election
             return faction == Faction1 ? _dailyTributeFrom1To2 : faction == Faction2 ? -_dailyTributeFrom1To2 : 0;
         }
 
+        public void SetDailyTributePaid(IFaction payer, int dailyTribute, int installments) => SetDailyTribute(payer, dailyTribute, installments);
+
         public void SetDailyTribute(IFaction payer, int dailyTribute, int installments)
         {
             _dailyTributeFrom1To2 = payer == Faction2 ? -dailyTribute : dailyTribute;

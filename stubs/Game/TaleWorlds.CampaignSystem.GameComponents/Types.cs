@@ -87,11 +87,11 @@ namespace TaleWorlds.CampaignSystem.GameComponents
     /// <summary>Party wages: one per regular troop, two per hero other than the leader.</summary>
     public class DefaultPartyWageModel : PartyWageModel
     {
-        public override ExplainedNumber GetTotalWage(MobileParty mobileParty, bool includeDescriptions = false)
+        public override ExplainedNumber GetTotalWage(MobileParty mobileParty, TroopRoster troopRoster, bool includeDescriptions = false)
         {
             var result = new ExplainedNumber(0f, includeDescriptions);
             if (mobileParty == null) return result;
-            foreach (TroopRosterElement element in mobileParty.MemberRoster.GetTroopRoster())
+            foreach (TroopRosterElement element in (troopRoster ?? mobileParty.MemberRoster).GetTroopRoster())
             {
                 if (element.Character == null || element.Character.HeroObject == mobileParty.LeaderHero) continue;
                 result.Add(element.Number * (element.Character.IsHero ? 2 : 1));

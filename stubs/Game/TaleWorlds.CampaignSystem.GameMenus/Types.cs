@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Localization;
 
 namespace TaleWorlds.CampaignSystem.GameMenus
@@ -141,11 +142,23 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public bool IsRepeatable { get; private set; }
         public object RelatedObject { get; private set; }
 
+        /// <summary>Runs the condition; the option takes the enabled state and tooltip the condition gives.</summary>
         public bool GetConditionsHold(MenuContext menuContext)
         {
-            if (OnCondition == null) return true;
-            return OnCondition(new MenuCallbackArgs(menuContext, Text));
+            if (OnCondition == null)
+            {
+                IsEnabled = true;
+                return true;
+            }
+            var args = new MenuCallbackArgs(menuContext, Text);
+            bool holds = OnCondition(args);
+            IsEnabled = args.IsEnabled;
+            Tooltip = args.Tooltip;
+            return holds;
         }
+
+        public TextObject Tooltip { get; private set; }
+        public bool IsEnabled { get; private set; } = true;
 
         public void RunConsequence(MenuContext menuContext) { OnConsequence?.Invoke(new MenuCallbackArgs(menuContext, Text)); }
     }
@@ -181,6 +194,20 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         }
 
         public void Refresh() { Campaign.Current?.GameMenuManager?.RefreshMenuOptions(this); }
+
+        /// <summary>Runs the consequence of the menu's option at that index.</summary>
+        public void InvokeConsequence(int menuItemNumber)
+        {
+            GameMenuOption option = Campaign.Current?.GameMenuManager?.GetVirtualGameMenuOption(this, menuItemNumber);
+            option?.RunConsequence(this);
+        }
+
+        /// <summary>Opens the troop selection; with no screen, the initial selection is taken as it is.</summary>
+        public void OpenTroopSelection(TroopRoster fullRoster, TroopRoster initialSelections, Func<CharacterObject, bool> canChangeChangeStatusOfTroop,
+            Action<TroopRoster> onDone, int maxSelectableTroopCount, int minSelectableTroopCount = 1)
+        {
+            onDone?.Invoke(initialSelections ?? TroopRoster.CreateDummyTroopRoster());
+        }
     }
 
     /// <summary>The game menus registered by the game and the modules.</summary>
@@ -196,6 +223,22 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public GameMenu GetGameMenu(string menuId) => menuId != null && _gameMenus.TryGetValue(menuId, out GameMenu menu) ? menu : null;
 
         public IEnumerable<GameMenu> GameMenus => _gameMenus.Values;
+
+        public int CurrentRepeatableIndex { get; private set; }
+
+        public int GetVirtualMenuOptionAmount(MenuContext menuContext) => menuContext?.GameMenu?.MenuItemAmount ?? 0;
+
+        public void SetCurrentRepeatableIndex(MenuContext menuContext, int index) { CurrentRepeatableIndex = index; }
+
+        public GameMenuOption GetVirtualGameMenuOption(MenuContext menuContext, int index)
+        {
+            GameMenu menu = menuContext?.GameMenu;
+            if (menu == null || index < 0 || index >= menu.MenuItemAmount) return null;
+            return menu.MenuOptions.ElementAt(index);
+        }
+
+        public bool GetVirtualMenuOptionConditionsHold(MenuContext menuContext, int index) =>
+            GetVirtualGameMenuOption(menuContext, index)?.GetConditionsHold(menuContext) ?? false;
 
         /// <summary>Evaluates each option's condition for the context's menu.</summary>
         public void RefreshMenuOptions(MenuContext menuContext)

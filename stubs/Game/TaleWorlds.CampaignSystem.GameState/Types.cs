@@ -24,6 +24,11 @@ namespace TaleWorlds.CampaignSystem.GameState
         IsHumanoid = 1024,
     }
 
+    public static class AgentFlagExtensions
+    {
+        public static bool HasAnyFlag(this AgentFlag flags, AgentFlag flag) => (flags & flag) != 0;
+    }
+
     /// <summary>The campaign map state: its menu mode and map conversation.</summary>
     public class MapState : TaleWorlds.Core.GameState
     {
@@ -35,9 +40,13 @@ namespace TaleWorlds.CampaignSystem.GameState
             if (Campaign.Current != null) Campaign.Current.CurrentMenuContext = null;
         }
 
+        /// <summary>The player left his army: the map menu closes.</summary>
+        public void OnLeaveArmy() { ExitMenuMode(); }
+
         public void OnMapConversationOver()
         {
             Campaign.Current?.ConversationManager?.EndConversation();
+            Hero.OneToOneConversationHero = null;
         }
     }
 

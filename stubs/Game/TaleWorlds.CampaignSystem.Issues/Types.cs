@@ -49,6 +49,18 @@ namespace TaleWorlds.CampaignSystem.Issues
         public bool IsSolvingWithQuest => IssueQuest != null && IssueQuest.IsOngoing;
         public bool IsSolvingWithAlternative { get; set; }
         public bool IsSolvingWithLordSolution { get; set; }
+        /// <summary>Whether the issue can go on: its owner is alive.</summary>
+        public virtual bool IssueStayAliveConditions() => IssueOwner != null && IssueOwner.IsAlive;
+
+        /// <summary>The player takes the issue's quest.</summary>
+        public bool StartIssueWithQuest()
+        {
+            if (IsSolvingWithQuest) return false;
+            IssueQuest = new QuestBase(GetType().Name + "_quest", IssueOwner);
+            CampaignEventDispatcher.Instance.OnIssueUpdated(this, IssueUpdateDetails.PlayerStartedIssueQuestClassicSolution, Hero.MainHero);
+            return true;
+        }
+
         public bool IsOngoingWithoutQuest => !IsSolvingWithQuest && !IsSolvingWithAlternative && !IsSolvingWithLordSolution;
     }
 }

@@ -10,6 +10,9 @@ namespace TaleWorlds.CampaignSystem.Map
     /// <summary>Something a party can interact with on the map.</summary>
     public interface IInteractablePoint
     {
+        bool CanPartyInteract(Party.MobileParty mobileParty, float dt);
+        CampaignVec2 GetInteractionPosition(Party.MobileParty interactingParty);
+        void OnPartyInteraction(Party.MobileParty engagingParty);
     }
 
     /// <summary>A settlement or party on the map.</summary>

@@ -214,6 +214,12 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             _battleParties.RemoveAll(p => p.Party == party);
         }
 
+        /// <summary>Recounts the side's troops from its parties' rosters.</summary>
+        public void RecalculateMemberCountOfSide()
+        {
+            foreach (MapEventParty party in _battleParties) party.Update();
+        }
+
         /// <summary>Gives each party's healthy troops their battle descriptors, before a mission.</summary>
         internal void MakeReadyForMission()
         {
@@ -233,7 +239,11 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         }
 
         public PartyBase Party { get; private set; }
+        public MobileParty MobileParty => Party?.MobileParty;
         public FlattenedTroopRoster Troops => _roster;
+        public TroopRoster DiedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
+        public TroopRoster WoundedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
+        public TroopRoster RoutedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
         public int ContributionToBattle { get; set; } = 1;
         public float GainedRenown { get; set; }
         public float GainedInfluence { get; set; }
@@ -251,6 +261,7 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             FlattenedTroopRosterElement element = _roster.FindByDescriptor(troopSeed);
             if (element == null || element.IsKilled || element.IsWounded) return;
             element.SetState(RosterTroopState.Wounded);
+            WoundedInBattle.AddToCounts(element.Troop, 1);
             if (element.Troop.IsHero) element.Troop.HeroObject?.MakeWounded();
             else Party.MemberRoster.AddToCounts(element.Troop, 0, false, 1);
         }
@@ -262,6 +273,7 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             if (element == null || element.IsKilled) return;
             bool wasWounded = element.IsWounded;
             element.SetState(RosterTroopState.Killed);
+            DiedInBattle.AddToCounts(element.Troop, 1);
             if (element.Troop.IsHero) element.Troop.HeroObject?.MakeWounded();
             else Party.MemberRoster.AddToCounts(element.Troop, -1, false, wasWounded ? -1 : 0);
         }
@@ -271,6 +283,7 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             FlattenedTroopRosterElement element = _roster.FindByDescriptor(troopSeed);
             if (element == null || element.IsKilled || element.IsWounded) return;
             element.SetState(RosterTroopState.Routed);
+            RoutedInBattle.AddToCounts(element.Troop, 1);
         }
 
         public CharacterObject GetTroop(UniqueTroopDescriptor troopSeed) => _roster.FindByDescriptor(troopSeed)?.Troop;

@@ -170,6 +170,16 @@ namespace TaleWorlds.CampaignSystem.Party
         }
 
         public bool IsVisible { get; set; }
+        public float SeeingRange { get; set; } = 10f;
+        public bool IsInVillage => CurrentSettlement?.IsVillage ?? false;
+
+        /// <summary>The party that leads the player's group: the main party, or its army's leader.</summary>
+        public bool IsPlayerGroupLeaderParty() => MainParty != null && this == (MainParty.Army?.LeaderParty ?? MainParty);
+
+        public void SetNavalVisualAsDirty() { }
+
+        public int AddElementToMemberRoster(CharacterObject element, int numberToAdd, bool insertAtFront = false) =>
+            MemberRoster.AddToCounts(element, numberToAdd, insertAtFront);
         public bool IsInspected { get; set; }
         public bool IsDisbanding { get; set; }
         public bool IsCurrentlyUsedByAQuest { get; set; }
@@ -318,7 +328,7 @@ namespace TaleWorlds.CampaignSystem.Party
         public float Morale { get; set; } = 50f;
         public float Food => ItemRoster.TotalFood;
 
-        public int TotalWage => Campaign.Current?.Models?.PartyWageModel?.GetTotalWage(this, false).RoundedResultNumber ?? 0;
+        public int TotalWage => Campaign.Current?.Models?.PartyWageModel?.GetTotalWage(this, MemberRoster).RoundedResultNumber ?? 0;
 
         public int GetAvailableWageBudget() => PaymentLimit == int.MaxValue ? int.MaxValue : Math.Max(0, PaymentLimit - TotalWage);
         public bool HasLimitedWage() => PaymentLimit != int.MaxValue;

@@ -54,8 +54,16 @@ namespace TaleWorlds.CampaignSystem.Party
         public Hero Owner => MobileParty?.Owner ?? Settlement?.Owner;
         public IFaction MapFaction => MobileParty?.MapFaction ?? Settlement?.MapFaction;
         public CultureObject Culture => LeaderHero?.Culture ?? Settlement?.Culture ?? MobileParty?.ActualClan?.Culture;
-        public Banner Banner => LeaderHero?.ClanBanner ?? MapFaction?.Banner;
-        public CampaignVec2 Position => MobileParty?.Position ?? Settlement?.Position ?? CampaignVec2.Zero;
+        public Banner Banner => CustomBanner ?? LeaderHero?.ClanBanner ?? MapFaction?.Banner;
+        public CampaignVec2 Position
+        {
+            get => MobileParty?.Position ?? Settlement?.Position ?? CampaignVec2.Zero;
+            set
+            {
+                if (MobileParty != null) MobileParty.Position = value;
+                else if (Settlement != null) Settlement.Position = value;
+            }
+        }
 
         public int NumberOfAllMembers => MemberRoster.TotalManCount;
         public int NumberOfHealthyMembers => MemberRoster.TotalHealthyCount;
@@ -81,7 +89,23 @@ namespace TaleWorlds.CampaignSystem.Party
         public BattleSideEnum Side => _mapEventSide?.MissionSide ?? BattleSideEnum.None;
         public BattleSideEnum OpponentSide => Side == BattleSideEnum.Attacker ? BattleSideEnum.Defender : Side == BattleSideEnum.Defender ? BattleSideEnum.Attacker : BattleSideEnum.None;
 
+        public bool CanPartyInteract(MobileParty mobileParty, float dt) => mobileParty != null && mobileParty != MobileParty && IsActive;
+
+        public CampaignVec2 GetInteractionPosition(MobileParty interactingParty) => Settlement?.GatePosition ?? Position;
+
+        /// <summary>A party engages this one: a settlement or party encounter starts.</summary>
+        public void OnPartyInteraction(MobileParty engagingParty)
+        {
+            if (engagingParty == null) return;
+            if (Settlement != null) Settlement.OnPartyInteractionInternal(engagingParty);
+            else EncounterManager.StartPartyEncounter(engagingParty.Party, this);
+        }
+
         public void SetVisualAsDirty() { }
+        public void SetLevelMaskIsDirty() { }
+
+        public Banner CustomBanner { get; private set; }
+        public void SetCustomBanner(Banner banner) { CustomBanner = banner; }
 
         public void AddMember(CharacterObject element, int numberToAdd, int numberToAddWounded = 0) =>
             MemberRoster.AddToCounts(element, numberToAdd, false, numberToAddWounded);
@@ -144,6 +168,13 @@ namespace TaleWorlds.CampaignSystem.Party
             if (mobileParty == null) return;
             mobileParty.Army = this;
             if (mobileParty != LeaderParty) mobileParty.AttachedTo = LeaderParty;
+        }
+
+        /// <summary>The army's objective is reached: it stops pursuing it.</summary>
+        public void FinishArmyObjective()
+        {
+            AiBehaviorObject = null;
+            LeaderParty?.SetMoveModeHold();
         }
 
         public void DisbandArmy()

@@ -25,5 +25,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public PartyTemplateObject(string stringId) : base(stringId) { }
 
         public List<PartyTemplateStack> Stacks { get; } = new List<PartyTemplateStack>();
+
+        /// <summary>The ship hull ids of a naval template; empty for a land one.</summary>
+        public List<string> ShipHulls { get; } = new List<string>();
     }
 }

@@ -71,6 +71,19 @@ namespace TaleWorlds.CampaignSystem.Roster
         public int TotalHealthyCount => TotalManCount - TotalWounded;
         public int TotalRegulars => _data.Where(e => !e.Character.IsHero).Sum(e => e.Number);
         public int TotalHeroes => _data.Where(e => e.Character.IsHero).Sum(e => e.Number);
+        public int TotalWoundedRegulars => _data.Where(e => !e.Character.IsHero).Sum(e => e.WoundedNumber);
+        public int TotalWoundedHeroes => _data.Where(e => e.Character.IsHero).Sum(e => e.WoundedNumber);
+
+        public MBList<Hero> GetHeroes() => new MBList<Hero>(_data.Where(e => e.Character.IsHero).Select(e => e.Character.HeroObject));
+
+        public void RemoveTroop(CharacterObject troop, int numberToRemove = 1, UniqueTroopDescriptor troopSeed = default, int xp = 0)
+        {
+            int i = FindIndexOfTroop(troop);
+            if (i < 0) return;
+            TroopRosterElement e = _data[i];
+            int woundedToRemove = Math.Max(0, numberToRemove - (e.Number - e.WoundedNumber));
+            AddToCounts(troop, -numberToRemove, false, -woundedToRemove, -xp);
+        }
 
         public MBList<TroopRosterElement> GetTroopRoster() => new MBList<TroopRosterElement>(_data);
 
@@ -277,6 +290,7 @@ namespace TaleWorlds.CampaignSystem.Roster
         public int TotalFood => 0;
 
         public ItemRosterElement GetElementCopyAtIndex(int index) => _data[index];
+        public ItemRosterElement this[int index] => _data[index];
 
         private int IndexOf(EquipmentElement element) => _data.FindIndex(e => e.EquipmentElement.Item == element.Item && e.EquipmentElement.ItemModifier == element.ItemModifier);
 

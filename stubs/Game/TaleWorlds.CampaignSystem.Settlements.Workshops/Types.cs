@@ -54,7 +54,7 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
     }
 
     /// <summary>The workshops of the campaign: the player's workshop data and the town warehouses.</summary>
-    public class WorkshopsCampaignBehavior : CampaignBehaviorBase, IWorkshopWarehouseCampaignBehavior
+    public class WorkshopsCampaignBehavior : CampaignBehaviorBase, CampaignBehaviors.IWorkshopWarehouseCampaignBehavior
     {
         private class WorkshopData
         {
@@ -107,6 +107,13 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
             _warehouseRosterPerSettlement = _warehouseRosterPerSettlement.Concat(new[] { new KeyValuePair<Settlement, ItemRoster>(settlement, roster) }).ToArray();
             return roster;
         }
+
+        /// <summary>The warehouse items of the workshop's town; no production is simulated, so all of them
+        /// count as inputs and the outputs and daily changes are zero.</summary>
+        public int GetInputCount(Workshop workshop) => workshop?.Settlement == null ? 0 : GetWarehouseRoster(workshop.Settlement).Sum(e => e.Amount);
+        public int GetOutputCount(Workshop workshop) => 0;
+        public GameComponents.ExplainedNumber GetInputDailyChange(Workshop workshop) => new GameComponents.ExplainedNumber(0f);
+        public GameComponents.ExplainedNumber GetOutputDailyChange(Workshop workshop) => new GameComponents.ExplainedNumber(0f);
 
         public float GetWarehouseItemRosterWeight(Settlement settlement)
         {

@@ -131,7 +131,11 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public MBReadOnlyList<Village> BoundVillages => new MBReadOnlyList<Village>(All.Where(s => s.Village != null && s.Village.Bound == this).Select(s => s.Village));
 
         // Militia, garrison and hit points.
-        public float Militia => _readyMilitia + (MilitiaPartyComponent?.MobileParty?.MemberRoster.TotalManCount ?? 0);
+        public float Militia
+        {
+            get => _readyMilitia + (MilitiaPartyComponent?.MobileParty?.MemberRoster.TotalManCount ?? 0);
+            set => _readyMilitia = value - (MilitiaPartyComponent?.MobileParty?.MemberRoster.TotalManCount ?? 0);
+        }
         public MilitiaPartyComponent MilitiaPartyComponent => Parties.Select(p => p.PartyComponent).OfType<MilitiaPartyComponent>().FirstOrDefault();
 
         /// <summary>Creates the settlement's garrison party.</summary>
@@ -196,8 +200,17 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public Settlement Settlement { get; private set; }
         public TextObject Name => Settlement?.Name;
         public int Gold { get; set; }
+        public void ChangeGold(int changeAmount) { Gold = Math.Max(0, Gold + changeAmount); }
         public Hero Owner => Settlement?.Owner;
-        public Clan OwnerClan => Settlement?.OwnerClan;
+        public Clan OwnerClan
+        {
+            get => Settlement?.OwnerClan;
+            set
+            {
+                if (Settlement != null) Settlement.OwnerClan = value;
+            }
+        }
+
         public CultureObject Culture => Settlement?.Culture;
         public IFaction MapFaction => Settlement?.MapFaction;
 
@@ -263,6 +276,7 @@ namespace TaleWorlds.CampaignSystem.Settlements
         private CampaignTime _nextPossibleAttackTime;
 
         public bool IsSpotted { get; set; }
+        public MBReadOnlyList<MobileParty> Parties => Settlement?.Parties;
         public bool IsInfested => Settlement != null && Settlement.Parties.Any(p => p.IsBandit);
         public CampaignTime NextPossibleAttackTime => _nextPossibleAttackTime;
         public void SetNextPossibleAttackTime(CampaignTime time) { _nextPossibleAttackTime = time; }

@@ -227,6 +227,8 @@ namespace TaleWorlds.CampaignSystem.Siege
         public bool HasInvolvedPartyForEventType(PartyBase party, MapEvent.BattleTypes mapEventType = MapEvent.BattleTypes.Siege) =>
             GetInvolvedPartiesForEventType(mapEventType).Contains(party);
 
+        public void FinalizeSiegeEvent() { SiegeEvent?.FinalizeSiegeEvent(); }
+
         public void RemoveAllSiegeParties()
         {
             foreach (MobileParty party in _besiegerParties.ToList()) party.BesiegerCamp = null;

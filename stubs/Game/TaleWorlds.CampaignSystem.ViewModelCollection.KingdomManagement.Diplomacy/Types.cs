@@ -21,6 +21,10 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.KingdomManagement.Diplom
     /// <summary>The kingdom diplomacy screen's data: the selected kingdom and the support for war and peace.</summary>
     public class KingdomDiplomacyVM : ViewModel
     {
+        private readonly Action<Election.KingdomDecision> _forceDecision;
+
+        public KingdomDiplomacyVM(Action<Election.KingdomDecision> forceDecision) { _forceDecision = forceDecision; }
+
         public Kingdom SelectedKingdom { get; private set; }
 
         public void SelectKingdom(Kingdom kingdom) { SelectedKingdom = kingdom; }

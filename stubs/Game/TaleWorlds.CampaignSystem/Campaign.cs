@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem.ComponentInterfaces;
-using TaleWorlds.CampaignSystem.Conversation;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Encyclopedia;
 using TaleWorlds.CampaignSystem.Extensions;
@@ -63,7 +62,7 @@ namespace TaleWorlds.CampaignSystem
             MapEventManager = new MapEventManager();
             SiegeEventManager = new SiegeEventManager();
             GameMenuManager = new GameMenuManager();
-            ConversationManager = new ConversationManager();
+            ConversationManager = new TaleWorlds.GauntletUI.Data.ConversationManager();
             SaveHandler = new SaveHandler();
             VisualTrackerManager = new VisualTrackerManager();
             KingdomManager = new KingdomManager();
@@ -132,7 +131,7 @@ namespace TaleWorlds.CampaignSystem
         public MapEventManager MapEventManager { get; set; }
         public SiegeEventManager SiegeEventManager { get; set; }
         public GameMenuManager GameMenuManager { get; set; }
-        public ConversationManager ConversationManager { get; set; }
+        public TaleWorlds.GauntletUI.Data.ConversationManager ConversationManager { get; set; }
         public SaveHandler SaveHandler { get; set; }
         public VisualTrackerManager VisualTrackerManager { get; set; }
         public KingdomManager KingdomManager { get; set; }

@@ -125,6 +125,17 @@ namespace TaleWorlds.CampaignSystem
         public bool IsBanditFaction { get; set; }
         public bool IsMinorFaction { get; set; }
         public bool IsNoble { get; set; }
+        public bool IsNeutralClan { get; set; }
+        public Banner ClanOriginalBanner { get; set; }
+
+        /// <summary>The clan's gold is its leader's.</summary>
+        public int Gold => Leader?.Gold ?? 0;
+
+        /// <summary>The strength of the clan: the healthy men of its parties.</summary>
+        public void UpdateCurrentStrength()
+        {
+            CurrentTotalStrength = MobileParty.All.Where(p => p.ActualClan == this).Sum(p => (float)p.MemberRoster.TotalHealthyCount);
+        }
         public bool IsUnderMercenaryService { get; private set; }
         public int MercenaryAwardMultiplier { get; set; }
         public CampaignTime ShouldStayInKingdomUntil { get; set; }
@@ -232,6 +243,21 @@ namespace TaleWorlds.CampaignSystem
 
         /// <summary>Marks the kingdom eliminated (the launcher or an action does this).</summary>
         public void DeactivateKingdom() { _isEliminated = true; }
+
+        public void ReactivateKingdom() { _isEliminated = false; }
+
+        private readonly MBList<Election.PolicyObject> _activePolicies = new MBList<Election.PolicyObject>();
+
+        public MBReadOnlyList<Election.PolicyObject> ActivePolicies => _activePolicies;
+        public void AddPolicy(Election.PolicyObject policy) { if (policy != null && !_activePolicies.Contains(policy)) _activePolicies.Add(policy); }
+        public void RemovePolicy(Election.PolicyObject policy) { _activePolicies.Remove(policy); }
+
+        public int TributeWallet { get; set; }
+        public int KingdomBudgetWallet { get; set; }
+        public int CallToWarWallet { get; set; }
+
+        /// <summary>Recomputes the kingdom's allies; alliances are held by the alliance behavior.</summary>
+        public void UpdateAlliedKingdoms() { }
 
         public bool IsKingdomFaction => true;
         public bool IsClan => false;

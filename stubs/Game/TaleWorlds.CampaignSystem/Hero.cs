@@ -119,7 +119,7 @@ namespace TaleWorlds.CampaignSystem
             HeroDeveloper = new HeroDeveloper(this);
             VolunteerTypes = new CharacterObject[6];
             BattleEquipment = new Equipment();
-            CivilianEquipment = new Equipment();
+            CivilianEquipment = new Equipment(Equipment.EquipmentType.Civilian);
             StealthEquipment = new Equipment();
             MaxHitPoints = 100;
             HitPoints = 100;
@@ -217,6 +217,17 @@ namespace TaleWorlds.CampaignSystem
         public int Level { get; set; }
         public HeroDeveloper HeroDeveloper { get; private set; }
 
+        private static uint _nextId;
+        public uint Id { get; } = ++_nextId;
+
+        /// <summary>The character the hero was made from.</summary>
+        public CharacterObject Template { get; set; }
+
+        public void AddInfluenceWithKingdom(float additionalInfluence)
+        {
+            if (Clan != null) Clan.Influence += additionalInfluence;
+        }
+
         public int GetSkillValue(SkillObject skill) => skill != null && _skills.TryGetValue(skill, out int value) ? value : 0;
 
         public void SetSkillValue(SkillObject skill, int value)
@@ -258,6 +269,7 @@ namespace TaleWorlds.CampaignSystem
         public void SetBirthDay(CampaignTime birthday) { _birthDay = birthday; }
 
         public BodyProperties BodyProperties { get; set; }
+        public StaticBodyProperties StaticBodyProperties { get; set; }
         public float Weight { get; set; }
         public float Build { get; set; }
 
@@ -362,6 +374,29 @@ namespace TaleWorlds.CampaignSystem
         }
 
         public int Race { get; set; }
+        public FormationClass DefaultFormationClass { get; set; }
+        public bool IsBasicTroop { get; set; }
+        public bool IsUnarmed
+        {
+            get
+            {
+                if (Equipment == null) return true;
+                for (int i = 0; i < 5; i++)
+                    if (!Equipment[i].IsEmpty) return false;
+                return true;
+            }
+        }
+
+        public void UpdatePlayerCharacterBodyProperties(BodyProperties properties, int race, bool isFemale)
+        {
+            Race = race;
+            IsFemale = isFemale;
+            if (_heroObject != null)
+            {
+                _heroObject.BodyProperties = properties;
+                _heroObject.StaticBodyProperties = properties.StaticProperties;
+            }
+        }
         public int Tier { get; set; }
         public bool IsRegular => _heroObject == null;
         public bool IsSoldier => Occupation == Occupation.Soldier;
@@ -371,7 +406,7 @@ namespace TaleWorlds.CampaignSystem
 
         public Equipment Equipment => _heroObject?.BattleEquipment ?? FirstBattleEquipment;
         public Equipment FirstBattleEquipment { get; set; } = new Equipment();
-        public Equipment FirstCivilianEquipment { get; set; } = new Equipment();
+        public Equipment FirstCivilianEquipment { get; set; } = new Equipment(Equipment.EquipmentType.Civilian);
 
         public int HitPoints => _heroObject?.HitPoints ?? MaxHitPoints();
         public int MaxHitPoints() => _heroObject?.MaxHitPoints ?? 100;
@@ -387,6 +422,9 @@ namespace TaleWorlds.CampaignSystem
         public PartyTemplateObject DefaultPartyTemplate { get; set; }
         public CharacterObject BasicTroop { get; set; }
         public CharacterObject EliteBasicTroop { get; set; }
+        public CharacterObject BanditBandit { get; set; }
+        public MBList<PartyTemplateObject> CaravanPartyTemplates { get; } = new MBList<PartyTemplateObject>();
+        public MBList<PartyTemplateObject> EliteCaravanPartyTemplates { get; } = new MBList<PartyTemplateObject>();
     }
 
     /// <summary>The romantic state of each couple of heroes.</summary>
