@@ -4,7 +4,7 @@ namespace BannerlordTogether.Diagnostics
     {
         /// <summary>
         /// Checks run in a fixed order and the first match wins. A party that is controlled or
-        /// pending is MirrorControlled even when it is also not a client or not a valid remote.
+        /// pending is StopTracking even when it is also not a client or not a valid remote.
         /// </summary>
         internal static PartyCategory Classify(
             bool isNotClient,
@@ -14,20 +14,20 @@ namespace BannerlordTogether.Diagnostics
             double minimumSilenceSeconds)
         {
             if (isControlledOrPending)
-                return PartyCategory.MirrorControlled;
+                return PartyCategory.StopTracking;
 
             if (isNotClient)
-                return PartyCategory.NotClient;
+                return PartyCategory.ResetElapsed;
 
             if (isNotValidRemote)
-                return PartyCategory.NotValidRemote;
+                return PartyCategory.WaitForLoadingHandoff;
 
-            // With elapsed 4.9 and minimum 5.0 this returns SilenceNotElapsed. At exactly 5.0 it
-            // falls through to clear.
+            // With elapsed 4.9 and minimum 5.0 this returns WaitForGrace. At exactly 5.0 it
+            // falls through to Cancelled.
             if (elapsedSeconds < minimumSilenceSeconds)
-                return PartyCategory.SilenceNotElapsed;
+                return PartyCategory.WaitForGrace;
 
-            return PartyCategory.HostAuthoritativePresentationClear;
+            return PartyCategory.Cancelled;
         }
     }
 }

@@ -26,9 +26,9 @@ namespace BannerlordTogether.Diagnostics
             // Drops the hero's old party alias so its reverse entry does not keep pointing at this
             // hero.
             if (HeroToParty.TryGetValue(heroId, out RegistryEntry previous)
-                && !string.IsNullOrEmpty(previous.Alias))
+                && !string.IsNullOrEmpty(previous.Alias()))
             {
-                PartyToHero.Remove(previous.Alias);
+                PartyToHero.Remove(previous.Alias());
             }
 
             var schedule = new RegistryEntry(heroId, partyId);
@@ -53,7 +53,7 @@ namespace BannerlordTogether.Diagnostics
             if (!HeroToParty.TryGetValue(heroId ?? string.Empty, out RegistryEntry schedule))
                 return null;
 
-            return FindMobilePartyById(schedule.Alias);
+            return FindMobilePartyById(schedule.Alias());
         }
 
         /// <summary>
@@ -100,9 +100,9 @@ namespace BannerlordTogether.Diagnostics
                 return;
 
             if (HeroToParty.TryGetValue(heroId, out RegistryEntry schedule)
-                && !string.IsNullOrEmpty(schedule.Alias))
+                && !string.IsNullOrEmpty(schedule.Alias()))
             {
-                PartyToHero.Remove(schedule.Alias);
+                PartyToHero.Remove(schedule.Alias());
             }
 
             HeroToParty.Remove(heroId);
@@ -130,14 +130,16 @@ namespace BannerlordTogether.Diagnostics
 
         internal readonly struct RegistryEntry
         {
+            private readonly string alias;
+
             public RegistryEntry(string key, string alias)
             {
                 Key = key ?? string.Empty;
-                Alias = alias ?? string.Empty;
+                this.alias = alias ?? string.Empty;
             }
 
             public string Key { get; }
-            public string Alias { get; }
+            public string Alias() => alias;
         }
     }
 }

@@ -21,20 +21,20 @@ internal static class MarriageApplier
     {
         reason = "";
         relation = default;
-        if (!state.IsApplied)
+        if (!state.IsApplied())
         {
             reason = "preflight-not-passed";
             return false;
         }
 
-        Hero? proposer = FindHero(state.ProposerHeroId);
-        Hero? spouse = FindHero(state.ProposedSpouseHeroId);
-        if (!CanOperateOnHeroes(proposer, spouse, state.ClanAfterMarriageId, out reason))
+        Hero? proposer = FindHero(state.ProposerHeroId());
+        Hero? spouse = FindHero(state.ProposedSpouseHeroId());
+        if (!CanOperateOnHeroes(proposer, spouse, state.ClanAfterMarriageId(), out reason))
         {
             return false;
         }
 
-        return TryMarry(proposer!, spouse!, state.ClanAfterMarriageId, "apply-error:", out reason, out relation);
+        return TryMarry(proposer!, spouse!, state.ClanAfterMarriageId(), "apply-error:", out reason, out relation);
     }
 
     internal static bool ApplyResultMarriage(

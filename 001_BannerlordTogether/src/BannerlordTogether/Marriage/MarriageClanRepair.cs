@@ -29,10 +29,10 @@ internal static class MarriageClanRepair
     /// passed preflight, goes through the direct repair path.
     /// </summary>
     internal static bool IsEligibleForClanRepair(MarriageActionDecision decision)
-        => decision.IsReady
-            && decision.ActionKind == MarriageAction2.Marry
-            && !decision.NativeApplyRequested
-            && IsPreflightPassed(decision.Context);
+        => decision.IsReady()
+            && decision.ActionKind() == MarriageAction2.Marry
+            && !decision.NativeApplyRequested()
+            && IsPreflightPassed(decision.Context());
 
     internal static MarriageActionResultPacket ApplyResultResolvingHeroes(
         MarriageActionResultPacket packet,
@@ -254,11 +254,11 @@ internal static class MarriageClanRepair
             // Only a party-cleanup blocker can be worked around, and only for preflight-passed
             // contexts. Any other blocker fails with the policy's reason.
             if (treatAlreadyLockedReactionAsSynced
-                && cleanup.Step == ClanCleanupStep.PartyCleanup
+                && cleanup.Step == ClanCleanupStep.CompletionPartyCleanupAudit
                 && TryRepairPartyCleanup(hero, clanAfterMarriage, out reason))
             {
                 // Blockers are cleared to record that the party step was resolved by the repair.
-                cleanup = new Bl002ClanAfterCleanupBlockers(ClanCleanupStep.PartyCleanup, Array.Empty<string>());
+                cleanup = new Bl002ClanAfterCleanupBlockers(ClanCleanupStep.CompletionPartyCleanupAudit, Array.Empty<string>());
                 return true;
             }
 

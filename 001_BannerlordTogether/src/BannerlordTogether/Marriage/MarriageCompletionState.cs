@@ -35,11 +35,11 @@ internal readonly struct MarriageCompletionState
         _cleanupBlockers = cleanupBlockers ?? Array.Empty<string>();
     }
 
-    public bool IsApplied => _applied;
-    public string ProposerHeroId => _proposerHeroId;
-    public string ProposedSpouseHeroId => _proposedSpouseHeroId;
-    public string ClanAfterMarriageId => _clanAfterMarriageId;
-    public bool IsHostSide => _hostSide;
-    public bool IsRomanceCaptured => _romanceCaptured;
-    public IReadOnlyList<string> CleanupBlockers => _cleanupBlockers;
+    public bool IsApplied() => _applied;
+    public string ProposerHeroId() => _proposerHeroId;
+    public string ProposedSpouseHeroId() => _proposedSpouseHeroId;
+    public string ClanAfterMarriageId() => _clanAfterMarriageId;
+    public bool IsHostSide() => _hostSide;
+    public bool IsRomanceCaptured() => _romanceCaptured;
+    public IReadOnlyList<string> CleanupBlockers() => _cleanupBlockers;
 }

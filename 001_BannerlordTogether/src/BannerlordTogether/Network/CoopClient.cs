@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using BannerlordTogether.NativeBattle;
 using BannerlordTogether.Packets;
 using Steamworks;
 using Diagnostics;
@@ -93,7 +92,7 @@ namespace BannerlordTogether.Network
             try
             {
                 SteamNetworkingUtils.InitRelayNetworkAccess();
-                RelayDiagnostics.AbortJoin("client");
+                CoopSession.BeginActiveSession("client");
                 if (_steamStatusCallback == null)
                 {
                     // The callback is only registered once, so calling this again does not add a

@@ -1,0 +1,12 @@
+namespace BannerlordTogether.Diagnostics
+{
+    /// <summary>What to do with a save picker the host is watching for a cancel.</summary>
+    internal enum PartyCategory
+    {
+        StopTracking,
+        ResetElapsed,
+        WaitForLoadingHandoff,
+        WaitForGrace,
+        Cancelled
+    }
+}

@@ -1,0 +1,11 @@
+namespace Spectating
+{
+    /// <summary>Kind of a shell step result; see ShellOutcome.</summary>
+    internal enum ShellKind
+    {
+        Success,
+        Skipped,
+        Blocked,
+        Failed
+    }
+}
