@@ -364,7 +364,7 @@ namespace Authority
         /// Order of preference: the exact template id, then wanderer, then lord matching both sex
         /// and culture, then sex only, then any wanderer or lord, and finally "looter".
         /// </summary>
-        private static CharacterObject ResolveTemplate(
+        internal static CharacterObject ResolveTemplate(
             string preferredTemplateStringId = "",
             bool? preferredFemale = null,
             string preferredCultureStringId = "")

@@ -35,7 +35,7 @@ namespace Diagnostics
             aQ.a(aa.WorldPartySyncId, out wage);
 
             // Only logs the cached values; no local gold or troops are changed.
-            global::MessageLogger.G(
+            DiagnosticLog2.G(
                 "[CLIENT WARPARTY] ClientWarPartyFinanceCache syncId="
                 + aa.WorldPartySyncId
                 + " snapshot="

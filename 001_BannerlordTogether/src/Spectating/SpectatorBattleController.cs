@@ -30,8 +30,8 @@ namespace Spectating
     internal static class SpectatorBattleController
     {
         private const string GhostSpectatorClientProxyStringId = "bt_ghost_spectator_client_proxy";
-        private const string GhostSpectatorSiegeProxyPrefix = "bt_ghost_spectator_siege_proxy_";
-        private const string GhostSpectatorFieldProxyPrefix = "bt_ghost_spectator_field_proxy_";
+        internal const string GhostSpectatorSiegeProxyPrefix = "bt_ghost_spectator_siege_proxy_";
+        internal const string GhostSpectatorFieldProxyPrefix = "bt_ghost_spectator_field_proxy_";
         private const string MarkerHost = "<BT:HOST>";
         private const string MarkerLocalSide = "";
         private const string MarkerHideout = "<BT:HIDEOUT>";

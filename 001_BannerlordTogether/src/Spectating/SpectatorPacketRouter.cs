@@ -129,7 +129,7 @@ namespace Spectating
                         break;
                     case PacketType.SpNativeBattleMissileSpawn:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleMissileSpawn(PacketSerializer.DeserializeSpNativeBattleMissileSpawn(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleMissileSpawn(PacketSerializer.DeserializeSpNativeBattleMissileSpawn(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattleAgentDismount:
                         if (CoopSession.InSpNativeBattle)
@@ -153,11 +153,11 @@ namespace Spectating
                         break;
                     case PacketType.SpNativeBattleAgentMountTopology:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleAgentMountTopology(PacketSerializer.DeserializeSpNativeBattleAgentMountTopology(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleAgentMountTopology(PacketSerializer.DeserializeSpNativeBattleAgentMountTopology(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattleAgentMountDown:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleAgentMountDown(PacketSerializer.DeserializeSpNativeBattleAgentMountDown(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleAgentMountDown(PacketSerializer.DeserializeSpNativeBattleAgentMountDown(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattleDeploymentStart:
                         if (CoopSession.InSpNativeBattle)
@@ -165,11 +165,11 @@ namespace Spectating
                         break;
                     case PacketType.SpNativeBattlePlayerEquipmentState:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandlePlayerEquipmentState(PacketSerializer.DeserializeSpNativeBattlePlayerEquipmentState(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandlePlayerEquipmentState(PacketSerializer.DeserializeSpNativeBattlePlayerEquipmentState(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattlePlayerCombatState:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandlePlayerCombatState(PacketSerializer.DeserializeSpNativeBattlePlayerCombatState(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandlePlayerCombatState(PacketSerializer.DeserializeSpNativeBattlePlayerCombatState(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattlePlayerBlowPresentation:
                         if (CoopSession.InSpNativeBattle)
@@ -185,7 +185,7 @@ namespace Spectating
                         break;
                     case PacketType.SpNativeBattleCommandAssignment:
                         if (CoopSession.InSpNativeBattle)
-                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleCommandAssignment(PacketSerializer.DeserializeSpNativeBattleCommandAssignment(data), fromConnectionId: -1);
+                            SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleCommandAssignment(PacketSerializer.DeserializeSpNativeBattleCommandAssignment(data), peerId: -1);
                         break;
                     case PacketType.SpNativeBattleSiegeLadderState:
                         if (CoopSession.InSpNativeBattle)
@@ -351,7 +351,7 @@ namespace Spectating
                         break;
                     case PacketType.PlayerChat:
                         PlayerChatBehavior.Instance?.HandlePlayerChat(
-                            PacketSerializer.DeserializePlayerChat(data), fromConnectionId: -1);
+                            PacketSerializer.DeserializePlayerChat(data), senderPeerId: -1);
                         break;
                     case PacketType.SpNativeBattleResult:
                         HandleBattleResult(PacketSerializer.DeserializeSpNativeBattleResult(data));
@@ -380,7 +380,7 @@ namespace Spectating
         {
             // A hideout scene also clears any battle state already held, so a previous battle's
             // flags do not linger.
-            if (packet.MissionKind == SceneMissionKind.Hideout)
+            if (packet.MissionKind == (byte)SpNativeMissionKind.Hideout)
             {
                 DiagnosticLog2.Log($"[BT SPECTATOR] Ignoring hideout SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}: hideout spectator flow is not implemented");
                 InformationManager.DisplayMessage(new InformationMessage(
@@ -403,7 +403,7 @@ namespace Spectating
             // this frame already pass the InSpNativeBattle check.
             CoopSession.SpNativeBattleId = packet.BattleId;
             CoopSession.InSpNativeBattle = true;
-            CoopSession.InFriendlyPvpDuel = packet.BattleMode == BattleMode.FriendlyPvp;
+            CoopSession.InFriendlyPvpDuel = packet.BattleMode == (byte)SpNativeBattleMode.FriendlyPvpDuel;
             // The duel id is the battle id only in friendly PvP mode. Otherwise it is null.
             CoopSession.FriendlyPvpDuelId = CoopSession.InFriendlyPvpDuel ? packet.BattleId : null;
             SpNativeFormProbe.LogBattleState("spectator-router-scene-identity");
@@ -576,8 +576,8 @@ namespace Spectating
 
         private static bool IsCampaignBattleSceneMission(SceneIdentityPacket packet)
         {
-            return packet.MissionKind == SceneMissionKind.FieldBattle
-                || packet.MissionKind == SceneMissionKind.SiegeBattle;
+            return packet.MissionKind == (byte)SpNativeMissionKind.FieldBattle
+                || packet.MissionKind == (byte)SpNativeMissionKind.SiegeWithDeployment;
         }
 
         private static void TryOpenPendingScene()

@@ -250,11 +250,11 @@ internal static class GhostPartyCleaner
 			CoopSession.GhostHeroStringId = "";
 			if (global::BannerlordTogether.CoopSession.IsSpectator)
 			{
-				SpectatorSyncClient.A().B("ghost-save-cleanup");
+				global::Spectating.SpectatorProjectionService.Instance.Reset("ghost-save-cleanup");
 			}
 			if (global::BannerlordTogether.CoopSession.IsHost)
 			{
-				HostSyncClient.A().a("ghost-save-cleanup");
+				PacketDispatcher.GetInstance().Reset("ghost-save-cleanup");
 			}
 			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] StripGhostPartiesForSave source=" + source + " " + $"parties={list.Count} leaders={leaderCount} rosterHeroes={rosterHeroCount}");
 			// Runs after the id sets are cleared, so only prefix matches or parties re-registered

@@ -263,7 +263,7 @@ namespace BannerlordTogether.Network
                 return false;
             }
 
-            int millisecondsSincePacket = client.Connection.TimeSinceLastPacket;
+            int millisecondsSincePacket = (int)client.Connection.TimeSinceLastPacket;
             return CheckDirectPeerFreshness(
                 client.Connection.ConnectionState,
                 millisecondsSincePacket,
