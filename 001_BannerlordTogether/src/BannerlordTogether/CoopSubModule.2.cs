@@ -134,14 +134,14 @@ namespace BannerlordTogether
 
                             if (modeId == "steam-invite")
                             {
-                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.FriendsOnly, "");
+                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.FriendsOnly, "");
                                 return;
                             }
                         }
 
                         // Reached for Direct IP, and also when nothing was selected, in which case
                         // hostMode is the default enum value.
-                        ShowHostCampaignSourcePrompt(hostMode, NetworkDefaults.FriendsOnly, "");
+                        ShowHostCampaignSourcePrompt(hostMode, LobbyVisibility.FriendsOnly, "");
                     },
                     null,
                     "",
@@ -164,7 +164,7 @@ namespace BannerlordTogether
                     {
                         // A null password from the inquiry becomes an empty string, which means no
                         // password.
-                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.Public, password ?? "");
+                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.Public, password ?? "");
                     },
                     () =>
                     {
@@ -194,12 +194,12 @@ namespace BannerlordTogether
 
         private void StartHostMenuFlow(CoopHostMode hostMode)
         {
-            StartHostMenuFlow(hostMode, NetworkDefaults.FriendsOnly, "");
+            StartHostMenuFlow(hostMode, LobbyVisibility.FriendsOnly, "");
         }
 
         private void ShowHostCampaignSourcePrompt(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             var options = new List<InquiryElement>
@@ -244,7 +244,7 @@ namespace BannerlordTogether
                 false);
         }
 
-        private void StartHostMenuFlow(CoopHostMode hostMode, NetworkDefaults steamLobbyVisibility, string lobbyPassword)
+        private void StartHostMenuFlow(CoopHostMode hostMode, LobbyVisibility steamLobbyVisibility, string lobbyPassword)
         {
             // The network session starts before the save picker opens. If the picker is then
             // dismissed without loading, the host is left listening with no campaign, and
@@ -261,14 +261,14 @@ namespace BannerlordTogether
 
         private void BeginHostNetworkSession(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             CoopSession.SharedSaveMode = true;
             // When no campaign is loaded yet, the host waits for a save; when one is already
             // running, it counts as loaded straight away.
             CoopSession.State = Campaign.Current == null
-                ? CoopSessionState.Hosting_WaitingForSave
+                ? CoopSessionState.Hosting_NoSave
                 : CoopSessionState.Hosting_SaveLoaded;
             CoopSession.StartHost(hostMode);
             _windowTitleSet = false;
@@ -283,7 +283,7 @@ namespace BannerlordTogether
                 // the host stays on Direct IP, and no lobby is advertised that clients could not
                 // reach.
                 var steamRelayStarted = CoopSession.Server?.StartSteamRelay() == true;
-                var steamVisibilityDescription = steamLobbyVisibility == NetworkDefaults.Public
+                var steamVisibilityDescription = steamLobbyVisibility == LobbyVisibility.Public
                     ? "public Steam lobby"
                     : "Steam invite lobby";
                 if (steamRelayStarted)
@@ -327,7 +327,7 @@ namespace BannerlordTogether
 
         private void StartFreshSandboxHostFlow(
             CoopHostMode hostMode,
-            NetworkDefaults steamLobbyVisibility,
+            LobbyVisibility steamLobbyVisibility,
             string lobbyPassword)
         {
             // A stale host session that has no save is cleared so that a fresh sandbox can be
@@ -475,7 +475,7 @@ namespace BannerlordTogether
             // This overrides the waiting-for-save state that BeginHostNetworkSession may pick,
             // because the save now exists on disk.
             CoopSession.State = CoopSessionState.Hosting_SaveLoaded;
-            SetPaused(false, "SaveSync");
+            SetPaused(false, "SaveSync", true);
             InformationManager.DisplayMessage(new InformationMessage(
                 "[BT] Hosting ready. You can play while waiting for a client.",
                 Colors.Green));
@@ -593,8 +593,8 @@ namespace BannerlordTogether
             {
                 // The browser state is cleared before a new query, so results from an earlier
                 // search are not shown or paged.
-                _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
-                _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
+                _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
+                _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
                 _steamLobbyBrowserSearchQuery = "";
                 _steamLobbyBrowserPageIndex = 0;
                 _steamLobbyBrowserSearchInProgress = false;
@@ -617,8 +617,8 @@ namespace BannerlordTogether
             {
                 if (_steamInitialized)
                 {
-                    _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
-                    _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
+                    _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
+                    _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
                     _steamLobbyBrowserSearchQuery = "";
                     _steamLobbyBrowserPageIndex = 0;
                     _steamLobbyBrowserSearchInProgress = false;
@@ -792,6 +792,7 @@ namespace BannerlordTogether
         protected override void OnApplicationTick(float dt)
         {
             base.OnApplicationTick(dt);
+            _lastApplicationTickDt = dt;
             if (_isShuttingDown)
             {
                 return;

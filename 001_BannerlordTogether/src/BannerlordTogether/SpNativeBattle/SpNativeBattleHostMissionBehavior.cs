@@ -335,7 +335,7 @@ namespace BannerlordTogether.SpNativeBattle
             _lastKnownHostHealthByAgentIndex.Clear();
             _pendingClientCommandTeamRelocations.Clear();
             _lastEquipmentSlotPopulatedByAgentSlot.Clear();
-            _casualtyLedger.a();
+            _casualtyLedger.Clear();
             _compositionDiagnosticAccumulator = 0f;
             _compositionDiagnosticLastTotal = 0;
             _lodDistanceDiagnosticAccumulator = 0f;
@@ -483,7 +483,7 @@ namespace BannerlordTogether.SpNativeBattle
             _completeMergedSiegeLordsHallSettlementId = null;
             _agentOwnerByIndex.Clear();
             _pendingClientCommandTeamRelocations.Clear();
-            _casualtyLedger.a();
+            _casualtyLedger.Clear();
             UnsubscribeOrderEvent();
             // Only this instance clears the static. A newer behaviour that has already registered
             // itself must not be unset by an older one shutting down.
@@ -622,7 +622,7 @@ namespace BannerlordTogether.SpNativeBattle
                 string.Format("EnemyRetreated={0} ", missionResult.EnemyRetreated) +
                 string.Format("PlayerTeamSide={0}", Mission.PlayerTeam?.Side));
             DiagnosticLog2.D("[HOST SPNATIVE COMPOSITION] result-ready " +
-                AgentSpawnBinder.h());
+                AgentSpawnBinder.GetSummary());
             // The mirror runs outside the try below and rethrows its own failures. A throw here
             // leaves this method with _authoritativeResultBroadcast still false, so OnEndMission
             // sends the abort instead.
