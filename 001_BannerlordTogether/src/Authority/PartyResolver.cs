@@ -312,6 +312,7 @@ namespace Authority
             }
 
             public MobileParty ResolvedParty => resolvedParty;
+            public MobileParty Witness => resolvedParty;
             public string GetResolutionKind() => resolutionKind;
             public string GetBlockReason() => blockReason;
             public string GetDetail() => detail;

@@ -55,10 +55,9 @@ internal static class SteamLobbyManager
     internal const int MaxSpectators = 32;
     internal const int MaxLobbyMembers = MaxGameplayPlayers + MaxSpectators;
 
-    public static bool JoinAutoRole
+    public static bool JoinAutoRole()
     {
-        get { return joinAutoRole; }
-        private set { joinAutoRole = value; }
+        return joinAutoRole;
     }
 
     public static bool Initialize()
@@ -214,7 +213,7 @@ internal static class SteamLobbyManager
         }
         catch (Exception ex)
         {
-            JoinAutoRole = autoJoinRole;
+            joinAutoRole = autoJoinRole;
             pendingAutoJoinRole = false;
             DiagnosticLog2.Info("[CLIENT STEAM] Join lobby failed before callback lobby=" + lobbyId + " error=" + ex);
             OnLobbyEntered?.Invoke(SteamLobby.Empty);
@@ -301,7 +300,7 @@ internal static class SteamLobbyManager
         lobbyCreatedPending = false;
         lobbyCreateFailedPending = false;
         pendingAutoJoinRole = false;
-        JoinAutoRole = false;
+        joinAutoRole = false;
         activeLobbyOwned = false;
         pendingLobbyOwned = false;
         nextOccupancyPublishUtc = DateTime.MinValue;
@@ -462,7 +461,7 @@ internal static class SteamLobbyManager
     {
         joinLobbyCall = null;
         var autoJoinRole = pendingAutoJoinRole;
-        JoinAutoRole = autoJoinRole;
+        joinAutoRole = autoJoinRole;
         pendingAutoJoinRole = false;
 
         if (ioFailure || callback.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)

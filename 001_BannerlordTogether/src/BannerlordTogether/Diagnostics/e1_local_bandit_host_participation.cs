@@ -173,9 +173,12 @@ namespace BannerlordTogether.Diagnostics
     {
         private readonly HashSet<PauseReason> _emittedEvents = new HashSet<PauseReason>();
 
-        public bool HasFlags()
+        public bool HasFlags
         {
-            return _emittedEvents.Count > 0;
+            get
+            {
+                return _emittedEvents.Count > 0;
+            }
         }
 
         public bool Contains(PauseReason reason)

@@ -88,6 +88,13 @@ internal readonly struct SpouseMigrationResult
 
     public IReadOnlyList<string> Reasons { get; }
 
+    // Other names the callers use for the fields above.
+    public string SpouseHeroId => this.SpouseName;
+
+    public JoinReasonCode BlockingReasons => this.Blockers;
+
+    public IReadOnlyList<string> BlockingMessages => this.Reasons;
+
     /// <summary>
     /// Number of distinct blocker flags set; for example two flags set gives 2.
     /// </summary>

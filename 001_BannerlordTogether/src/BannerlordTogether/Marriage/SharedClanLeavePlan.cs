@@ -61,6 +61,8 @@ internal readonly struct LeaveDecision
 
     public IReadOnlyList<string> Reasons { get; }
 
+    public IReadOnlyList<string> BlockingReasons => Reasons;
+
     /// <summary>
     /// Requires both Clean and no reasons, so a Clean outcome built with leftover reasons still
     /// reads as not allowed.
