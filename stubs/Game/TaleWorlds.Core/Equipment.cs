@@ -24,6 +24,8 @@ namespace TaleWorlds.Core
 
     public struct EquipmentElement
     {
+        public static readonly EquipmentElement Invalid = default(EquipmentElement);
+
         public EquipmentElement(ItemObject item, ItemModifier itemModifier = null, bool isQuestItem = false)
         {
             Item = item;
@@ -76,6 +78,13 @@ namespace TaleWorlds.Core
         {
             get => _slots[(int)index];
             set => _slots[(int)index] = value;
+        }
+
+        public Equipment Clone()
+        {
+            var clone = new Equipment(Type);
+            clone.FillFrom(this);
+            return clone;
         }
 
         /// <summary>Copies every slot of the source into this equipment.</summary>

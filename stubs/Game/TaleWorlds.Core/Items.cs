@@ -39,8 +39,15 @@ namespace TaleWorlds.Core
     {
     }
 
+    public enum WeaponClass
+    {
+        Undefined,
+    }
+
     public class WeaponComponentData
     {
+        public WeaponClass WeaponClass { get; set; }
+        public WeaponClass AmmoClass { get; set; }
         public bool IsRangedWeapon { get; set; }
         public bool IsConsumable { get; set; }
     }

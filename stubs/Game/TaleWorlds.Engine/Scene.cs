@@ -38,6 +38,21 @@ namespace TaleWorlds.Engine
             AtmosphereName = name;
         }
 
+        public void SetPhotoAtmosphereViaTod(float timeOfDay, bool withStorm)
+        {
+            TimeOfDay = timeOfDay;
+        }
+
+        /// <summary>The scene holds no terrain: its bounds are empty and its ground is flat at height 0.</summary>
+        public void GetBoundingBox(out Vec3 min, out Vec3 max)
+        {
+            min = Vec3.Zero;
+            max = Vec3.Zero;
+        }
+
+        public float GetGroundHeightAtPosition(Vec3 position, BodyFlags excludeFlags = BodyFlags.CommonCollisionExcludeFlags) => 0f;
+        public float GetTerrainHeight(Vec2 position, bool checkHoles = true) => 0f;
+
         public float GetRainDensity() => _rainDensity;
         public void SetRainDensity(float density) => _rainDensity = density;
         public float GetSnowDensity() => _snowDensity;

@@ -12,6 +12,10 @@ namespace TaleWorlds.Library
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
+
+        public virtual void OnFinalize()
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method)]

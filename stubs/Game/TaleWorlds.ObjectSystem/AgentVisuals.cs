@@ -1,4 +1,5 @@
 // Stand-in for the game's API: an agent's rendered body and the weapon data handed to it. Nothing is rendered.
+using TaleWorlds.CampaignSystem.AgentOrigins;
 using TaleWorlds.Engine;
 
 namespace TaleWorlds.ObjectSystem
@@ -31,5 +32,19 @@ namespace TaleWorlds.ObjectSystem
         public void LazyUpdateAgentRendererData()
         {
         }
+
+        public void SetVisible(bool value)
+        {
+        }
+
+        public void SetAgentLodZeroOrMax(bool makeZero)
+        {
+        }
+
+        public void SetContourColor(uint? color, bool alwaysVisible = true)
+        {
+        }
+
+        public HumanWalkingMovementMode GetMovementMode() => HumanWalkingMovementMode.Walk;
     }
 }
