@@ -1,7 +1,9 @@
 // Stand-in for the game's API: where a battle agent comes from: a plain character with no party.
+using TaleWorlds.CampaignSystem.AgentOrigins;
+
 namespace TaleWorlds.Core
 {
-    public class BasicBattleAgentOrigin
+    public class BasicBattleAgentOrigin : IAgentOriginBase
     {
         public BasicBattleAgentOrigin(BasicCharacterObject troop)
         {
