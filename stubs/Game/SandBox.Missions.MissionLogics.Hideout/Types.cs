@@ -1,16 +1,193 @@
-// Stand-in for the game's API: the types of SandBox.Missions.MissionLogics.Hideout that the modules use (members still to fill).
+// Stand-in for the game's API: the hideout mission controllers (assault and ambush) and the hideout
+// cinematic. The stages are plain state; no troops are spawned and no cinematic plays.
+using System;
+using System.Collections.Generic;
+using TaleWorlds.CampaignSystem.AgentOrigins;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
+
 namespace SandBox.Missions.MissionLogics.Hideout
 {
-    public class HideoutAmbushMissionController
+    public enum HideoutMissionState
     {
+        NotDecided,
+        WithoutBossFight,
+        InitialFadeOut,
+        CutSceneBegin,
+        BossFightWithDuel,
+        BossFightWithAll,
+        StealthMode,
+        BattleMode,
     }
 
-    public class HideoutCinematicController
+    /// <summary>The assault on a hideout: the fight with the bandits, then with their boss.</summary>
+    public class HideoutMissionController : MissionLogic
     {
+        private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.NotDecided;
+
+        public HideoutMissionState CurrentHideoutMissionState => _currentHideoutMissionState;
+        public Agent BossAgent { get; private set; }
+
+        /// <summary>Moves the current hideout mission to the boss fight with every troop.</summary>
+        public static void StartBossFightBattleMode()
+        {
+            var controller = Mission.Current?.GetMissionBehavior<HideoutMissionController>();
+            if (controller != null) controller._currentHideoutMissionState = HideoutMissionState.BossFightWithAll;
+        }
+
+        public static void StartBossFightDuelMode()
+        {
+            var controller = Mission.Current?.GetMissionBehavior<HideoutMissionController>();
+            if (controller != null) controller._currentHideoutMissionState = HideoutMissionState.BossFightWithDuel;
+        }
+
+        public override void OnBehaviorInitialize()
+        {
+            InitializeMission();
+        }
+
+        private void InitializeMission()
+        {
+        }
+
+        public override void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow blow)
+        {
+            CheckBattleResolved();
+        }
+
+        public override void OnAgentAlarmedStateChanged(Agent agent, Agent.AIStateFlag flag)
+        {
+        }
+
+        protected override void OnEndMission()
+        {
+        }
+
+        private Agent SelectBossAgent()
+        {
+            BossAgent = null;
+            return BossAgent;
+        }
+
+        private void SpawnBossAndBodyguards()
+        {
+        }
+
+        private void OnInitialFadeOutOver(ref Agent playerAgent, ref List<Agent> playerCompanions, ref Agent bossAgent, ref List<Agent> bossCompanions, ref float placementPerturbation, ref float placementAngle)
+        {
+        }
+
+        private void OnCutSceneOver()
+        {
+        }
+
+        private void CheckBattleResolved()
+        {
+        }
     }
 
-    public class HideoutMissionController
+    /// <summary>The ambush of a hideout: the stealth stage, the battle, then the boss.</summary>
+    public class HideoutAmbushMissionController : MissionLogic
     {
+        private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.StealthMode;
+        private object _waitTimerToChangeStealthModeIntoBattle;
+        private List<IAgentOriginBase> _priorAllyTroops = new List<IAgentOriginBase>();
+
+        public HideoutMissionState CurrentHideoutMissionState => _currentHideoutMissionState;
+        public Agent BossAgent { get; private set; }
+
+        public static void StartBossFightBattleMode()
+        {
+            var controller = Mission.Current?.GetMissionBehavior<HideoutAmbushMissionController>();
+            if (controller != null) controller._currentHideoutMissionState = HideoutMissionState.BossFightWithAll;
+        }
+
+        public static void StartBossFightDuelMode()
+        {
+            var controller = Mission.Current?.GetMissionBehavior<HideoutAmbushMissionController>();
+            if (controller != null) controller._currentHideoutMissionState = HideoutMissionState.BossFightWithDuel;
+        }
+
+        public override void OnBehaviorInitialize()
+        {
+        }
+
+        public override void AfterStart()
+        {
+            InitializeTroops();
+        }
+
+        private void InitializeTroops()
+        {
+        }
+
+        public override void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow blow)
+        {
+            CheckBattleResolved();
+        }
+
+        public override void OnObjectUsed(Agent userAgent, UsableMissionObject usedObject)
+        {
+        }
+
+        protected override void OnEndMission()
+        {
+        }
+
+        /// <summary>Ends the stealth stage: the ambush becomes a battle.</summary>
+        private void ChangeHideoutMissionModeToBattle()
+        {
+            _waitTimerToChangeStealthModeIntoBattle = null;
+            _currentHideoutMissionState = HideoutMissionState.BattleMode;
+        }
+
+        private Agent SelectBossAgent()
+        {
+            BossAgent = null;
+            return BossAgent;
+        }
+
+        private void SpawnBossAndBodyguards()
+        {
+        }
+
+        private void SpawnRemainingTroopsForBossFight()
+        {
+        }
+
+        private void OnInitialFadeOutOver(ref Agent playerAgent, ref List<Agent> playerCompanions, ref Agent bossAgent, ref List<Agent> bossCompanions, ref float placementPerturbation, ref float placementAngle)
+        {
+        }
+
+        private void OnCutSceneOver()
+        {
+        }
+
+        private void CheckBattleResolved()
+        {
+        }
     }
 
+    /// <summary>The cutscene before a hideout boss fight.</summary>
+    public class HideoutCinematicController : MissionLogic
+    {
+        public delegate void OnInitialFadeOutFinished(ref Agent playerAgent, ref List<Agent> playerCompanions, ref Agent bossAgent, ref List<Agent> bossCompanions, ref float placementPerturbation, ref float placementAngle);
+
+        public bool IsCinematicActive { get; private set; }
+
+        /// <summary>Runs the cutscene; with nothing to show, it calls its callbacks and ends at once.</summary>
+        public void StartCinematic(OnInitialFadeOutFinished initialFadeOutFinished, Action cinematicFinishedCallback, float transitionDuration = 0.4f, float stateDuration = 0.2f, float cinematicDuration = 8f, bool forceDismountAgents = false)
+        {
+            IsCinematicActive = true;
+            Agent playerAgent = Mission?.MainAgent;
+            var playerCompanions = new List<Agent>();
+            Agent bossAgent = null;
+            var bossCompanions = new List<Agent>();
+            float placementPerturbation = 0f;
+            float placementAngle = 0f;
+            initialFadeOutFinished?.Invoke(ref playerAgent, ref playerCompanions, ref bossAgent, ref bossCompanions, ref placementPerturbation, ref placementAngle);
+            IsCinematicActive = false;
+            cinematicFinishedCallback?.Invoke();
+        }
+    }
 }

@@ -1,7 +1,12 @@
-// Stand-in for the game's API: the types of SandBox.Objects.Usables that the modules use (members still to fill).
+// Stand-in for the game's API: the use point that calls a stealth area's reinforcements.
+using TaleWorlds.MountAndBlade;
+
 namespace SandBox.Objects.Usables
 {
-    public class StealthAreaUsePoint
+    public class StealthAreaUsePoint : UsableMissionObject
     {
+        private bool _isAlreadyUsed;
+
+        public bool IsAlreadyUsed => _isAlreadyUsed;
     }
 }

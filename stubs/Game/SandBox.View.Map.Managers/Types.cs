@@ -1,11 +1,50 @@
-// Stand-in for the game's API: the types of SandBox.View.Map.Managers that the modules use (members still to fill).
+// Stand-in for the game's API: the map camera and the manager of the parties' map visuals.
+using System.Collections.Generic;
+using TaleWorlds.CampaignSystem.Party;
+using SandBox.View.Map.Visuals;
+
 namespace SandBox.View.Map.Managers
 {
     public class MapCameraView
     {
+        public enum CameraFollowMode
+        {
+            Free,
+            FollowParty,
+            MoveToPosition,
+        }
+
+        public CameraFollowMode CurrentCameraFollowMode { get; private set; } = CameraFollowMode.FollowParty;
+
+        public bool IsCameraLockedToPlayerParty() => CurrentCameraFollowMode == CameraFollowMode.FollowParty;
+
+        public void SetCameraMode(CameraFollowMode cameraMode)
+        {
+            CurrentCameraFollowMode = cameraMode;
+        }
     }
 
+    /// <summary>Holds a map visual for each party.</summary>
     public class MobilePartyVisualManager
     {
+        private readonly Dictionary<PartyBase, MobilePartyVisual> _partiesAndVisuals = new Dictionary<PartyBase, MobilePartyVisual>();
+
+        /// <summary>The manager of the open map; the launcher sets it.</summary>
+        public static MobilePartyVisualManager Current { get; set; }
+
+        public MobilePartyVisual GetVisualOfEntity(PartyBase partyBase)
+        {
+            if (partyBase == null) return null;
+            _partiesAndVisuals.TryGetValue(partyBase, out var visual);
+            return visual;
+        }
+
+        public void AddNewPartyVisualForParty(MobileParty mobileParty, bool shouldTick = false)
+        {
+        }
+
+        public void RemovePartyVisualForParty(MobileParty mobileParty)
+        {
+        }
     }
 }

@@ -1,11 +1,14 @@
-// Stand-in for the game's API: the types of SandBox.View that the modules use (members still to fill).
+// Stand-in for the game's API: creates the sandbox's screens.
+using TaleWorlds.ScreenSystem;
+
 namespace SandBox.View
 {
-    public class PartyCategory
+    public static class SandBoxViewCreator
     {
-    }
-
-    public class SandBoxViewCreator
-    {
+        /// <summary>The screen that lists the save files to load or save over; nothing is drawn.</summary>
+        public static ScreenBase CreateSaveLoadScreen(bool isSaving)
+        {
+            return new ScreenBase();
+        }
     }
 }

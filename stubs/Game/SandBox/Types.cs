@@ -1,19 +1,67 @@
-// Stand-in for the game's API: the types of SandBox that the modules use (members still to fill).
+// Stand-in for the game's API: the sandbox campaign's game managers and the agent component that
+// ties an agent to its party.
+using System;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.MountAndBlade;
+using TaleWorlds.SaveSystem.Load;
+
 namespace SandBox
 {
-    public class CampaignAgentComponent
+    public class CampaignAgentComponent : AgentComponent
     {
+        public CampaignAgentComponent(Agent agent) : base(agent)
+        {
+        }
+
+        public PartyBase OwnerParty { get; set; }
     }
 
-    public class Conversation
+    /// <summary>Starts a game; the launcher runs the game manager that was asked for.</summary>
+    public abstract class MBGameManager
     {
+        /// <summary>The game manager of the game being started or played.</summary>
+        public static MBGameManager Current { get; set; }
+
+        public static void StartNewGame(MBGameManager gameLoader)
+        {
+            Current = gameLoader;
+        }
     }
 
-    public class MBGameManager
+    /// <summary>Starts a sandbox campaign: new, or from a loaded save.</summary>
+    public class SandBoxGameManager : MBGameManager
     {
-    }
+        public SandBoxGameManager()
+        {
+        }
 
-    public class SandBoxGameManager
+        public SandBoxGameManager(LoadResult loadedGameResult)
+        {
+            LoadedGameResult = loadedGameResult;
+        }
+
+        public SandBoxGameManager(Action<CampaignGameStarter> onNewGameCreated)
+        {
+            OnNewGameCreated = onNewGameCreated;
+        }
+
+        public LoadResult LoadedGameResult { get; }
+        public Action<CampaignGameStarter> OnNewGameCreated { get; }
+        public bool IsLoadingSavedGame => LoadedGameResult != null;
+    }
+}
+
+namespace SandBox.Conversation.MissionLogics
+{
+    /// <summary>Starts conversations with the agents the player talks to.</summary>
+    public class MissionConversationLogic : MissionLogic
     {
+        public bool IsStartConversationDisabled { get; private set; }
+
+        public void DisableStartConversation(bool isDisabled)
+        {
+            IsStartConversationDisabled = isDisabled;
+        }
     }
 }

@@ -1,7 +1,7 @@
-// Stand-in for the game's API: the types of TaleWorlds.MountAndBlade.Missions.Handlers that the modules use (members still to fill).
+// Stand-in for the game's API: the logic that runs siege deployment.
 namespace TaleWorlds.MountAndBlade.Missions.Handlers
 {
-    public class SiegeDeploymentHandler
+    public class SiegeDeploymentHandler : MissionLogic
     {
     }
 }

@@ -1,11 +1,13 @@
-// Stand-in for the game's API: the types of TaleWorlds.MountAndBlade.Source.Missions.Handlers that the modules use (members still to fill).
+// Stand-in for the game's API: the clan screen's game state and the lord's hall fight logic.
+using TaleWorlds.Core;
+
 namespace TaleWorlds.MountAndBlade.Source.Missions.Handlers
 {
-    public class ClanState
+    public class ClanState : GameState
     {
     }
 
-    public class LordsHallFightMissionController
+    public class LordsHallFightMissionController : MissionLogic
     {
     }
 }

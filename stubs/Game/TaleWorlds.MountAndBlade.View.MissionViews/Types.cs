@@ -48,6 +48,13 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         }
     }
 
+    /// <summary>The flag that marks where an order sends the selected formations.</summary>
+    public class OrderFlag
+    {
+        public bool IsVisible { get; set; }
+        public Vec3 Position { get; set; }
+    }
+
     /// <summary>A camera's place in the scene.</summary>
     public class MissionCamera
     {
@@ -61,6 +68,7 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         private Func<Agent, List<Agent>> _customAgentListToSpectateGatherer;
 
         public Mission Mission { get; set; }
+        public OrderFlag OrderFlag { get; } = new OrderFlag();
         public MissionCamera CombatCamera { get; } = new MissionCamera();
         public bool IsCheatGhostMode { get; set; }
         public bool LockCameraMovement { get; private set; }

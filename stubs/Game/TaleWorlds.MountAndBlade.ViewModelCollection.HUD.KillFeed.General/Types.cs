@@ -1,31 +1,60 @@
-// Stand-in for the game's API: the types of TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General that the modules use (members still to fill).
+// Stand-in for the game's API: a kill feed item, and the campaign's saved order-of-battle layouts.
+using System;
+using System.Collections.Generic;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.Library;
+
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
 {
-    public class CampaignSiegeStateHandler
+    /// <summary>One line of the kill feed: who took whom out.</summary>
+    public class SPGeneralKillNotificationItemVM : ViewModel
     {
+        private readonly Action<SPGeneralKillNotificationItemVM> _onRemove;
+
+        public SPGeneralKillNotificationItemVM(Agent affectedAgent, Agent affectorAgent, bool isHeadshot, bool isUnconscious, bool isPlayerTeam, Action<SPGeneralKillNotificationItemVM> onRemove)
+        {
+            AffectedAgent = affectedAgent;
+            AffectorAgent = affectorAgent;
+            IsHeadshot = isHeadshot;
+            IsUnconscious = isUnconscious;
+            IsPlayerTeam = isPlayerTeam;
+            _onRemove = onRemove;
+        }
+
+        public Agent AffectedAgent { get; }
+        public Agent AffectorAgent { get; }
+        public bool IsHeadshot { get; }
+        public bool IsUnconscious { get; }
+        public bool IsPlayerTeam { get; }
+        public Color BackgroundColor { get; set; }
+
+        public void ExecuteRemove()
+        {
+            _onRemove?.Invoke(this);
+        }
     }
 
+    /// <summary>The order-of-battle layout the player saved for each kind of battle.</summary>
     public class OrderOfBattleCampaignBehavior
     {
-    }
+        public class OrderOfBattleFormationData
+        {
+            public Hero Captain;
+            public List<Hero> HeroTroops = new List<Hero>();
+        }
 
-    public class OrderOfBattleFormationItemVM
-    {
-    }
+        private readonly Dictionary<(bool, bool), List<OrderOfBattleFormationData>> _formationInfos = new Dictionary<(bool, bool), List<OrderOfBattleFormationData>>();
 
-    public class OrderOfBattleHeroItemVM
-    {
-    }
+        public OrderOfBattleFormationData GetFormationDataAtIndex(int formationIndex, bool isSiegeBattle, bool isInArmy)
+        {
+            return _formationInfos.TryGetValue((isSiegeBattle, isInArmy), out var infos) && formationIndex >= 0 && formationIndex < infos.Count
+                ? infos[formationIndex]
+                : null;
+        }
 
-    public class OrderOfBattleVM
-    {
-    }
-
-    public class SPGeneralKillNotificationItemVM
-    {
-    }
-
-    public class SandboxBattleInitializationModel
-    {
+        public void SetFormationInfos(List<OrderOfBattleFormationData> formationInfos, bool isSiegeBattle, bool isInArmy)
+        {
+            _formationInfos[(isSiegeBattle, isInArmy)] = formationInfos;
+        }
     }
 }

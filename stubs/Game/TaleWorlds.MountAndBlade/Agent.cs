@@ -164,7 +164,6 @@ namespace TaleWorlds.MountAndBlade
         public bool IsMount => !IsHuman;
         public Agent MountAgent { get; set; }
         public Agent RiderAgent { get; set; }
-        public Agent Mount => MountAgent;
         public bool HasMount => MountAgent != null;
         public bool IsMainAgent => Mission != null && Mission.MainAgent == this;
         public bool IsAIControlled => Controller == AgentControllerType.AI;
@@ -204,6 +203,14 @@ namespace TaleWorlds.MountAndBlade
         public bool IsCameraAttachable() => IsActive() && IsHuman;
 
         public AgentFlag GetAgentFlags() => AgentFlags;
+
+        /// <summary>Puts this agent on the mount.</summary>
+        public void Mount(Agent mountAgent)
+        {
+            if (mountAgent == null || !mountAgent.IsActive() || mountAgent.RiderAgent != null) return;
+            MountAgent = mountAgent;
+            mountAgent.RiderAgent = this;
+        }
 
         public void SetTeam(Team team, bool sync)
         {
@@ -449,6 +456,15 @@ namespace TaleWorlds.MountAndBlade
         {
             get => this[(EquipmentIndex)index];
             set => this[(EquipmentIndex)index] = value;
+        }
+
+        /// <summary>Loads the weapon in one slot with ammo taken from another.</summary>
+        public void SetReloadedAmmoOfSlot(EquipmentIndex slotIndex, EquipmentIndex ammoSlotIndex, short totalAmmo)
+        {
+            var weapon = this[slotIndex];
+            if (weapon.IsEmpty) return;
+            weapon.ReloadAmmo(this[ammoSlotIndex], totalAmmo);
+            this[slotIndex] = weapon;
         }
     }
 

@@ -215,7 +215,7 @@ namespace TaleWorlds.MountAndBlade
     {
         public static readonly MissionWeapon Invalid = default;
 
-        private readonly MissionWeapon[] _ammoWeapon;
+        private MissionWeapon[] _ammoWeapon;
 
         public MissionWeapon(ItemObject item, ItemModifier itemModifier, Banner banner, short amount = 1)
         {
@@ -236,6 +236,13 @@ namespace TaleWorlds.MountAndBlade
         public int WeaponsCount => 1;
         public WeaponComponentData CurrentUsageItem => null;
         public MissionWeapon AmmoWeapon => _ammoWeapon != null && _ammoWeapon.Length > 0 ? _ammoWeapon[0] : Invalid;
+
+        /// <summary>Loads the weapon with the given ammo.</summary>
+        internal void ReloadAmmo(MissionWeapon ammoWeapon, short amount)
+        {
+            ammoWeapon.Amount = amount;
+            _ammoWeapon = new[] { ammoWeapon };
+        }
 
         public float GetModifiedThrustDamageForCurrentUsage() => 0f;
 

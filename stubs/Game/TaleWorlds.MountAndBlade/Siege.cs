@@ -153,7 +153,11 @@ namespace TaleWorlds.MountAndBlade
         public GateState State { get; set; } = GateState.Closed;
         public BehaviorSide WeaponSide { get; set; }
         public SiegeWeaponMovementComponent MovementComponent { get; } = new SiegeWeaponMovementComponent();
-        public bool HasArrivedAtTarget => MovementComponent.HasArrivedAtTarget;
+        public bool HasArrivedAtTarget
+        {
+            get => MovementComponent.HasArrivedAtTarget;
+            set => MovementComponent.HasArrivedAtTarget = value;
+        }
 
         protected void OnTick(float dt)
         {
@@ -176,7 +180,11 @@ namespace TaleWorlds.MountAndBlade
         public RamState State { get; set; }
         public BehaviorSide WeaponSide { get; set; }
         public SiegeWeaponMovementComponent MovementComponent { get; } = new SiegeWeaponMovementComponent();
-        public bool HasArrivedAtTarget => MovementComponent.HasArrivedAtTarget;
+        public bool HasArrivedAtTarget
+        {
+            get => MovementComponent.HasArrivedAtTarget;
+            set => MovementComponent.HasArrivedAtTarget = value;
+        }
 
         protected void OnTick(float dt)
         {
@@ -400,7 +408,7 @@ namespace TaleWorlds.MountAndBlade
     }
 
     /// <summary>A siege machine of the campaign taken into a mission.</summary>
-    public struct MissionSiegeWeapon
+    public class MissionSiegeWeapon
     {
         public int Index { get; }
         public SiegeEngineType Type { get; }
