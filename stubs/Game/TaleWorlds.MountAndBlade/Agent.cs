@@ -541,28 +541,6 @@ namespace TaleWorlds.MountAndBlade
         None = 0,
     }
 
-    public enum EquipmentIndex
-    {
-        None = -1,
-        WeaponItemBeginSlot = 0,
-        Weapon0 = 0,
-        Weapon1 = 1,
-        Weapon2 = 2,
-        Weapon3 = 3,
-        NumPrimaryWeaponSlots = 4,
-        Weapon4 = 4,
-        ExtraWeaponSlot = 4,
-        NumAllWeaponSlots = 5,
-        ArmorItemBeginSlot = 5,
-        Head = 5,
-        Body = 6,
-        Leg = 7,
-        Gloves = 8,
-        Cape = 9,
-        Horse = 10,
-        HorseHarness = 11,
-        NumEquipmentSetSlots = 12,
-    }
 
     public class AgentBuildData
     {
