@@ -39,6 +39,8 @@ namespace SandBox.View.Map.Managers
             return visual;
         }
 
+        public MobilePartyVisual GetPartyVisual(PartyBase partyBase) => GetVisualOfEntity(partyBase);
+
         public void AddNewPartyVisualForParty(MobileParty mobileParty, bool shouldTick = false)
         {
         }

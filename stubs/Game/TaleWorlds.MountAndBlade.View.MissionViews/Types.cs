@@ -62,9 +62,27 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         public MatrixFrame Frame { get; set; }
     }
 
-    /// <summary>The screen a mission is shown on: its camera, the agent it follows and its layers.</summary>
+    /// <summary>The mission views a mission screen holds.</summary>
+    public class MissionViewsContainer
+    {
+        private readonly List<MissionView> _missionViews = new List<MissionView>();
+        private readonly List<MissionView> _missionViewsCopy = new List<MissionView>();
+
+        public IReadOnlyList<MissionView> MissionViews => _missionViews;
+
+        public void Add(MissionView view)
+        {
+            _missionViews.Add(view);
+            _missionViewsCopy.Clear();
+            _missionViewsCopy.AddRange(_missionViews);
+        }
+    }
+
+    /// <summary>The screen a mission is shown on: its views, its camera, the agent it follows and its layers.</summary>
     public class MissionScreen : ScreenBase
     {
+        private readonly MissionViewsContainer _missionViewsContainer = new MissionViewsContainer();
+
         private Func<Agent, List<Agent>> _customAgentListToSpectateGatherer;
 
         public Mission Mission { get; set; }
@@ -73,6 +91,15 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         public bool IsCheatGhostMode { get; set; }
         public bool LockCameraMovement { get; private set; }
         public Agent LastFollowedAgent { get; private set; }
+
+        /// <summary>Adds a view to the screen and to its mission, and initializes it.</summary>
+        public void AddMissionView(MissionView missionView)
+        {
+            missionView.MissionScreen = this;
+            _missionViewsContainer.Add(missionView);
+            Mission?.AddMissionBehavior(missionView);
+            missionView.OnMissionScreenInitialize();
+        }
 
         public void SetCameraLockState(bool isLocked)
         {
@@ -108,9 +135,33 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         }
     }
 
-    /// <summary>Shows labels over the player's troops.</summary>
+    /// <summary>A label shown over an agent.</summary>
+    public class AgentLabel
+    {
+        public AgentLabel(Agent agent, TaleWorlds.Core.Banner banner)
+        {
+            Agent = agent;
+            Banner = banner;
+        }
+
+        public Agent Agent { get; }
+        public TaleWorlds.Core.Banner Banner { get; }
+        public bool IsVisible { get; set; }
+        public bool IsHighlighted { get; set; }
+    }
+
+    /// <summary>Shows labels over the player's troops; the labels of the formations listening to orders are visible.</summary>
     public class MissionAgentLabelView : MissionView
     {
+        private readonly Dictionary<Agent, AgentLabel> _agentMeshes = new Dictionary<Agent, AgentLabel>();
+
+        private AgentLabel InitAgentLabel(Agent agent, TaleWorlds.Core.Banner peerBanner = null)
+        {
+            var label = new AgentLabel(agent, peerBanner ?? agent?.Formation?.Banner);
+            _agentMeshes[agent] = label;
+            return label;
+        }
+
         private bool IsAllyInAllyTeam(Agent agent)
         {
             return agent?.Team != null && Mission?.PlayerAllyTeam == agent.Team;
@@ -121,6 +172,27 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
             var formation = agent?.Formation;
             var orderController = formation?.Team?.PlayerOrderController;
             return orderController != null && orderController.IsFormationListening(formation);
+        }
+
+        private void OrderController_OnSelectedFormationsChanged()
+        {
+            UpdateAllAgentMeshVisibilities();
+        }
+
+        private void UpdateAllAgentMeshVisibilities()
+        {
+            foreach (var pair in _agentMeshes)
+            {
+                pair.Value.IsVisible = pair.Key.IsActive() && IsAgentListeningToOrders(pair.Key);
+            }
+        }
+
+        private void SetHighlightForAgents(bool highlight, bool useSiegeMachineUsers, bool useAllTeamAgents)
+        {
+            foreach (var pair in _agentMeshes)
+            {
+                pair.Value.IsHighlighted = highlight && (useAllTeamAgents || IsAgentListeningToOrders(pair.Key));
+            }
         }
     }
 

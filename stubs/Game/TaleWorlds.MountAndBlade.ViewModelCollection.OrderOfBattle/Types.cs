@@ -1,6 +1,7 @@
 // Stand-in for the game's API: the order of battle screen's data, where the player assigns heroes
 // and captains to formations before a battle.
 using System.Collections.Generic;
+using TaleWorlds.DotNet;
 using TaleWorlds.Library;
 
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.OrderOfBattle
@@ -22,7 +23,21 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.OrderOfBattle
             Formation = formation;
         }
 
-        public Formation Formation { get; }
+        public Formation Formation { get; private set; }
+        public DeploymentFormationClass FormationClass { get; private set; }
+        public int TroopCount { get; private set; }
+
+        public void RefreshFormation(Formation formation, DeploymentFormationClass overriddenClass = DeploymentFormationClass.Any, bool mustExist = false)
+        {
+            Formation = formation;
+            FormationClass = overriddenClass;
+            OnSizeChanged();
+        }
+
+        public void OnSizeChanged()
+        {
+            TroopCount = Formation?.CountOfUnits ?? 0;
+        }
         public OrderOfBattleHeroItemVM Captain { get; set; }
         public bool HasCaptain => Captain != null;
         public MBBindingList<OrderOfBattleHeroItemVM> HeroTroops { get; } = new MBBindingList<OrderOfBattleHeroItemVM>();

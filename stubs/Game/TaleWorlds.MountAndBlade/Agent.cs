@@ -161,6 +161,7 @@ namespace TaleWorlds.MountAndBlade
         public float Health { get; set; } = 100f;
         public float HealthLimit { get; set; } = 100f;
         public bool IsHuman { get; set; } = true;
+        public bool IsHero => Character != null && Character.IsHero;
         public bool IsMount => !IsHuman;
         public Agent MountAgent { get; set; }
         public Agent RiderAgent { get; set; }
@@ -208,8 +209,15 @@ namespace TaleWorlds.MountAndBlade
         public void Mount(Agent mountAgent)
         {
             if (mountAgent == null || !mountAgent.IsActive() || mountAgent.RiderAgent != null) return;
+            SetMountAgent(mountAgent);
+        }
+
+        /// <summary>Links rider and mount; null takes the rider off its mount.</summary>
+        private void SetMountAgent(Agent mountAgent)
+        {
+            if (MountAgent != null && MountAgent.RiderAgent == this) MountAgent.RiderAgent = null;
             MountAgent = mountAgent;
-            mountAgent.RiderAgent = this;
+            if (mountAgent != null) mountAgent.RiderAgent = this;
         }
 
         public void SetTeam(Team team, bool sync)
@@ -363,7 +371,7 @@ namespace TaleWorlds.MountAndBlade
             OnItemWieldChanged();
         }
 
-        public void WieldInitialWeapons(WeaponWieldActionType wieldActionType = WeaponWieldActionType.InstantAfterPickUp)
+        public void WieldInitialWeapons(WeaponWieldActionType wieldActionType = WeaponWieldActionType.InstantAfterPickUp, TaleWorlds.Core.Equipment.InitialWeaponEquipPreference initialWeaponEquipPreference = TaleWorlds.Core.Equipment.InitialWeaponEquipPreference.Any)
         {
         }
 
@@ -399,8 +407,13 @@ namespace TaleWorlds.MountAndBlade
             CurrentlyUsedGameObject = null;
         }
 
-        /// <summary>Takes the blow's damage off the agent's health; at zero the agent is killed.</summary>
         public void RegisterBlow(Blow blow, in AttackCollisionData collisionData)
+        {
+            HandleBlowAux(ref blow);
+        }
+
+        /// <summary>Takes the blow's damage off the agent's health; at zero the agent is killed.</summary>
+        private void HandleBlowAux(ref Blow blow)
         {
             if (!IsActive()) return;
             Health = Math.Max(0f, Health - blow.InflictedDamage);
@@ -515,6 +528,12 @@ namespace TaleWorlds.MountAndBlade
         private ActionIndexCache(string name, int index)
         {
             Name = name;
+            Index = index;
+        }
+
+        private ActionIndexCache(int index)
+        {
+            Name = "act_" + index;
             Index = index;
         }
 

@@ -58,6 +58,7 @@ namespace TaleWorlds.MountAndBlade
         public FacingOrder FacingOrder { get; set; } = FacingOrder.FacingOrderLookAtEnemy;
         public FiringOrder FiringOrder { get; private set; } = FiringOrder.FiringOrderFireAtWill;
         public bool HasPendingUnitPositions { get; private set; }
+        public WorldPosition? OrderPosition => _orderPosition;
         public int CountOfUnits => _units.Count;
         public bool IsPlayerTroopInFormation => Mission.Current?.MainAgent != null && _units.Contains(Mission.Current.MainAgent);
         public float Interval { get; set; } = 1f;
@@ -83,6 +84,12 @@ namespace TaleWorlds.MountAndBlade
         }
 
         public IEnumerable<Agent> GetUnitsWithoutDetachedOnes() => _units.ToArray();
+
+        /// <summary>Where the unit stands; positions are not simulated, so the agent's own.</summary>
+        public WorldPosition GetCurrentGlobalPositionOfUnit(Agent unit, bool blendWithOrderDirection)
+        {
+            return new WorldPosition(Mission.Current?.Scene, System.UIntPtr.Zero, unit?.Position ?? default, false);
+        }
 
         public void SetControlledByAI(bool isControlledByAI, bool enforceNotSplittableByAI = false)
         {
@@ -271,6 +278,12 @@ namespace TaleWorlds.MountAndBlade
         public static MovementOrder MovementOrderCharge => new MovementOrder(MovementOrderEnum.Charge);
 
         public static MovementOrder MovementOrderRetreat => new MovementOrder(MovementOrderEnum.Retreat);
+
+        /// <summary>Where the order sends the formation: the formation's order position.</summary>
+        public WorldPosition CreateNewOrderWorldPositionMT(Formation formation, WorldPosition.WorldPositionEnforcedCache worldPositionEnforcedCache)
+        {
+            return formation?.OrderPosition ?? default;
+        }
 
         public OrderType OrderType
         {

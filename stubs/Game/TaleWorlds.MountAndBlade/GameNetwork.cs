@@ -30,5 +30,10 @@ namespace TaleWorlds.MountAndBlade
         {
             _isServer = true;
         }
+
+        private static void TerminateServerSide()
+        {
+            _isServer = false;
+        }
     }
 }

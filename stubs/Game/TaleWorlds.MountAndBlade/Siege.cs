@@ -20,6 +20,8 @@ namespace TaleWorlds.MountAndBlade
 
     public class StandingPoint : UsableMissionObject
     {
+        public bool IsDisabledForPlayers { get; set; }
+
         private readonly List<Agent> _defendingAgents = new List<Agent>();
 
         public Agent MovingAgent { get; private set; }
@@ -62,6 +64,12 @@ namespace TaleWorlds.MountAndBlade
 
         protected virtual void OnMissionEnded()
         {
+        }
+
+        /// <summary>How much the AI of a side wants to man this machine; the stand-in has no AI, so none.</summary>
+        protected virtual float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return float.MinValue;
         }
     }
 
@@ -138,7 +146,7 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    public class SiegeTower : UsableMachine, IPrimarySiegeWeapon
+    public class SiegeTower : SiegeWeapon, IPrimarySiegeWeapon
     {
         public enum GateState
         {
@@ -168,7 +176,7 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    public class BatteringRam : UsableMachine, IPrimarySiegeWeapon
+    public class BatteringRam : SiegeWeapon, IPrimarySiegeWeapon
     {
         public enum RamState
         {
@@ -195,7 +203,7 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    public class SiegeLadder : UsableMachine, IPrimarySiegeWeapon
+    public class SiegeLadder : SiegeWeapon, IPrimarySiegeWeapon
     {
         public enum LadderState
         {
@@ -241,6 +249,11 @@ namespace TaleWorlds.MountAndBlade
         private void CalculateNavigationAndPhysics()
         {
         }
+
+        protected override float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return base.GetDetachmentWeightAux(side);
+        }
     }
 
     public class CastleGate : UsableMachine
@@ -265,7 +278,7 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    public class RangedSiegeWeapon : UsableMachine
+    public class RangedSiegeWeapon : SiegeWeapon
     {
         public enum WeaponState
         {
@@ -295,7 +308,7 @@ namespace TaleWorlds.MountAndBlade
         public int StartingAmmoCount { get; set; }
         public SiegeEngineType SiegeEngineType { get; set; }
 
-        public SiegeEngineType GetSiegeEngineType() => SiegeEngineType;
+        public override SiegeEngineType GetSiegeEngineType() => SiegeEngineType;
 
         public void SetAmmo(int ammoLeft)
         {
@@ -311,6 +324,11 @@ namespace TaleWorlds.MountAndBlade
         {
         }
 
+        protected override float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return base.GetDetachmentWeightAux(side);
+        }
+
         protected float GetDetachmentWeightAuxForExternalAmmoWeapons(BattleSideEnum side)
         {
             return float.MinValue;
@@ -323,10 +341,18 @@ namespace TaleWorlds.MountAndBlade
 
     public class Mangonel : RangedSiegeWeapon
     {
+        protected override float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return base.GetDetachmentWeightAux(side);
+        }
     }
 
     public class Trebuchet : RangedSiegeWeapon
     {
+        protected override float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return base.GetDetachmentWeightAux(side);
+        }
     }
 
     public class StonePile : UsableMachine
@@ -337,6 +363,11 @@ namespace TaleWorlds.MountAndBlade
         public void SetAmmo(int ammoLeft)
         {
             AmmoCount = ammoLeft;
+        }
+
+        protected override float GetDetachmentWeightAux(BattleSideEnum side)
+        {
+            return base.GetDetachmentWeightAux(side);
         }
     }
 
