@@ -275,9 +275,14 @@ namespace TaleWorlds.MountAndBlade
             _firingOrder = (int)order;
         }
 
+        public AIStateFlag AIStateFlags => _alarmState;
+
+        /// <summary>Sets how alarmed the agent is and tells the mission's behaviors when it changes.</summary>
         public void SetAlarmState(AIStateFlag flag)
         {
+            if (_alarmState == flag) return;
             _alarmState = flag;
+            Mission?.OnAgentAlarmedStateChanged(this, flag);
         }
 
         public void SetWatchState(WatchState watchState)
@@ -407,8 +412,17 @@ namespace TaleWorlds.MountAndBlade
             CurrentlyUsedGameObject = null;
         }
 
+        /// <summary>Applies a blow to the agent and tells the mission's behaviors of the hit.</summary>
         public void RegisterBlow(Blow blow, in AttackCollisionData collisionData)
         {
+            if (!IsActive()) return;
+            var affector = Mission?.FindAgentWithIndex(blow.OwnerId);
+            var weapon = MissionWeapon.Invalid;
+            if (affector != null && collisionData.AffectorWeaponSlotOrMissileIndex >= 0 && !collisionData.IsMissile)
+            {
+                weapon = affector.Equipment[collisionData.AffectorWeaponSlotOrMissileIndex];
+            }
+            Mission?.OnAgentHit(this, affector, weapon, blow, collisionData);
             HandleBlowAux(ref blow);
         }
 

@@ -139,6 +139,15 @@ namespace TaleWorlds.MountAndBlade
 
         public bool HasMissionBehavior<T>() where T : class => GetMissionBehavior<T>() != null;
 
+        /// <summary>Called once the mission has started: tells every behavior.</summary>
+        public void AfterStart()
+        {
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.AfterStart();
+            }
+        }
+
         public void AddMissionObject(MissionObject missionObject)
         {
             _missionObjects.Add(missionObject);
@@ -177,6 +186,23 @@ namespace TaleWorlds.MountAndBlade
                 if (agent.Index == agentId) return agent;
             }
             return null;
+        }
+
+        internal void OnAgentAlarmedStateChanged(Agent agent, Agent.AIStateFlag flag)
+        {
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnAgentAlarmedStateChanged(agent, flag);
+            }
+        }
+
+        /// <summary>Tells the behaviors that an agent was hit.</summary>
+        internal void OnAgentHit(Agent affectedAgent, Agent affectorAgent, in MissionWeapon affectorWeapon, in Blow blow, in AttackCollisionData collisionData)
+        {
+            foreach (var behavior in _missionBehaviors.ToList())
+            {
+                behavior.OnAgentHit(affectedAgent, affectorAgent, affectorWeapon, blow, collisionData);
+            }
         }
 
         /// <summary>Takes a killed, knocked out or routed agent off the active list and tells the behaviors.</summary>
