@@ -433,13 +433,13 @@ namespace TaleWorlds.MountAndBlade
             RaiseOrderIssued(orderType);
         }
 
-        public void SetOrderWithPosition(OrderType orderType, WorldPosition position)
+        public void SetOrderWithPosition(OrderType orderType, WorldPosition orderPosition)
         {
             foreach (var formation in _selectedFormations)
             {
-                formation.SetPositioning(position);
+                formation.SetPositioning(orderPosition);
             }
-            RaiseOrderIssued(orderType, position);
+            RaiseOrderIssued(orderType, orderPosition);
         }
 
         public void SetOrderWithTwoPositions(OrderType orderType, WorldPosition position1, WorldPosition position2)
