@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using BannerlordTogether.Marriage;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.CampaignBehaviors;
+using TaleWorlds.Core;
+using TaleWorlds.ObjectSystem;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.CampaignSystem.Settlements.Workshops;
 
@@ -84,5 +90,39 @@ namespace TestCommands
         private static int fixturePrisonerCount;
         private static int maxStock;
         private static int minStock;
+        private static string battleId = "";
+        private static string fixtureMemberStringId = "";
+        private static string fixturePrisonerStringId = "";
+        private static string attackerPartyId = "";
+        private static string defenderPartyId = "";
+        private static string extraAttackerPartyId = "";
+        private static string fixtureMemberId = "";
+        private static string fixtureRole = "";
+        private static string fixtureStatus = "";
+        private static bool kingdomStateMatches;
+        private static bool kingdomRulingMatches;
+        private static string fiefFixtureSummary = "";
+        private static string workshopFixtureSummary = "";
+        private static string tickSummary = "";
+        private static DateTime _localArmySiegeMenuInvariantDataLoggedUtc;
+        private static string _localCompanionRosterBaselineSignature = "";
+        private static string _localCompanionRosterStatusBaselineSignature = "";
+        private static readonly Dictionary<string, int> _localMainHeroGoldBaselineOverrides = new Dictionary<string, int>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> _localCompanionRosterBaselineOverrides = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> _localCompanionRosterStatusBaselineOverrides = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, CachedEntry> baselineEntries = new Dictionary<string, CachedEntry>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, CachedEntry> lastEntries = new Dictionary<string, CachedEntry>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, PartySampleState> lastSnapshots = new Dictionary<string, PartySampleState>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, string> mapEventSideOpponents = new Dictionary<string, string>(StringComparer.Ordinal);
+        private static readonly HashSet<string> initializedLogKeys = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly HashSet<string> emittedBatchKeys = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly HashSet<string> clearedLogKinds = new HashSet<string>(StringComparer.Ordinal);
+        private static readonly HashSet<string> emittedLogLines = new HashSet<string>(StringComparer.Ordinal);
+        /// <summary>
+        /// The crafting behavior's map of opened pieces per template, found by its type.
+        /// </summary>
+        private static readonly FieldInfo craftingPiecesField = typeof(CraftingCampaignBehavior)
+            .GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .FirstOrDefault(field => field.FieldType == typeof(Dictionary<CraftingTemplate, List<CraftingPiece>>));
     }
 }

@@ -274,7 +274,7 @@ namespace TestCommands
 				foreach (string id in packet.DefenderPartyStringIds)
 				{
 					// Special markers never name a real party and are skipped.
-					if (!string.IsNullOrEmpty(id) && id != mr && id != "<BT:HOST>" && id != "<BT:HIDEOUT>")
+					if (!string.IsNullOrEmpty(id) && id != PartyStandInMarkers.Client && id != "<BT:HOST>" && id != "<BT:HIDEOUT>")
 					{
 						MobileParty sideParty = Enumerable.FirstOrDefault<MobileParty>(Enumerable.Select<MapEventParty, MobileParty>(side.Parties, (MapEventParty party) => party?.Party?.MobileParty), (MobileParty candidate) => candidate != null && string.Equals(candidate.StringId, id, StringComparison.Ordinal));
 						// The main party is never chosen, so its roster is not padded with
@@ -684,7 +684,7 @@ namespace TestCommands
 					partyBase = hideoutSettlementStandIn;
 					source = "hideout-settlement";
 				}
-				else if (marker == mr)
+				else if (marker == PartyStandInMarkers.Client)
 				{
 					partyBase = clientMain;
 					source = "client-main";
@@ -871,7 +871,7 @@ namespace TestCommands
 				source = "hideout-settlement";
 				return hideoutSettlementStandIn;
 			}
-			if (marker == mr)
+			if (marker == PartyStandInMarkers.Client)
 			{
 				source = "client-main";
 				return clientStandIn;
@@ -926,7 +926,7 @@ namespace TestCommands
 			int woundedBefore = party.MemberRoster.TotalWounded;
 			bool isMain = party == MobileParty.MainParty || party.IsMainParty;
 			bool isGhost = !string.IsNullOrEmpty(party.StringId) && CoopSession.GhostPartyIds.Contains(party.StringId);
-			bool preserveHeroes = marker == "<BT:HOST>" || marker == mr || isMain || isGhost;
+			bool preserveHeroes = marker == "<BT:HOST>" || marker == PartyStandInMarkers.Client || isMain || isGhost;
 			try
 			{
 				PartyRosters.RestoreRosterCounts(party, troopTypeIds, troopCounts, troopWounded, preserveHeroes ? null : snapshot.LeaderHeroId, preserveHeroes);
@@ -971,7 +971,7 @@ namespace TestCommands
 
 		private static string DescribeMarker(string marker)
 		{
-			if (marker == mr)
+			if (marker == PartyStandInMarkers.Client)
 			{
 				return "<CLIENT-MAIN>";
 			}
@@ -1744,7 +1744,7 @@ namespace TestCommands
 			{
 				foreach (string marker in packet.AttackerPartyStringIds)
 				{
-					if (!string.IsNullOrEmpty(marker) && !(marker == mr))
+					if (!string.IsNullOrEmpty(marker) && !(marker == PartyStandInMarkers.Client))
 					{
 						MobileParty candidateParty = null;
 						if (marker == "<BT:HOST>")

@@ -13,11 +13,11 @@ namespace BannerlordTogether.Testing
             // unready client.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientModeSeparate",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientModeSeparate",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "clan_mode",
                     ExpectedString = "Separate",
                     TimeoutSeconds = 30f
@@ -28,11 +28,11 @@ namespace BannerlordTogether.Testing
             // on it, so it must stay after the clan-mode wait and before any observation.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientRequestsApplyProbe",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientRequestsApplyProbe",
-                    Mode = HostTestRunner.TestCommandMode.MutateAndPush,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.MutateAndPush,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "request_marriage_action_apply_probe",
                     ExpectedString = "requested",
                     TimeoutSeconds = 10f
@@ -42,18 +42,18 @@ namespace BannerlordTogether.Testing
             // The first host check gets 20 seconds to cover the round trip from the client request
             // to the host apply. The later host checks use 5 seconds because by then the result
             // already exists.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedAppliedResult", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedAppliedResult", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_applied",
                 ExpectedInt = 1,
                 TimeoutSeconds = 20f
             });
             // The context string must match the one the client probe sends, so only this probe's
             // result is accepted and not an earlier marriage action.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedResultContext", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedResultContext", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_last_context",
                 ExpectedString = "e2e-native-apply-probe",
                 TimeoutSeconds = 5f
@@ -61,53 +61,53 @@ namespace BannerlordTogether.Testing
             // Host repair checks run in order: ready, no blockers, the required steps, then the
             // completed steps. A requirement flagged without its matching completion fails the
             // suite.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairReady", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairReady", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_ready",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
             // Zero blockers is the condition that separates this run from the unsafe suite, which
             // expects exactly one.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNoRepairBlockers", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNoRepairBlockers", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_blockers",
                 ExpectedInt = 0,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresSpouse", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresSpouse", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_spouse",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresClanAfter", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresClanAfter", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_clan_after",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresRelation", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresRelation", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_relation",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresCourtshipCleanup", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresCourtshipCleanup", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_courtship_cleanup",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresMirrorSnapshot", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairRequiresMirrorSnapshot", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_mirror_snapshot",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
@@ -115,97 +115,97 @@ namespace BannerlordTogether.Testing
             // The expected value must match exactly, and the client check below uses the same
             // number. Changing how completed steps are counted means updating both places
             // together.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedSteps", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedSteps", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_steps",
                 ExpectedInt = 143,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedRelation", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedRelation", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_relation",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedSpouse", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedSpouse", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_spouse",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedClanAfter", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedClanAfter", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_clan_after",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedCourtshipCleanup", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedCourtshipCleanup", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_courtship_cleanup",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedMirrorSnapshot", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedRepairCompletedMirrorSnapshot", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_completed_mirror_snapshot",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
             // The snapshot checks after this one confirm the applied state was recorded, not only
             // that the apply call returned.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeState", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeState", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_state_applied",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedSnapshot", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedSnapshot", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_snapshot_present",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedSnapshotMatch", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedSnapshotMatch", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_snapshot_matches",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceSnapshot", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceSnapshot", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_romance_snapshot_present",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
             // The romance level must match the client check below, which uses the same expected
             // value.
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceLevel", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceLevel", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_romance_level",
                 ExpectedInt = 7,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceMarriage", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRomanceMarriage", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_romance_marriage_matches",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
-            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRelationSnapshot", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeApply_HostObservedNativeRelationSnapshot", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_relation_snapshot_present",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
@@ -215,11 +215,11 @@ namespace BannerlordTogether.Testing
             // back to the client. The checks after it assume the result has already arrived.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedAppliedResult",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedAppliedResult",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_applied",
                     ExpectedInt = 1,
                     TimeoutSeconds = 20f
@@ -230,11 +230,11 @@ namespace BannerlordTogether.Testing
             // check loses meaning.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedResultContext",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedResultContext",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_context",
                     ExpectedString = "e2e-native-apply-probe",
                     TimeoutSeconds = 5f
@@ -242,11 +242,11 @@ namespace BannerlordTogether.Testing
                 "checking client received authoritative marriage context");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairReady",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairReady",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_ready",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -254,11 +254,11 @@ namespace BannerlordTogether.Testing
                 "checking client received repair-ready native apply result");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNoRepairBlockers",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNoRepairBlockers",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_blockers",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f
@@ -266,11 +266,11 @@ namespace BannerlordTogether.Testing
                 "checking client received native apply repair blocker count");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairRequiresSpouse",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairRequiresSpouse",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_spouse",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -278,11 +278,11 @@ namespace BannerlordTogether.Testing
                 "checking client received reciprocal-spouse repair requirement");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairRequiresClanAfter",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairRequiresClanAfter",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_clan_after",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -290,11 +290,11 @@ namespace BannerlordTogether.Testing
                 "checking client received clan-after repair requirement");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairRequiresRelation",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairRequiresRelation",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_relation",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -302,11 +302,11 @@ namespace BannerlordTogether.Testing
                 "checking client received relation-change repair requirement");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairRequiresCourtshipCleanup",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairRequiresCourtshipCleanup",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_courtship_cleanup",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -314,11 +314,11 @@ namespace BannerlordTogether.Testing
                 "checking client received courtship cleanup repair requirement");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairRequiresMirrorSnapshot",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairRequiresMirrorSnapshot",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_mirror_snapshot",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -328,11 +328,11 @@ namespace BannerlordTogether.Testing
             // client mirrored a different repair result than the host produced.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedSteps",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedSteps",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_steps",
                     ExpectedInt = 143,
                     TimeoutSeconds = 5f
@@ -340,11 +340,11 @@ namespace BannerlordTogether.Testing
                 "checking client received completed native repair steps");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedRelation",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedRelation",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_relation",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -352,11 +352,11 @@ namespace BannerlordTogether.Testing
                 "checking client completed relation-change repair step");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedSpouse",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedSpouse",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_spouse",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -364,11 +364,11 @@ namespace BannerlordTogether.Testing
                 "checking client completed reciprocal spouse repair step");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedClanAfter",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedClanAfter",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_clan_after",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -376,11 +376,11 @@ namespace BannerlordTogether.Testing
                 "checking client completed clan-after repair step");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedCourtshipCleanup",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedCourtshipCleanup",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_courtship_cleanup",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -388,11 +388,11 @@ namespace BannerlordTogether.Testing
                 "checking client completed courtship cleanup repair step");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedRepairCompletedMirrorSnapshot",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedRepairCompletedMirrorSnapshot",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_completed_mirror_snapshot",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -400,11 +400,11 @@ namespace BannerlordTogether.Testing
                 "checking client completed mirror snapshot repair step");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNativeState",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNativeState",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_state_applied",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -412,11 +412,11 @@ namespace BannerlordTogether.Testing
                 "checking client mirrored native marriage state");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedSnapshot",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedSnapshot",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_snapshot_present",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -424,11 +424,11 @@ namespace BannerlordTogether.Testing
                 "checking client stored native marriage state snapshot");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedSnapshotMatch",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedSnapshotMatch",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_snapshot_matches",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -436,11 +436,11 @@ namespace BannerlordTogether.Testing
                 "checking client native marriage state snapshot matches result");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNativeRomanceSnapshot",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNativeRomanceSnapshot",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_romance_snapshot_present",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -450,11 +450,11 @@ namespace BannerlordTogether.Testing
             // value.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNativeRomanceLevel",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNativeRomanceLevel",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_romance_level",
                     ExpectedInt = 7,
                     TimeoutSeconds = 5f
@@ -462,11 +462,11 @@ namespace BannerlordTogether.Testing
                 "checking client native marriage romance level");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNativeRomanceMarriage",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNativeRomanceMarriage",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_romance_marriage_matches",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -474,11 +474,11 @@ namespace BannerlordTogether.Testing
                 "checking client native marriage romance state matches marriage");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedNativeRelationSnapshot",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedNativeRelationSnapshot",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_relation_snapshot_present",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -488,11 +488,11 @@ namespace BannerlordTogether.Testing
             // made here too.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientObservedMessage",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientObservedMessage",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_message",
                     ExpectedString = "[BT] Marriage request applied by host native probe.",
                     TimeoutSeconds = 5f
@@ -505,15 +505,15 @@ namespace BannerlordTogether.Testing
             this.QueueDelay("MarriageNativeApply_PostApplyObservation", 12f);
             // Host end-state checks have no timeout and are evaluated locally. Any encounter still
             // open on the host at this point fails the suite.
-            this.QueueHostLocal("MarriageNativeApply_NoEncounterAtEnd", new HostTestRunner.TestCommandPacket
+            this.QueueHostLocal("MarriageNativeApply_NoEncounterAtEnd", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "player_encounter_active",
                 ExpectedInt = 0
             });
-            this.QueueHostLocal("MarriageNativeApply_NoMapEventAtEnd", new HostTestRunner.TestCommandPacket
+            this.QueueHostLocal("MarriageNativeApply_NoMapEventAtEnd", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "main_party_map_event",
                 ExpectedInt = 0
             });
@@ -521,11 +521,11 @@ namespace BannerlordTogether.Testing
             // does not prove the client has no leftover encounter.
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientNoEncounterAtEnd",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientNoEncounterAtEnd",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "player_encounter_active",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f
@@ -533,11 +533,11 @@ namespace BannerlordTogether.Testing
                 "checking client has no encounter after native marriage apply probe");
             this.QueueRemoteObservation(
                 "MarriageNativeApply_ClientNoMapEventAtEnd",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeApply_ClientNoMapEventAtEnd",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "main_party_map_event",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f
@@ -556,11 +556,11 @@ namespace BannerlordTogether.Testing
             // the client reports its clan mode.
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientModeSeparate",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientModeSeparate",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "clan_mode",
                     ExpectedString = "Separate",
                     TimeoutSeconds = 30f
@@ -571,11 +571,11 @@ namespace BannerlordTogether.Testing
             // reply only confirms the request was sent, not that it was blocked.
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientRequestsSyntheticRemoteApplyProbe",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientRequestsSyntheticRemoteApplyProbe",
-                    Mode = HostTestRunner.TestCommandMode.MutateAndPush,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.MutateAndPush,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "request_marriage_action_synthetic_remote_apply_probe",
                     ExpectedString = "requested",
                     TimeoutSeconds = 10f
@@ -585,27 +585,27 @@ namespace BannerlordTogether.Testing
             // The expected text comes from the enum member's ToString, so renaming that member
             // changes what the host must report. No literal needs editing, but the reported
             // outcome has to be produced from the same enum.
-            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedBlocked", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedBlocked", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_last_outcome",
                 ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.iu.ToString(),
                 TimeoutSeconds = 20f
             });
             // Exactly one blocker is expected. A request that picks up extra blockers fails here
             // even if it is still refused.
-            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedBlocker", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedBlocker", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_last_blockers",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
             });
             // Checks that refusing the request left native state untouched, not just that an
             // outcome was reported.
-            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedNoNativeApply", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedNoNativeApply", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_applied",
                 ExpectedInt = 0,
                 TimeoutSeconds = 5f
@@ -613,9 +613,9 @@ namespace BannerlordTogether.Testing
             // The request is refused, yet the clan-after repair requirement is still reported. The
             // blocked path must keep filling in the repair requirements, not stop before computing
             // them.
-            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedClanAfterRepairRequired", new HostTestRunner.TestCommandPacket
+            this.QueueHostObservation("MarriageNativeUnsafe_HostObservedClanAfterRepairRequired", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_native_repair_requires_clan_after",
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f
@@ -625,11 +625,11 @@ namespace BannerlordTogether.Testing
             // one outcome value.
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientObservedBlocked",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientObservedBlocked",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_outcome",
                     ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.iu.ToString(),
                     TimeoutSeconds = 20f
@@ -639,11 +639,11 @@ namespace BannerlordTogether.Testing
             // and not as plain information.
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientObservedError",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientObservedError",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_error",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -651,11 +651,11 @@ namespace BannerlordTogether.Testing
                 "checking unsafe marriage block is client-presentable as error");
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientObservedNoNativeApply",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientObservedNoNativeApply",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_applied",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f
@@ -663,11 +663,11 @@ namespace BannerlordTogether.Testing
                 "checking unsafe marriage did not apply native state");
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientObservedClanAfterRepairRequired",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientObservedClanAfterRepairRequired",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_native_repair_requires_clan_after",
                     ExpectedInt = 1,
                     TimeoutSeconds = 5f
@@ -677,11 +677,11 @@ namespace BannerlordTogether.Testing
             // match the message the host emits.
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientObservedMessage",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientObservedMessage",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_message",
                     ExpectedString = "[BT] Marriage is blocked because the native apply would touch unsafe campaign state.",
                     TimeoutSeconds = 5f
@@ -690,25 +690,25 @@ namespace BannerlordTogether.Testing
 
             // This suite has no settling delay before its end checks, since a blocked request is
             // expected to start nothing.
-            this.QueueHostLocal("MarriageNativeUnsafe_NoEncounterAtEnd", new HostTestRunner.TestCommandPacket
+            this.QueueHostLocal("MarriageNativeUnsafe_NoEncounterAtEnd", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "player_encounter_active",
                 ExpectedInt = 0
             });
-            this.QueueHostLocal("MarriageNativeUnsafe_NoMapEventAtEnd", new HostTestRunner.TestCommandPacket
+            this.QueueHostLocal("MarriageNativeUnsafe_NoMapEventAtEnd", new TestCommandPacket
             {
-                TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                TargetKind = TestTargetKind.Campaign,
                 Key = "main_party_map_event",
                 ExpectedInt = 0
             });
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientNoEncounterAtEnd",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientNoEncounterAtEnd",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "player_encounter_active",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f
@@ -716,11 +716,11 @@ namespace BannerlordTogether.Testing
                 "checking client has no encounter after unsafe marriage block");
             this.QueueRemoteObservation(
                 "MarriageNativeUnsafe_ClientNoMapEventAtEnd",
-                new HostTestRunner.TestCommandPacket
+                new TestCommandPacket
                 {
                     TestId = "MarriageNativeUnsafe_ClientNoMapEventAtEnd",
-                    Mode = HostTestRunner.TestCommandMode.Observe,
-                    TargetKind = HostTestRunner.TestTargetKind.Campaign,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
                     Key = "main_party_map_event",
                     ExpectedInt = 0,
                     TimeoutSeconds = 5f

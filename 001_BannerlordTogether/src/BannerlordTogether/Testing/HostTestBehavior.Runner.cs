@@ -26,6 +26,24 @@ namespace BannerlordTogether.Testing
 
         private static bool _hostSaveResyncTriggered;
 
+        /// <summary>
+        /// The siege fixture's attacker profile; any profile but None seeds the attacker's siege
+        /// engines, and the basic profiles add ranged ones.
+        /// </summary>
+        private enum AttackerRole
+        {
+            None,
+            AttackerBasic,
+            BalancedBasic,
+            Castle,
+            LargeCastle,
+            Default1000,
+            DeterministicLethal,
+            HostPlayer,
+            LongerWindow,
+            SiegeRegression
+        }
+
         private enum WaitMode
         {
             None,
