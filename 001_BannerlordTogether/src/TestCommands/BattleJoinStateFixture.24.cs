@@ -499,7 +499,7 @@ namespace TestCommands
 
             internal bool MatchesCodeValue(MigrationPlan plan)
             {
-                return plan.Scope() == ExpectedCode;
+                return plan.Scope == ExpectedCode;
             }
         }
 
@@ -536,7 +536,7 @@ namespace TestCommands
 
             internal bool MatchesClanCode(BlockingReason reason)
             {
-                return string.Equals(reason.Code() ?? "", ExpectedClanCode, StringComparison.Ordinal);
+                return string.Equals(reason.Code ?? "", ExpectedClanCode, StringComparison.Ordinal);
             }
         }
 
@@ -546,7 +546,7 @@ namespace TestCommands
 
             internal bool MatchesValueKey(BlockingReason reason)
             {
-                return reason.AssetKind() == ExpectedValue;
+                return reason.AssetKind == ExpectedValue;
             }
         }
 

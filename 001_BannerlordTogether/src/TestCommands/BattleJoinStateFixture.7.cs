@@ -1510,7 +1510,7 @@ namespace TestCommands
                         return false;
                     }
                     var preflightPresentation = preflightPresentationSync.LastSharedClanPreflightPresentation;
-                    result = Text(preflightPresentation.Title());
+                    result = Text(preflightPresentation.Title);
                     return true;
                 case "shared_clan_preflight_presentation_blocked":
                     var preflightPresentationBlockedSync = ClanModeSyncBehavior.Instance;
@@ -1520,7 +1520,7 @@ namespace TestCommands
                         return false;
                     }
                     preflightPresentation = preflightPresentationBlockedSync.LastSharedClanPreflightPresentation;
-                    result = Ok(preflightPresentation.IsRequired() ? 1 : 0);
+                    result = Ok(preflightPresentation.IsRequired ? 1 : 0);
                     return true;
                 case "shared_clan_preflight_presentation_primary_enabled":
                     var preflightPresentationPrimarySync = ClanModeSyncBehavior.Instance;
@@ -1530,7 +1530,7 @@ namespace TestCommands
                         return false;
                     }
                     preflightPresentation = preflightPresentationPrimarySync.LastSharedClanPreflightPresentation;
-                    result = Ok(preflightPresentation.IsBlocking() ? 1 : 0);
+                    result = Ok(preflightPresentation.IsBlocking ? 1 : 0);
                     return true;
                 case "shared_clan_preflight_blocker_code_count":
                     var preflightCodeSync = ClanModeSyncBehavior.Instance;
@@ -1566,7 +1566,7 @@ namespace TestCommands
                         return false;
                     }
                     var expectedPreflightText = request.AuxValue ?? "";
-                    var preflightBody = string.Join("\n", preflightBodySync.LastSharedClanPreflightPresentation.Items() ?? Array.Empty<string>());
+                    var preflightBody = string.Join("\n", preflightBodySync.LastSharedClanPreflightPresentation.Items ?? Array.Empty<string>());
                     var preflightContained = preflightBody.IndexOf(expectedPreflightText, StringComparison.OrdinalIgnoreCase) >= 0;
                     result = Ok(preflightContained ? 1 : 0, preflightContained ? expectedPreflightText : preflightBody);
                     return true;
@@ -1605,7 +1605,7 @@ namespace TestCommands
                         return false;
                     }
                     var leavePreviewPresentation = leavePreviewPresentationSync.LastSharedClanLeavePreviewPresentation;
-                    result = Text(leavePreviewPresentation.Title());
+                    result = Text(leavePreviewPresentation.Title);
                     return true;
                 case "shared_clan_leave_preview_presentation_blocked":
                     var leavePreviewPresentationBlockedSync = ClanModeSyncBehavior.Instance;
@@ -1615,7 +1615,7 @@ namespace TestCommands
                         return false;
                     }
                     leavePreviewPresentation = leavePreviewPresentationBlockedSync.LastSharedClanLeavePreviewPresentation;
-                    result = Ok(leavePreviewPresentation.IsBlocked() ? 1 : 0);
+                    result = Ok(leavePreviewPresentation.IsBlocked ? 1 : 0);
                     return true;
                 case "shared_clan_leave_preview_presentation_primary_enabled":
                     var leavePreviewPresentationPrimarySync = ClanModeSyncBehavior.Instance;
@@ -1625,7 +1625,7 @@ namespace TestCommands
                         return false;
                     }
                     leavePreviewPresentation = leavePreviewPresentationPrimarySync.LastSharedClanLeavePreviewPresentation;
-                    result = Ok(leavePreviewPresentation.CanApply() ? 1 : 0);
+                    result = Ok(leavePreviewPresentation.CanApply ? 1 : 0);
                     return true;
                 case "shared_clan_leave_preview_presentation_body_contains":
                     var leavePreviewPresentationBodySync = ClanModeSyncBehavior.Instance;
@@ -1635,7 +1635,7 @@ namespace TestCommands
                         return false;
                     }
                     var expectedLeavePreviewText = request.AuxValue ?? "";
-                    var leavePreviewBody = string.Join("\n", leavePreviewPresentationBodySync.LastSharedClanLeavePreviewPresentation.Lines() ?? Array.Empty<string>());
+                    var leavePreviewBody = string.Join("\n", leavePreviewPresentationBodySync.LastSharedClanLeavePreviewPresentation.Lines ?? Array.Empty<string>());
                     var leavePreviewContained = leavePreviewBody.IndexOf(expectedLeavePreviewText, StringComparison.OrdinalIgnoreCase) >= 0;
                     result = Ok(leavePreviewContained ? 1 : 0, leavePreviewContained ? expectedLeavePreviewText : leavePreviewBody);
                     return true;
@@ -1815,8 +1815,8 @@ namespace TestCommands
                         return false;
                     }
                     var localName = Clan.PlayerClan?.Name?.ToString() ?? "";
-                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanName(), StringComparison.Ordinal) ? 1 : 0);
-                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName();
+                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanName, StringComparison.Ordinal) ? 1 : 0);
+                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName;
                     return true;
                 case "local_player_clan_tier_matches_remote_snapshot":
                     var tierSync = ClanModeSyncBehavior.Instance;
@@ -1826,7 +1826,7 @@ namespace TestCommands
                         return false;
                     }
                     var localTier = Clan.PlayerClan?.Tier ?? 0;
-                    var expectedTier = tierSync.RemoteSnapshot.Tier();
+                    var expectedTier = tierSync.RemoteSnapshot.Tier;
                     result = Ok(localTier == expectedTier ? 1 : 0);
                     result.ObservedValue = localTier.ToString(CultureInfo.InvariantCulture) + "|expected:" + expectedTier.ToString(CultureInfo.InvariantCulture);
                     return true;
@@ -1838,7 +1838,7 @@ namespace TestCommands
                         return false;
                     }
                     var localRenown = Clan.PlayerClan?.Renown ?? 0f;
-                    var expectedRenown = renownSync.RemoteSnapshot.Strength();
+                    var expectedRenown = renownSync.RemoteSnapshot.Strength;
                     var renownMatches = Math.Abs(localRenown - expectedRenown) <= Math.Max(request.Tolerance, 0.01f);
                     result = Ok(renownMatches ? 1 : 0);
                     result.ObservedValue = localRenown.ToString("0.###", CultureInfo.InvariantCulture) + "|expected:" + expectedRenown.ToString("0.###", CultureInfo.InvariantCulture);
@@ -1851,15 +1851,15 @@ namespace TestCommands
                         return false;
                     }
                     if (!nameBaselineSync.TryGetDormantClanRestoreBaseline(
-                        nameBaselineSync.LocalSnapshot.Side(),
+                        nameBaselineSync.LocalSnapshot.Side,
                         out ClanSnapshot nameBaseline))
                     {
                         result = Fail("no dormant clan baseline");
                         return false;
                     }
                     var localNameNow = Clan.PlayerClan?.Name?.ToString() ?? "";
-                    result = Ok(string.Equals(localNameNow, nameBaseline.ClanName(), StringComparison.Ordinal) ? 1 : 0);
-                    result.ObservedValue = localNameNow + "|expected:" + nameBaseline.ClanName();
+                    result = Ok(string.Equals(localNameNow, nameBaseline.ClanName, StringComparison.Ordinal) ? 1 : 0);
+                    result.ObservedValue = localNameNow + "|expected:" + nameBaseline.ClanName;
                     return true;
                 case "local_player_clan_tier_matches_dormant_baseline":
                     var tierBaselineSync = ClanModeSyncBehavior.Instance;
@@ -1869,16 +1869,16 @@ namespace TestCommands
                         return false;
                     }
                     if (!tierBaselineSync.TryGetDormantClanRestoreBaseline(
-                        tierBaselineSync.LocalSnapshot.Side(),
+                        tierBaselineSync.LocalSnapshot.Side,
                         out ClanSnapshot tierBaseline))
                     {
                         result = Fail("no dormant clan baseline");
                         return false;
                     }
                     var localTierNow = Clan.PlayerClan?.Tier ?? 0;
-                    result = Ok(localTierNow == tierBaseline.Tier() ? 1 : 0);
+                    result = Ok(localTierNow == tierBaseline.Tier ? 1 : 0);
                     result.ObservedValue = localTierNow.ToString(CultureInfo.InvariantCulture)
-                        + "|expected:" + tierBaseline.Tier().ToString(CultureInfo.InvariantCulture);
+                        + "|expected:" + tierBaseline.Tier.ToString(CultureInfo.InvariantCulture);
                     return true;
                 case "local_player_clan_renown_matches_dormant_baseline":
                     var renownBaselineSync = ClanModeSyncBehavior.Instance;
@@ -1888,14 +1888,14 @@ namespace TestCommands
                         return false;
                     }
                     if (!renownBaselineSync.TryGetDormantClanRestoreBaseline(
-                        renownBaselineSync.LocalSnapshot.Side(),
+                        renownBaselineSync.LocalSnapshot.Side,
                         out ClanSnapshot renownBaseline))
                     {
                         result = Fail("no dormant clan baseline");
                         return false;
                     }
                     var localRenownNow = Clan.PlayerClan?.Renown ?? 0f;
-                    var expectedRenownBaseline = renownBaseline.Renown();
+                    var expectedRenownBaseline = renownBaseline.Renown;
                     var renownBaselineMatches = Math.Abs(localRenownNow - expectedRenownBaseline)
                         <= Math.Max(request.Tolerance, 0.01f);
                     result = Ok(renownBaselineMatches ? 1 : 0);
@@ -2374,7 +2374,7 @@ namespace TestCommands
                     }
                     var expectedSyntheticPreflightCode = request.AuxValue ?? "";
                     result = Ok(context.BlockingReasons
-                        .Count(reason => string.Equals(reason.Code() ?? "", expectedSyntheticPreflightCode, StringComparison.Ordinal)));
+                        .Count(reason => string.Equals(reason.Code ?? "", expectedSyntheticPreflightCode, StringComparison.Ordinal)));
                     return true;
                 case "shared_clan_preflight_synthetic_blocker_kind_count":
                     if (!isInitialized)
@@ -2388,7 +2388,7 @@ namespace TestCommands
                         return false;
                     }
                     result = Ok(context.BlockingReasons
-                        .Count(reason => reason.AssetKind() == expectedSyntheticPreflightKind));
+                        .Count(reason => reason.AssetKind == expectedSyntheticPreflightKind));
                     return true;
                 case "shared_clan_preflight_synthetic_presentation_body_contains":
                     if (!isInitialized)
@@ -2397,7 +2397,7 @@ namespace TestCommands
                         return false;
                     }
                     var expectedSyntheticPreflightText = request.AuxValue ?? "";
-                    var syntheticPreflightBody = string.Join("\n", handler.Items() ?? Array.Empty<string>());
+                    var syntheticPreflightBody = string.Join("\n", handler.Items ?? Array.Empty<string>());
                     var syntheticPreflightContained = syntheticPreflightBody.IndexOf(expectedSyntheticPreflightText, StringComparison.OrdinalIgnoreCase) >= 0;
                     result = Ok(syntheticPreflightContained ? 1 : 0, syntheticPreflightContained ? expectedSyntheticPreflightText : syntheticPreflightBody);
                     return true;
@@ -2407,7 +2407,7 @@ namespace TestCommands
                         result = Fail("no synthetic shared-clan preflight plan");
                         return false;
                     }
-                    result = Ok(handler.IsBlocking() ? 1 : 0);
+                    result = Ok(handler.IsBlocking ? 1 : 0);
                     return true;
                 case "shared_clan_leave_preview_synthetic_last_outcome":
                     if (!isPaused)
@@ -2442,7 +2442,7 @@ namespace TestCommands
                         return false;
                     }
                     var expectedSyntheticLeavePreviewText = request.AuxValue ?? "";
-                    var syntheticLeavePreviewBody = string.Join("\n", orderData.Lines() ?? Array.Empty<string>());
+                    var syntheticLeavePreviewBody = string.Join("\n", orderData.Lines ?? Array.Empty<string>());
                     var syntheticLeavePreviewContained = syntheticLeavePreviewBody.IndexOf(expectedSyntheticLeavePreviewText, StringComparison.OrdinalIgnoreCase) >= 0;
                     result = Ok(syntheticLeavePreviewContained ? 1 : 0, syntheticLeavePreviewContained ? expectedSyntheticLeavePreviewText : syntheticLeavePreviewBody);
                     return true;
@@ -2452,7 +2452,7 @@ namespace TestCommands
                         result = Fail("no synthetic shared-clan leave preview plan");
                         return false;
                     }
-                    result = Ok(orderData.CanApply() ? 1 : 0);
+                    result = Ok(orderData.CanApply ? 1 : 0);
                     return true;
                 case "shared_clan_spouse_migration_last_outcome":
                     if (!hasPendingUpdate)
@@ -2530,25 +2530,25 @@ namespace TestCommands
                     return true;
                 case "shared_clan_dormant_baseline_state":
                     var dormantStateSync = ClanModeSyncBehavior.Instance;
-                    var dormantOwnerId = dormantStateSync?.LocalSnapshot.Side() ?? LayerKind.Value0;
+                    var dormantOwnerId = dormantStateSync?.LocalSnapshot.Side ?? LayerKind.Value0;
                     if (dormantStateSync == null
                         || !dormantStateSync.TryGetDormantClanRestoreBaseline(dormantOwnerId, out var dormantStateBaseline))
                     {
                         result = Fail("no dormant clan baseline");
                         return false;
                     }
-                    result = Text(dormantStateBaseline.SessionMode().ToString());
+                    result = Text(dormantStateBaseline.SessionMode.ToString());
                     return true;
                 case "shared_clan_dormant_baseline_owner":
                     var dormantOwnerSync = ClanModeSyncBehavior.Instance;
-                    var dormantOwnerIdForOwner = dormantOwnerSync?.LocalSnapshot.Side() ?? LayerKind.Value0;
+                    var dormantOwnerIdForOwner = dormantOwnerSync?.LocalSnapshot.Side ?? LayerKind.Value0;
                     if (dormantOwnerSync == null
                         || !dormantOwnerSync.TryGetDormantClanRestoreBaseline(dormantOwnerIdForOwner, out var dormantOwnerBaseline))
                     {
                         result = Fail("no dormant clan baseline");
                         return false;
                     }
-                    result = Text(dormantOwnerBaseline.Slot().ToString());
+                    result = Text(dormantOwnerBaseline.Slot.ToString());
                     return true;
                 case "shared_clan_native_probe_applied":
                     result = Ok(ClanModeSyncBehavior.Instance?.LastNativeJoinApplyProbeApplied == true ? 1 : 0);

@@ -708,8 +708,8 @@ namespace TestCommands
             global::Spectating.ShellOutcome objectOutcome = SpNativeSiegeObjectSyncBehavior.ReplayCurrentBaselineToSpectatorPeer(peerId, source);
             global::Spectating.ShellOutcome ladderOutcome = SpNativeSiegeLadderSyncBehavior.ReplayCurrentBaselineToSpectatorPeer(peerId, source);
 
-            bool retry = objectOutcome.IsBlocking() || ladderOutcome.IsBlocking();
-            if (!retry && objectOutcome.Kind() == global::Spectating.ShellOutcomeKind.Skipped && string.Equals(objectOutcome.Detail(), "no-object-baseline", StringComparison.Ordinal)
+            bool retry = objectOutcome.IsBlocking || ladderOutcome.IsBlocking;
+            if (!retry && objectOutcome.Kind == global::Spectating.ShellOutcomeKind.Skipped && string.Equals(objectOutcome.Detail, "no-object-baseline", StringComparison.Ordinal)
                 && !string.Equals(source, "deployment-ready", StringComparison.Ordinal))
             {
                 retry = true;
@@ -719,7 +719,7 @@ namespace TestCommands
             {
                 DeploymentGate.replayedBaselineKeys.Add(replayKey);
             }
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind(), (object)objectOutcome.Detail()) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count(), (object)objectOutcome.WoundedCount()) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind(), (object)ladderOutcome.Detail()) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount(), (object)(retry ? 1 : 0)));
+            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind, (object)objectOutcome.Detail) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count(), (object)objectOutcome.WoundedCount) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind, (object)ladderOutcome.Detail) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount, (object)(retry ? 1 : 0)));
         }
 
         /// <summary>

@@ -485,12 +485,9 @@ namespace TestCommands
             _ = EntriesBySyncId.Remove(syncId);
         }
 
-        internal static IEnumerable<RegistryEntry> Entries
+        internal static IEnumerable<RegistryEntry> Entries()
         {
-            get
-            {
-                return EntriesBySyncId.Values;
-            }
+            return EntriesBySyncId.Values;
         }
 
         /// <summary>

@@ -241,7 +241,7 @@ namespace BannerlordTogether.Testing
                 "checking client applied shared-clan presentation state");
             // expectFiefFixture is true here because one fief is still held across the join, so
             // the shared assertions must allow for it.
-            QueueSharedClanJoinedStateAssertions("SharedClanFiefTransferRemapPrototype_Joined", expectFiefFixture: true);
+            QueueSharedClanJoinedStateAssertions("SharedClanFiefTransferRemapPrototype_Joined", includeDormantBaseline: true);
 
             // After the remap the host is expected to own the fief that was created for the remote
             // client clan, rising from the zero checked at the start to exactly one.
@@ -556,8 +556,8 @@ namespace BannerlordTogether.Testing
         {
             QueueSharedClanWorkshopSaleProbe(
                 "SharedClanWorkshopSaleProbe",
-                shopkeeperForcedAwayBefore: false,
-                shopkeeperForcedAwayAfter: false);
+                includeFinanceWarehouseProbe: false,
+                includeDailyTickProbe: false);
             QueueSharedClanNoEncounterAssertions("SharedClanWorkshopSaleProbe");
         }
 

@@ -107,10 +107,10 @@ namespace BannerlordTogether.Testing
             QueueCaptureExistingClientCompanionAssets("SharedClanAssetLoadRoster");
             // Each asset must exist exactly once on both sides before its ownership is inspected.
             // A count of 0 or 2 means a mirror was lost or duplicated.
-            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_SeparateHostWarPartyPresent", expectedCount: 1);
-            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_SeparateClientWarPartyPresent", expectedCount: 1);
-            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_SeparateHostCaravanPresent", expectedCount: 1);
-            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_SeparateClientCaravanPresent", expectedCount: 1);
+            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_SeparateHostWarPartyPresent", expectedPresent: 1);
+            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_SeparateClientWarPartyPresent", expectedPresent: 1);
+            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_SeparateHostCaravanPresent", expectedPresent: 1);
+            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_SeparateClientCaravanPresent", expectedPresent: 1);
             // In Separate mode the host sees the client's war party under the remote owner slot,
             // while the caravan is expected under the local owner slot. The asymmetry is intended
             // and is asserted as such.
@@ -150,10 +150,10 @@ namespace BannerlordTogether.Testing
             // the counts must still be exactly one, so the join may neither drop nor duplicate a
             // mirror.
             QueueHostSharedClanProductionJoin("SharedClanAssetLoadRoster_Join");
-            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_SharedHostWarPartyPresent", expectedCount: 1);
-            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_SharedClientWarPartyPresent", expectedCount: 1);
-            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_SharedHostCaravanPresent", expectedCount: 1);
-            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_SharedClientCaravanPresent", expectedCount: 1);
+            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_SharedHostWarPartyPresent", expectedPresent: 1);
+            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_SharedClientWarPartyPresent", expectedPresent: 1);
+            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_SharedHostCaravanPresent", expectedPresent: 1);
+            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_SharedClientCaravanPresent", expectedPresent: 1);
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_SharedHostWarPartyRemoteClan",
                 "worldparty_actual_clan_id",
@@ -211,10 +211,10 @@ namespace BannerlordTogether.Testing
             // host and LocalClanId on the client. Visibility must also match the shared phase,
             // hidden on the host and visible on the client.
             QueueSharedClanProductionLeave("SharedClanAssetLoadRoster_Leave");
-            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_RestoredHostWarPartyPresent", expectedCount: 1);
-            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_RestoredClientWarPartyPresent", expectedCount: 1);
-            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_RestoredHostCaravanPresent", expectedCount: 1);
-            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_RestoredClientCaravanPresent", expectedCount: 1);
+            QueueClientWarPartyHostObservation("SharedClanAssetLoadRoster_RestoredHostWarPartyPresent", expectedPresent: 1);
+            QueueClientWarPartyRemoteObservation("SharedClanAssetLoadRoster_RestoredClientWarPartyPresent", expectedPresent: 1);
+            QueueClientCaravanHostObservation("SharedClanAssetLoadRoster_RestoredHostCaravanPresent", expectedPresent: 1);
+            QueueClientCaravanRemoteObservation("SharedClanAssetLoadRoster_RestoredClientCaravanPresent", expectedPresent: 1);
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_RestoredHostWarPartyRemoteClan",
                 "worldparty_actual_clan_id",
@@ -362,7 +362,7 @@ namespace BannerlordTogether.Testing
             QueueHostSharedClanProductionJoin("SharedClanSymmetricAssetsSharedSave_Join");
             QueueSharedClanJoinedStateAssertions(
                 "SharedClanSymmetricAssetsSharedSave_Joined",
-                expectClientMirrorRuntimePresence: true);
+                includeDormantBaseline: true);
             QueueSharedClanSymmetricAssetSharedAssertions(
                 "SharedClanSymmetricAssetsSharedSave_Shared");
             QueueClanRosterIntegrityAssertions(
@@ -387,7 +387,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsSharedSave_SaveActiveFixture",
                 CoopSession.TestAutoLoadSaveName,
-                timeout: 30f);
+                timeoutSeconds: 30f);
         }
 
         /// <summary>
@@ -429,7 +429,7 @@ namespace BannerlordTogether.Testing
 
             QueueSharedClanJoinedStateAssertions(
                 "SharedClanSymmetricAssetsSharedReload_JoinedAfterReload",
-                expectClientMirrorRuntimePresence: true);
+                includeDormantBaseline: true);
             QueueSharedClanSymmetricAssetSharedAssertions(
                 "SharedClanSymmetricAssetsSharedReload_SharedAfterReload");
             QueueClientAssetCanonicalLeaderAssertions(
@@ -440,10 +440,10 @@ namespace BannerlordTogether.Testing
             // rebuild them independently of ownership.
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsSharedReload_HostNativeNotesAfterReload",
-                targetClient: false);
+                remote: false);
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsSharedReload_ClientNativeNotesAfterReload",
-                targetClient: true);
+                remote: true);
             QueueClientClanScreenOpenCloseSmoke(
                 "SharedClanSymmetricAssetsSharedReload_Reload");
             QueueSharedClanSymmetricAssetSharedAssertions(
@@ -476,14 +476,14 @@ namespace BannerlordTogether.Testing
                 "SharedClanSymmetricAssetsSharedReload");
             QueueSharedClanHostCaravanRemoteObservation(
                 "SharedClanSymmetricAssetsSharedReload_ClientHostCaravanMirrorRemoved",
-                expectedCount: 0,
-                timeout: 20f);
+                expectedPresent: 0,
+                timeoutSeconds: 20f);
             QueueDestroySharedClanHostPlayerWarPartyFixture(
                 "SharedClanSymmetricAssetsSharedReload");
             QueueSharedClanHostWarPartyRemoteObservation(
                 "SharedClanSymmetricAssetsSharedReload_ClientHostWarPartyMirrorRemoved",
-                expectedCount: 0,
-                timeout: 20f);
+                expectedPresent: 0,
+                timeoutSeconds: 20f);
             // The host fixture leaders are removed only after both parties are gone. The targets
             // are then cleared so that later suites do not resolve parties that no longer exist.
             QueueRemoveSharedClanHostAssetFixtureLeaders(
@@ -504,7 +504,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsSharedReload_SaveActiveFixtureClean",
                 CoopSession.TestAutoLoadSaveName,
-                timeout: 30f);
+                timeoutSeconds: 30f);
         }
 
         /// <summary>
@@ -601,7 +601,7 @@ namespace BannerlordTogether.Testing
             QueueHostSharedClanProductionJoin("SharedClanSymmetricAssetsLeaveRejoinSave_Join");
             QueueSharedClanJoinedStateAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinSave_Joined",
-                expectClientMirrorRuntimePresence: true);
+                includeDormantBaseline: true);
             QueueSharedClanSymmetricAssetSharedAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinSave_Shared");
             QueueClanRosterIntegrityAssertions(
@@ -625,7 +625,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsLeaveRejoinSave_SaveActiveFixture",
                 CoopSession.TestAutoLoadSaveName,
-                timeout: 30f);
+                timeoutSeconds: 30f);
         }
 
         /// <summary>
@@ -671,17 +671,17 @@ namespace BannerlordTogether.Testing
                 "SharedClanSymmetricAssetsLeaveRejoinReload_RosterAfterReload");
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_HostNativeNotesAfterSeparateReload",
-                targetClient: false);
+                remote: false);
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_ClientNativeNotesAfterSeparateReload",
-                targetClient: true);
+                remote: true);
 
             // A rejoin after the reload must reach the same shared state as a fresh join. This
             // covers join state that a save made after a leave must not leave behind.
             QueueHostSharedClanProductionJoin("SharedClanSymmetricAssetsLeaveRejoinReload_Rejoin");
             QueueSharedClanJoinedStateAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_Rejoined",
-                expectClientMirrorRuntimePresence: true);
+                includeDormantBaseline: true);
             QueueSharedClanSymmetricAssetSharedAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_SharedAfterRejoin");
             QueueClientAssetCanonicalLeaderAssertions(
@@ -690,10 +690,10 @@ namespace BannerlordTogether.Testing
                 "SharedClanSymmetricAssetsLeaveRejoinReload_RosterAfterRejoin");
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_HostNativeNotesAfterRejoin",
-                targetClient: false);
+                remote: false);
             QueueNativeNotesEncyclopediaAssertions(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_ClientNativeNotesAfterRejoin",
-                targetClient: true);
+                remote: true);
             QueueClientClanScreenOpenCloseSmoke(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_Rejoin");
             QueueSharedClanSymmetricAssetSharedAssertions(
@@ -716,14 +716,14 @@ namespace BannerlordTogether.Testing
                 "SharedClanSymmetricAssetsLeaveRejoinReload");
             QueueSharedClanHostCaravanRemoteObservation(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_ClientHostCaravanMirrorRemoved",
-                expectedCount: 0,
-                timeout: 20f);
+                expectedPresent: 0,
+                timeoutSeconds: 20f);
             QueueDestroySharedClanHostPlayerWarPartyFixture(
                 "SharedClanSymmetricAssetsLeaveRejoinReload");
             QueueSharedClanHostWarPartyRemoteObservation(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_ClientHostWarPartyMirrorRemoved",
-                expectedCount: 0,
-                timeout: 20f);
+                expectedPresent: 0,
+                timeoutSeconds: 20f);
             QueueRemoveSharedClanHostAssetFixtureLeaders(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_RemovesHostAssetLeaders");
             QueueClearSharedClanHostCaravanTarget();
@@ -738,7 +738,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_SaveActiveFixtureClean",
                 CoopSession.TestAutoLoadSaveName,
-                timeout: 30f);
+                timeoutSeconds: 30f);
         }
     }
 }

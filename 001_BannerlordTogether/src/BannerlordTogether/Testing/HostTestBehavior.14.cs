@@ -157,7 +157,7 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         QueueHostSharedClanProductionJoin("SharedClanMultipleCaravans_Join");
         QueueSharedClanJoinedStateAssertions(
             "SharedClanMultipleCaravans_Joined",
-            includeRestoreBaselines: false);
+            includeDormantBaseline: false);
         QueueTrackedCaravanNativeVisibilityAssertions(
             "SharedClanMultipleCaravans_Shared_AllTrackedCaravans",
             minimumHostCaravans: 2,
@@ -245,27 +245,27 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     {
         QueueClientWarPartyHostObservation(
             prefix + "_HostClientWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientWarPartyRemoteObservation(
             prefix + "_ClientClientWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientCaravanHostObservation(
             prefix + "_HostClientCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientCaravanRemoteObservation(
             prefix + "_ClientClientCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueSharedClanHostCaravanRemoteObservation(
             prefix + "_ClientHostCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueSharedClanHostWarPartyRemoteObservation(
             prefix + "_ClientHostWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyOwnerSlot",
@@ -457,27 +457,27 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     {
         QueueClientWarPartyHostObservation(
             prefix + "_HostClientWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientWarPartyRemoteObservation(
             prefix + "_ClientClientWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientCaravanHostObservation(
             prefix + "_HostClientCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientCaravanRemoteObservation(
             prefix + "_ClientClientCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueSharedClanHostCaravanRemoteObservation(
             prefix + "_ClientHostCaravanPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueSharedClanHostWarPartyRemoteObservation(
             prefix + "_ClientHostWarPartyPresent",
-            expected: 1,
+            expectedPresent: 1,
             timeoutSeconds: 20f);
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyOwnerSlot",

@@ -102,7 +102,7 @@ namespace BannerlordTogether.Testing
             QueueHostSharedClanProductionJoin("SharedClanNativeCreateWarParty_Join");
             // expectNativePartySlots is true here, because this suite creates a party through the
             // native slot path.
-            QueueSharedClanJoinedStateAssertions("SharedClanNativeCreateWarParty_Joined", expectNativePartySlots: true);
+            QueueSharedClanJoinedStateAssertions("SharedClanNativeCreateWarParty_Joined", includeDormantBaseline: true);
             QueueNativeEngineStateAssertions("SharedClanNativeCreateWarParty_HostEngineBeforeCreate", remote: false);
             // The host join step runs between the first slot check and here, so that earlier check
             // is not relied on after joining. This must stay before the client engine assertions
@@ -192,11 +192,11 @@ namespace BannerlordTogether.Testing
             QueueCaptureLatestClientWarPartyTarget("SharedClanNativeCreateWarParty_CreatedSharedClientWarParty");
             QueueClientWarPartyHostObservation(
                 "SharedClanNativeCreateWarParty_HostCreatedClientWarPartyPresent",
-                expectedCount: 1,
+                expectedPresent: 1,
                 timeoutSeconds: 20f);
             QueueClientWarPartyRemoteObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedClientWarPartyPresent",
-                expectedCount: 1,
+                expectedPresent: 1,
                 timeoutSeconds: 20f);
             // These string observations give no expected value. The value comes from the report
             // field that the selector picks.
@@ -216,7 +216,7 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyHostIntObservation(
                 "SharedClanNativeCreateWarParty_HostCreatedClientWarPartyNativeHidden",
                 "worldparty_native_clan_visible",
-                expectedValue: 0,
+                expected: 0,
                 timeoutSeconds: 10f);
             QueueClientWarPartyRemoteStringObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedClientWarPartyLocalClan",
@@ -226,7 +226,7 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyRemoteIntObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedClientWarPartyNativeVisible",
                 "worldparty_native_clan_visible",
-                expectedValue: 1,
+                expected: 1,
                 timeoutSeconds: 10f);
             QueueNativeEngineStateAssertions("SharedClanNativeCreateWarParty_HostEngineAfterCreate", remote: false);
             QueueNativeEngineStateAssertions("SharedClanNativeCreateWarParty_ClientEngineAfterCreate", remote: true);
@@ -255,7 +255,7 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyDisbandMutation("SharedClanNativeCreateWarParty_ClientCreatedWarPartyDisband");
             QueueClientWarPartyRemoteObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedWarPartyMirrorRemoved",
-                expectedCount: 0,
+                expectedPresent: 0,
                 timeoutSeconds: 20f);
             // ExpectedInt 1 is a match flag against the baseline recorded before the join.
             QueueRemoteObservation(
@@ -447,8 +447,8 @@ namespace BannerlordTogether.Testing
         {
             QueueSharedClanWorkshopSaleProbe(
                 "SharedClanWorkshopFinanceWarehouseProbe",
-                clientControlsClientWorkshop: true,
-                expectFinanceSettlementCheck: false);
+                includeFinanceWarehouseProbe: true,
+                includeDailyTickProbe: false);
             QueueSharedClanNoEncounterAssertions("SharedClanWorkshopFinanceWarehouseProbe");
         }
 
@@ -456,8 +456,8 @@ namespace BannerlordTogether.Testing
         {
             QueueSharedClanWorkshopSaleProbe(
                 "SharedClanWorkshopDailyFinanceProbe",
-                clientControlsClientWorkshop: true,
-                expectFinanceSettlementCheck: true);
+                includeFinanceWarehouseProbe: true,
+                includeDailyTickProbe: true);
             QueueSharedClanNoEncounterAssertions("SharedClanWorkshopDailyFinanceProbe");
         }
 

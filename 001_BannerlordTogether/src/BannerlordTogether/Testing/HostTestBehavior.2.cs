@@ -152,23 +152,23 @@ namespace BannerlordTogether.Testing
             if (string.Equals(suite, "host-load-stability-smoke", StringComparison.OrdinalIgnoreCase))
             {
                 // The plain stability suite and "host-load-stability-save-smoke" share one
-                // builder. This branch passes saveToMainMenu false, and the save variant further
+                // builder. This branch passes saveCleanFixture false, and the save variant further
                 // down passes true. Keep the two flags opposite, or the two names would run the
                 // same scenario.
-                BuildHostLoadStabilitySmokeSuite(saveToMainMenu: false);
+                BuildHostLoadStabilitySmokeSuite(saveCleanFixture: false);
                 return;
             }
             if (string.Equals(suite, "loading-window-guard-smoke", StringComparison.OrdinalIgnoreCase))
             {
                 // "loading-window-guard-smoke" and "loading-window-forced-failure-smoke" share one
-                // builder. They differ only in the evidenceOnly flag, false here and true in the
+                // builder. They differ only in the forceFailure flag, false here and true in the
                 // next branch. Changing the builder's signature affects both names.
-                BuildLoadingWindowGuardSmokeSuite(evidenceOnly: false);
+                BuildLoadingWindowGuardSmokeSuite(forceFailure: false);
                 return;
             }
             if (string.Equals(suite, "loading-window-forced-failure-smoke", StringComparison.OrdinalIgnoreCase))
             {
-                BuildLoadingWindowGuardSmokeSuite(evidenceOnly: true);
+                BuildLoadingWindowGuardSmokeSuite(forceFailure: true);
                 return;
             }
             if (string.Equals(suite, "garrison-authority-soak-smoke", StringComparison.OrdinalIgnoreCase))
@@ -208,7 +208,7 @@ namespace BannerlordTogether.Testing
             }
             if (string.Equals(suite, "host-load-stability-save-smoke", StringComparison.OrdinalIgnoreCase))
             {
-                BuildHostLoadStabilitySmokeSuite(saveToMainMenu: true);
+                BuildHostLoadStabilitySmokeSuite(saveCleanFixture: true);
                 return;
             }
             if (string.Equals(suite, "smithing-unlock-save-smoke", StringComparison.OrdinalIgnoreCase))
@@ -446,12 +446,12 @@ namespace BannerlordTogether.Testing
                 // "agentsync" passes (true, true). "h2c2" adds two required host agents and two
                 // required client agents. Each step turns on one more stage than the step before
                 // it.
-                BuildHideoutEntrySmokeSuite(includeTroopSelectionSelect: false, includePostEntryAgentSync: false);
+                BuildHideoutEntrySmokeSuite(assertMergedTroops: false, assertAgentSync: false);
                 return;
             }
             if (string.Equals(suite, "hideout-troopselect-smoke", StringComparison.OrdinalIgnoreCase))
             {
-                BuildHideoutEntrySmokeSuite(includeTroopSelectionSelect: true, includePostEntryAgentSync: false);
+                BuildHideoutEntrySmokeSuite(assertMergedTroops: true, assertAgentSync: false);
                 return;
             }
             if (string.Equals(suite, "hideout-selection-honored-smoke", StringComparison.OrdinalIgnoreCase))
@@ -461,12 +461,12 @@ namespace BannerlordTogether.Testing
             }
             if (string.Equals(suite, "hideout-agentsync-smoke", StringComparison.OrdinalIgnoreCase))
             {
-                BuildHideoutEntrySmokeSuite(includeTroopSelectionSelect: true, includePostEntryAgentSync: true);
+                BuildHideoutEntrySmokeSuite(assertMergedTroops: true, assertAgentSync: true);
                 return;
             }
             if (string.Equals(suite, "hideout-agentsync-h2c2-smoke", StringComparison.OrdinalIgnoreCase))
             {
-                BuildHideoutEntrySmokeSuite(includeTroopSelectionSelect: true, includePostEntryAgentSync: true, requiredHostAgents: 2, requiredClientAgents: 2);
+                BuildHideoutEntrySmokeSuite(assertMergedTroops: true, assertAgentSync: true, hostCompanions: 2, clientCompanions: 2);
                 return;
             }
             if (string.Equals(suite, "hideout-agentsync-h2c2-troops-smoke", StringComparison.OrdinalIgnoreCase))
@@ -486,18 +486,18 @@ namespace BannerlordTogether.Testing
                 // false and runHideoutResult true. Both keep troop selection and post-entry agent
                 // sync on.
                 BuildHideoutEntrySmokeSuite(
-                    includeTroopSelectionSelect: true,
-                    includePostEntryAgentSync: true,
-                    enterHideoutStage: true);
+                    assertMergedTroops: true,
+                    assertAgentSync: true,
+                    assertStageSync: true);
                 return;
             }
             if (string.Equals(suite, "hideout-result-smoke", StringComparison.OrdinalIgnoreCase))
             {
                 BuildHideoutEntrySmokeSuite(
-                    includeTroopSelectionSelect: true,
-                    includePostEntryAgentSync: true,
-                    enterHideoutStage: false,
-                    runHideoutResult: true);
+                    assertMergedTroops: true,
+                    assertAgentSync: true,
+                    assertStageSync: false,
+                    assertResultBridge: true);
                 return;
             }
             if (string.Equals(suite, "hideout-coop-menu-flow-smoke", StringComparison.OrdinalIgnoreCase))

@@ -34,7 +34,7 @@ namespace BannerlordTogether.Testing
                         companionAssetTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = descriptor?.HeroId ?? "",
                             PartyId = descriptor?.PartyId ?? "",
                             ExpectedString = "War party registry disbanded on client"
@@ -48,7 +48,7 @@ namespace BannerlordTogether.Testing
 
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = leader.StringId,
                     PartyId = party.StringId,
                     ExpectedString = "War party registry disbanded on client"
@@ -462,7 +462,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_baseline_registry_id",
@@ -514,7 +514,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_host_family_baseline",
@@ -563,7 +563,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_host_family_after_disband",
@@ -629,7 +629,7 @@ namespace BannerlordTogether.Testing
                         $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             Text = registryTarget,
                             ExpectedString = HostCaravanFixtureTag
                         },
@@ -650,7 +650,7 @@ namespace BannerlordTogether.Testing
                         $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             Text = registryTarget,
                             ExpectedString = HostCaravanFixtureTag
                         },
@@ -676,7 +676,7 @@ namespace BannerlordTogether.Testing
                     $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         HeroId = leader.StringId,
                         PartyId = party.StringId,
                         Text = registryTarget,
@@ -707,7 +707,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -728,7 +728,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -748,7 +748,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -767,7 +767,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -786,7 +786,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -805,7 +805,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -826,7 +826,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -846,7 +846,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -865,7 +865,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -884,7 +884,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -902,7 +902,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -921,7 +921,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -942,7 +942,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -962,7 +962,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -981,7 +981,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -1000,7 +1000,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -1019,7 +1019,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Text = CampaignAuthorityResolver.OwnershipKindLocalGhost,
                         Key = SettlementFinanceBridge.AuthorityKindKey,
                         ExpectedString = SettlementFinanceBridge.AuthorityClientApplied
@@ -1045,7 +1045,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         HeroId = descriptor.HeroId,
                         Key = "client_finance_snapshot_retainer_payable",
                         ExpectedString = SettlementFinanceBridge.SentinelSnapshotSettlementStringId
@@ -1073,7 +1073,7 @@ namespace BannerlordTogether.Testing
                         disbandTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = descriptor?.HeroId ?? "",
                             PartyId = descriptor?.PartyId ?? "",
                             ExpectedString = "Caravan registry disbanded on client"
@@ -1087,7 +1087,7 @@ namespace BannerlordTogether.Testing
 
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = leader.StringId,
                     PartyId = party.StringId,
                     ExpectedString = "Caravan registry disbanded on client"
@@ -1105,7 +1105,7 @@ namespace BannerlordTogether.Testing
                             disbandTestId,
                             new TestCommandPacket
                             {
-                                TargetKind = TestTargetKind.TrackedHero,
+                                TargetKind = TestTargetKind.Campaign,
                                 HeroId = leader.StringId,
                                 PartyId = party.StringId,
                                 ExpectedString = "Caravan registry disbanded on client"
@@ -1123,7 +1123,7 @@ namespace BannerlordTogether.Testing
                         disbandTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = leader.StringId,
                             PartyId = party.StringId,
                             ExpectedString = "Caravan registry disbanded on client"

@@ -342,14 +342,14 @@ namespace BannerlordTogether.Testing
 
             QueueCachedSiegeHostObservation(
                 prefix + "_HostMergedAttacker_Active",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "host_merged_siege_active_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,
                 20f);
             QueueCachedSiegeRemoteObservation(
                 prefix + "_ClientMergedAttacker_Waiting",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "merged_siege_waiting_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,
@@ -397,14 +397,14 @@ namespace BannerlordTogether.Testing
             QueueDelayPass(prefix + "_PassiveWaitWindow", 20f);
             QueueCachedSiegeHostObservation(
                 prefix + "_HostMergedAttacker_StillActive",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "host_merged_siege_active_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,
                 5f);
             QueueCachedSiegeRemoteObservation(
                 prefix + "_ClientMergedAttacker_StillWaiting",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "merged_siege_waiting_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,
@@ -461,14 +461,14 @@ namespace BannerlordTogether.Testing
 
             QueueCachedSiegeHostObservation(
                 prefix + "_HostMergedAttacker_Active",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "host_merged_siege_active_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,
                 20f);
             QueueCachedSiegeRemoteObservation(
                 prefix + "_ClientMergedAttacker_Waiting",
-                TestTargetKind.MergedSiegeState,
+                TestTargetKind.Campaign,
                 "merged_siege_waiting_mode",
                 MergedSiegeMode.Attacker.ToString(),
                 0,

@@ -518,9 +518,9 @@ namespace BannerlordTogether.Testing
         private void BuildPauseSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("PauseSmoke_Host");
-            QueueHarmonyBootstrapHealth("PauseSmoke_Client", expectClientMode: true);
-            QueueE2EUnplannedEncounterSuppressionProbe("PauseSmoke_Host", expectClient: false);
-            QueueE2EUnplannedEncounterSuppressionProbe("PauseSmoke_Client", expectClient: true);
+            QueueHarmonyBootstrapHealth("PauseSmoke_Client", remote: true);
+            QueueE2EUnplannedEncounterSuppressionProbe("PauseSmoke_Host", remote: false);
+            QueueE2EUnplannedEncounterSuppressionProbe("PauseSmoke_Client", remote: true);
             QueueHostLocal("PauseSmoke_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -579,7 +579,7 @@ namespace BannerlordTogether.Testing
         {
             float pauseWindowSeconds = GetEnvFloat("BT_PAUSED_PERF_SECONDS", 60f, 10f, 180f);
             QueueHarmonyBootstrapHealth("PausedPerformance_Host");
-            QueueHarmonyBootstrapHealth("PausedPerformance_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("PausedPerformance_Client", remote: true);
             QueueHostLocal("PausedPerformance_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -627,7 +627,7 @@ namespace BannerlordTogether.Testing
         private void BuildClientCraftingDailyOrderMaintenanceSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("ClientCraftingDailyOrderMaintenance_Host");
-            QueueHarmonyBootstrapHealth("ClientCraftingDailyOrderMaintenance_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("ClientCraftingDailyOrderMaintenance_Client", remote: true);
             QueueHostLocal("ClientCraftingDailyOrderMaintenance_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -654,7 +654,7 @@ namespace BannerlordTogether.Testing
         private void BuildSettlementClaimantNoMidSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("SettlementClaimantNoMid_Host");
-            QueueHarmonyBootstrapHealth("SettlementClaimantNoMid_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("SettlementClaimantNoMid_Client", remote: true);
             QueueHostLocal("SettlementClaimantNoMid_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -681,7 +681,7 @@ namespace BannerlordTogether.Testing
         private void BuildLordPartyStaleShellCleanupSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("LordPartyStaleShellCleanup_Host");
-            QueueHarmonyBootstrapHealth("LordPartyStaleShellCleanup_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("LordPartyStaleShellCleanup_Client", remote: true);
             QueueHostLocal("LordPartyStaleShellCleanup_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -709,7 +709,7 @@ namespace BannerlordTogether.Testing
         private void BuildPartySyncDesyncSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("PartySyncDesync_Host");
-            QueueHarmonyBootstrapHealth("PartySyncDesync_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("PartySyncDesync_Client", remote: true);
             QueueHostLocal("PartySyncDesync_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -717,11 +717,11 @@ namespace BannerlordTogether.Testing
                 ExpectedInt = 1
             });
             QueueSharedClanNoEncounterAssertions("PartySyncDesync_Start");
-            QueuePartySyncDesyncTargetExists("PartySyncDesync_HostTargetExists", expectClient: false);
-            QueuePartySyncDesyncTargetExists("PartySyncDesync_ClientTargetExists", expectClient: true);
+            QueuePartySyncDesyncTargetExists("PartySyncDesync_HostTargetExists", remote: false);
+            QueuePartySyncDesyncTargetExists("PartySyncDesync_ClientTargetExists", remote: true);
             // Marking the party stale must set battle-tracked and frozen. The two checks that
             // follow confirm this before the host moves anything.
-            QueuePartySyncDesyncClientStaleGuard("PartySyncDesync_ClientMarksTargetStale", expectStale: true);
+            QueuePartySyncDesyncClientStaleGuard("PartySyncDesync_ClientMarksTargetStale", enabled: true);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetBattleTrackedAfterMark", "ai_party_battle_tracked", 1);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetFrozenAfterMark", "ai_party_frozen", 1);
             QueuePartySyncDesyncMoveHostTarget("PartySyncDesync_HostMovesTarget");
@@ -736,7 +736,7 @@ namespace BannerlordTogether.Testing
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetFrozenRecovered", "ai_party_frozen", 0);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetMapEventClear", "ai_party_map_event_active", 0);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetMapEventSideClear", "ai_party_map_event_side_active", 0);
-            QueuePartySyncDesyncClientStaleGuard("PartySyncDesync_ClientClearsTargetStale", expectStale: false);
+            QueuePartySyncDesyncClientStaleGuard("PartySyncDesync_ClientClearsTargetStale", enabled: false);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetBattleTrackedAfterCleanup", "ai_party_battle_tracked", 0);
             QueuePartySyncDesyncClientInt("PartySyncDesync_ClientTargetFrozenAfterCleanup", "ai_party_frozen", 0);
             QueueSharedClanNoEncounterAssertions("PartySyncDesync_Cleanup");
@@ -753,7 +753,7 @@ namespace BannerlordTogether.Testing
         private void BuildPartyMapConvergenceSmokeSuite()
         {
             QueueHarmonyBootstrapHealth("PartyMapConvergence_Host");
-            QueueHarmonyBootstrapHealth("PartyMapConvergence_Client", expectClientMode: true);
+            QueueHarmonyBootstrapHealth("PartyMapConvergence_Client", remote: true);
             QueueHostLocal("PartyMapConvergence_GhostParty_Exists", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.GhostParty,
@@ -765,8 +765,8 @@ namespace BannerlordTogether.Testing
             QueueDelayPass("PartyMapConvergence_RewriteCandidateWarmup", 3f);
             QueuePartyMapConvergencePrepareRewriteTarget("PartyMapConvergence_PrepareRewriteTarget");
             QueueDelayPass("PartyMapConvergence_PreparedRewriteSyncWindow", 2f);
-            QueuePartySyncDesyncTargetExists("PartyMapConvergence_HostTargetExists", expectClient: false);
-            QueuePartySyncDesyncTargetExists("PartyMapConvergence_ClientTargetExists", expectClient: true);
+            QueuePartySyncDesyncTargetExists("PartyMapConvergence_HostTargetExists", remote: false);
+            QueuePartySyncDesyncTargetExists("PartyMapConvergence_ClientTargetExists", remote: true);
             // The first sample is taken with both flags false, while the later samples set the
             // first flag true.
             QueuePartyMapConvergenceSample("PartyMapConvergence_InitialSample", false, false);

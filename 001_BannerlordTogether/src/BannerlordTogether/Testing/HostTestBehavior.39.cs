@@ -940,8 +940,8 @@ namespace BannerlordTogether.Testing
                 TimeoutSeconds = 10
             });
 
-            QueueHideoutCoopMenuFlowScenario("HideoutCoopMenuAssault", assertCaptureLose: false);
-            QueueHideoutCoopMenuFlowScenario("HideoutCoopMenuSneak", assertCaptureLose: true);
+            QueueHideoutCoopMenuFlowScenario("HideoutCoopMenuAssault", isAmbush: false);
+            QueueHideoutCoopMenuFlowScenario("HideoutCoopMenuSneak", isAmbush: true);
         }
     }
 }

@@ -932,7 +932,7 @@ namespace BannerlordTogether.Testing
                     TestId = "WorldState_KingdomWar_HostToClient",
                     Mode = TestCommandMode.Observe,
                     TargetKind = TestTargetKind.Kingdom,
-                    TargetId = pair.ComposeKey(),
+                    TargetId = pair.ComposeKey,
                     Key = "faction_at_war",
                     ExpectedInt = 1,
                     TimeoutSeconds = 12f
@@ -968,7 +968,7 @@ namespace BannerlordTogether.Testing
                     TestId = "WorldState_KingdomPeace_HostToClient",
                     Mode = TestCommandMode.Observe,
                     TargetKind = TestTargetKind.Kingdom,
-                    TargetId = pair.ComposeKey(),
+                    TargetId = pair.ComposeKey,
                     Key = "faction_at_war",
                     ExpectedInt = 0,
                     TimeoutSeconds = 12f

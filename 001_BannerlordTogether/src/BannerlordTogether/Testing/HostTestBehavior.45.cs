@@ -86,7 +86,7 @@ namespace BannerlordTogether.Testing
                     "SiegeSallyOut_HostAttacker_MapEventSallyOut",
                     cmd,
                     expected: "host-attacker",
-                    expectedRaw: cmd.ExpectedString,
+                    expected: cmd.ExpectedString,
                     actualRaw: "",
                     details: ex.GetBaseException().Message);
             }
@@ -153,7 +153,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     cmd,
                     expected: "host-ai-led-live-assault",
-                    expectedRaw: cmd.ExpectedString,
+                    expected: cmd.ExpectedString,
                     actualRaw: "",
                     details: ex.GetBaseException().Message);
             }
@@ -218,7 +218,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     cmd,
                     expected: "host-defender-live-assault",
-                    expectedRaw: cmd.ExpectedString,
+                    expected: cmd.ExpectedString,
                     actualRaw: "",
                     details: ex.GetBaseException().Message);
             }
@@ -329,7 +329,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     cmd,
                     expected: "host-outside-interrupt",
-                    expectedRaw: cmd.ExpectedString,
+                    expected: cmd.ExpectedString,
                     actualRaw: "",
                     details: ex.GetBaseException().Message);
             }

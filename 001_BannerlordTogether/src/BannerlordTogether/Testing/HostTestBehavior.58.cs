@@ -83,7 +83,7 @@ namespace BannerlordTogether.Testing
                             Key = "local_player_main_party_army_leader_id",
                             ExpectedString = "fixture-leader"
                         },
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: "fixture-leader",
                         actual: "",
                         error: "army fixture leader id was not recorded");
@@ -129,7 +129,7 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = ""
                         },
-                        hostObserved: "observe",
+                        phase: "observe",
                         expected: "",
                         actual: "",
                         error:
@@ -187,7 +187,7 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = "fixture-leader"
                         },
-                        hostObserved: "observe",
+                        phase: "observe",
                         expected: "fixture-leader",
                         actual: "",
                         error:
@@ -247,7 +247,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: "main party is unavailable");
@@ -304,7 +304,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: failure);
@@ -386,7 +386,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: ex.GetBaseException().Message);
@@ -524,7 +524,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: "main party is unavailable");
@@ -569,7 +569,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: "no clean fortification and AI lord party fixture found");
@@ -656,7 +656,7 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
+                        phase: "host-fixture",
                         expected: packet.ExpectedString,
                         actual: "",
                         error: ex.GetBaseException().Message);
