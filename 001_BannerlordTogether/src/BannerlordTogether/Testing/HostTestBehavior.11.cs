@@ -408,14 +408,14 @@ namespace BannerlordTogether.Testing {
             // Each lambda picks which expected text on the entry the observed string is compared
             // with. Owner slot and actual clan are checked on the host first, then on the client
             // once the mirror exists.
-            QueueSharedClanHostCaravanHostStringObservation("SharedClanCaravanOwnerSlot_HostOwnerSlot", "worldparty_owner_slot", e => e.OwnerSlotHeroText, 5f);
-            QueueSharedClanHostCaravanHostStringObservation("SharedClanCaravanOwnerSlot_HostActualClan", "worldparty_actual_clan_id", e => e.ActualClanText, 5f);
+            QueueSharedClanHostCaravanHostStringObservation("SharedClanCaravanOwnerSlot_HostOwnerSlot", "worldparty_owner_slot", DelegateCache.Instance11.GetPrimarySideKey01, 5f);
+            QueueSharedClanHostCaravanHostStringObservation("SharedClanCaravanOwnerSlot_HostActualClan", "worldparty_actual_clan_id", DelegateCache.Instance11.GetPlayerFactionTag01, 5f);
             // The mirror must exist before the client string checks, which have only 10 seconds
             // each.
             QueueSharedClanHostCaravanRemoteObservation("SharedClanCaravanOwnerSlot_ClientMirrorCreated", 1, 25f);
-            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientOwnerSlot", "worldparty_owner_slot", e => e.OwnerSlotHeroText, 10f);
-            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientActualClan", "worldparty_actual_clan_id", e => e.ActualClanText, 10f);
-            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientLeaderName", "client_caravan_leader_name", e => e.ClientLeaderNameText, 10f);
+            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientOwnerSlot", "worldparty_owner_slot", DelegateCache.Instance11.GetPrimarySideKey02, 10f);
+            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientActualClan", "worldparty_actual_clan_id", DelegateCache.Instance11.GetLocalizedSideName01, 10f);
+            QueueSharedClanHostCaravanRemoteStringObservation("SharedClanCaravanOwnerSlot_ClientLeaderName", "client_caravan_leader_name", DelegateCache.Instance11.GetHostCaravanerName, 10f);
             // The client leader name must be a readable name and not the raw identifier.
             QueueSharedClanHostCaravanRemoteIntObservation("SharedClanCaravanOwnerSlot_ClientLeaderNameNotRawId", "client_caravan_leader_name_not_raw_id", 1, 10f);
             // This roster check runs after the mirror is created and again after it is destroyed.
@@ -510,12 +510,12 @@ namespace BannerlordTogether.Testing {
                 ExpectedInt = 1,
                 TimeoutSeconds = 5f,
             });
-            QueueSharedClanHostWarPartyHostStringObservation("SharedClanHostWarPartyOwnerSlot_HostOwnerSlot", "worldparty_owner_slot", e => e.OwnerSlotHeroText, 5f);
-            QueueSharedClanHostWarPartyHostStringObservation("SharedClanHostWarPartyOwnerSlot_HostActualClan", "worldparty_actual_clan_id", e => e.ActualClanText, 5f);
+            QueueSharedClanHostWarPartyHostStringObservation("SharedClanHostWarPartyOwnerSlot_HostOwnerSlot", "worldparty_owner_slot", DelegateCache.Instance11.GetPrimarySideKey03, 5f);
+            QueueSharedClanHostWarPartyHostStringObservation("SharedClanHostWarPartyOwnerSlot_HostActualClan", "worldparty_actual_clan_id", DelegateCache.Instance11.GetPlayerFactionTag02, 5f);
             QueueSharedClanHostWarPartyRemoteObservation("SharedClanHostWarPartyOwnerSlot_ClientMirrorCreated", 1, 25f);
-            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientOwnerSlot", "worldparty_owner_slot", e => e.OwnerSlotHeroText, 10f);
-            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientActualClan", "worldparty_actual_clan_id", e => e.ActualClanText, 10f);
-            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientLeaderName", "client_warparty_leader_name", e => e.ClientLeaderNameText, 10f);
+            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientOwnerSlot", "worldparty_owner_slot", DelegateCache.Instance11.GetPrimarySideKey04, 10f);
+            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientActualClan", "worldparty_actual_clan_id", DelegateCache.Instance11.GetLocalizedSideName02, 10f);
+            QueueSharedClanHostWarPartyRemoteStringObservation("SharedClanHostWarPartyOwnerSlot_ClientLeaderName", "client_warparty_leader_name", DelegateCache.Instance11.GetHostWarLeaderName, 10f);
             QueueSharedClanHostWarPartyRemoteIntObservation("SharedClanHostWarPartyOwnerSlot_ClientLeaderNameNotRawId", "client_warparty_leader_name_not_raw_id", 1, 10f);
             // The client roster must still match the baseline while the host war-party mirror
             // exists.

@@ -117,31 +117,31 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_SeparateHostWarPartyOwnerSlot",
                 "worldparty_owner_slot",
-                target => target.RemoteOwnerSlot);
+                DelegateCache.Instance11.GetSecondarySideKey09);
             QueueClientCaravanHostStringObservation(
                 "SharedClanAssetLoadRoster_SeparateHostCaravanOwnerSlot",
                 "worldparty_owner_slot",
-                target => target.LocalOwnerSlot);
+                DelegateCache.Instance11.GetSecondarySideKey10);
             // On the host, both client assets must still resolve to the client's own clan id while
             // the clans are separate.
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_SeparateHostWarPartyRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.RemoteClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId05);
             QueueClientCaravanHostStringObservation(
                 "SharedClanAssetLoadRoster_SeparateHostCaravanRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.RemoteClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId06);
             // The client checks its assets against its local clan id using client_ keys. The host
             // uses worldparty_ keys for the same parties.
             QueueClientWarPartyRemoteStringObservation(
                 "SharedClanAssetLoadRoster_SeparateClientWarPartyLocalClan",
                 "client_warparty_actual_clan_id",
-                target => target.LocalClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag07);
             QueueClientCaravanRemoteStringObservation(
                 "SharedClanAssetLoadRoster_SeparateClientCaravanLocalClan",
                 "client_caravan_actual_clan_id",
-                target => target.LocalClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag08);
             // Leader assertions run before the join so that a leader already wrong after load is
             // caught before the mode flip.
             QueueClientAssetCanonicalLeaderAssertions("SharedClanAssetLoadRoster_Separate");
@@ -157,11 +157,11 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_SharedHostWarPartyRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.ActiveClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId07);
             QueueClientCaravanHostStringObservation(
                 "SharedClanAssetLoadRoster_SharedHostCaravanRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.ActiveClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId08);
             // After the join the host hides the client caravan from its native clan list (0),
             // while the client still lists it (1). Visibility is therefore checked per side and
             // not inferred from the clan id.
@@ -172,11 +172,11 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyRemoteStringObservation(
                 "SharedClanAssetLoadRoster_SharedClientWarPartyClan",
                 "client_warparty_actual_clan_id",
-                target => target.ActiveClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag09);
             QueueClientCaravanRemoteStringObservation(
                 "SharedClanAssetLoadRoster_SharedClientCaravanClan",
                 "client_caravan_actual_clan_id",
-                target => target.ActiveClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag10);
             QueueClientCaravanRemoteIntObservation(
                 "SharedClanAssetLoadRoster_SharedClientCaravanNativeVisible",
                 "worldparty_native_clan_visible",
@@ -218,11 +218,11 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyHostStringObservation(
                 "SharedClanAssetLoadRoster_RestoredHostWarPartyRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.RemoteClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId09);
             QueueClientCaravanHostStringObservation(
                 "SharedClanAssetLoadRoster_RestoredHostCaravanRemoteClan",
                 "worldparty_actual_clan_id",
-                target => target.RemoteClanId);
+                DelegateCache.Instance11.GetPlayerLeaderId10);
             QueueClientCaravanHostIntObservation(
                 "SharedClanAssetLoadRoster_RestoredHostCaravanNativeHidden",
                 "worldparty_native_clan_visible",
@@ -230,11 +230,11 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyRemoteStringObservation(
                 "SharedClanAssetLoadRoster_RestoredClientWarPartyLocalClan",
                 "client_warparty_actual_clan_id",
-                target => target.LocalClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag11);
             QueueClientCaravanRemoteStringObservation(
                 "SharedClanAssetLoadRoster_RestoredClientCaravanLocalClan",
                 "client_caravan_actual_clan_id",
-                target => target.LocalClanId);
+                DelegateCache.Instance11.GetPlayerFactionTag12);
             QueueClientCaravanRemoteIntObservation(
                 "SharedClanAssetLoadRoster_RestoredClientCaravanNativeVisible",
                 "worldparty_native_clan_visible",
@@ -345,11 +345,11 @@ namespace BannerlordTogether.Testing
             QueueSharedClanHostCaravanHostStringObservation(
                 "SharedClanSymmetricAssetsSharedSave_SeparateHostCaravanOwnerSlot",
                 "worldparty_owner_slot",
-                target => target.LocalOwnerSlot);
+                DelegateCache.Instance11.GetPrimarySideKey13);
             QueueSharedClanHostWarPartyHostStringObservation(
                 "SharedClanSymmetricAssetsSharedSave_SeparateHostWarPartyOwnerSlot",
                 "worldparty_owner_slot",
-                target => target.RemoteOwnerSlot);
+                DelegateCache.Instance11.GetPrimarySideKey14);
             QueueSharedClanHostCaravanHostIntObservation(
                 "SharedClanSymmetricAssetsSharedSave_SeparateHostCaravanNativeVisible",
                 "worldparty_native_clan_visible",

@@ -270,82 +270,82 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey11,
+            DelegateCache.Instance11.GetSecondarySideKey11,
             10f);
         QueueClientCaravanHostStringObservation(
             prefix + "_HostClientCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey12,
+            DelegateCache.Instance11.GetSecondarySideKey12,
             10f);
         QueueClientWarPartyRemoteStringObservation(
             prefix + "_ClientClientWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey13,
+            DelegateCache.Instance11.GetSecondarySideKey13,
             10f);
         QueueClientCaravanRemoteStringObservation(
             prefix + "_ClientClientCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey14,
+            DelegateCache.Instance11.GetSecondarySideKey14,
             10f);
         QueueSharedClanHostCaravanHostStringObservation(
             prefix + "_HostHostCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey15,
+            DelegateCache.Instance11.GetPrimarySideKey15,
             10f);
         QueueSharedClanHostWarPartyHostStringObservation(
             prefix + "_HostHostWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey16,
+            DelegateCache.Instance11.GetPrimarySideKey16,
             10f);
         QueueSharedClanHostCaravanRemoteStringObservation(
             prefix + "_ClientHostCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey17,
+            DelegateCache.Instance11.GetPrimarySideKey17,
             10f);
         QueueSharedClanHostWarPartyRemoteStringObservation(
             prefix + "_ClientHostWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey18,
+            DelegateCache.Instance11.GetPrimarySideKey18,
             10f);
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyRemoteClan",
             "worldparty_actual_clan_id",
-            GetPlayerLeaderId11,
+            DelegateCache.Instance11.GetPlayerLeaderId11,
             10f);
         QueueClientCaravanHostStringObservation(
             prefix + "_HostClientCaravanRemoteClan",
             "worldparty_actual_clan_id",
-            GetPlayerLeaderId12,
+            DelegateCache.Instance11.GetPlayerLeaderId12,
             10f);
         QueueClientWarPartyRemoteStringObservation(
             prefix + "_ClientClientWarPartyLocalClan",
             "client_warparty_actual_clan_id",
-            GetPlayerFactionTag13,
+            DelegateCache.Instance11.GetPlayerFactionTag13,
             10f);
         QueueClientCaravanRemoteStringObservation(
             prefix + "_ClientClientCaravanLocalClan",
             "client_caravan_actual_clan_id",
-            GetPlayerFactionTag14,
+            DelegateCache.Instance11.GetPlayerFactionTag14,
             10f);
         QueueSharedClanHostCaravanHostStringObservation(
             prefix + "_HostHostCaravanLocalClan",
             "worldparty_actual_clan_id",
-            GetPlayerFactionTag15,
+            DelegateCache.Instance11.GetPlayerFactionTag15,
             10f);
         QueueSharedClanHostWarPartyHostStringObservation(
             prefix + "_HostHostWarPartyLocalClan",
             "worldparty_actual_clan_id",
-            GetPlayerFactionTag16,
+            DelegateCache.Instance11.GetPlayerFactionTag16,
             10f);
         QueueSharedClanHostCaravanRemoteStringObservation(
             prefix + "_ClientHostCaravanRemoteClan",
             "worldparty_actual_clan_id",
-            GetLocalizedSideName05,
+            DelegateCache.Instance11.GetLocalizedSideName05,
             10f);
         QueueSharedClanHostWarPartyRemoteStringObservation(
             prefix + "_ClientHostWarPartyRemoteClan",
             "worldparty_actual_clan_id",
-            GetLocalizedSideName06,
+            DelegateCache.Instance11.GetLocalizedSideName06,
             10f);
         // Host-side view of the client's parties: they must not show in the host's native clan.
         // The client-side checks below expect the reverse for the host's parties.
@@ -482,72 +482,72 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey15,
+            DelegateCache.Instance11.GetSecondarySideKey15,
             10f);
         QueueClientCaravanHostStringObservation(
             prefix + "_HostClientCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetSecondarySideKey16,
+            DelegateCache.Instance11.GetSecondarySideKey16,
             10f);
         QueueSharedClanHostCaravanHostStringObservation(
             prefix + "_HostHostCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey19,
+            DelegateCache.Instance11.GetPrimarySideKey19,
             10f);
         QueueSharedClanHostWarPartyHostStringObservation(
             prefix + "_HostHostWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey20,
+            DelegateCache.Instance11.GetPrimarySideKey20,
             10f);
         QueueSharedClanHostCaravanRemoteStringObservation(
             prefix + "_ClientHostCaravanOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey21,
+            DelegateCache.Instance11.GetPrimarySideKey21,
             10f);
         QueueSharedClanHostWarPartyRemoteStringObservation(
             prefix + "_ClientHostWarPartyOwnerSlot",
             "worldparty_owner_slot",
-            GetPrimarySideKey22,
+            DelegateCache.Instance11.GetPrimarySideKey22,
             10f);
         QueueClientWarPartyHostStringObservation(
             prefix + "_HostClientWarPartyRemoteClan",
             "worldparty_actual_clan_id",
-            GetPlayerLeaderId13,
+            DelegateCache.Instance11.GetPlayerLeaderId13,
             10f);
         QueueClientCaravanHostStringObservation(
             prefix + "_HostClientCaravanRemoteClan",
             "worldparty_actual_clan_id",
-            GetPlayerLeaderId14,
+            DelegateCache.Instance11.GetPlayerLeaderId14,
             10f);
         QueueClientWarPartyRemoteStringObservation(
             prefix + "_ClientClientWarPartySharedClan",
             "client_warparty_actual_clan_id",
-            GetPlayerFactionTag17,
+            DelegateCache.Instance11.GetPlayerFactionTag17,
             10f);
         QueueClientCaravanRemoteStringObservation(
             prefix + "_ClientClientCaravanSharedClan",
             "client_caravan_actual_clan_id",
-            GetPlayerFactionTag18,
+            DelegateCache.Instance11.GetPlayerFactionTag18,
             10f);
         QueueSharedClanHostCaravanHostStringObservation(
             prefix + "_HostHostCaravanSharedClan",
             "worldparty_actual_clan_id",
-            GetPlayerFactionTag19,
+            DelegateCache.Instance11.GetPlayerFactionTag19,
             10f);
         QueueSharedClanHostWarPartyHostStringObservation(
             prefix + "_HostHostWarPartySharedClan",
             "worldparty_actual_clan_id",
-            GetPlayerFactionTag20,
+            DelegateCache.Instance11.GetPlayerFactionTag20,
             10f);
         QueueSharedClanHostCaravanRemoteStringObservation(
             prefix + "_ClientHostCaravanRemoteClan",
             "worldparty_actual_clan_id",
-            GetLocalizedSideName07,
+            DelegateCache.Instance11.GetLocalizedSideName07,
             10f);
         QueueSharedClanHostWarPartyRemoteStringObservation(
             prefix + "_ClientHostWarPartyRemoteClan",
             "worldparty_actual_clan_id",
-            GetLocalizedSideName08,
+            DelegateCache.Instance11.GetLocalizedSideName08,
             10f);
         // Even in Shared mode the other player's parties stay hidden from the local native clan.
         // Only the clan-id values differ from the Separate-mode checks.
@@ -723,17 +723,17 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         QueueClientWarPartyRemoteStringObservation(
             prefix + "_ClientWarPartyLeaderMatchesRegistry",
             "client_warparty_canonical_leader_id",
-            GetCampaignTextId01,
+            DelegateCache.Instance11.GetCampaignTextId01,
             10f);
         QueueClientWarPartyRemoteStringObservation(
             prefix + "_ClientWarPartyVisibleLeaderMatchesRegistry",
             "client_warparty_client_visible_leader_id",
-            GetCampaignTextId02,
+            DelegateCache.Instance11.GetCampaignTextId02,
             10f);
         QueueClientCaravanRemoteStringObservation(
             prefix + "_ClientCaravanLeaderMatchesRegistry",
             "client_caravan_canonical_leader_id",
-            GetCampaignTextId03,
+            DelegateCache.Instance11.GetCampaignTextId03,
             10f);
     }
 

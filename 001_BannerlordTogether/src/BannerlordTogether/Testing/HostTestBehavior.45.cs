@@ -649,6 +649,35 @@ namespace BannerlordTogether.Testing
             public string ClientName = "";
             public string Scenario = "";
             public string Reason = "";
+
+            // The fixture's leader hero, its second label part (the owner or proxy), its
+            // settlement and its label, under the names the fixture steps use.
+            public string HeroId { get => HostName; set => HostName = value; }
+            public string PartyId { get => ClientName; set => ClientName = value; }
+            public string SettlementId { get => Scenario; set => Scenario = value; }
+            public string Tag { get => Reason; set => Reason = value; }
+
+            public string ClientCaravanOwnerId => HostName;
+            public string ClientWarPartyVisibleLeaderId => HostName;
+            public string ClientWarPartyRegistryClientLeaderId => HostName;
+            public string ClientWarPartyRegistryHostProxyId => ClientName;
+            public string ClientWarPartyCompanionOfId => ClientName;
+            public string ClientCaravanCompanionOfHeroId => ClientName;
+            public string ClientWarPartyRegistryDebugLabel => Reason;
+
+            // A client-owned asset sits in the client's owner slot on both peers.
+            public string OwnerSlotId => global::Authority.LayerKind.Value2.ToString();
+            public string WorldPartyOwnerSlot => global::Authority.LayerKind.Value2.ToString();
+            public string ClientCaravanOwnerSlotId => global::Authority.LayerKind.Value2.ToString();
+
+            // The host sees a client-owned asset under the remote clan; the client sees it under
+            // its own player clan.
+            public string ActualClanId => global::BannerlordTogether.Marriage.RemoteClanSync.FindRemoteClan()?.StringId ?? "";
+            public string WorldPartyActualClanId => ActualClanId;
+            public string ClientId => ActualClanId;
+            public string ClientWarPartyActualClanId => "player_faction";
+            public string ClientCaravanActualClanId => "player_faction";
+            public string Clan => "player_faction";
         }
 
         private sealed class PartyTestTarget
