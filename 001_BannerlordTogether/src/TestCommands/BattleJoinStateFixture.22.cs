@@ -476,22 +476,22 @@ namespace TestCommands
 			return false;
 		}
 
-		private static IEnumerable<(WorldPartyRegistry.RegistryEntry entry, MobileParty party)> GetPartiesForOwner(LayerKind owner)
+		private static IEnumerable<(WorldPartyRegistry.RegistryEntry Binding, MobileParty Party)> GetPartiesForOwner(LayerKind owner)
 		{
 			// Registry entries whose party is null are dropped, so every party in the results is
 			// non-null.
 			return from entry in WorldPartyRegistry.Entries()
-				where entry.Owner == owner
-				select (entry: entry, party: entry.Party) into item
+				where entry.Authority == owner
+				select (entry: entry, party: WorldPartyRegistry.FindRegisteredParty(entry.SyncId, entry.Kind)) into item
 				where item.party != null
 				select (item.entry, item.party);
 		}
 
-		private static IEnumerable<(WorldPartyRegistry.RegistryEntry entry, MobileParty party)> GetPartiesForOwnerFiltered(LayerKind owner)
+		private static IEnumerable<(WorldPartyRegistry.RegistryEntry Binding, MobileParty Party)> GetPartiesForOwnerFiltered(LayerKind owner)
 		{
 			return from entry in WorldPartyRegistry.Entries()
-				where entry.Owner == owner
-				select (entry: entry, party: entry.Party) into item
+				where entry.Authority == owner
+				select (entry: entry, party: WorldPartyRegistry.FindRegisteredParty(entry.SyncId, entry.Kind)) into item
 				where item.party != null
 				select (item.entry, item.party);
 		}

@@ -313,7 +313,7 @@ namespace TestCommands
 
             internal bool IsPairPartyActiveGeneric(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
             {
-                return pair.Second()?.IsActive ?? false;
+                return pair.Party()?.IsActive ?? false;
             }
 
             /// <summary>
@@ -322,7 +322,7 @@ namespace TestCommands
             /// </summary>
             internal string FormatPairKey(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
             {
-                return string.Format("{0}:{1}", pair.First().SyncId, pair.Second()?.StringId ?? "");
+                return string.Format("{0}:{1}", pair.Entry().SyncId, pair.Party()?.StringId ?? "");
             }
 
             internal string IdentityItem(string text)
@@ -342,12 +342,12 @@ namespace TestCommands
 
             internal bool IsWarPairActive(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
             {
-                return pair.Second()?.IsActive ?? false;
+                return pair.Party()?.IsActive ?? false;
             }
 
             internal string FormatWarPairKey(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
             {
-                return string.Format("{0}:{1}", pair.First().SyncId, pair.Second()?.StringId ?? "");
+                return string.Format("{0}:{1}", pair.Entry().SyncId, pair.Party()?.StringId ?? "");
             }
 
             internal string IdentityCaption(string text)

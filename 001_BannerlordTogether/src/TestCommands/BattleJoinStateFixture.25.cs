@@ -438,7 +438,7 @@ namespace TestCommands {
 			internal bool MatchesCaravanOwnerIds(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> at) {
 				// Registry records are checked first; the leader hero's mirror key, or failing
 				// that its StringId, is used only when no record matches.
-				if (PartyRegistry.TryGetRecord(at.a(), out PartyRegistry.PartyRecord record)) {
+				if (PartyRegistry.TryGetRecord(at.Party(), out PartyRegistry.PartyRecord record)) {
 					if (!string.IsNullOrEmpty(heroId) && string.Equals(record.ClientLeader(), heroId, StringComparison.Ordinal)) {
 						return true;
 					}
@@ -446,7 +446,7 @@ namespace TestCommands {
 						return true;
 					}
 				}
-				Hero leader = at.a()?.LeaderHero;
+				Hero leader = at.Party()?.LeaderHero;
 				// A mirrored companion is matched by its mirror key rather than its local
 				// StringId, so a hero id from the remote side still matches.
 				string leaderId = CompanionMirror.TryFindMirrorKey(leader, out string mirrorKey) ? mirrorKey : (leader?.StringId ?? "");
@@ -459,7 +459,7 @@ namespace TestCommands {
 			public string homeSettlementId;
 
 			internal bool MatchesCaravanHeroAndHome(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> at) {
-				if (PartyLookup.A(at.a(), out PartyLookup.CaravanAsset asset)) {
+				if (PartyLookup.A(at.Party(), out PartyLookup.CaravanAsset asset)) {
 					// An empty heroId or homeSettlementId acts as a wildcard that matches any
 					// value.
 					bool assetHeroMatches = string.IsNullOrEmpty(heroId) || string.Equals(asset.a(), heroId, StringComparison.Ordinal);
@@ -470,9 +470,9 @@ namespace TestCommands {
 				}
 				// The fallback applies the same wildcard rules to the live party's leader and its
 				// caravan home settlement.
-				Hero leader = at.a()?.LeaderHero;
+				Hero leader = at.Party()?.LeaderHero;
 				string leaderId = CompanionMirror.TryFindMirrorKey(leader, out string mirrorKey) ? mirrorKey : (leader?.StringId ?? "");
-				string homeId = (at.a()?.PartyComponent as CaravanPartyComponent)?.HomeSettlement?.StringId ?? "";
+				string homeId = (at.Party()?.PartyComponent as CaravanPartyComponent)?.HomeSettlement?.StringId ?? "";
 				bool heroMatches = string.IsNullOrEmpty(heroId) || string.Equals(leaderId, heroId, StringComparison.Ordinal);
 				bool homeMatches = string.IsNullOrEmpty(homeSettlementId) || string.Equals(homeId, homeSettlementId, StringComparison.Ordinal);
 				return heroMatches && homeMatches;

@@ -49,7 +49,7 @@ namespace TestCommands {
       ) {
         // A result counts as a mismatch only when expected and actual differ. The detail text
         // plays no part in the decision.
-        return result.B() != result.b();
+        return result.ExpectedVisible() != result.ActualVisible();
       }
 
       internal string DescribeFirstKindMismatch(
@@ -58,9 +58,9 @@ namespace TestCommands {
         // Booleans are printed as 1 or 0 so the message looks the same on every client. Example:
         // "42:Owner:p1:expected=1:actual=0:detail".
         return string.Format(
-          "{0}:{1}:{2}:expected={3}:actual={4}:{5}", new object[] { result.A().SyncId, result.A().Authority,
-                                                                    result.a().StringId, result.B() ? 1 : 0,
-                                                                    result.b() ? 1 : 0, result.C() }
+          "{0}:{1}:{2}:expected={3}:actual={4}:{5}", new object[] { result.Entry().SyncId, result.Entry().Authority,
+                                                                    result.Party().StringId, result.ExpectedVisible() ? 1 : 0,
+                                                                    result.ActualVisible() ? 1 : 0, result.Detail() }
         );
       }
 
@@ -85,16 +85,16 @@ namespace TestCommands {
       internal bool IsSecondKindMismatch(
         global::Diagnostics.CheckResult<WorldPartyRegistry.RegistryEntry, TaleWorlds.CampaignSystem.Party.MobileParty, bool, bool, string> result
       ) {
-        return result.B() != result.b();
+        return result.ExpectedVisible() != result.ActualVisible();
       }
 
       internal string DescribeSecondKindMismatch(
         global::Diagnostics.CheckResult<WorldPartyRegistry.RegistryEntry, TaleWorlds.CampaignSystem.Party.MobileParty, bool, bool, string> result
       ) {
         return string.Format(
-          "{0}:{1}:{2}:expected={3}:actual={4}:{5}", new object[] { result.A().SyncId, result.A().Authority,
-                                                                    result.a().StringId, result.B() ? 1 : 0,
-                                                                    result.b() ? 1 : 0, result.C() }
+          "{0}:{1}:{2}:expected={3}:actual={4}:{5}", new object[] { result.Entry().SyncId, result.Entry().Authority,
+                                                                    result.Party().StringId, result.ExpectedVisible() ? 1 : 0,
+                                                                    result.ActualVisible() ? 1 : 0, result.Detail() }
         );
       }
 

@@ -27,7 +27,7 @@ namespace BannerlordTogether.Testing
 {
     public partial class HostTestBehavior : CampaignBehaviorBase
     {
-        private void QueueClientWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             // The packet and log text are built when the step runs, not when it is queued. The
             // Token used is whatever _companionAssetSmokeTarget holds at that moment, for example
@@ -43,7 +43,7 @@ namespace BannerlordTogether.Testing
             }, "watching completed client war-party observation syncId=" + _companionAssetSmokeTarget.Token));
         }
 
-        private void QueueClientWarPartyHostObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientWarPartyHostObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
             {
@@ -56,7 +56,7 @@ namespace BannerlordTogether.Testing
             }, "waiting for host canonical client war-party observation syncId=" + _companionAssetSmokeTarget.Token));
         }
 
-        private void QueueClientWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             // expected is run against the target at step time, so it sees tokens changed by
             // earlier steps.
@@ -71,7 +71,7 @@ namespace BannerlordTogether.Testing
             }, "watching completed client war-party remote observation syncId=" + _companionAssetSmokeTarget.Token));
         }
 
-        private void QueueClientWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
             {
@@ -84,7 +84,7 @@ namespace BannerlordTogether.Testing
             }, "waiting for host canonical client war-party string syncId=" + _companionAssetSmokeTarget.Token));
         }
 
-        private void QueueClientWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
             {
@@ -97,7 +97,7 @@ namespace BannerlordTogether.Testing
             }, "watching completed client war-party remote int observation syncId=" + _companionAssetSmokeTarget.Token));
         }
 
-        private void QueueClientWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
             {
@@ -409,7 +409,7 @@ namespace BannerlordTogether.Testing
                             new XAttribute("clientCaravanMobilePartyId", _companionCaravanSmokeTarget.Token),
                             new XAttribute("sharedHostWarPartySyncId", _sharedClanHostWarPartySmokeTarget.Token),
                             new XAttribute("sharedHostCaravanMobilePartyId", _sharedClanHostCaravanSmokeTarget.Token)));
-                    var sidecarPath = GetSharedClanSymmetricAssetsSidecarPath();
+                    var sidecarPath = SharedClanSymmetricAssetsSidecarPath();
                     var dir = System.IO.Path.GetDirectoryName(sidecarPath);
                     // GetDirectoryName gives an empty string for a bare file name. In that case no
                     // directory is created and the file goes to the working directory.
@@ -437,7 +437,7 @@ namespace BannerlordTogether.Testing
         {
             _steps.Enqueue(() =>
             {
-                var sidecarPath = GetSharedClanSymmetricAssetsSidecarPath();
+                var sidecarPath = SharedClanSymmetricAssetsSidecarPath();
                 var expectedPacket = new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "shared_clan_symmetric_assets" };
                 try
                 {
@@ -826,6 +826,16 @@ namespace BannerlordTogether.Testing
 
                 RunNextStep();
             });
+        }
+
+        /// <summary>
+        /// Reads a sidecar id; a missing or malformed value throws, naming the attribute.
+        /// </summary>
+        private static ulong ParseRequiredUlong(string value, string name)
+        {
+            if (!ulong.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out ulong parsed))
+                throw new FormatException("sidecar attribute '" + name + "' is missing or not a number: '" + (value ?? "") + "'");
+            return parsed;
         }
     }
 }

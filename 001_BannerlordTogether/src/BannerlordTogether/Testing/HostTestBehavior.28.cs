@@ -699,7 +699,7 @@ namespace BannerlordTogether.Testing
             QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanDebugLabelBound", "client_caravan_registry_debug_label", BuildCaravanRegistryDebugLabelExpectation, 20f);
         }
 
-        private void QueueSharedClanHostCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -719,7 +719,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -739,7 +739,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -759,7 +759,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -778,7 +778,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -797,7 +797,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -817,7 +817,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -837,7 +837,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -857,7 +857,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -876,7 +876,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -894,7 +894,7 @@ namespace BannerlordTogether.Testing
                 RunNextStep();
             });
         }
-        private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -913,7 +913,7 @@ namespace BannerlordTogether.Testing
                 RunNextStep();
             });
         }
-        private void QueueClientCaravanHostObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientCaravanHostObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -933,7 +933,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -953,7 +953,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -973,7 +973,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -992,7 +992,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {

@@ -301,9 +301,9 @@ namespace BannerlordTogether.Testing
         /// In remote observation, the command is tagged with the test id and sent as an Observe
         /// request, so the verdict comes from the peer. Otherwise the host checks it locally.
         /// </summary>
-        private void RouteWarPartyTestCommand(string id, TestCommandPacket command, string waitReason, ref AssertionState state)
+        private void RouteWarPartyTestCommand(string id, TestCommandPacket command, string waitReason, bool remote)
         {
-            if (state.UseRemoteObservation)
+            if (remote)
             {
                 command.TestId = id;
                 command.Mode = TestCommandMode.Observe;

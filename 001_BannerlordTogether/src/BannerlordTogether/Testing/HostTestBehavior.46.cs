@@ -797,6 +797,38 @@ namespace BannerlordTogether.Testing
                 // by its SyncId.
                 return new PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty>(entry, WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.WarParty));
             }
+
+            // The query steps of the client-asset captures: a registered party must still be
+            // active, candidates are ordered by sync id, and the one taken has a leader.
+            internal bool A(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party()?.IsActive == true;
+            internal ulong a(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Entry().SyncId;
+            internal bool B(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party()?.LeaderHero != null;
+            internal bool B(WorldPartyRegistry.RegistryEntry entry) => IsClientCaravan(entry);
+            internal PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> b(WorldPartyRegistry.RegistryEntry entry) => new PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty>(entry, WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan));
+            internal bool b(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party()?.IsActive == true;
+            internal ulong C(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Entry().SyncId;
+            internal bool C(WorldPartyRegistry.RegistryEntry entry) => IsWarPartyOfLeader(entry);
+            internal bool c(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party() != null;
+            internal PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> c(WorldPartyRegistry.RegistryEntry entry) => CreatePartyPair(entry);
+            internal bool D(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party()?.IsActive == true;
+            internal ulong d(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Entry().SyncId;
+            internal bool E(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) => pair.Party()?.LeaderHero != null;
+
+            internal bool A(string text) => !string.IsNullOrEmpty(text);
+            internal string A(Hero hero) => hero.StringId;
+
+            internal bool N(WorldPartyRegistry.RegistryEntry entry) => entry.Kind == WorldPartyKind.Caravan;
+            internal ulong n(WorldPartyRegistry.RegistryEntry entry) => entry.SyncId;
+            internal bool O(WorldPartyRegistry.RegistryEntry entry) => entry.Kind == WorldPartyKind.Caravan;
+
+            /// <summary>
+            /// Caravan entries held under the client's owner slot, the caravan form of the
+            /// war-party filter above.
+            /// </summary>
+            private static bool IsClientCaravan(WorldPartyRegistry.RegistryEntry entry)
+            {
+                return entry.Kind == WorldPartyKind.Caravan && entry.Authority == LayerKind.Value2;
+            }
         }
     }
 }

@@ -25,7 +25,7 @@ namespace BannerlordTogether.Testing
                 // Ordering by settlement id keeps the chosen village the same from run to run for
                 // the same campaign state.
                 Settlement target = Settlement.All
-                    .Where(DelegateCache.Instance11.A)
+                    .Where(DelegateCache.Instance11.IsUnraidedVillage)
                     .OrderBy(DelegateCache.Instance11.GetSettlementId)
                     .FirstOrDefault();
                 // No candidate village is a recorded failure, not an abort. The later raid steps
@@ -182,22 +182,22 @@ namespace BannerlordTogether.Testing
                 {
                     Owner._total++;
                     TestCommandPacket packet = new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 };
-                    string warToken = warParty?.A().SyncId.ToString() ?? "missing";
-                    string caravanToken = caravan?.A().SyncId.ToString() ?? "missing";
+                    string warToken = warParty?.Entry().SyncId.ToString() ?? "missing";
+                    string caravanToken = caravan?.Entry().SyncId.ToString() ?? "missing";
                     Owner.RecordFailure(testName, packet, "host-fixture", "captured", "war=" + warToken + ";caravan=" + caravanToken, "expected one existing client-owned war party and caravan in the asset-heavy fixture");
                     Owner.RunNextStep();
                     return;
                 }
                 PartyRegistry.PartyRecord warRecord;
                 PartyLookup.CaravanAsset caravanAsset;
-                PartyRegistry.TryGetRecord(warParty.a(), out warRecord);
-                PartyLookup.A(caravan.a(), out caravanAsset);
+                PartyRegistry.TryGetRecord(warParty.Party(), out warRecord);
+                PartyLookup.A(caravan.Party(), out caravanAsset);
                 // The smoke targets are set only after both lookups succeed, so a failed capture
                 // leaves the earlier targets in place.
-                Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.A().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.A().DebugLabel ?? "" };
-                Owner._companionCaravanSmokeTarget = new SmokeTarget { Token = caravan.A().SyncId, HostName = caravanAsset.a(), Scenario = caravanAsset.b(), Reason = caravan.A().DebugLabel ?? "" };
+                Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.Entry().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.Entry().DebugLabel ?? "" };
+                Owner._companionCaravanSmokeTarget = new SmokeTarget { Token = caravan.Entry().SyncId, HostName = caravanAsset.a(), Scenario = caravanAsset.b(), Reason = caravan.Entry().DebugLabel ?? "" };
                 Owner._total++;
-                Owner.RecordPass(testName, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", $"war={warParty.A().SyncId}:{warParty.A().PartyId};caravan={caravan.A().SyncId}:{caravan.A().PartyId}");
+                Owner.RecordPass(testName, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", $"war={warParty.Entry().SyncId}:{warParty.Entry().PartyId};caravan={caravan.Entry().SyncId}:{caravan.Entry().PartyId}");
                 Owner.RunNextStep();
             }
         }
@@ -230,12 +230,12 @@ namespace BannerlordTogether.Testing
                     return;
                 }
                 PartyRegistry.PartyRecord warRecord;
-                PartyRegistry.TryGetRecord(warParty.a(), out warRecord);
+                PartyRegistry.TryGetRecord(warParty.Party(), out warRecord);
                 // Only the war-party target is replaced here. The caravan target from
                 // CaptureClientAssetsStep is kept.
-                Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.A().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.A().DebugLabel ?? "" };
+                Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.Entry().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.Entry().DebugLabel ?? "" };
                 Owner._total++;
-                Owner.RecordPass(Name, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", $"war={warParty.A().SyncId}:{warParty.A().PartyId}:leader={warRecord.ClientLeader()}");
+                Owner.RecordPass(Name, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", $"war={warParty.Entry().SyncId}:{warParty.Entry().PartyId}:leader={warRecord.ClientLeader()}");
                 Owner.RunNextStep();
             }
         }

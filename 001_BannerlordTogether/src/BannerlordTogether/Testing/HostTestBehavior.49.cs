@@ -17,8 +17,8 @@ namespace BannerlordTogether.Testing
             {
                 // A missing leader or home settlement becomes "", which can only match an empty
                 // target field, and an empty field is already treated as a wildcard.
-                string leaderId = pair.a()?.LeaderHero?.StringId ?? "";
-                string homeId = pair.a()?.PartyComponent?.HomeSettlement?.StringId ?? "";
+                string leaderId = pair.Party()?.LeaderHero?.StringId ?? "";
+                string homeId = pair.Party()?.PartyComponent?.HomeSettlement?.StringId ?? "";
                 // An empty HostName or Scenario acts as a wildcard, so a target with both empty
                 // matches every pair.
                 bool leaderMatches = string.IsNullOrEmpty(Target.HostName) || string.Equals(leaderId, Target.HostName, StringComparison.Ordinal);
@@ -29,7 +29,7 @@ namespace BannerlordTogether.Testing
                 }
                 // When leader and home do not both match, a party still matches if its debug label
                 // equals Target.Reason; an empty Reason disables this fallback.
-                if (!string.IsNullOrEmpty(Target.Reason) && string.Equals(pair.A().DebugLabel, Target.Reason, StringComparison.Ordinal))
+                if (!string.IsNullOrEmpty(Target.Reason) && string.Equals(pair.Entry().DebugLabel, Target.Reason, StringComparison.Ordinal))
                 {
                     return true;
                 }

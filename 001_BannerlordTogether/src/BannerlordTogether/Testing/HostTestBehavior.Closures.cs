@@ -1,0 +1,160 @@
+using System;
+using Diagnostics;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Party;
+using TestCommands;
+
+namespace BannerlordTogether.Testing
+{
+    /// <summary>
+    /// The state the queued steps carry from the moment they are queued to the moment they run.
+    /// </summary>
+    public partial class HostTestBehavior : CampaignBehaviorBase
+    {
+        /// <summary>
+        /// Passed by ref through a group of routed checks: remote checks are observed on the
+        /// client, the others on the host.
+        /// </summary>
+        private struct AssertionContext
+        {
+            public bool Remote;
+            public HostTestBehavior Owner;
+
+            public bool UseRemoteObservation => Remote;
+        }
+
+        private sealed partial class SelectVillageRaidTargetStep
+        {
+            public HostTestBehavior Owner;
+            public string Prefix;
+        }
+
+        private sealed partial class AssetTargetHolder
+        {
+            public SmokeTarget Target;
+        }
+
+        private sealed partial class BanditRewriteStep
+        {
+            public HostTestBehavior Behavior;
+            public string StepName;
+        }
+
+        private sealed partial class MergedDefenderRepairSteps
+        {
+            /// <summary>
+            /// Once the menu has rendered, the client must still sit in the defender wait menu.
+            /// </summary>
+            internal void VerifyMenuAfterRenderSettle()
+            {
+                string testId = TestPrefix + "_ClientMergedDefense_WaitMenuAfterRenderSettle";
+                Behavior.StartRemoteObservation(testId, new TestCommandPacket
+                {
+                    TestId = testId,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
+                    Key = "current_menu_id",
+                    ExpectedString = "bt_merged_siege_wait",
+                    TimeoutSeconds = 5f
+                }, "checking client defender wait menu survives render settle");
+            }
+
+            /// <summary>
+            /// After the cleanup leave, the client's merged defender wait must have ended.
+            /// </summary>
+            internal void ReopenMenuAfterLeaveCleanup()
+            {
+                string testId = TestPrefix + "_ClientMergedDefense_WaitEndedAfterLeave";
+                string settlementId = Behavior._cachedSiegeSmokeTarget?.SettlementId ?? "";
+                if (string.IsNullOrEmpty(settlementId))
+                {
+                    Behavior.RecordSkip(testId, "no siege fixture for the leave cleanup check");
+                    Behavior.RunNextStep();
+                    return;
+                }
+
+                Behavior.StartRemoteObservation(testId, new TestCommandPacket
+                {
+                    TestId = testId,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Campaign,
+                    TargetId = settlementId,
+                    Key = "merged_siege_waiting_mode",
+                    ExpectedString = "",
+                    TimeoutSeconds = 10f
+                }, "checking client merged defender wait ended after leave cleanup at " + settlementId);
+            }
+        }
+
+        /// <summary>
+        /// Checks that a removed asset stays gone; the target is read when the step runs.
+        /// </summary>
+        private sealed class AbsenceObservation
+        {
+            public HostTestBehavior Owner;
+            public string TestId;
+            public string Key;
+            public bool IsRemote;
+            public Func<SmokeTarget> GetRemovedAsset;
+            public Func<SmokeTarget, string> BuildAuxValue;
+            public string RemoteLabel;
+
+            internal void Execute()
+            {
+                Owner.StartRemovedSharedClassAssetGoneStep(TestId, Key, IsRemote, GetRemovedAsset, BuildAuxValue, RemoteLabel);
+            }
+        }
+
+        private sealed class VerifyRemovedWarTargetStep
+        {
+            public HostTestBehavior Owner;
+            public string TestId;
+
+            internal void Execute()
+            {
+                Owner.RestoreSharedClanDiplomacyNeutralStep(TestId);
+            }
+        }
+
+        private sealed class CleanupNeutralWarStep
+        {
+            public HostTestBehavior Owner;
+            public string TestId;
+
+            internal void Execute()
+            {
+                Owner.NormalizeSharedClanWarContinuityDiplomacy(TestId);
+            }
+        }
+
+        /// <summary>
+        /// A war-party registry entry matches the saved target when its label names the same
+        /// leader and second party ("warparty:leader:second").
+        /// </summary>
+        private sealed class MatchesAssetPartyPredicate
+        {
+            public SmokeTarget Target;
+
+            internal bool Execute(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
+            {
+                string label = pair.Entry().DebugLabel;
+                return string.Equals(ParseWarPartyDebugLabelPart(label, 1), Target.HostName, StringComparison.Ordinal)
+                    && string.Equals(ParseWarPartyDebugLabelPart(label, 2), Target.ClientName, StringComparison.Ordinal);
+            }
+        }
+
+        /// <summary>
+        /// A caravan matches the saved target by leader and home settlement, as the asset target
+        /// holder matches it.
+        /// </summary>
+        private sealed class CaravanResolution
+        {
+            public SmokeTarget Target;
+
+            internal bool Execute(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
+            {
+                return new AssetTargetHolder { Target = Target }.Matches(pair);
+            }
+        }
+    }
+}
