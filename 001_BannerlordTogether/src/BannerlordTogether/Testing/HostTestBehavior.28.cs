@@ -34,7 +34,7 @@ namespace BannerlordTogether.Testing
                         companionAssetTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = descriptor?.HeroId ?? "",
                             PartyId = descriptor?.PartyId ?? "",
                             ExpectedString = "War party registry disbanded on client"
@@ -48,7 +48,7 @@ namespace BannerlordTogether.Testing
 
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = leader.StringId,
                     PartyId = party.StringId,
                     ExpectedString = "War party registry disbanded on client"
@@ -462,7 +462,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_baseline_registry_id",
@@ -514,7 +514,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_host_family_baseline",
@@ -563,7 +563,7 @@ namespace BannerlordTogether.Testing
                 var descriptor = _companionAssetSmokeTarget;
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = descriptor?.HeroId ?? "",
                     PartyId = descriptor?.PartyId ?? "",
                     Key = $"{prefix}_host_family_after_disband",
@@ -629,7 +629,7 @@ namespace BannerlordTogether.Testing
                         $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             Text = registryTarget,
                             ExpectedString = HostCaravanFixtureTag
                         },
@@ -650,7 +650,7 @@ namespace BannerlordTogether.Testing
                         $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             Text = registryTarget,
                             ExpectedString = HostCaravanFixtureTag
                         },
@@ -676,7 +676,7 @@ namespace BannerlordTogether.Testing
                     $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         HeroId = leader.StringId,
                         PartyId = party.StringId,
                         Text = registryTarget,
@@ -699,7 +699,7 @@ namespace BannerlordTogether.Testing
             QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanDebugLabelBound", "client_caravan_registry_debug_label", BuildCaravanRegistryDebugLabelExpectation, 20f);
         }
 
-        private void QueueSharedClanHostCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -707,7 +707,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -719,7 +719,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -728,7 +728,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -739,7 +739,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -748,7 +748,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -759,7 +759,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -767,7 +767,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -778,7 +778,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -786,7 +786,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -797,7 +797,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -805,7 +805,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -817,7 +817,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -826,7 +826,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -837,7 +837,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -846,7 +846,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -857,7 +857,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -865,7 +865,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -876,7 +876,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -884,7 +884,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -894,7 +894,7 @@ namespace BannerlordTogether.Testing
                 RunNextStep();
             });
         }
-        private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -902,7 +902,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -913,7 +913,7 @@ namespace BannerlordTogether.Testing
                 RunNextStep();
             });
         }
-        private void QueueClientCaravanHostObservation(string testId, int expectedPresent, float timeoutSeconds)
+        private void QueueClientCaravanHostObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
             _steps.Enqueue(() =>
             {
@@ -921,7 +921,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         PartyId = HostCaravanFixtureTag,
                         Key = "client_caravan_fixture_present",
                         ExpectedInt = expectedPresent
@@ -933,7 +933,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -942,7 +942,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -953,7 +953,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds)
+        private void QueueClientCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -962,7 +962,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
                     },
@@ -973,7 +973,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -981,7 +981,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -992,7 +992,7 @@ namespace BannerlordTogether.Testing
             });
         }
 
-        private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds)
+        private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
             _steps.Enqueue(() =>
             {
@@ -1000,7 +1000,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Key = key,
                         ExpectedInt = expected
                     },
@@ -1019,7 +1019,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         Text = CampaignAuthorityResolver.OwnershipKindLocalGhost,
                         Key = SettlementFinanceBridge.AuthorityKindKey,
                         ExpectedString = SettlementFinanceBridge.AuthorityClientApplied
@@ -1045,7 +1045,7 @@ namespace BannerlordTogether.Testing
                     testId,
                     new TestCommandPacket
                     {
-                        TargetKind = TestTargetKind.TrackedHero,
+                        TargetKind = TestTargetKind.Campaign,
                         HeroId = descriptor.HeroId,
                         Key = "client_finance_snapshot_retainer_payable",
                         ExpectedString = SettlementFinanceBridge.SentinelSnapshotSettlementStringId
@@ -1073,7 +1073,7 @@ namespace BannerlordTogether.Testing
                         disbandTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = descriptor?.HeroId ?? "",
                             PartyId = descriptor?.PartyId ?? "",
                             ExpectedString = "Caravan registry disbanded on client"
@@ -1087,7 +1087,7 @@ namespace BannerlordTogether.Testing
 
                 var packet = new TestCommandPacket
                 {
-                    TargetKind = TestTargetKind.TrackedHero,
+                    TargetKind = TestTargetKind.Campaign,
                     HeroId = leader.StringId,
                     PartyId = party.StringId,
                     ExpectedString = "Caravan registry disbanded on client"
@@ -1105,7 +1105,7 @@ namespace BannerlordTogether.Testing
                             disbandTestId,
                             new TestCommandPacket
                             {
-                                TargetKind = TestTargetKind.TrackedHero,
+                                TargetKind = TestTargetKind.Campaign,
                                 HeroId = leader.StringId,
                                 PartyId = party.StringId,
                                 ExpectedString = "Caravan registry disbanded on client"
@@ -1123,7 +1123,7 @@ namespace BannerlordTogether.Testing
                         disbandTestId,
                         new TestCommandPacket
                         {
-                            TargetKind = TestTargetKind.TrackedHero,
+                            TargetKind = TestTargetKind.Campaign,
                             HeroId = leader.StringId,
                             PartyId = party.StringId,
                             ExpectedString = "Caravan registry disbanded on client"
