@@ -68,5 +68,3 @@ global using TaleWorlds.Engine.InputSystem;
 global using TaleWorlds.TwoDimension.Standalone;
 global using TaleWorlds.GauntletUI;
 global using TaleWorlds.Core.ViewModelCollection;
-global using MathF = TaleWorlds.Library.MathF;
-global using Module = TaleWorlds.MountAndBlade.Module;

@@ -24,6 +24,7 @@ using TaleWorlds.MountAndBlade;
 using TaleWorlds.ScreenSystem;
 using TaleWorlds.Localization;
 using System.Diagnostics;
+using Module = TaleWorlds.MountAndBlade.Module;
 
 namespace BannerlordTogether
 {
@@ -134,14 +135,14 @@ namespace BannerlordTogether
 
                             if (modeId == "steam-invite")
                             {
-                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.FriendsOnly, "");
+                                ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.FriendsOnly, "");
                                 return;
                             }
                         }
 
                         // Reached for Direct IP, and also when nothing was selected, in which case
                         // hostMode is the default enum value.
-                        ShowHostCampaignSourcePrompt(hostMode, LobbyVisibility.FriendsOnly, "");
+                        ShowHostCampaignSourcePrompt(hostMode, NetworkDefaults.FriendsOnly, "");
                     },
                     null,
                     "",
@@ -164,7 +165,7 @@ namespace BannerlordTogether
                     {
                         // A null password from the inquiry becomes an empty string, which means no
                         // password.
-                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, LobbyVisibility.Public, password ?? "");
+                        ShowHostCampaignSourcePrompt(CoopHostMode.Both, NetworkDefaults.Public, password ?? "");
                     },
                     () =>
                     {
@@ -194,12 +195,12 @@ namespace BannerlordTogether
 
         private void StartHostMenuFlow(CoopHostMode hostMode)
         {
-            StartHostMenuFlow(hostMode, LobbyVisibility.FriendsOnly, "");
+            StartHostMenuFlow(hostMode, NetworkDefaults.FriendsOnly, "");
         }
 
         private void ShowHostCampaignSourcePrompt(
             CoopHostMode hostMode,
-            LobbyVisibility steamLobbyVisibility,
+            NetworkDefaults steamLobbyVisibility,
             string lobbyPassword)
         {
             var options = new List<InquiryElement>
@@ -244,7 +245,7 @@ namespace BannerlordTogether
                 false);
         }
 
-        private void StartHostMenuFlow(CoopHostMode hostMode, LobbyVisibility steamLobbyVisibility, string lobbyPassword)
+        private void StartHostMenuFlow(CoopHostMode hostMode, NetworkDefaults steamLobbyVisibility, string lobbyPassword)
         {
             // The network session starts before the save picker opens. If the picker is then
             // dismissed without loading, the host is left listening with no campaign, and
@@ -261,7 +262,7 @@ namespace BannerlordTogether
 
         private void BeginHostNetworkSession(
             CoopHostMode hostMode,
-            LobbyVisibility steamLobbyVisibility,
+            NetworkDefaults steamLobbyVisibility,
             string lobbyPassword)
         {
             CoopSession.SharedSaveMode = true;
@@ -283,7 +284,7 @@ namespace BannerlordTogether
                 // the host stays on Direct IP, and no lobby is advertised that clients could not
                 // reach.
                 var steamRelayStarted = CoopSession.Server?.StartSteamRelay() == true;
-                var steamVisibilityDescription = steamLobbyVisibility == LobbyVisibility.Public
+                var steamVisibilityDescription = steamLobbyVisibility == NetworkDefaults.Public
                     ? "public Steam lobby"
                     : "Steam invite lobby";
                 if (steamRelayStarted)
@@ -327,7 +328,7 @@ namespace BannerlordTogether
 
         private void StartFreshSandboxHostFlow(
             CoopHostMode hostMode,
-            LobbyVisibility steamLobbyVisibility,
+            NetworkDefaults steamLobbyVisibility,
             string lobbyPassword)
         {
             // A stale host session that has no save is cleared so that a fresh sandbox can be
@@ -593,8 +594,8 @@ namespace BannerlordTogether
             {
                 // The browser state is cleared before a new query, so results from an earlier
                 // search are not shown or paged.
-                _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
-                _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
+                _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
+                _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
                 _steamLobbyBrowserSearchQuery = "";
                 _steamLobbyBrowserPageIndex = 0;
                 _steamLobbyBrowserSearchInProgress = false;
@@ -617,8 +618,8 @@ namespace BannerlordTogether
             {
                 if (_steamInitialized)
                 {
-                    _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
-                    _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
+                    _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
+                    _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
                     _steamLobbyBrowserSearchQuery = "";
                     _steamLobbyBrowserPageIndex = 0;
                     _steamLobbyBrowserSearchInProgress = false;
@@ -908,6 +909,25 @@ namespace BannerlordTogether
             {
                 ClientTestBehavior.Instance?.TickActiveCommandFromApplicationTick(dt);
             }
+        }
+
+        /// <summary>
+        /// Runs when the sandbox game manager sets up the new campaign for a pending fresh co-op
+        /// host. The session has not started yet; hosting waits for character creation and the
+        /// first save.
+        /// </summary>
+        private static void InitializeSandboxCampaignForFreshCoopHost()
+        {
+            if (_pendingFreshSandboxHostStart == null)
+            {
+                return;
+            }
+
+            CoopSession.State = CoopSessionState.Hosting_NoSave;
+            DiagnosticLog2.Info(
+                "[BT HOSTING] " +
+                $"FreshSandboxCampaignInitialized mode={_pendingFreshSandboxHostStart.HostMode} " +
+                $"save={_pendingFreshSandboxHostStart.SavePath}");
         }
     }
 }

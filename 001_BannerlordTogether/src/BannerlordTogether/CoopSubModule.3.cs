@@ -11,7 +11,7 @@ using SandBox;
 using BannerlordTogether.Testing;
 using DiagnosticLog2 = Diagnostics.DiagnosticLog2;
 using ReportEntryFactory = TestCommands.ReportEntryFactory;
-using LobbyVisibility = Spectating.LobbyVisibility;
+using NetworkDefaults = Spectating.NetworkDefaults;
 
 namespace BannerlordTogether {
     public partial class CoopSubModule : MBSubModuleBase
@@ -174,7 +174,7 @@ namespace BannerlordTogether {
             // Calls the host menu flow directly so the suite does not need to synthesize Gauntlet button clicks.
             try
             {
-                StartHostMenuFlow(CoopHostMode.DirectIp, LobbyVisibility.FriendsOnly, "");
+                StartHostMenuFlow(CoopHostMode.DirectIp, NetworkDefaults.FriendsOnly, "");
             }
             catch (Exception ex)
             {

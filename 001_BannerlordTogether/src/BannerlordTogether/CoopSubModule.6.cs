@@ -133,7 +133,7 @@ namespace BannerlordTogether
 
             DiagnosticLog2.Write("[BT TIME] PauseStateSend initiator=" + NormalizeDiagnosticValue(pkt.Initiator) + " "
                           + $"paused={pkt.IsPaused} fast={pkt.IsFastForward} allowClientTime={pkt.AllowClientTimeControl} "
-                          + $"force={force} activeReasons={_pauseCoordinator.Describe()} {BuildPauseDiagnosticContext()}");
+                          + $"force={force} activeReasons={_pauseCoordinator.ActiveReasonList()} {BuildPauseDiagnosticContext()}");
         }
 
         private static void LogPauseStateApplied(PauseStatePacket pkt, bool stateChanged, bool timeControlPermissionChanged) {
@@ -176,8 +176,8 @@ namespace BannerlordTogether
             _pendingHostSaveLoadCancelElapsed = 0f;
             _steamPasswordApprovedLobbies.Clear();
             _steamSpectatorWarningApprovedLobbies.Clear();
-            _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
-            _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
+            _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
+            _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
             _steamLobbyBrowserSearchQuery = "";
             _steamLobbyBrowserPageIndex = 0;
             _steamLobbyBrowserSearchInProgress = false;
@@ -188,8 +188,8 @@ namespace BannerlordTogether
             _mergedBattleAutoPauseActive = false;
             _townWalkaroundAutoPauseActive = false;
             _bothPlayersBattleAutoPauseActive = false;
-            _pauseCoordinator.Clear();
-            // Runs after _pauseCoordinator.Clear and logs "session-reset" only when a presence was
+            _pauseCoordinator.Reset();
+            // Runs after _pauseCoordinator.Reset and logs "session-reset" only when a presence was
             // actually recorded.
             ClearRemoteClientBattlePresence("session-reset");
             _lastClientBattlePresenceSentIsInBattle = false;
@@ -230,7 +230,7 @@ namespace BannerlordTogether
             }
         }
 
-        private void OnSteamLobbiesFound(LobbyInfo[] lobbies) {
+        private void OnSteamLobbiesFound(SteamLobby[] lobbies) {
             // The flag is captured before it is cleared. The browser replaces the open inquiry
             // only when a search was showing, and otherwise opens fresh.
             bool wasSearchingCurrentQuery = _steamLobbyBrowserSearchInProgress;
@@ -241,7 +241,7 @@ namespace BannerlordTogether
             ShowSteamLobbyBrowserPage(replaceActiveInquiry: wasSearchingCurrentQuery);
         }
 
-        private void OnSteamLobbyBucketQueryProgress(LobbyInfo[] lobbies, int completedBuckets, int totalBuckets) {
+        private void OnSteamLobbyBucketQueryProgress(SteamLobby[] lobbies, int completedBuckets, int totalBuckets) {
             // Progress that arrives after the user cancelled or cleared the search is ignored, so
             // a late bucket cannot reopen the browser.
             if (!_steamLobbyBrowserSearchInProgress) {
@@ -256,7 +256,7 @@ namespace BannerlordTogether
             ShowSteamLobbyBrowserPage(replaceActiveInquiry: completedBuckets > 0);
         }
 
-        private void SetSteamLobbyBrowserLobbies(LobbyInfo[] lobbies, bool resetPage) {
+        private void SetSteamLobbyBrowserLobbies(SteamLobby[] lobbies, bool resetPage) {
             // Every role other than Spectator is treated as GameplayClient for filtering and
             // hints.
             CoopSessionRole requestedRole = CoopSession.RequestedSessionRole == CoopSessionRole.Spectator
@@ -266,7 +266,7 @@ namespace BannerlordTogether
             // open ones before passworded ones, then orders by name without case and finally by
             // id. The id makes the order stable when names repeat, so paging stays consistent
             // between refreshes.
-            _steamLobbyBrowserAllResults = (lobbies ?? new LobbyInfo[0])
+            _steamLobbyBrowserAllResults = (lobbies ?? new SteamLobby[0])
                                            .Where(lobby => SessionListFormatter.IsVisibleToRole(lobby, requestedRole))
                                            .OrderByDescending(lobby => lobby.HasServer)
                                            .ThenBy(lobby => lobby.HasPassword)
@@ -342,7 +342,7 @@ namespace BannerlordTogether
                     ""
                 ));
             }
-            foreach (LobbyInfo lobby in _steamLobbyBrowserResults
+            foreach (SteamLobby lobby in _steamLobbyBrowserResults
                                               .Skip(startIndex)
                                               .Take(SteamLobbyBrowserPageSize)) {
                 // A lobby that is not listed still shows as a row, but it is disabled so it cannot
@@ -408,7 +408,7 @@ namespace BannerlordTogether
                 "Cancel",
                 selected => {
                     // Selection identifiers are either fixed strings for the control rows or the
-                    // LobbyInfo itself. An unknown string id is ignored.
+                    // SteamLobby itself. An unknown string id is ignored.
                     if (selected == null || selected.Count == 0) {
                         return;
                     }
@@ -443,7 +443,7 @@ namespace BannerlordTogether
                         }
                         return;
                     }
-                    if (selectedId is LobbyInfo lobby) {
+                    if (selectedId is SteamLobby lobby) {
                         if (IsMockSteamLobby(lobby)) {
                             InformationManager.DisplayMessage(new InformationMessage(
                                 "[BT DEBUG] Mock Steam lobby selected; no network connection started.",
@@ -512,8 +512,8 @@ namespace BannerlordTogether
                         return;
                     }
 
-                    _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
-                    _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
+                    _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
+                    _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
                     _steamLobbyBrowserPageIndex = 0;
                     _steamLobbyBrowserSearchInProgress = true;
                     _steamLobbyBrowserSearchBucketsComplete = 0;
@@ -572,7 +572,7 @@ namespace BannerlordTogether
             ShowMockSteamLobbyBrowser();
         }
 
-        private static bool IsMockSteamLobby(LobbyInfo lobby) {
+        private static bool IsMockSteamLobby(SteamLobby lobby) {
             return MockSteamLobbies.IsMock(lobby);
         }
 
@@ -596,7 +596,7 @@ namespace BannerlordTogether
         }
 
 
-        private void ShowSteamLobbyPasswordPrompt(LobbyInfo lobby, bool alreadyJoined) {
+        private void ShowSteamLobbyPasswordPrompt(SteamLobby lobby, bool alreadyJoined) {
             InformationManager.ShowTextInquiry(new TextInquiryData(
                 "Lobby Password",
                 "Enter password for " + lobby.LobbyName + ".",
@@ -613,7 +613,7 @@ namespace BannerlordTogether
             ));
         }
 
-        private static Tuple<bool, string> ValidateSteamLobbyPassword(LobbyInfo lobby, string password) {
+        private static Tuple<bool, string> ValidateSteamLobbyPassword(SteamLobby lobby, string password) {
             if (string.IsNullOrEmpty(password)) {
                 return Tuple.Create(false, "Password required");
             }
@@ -628,7 +628,7 @@ namespace BannerlordTogether
             return Tuple.Create(true, "");
         }
 
-        private void ContinueSteamLobbyJoinWithPassword(LobbyInfo lobby, string password, bool alreadyJoined) {
+        private void ContinueSteamLobbyJoinWithPassword(SteamLobby lobby, string password, bool alreadyJoined) {
             if (!SteamLobbyManager.VerifyPassword(lobby, password)) {
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[BT] Incorrect lobby password.",
@@ -666,7 +666,7 @@ namespace BannerlordTogether
             }
         }
 
-        private void OnSteamLobbyJoined(LobbyInfo lobby) {
+        private void OnSteamLobbyJoined(SteamLobby lobby) {
             // A lobby with a zero id, no server or a zero host cannot be reached by relay. The
             // player leaves the lobby and is sent to the Direct IP prompt as a gameplay client.
             if (lobby.LobbyId == 0 || !lobby.HasServer || lobby.HostSteamId == 0) {
@@ -710,7 +710,7 @@ namespace BannerlordTogether
             }
         }
 
-        private static bool TryApplySteamInviteRole(LobbyInfo lobby) {
+        private static bool TryApplySteamInviteRole(SteamLobby lobby) {
             CoopSessionRole role = SessionListFormatter.GetSessionRole(lobby);
             // Unknown is the sign that neither a player slot nor a spectator slot is free.
             if (role == CoopSessionRole.Unknown) {
@@ -740,7 +740,7 @@ namespace BannerlordTogether
             return true;
         }
 
-        private void ConnectToSteamLobby(LobbyInfo lobby) {
+        private void ConnectToSteamLobby(SteamLobby lobby) {
             // Approvals are used once per join. They are cleared before any route check, so a
             // failed connect does not skip the prompts on the next try.
             _steamPasswordApprovedLobbies.Remove(lobby.LobbyId);

@@ -13,8 +13,8 @@ namespace BannerlordTogether
     {
         private readonly HashSet<ulong> _steamPasswordApprovedLobbies = new HashSet<ulong>();
         private readonly HashSet<ulong> _steamSpectatorWarningApprovedLobbies = new HashSet<ulong>();
-        private LobbyInfo[] _steamLobbyBrowserAllResults = Array.Empty<LobbyInfo>();
-        private LobbyInfo[] _steamLobbyBrowserResults = Array.Empty<LobbyInfo>();
+        private SteamLobby[] _steamLobbyBrowserAllResults = Array.Empty<SteamLobby>();
+        private SteamLobby[] _steamLobbyBrowserResults = Array.Empty<SteamLobby>();
         private string _steamLobbyBrowserSearchQuery = "";
         private readonly List<string> _mainMenuHostSaveLoadCancelSuiteLog = new List<string>();
         private DateTime _nextDiscordPresenceRetryUtc = DateTime.UtcNow;
@@ -95,7 +95,7 @@ namespace BannerlordTogether
             "BannerlordTogether",
             "last_ip.txt");
 
-        private static void BeginSteamRelayConnect(LobbyInfo lobby)
+        private static void BeginSteamRelayConnect(SteamLobby lobby)
         {
             // Any requested role other than Spectator joins as a gameplay client, so an unset or
             // host role never reaches StartSteamClient.
@@ -108,16 +108,16 @@ namespace BannerlordTogether
             // State is set to waiting-for-save before the client starts, so anything the
             // connection raises at once already sees the client state.
             CoopSession.State = CoopSessionState.Client_WaitingSave;
-            // lobby.HostSteamId is passed through as it stands; the relay connection is keyed on it rather
+            // lobby.pt is passed through as it stands; the relay connection is keyed on it rather
             // than on an address.
-            CoopSession.StartSteamClient(lobby.HostSteamId, role);
+            CoopSession.StartSteamClient(lobby.pt, role);
             InformationManager.DisplayMessage(new InformationMessage("[BT] Connecting through Steam relay...", Colors.Green));
         }
 
         private sealed class FreshSandboxHostStart
         {
             public CoopHostMode HostMode;
-            public LobbyVisibility LobbyInfo;
+            public NetworkDefaults LobbyInfo;
             public bool UseSavedSession;
             public bool IsSpectator;
             public string SessionName = "";
@@ -142,19 +142,19 @@ namespace BannerlordTogether
         {
             private const ulong MockLobbyIdBase = 0xFFFF000000000000UL;
 
-            internal static bool IsMock(LobbyInfo lobby)
+            internal static bool IsMock(SteamLobby lobby)
             {
                 return lobby.LobbyId >= MockLobbyIdBase;
             }
 
-            internal static LobbyInfo[] CreateMocks(int count)
+            internal static SteamLobby[] CreateMocks(int count)
             {
-                var lobbies = new LobbyInfo[Math.Max(0, count)];
+                var lobbies = new SteamLobby[Math.Max(0, count)];
                 for (int i = 0; i < lobbies.Length; i++)
                 {
                     int gameplayPlayers = 1 + i % 2;
                     int spectators = i % 10;
-                    lobbies[i] = new LobbyInfo(
+                    lobbies[i] = new SteamLobby(
                         MockLobbyIdBase + (ulong)i,
                         "Mock Host " + (i + 1),
                         "Mock Lobby " + (i + 1),
@@ -174,6 +174,35 @@ namespace BannerlordTogether
                         spectators < SpectatorWarningThreshold);
                 }
                 return lobbies;
+            }
+        }
+
+        /// <summary>
+        /// Logs the host's campaign time control whenever the menu, mode or shared pause it
+        /// shows changes, so time left stopped after a menu can be traced.
+        /// </summary>
+        private static class HostMenuTimeRestorer
+        {
+            private static string _lastState = "";
+
+            internal static void LogStateIfNeeded(string source)
+            {
+                Campaign campaign = Campaign.Current;
+                if (!CoopSession.IsHost || campaign == null)
+                {
+                    return;
+                }
+
+                string state = "menu=" + (campaign.CurrentMenuContext?.GameMenu?.StringId ?? "none") +
+                               " mode=" + campaign.TimeControlMode +
+                               " paused=" + CoopSession.IsPaused;
+                if (string.Equals(state, _lastState, StringComparison.Ordinal))
+                {
+                    return;
+                }
+
+                _lastState = state;
+                global::Diagnostics.DiagnosticLog2.Info("[BT TIME] HostMenuTimeState source=" + source + " " + state);
             }
         }
     }

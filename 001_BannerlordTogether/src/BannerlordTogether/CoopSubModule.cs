@@ -157,7 +157,7 @@ namespace BannerlordTogether
                 bool usedRelay = CoopSession.Server?.StartSteamRelay() == true;
                 if (usedRelay)
                 {
-                    SteamLobbyManager.CreateHostLobby(CoopSession.HostMode, LobbyVisibility.Public, "", true);
+                    SteamLobbyManager.CreateHostLobby(CoopSession.HostMode, NetworkDefaults.Public, "", true);
                 }
                 else
                 {

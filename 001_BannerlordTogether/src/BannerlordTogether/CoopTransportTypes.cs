@@ -32,30 +32,3 @@ public enum CoopSessionState
     Ready = 7,
     Error = 8,
 }
-
-/// <summary>
-/// Why campaign time is held. Each reason is one flag of the host's pause coordinator; time runs
-/// only while none is set.
-/// </summary>
-public enum PauseReason
-{
-    ManualPause,
-    ManualSaveSync,
-    HeroCreation,
-    Battle,
-    TownWalk,
-    BothPlayersBattle,
-    LootHold,
-}
-
-/// <summary>
-/// The host's answer to a client's time control command.
-/// </summary>
-public enum Outcome
-{
-    Rejected_DisabledByHost,
-    Rejected_SessionNotReady,
-    Rejected_HostInBattle,
-    Rejected_ClientNotMapState,
-    Accepted,
-}
