@@ -3750,3 +3750,236 @@ namespace BannerlordTogether
         }
     }
 }
+
+namespace BannerlordTogether
+{
+    /// <summary>
+    /// What kind of thing a shared-clan transition asset or blocking reason is about. Stored as a
+    /// byte in the packets; Unknown2 is the zero value of a reason that names no asset.
+    /// </summary>
+    public enum AssetKind : byte
+    {
+        Unknown2,
+        Other,
+        Settlement,
+        Fief,
+        HostileSettlement,
+        HostileSettlementAsset,
+        SettlementGovernor,
+        Governor,
+        Workshop,
+        WorkshopOrIndustry,
+        Caravan,
+        CompanionCaravan,
+        WarParty,
+        CompanionWarParty,
+        CompanionHero,
+        Army,
+        MainPartyArmy,
+        MapEvent,
+        MainPartyMapEvent,
+        Encounter,
+        PlayerEncounter,
+        SiegeOrRaid,
+        MainPartySiegeRaid,
+        War,
+        ActiveWar,
+        Captive,
+        MainHeroPrisoner,
+        Fugitive,
+        MainHeroFugitive,
+    }
+
+    /// <summary>
+    /// Which system owns an asset during a shared-clan transition.
+    /// </summary>
+    public enum AssetAuthority : byte
+    {
+        Native,
+        Host,
+        WorldPartySync,
+    }
+
+    /// <summary>
+    /// What a migration plan step does with its asset.
+    /// </summary>
+    public enum MigrationStepKind : byte
+    {
+        Supported,
+        Preserved,
+        PreserveForClientTeardown,
+        Cleanup,
+        Skipped,
+        Blocked,
+    }
+
+    public enum PreflightOutcome : byte
+    {
+        Blocked,
+        Ready2,
+        Joining,
+        Handoff,
+        Blocked2,
+    }
+
+    public enum JoinApplyOutcome : byte
+    {
+        Disabled,
+        Enabled,
+        Applied,
+        Blocked,
+    }
+
+    public enum LeaveOutcome : byte
+    {
+        Blocked,
+        Clean,
+    }
+
+    public enum LeaveApplyOutcome : byte
+    {
+        Blocked,
+        Applied,
+    }
+
+    /// <summary>
+    /// Why a hero cannot move clans with the join; several reasons can hold at once.
+    /// </summary>
+    [Flags]
+    public enum JoinReasonCode
+    {
+        None = 0,
+        PartyLeader = 1,
+        ArmyMember = 2,
+        Prisoner = 4,
+        Governor = 8,
+        Encounter = 16,
+        ActiveQuest = 32,
+        PregnancyLifecyclePending = 64,
+        UnsafeSpouseIdentity = 128,
+    }
+
+    /// <summary>
+    /// The clan each player had before a shared-clan join, kept per owner slot and character slot
+    /// so a leave can restore it. It is saved with the campaign as text.
+    /// </summary>
+    internal sealed class DormantBaselineStore
+    {
+        private const char FieldSeparator = '\u001F';
+        private const char RecordSeparator = '\u001E';
+
+        private readonly Dictionary<string, ClanSnapshot> _baselines = new Dictionary<string, ClanSnapshot>(StringComparer.Ordinal);
+
+        internal int Count => _baselines.Count;
+
+        private static string Key(LayerKind slot, string characterSlotId)
+        {
+            return ((byte)slot).ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + (characterSlotId ?? "");
+        }
+
+        /// <summary>
+        /// Only a complete snapshot is kept; a later one for the same slots replaces it.
+        /// </summary>
+        internal bool Record(ClanSnapshot baseline, string characterSlotId)
+        {
+            if (!baseline.IsComplete)
+            {
+                return false;
+            }
+
+            string key = Key(baseline.Slot, characterSlotId);
+            _baselines.Remove(key);
+            _baselines[key] = baseline;
+            return true;
+        }
+
+        internal bool TryGet(LayerKind slot, string characterSlotId, out ClanSnapshot baseline)
+        {
+            return _baselines.TryGetValue(Key(slot, characterSlotId), out baseline);
+        }
+
+        /// <summary>
+        /// Any character slot of the owner; the one recorded last wins.
+        /// </summary>
+        internal bool TryGet(LayerKind slot, out ClanSnapshot baseline)
+        {
+            baseline = ClanSnapshot.Empty;
+            bool found = false;
+            foreach (var entry in _baselines.Values)
+            {
+                if (entry.Slot == slot)
+                {
+                    baseline = entry;
+                    found = true;
+                }
+            }
+
+            return found;
+        }
+
+        internal string Serialize()
+        {
+            var records = new List<string>();
+            foreach (var pair in _baselines)
+            {
+                var b = pair.Value;
+                string characterSlotId = pair.Key.Substring(pair.Key.IndexOf('|') + 1);
+                records.Add(string.Join(FieldSeparator.ToString(), new[]
+                {
+                    characterSlotId,
+                    ((int)b.SessionMode).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    ((int)b.Slot).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.HeroName, b.HeroId, b.ClanName, b.ClanStringId, b.TierText, b.ClanNote,
+                    b.Tier.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.Renown.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    b.Influence.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                    b.Culture,
+                    b.Strength.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.Wealth.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.Gold.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
+                }));
+            }
+
+            return string.Join(RecordSeparator.ToString(), records);
+        }
+
+        /// <summary>
+        /// Replaces the store with the saved records and returns how many were restored; a
+        /// malformed record is skipped.
+        /// </summary>
+        internal int Deserialize(string data)
+        {
+            _baselines.Clear();
+            if (string.IsNullOrEmpty(data))
+            {
+                return 0;
+            }
+
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            foreach (string record in data.Split(RecordSeparator))
+            {
+                string[] f = record.Split(FieldSeparator);
+                if (f.Length != 16 ||
+                    !int.TryParse(f[1], System.Globalization.NumberStyles.Integer, inv, out int sessionMode) ||
+                    !int.TryParse(f[2], System.Globalization.NumberStyles.Integer, inv, out int slot) ||
+                    !int.TryParse(f[9], System.Globalization.NumberStyles.Integer, inv, out int tier) ||
+                    !float.TryParse(f[10], System.Globalization.NumberStyles.Float, inv, out float renown) ||
+                    !float.TryParse(f[11], System.Globalization.NumberStyles.Float, inv, out float influence) ||
+                    !uint.TryParse(f[13], System.Globalization.NumberStyles.Integer, inv, out uint strength) ||
+                    !uint.TryParse(f[14], System.Globalization.NumberStyles.Integer, inv, out uint wealth) ||
+                    !float.TryParse(f[15], System.Globalization.NumberStyles.Float, inv, out float gold))
+                {
+                    continue;
+                }
+
+                var baseline = new ClanSnapshot(
+                    (FormKind)sessionMode, (LayerKind)slot,
+                    f[3], f[4], f[5], f[6], f[7], f[8],
+                    tier, renown, influence, f[12], strength, wealth, gold);
+                Record(baseline, f[0]);
+            }
+
+            return _baselines.Count;
+        }
+    }
+}
