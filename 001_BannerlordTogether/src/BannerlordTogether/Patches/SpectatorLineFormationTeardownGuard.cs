@@ -67,7 +67,7 @@ namespace BannerlordTogether.Patches
             // Outside spectator teardown the guard never intervenes, so normal battles always run
             // the original LineFormation code.
             if (!BannerlordTogether.CoopSession.IsSpectator ||
-                !SpNativeEndWaitGate.IsTeardownActive())
+                !SpNativeEndWaitGate.IsTeardownActive)
                 return false;
 
             try
@@ -117,7 +117,7 @@ namespace BannerlordTogether.Patches
                     var misEnded = Mission.Current?.MissionEnded == true ? 1 : 0;
                     DiagnosticLog2.Debug(
                         $"[BT SPECTATOR END-GUARD] guarded LineFormation null-formation slot " +
-                        $"source={source ?? "(none)"} battleId={SpNativeEndWaitGate.TeardownBattleId() ?? "(none)"} " +
+                        $"source={source ?? "(none)"} battleId={SpNativeEndWaitGate.TeardownBattleId ?? "(none)"} " +
                         $"agentIdx={agent.Index} file={fileIndex} rank={rankIndex} " +
                         $"missionEnding={misEnding} missionEnded={misEnded}");
                     _nextLogUtc = DateTime.UtcNow.AddSeconds(2.0);

@@ -479,7 +479,7 @@ namespace BannerlordTogether.Patches
                         MergeDecider.FormatDecision(
                             in decision));
 
-                    switch (decision.Action)
+                    switch (decision.Action())
                     {
                         case ItemKind.Value1:
                             DiagnosticLog.Info(

@@ -815,7 +815,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         public void HandleAbort(BattleAbortPacket packet)
         {
-            SpNativeEndWaitGate.LogTerminalPacket(PacketType.BattleAbort, packet.BattleId);
+            SpNativeEndWaitGate.LogTerminalPacket(PacketType.SpNativeBattleAbort, packet.BattleId);
             DiagnosticLog2.D($"[SPNATIVE] HandleAbort battleId={packet.BattleId ?? "(none)"} reason={packet.Reason ?? "(none)"}");
 
             // In a friendly duel, campaign state is restored even when EndMission throws.

@@ -175,6 +175,24 @@ namespace BannerlordTogether.SpNativeBattle
         }
 
         /// <summary>
+        /// Gives a freshly built label its own copy of its mesh, so a control-field model cloned
+        /// from the same prefab can no longer share it and a visibility change on one model never
+        /// reaches the other. A label without a settable mesh that can be copied is left as it is.
+        /// </summary>
+        private static void SeparateAgentLabelFromControlField(object labelObject)
+        {
+            PropertyInfo meshProperty = labelObject == null ? null : FindInstanceProperty(labelObject.GetType(), "Mesh");
+            object mesh = meshProperty?.GetValue(labelObject);
+            MethodInfo createCopy = mesh == null ? null : FindInstanceMethod(mesh.GetType(), "CreateCopy", 0);
+            if (createCopy == null || !meshProperty.CanWrite)
+            {
+                return;
+            }
+
+            meshProperty.SetValue(labelObject, createCopy.Invoke(mesh, null));
+        }
+
+        /// <summary>
         /// Fallback order is the formation banner, then a banner built from BannerCode with the
         /// team colors, then the team banner, then null. Each step swallows its own exception so a
         /// throwing getter falls through to the next.
@@ -700,7 +718,7 @@ namespace BannerlordTogether.SpNativeBattle
                     debugRequestMission,
                     debugRequestTeam,
                     debugRequestMainAgent,
-                    requestedMaskValue: GetApprovedCommandMaskForCommandAssignment(),
+                    approvedMask: GetApprovedCommandMaskForCommandAssignment(),
                     orderController: controller,
                     appliedFormations: appliedFormations);
                 // The host assignment check runs before decoding. Without an assignment every
@@ -839,7 +857,7 @@ namespace BannerlordTogether.SpNativeBattle
                             skipMission,
                             skipTeam,
                             skipMainAgent,
-                            requestedMaskValue: approvedMask,
+                            approvedMask: approvedMask,
                             orderController: controller,
                             appliedFormations: appliedFormations);
                         DiagnosticLog2.LogDebug("[CLIENT SPNATIVE ORDER] skipped unapproved command " +
@@ -863,7 +881,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 skipMission,
                                 skipTeam,
                                 skipMainAgent,
-                                requestedMaskValue: approvedMask,
+                                approvedMask: approvedMask,
                                 orderController: controller,
                                 appliedFormations: appliedFormations);
                             DiagnosticLog2.LogDebug("[CLIENT SPNATIVE ORDER] skipped unapproved transfer " +
@@ -908,7 +926,7 @@ namespace BannerlordTogether.SpNativeBattle
                     preSendMission,
                     preSendTeam,
                     preSendMainAgent,
-                    requestedMaskValue: GetApprovedCommandMaskForCommandAssignment(),
+                    approvedMask: GetApprovedCommandMaskForCommandAssignment(),
                     orderController: controller,
                     appliedFormations: appliedFormations);
                 // Send the formation identity first so the host has current

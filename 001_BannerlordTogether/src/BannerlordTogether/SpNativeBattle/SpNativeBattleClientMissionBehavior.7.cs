@@ -101,7 +101,7 @@ namespace BannerlordTogether.SpNativeBattle {
                             "DismountForce.TeleportToLastHostPosition",
                             rider,
                             pending.RiderHostIndex,
-                            $"pos=({pending.HoldPosition.x:F1},{pending.HoldPosition.y:F1},{pending.HoldPosition.z:F1})", force: true);
+                            $"pos=({pending.HoldPosition.x:F1},{pending.HoldPosition.y:F1},{pending.HoldPosition.z:F1})", eager: true);
                         rider.TeleportToPosition(pending.HoldPosition);
                         NativeBreadcrumbs.LogCall(
                             "client",
@@ -191,7 +191,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountAttempt.TeleportRiderToAnchor",
                     rider,
                     pending.RiderHostIndex,
-                    $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", force: true);
+                    $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", eager: true);
                 rider.TeleportToPosition(pending.TargetPosition);
                 NativeBreadcrumbs.LogCall(
                     "client",
@@ -233,7 +233,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountAttempt.Mount",
                     rider,
                     pending.RiderHostIndex,
-                    $"mountLocalIdx={mount.Index}", force: true);
+                    $"mountLocalIdx={mount.Index}", eager: true);
                 rider.Mount(mount);
                 LogMountState("attempt-1", pending.RiderHostIndex, rider, mount);
             } else if (pending.ElapsedSec >= 0.1f) {
@@ -289,7 +289,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountForce.TeleportMountToAnchor",
                     mount,
                     pending.RiderHostIndex,
-                    $"pos=({pending.MountPosition.x:F1},{pending.MountPosition.y:F1},{pending.MountPosition.z:F1})", force: true);
+                    $"pos=({pending.MountPosition.x:F1},{pending.MountPosition.y:F1},{pending.MountPosition.z:F1})", eager: true);
                 // The horse is placed and unpaused before the rider is attached. The rider is
                 // teleported to its own anchor only after HasMount confirms the attach took.
                 mount.TeleportToPosition(pending.MountPosition);
@@ -300,7 +300,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountForce.SetMountAgent(mount)",
                     rider,
                     pending.RiderHostIndex,
-                    $"mountLocalIdx={mount.Index}", force: true);
+                    $"mountLocalIdx={mount.Index}", eager: true);
                 SetMountAgentMethod.Invoke(rider, new object[] { mount });
                 if (rider.HasMount) {
                     NativeBreadcrumbs.LogCall(
@@ -308,7 +308,7 @@ namespace BannerlordTogether.SpNativeBattle {
                         "MountForce.TeleportRiderToAnchor",
                         rider,
                         pending.RiderHostIndex,
-                        $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", force: true);
+                        $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", eager: true);
                     rider.TeleportToPosition(pending.TargetPosition);
                     NativeBreadcrumbs.LogCall(
                         "client",

@@ -553,6 +553,12 @@ namespace BannerlordTogether.SpNativeBattle
             return ladderObject != null && ladderObject.GameEntity != null;
         }
 
+        private static bool TryGetLadderSkeleton(SiegeLadder ladder, out Skeleton skeleton)
+        {
+            skeleton = LadderSkeletonField?.GetValue(ladder) as Skeleton;
+            return skeleton != null;
+        }
+
         private static MatrixFrame BuildFrame(BattleSiegeLadderStatePacket packet)
         {
             var frame = MatrixFrame.Identity;
