@@ -15,7 +15,6 @@ using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.BattleLink
 {

@@ -46,8 +46,8 @@ namespace BannerlordTogether.SpNativeBattle
                 PositionY = agent.Position.y,
                 PositionZ = agent.Position.z,
                 BodyFacingAngle = agent.MovementDirectionAsAngle,
-                VelocityX = agent.MovementVelocity.x,
-                VelocityY = agent.MovementVelocity.y,
+                VelocityX = agent.Velocity.x,
+                VelocityY = agent.Velocity.y,
                 MovementFlags = (uint)agent.MovementFlags,
                 MoveInputX = QuantizeInput(agent.MovementInputVector.x),
                 MoveInputY = QuantizeInput(agent.MovementInputVector.y),
@@ -72,8 +72,8 @@ namespace BannerlordTogether.SpNativeBattle
                 packet.MountPositionY = mount.Position.y;
                 packet.MountPositionZ = mount.Position.z;
                 packet.MountBodyFacingAngle = mount.MovementDirectionAsAngle;
-                packet.MountVelocityX = mount.MovementVelocity.x;
-                packet.MountVelocityY = mount.MovementVelocity.y;
+                packet.MountVelocityX = mount.Velocity.x;
+                packet.MountVelocityY = mount.Velocity.y;
             }
 
             int main = packet.WieldedMainSlot;

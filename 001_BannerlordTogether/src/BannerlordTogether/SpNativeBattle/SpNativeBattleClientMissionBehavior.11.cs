@@ -719,7 +719,7 @@ namespace BannerlordTogether.SpNativeBattle
                     debugRequestTeam,
                     debugRequestMainAgent,
                     approvedMask: GetApprovedCommandMaskForCommandAssignment(),
-                    orderController: controller,
+                    controller: controller,
                     appliedFormations: appliedFormations);
                 // The host assignment check runs before decoding. Without an assignment every
                 // order is dropped, and a replay of the assignment is requested, so no order
@@ -858,7 +858,7 @@ namespace BannerlordTogether.SpNativeBattle
                             skipTeam,
                             skipMainAgent,
                             approvedMask: approvedMask,
-                            orderController: controller,
+                            controller: controller,
                             appliedFormations: appliedFormations);
                         DiagnosticLog2.LogDebug("[CLIENT SPNATIVE ORDER] skipped unapproved command " +
                             $"orderType={orderType} originalMask=0x{originalMask:X4} approvedMask=0x{approvedMask:X4}");
@@ -882,7 +882,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 skipTeam,
                                 skipMainAgent,
                                 approvedMask: approvedMask,
-                                orderController: controller,
+                                controller: controller,
                                 appliedFormations: appliedFormations);
                             DiagnosticLog2.LogDebug("[CLIENT SPNATIVE ORDER] skipped unapproved transfer " +
                                 $"orderType={orderType} targetFormation={targetForm} approvedMask=0x{approvedMask:X4}");
@@ -927,7 +927,7 @@ namespace BannerlordTogether.SpNativeBattle
                     preSendTeam,
                     preSendMainAgent,
                     approvedMask: GetApprovedCommandMaskForCommandAssignment(),
-                    orderController: controller,
+                    controller: controller,
                     appliedFormations: appliedFormations);
                 // Send the formation identity first so the host has current
                 // membership before consuming this order.

@@ -7,7 +7,6 @@ using System.Linq;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle
 {

@@ -17,7 +17,6 @@ using TaleWorlds.Engine;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.ObjectSystem;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle
 {
@@ -464,7 +463,10 @@ namespace BannerlordTogether.SpNativeBattle
         /// <summary>
         /// Queues a glide that carries an agent (with its mount) to the host position over a few
         /// frames instead of one teleport. Drift past LargeDriftEmergencySnapDistance snaps at
-        /// once; a glide already running for the agent takes the new target.
+        /// once. Past LargeDriftCorrectionLeadStartDistance the target leads the host along its
+        /// velocity (at most LargeDriftCorrectionMaxLeadSec and LargeDriftCorrectionMaxLeadMeters),
+        /// or, when the host stands still, LargeDriftCorrectionFallbackLeadMeters along its
+        /// facing. A glide already running for the agent takes the new target.
         /// </summary>
         private void QueueEmergencyGlide(
             Agent agent,
@@ -478,9 +480,9 @@ namespace BannerlordTogether.SpNativeBattle
             if (agent == null || !agent.IsActive())
                 return;
 
+            float now = Mission.Current?.CurrentTime ?? 0f;
             Agent physicsOwner = agent.MountAgent != null && agent.MountAgent.IsActive() ? agent.MountAgent : agent;
             Vec3 start = physicsOwner.Position;
-            Vec3 velocity = new Vec3(velocityX, velocityY, 0f);
             float dx = hostPosition.x - start.x;
             float dy = hostPosition.y - start.y;
             float distance = (float)Math.Sqrt(dx * dx + dy * dy);
@@ -491,15 +493,35 @@ namespace BannerlordTogether.SpNativeBattle
                 physicsOwner.TeleportToPosition(hostPosition);
                 if (physicsOwner != agent)
                     agent.TeleportToPosition(hostPosition);
+                RecordDriftBucketEmergencySnap(now);
                 return;
             }
 
             float hostSpeed = (float)Math.Sqrt(velocityX * velocityX + velocityY * velocityY);
+            Vec3 target = hostPosition;
+            if (distance > LargeDriftCorrectionLeadStartDistance)
+            {
+                if (hostSpeed > 0.1f)
+                {
+                    float lead = Math.Min(hostSpeed * LargeDriftCorrectionMaxLeadSec, LargeDriftCorrectionMaxLeadMeters);
+                    target = new Vec3(hostPosition.x + velocityX / hostSpeed * lead, hostPosition.y + velocityY / hostSpeed * lead, hostPosition.z);
+                    RecordDriftBucketPredictiveLead(now, "predictive", lead);
+                }
+                else
+                {
+                    Vec2 facing = Vec2.FromRotation(lookAngle);
+                    target = new Vec3(
+                        hostPosition.x + facing.x * LargeDriftCorrectionFallbackLeadMeters,
+                        hostPosition.y + facing.y * LargeDriftCorrectionFallbackLeadMeters,
+                        hostPosition.z);
+                    RecordDriftBucketPredictiveLead(now, "fallback-look", LargeDriftCorrectionFallbackLeadMeters);
+                }
+            }
+
             float speed = ClampFloat(hostSpeed + LargeDriftCorrectionTroopRunSpeedMps, LargeDriftCorrectionSlowSpeedMps, LargeDriftCorrectionMaxSpeedMps);
             if (physicsOwner != agent)
                 speed = Math.Min(speed * LargeDriftMountedSpeedMultiplier, LargeDriftCorrectionMaxSpeedMps);
-            float now = Mission.Current?.CurrentTime ?? 0f;
-            var glide = new EmergencyGlide(agent, hostIndex, start, hostPosition, velocity, now, Math.Max(0.1f, distance / speed), 0f, reason)
+            var glide = new EmergencyGlide(agent, hostIndex, start, target, new Vec3(velocityX, velocityY, 0f), now, Math.Max(0.1f, distance / speed), 0f, reason)
             {
                 MaxSpeed = speed
             };

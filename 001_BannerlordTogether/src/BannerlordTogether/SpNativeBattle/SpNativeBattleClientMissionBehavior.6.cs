@@ -6,7 +6,6 @@ using TaleWorlds.Core;
 using TaleWorlds.Engine;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle;
 

@@ -1,15 +1,152 @@
 using System;
+using System.Collections.Generic;
+using BannerlordTogether.Network;
 using Diagnostics;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
+using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 
 namespace BannerlordTogether.SpNativeBattle
 {
     public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
     {
+        /// <summary>
+        /// The host's per-frame work in a live battle: health snapshot first (so hits this frame
+        /// can be undone), then control and input upkeep, native-state polls, and the throttled
+        /// broadcasts to the other peers.
+        /// </summary>
+        public override void OnMissionTick(float dt)
+        {
+            base.OnMissionTick(dt);
+            if (!CoopSession.IsHost || !CoopSession.InSpNativeBattle || CoopSession.Server == null || Mission == null)
+                return;
+
+            SnapshotCurrentHostAgentHealth();
+            TryApplyHostPreBattleWoundedDown();
+            RecoverDisconnectedOrStaleSpectatorControls();
+            DrainClientCommandTeamRelocations("mission-tick");
+            ApplyPendingInputToClientAgent();
+            ApplyClientTransformPlayback();
+            PollHideoutMainAgentRedirectIfDead();
+            PollHideoutCoopForceChargeIfHostDead();
+            PollEventFlagEdges();
+            PollMountTransitions();
+            BroadcastAgentStates(dt);
+            BroadcastHostPlayerPresentation(dt);
+            BroadcastClientCommandAssignment(dt);
+            BroadcastTargetDiagnostics(dt);
+            BroadcastMountTopologySnapshot(dt);
+            BroadcastCompositionDiagnostics(dt);
+            TickBattleLodDistanceDiagnostics(dt);
+            LogSpNativePressureInterval(dt);
+        }
+
+        /// <summary>
+        /// Sends every agent's state that changed past its thresholds (or is due a full resend),
+        /// StateBroadcastIntervalSec apart, in unreliable chunks within the packet byte budget
+        /// that share one sequence number.
+        /// </summary>
+        private void BroadcastAgentStates(float dt)
+        {
+            _stateAccumulator += dt;
+            if (_stateAccumulator < GetSteamRelayPressureAdjustedInterval(StateBroadcastIntervalSec))
+                return;
+            _stateAccumulator = 0f;
+
+            try
+            {
+                float now = Mission.CurrentTime;
+                var entries = new List<BattleAgentStateEntry>();
+                foreach (Agent agent in Mission.Agents)
+                {
+                    if (agent == null || !agent.IsActive() || agent.Character == null)
+                        continue;
+                    if (TryPrepareStateEntryForBroadcast(BuildStateEntry(agent), now, out BattleAgentStateEntry wireEntry))
+                        entries.Add(wireEntry);
+                }
+                if (entries.Count == 0)
+                    return;
+
+                ushort sequence = ++_stateSequence;
+                List<BattleAgentStateEntry[]> chunks = BuildStateChunksByByteBudget(entries, UnreliablePacketBudgetBytes);
+                int maxEntries = 0;
+                int maxBytes = 0;
+                for (int i = 0; i < chunks.Count; i++)
+                {
+                    byte[] raw = PacketSerializer.SerializeSpNativeBattleAgentState(new BattleAgentStateBatchPacket
+                    {
+                        SequenceNumber = sequence,
+                        Entries = chunks[i]
+                    });
+                    LogUnreliablePacketSizeIfNeeded("SpNativeBattleAgentState", sequence, i + 1, chunks.Count,
+                        chunks[i].Length, entries.Count, raw.Length, 20);
+                    CoopSession.Server.BroadcastRaw(raw);
+                    maxEntries = Math.Max(maxEntries, chunks[i].Length);
+                    maxBytes = Math.Max(maxBytes, raw.Length);
+                }
+                RecordPressureStateBatch(chunks.Count, maxEntries, maxBytes);
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog2.DiagnosticOnly("[HOST SPNATIVE STATE] broadcast failed: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// One agent's full replicated state: position, facing, world velocity (none for the
+        /// client's proxy while it is held stopped), movement flags and input, look direction,
+        /// speed limit, gait modes and event flags.
+        /// </summary>
+        private BattleAgentStateEntry BuildStateEntry(Agent agent)
+        {
+            Vec3 position = agent.Position;
+            Vec3 velocity = ShouldSuppressClientProxyVelocityForBroadcast(agent) ? Vec3.Zero : agent.Velocity;
+            Vec2 input = agent.MovementInputVector;
+            Vec3 look = agent.LookDirection;
+            return new BattleAgentStateEntry
+            {
+                AgentIndex = (ushort)Math.Max(0, agent.Index),
+                FieldMask = BattleAgentStateEntry.FullStateMask,
+                PositionX = position.x,
+                PositionY = position.y,
+                PositionZ = position.z,
+                LookAngle = agent.MovementDirectionAsAngle,
+                VelocityX = velocity.x,
+                VelocityY = velocity.y,
+                MovementFlags = (uint)agent.MovementFlags,
+                MoveInputX = (sbyte)Math.Max(-127, Math.Min(127, (int)Math.Round(input.x * 127f))),
+                MoveInputY = (sbyte)Math.Max(-127, Math.Min(127, (int)Math.Round(input.y * 127f))),
+                Action0Idx = -1,
+                Action1Idx = -1,
+                LookDirX = look.x,
+                LookDirY = look.y,
+                LookDirZ = look.z,
+                MaxSpeed = agent.GetMaximumSpeedLimit(),
+                WalkMode = agent.WalkMode,
+                CrouchMode = agent.CrouchMode,
+                EventControlFlags = (uint)agent.EventControlFlags
+            };
+        }
+
+        /// <summary>
+        /// With LOD distance diagnostics on, samples the enemy distances around the host's and the
+        /// client's agents once per LodDistanceDiagnosticIntervalSec.
+        /// </summary>
+        private void TickBattleLodDistanceDiagnostics(float dt)
+        {
+            if (!CoopSession.EnableSpNativeBattleLodDistanceDiagnostics)
+                return;
+            _lodDistanceDiagnosticAccumulator += dt;
+            if (_lodDistanceDiagnosticAccumulator < LodDistanceDiagnosticIntervalSec)
+                return;
+            _lodDistanceDiagnosticAccumulator = 0f;
+            CaptureBattleLodDistanceSnapshot("host", Mission.MainAgent, _lodHostDistanceAggregate, false, "interval");
+            CaptureBattleLodDistanceSnapshot("client", _clientControlledAgent, _lodClientDistanceAggregate, false, "interval");
+        }
+
         /// <summary>
         /// Over the Steam relay every periodic broadcast runs SteamRelayPressureCadenceMultiplier
         /// times slower, so the relay's narrower send budget is not saturated.

@@ -10,7 +10,6 @@ using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.View.MissionViews;
 using TaleWorlds.ScreenSystem;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle {
     /// <summary>

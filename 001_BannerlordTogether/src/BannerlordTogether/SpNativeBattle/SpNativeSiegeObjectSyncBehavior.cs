@@ -11,7 +11,6 @@ using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.MountAndBlade.FormationAI;
 using TaleWorlds.MountAndBlade.Missions;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether.SpNativeBattle
 {
