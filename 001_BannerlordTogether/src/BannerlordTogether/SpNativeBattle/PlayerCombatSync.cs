@@ -21,6 +21,12 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         private const float ActionReplayHoldSec = 0.35f;
 
+        /// <summary>
+        /// A mirrored body further than this (metres, on the ground) from the player's reported
+        /// position is put there at once; closer drift is left to the replayed movement input.
+        /// </summary>
+        private const float TransformSnapDistance = 1f;
+
         private const uint CombatFlags =
             (uint)(Agent.MovementControlFlag.AttackMask | Agent.MovementControlFlag.DefendMask | Agent.MovementControlFlag.Action);
 
@@ -179,6 +185,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (look.LengthSquared > 0.0001f)
                     agent.LookDirection = look;
                 agent.SetCrouchMode(packet.CrouchMode);
+                ApplyTransform(agent, packet);
                 WieldSlots(agent, packet.WieldedMainSlot, packet.WieldedOffSlot);
             }
             catch (Exception ex)
@@ -236,6 +243,35 @@ namespace BannerlordTogether.SpNativeBattle
             _actionReplayHoldUntil[agent] = now + ActionReplayHoldSec;
             if (CoopSession.EnableVerboseLogging)
                 DiagnosticLog2.Debug($"[{_role} SPNATIVE PLAYER-COMBAT] action replay held reason={reason} seq={sequence} localIdx={agent.Index}");
+        }
+
+        /// <summary>
+        /// Faces the mirrored body (the mount, when the player rides) like the player's and puts it
+        /// at the player's position when it drifted past TransformSnapDistance.
+        /// </summary>
+        private static void ApplyTransform(Agent agent, BattlePlayerCombatStatePacket packet)
+        {
+            if ((packet.PresentationFlags & BattlePlayerCombatStatePacket.HasTransform) == 0)
+                return;
+
+            Agent mount = agent.MountAgent;
+            bool mounted = mount != null && mount.IsActive() &&
+                           (packet.PresentationFlags & BattlePlayerCombatStatePacket.HasMountTransform) != 0;
+            Agent body = mounted ? mount : agent;
+            Vec3 target = mounted
+                ? new Vec3(packet.MountPositionX, packet.MountPositionY, packet.MountPositionZ)
+                : new Vec3(packet.PositionX, packet.PositionY, packet.PositionZ);
+            float dx = body.Position.x - target.x;
+            float dy = body.Position.y - target.y;
+            if (dx * dx + dy * dy > TransformSnapDistance * TransformSnapDistance)
+            {
+                body.TeleportToPosition(target);
+                if (body != agent)
+                    agent.TeleportToPosition(new Vec3(packet.PositionX, packet.PositionY, packet.PositionZ));
+            }
+
+            Vec2 facing = Vec2.FromRotation(mounted ? packet.MountBodyFacingAngle : packet.BodyFacingAngle);
+            body.SetMovementDirection(ref facing);
         }
 
         private static void WieldSlots(Agent agent, sbyte main, sbyte off)

@@ -1074,22 +1074,17 @@ namespace BannerlordTogether.SpNativeBattle
 
             _lastAppliedInputSequence = packet.SequenceNumber;
             _inputSequenceSeen = true;
-            // Each newer sequence replaces the pending input, and its transform joins the
-            // playback samples. The look direction is rebuilt from the bearing (from +y toward
-            // +x) and the elevation above the horizontal plane the client sends.
-            float elevationCos = (float)Math.Cos(packet.LookElevation);
-            _pendingMovementInput = new Vec2(packet.MovementInputX, packet.MovementInputY);
-            _pendingMovementFlags = (Agent.MovementControlFlag)packet.MovementFlags;
-            _pendingEventControlFlags = (Agent.EventControlFlag)packet.EventControlFlags;
-            _pendingLookDirection = new Vec3(
-                elevationCos * (float)Math.Sin(packet.LookBearing),
-                elevationCos * (float)Math.Cos(packet.LookBearing),
-                (float)Math.Sin(packet.LookElevation));
-            _pendingPosition = new Vec3(packet.PositionX, packet.PositionY, packet.PositionZ);
-            _pendingBodyFacing = packet.BodyFacingAngle;
-            _hasPendingInput = true;
-            _hasPendingPosition = true;
-            PushClientTransformSample(_pendingPosition, _pendingBodyFacing);
+            // The pending state is cleared and not filled from the packet, so each newer sequence
+            // discards earlier buffered input and transform samples.
+            _pendingMovementInput = Vec2.Zero;
+            _pendingMovementFlags = Agent.MovementControlFlag.None;
+            _pendingEventControlFlags = Agent.EventControlFlag.None;
+            _pendingLookDirection = Vec3.Forward;
+            _pendingPosition = Vec3.Zero;
+            _pendingBodyFacing = 0f;
+            _hasPendingInput = false;
+            _hasPendingPosition = false;
+            _clientTransformSamples.Clear();
             EnsureClientProxyManagedPuppet();
         }
     }

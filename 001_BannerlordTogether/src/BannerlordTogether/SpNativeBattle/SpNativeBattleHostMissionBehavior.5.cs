@@ -600,49 +600,8 @@ namespace BannerlordTogether.SpNativeBattle
             return true;
         }
 
-        /// <summary>
-        /// Moves the client's proxy along the buffered client transforms: held in place while the
-        /// client stands still, otherwise steered (the mount, when riding) toward the played-back
-        /// position and facing, and teleported there when it has fallen more than 3 m behind.
-        /// </summary>
         private void ApplyClientTransformPlayback()
         {
-            Agent agent = _clientControlledAgent;
-            if (agent == null || !agent.IsActive() || !_hasPendingPosition)
-            {
-                return;
-            }
-
-            if (!TryGetClientPlaybackTransform(out Vec3 position, out float bodyFacing))
-            {
-                return;
-            }
-
-            _pendingPlaybackPosition = position;
-            _pendingPlaybackBodyFacing = bodyFacing;
-            Agent? mount = agent.MountAgent;
-            ApplyClientProxyStoppedClamp(agent, mount);
-            if (_pendingPlaybackStopped)
-            {
-                return;
-            }
-
-            Agent physicsOwner = mount != null && mount.IsActive() ? mount : agent;
-            if (PlanarDistanceSquared(physicsOwner.Position, position) > ClientSmoothingMaxSampleGapSquared)
-            {
-                physicsOwner.TeleportToPosition(position);
-                if (physicsOwner != agent)
-                {
-                    agent.TeleportToPosition(position);
-                }
-                _hostGhostTeleportCountSinceDiag++;
-                return;
-            }
-
-            Vec2 target = new Vec2(position.x, position.y);
-            Vec2 facing = Vec2.FromRotation(bodyFacing);
-            Vec3 facingDirection = new Vec3(facing.x, facing.y, 0f);
-            physicsOwner.SetTargetPositionAndDirection(ref target, ref facingDirection);
         }
 
         /// <summary>
