@@ -55,14 +55,14 @@ namespace BannerlordTogether.BattleLink
                 if (!File.Exists(ConfigPath))
                 {
                     // Linking stays off because BattleLinkEnabled keeps its default of false.
-                    Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Missing config at {ConfigPath}; BattleLink disabled.");
+                    global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Missing config at {ConfigPath}; BattleLink disabled.");
                     return;
                 }
 
                 var json = File.ReadAllText(ConfigPath);
                 if (string.IsNullOrWhiteSpace(json))
                 {
-                    Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Empty config at {ConfigPath}; BattleLink disabled.");
+                    global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Empty config at {ConfigPath}; BattleLink disabled.");
                     return;
                 }
 
@@ -107,14 +107,14 @@ namespace BannerlordTogether.BattleLink
                         ServerName = nameMatch.Groups[1].Value.Trim();
                 }
 
-                Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Loaded: enabled={BattleLinkEnabled} port={ServerPort} name={ServerName} MaxBattleAgents={MaxBattleAgents} LiveBattleXpMultiplier={LiveBattleXpMultiplier}");
+                global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Loaded: enabled={BattleLinkEnabled} port={ServerPort} name={ServerName} MaxBattleAgents={MaxBattleAgents} LiveBattleXpMultiplier={LiveBattleXpMultiplier}");
             }
             catch (Exception ex)
             {
                 // A read or parse failure can come after some fields were already set, so
                 // everything is reset to keep the result all-or-nothing.
                 ResetDefaults();
-                Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Load failed: {ex.Message} — BattleLink disabled");
+                global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Load failed: {ex.Message} — BattleLink disabled");
             }
         }
 
