@@ -161,10 +161,10 @@ namespace TaleWorlds.MountAndBlade
         public float Health { get; set; } = 100f;
         public float HealthLimit { get; set; } = 100f;
         public bool IsHuman { get; set; } = true;
+        public bool IsHero => Character != null && Character.IsHero;
         public bool IsMount => !IsHuman;
         public Agent MountAgent { get; set; }
         public Agent RiderAgent { get; set; }
-        public Agent Mount => MountAgent;
         public bool HasMount => MountAgent != null;
         public bool IsMainAgent => Mission != null && Mission.MainAgent == this;
         public bool IsAIControlled => Controller == AgentControllerType.AI;
@@ -204,6 +204,21 @@ namespace TaleWorlds.MountAndBlade
         public bool IsCameraAttachable() => IsActive() && IsHuman;
 
         public AgentFlag GetAgentFlags() => AgentFlags;
+
+        /// <summary>Puts this agent on the mount.</summary>
+        public void Mount(Agent mountAgent)
+        {
+            if (mountAgent == null || !mountAgent.IsActive() || mountAgent.RiderAgent != null) return;
+            SetMountAgent(mountAgent);
+        }
+
+        /// <summary>Links rider and mount; null takes the rider off its mount.</summary>
+        private void SetMountAgent(Agent mountAgent)
+        {
+            if (MountAgent != null && MountAgent.RiderAgent == this) MountAgent.RiderAgent = null;
+            MountAgent = mountAgent;
+            if (mountAgent != null) mountAgent.RiderAgent = this;
+        }
 
         public void SetTeam(Team team, bool sync)
         {
@@ -260,9 +275,14 @@ namespace TaleWorlds.MountAndBlade
             _firingOrder = (int)order;
         }
 
+        public AIStateFlag AIStateFlags => _alarmState;
+
+        /// <summary>Sets how alarmed the agent is and tells the mission's behaviors when it changes.</summary>
         public void SetAlarmState(AIStateFlag flag)
         {
+            if (_alarmState == flag) return;
             _alarmState = flag;
+            Mission?.OnAgentAlarmedStateChanged(this, flag);
         }
 
         public void SetWatchState(WatchState watchState)
@@ -356,7 +376,7 @@ namespace TaleWorlds.MountAndBlade
             OnItemWieldChanged();
         }
 
-        public void WieldInitialWeapons(WeaponWieldActionType wieldActionType = WeaponWieldActionType.InstantAfterPickUp)
+        public void WieldInitialWeapons(WeaponWieldActionType wieldActionType = WeaponWieldActionType.InstantAfterPickUp, TaleWorlds.Core.Equipment.InitialWeaponEquipPreference initialWeaponEquipPreference = TaleWorlds.Core.Equipment.InitialWeaponEquipPreference.Any)
         {
         }
 
@@ -392,8 +412,22 @@ namespace TaleWorlds.MountAndBlade
             CurrentlyUsedGameObject = null;
         }
 
-        /// <summary>Takes the blow's damage off the agent's health; at zero the agent is killed.</summary>
+        /// <summary>Applies a blow to the agent and tells the mission's behaviors of the hit.</summary>
         public void RegisterBlow(Blow blow, in AttackCollisionData collisionData)
+        {
+            if (!IsActive()) return;
+            var affector = Mission?.FindAgentWithIndex(blow.OwnerId);
+            var weapon = MissionWeapon.Invalid;
+            if (affector != null && collisionData.AffectorWeaponSlotOrMissileIndex >= 0 && !collisionData.IsMissile)
+            {
+                weapon = affector.Equipment[collisionData.AffectorWeaponSlotOrMissileIndex];
+            }
+            Mission?.OnAgentHit(this, affector, weapon, blow, collisionData);
+            HandleBlowAux(ref blow);
+        }
+
+        /// <summary>Takes the blow's damage off the agent's health; at zero the agent is killed.</summary>
+        private void HandleBlowAux(ref Blow blow)
         {
             if (!IsActive()) return;
             Health = Math.Max(0f, Health - blow.InflictedDamage);
@@ -450,6 +484,15 @@ namespace TaleWorlds.MountAndBlade
             get => this[(EquipmentIndex)index];
             set => this[(EquipmentIndex)index] = value;
         }
+
+        /// <summary>Loads the weapon in one slot with ammo taken from another.</summary>
+        public void SetReloadedAmmoOfSlot(EquipmentIndex slotIndex, EquipmentIndex ammoSlotIndex, short totalAmmo)
+        {
+            var weapon = this[slotIndex];
+            if (weapon.IsEmpty) return;
+            weapon.ReloadAmmo(this[ammoSlotIndex], totalAmmo);
+            this[slotIndex] = weapon;
+        }
     }
 
     /// <summary>The body description an agent was built from.</summary>
@@ -499,6 +542,12 @@ namespace TaleWorlds.MountAndBlade
         private ActionIndexCache(string name, int index)
         {
             Name = name;
+            Index = index;
+        }
+
+        private ActionIndexCache(int index)
+        {
+            Name = "act_" + index;
             Index = index;
         }
 
