@@ -29,9 +29,9 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
     public interface IAgentOriginBase
     {
         BasicCharacterObject Troop { get; }
-        UniqueTroopDescriptor UniqueSeed { get; }
-        bool IsUnderPlayersCommand { get; }
-        object BattleCombatant { get; }
+
+        /// <summary>The party (or other side member) the agent fights for; none by default.</summary>
+        object BattleCombatant => null;
     }
 
     /// <summary>An agent from a party's roster.</summary>
