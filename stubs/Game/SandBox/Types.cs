@@ -1,6 +1,7 @@
 // Stand-in for the game's API: the sandbox campaign's game managers and the agent component that
 // ties an agent to its party.
 using System;
+using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.MountAndBlade;

@@ -11,5 +11,9 @@ namespace TaleWorlds.Core
         }
 
         public BasicCharacterObject Troop { get; }
+
+        public UniqueTroopDescriptor UniqueSeed { get; set; }
+
+        public bool IsUnderPlayersCommand { get; set; }
     }
 }
