@@ -1,7 +1,6 @@
 using BannerlordTogether;
 using BannerlordTogether.Network;
 using Helpers;
-using NetworkMessages.FromServer;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.CharacterCreationContent;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using BannerlordTogether.Patches;
 using Microsoft.Win32.SafeHandles;
-using NetworkMessages.FromClient;
 using SandBox.View.Map;
 using Steamworks;
 using TaleWorlds.CampaignSystem;

@@ -542,7 +542,7 @@ namespace BannerlordTogether.Testing
                     RealtimePauseTimer.ArmRealtimeCountdown(2.5f);
                     // forceSend sends the pause to the client even if the host already counts as
                     // paused.
-                    CoopSubModule.SetPaused(paused: true, "E2ETest", forceSend: true);
+                    CoopSubModule.SetPaused(paused: true, "E2ETest", broadcast: true);
                     InformationManager.DisplayMessage(new InformationMessage("[BT TEST] PauseSmoke: host paused, realtime unpause scheduled", Colors.Cyan));
                     // The step moves on right after pausing, so the client pause observation
                     // starts before the 2.5 second countdown runs out.

@@ -470,7 +470,7 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     /// Queues six Harmony health checks: bootstrap is complete, patch classes and replacement
     /// methods are nonzero, both failure counts are zero, and the focus patch is applied.
     /// </summary>
-    private void QueueHarmonyBootstrapHealth(string prefix, bool remote)
+    private void QueueHarmonyBootstrapHealth(string prefix, bool remote = false)
     {
         QueueHarmonyObservation(prefix + "_HarmonyBootstrapComplete", "harmony_bootstrap_complete", 1, remote);
         QueueHarmonyObservation(prefix + "_HarmonyPatchClassesNonZero", "harmony_patched_patch_classes_nonzero", 1, remote);

@@ -1,4 +1,5 @@
 using System;
+using Diagnostics;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Siege;
@@ -136,7 +137,7 @@ namespace BannerlordTogether.Testing
             }
             catch (Exception err)
             {
-                Logger.DiagnosticLog2.Log("[BT TEST] " + prefix + ": clear AttachedTo failed party=" + party.StringId + ": " + err.GetBaseException().Message);
+                DiagnosticLog2.Log("[BT TEST] " + prefix + ": clear AttachedTo failed party=" + party.StringId + ": " + err.GetBaseException().Message);
             }
 
             try
@@ -145,7 +146,7 @@ namespace BannerlordTogether.Testing
             }
             catch (Exception err)
             {
-                Logger.DiagnosticLog2.Log("[BT TEST] " + prefix + ": clear BesiegerCamp failed party=" + party.StringId + ": " + err.GetBaseException().Message);
+                DiagnosticLog2.Log("[BT TEST] " + prefix + ": clear BesiegerCamp failed party=" + party.StringId + ": " + err.GetBaseException().Message);
             }
         }
 

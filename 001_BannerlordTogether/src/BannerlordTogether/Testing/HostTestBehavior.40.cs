@@ -878,6 +878,41 @@ namespace BannerlordTogether.Testing
             });
         }
 
+        /// <summary>
+        /// A castle carries the same town fields; the host sets them on the first castle and the
+        /// client must report the same values.
+        /// </summary>
+        private void QueueCastleTests()
+        {
+            QueueCastleBroadcastFloat("CastleSecurity_HostToClient", "town_security", 64.5f);
+            QueueCastleBroadcastFloat("CastleLoyalty_HostToClient", "town_loyalty", 58.25f);
+            QueueCastleBroadcastFloat("CastleFood_HostToClient", "town_food", 123.5f);
+            QueueCastleBroadcastFloat("CastleMilitia_HostToClient", "town_militia", 111f);
+        }
+
+        private void QueueCastleBroadcastFloat(string testId, string key, float value)
+        {
+            _steps.Enqueue(() =>
+            {
+                var castle = GetCastle();
+                if (castle == null) { RecordSkip(testId, "no castle found in save"); RunNextStep(); return; }
+
+                ApplyFloatMutation(castle, key, value);
+                BroadcastSettlement(castle);
+                StartRemoteObservation(testId, new TestCommandPacket
+                {
+                    TestId = testId,
+                    Mode = TestCommandMode.Observe,
+                    TargetKind = TestTargetKind.Settlement,
+                    TargetId = castle.StringId,
+                    Key = key,
+                    ExpectedFloat = value,
+                    Tolerance = 0.01f,
+                    TimeoutSeconds = 15f
+                }, $"set {key}={value:0.###} in {castle.Name}");
+            });
+        }
+
         private void QueueSettlementOwnerTest()
         {
             _steps.Enqueue(() =>

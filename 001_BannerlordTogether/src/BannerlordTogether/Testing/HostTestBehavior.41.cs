@@ -510,7 +510,7 @@ namespace BannerlordTogether.Testing
 
             return string.Join(",",
                 GetSettlementDefenderPartyIds(settlement)
-                    .Select(GetMobilePartyByItemId)
+                    .Select(FindPartyById)
                     .Where(party => party != null)
                     .Select(party => party.StringId)
                     .OrderBy(id => id, StringComparer.Ordinal));

@@ -65,19 +65,19 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         "SiegeSallyOut_HostAttacker_MapEventSallyOut",
                         cmd,
-                        expected: "host-attacker",
-                        expectedRaw: cmd.ExpectedString,
-                        actualRaw: actual);
+                        "host-attacker",
+                        cmd.ExpectedString,
+                        actual);
                 }
                 else
                 {
                     RecordFailure(
                         "SiegeSallyOut_HostAttacker_MapEventSallyOut",
                         cmd,
-                        expected: "host-attacker",
-                        expectedRaw: cmd.ExpectedString,
-                        actualRaw: actual,
-                        details: "forced sally-out did not create expected host map event");
+                        "host-attacker",
+                        cmd.ExpectedString,
+                        actual,
+                        "forced sally-out did not create expected host map event");
                 }
             }
             catch (Exception ex)
@@ -85,10 +85,10 @@ namespace BannerlordTogether.Testing
                 RecordFailure(
                     "SiegeSallyOut_HostAttacker_MapEventSallyOut",
                     cmd,
-                    expected: "host-attacker",
-                    expected: cmd.ExpectedString,
-                    actualRaw: "",
-                    details: ex.GetBaseException().Message);
+                    "host-attacker",
+                    cmd.ExpectedString,
+                    "",
+                    ex.GetBaseException().Message);
             }
             // Every path moves on to the next step, so a failure never stalls the run.
             RunNextStep();
@@ -132,19 +132,19 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        expected: "host-ai-led-live-assault",
-                        expectedRaw: cmd.ExpectedString,
-                        actualRaw: actual + ";activeAssault=True");
+                        "host-ai-led-live-assault",
+                        cmd.ExpectedString,
+                        actual + ";activeAssault=True");
                 }
                 else
                 {
                     RecordFailure(
                         testId,
                         cmd,
-                        expected: "host-ai-led-live-assault",
-                        expectedRaw: cmd.ExpectedString + ";activeAssault=True",
-                        actualRaw: actual + ";activeAssault=" + hasActiveAssault,
-                        details: "AI-led native assault did not create expected active siege assault map event");
+                        "host-ai-led-live-assault",
+                        cmd.ExpectedString + ";activeAssault=True",
+                        actual + ";activeAssault=" + hasActiveAssault,
+                        "AI-led native assault did not create expected active siege assault map event");
                 }
             }
             catch (Exception ex)
@@ -152,10 +152,10 @@ namespace BannerlordTogether.Testing
                 RecordFailure(
                     testId,
                     cmd,
-                    expected: "host-ai-led-live-assault",
-                    expected: cmd.ExpectedString,
-                    actualRaw: "",
-                    details: ex.GetBaseException().Message);
+                    "host-ai-led-live-assault",
+                    cmd.ExpectedString,
+                    "",
+                    ex.GetBaseException().Message);
             }
 
             RunNextStep();
@@ -197,19 +197,19 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        expected: "host-defender-live-assault",
-                        expectedRaw: cmd.ExpectedString,
-                        actualRaw: actual + ";activeAssault=True");
+                        "host-defender-live-assault",
+                        cmd.ExpectedString,
+                        actual + ";activeAssault=True");
                 }
                 else
                 {
                     RecordFailure(
                         testId,
                         cmd,
-                        expected: "host-defender-live-assault",
-                        expectedRaw: cmd.ExpectedString + ";activeAssault=True",
-                        actualRaw: actual + ";activeAssault=" + hasActiveAssault,
-                        details: "defender-side native assault did not create expected active siege assault map event");
+                        "host-defender-live-assault",
+                        cmd.ExpectedString + ";activeAssault=True",
+                        actual + ";activeAssault=" + hasActiveAssault,
+                        "defender-side native assault did not create expected active siege assault map event");
                 }
             }
             catch (Exception ex)
@@ -217,10 +217,10 @@ namespace BannerlordTogether.Testing
                 RecordFailure(
                     testId,
                     cmd,
-                    expected: "host-defender-live-assault",
-                    expected: cmd.ExpectedString,
-                    actualRaw: "",
-                    details: ex.GetBaseException().Message);
+                    "host-defender-live-assault",
+                    cmd.ExpectedString,
+                    "",
+                    ex.GetBaseException().Message);
             }
 
             RunNextStep();
@@ -308,19 +308,19 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        expected: "host-outside-interrupt",
-                        expectedRaw: cmd.ExpectedString,
-                        actualRaw: actual + ";settlement=" + settlement.StringId + ";attacker=" + interrupter.StringId);
+                        "host-outside-interrupt",
+                        cmd.ExpectedString,
+                        actual + ";settlement=" + settlement.StringId + ";attacker=" + interrupter.StringId);
                 }
                 else
                 {
                     RecordFailure(
                         testId,
                         cmd,
-                        expected: "host-outside-interrupt",
-                        expectedRaw: cmd.ExpectedString + ";settlement=" + settlement.StringId,
-                        actualRaw: actual + ";outside=" + settlementMatch,
-                        details: "outside interruption did not create a settlement-backed outside/sally map event");
+                        "host-outside-interrupt",
+                        cmd.ExpectedString + ";settlement=" + settlement.StringId,
+                        actual + ";outside=" + settlementMatch,
+                        "outside interruption did not create a settlement-backed outside/sally map event");
                 }
             }
             catch (Exception ex)
@@ -328,10 +328,10 @@ namespace BannerlordTogether.Testing
                 RecordFailure(
                     testId,
                     cmd,
-                    expected: "host-outside-interrupt",
-                    expected: cmd.ExpectedString,
-                    actualRaw: "",
-                    details: ex.GetBaseException().Message);
+                    "host-outside-interrupt",
+                    cmd.ExpectedString,
+                    "",
+                    ex.GetBaseException().Message);
             }
 
             RunNextStep();
@@ -375,10 +375,10 @@ namespace BannerlordTogether.Testing
                 RecordFailure(
                     testId,
                     cmd,
-                    expected: "host-outside-interrupt",
-                    expectedRaw: "active settlement outside/sally event",
-                    actualRaw: mapEvent == null ? "none" : mapEvent.EventType + ";finalized=" + mapEvent.IsFinalized,
-                    details: "outside/sally map event missing before forced result");
+                    "host-outside-interrupt",
+                    "active settlement outside/sally event",
+                    mapEvent == null ? "none" : mapEvent.EventType + ";finalized=" + mapEvent.IsFinalized,
+                    "outside/sally map event missing before forced result");
                 RunNextStep();
                 return;
             }
@@ -399,9 +399,9 @@ namespace BannerlordTogether.Testing
                 RecordPass(
                     testId,
                     cmd,
-                    expected: "host-outside-interrupt",
-                    expectedRaw: "finalized defender win",
-                    actualRaw: "winner=" + mapEvent.WinningSide + ";siegeActive=" + settlement.IsUnderSiege);
+                    "host-outside-interrupt",
+                    "finalized defender win",
+                    "winner=" + mapEvent.WinningSide + ";siegeActive=" + settlement.IsUnderSiege);
             }
             catch (Exception ex)
             {

@@ -13,7 +13,6 @@ using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.LinQuick;
 using TaleWorlds.MountAndBlade;
-using static BannerlordTogether.Networking.NetworkMain;
 
 namespace BannerlordTogether.Testing
 {

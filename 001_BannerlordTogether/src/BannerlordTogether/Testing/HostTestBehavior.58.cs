@@ -83,10 +83,10 @@ namespace BannerlordTogether.Testing
                             Key = "local_player_main_party_army_leader_id",
                             ExpectedString = "fixture-leader"
                         },
-                        phase: "host-fixture",
-                        expected: "fixture-leader",
-                        actual: "",
-                        error: "army fixture leader id was not recorded");
+                        "host-fixture",
+                        "fixture-leader",
+                        "",
+                        "army fixture leader id was not recorded");
                     Owner.RunNextStep();
                     return;
                 }
@@ -129,11 +129,10 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = ""
                         },
-                        phase: "observe",
-                        expected: "",
-                        actual: "",
-                        error:
-                        "army fixture leader id was not recorded");
+                        "observe",
+                        "",
+                        "",
+                                                "army fixture leader id was not recorded");
 
                     Owner.RunNextStep();
                     return;
@@ -187,11 +186,10 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = "fixture-leader"
                         },
-                        phase: "observe",
-                        expected: "fixture-leader",
-                        actual: "",
-                        error:
-                        "army fixture leader id was not recorded");
+                        "observe",
+                        "fixture-leader",
+                        "",
+                                                "army fixture leader id was not recorded");
 
                     Owner.RunNextStep();
                     return;
@@ -247,10 +245,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: "main party is unavailable");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        "main party is unavailable");
                     Owner.RunNextStep();
                     return;
                 }
@@ -264,10 +262,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: mainParty.Army.LeaderParty?.StringId ?? "",
-                        error: "main party already belongs to an army");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        mainParty.Army.LeaderParty?.StringId ?? "",
+                        "main party already belongs to an army");
                     Owner.RunNextStep();
                     return;
                 }
@@ -282,11 +280,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error:
-                        "main party not clean settlement=" +
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                                                "main party not clean settlement=" +
                         $"{mainParty.CurrentSettlement?.StringId ?? "none"} " +
                         $"mapEvent=" +
                         $"{mainParty.MapEvent?.EventType.ToString() ?? "none"} " +
@@ -304,10 +301,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: failure);
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        failure);
                     Owner.RunNextStep();
                     return;
                 }
@@ -320,11 +317,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error:
-                        $"leader party '{leaderParty.StringId}' has no kingdom map faction");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                                                $"leader party '{leaderParty.StringId}' has no kingdom map faction");
                     Owner.RunNextStep();
                     return;
                 }
@@ -386,10 +382,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: ex.GetBaseException().Message);
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -450,12 +446,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            hostObserved: "host-fixture-cleanup",
-                            expected: "0",
-                            actual:
-                            MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
-                            error:
-                            "main party still belongs to an army after cleanup");
+                            "host-fixture-cleanup",
+                            "0",
+                                                        MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
+                                                        "main party still belongs to an army after cleanup");
                 }
                 catch (Exception ex)
                 {
@@ -472,11 +466,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture-cleanup",
-                        expected: "0",
-                        actual:
-                        MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
-                        error: ex.GetBaseException().Message);
+                        "host-fixture-cleanup",
+                        "0",
+                                                MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
+                        ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -524,10 +517,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: "main party is unavailable");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        "main party is unavailable");
                     Owner.RunNextStep();
                     return;
                 }
@@ -537,10 +530,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: mainParty.BesiegerCamp.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
-                        error: "main party already belongs to a siege camp");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        mainParty.BesiegerCamp.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
+                        "main party already belongs to a siege camp");
                     Owner.RunNextStep();
                     return;
                 }
@@ -551,11 +544,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error:
-                        $"main party not clean settlement={mainParty.CurrentSettlement?.StringId ?? "none"} " +
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                                                $"main party not clean settlement={mainParty.CurrentSettlement?.StringId ?? "none"} " +
                         $"mapEvent={mainParty.MapEvent?.EventType.ToString() ?? "none"} " +
                         $"encounter={(PlayerEncounter.Current != null ? 1 : 0)}");
                     Owner.RunNextStep();
@@ -569,10 +561,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: "no clean fortification and AI lord party fixture found");
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        "no clean fortification and AI lord party fixture found");
                     Owner.RunNextStep();
                     return;
                 }
@@ -603,10 +595,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            hostObserved: "host-fixture",
-                            expected: packet.ExpectedString,
-                            actual: "",
-                            error: $"settlement '{settlement.StringId}' did not create a besieger camp");
+                            "host-fixture",
+                            packet.ExpectedString,
+                            "",
+                            $"settlement '{settlement.StringId}' did not create a besieger camp");
                         Owner.RunNextStep();
                         return;
                     }
@@ -636,10 +628,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            hostObserved: "host-fixture",
-                            expected: settlement.StringId,
-                            actual: observed,
-                            error: "main party did not attach to the fixture siege camp");
+                            "host-fixture",
+                            settlement.StringId,
+                            observed,
+                            "main party did not attach to the fixture siege camp");
                 }
                 catch (Exception ex)
                 {
@@ -656,10 +648,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        phase: "host-fixture",
-                        expected: packet.ExpectedString,
-                        actual: "",
-                        error: ex.GetBaseException().Message);
+                        "host-fixture",
+                        packet.ExpectedString,
+                        "",
+                        ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -753,11 +745,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            hostObserved: "host-fixture-cleanup",
-                            expected: "",
-                            actual: actualSettlement,
-                            error:
-                            "main party or settlement still attached settlement=" +
+                            "host-fixture-cleanup",
+                            "",
+                            actualSettlement,
+                                                        "main party or settlement still attached settlement=" +
                             $"{settlement?.StringId ?? "none"} active=" +
                             $"{(settlement != null ? settlement.IsUnderSiege.ToString() : "n/a")}");
                 }
@@ -770,10 +761,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        hostObserved: "host-fixture-cleanup",
-                        expected: "",
-                        actual: MobileParty.MainParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
-                        error: ex.GetBaseException().Message);
+                        "host-fixture-cleanup",
+                        "",
+                        MobileParty.MainParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
+                        ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();

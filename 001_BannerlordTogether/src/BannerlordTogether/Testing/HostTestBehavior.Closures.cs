@@ -2,6 +2,7 @@ using System;
 using Diagnostics;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Settlements;
 using TestCommands;
 
 namespace BannerlordTogether.Testing
@@ -154,6 +155,60 @@ namespace BannerlordTogether.Testing
             internal bool Execute(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair)
             {
                 return new AssetTargetHolder { Target = Target }.Matches(pair);
+            }
+        }
+    
+        /// <summary>
+        /// A party takes part in the siege of the settlement when its besieger camp is that
+        /// settlement's siege.
+        /// </summary>
+        private static bool IsSiegeAttackingParty(MobileParty party, Settlement settlement)
+        {
+            return party?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement == settlement;
+        }
+
+        /// <summary>
+        /// The map point just outside a besieged settlement: its gate.
+        /// </summary>
+        private static CampaignVec2 BesiegedSettlementOutsidePosition(Settlement settlement)
+        {
+            return settlement.GatePosition;
+        }
+
+        /// <summary>
+        /// Party ids the co-op session already tracks (ghosts, client-owned world parties); test
+        /// fixtures leave them alone.
+        /// </summary>
+        private static class PartyIdHelper
+        {
+            internal static bool IsKnownClanPartyId(string partyId)
+            {
+                if (string.IsNullOrEmpty(partyId))
+                    return false;
+                foreach (WorldPartyRegistry.RegistryEntry entry in WorldPartyRegistry.Entries())
+                {
+                    if (string.Equals(entry.PartyId, partyId, StringComparison.Ordinal))
+                        return true;
+                }
+                MobileParty party = BattleJoinStateFixture.FindMobileParty(partyId);
+                return party != null && global::Authority.PartyRegistry.IsTracked(party);
+            }
+        }
+
+        /// <summary>
+        /// Parties busy guarding a settlement: fixtures must not pull them off that duty.
+        /// </summary>
+        private static class BannerLordSupport
+        {
+            internal static bool ShouldPreserveDefendingPartyBehaviorForGuard(MobileParty party)
+            {
+                return party.DefaultBehavior == AiBehavior.DefendSettlement;
+            }
+
+            internal static bool IsDefensiveEventDefenderPartyForGuard(MobileParty party)
+            {
+                Settlement guarded = party.TargetSettlement ?? party.CurrentSettlement;
+                return guarded != null && (guarded.IsUnderSiege || guarded.IsUnderRaid) && guarded.MapFaction == party.MapFaction;
             }
         }
     }
