@@ -46,7 +46,6 @@ namespace TaleWorlds.CampaignSystem.GameState
         public void OnMapConversationOver()
         {
             Campaign.Current?.ConversationManager?.EndConversation();
-            Hero.OneToOneConversationHero = null;
         }
     }
 

@@ -62,7 +62,7 @@ namespace TaleWorlds.CampaignSystem
             MapEventManager = new MapEventManager();
             SiegeEventManager = new SiegeEventManager();
             GameMenuManager = new GameMenuManager();
-            ConversationManager = new TaleWorlds.GauntletUI.Data.ConversationManager();
+            ConversationManager = new Conversation.ConversationManager();
             SaveHandler = new SaveHandler();
             VisualTrackerManager = new VisualTrackerManager();
             KingdomManager = new KingdomManager();
@@ -131,7 +131,7 @@ namespace TaleWorlds.CampaignSystem
         public MapEventManager MapEventManager { get; set; }
         public SiegeEventManager SiegeEventManager { get; set; }
         public GameMenuManager GameMenuManager { get; set; }
-        public TaleWorlds.GauntletUI.Data.ConversationManager ConversationManager { get; set; }
+        public Conversation.ConversationManager ConversationManager { get; set; }
         public SaveHandler SaveHandler { get; set; }
         public VisualTrackerManager VisualTrackerManager { get; set; }
         public KingdomManager KingdomManager { get; set; }
