@@ -17,6 +17,7 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
         {
             var skill = new SkillObject(id);
             _all.Add(skill);
+            MBObjectManager.Instance?.RegisterObject(skill);
             return skill;
         }
 
@@ -45,9 +46,15 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
     /// <summary>A perk of a skill.</summary>
     public class PerkObject : MBObjectBase
     {
-        private static readonly MBList<PerkObject> _all = new MBList<PerkObject>();
-
-        public static MBReadOnlyList<PerkObject> All => _all;
+        /// <summary>The perks registered with the object manager (the game's default perks among them).</summary>
+        public static MBReadOnlyList<PerkObject> All
+        {
+            get
+            {
+                DefaultPerks.EnsureInitialized();
+                return MBObjectManager.Instance?.GetObjectTypeList<PerkObject>() ?? new MBReadOnlyList<PerkObject>();
+            }
+        }
 
         public PerkObject(string stringId) : base(stringId) { }
 
@@ -57,7 +64,7 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
         internal static PerkObject Create(string stringId, SkillObject skill, float requiredSkillValue)
         {
             var perk = new PerkObject(stringId) { Skill = skill, RequiredSkillValue = requiredSkillValue };
-            _all.Add(perk);
+            MBObjectManager.Instance?.RegisterObject(perk);
             return perk;
         }
     }
@@ -65,6 +72,15 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
     /// <summary>The game's perks that the modules name.</summary>
     public static class DefaultPerks
     {
+        /// <summary>Makes the default perks (and so registers them).</summary>
+        internal static void EnsureInitialized()
+        {
+            _ = OneHanded.Trainer;
+            _ = TwoHanded.ThickHides;
+            _ = Athletics.WellBuilt;
+            _ = Medicine.PreventiveMedicine;
+        }
+
         public static class OneHanded
         {
             public static readonly PerkObject Trainer = PerkObject.Create("OneHandedTrainer", DefaultSkills.OneHanded, 100f);

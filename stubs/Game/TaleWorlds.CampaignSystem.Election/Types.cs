@@ -48,17 +48,11 @@ namespace TaleWorlds.CampaignSystem.Election
     /// <summary>A kingdom policy.</summary>
     public class PolicyObject : MBObjectBase
     {
-        private static readonly MBList<PolicyObject> _all = new MBList<PolicyObject>();
+        /// <summary>The policies registered with the object manager.</summary>
+        public static MBReadOnlyList<PolicyObject> All => MBObjectManager.Instance?.GetObjectTypeList<PolicyObject>() ?? new MBReadOnlyList<PolicyObject>();
 
-        public static MBReadOnlyList<PolicyObject> All => _all;
-
+        public PolicyObject() { }
         public PolicyObject(string stringId) : base(stringId) { }
-
-        public static PolicyObject Register(PolicyObject policy)
-        {
-            if (policy != null && !_all.Contains(policy)) _all.Add(policy);
-            return policy;
-        }
 
         public TextObject Name { get; set; }
     }

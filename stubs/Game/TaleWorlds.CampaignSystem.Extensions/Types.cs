@@ -12,14 +12,8 @@ namespace TaleWorlds.CampaignSystem.Extensions
     /// <summary>The character attributes of the game.</summary>
     public static class Attributes
     {
-        private static readonly MBList<CharacterAttribute> _all = new MBList<CharacterAttribute>();
-
-        public static MBReadOnlyList<CharacterAttribute> All => _all;
-
-        public static void Register(CharacterAttribute attribute)
-        {
-            if (attribute != null && !_all.Contains(attribute)) _all.Add(attribute);
-        }
+        /// <summary>The attributes registered with the object manager.</summary>
+        public static MBReadOnlyList<CharacterAttribute> All => TaleWorlds.ObjectSystem.MBObjectManager.Instance?.GetObjectTypeList<CharacterAttribute>() ?? new MBReadOnlyList<CharacterAttribute>();
     }
 
     /// <summary>The skills of the game.</summary>

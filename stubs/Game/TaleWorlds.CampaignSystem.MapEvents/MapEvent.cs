@@ -255,6 +255,10 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             _roster = Party.MemberRoster.ToFlattenedRoster();
         }
 
+        /// <summary>Gives the party the experience its troops gained in the battle; battle experience is
+        /// not counted in the stand-in, so there is none to give.</summary>
+        private void CommitXpGain() { }
+
         /// <summary>The troop is wounded: marked in the battle roster and counted wounded in the party.</summary>
         public void OnTroopWounded(UniqueTroopDescriptor troopSeed)
         {

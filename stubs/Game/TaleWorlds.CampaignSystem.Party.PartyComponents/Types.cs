@@ -25,6 +25,9 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
         public virtual Banner GetDefaultComponentBanner() => PartyOwner?.ClanBanner;
         public virtual Hero Leader => _leader;
 
+        /// <summary>Keeps the new leader; a component that holds its leader elsewhere overrides it.</summary>
+        protected virtual void SetLeader(Hero leader) { _leader = leader; }
+
         /// <summary>Binds the component to its party.</summary>
         protected void Initialize(MobileParty party)
         {
@@ -39,8 +42,8 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
         /// <summary>The hero leads the party: he joins it at the head of its roster.</summary>
         public void ChangePartyLeader(Hero newLeader)
         {
-            Hero old = _leader;
-            _leader = newLeader;
+            Hero old = Leader;
+            SetLeader(newLeader);
             if (newLeader != null && MobileParty != null)
             {
                 if (!MobileParty.MemberRoster.Contains(newLeader.CharacterObject))
@@ -96,6 +99,7 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
 
         private readonly InitializationArgs _initializationArgs;
         private readonly Hero _partyLeaderAtStart;
+        private Hero _leader;
 
         internal LordPartyComponent(Hero owner, Hero leader, InitializationArgs args)
         {
@@ -106,6 +110,8 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
 
         public Hero Owner { get; private set; }
         public override Hero PartyOwner => Owner;
+        public override Hero Leader => _leader;
+        protected override void SetLeader(Hero leader) { _leader = leader; }
         public override Clan Clan => Owner?.Clan ?? base.Clan;
         public override TextObject Name => new TextObject((Leader?.Name?.ToString() ?? Owner?.Name?.ToString() ?? "") + "'s Party");
         public override Settlement HomeSettlement => Owner?.HomeSettlement ?? Owner?.Clan?.HomeSettlement;

@@ -62,6 +62,9 @@ namespace TaleWorlds.CampaignSystem.Roster
 
         public static TroopRoster CreateDummyTroopRoster() => new TroopRoster();
 
+        /// <summary>Recomputes the cached totals; the stand-in computes them on each read, so there is nothing to do.</summary>
+        private void InitializeCachedData() { }
+
         public PartyBase OwnerParty { get; private set; }
         public bool IsPrisonRoster { get; private set; }
 

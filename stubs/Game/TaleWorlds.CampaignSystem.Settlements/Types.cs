@@ -43,6 +43,7 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public static Settlement CreateSettlement(string stringId)
         {
             var settlement = new Settlement(stringId);
+            MBObjectManager.Instance?.RegisterObject(settlement);
             Campaign.Current?.AddSettlement(settlement);
             return settlement;
         }

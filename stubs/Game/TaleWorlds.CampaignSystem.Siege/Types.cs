@@ -31,11 +31,14 @@ namespace TaleWorlds.CampaignSystem.Siege
     /// <summary>The siege engine kinds the modules name.</summary>
     public static class DefaultSiegeEngineTypes
     {
-        public static readonly SiegeEngineType Preparations = new SiegeEngineType("preparations", 100f, false);
-        public static readonly SiegeEngineType Ram = new SiegeEngineType("ram", 300f, false);
-        public static readonly SiegeEngineType SiegeTower = new SiegeEngineType("siege_tower_level1", 300f, false);
-        public static readonly SiegeEngineType Onager = new SiegeEngineType("onager", 150f, true);
-        public static readonly SiegeEngineType FireCatapult = new SiegeEngineType("fire_catapult", 150f, true);
+        private static SiegeEngineType Create(string id, float baseHitPoints, bool isRanged) =>
+            MBObjectManager.Instance?.RegisterObject(new SiegeEngineType(id, baseHitPoints, isRanged)) ?? new SiegeEngineType(id, baseHitPoints, isRanged);
+
+        public static readonly SiegeEngineType Preparations = Create("preparations", 100f, false);
+        public static readonly SiegeEngineType Ram = Create("ram", 300f, false);
+        public static readonly SiegeEngineType SiegeTower = Create("siege_tower_level1", 300f, false);
+        public static readonly SiegeEngineType Onager = Create("onager", 150f, true);
+        public static readonly SiegeEngineType FireCatapult = Create("fire_catapult", 150f, true);
     }
 
     /// <summary>A side of a siege: the besiegers' camp or the besieged settlement.</summary>
@@ -308,9 +311,9 @@ namespace TaleWorlds.CampaignSystem.Siege
             owner?.SetMoveBesiegeSettlement(settlement, navigationType);
         }
 
-        public static void GetActionForVisitingSettlement(MobileParty owner, Settlement settlement, MobileParty.NavigationType navigationType, bool isFromPort, bool isTargetingThePort)
+        public static void GetActionForVisitingSettlement(MobileParty owner, Settlement settlement, MobileParty.NavigationType navigationType, bool isFromPort, bool isTargetingPort)
         {
-            owner?.SetMoveGoToSettlement(settlement, navigationType, isTargetingThePort);
+            owner?.SetMoveGoToSettlement(settlement, navigationType, isTargetingPort);
         }
     }
 }

@@ -87,7 +87,20 @@ namespace TaleWorlds.CampaignSystem
     /// <summary>The trade goods the modules name.</summary>
     public static class DefaultItems
     {
-        public static ItemObject Grain { get; set; }
-        public static ItemObject Trash { get; set; }
+        private static ItemObject _grain;
+        private static ItemObject _trash;
+
+        /// <summary>The grain item: the one set, else the registered item "grain".</summary>
+        public static ItemObject Grain
+        {
+            get => _grain ?? MBObjectManager.Instance?.GetObject<ItemObject>("grain");
+            set => _grain = value;
+        }
+
+        public static ItemObject Trash
+        {
+            get => _trash ?? MBObjectManager.Instance?.GetObject<ItemObject>("trash");
+            set => _trash = value;
+        }
     }
 }

@@ -56,6 +56,7 @@ namespace TaleWorlds.CampaignSystem
         public static Clan CreateClan(string stringId)
         {
             var clan = new Clan(stringId);
+            MBObjectManager.Instance?.RegisterObject(clan);
             Campaign.Current?.AddClan(clan);
             return clan;
         }
@@ -215,6 +216,7 @@ namespace TaleWorlds.CampaignSystem
         public static Kingdom CreateKingdom(string stringId)
         {
             var kingdom = new Kingdom(stringId);
+            MBObjectManager.Instance?.RegisterObject(kingdom);
             Campaign.Current?.AddKingdom(kingdom);
             return kingdom;
         }

@@ -96,6 +96,7 @@ namespace TaleWorlds.CampaignSystem
             character.HeroObject = hero;
             hero.CharacterObject = character;
             hero.HeroState = CharacterStates.Active;
+            MBObjectManager.Instance?.RegisterObject(hero);
             Campaign.Current?.UpdateHeroLists(hero);
             return hero;
         }
@@ -280,7 +281,13 @@ namespace TaleWorlds.CampaignSystem
         public MobileParty PartyBelongedTo { get; set; }
         public PartyBase PartyBelongedToAsPrisoner { get; set; }
         public Settlement CurrentSettlement { get; set; }
-        public Settlement StayingInSettlement { get; set; }
+        private Settlement _stayingInSettlement;
+
+        public Settlement StayingInSettlement
+        {
+            get => _stayingInSettlement;
+            set => _stayingInSettlement = value;
+        }
         public Settlement BornSettlement { get; set; }
         public Settlement HomeSettlement { get; private set; }
         public Town GovernorOf { get; set; }
@@ -309,23 +316,21 @@ namespace TaleWorlds.CampaignSystem
     /// <summary>A troop type or a hero's character.</summary>
     public class CharacterObject : BasicCharacterObject
     {
-        private static readonly MBList<CharacterObject> _all = new MBList<CharacterObject>();
-
-        public static MBReadOnlyList<CharacterObject> All => _all;
+        /// <summary>The characters registered with the object manager.</summary>
+        public static MBReadOnlyList<CharacterObject> All => MBObjectManager.Instance?.GetObjectTypeList<CharacterObject>() ?? new MBReadOnlyList<CharacterObject>();
 
         public static CharacterObject PlayerCharacter => Hero.MainHero?.CharacterObject;
 
-        public static CharacterObject Find(string stringId) => string.IsNullOrEmpty(stringId) ? null : _all.FirstOrDefault(c => c.StringId == stringId);
+        public static CharacterObject Find(string stringId) => string.IsNullOrEmpty(stringId) ? null : MBObjectManager.Instance?.GetObject<CharacterObject>(stringId);
 
-        public static CharacterObject FindFirst(Func<CharacterObject, bool> predicate) => _all.FirstOrDefault(predicate);
+        public static CharacterObject FindFirst(Func<CharacterObject, bool> predicate) => All.FirstOrDefault(predicate);
 
-        /// <summary>Creates a character with the given id and registers it.</summary>
-        public static CharacterObject CreateFrom(string stringId)
-        {
-            var character = new CharacterObject { StringId = stringId };
-            _all.Add(character);
-            return character;
-        }
+        public CharacterObject() { }
+
+        public CharacterObject(string stringId) { StringId = stringId; }
+
+        /// <summary>Creates a character with the given id and registers it with the object manager.</summary>
+        public static CharacterObject CreateFrom(string stringId) => MBObjectManager.Instance?.RegisterObject(new CharacterObject(stringId)) ?? new CharacterObject(stringId);
 
         private Hero _heroObject;
 
@@ -419,6 +424,9 @@ namespace TaleWorlds.CampaignSystem
     /// <summary>A culture of the campaign.</summary>
     public class CultureObject : BasicCultureObject
     {
+        public CultureObject() { }
+        public CultureObject(string stringId) : base(stringId) { }
+
         public PartyTemplateObject DefaultPartyTemplate { get; set; }
         public CharacterObject BasicTroop { get; set; }
         public CharacterObject EliteBasicTroop { get; set; }
