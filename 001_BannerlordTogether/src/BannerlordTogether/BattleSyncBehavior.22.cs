@@ -324,7 +324,7 @@ namespace BannerlordTogether
 
         /// <summary>
         /// Applies only while the merged siege for this settlement is active and the ghost exists.
-        /// The mode decides which side the ghost joins: AttackTowerLoser places it with the
+        /// The mode decides which side the ghost joins: Attacker places it with the
         /// attackers, and every other mode places it with the defenders.
         /// </summary>
         private void TryActivateMergedSiegeParticipation(MapEvent mapEvent, uint battleId)
@@ -338,7 +338,7 @@ namespace BannerlordTogether
                 return;
 
             var mode = SiegeSyncBehavior.Instance.GetHostMergedSiegeActiveMode();
-            BattleSideEnum fallbackSide = mode == MergedSiegeMode.AttackTowerLoser
+            BattleSideEnum fallbackSide = mode == MergedSiegeMode.Attacker
                 ? BattleSideEnum.Attacker
                 : BattleSideEnum.Defender;
 

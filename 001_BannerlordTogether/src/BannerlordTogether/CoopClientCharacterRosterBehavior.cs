@@ -245,7 +245,7 @@ namespace BannerlordTogether
             roster.TrySelectActiveSlot(
                 "slot-0",
                 locksBySlotId: null,
-                requestingPeerId: -1,
+                requesterId: -1,
                 out _);
             return roster.ActiveSlotId;
         }

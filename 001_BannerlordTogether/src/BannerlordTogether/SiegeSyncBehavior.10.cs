@@ -68,7 +68,7 @@ namespace BannerlordTogether {
         BeginHostMergedActiveAssaultPause(
           settlementId,
           "defender-battle-start:" + source);
-      else if (_hostActiveMergedSiegeMode == MergedSiegeMode.None
+      else if (_hostActiveMergedSiegeMode == MergedSiegeMode.Attacker
                && !_hostActiveMergedSiegeHostCommands)
         BeginHostMergedActiveAssaultPause(
           settlementId,
@@ -82,9 +82,9 @@ namespace BannerlordTogether {
       // only logged as a shadow decision and does not change state.
       var battleFacts = BuildCurrentMergedSiegeStateFacts(
         in expected,
-        clientBelievesActive: true,
-        includeLiveBattle: false,
-        clientBattleId: battleId);
+        isHostState: true,
+        outcomeApplied: false,
+        currentBattleIdOverride: battleId);
       var battleDecision =
         SiegeSyncValidator.Validate(in expected, in battleFacts);
       LogShadowDecision(
@@ -94,7 +94,7 @@ namespace BannerlordTogether {
         in battleDecision,
         true,
         source,
-        allowActiveAssaultStart: true);
+        normalLog: true);
       DiagnosticLog2.InfoState(
         "[SIEGE STATE] ExpectedStateBattleStarted side=host settlement=" + settlementId + " "
         + "battle=" + battleId
@@ -194,7 +194,7 @@ namespace BannerlordTogether {
     }
 
     /// <summary>
-    /// Takes an SP-native lord's hall win for the attacker in mode None and queues it as pending
+    /// Takes an SP-native lord's hall win for the attacker in mode Attacker and queues it as pending
     /// native completion. It applies only while the settlement is inside-settlement and still the
     /// active merged siege.
     /// </summary>
@@ -204,7 +204,7 @@ namespace BannerlordTogether {
       string source) {
       if (!CoopSession.IsHost)
         return;
-      if (_hostActiveMergedSiegeMode != MergedSiegeMode.None)
+      if (_hostActiveMergedSiegeMode != MergedSiegeMode.Attacker)
         return;
 
       if (string.IsNullOrEmpty(settlementId))
@@ -390,7 +390,7 @@ namespace BannerlordTogether {
         expected.SetTitle(settlementId);
         expected.SetMode(mode);
         expected.SetTarget(PhaseKind.Value2);
-        expected.SetOrigin(mode == MergedSiegeMode.None
+        expected.SetOrigin(mode == MergedSiegeMode.Attacker
           ? QueueKind.AttackerOwner
           : QueueKind.DefenderKeep);
         expected.SetDestination(QualityKind.Value1);
@@ -411,10 +411,10 @@ namespace BannerlordTogether {
       if (settlement?.SiegeEvent != null
           && !HasMergedSiegeOwnerChanged(settlement,
                                          originalOwnerId)) {
-        // Only an AI-led or host-led attacker siege (mode None) that has reached the
+        // Only an AI-led or host-led attacker siege (mode Attacker) that has reached the
         // inside-settlement stage checks the lord's hall. All other cases rebase as a siege still
         // in progress.
-        if (mode == MergedSiegeMode.None
+        if (mode == MergedSiegeMode.Attacker
             && settlement.CurrentSiegeState
             == Settlement.SiegeState.InsideSettlement) {
           // A true result means a defender count was obtained and the hall still has defenders, so
@@ -550,9 +550,9 @@ namespace BannerlordTogether {
       // capture or its recovery succeeded; the siege is now fully resolved.
       var currentFacts = BuildCurrentMergedSiegeStateFacts(
         in expected,
-        clientBelievesActive: true,
-        includeLiveBattle: true,
-        clientBattleId: battleId);
+        isHostState: true,
+        outcomeApplied: true,
+        currentBattleIdOverride: battleId);
       var decision = SiegeSyncValidator.Validate(in expected, in currentFacts);
       var reason = SiegeSyncValidator.DescribeReason(decision.State());
       DiagnosticLog2.InfoState(
@@ -565,7 +565,7 @@ namespace BannerlordTogether {
         in decision,
         true,
         source,
-        allowActiveAssaultStart: true);
+        normalLog: true);
       ResolveHostMergedSiegeState(
         settlementId,
         mode,
@@ -593,7 +593,7 @@ namespace BannerlordTogether {
       var authorityFailure = string.Empty;
       // A defender-mode siege rebases without an authority check. An attacker-mode siege needs the
       // ghost party and must be able to restore host authority over it, or the rebase fails.
-      if (mode != MergedSiegeMode.None
+      if (mode != MergedSiegeMode.Attacker
           || (ghost != null
               && EnsureHostMergedSiegeAuthority(
                 settlement,
@@ -613,9 +613,9 @@ namespace BannerlordTogether {
         _hostExpectedMergedSiegeState = rebased;
         var currentFacts = BuildCurrentMergedSiegeStateFacts(
           in rebased,
-          clientBelievesActive: true,
-          includeLiveBattle: false,
-          clientBattleId: 0);
+          isHostState: true,
+          outcomeApplied: false,
+          currentBattleIdOverride: 0);
         var decision = SiegeSyncValidator.Validate(in rebased, in currentFacts);
         LogShadowDecision(
           "active-assault-rebase",
@@ -624,7 +624,7 @@ namespace BannerlordTogether {
           in decision,
           true,
           source,
-          allowActiveAssaultStart: true);
+          normalLog: true);
         // The rebased expected state has to validate as an active attacker-side state before the
         // pause is released or Active is resent. Otherwise false is returned and the caller holds
         // the siege.

@@ -140,13 +140,13 @@ namespace BannerlordTogether
             string captureReason)
         {
             // Returns Idle unless this is the host, the reason begins with "owner-not-attacker ",
-            // the active merged siege is an empty-settlement siege of this settlement in the same
+            // the active merged siege is an attacker siege of this settlement in the same
             // battle, the siege is still in the lord's hall, and the owner has not moved from the
             // original clan.
             if (!CoopSession.IsHost ||
                 settlement?.Town == null ||
                 !captureReason.StartsWith("owner-not-attacker ", StringComparison.Ordinal) ||
-                _hostActiveMergedSiegeMode != MergedSiegeMode.EmptySettlement ||
+                _hostActiveMergedSiegeMode != MergedSiegeMode.Attacker ||
                 !string.Equals(_hostActiveMergedSiegeSettlementId, settlement.StringId, StringComparison.Ordinal) ||
                 (_hostActiveMergedSiegeBattleId != 0 && battleId != 0 && _hostActiveMergedSiegeBattleId != battleId) ||
                 settlement.CurrentSiegeState != Settlement.SiegeState.InTheLordsHall ||
@@ -631,7 +631,7 @@ namespace BannerlordTogether
 
             // Only an empty-settlement merged siege of this same settlement is resolved here;
             // every other owner change is ignored.
-            if (_hostActiveMergedSiegeMode != MergedSiegeMode.EmptySettlement)
+            if (_hostActiveMergedSiegeMode != MergedSiegeMode.Attacker)
             {
                 return;
             }

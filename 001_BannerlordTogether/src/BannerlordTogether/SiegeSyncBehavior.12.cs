@@ -76,14 +76,14 @@ namespace BannerlordTogether
 
             // Only a defender inside the settlement, with a live settlement object, gets the full
             // aftermath message with the original owner clan and battle id. Every other case,
-            // including a null settlement, falls back to a plain Completed state.
+            // including a null settlement, falls back to a plain Resolved state.
             if (mode == MergedSiegeMode.DefenderInsideSettlement && activeSettlement != null)
             {
                 SendMergedSiegeAftermath(activeSettlement, mode, originalOwnerClanId, completedBattleId);
             }
             else
             {
-                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Completed, "unspecified");
+                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Resolved, "unspecified");
             }
         }
 

@@ -597,12 +597,12 @@ namespace BannerlordTogether
 
             MergedSiegeMode mode = packet.Mode;
             // Only the Attacker and DefenderInsideSettlement modes are accepted. Every decline
-            // path tells the client the siege state is Inactive and releases the host's join
+            // path tells the client the siege state is Declined and releases the host's join
             // window.
             if (mode != MergedSiegeMode.Attacker && mode != MergedSiegeMode.DefenderInsideSettlement)
             {
                 DiagnosticLog2.LogHostOnly($"[SIEGE JOIN] HostDeclined settlement={settlementId} phase=pre-assault reason=unsupported-mode:{mode} source={(packet.Source ?? "none")}");
-                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Inactive, "unspecified");
+                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Declined, "unspecified");
                 ReleaseHostPreAssaultSiegeJoinWindow(settlementId, "unsupported-mode");
                 return;
             }
@@ -612,7 +612,7 @@ namespace BannerlordTogether
                 DiagnosticLog2.LogHostOnly(
                     "[SIEGE JOIN] HostDeclined settlement=" + settlementId +
                     " phase=active-assault reason=unsupported-active-assault source=" + (packet.Source ?? "none"));
-                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Inactive, "unspecified");
+                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Declined, "unspecified");
                 ReleaseHostPreAssaultSiegeJoinWindow(settlementId, "active-assault-unsupported");
                 return;
             }
@@ -622,7 +622,7 @@ namespace BannerlordTogether
             {
                 DiagnosticLog2.LogHostOnly($"[MERGED SIEGE] Host: declined client merge request settlement={settlementId} reason={declineReason}");
                 DiagnosticLog2.LogHostOnly("[SIEGE JOIN] HostDeclined settlement=" + settlementId + " phase=pre-assault reason=" + declineReason + " source=" + (packet.Source ?? "none"));
-                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Inactive, "unspecified");
+                SendMergedSiegeState(settlementId, mode, MergedSiegeStateKind.Declined, "unspecified");
                 ReleaseHostPreAssaultSiegeJoinWindow(settlementId, declineReason);
                 return;
             }

@@ -96,7 +96,7 @@ namespace BannerlordTogether
             _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, packet.Mode, true, "takeover-ack");
             var ackHostFacts = BuildCurrentMergedSiegeStateFacts(_hostExpectedMergedSiegeState.Value, true, false, 0U);
             var ackHostDecision = SiegeSyncValidator.Validate(_hostExpectedMergedSiegeState.Value, ackHostFacts);
-            LogShadowDecision("host-active-merged", _hostExpectedMergedSiegeState.Value, ackHostFacts, ackHostDecision, hostObserved: true, "takeover-ack", executed: true);
+            LogShadowDecision("host-active-merged", _hostExpectedMergedSiegeState.Value, ackHostFacts, ackHostDecision, isHostState: true, "takeover-ack", normalLog: true);
             if (!SendMergedSiegeState(settlementId, packet.Mode, MergedSiegeStateKind.Active, "takeover-ack", out var ackActiveSendFailure))
             {
                 // On a successful retry this branch repeats the normal success path and returns
@@ -448,7 +448,7 @@ namespace BannerlordTogether
             clientFacts.SetCanRetry(packet.State != MergedSiegeStateKind.Active);
             var clientDecision = SiegePlanner.Plan(in clientFacts);
             LogSiegePlan("ClientWaiting", in clientFacts, in clientDecision,
-                source: $"HandleMergedSiegeState:{packet.State}", executed: true);
+                source: $"HandleMergedSiegeState:{packet.State}", verboseWhenNoAction: true);
 
             switch (packet.State)
             {
@@ -459,11 +459,11 @@ namespace BannerlordTogether
                         settlementId,
                         "host-state-active");
                     ClearClientMergedSiegeInterruptionSuspendContext(settlementId, "host-state-active");
-                    ClearClientPreAssaultSiegeJoinWindow(suppressNativeSiegeMenu: true, reason: "state-active");
+                    ClearClientPreAssaultSiegeJoinWindow(sendClose: true, reason: "state-active");
                     EnterClientMergedSiegeWaitingState(settlementId, packet.Mode);
                     break;
                 case MergedSiegeStateKind.Declined:
-                    ClearClientPreAssaultSiegeJoinWindow(suppressNativeSiegeMenu: true, reason: "state-declined");
+                    ClearClientPreAssaultSiegeJoinWindow(sendClose: true, reason: "state-declined");
                     // A decline resets the pending request, and the mode returns to its Attacker
                     // default.
                     _clientPendingMergedSiegeSettlementId = null;
@@ -478,7 +478,7 @@ namespace BannerlordTogether
                     ClearClientMergedSiegeInterruptionSuspendContext(settlementId, "host-state-cancelled");
                     // Waiting is left before terminal cleanup runs, so the cleanup sees the client
                     // as no longer waiting.
-                    LeaveClientMergedSiegeWaitingState(settlementId, interrupted: false, reason: "host-cancelled");
+                    LeaveClientMergedSiegeWaitingState(settlementId, notifyHost: false, reason: "host-cancelled");
                     TryRunClientInterruptedMergedSiegeTerminalCleanup(
                         settlementId,
                         "host-state-cancelled");
@@ -490,7 +490,7 @@ namespace BannerlordTogether
                         settlementId,
                         "host-state-resolved");
                     ClearClientMergedSiegeInterruptionSuspendContext(settlementId, "host-state-resolved");
-                    LeaveClientMergedSiegeWaitingState(settlementId, interrupted: false, reason: "host-resolved");
+                    LeaveClientMergedSiegeWaitingState(settlementId, notifyHost: false, reason: "host-resolved");
                     TryRunClientInterruptedMergedSiegeTerminalCleanup(
                         settlementId,
                         "host-state-resolved");
@@ -525,7 +525,7 @@ namespace BannerlordTogether
                 $"host-aftermath:{packet.AftermathKind}");
             LeaveClientMergedSiegeWaitingState(
                 settlementId,
-                interrupted: false,
+                notifyHost: false,
                 reason: $"host-aftermath:{packet.AftermathKind}");
             var settlement = Settlement.Find(settlementId);
             if (packet.ShouldRefreshOwnerState &&
@@ -623,9 +623,9 @@ namespace BannerlordTogether
             {
                 // The validation result is only logged. The cancel below always runs, whether or
                 // not an expected state exists.
-                var leaveHostFacts = BuildCurrentMergedSiegeStateFacts(_hostExpectedMergedSiegeState.Value, true, mainSideSallyOut: false);
+                var leaveHostFacts = BuildCurrentMergedSiegeStateFacts(_hostExpectedMergedSiegeState.Value, true, outcomeApplied: false);
                 var leaveHostDecision = SiegeSyncValidator.Validate(_hostExpectedMergedSiegeState.Value, leaveHostFacts);
-                LogShadowDecision("host-leave", _hostExpectedMergedSiegeState.Value, leaveHostFacts, leaveHostDecision, true, "client-leave-packet", executed: true);
+                LogShadowDecision("host-leave", _hostExpectedMergedSiegeState.Value, leaveHostFacts, leaveHostDecision, true, "client-leave-packet", normalLog: true);
             }
             else
             {

@@ -404,7 +404,7 @@ namespace BannerlordTogether
                 in presentationInput,
                 in presentationPlan,
                 "EnsureRemoteHostPlayerVisualSiege",
-                forceLog: true);
+                verboseWhenNoAction: true);
 
             // A placeholder snapshot is recorded only when none exists. Its id is kept in the
             // ghost-only set, so clearing later removes just this placeholder and not a real
@@ -545,7 +545,7 @@ namespace BannerlordTogether
                     in cleanupInput,
                     in cleanupPlan,
                     "ClearRemoteHostPlayerVisualSiege:" + reason,
-                    forceLog: true);
+                    verboseWhenNoAction: true);
 
                 // The whole siege is torn down only if a ghost leads the camp and this client
                 // built the ghost-only snapshot. Otherwise the ghost is only detached.
@@ -633,14 +633,14 @@ namespace BannerlordTogether
 
             foreach (var item in BuildSiegePartyRefItems(refs, ids))
             {
-                if (string.IsNullOrEmpty(item.GetLabel()) && !HasUsablePartyRef(item.GetParty()))
+                if (string.IsNullOrEmpty(item.Label) && !HasUsablePartyRef(item.Party))
                     continue;
 
                 // A party that is not the player party and whose id differs from the local main
                 // party counts as a remote besieger. This decides later whether a local camp is
                 // needed.
-                if (!item.GetParty().IsPlayerParty &&
-                    !string.Equals(item.GetLabel(), localMainPartyId, StringComparison.Ordinal))
+                if (!item.Party.IsPlayerParty &&
+                    !string.Equals(item.Label, localMainPartyId, StringComparison.Ordinal))
                     hasRemoteBesieger = true;
 
                 if (!TryResolveSiegeParty(item, out var p, out var reason))

@@ -196,11 +196,11 @@ namespace BannerlordTogether
             // Attacker ranged, attacker melee and defender ranged are applied; defender melee
             // slots are not touched here.
             ApplySiegeEngineSlots(siegeEvent, BattleSideEnum.Attacker, true,
-                desiredEntries.Where(entry => entry.IsAttacker && entry.IsMissile));
+                desiredEntries.Where(entry => entry.BattleSide == 0 && entry.IsRanged));
             ApplySiegeEngineSlots(siegeEvent, BattleSideEnum.Attacker, false,
-                desiredEntries.Where(entry => entry.IsAttacker && !entry.IsMissile));
+                desiredEntries.Where(entry => entry.BattleSide == 0 && !entry.IsRanged));
             ApplySiegeEngineSlots(siegeEvent, BattleSideEnum.Defender, true,
-                desiredEntries.Where(entry => entry.IsDefender && entry.IsMissile));
+                desiredEntries.Where(entry => entry.BattleSide == 1 && entry.IsRanged));
             // Marks the settlement visual dirty so the map redraws the changed engines.
             settlement.Party.SetVisualAsDirty();
         }
@@ -424,12 +424,12 @@ namespace BannerlordTogether
                 }
 
                 desired.Add(party.StringId);
-                if (!string.IsNullOrEmpty(item.GetLabel()) && !string.Equals(item.GetLabel(), party.StringId, StringComparison.Ordinal))
+                if (!string.IsNullOrEmpty(item.Label) && !string.Equals(item.Label, party.StringId, StringComparison.Ordinal))
                 {
                     DiagnosticLog2.Expected(
                         "[SIEGE] " + context + ": resolved besieger settlement=" + settlement.StringId +
-                        " legacy=" + item.GetLabel() + " local=" + party.StringId +
-                        " syncId=" + item.GetParty().WorldPartySyncId + " kind=" + (WorldPartyKind)item.GetParty().WorldPartyKind +
+                        " legacy=" + item.Label + " local=" + party.StringId +
+                        " syncId=" + item.Party.WorldPartySyncId + " kind=" + (WorldPartyKind)item.Party.WorldPartyKind +
                         " resolve=" + resolve);
                 }
                 // Only reassigns when needed, to avoid rejoining a party already in this camp.
@@ -519,7 +519,7 @@ namespace BannerlordTogether
                     }
                     // Each entry records kind, leader, party id, legacy label and resolve reason;
                     // only the first six appear in the detail.
-                    missing.Add((lordCandidate ? "lord" : "party") + ":" + ValueOrNone(item.GetParty().LeaderHeroId) + ":" + ValueOrNone(item.GetParty().PartyId) + ":" + ValueOrNone(item.GetLabel()) + ":" + resolve);
+                    missing.Add((lordCandidate ? "lord" : "party") + ":" + ValueOrNone(item.Party.LeaderHeroId) + ":" + ValueOrNone(item.Party.PartyId) + ":" + ValueOrNone(item.Label) + ":" + resolve);
                 }
             }
 
@@ -550,9 +550,9 @@ namespace BannerlordTogether
                 return false;
             }
 
-            string heroId = item.GetParty().LeaderHeroId ?? "";
+            string heroId = item.Party.LeaderHeroId ?? "";
             // Falls back to the legacy label when the reference has no party id.
-            string partyId = item.GetParty().PartyId ?? item.GetLabel() ?? "";
+            string partyId = item.Party.PartyId ?? item.Label ?? "";
             if (string.IsNullOrEmpty(heroId) && string.IsNullOrEmpty(partyId))
             {
                 return false;
@@ -590,7 +590,7 @@ namespace BannerlordTogether
         /// </summary>
         private static bool IsMissingLordSiegePartyRepairCandidate(SiegePartyRefItem item)
         {
-            BattlePartyRef r = item.GetParty();
+            BattlePartyRef r = item.Party;
             if (string.IsNullOrEmpty(r.LeaderHeroId))
             {
                 return false;
@@ -645,7 +645,7 @@ namespace BannerlordTogether
                 return false;
             }
 
-            BattlePartyRef r = item.GetParty();
+            BattlePartyRef r = item.Party;
             if (HasUsablePartyRef(r))
             {
                 PartyResolver.ResolutionResult resolution = PartyResolver.ResolveDetailed(
@@ -677,10 +677,10 @@ namespace BannerlordTogether
             }
 
             // The legacy string id is tried even after a rich reference failed to resolve.
-            if (!string.IsNullOrEmpty(item.GetLabel()))
+            if (!string.IsNullOrEmpty(item.Label))
             {
                 MobileParty legacy = TaleWorlds.CampaignSystem.Campaign.Current.MobileParties
-                    .FirstOrDefault(p => string.Equals(p.StringId, item.GetLabel(), StringComparison.Ordinal));
+                    .FirstOrDefault(p => string.Equals(p.StringId, item.Label, StringComparison.Ordinal));
                 if (legacy == MobileParty.MainParty)
                 {
                     resolve = "local-main-party";
@@ -727,10 +727,10 @@ namespace BannerlordTogether
 
         private static string DescribeSiegePartyRef(SiegePartyRefItem item)
         {
-            return "legacy=" + ValueOrNone(item.GetLabel()) +
-                " partyId=" + ValueOrNone(item.GetParty().PartyId) +
-                " syncId=" + item.GetParty().WorldPartySyncId + " kind=" + (WorldPartyKind)item.GetParty().WorldPartyKind +
-                " leader=" + ValueOrNone(item.GetParty().LeaderHeroId);
+            return "legacy=" + ValueOrNone(item.Label) +
+                " partyId=" + ValueOrNone(item.Party.PartyId) +
+                " syncId=" + item.Party.WorldPartySyncId + " kind=" + (WorldPartyKind)item.Party.WorldPartyKind +
+                " leader=" + ValueOrNone(item.Party.LeaderHeroId);
         }
 
         private static string ValueOrNone(string value)

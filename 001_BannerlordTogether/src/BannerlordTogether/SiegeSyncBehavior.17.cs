@@ -531,8 +531,8 @@ namespace BannerlordTogether
             string[] ids = (besiegerPartyIds ?? Array.Empty<string>()).ToArray();
             foreach (var item in BuildSiegePartyRefItems(refs, ids))
             {
-                string partyId = item.GetLabel();
-                BattlePartyRef partyRef = item.GetParty();
+                string partyId = item.Label;
+                BattlePartyRef partyRef = item.Party;
                 // Entries with neither a label nor a usable ref are skipped and do not count as
                 // seen.
                 if (string.IsNullOrEmpty(partyId) && !HasUsablePartyRef(partyRef))
@@ -555,7 +555,7 @@ namespace BannerlordTogether
 
         private static bool ShouldMirrorHostSiegeToClient(object siegeEvent)
         {
-            return ClassifyHostSiegeMirror(siegeEvent).GetIsMainParty();
+            return ClassifyHostSiegeMirror(siegeEvent).IsMainParty;
         }
 
         /// <summary>
@@ -643,10 +643,10 @@ namespace BannerlordTogether
         /// </summary>
         private static string DescribeHostSiegeMirrorDecision(HostSiegeMirrorVerdict decision)
         {
-            return $"mirror={decision.GetIsMainParty()} kind={decision.GetPartyId()} reason={decision.GetOwnerClanId()} " +
-                   $"leader={decision.GetBattleId()} besiegers={decision.GetSourceMapEventType()} " +
-                   $"mainPresent={decision.GetIsSuspended()} mainLeads={decision.GetIsRanged()} " +
-                   $"ghostPresent={decision.GetIsFinalized()} safeNonPlayer={decision.GetSlotIndex()}";
+            return $"mirror={decision.IsMainParty} kind={decision.PartyId} reason={decision.OwnerClanId} " +
+                   $"leader={decision.BattleId} besiegers={decision.SourceMapEventType} " +
+                   $"mainPresent={decision.IsSuspended} mainLeads={decision.IsRanged} " +
+                   $"ghostPresent={decision.IsFinalized} safeNonPlayer={decision.SlotIndex}";
         }
 
         /// <summary>
@@ -655,7 +655,7 @@ namespace BannerlordTogether
         /// </summary>
         private static PlannerMirrorKind ToPlannerMirrorKind(HostSiegeMirrorVerdict decision)
         {
-            switch (decision.GetPartyId())
+            switch (decision.PartyId)
             {
                 case "ai-led":
                     return PlannerMirrorKind.AiLed;

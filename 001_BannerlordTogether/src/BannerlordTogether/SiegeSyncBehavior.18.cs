@@ -539,12 +539,12 @@ namespace BannerlordTogether
         }
 
         /// <summary>
-        /// This applies only to a client in ParticipateOnBothSides mode. Movement is left alone
+        /// This applies only to a client in Attacker mode. Movement is left alone
         /// while a mission, a battle simulation or a main-party battle is running.
         /// </summary>
         private static void TryResetClientMainPartyMovementAfterMergedSiegeExit(string settlementId, MergedSiegeMode mode, string reason)
         {
-            if (!CoopSession.IsClient || mode != MergedSiegeMode.ParticipateOnBothSides)
+            if (!CoopSession.IsClient || mode != MergedSiegeMode.Attacker)
             {
                 return;
             }
@@ -821,7 +821,7 @@ namespace BannerlordTogether
                 return "[]";
             }
 
-            return "[" + string.Join("; ", BuildSiegePartyRefItems(refs, idArray).Select(item => (item.GetParty() != null ? DescribeParty(item.GetParty()) : "null") + "/" + DescribeRef(item.Ref))) + "]";
+            return "[" + string.Join("; ", BuildSiegePartyRefItems(refs, idArray).Select(item => (TryResolveSiegeParty(item, out MobileParty party, out _) ? DescribeParty(party) : "null") + "/" + DescribeSiegePartyRef(item))) + "]";
         }
 
         private static string DescribeParty(MobileParty party)

@@ -143,9 +143,9 @@ namespace BannerlordTogether
                 var expectedState = _hostExpectedMergedSiegeState.Value;
                 var observedFacts = BuildCurrentMergedSiegeStateFacts(
                     expectedState,
-                    attackerPartyPresent: true,
-                    sallyOutAvailable: false,
-                    sequence: 0);
+                    isHostState: true,
+                    outcomeApplied: false,
+                    currentBattleIdOverride: 0);
                 var observedDecision = SiegeSyncValidator.Validate(
                     expectedState,
                     observedFacts);
@@ -154,9 +154,9 @@ namespace BannerlordTogether
                     expectedState,
                     observedFacts,
                     observedDecision,
-                    authorityUsed: true,
-                    reason: reason,
-                    commandAllowed: true);
+                    isHostState: true,
+                    source: reason,
+                    normalLog: true);
             }
             else
             {
@@ -164,9 +164,9 @@ namespace BannerlordTogether
                     "host-leave",
                     settlementId,
                     MergedSiegeMode.Attacker,
-                    decision: "send-cancelled-and-clear-host-state",
-                    reason: reason,
-                    caller: nameof(NoteHostAiLedMergedAttackerNativeLeave));
+                    proposedAction: "send-cancelled-and-clear-host-state",
+                    detail: reason,
+                    source: nameof(NoteHostAiLedMergedAttackerNativeLeave));
             }
             // Cancelling comes after logging so the logged decision still sees the expected state
             // before it is cleared.
@@ -442,7 +442,7 @@ namespace BannerlordTogether
             // The id is copied before leaving, because LeaveClientMergedSiegeWaitingState may
             // reset the waiting fields.
             var settlementId = _clientWaitingMergedSiegeSettlementId;
-            LeaveClientMergedSiegeWaitingState(settlementId, sendLeave: true, reason: "menu-leave");
+            LeaveClientMergedSiegeWaitingState(settlementId, notifyHost: true, reason: "menu-leave");
             InformationManager.DisplayMessage(
                 new InformationMessage("[BT] You left the merged siege. The host continues in command.", Colors.Yellow));
         }
@@ -681,9 +681,9 @@ namespace BannerlordTogether
             // Defender melee engines are never collected, so snapshots carry attacker ranged,
             // attacker melee and defender ranged slots only, in that order.
             if (!(siegeEvent is SiegeEvent se)) return entries;
-            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Attacker, ranged: true);
-            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Attacker, ranged: false);
-            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Defender, ranged: true);
+            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Attacker, isRanged: true);
+            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Attacker, isRanged: false);
+            AddDeployedSiegeEngines(entries, se, BattleSideEnum.Defender, isRanged: true);
             return entries;
         }
         #endregion

@@ -135,7 +135,7 @@ namespace BannerlordTogether
                 // Sieges that do not involve the main party are not mirrored. A snapshot already
                 // sent for such a siege is kept, and the siege still counts as current, so clients
                 // do not receive an end packet.
-                if (!mirrorDecision.GetIsMainParty())
+                if (!mirrorDecision.IsMainParty)
                 {
                     if (_activeSiegeSnapshots.ContainsKey(key))
                     {
@@ -244,7 +244,7 @@ namespace BannerlordTogether
                 _activeSiegeSnapshots.Remove(key);
                 // A full town refresh follows the end packet, so clients also resync the
                 // settlement state that the siege changed.
-                TryBroadcastTownRefresh(key, "siege-ended", fullRefresh: true);
+                TryBroadcastTownRefresh(key, "siege-ended", broadcastOwnerEvidence: true);
                 DiagnosticLog2.Info($"[SIEGE] Siege ended: {key}");
             }
         }
@@ -739,7 +739,7 @@ namespace BannerlordTogether
                 var siegeEvent = GetSettlementSiegeEvent(settlement);
                 if (siegeEvent == null) continue;
                 var mirrorDecision = ClassifyHostSiegeMirror(siegeEvent);
-                if (!mirrorDecision.GetIsMainParty())
+                if (!mirrorDecision.IsMainParty)
                 {
                     DiagnosticLog2.Info(
                         $"[SIEGE] Host: omitted siege from full sync settlement={settlement.StringId} " +
@@ -768,7 +768,7 @@ namespace BannerlordTogether
                 var siegeEvent = GetSettlementSiegeEvent(settlement);
                 if (siegeEvent == null) continue;
                 var mirrorDecision = ClassifyHostSiegeMirror(siegeEvent);
-                if (!mirrorDecision.GetIsMainParty())
+                if (!mirrorDecision.IsMainParty)
                 {
                     DiagnosticLog2.Info(
                         $"[SIEGE] Host: omitted siege from spectator full sync settlement={settlement.StringId} " +

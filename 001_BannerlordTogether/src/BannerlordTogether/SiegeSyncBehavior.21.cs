@@ -38,7 +38,7 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
 
         internal bool MatchesItemId(MobileParty party)
         {
-            return party.StringId == Item.GetLabel();
+            return party.StringId == Item.Label;
         }
     }
 
@@ -314,4 +314,314 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
         public static Func<SiegePartyRefItem, string>? PartyRefIdSelector;
         public static Func<MobileParty, BattlePartyRef>? PartyRefSelector;
     }
+
+/// <summary>
+/// The facts one siege surface knows at the moment it asks SiegePlanner what to do. Each
+/// surface fills only the facts it has; the rest stay at their defaults.
+/// </summary>
+private struct SiegePlanInput
+{
+    public bool IsHost { get; set; }
+    public bool IsClient { get; set; }
+    public string CurrentSettlementId { get; set; }
+    public string SettlementId { get => CurrentSettlementId; set => CurrentSettlementId = value; }
+    public MergedSiegeMode Mode { get; set; }
+    public PlannerMirrorKind EventKind { get; set; }
+    public SiegeClientRole Role { get; set; }
+    public LocalAssaultPosition CurrentPosition { get; set; }
+    public bool IsActive { get; set; }
+    public bool IsResolved { get; set; }
+    public bool IsCancelled { get; set; }
+    public bool IsPending { get; set; }
+    public bool IsWaiting { get; set; }
+    public bool IsTerminal { get; set; }
+    public bool IsStale { get; set; }
+    public bool IsMerged { get; set; }
+    public bool HasSiegeEvent { get; set; }
+    public bool HostCommands { get; set; }
+    public bool AwaitingHost { get; set; }
+    public bool CanRetry { get; set; }
+    public bool HostPauseOwned { get; set; }
+    public bool AssaultJustified { get; set; }
+    public bool RemoteDirectJoinPossible { get; set; }
+    public bool HasValidHostMergedAuthority { get; set; }
+    public bool GhostVisualAtSettlement { get; set; }
+    public bool GhostPositionIsCamp { get; set; }
+
+    public bool ClientMergedSiegeWaiting { get => IsWaiting; set => IsWaiting = value; }
+    public bool ClientHasValidHostMergedAuthority => HasValidHostMergedAuthority;
+    public bool HostMergedSiegeApplied => IsHost && IsActive;
+    public bool HostPauseMapActive => HostPauseOwned && CurrentPosition != LocalAssaultPosition.ActiveAssaultBattle;
+    public bool HostPauseLethalActive => HostPauseOwned && CurrentPosition == LocalAssaultPosition.ActiveAssaultBattle;
+    public bool HostPositionIsCamp => IsHost && CurrentPosition == LocalAssaultPosition.OpenAssaultSetup;
+    public bool SettlementMergedMirrorActive => IsMerged;
+
+    public void SetIsClient(bool value) => IsClient = value;
+    public void SetSettlementId(string value) => SettlementId = value;
+    public void SetMode(MergedSiegeMode value) => Mode = value;
+    public void SetHasSiegeEvent(bool value) => HasSiegeEvent = value;
+    public void SetHostCommands(bool value) => HostCommands = value;
+    public void SetClientRole(SiegeClientRole value) => Role = value;
+    public void SetRole(SiegeClientRole value) => Role = value;
+    public void SetIsMerged(bool value) => IsMerged = value;
+    public void SetIsWaiting(bool value) => IsWaiting = value;
+    public void SetIsStale(bool value) => IsStale = value;
+    public void SetIsPending(bool value) => IsPending = value;
+    public void SetIsTerminal(bool value) => IsTerminal = value;
+    public void SetIsActive(bool value) => IsActive = value;
+    public void SetAwaitingHost(bool value) => AwaitingHost = value;
+    public void SetCanRetry(bool value) => CanRetry = value;
+    public void a(bool value) => IsClient = value;
+    public void A(string value) => SettlementId = value;
+    public void A(SiegeClientRole value) => Role = value;
+    public void H(bool value) => GhostVisualAtSettlement = value;
+    public void h(bool value) => GhostPositionIsCamp = value;
+    public void I(bool value) => IsTerminal = value;
+}
+
+/// <summary>
+/// What the planner decided: the main action, the set of operations to carry out, and a
+/// reason code for the logs.
+/// </summary>
+private readonly struct SiegePlanResult
+{
+    public SiegePlanResult(PlanFlag action, PlanFlag operations, PlanFlag reason, string reasonCode, string explanation)
+    {
+        Action = action;
+        Operations = operations;
+        Reason = reason;
+        ReasonCode = reasonCode ?? "";
+        Explanation = explanation ?? "";
+    }
+
+    public PlanFlag Action { get; }
+    public PlanFlag Operations { get; }
+    public PlanFlag Reason { get; }
+    public string ReasonCode { get; }
+    public string Explanation { get; }
+
+    public int OperationCount
+    {
+        get
+        {
+            int count = 0;
+            for (int bits = (int)Operations; bits != 0; bits &= bits - 1)
+                count++;
+            return count;
+        }
+    }
+
+    public bool HasOperation(PlanFlag operation) => operation != PlanFlag.NoAction && (Operations & operation) == operation;
+
+    public bool Allows(PlanFlag action) => Action == action || HasOperation(action);
+
+    public bool IsUnconvergedReason(PlanFlag reason) => Action == PlanFlag.NoAction && Reason == reason;
+}
+
+[Flags]
+private enum PlanFlag
+{
+    NoAction = 0,
+    AttachAsAttacker = 1,
+    DeferEncounter = 2,
+    CancelMergedSiege = 4,
+    ClearMergedState = 8,
+    ReleaseHostPause = 16,
+    UnpauseGame = 32,
+    MirrorDifferentiationNeeded = 64,
+}
+
+private enum SiegeClientRole
+{
+    Requester,
+    Waiting,
+    Merged,
+    cK,
+    ck,
+}
+
+private enum PlannerMirrorKind
+{
+    Unknown,
+    AiLed,
+    AiLedWithHostParticipant,
+    HostPlayerLedWithAi,
+    HostPlayerOnly,
+    ClientGhostOnly,
+}
+
+/// <summary>
+/// Where the host's own player stands in a merged active assault: still setting up, waiting
+/// in the assault menus, or fighting.
+/// </summary>
+private enum LocalAssaultPosition
+{
+    OpenAssaultSetup,
+    ActiveAssaultWait,
+    ActiveAssaultBattle,
+}
+
+/// <summary>
+/// Turns the facts of one siege surface into a plan. Rules are checked in order and the first
+/// that applies wins.
+/// </summary>
+private static class SiegePlanner
+{
+    internal static SiegePlanResult Evaluate(in SiegePlanInput facts) => Plan(in facts);
+
+    internal static SiegePlanResult A(in SiegePlanInput facts) => Plan(in facts);
+
+    internal static SiegePlanResult Plan(in SiegePlanInput facts)
+    {
+        PlanFlag releasePause = facts.HostPauseOwned ? PlanFlag.ReleaseHostPause | PlanFlag.UnpauseGame : PlanFlag.NoAction;
+        if (facts.IsHost)
+        {
+            if (facts.IsCancelled)
+                return new SiegePlanResult(PlanFlag.CancelMergedSiege,
+                    PlanFlag.CancelMergedSiege | PlanFlag.ClearMergedState | releasePause,
+                    PlanFlag.CancelMergedSiege, "host-cancelled", "merged siege cancelled");
+            if (facts.IsResolved)
+                return new SiegePlanResult(PlanFlag.ClearMergedState,
+                    PlanFlag.ClearMergedState | releasePause,
+                    PlanFlag.ClearMergedState, "host-resolved", "merged siege resolved");
+            if (facts.HostPauseOwned && !facts.IsActive)
+                return new SiegePlanResult(PlanFlag.ReleaseHostPause, releasePause,
+                    PlanFlag.ReleaseHostPause, "pause-without-merged-siege", "merged siege no longer active");
+            if (facts.HostPauseOwned && !facts.AssaultJustified)
+                return new SiegePlanResult(PlanFlag.ReleaseHostPause, releasePause,
+                    PlanFlag.ReleaseHostPause, "pause-not-justified", "active assault no longer justifies the pause");
+            if (facts.EventKind == PlannerMirrorKind.Unknown && !facts.IsActive && !facts.AssaultJustified)
+                return new SiegePlanResult(PlanFlag.NoAction, PlanFlag.NoAction,
+                    PlanFlag.MirrorDifferentiationNeeded, "mirror-unclassified", "siege mirror kind not known");
+            return new SiegePlanResult(PlanFlag.NoAction, PlanFlag.NoAction, PlanFlag.NoAction, "host-steady", "");
+        }
+
+        if (facts.IsClient)
+        {
+            if (facts.IsTerminal)
+                return new SiegePlanResult(PlanFlag.ClearMergedState, PlanFlag.ClearMergedState,
+                    PlanFlag.ClearMergedState, "client-terminal", "merged siege ended on the host");
+            // A stale attacker wait whose siege still runs can go back to the native attacker
+            // camp.
+            if (facts.IsWaiting && facts.IsStale && facts.HasSiegeEvent && facts.Mode == MergedSiegeMode.Attacker)
+                return new SiegePlanResult(PlanFlag.AttachAsAttacker, PlanFlag.AttachAsAttacker,
+                    PlanFlag.AttachAsAttacker, "client-stale-wait", "host no longer holds the merged siege");
+            // While the host runs the merged attack, the client's own encounters wait for it.
+            if (facts.IsWaiting && facts.HasValidHostMergedAuthority && facts.Mode == MergedSiegeMode.Attacker)
+                return new SiegePlanResult(PlanFlag.DeferEncounter, PlanFlag.DeferEncounter,
+                    PlanFlag.DeferEncounter, "client-merged-attacker-wait", "host leads the merged attack");
+            return new SiegePlanResult(PlanFlag.NoAction, PlanFlag.NoAction, PlanFlag.NoAction, "client-steady", "");
+        }
+
+        return new SiegePlanResult(PlanFlag.NoAction, PlanFlag.NoAction, PlanFlag.NoAction, "no-session", "");
+    }
+}
+
+/// <summary>
+/// Everything BuildSiegeAuthorityContext knows about the local side of one siege.
+/// </summary>
+private struct SiegeAuthorityContext
+{
+    public bool IsHost { get; set; }
+    public bool IsClient { get; set; }
+    public bool IsLocalPartyBesiegingSettlement { get; set; }
+    public bool IsLocalPartyInsideBesiegedSettlement { get; set; }
+    public bool IsClientEncounterJoinFlow { get; set; }
+    public bool IsClientPendingMergedSiege { get; set; }
+    public bool IsClientWaitingMergedSiege { get; set; }
+    public bool IsHostActiveMergedSiege { get; set; }
+    public bool IsPlayableLocalSiegeContext { get; set; }
+    public string SettlementId { get; set; }
+}
+
+/// <summary>
+/// Decides who owns a siege locally: the host campaign, the client's playable local layer, a
+/// client presentation only, or a client waiting on a merged siege.
+/// </summary>
+private static class SiegeAuthorityPlanner
+{
+    internal static SiegeAuthorityLayer DetermineAuthorityLayer(in SiegeAuthorityContext context)
+    {
+        if (!context.IsClient)
+            return SiegeAuthorityLayer.HostCampaignAuthority;
+        if (context.IsClientPendingMergedSiege || context.IsClientWaitingMergedSiege)
+            return SiegeAuthorityLayer.ClientMergedWaiting;
+        if (context.IsPlayableLocalSiegeContext || context.IsClientEncounterJoinFlow)
+            return SiegeAuthorityLayer.ClientPlayableLocal;
+        return SiegeAuthorityLayer.ClientPresentationOnly;
+    }
+
+    internal static SiegeScenarioKind DetermineScenario(in SiegeAuthorityContext context)
+    {
+        bool merged = context.IsClient
+            ? context.IsClientPendingMergedSiege || context.IsClientWaitingMergedSiege
+            : context.IsHostActiveMergedSiege;
+        if (merged)
+            return context.IsLocalPartyInsideBesiegedSettlement
+                ? SiegeScenarioKind.BothDefendMerged
+                : SiegeScenarioKind.BothAttackMerged;
+        if (context.IsLocalPartyBesiegingSettlement)
+            return context.IsClient ? SiegeScenarioKind.ClientAttacksAlone : SiegeScenarioKind.HostAttacksAlone;
+        if (context.IsLocalPartyInsideBesiegedSettlement)
+            return context.IsClient ? SiegeScenarioKind.ClientDefendsAlone : SiegeScenarioKind.HostDefendsAlone;
+        return SiegeScenarioKind.None;
+    }
+
+    internal static bool IsClientPlayableDefenderScenario(in SiegeAuthorityContext context)
+    {
+        return DetermineScenario(in context) == SiegeScenarioKind.ClientDefendsAlone;
+    }
+
+    internal static bool ShouldUseClientPlayableLocalLayer(in SiegeAuthorityContext context)
+    {
+        return DetermineAuthorityLayer(in context) == SiegeAuthorityLayer.ClientPlayableLocal;
+    }
+
+    internal static bool ShouldKeepClientSiegePresentationOnly(in SiegeAuthorityContext context)
+    {
+        return DetermineAuthorityLayer(in context) == SiegeAuthorityLayer.ClientPresentationOnly;
+    }
+
+    internal static bool ShouldApplyClientPlayableSiegeVisuals(in SiegeAuthorityContext context)
+    {
+        return ShouldUseClientPlayableLocalLayer(in context);
+    }
+
+    internal static bool ShouldAllowClientBattleTakeover(in SiegeAuthorityContext context)
+    {
+        return ShouldUseClientPlayableLocalLayer(in context);
+    }
+}
+
+/// <summary>
+/// When a client defending its own besieged settlement should be put back into the siege
+/// strategies menu.
+/// </summary>
+private static class SiegeMenuPlanner
+{
+    /// <summary>
+    /// Menus a client defender lands in when an encounter interrupts the siege.
+    /// </summary>
+    internal static bool IsDefenderRecoveryMenu(string menuId)
+    {
+        return string.Equals(menuId, "encounter", StringComparison.Ordinal)
+            || string.Equals(menuId, "encounter_interrupted", StringComparison.Ordinal)
+            || string.Equals(menuId, "encounter_interrupted_siege_preparations", StringComparison.Ordinal)
+            || string.Equals(menuId, "join_siege_event", StringComparison.Ordinal);
+    }
+
+    internal static bool ShouldPromoteClientToDefenderSiegeMenu(SiegeScenarioKind scenario, string currentMenuId, bool inMapEvent)
+    {
+        return scenario == SiegeScenarioKind.ClientDefendsAlone &&
+               !inMapEvent &&
+               (string.IsNullOrEmpty(currentMenuId) || IsDefenderRecoveryMenu(currentMenuId));
+    }
+
+    internal static bool ShouldRefreshClientDefenderSiegeMenu(SiegeScenarioKind scenario, string currentMenuId, bool force)
+    {
+        return scenario == SiegeScenarioKind.ClientDefendsAlone &&
+               force &&
+               string.Equals(currentMenuId, "menu_siege_strategies", StringComparison.Ordinal);
+    }
+}
 }

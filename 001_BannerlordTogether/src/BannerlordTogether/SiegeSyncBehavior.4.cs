@@ -64,7 +64,7 @@ namespace BannerlordTogether
                 // Only a defender-mode siege already in the lord's hall, with an empty native
                 // defender side, is advanced here. Any other stuck case is only logged and still
                 // consumed, so the resolver never sees it.
-                if (expected.Mode() == MergedSiegeMode.Defender &&
+                if (expected.Mode() == MergedSiegeMode.DefenderInsideSettlement &&
                     resolvedStuckSettlement != null &&
                     resolvedStuckSettlement.CurrentSiegeState == Settlement.SiegeState.InTheLordsHall &&
                     IsNativeEmptyLordsHallDefenderSide(resolvedStuckSettlement, out string resolvedEmptyLordsHallDetail))

@@ -103,7 +103,7 @@ namespace BannerlordTogether
                     BesiegerPartyIds = snapshot.BesiegerPartyIds ?? Array.Empty<string>(),
                     BesiegerPartyRefs = snapshot.BesiegerPartyRefs ?? Array.Empty<BattlePartyRef>()
                 };
-                if (!TryApplySiegeStartOnClient(siegePacket, preservePlayerMenu: true))
+                if (!TryApplySiegeStartOnClient(siegePacket, allowEncounterPromotion: true))
                 {
                     ClearClientEncounterPromotedSiege(settlementId, source + "-apply-failed");
                     DiagnosticLog2.Info(
@@ -641,7 +641,7 @@ namespace BannerlordTogether
                             BesiegerPartyIds = snapshot.BesiegerPartyIds ?? Array.Empty<string>(),
                             BesiegerPartyRefs = snapshot.BesiegerPartyRefs ?? Array.Empty<BattlePartyRef>()
                         };
-                        if (!TryApplySiegeStartOnClient(siegePacket, preservePlayerMenu: true))
+                        if (!TryApplySiegeStartOnClient(siegePacket, allowEncounterPromotion: true))
                         {
                             reason = "siege-start-apply-failed";
                             return false;

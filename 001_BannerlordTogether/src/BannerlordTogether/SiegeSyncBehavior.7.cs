@@ -50,8 +50,8 @@ namespace BannerlordTogether
             TryApplyClientMergedSiegeWaitingVisualState(settlementId, "battle-start");
             TryApplyClientPlayableSiegeVisualState(settlementId, "battle-start");
 
-            int attackerCount = engines.Count(e => e.IsAttacker);
-            int defenderCount = engines.Count(e => !e.IsAttacker);
+            int attackerCount = engines.Count(e => e.BattleSide == 0);
+            int defenderCount = engines.Count(e => e.BattleSide != 0);
             DiagnosticLog2.B(
                 $"[SIEGE] Client: cached battle-start siege visuals settlement={settlementId} " +
                 $"attacker={attackerCount} defender={defenderCount} prep={siegePreparationProgress:F2}");
@@ -72,7 +72,7 @@ namespace BannerlordTogether
             HostSiegeMirrorVerdict decision = ClassifyHostSiegeMirror(siegeEventObj);
             // A snapshot is answered only when the classifier marks this siege as the main party's
             // own. Other sieges are logged and dropped without a reply.
-            if (!decision.GetIsMainParty())
+            if (!decision.IsMainParty)
             {
                 DiagnosticLog2.B(
                     $"[SIEGE] Host: ignored siege state request settlement={settlementId} " +
@@ -183,7 +183,7 @@ namespace BannerlordTogether
                             BesiegerPartyRefs = snap.BesiegerPartyRefs ?? Array.Empty<BattlePartyRef>()
                         };
 
-                        if (!TryApplySiegeStartOnClient(pseudoStart, applyNativeStart: false))
+                        if (!TryApplySiegeStartOnClient(pseudoStart, allowEncounterPromotion: false))
                             _pendingSiegeStarts[snap.SettlementStringId] = pseudoStart;
                     }
 
@@ -388,7 +388,7 @@ namespace BannerlordTogether
                 DiagnosticLog2.B("[MERGED SIEGE] Host: expired pending takeover settlement=" + key);
                 ReleaseHostPreAssaultSiegeJoinWindow(key, "takeover-timeout");
                 ReleaseHostFrozenSettlementInvalidationStateIfUnfrozen(key, "MergedSiegeTakeover:timeout");
-                SendMergedSiegeState(key, MergedSiegeMode.AttackerOutsideSettlement, MergedSiegeStateKind.Cancel, "unspecified");
+                SendMergedSiegeState(key, MergedSiegeMode.Attacker, MergedSiegeStateKind.Cancelled, "unspecified");
             }
 
             // With no active merged siege, the poll only tries to auto-activate a shared defense.
@@ -515,7 +515,7 @@ namespace BannerlordTogether
             if (settlement == null) { reason = "settlement-null"; return false; }
             // In attacker mode, either the host or the ghost must be besieging this settlement and
             // no assault may be running. In defender mode, either of them must be defending it.
-            if (mode == MergedSiegeMode.AttackerOutsideSettlement)
+            if (mode == MergedSiegeMode.Attacker)
             {
                 if (IsSettlementActiveSiegeAssault(settlement)) { reason = "active-assault"; return false; }
                 bool hostPlayerSiege = string.Equals(MobileParty.MainParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId, settlementId, StringComparison.Ordinal);
@@ -545,8 +545,8 @@ namespace BannerlordTogether
             return string.Equals(PlayerEncounter.EncounterSettlement?.StringId, settlementId, StringComparison.Ordinal);
         }
 
-        private bool CanClientRequestMergedSiege(string settlementId) => CanClientRequestMergedSiege(settlementId, MergedSiegeMode.AttackerOutsideSettlement, out _);
-        private bool CanClientRequestMergedSiege(string settlementId, out string reason) => CanClientRequestMergedSiege(settlementId, MergedSiegeMode.AttackerOutsideSettlement, out reason);
+        private bool CanClientRequestMergedSiege(string settlementId) => CanClientRequestMergedSiege(settlementId, MergedSiegeMode.Attacker, out _);
+        private bool CanClientRequestMergedSiege(string settlementId, out string reason) => CanClientRequestMergedSiege(settlementId, MergedSiegeMode.Attacker, out reason);
         private bool CanClientRequestMergedSiege(string settlementId, MergedSiegeMode mode, out string reason)
         {
             reason = "ok";
@@ -652,7 +652,7 @@ namespace BannerlordTogether
                 "wait-for-takeover-ack",
                 reason,
                 nameof(BeginHostMergedSiegeTakeover));
-            if (mode == MergedSiegeMode.AttackerOutsideSettlement)
+            if (mode == MergedSiegeMode.Attacker)
                 AcquireHostPreAssaultSiegeJoinWindow(settlementId, mode, false, "join_siege_event", reason);
             MergedSiegeTakeoverPacket packet = new MergedSiegeTakeoverPacket
             {

@@ -78,11 +78,11 @@ namespace BannerlordTogether
             }
             var actualState = BuildCurrentMergedSiegeStateFacts(
                 expectedState.Value,
-                includeParticipants: true,
-                includeRuntime: false,
-                runtimeChecksum: 0);
+                isHostState: true,
+                outcomeApplied: false,
+                currentBattleIdOverride: 0);
             var activeSendDecision = SiegeSyncValidator.Validate(expectedState.Value, actualState);
-            LogShadowDecision("send-state-active-guard", expectedState.Value, actualState, activeSendDecision, isSender: true, source, includeParticipants: true);
+            LogShadowDecision("send-state-active-guard", expectedState.Value, actualState, activeSendDecision, isHostState: true, source, normalLog: true);
             // IsAttacker() on the decision is used as the pass signal. Any other decision yields a
             // "validation-<role>:<reason>" failure.
             if (activeSendDecision.IsAttacker())
@@ -135,9 +135,9 @@ namespace BannerlordTogether
 
             var actualState = BuildCurrentMergedSiegeStateFacts(
                 facts,
-                includeParticipants: true,
-                includeRuntime: false,
-                runtimeChecksum: 0);
+                isHostState: true,
+                outcomeApplied: false,
+                currentBattleIdOverride: 0);
             var decision = SiegeSyncValidator.Validate(facts, actualState);
             // A retry is attempted only when validation fails for a reason the host is able to
             // repair. An already-valid state returns false, leaving the original send path in
@@ -171,9 +171,9 @@ namespace BannerlordTogether
             _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: true, source: "active-send-repair:takeover-ack");
             SiegeStatus repairedActualState = BuildCurrentMergedSiegeStateFacts(
                 _hostExpectedMergedSiegeState!.Value,
-                includeParticipants: true,
-                includeRuntime: false,
-                runtimeChecksum: 0);
+                isHostState: true,
+                outcomeApplied: false,
+                currentBattleIdOverride: 0);
             var repairedDecision = SiegeSyncValidator.Validate(_hostExpectedMergedSiegeState!.Value, repairedActualState);
             if (!repairedDecision.IsAttacker())
             {
@@ -708,13 +708,13 @@ namespace BannerlordTogether
             _clientExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: false, source: "client-wait-enter");
             var waitingActualState = BuildCurrentMergedSiegeStateFacts(
                 _clientExpectedMergedSiegeState.Value,
-                includeParticipants: false,
-                includeRuntime: false,
-                runtimeChecksum: 0);
+                isHostState: false,
+                outcomeApplied: false,
+                currentBattleIdOverride: 0);
             // The validation result here is only logged. Entering the wait state does not depend
             // on it.
             var waitingEnterDecision = SiegeSyncValidator.Validate(_clientExpectedMergedSiegeState.Value, waitingActualState);
-            LogShadowDecision("client-merged-waiting", _clientExpectedMergedSiegeState.Value, waitingActualState, waitingEnterDecision, isSender: false, source: "client-wait-enter", includeParticipants: true);
+            LogShadowDecision("client-merged-waiting", _clientExpectedMergedSiegeState.Value, waitingActualState, waitingEnterDecision, isHostState: false, source: "client-wait-enter", normalLog: true);
             if (mode == MergedSiegeMode.Attacker)
             {
                 TrySwitchClientMergedAttackerWaitMenu(settlement, "merged-attacker-wait-enter");
