@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
+using Diagnostics;
 using TestCommands;
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
@@ -274,7 +275,7 @@ namespace BannerlordTogether.Testing
 
         /// <summary>
         /// Queues one step that stops the host main party and finishes any open PlayerEncounter. It
-        /// reports 1 when no encounter is left and 0 otherwise.
+        /// passes when no encounter is left.
         /// </summary>
         private void QueueClearHostEncounter(string reason)
         {
@@ -296,12 +297,15 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception ex)
                     {
-                        SimpleFileLog.Warn("HostTest", "ClearHostEncounter", ex);
+                        DiagnosticLog2.Warn("[BT TEST] " + reason + ": ClearHostEncounter failed: " + ex.Message);
                     }
                 }
-                ResultPacket result = BuildE2EResult(reason, "host-cleanup", (PlayerEncounter.Current != null) ? 0 : 1, null);
-                PushResult(result);
-                RunNextStep();
+                RunHostLocal(reason, new TestCommandPacket
+                {
+                    TargetKind = TestTargetKind.Campaign,
+                    Key = "player_encounter_active",
+                    ExpectedInt = 0
+                }, "host-cleanup");
             });
         }
 
@@ -594,9 +598,7 @@ namespace BannerlordTogether.Testing
                     RunNextStep();
                     return;
                 }
-                // This step does not call RunNextStep itself. The coroutine it starts has to move
-                // the queue on once the pause has begun.
-                TestE2EHook.StartCoroutine(BeginPausedPerformanceSmoke(pauseWindowSeconds));
+                BeginPausedPerformanceSmoke(pauseWindowSeconds);
             });
             QueueRemoteObservation("PausedPerformance_ClientObservedPause", new TestCommandPacket
             {
@@ -618,6 +620,19 @@ namespace BannerlordTogether.Testing
                 ExpectedInt = 1,
                 TimeoutSeconds = pauseWindowSeconds + 15f
             }, "watching client playable state after paused performance window");
+        }
+
+        /// <summary>
+        /// Pauses the host with a realtime unpause armed after the window, then moves on so the
+        /// client observations start while the pause lasts.
+        /// </summary>
+        private void BeginPausedPerformanceSmoke(float pauseWindowSeconds)
+        {
+            RealtimePauseTimer.ClearRealtimePending();
+            RealtimePauseTimer.ArmRealtimeCountdown(pauseWindowSeconds);
+            CoopSubModule.SetPaused(paused: true, "E2ETest", broadcast: true);
+            InformationManager.DisplayMessage(new InformationMessage($"[BT TEST] PausedPerformance: host paused for {pauseWindowSeconds:0.#}s", Colors.Cyan));
+            RunNextStep();
         }
 
         /// <summary>

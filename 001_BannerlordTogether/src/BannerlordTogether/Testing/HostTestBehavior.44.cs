@@ -363,7 +363,7 @@ namespace BannerlordTogether.Testing
             // The ids of existing client war parties are taken before the request, so an entry
             // counts as created only if it is new.
             filter.KnownPartyIds = new HashSet<ulong>(global::TestCommands.WorldPartyRegistry.Entries()
-                .Where(entry => entry.Kind == WorldPartyKind.ClientWarParty)
+                .Where(entry => entry.Kind == WorldPartyKind.WarParty)
                 .Select(entry => entry.SyncId));
             // The tick suffix makes the leader id unique on each run. It is also the fragment used
             // to match the new entry's debug label.
@@ -453,7 +453,7 @@ namespace BannerlordTogether.Testing
             // Existing caravan ids are taken before the request, so only a caravan created by this
             // call can match.
             context.ExistingCaravanIds = new HashSet<ulong>(global::TestCommands.WorldPartyRegistry.Entries()
-                .Where(entry => entry.Kind == WorldPartyKind.ClientCaravan)
+                .Where(entry => entry.Kind == WorldPartyKind.Caravan)
                 .Select(entry => entry.SyncId));
             context.ExpectedName = string.Format("bt_e2e_client_caravan_leader_{0}", DateTime.UtcNow.Ticks);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Diagnostics;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
@@ -209,6 +210,91 @@ namespace BannerlordTogether.Testing
             {
                 Settlement guarded = party.TargetSettlement ?? party.CurrentSettlement;
                 return guarded != null && (guarded.IsUnderSiege || guarded.IsUnderRaid) && guarded.MapFaction == party.MapFaction;
+            }
+        }
+    
+        /// <summary>
+        /// A kingdom the player clan is at peace with can carry the war-continuity fixture; the
+        /// player's own kingdom never can.
+        /// </summary>
+        private sealed class ClanWarContinuityContext
+        {
+            public string ExcludedKingdomId;
+            public Clan PlayerClan;
+
+            internal bool IsCandidate(Kingdom kingdom)
+            {
+                return IsFallbackCandidate(kingdom) && !FactionManager.IsAtWarAgainstFaction(PlayerClan, kingdom);
+            }
+
+            internal bool IsNotExcluded(Kingdom kingdom)
+            {
+                return !string.Equals(kingdom.StringId, ExcludedKingdomId, StringComparison.Ordinal);
+            }
+
+            internal bool IsFallbackCandidate(Kingdom kingdom)
+            {
+                return kingdom != null && !kingdom.IsEliminated && kingdom != PlayerClan.Kingdom;
+            }
+        }
+
+        private sealed class RemoteWarProjectionContext
+        {
+            public Clan PlayerClan;
+
+            internal bool IsCandidate(Kingdom kingdom)
+            {
+                return kingdom != null && !kingdom.IsEliminated && kingdom != PlayerClan.Kingdom
+                    && !FactionManager.IsAtWarAgainstFaction(PlayerClan, kingdom);
+            }
+        }
+
+        private sealed class KingdomPairContext
+        {
+            public KingdomPair Pair;
+
+            internal bool MatchesPrimary(Kingdom kingdom)
+            {
+                return string.Equals(kingdom?.StringId, Pair.Primary, StringComparison.Ordinal);
+            }
+
+            internal bool MatchesSecondary(Kingdom kingdom)
+            {
+                return string.Equals(kingdom?.StringId, Pair.Secondary, StringComparison.Ordinal);
+            }
+        }
+
+        /// <summary>
+        /// Any non-hero troop other than the slot's current volunteer can replace it.
+        /// </summary>
+        private sealed class VolunteerMutationContext
+        {
+            public string CurrentVolunteerId;
+
+            internal bool IsReplacementVolunteer(CharacterObject character)
+            {
+                return character != null && !character.IsHero
+                    && !string.Equals(character.StringId, CurrentVolunteerId, StringComparison.Ordinal);
+            }
+        }
+
+        /// <summary>
+        /// A war-party entry registered after the snapshot, whose label carries the requested
+        /// leader id.
+        /// </summary>
+        private sealed class UntrackedWarPartyFilter
+        {
+            public HashSet<ulong> KnownPartyIds;
+            public string LabelFragment;
+
+            internal bool IsUntrackedWarParty(WorldPartyRegistry.RegistryEntry entry)
+            {
+                return entry.Kind == WorldPartyKind.WarParty && !KnownPartyIds.Contains(entry.SyncId);
+            }
+
+            internal bool MatchesDebugLabel(WorldPartyRegistry.RegistryEntry entry)
+            {
+                return entry.DebugLabel != null && entry.DebugLabel.Contains(LabelFragment);
             }
         }
     }
