@@ -29,8 +29,9 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
     public interface IAgentOriginBase
     {
         BasicCharacterObject Troop { get; }
-        UniqueTroopDescriptor UniqueSeed { get; }
-        bool IsUnderPlayersCommand { get; }
+
+        /// <summary>The party (or other side member) the agent fights for; none by default.</summary>
+        object BattleCombatant => null;
     }
 
     /// <summary>An agent from a party's roster.</summary>
@@ -58,6 +59,7 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed => _descriptor;
         public bool IsUnderPlayersCommand => _isUnderPlayersCommand;
+        public object BattleCombatant => _party;
     }
 
     /// <summary>An agent made from a character only.</summary>
@@ -74,5 +76,6 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed { get; private set; }
         public bool IsUnderPlayersCommand => false;
+        public object BattleCombatant => null;
     }
 }
