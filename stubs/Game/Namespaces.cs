@@ -71,3 +71,4 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.TeamSelection { internal 
 namespace TaleWorlds.SaveSystem.Load { internal static class NamespaceMarker { } }
 namespace TaleWorlds.TwoDimension { internal static class NamespaceMarker { } }
 namespace TaleWorlds.TwoDimension.Standalone { internal static class NamespaceMarker { } }
+namespace TaleWorlds.GauntletUI.Data { internal static class NamespaceMarker { } }
