@@ -43,10 +43,14 @@ namespace SandBox.View.Map.Managers
 
         public void AddNewPartyVisualForParty(MobileParty mobileParty, bool shouldTick = false)
         {
+            var party = mobileParty?.Party;
+            if (party != null && !_partiesAndVisuals.ContainsKey(party)) _partiesAndVisuals[party] = new MobilePartyVisual(party);
         }
 
         public void RemovePartyVisualForParty(MobileParty mobileParty)
         {
+            var party = mobileParty?.Party;
+            if (party != null) _partiesAndVisuals.Remove(party);
         }
     }
 }

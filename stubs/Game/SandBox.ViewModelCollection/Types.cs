@@ -58,7 +58,7 @@ namespace SandBox.ViewModelCollection.Nameplate
         {
         }
 
-        public virtual void OnFinalize()
+        public override void OnFinalize()
         {
         }
     }
@@ -73,7 +73,7 @@ namespace SandBox.ViewModelCollection.Nameplate
         {
         }
 
-        public virtual void OnFinalize()
+        public override void OnFinalize()
         {
         }
     }

@@ -299,9 +299,14 @@ namespace TaleWorlds.MountAndBlade
             CrouchMode = crouch;
         }
 
+        private float _maximumSpeedLimit = -1f;
+
         public void SetMaximumSpeedLimit(float maximumSpeedLimit, bool isMultiplier)
         {
+            _maximumSpeedLimit = maximumSpeedLimit;
         }
+
+        public float GetMaximumSpeedLimit() => _maximumSpeedLimit;
 
         public void SetMovementDirection(in Vec2 direction)
         {

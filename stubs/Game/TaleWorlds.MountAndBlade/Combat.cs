@@ -43,6 +43,8 @@ namespace TaleWorlds.MountAndBlade
         public Vec3 Velocity;
         public bool IsMissile;
 
+        public WeaponClass WeaponClass => WeaponData?.WeaponClass ?? WeaponClass.Undefined;
+
         public void FillAsMeleeBlow(ItemObject item, WeaponComponentData weaponComponentData, int affectorWeaponSlot, sbyte weaponAttachBoneIndex)
         {
             ItemFromWeaponKind = item;
