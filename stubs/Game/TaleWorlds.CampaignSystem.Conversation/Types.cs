@@ -57,6 +57,7 @@ namespace TaleWorlds.CampaignSystem.Conversation
     /// <summary>Opens a conversation on the campaign map.</summary>
     public static class CampaignMapConversation
     {
+        /// <summary>Starts a conversation with the partner; the conversation screens are not shown.</summary>
         public static void OpenConversation(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData)
         {
             Campaign.Current?.ConversationManager?.OpenMapConversation(playerCharacterData, conversationPartnerData);
