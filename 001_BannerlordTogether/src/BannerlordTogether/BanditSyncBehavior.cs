@@ -364,7 +364,7 @@ namespace BannerlordTogether
             _applyingRemoteHideoutDeactivation = true;
             try
             {
-                if (TryDeactivateHideout(settlement, out var localDestroyed, out var blocked, allowDuringActiveMapEvent: true))
+                if (TryDeactivateHideout(settlement, allowDuringActiveMapEvent: true, out var localDestroyed, out var blocked))
                 {
                     LastSpNativeWinSettlementId = settlement.StringId;
                     LastSpNativeWinReason = packet.Reason ?? "";

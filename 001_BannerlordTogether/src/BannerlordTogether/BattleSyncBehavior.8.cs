@@ -315,7 +315,7 @@ namespace BannerlordTogether
 
                 // Teleport is allowed so the client copy lands where the host reports the party,
                 // even if that is far from its local position.
-                if (TrySnapPartyPosition(party, r, source, allowTeleport: true))
+                if (TrySnapPartyPosition(party, r, source, forceBattleManifest: true))
                     snapped++;
                 else
                     failed++;

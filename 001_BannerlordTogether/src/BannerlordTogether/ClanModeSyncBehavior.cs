@@ -3790,38 +3790,6 @@ namespace BannerlordTogether
         MainHeroFugitive,
     }
 
-    /// <summary>
-    /// Which system owns an asset during a shared-clan transition.
-    /// </summary>
-    public enum AssetAuthority : byte
-    {
-        Native,
-        Host,
-        WorldPartySync,
-    }
-
-    /// <summary>
-    /// What a migration plan step does with its asset.
-    /// </summary>
-    public enum MigrationStepKind : byte
-    {
-        Supported,
-        Preserved,
-        PreserveForClientTeardown,
-        Cleanup,
-        Skipped,
-        Blocked,
-    }
-
-    public enum PreflightOutcome : byte
-    {
-        Blocked,
-        Ready2,
-        Joining,
-        Handoff,
-        Blocked2,
-    }
-
     public enum JoinApplyOutcome : byte
     {
         Disabled,

@@ -45,7 +45,7 @@ namespace BannerlordTogether
                     .Where(party =>
                         party.LeaderHero != null
                         && party.IsActive
-                        && !HostCampaignBehavior.ExcludedHostLordPartyIds.Contains(party.StringId)
+                        && !CoopSession.GhostPartyIds.Contains(party.StringId)
                         && !party.IsPlayerGroupLeaderParty()
                     )
                     .OrderBy(party => party.MemberRoster.TotalManCount) // smallest first

@@ -250,7 +250,7 @@ namespace BannerlordTogether
                     p.ActualClan?.IsMinorFaction != true &&
                     p.LeaderHero?.Clan?.IsMinorFaction != true &&
                     p.IsLordParty)
-                .OrderBy(p => WorldPositionCompat.GetPosition2D(p.Position).DistanceSquared(WorldPositionCompat.GetPosition2D(MobileParty.MainParty.Position)))
+                .OrderBy(p => p.Position.ToVec2().DistanceSquared(MobileParty.MainParty.Position.ToVec2()))
                 .FirstOrDefault();
 
             if (clientWarParty == null)
@@ -359,7 +359,7 @@ namespace BannerlordTogether
                     !a.LeaderParty.IsMainParty &&
                     !a.LeaderParty.IsGarrison &&
                     !a.LeaderParty.IsBandit)
-                .OrderBy(a => WorldPositionCompat.GetPosition2D(a.LeaderParty.Position).DistanceSquared(WorldPositionCompat.GetPosition2D(MobileParty.MainParty.Position)))
+                .OrderBy(a => a.LeaderParty.Position.ToVec2().DistanceSquared(MobileParty.MainParty.Position.ToVec2()))
                 .FirstOrDefault();
         }
 
@@ -381,7 +381,7 @@ namespace BannerlordTogether
                     p.IsLordParty &&
                     !p.IsCaravan &&
                     p.MapFaction == kingdom)
-                .OrderBy(p => WorldPositionCompat.GetPosition2D(p.Position).DistanceSquared(WorldPositionCompat.GetPosition2D(MobileParty.MainParty.Position)))
+                .OrderBy(p => p.Position.ToVec2().DistanceSquared(MobileParty.MainParty.Position.ToVec2()))
                 .FirstOrDefault();
         }
 

@@ -78,8 +78,7 @@ namespace BannerlordTogether
                     // Step 1: remove stale ghost parties that may have survived the save.
                     var staleParties = TaleWorlds.CampaignSystem.Campaign.Current
                         ?.MobileParties
-                        .Where(p => p?.PartyComponent is GhostPartyComponent ghostPc
-                                     && ghostPc.RealPlayerId == CoopSession.HostPlayerId)
+                        .Where(p => p?.PartyComponent is CoopPartyComponent)
                         .ToList();
                     if (staleParties != null && staleParties.Count > 0)
                     {

@@ -625,5 +625,19 @@ namespace BannerlordTogether
             // backwards as well as forwards to match the host.
             _numTicksField.SetValue(trackerObj, hostTicks);
         }
+
+        /// <summary>
+        /// The heroes a player plays: the local main hero and the remote player's ghost hero.
+        /// </summary>
+        private static class HeroPresencePolicy
+        {
+            internal static bool IsConfiguredCoopHuman(Hero hero)
+            {
+                return hero != null &&
+                       (hero == Hero.MainHero ||
+                        (!string.IsNullOrEmpty(CoopSession.GhostHeroStringId) &&
+                         string.Equals(hero.StringId, CoopSession.GhostHeroStringId, StringComparison.Ordinal)));
+            }
+        }
     }
 }

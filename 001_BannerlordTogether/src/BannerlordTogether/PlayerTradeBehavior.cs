@@ -440,7 +440,7 @@ namespace BannerlordTogether
             if (!CoopSession.IsClient)
                 return 0;
 
-            return 1 + (CoopSession.AcceptedSessionRole != CoopPeerRole.Undetermined ? 1 : 0);
+            return 1 + (CoopSession.AcceptedSessionRole != CoopSessionRole.Unknown ? 1 : 0);
         }
 
         /// <summary>

@@ -404,7 +404,7 @@ namespace BannerlordTogether
                     .GetSiegeEventSide(defenderSide)
                     .GetInvolvedPartiesForEventType(MapEvent.BattleTypes.Siege)
                     .ToList();
-                int defenderHealthyCount = defenderParties.Sum(PartyDefenseSupport.GetHealthyCount);
+                int defenderHealthyCount = defenderParties.Sum(p => p?.MemberRoster?.TotalHealthyCount ?? 0);
                 detail =
                         $"playerSide={playerSide} defenderSide={defenderSide} " +
                         $"parties={defenderParties.Count} healthy={defenderHealthyCount}";

@@ -363,7 +363,7 @@ namespace BannerlordTogether
                 return true;
 
             if (playerMapEvent.InvolvedParties.Any(inv =>
-                    IsSamePartyIdentity(inv?.MobileParty, party)))
+                    IsSameParty(inv?.MobileParty, party)))
                 return true;
 
             if (BattleMembership.IsTrackedParty(party.StringId))
@@ -454,7 +454,7 @@ namespace BannerlordTogether
 
             return MapEventContainsPartyWhere(
                 mapEvent,
-                candidate => IsSamePartyIdentity(candidate, party));
+                candidate => IsSameParty(candidate, party));
         }
 
         /// <summary>

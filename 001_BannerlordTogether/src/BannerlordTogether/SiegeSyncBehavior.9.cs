@@ -46,7 +46,7 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
         }
         else
         {
-            LogShadowObservation("client-leave", settlementId, leavingMode, "notify-host-and-clear-wait", reason);
+            LogShadowObservation("client-leave", settlementId, leavingMode, "notify-host-and-clear-wait", reason, nameof(LeaveClientMergedSiegeWaitingState));
         }
 
         // All waiting state is cleared before any menu or encounter work below, so a failure in
@@ -264,7 +264,7 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
         var mainCampBefore = PartyBesiegerCampMatches(mainParty, settlementId);
         var missionActive = Mission.Current != null;
         var mainPartyMapEventActive = mainParty?.MapEvent != null;
-        var battleRefActive = this.GetEncounteredBattleSafe() != null;
+        var battleRefActive = GetEncounteredBattleSafe() != null;
         var simulationActive = PlayerEncounter.CurrentBattleSimulation != null;
         var projectionPartyCount = CoopSession.SpectatorProjectionPartyIds.Count;
         DiagnosticLog2.Info($"[MERGED SIEGE INTERRUPT CLEANUP] Begin role=Client settlement={settlementId} battle={ValueOrNone(battleId)} sourceEvent={(MapEvent.BattleTypes)this._clientRecentInterruptedMergedSiegeSourceMapEventType} terminal={terminalReason} ghostVisual={(ghostVisualSnapshotWasPresent ? 1 : 0)} ghostCamp={(ghostCampBefore ? 1 : 0)} mainCamp={(mainCampBefore ? 1 : 0)} mission={(missionActive ? 1 : 0)} mapEvent={(mainPartyMapEventActive ? 1 : 0)} encounter={(battleRefActive ? 1 : 0)} simulation={(simulationActive ? 1 : 0)} projectionParties={projectionPartyCount}");
@@ -276,7 +276,7 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
         // above may already have detached it.
         if (PartyBesiegerCampMatches(ghostParty, settlementId))
         {
-            this.DetachPartyFromBesiegerCamp(ghostParty, $"interrupted-terminal:{terminalReason}:battle={ValueOrNone(battleId)}");
+            DetachPartyFromBesiegerCamp(ghostParty, $"interrupted-terminal:{terminalReason}:battle={ValueOrNone(battleId)}");
             clearedGhostCamp = true;
         }
 
