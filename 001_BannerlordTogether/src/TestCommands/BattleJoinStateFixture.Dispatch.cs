@@ -1,0 +1,225 @@
+using System;
+using BannerlordTogether;
+using BannerlordTogether.Testing;
+
+namespace TestCommands
+{
+    internal static partial class BattleJoinStateFixture
+    {
+        /// <summary>
+        /// Campaign mutations: the command's key picks the fixture action. A key with no action
+        /// here fails with the key named, so the report says which mutation is missing.
+        /// </summary>
+        private static bool DispatchTestCommand(TestCommandPacket packet, out OperationStatus observed, out string error)
+        {
+            observed = Fail("");
+            error = "";
+            string message;
+            string detail;
+            switch (packet.Key)
+            {
+                case "write_bt_log_marker":
+                    observed = K(packet.AuxValue);
+                    error = observed.FailureReason;
+                    return observed.Success;
+                case "request_battle_join_state_fixture":
+                    return StageBattleJoinFixture(false, out observed, out error);
+                case "request_battle_join_state_lord_fixture":
+                    return StageBattleJoinFixture(true, out observed, out error);
+                case "request_battle_join_state_ctrl_a_fixture":
+                    return StageCtrlABattleJoinFixture(out observed, out error);
+                case "request_battle_join_state_ctrl_a_ai_army_fixture":
+                    return StageCtrlAAiArmyFixture(out observed, out error);
+                case "request_battle_join_state_host_attrition":
+                    return ApplyHostAttrition(out observed, out error);
+                case "request_battle_join_state_host_expansion":
+                    return ExpandHostBattle(out observed, out error);
+                case "request_battle_join_state_client_join":
+                case "request_battle_join_state_client_join_reverse":
+                case "request_battle_join_state_client_contact_loop":
+                case "request_battle_join_state_client_enemy_contact_loop":
+                    return JoinClientBattle(packet, out observed, out error);
+                case "request_battle_join_state_join_surface_leave":
+                    return LeaveJoinSurface(packet, out observed, out error);
+                case "request_battle_join_state_join_surface_help_attackers":
+                case "request_battle_join_state_join_surface_help_defenders":
+                    return HelpJoinSurface(packet, out observed, out error);
+                case "request_battle_join_state_encounter_send_troops":
+                    return SendTroopsOrder(packet, out observed, out error);
+                case "request_battle_join_state_client_fast_outcome_bias":
+                    return TryApplyFastOutcomeBias(out observed, out error);
+                case "request_battle_join_state_result_menu_continue":
+                    return TryContinueResultMenu(packet, out observed, out error);
+                case "clear_battle_join_state_fixture":
+                    return TryClearBattleJoinFixture(packet, out observed, out error);
+                case "request_party_sync_stale_guard_fixture":
+                    return ApplyStaleGuardFixture(packet, true, out observed, out error);
+                case "clear_party_sync_stale_guard_fixture":
+                    return ApplyStaleGuardFixture(packet, false, out observed, out error);
+                case "request_party_sync_stale_map_event_side_fixture":
+                    return ApplyStaleMapEventSideFixture(packet, true, out observed, out error);
+                case "clear_party_sync_stale_map_event_side_fixture":
+                    return ApplyStaleMapEventSideFixture(packet, false, out observed, out error);
+                case "request_party_map_bad_state_fixture":
+                    return ApplyBadStateFixture(packet, true, out observed, out error);
+                case "clear_party_map_bad_state_fixture":
+                    return ApplyBadStateFixture(packet, false, out observed, out error);
+                case "request_client_native_settlement_authority_guard_probe":
+                    return RunNativeSettlementGuardProbe(packet, out observed, out error);
+                case "force_missing_lord_party_mirror":
+                    return TryForceMissingLordMirror(packet, out observed, out error);
+                case "request_player_army_host_leads_join":
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.HostPlayer, PlayerArmyPlayerKind.ClientPlayer, false, packet.AuxValue, out observed, out error);
+                case "request_player_army_host_leads_leave":
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Leave, PlayerArmyPlayerKind.HostPlayer, PlayerArmyPlayerKind.ClientPlayer, false, packet.AuxValue, out observed, out error);
+                case "request_player_army_client_leads_join":
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.ClientPlayer, PlayerArmyPlayerKind.HostPlayer, false, packet.AuxValue, out observed, out error);
+                case "request_player_army_client_leads_leave":
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Leave, PlayerArmyPlayerKind.ClientPlayer, PlayerArmyPlayerKind.HostPlayer, false, packet.AuxValue, out observed, out error);
+                case "request_village_raid_war_fixture":
+                    return PrepareGhostRaidWar(packet.TargetId, out observed, out error);
+                case "request_local_village_raid_fixture":
+                    return StartVillageRaidAsClient(packet.TargetId, out observed, out error);
+                case "request_local_village_raid_defense_fixture":
+                    return StartVillageRaidDefense(packet.TargetId, out observed, out error);
+                case "clear_local_village_raid_fixture":
+                    return ClearVillageRaid(packet.TargetId, out observed, out error);
+                case "request_spnative_stale_playerencounter_fixture":
+                    return StartStaleEncounterSmoke(out observed, out error);
+                case "request_spnative_shadow_entry_cleanup_probe":
+                    return ProbeShadowBattleScene(out observed, out error);
+                case "request_spnative_close_party_loot_screen":
+                    return TryCloseActiveStateScreen(out observed, out error);
+                case "request_spnative_advance_post_battle_screen":
+                    return TryCloseAnyPostBattleScreen(out observed, out error);
+                case "request_spnative_random_battle_order":
+                    return TryApplyRandomOrder(packet.AuxValue, out observed, out error);
+                case "request_spnative_random_battle_order_driver":
+                    return ArmOrderDriver(packet.AuxValue, out observed, out error);
+                case "request_spnative_host_kill_enemy_cheat":
+                    return TryRunHostKillProbe(packet.ExpectedInt, out observed, out error);
+                case "request_spnative_reward_reconciliation_fixture":
+                    return StartRewardReconciliationFixture(out observed, out error);
+                case "request_spnative_reward_reconciliation_transfer_selection":
+                    return VerifyRewardReconciliation(out observed, out error);
+                case "request_spnative_live_field_player_defeat":
+                    return TriggerFieldDefeat(out observed, out error);
+                case "request_spnative_live_field_player_defeat_campaign_finalize":
+                    return FinalizeFieldDefeat(out observed, out error);
+                case "request_spnative_live_wall_attacker_victory_empty_keep":
+                case "request_spnative_live_wall_attacker_victory_keep_defenders":
+                case "request_spnative_live_keep_attacker_victory":
+                case "request_spnative_live_wall_attacker_retreat":
+                case "request_spnative_live_keep_attacker_retreat":
+                    return TriggerSiegeResult(packet.Key, out observed, out error);
+                case "request_spnative_arm_live_wall_attacker_victory_empty_keep":
+                    return ArmSiegeResult("request_spnative_live_wall_attacker_victory_empty_keep", out observed, out error);
+                case "request_spnative_deployment_ready_click":
+                    return ClickDeploymentReady(out observed, out error);
+                case "smithing_seed_open_part":
+                    return SeedSmithingOpenPart(out observed, out error);
+                case "smithing_seed_open_part_alt":
+                    return SeedSmithingOpenPartAlt(out observed, out error);
+                case "smithing_replicate_test_craft":
+                    return ReplicateCraftedItem(out observed, out error);
+                case "request_client_caravan_create_intent":
+                    return TrySendCaravanIntent(out observed, out error);
+                case "request_client_warparty_create_intent":
+                    return TrySendWarPartyIntent(out observed, out error);
+                case "request_local_hideout_deactivate_for_test":
+                    return ClearHideoutDefenders(packet.TargetId, out observed, out error);
+                case "enter_hideout_menu_for_test":
+                    return EnterHideoutMenuProbe(packet.TargetId, out observed, out error);
+                case "request_finance_workshop_clan_gold_probe":
+                    return ProbeClanGoldChange(out error, out observed);
+                case "request_local_clan_daily_finance_apply_probe":
+                    return ApplyClanGoldChange(out error, out observed);
+                case "request_finance_bare_caravan_income_packet_probe":
+                    return ProbeCaravanIncomeIgnored(packet.ExpectedInt, out error, out observed);
+                case "request_finance_syncid_caravan_income_packet_probe":
+                    return ProbeSyncIdCaravanFinance(out error, out observed);
+                case "request_client_caravan_finance_snapshot_payable_probe":
+                    return ProbeClientCaravanPayout(packet.TargetId, out error, out observed);
+                case "request_shared_clan_workshop_fixture_set_warehouse_policy":
+                case "request_shared_clan_workshop_fixture_set_warehouse_policy_value":
+                    return SetWorkshopWarehouseInputs(packet.ExpectedInt != 0, packet.ExpectedFloat, out error, out observed);
+                case "request_shared_clan_workshop_fixture_apply_warehouse_vm_policy":
+                    return SetWarehouseFromClanFinance(packet.ExpectedInt != 0, packet.ExpectedFloat, out error, out observed);
+                case "request_shared_clan_workshop_fixture_set_type_value":
+                    return ChangeWorkshopType(packet.TargetId, false, out error, out observed);
+                case "request_shared_clan_workshop_fixture_apply_type_vm_change_value":
+                    return ChangeWorkshopType(packet.TargetId, true, out error, out observed);
+                case "request_shared_clan_workshop_fixture_add_warehouse_roster_item":
+                    return ExecuteAddItemTest(packet, out error, out observed);
+                case "request_shared_clan_workshop_fixture_apply_sale_vm_path":
+                    return ExecuteSellWorkshopTest(out error, out observed);
+                case "request_shared_clan_workshop_fixture_run_daily_tick":
+                    return RunDailyWorkshopTick(out error, out observed);
+                case "request_shared_clan_workshop_fixture_create":
+                    return Done(ActivateWorkshopFixture(out message, out detail), "created", message, detail, out observed, out error);
+                case "request_shared_clan_workshop_fixture_sell_to_previous_owner":
+                    return Done(SellWorkshopFixture(out message), "sold", message, message, out observed, out error);
+                case "request_shared_clan_workshop_fixture_set_capital_notify":
+                    return Done(ApplyWorkshopCapital(packet.ExpectedInt, true, out message), "set", message, message, out observed, out error);
+                case "request_shared_clan_workshop_fixture_set_capital_silent":
+                    return Done(ApplyWorkshopCapital(packet.ExpectedInt, false, out message), "set", message, message, out observed, out error);
+                case "request_shared_clan_fief_fixture_create_direct_owner":
+                    return Done(ActivateFiefFixture(true, out message, out detail), "created", message, detail, out observed, out error);
+                case "request_shared_clan_fief_fixture_create_direct_owner_with_governor":
+                    return Done(ActivateFiefFixture(true, out message, out detail, requireGovernor: true), "created", message, detail, out observed, out error);
+                case "request_shared_clan_fief_fixture_create_direct_owner_no_governor":
+                case "request_shared_clan_fief_fixture_create_remote_owner_no_governor":
+                    return Done(ActivateFiefFixture(true, out message, out detail, requireVacantGovernor: true), "created", message, detail, out observed, out error);
+                case "request_shared_clan_fief_fixture_create_native_default_owner":
+                    return Done(ActivateFiefFixture(false, out message, out detail), "created", message, detail, out observed, out error);
+                case "request_shared_clan_fief_fixture_restore_from_sidecar":
+                    return Done(LoadFiefFixtureFromSidecar(out message), "restored", message, message, out observed, out error);
+                case "request_shared_clan_fief_fixture_restore_owner_native_sync":
+                    return Done(RestoreFiefViaNativeAction(out message), "restored", message, message, out observed, out error);
+                case "request_local_player_first_workshop_clear_to_notable":
+                    return Done(SellFirstOwnedWorkshop(out message), "cleared", message, message, out observed, out error);
+                case "request_all_human_owned_workshops_clear_to_notables":
+                    return Done(TransferPlayerWorkshopsToNotables(out _, out message), "cleared", message, message, out observed, out error);
+                case "request_stored_client_player_workshops_clear":
+                    return Done(ClearCoopPlayerWorkshops(out _, out message), "cleared", message, message, out observed, out error);
+                case "ensure_local_main_hero_gold_at_least":
+                    return Done(EnsureMinimumGold(packet.ExpectedInt, out message, out detail), "ready", message, detail, out observed, out error);
+                case "ensure_local_player_clan_companion_named":
+                    return Done(EnsureNamedCompanion(packet.AuxValue, out detail, out message), "ready", message, detail, out observed, out error);
+                case "remove_local_player_clan_companion_named":
+                    observed = BuildStringResult("removed", "dismissed=" + DismissCompanions(packet.AuxValue));
+                    return true;
+                case "set_local_main_party_troop_count":
+                    return Done(SetTroopCount(packet.AuxValue, packet.ExpectedInt, out detail, out message), "ready", message, detail, out observed, out error);
+                case "set_local_main_party_troop_xp":
+                    return Done(SetTroopXp(packet.AuxValue, packet.ExpectedInt, out detail, out message), "ready", message, detail, out observed, out error);
+                case "ensure_local_player_clan_party_slots":
+                    return Done(EnsureCommanderSlots(packet.ExpectedInt, out detail, out message), "ready", message, detail, out observed, out error);
+                case "request_e2e_unplanned_bandit_encounter":
+                    return Done(ProbeUnplannedEncounterSuppression(out message), "suppressed", message, "", out observed, out error);
+                default:
+                    error = $"unsupported campaign mutation '{packet.Key}'";
+                    observed = Fail(error);
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// A fixture action that reports only success and text: on success the step's word is the
+        /// value and the action's detail follows it; on failure its message is the reason.
+        /// </summary>
+        private static bool Done(bool ok, string word, string failureMessage, string detail, out OperationStatus observed, out string error)
+        {
+            if (ok)
+            {
+                observed = BuildStringResult(word, detail);
+                error = "";
+                return true;
+            }
+
+            error = string.IsNullOrEmpty(failureMessage) ? word + " failed" : failureMessage;
+            observed = Fail(error);
+            return false;
+        }
+    }
+}
