@@ -69,6 +69,18 @@ namespace Helpers
         }
     }
 
+    public static class CaravanHelper
+    {
+        /// <summary>A caravan template of the culture, elite or not, for land or sea.</summary>
+        public static PartyTemplateObject GetRandomCaravanTemplate(CultureObject culture, bool isElite, bool isLand)
+        {
+            if (culture == null) return null;
+            var templates = (isElite ? culture.EliteCaravanPartyTemplates : culture.CaravanPartyTemplates)
+                .Where(t => t != null && t.ShipHulls.Any() != isLand).ToList();
+            return templates.Count == 0 ? null : templates[MBRandom.RandomInt(templates.Count)];
+        }
+    }
+
     public static class SettlementHelper
     {
         /// <summary>The daily change of the town's garrison; no recruiting is simulated.</summary>

@@ -45,6 +45,8 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
         public BattleRewardModel BattleRewardModel { get; set; } = new BattleRewardModel();
         public BanditDensityModel BanditDensityModel { get; set; } = new BanditDensityModel();
         public SiegeEventModel SiegeEventModel { get; set; } = new SiegeEventModel();
+        public EncounterGameMenuModel EncounterGameMenuModel { get; set; } = new EncounterGameMenuModel();
+        public DifficultyModel DifficultyModel { get; set; } = new DifficultyModel();
     }
 
     public abstract class ClanFinanceModel
@@ -93,6 +95,7 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
     {
         public virtual int MaxAttackerSideTroopCount => 20;
         public virtual int MaxDefenderSideTroopCount => 20;
+        public virtual float AttackerDefenderTroopCountRatio => 1f;
 
         /// <summary>The side's healthy troops, heroes first, up to the count.</summary>
         public virtual FlattenedTroopRoster GetPriorityListForLordsHallFightMission(MapEvent playerMapEvent, BattleSideEnum side, int troopCount)
@@ -135,6 +138,7 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
     {
         public virtual int SkillsRequiredForLevel(int level) => level <= 1 ? 0 : 1000 * (level - 1) * level / 2;
         public virtual int GetXpRequiredForSkillLevel(int skillLevel) => skillLevel <= 0 ? 0 : 25 * skillLevel * (skillLevel + 1);
+        public virtual int GetMaxSkillPoint() => GetXpRequiredForSkillLevel(330);
     }
 
     public class SettlementTaxModel
@@ -211,6 +215,34 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
         public virtual int NumberOfMinimumBanditTroopsInHideoutMission => 10;
         public virtual int NumberOfMaximumTroopCountForFirstFightInHideout => 10;
         public virtual int NumberOfMaximumTroopCountForBossFightInHideout => 1;
+
+        public virtual int GetMinimumTroopCountForHideoutMission(MobileParty party, bool isAssault) => 1;
+
+        /// <summary>The most troops the party may take into the hideout: all its healthy men for an assault.</summary>
+        public virtual int GetMaximumTroopCountForHideoutMission(MobileParty party, bool isAssault) =>
+            isAssault ? Math.Max(1, party?.MemberRoster.TotalHealthyCount ?? 1) : NumberOfMaximumTroopCountForFirstFightInHideout;
+    }
+
+    public class EncounterGameMenuModel
+    {
+        /// <summary>The menu for the player's state: the encounter's, else the settlement's he is in.</summary>
+        public virtual string GetGenericStateMenu()
+        {
+            if (Encounters.PlayerEncounter.Current != null && (Encounters.PlayerEncounter.Battle != null || Encounters.PlayerEncounter.EncounteredBattle != null))
+                return "encounter";
+            Settlement settlement = MobileParty.MainParty?.CurrentSettlement;
+            if (settlement == null) return null;
+            if (settlement.IsTown) return "town";
+            if (settlement.IsCastle) return "castle";
+            if (settlement.IsVillage) return "village";
+            if (settlement.IsHideout) return "hideout_place";
+            return null;
+        }
+    }
+
+    public class DifficultyModel
+    {
+        public virtual float GetPlayerTroopsReceivedDamageMultiplier() => 1f;
     }
 
     public class SiegeEventModel
