@@ -44,15 +44,13 @@ namespace TaleWorlds.CampaignSystem.Barterables
             if (skill != null) _skillXps[skill] = xp;
         }
 
-        /// <summary>The share of the way to the next skill level, from the character development model.</summary>
-        public float GetSkillXpProgress(SkillObject skill)
+        /// <summary>The experience gained since the current skill level, by the character development model.</summary>
+        public int GetSkillXpProgress(SkillObject skill)
         {
             var model = Campaign.Current?.Models?.CharacterDevelopmentModel;
-            if (model == null || Hero == null) return 0f;
-            int level = Hero.GetSkillValue(skill);
-            int from = model.GetXpRequiredForSkillLevel(level);
-            int to = model.GetXpRequiredForSkillLevel(level + 1);
-            return to <= from ? 0f : Math.Max(0f, Math.Min(1f, (GetSkillXp(skill) - from) / (to - from)));
+            if (model == null || Hero == null) return 0;
+            int from = model.GetXpRequiredForSkillLevel(Hero.GetSkillValue(skill));
+            return Math.Max(0, (int)GetSkillXp(skill) - from);
         }
 
         public void SetInitialSkillLevel(SkillObject skill, int newSkillValue)

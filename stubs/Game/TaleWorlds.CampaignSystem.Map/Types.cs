@@ -28,9 +28,11 @@ namespace TaleWorlds.CampaignSystem.Map
     public interface IMapScene
     {
         PathFaceRecord GetFaceIndex(ref CampaignVec2 position);
+        PathFaceRecord GetFaceIndex(CampaignVec2 position);
         TerrainType GetFaceTerrainType(PathFaceRecord face);
         MapPatchData GetMapPatchAtPosition(ref CampaignVec2 position);
         CampaignVec2 GetAccessiblePointNearPosition(ref CampaignVec2 position, float radius);
+        CampaignVec2 GetAccessiblePointNearPosition(CampaignVec2 position, float radius);
     }
 
     public enum TerrainType

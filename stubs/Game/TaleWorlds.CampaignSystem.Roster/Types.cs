@@ -255,19 +255,20 @@ namespace TaleWorlds.CampaignSystem.Roster
         public int Count => _elements.Count;
         public IEnumerable<CharacterObject> Troops => _elements.Select(e => e.Troop);
 
-        public void Add(CharacterObject troop, bool isWounded = false, int xp = 0)
+        /// <summary>Adds that many men of the troop, the first ones wounded.</summary>
+        public void Add(CharacterObject troop, int count = 1, int woundedCount = 0)
+        {
+            for (int i = 0; i < count; i++) AddElement(troop, i < woundedCount, 0);
+        }
+
+        private void AddElement(CharacterObject troop, bool isWounded, int xp)
         {
             _elements.Add(new FlattenedTroopRosterElement(troop, isWounded ? RosterTroopState.Wounded : RosterTroopState.Active, xp));
         }
 
-        public void Add(CharacterObject troop, int count)
-        {
-            for (int i = 0; i < count; i++) Add(troop);
-        }
-
         public void Add(TroopRosterElement element)
         {
-            for (int i = 0; i < element.Number; i++) Add(element.Character, i < element.WoundedNumber, i == 0 ? element.Xp : 0);
+            for (int i = 0; i < element.Number; i++) AddElement(element.Character, i < element.WoundedNumber, i == 0 ? element.Xp : 0);
         }
 
         public void Add(IEnumerable<CharacterObject> troops)

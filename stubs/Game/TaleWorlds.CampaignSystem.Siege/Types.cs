@@ -273,7 +273,7 @@ namespace TaleWorlds.CampaignSystem.Siege
         public static BattleSideEnum PlayerSide => _playerSide;
         public static Settlement BesiegedSettlement => _playerSiegeEvent?.BesiegedSettlement;
 
-        public static void StartPlayerSiege(BattleSideEnum playerSide, bool isSimulation = false, Settlement settlement = null)
+        public static void StartPlayerSiege(BattleSideEnum playerSide, bool requestedBySea = false, Settlement settlement = null)
         {
             _playerSide = playerSide;
             _playerSiegeEvent = settlement?.SiegeEvent ?? MobileParty.MainParty?.SiegeEvent;

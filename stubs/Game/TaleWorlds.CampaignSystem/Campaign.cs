@@ -318,9 +318,11 @@ namespace TaleWorlds.CampaignSystem
     /// <summary>Stand-in map scene: every point is on the map's single face; no navigation mesh.</summary>
     public class MapScene : IMapScene
     {
-        public PathFaceRecord GetFaceIndex(ref CampaignVec2 position) => position.IsValid() ? new PathFaceRecord(0, 0, 0) : PathFaceRecord.NullFaceRecord;
+        public PathFaceRecord GetFaceIndex(ref CampaignVec2 position) => GetFaceIndex(position);
+        public PathFaceRecord GetFaceIndex(CampaignVec2 position) => position.IsValid() ? new PathFaceRecord(0, 0, 0) : PathFaceRecord.NullFaceRecord;
         public TerrainType GetFaceTerrainType(PathFaceRecord face) => TerrainType.Plain;
         public MapPatchData GetMapPatchAtPosition(ref CampaignVec2 position) => new MapPatchData();
         public CampaignVec2 GetAccessiblePointNearPosition(ref CampaignVec2 position, float radius) => position;
+        public CampaignVec2 GetAccessiblePointNearPosition(CampaignVec2 position, float radius) => position;
     }
 }
