@@ -9,7 +9,6 @@ namespace TaleWorlds.Core
         public GameState Predecessor { get; internal set; }
         public GameStateManager GameStateManager { get; internal set; }
         public int Level { get; internal set; }
-        public bool IsActive => GameStateManager != null && GameStateManager.ActiveState == this;
 
         protected internal virtual void OnInitialize()
         {
@@ -37,7 +36,6 @@ namespace TaleWorlds.Core
 
         public GameState ActiveState => _states.Count > 0 ? _states[_states.Count - 1] : null;
         public bool ActiveStateDisabledByUser { get; set; }
-        public IReadOnlyList<GameState> GameStates => _states;
 
         public T CreateState<T>() where T : GameState, new()
         {
@@ -79,12 +77,6 @@ namespace TaleWorlds.Core
                 _states.RemoveAt(_states.Count - 1);
                 top.OnFinalize();
             }
-        }
-
-        public void CleanAndPushState(GameState gameState, int level = 0)
-        {
-            CleanStates(level);
-            PushState(gameState, level);
         }
 
         /// <summary>The topmost state of the given type, or null.</summary>

@@ -12,9 +12,6 @@ namespace TaleWorlds.Core
 
         public static Version CurrentVersion { get; set; } = new Version(1, 0, 0);
 
-        /// <summary>The save last started; set by OnStartGame.</summary>
-        public static string ActiveSaveSlotName { get; private set; }
-
         /// <summary>The save with that name, or null when no such file exists or its header can't be read.</summary>
         public static SaveGameFileInfo GetSaveFileWithName(string saveName)
         {
@@ -53,7 +50,6 @@ namespace TaleWorlds.Core
 
         public static void OnStartGame(LoadResult loadResult)
         {
-            ActiveSaveSlotName = loadResult?.SaveName;
         }
     }
 }

@@ -9,7 +9,6 @@ namespace TaleWorlds.Engine.GauntletUI
     public class GauntletLayer : ScreenLayer
     {
         public GauntletLayer(string name, int localOrder, bool shouldClear = false)
-            : base(localOrder)
         {
             Name = name;
         }

@@ -19,7 +19,7 @@ namespace TaleWorlds.Localization
         public WeaponDesignElement[] UsedPieces { get; }
 
         /// <summary>An id naming the design: its template and pieces.</summary>
-        public string HashedCode { get; }
+        internal string HashedCode { get; }
 
         private static string BuildCode(CraftingTemplate template, WeaponDesignElement[] usedPieces)
         {

@@ -46,7 +46,7 @@ namespace TaleWorlds.ObjectSystem
         public bool IsGivenByDefault { get; set; }
 
         /// <summary>The placeholder of an empty slot of the given type.</summary>
-        public static CraftingPiece GetInvalidCraftingPiece(PieceTypes pieceType)
+        internal static CraftingPiece GetInvalidCraftingPiece(PieceTypes pieceType)
         {
             return new CraftingPiece { PieceType = pieceType, IsValid = false };
         }
@@ -105,16 +105,15 @@ namespace TaleWorlds.ObjectSystem
     {
         private const int PieceTypeCount = 4;
 
+        private readonly CraftingTemplate _craftingTemplate;
+        private readonly TextObject _craftedWeaponName;
+
         public Crafting(CraftingTemplate craftingTemplate, BasicCultureObject culture, TextObject craftedWeaponName)
         {
-            CurrentCraftingTemplate = craftingTemplate;
-            CurrentCulture = culture;
-            CraftedWeaponName = craftedWeaponName;
+            _craftingTemplate = craftingTemplate;
+            _craftedWeaponName = craftedWeaponName;
         }
 
-        public CraftingTemplate CurrentCraftingTemplate { get; }
-        public BasicCultureObject CurrentCulture { get; }
-        public TextObject CraftedWeaponName { get; }
         public WeaponDesign CurrentWeaponDesign { get; private set; }
 
         /// <summary>Starts a design from the template's first piece of each type it uses.</summary>
@@ -124,12 +123,12 @@ namespace TaleWorlds.ObjectSystem
             for (int i = 0; i < PieceTypeCount; i++)
             {
                 var pieceType = (CraftingPiece.PieceTypes)i;
-                CraftingPiece piece = CurrentCraftingTemplate.IsPieceTypeUsable(pieceType)
-                    ? CurrentCraftingTemplate.Pieces.Find(p => p.IsValid && p.PieceType == pieceType)
+                CraftingPiece piece = _craftingTemplate.IsPieceTypeUsable(pieceType)
+                    ? _craftingTemplate.Pieces.Find(p => p.IsValid && p.PieceType == pieceType)
                     : null;
                 pieces[i] = piece != null ? WeaponDesignElement.CreateUsablePiece(piece) : WeaponDesignElement.GetInvalidPieceForType(pieceType);
             }
-            CurrentWeaponDesign = new WeaponDesign(CurrentCraftingTemplate, CraftedWeaponName, pieces, null);
+            CurrentWeaponDesign = new WeaponDesign(_craftingTemplate, _craftedWeaponName, pieces, null);
         }
 
         /// <summary>Makes the item a design describes; it gets the custom id when one is given.</summary>

@@ -10,12 +10,6 @@ namespace TaleWorlds.ScreenSystem
 {
     public class ScreenLayer
     {
-        public ScreenLayer(int localOrder = 0)
-        {
-            LocalOrder = localOrder;
-        }
-
-        public int LocalOrder { get; }
         public InputContext Input { get; } = new InputContext();
         public InputRestrictions InputRestrictions { get; } = new InputRestrictions();
         public bool IsFocusLayer { get; set; }
@@ -24,11 +18,8 @@ namespace TaleWorlds.ScreenSystem
 
     public class InputRestrictions
     {
-        public bool MouseVisibility { get; private set; }
-
         public void SetInputRestrictions(bool isMouseVisible = true)
         {
-            MouseVisibility = isMouseVisible;
         }
     }
 
@@ -73,7 +64,6 @@ namespace TaleWorlds.ScreenSystem
         private static readonly List<ScreenBase> Screens = new List<ScreenBase>();
 
         public static ScreenBase TopScreen => Screens.Count > 0 ? Screens[Screens.Count - 1] : null;
-        public static ScreenLayer FocusedLayer { get; private set; }
 
         public static void PushScreen(ScreenBase screen)
         {
@@ -105,18 +95,10 @@ namespace TaleWorlds.ScreenSystem
 
         public static void TrySetFocus(ScreenLayer layer)
         {
-            if (layer != null && layer.IsFocusLayer)
-            {
-                FocusedLayer = layer;
-            }
         }
 
         public static void TryLoseFocus(ScreenLayer layer)
         {
-            if (FocusedLayer == layer)
-            {
-                FocusedLayer = null;
-            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -138,14 +120,12 @@ namespace TaleWorlds.ScreenSystem
             OrderIndex = orderIndex;
             _action = action;
             _isDisabledAndReason = isDisabledAndReason;
-            EnabledHint = enabledHint;
             _isHidden = isHidden;
         }
 
         public string Id { get; }
         public TextObject Name { get; }
         public int OrderIndex { get; }
-        public TextObject EnabledHint { get; }
 
         public void DoAction() => _action?.Invoke();
         public (bool, TextObject) IsDisabledAndReason() => _isDisabledAndReason?.Invoke() ?? (false, null);
