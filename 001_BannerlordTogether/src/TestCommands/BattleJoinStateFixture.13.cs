@@ -778,5 +778,38 @@ namespace TestCommands
         {
             return GetPartyKey(fields).Any();
         }
+
+        // Record verdicts as the batch summary counts them: a bad-state flag of "1", and the
+        // health state carried in BaseAlias.
+        private static bool IsFlagOneB(PartyRecord record) => string.Equals(record.TagLabel, "1", StringComparison.Ordinal);
+
+        private static bool IsFlagOneC(PartyRecord record) => string.Equals(record.TagLabel, "1", StringComparison.Ordinal);
+
+        private static bool IsProductionRecoveredUnflagged(PartyRecord record) =>
+            string.Equals(record.BaseAlias, "production-recovered", StringComparison.Ordinal) && !IsFlagOneB(record);
+
+        private static bool IsValidlyHeldB(PartyRecord record) => string.Equals(record.BaseAlias, "validly-held", StringComparison.Ordinal);
+
+        private static bool IsAlreadyGoodB(PartyRecord record) => string.Equals(record.BaseAlias, "already-good", StringComparison.Ordinal);
+
+        /// <summary>
+        /// A record that carries a scoped or no-op reason.
+        /// </summary>
+        private static bool HasNonEmptyReason(PartyRecord record) =>
+            !string.IsNullOrEmpty(record.ExtraName) || !string.IsNullOrEmpty(record.RemoteName);
+
+        /// <summary>
+        /// The mismatched fields that describe the party itself, leaving out presence, duplicate,
+        /// bad-state and suppression markers.
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<string> GetPartyKey(System.Collections.Generic.List<string> fields)
+        {
+            return fields.Where(field =>
+                !field.StartsWith("duplicate-", StringComparison.Ordinal) &&
+                !field.StartsWith("missing-entity", StringComparison.Ordinal) &&
+                !field.StartsWith("present-missing-", StringComparison.Ordinal) &&
+                !field.StartsWith("bad-", StringComparison.Ordinal) &&
+                !field.StartsWith("suppressed", StringComparison.Ordinal));
+        }
     }
 }
