@@ -758,7 +758,7 @@ namespace TestCommands
                 .OrderBy(filter.DistanceSquaredFromOrigin);
             // A bandit party is preferred, and otherwise the nearest eligible party is used. The
             // result is null when no party is eligible.
-            return sortedByDistance.FirstOrDefault(DelegateCache.Instance.IsBanditParty2)
+            return sortedByDistance.FirstOrDefault(DelegateCache.Instance.IsBanditParty22)
                 ?? sortedByDistance.FirstOrDefault();
         }
     }

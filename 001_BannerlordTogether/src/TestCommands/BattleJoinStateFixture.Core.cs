@@ -83,6 +83,8 @@ namespace TestCommands
         private static OperationStatus Success(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus SuccessString(string value) => BuildStringResult(value);
         private static OperationStatus g(string value, string detail) => BuildStringResult(value, detail);
+        private static OperationStatus E2EClientActionWithStatus(string value) => BuildStringResult(value);
+        private static OperationStatus E2EClientAction(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus FailResult(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Failure(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Missing(string reason) => BuildUnavailableResult(reason);
@@ -95,11 +97,41 @@ namespace TestCommands
         private const string LogMarkerPrefix = "[BT TEST MARKER] ";
 
         /// <summary>
+        /// The four state words of the game's random generator, copied out so a seeded probe can
+        /// put the generator back as it found it.
+        /// </summary>
+        private readonly struct RandomSeedScope
+        {
+            private readonly uint x;
+            private readonly uint y;
+            private readonly uint z;
+            private readonly uint w;
+
+            public RandomSeedScope(uint x, uint y, uint z, uint w)
+            {
+                this.x = x;
+                this.y = y;
+                this.z = z;
+                this.w = w;
+            }
+
+            public uint X() => x;
+            public uint Y() => y;
+            public uint Z() => z;
+            public uint W() => w;
+        }
+
+        /// <summary>
         /// Shared instance whose methods back the cached query delegates.
         /// </summary>
         private sealed partial class DelegateCache
         {
             internal static readonly DelegateCache Instance = new DelegateCache();
+
+            // Query delegates created on first use and kept for later queries.
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, bool> ActiveTroopFilter;
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopIdSelector;
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopSignatureSelector;
         }
 
         internal static MobileParty FindMobileParty(string partyId)

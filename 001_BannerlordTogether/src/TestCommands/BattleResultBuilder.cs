@@ -8,6 +8,7 @@ using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using BannerlordTogether.SpNativeBattle;
+using BattleResultPacket = BannerlordTogether.SpNativeBattle.BattleResultPacket;
 
 namespace TestCommands
 {
