@@ -539,13 +539,13 @@ namespace TestCommands
                                 result = Ok(0, "bossAgentIndex=missing");
                                 break;
                             }
-                            stageInstance.BroadcastCinematicStart(isAmbush: false, transitionDuration: 0.4f, stateDuration: 0.2f, cinematicDuration: 8.0f, startupShouldSurrender: false);
+                            stageInstance.BroadcastCinematicStart(isAmbush: false, transitionDuration: 0.4f, stateDuration: 0.2f, cinematicDuration: 8.0f, forceDismountAgents: false);
                             stageInstance.BroadcastBossDialogStart(isAmbush: false, bossAgentIndex: bossIndex);
                             stageInstance.BroadcastBossDialogEnd(isAmbush: false);
                         }
                         result = Ok(
                             HideoutStageSyncBehavior.HostStagesBroadcast >= 3 ? 1 : 0,
-                            $"hostBroadcast={HideoutStageSyncBehavior.HostStagesBroadcast};battleId={global::BannerlordTogether.CoopSession.SpNativeBattleId}");
+                            $"hostBroadcast={HideoutStageSyncBehavior.HostStagesBroadcast};battleId={(global::BannerlordTogether.CoopSession.SpNativeBattleId)}");
                     }
                     catch (Exception sex)
                     {
@@ -2204,10 +2204,10 @@ namespace TestCommands
                         .Distinct()
                         .ToHashSet();
                     var pollutedRemoteAssetLeaderTitles = WorldPartyRegistry.Entries()
-                        .Where(entry => entry?.Party != null
-                            && entry.Party.IsActive
-                            && CoopSession.GhostPartyIds.Contains(entry.Party.StringId))
-                        .Select(entry => entry.Party)
+                        .Select(entry => WorldPartyRegistry.FindRegisteredParty(entry.SyncId, entry.Kind))
+                        .Where(party => party != null
+                            && party.IsActive
+                            && CoopSession.GhostPartyIds.Contains(party.StringId))
                         .Where(party => party.LeaderHero != null
                             && localClanMemberIdsForPollution.Contains(party.LeaderHero))
                         .Select(party => party.StringId)

@@ -79,6 +79,7 @@ namespace TestCommands
         private static OperationStatus ResultString(string value) => BuildStringResult(value);
         internal static OperationStatus TextResult(string value) => BuildStringResult(value);
         private static OperationStatus BuildDiagnosticResult(string value, string detail) => BuildStringResult(value, detail);
+        private static OperationStatus LocalMainPartyRosterObservationText(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus FromOutcome(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus Success(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus SuccessString(string value) => BuildStringResult(value);
@@ -132,6 +133,35 @@ namespace TestCommands
             internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, bool> ActiveTroopFilter;
             internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopIdSelector;
             internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopSignatureSelector;
+        }
+
+        /// <summary>
+        /// The hideout boss: the hero among the living enemy humans of the running mission.
+        /// </summary>
+        private static int FindHideoutBossAgentIndex()
+        {
+            TaleWorlds.MountAndBlade.Mission mission = TaleWorlds.MountAndBlade.Mission.Current;
+            TaleWorlds.MountAndBlade.Team enemyTeam = mission?.PlayerEnemyTeam;
+            if (enemyTeam == null)
+                return -1;
+            TaleWorlds.MountAndBlade.Agent boss = mission.Agents.FirstOrDefault(agent =>
+                agent != null && agent.IsActive() && agent.IsHuman && agent.Team == enemyTeam && agent.Character?.IsHero == true);
+            return boss?.Index ?? -1;
+        }
+
+        private static bool MatchesLocalCompanionRosterName(TaleWorlds.CampaignSystem.Hero hero, string name)
+        {
+            return string.Equals(hero.Name?.ToString(), name, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// A debug-log value: "none" when blank, cut to 48 characters otherwise.
+        /// </summary>
+        private static string ShortenNonBlankForDebugLog(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+                return "none";
+            return value.Length <= 48 ? value : value.Substring(0, 48) + "...";
         }
 
         internal static MobileParty FindMobileParty(string partyId)
