@@ -79,10 +79,13 @@ namespace TestCommands
         private static OperationStatus ResultString(string value) => BuildStringResult(value);
         internal static OperationStatus TextResult(string value) => BuildStringResult(value);
         private static OperationStatus BuildDiagnosticResult(string value, string detail) => BuildStringResult(value, detail);
+        private static OperationStatus LocalMainPartyRosterObservationText(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus FromOutcome(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus Success(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus SuccessString(string value) => BuildStringResult(value);
         private static OperationStatus g(string value, string detail) => BuildStringResult(value, detail);
+        private static OperationStatus E2EClientActionWithStatus(string value) => BuildStringResult(value);
+        private static OperationStatus E2EClientAction(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus FailResult(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Failure(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Missing(string reason) => BuildUnavailableResult(reason);
@@ -95,11 +98,70 @@ namespace TestCommands
         private const string LogMarkerPrefix = "[BT TEST MARKER] ";
 
         /// <summary>
+        /// The four state words of the game's random generator, copied out so a seeded probe can
+        /// put the generator back as it found it.
+        /// </summary>
+        private readonly struct RandomSeedScope
+        {
+            private readonly uint x;
+            private readonly uint y;
+            private readonly uint z;
+            private readonly uint w;
+
+            public RandomSeedScope(uint x, uint y, uint z, uint w)
+            {
+                this.x = x;
+                this.y = y;
+                this.z = z;
+                this.w = w;
+            }
+
+            public uint X() => x;
+            public uint Y() => y;
+            public uint Z() => z;
+            public uint W() => w;
+        }
+
+        /// <summary>
         /// Shared instance whose methods back the cached query delegates.
         /// </summary>
         private sealed partial class DelegateCache
         {
             internal static readonly DelegateCache Instance = new DelegateCache();
+
+            // Query delegates created on first use and kept for later queries.
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, bool> ActiveTroopFilter;
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopIdSelector;
+            internal static Func<TaleWorlds.CampaignSystem.Roster.TroopRosterElement, string> TroopSignatureSelector;
+        }
+
+        /// <summary>
+        /// The hideout boss: the hero among the living enemy humans of the running mission.
+        /// </summary>
+        private static int FindHideoutBossAgentIndex()
+        {
+            TaleWorlds.MountAndBlade.Mission mission = TaleWorlds.MountAndBlade.Mission.Current;
+            TaleWorlds.MountAndBlade.Team enemyTeam = mission?.PlayerEnemyTeam;
+            if (enemyTeam == null)
+                return -1;
+            TaleWorlds.MountAndBlade.Agent boss = mission.Agents.FirstOrDefault(agent =>
+                agent != null && agent.IsActive() && agent.IsHuman && agent.Team == enemyTeam && agent.Character?.IsHero == true);
+            return boss?.Index ?? -1;
+        }
+
+        private static bool MatchesLocalCompanionRosterName(TaleWorlds.CampaignSystem.Hero hero, string name)
+        {
+            return string.Equals(hero.Name?.ToString(), name, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// A debug-log value: "none" when blank, cut to 48 characters otherwise.
+        /// </summary>
+        private static string ShortenNonBlankForDebugLog(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+                return "none";
+            return value.Length <= 48 ? value : value.Substring(0, 48) + "...";
         }
 
         internal static MobileParty FindMobileParty(string partyId)
