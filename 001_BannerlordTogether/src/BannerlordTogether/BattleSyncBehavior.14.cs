@@ -82,14 +82,14 @@ namespace BannerlordTogether
         /// </summary>
         private static CampaignTime ChooseBlockedEncounterCooldownIgnoreRestore(MobileParty party, BlockedCooldownEntry entry)
         {
-            var original = entry.DepartureTime() ?? CampaignTime.Now;
+            var original = entry.DepartureTime ?? CampaignTime.Now;
             var currentIgnored = TryGetIgnoredUntil(party);
             if (currentIgnored.HasValue)
             {
                 var current = currentIgnored.GetValueOrDefault();
                 if (!current.IsPast &&
                     IsLaterThan(current, original) &&
-                    IsLaterThan(current, entry.ArrivalTime()))
+                    IsLaterThan(current, entry.ArrivalTime))
                 {
                     DiagnosticLog2.Debug(
                         "[BLOCKED ENCOUNTER COOLDOWN] Preserve newer ignore party=" + party.StringId + " " +
@@ -293,7 +293,7 @@ namespace BannerlordTogether
             {
                 // With no saved entry, the AI's decision flag is reset to false, which lets it
                 // make decisions again.
-                party.Ai?.SetDoNotMakeNewDecisions(entry?.IsSet() ?? false);
+                party.Ai?.SetDoNotMakeNewDecisions(entry?.IsSet ?? false);
             }
             catch (Exception ex)
             {
@@ -333,7 +333,7 @@ namespace BannerlordTogether
             LocalEncounterHeldEntry entry,
             string reason)
         {
-            var original = entry?.Time() ?? CampaignTime.Now;
+            var original = entry?.Time ?? CampaignTime.Now;
             var currentIgnored = TryGetIgnoredUntil(party);
             var currentDoNotAttackMainPartyUntil = party.Ai?.DoNotAttackMainPartyUntil;
 

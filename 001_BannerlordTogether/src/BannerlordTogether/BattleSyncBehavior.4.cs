@@ -565,4 +565,43 @@ public partial class BattleSyncBehavior : CampaignBehaviorBase
             ",hero=" + (agent.IsHero ? 1 : 0) +
             ",hp=" + agent.Health.ToString("F0") + ")";
     }
+
+    /// <summary>
+    /// Host only. Logs one party encounter near a host siege with the parties involved, throttled
+    /// like the hold diagnostic.
+    /// </summary>
+    internal void LogHostSiegeEncounterDiagnostic(
+        string phase,
+        MobileParty? attacker,
+        MobileParty? defender,
+        MobileParty? other,
+        string detail)
+    {
+        if (!CoopSession.IsHost || !CoopSession.IsActive)
+        {
+            return;
+        }
+
+        try
+        {
+            string key = phase + "|" + (attacker?.StringId ?? "none") + "|" + (defender?.StringId ?? "none") + "|" +
+                (other?.StringId ?? "none");
+            if (!ShouldLogHostSiegeEncounterDiag(key, TimeSpan.FromSeconds(5)))
+            {
+                return;
+            }
+
+            DiagnosticLog.Write("[HOST SIEGE ENCOUNTER DIAG] phase=" + phase +
+                " menu=" + ValueOrNone(GetCurrentMenuId()) + " " +
+                DescribeSiegePartyBrief("attacker", attacker) + " " +
+                DescribeSiegePartyBrief("defender", defender) + " " +
+                DescribeSiegePartyBrief("other", other) + " " +
+                SanitizeDiagnosticDetail(detail));
+        }
+        catch (Exception ex)
+        {
+            DiagnosticLog.Write("[HOST SIEGE ENCOUNTER DIAG] phase=" + phase +
+                " failed: " + ex.GetType().Name + ": " + ex.GetBaseException().Message);
+        }
+    }
 }

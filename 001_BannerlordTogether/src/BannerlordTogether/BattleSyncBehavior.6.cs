@@ -563,7 +563,7 @@ namespace BannerlordTogether
             // its default state. It is counted only, and completion continues.
             if (CoopSession.IsClient &&
                 _pendingBattleAdoptions.TryGetValue(battleId, out PendingBattleAdoption adoption)
-                && adoption.Session() == default(AdoptionState)
+                && adoption.Session == default(AdoptionState)
                 && !mapEvent.HasWinner)
             {
                 _clientTakeoverPrematureNoWinnerFinalizations.TryGetValue(

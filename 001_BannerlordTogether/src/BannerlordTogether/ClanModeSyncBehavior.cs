@@ -144,7 +144,7 @@ namespace BannerlordTogether
             ? ScopeKind.Value2
             : (!_hasLocalSnapshot || !_hasRemoteSnapshot
                 ? ScopeKind.Value0
-                : ValidationRules.ValidateClans(_lastLocalSnapshot, _lastRemoteSnapshot, false).Status);
+                : ValidationRules.ValidateClans(_lastLocalSnapshot, _lastRemoteSnapshot, false).Status());
         internal bool HasLocalSnapshot => _hasLocalSnapshot;
         internal PartyInfo LocalSnapshot => _lastLocalSnapshot;
         internal bool HasRemoteSnapshot => _hasRemoteSnapshot;
@@ -1654,7 +1654,7 @@ namespace BannerlordTogether
                        $"localRawClan={_lastLocalSnapshot.PartyKey} remoteRawClan={_lastRemoteSnapshot.PartyKey} " +
                        $"localLogicalClan={_lastLocalSnapshot.DisplayKey} remoteLogicalClan={_lastRemoteSnapshot.DisplayKey}");
             TelemetryLog.SafeInvoke(() => TelemetryLog.LogClanModeChange(
-                decision.Status.ToString(),
+                decision.Status().ToString(),
                 decision.Reason,
                 source,
                 _sharedClanMembershipProbeActive));
@@ -1677,14 +1677,14 @@ namespace BannerlordTogether
                 return;
             }
 
-            _lastDomainSignature = domain.Signature;
-            DiagnosticLog2.Runtime($"[CLAN-DOMAIN] State source={source} mode={domain.Validation.Status} reason={domain.Validation.Reason} " +
-                       $"localSlot={domain.LocalIdentity.Slot} localHero={domain.LocalIdentity.HeroId} localClan={domain.LocalIdentity.ClanId} " +
-                       $"remoteSlot={domain.RemoteIdentity.Slot} remoteHero={domain.RemoteIdentity.HeroId} remoteClan={domain.RemoteIdentity.ClanId} " +
-                       $"shared={(domain.ClanLink.SharedClanDomainExists ? 1 : 0)} sharedClan={EmptyAsNone(domain.ClanLink.SharedClanId)} " +
-                       $"authority={domain.ClanLink.RemoteHeroAuthority} ghostHero={EmptyAsNone(domain.GhostList.HeroId)} " +
-                       $"ghostParties={domain.GhostList.PartyIds.Length} remoteClanObject={EmptyAsNone(domain.GhostList.RemoteClanId)} " +
-                       $"dormant={domain.Session.Kind} sharedProbe={(_sharedClanMembershipProbeActive ? 1 : 0)} " +
+            _lastDomainSignature = domain.Signature();
+            DiagnosticLog2.Runtime($"[CLAN-DOMAIN] State source={source} mode={domain.Validation().Status} reason={domain.Validation().Reason} " +
+                       $"localSlot={domain.LocalIdentity().Slot} localHero={domain.LocalIdentity().HeroId} localClan={domain.LocalIdentity().ClanId} " +
+                       $"remoteSlot={domain.RemoteIdentity().Slot} remoteHero={domain.RemoteIdentity().HeroId} remoteClan={domain.RemoteIdentity().ClanId} " +
+                       $"shared={(domain.ClanLink().SharedClanDomainExists ? 1 : 0)} sharedClan={EmptyAsNone(domain.ClanLink().SharedClanId)} " +
+                       $"authority={domain.ClanLink().RemoteHeroAuthority} ghostHero={EmptyAsNone(domain.GhostList().HeroId)} " +
+                       $"ghostParties={domain.GhostList().PartyIds().Length} remoteClanObject={EmptyAsNone(domain.GhostList().RemoteClanId)} " +
+                       $"dormant={domain.Session().Kind} sharedProbe={(_sharedClanMembershipProbeActive ? 1 : 0)} " +
                        $"sharedProbeClan={EmptyAsNone(_sharedClanMembershipProbeLogicalClanId)}");
         }
 

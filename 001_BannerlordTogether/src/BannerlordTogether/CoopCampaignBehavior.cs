@@ -154,14 +154,14 @@ namespace BannerlordTogether
             // The saved ghost hero id is dropped only when every stripped party also had its
             // leader removed; if some leader survived, the id is kept so that hero can still be
             // found later.
-            if (cleanup.PartyCount() > 0 && cleanup.PartyCount() == cleanup.LeaderCount())
+            if (cleanup.PartyCount > 0 && cleanup.PartyCount == cleanup.LeaderCount)
             {
                 _savedGhostHeroStringId = "";
             }
 
             // Runtime ghost state is reset after any strip, because the parties it points at are
             // no longer on the map.
-            if (cleanup.PartyCount() > 0)
+            if (cleanup.PartyCount > 0)
             {
                 _ghostController.ResetAfterExternalSaveCleanup("campaign-before-save", false);
             }
@@ -511,7 +511,7 @@ namespace BannerlordTogether
         {
             // Reset runs if ghosts were stripped or a ghost is still spawned, so a projection left
             // in memory is cleared even when nothing was on the map.
-            bool hadProjection = cleanup.PartyCount() > 0 || _ghostController.IsSpawned;
+            bool hadProjection = cleanup.PartyCount > 0 || _ghostController.IsSpawned;
             if (hadProjection)
             {
                 _ghostController.ResetAfterExternalSaveCleanup(source, true);
@@ -531,7 +531,7 @@ namespace BannerlordTogether
             ResetOutgoingPeerBootstrapState();
             DiagnosticLog2.Info(
                 $"[BT RESYNC] Host remote projection reset source={source} " +
-                $"parties={cleanup.PartyCount()} leaders={cleanup.LeaderCount()} " +
+                $"parties={cleanup.PartyCount} leaders={cleanup.LeaderCount} " +
                 $"runtimeGhost={(hadProjection ? 1 : 0)}");
         }
 

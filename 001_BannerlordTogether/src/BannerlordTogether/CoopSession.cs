@@ -1281,5 +1281,89 @@ namespace BannerlordTogether
             CoopSubModule.ClearRemoteClientBattlePresence(reason);
             global::Diagnostics.DiagnosticLog2.D("[BT RESYNC] Cleared volatile runtime state reason=" + reason);
         }
+
+        /// <summary>
+        /// Campaign work handed over from other threads runs here, on the game's main thread.
+        /// </summary>
+        internal static MainThreadQueue MainQueue { get; } = new MainThreadQueue();
+
+        public static bool IsGhost(string partyId)
+        {
+            return !string.IsNullOrEmpty(partyId) && GhostPartyIds.Contains(partyId);
+        }
+
+        public static string MyPartyId => TaleWorlds.CampaignSystem.Party.MobileParty.MainParty?.StringId ?? "";
+
+        /// <summary>
+        /// A client companion that mirrors a hero of the host's world state.
+        /// </summary>
+        internal static bool IsClientWorldStateMirror(TaleWorlds.CampaignSystem.Hero hero)
+        {
+            return IsClient && hero != null && global::Authority.CompanionMirror.TryFindMirrorKey(hero, out _);
+        }
+
+        /// <summary>
+        /// Called when a transport goes live for this role; records the start for the logs and
+        /// telemetry.
+        /// </summary>
+        internal static void BeginActiveSession(string role)
+        {
+            global::Diagnostics.DiagnosticLog2.Info(
+                $"[BT] ActiveSessionBegin role={role} transport={ActiveTransport} state={State}");
+            TelemetryLog.SafeInvoke(() => TelemetryLog.LogEvent(
+                "SessionActive",
+                TelemetryLog.CreateField("role", role),
+                TelemetryLog.CreateField("transport", ActiveTransport),
+                TelemetryLog.CreateField("state", State)));
+        }
+    }
+
+    /// <summary>
+    /// Hands actions to the main thread and waits for them. On the main thread, or before the
+    /// first drain has identified it, an action runs at once.
+    /// </summary>
+    internal sealed class MainThreadQueue
+    {
+        private readonly System.Collections.Concurrent.ConcurrentQueue<System.Action> _pending =
+            new System.Collections.Concurrent.ConcurrentQueue<System.Action>();
+        private int _mainThreadId;
+
+        internal void EnqueueAndWait(System.Action action)
+        {
+            if (_mainThreadId == 0 || System.Environment.CurrentManagedThreadId == _mainThreadId)
+            {
+                action();
+                return;
+            }
+
+            System.Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim(false))
+            {
+                _pending.Enqueue(() =>
+                {
+                    try { action(); }
+                    catch (System.Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
+        }
+
+        /// <summary>
+        /// Runs every queued action; called once per frame from the main thread.
+        /// </summary>
+        internal void Drain()
+        {
+            _mainThreadId = System.Environment.CurrentManagedThreadId;
+            while (_pending.TryDequeue(out System.Action action))
+            {
+                action();
+            }
+        }
     }
 }

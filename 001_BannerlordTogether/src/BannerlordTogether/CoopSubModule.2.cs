@@ -794,6 +794,7 @@ namespace BannerlordTogether
         {
             base.OnApplicationTick(dt);
             _lastApplicationTickDt = dt;
+            CoopSession.MainQueue.Drain();
             if (_isShuttingDown)
             {
                 return;

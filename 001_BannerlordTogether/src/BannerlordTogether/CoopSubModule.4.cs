@@ -844,7 +844,7 @@ namespace BannerlordTogether
             bool wasPaused = CoopSession.IsPaused;
             bool wasFastForward = CoopSession.IsFastForward;
             bool hostRequestedPause = _pauseCoordinator.SetFlag(reason, paused);
-            bool effectivePaused = _pauseCoordinator.HasFlags();
+            bool effectivePaused = _pauseCoordinator.HasFlags;
             CoopSession.IsPaused = effectivePaused;
             if (effectivePaused)
             {

@@ -603,7 +603,7 @@ namespace BannerlordTogether
             _pauseCoordinator.SetFlag(PauseReason.ManualPause, false);
             // Paused stays true if any other pause reason is still set, so "normal speed" can
             // leave the game stopped while, for example, a battle hold is active.
-            CoopSession.IsPaused = _pauseCoordinator.HasFlags();
+            CoopSession.IsPaused = _pauseCoordinator.HasFlags;
             CoopSession.IsFastForward = false;
             ApplyTimeState(CoopSession.IsPaused, fastForward: false);
             BroadcastPauseState(initiator ?? "Host", force: true);

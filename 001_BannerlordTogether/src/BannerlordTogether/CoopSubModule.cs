@@ -174,7 +174,7 @@ namespace BannerlordTogether
         {
             if (_discordRichPresence == null)
                 return;
-            if (_discordRichPresence.IsConnected())
+            if (_discordRichPresence.IsConnected)
                 return;
 
             if (DateTime.UtcNow < _nextDiscordPresenceRetryUtc)

@@ -33,6 +33,12 @@ namespace BannerlordTogether
     public class GhostPartyController
     {
         public const string SharedModeGhostTrackerQuestId = "bt_shared_remote_player_tracker";
+
+        /// <summary>
+        /// The host's check whether a party id is the remote player's ghost party.
+        /// </summary>
+        internal static Func<string, bool> IsGhostPartyIdServer = partyId =>
+            CoopSession.IsHost && !string.IsNullOrEmpty(partyId) && CoopSession.GhostPartyIds.Contains(partyId);
         private const float SharedModeMapVisibilityMinimumDifficulty = 0.01f;
         private const float SharedModeMapVisibilityEpsilon = 0.001f;
 
@@ -1868,20 +1874,20 @@ namespace BannerlordTogether
                 return;
 
             PartyInfo snapshot = sync.RemoteSnapshot;
-            if (!string.IsNullOrEmpty(snapshot.ClanId()))
+            if (!string.IsNullOrEmpty(snapshot.ClanId))
             {
-                string informalName = string.IsNullOrWhiteSpace(snapshot.PlaceId()) ? snapshot.ClanId() : snapshot.PlaceId();
-                clan.ChangeClanName(new TextObject(snapshot.ClanId()), new TextObject(informalName));
+                string informalName = string.IsNullOrWhiteSpace(snapshot.PlaceId) ? snapshot.ClanId : snapshot.PlaceId;
+                clan.ChangeClanName(new TextObject(snapshot.ClanId), new TextObject(informalName));
             }
 
-            if (!string.IsNullOrEmpty(snapshot.CultureName()))
+            if (!string.IsNullOrEmpty(snapshot.CultureName))
             {
-                var culture = MBObjectManager.Instance.GetObject<CultureObject>(snapshot.CultureName());
+                var culture = MBObjectManager.Instance.GetObject<CultureObject>(snapshot.CultureName);
                 if (culture != null)
                     clan.Culture = culture;
             }
 
-            string bannerCode = !string.IsNullOrEmpty(snapshot.Tag()) ? snapshot.Tag() : snapshot.ClanName();
+            string bannerCode = !string.IsNullOrEmpty(snapshot.Tag) ? snapshot.Tag : snapshot.ClanName;
             if (!string.IsNullOrEmpty(bannerCode))
             {
                 try
@@ -1893,23 +1899,23 @@ namespace BannerlordTogether
 
             // Colours are taken only when at least one is non-zero, so an empty snapshot does not
             // reset them to zero.
-            if (snapshot.Rank() != 0u || snapshot.RankPoints() != 0u)
+            if (snapshot.Rank != 0u || snapshot.RankPoints != 0u)
             {
-                clan.Color = snapshot.Rank();
-                clan.Color2 = snapshot.RankPoints();
+                clan.Color = snapshot.Rank;
+                clan.Color2 = snapshot.RankPoints;
             }
 
-            if (snapshot.Tier() > 0)
-                AccessTools.Field(typeof(Clan), "_tier")?.SetValue(clan, snapshot.Tier());
+            if (snapshot.Tier > 0)
+                AccessTools.Field(typeof(Clan), "_tier")?.SetValue(clan, snapshot.Tier);
 
-            if (snapshot.Strength() > 0f)
-                clan.Renown = snapshot.Strength();
+            if (snapshot.Strength > 0f)
+                clan.Renown = snapshot.Strength;
 
-            if (snapshot.Morale() > 0f)
-                clan.Influence = snapshot.Morale();
+            if (snapshot.Morale > 0f)
+                clan.Influence = snapshot.Morale;
 
-            DiagnosticLog2.Info("[GHOST] RemoteClanIdentityApplied id=" + clan.StringId + " snapshotLeader=" + snapshot.PlaceName() + " " +
-                $"informal=\"{snapshot.PlaceId()}\" color={clan.Color} color2={clan.Color2}");
+            DiagnosticLog2.Info("[GHOST] RemoteClanIdentityApplied id=" + clan.StringId + " snapshotLeader=" + snapshot.PlaceName + " " +
+                $"informal=\"{snapshot.PlaceId}\" color={clan.Color} color2={clan.Color2}");
             RemoteClanSync.TryApplyKingdomSnapshot(clan, snapshot, "ghost-clan-snapshot", out string kingdomDetail);
         }
 

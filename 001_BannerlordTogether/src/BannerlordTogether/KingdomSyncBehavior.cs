@@ -2583,5 +2583,7 @@ namespace BannerlordTogether
                 global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Skip unresolved {collection} reference kingdom={stringId}");
             }
         }
+
+        internal static bool IsHost => CoopSession.IsHost;
     }
 }

@@ -405,19 +405,19 @@ namespace BannerlordTogether
 
             // Registry heroes that the full sync left out are removed locally. Only entries with a
             // non-empty key are checked.
-            foreach (var entry in PartyRegistry.GetAllEntries().ToList())
+            foreach (var entry in PartyRegistry.GetAllEntries.ToList())
             {
-                if (!string.IsNullOrEmpty(entry.Key()) &&
-                    !authoritativeHeroIds.Contains(entry.Key()))
+                if (!string.IsNullOrEmpty(entry.Key) &&
+                    !authoritativeHeroIds.Contains(entry.Key))
                 {
                     var remove = new LordPartyRemovePacket
                     {
-                        HeroId = entry.Key(),
+                        HeroId = entry.Key,
                         PartyId = entry.Alias()
                     };
                     if (!ApplyRemove(remove))
                     {
-                        _pendingRemoves[entry.Key()] = remove;
+                        _pendingRemoves[entry.Key] = remove;
                     }
                 }
             }
@@ -1245,40 +1245,40 @@ namespace BannerlordTogether
                               party.PartyComponent is CoopPartyComponent;
 
             var facts = default(SyncFacts);
-            facts.IsClient(CoopSession.IsClient);
-            facts.HasHostSnapshot(_hasAuthoritativeHostLordSnapshot);
-            facts.IsWorldPartyBound(HasWorldPartyBinding(party));
-            facts.IsTrackedLord(IsTrackedLordParty(party));
-            facts.IsMainParty(party == MobileParty.MainParty || party.IsMainParty);
-            facts.IsGhostOrCoop(ghostOrCoop);
-            facts.HasHero(!string.IsNullOrEmpty(heroId));
-            facts.IsHeroOnHost(!string.IsNullOrEmpty(heroId) && _authoritativeHostLordHeroIds.Contains(heroId));
-            facts.IsPartyOnHost(!string.IsNullOrEmpty(partyId) && _authoritativeHostLordPartyIds.Contains(partyId));
-            facts.HasPendingUpsert(!string.IsNullOrEmpty(heroId) && _pendingUpserts.ContainsKey(heroId));
-            facts.HasPendingRemove(!string.IsNullOrEmpty(heroId) && _pendingRemoves.ContainsKey(heroId));
-            facts.IsLocallyActive(party.IsActive);
-            facts.IsRemotelyActive(party.Party?.IsActive ?? false);
-            facts.IsSettlement(party.CurrentSettlement != null);
-            facts.IsMapEvent(party.MapEvent != null);
-            facts.IsMapEventSide(party.Party?.MapEventSide != null);
-            facts.IsInBattle(BattleMembership.IsTrackedParty(partyId));
-            facts.IsInBattleSide(BattleMembership.IsExcluded(partyId));
-            facts.IsBattleGuardExempt(recoveredStaleGuard);
-            facts.IsArmy(party.Army != null);
-            facts.IsAttached(party.AttachedTo != null);
-            facts.IsAttachedSide((party.AttachedParties?.Count ?? 0) > 0);
-            facts.IsBesiegerCamp(party.BesiegerCamp != null);
+            facts.IsClient = CoopSession.IsClient;
+            facts.HasHostSnapshot = _hasAuthoritativeHostLordSnapshot;
+            facts.IsWorldPartyBound = HasWorldPartyBinding(party);
+            facts.IsTrackedLord = IsTrackedLordParty(party);
+            facts.IsMainParty = party == MobileParty.MainParty || party.IsMainParty;
+            facts.IsGhostOrCoop = ghostOrCoop;
+            facts.HasHero = !string.IsNullOrEmpty(heroId);
+            facts.IsHeroOnHost = !string.IsNullOrEmpty(heroId) && _authoritativeHostLordHeroIds.Contains(heroId);
+            facts.IsPartyOnHost = !string.IsNullOrEmpty(partyId) && _authoritativeHostLordPartyIds.Contains(partyId);
+            facts.HasPendingUpsert = !string.IsNullOrEmpty(heroId) && _pendingUpserts.ContainsKey(heroId);
+            facts.HasPendingRemove = !string.IsNullOrEmpty(heroId) && _pendingRemoves.ContainsKey(heroId);
+            facts.IsLocallyActive = party.IsActive;
+            facts.IsRemotelyActive = party.Party?.IsActive ?? false;
+            facts.IsSettlement = party.CurrentSettlement != null;
+            facts.IsMapEvent = party.MapEvent != null;
+            facts.IsMapEventSide = party.Party?.MapEventSide != null;
+            facts.IsInBattle = BattleMembership.IsTrackedParty(partyId);
+            facts.IsInBattleSide = BattleMembership.IsExcluded(partyId);
+            facts.IsBattleGuardExempt = recoveredStaleGuard;
+            facts.IsArmy = party.Army != null;
+            facts.IsAttached = party.AttachedTo != null;
+            facts.IsAttachedSide = (party.AttachedParties?.Count ?? 0) > 0;
+            facts.IsBesiegerCamp = party.BesiegerCamp != null;
 
             // SyncPolicy decides from these facts alone whether a local lord party that is absent
             // from the host snapshot may be destroyed. Every fact needs to be set before this
             // call.
             var verdict = SyncPolicy.Evaluate(in facts);
-            if (!verdict.IsAllowed())
+            if (!verdict.IsAllowed)
             {
                 LogObservedOnlyCleanupSkipped(
                     party,
                     heroId,
-                    verdict.Reason(),
+                    verdict.Reason,
                     reason);
                 return false;
             }

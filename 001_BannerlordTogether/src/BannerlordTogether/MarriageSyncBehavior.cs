@@ -14,6 +14,12 @@ namespace BannerlordTogether
     public class MarriageSyncBehavior : CampaignBehaviorBase
     {
         public static MarriageSyncBehavior Instance { get; private set; }
+
+        /// <summary>
+        /// True while a synced romance or marriage intent is being applied, so patches let the
+        /// native action run instead of routing it back into a request.
+        /// </summary>
+        internal static bool IsApplyingIntentAtomic => RomanceStateApplier.IsApplying();
         private static uint _nextRequestId;
         private MarriageActionResultPacket _lastResult;
         private bool _hasLastResult;

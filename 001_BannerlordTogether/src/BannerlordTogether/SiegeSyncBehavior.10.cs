@@ -554,9 +554,9 @@ namespace BannerlordTogether {
         outcomeApplied: true,
         currentBattleIdOverride: battleId);
       var decision = SiegeSyncValidator.Validate(in expected, in currentFacts);
-      var reason = SiegeSyncValidator.DescribeReason(decision.State());
+      var reason = SiegeSyncValidator.DescribeReason(decision.State);
       DiagnosticLog2.InfoState(
-        $"[SIEGE STATE] Reconcile side=host action=resolve kind={decision.Role()} reason={reason} "
+        $"[SIEGE STATE] Reconcile side=host action=resolve kind={decision.Role} reason={reason} "
         + $"settlement={settlementId} battle={battleId} source={source}");
       LogShadowDecision(
         "active-assault-complete",
@@ -628,10 +628,10 @@ namespace BannerlordTogether {
         // The rebased expected state has to validate as an active attacker-side state before the
         // pause is released or Active is resent. Otherwise false is returned and the caller holds
         // the siege.
-        if (!decision.IsAttacker()) {
+        if (!decision.IsAttacker) {
           DiagnosticLog2.InfoState(
             $"[SIEGE STATE] Reconcile side=host action=rebase-active-invalid settlement={settlementId} "
-            + $"mode={mode} battle={battleId} reason=" + SiegeSyncValidator.DescribeReason(decision.State())
+            + $"mode={mode} battle={battleId} reason=" + SiegeSyncValidator.DescribeReason(decision.State)
             + " source=" + source);
           return false;
         }

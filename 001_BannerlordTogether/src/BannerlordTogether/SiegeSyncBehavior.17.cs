@@ -314,18 +314,18 @@ namespace BannerlordTogether
             // Each flag setter takes one computed fact in the order above; the pairing follows
             // that order and not the setter names. The first flag is always set.
             SiegeContextFlags flags = default(SiegeContextFlags);
-            flags.IsBesieging(true);
-            flags.IsRaiding(isMainParty);
-            flags.IsDefending(isGhostParty);
-            flags.IsSallying(isWhitelistedFrozenParticipant);
-            flags.IsInSettlement(isActive);
-            flags.IsInCamp(hasExternalMapEvent);
-            flags.HasBattleWindow(isPartyHostileToSettlement);
-            flags.IsEngaged(sameBesiegerCamp);
-            flags.HasTargetSettlement(sameBesiegedSettlement);
-            flags.IsTargetLocked(sameDefaultTarget);
-            flags.HasShortTarget(sameShortTermTarget);
-            flags.HasSiegePartyTarget(sameShortTermPartyTarget);
+            flags.IsBesieging = true;
+            flags.IsRaiding = isMainParty;
+            flags.IsDefending = isGhostParty;
+            flags.IsSallying = isWhitelistedFrozenParticipant;
+            flags.IsInSettlement = isActive;
+            flags.IsInCamp = hasExternalMapEvent;
+            flags.HasBattleWindow = isPartyHostileToSettlement;
+            flags.IsEngaged = sameBesiegerCamp;
+            flags.HasTargetSettlement = sameBesiegedSettlement;
+            flags.IsTargetLocked = sameDefaultTarget;
+            flags.HasShortTarget = sameShortTermTarget;
+            flags.HasSiegePartyTarget = sameShortTermPartyTarget;
             context = flags;
             return true;
         }

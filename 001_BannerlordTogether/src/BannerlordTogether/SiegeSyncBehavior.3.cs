@@ -435,13 +435,13 @@ namespace BannerlordTogether
 
         private static string DescribeCanonicalSiegeContext(in ParticipantState context)
         {
-            return "canonicalPhase=" + context.Side() + " " +
-                   "canonicalRole=" + context.Phase() + " " +
-                   "canonicalAuthority=" + context.Mode() + " " +
-                   "canonicalCommand=" + context.Role() + " " +
-                   "canonicalMerged=" + context.IsMerged() + " " +
-                   "canonicalSuppressLocal=" + context.IsHost() + " " +
-                   "canonicalStale=" + (context.HasReason() ? context.Reason() : "none");
+            return "canonicalPhase=" + context.Side + " " +
+                   "canonicalRole=" + context.Phase + " " +
+                   "canonicalAuthority=" + context.Mode + " " +
+                   "canonicalCommand=" + context.Role + " " +
+                   "canonicalMerged=" + context.IsMerged + " " +
+                   "canonicalSuppressLocal=" + context.IsHost + " " +
+                   "canonicalStale=" + (context.HasReason ? context.Reason : "none");
         }
 
         private SiegeAuthorityContext BuildSiegeAuthorityContext(string settlementId)
@@ -513,35 +513,35 @@ namespace BannerlordTogether
             string currentMenu = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? string.Empty;
             bool activeSiegeAssault = IsAnyLocalActiveSiegeAssaultForSettlement(settlement);
             var input = default(SiegeStateInput);
-            input.LocalSettlementId(settlementId);
-            input.LocalPartyId(currentMenu);
-            input.RemotePartyId(activeSiegeAssault ? "settlement-siege-assault-map-event" : string.Empty);
-            input.IsPreAssaultFrozen(authorityContext.IsHost);
-            input.IsSiegeActive(authorityContext.IsClient);
-            input.IsMerged(settlement?.SiegeEvent != null || settlement?.IsUnderSiege == true);
-            input.IsHostLeader(activeSiegeAssault);
-            input.IsClientWaiting(SiegeContext.IsSettlementTakenMenu(currentMenu));
-            input.IsRemoteResolved(authorityContext.IsLocalPartyBesiegingSettlement);
-            input.HasPendingTakeover(authorityContext.IsLocalPartyInsideBesiegedSettlement);
-            input.IsHostLeaving(string.Equals(ghostPartyForContext?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId,
-                settlementId, StringComparison.Ordinal));
-            input.IsClientLeaving(string.Equals(GetDefenderSiegeSettlement(ghostPartyForContext)?.StringId,
-                settlementId, StringComparison.Ordinal));
-            input.IsSiegeEventPending(false);
-            input.IsAssaultPaused(authorityContext.IsClientPendingMergedSiege);
-            input.IsMenuOpen(authorityContext.IsClientWaitingMergedSiege);
-            input.HasWaitState(authorityContext.IsHostActiveMergedSiege);
+            input.LocalSettlementId = settlementId;
+            input.LocalPartyId = currentMenu;
+            input.RemotePartyId = activeSiegeAssault ? "settlement-siege-assault-map-event" : string.Empty;
+            input.IsPreAssaultFrozen = authorityContext.IsHost;
+            input.IsSiegeActive = authorityContext.IsClient;
+            input.IsMerged = settlement?.SiegeEvent != null || settlement?.IsUnderSiege == true;
+            input.IsHostLeader = activeSiegeAssault;
+            input.IsClientWaiting = SiegeContext.IsSettlementTakenMenu(currentMenu);
+            input.IsRemoteResolved = authorityContext.IsLocalPartyBesiegingSettlement;
+            input.HasPendingTakeover = authorityContext.IsLocalPartyInsideBesiegedSettlement;
+            input.IsHostLeaving = string.Equals(ghostPartyForContext?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId,
+                settlementId, StringComparison.Ordinal);
+            input.IsClientLeaving = string.Equals(GetDefenderSiegeSettlement(ghostPartyForContext)?.StringId,
+                settlementId, StringComparison.Ordinal);
+            input.IsSiegeEventPending = false;
+            input.IsAssaultPaused = authorityContext.IsClientPendingMergedSiege;
+            input.IsMenuOpen = authorityContext.IsClientWaitingMergedSiege;
+            input.HasWaitState = authorityContext.IsHostActiveMergedSiege;
             // Mode comes from pending first, then waiting, then the host's active siege, and falls
             // back to Attacker when none applies.
-            input.SiegeMode(authorityContext.IsClientPendingMergedSiege ? _clientPendingMergedSiegeMode :
+            input.SiegeMode = authorityContext.IsClientPendingMergedSiege ? _clientPendingMergedSiegeMode :
                             authorityContext.IsClientWaitingMergedSiege ? _clientWaitingMergedSiegeMode :
                             authorityContext.IsHostActiveMergedSiege ? _hostActiveMergedSiegeMode :
-                            MergedSiegeMode.Attacker);
-            input.IsLeaderAway(authorityContext.IsHostActiveMergedSiege && _hostActiveMergedSiegeHostCommands);
-            input.IsTakeoverAcked(localAttachedAsPlayer);
-            input.IsRemoteAuthority(localAttachedAsGhost);
-            input.IsPendingMenu(localAttachedAsOtherParty);
-            input.IsRemoteUnresolved(false);
+                            MergedSiegeMode.Attacker;
+            input.IsLeaderAway = authorityContext.IsHostActiveMergedSiege && _hostActiveMergedSiegeHostCommands;
+            input.IsTakeoverAcked = localAttachedAsPlayer;
+            input.IsRemoteAuthority = localAttachedAsGhost;
+            input.IsPendingMenu = localAttachedAsOtherParty;
+            input.IsRemoteUnresolved = false;
             return ParticipantStateFactory.Build(in input);
         }
 
@@ -566,10 +566,10 @@ namespace BannerlordTogether
             var expected = default(SiegeRecord);
             expected.SetTitle(settlement.StringId);
             expected.SetMode(mode);
-            expected.SetTarget(canonical.Side());
+            expected.SetTarget(canonical.Side);
             expected.SetOrigin(mode == MergedSiegeMode.Attacker ? QueueKind.Value1 : QueueKind.Value2);
             expected.SetDestination(isHostState ? QualityKind.Value1 : QualityKind.Value4);
-            expected.SetRoute(canonical.Role());
+            expected.SetRoute(canonical.Role);
             expected.SetBattle(ClanModeSyncBehavior.Instance?.CurrentMode ?? ScopeKind.Value0);
             expected.SetAttacker(BuildExpectedPartyRef(localRuntime));
             expected.SetDefender(BuildExpectedPartyRef(remoteRuntime));
@@ -581,7 +581,7 @@ namespace BannerlordTogether
                 : _clientMergedSiegeOriginalOwnerClanId ?? string.Empty);
             expected.SetLabel(string.Empty);
             expected.SetSchedule(RankKind.Value0);
-            expected.SetToken(GetExpectedMergedSiegeMenuId(mode, isHostState, canonical.Role()));
+            expected.SetToken(GetExpectedMergedSiegeMenuId(mode, isHostState, canonical.Role));
             expected.SetCreated(now);
             expected.SetUpdated(now);
             expected.SetDuration(TimeSpan.Zero);
@@ -650,7 +650,7 @@ namespace BannerlordTogether
         {
             var current = BuildCurrentMergedSiegeStateFacts(in expected, isHostState, false, 0u);
             var reconciliation = SiegeSyncValidator.Validate(in expected, in current);
-            bool invalid = !reconciliation.IsAttacker();
+            bool invalid = !reconciliation.IsAttacker;
             var now = DateTime.UtcNow;
             // An invalid result always falls through, so mismatches are never held back by the
             // throttle; only matching results wait for nextLogUtc.
@@ -664,12 +664,12 @@ namespace BannerlordTogether
             // as a healthy state.
             nextLogUtc = now.AddSeconds(invalid ? 5 : 15);
             string side = isHostState ? "host" : "client";
-            string reason = SiegeSyncValidator.DescribeReason(reconciliation.State());
+            string reason = SiegeSyncValidator.DescribeReason(reconciliation.State);
             string alignment = SiegeSyncValidator.DescribeAlignments(in expected, in current);
-            string message = "[SIEGE STATE] Validation side=" + side + " kind=" + reconciliation.Role() + " reason=" + reason + " " +
-                             "settlement=" + expected.Title() + " expectedPhase=" + expected.Target() + " currentPhase=" + reconciliation.Target() + " " +
-                             "expectedRole=" + expected.Origin() + " currentRole=" + current.Options().Phase() + " " +
-                             "expectedCommand=" + expected.Route() + " currentCommand=" + current.Options().Role() + " " +
+            string message = "[SIEGE STATE] Validation side=" + side + " kind=" + reconciliation.Role + " reason=" + reason + " " +
+                             "settlement=" + expected.Title() + " expectedPhase=" + expected.Target() + " currentPhase=" + reconciliation.Target + " " +
+                             "expectedRole=" + expected.Origin() + " currentRole=" + current.Options().Phase + " " +
+                             "expectedCommand=" + expected.Route() + " currentCommand=" + current.Options().Role + " " +
                              "clanMode=" + expected.Battle() + "/" + current.Encounter() + " " +
                              "alignment=" + alignment + " " +
                              "hostSide=" + current.IsReady() + "/" + current.IsHidden() + " " +
@@ -723,7 +723,7 @@ namespace BannerlordTogether
                 return false;
             }
 
-            string reasonName = SiegeSyncValidator.DescribeReason(result.State());
+            string reasonName = SiegeSyncValidator.DescribeReason(result.State);
             if (TryRepairClientMergedSiegeValidation(in expected, in current, in result, reasonName, source))
             {
                 return true;
@@ -775,7 +775,7 @@ namespace BannerlordTogether
                 return false;
             }
 
-            if (!IsClientMergedSiegeRepairableReason(result.State()))
+            if (!IsClientMergedSiegeRepairableReason(result.State))
             {
                 return false;
             }
@@ -837,7 +837,7 @@ namespace BannerlordTogether
                 DiagnosticLog2.Info("[SIEGE STATE] Reconcile side=client action=repair-waiting-attacker " +
                          "settlement=" + expected.Title() + " mode=" + expected.Mode() + " " +
                          "reason=stale-host-authority:" + reason + ":" + source + " " +
-                         "currentPhase=" + current.Options().Side() + " " +
+                         "currentPhase=" + current.Options().Side + " " +
                          "hostSide=" + current.IsReady() + "/" + current.IsHidden() + " " +
                          "remoteSide=" + current.IsPaused() + "/" + current.IsSynced());
                 return true;
@@ -872,10 +872,10 @@ namespace BannerlordTogether
         private static bool ShouldClientExitWaitingForValidation(in SiegeParticipant result)
         {
             // A result not flagged IsDefender never ends the wait, whatever its state.
-            if (!result.IsDefender())
+            if (!result.IsDefender)
                 return false;
 
-            switch (result.State())
+            switch (result.State)
             {
                 case SizeKind.Value1:
                 case SizeKind.Value2:

@@ -46,10 +46,10 @@ namespace BannerlordTogether
                 return false;
             }
 
-            string reason = SiegeSyncValidator.DescribeReason(result.State());
+            string reason = SiegeSyncValidator.DescribeReason(result.State);
             // This state/phase pair short-circuits the outcome resolver: it is treated as a
             // finished battle whose siege state did not move on, and it is always consumed here.
-            if (result.State() == SizeKind.Value6
+            if (result.State == SizeKind.Value6
                 && expected.Target() == PhaseKind.Value2)
             {
                 // Prefer the battle id recorded on the expected state; fall back to the active
@@ -183,7 +183,7 @@ namespace BannerlordTogether
             {
                 return false;
             }
-            if (!IsHostMergedSiegeRepairableReason(result.State()))
+            if (!IsHostMergedSiegeRepairableReason(result.State))
             {
                 return false;
             }
@@ -204,7 +204,7 @@ namespace BannerlordTogether
             // A repair needs evidence that the siege still exists for us: this reason code, the
             // host party already on the expected side, or the main party's besieger camp targeting
             // this settlement.
-            bool repairApplies = result.State() == SizeKind.Value3 ||
+            bool repairApplies = result.State == SizeKind.Value3 ||
                                  current.IsReady() ||
                                  string.Equals(
                                      MobileParty.MainParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId,
@@ -244,7 +244,7 @@ namespace BannerlordTogether
                 "[SIEGE STATE] Reconcile side=host action=repair-remote-participant " +
                 $"settlement={expected.Title()} mode={expected.Mode()} " +
                 $"reason=state-machine:{reason}:{source} " +
-                $"currentPhase={current.Options().Side()} hostSide={current.IsReady()}/{current.IsHidden()} " +
+                $"currentPhase={current.Options().Side} hostSide={current.IsReady()}/{current.IsHidden()} " +
                 $"remoteSide={current.IsPaused()}/{current.IsSynced()} " +
                 $"leader={settlement.SiegeEvent?.BesiegerCamp?.LeaderParty?.StringId ?? "none"}");
             return true;
@@ -277,15 +277,15 @@ namespace BannerlordTogether
             string safeSource = source ?? "none";
             PartyLabels shadow = ActionAdvisor.Advise(surface, in expected, in current, in result);
             string side = isHostState ? "host" : "client";
-            string reason = SiegeSyncValidator.DescribeReason(result.State());
+            string reason = SiegeSyncValidator.DescribeReason(result.State);
             string alignment = SiegeSyncValidator.DescribeAlignments(in expected, in current);
             string menu = TaleWorlds.CampaignSystem.Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? string.Empty;
             string message =
-                $"[SIEGE STATE] ShadowDecision side={side} surface={surface} proposed={shadow.PrimaryText()} " +
-                $"detail={shadow.SecondaryText()} kind={result.Role()} reason={reason} settlement={expected.Title()} " +
-                $"expectedPhase={expected.Target()} currentPhase={result.Target()} " +
-                $"expectedRole={expected.Origin()} currentRole={current.Options().Phase()} " +
-                $"expectedCommand={expected.Route()} currentCommand={current.Options().Role()} " +
+                $"[SIEGE STATE] ShadowDecision side={side} surface={surface} proposed={shadow.PrimaryText} " +
+                $"detail={shadow.SecondaryText} kind={result.Role} reason={reason} settlement={expected.Title()} " +
+                $"expectedPhase={expected.Target()} currentPhase={result.Target} " +
+                $"expectedRole={expected.Origin()} currentRole={current.Options().Phase} " +
+                $"expectedCommand={expected.Route()} currentCommand={current.Options().Role} " +
                 $"clanMode={expected.Battle()}/{current.Encounter()} " +
                 $"alignment={alignment} hostSide={current.IsReady()}/{current.IsHidden()} " +
                 $"remoteSide={current.IsPaused()}/{current.IsSynced()} " +
@@ -346,9 +346,9 @@ namespace BannerlordTogether
             DiagnosticLog2.DebugMessage(
                 $"[SIEGE STATE] ShadowDecision side={side} surface={surface} proposed={proposedAction} " +
                 $"detail={detail} kind=Observation reason=manual " +
-                $"settlement={ValueOrNone(safeSettlementId)} mode={mode} currentPhase={context.Side()} " +
-                $"currentRole={context.Phase()} currentAuthority={context.Mode()} " +
-                $"currentCommand={context.Role()} merged={context.IsMerged()} " +
+                $"settlement={ValueOrNone(safeSettlementId)} mode={mode} currentPhase={context.Side} " +
+                $"currentRole={context.Phase} currentAuthority={context.Mode} " +
+                $"currentCommand={context.Role} merged={context.IsMerged} " +
                 $"menu={ValueOrNone(menu)} source={safeSource}");
         }
 
@@ -370,7 +370,7 @@ namespace BannerlordTogether
             expected.SetTarget(PhaseKind.Value1);
             expected.SetOrigin(QueueKind.Value1);
             expected.SetDestination(QualityKind.Value1);
-            expected.SetRoute(context.Role());
+            expected.SetRoute(context.Role);
             // Without a clan-mode behavior the mode falls back to Value0, which matches what the
             // current-facts builder uses, so the two sides compare equal.
             expected.SetBattle(ClanModeSyncBehavior.Instance?.CurrentMode ?? ScopeKind.Value0);
@@ -537,7 +537,7 @@ namespace BannerlordTogether
         private static string BuildSiegeEventIdentity(Settlement settlement)
         {
             PartyIdentity leader = BuildExpectedPartyRef(settlement.SiegeEvent?.BesiegerCamp?.LeaderParty);
-            return $"{settlement.StringId}:{leader.SyncId()}:{leader.Kind()}:{leader.PartyId()}:{leader.LeaderHeroId()}";
+            return $"{settlement.StringId}:{leader.SyncId}:{leader.Kind}:{leader.PartyId}:{leader.LeaderHeroId}";
         }
 
         /// <summary>

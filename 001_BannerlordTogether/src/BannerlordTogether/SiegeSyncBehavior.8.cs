@@ -85,12 +85,12 @@ namespace BannerlordTogether
             LogShadowDecision("send-state-active-guard", expectedState.Value, actualState, activeSendDecision, isHostState: true, source, normalLog: true);
             // IsAttacker() on the decision is used as the pass signal. Any other decision yields a
             // "validation-<role>:<reason>" failure.
-            if (activeSendDecision.IsAttacker())
+            if (activeSendDecision.IsAttacker)
             {
                 return true;
             }
 
-            reason = $"validation-{activeSendDecision.Role()}:{SiegeSyncValidator.DescribeReason(activeSendDecision.State())}";
+            reason = $"validation-{activeSendDecision.Role}:{SiegeSyncValidator.DescribeReason(activeSendDecision.State)}";
             return false;
         }
 
@@ -142,12 +142,12 @@ namespace BannerlordTogether
             // A retry is attempted only when validation fails for a reason the host is able to
             // repair. An already-valid state returns false, leaving the original send path in
             // charge.
-            if (decision.IsAttacker() || !IsHostMergedSiegeRepairableReason(decision.State()))
+            if (decision.IsAttacker || !IsHostMergedSiegeRepairableReason(decision.State))
             {
                 return false;
             }
 
-            var reasonText = SiegeSyncValidator.DescribeReason(decision.State());
+            var reasonText = SiegeSyncValidator.DescribeReason(decision.State);
             DiagnosticLog2.Info(
                 "[SIEGE STATE] Reconcile side=host action=active-send-repair-attempt "
                     + $"settlement={settlementId} mode={mode} reason={reasonText} guard={guardReason} source=takeover-ack "
@@ -175,11 +175,11 @@ namespace BannerlordTogether
                 outcomeApplied: false,
                 currentBattleIdOverride: 0);
             var repairedDecision = SiegeSyncValidator.Validate(_hostExpectedMergedSiegeState!.Value, repairedActualState);
-            if (!repairedDecision.IsAttacker())
+            if (!repairedDecision.IsAttacker)
             {
                 DiagnosticLog2.Info(
                     "[SIEGE STATE] Reconcile side=host action=active-send-repair-invalid "
-                        + $"settlement={settlementId} mode={mode} reason={SiegeSyncValidator.DescribeReason(repairedDecision.State())} "
+                        + $"settlement={settlementId} mode={mode} reason={SiegeSyncValidator.DescribeReason(repairedDecision.State)} "
                         + $"guard={guardReason} source=takeover-ack "
                         + $"hostSide={repairedActualState.IsReady()}/{repairedActualState.IsHidden()} "
                         + $"remoteSide={repairedActualState.IsPaused()}/{repairedActualState.IsSynced()} "

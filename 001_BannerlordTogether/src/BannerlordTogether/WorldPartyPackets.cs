@@ -10,6 +10,10 @@ public enum WorldPartyKind : byte
     Villager = 2,
     Caravan = 3,
     WarParty = 4,
+    /// <summary>
+    /// The player's own and companion parties are the client-created war parties.
+    /// </summary>
+    PlayerOrCompanion = WarParty,
 }
 
 /// <summary>

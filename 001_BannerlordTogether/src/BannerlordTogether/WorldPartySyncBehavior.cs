@@ -2350,5 +2350,13 @@ namespace BannerlordTogether
             _suppressedBattleSyncLogTimes[key] = now;
             DiagnosticLog2.Trace($"[SYNCGUARD] {source} party={party.StringId} tracked={tracked} frozen={frozen} mapEvent={mapEvent} settlement={party.CurrentSettlement != null}");
         }
+
+        /// <summary>
+        /// The owner slot name of the local player's clan: Value1 on the host, Value2 on a client.
+        /// </summary>
+        internal static string GetPlayerClanSideString()
+        {
+            return (CoopSession.IsClient ? LayerKind.Value2 : LayerKind.Value1).ToString();
+        }
     }
 }
