@@ -472,7 +472,7 @@ namespace BannerlordTogether
                 if (freezeParty != null)
                     UnfreezePartyForTakeover(
                         freezeParty,
-                        allowIndefiniteFreeze: false,
+                        requestRethink: false,
                         source: "client-takeover-setup");
             }
 

@@ -548,7 +548,7 @@ namespace BannerlordTogether
                             resolvedRemote.StringId,
                             resolvedRemote,
                             "encounter-hold-release",
-                            evidenceClear: false);
+                            removeBattleTracking: false);
                         // A party being handed to a merged battle gets its interaction block
                         // cleared at once, while an ordinary release keeps it ignored as Verified
                         // unless the player had the Remote latch.

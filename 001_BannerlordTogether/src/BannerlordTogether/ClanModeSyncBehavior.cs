@@ -1655,7 +1655,7 @@ namespace BannerlordTogether
                        $"localLogicalClan={_lastLocalSnapshot.DisplayKey} remoteLogicalClan={_lastRemoteSnapshot.DisplayKey}");
             TelemetryLog.SafeInvoke(() => TelemetryLog.LogClanModeChange(
                 decision.Status().ToString(),
-                decision.Reason,
+                decision.Reason(),
                 source,
                 _sharedClanMembershipProbeActive));
         }
@@ -1672,7 +1672,7 @@ namespace BannerlordTogether
                 CoopSession.RemoteClanStringId,
                 false,
                 BuildDormantDomainSnapshot());
-            if (string.Equals(domain.Signature, _lastDomainSignature, StringComparison.Ordinal))
+            if (string.Equals(domain.Signature(), _lastDomainSignature, StringComparison.Ordinal))
             {
                 return;
             }
@@ -1682,7 +1682,7 @@ namespace BannerlordTogether
                        $"localSlot={domain.LocalIdentity().Slot} localHero={domain.LocalIdentity().HeroId} localClan={domain.LocalIdentity().ClanId} " +
                        $"remoteSlot={domain.RemoteIdentity().Slot} remoteHero={domain.RemoteIdentity().HeroId} remoteClan={domain.RemoteIdentity().ClanId} " +
                        $"shared={(domain.ClanLink().SharedClanDomainExists ? 1 : 0)} sharedClan={EmptyAsNone(domain.ClanLink().SharedClanId)} " +
-                       $"authority={domain.ClanLink().RemoteHeroAuthority} ghostHero={EmptyAsNone(domain.GhostList().HeroId)} " +
+                       $"authority={domain.ClanLink().RemoteHeroAuthority} ghostHero={EmptyAsNone(domain.GhostList().HeroId())} " +
                        $"ghostParties={domain.GhostList().PartyIds().Length} remoteClanObject={EmptyAsNone(domain.GhostList().RemoteClanId)} " +
                        $"dormant={domain.Session().Kind} sharedProbe={(_sharedClanMembershipProbeActive ? 1 : 0)} " +
                        $"sharedProbeClan={EmptyAsNone(_sharedClanMembershipProbeLogicalClanId)}");

@@ -1638,7 +1638,7 @@ namespace BannerlordTogether
             var position = GetAccessiblePosition(x, y);
             // The position is moved only when it lands on a valid navmesh face. Otherwise the
             // party stays where it is.
-            if (mapScene.GetFaceIndex(position).FaceIndex < 0)
+            if (mapScene.GetFaceIndex(ref position).FaceIndex < 0)
                 return;
 
             party.Position = position;
@@ -1652,12 +1652,12 @@ namespace BannerlordTogether
                 true);
 
             var mapScene = Campaign.Current?.MapSceneWrapper;
-            var faceIndex = mapScene?.GetFaceIndex(pos);
+            var faceIndex = mapScene?.GetFaceIndex(ref pos);
             if (faceIndex == null || faceIndex.Value.FaceIndex < 0)
             {
                 // An off-mesh point is moved to the nearest accessible point within 5 units.
                 // Without a map scene, or with no point found, the raw position is used.
-                return mapScene?.GetAccessiblePointNearPosition(pos, 5f) ?? pos;
+                return mapScene?.GetAccessiblePointNearPosition(ref pos, 5f) ?? pos;
             }
 
             return pos;

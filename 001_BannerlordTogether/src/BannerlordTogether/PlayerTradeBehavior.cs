@@ -275,11 +275,11 @@ namespace BannerlordTogether
 
             var elements = options
                 .Select(option => new InquiryElement(
-                    MenuOptionFactory.CommandName(option.Command),
-                    option.Label,
+                    MenuOptionFactory.CommandName(option.Command()),
+                    option.Label(),
                     null,
-                    option.IsEnabled,
-                    option.DisabledReason))
+                    option.IsEnabled(),
+                    option.DisabledReason()))
                 .ToList();
 
             elements.Insert(0, new InquiryElement(
@@ -320,7 +320,7 @@ namespace BannerlordTogether
         {
             foreach (var candidate in _lastBtActionMenuOptions)
             {
-                if (candidate.Command == action)
+                if (candidate.Command() == action)
                 {
                     option = candidate;
                     return true;
@@ -351,11 +351,11 @@ namespace BannerlordTogether
                 return false;
             }
 
-            if (!option.IsEnabled)
+            if (!option.IsEnabled())
             {
-                reason = string.IsNullOrWhiteSpace(option.DisabledReason)
+                reason = string.IsNullOrWhiteSpace(option.DisabledReason())
                     ? $"BT action menu action '{action}' is disabled."
-                    : option.DisabledReason;
+                    : option.DisabledReason();
                 return false;
             }
 
@@ -529,11 +529,11 @@ namespace BannerlordTogether
                 return false;
             }
 
-            if (!option.IsEnabled)
+            if (!option.IsEnabled())
             {
-                reason = string.IsNullOrWhiteSpace(option.DisabledReason)
+                reason = string.IsNullOrWhiteSpace(option.DisabledReason())
                     ? "Action is disabled."
-                    : option.DisabledReason;
+                    : option.DisabledReason();
                 return false;
             }
 
@@ -546,7 +546,7 @@ namespace BannerlordTogether
         {
             foreach (var candidate in BuildPlayerInteractionAgreementOptions())
             {
-                if (candidate.Command == action)
+                if (candidate.Command() == action)
                 {
                     option = candidate;
                     return true;

@@ -460,7 +460,7 @@ namespace BannerlordTogether
                     TryBroadcastTownRefresh(
                         settlement.StringId,
                         "keep-capture-owner-already-attacker:" + source,
-                        includeFull: false);
+                        broadcastOwnerEvidence: false);
                     reason = "owner-already-attacker";
                     return true;
                 }
@@ -565,7 +565,7 @@ namespace BannerlordTogether
                 TryBroadcastTownRefresh(
                     settlement.StringId,
                     "empty-keep-native-capture:" + source,
-                    includeFull: false);
+                    broadcastOwnerEvidence: false);
                 // The reason tells whether the native capture also ended the siege.
                 reason = settlement.SiegeEvent == null
                     ? "native-captured-siege-ended"

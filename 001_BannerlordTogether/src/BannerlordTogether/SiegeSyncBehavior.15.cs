@@ -122,7 +122,7 @@ namespace BannerlordTogether
             TryBroadcastTownRefresh(
                 settlement.StringId,
                 $"merged-siege-aftermath:{aftermathKind}",
-                includeOwner: !ownerChanged);
+                broadcastOwnerEvidence: !ownerChanged);
 
             var pkt = new MergedSiegeAftermathPacket
             {

@@ -117,7 +117,7 @@ namespace BannerlordTogether
                         "menu_siege_strategies",
                         "hostCommands=false",
                         TimeSpan.Zero,
-                        forceLog: true);
+                        normalLog: true);
                 }
 
                 _hostAiLedMergedAttackerWaitStatusLoggedSettlementId =

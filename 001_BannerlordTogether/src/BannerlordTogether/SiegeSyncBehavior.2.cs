@@ -162,7 +162,7 @@ namespace BannerlordTogether
                 {
                     if (!_activeSiegeSnapshots.ContainsKey(key))
                     {
-                        var frozenPacket = BuildSiegeEventChanged(settlement, siegeEvent, isSiegeStarted: true);
+                        var frozenPacket = BuildSiegeEventChanged(settlement, siegeEvent, started: true);
                         var frozenSnapshot = BuildSiegeSnapshot(settlement, siegeEvent);
                         // The snapshot is stored before broadcasting. Once stored, the key is no
                         // longer new, so the start is never sent twice.
@@ -189,7 +189,7 @@ namespace BannerlordTogether
                 if (isNew)
                 {
                     // New siege — send a full event + snapshot
-                    var pkt = BuildSiegeEventChanged(settlement, siegeEvent, isSiegeStarted: true);
+                    var pkt = BuildSiegeEventChanged(settlement, siegeEvent, started: true);
                     CoopSession.Server?.BroadcastSiegeEventChanged(pkt);
                     CoopSession.Server?.BroadcastSiegeSnapshot(snap);
                     DiagnosticLog2.Info($"[SIEGE DEBUG] Host roster settlement={key} source=started " +

@@ -73,7 +73,7 @@ namespace BannerlordTogether
             // checks compare against this siege.
             if (expectedState == null || !string.Equals((expectedState?.Title()), settlementId, StringComparison.Ordinal))
             {
-                expectedState = BuildExpectedMergedSiegeState(settlement, mode, isSender: true, source: "active-send-guard:" + source);
+                expectedState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: true, source: "active-send-guard:" + source);
                 _hostExpectedMergedSiegeState = expectedState;
             }
             var actualState = BuildCurrentMergedSiegeStateFacts(
@@ -168,7 +168,7 @@ namespace BannerlordTogether
 
             // The expectation is rebuilt after the repair, because the repair may change leader
             // and participants. Validating against the old record would compare stale facts.
-            _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: true, source: "active-send-repair:takeover-ack");
+            _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: true, source: "active-send-repair:takeover-ack");
             SiegeStatus repairedActualState = BuildCurrentMergedSiegeStateFacts(
                 _hostExpectedMergedSiegeState!.Value,
                 isHostState: true,
@@ -672,7 +672,7 @@ namespace BannerlordTogether
                         DiagnosticLog2.Info($"[MERGED SIEGE] Client: applied host siege snapshot settlement={settlementId}");
                     }
                     TrySetSiegeDefaultTactics(settlement.SiegeEvent);
-                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", requireWaitingState: true);
+                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", logWhenOk: true);
                 }
                 else
                 {
@@ -705,7 +705,7 @@ namespace BannerlordTogether
             _clientPendingMergedSiegeMode = MergedSiegeMode.Attacker;
             _clientWaitingMergedSiegeSettlementId = settlementId;
             _clientWaitingMergedSiegeMode = mode;
-            _clientExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: false, source: "client-wait-enter");
+            _clientExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: false, source: "client-wait-enter");
             var waitingActualState = BuildCurrentMergedSiegeStateFacts(
                 _clientExpectedMergedSiegeState.Value,
                 isHostState: false,

@@ -292,7 +292,7 @@ public partial class SiegeSyncBehavior : CampaignBehaviorBase
         {
             try
             {
-                this.ForceResetPartyBesiegerCampState(mainParty, $"interrupted-terminal:{terminalReason}:battle={ValueOrNone(battleId)}");
+                ForceResetPartyBesiegerCampState(mainParty, $"interrupted-terminal:{terminalReason}:battle={ValueOrNone(battleId)}");
                 // Hold stops the party from resuming movement toward the siege it just left.
                 mainParty?.SetMoveModeHold();
                 clearedMainCamp = true;

@@ -970,13 +970,13 @@ namespace BannerlordTogether
             var governorResolutionDecision = IssueCategorySelector.SelectIssueKind(
                 snap.GovernorStringId,
                 governor != null);
-            if (governorResolutionDecision == TransientGovernorAction.ResolutionMiss)
+            if (governorResolutionDecision == IssueKind.Standard)
             {
                 LogGovernorResolutionMiss(settlement.StringId, snap.GovernorStringId, t.Governor?.StringId, resolutionPath);
             }
             else
             {
-                var assignedGovernor = governorResolutionDecision == TransientGovernorAction.ClearGovernor ? null : governor;
+                var assignedGovernor = governorResolutionDecision == IssueKind.Unnamed ? null : governor;
                 if (t.Governor != assignedGovernor)
                     t.Governor = assignedGovernor;
             }
