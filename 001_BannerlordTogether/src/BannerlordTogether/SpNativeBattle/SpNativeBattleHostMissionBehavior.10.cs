@@ -561,7 +561,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
             }
 
-            string originalCompanionHeroId;
+            string originalCompanionHeroId = null;
             bool isClientCompanionMirror =
                 ownerPlayerId == 1 &&
                 CoopClientPlayerStateBehavior.TryGetRemoteBattleCompanionOriginalHeroId(
