@@ -73,7 +73,7 @@ namespace BannerlordTogether
             // checks compare against this siege.
             if (expectedState == null || !string.Equals((expectedState?.Title()), settlementId, StringComparison.Ordinal))
             {
-                expectedState = BuildExpectedMergedSiegeState(settlement, mode, isSender: true, source: "active-send-guard:" + source);
+                expectedState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: true, source: "active-send-guard:" + source);
                 _hostExpectedMergedSiegeState = expectedState;
             }
             var actualState = BuildCurrentMergedSiegeStateFacts(
@@ -85,12 +85,12 @@ namespace BannerlordTogether
             LogShadowDecision("send-state-active-guard", expectedState.Value, actualState, activeSendDecision, isHostState: true, source, normalLog: true);
             // IsAttacker() on the decision is used as the pass signal. Any other decision yields a
             // "validation-<role>:<reason>" failure.
-            if (activeSendDecision.IsAttacker())
+            if (activeSendDecision.IsAttacker)
             {
                 return true;
             }
 
-            reason = $"validation-{activeSendDecision.Role()}:{SiegeSyncValidator.DescribeReason(activeSendDecision.State())}";
+            reason = $"validation-{activeSendDecision.Role}:{SiegeSyncValidator.DescribeReason(activeSendDecision.State)}";
             return false;
         }
 
@@ -142,12 +142,12 @@ namespace BannerlordTogether
             // A retry is attempted only when validation fails for a reason the host is able to
             // repair. An already-valid state returns false, leaving the original send path in
             // charge.
-            if (decision.IsAttacker() || !IsHostMergedSiegeRepairableReason(decision.State()))
+            if (decision.IsAttacker || !IsHostMergedSiegeRepairableReason(decision.State))
             {
                 return false;
             }
 
-            var reasonText = SiegeSyncValidator.DescribeReason(decision.State());
+            var reasonText = SiegeSyncValidator.DescribeReason(decision.State);
             DiagnosticLog2.Info(
                 "[SIEGE STATE] Reconcile side=host action=active-send-repair-attempt "
                     + $"settlement={settlementId} mode={mode} reason={reasonText} guard={guardReason} source=takeover-ack "
@@ -168,18 +168,18 @@ namespace BannerlordTogether
 
             // The expectation is rebuilt after the repair, because the repair may change leader
             // and participants. Validating against the old record would compare stale facts.
-            _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: true, source: "active-send-repair:takeover-ack");
+            _hostExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: true, source: "active-send-repair:takeover-ack");
             SiegeStatus repairedActualState = BuildCurrentMergedSiegeStateFacts(
                 _hostExpectedMergedSiegeState!.Value,
                 isHostState: true,
                 outcomeApplied: false,
                 currentBattleIdOverride: 0);
             var repairedDecision = SiegeSyncValidator.Validate(_hostExpectedMergedSiegeState!.Value, repairedActualState);
-            if (!repairedDecision.IsAttacker())
+            if (!repairedDecision.IsAttacker)
             {
                 DiagnosticLog2.Info(
                     "[SIEGE STATE] Reconcile side=host action=active-send-repair-invalid "
-                        + $"settlement={settlementId} mode={mode} reason={SiegeSyncValidator.DescribeReason(repairedDecision.State())} "
+                        + $"settlement={settlementId} mode={mode} reason={SiegeSyncValidator.DescribeReason(repairedDecision.State)} "
                         + $"guard={guardReason} source=takeover-ack "
                         + $"hostSide={repairedActualState.IsReady()}/{repairedActualState.IsHidden()} "
                         + $"remoteSide={repairedActualState.IsPaused()}/{repairedActualState.IsSynced()} "
@@ -672,7 +672,7 @@ namespace BannerlordTogether
                         DiagnosticLog2.Info($"[MERGED SIEGE] Client: applied host siege snapshot settlement={settlementId}");
                     }
                     TrySetSiegeDefaultTactics(settlement.SiegeEvent);
-                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", requireWaitingState: true);
+                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", logWhenOk: true);
                 }
                 else
                 {
@@ -705,7 +705,7 @@ namespace BannerlordTogether
             _clientPendingMergedSiegeMode = MergedSiegeMode.Attacker;
             _clientWaitingMergedSiegeSettlementId = settlementId;
             _clientWaitingMergedSiegeMode = mode;
-            _clientExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isSender: false, source: "client-wait-enter");
+            _clientExpectedMergedSiegeState = BuildExpectedMergedSiegeState(settlement, mode, isHostState: false, source: "client-wait-enter");
             var waitingActualState = BuildCurrentMergedSiegeStateFacts(
                 _clientExpectedMergedSiegeState.Value,
                 isHostState: false,
