@@ -48,10 +48,10 @@ namespace TaleWorlds.Engine
     {
         public float WaveStrength;
         public Vec2 WindVector;
-        public bool CanUseLowAltitudeAtmosphere;
-        public bool UseSceneWindDirection;
-        public bool IsRiverBattle;
-        public bool IsInsideStorm;
+        public int CanUseLowAltitudeAtmosphere;
+        public int UseSceneWindDirection;
+        public int IsRiverBattle;
+        public int IsInsideStorm;
     }
 
     public struct TimeInformation

@@ -7,7 +7,7 @@ namespace TaleWorlds.Library
     {
         public string AtmosphereName;
         public string InterpolatedAtmosphereName;
-        public int Seed;
+        public uint Seed;
         public SunInformation SunInfo;
         public RainInformation RainInfo;
         public SnowInformation SnowInfo;

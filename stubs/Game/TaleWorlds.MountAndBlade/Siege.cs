@@ -232,7 +232,7 @@ namespace TaleWorlds.MountAndBlade
         private LadderAnimationState _animationState;
         private float _fallAngularSpeed;
         private SynchedMissionObject _ladderObject;
-        private object _ladderSkeleton;
+        private TaleWorlds.Engine.Skeleton _ladderSkeleton;
 
         public LadderState initialState;
 
