@@ -78,7 +78,7 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
     /// <summary>A party that fights for a clan.</summary>
     public abstract class WarPartyComponent : PartyComponent
     {
-        public virtual Clan Clan => MobileParty?.ActualClan ?? PartyOwner?.Clan;
+        public virtual Clan Clan => MobileParty?.ActualClan;
     }
 
     public class LordPartyComponent : WarPartyComponent

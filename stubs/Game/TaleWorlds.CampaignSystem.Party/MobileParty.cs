@@ -139,7 +139,7 @@ namespace TaleWorlds.CampaignSystem.Party
 
         public Clan ActualClan
         {
-            get => _actualClan ?? (PartyComponent as WarPartyComponent)?.Clan ?? LeaderHero?.Clan ?? Owner?.Clan;
+            get => _actualClan ?? LeaderHero?.Clan ?? (PartyComponent as LordPartyComponent)?.Owner?.Clan ?? (PartyComponent as CaravanPartyComponent)?.Owner?.Clan;
             set => _actualClan = value;
         }
 
