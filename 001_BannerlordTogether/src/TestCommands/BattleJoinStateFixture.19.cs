@@ -13,6 +13,7 @@ using TaleWorlds.CampaignSystem.GameComponents;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements.Workshops;
 using TaleWorlds.Library;
+using MathF = TaleWorlds.Library.MathF;
 
 namespace TestCommands
 {

@@ -984,7 +984,7 @@ namespace TestCommands
                         return false;
                     }
                     var localAssetMatchingKind = localPreflightAssetKindSync.BuildLocalSharedClanPreflightAssets()
-                        .Count(asset => asset.AssetKind == localPreflightAssetKind);
+                        .Count(asset => asset.Scope == localPreflightAssetKind);
                     result = Ok(localAssetMatchingKind);
                     return true;
                 case "local_player_workshop_count":
@@ -1556,7 +1556,7 @@ namespace TestCommands
                         return false;
                     }
                     result = Ok((preflightKindSync.LastSharedClanPreflightResult.BlockingReasons ?? Array.Empty<SharedClanPreflightBlockingReasonPacket>())
-                        .Count(reason => reason.AssetKind == expectedPreflightKind));
+                        .Count(reason => reason.AssetKind == (byte)expectedPreflightKind));
                     return true;
                 case "shared_clan_preflight_presentation_body_contains":
                     var preflightBodySync = ClanModeSyncBehavior.Instance;
@@ -3203,7 +3203,7 @@ namespace TestCommands
                                 entry.Party,
                                 out var nativeVisibleDetailForCaravan);
                             var expectedVisible = ClanModeSyncBehavior.Instance?.CurrentMode
-                                == ScopeKind.Dormant
+                                == ScopeKind.Value3
                                 && CoopSession.IsHost;
                             var expectedDetail = expectedVisible
                                 ? "visible-by-host-trade-dormant-worldmap-awareness"
@@ -3254,7 +3254,7 @@ namespace TestCommands
                                 entry.Party,
                                 out var nativeVisibleDetailForWarParty);
                             var expectedVisible = ClanModeSyncBehavior.Instance?.CurrentMode
-                                == ScopeKind.Dormant
+                                == ScopeKind.Value3
                                 && CoopSession.IsHost;
                             var expectedDetail = expectedVisible
                                 ? "visible-by-host-trade-dormant-worldmap-awareness"

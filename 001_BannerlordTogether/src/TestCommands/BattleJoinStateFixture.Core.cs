@@ -64,6 +64,7 @@ namespace TestCommands
         private static OperationStatus Ok(string value) => BuildStringResult(value);
         private static OperationStatus A(int value, string detail) => BuildIntResult(value, detail);
         internal static OperationStatus ValueResult(int value, string detail) => BuildIntResult(value, detail);
+        internal static OperationStatus ValueResult(float value, string detail) => BuildFloatResult(value, detail);
         private static OperationStatus TestResult(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus WithBaseline(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus MakeFlagStatus(int value, string detail) => BuildIntResult(value, detail);

@@ -389,7 +389,7 @@ namespace TestCommands
                 // HasMissingPeers for the release check below.
                 DeploymentGate.deploymentReadyPeers.Add(peerId);
             }
-            else if (packet.State == (byte)BattlePeerLoadState.Failed)
+            else if (packet.State == (byte)BattlePeerLoadState.SceneOpenFailed)
             {
                 global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] peer scene open failed peerId={0} ", (object)peerId) + "battleId=" + (packet.BattleId ?? "(null)") + " expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
                 // A peer whose load failed is removed so it cannot hold the gate forever. The
@@ -577,7 +577,7 @@ namespace TestCommands
             }
 
             DeploymentGate.sceneOpenedSent = true;
-            DeploymentGate.SendPeerLoadState(BattlePeerLoadState.Failed, reason, battleId);
+            DeploymentGate.SendPeerLoadState(BattlePeerLoadState.SceneOpenFailed, reason, battleId);
         }
 
         /// <summary>
@@ -709,7 +709,7 @@ namespace TestCommands
             global::Spectating.ShellOutcome ladderOutcome = SpNativeSiegeLadderSyncBehavior.ReplayCurrentBaselineToSpectatorPeer(peerId, source);
 
             bool retry = objectOutcome.IsBlocking || ladderOutcome.IsBlocking;
-            if (!retry && objectOutcome.Kind == global::Spectating.ShellOutcomeKind.Skipped && string.Equals(objectOutcome.Detail, "no-object-baseline", StringComparison.Ordinal)
+            if (!retry && objectOutcome.Kind == global::Spectating.ShellKind.Skipped && string.Equals(objectOutcome.Detail, "no-object-baseline", StringComparison.Ordinal)
                 && !string.Equals(source, "deployment-ready", StringComparison.Ordinal))
             {
                 retry = true;
@@ -719,7 +719,7 @@ namespace TestCommands
             {
                 DeploymentGate.replayedBaselineKeys.Add(replayKey);
             }
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind, (object)objectOutcome.Detail) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count(), (object)objectOutcome.WoundedCount) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind, (object)ladderOutcome.Detail) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount, (object)(retry ? 1 : 0)));
+            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind, (object)objectOutcome.Detail) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count, (object)objectOutcome.WoundedCount) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind, (object)ladderOutcome.Detail) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount, (object)(retry ? 1 : 0)));
         }
 
         /// <summary>

@@ -215,7 +215,7 @@ namespace BannerlordTogether.Testing
                     party,
                     party.ActualClan,
                     333,
-                    applied: true);
+                    applyWithdrawals: true);
                 _total++;
                 RecordPass(
                     "CompanionAssetDisband_HostWarPartyIncomeDelta",
@@ -345,7 +345,7 @@ namespace BannerlordTogether.Testing
                     // Periodic ticks are turned off before the companion joins, so nothing runs
                     // between the add and the full syncs below.
                     ArmySyncBehavior.DisableArmyPeriodicTicks(army);
-                    ArmySyncBehavior.AddPartyToArmyForDebug(army, companionParty, sendSnapshot: true, "e2e client-warparty-army-siege");
+                    ArmySyncBehavior.AddPartyToArmyForDebug(army, companionParty, merge: true, "e2e client-warparty-army-siege");
                     // A siege is started only if the settlement has none. An existing one is
                     // reused as it is.
                     if (settlement.SiegeEvent == null)
@@ -786,7 +786,7 @@ namespace BannerlordTogether.Testing
                         {
                             // No snapshot is sent here. The full syncs below carry the restored
                             // army.
-                            ArmySyncBehavior.AddPartyToArmyForDebug(previousArmy, leader, sendSnapshot: false, "e2e client-warparty-army-siege restore previous army");
+                            ArmySyncBehavior.AddPartyToArmyForDebug(previousArmy, leader, merge: false, "e2e client-warparty-army-siege restore previous army");
                             restoredArmyLeaderId = previousLeader.StringId;
                         }
                     }

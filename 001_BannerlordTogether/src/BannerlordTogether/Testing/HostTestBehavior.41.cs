@@ -727,7 +727,7 @@ namespace BannerlordTogether.Testing
             if (campaign == null)
                 return null;
 
-            return campaign.MobileParties.FirstOrDefault(p => p != null && p.IsGhostParty && p.IsVisible && p.IsActive);
+            return campaign.MobileParties.FirstOrDefault(p => p != null && CoopSession.GhostPartyIds.Contains(p.StringId) && p.IsVisible && p.IsActive);
         }
 
         /// <summary>
