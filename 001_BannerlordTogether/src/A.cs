@@ -68,3 +68,4 @@ global using TaleWorlds.Engine.InputSystem;
 global using TaleWorlds.TwoDimension.Standalone;
 global using TaleWorlds.GauntletUI;
 global using TaleWorlds.Core.ViewModelCollection;
+global using MathF = TaleWorlds.Library.MathF;

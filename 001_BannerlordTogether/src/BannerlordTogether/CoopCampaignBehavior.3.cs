@@ -14,7 +14,6 @@ using TaleWorlds.Core;
 using TaleWorlds.InputSystem;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether;
 

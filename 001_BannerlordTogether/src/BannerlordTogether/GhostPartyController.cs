@@ -22,7 +22,6 @@ using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
 using TaleWorlds.ObjectSystem;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace BannerlordTogether
 {
