@@ -6,7 +6,7 @@ using Diagnostics;
 using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
-using TaleWorlds.CampaignSystem.Romance;
+using static TaleWorlds.CampaignSystem.Romance;
 using TaleWorlds.Library;
 
 namespace BannerlordTogether

@@ -80,10 +80,18 @@ namespace TaleWorlds.Core
             set => _slots[(int)index] = value;
         }
 
-        public Equipment Clone()
+        /// <summary>A copy of every slot; with cloneWithoutWeapons the weapon slots stay empty.</summary>
+        public Equipment Clone(bool cloneWithoutWeapons = false)
         {
             var clone = new Equipment(Type);
             clone.FillFrom(this);
+            if (cloneWithoutWeapons)
+            {
+                for (int i = (int)EquipmentIndex.WeaponItemBeginSlot; i < (int)EquipmentIndex.NumAllWeaponSlots; i++)
+                {
+                    clone._slots[i] = default;
+                }
+            }
             return clone;
         }
 

@@ -52,7 +52,7 @@ namespace TaleWorlds.Core
         public bool IsConsumable { get; set; }
     }
 
-    public class SkillObject : MBObjectBase
+    public class SkillObject : TaleWorlds.CampaignSystem.Barterables.PropertyObject
     {
         public SkillObject()
         {
@@ -66,7 +66,7 @@ namespace TaleWorlds.Core
         public TextObject Name { get; set; }
     }
 
-    public class CharacterAttribute : MBObjectBase
+    public class CharacterAttribute : TaleWorlds.CampaignSystem.Barterables.PropertyObject
     {
         public CharacterAttribute()
         {
