@@ -22,56 +22,7 @@ namespace BannerlordTogether.Testing
     {
         private void QueueClientWarPartyDisbandMutation(string testIdOverride = null)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                string companionAssetTestId = string.IsNullOrEmpty(testIdOverride) ? "CompanionAssetDisband_ClientWarPartyDisbandMutation" : testIdOverride;
-                if (descriptor == null ||
-                    !TryResolveTestTarget(descriptor, out var leader, out var party) ||
-                    !party.IsWarPartyMember())
-                {
-                    RecordFailure(
-                        companionAssetTestId,
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            HeroId = descriptor?.HeroId ?? "",
-                            PartyId = descriptor?.PartyId ?? "",
-                            ExpectedString = "War party registry disbanded on client"
-                        },
-                        "remote-client",
-                        "War party registry disbanded on client",
-                        "missing client war party disband target");
-                    RunNextStep();
-                    return;
-                }
-
-                var packet = new TestCommandPacket
-                {
-                    TargetKind = TestTargetKind.Campaign,
-                    HeroId = leader.StringId,
-                    PartyId = party.StringId,
-                    ExpectedString = "War party registry disbanded on client"
-                };
-
-                try
-                {
-                    // In the war-party variant, the attempt is counted before the call, so it
-                    // counts whether or not the disband succeeds.
-                    _total++;
-                    // The disband is routed through the client-authority path. A false return
-                    // means the mutation was not authorized or did not run.
-                    if (!partychange_patches.PerformPartyRemove(party, useClientAuthority: true, state: "Activated"))
-                    {
-                        RecordFailure(companionAssetTestId, packet, "remote-client", "War party registry disbanded on client", "client disband mutation was not authorized/executed");
-                    }
-                }
-                catch (Exception ex)
-                {
-                    RecordFailure(companionAssetTestId, packet, "remote-client", "War party registry disbanded on client", ex.GetBaseException().Message);
-                }
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientWarPartyDisbandClosure { TestId = testIdOverride, Owner = this }.Run);
         }
         private void QueueCreateClientCaravanDisbandFixture()
         {
@@ -79,70 +30,7 @@ namespace BannerlordTogether.Testing
         }
         private void QueueCreateSharedClanHostPlayerCaravanFixture(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                _sharedClanHostCaravanSmokeTarget = null;
-
-                if (!TryResolveNamedTarget("client_caravan_disband_fixture", out var settlementId))
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} settlement '{settlementId}' not found");
-                    RunNextStep();
-                    return;
-                }
-
-                var settlement = Settlement.Find(settlementId);
-                if (settlement == null)
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} settlement '{settlementId}' not found");
-                    RunNextStep();
-                    return;
-                }
-
-                var leader = CreateSharedClanHostCaravanLeaderForTest(settlement);
-                if (leader == null)
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} failed to create host leader");
-                    RunNextStep();
-                    return;
-                }
-
-                // The roster step is enqueued from inside a running step, so it goes to the back
-                // of the queue. It runs after every step that was already queued, not immediately
-                // after this one.
-                _steps.Enqueue(() =>
-                {
-                    var mainParty = MobileParty.MainParty;
-                    // Both the main party and its leader hero are required. Without a player hero
-                    // there is no host clan roster to attach the fixture leader to.
-                    if ((object)mainParty == null || mainParty.LeaderHero == null)
-                    {
-                        ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} missing main party/player hero for host clan roster setup");
-                        RunNextStep();
-                        return;
-                    }
-
-                    // The leader is added once only, so re-running the setup step never creates a
-                    // second roster entry.
-                    if (!mainParty.MemberRoster.Contains(leader.CharacterObject))
-                    {
-                        mainParty.AddElementToMemberRoster(leader.CharacterObject, 1);
-                    }
-
-                    var descriptor = new SmokeTarget
-                    {
-                        HeroId = leader.StringId,
-                        SettlementId = settlement.StringId,
-                        Tag = "shared_clan_final_clan_diff_host_player_caravan"
-                    };
-
-                    // The descriptor is published only after the roster add succeeds. Earlier
-                    // failures leave _sharedClanHostCaravanSmokeTarget null, because it is cleared
-                    // at the start of the outer step.
-                    _sharedClanHostCaravanSmokeTarget = descriptor;
-                    ApcTestRunner.SetNamedTarget("client_caravan_disband_fixture", descriptor);
-                    RunNextStep();
-                });
-            });
+            _steps.Enqueue(new CompanionCaravanFixtureClosure { TestId = prefix, Owner = this }.Run);
         }
 
         private static Hero CreateSharedClanHostCaravanLeaderForTest(Settlement town)
@@ -183,64 +71,7 @@ namespace BannerlordTogether.Testing
         }
         private void QueueCreateSharedClanHostPlayerWarPartyFixture(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                _sharedClanHostWarPartySmokeTarget = null;
-
-                if (!TryResolveNamedTarget("client_caravan_disband_fixture", out var settlementId))
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} settlement '{settlementId}' not found");
-                    RunNextStep();
-                    return;
-                }
-
-                var settlement = Settlement.Find(settlementId);
-                if (settlement == null)
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} settlement '{settlementId}' not found");
-                    RunNextStep();
-                    return;
-                }
-
-                var leader = CreateSharedClanHostWarPartyLeaderForTest(settlement);
-                if (leader == null)
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} failed to create host war party leader");
-                    RunNextStep();
-                    return;
-                }
-
-                // As in the caravan fixture, this step runs at the end of the queue, after the
-                // steps already queued.
-                _steps.Enqueue(() =>
-                {
-                    var mainParty = MobileParty.MainParty;
-                    if ((object)mainParty == null || mainParty.LeaderHero == null)
-                    {
-                        ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} missing main party/player hero for host war party roster setup");
-                        RunNextStep();
-                        return;
-                    }
-
-                    if (!mainParty.MemberRoster.Contains(leader.CharacterObject))
-                    {
-                        mainParty.AddElementToMemberRoster(leader.CharacterObject, 1);
-                    }
-
-                    var descriptor = new SmokeTarget
-                    {
-                        HeroId = leader.StringId,
-                        SettlementId = settlement.StringId,
-                        Tag = "shared_clan_final_clan_diff_host_player_war_party"
-                    };
-
-                    // The war-party descriptor is written to the same named target slot as the
-                    // caravan fixture, so only one of the two is registered at a time.
-                    _sharedClanHostWarPartySmokeTarget = descriptor;
-                    ApcTestRunner.SetNamedTarget("client_caravan_disband_fixture", descriptor);
-                    RunNextStep();
-                });
-            });
+            _steps.Enqueue(new CreatePlayerWarPartyStep { TestId = prefix, Owner = this }.Run);
         }
 
         private static Hero CreateSharedClanHostWarPartyLeaderForTest(Settlement town)
@@ -300,96 +131,12 @@ namespace BannerlordTogether.Testing
         }
         private void QueueDestroySharedClanHostPlayerCaravanFixture(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                // A missing named target is recorded as a failure and the slot variable is
-                // cleared. No party removal is attempted.
-                if (!TryResolveNamedTarget("client_caravan_disband_fixture", out _))
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} caravan fixture target missing");
-                    _sharedClanHostCaravanSmokeTarget = null;
-                    RunNextStep();
-                    return;
-                }
-
-                // A fixture that no longer resolves is skipped silently. The slots are still
-                // cleared below.
-                if (TryResolveTestTarget(_sharedClanHostCaravanSmokeTarget, out var leader, out var party))
-                {
-                    if (party.MemberRoster != null)
-                    {
-                        // The roster is copied with ToList before it is changed, so the loop does
-                        // not enumerate a roster it is modifying.
-                        foreach (var element in party.MemberRoster.GetTroopRoster().ToList())
-                        {
-                            if ((object)element.Character == null) continue;
-                            // Each entry is reduced by its full healthy and wounded counts,
-                            // leaving zero-count entries that RemoveZeroCounts then drops.
-                            party.MemberRoster.AddToCounts(element.Character, -element.Number, false, -element.WoundedNumber, 0, true, -1);
-                        }
-                        party.MemberRoster.RemoveZeroCounts();
-                    }
-                    try
-                    {
-                        // The leader is removed from the main party roster before the party is
-                        // removed. Any exception from either call is only logged, so cleanup
-                        // continues.
-                        RemoveHeroFromMainPartyRoster(leader);
-                        party.RemoveParty();
-                    }
-                    catch (Exception ex)
-                    {
-                        ApcFeedbackMessageBridge.DebugLog($"[HostE2E] {prefix} caravan fixture cleanup failed: {ex.GetBaseException().Message}");
-                    }
-                }
-
-                // Both the cached descriptor and the shared named target are cleared whether or
-                // not the removal succeeded.
-                _sharedClanHostCaravanSmokeTarget = null;
-                ApcTestRunner.SetNamedTarget("client_caravan_disband_fixture", null);
-                RunNextStep();
-            });
+            _steps.Enqueue(new DestroyCaravanFixtureClosure { Owner = this, TestId = prefix }.Run);
         }
 
         private void QueueDestroySharedClanHostPlayerWarPartyFixture(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                if (!TryResolveNamedTarget("client_caravan_disband_fixture", out _))
-                {
-                    ApcTestRunner.MarkTargetFailed("client_caravan_disband_fixture", $"{prefix} war party fixture target missing");
-                    _sharedClanHostWarPartySmokeTarget = null;
-                    RunNextStep();
-                    return;
-                }
-
-                // The same teardown is applied to the war-party fixture.
-                if (TryResolveTestTarget(_sharedClanHostWarPartySmokeTarget, out var leader, out var party))
-                {
-                    if (party.MemberRoster != null)
-                    {
-                        foreach (var element in party.MemberRoster.GetTroopRoster().ToList())
-                        {
-                            if ((object)element.Character == null) continue;
-                            party.MemberRoster.AddToCounts(element.Character, -element.Number, false, -element.WoundedNumber, 0, true, -1);
-                        }
-                        party.MemberRoster.RemoveZeroCounts();
-                    }
-                    try
-                    {
-                        RemoveHeroFromMainPartyRoster(leader);
-                        party.RemoveParty();
-                    }
-                    catch (Exception ex)
-                    {
-                        ApcFeedbackMessageBridge.DebugLog($"[HostE2E] {prefix} war party fixture cleanup failed: {ex.GetBaseException().Message}");
-                    }
-                }
-
-                _sharedClanHostWarPartySmokeTarget = null;
-                ApcTestRunner.SetNamedTarget("client_caravan_disband_fixture", null);
-                RunNextStep();
-            });
+            _steps.Enqueue(new DestroyPlayerWarPartyStep { Owner = this, TestId = prefix }.Run);
         }
         private void QueueClearSharedClanHostCaravanTarget()
         {
@@ -420,19 +167,7 @@ namespace BannerlordTogether.Testing
 
         private void QueueRemoveSharedClanHostAssetFixtureLeaders(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                try
-                {
-                    RemoveSharedClanHostAssetFixtureLeaders();
-                }
-                catch (Exception ex)
-                {
-                    ApcFeedbackMessageBridge.DebugLog($"[HostE2E] {testId} cleanup failed: {ex.GetBaseException().Message}");
-                }
-
-                RunNextStep();
-            });
+            _steps.Enqueue(new CompanionCleanupStep { Host = this, TestId = testId }.Execute);
         }
 
         private static void RemoveHeroFromMainPartyRoster(Hero hero)
@@ -457,236 +192,22 @@ namespace BannerlordTogether.Testing
         }
         private void QueueRecordClientCaravanCanonicalBaseline(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                var packet = new TestCommandPacket
-                {
-                    TargetKind = TestTargetKind.Campaign,
-                    HeroId = descriptor?.HeroId ?? "",
-                    PartyId = descriptor?.PartyId ?? "",
-                    Key = $"{prefix}_baseline_registry_id",
-                    ExpectedString = "Recorded client canonical caravan registry id"
-                };
-
-                // The baseline needs a resolved canonical caravan that has an ActualClan.
-                if (descriptor == null ||
-                    !TryResolveCaravanCanonicalTarget(descriptor, out var leader, out var party) ||
-                    party.ActualClan == null)
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_RecordCanonicalBaseline",
-                        packet,
-                        "remote-client",
-                        "Recorded client canonical caravan registry id",
-                        "missing client canonical caravan baseline target");
-                    RunNextStep();
-                    return;
-                }
-
-                var expectedRegistryId = party.StringId ?? "";
-                // An empty party string id counts as a failure, so an empty baseline is never
-                // stored.
-                if (expectedRegistryId.Length <= 0)
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_RecordCanonicalBaseline",
-                        packet,
-                        "remote-client",
-                        "Recorded client canonical caravan registry id",
-                        "client canonical registry id was empty");
-                    RunNextStep();
-                    return;
-                }
-
-                // The leader id is reset whenever a new baseline is recorded.
-                _companionAssetCanonicalBaselineRegistryId = expectedRegistryId;
-                _companionAssetCanonicalTargetLeaderId = "";
-                RecordPass($"CaravanDisband_{prefix}_RecordCanonicalBaseline", packet, "remote-client", packet.ExpectedString, expectedRegistryId);
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanBaselineStep { Host = this, TestId = prefix }.Execute);
         }
 
         private void QueueRecordClientCaravanCanonicalHostFamilyBaseline(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                var packet = new TestCommandPacket
-                {
-                    TargetKind = TestTargetKind.Campaign,
-                    HeroId = descriptor?.HeroId ?? "",
-                    PartyId = descriptor?.PartyId ?? "",
-                    Key = $"{prefix}_host_family_baseline",
-                    ExpectedString = "Recorded client canonical caravan host family"
-                };
-
-                if (string.IsNullOrWhiteSpace(_companionAssetCanonicalBaselineRegistryId))
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_RecordHostFamilyBaseline",
-                        packet,
-                        "remote-client",
-                        "Recorded client canonical caravan host family",
-                        "missing canonical registry id before recording host-family baseline");
-                    RunNextStep();
-                    return;
-                }
-
-                var registryId = _companionAssetCanonicalBaselineRegistryId;
-                // When CaravanBehavior.Instance is null, the registry id maps to itself and the
-                // stability check below passes.
-                var mappedHostRegistryId = CaravanBehavior.Instance?.MapMobilePartyToHost(registryId) ?? registryId;
-                // Pass requires the host mapping to return exactly the client registry id.
-                if (string.IsNullOrEmpty(mappedHostRegistryId) || mappedHostRegistryId != registryId)
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_RecordHostFamilyBaseline",
-                        packet,
-                        "remote-client",
-                        "Recorded client canonical caravan host family",
-                        $"client canonical registry id '{registryId}' did not remain stable host-family id '{mappedHostRegistryId ?? ""}'");
-                    RunNextStep();
-                    return;
-                }
-
-                packet.ExpectedString = registryId;
-                RecordPass($"CaravanDisband_{prefix}_RecordHostFamilyBaseline", packet, "remote-client", packet.ExpectedString, registryId);
-                RunNextStep();
-            });
+            _steps.Enqueue(new HostFamilyBaselineStep { Host = this, TestId = prefix }.Execute);
         }
 
         private void QueueClientCaravanCanonicalHostFamilyMatchesBaseline(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                var packet = new TestCommandPacket
-                {
-                    TargetKind = TestTargetKind.Campaign,
-                    HeroId = descriptor?.HeroId ?? "",
-                    PartyId = descriptor?.PartyId ?? "",
-                    Key = $"{prefix}_host_family_after_disband",
-                    ExpectedString = "Client canonical caravan host family matches baseline"
-                };
-
-                if (descriptor == null ||
-                    !TryResolveCaravanCanonicalTarget(descriptor, out var leader, out var party) ||
-                    party.ActualClan == null)
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_ClientHostFamilyMatchesBaseline",
-                        packet,
-                        "remote-client",
-                        "Client canonical caravan host family matches baseline",
-                        "missing client canonical caravan host-family target");
-                    RunNextStep();
-                    return;
-                }
-
-                if (string.IsNullOrWhiteSpace(_companionAssetCanonicalBaselineRegistryId))
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_ClientHostFamilyMatchesBaseline",
-                        packet,
-                        "remote-client",
-                        "Client canonical caravan host family matches baseline",
-                        "missing baseline canonical registry id");
-                    RunNextStep();
-                    return;
-                }
-
-                var expectedRegistryId = _companionAssetCanonicalBaselineRegistryId;
-                // The party id must equal the recorded baseline exactly, including case.
-                if (!string.Equals(party.StringId, expectedRegistryId, StringComparison.Ordinal))
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_ClientHostFamilyMatchesBaseline",
-                        packet,
-                        "remote-client",
-                        "Client canonical caravan host family matches baseline",
-                        $"client canonical registry id '{party.StringId}' did not match host-family baseline '{expectedRegistryId}'");
-                    RunNextStep();
-                    return;
-                }
-
-                packet.ExpectedString = expectedRegistryId;
-                RecordPass($"CaravanDisband_{prefix}_ClientHostFamilyMatchesBaseline", packet, "remote-client", packet.ExpectedString, party.StringId);
-                RunNextStep();
-            });
+            _steps.Enqueue(new HostFamilyBaselineMatchClosure { Host = this, TestId = prefix }.Execute);
         }
 
         private void QueueCaptureSharedClanClientCaravanCanonicalTarget(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                var registryTarget = ActiveRemoteClientName;
-                // The named remote client must resolve and be a player. A non-player client fails
-                // here.
-                if (!TryResolveRegistryClient(registryTarget, out var registryTargetClient) || !registryTargetClient.IsPlayer)
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            Text = registryTarget,
-                            ExpectedString = HostCaravanFixtureTag
-                        },
-                        "remote-client",
-                        "Captured canonical remote caravan target",
-                        "remote player client was not available before canonical target capture");
-                    RunNextStep();
-                    return;
-                }
-
-                if (!TryFindSharedClanCaravanIntrospectionTargetForClient(
-                    registryTargetClient,
-                    HostCaravanFixtureTag,
-                    out var leader,
-                    out var party))
-                {
-                    RecordFailure(
-                        $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            Text = registryTarget,
-                            ExpectedString = HostCaravanFixtureTag
-                        },
-                        "remote-client",
-                        "Captured canonical remote caravan target",
-                        "shared-clan client did not have a canonical player caravan target");
-                    RunNextStep();
-                    return;
-                }
-
-                var descriptor = new SmokeTarget
-                {
-                    HeroId = leader.StringId,
-                    PartyId = party.StringId,
-                    SettlementId = party.TargetSettlement?.StringId ?? "",
-                    Tag = "shared_clan_client_canonical_player_caravan"
-                };
-                // The captured target becomes the shared descriptor that later disband and binding
-                // steps resolve.
-                _companionAssetSmokeTarget = descriptor;
-                RememberCaravanTarget(descriptor);
-                RecordPass(
-                    $"CaravanDisband_{prefix}_CaptureCanonicalTarget",
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        HeroId = leader.StringId,
-                        PartyId = party.StringId,
-                        Text = registryTarget,
-                        ExpectedString = HostCaravanFixtureTag
-                    },
-                    "remote-client",
-                    "Captured canonical remote caravan target",
-                    $"hero={leader.StringId} party={party.StringId}");
-                RunNextStep();
-            });
+            _steps.Enqueue(new CaptureCanonicalTargetClosure { Host = this, TestId = prefix }.Execute);
         }
         private void QueueClientCaravanBindingObservations()
         {
@@ -701,445 +222,95 @@ namespace BannerlordTogether.Testing
 
         private void QueueSharedClanHostCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        PartyId = HostCaravanFixtureTag,
-                        Key = "client_caravan_fixture_present",
-                        ExpectedInt = expectedPresent
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry proof observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedCaravanPresentStep { Host = this, TestId = testId, ExpectedInt = expectedPresent, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _sharedClanHostCaravanSmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedCaravanFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _sharedClanHostCaravanSmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedCaravanHostFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedCaravanHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedCaravanRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        PartyId = HostCaravanFixtureTag,
-                        Key = "client_caravan_fixture_present",
-                        ExpectedInt = expectedPresent
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote war party registry proof observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedWarPartyPresentStep { Host = this, TestId = testId, ExpectedInt = expectedPresent, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _sharedClanHostWarPartySmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote war party registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedWarPartyFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _sharedClanHostWarPartySmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host war party registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedWarPartyHostFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host war party registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedWarPartyHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote war party registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new SharedWarPartyRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
         }
         private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        PartyId = HostCaravanFixtureTag,
-                        Key = "client_caravan_fixture_present",
-                        ExpectedInt = expectedPresent
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry proof observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanRemoteObservationClosure { TestId = testId, ExpectedInt = expectedPresent, Timeout = timeoutSeconds, Host = this }.Execute);
         }
         private void QueueClientCaravanHostObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        PartyId = HostCaravanFixtureTag,
-                        Key = "client_caravan_fixture_present",
-                        ExpectedInt = expectedPresent
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host caravan registry proof observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanHostObservationClosure { TestId = testId, ExpectedInt = expectedPresent, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanRemoteStringObservationClosure { TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedString = descriptor != null ? expected(descriptor) ?? "" : ""
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanHostStringObservationClosure { TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Remote caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanRemoteIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = key,
-                        ExpectedInt = expected
-                    },
-                    timeoutSeconds,
-                    "host",
-                    "Host caravan registry binding observed");
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanHostIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanFinanceObservation(string testId, float timeoutSeconds)
         {
-            _steps.Enqueue(() =>
-            {
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Text = CampaignAuthorityResolver.OwnershipKindLocalGhost,
-                        Key = SettlementFinanceBridge.AuthorityKindKey,
-                        ExpectedString = SettlementFinanceBridge.AuthorityClientApplied
-                    },
-                    timeoutSeconds,
-                    "remote-client",
-                    "Client caravan finance snapshot applied by host");
-                RunNextStep();
-            });
+            _steps.Enqueue(new CaravanFinanceObservationClosure { TestId = testId, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanFinanceSnapshotPayableProbe(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                // This probe uses a fixed fixture hero id instead of the captured descriptor.
-                var descriptor = new SmokeTarget
-                {
-                    HeroId = SettlementFinanceBridge.HostWarparyFixtureHeroId
-                };
-
-                ApcTestRunner.BeginCommand(
-                    testId,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        HeroId = descriptor.HeroId,
-                        Key = "client_finance_snapshot_retainer_payable",
-                        ExpectedString = SettlementFinanceBridge.SentinelSnapshotSettlementStringId
-                    },
-                    15f,
-                    "remote-client",
-                    "Client caravan finance snapshot exposed a payable entry");
-                RunNextStep();
-            });
+            _steps.Enqueue(new CaravanFinancePayableProbeClosure { TestId = testId, Host = this }.Execute);
         }
 
         private void QueueClientCaravanDisbandMutation(string testIdOverride = null)
         {
-            _steps.Enqueue(() =>
-            {
-                var descriptor = _companionAssetSmokeTarget;
-                string disbandTestId = string.IsNullOrEmpty(testIdOverride) ? "CompanionAssetDisband_ClientCaravanDisbandMutation" : testIdOverride;
-                // The target must resolve and must still be a caravan. Otherwise a failure is
-                // recorded with whatever ids the descriptor holds.
-                if (descriptor == null ||
-                    !TryResolveTestTarget(descriptor, out var leader, out var party) ||
-                    !party.IsCaravan)
-                {
-                    RecordFailure(
-                        disbandTestId,
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            HeroId = descriptor?.HeroId ?? "",
-                            PartyId = descriptor?.PartyId ?? "",
-                            ExpectedString = "Caravan registry disbanded on client"
-                        },
-                        "remote-client",
-                        "Caravan registry disbanded on client",
-                        "missing client caravan disband target");
-                    RunNextStep();
-                    return;
-                }
-
-                var packet = new TestCommandPacket
-                {
-                    TargetKind = TestTargetKind.Campaign,
-                    HeroId = leader.StringId,
-                    PartyId = party.StringId,
-                    ExpectedString = "Caravan registry disbanded on client"
-                };
-
-                try
-                {
-                    var applied = partychange_patches.PerformPartyRemove(
-                        party,
-                        useClientAuthority: true,
-                        state: "Activated");
-                    if (!applied)
-                    {
-                        RecordFailure(
-                            disbandTestId,
-                            new TestCommandPacket
-                            {
-                                TargetKind = TestTargetKind.Campaign,
-                                HeroId = leader.StringId,
-                                PartyId = party.StringId,
-                                ExpectedString = "Caravan registry disbanded on client"
-                            },
-                            "remote-client",
-                            "Caravan registry disbanded on client",
-                            "client disband mutation was not authorized/executed");
-                        RunNextStep();
-                        return;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    RecordFailure(
-                        disbandTestId,
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            HeroId = leader.StringId,
-                            PartyId = party.StringId,
-                            ExpectedString = "Caravan registry disbanded on client"
-                        },
-                        "remote-client",
-                        "Caravan registry disbanded on client",
-                        ex.GetBaseException().Message);
-                    RunNextStep();
-                    return;
-                }
-
-                // In the caravan variant, the attempt is counted only after a successful disband.
-                // The failure paths return before reaching this line.
-                _total++;
-                RunNextStep();
-            });
+            _steps.Enqueue(new ClientCaravanDisbandClosure { TestId = testIdOverride, Host = this }.Execute);
         }
         private static string ParseWarPartyDebugLabelPart(string debugLabel, int index)
         {

@@ -297,5 +297,19 @@ namespace BannerlordTogether.Testing
                 return entry.DebugLabel != null && entry.DebugLabel.Contains(LabelFragment);
             }
         }
+
+        /// <summary>
+        /// The registry label a client caravan carries, "caravan:owner:home", as the creation step
+        /// recorded it.
+        /// </summary>
+        private static string BuildCaravanRegistryDebugLabelExpectation(SmokeTarget target)
+        {
+            return target.Reason;
+        }
+
+        private void QueueHostSallyOutCleanup(string testId)
+        {
+            _steps.Enqueue(new SiegeSmokeCleanupStep { Behavior = this, TestId = testId }.Execute);
+        }
     }
 }
