@@ -2728,7 +2728,7 @@ namespace BannerlordTogether
             foreach (var leftover in leftovers)
             {
                 var candidate = new MigrationNote(
-                    leftover.Plan.Text,
+                    leftover.Plan.Name,
                     leftover.Plan.Scope,
                     leftover.Summary);
                 if (!TryValidateSharedClanCleanupCandidate(
