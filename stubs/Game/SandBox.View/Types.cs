@@ -8,7 +8,18 @@ namespace SandBox.View
         /// <summary>The screen that lists the save files to load or save over; nothing is drawn.</summary>
         public static ScreenBase CreateSaveLoadScreen(bool isSaving)
         {
-            return new ScreenBase();
+            return new SaveLoadScreen(isSaving);
         }
+    }
+
+    /// <summary>The save files' list; whoever shows screens (the launcher) lists the saves and loads the one chosen.</summary>
+    public class SaveLoadScreen : ScreenBase
+    {
+        public SaveLoadScreen(bool isSaving)
+        {
+            IsSaving = isSaving;
+        }
+
+        public bool IsSaving { get; }
     }
 }

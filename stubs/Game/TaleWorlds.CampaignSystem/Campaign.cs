@@ -1,6 +1,7 @@
 // Stand-in for the game's API: the campaign singleton, its registries, managers and time.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using TaleWorlds.CampaignSystem.ComponentInterfaces;
 using TaleWorlds.CampaignSystem.Encounters;
@@ -15,6 +16,7 @@ using TaleWorlds.CampaignSystem.Siege;
 using TaleWorlds.CampaignSystem.ViewModelCollection;
 using TaleWorlds.Library;
 using TaleWorlds.ObjectSystem;
+using TaleWorlds.SaveSystem;
 
 namespace TaleWorlds.CampaignSystem
 {
@@ -154,6 +156,9 @@ namespace TaleWorlds.CampaignSystem
         public CampaignGameMode GameMode { get; set; }
         public int CurrentTickCount { get; private set; }
 
+        /// <summary>The id of this campaign, kept in its saves' MetaData.</summary>
+        public string UniqueGameId { get; set; }
+
         /// <summary>The campaign clock; the launcher may set it.</summary>
         public CampaignTime CampaignTimeNow
         {
@@ -285,7 +290,8 @@ namespace TaleWorlds.CampaignSystem
         }
     }
 
-    /// <summary>Saving is not done by the stand-in: a save request is remembered and reported done.</summary>
+    /// <summary>Saves the campaign as &lt;name&gt;.sav in FileDriver's save folder: its MetaData, then the
+    /// campaign captured by <see cref="CampaignData"/>.</summary>
     public class SaveHandler
     {
         public bool IsSaving { get; set; }
@@ -294,8 +300,32 @@ namespace TaleWorlds.CampaignSystem
         public void SaveAs(string saveName)
         {
             LastSaveName = saveName;
+            IsSaving = true;
             CampaignEventDispatcher.Instance.OnBeforeSave();
-            CampaignEventDispatcher.Instance.OnSaveOver(true, saveName);
+            bool isSuccessful = true;
+            try
+            {
+                var metaData = new MetaData();
+                metaData["UniqueGameId"] = Campaign.Current?.UniqueGameId;
+                metaData["MainHeroName"] = Hero.MainHero?.Name?.ToString();
+                string path = FileDriver.GetSaveFilePath(saveName + ".sav").FileFullPath;
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (FileStream stream = File.Create(path))
+                {
+                    metaData.Serialize(stream);
+                    CampaignData.Capture().Save(stream);
+                }
+            }
+            catch (IOException)
+            {
+                isSuccessful = false;
+            }
+            catch (UnauthorizedAccessException)
+            {
+                isSuccessful = false;
+            }
+            IsSaving = false;
+            CampaignEventDispatcher.Instance.OnSaveOver(isSuccessful, saveName);
         }
     }
 

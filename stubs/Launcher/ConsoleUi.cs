@@ -1,0 +1,195 @@
+// The stand-in launcher: what the game would show, as text. Messages are printed as they come; the
+// inquiries the modules open are shown one at a time, numbered, and each line read from standard input
+// answers the one shown (or, when none is open, the main menu, the save list, a screen or the map).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using TaleWorlds.Core;
+using TaleWorlds.Library;
+
+namespace Launcher
+{
+    /// <summary>Something shown that waits for a line of input.</summary>
+    internal abstract class Prompt
+    {
+        public abstract void Print();
+
+        /// <summary>Runs the answer; false when the line answers nothing (the prompt is shown again).</summary>
+        public abstract bool Answer(string line);
+
+        /// <summary>The choice the line names by its 1-based number, its title or the start of one title
+        /// (case ignored); -1 if none.</summary>
+        protected static int Choose(string line, IList<string> titles)
+        {
+            if (int.TryParse(line, out int number)) return number >= 1 && number <= titles.Count ? number - 1 : -1;
+            int exact = titles.ToList().FindIndex(t => string.Equals(t?.Trim(), line, StringComparison.OrdinalIgnoreCase));
+            if (exact >= 0 || line.Length == 0) return exact;
+            List<int> starts = Enumerable.Range(0, titles.Count).Where(i => titles[i]?.StartsWith(line, StringComparison.OrdinalIgnoreCase) == true).ToList();
+            return starts.Count == 1 ? starts[0] : -1;
+        }
+    }
+
+    internal sealed class ConsoleUi
+    {
+        private readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
+        private readonly List<Prompt> _inquiries = new List<Prompt>();
+        private Prompt _shown;
+        private volatile bool _inputEnded;
+
+        /// <summary>True once standard input has ended and every line was used.</summary>
+        public bool InputEnded => _inputEnded && _lines.IsEmpty;
+
+        public void Start()
+        {
+            InformationManager.MessageDisplayed += message => Console.WriteLine("[message] " + message.Information);
+            InformationManager.InquiryShown += data => _inquiries.Add(new InquiryPrompt(data));
+            InformationManager.TextInquiryShown += data => _inquiries.Add(new TextInquiryPrompt(data));
+            MBInformationManager.MultiSelectionInquiryShown += data => _inquiries.Add(new MultiSelectionPrompt(data));
+            InformationManager.InquiryHidden += () =>
+            {
+                if (_inquiries.Count > 0) _inquiries.RemoveAt(0);
+            };
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null) _lines.Enqueue(line.Trim());
+                _inputEnded = true;
+            }) { IsBackground = true, Name = "stdin" }.Start();
+        }
+
+        /// <summary>Shows the open inquiry, else the given prompt, and gives it the next line read.</summary>
+        public void Tick(Prompt otherwise)
+        {
+            Prompt current = _inquiries.Count > 0 ? _inquiries[0] : otherwise;
+            if (current == null) return;
+            if (current != _shown)
+            {
+                _shown = current;
+                current.Print();
+            }
+            if (!_lines.TryDequeue(out string line)) return;
+            if (Console.IsInputRedirected) Console.WriteLine("> " + line);
+            if (current.Answer(line))
+            {
+                _inquiries.Remove(current);
+                _shown = null;
+            }
+            else
+            {
+                current.Print();
+            }
+        }
+
+        private sealed class InquiryPrompt : Prompt
+        {
+            private readonly InquiryData _data;
+
+            public InquiryPrompt(InquiryData data) { _data = data; }
+
+            private List<(string Text, Action Action)> Options()
+            {
+                var options = new List<(string, Action)>();
+                if (_data.IsAffirmativeOptionShown) options.Add((_data.AffirmativeText, _data.AffirmativeAction));
+                if (_data.IsNegativeOptionShown) options.Add((_data.NegativeText, _data.NegativeAction));
+                return options;
+            }
+
+            public override void Print()
+            {
+                Console.WriteLine("== " + _data.TitleText + " ==");
+                Console.WriteLine(_data.Text);
+                List<(string Text, Action Action)> options = Options();
+                for (int i = 0; i < options.Count; i++) Console.WriteLine("  " + (i + 1) + ") " + options[i].Text);
+            }
+
+            public override bool Answer(string line)
+            {
+                List<(string Text, Action Action)> options = Options();
+                int chosen = Choose(line, options.Select(o => o.Text).ToList());
+                if (chosen < 0) return false;
+                options[chosen].Action?.Invoke();
+                return true;
+            }
+        }
+
+        private sealed class TextInquiryPrompt : Prompt
+        {
+            private readonly TextInquiryData _data;
+
+            public TextInquiryPrompt(TextInquiryData data) { _data = data; }
+
+            public override void Print()
+            {
+                Console.WriteLine("== " + _data.TitleText + " ==");
+                Console.WriteLine(_data.Text);
+                Console.WriteLine("  Type the text and Enter (" + _data.AffirmativeText + ")"
+                    + (string.IsNullOrEmpty(_data.DefaultInputText) ? "" : "; an empty line takes \"" + _data.DefaultInputText + "\"")
+                    + (_data.IsNegativeOptionShown ? "; \"-\" alone: " + _data.NegativeText : "") + ".");
+            }
+
+            public override bool Answer(string line)
+            {
+                if (line == "-" && _data.IsNegativeOptionShown)
+                {
+                    _data.NegativeAction?.Invoke();
+                    return true;
+                }
+                string text = line.Length == 0 ? _data.DefaultInputText ?? "" : line;
+                Tuple<bool, string> condition = _data.TextCondition?.Invoke(text);
+                if (condition != null && !condition.Item1)
+                {
+                    Console.WriteLine("  " + condition.Item2);
+                    return false;
+                }
+                _data.AffirmativeAction?.Invoke(text);
+                return true;
+            }
+        }
+
+        private sealed class MultiSelectionPrompt : Prompt
+        {
+            private readonly MultiSelectionInquiryData _data;
+
+            public MultiSelectionPrompt(MultiSelectionInquiryData data) { _data = data; }
+
+            public override void Print()
+            {
+                Console.WriteLine("== " + _data.TitleText + " ==");
+                Console.WriteLine(_data.DescriptionText);
+                for (int i = 0; i < _data.InquiryElements.Count; i++)
+                {
+                    InquiryElement element = _data.InquiryElements[i];
+                    Console.WriteLine("  " + (i + 1) + ") " + element.Title + (element.IsEnabled ? "" : " (not available)")
+                        + (string.IsNullOrEmpty(element.Hint) ? "" : " - " + element.Hint));
+                }
+                string count = _data.MinSelectableOptionCount == _data.MaxSelectableOptionCount
+                    ? _data.MinSelectableOptionCount.ToString()
+                    : _data.MinSelectableOptionCount + " to " + _data.MaxSelectableOptionCount;
+                Console.WriteLine("  Choose " + count + " by number or name, commas between (" + _data.AffirmativeText + ")"
+                    + (_data.IsExitShown ? "; \"-\" alone: " + _data.NegativeText : "") + ".");
+            }
+
+            public override bool Answer(string line)
+            {
+                if (line == "-" && _data.IsExitShown)
+                {
+                    _data.NegativeAction?.Invoke(new List<InquiryElement>());
+                    return true;
+                }
+                List<string> titles = _data.InquiryElements.Select(e => e.Title).ToList();
+                var selected = new List<InquiryElement>();
+                foreach (string token in line.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                {
+                    int chosen = Choose(token, titles);
+                    if (chosen < 0 || !_data.InquiryElements[chosen].IsEnabled) return false;
+                    if (!selected.Contains(_data.InquiryElements[chosen])) selected.Add(_data.InquiryElements[chosen]);
+                }
+                if (selected.Count < _data.MinSelectableOptionCount || selected.Count > _data.MaxSelectableOptionCount) return false;
+                _data.AffirmativeAction?.Invoke(selected);
+                return true;
+            }
+        }
+    }
+}

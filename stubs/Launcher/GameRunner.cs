@@ -1,0 +1,122 @@
+// The stand-in launcher: starts the game a module asked for through MBGameManager.StartNewGame (a new
+// sandbox campaign from the launcher's campaign.xml, or a loaded save's campaign), lets the modules add
+// their behaviors, raises the campaign's start events, finishes character creation, shows the map, and
+// ticks the campaign while the map is the active state.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Xml.Linq;
+using SandBox;
+using SandBox.View.Map;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.GameState;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
+using TaleWorlds.MountAndBlade.View.Tableaus;
+using TaleWorlds.ObjectSystem;
+using TaleWorlds.SaveSystem.Load;
+using TaleWorlds.ScreenSystem;
+
+namespace Launcher
+{
+    internal sealed class GameRunner
+    {
+        private readonly List<MBSubModuleBase> _modules;
+        private readonly string _newGameFile;
+        private MBGameManager _started;
+
+        public GameRunner(List<MBSubModuleBase> modules, string newGameFile)
+        {
+            _modules = modules;
+            _newGameFile = newGameFile;
+        }
+
+        public bool IsOnMap => Campaign.Current != null && GameStateManager.Current?.ActiveState is MapState;
+
+        public void Tick(float dt)
+        {
+            if (MBGameManager.Current is SandBoxGameManager manager && manager != _started)
+            {
+                _started = manager;
+                Start(manager);
+            }
+
+            GameState active = GameStateManager.Current?.ActiveState;
+            if (active is CharacterCreationState)
+            {
+                FinishCharacterCreation();
+            }
+            else if (active is MapState && Campaign.Current != null)
+            {
+                Campaign.Current.FrameTick(dt);
+            }
+        }
+
+        private void Start(SandBoxGameManager manager)
+        {
+            if (Game.Current != null) End();
+            LoadResult load = manager.LoadedGameResult;
+            Console.WriteLine(load != null ? "[launcher] Loading saved game " + load.SaveName + "..." : "[launcher] Starting a new sandbox campaign...");
+            XDocument data = load != null ? XDocument.Load(new MemoryStream(load.Data)) : XDocument.Load(_newGameFile);
+
+            MBObjectManager.Instance = new MBObjectManager();
+            var states = new GameStateManager();
+            GameStateManager.Current = states;
+            Game.Current = new Game { GameStateManager = states, ObjectManager = MBObjectManager.Instance };
+            Campaign.Current = new Campaign();
+            CampaignData.Build(data);
+
+            var starter = new CampaignGameStarter(Campaign.Current);
+            foreach (MBSubModuleBase module in _modules) module.OnGameStart(Game.Current, starter);
+            if (load != null)
+            {
+                CampaignData.LoadBehaviorData(data);
+                CampaignEventDispatcher.Instance.OnGameLoaded(starter);
+            }
+            else
+            {
+                manager.OnNewGameCreated?.Invoke(starter);
+                CampaignEventDispatcher.Instance.OnNewGameCreated(starter);
+            }
+            CampaignEventDispatcher.Instance.OnSessionLaunched(starter);
+
+            states.PushState(states.CreateState<MapState>());
+            MapScreen.Instance = new MapScreen { IsReady = true };
+            ScreenManager.PushScreen(MapScreen.Instance);
+            Console.WriteLine("[launcher] Campaign started: " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name
+                + ", " + Campaign.Current.Settlements.Count + " settlements, " + Campaign.Current.MobileParties.Count + " parties.");
+            if (load == null) states.PushState(states.CreateState<CharacterCreationState>());
+        }
+
+        /// <summary>Character creation keeps the main hero the campaign data gives, then returns to the map.</summary>
+        private static void FinishCharacterCreation()
+        {
+            Console.WriteLine("[launcher] Character creation: " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name + ".");
+            GameStateManager.Current.PopState();
+            CampaignEventDispatcher.Instance.OnCharacterCreationIsOver();
+        }
+
+        /// <summary>Ends the running game before another starts: the modules are told, the old behaviors stop listening.</summary>
+        private void End()
+        {
+            foreach (MBSubModuleBase module in _modules) module.OnGameEnd(Game.Current);
+            foreach (PropertyInfo property in typeof(CampaignEvents).GetProperties(BindingFlags.Public | BindingFlags.Static))
+            {
+                object campaignEvent = property.GetValue(null);
+                MethodInfo clear = campaignEvent?.GetType().GetMethod("ClearListeners");
+                foreach (CampaignBehaviorBase behavior in Campaign.Current.CampaignBehaviors) clear?.Invoke(campaignEvent, new object[] { behavior });
+            }
+            if (ScreenManager.TopScreen == MapScreen.Instance) ScreenManager.PopScreen();
+            MapScreen.Instance = null;
+            Hero.MainHero = null;
+            Clan.PlayerClan = null;
+            MobileParty.MainParty = null;
+            Campaign.Current = null;
+            Game.Current = null;
+            GameStateManager.Current = TaleWorlds.MountAndBlade.Module.CurrentModule.GlobalGameStateManager;
+        }
+    }
+}

@@ -1,0 +1,165 @@
+// The stand-in launcher: the game's own screens as text: the main menu (its initial state options),
+// the saved games' list, any other screen a module opens, and the campaign map.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using SandBox;
+using SandBox.View;
+using SandBox.View.Map;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.Core;
+using TaleWorlds.Localization;
+using TaleWorlds.MountAndBlade;
+using TaleWorlds.MountAndBlade.View.Tableaus;
+using TaleWorlds.SaveSystem;
+using TaleWorlds.ScreenSystem;
+
+namespace Launcher
+{
+    internal sealed class Menus
+    {
+        private readonly GameRunner _game;
+        private readonly Prompt _mainMenu = new MainMenuPrompt();
+        private readonly Prompt _map = new MapPrompt();
+        private ScreenBase _screen;
+        private Prompt _screenPrompt;
+
+        public Menus(GameRunner game) { _game = game; }
+
+        /// <summary>The game's own options, added before the modules load (the modules may hide them).</summary>
+        public static void AddGameOptions(Action exit)
+        {
+            Module module = Module.CurrentModule;
+            module.AddInitialStateOption(new InitialStateOption("ContinueCampaign", new TextObject("Continue Campaign"), 1,
+                () => LoadSave(SaveFiles().FirstOrDefault()), () => (!SaveFiles().Any(), new TextObject("No saved game"))));
+            module.AddInitialStateOption(new InitialStateOption("SandBoxNewGame", new TextObject("SandBox"), 3,
+                () => MBGameManager.StartNewGame(new SandBoxGameManager()), null));
+            module.AddInitialStateOption(new InitialStateOption("Exit", new TextObject("Exit"), 9999, exit, null));
+        }
+
+        /// <summary>What waits for input when no inquiry is open.</summary>
+        public Prompt Current()
+        {
+            ScreenBase top = ScreenManager.TopScreen;
+            if (top != null && !(top is MapScreen))
+            {
+                if (top != _screen)
+                {
+                    _screen = top;
+                    _screenPrompt = top is SaveLoadScreen ? new SaveListPrompt() : new ScreenPrompt(top);
+                }
+                return _screenPrompt;
+            }
+            if (_game.IsOnMap) return _map;
+            return Game.Current == null ? _mainMenu : null;
+        }
+
+        /// <summary>The save files' names, newest first.</summary>
+        private static List<string> SaveFiles()
+        {
+            return Directory.Exists(FileDriver.SaveFolder)
+                ? new DirectoryInfo(FileDriver.SaveFolder).GetFiles("*.sav").OrderByDescending(f => f.LastWriteTimeUtc)
+                    .Select(f => Path.GetFileNameWithoutExtension(f.Name)).ToList()
+                : new List<string>();
+        }
+
+        private static void LoadSave(string name)
+        {
+            SandBoxSaveHelper.TryLoadSave(name == null ? null : MBSaveLoad.GetSaveFileWithName(name), result =>
+            {
+                MBSaveLoad.OnStartGame(result);
+                MBGameManager.StartNewGame(new SandBoxGameManager(result));
+            }, () => Console.WriteLine("[launcher] The saved game " + name + " could not be read."));
+        }
+
+        private sealed class MainMenuPrompt : Prompt
+        {
+            private List<InitialStateOption> _options = new List<InitialStateOption>();
+
+            public override void Print()
+            {
+                _options = Module.CurrentModule.GetInitialStateOptions().Where(o => !o.IsHidden()).ToList();
+                Console.WriteLine("== Main menu ==");
+                for (int i = 0; i < _options.Count; i++)
+                {
+                    (bool disabled, TextObject reason) = _options[i].IsDisabledAndReason();
+                    Console.WriteLine("  " + (i + 1) + ") " + _options[i].Name + (disabled ? " (disabled: " + reason + ")" : ""));
+                }
+            }
+
+            public override bool Answer(string line)
+            {
+                int chosen = Choose(line, _options.Select(o => o.Name.ToString()).ToList());
+                if (chosen < 0 || _options[chosen].IsDisabledAndReason().Item1) return false;
+                _options[chosen].DoAction();
+                return true;
+            }
+        }
+
+        private sealed class SaveListPrompt : Prompt
+        {
+            private List<string> _saves = new List<string>();
+
+            public override void Print()
+            {
+                _saves = SaveFiles();
+                Console.WriteLine("== Saved games (" + FileDriver.SaveFolder + ") ==");
+                for (int i = 0; i < _saves.Count; i++)
+                {
+                    string hero = MBSaveLoad.GetSaveFileWithName(_saves[i])?.MetaData["MainHeroName"];
+                    Console.WriteLine("  " + (i + 1) + ") " + _saves[i] + (hero == null ? "" : " - " + hero));
+                }
+                Console.WriteLine("  Choose a save to load by number or name; \"-\" alone: back.");
+            }
+
+            public override bool Answer(string line)
+            {
+                int chosen = Choose(line, _saves);
+                if (line != "-" && chosen < 0) return false;
+                ScreenManager.PopScreen();
+                if (chosen >= 0) LoadSave(_saves[chosen]);
+                return true;
+            }
+        }
+
+        private sealed class ScreenPrompt : Prompt
+        {
+            private readonly ScreenBase _screen;
+
+            public ScreenPrompt(ScreenBase screen) { _screen = screen; }
+
+            public override void Print()
+            {
+                Console.WriteLine("== " + _screen.GetType().Name + " == (nothing is drawn; Enter closes it)");
+            }
+
+            public override bool Answer(string line)
+            {
+                if (ScreenManager.TopScreen == _screen) ScreenManager.PopScreen();
+                return true;
+            }
+        }
+
+        private sealed class MapPrompt : Prompt
+        {
+            public override void Print()
+            {
+                MobileParty party = MobileParty.MainParty;
+                Console.WriteLine("== Campaign map == " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name
+                    + (party?.CurrentSettlement != null ? " in " + party.CurrentSettlement.Name : " at " + party?.Position)
+                    + ", " + party?.MemberRoster.TotalManCount + " men, day " + (int)CampaignTime.Now.ToDays + ".");
+                Console.WriteLine("  \"save NAME\" saves the campaign; Ctrl+C quits.");
+            }
+
+            public override bool Answer(string line)
+            {
+                if (!line.StartsWith("save ", StringComparison.OrdinalIgnoreCase) || line.Length <= 5) return false;
+                Campaign.Current.SaveHandler.SaveAs(line.Substring(5).Trim());
+                Console.WriteLine("[launcher] Saved as " + line.Substring(5).Trim() + ".");
+                return true;
+            }
+        }
+    }
+}
