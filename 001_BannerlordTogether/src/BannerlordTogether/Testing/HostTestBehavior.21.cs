@@ -253,29 +253,7 @@ namespace BannerlordTogether.Testing
             string key,
             int expectedAtWar)
         {
-            _steps.Enqueue(() =>
-            {
-                if (string.IsNullOrWhiteSpace(
-                    _separateClanRemoteWarProjectionTargetId))
-                {
-                    _total++;
-                    RecordSkip(testId, "no target kingdom selected");
-                    RunNextStep();
-                    return;
-                }
-
-                RunHostObservation(testId,
-                    new TestCommandPacket
-                    {
-                        TestId = testId,
-                        Mode = TestCommandMode.Observe,
-                        TargetKind = TestTargetKind.Kingdom,
-                        TargetId = _separateClanRemoteWarProjectionTargetId,
-                        Key = key,
-                        ExpectedInt = expectedAtWar,
-                        TimeoutSeconds = 10f
-                    });
-            });
+            _steps.Enqueue(new RemoteKingdomLocalStep { Owner = this, Name = testId, Key = key, ExpectedInt = expectedAtWar }.ExecuteRemoteKingdomLocal);
         }
 
         /// <summary>
@@ -288,30 +266,7 @@ namespace BannerlordTogether.Testing
             int expectedAtWar,
             string context)
         {
-            _steps.Enqueue(() =>
-            {
-                if (string.IsNullOrWhiteSpace(
-                    _separateClanRemoteWarProjectionTargetId))
-                {
-                    _total++;
-                    RecordSkip(testId, "no target kingdom selected");
-                    RunNextStep();
-                    return;
-                }
-
-                RunRemoteObservation(testId,
-                    new TestCommandPacket
-                    {
-                        TestId = testId,
-                        Mode = TestCommandMode.Observe,
-                        TargetKind = TestTargetKind.Kingdom,
-                        TargetId = _separateClanRemoteWarProjectionTargetId,
-                        Key = "remote_player_clan_at_war_with_kingdom",
-                        ExpectedInt = expectedAtWar,
-                        TimeoutSeconds = 30f,
-                        AuxValue = context
-                    });
-            });
+            _steps.Enqueue(new RemoteWarObservationStep { Owner = this, Name = testId, ExpectedInt = expectedAtWar, Reason = context }.ExecuteRemoteWarObservation);
         }
 
         /// <summary>
@@ -545,46 +500,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueBroadcastKingdomFullSync(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "broadcast_full_kingdom_sync",
-                            ExpectedString = "broadcast"
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        // A null response means the 15 s wait expired. The failure is recorded
-                        // locally and also sent to the client so both sides end the step.
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "host kingdom sync broadcast timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "host kingdom sync broadcast timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        // Only Passed counts. Any other status is recorded as a failure with the
-                        // formatted actual/expected values.
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new BroadcastKingdomFullSyncStep { Owner = this, Name = testId }.ExecuteKingdomFullSync);
         }
 
         /// <summary>
@@ -594,42 +510,7 @@ namespace BannerlordTogether.Testing
         private void QueueBreakRulingClansAndBroadcastKingdomSync(
             string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "break_ruling_clans_and_broadcast_kingdom_sync",
-                            ExpectedString = "broken-and-broadcast"
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "missing-ruling-clan host sync timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "missing-ruling-clan host sync timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new BreakRulingClansStep { Owner = this, Name = testId }.ExecuteRepairRulingClans);
         }
 
         /// <summary>
@@ -638,42 +519,7 @@ namespace BannerlordTogether.Testing
         private void QueueSharedClanKingdomDiplomacyUiSafeObservation(
             string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.Observe,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "shared_clan_kingdom_diplomacy_ui_safe",
-                            ExpectedInt = 1
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "shared clan kingdom diplomacy UI safety timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "shared clan kingdom diplomacy UI safety timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new KingdomDiplomacyUiSafeObservationStep { Owner = this, Name = testId }.ExecuteWarSupportObservation);
         }
 
         /// <summary>
@@ -682,43 +528,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueSharedClanKingdomDiplomacyMakePeace(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "shared_clan_kingdom_peace_support",
-                            ExpectedString = "peace-support-ok",
-                            TimeoutSeconds = 10f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "shared clan kingdom peace support timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "shared clan kingdom peace support timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new KingdomDiplomacyMakePeaceStep { Owner = this, Name = testId }.ExecuteRestorePeace);
         }
 
         /// <summary>
@@ -729,42 +539,7 @@ namespace BannerlordTogether.Testing
             string testId,
             int expectedAtWar)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.Observe,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "player_clan_at_war_with_kingdom",
-                            ExpectedInt = expectedAtWar
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "shared clan kingdom war state timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "shared clan kingdom war state timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new KingdomDiplomacyClientWarStateStep { Owner = this, Name = testId, ExpectedInt = expectedAtWar }.ExecuteWaitForWarItem);
         }
 
         /// <summary>
@@ -773,42 +548,7 @@ namespace BannerlordTogether.Testing
         private void QueueSharedClanKingdomDiplomacyPeaceSupportUiSafeObservation(
             string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.Observe,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "shared_clan_kingdom_diplomacy_peace_support_ui_safe",
-                            ExpectedInt = 1
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(
-                            testId,
-                            15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "shared clan kingdom peace support UI safety timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "shared clan kingdom peace support UI safety timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new KingdomDiplomacyPeaceSupportUiSafeStep { Owner = this, Name = testId }.ExecutePeaceSupportObservation);
         }
 
         /// <summary>
@@ -819,19 +559,7 @@ namespace BannerlordTogether.Testing
             string testId,
             int expectedAtWar)
         {
-            _steps.Enqueue(() =>
-            {
-                RunHostObservation(testId,
-                    new TestCommandPacket
-                    {
-                        TestId = testId,
-                        Mode = TestCommandMode.Observe,
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "player_clan_at_war_with_kingdom",
-                        ExpectedInt = expectedAtWar,
-                        TimeoutSeconds = 10f
-                    });
-            });
+            _steps.Enqueue(new HostWarObservationStep { Owner = this, Name = testId, ExpectedInt = expectedAtWar }.ExecuteHostWarObservation);
         }
 
         /// <summary>
@@ -840,58 +568,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueSharedClanAssetDiplomacyPreClean(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        // AuxValue carries the war party name, so parties with that name are
-                        // cleared along with the shared-clan assets.
-                        var hostPacket = new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "remove_shared_clan_assets_and_clear_war_named_parties",
-                            AuxValue = SharedClanTestHelpers.WarPartyName,
-                            ExpectedString = "cleaned",
-                            TimeoutSeconds = 5f
-                        };
-                        // The host result is awaited, but only the client response decides pass or
-                        // fail below.
-                        await RunHostMutationPacketAsync(testId,
-                            hostPacket,
-                            "host cleanup for stale save fixture assets",
-                            5f);
-
-                        var clientPacket = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "remove_shared_clan_assets_and_clear_war_named_parties",
-                            AuxValue = SharedClanTestHelpers.WarPartyName,
-                            ExpectedString = "cleaned",
-                            TimeoutSeconds = 10f
-                        };
-                        connection.SendTestCommandPacket(clientPacket);
-                        var response = await WaitForResultAsync(testId, 15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "client cleanup for stale save fixture assets timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "client cleanup for stale save fixture assets timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, clientPacket, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, clientPacket));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(new AssetDiplomacyPreCleanStep { Owner = this, Name = testId }.ExecutePreCleanSharedClanWar);
         }
 
         /// <summary>
@@ -1270,80 +947,7 @@ namespace BannerlordTogether.Testing
             string prefix,
             bool avoidClientCaravanHomeKingdom = false)
         {
-            _steps.Enqueue(() =>
-            {
-                var id = prefix + "_SelectsHostileAssetOwner";
-                // Counted once here, on every path.
-                _total++;
-                var kingdom = SelectSharedClanWarContinuityTarget(
-                    avoidClientCaravanHomeKingdom);
-                if (kingdom == null)
-                {
-                    RecordSkip(id,
-                        "no suitable kingdom distinct from the client caravan home kingdom");
-                    RunNextStep();
-                    return;
-                }
-
-                _sharedClanHostileAssetOwnerKingdomId = kingdom.StringId;
-                // If a snapshot already exists, it is not recaptured. The first capture stays the
-                // reference, even when several suites select the same kingdom.
-                if (_sharedClanAssetDiplomacySnapshot
-                    .ContainsKey(kingdom.StringId))
-                {
-                    RecordPass(id,
-                        new TestCommandPacket
-                        {
-                            TargetKind = TestTargetKind.Kingdom,
-                            TargetId = kingdom.StringId,
-                            Key = "already_selected",
-                            ExpectedString = kingdom.StringId
-                        },
-                        "host",
-                        "already_selected",
-                        kingdom.StringId);
-                    RunNextStep();
-                    return;
-                }
-
-                // The forensic snapshot is taken before the existence check below, which may alter
-                // the kingdom.
-                StrictDiplomacyHarness.SaveForensicSnapshot(
-                    id + "TargetBeforeSelection",
-                    kingdom);
-                // The campaign method is called by name. The snapshot is captured after it, and a
-                // null snapshot still counts as a failure.
-                TryInvokeCampaignMethod(kingdom,
-                    "CheckIfElementExistOrCreateIt_Kingdom",
-                    new object[] { kingdom.StringId });
-                var snapshot = SharedClanAssetDiplomacySnapshot.Capture(
-                    _clientName,
-                    kingdom,
-                    Clan.PlayerClan);
-                if (snapshot == null)
-                {
-                    RecordFail(id,
-                        "kingdom missing after existence check: "
-                            + kingdom.StringId);
-                    RunNextStep();
-                    return;
-                }
-
-                _sharedClanAssetDiplomacySnapshot[snapshot.KingdomId] =
-                    snapshot;
-                RecordPass(id,
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Kingdom,
-                        TargetId = snapshot.KingdomId,
-                        Key = "selected",
-                        ExpectedString = snapshot.KingdomId
-                    },
-                    "host",
-                    "selected",
-                    snapshot.KingdomId);
-                RunNextStep();
-            });
+            _steps.Enqueue(new SelectSharedClanWarContinuityTargetStep { BaseName = prefix, Flag = avoidClientCaravanHomeKingdom, Owner = this }.Execute);
         }
 
         /// <summary>
@@ -1351,53 +955,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueClientDeclareSharedClanWar(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                var id = prefix + "_ClientDeclaresLocalWar";
-                if (string.IsNullOrWhiteSpace(
-                    _sharedClanHostileAssetOwnerKingdomId))
-                {
-                    _total++;
-                    RecordSkip(id, "no owner kingdom selected");
-                    RunNextStep();
-                    return;
-                }
-
-                RunClientTest(id,
-                    (connection) => RunAsyncStep(id, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = id,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            TargetId = _sharedClanHostileAssetOwnerKingdomId,
-                            Key = "request_local_player_war_declare",
-                            ExpectedString = "declared:"
-                                + _sharedClanHostileAssetOwnerKingdomId,
-                            TimeoutSeconds = 12f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(id, 15f);
-                        if (response == null)
-                        {
-                            RecordFail(id,
-                                "client local war declaration timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "client local war declaration timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(id, packet, response.ActualString);
-                        else
-                            RecordFail(id, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(() => StartClientDeclaresSharedWarStep(prefix));
         }
 
         /// <summary>
@@ -1406,41 +964,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueRemoteClientClanAtWarObservation(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.Observe,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "remote_client_clan_at_war",
-                            ExpectedInt = 1,
-                            TimeoutSeconds = 30f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response = await WaitForResultAsync(testId, 35f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "remote client clan war at-war timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "remote client clan war at-war timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(() => StartSharedClanRemoteWarStateStep(testId));
         }
 
         /// <summary>
@@ -1449,44 +973,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueWriteSharedClanAssetDiplomacySidecar(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "write_shared_clan_asset_diplomacy_sidecar",
-                            ExpectedString = "written",
-                            TimeoutSeconds = 15f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response =
-                            await WaitForCampaignStringStartingWithAsync(
-                                "shared_clan_asset_diplomacy_sidecar_saved:",
-                                15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "host shared clan asset diplomacy sidecar write timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "host shared clan asset diplomacy sidecar write timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(() => RecordSharedClanAssetDiplomacySidecarStep(testId));
         }
 
         /// <summary>
@@ -1495,86 +982,12 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueReadSharedClanAssetDiplomacySidecar(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "read_shared_clan_asset_diplomacy_sidecar",
-                            ExpectedString = "read",
-                            TimeoutSeconds = 15f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response =
-                            await WaitForCampaignStringStartingWithAsync(
-                                "shared_clan_asset_diplomacy_sidecar_loaded:",
-                                15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "client shared clan asset diplomacy sidecar read timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "client shared clan asset diplomacy sidecar read timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(() => VerifySharedClanAssetDiplomacySidecarStep(testId));
         }
 
         private void QueueReadSharedClanAssetDiplomacyRemovedSidecar(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                RunClientTest(testId,
-                    (connection) => RunAsyncStep(testId, async () =>
-                    {
-                        _total++;
-                        var packet = new TestCommandPacket
-                        {
-                            TestId = testId,
-                            Mode = TestCommandMode.MutateAndPush,
-                            TargetKind = TestTargetKind.Campaign,
-                            Key = "read_shared_clan_asset_diplomacy_removed_sidecar",
-                            ExpectedString = "read",
-                            TimeoutSeconds = 15f
-                        };
-                        connection.SendTestCommandPacket(packet);
-                        var response =
-                            await WaitForCampaignStringStartingWithAsync(
-                                "shared_clan_asset_diplomacy_removed_sidecar_loaded:",
-                                15f);
-                        if (response == null)
-                        {
-                            RecordFail(testId,
-                                "client shared clan asset diplomacy removed sidecar read timeout");
-                            SendTestResult(connection,
-                                TestCommandResultStatus.Failed,
-                                "client shared clan asset diplomacy removed sidecar read timeout");
-                            RunNextStep();
-                            return;
-                        }
-
-                        if (response.Status == (byte)TestCommandResultStatus.Passed)
-                            RecordPass(testId, packet, response.ActualString);
-                        else
-                            RecordFail(testId, FormatResult(response, packet));
-                        RunNextStep();
-                    }));
-            });
+            _steps.Enqueue(() => VerifySharedClanAssetRemovalSidecarStep(testId));
         }
     }
 }

@@ -31,6 +31,14 @@ namespace BannerlordTogether.Testing
             public string Prefix;
         }
 
+        private sealed partial class SelectSharedClanWarContinuityTargetStep
+        {
+            internal void Execute()
+            {
+                Owner.RestartSharedClanAssetDiplomacyRoute(BaseName, Flag);
+            }
+        }
+
         private sealed partial class AssetTargetHolder
         {
             public SmokeTarget Target;
@@ -310,6 +318,16 @@ namespace BannerlordTogether.Testing
         private void QueueHostSallyOutCleanup(string testId)
         {
             _steps.Enqueue(new SiegeSmokeCleanupStep { Behavior = this, TestId = testId }.Execute);
+        }
+
+        /// <summary>
+        /// The clan the client's war party and caravan belong to, as the host knows it.
+        /// </summary>
+        private static class SharedClanTestHelpers
+        {
+            internal static string WarPartyClanId => global::BannerlordTogether.Marriage.RemoteClanSync.FindRemoteClan()?.StringId ?? "";
+
+            internal static string CaravanClanId => WarPartyClanId;
         }
     }
 }
