@@ -224,15 +224,7 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     /// </summary>
     private void QueueAbortSuiteIfPriorFailures(string testId, string reason)
     {
-        _steps.Enqueue(() =>
-        {
-            // Any earlier failure counts, including failures from unrelated suites queued earlier
-            // in the same run.
-            if (Failures.Count > 0)
-            {
-                QueueFailure(testId, reason, TestTargetKind.Unknown, "suite_status", "failures_before_cleanup");
-            }
-        });
+        _steps.Enqueue(new AbortSuiteStep { Owner = this, Name = testId, Detail = reason }.ExecutePriorFailureGuard);
     }
 
     /// <summary>
@@ -744,138 +736,7 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     /// </summary>
     private void QueueCaptureExistingClientCompanionAssets(string prefix)
     {
-        _steps.Enqueue(() =>
-        {
-            try
-            {
-                var persistence = SharedClanCampaignBehavior.Instance;
-                // The lookup passes 1 to TryGetLocalCampaignCompanionHeroId. When the lookup
-                // fails, source may be null, so it is replaced with an empty string in the failure
-                // detail.
-                if (persistence == null ||
-                    !persistence.TryGetLocalCampaignCompanionHeroId(1, out int companionIndex,
-                        out string companionHeroId, out string source) ||
-                    string.IsNullOrWhiteSpace(companionHeroId))
-                {
-                    QueueFailure(
-                        prefix + "_CaptureClientCompanionAssets",
-                        "Could not locate a client authored companion to retarget.",
-                        TestTargetKind.Campaign,
-                        "companion_capture",
-                        source ?? string.Empty);
-                    return;
-                }
-
-                if (!TryFindHeroByIdParameter(companionHeroId, out Hero companion) || companion == null)
-                {
-                    QueueFailure(
-                        prefix + "_CaptureClientCompanionAssets",
-                        "The located client companion could not be resolved.",
-                        TestTargetKind.Campaign,
-                        "companion_id",
-                        companionHeroId);
-                    return;
-                }
-
-                // The host-side targets below use this leader. When it is null they get an empty
-                // id instead of an exception.
-                Hero leader = companion.GetFirstTroopRecursive();
-                QueueRemote(
-                    prefix + "_CaptureClientCompanionAssets",
-                    new TestCommandPacket
-                    {
-                        Mode = TestCommandMode.Observe,
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "local_player_clan_companion_has_lanceable_leader",
-                        ExpectedInt = 1,
-                        TimeoutSeconds = 10f
-                    });
-                // The disband command receives the companion index through ExpectedInt, not
-                // AuxValue.
-                QueueRemote(
-                    prefix + "_DisbandClientCompanionLeader",
-                    new TestCommandPacket
-                    {
-                        Mode = TestCommandMode.MutateAndPush,
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "disband_local_player_clan_companion_party_at_index",
-                        ExpectedInt = companionIndex,
-                        ExpectedString = "disbanded",
-                        TimeoutSeconds = 10f
-                    });
-                QueueTransfer(
-                    prefix + "_RetargetClientWarPartyTarget",
-                    new TargetTransferAssertion(
-                        "client_warparty",
-                        TestTargetKind.WarParty,
-                        companion.Id.ToString(),
-                        2));
-                QueueTransfer(
-                    prefix + "_RetargetClientCaravanTarget",
-                    new TargetTransferAssertion(
-                        "client_caravan",
-                        TestTargetKind.Caravan,
-                        companion.Id.ToString(),
-                        2));
-
-                // The host disbands the leaders at owner slot "0" (caravan) and "1" (war party).
-                // These slot strings must match the numbering the command side uses.
-                QueueHostMutation(
-                    prefix + "_DisbandHostCaravanLeader",
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "disband_worldparty_leader_by_owner_slot",
-                        AuxValue = "0",
-                        ExpectedString = "disbanded",
-                        TimeoutSeconds = 10f
-                    });
-                QueueHostMutation(
-                    prefix + "_DisbandHostWarPartyLeader",
-                    new TestCommandPacket
-                    {
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "disband_worldparty_leader_by_owner_slot",
-                        AuxValue = "1",
-                        ExpectedString = "disbanded",
-                        TimeoutSeconds = 10f
-                    });
-                QueueTransfer(
-                    prefix + "_RetargetHostCaravanTarget",
-                    new TargetTransferAssertion(
-                        "host_caravan",
-                        TestTargetKind.Caravan,
-                        leader?.Id.ToString() ?? string.Empty,
-                        2));
-                QueueTransfer(
-                    prefix + "_RetargetHostWarPartyTarget",
-                    new TargetTransferAssertion(
-                        "host_warparty",
-                        TestTargetKind.WarParty,
-                        leader?.Id.ToString() ?? string.Empty,
-                        2));
-                QueueSchedule(
-                    prefix + "_BridgeNativeLeaders",
-                    new ScheduledCommandPacket
-                    {
-                        Mode = TestCommandMode.Mutate,
-                        TargetKind = TestTargetKind.Campaign,
-                        Key = "create_bridge_leaders_for_world_parties",
-                        AuxValue = prefix + "_RequiredNativeAssetLeaders",
-                        ExpectedString = "Created",
-                        TimeoutSeconds = 10f
-                    });
-            }
-            catch (Exception ex)
-            {
-                QueueFailure(
-                    prefix + "_CaptureClientCompanionAssets",
-                    ex.Message,
-                    TestTargetKind.Campaign,
-                    "exception",
-                    ex.GetType().Name);
-            }
-        });
+        _steps.Enqueue(new CaptureClientAssetsStep { Prefix = prefix, Owner = this }.ExecuteCaptureClientAssets);
     }
 
     /// <summary>
@@ -884,61 +745,7 @@ public partial class HostTestBehavior : CampaignBehaviorBase
     /// </summary>
     private void QueueCaptureLatestClientWarPartyTarget(string testId)
     {
-        _steps.Enqueue(() =>
-        {
-            if (!_openTransfers.TryGetValue("client_warparty", out var transfer) || transfer == null)
-            {
-                QueueFailure(
-                    testId,
-                    "Could not locate a tracked client war party.",
-                    TestTargetKind.WarParty,
-                    "tracked_transfer",
-                    "client_warparty");
-                return;
-            }
-
-            if (!TryFindMobilePartyByStringIdParameter(transfer.StringId, out MobileParty party) ||
-                party == null)
-            {
-                QueueFailure(
-                    testId,
-                    "Could not resolve the tracked client war party.",
-                    TestTargetKind.WarParty,
-                    "party_id",
-                    transfer.StringId);
-                return;
-            }
-
-            Hero leader = party.LeaderHero ?? party.MemberRoster?.GetHeroes()?.FirstOrDefault();
-            if (leader == null)
-            {
-                QueueFailure(
-                    testId,
-                    "The tracked client war party has no native leader.",
-                    TestTargetKind.WarParty,
-                    "leader_id",
-                    "null");
-                return;
-            }
-
-            var replacement = new TargetTransferAssertion(
-                "client_warparty",
-                TestTargetKind.WarParty,
-                leader.Id.ToString(),
-                transfer.MinDistance);
-            // When the target is unchanged, the replacement is added only if no matching entry is
-            // already queued, so running this step again does not stack duplicates. A changed
-            // target goes through QueueTransfer instead.
-            if (IsSameTransferTarget(transfer, replacement))
-            {
-                if (!_transfers.Any(t => t.Key == "client_warparty" && IsSameTransferTarget(t, replacement)))
-                    _transfers.Enqueue(replacement);
-            }
-            else
-            {
-                QueueTransfer(testId + "_ClientWarParty", replacement);
-            }
-        });
+        _steps.Enqueue(new CaptureWarPartyTargetStep { Owner = this, Name = testId }.ExecuteFindLatestWarParty);
     }
 
     /// <summary>
