@@ -13,7 +13,6 @@ using TaleWorlds.CampaignSystem.GameComponents;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements.Workshops;
 using TaleWorlds.Library;
-using MathF = TaleWorlds.Library.MathF;
 
 namespace TestCommands
 {
@@ -84,7 +83,7 @@ namespace TestCommands
                         continue;
                     }
 
-                    if(MarriagePreflight.EvaluatePreflight(first.StringId,second.StringId).IsAllowed())
+                    if(MarriagePreflight.EvaluatePreflight(first.StringId,second.StringId).IsApplied())
                     {
                         firstHeroId=first.StringId;
                         secondHeroId=second.StringId;

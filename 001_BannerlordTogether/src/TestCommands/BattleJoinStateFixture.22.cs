@@ -46,7 +46,7 @@ namespace TestCommands
 			// Fallback chain for the hero template: a companion-like male infantry template of the
 			// clan culture (or of the first clan hero's culture), then one of any culture, then
 			// any male infantry non-hero of the clan culture, and last the "looter" troop.
-			CharacterObject characterObject = CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && CoopClientWorldState.IsCompanionLikeTemplate(character) && !character.IsFemale && (character.Culture == Clan.PlayerClan.Culture || (Clan.PlayerClan.Heroes != null && Clan.PlayerClan.Heroes.Count > 0 && Clan.PlayerClan.Heroes[0] != null && Clan.PlayerClan.Heroes[0].CharacterObject != null && character.Culture == Clan.PlayerClan.Heroes[0].CharacterObject.Culture))) ?? CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && CoopClientWorldState.IsCompanionLikeTemplate(character) && !character.IsFemale) ?? CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && !character.IsFemale && character.Culture == Clan.PlayerClan.Culture) ?? CharacterObject.Find("looter");
+			CharacterObject characterObject = CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && IsCompanionLikeTemplate(character) && !character.IsFemale && (character.Culture == Clan.PlayerClan.Culture || (Clan.PlayerClan.Heroes != null && Clan.PlayerClan.Heroes.Count > 0 && Clan.PlayerClan.Heroes[0] != null && Clan.PlayerClan.Heroes[0].CharacterObject != null && character.Culture == Clan.PlayerClan.Heroes[0].CharacterObject.Culture))) ?? CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && IsCompanionLikeTemplate(character) && !character.IsFemale) ?? CharacterObject.FindFirst((CharacterObject character) => character != null && character.IsInfantry && !character.IsHero && !character.IsFemale && character.Culture == Clan.PlayerClan.Culture) ?? CharacterObject.Find("looter");
 			if (characterObject == null)
 			{
 				error = "missing companion template";
@@ -67,6 +67,15 @@ namespace TestCommands
 			}
 			outcome = "created:" + hero2.StringId;
 			return true;
+		}
+
+		/// <summary>
+		/// A companion-like template is a non-hero wanderer character: the templates native
+		/// companion generation draws from.
+		/// </summary>
+		private static bool IsCompanionLikeTemplate(CharacterObject character)
+		{
+			return character != null && !character.IsHero && character.Occupation == Occupation.Wanderer;
 		}
 
 		private static bool SetTroopCount(string troopId, int targetCount, out string outcome, out string error)

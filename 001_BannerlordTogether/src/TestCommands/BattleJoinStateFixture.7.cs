@@ -3769,7 +3769,7 @@ namespace TestCommands
                                 return false;
                             }
 
-                            var candidateMetadata = PartyRegistry.GetClientSpawnedHostMetadataOrDefault(candidate);
+                            var candidateMetadata = GetClientSpawnedHostMetadataOrDefault(candidate);
                             if (candidateMetadata.IsAuthoritativeMirror)
                             {
                                 return false;

@@ -837,7 +837,7 @@ namespace TestCommands
             {
                 BattleId = battleId,
                 MapEventId = "e2e-reward-reconciliation",
-                Source = BattleRewardSource.FieldBattle,
+                Source = (byte)BattleRewardSource.PartySizeShare, // the host builds field-battle rewards as a party-size share
                 GoldGain = 0,
                 Items = Array.Empty<BattleRewardItemEntry>(),
                 MemberRewards = new[] { new BattleRewardTroopEntry { TroopStringId = member.StringId, HealthyCount = (ushort)fixtureMemberCount, WoundedCount = 0 } },

@@ -14,7 +14,6 @@ using TaleWorlds.CampaignSystem.Settlements.Locations;
 using TaleWorlds.CampaignSystem.Siege;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
-using MathF = TaleWorlds.Library.MathF;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.ObjectSystem;
 

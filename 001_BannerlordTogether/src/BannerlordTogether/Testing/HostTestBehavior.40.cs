@@ -245,21 +245,7 @@ namespace BannerlordTogether.Testing
         /// </summary>
         private void QueueHostSetHideoutSneakNightHour(string testId)
         {
-            _steps.Enqueue(() =>
-            {
-                var result = new TestCommandResult
-                {
-                    TestId = testId,
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = "set_hideout_sneak_night_hour",
-                    Success = TrySetHideoutSneakNightHour(out string detail),
-                    Detail = detail,
-                    TimestampUtc = DateTime.UtcNow.ToString("O")
-                };
-                BroadcastResult(result);
-                Log.ShowInformation($"[BT TEST] {testId}: {(result.Success ? "OK" : "FAIL")} - {result.Detail}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new HideoutSneakNightHourStep { Host = this, Prefix = testId }.RunSetNightHour);
         }
 
         /// <summary>
@@ -342,130 +328,29 @@ namespace BannerlordTogether.Testing
 
         private void QueuePrepareHideoutCoopMenuTarget(string prefix)
         {
-            // The target is the settlement named by the harness's requested id when that id is set
-            // and resolves. Otherwise a default hideout is resolved. A target is rejected unless
-            // it is a hideout with a non-blank id.
-            _steps.Enqueue(() =>
-            {
-                Settlement? target = null;
-                if (!string.IsNullOrWhiteSpace(BannerlordTogether.Coop.Core.SPNativeBattleHarness.RequestedTargetNotableId))
-                {
-                    target = Campaign.Current?.CampaignObjectManager.GetObject(
-                        BannerlordTogether.Coop.Core.SPNativeBattleHarness.RequestedTargetNotableId) as Settlement;
-                }
-                if (target == null)
-                    target = ResolveHideoutTestTarget();
-                if (target == null || !target.IsHideout || string.IsNullOrWhiteSpace(target.StringId))
-                {
-                    var requested = BannerlordTogether.Coop.Core.SPNativeBattleHarness.RequestedTargetNotableId ?? "(none)";
-                    Log.ShowInformation($"[BT TEST] {prefix}: SKIP no eligible hideout target (requested={requested})", Color.White);
-                    RunNextStep();
-                    return;
-                }
-
-                var party = Campaign.Current?.MainParty;
-                if (party == null)
-                {
-                    Log.ShowInformation($"[BT TEST] {prefix}: SKIP main party unavailable", Color.White);
-                    RunNextStep();
-                    return;
-                }
-
-                // The main party is placed on the hideout before the menu opens, and presence is
-                // broadcast so the client sees the new position.
-                party.Position = target.Position;
-                GameMenu.ActivateGameMenu("hideout_place");
-                BroadcastPresence();
-
-                Log.ShowInformation(
-                    $"[BT TEST] {prefix}: production hideout menu target={target.StringId}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new HideoutPreparation { Host = this, Prefix = prefix }.RunPrepareHideout);
         }
 
         private void QueueEnterHideoutMenuHost(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                // The menu is opened only when the host is not already in it, so a second
-                // activation does not reset a menu that is already open. The result is then read
-                // back from the live menu context.
-                if (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId != "hideout_place")
-                {
-                    GameMenu.ActivateGameMenu("hideout_place");
-                    BroadcastPresence();
-                }
-
-                var result = new TestCommandResult
-                {
-                    TestId = prefix + "_HostEnterMenu",
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = "current_menu_id",
-                    ActualString = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? string.Empty,
-                    ExpectedString = "hideout_place",
-                    Success = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId == "hideout_place",
-                    Detail = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId == "hideout_place"
-                        ? "host entered production hideout_place menu"
-                        : "host failed to enter hideout_place menu",
-                    TimestampUtc = DateTime.UtcNow.ToString("O")
-                };
-                BroadcastResult(result);
-                Log.ShowInformation($"[BT TEST] {prefix}: {(result.Success ? "OK" : "FAIL")} - {result.Detail}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new EnterHideoutMenuHostStep { Host = this, Prefix = prefix }.RunEnterHideoutMenu);
         }
 
         /// <summary>
-        /// Unlike the other steps, this one does not call RunNextStep. It leaves a pending request
-        /// with a deadline of now plus TimeoutSeconds (20 s) and sends the command. Moving on is
-        /// left to the handling of that request's reply or timeout.
+        /// Unlike the host-local steps, this one does not call RunNextStep itself. It sends the
+        /// client a MutateAndPush command and waits for the client's report or the timeout; the
+        /// remote-observation wait records the verdict and moves on.
         /// </summary>
         private void QueueEnterHideoutMenuClient(string prefix)
         {
-            var testId = prefix + "_ClientMenu";
-            var request = new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.MutateAndPush,
-                TargetKind = TestTargetKind.Campaign,
-                Key = "enter_menu",
-                TargetId = "hideout_place",
-                ExpectedString = "hideout_place",
-                ExpectedInt = 1,
-                TimeoutSeconds = 20f
-            };
-
-            _steps.Enqueue(() =>
-            {
-                _pending = new PendingTestRequest(testId, 0, "host asks client to enter production hideout_place menu")
-                {
-                    Request = request
-                };
-                _timeoutAt = DateTime.UtcNow.AddSeconds(request.TimeoutSeconds);
-                BroadcastCommand(request);
-            });
+            _steps.Enqueue(new ClientHideoutMenu { Host = this, Prefix = prefix }.RunClientEnterHideoutMenu);
         }
 
         // ── Hideout session-subject LiveBattle wiring ──────────────────────
 
         private void QueueHideoutEntryHostStartLiveBattle(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                // An empty packet is passed, so the live battle starts with default parameters.
-                var result = new TestCommandResult
-                {
-                    TestId = prefix + "_HostStartLiveBattle",
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = "start_spnative_live_battle",
-                    Success = TryStartSpNativeLiveBattle(new TestCommandPacket(), out string detail),
-                    Detail = detail,
-                    TimestampUtc = DateTime.UtcNow.ToString("O")
-                };
-                BroadcastResult(result);
-                Log.ShowInformation($"[BT TEST] {prefix}: {(result.Success ? "OK" : "FAIL")} - {result.Detail}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new HideoutEntryHostStartLiveBattleStep { BaseTestId = prefix, Behavior = this }.Execute);
         }
 
         // ── Hideout troop selection (core/candidate roles → live fixture) ────
@@ -582,105 +467,13 @@ namespace BannerlordTogether.Testing
         }
 
         /// <summary>
-        /// Arms the troop selection and checks that the hideout fixture follows it. Only the
-        /// fixture checks decide pass or fail. The Form-1 reward description is only logged and
-        /// added to the detail.
+        /// Arms a known troop selection (three imperial recruits picked out of four, plus four
+        /// legionaries left unpicked) so the later composition check can confirm the hideout
+        /// fixture honors it.
         /// </summary>
         private void QueueHideoutSelectionArm(string prefix)
         {
-            _steps.Enqueue(() =>
-            {
-                try
-                {
-                    // Bootstrap and heal run only when KingdomSyncBehavior.IsHost is false. Any
-                    // exception there is logged and ignored, so the selection check still runs.
-                    if (!KingdomSyncBehavior.IsHost)
-                    {
-                        BootstrapMissionForHost();
-                        HealAllHostPrisonersForE2E("hideout selection-honored smoke");
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Log.ShowInformation($"[BT TEST] {prefix}: bootstrap heal skipped - {ex.GetBaseException().Message}", Color.White);
-                }
-
-                // Form-1 same-group prisoner reward assertion: parenthetical only,
-                // must not affect the selection-honored pass/fail verdict.
-                var captivePlayer = SelectedTroopResolver.ResolveCaptiveHostApplicationHero();
-                var captiveMaterialized = CurrentMaterializedCaptiveHero();
-                // Enter and exit of the host scope are paired in a finally block, so a throwing
-                // capture or apply cannot leave the scope open for later steps.
-                SelectedTroopResolver.EnterHostScope(captivePlayer);
-                Form1HostApplicationState captiveState;
-                try
-                {
-                    captiveState = CaptureForm1HostApplicationStateUnderHostScope(false, null);
-                }
-                finally
-                {
-                    SelectedTroopResolver.ExitHostScope();
-                }
-                Log.ShowInformation(
-                    $"[BT TEST] {prefix}: Form1 same-group prisoner reward: {DescribeForm1RewardWindowAssertion(captiveState, captiveMaterialized, out bool rewardOk)}",
-                    Color.White);
-
-                var assignments = BuildHideoutSelectionAssignments(
-                    out string profileId,
-                    out string coreRoleId,
-                    out int coreRoleIndex,
-                    out string candidateRoleId,
-                    out int candidateRoleIndex,
-                    out string candidateTemplateId);
-                // The captive application hero is resolved again here instead of reusing
-                // captivePlayer, so the assignments are applied under whatever it resolves to at
-                // this moment.
-                var player0 = SelectedTroopResolver.ResolveCaptiveHostApplicationHero();
-                SelectedTroopResolver.EnterHostScope(player0);
-                try
-                {
-                    SelectedTroopResolver.ApplyAssignments(assignments);
-                }
-                finally
-                {
-                    SelectedTroopResolver.ExitHostScope();
-                }
-
-                var fixture = Coop.Core.CoopMissionSpawnLogic.GetSPNativeHideoutFixtureDetailsForSelectedTroopHarness();
-                // The fixture is honored only if it is valid and driven by the selection with its
-                // counters inactive. The role ids must also match the core and candidate roles,
-                // and the characters must match assignments 0 (player side) and 1 (opponent), all
-                // compared ordinally. Assignments must therefore hold at least two entries. The
-                // diagnostics must also carry the flag showing global session events were
-                // suppressed.
-                bool fixtureHonored = fixture.Valid
-                    && fixture.SelectedTroopDriven
-                    && !fixture.SelectedTroopCountersActive
-                    && string.Equals(fixture.PlayerRoleId, coreRoleId, StringComparison.Ordinal)
-                    && string.Equals(fixture.OpponentRoleId, candidateRoleId, StringComparison.Ordinal)
-                    && string.Equals(fixture.PlayerSideCharacterId, assignments[0].TargetCharacterId, StringComparison.Ordinal)
-                    && string.Equals(fixture.OpponentCharacterId, assignments[1].TargetCharacterId, StringComparison.Ordinal)
-                    && fixture.Diagnostics.IndexOf("global_session_events_suppressed=1", StringComparison.Ordinal) >= 0;
-
-                var result = new TestCommandResult
-                {
-                    TestId = prefix + "_ArmSelection",
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = "production_hideout_fixture_role_swap",
-                    Success = fixtureHonored,
-                    Detail =
-                        $"profile={profileId};fixtureHonored={(fixtureHonored ? 1 : 0)};" +
-                        $"playerRole={fixture.PlayerRoleId};opponentRole={fixture.OpponentRoleId};" +
-                        $"playerChar={fixture.PlayerSideCharacterId};opponentChar={fixture.OpponentCharacterId};" +
-                        $"formCountQualifierIgnored={(fixture.Diagnostics.IndexOf("fixture_kind=production_hideout_role_swap", StringComparison.Ordinal) >= 0 ? 1 : 0)};" +
-                        $"globalSessionSuppressed={(fixture.Diagnostics.IndexOf("global_session_events_suppressed=1", StringComparison.Ordinal) >= 0 ? 1 : 0)};" +
-                        $"form1RewardAssertOk={(rewardOk ? 1 : 0)};{DescribeForm1RewardWindowAssertion(captiveState, captiveMaterialized, out _)}",
-                    TimestampUtc = DateTime.UtcNow.ToString("O")
-                };
-                BroadcastResult(result);
-                Log.ShowInformation($"[BT TEST] {prefix}: {(result.Success ? "OK" : "FAIL")} - {result.Detail}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new ArmSelectionStep { BaseTestId = prefix, Behavior = this }.Execute);
         }
 
         // ── Village ────────────────────────────────────────────────────────
@@ -1057,26 +850,7 @@ namespace BannerlordTogether.Testing
 
         private void QueueSimulatedBanditBattleSmoke(string prefix = "SimBattle")
         {
-            _steps.Enqueue(() =>
-            {
-                // The spawn result is reported whatever the outcome. Map cleanup is queued after
-                // it, so a failed spawn still leaves a clean map for the next suite.
-                bool ok = TrySpawnSimulatedBanditBattle(out string detail);
-                var result = new TestCommandResult
-                {
-                    TestId = prefix + "_Spawn",
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = "simulated_bandit_battle",
-                    Success = ok,
-                    Detail = detail,
-                    ActualString = Campaign.Current?.MapEventManager?.MapEvents?.Count.ToString() ?? "(no manager)",
-                    ExpectedString = "1+ Bandit PMapEvent",
-                    TimestampUtc = DateTime.UtcNow.ToString("O")
-                };
-                BroadcastResult(result);
-                Log.ShowInformation($"[BT TEST] S08_SimulatedBanditBattle_Spawn: {(ok ? "OK" : "FAIL")} - {detail}", Color.White);
-                RunNextStep();
-            });
+            _steps.Enqueue(new BanditBattleCleanupStep { BaseTestId = prefix, Behavior = this }.Execute);
 
             QueueCleanMapStateForE2E(prefix + "_PostBattleCleanMap", 5f);
         }

@@ -2,6 +2,7 @@ using System;
 using Diagnostics;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.CampaignSystem.GameState;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Settlements;
@@ -406,6 +407,29 @@ namespace BannerlordTogether.Testing
                    MapEvent.PlayerMapEvent == null &&
                    Mission.Current == null &&
                    !CoopSession.InSpNativeBattle;
+        }
+
+        /// <summary>
+        /// Closes whatever encounter the host is left in: the player encounter is finished and an
+        /// encounter or battle menu still on screen is exited, so the map is reachable again. Each
+        /// part is best effort and only logged when it throws.
+        /// </summary>
+        private static void ClearEncounterMenuForE2E(string reason)
+        {
+            ClearHostPlayerEncounterForTest(reason);
+            try
+            {
+                var menuId = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId;
+                if (!string.IsNullOrEmpty(menuId) && PlayerEncounter.Current == null)
+                {
+                    GameMenu.ExitToLast();
+                    DiagnosticLog2.Background($"[BT TEST] {reason}: exited menu {menuId} while returning to MapState");
+                }
+            }
+            catch (Exception ex)
+            {
+                DiagnosticLog2.Background($"[BT TEST] {reason}: failed to exit encounter menu: {ex.GetBaseException().Message}");
+            }
         }
 
         private static string DescribeCleanMapStateForE2E()
