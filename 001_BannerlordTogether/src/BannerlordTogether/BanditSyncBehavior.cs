@@ -1064,7 +1064,7 @@ namespace BannerlordTogether
         private static void ApplyPacketAiLocks(MobileParty party)
         {
             party.Ai.SetDoNotMakeNewDecisions(true);
-            party.Ai.SetDoNotAttackMainParty(durationInHours: 9999);
+            party.Ai.SetDoNotAttackMainParty(hours: 9999);
         }
 
         private static void LogBanditMirrorApplyFailure(string source, BanditSpawnPacket packet,

@@ -204,7 +204,7 @@ namespace BannerlordTogether
             return RequestSharedClanPreflight(
                 assets,
                 scaryConfirmationAccepted,
-                FiefPolicy.Cancel);
+                FiefPolicy.Block);
         }
 
         internal uint RequestLocalSharedClanJoinApplyForMvp()
@@ -215,13 +215,13 @@ namespace BannerlordTogether
             return RequestSharedClanJoinApply(
                 assets,
                 true,
-                FiefPolicy.Cancel,
+                FiefPolicy.Block,
                 true);
         }
 
         internal uint RequestHostSharedClanPreflightForClient(
             bool scaryConfirmationAccepted,
-            FiefPolicy fiefPolicy = FiefPolicy.Cancel)
+            FiefPolicy fiefPolicy = FiefPolicy.Block)
         {
             if (!CoopSession.IsHost)
             {
@@ -1678,13 +1678,13 @@ namespace BannerlordTogether
             }
 
             _lastDomainSignature = domain.Signature();
-            DiagnosticLog2.Runtime($"[CLAN-DOMAIN] State source={source} mode={domain.Validation().Status} reason={domain.Validation().Reason} " +
-                       $"localSlot={domain.LocalIdentity().Slot} localHero={domain.LocalIdentity().HeroId} localClan={domain.LocalIdentity().ClanId} " +
-                       $"remoteSlot={domain.RemoteIdentity().Slot} remoteHero={domain.RemoteIdentity().HeroId} remoteClan={domain.RemoteIdentity().ClanId} " +
-                       $"shared={(domain.ClanLink().SharedClanDomainExists ? 1 : 0)} sharedClan={EmptyAsNone(domain.ClanLink().SharedClanId)} " +
-                       $"authority={domain.ClanLink().RemoteHeroAuthority} ghostHero={EmptyAsNone(domain.GhostList().HeroId())} " +
-                       $"ghostParties={domain.GhostList().PartyIds().Length} remoteClanObject={EmptyAsNone(domain.GhostList().RemoteClanId)} " +
-                       $"dormant={domain.Session().Kind} sharedProbe={(_sharedClanMembershipProbeActive ? 1 : 0)} " +
+            DiagnosticLog2.Runtime($"[CLAN-DOMAIN] State source={source} mode={domain.Validation().Status()} reason={domain.Validation().Reason()} " +
+                       $"localSlot={domain.LocalIdentity().Scope()} localHero={domain.LocalIdentity().PrimaryId()} localClan={domain.LocalIdentity().SecondaryId()} " +
+                       $"remoteSlot={domain.RemoteIdentity().Scope()} remoteHero={domain.RemoteIdentity().PrimaryId()} remoteClan={domain.RemoteIdentity().SecondaryId()} " +
+                       $"shared={(domain.ClanLink().IsSameClan() ? 1 : 0)} sharedClan={EmptyAsNone(domain.ClanLink().ClanId())} " +
+                       $"authority={domain.ClanLink().ResultSide()} ghostHero={EmptyAsNone(domain.GhostList().HeroId())} " +
+                       $"ghostParties={domain.GhostList().PartyIds().Length} remoteClanObject={EmptyAsNone(domain.GhostList().ClanId())} " +
+                       $"dormant={domain.Session().Kind()} sharedProbe={(_sharedClanMembershipProbeActive ? 1 : 0)} " +
                        $"sharedProbeClan={EmptyAsNone(_sharedClanMembershipProbeLogicalClanId)}");
         }
 
@@ -2444,7 +2444,7 @@ namespace BannerlordTogether
             FiefPolicy fiefPolicy,
             bool requireSeparateMode)
         {
-            if (fiefPolicy != FiefPolicy.TransferToHost)
+            if (fiefPolicy != FiefPolicy.Transfer)
             {
                 return Array.Empty<string>();
             }
@@ -2541,7 +2541,7 @@ namespace BannerlordTogether
                 return;
             }
 
-            if (packet.FiefPolicy != (byte)FiefPolicy.TransferToHost)
+            if (packet.FiefPolicy != (byte)FiefPolicy.Transfer)
             {
                 return;
             }
@@ -3351,7 +3351,7 @@ namespace BannerlordTogether
 
             var characterSlotId = GetActiveCharacterSlotIdForOwner(LayerKind.Value2);
             var baseline = new ClanSnapshot(
-                FormKind.NonMemberOriginal,
+                FormKind.Dormant,
                 LayerKind.Value2,
                 "player_faction",
                 "Client:player_faction",
@@ -3788,6 +3788,18 @@ namespace BannerlordTogether
         MainHeroPrisoner,
         Fugitive,
         MainHeroFugitive,
+    }
+
+    /// <summary>
+    /// What a shared-clan join does with the joining clan's fiefs. Stored as a byte in the
+    /// packets; Block (the zero value) lets any fief block the transition, Skip2 leaves fiefs
+    /// out of the join, Transfer remaps them to the target clan.
+    /// </summary>
+    public enum FiefPolicy : byte
+    {
+        Block,
+        Skip2,
+        Transfer,
     }
 
     public enum JoinApplyOutcome : byte

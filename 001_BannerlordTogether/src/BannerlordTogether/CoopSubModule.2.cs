@@ -924,7 +924,6 @@ namespace BannerlordTogether
                 return;
             }
 
-            CoopSession.State = CoopSessionState.Hosting_NoSave;
             DiagnosticLog2.Info(
                 "[BT HOSTING] " +
                 $"FreshSandboxCampaignInitialized mode={_pendingFreshSandboxHostStart.HostMode} " +

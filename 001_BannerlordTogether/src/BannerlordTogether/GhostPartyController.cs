@@ -1802,7 +1802,7 @@ namespace BannerlordTogether
         private static Clan ResolveOrCreateRemoteClan(Hero hero)
         {
             if (!RemoteClanSync.TryGetRemoteClanId(out string factionId))
-                factionId = RemoteClanSync.GetFactionKey(LayerKind.Normal);
+                factionId = RemoteClanSync.GetFactionKey(LayerKind.Value0);
             if (string.IsNullOrEmpty(factionId))
                 factionId = "bt_remote_player_faction";
 

@@ -569,7 +569,7 @@ namespace BannerlordTogether
             reason = "";
             switch (parsedAction)
             {
-                case ModuleKind.Value0:
+                case ModuleKind.Unset:
                     return TryStartTradeFromInteraction(remotePeerSide, out reason);
                 case ModuleKind.Value1:
                     RequestHostSaveResyncFromActionMenu();
@@ -846,7 +846,7 @@ namespace BannerlordTogether
 
             var transactionId = clanSync.RequestHostSharedClanPreflightForClient(
                 false,
-                FiefPolicy.AllowInviteCreationWithoutRemoteClan);
+                FiefPolicy.Skip2);
             ShowInfo(
                 $"[BT] Checking shared clan join ({transactionId}).",
                 Colors.Cyan);

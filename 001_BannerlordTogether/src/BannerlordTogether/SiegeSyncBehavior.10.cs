@@ -391,8 +391,8 @@ namespace BannerlordTogether {
         expected.SetMode(mode);
         expected.SetTarget(PhaseKind.Value2);
         expected.SetOrigin(mode == MergedSiegeMode.Attacker
-          ? QueueKind.AttackerOwner
-          : QueueKind.DefenderKeep);
+          ? QueueKind.Value1
+          : QueueKind.Value2);
         expected.SetDestination(QualityKind.Value1);
         expected.SetRoute(RegionKind.Value0);
         expected.SetSeed(battleId);

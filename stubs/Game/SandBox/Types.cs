@@ -1,7 +1,6 @@
 // Stand-in for the game's API: the sandbox campaign's game managers and the agent component that
 // ties an agent to its party.
 using System;
-using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.MountAndBlade;
@@ -42,13 +41,14 @@ namespace SandBox
             LoadedGameResult = loadedGameResult;
         }
 
-        public SandBoxGameManager(Action<CampaignGameStarter> onNewGameCreated)
+        /// <summary>The launcher calls onNewGameCreated once it has created the new campaign.</summary>
+        public SandBoxGameManager(Action onNewGameCreated)
         {
             OnNewGameCreated = onNewGameCreated;
         }
 
         public LoadResult LoadedGameResult { get; }
-        public Action<CampaignGameStarter> OnNewGameCreated { get; }
+        public Action OnNewGameCreated { get; }
         public bool IsLoadingSavedGame => LoadedGameResult != null;
     }
 }
