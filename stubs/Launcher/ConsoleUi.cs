@@ -161,7 +161,7 @@ namespace Launcher
                 for (int i = 0; i < _data.InquiryElements.Count; i++)
                 {
                     InquiryElement element = _data.InquiryElements[i];
-                    Console.WriteLine("  " + (i + 1) + ") " + element.Title + (element.IsEnabled ? "" : " (not available)")
+                    Console.WriteLine("  " + (i + 1) + ") " + element.Title?.Replace("\n", " - ") + (element.IsEnabled ? "" : " (not available)")
                         + (string.IsNullOrEmpty(element.Hint) ? "" : " - " + element.Hint));
                 }
                 string count = _data.MinSelectableOptionCount == _data.MaxSelectableOptionCount

@@ -1,6 +1,6 @@
 // The stand-in launcher: starts the game a module asked for through MBGameManager.StartNewGame (a new
 // sandbox campaign from the launcher's campaign.xml, or a loaded save's campaign), lets the modules add
-// their behaviors, raises the campaign's start events, finishes character creation, shows the map, and
+// their behaviors, raises the campaign's start events, opens character creation for a new game, shows the map, and
 // ticks the campaign while the map is the active state.
 using System;
 using System.Collections.Generic;
@@ -44,15 +44,7 @@ namespace Launcher
                 Start(manager);
             }
 
-            GameState active = GameStateManager.Current?.ActiveState;
-            if (active is CharacterCreationState)
-            {
-                FinishCharacterCreation();
-            }
-            else if (active is MapState && Campaign.Current != null)
-            {
-                Campaign.Current.FrameTick(dt);
-            }
+            if (IsOnMap) Campaign.Current.FrameTick(dt);
         }
 
         private void Start(SandBoxGameManager manager)
@@ -78,7 +70,7 @@ namespace Launcher
             }
             else
             {
-                manager.OnNewGameCreated?.Invoke(starter);
+                manager.OnNewGameCreated?.Invoke();
                 CampaignEventDispatcher.Instance.OnNewGameCreated(starter);
             }
             CampaignEventDispatcher.Instance.OnSessionLaunched(starter);
@@ -89,14 +81,6 @@ namespace Launcher
             Console.WriteLine("[launcher] Campaign started: " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name
                 + ", " + Campaign.Current.Settlements.Count + " settlements, " + Campaign.Current.MobileParties.Count + " parties.");
             if (load == null) states.PushState(states.CreateState<CharacterCreationState>());
-        }
-
-        /// <summary>Character creation keeps the main hero the campaign data gives, then returns to the map.</summary>
-        private static void FinishCharacterCreation()
-        {
-            Console.WriteLine("[launcher] Character creation: " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name + ".");
-            GameStateManager.Current.PopState();
-            CampaignEventDispatcher.Instance.OnCharacterCreationIsOver();
         }
 
         /// <summary>Ends the running game before another starts: the modules are told, the old behaviors stop listening.</summary>

@@ -1,5 +1,5 @@
 // The stand-in launcher: the game's own screens as text: the main menu (its initial state options),
-// the saved games' list, any other screen a module opens, and the campaign map.
+// character creation, the saved games' list, any other screen a module opens, and the campaign map.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,9 +22,12 @@ namespace Launcher
     {
         private readonly GameRunner _game;
         private readonly Prompt _mainMenu = new MainMenuPrompt();
-        private readonly Prompt _map = new MapPrompt();
+        private Prompt _map;
+        private Campaign _mapCampaign;
         private ScreenBase _screen;
         private Prompt _screenPrompt;
+        private GameState _creation;
+        private Prompt _creationPrompt;
 
         public Menus(GameRunner game) { _game = game; }
 
@@ -52,7 +55,21 @@ namespace Launcher
                 }
                 return _screenPrompt;
             }
-            if (_game.IsOnMap) return _map;
+            GameState active = GameStateManager.Current?.ActiveState;
+            if (active is CharacterCreationState)
+            {
+                if (active != _creation) _creationPrompt = new CharacterCreationPrompt(_creation = active);
+                return _creationPrompt;
+            }
+            if (_game.IsOnMap)
+            {
+                if (Campaign.Current != _mapCampaign)
+                {
+                    _mapCampaign = Campaign.Current;
+                    _map = new MapPrompt();
+                }
+                return _map;
+            }
             return Game.Current == null ? _mainMenu : null;
         }
 
@@ -138,6 +155,28 @@ namespace Launcher
             public override bool Answer(string line)
             {
                 if (ScreenManager.TopScreen == _screen) ScreenManager.PopScreen();
+                return true;
+            }
+        }
+
+        /// <summary>Character creation asks for the main hero's name, then returns to the map.</summary>
+        private sealed class CharacterCreationPrompt : Prompt
+        {
+            private readonly GameState _state;
+
+            public CharacterCreationPrompt(GameState state) { _state = state; }
+
+            public override void Print()
+            {
+                Console.WriteLine("== Character creation ==");
+                Console.WriteLine("  Name your hero of " + Clan.PlayerClan?.Name + "; an empty line keeps \"" + Hero.MainHero?.Name + "\".");
+            }
+
+            public override bool Answer(string line)
+            {
+                if (line.Length > 0) Hero.MainHero.SetName(new TextObject(line), new TextObject(line));
+                if (GameStateManager.Current.ActiveState == _state) GameStateManager.Current.PopState();
+                CampaignEventDispatcher.Instance.OnCharacterCreationIsOver();
                 return true;
             }
         }

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text.Json;
 using System.Xml.Linq;
 using TaleWorlds.MountAndBlade;
 
@@ -97,13 +98,33 @@ namespace Launcher
             return ordered;
         }
 
-        /// <summary>A module's own dependencies (Harmony, LiteNetLib) are found beside its DLL.</summary>
+        /// <summary>A module's own dependencies (Harmony, LiteNetLib): beside its DLL, else where its
+        /// .deps.json places them in the NuGet packages folder.</summary>
         private static Assembly ResolveFromModuleBins(AssemblyLoadContext context, AssemblyName name)
         {
+            string packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES")
+                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
             foreach (string folder in BinFolders)
             {
                 string path = Path.Combine(folder, name.Name + ".dll");
                 if (File.Exists(path)) return context.LoadFromAssemblyPath(path);
+                foreach (string depsFile in Directory.GetFiles(folder, "*.deps.json"))
+                {
+                    using JsonDocument deps = JsonDocument.Parse(File.ReadAllText(depsFile));
+                    JsonElement libraries = deps.RootElement.GetProperty("libraries");
+                    foreach (JsonProperty target in deps.RootElement.GetProperty("targets").EnumerateObject())
+                    foreach (JsonProperty library in target.Value.EnumerateObject())
+                    {
+                        if (!library.Value.TryGetProperty("runtime", out JsonElement runtime)
+                            || !libraries.TryGetProperty(library.Name, out JsonElement info)
+                            || !info.TryGetProperty("path", out JsonElement libraryPath)) continue;
+                        foreach (JsonProperty file in runtime.EnumerateObject())
+                        {
+                            path = Path.Combine(packages, libraryPath.GetString(), file.Name);
+                            if (Path.GetFileNameWithoutExtension(file.Name) == name.Name && File.Exists(path)) return context.LoadFromAssemblyPath(path);
+                        }
+                    }
+                }
             }
             return null;
         }

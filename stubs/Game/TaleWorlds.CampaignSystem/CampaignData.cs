@@ -2,7 +2,8 @@
 // Build creates a campaign's objects from it through the stand-in's own factories (a new game's data
 // file or a save's payload); Capture writes the running campaign back in the same form, which is what
 // SaveHandler.SaveAs puts after the save's MetaData header, so a save the host writes is what a client
-// builds. The form: <Campaign id time mainHero playerClan> with Cultures, Characters (troops), Kingdoms,
+// builds. The form: <Campaign id time mainHero playerClan> with Cultures (their basic troops and party
+// template), Characters (troops and templates), Kingdoms,
 // Clans, Heroes, Settlements (Town, Castle, Village), Stances, Parties (Lord, Garrison, Militia,
 // Villager, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
 using System;
@@ -45,7 +46,19 @@ namespace TaleWorlds.CampaignSystem
                 troop.Level = Int(e, "level", 1);
                 troop.Occupation = Enum<Occupation>(e, "occupation");
                 troop.IsBasicTroop = Bool(e, "basic");
+                troop.IsFemale = Bool(e, "female");
                 campaign.AddCharacter(troop);
+            }
+            foreach (XElement e in Items(root, "Cultures"))
+            {
+                CultureObject culture = MBObjectManager.Instance.GetObject<CultureObject>(Id(e));
+                culture.BasicTroop = Find<CharacterObject>(e, "basicTroop");
+                culture.EliteBasicTroop = Find<CharacterObject>(e, "eliteTroop");
+                XElement template = e.Element("PartyTemplate");
+                if (template == null) continue;
+                culture.DefaultPartyTemplate = MBObjectManager.Instance.RegisterObject(new PartyTemplateObject(Id(template)));
+                foreach (XElement stack in template.Elements("Stack"))
+                    culture.DefaultPartyTemplate.Stacks.Add(new PartyTemplateStack(Find<CharacterObject>(stack, "troop"), Int(stack, "min"), Int(stack, "max")));
             }
 
             foreach (XElement e in Items(root, "Kingdoms"))
@@ -172,11 +185,14 @@ namespace TaleWorlds.CampaignSystem
                 Attr("playerClan", Clan.PlayerClan?.StringId));
 
             IEnumerable<CultureObject> cultures = MBObjectManager.Instance.GetObjectTypeList<CultureObject>();
-            root.Add(new XElement("Cultures", cultures.Select(c => new XElement("Culture", Attr("id", c.StringId), Attr("name", c.Name)))));
+            root.Add(new XElement("Cultures", cultures.Select(c => new XElement("Culture", Attr("id", c.StringId), Attr("name", c.Name),
+                Attr("basicTroop", c.BasicTroop?.StringId), Attr("eliteTroop", c.EliteBasicTroop?.StringId),
+                c.DefaultPartyTemplate == null ? null : new XElement("PartyTemplate", Attr("id", c.DefaultPartyTemplate.StringId),
+                    c.DefaultPartyTemplate.Stacks.Select(t => new XElement("Stack", Attr("troop", t.Character?.StringId), Attr("min", t.MinValue), Attr("max", t.MaxValue))))))));
 
             root.Add(new XElement("Characters", campaign.Characters.Where(c => !c.IsHero).Select(c => new XElement("Character",
                 Attr("id", c.StringId), Attr("name", c.Name), Attr("culture", c.Culture?.StringId), Attr("tier", c.Tier), Attr("level", c.Level),
-                Attr("occupation", c.Occupation), Attr("basic", c.IsBasicTroop)))));
+                Attr("occupation", c.Occupation), Attr("basic", c.IsBasicTroop), Attr("female", c.IsFemale)))));
 
             root.Add(new XElement("Kingdoms", campaign.Kingdoms.Select(k => new XElement("Kingdom",
                 Attr("id", k.StringId), Attr("name", k.Name), Attr("culture", k.Culture?.StringId), Attr("rulingClan", k.RulingClan?.StringId)))));
@@ -252,7 +268,8 @@ namespace TaleWorlds.CampaignSystem
         private static XAttribute Attr(string name, object value) =>
             value == null ? null : new XAttribute(name, value is IFormattable f ? f.ToString(null, Invariant) : value is bool b ? (b ? "true" : "false") : value.ToString());
 
-        /// <summary>The behavior values as Value elements (key, text); values of other than plain types are left out.</summary>
+        /// <summary>The behavior values as Value elements (key, text escaped as in a URI, since a value may hold
+        /// characters XML can't); values of other than plain types are left out.</summary>
         private sealed class DataStore : IDataStore
         {
             private readonly XElement _behavior;
@@ -271,12 +288,13 @@ namespace TaleWorlds.CampaignSystem
                 if (IsSaving)
                 {
                     if (!(data is IConvertible)) return false;
-                    _behavior.Add(new XElement("Value", new XAttribute("key", key), Convert.ToString(data, Invariant)));
+                    _behavior.Add(new XElement("Value", new XAttribute("key", key), Uri.EscapeDataString(Convert.ToString(data, Invariant))));
                     return true;
                 }
                 XElement saved = _behavior.Elements("Value").FirstOrDefault(v => (string)v.Attribute("key") == key);
                 if (saved == null) return false;
-                data = typeof(T).IsEnum ? (T)System.Enum.Parse(typeof(T), saved.Value) : (T)Convert.ChangeType(saved.Value, typeof(T), Invariant);
+                string text = Uri.UnescapeDataString(saved.Value);
+                data = typeof(T).IsEnum ? (T)System.Enum.Parse(typeof(T), text) : (T)Convert.ChangeType(text, typeof(T), Invariant);
                 return true;
             }
         }
