@@ -148,7 +148,7 @@ namespace BannerlordTogether.Marriage
             {
                 reasons.Add("host-authority-required");
             }
-            if (!context.Clan.NativeLeaders.A())
+            if (!context.Clan.NativeLeaders.PreserveLocalNativeLeaders)
             {
                 reasons.Add("native-leader-preservation-required");
             }
