@@ -29,97 +29,37 @@ namespace BannerlordTogether.Testing
     {
         private void QueueClientWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            // The packet and log text are built when the step runs, not when it is queued. The
-            // Token used is whatever _companionAssetSmokeTarget holds at that moment, for example
-            // after a sidecar read or a resolve step queued earlier.
-            _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = "client_warparty_present",
-                ExpectedInt = expectedPresent,
-                TimeoutSeconds = timeoutSeconds
-            }, "watching completed client war-party observation syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartClientWarPartyPresentStep(testId, expectedPresent, timeoutSeconds));
         }
 
         private void QueueClientWarPartyHostObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
-            _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = "client_warparty_present",
-                ExpectedInt = expectedPresent,
-                TimeoutSeconds = timeoutSeconds
-            }, "waiting for host canonical client war-party observation syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartHostWarPartyPresentStep(testId, expectedPresent, timeoutSeconds));
         }
 
         private void QueueClientWarPartyRemoteStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            // expected is run against the target at step time, so it sees tokens changed by
-            // earlier steps.
-            _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = key,
-                ExpectedString = expected(_companionAssetSmokeTarget),
-                TimeoutSeconds = timeoutSeconds
-            }, "watching completed client war-party remote observation syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartClientWarPartyBindingStep(testId, key, expected, timeoutSeconds));
         }
 
         private void QueueClientWarPartyHostStringObservation(string testId, string key, Func<SmokeTarget, string> expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = key,
-                ExpectedString = expected(_companionAssetSmokeTarget),
-                TimeoutSeconds = timeoutSeconds
-            }, "waiting for host canonical client war-party string syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartHostWarPartyStringStep(testId, key, expected, timeoutSeconds));
         }
 
         private void QueueClientWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = key,
-                ExpectedInt = expected,
-                TimeoutSeconds = timeoutSeconds
-            }, "watching completed client war-party remote int observation syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartClientWarPartyIntStep(testId, key, expected, timeoutSeconds));
         }
 
         private void QueueClientWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() => StartObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = key,
-                ExpectedInt = expected,
-                TimeoutSeconds = timeoutSeconds
-            }, "waiting for host canonical client war-party int syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartHostWarPartyIntStep(testId, key, expected, timeoutSeconds));
         }
 
         private void QueueClientWarPartyFinanceObservation(string testId, float timeoutSeconds)
         {
-            _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Key = "client_warparty_finance_applied",
-                TimeoutSeconds = timeoutSeconds
-            }, "watching completed client war-party finance observation syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartClientWarPartyFinanceCacheStep(testId, timeoutSeconds));
         }
 
         private void QueueClientWarPartyIncomeSnapshotFixture()
@@ -235,17 +175,7 @@ namespace BannerlordTogether.Testing
 
         private void QueueClientWarPartyFinanceIncomeObservation(string testId, int expectedIncome, bool consumePending, float timeoutSeconds)
         {
-            // The consume or peek choice travels in the Mission field of the packet.
-            _steps.Enqueue(() => StartRemoteObservation(testId, new TestCommandPacket
-            {
-                TestId = testId,
-                Mode = TestCommandMode.Observe,
-                TargetKind = TestTargetKind.Campaign,
-                Mission = consumePending ? "consume" : "peek",
-                Key = "client_warparty_finance_income",
-                ExpectedInt = expectedIncome,
-                TimeoutSeconds = timeoutSeconds
-            }, "watching client war-party income consume=" + consumePending + " syncId=" + _companionAssetSmokeTarget.Token));
+            _steps.Enqueue(() => StartClientWarPartyFinanceIncomeStep(testId, consumePending, expectedIncome, timeoutSeconds));
         }
 
         private void QueueClientWarPartyArmySiegeFixture()
@@ -709,25 +639,9 @@ namespace BannerlordTogether.Testing
 
         private void QueueClientWarPartyArmySiegeRemoteStringObservation(string testId, string key, Func<ArmySmokeTarget, string> expected, float timeoutSeconds)
         {
-            _steps.Enqueue(() =>
-            {
-                if (_armySmokeTarget == null || _armySmokeTarget.RecordId == 0)
-                {
-                    RecordSkip(testId, "no companion army siege fixture exists");
-                    RunNextStep();
-                    return;
-                }
-
-                StartRemoteObservation(testId, new TestCommandPacket
-                {
-                    TestId = testId,
-                    Mode = TestCommandMode.Observe,
-                    TargetKind = TestTargetKind.Campaign,
-                    Key = key,
-                    ExpectedString = expected(_armySmokeTarget),
-                    TimeoutSeconds = timeoutSeconds
-                }, "watching client war-party remote string syncId=" + _armySmokeTarget.RecordId);
-            });
+            // The step carries the fixture's sync id as TargetId, which the client keys need to
+            // find the war party.
+            _steps.Enqueue(new ArmyObservationStep { Owner = this, TestId = testId, Key = key, ExpectedSelector = expected, TimeoutSeconds = timeoutSeconds }.Observe);
         }
 
         private void QueueClientWarPartyArmySiegeCleanup()

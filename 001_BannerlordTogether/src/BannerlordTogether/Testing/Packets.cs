@@ -38,14 +38,6 @@ namespace BannerlordTogether.Testing
         public string ExpectedString;
         public float Tolerance;
         public float TimeoutSeconds;
-        /// <summary>
-        /// Host-side detail of the command: the hero, party, text and mission choice a step keeps
-        /// with its command for the report.
-        /// </summary>
-        public string HeroId;
-        public string PartyId;
-        public string Text;
-        public string Mission;
     }
 
     public struct TestReportPacket
