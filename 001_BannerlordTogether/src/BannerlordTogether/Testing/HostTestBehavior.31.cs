@@ -37,7 +37,6 @@ using SandBox;
 using SandBox.CampaignBehaviors;
 using SandBox.GameComponents;
 using SandBox.View;
-using SandBox.View.Map;
 using TaleWorlds.CampaignSystem.Encounters;
 using SandBox.View.Menu;
 using SandBox.View.Missions;
