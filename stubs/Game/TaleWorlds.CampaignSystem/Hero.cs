@@ -340,11 +340,11 @@ namespace TaleWorlds.CampaignSystem
             set => _heroObject = value;
         }
 
-        public bool IsHero => _heroObject != null;
-        public bool IsPlayerCharacter => _heroObject != null && _heroObject == Hero.MainHero;
+        public override bool IsHero => _heroObject != null;
+        public override bool IsPlayerCharacter => _heroObject != null && _heroObject == Hero.MainHero;
 
         private TextObject _name;
-        public TextObject Name
+        public override TextObject Name
         {
             get => _heroObject?.Name ?? _name;
             set => _name = value;
