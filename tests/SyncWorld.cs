@@ -19,6 +19,7 @@ namespace BannerlordTogether.Tests
         private readonly MBObjectManager _objects = new MBObjectManager();
         private readonly GameStateManager _states = new GameStateManager();
         private readonly Clan _playerClan;
+        private MobileParty _mainParty;
 
         /// <summary>Each side has its player: clan "player_faction" led by "main_hero".</summary>
         public SyncWorld()
@@ -36,8 +37,21 @@ namespace BannerlordTogether.Tests
             GameStateManager.Current = _states;
             TaleWorlds.CampaignSystem.Clan.PlayerClan = _playerClan;
             Hero.MainHero = _playerClan?.Leader;
+            MobileParty.MainParty = _mainParty;
             return this;
         }
+
+        /// <summary>The player's own party, led by the main hero.</summary>
+        public MobileParty MainParty(float x = 0f, float y = 0f)
+        {
+            Enter();
+            _mainParty ??= LordParty(Hero.MainHero, x, y);
+            MobileParty.MainParty = _mainParty;
+            return _mainParty;
+        }
+
+        public static ItemObject Item(string id) =>
+            MBObjectManager.Instance.GetObject<ItemObject>(id) ?? MBObjectManager.Instance.RegisterObject(new ItemObject(id));
 
         public Kingdom Kingdom(string id, Clan ruler)
         {
