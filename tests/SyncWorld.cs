@@ -78,6 +78,26 @@ namespace BannerlordTogether.Tests
             return settlement;
         }
 
+        public Settlement Village(string id, Settlement bound)
+        {
+            Settlement settlement = Settlement.CreateSettlement(id);
+            settlement.SetSettlementComponent(new TaleWorlds.CampaignSystem.Settlements.Village { Bound = bound });
+            return settlement;
+        }
+
+        /// <summary>A bandit clan whose parties start from a template of five "<paramref name="id"/>_bandit",
+        /// and its hideout.</summary>
+        public Settlement Hideout(string id, string clanId)
+        {
+            Clan clan = TaleWorlds.CampaignSystem.Clan.CreateClan(clanId);
+            clan.IsBanditFaction = true;
+            clan.DefaultPartyTemplate = new PartyTemplateObject(clanId + "_template");
+            clan.DefaultPartyTemplate.Stacks.Add(new PartyTemplateStack(Troop(clanId + "_bandit"), 5, 9));
+            Settlement settlement = Settlement.CreateSettlement(id);
+            settlement.SetSettlementComponent(new TaleWorlds.CampaignSystem.Settlements.Hideout());
+            return settlement;
+        }
+
         public MobileParty LordParty(Hero lord, float x, float y)
         {
             return LordPartyComponent.CreateLordParty(lord.StringId + "_party_1", lord, new CampaignVec2(new Vec2(x, y), true), 0f, null, lord);
@@ -137,6 +157,7 @@ namespace BannerlordTogether.Tests
             foreach (PropertyInfo instance in Instances) instance.SetValue(null, null);
             Instances.Clear();
             BannerlordTogether.Diagnostics.PartyRegistry.Clear();
+            TestCommands.WorldPartyRegistry.ClearAll();
             Campaign.Current = null;
             GameStateManager.Current = null;
             MobileParty.MainParty = null;
