@@ -35,7 +35,7 @@ namespace BannerlordTogether.Diagnostics
             string redacted = BracketedIpv6.Replace(
                 value,
                 match => IsIp(match.Groups["ip"].Value, System.Net.Sockets.AddressFamily.InterNetworkV6)
-                    ? RedactedText
+                    ? "[" + RedactedText + "]"
                     : match.Value);
             redacted = BareIpv6.Replace(
                 redacted,

@@ -796,6 +796,7 @@ namespace BannerlordTogether.Network
                 || ex is EncoderFallbackException
                 || ex is EndOfStreamException
                 || ex is IndexOutOfRangeException
+                || ex is InvalidOperationException
                 || ex is InvalidDataException
                 || ex is IOException;
         }
