@@ -14,11 +14,6 @@ using Xunit;
 
 namespace BannerlordTogether.Tests
 {
-    [CollectionDefinition("Static state", DisableParallelization = true)]
-    public sealed class StaticStateCollection
-    {
-    }
-
     /// <summary>
     /// The host's save goes out through the coordinator's own send path (its packets are caught
     /// where the server would put them on the wire) and comes in through a client's control queue.
