@@ -24,8 +24,8 @@ namespace BannerlordTogether.BattleLink;
 /// Flow:
 /// 1. Read the result (from a finished folder or from a received packet)
 /// 2. Find the parties of the player's MapEvent by party id
-/// 3. Apply casualties via MapEventParty.OnTroopKilled / OnTroopWounded / OnTroopRouted
-/// 4. Apply XP to surviving troops
+/// 3. Apply XP to the troops that survive
+/// 4. Apply casualties via MapEventParty.OnTroopKilled / OnTroopWounded / OnTroopRouted
 /// 5. Call SetOverrideWinner and drive the encounter forward
 /// </summary>
 public class BattleLinkResultApplier : CampaignBehaviorBase
@@ -112,6 +112,15 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
             DiagnosticLog.Info("[CLIENT BATTLELINK] No active MapEvent — applying casualties directly to main party roster.");
 
             var mainParty = MobileParty.MainParty;
+            // XP is given before the casualties leave the roster, since it subtracts the killed
+            // from each troop's count.
+            var modifiedPartyResult = !string.IsNullOrEmpty(ghostPartyId)
+                ? result.PartyResults.FirstOrDefault(pr => pr.PartyId == ghostPartyId)
+                : null;
+            // A null party result means no kills are subtracted, so every member counts as a
+            // survivor for XP.
+            ApplyXpToRoster(mainParty.MemberRoster, result.XpPerSurvivor, modifiedPartyResult);
+
             // Without a ghost id there is no way to tell which PartyResult belongs to this client,
             // so no casualties are applied.
             if (!string.IsNullOrEmpty(ghostPartyId))
@@ -130,14 +139,6 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
             {
                 DiagnosticLog.Info("[CLIENT BATTLELINK] GhostPartyId not set — casualties skipped (old host version?)");
             }
-
-            // XP for surviving main-party soldiers.
-            var modifiedPartyResult = !string.IsNullOrEmpty(ghostPartyId)
-                ? result.PartyResults.FirstOrDefault(pr => pr.PartyId == ghostPartyId)
-                : null;
-            // A null party result means no kills are subtracted, so every member counts as a
-            // survivor for XP.
-            ApplyXpToRoster(mainParty.MemberRoster, result.XpPerSurvivor, modifiedPartyResult);
 
             // If the player's side lost, the main hero is taken prisoner.
             var playerSideStr = result.HostIsAttacker ? "Attacker" : "Defender";
@@ -192,22 +193,8 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
                  $"parties={result.PartyResults.Count} PlayerSide={mapEvent.PlayerSide} " +
                  $"BattleState={mapEvent.BattleState}");
 
-        // Apply per-party casualties
-        foreach (var partyResult in result.PartyResults)
-        {
-            // A party missing from the MapEvent is skipped rather than failing, so the other
-            // parties still get their results.
-            var mep = FindMapEventParty(mapEvent, partyResult.PartyId);
-            if (mep == null)
-            {
-                DiagnosticLog.Info($"[BATTLELINK APPLY] Party not found in MapEvent: {partyResult.PartyId}");
-                continue;
-            }
-
-            ApplyCasualties(mep, partyResult);
-        }
-
-        // Apply XP to player party troops
+        // Apply XP to player party troops, before the casualties below take the killed out of
+        // the rosters it counts from
         if (result.XpPerSurvivor > 0)
         {
             var playerSide = mapEvent.PlayerSide == BattleSideEnum.Attacker
@@ -226,6 +213,21 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
                         partyResult);
                 }
             }
+        }
+
+        // Apply per-party casualties
+        foreach (var partyResult in result.PartyResults)
+        {
+            // A party missing from the MapEvent is skipped rather than failing, so the other
+            // parties still get their results.
+            var mep = FindMapEventParty(mapEvent, partyResult.PartyId);
+            if (mep == null)
+            {
+                DiagnosticLog.Info($"[BATTLELINK APPLY] Party not found in MapEvent: {partyResult.PartyId}");
+                continue;
+            }
+
+            ApplyCasualties(mep, partyResult);
         }
 
         // Override the winner, force the encounter state to Wait and let
