@@ -156,6 +156,13 @@ namespace BannerlordTogether.SpNativeBattle
             _lastMovementProgressLogTimeByObject.Clear();
             _projectileReplayFailures.Clear();
             LogObjectsOnce("init");
+            // While inactive, each drain would put every packet straight back in its queue and
+            // never end; the tick drains them once the mission is active.
+            if (!IsActiveForThisMission())
+            {
+                return;
+            }
+
             DrainPendingDeploymentPackets();
             DrainPendingPackets();
             DrainPendingProjectiles();

@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using BannerlordTogether.SpNativeBattle;
+using TaleWorlds.Engine;
+using TaleWorlds.MountAndBlade;
+using Xunit;
+
+namespace BannerlordTogether.Tests
+{
+    [Collection("Static state")]
+    public class BattleRuleTests
+    {
+        private static BattleAgentSpawnPacket Spawn(string battleId, ushort index, byte owner, byte controller, string characterId, string heroId = null) =>
+            new BattleAgentSpawnPacket
+            {
+                BattleId = battleId,
+                AgentIndex = index,
+                OwnerPlayerId = owner,
+                ControllingPlayerId = controller,
+                CharacterStringId = characterId,
+                HeroStringId = heroId,
+            };
+
+        [Fact]
+        public void SpawnLedgerCountsEachAgentOnceByOwnerAndCatchesPlayerControlledNeutrals()
+        {
+            try
+            {
+                AgentSpawnBinder.ClearEntitySnapshotsForNewBattle("b1");
+                AgentSpawnBinder.A(Spawn("b1", 1, 0, 0, "host_lord", "host_lord"));
+                AgentSpawnBinder.A(Spawn("b1", 2, 0, 255, "recruit"));
+                AgentSpawnBinder.A(Spawn("b1", 2, 0, 255, "recruit"));   // the same agent sent again
+                AgentSpawnBinder.A(Spawn("b1", 3, 1, 1, "guest_lord", "guest_lord"));
+                AgentSpawnBinder.A(Spawn("b1", 4, 1, 255, "archer"));
+                AgentSpawnBinder.A(Spawn("b1", 5, 1, 255, "archer"));
+                AgentSpawnBinder.A(Spawn("b1", 6, 255, 255, "looter"));
+
+                Assert.True(AgentSpawnBinder.MatchesExpected(1, 2, 1, 1, out string detail), detail);
+                Assert.False(AgentSpawnBinder.A(out _));
+
+                // A player's hero spawned from nobody's party makes the composition invalid.
+                AgentSpawnBinder.A(Spawn("b1", 7, 255, 1, "guest_lord", "guest_lord"));
+                Assert.True(AgentSpawnBinder.A(out string failure));
+                Assert.Equal("guest_lord:1", failure);
+
+                // The first spawn of another battle starts a fresh ledger.
+                AgentSpawnBinder.A(Spawn("b2", 1, 0, 0, "host_lord", "host_lord"));
+                Assert.True(AgentSpawnBinder.MatchesExpected(0, 0, 1, 0, out detail), detail);
+                Assert.False(AgentSpawnBinder.A(out _));
+            }
+            finally
+            {
+                AgentSpawnBinder.ClearEntitySnapshotsForNewBattle("");
+            }
+        }
+
+        [Fact]
+        public void FallbackSpawnsAreCountedByWhoControlsOrOwnsTheAgent()
+        {
+            try
+            {
+                AgentSpawnBinder.ClearEntitySnapshotsForNewBattle("b1");
+                var agent = new Agent();
+                AgentSpawnBinder.RegisterFallbackSpawn(Spawn("b1", 1, 1, 1, "guest_lord"), agent);
+                AgentSpawnBinder.RegisterFallbackSpawn(Spawn("b1", 2, 1, 255, "archer"), agent);
+                AgentSpawnBinder.RegisterFallbackSpawn(Spawn("b1", 3, 0, 255, "recruit"), agent);
+                AgentSpawnBinder.RegisterFallbackSpawn(Spawn("b1", 4, 255, 255, "looter"), agent);
+                AgentSpawnBinder.RegisterFallbackSpawn(Spawn("b1", 5, 1, 1, "guest_lord"), null);
+
+                Assert.Equal(1, AgentSpawnBinder.GetClientMainFallbackCount());
+                Assert.Equal(1, AgentSpawnBinder.GetClientFallbackCount());
+                Assert.Equal(2, AgentSpawnBinder.GetHostFallbackCount());
+            }
+            finally
+            {
+                AgentSpawnBinder.ClearEntitySnapshotsForNewBattle("");
+            }
+        }
+
+        private static BattleSiegeObjectStatePacket Gate(string battleId, ushort sequence, CastleGate.GateState state) =>
+            new BattleSiegeObjectStatePacket
+            {
+                BattleId = battleId,
+                SceneName = "siege_scene",
+                SequenceNumber = sequence,
+                MissionObjectId = 42,
+                ObjectKind = 2,
+                State = (int)state,
+            };
+
+        [Fact]
+        public async Task ClientAppliesSiegeGateStateInSequenceOrderPerObject()
+        {
+            var mission = new Mission { SceneName = "siege_scene" };
+            var sync = new SpNativeSiegeObjectSyncBehavior();
+            try
+            {
+                Mission.Current = mission;
+                CoopSession.IsClient = true;
+                CoopSession.InSpNativeBattle = true;
+                CoopSession.SpNativeBattleId = "siege_1";
+                mission.AddMissionBehavior(new MissionSiegeEnginesLogic(new List<MissionSiegeWeapon>(), new List<MissionSiegeWeapon>()));
+
+                // Sent before the client's behavior exists, and before the scene has its gate: kept for later.
+                SpNativeSiegeObjectSyncBehavior.HandlePacket(Gate("siege_1", 65535, CastleGate.GateState.Open));
+                Task init = Task.Run(() => mission.AddMissionBehavior(sync));
+                Assert.Same(init, await Task.WhenAny(init, Task.Delay(5000)));
+                var gate = new CastleGate { Id = new MissionObjectId(42) };
+                mission.AddMissionObject(gate);
+                sync.OnMissionTick(0.1f);
+                Assert.Equal(CastleGate.GateState.Open, gate.State);
+
+                SpNativeSiegeObjectSyncBehavior.HandlePacket(Gate("siege_1", 65534, CastleGate.GateState.Closed));
+                Assert.Equal(CastleGate.GateState.Open, gate.State);
+
+                SpNativeSiegeObjectSyncBehavior.HandlePacket(Gate("siege_1", 1, CastleGate.GateState.Closed));
+                Assert.Equal(CastleGate.GateState.Closed, gate.State);
+
+                SpNativeSiegeObjectSyncBehavior.HandlePacket(Gate("siege_0", 2, CastleGate.GateState.Open));
+                Assert.Equal(CastleGate.GateState.Closed, gate.State);
+            }
+            finally
+            {
+                mission.RemoveMissionBehavior(sync);
+                Mission.Current = null;
+                CoopSession.Reset(false);
+            }
+        }
+    }
+}
