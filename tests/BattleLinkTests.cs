@@ -18,9 +18,6 @@ using Xunit;
 
 namespace BannerlordTogether.Tests
 {
-    [CollectionDefinition("Static state")]
-    public class StaticStateCollection { }
-
     /// <summary>
     /// A campaign on the stand-in for one test: the host's party against an enemy lord, with the
     /// guest's ghost party on the host's side, the BattleLink behaviors launched and the module's
