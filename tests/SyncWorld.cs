@@ -160,6 +160,7 @@ namespace BannerlordTogether.Tests
             TestCommands.WorldPartyRegistry.ClearAll();
             Campaign.Current = null;
             GameStateManager.Current = null;
+            SandBox.View.Map.MapScreen.Instance = null;
             MobileParty.MainParty = null;
             Hero.MainHero = null;
             TaleWorlds.CampaignSystem.Clan.PlayerClan = null;
