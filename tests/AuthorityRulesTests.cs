@@ -94,6 +94,31 @@ namespace BannerlordTogether.Tests
         }
 
         [Fact]
+        public void SyncedPartyIsFoundByItsSyncIdAloneElseByItsIdLeaderOrCaravanOwner()
+        {
+            using var world = new AuthorityCampaign();
+            MobileParty lordParty = world.LordParty("party_1", world.Hero("lord_1"));
+            MobileParty caravan = CaravanPartyComponent.CreateCaravanParty(world.Hero("merchant_1"), world.Settlement("town_1"));
+            TestCommands.WorldPartyRegistry.UpdateRegistration(77, WorldPartyKind.Caravan, caravan, "caravan-77");
+            TestCommands.WorldPartyRegistry.PutPendingEntry(79, WorldPartyKind.Caravan, "caravan-79", "merchant_1", "disbanded");
+
+            PartyResolver.ResolutionResult Resolve(ulong syncId, WorldPartyKind kind, string stringId, string leader = "", string owner = "") =>
+                PartyResolver.ResolveDetailed(syncId, (byte)kind, stringId, leader, owner, "", "", "");
+
+            // A sync id of a tracked kind decides alone: a string id naming another party is never used.
+            Assert.Same(caravan, Resolve(77, WorldPartyKind.Caravan, "party_1").ResolvedParty);
+            Assert.Equal("client-worldparty-not-created-yet", Resolve(78, WorldPartyKind.Caravan, "party_1").GetBlockReason());
+            Assert.Equal("worldparty-kind-mismatch", Resolve(77, WorldPartyKind.Villager, "party_1").GetBlockReason());
+            Assert.Equal("worldparty-already-removed", Resolve(79, WorldPartyKind.Caravan, "party_1").GetBlockReason());
+            Assert.Null(Resolve(5, WorldPartyKind.None, "party_1").ResolvedParty);
+
+            Assert.Same(lordParty, Resolve(0, WorldPartyKind.None, "party_1").ResolvedParty);
+            Assert.Equal("resolved-by-leaderhero", Resolve(0, WorldPartyKind.None, "party_gone", "lord_1").GetResolutionKind());
+            Assert.Same(caravan, Resolve(0, WorldPartyKind.None, "party_gone", "lord_gone", "merchant_1").ResolvedParty);
+            Assert.Null(Resolve(0, WorldPartyKind.None, "party_gone", "lord_gone", "merchant_gone").ResolvedParty);
+        }
+
+        [Fact]
         public void SaveRosterFitsTheSaveFieldByDroppingInactiveSlotsAndReadsBack()
         {
             ClientRoster Roster(string activeHeroData, string otherHeroData)
