@@ -47,7 +47,7 @@ namespace BannerlordTogether.Tests
 
         public PatchTests(PatchedModule module) { _module = module; }
 
-        [Fact(Skip = "stand-in lacks HideoutMissionController+MissionSide (SpawnTroops, SpawnRemainingTroopsForBossFight, _side) and UsableMachine.OnFormationLeave(Formation)")]
+        [Fact]
         public void BootstrapAppliesEveryPatchClassAndManualPatch()
         {
             string[] failed = _module.Messages.Where(m => m.Contains("failed")).ToArray();

@@ -84,6 +84,25 @@ namespace SandBox.Missions.MissionLogics.Hideout
         private void CheckBattleResolved()
         {
         }
+
+        /// <summary>One side of the hideout fight: it spawns its troops when the stage calls for them.</summary>
+        private class MissionSide
+        {
+            private readonly BattleSideEnum _side;
+
+            public MissionSide(BattleSideEnum side)
+            {
+                _side = side;
+            }
+
+            public void SpawnTroops()
+            {
+            }
+
+            public void SpawnRemainingTroopsForBossFight()
+            {
+            }
+        }
     }
 
     /// <summary>The ambush of a hideout: the stealth stage, the battle, then the boss.</summary>

@@ -66,6 +66,11 @@ namespace TaleWorlds.MountAndBlade
         {
         }
 
+        /// <summary>A formation stops using this machine.</summary>
+        public virtual void OnFormationLeave(Formation formation)
+        {
+        }
+
         /// <summary>How much the AI of a side wants to man this machine; the stand-in has no AI, so none.</summary>
         protected virtual float GetDetachmentWeightAux(BattleSideEnum side)
         {
