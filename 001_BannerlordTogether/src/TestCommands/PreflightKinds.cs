@@ -6,10 +6,11 @@ namespace TestCommands
     internal enum PreflightOutcome : byte
     {
         Blocked,
-        Blocked2,
-        Handoff,
         Joining,
-        Ready2
+        Ready2,
+        // Other names the callers use for the outcomes above.
+        Blocked2 = Blocked,
+        Handoff = Ready2
     }
 
     /// <summary>

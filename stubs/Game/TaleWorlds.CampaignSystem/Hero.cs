@@ -159,7 +159,20 @@ namespace TaleWorlds.CampaignSystem
         public bool IsFemale { get; set; }
         public Occupation Occupation { get; set; }
 
-        public Hero Spouse { get; set; }
+        private Hero _spouse;
+
+        /// <summary>Setting a spouse links the spouse back and unlinks the former one.</summary>
+        public Hero Spouse
+        {
+            get => _spouse;
+            set
+            {
+                Hero former = _spouse;
+                _spouse = value;
+                if (former != null && former != value && former._spouse == this) former._spouse = null;
+                if (value != null) value._spouse = this;
+            }
+        }
         public Hero Father { get; set; }
         public Hero Mother { get; set; }
         public MBList<Hero> Children => _children;
