@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Party.PartyComponents;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.Library;
+using Xunit;
+
+namespace BannerlordTogether.Tests
+{
+    [Collection("Static state")]
+    public class SyncBattleTests : IDisposable
+    {
+        public void Dispose() => SyncWorld.Reset();
+
+        [Fact]
+        public void OutcomeOfAHostAiBattleIsAppliedOnTheClient()
+        {
+            var host = new SyncWorld();
+            var client = new SyncWorld();
+            foreach (SyncWorld world in new[] { host, client })
+            {
+                world.Enter();
+                world.Clan("clan_a", "lord_a");
+                world.LordParty(Hero.Find("lord_a"), 10f, 10f).MemberRoster.AddToCounts(SyncWorld.Troop("recruit"), 20);
+                Settlement hideout = world.Hideout("hideout_1", "looters");
+                Clan looters = Clan.FindFirst(c => c.StringId == "looters");
+                BanditPartyComponent.CreateBanditParty("looters_1", looters, hideout.Hideout, false, looters.DefaultPartyTemplate, new CampaignVec2(new Vec2(11f, 10f), true));
+            }
+            host.Enter();
+            BattlePartyRef lord = BattleSyncBehavior.BuildPartyRef(Hero.Find("lord_a").PartyBelongedTo);
+            BattlePartyRef bandits = BattleSyncBehavior.BuildPartyRef(MobileParty.All.Single(p => p.StringId == "looters_1"));
+
+            client.Enter();
+            CoopSession.IsClient = true;
+            var battle = new BattleSyncBehavior();
+            battle.ApplyBattleStart(new BattleStartPacket { BattleId = 7, IsHostAuthority = true, AttackerParties = new[] { lord }, DefenderParties = new[] { bandits } });
+            battle.ApplyBattleEnd(new BattleEndPacket { BattleId = 7 });
+            battle.ApplyBattleResult(new BattleResultPacket
+            {
+                BattleId = 7,
+                Parties = new[]
+                {
+                    new BattlePartyOutcome { Party = lord, TroopTypeIds = new[] { "lord_a", "recruit" }, TroopCounts = new[] { 1, 16 }, TroopWounded = new[] { 0, 3 } },
+                    new BattlePartyOutcome { Party = bandits, IsDestroyed = true },
+                },
+            });
+
+            var roster = Hero.Find("lord_a").PartyBelongedTo.MemberRoster;
+            Assert.Equal(16, roster.GetTroopCount(SyncWorld.Troop("recruit")));
+            Assert.DoesNotContain(MobileParty.All, p => p.StringId == "looters_1" && p.IsActive);
+        }
+    }
+}
