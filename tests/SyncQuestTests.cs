@@ -38,9 +38,12 @@ namespace BannerlordTogether.Tests
             Assert.Empty(QuestSyncBehavior.SuppressedNotableIds);
         }
 
+        /// <summary>Once the client takes a quest the host stops offering it (the client told it so);
+        /// that must not block the client's own quest.</summary>
         [Fact]
         public void QuestTheClientIsRunningItselfIsNeverBlocked()
         {
+            HostAdvertises("notable_1", "notable_2", "notable_3");
             Hero.Find("notable_2").Issue.StartIssueWithQuest();
 
             HostAdvertises("notable_1", "notable_3");
