@@ -42,8 +42,12 @@ namespace BannerlordTogether.Tests
             return clan;
         }
 
-        public MobileParty LordParty(string id, Hero leader) =>
-            LordPartyComponent.CreateLordParty(id, leader, CampaignVec2.Zero, 0f, null, leader);
+        public MobileParty LordParty(string id, Hero leader)
+        {
+            MobileParty party = LordPartyComponent.CreateLordParty(id, leader, CampaignVec2.Zero, 0f, null, leader);
+            party.StringId = id;
+            return party;
+        }
 
         public Settlement Settlement(string id, bool village = false)
         {

@@ -71,6 +71,7 @@ namespace BannerlordTogether.Tests
             Hero lord = Hero.CreateHero(heroId);
             lord.Name = new TextObject(heroId);
             MobileParty party = LordPartyComponent.CreateLordParty(partyId, lord, CampaignVec2.Zero, 0f, null, lord);
+            party.StringId = partyId;
             foreach (var (troop, count) in troops)
                 party.MemberRoster.AddToCounts(troop, count);
             return party;

@@ -100,7 +100,7 @@ namespace BannerlordTogether.Tests
 
         public MobileParty LordParty(Hero lord, float x, float y)
         {
-            return LordPartyComponent.CreateLordParty(lord.StringId + "_party_1", lord, new CampaignVec2(new Vec2(x, y), true), 0f, null, lord);
+            return LordPartyComponent.CreateLordParty(lord.StringId, lord, new CampaignVec2(new Vec2(x, y), true), 0f, null, lord);
         }
 
         public static CharacterObject Troop(string id) => CharacterObject.Find(id) ?? CharacterObject.CreateFrom(id);

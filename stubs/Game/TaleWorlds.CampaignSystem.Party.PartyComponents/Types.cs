@@ -122,10 +122,13 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
             if (_partyLeaderAtStart != null) ChangePartyLeader(_partyLeaderAtStart);
         }
 
+        /// <summary>The party's id is the base id with "_party_" and the first free number from 1.</summary>
         public static MobileParty CreateLordParty(string stringId, Hero hero, CampaignVec2 position, float spawnRadius, Settlement spawnSettlement, Hero partyLeader)
         {
             var component = new LordPartyComponent(hero, partyLeader, new InitializationArgs(position, spawnRadius, spawnSettlement));
-            MobileParty party = MobileParty.CreateParty(stringId, component, p => p.ActualClan = hero?.Clan);
+            int number = 1;
+            while (Campaign.Current?.MobileParties.Any(p => p.StringId == stringId + "_party_" + number) == true) number++;
+            MobileParty party = MobileParty.CreateParty(stringId + "_party_" + number, component, p => p.ActualClan = hero?.Clan);
             if (spawnSettlement != null && position == spawnSettlement.GatePosition && spawnSettlement.IsFortification)
                 EnterSettlementAction.ApplyForParty(party, spawnSettlement);
             return party;
