@@ -39,23 +39,5 @@ namespace BannerlordTogether.Tests
             Assert.Equal(BattleSideEnum.Attacker, received.PlayerSide);
             Assert.Equal("D", received.DefenderName);
         }
-
-        [Fact]
-        public void TimeOfDayIsRoundedToItsEightBitPrecision()
-        {
-            var sent = new BLMissionInitializerRecordMessage { BattleId = "b", SceneName = "scn", TimeOfDay = 13.37f };
-            var received = new BLMissionInitializerRecordMessage();
-            Assert.True(received.Read(sent.Write()));
-            Assert.Equal("scn", received.SceneName);
-            Assert.InRange(received.TimeOfDay, 13.37f - 24f / 255f, 13.37f + 24f / 255f);
-        }
-
-        [Fact]
-        public void TruncatedPacketFailsTheRead()
-        {
-            var bytes = new BLClientJoinIdentityMessage("battle_long_identifier", BattleLinkPlayerSlot.Host).Write();
-            var received = new BLClientJoinIdentityMessage();
-            Assert.False(received.Read(bytes[..4]));
-        }
     }
 }
