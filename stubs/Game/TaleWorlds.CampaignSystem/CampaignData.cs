@@ -149,6 +149,7 @@ namespace TaleWorlds.CampaignSystem
                     default:
                         Hero owner = Hero.Find((string)e.Attribute("owner"));
                         party = LordPartyComponent.CreateLordParty(Id(e), owner, Position(e), 0f, null, Hero.Find((string)e.Attribute("leader")) ?? owner);
+                        party.StringId = Id(e); // the party keeps the id it was saved with
                         break;
                 }
                 party.Position = Position(e);
