@@ -8,12 +8,18 @@ using Xunit;
 
 namespace BannerlordTogether.Tests
 {
+    /// <summary>The tests whose host listens on the module's fixed port: one at a time, alone.</summary>
+    [CollectionDefinition("Port 47770", DisableParallelization = true)]
+    public class Port47770Collection
+    {
+    }
+
     /// <summary>
     /// The stand-in launcher started twice, as the README says: a host that creates a sandbox co-op
     /// campaign through its menus, and a client that joins it by Direct IP over loopback. The client
     /// must load the host's save and reach its ready state, as the module's own log tells.
     /// </summary>
-    [Collection("Static state")]
+    [Collection("Port 47770")]
     public class LauncherTests
     {
         private static readonly TimeSpan StepLimit = TimeSpan.FromSeconds(60);
@@ -57,14 +63,14 @@ namespace BannerlordTogether.Tests
             }
         }
 
-        private static string Read(string path)
+        internal static string Read(string path)
         {
             if (!File.Exists(path)) return "";
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             return new StreamReader(stream).ReadToEnd();
         }
 
-        private static void WaitUntil(Func<bool> condition, string what)
+        internal static void WaitUntil(Func<bool> condition, string what)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
@@ -75,7 +81,7 @@ namespace BannerlordTogether.Tests
         }
 
         /// <summary>The host listens on the module's fixed port; another co-op host on this machine holds it.</summary>
-        private static void WaitForHostPortFree()
+        internal static void WaitForHostPortFree()
         {
             var clock = Stopwatch.StartNew();
             while (true)
@@ -93,7 +99,7 @@ namespace BannerlordTogether.Tests
         }
 
         /// <summary>The launcher as a process: its output is kept line by line, its input answers prompts.</summary>
-        private sealed class LauncherProcess : IDisposable
+        internal sealed class LauncherProcess : IDisposable
         {
             private readonly Process _process;
             private readonly List<string> _lines = new List<string>();

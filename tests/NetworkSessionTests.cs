@@ -14,7 +14,7 @@ namespace BannerlordTogether.Tests
     {
     }
 
-    [Collection("Static state")]
+    [Collection("Port 47770")]
     public class NetworkSessionTests
     {
         /// <summary>

@@ -34,10 +34,10 @@ namespace BannerlordTogether
         public const string SharedModeGhostTrackerQuestId = "bt_shared_remote_player_tracker";
 
         /// <summary>
-        /// The host's check whether a party id is the remote player's ghost party.
+        /// The check whether a party id is the remote player's ghost party (on the host and on a client).
         /// </summary>
         internal static Func<string, bool> IsGhostPartyIdServer = partyId =>
-            CoopSession.IsHost && !string.IsNullOrEmpty(partyId) && CoopSession.GhostPartyIds.Contains(partyId);
+            !string.IsNullOrEmpty(partyId) && CoopSession.GhostPartyIds.Contains(partyId);
         private const float SharedModeMapVisibilityMinimumDifficulty = 0.01f;
         private const float SharedModeMapVisibilityEpsilon = 0.001f;
 

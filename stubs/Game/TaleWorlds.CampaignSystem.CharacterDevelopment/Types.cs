@@ -56,6 +56,9 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
             }
         }
 
+        /// <summary>The perks made so far, registered again with each new game's object manager.</summary>
+        internal static readonly MBList<PerkObject> Made = new MBList<PerkObject>();
+
         public PerkObject(string stringId) : base(stringId) { }
 
         public SkillObject Skill { get; private set; }
@@ -64,6 +67,7 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
         internal static PerkObject Create(string stringId, SkillObject skill, float requiredSkillValue)
         {
             var perk = new PerkObject(stringId) { Skill = skill, RequiredSkillValue = requiredSkillValue };
+            Made.Add(perk);
             MBObjectManager.Instance?.RegisterObject(perk);
             return perk;
         }

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
+using TaleWorlds.CampaignSystem.CharacterDevelopment;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Party.PartyComponents;
 using TaleWorlds.CampaignSystem.Roster;
@@ -33,6 +34,11 @@ namespace TaleWorlds.CampaignSystem
             XElement root = document.Root;
             campaign.UniqueGameId = (string)root.Attribute("id") ?? Guid.NewGuid().ToString("N");
             campaign.CampaignTimeNow = CampaignTime.Hours(Float(root, "time"));
+
+            // The game's skills and perks belong to every game's objects, also a game started after another.
+            foreach (TaleWorlds.Core.SkillObject skill in DefaultSkills.All) MBObjectManager.Instance.RegisterObject(skill);
+            DefaultPerks.EnsureInitialized();
+            foreach (PerkObject perk in PerkObject.Made) MBObjectManager.Instance.RegisterObject(perk);
 
             foreach (XElement e in Items(root, "Cultures"))
                 MBObjectManager.Instance.RegisterObject(new CultureObject(Id(e)) { Name = Text(e) });
