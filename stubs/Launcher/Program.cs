@@ -15,6 +15,7 @@ using System.IO;
 using System.Threading;
 using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
+using TaleWorlds.MountAndBlade.View.Tableaus;
 using TaleWorlds.SaveSystem;
 using TaleWorlds.ScreenSystem;
 
@@ -41,6 +42,7 @@ namespace Launcher
             var globalStates = new GameStateManager();
             Module.CurrentModule = new Module { GlobalGameStateManager = globalStates };
             GameStateManager.Current = globalStates;
+            ThumbnailCacheManager.Current = new ThumbnailCacheManager();
             globalStates.PushState(globalStates.CreateState<InitialState>());
             Menus.AddGameOptions(() => _quit = true);
 
