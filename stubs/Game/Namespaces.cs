@@ -1,6 +1,5 @@
 // Stand-in for the game's API: namespaces that the modules import and that hold nothing they use yet.
 namespace SandBox.BoardGames.MissionLogics { internal static class NamespaceMarker { } }
-namespace SandBox.GameComponents { internal static class NamespaceMarker { } }
 namespace SandBox.Missions.MissionLogics.Arena { internal static class NamespaceMarker { } }
 namespace SandBox.Missions.MissionLogics.Towns { internal static class NamespaceMarker { } }
 namespace SandBox.Objects { internal static class NamespaceMarker { } }
@@ -9,7 +8,6 @@ namespace TaleWorlds.AudioSystem { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.BarterSystem { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.Battles { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.CharacterCreationContent { internal static class NamespaceMarker { } }
-namespace TaleWorlds.CampaignSystem.ComponentInterfaces { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.Conversation.Tags { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.GauntletUI.Mission { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.Inventory { internal static class NamespaceMarker { } }
@@ -37,7 +35,6 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.MapNotification { intern
 namespace TaleWorlds.CampaignSystem.ViewModelCollection.MapNotification.Item { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.ViewModelCollection.MobilePartyTracker { internal static class NamespaceMarker { } }
 namespace TaleWorlds.CampaignSystem.ViewModelCollection.Party { internal static class NamespaceMarker { } }
-namespace TaleWorlds.Core.ImageIdentifiers { internal static class NamespaceMarker { } }
 namespace TaleWorlds.Core.ViewModelCollection { internal static class NamespaceMarker { } }
 namespace TaleWorlds.Core.ViewModelCollection.ImageIdentifiers { internal static class NamespaceMarker { } }
 namespace TaleWorlds.Engine.InputSystem { internal static class NamespaceMarker { } }
@@ -66,9 +63,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.EscapeMenu { internal sta
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.FormationMarker { internal static class NamespaceMarker { } }
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.MPLobby.Multiplayer { internal static class NamespaceMarker { } }
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.Multiplayer.FormationTroopCarousel { internal static class NamespaceMarker { } }
-namespace TaleWorlds.MountAndBlade.ViewModelCollection.OrderOfBattle { internal static class NamespaceMarker { } }
 namespace TaleWorlds.MountAndBlade.ViewModelCollection.TeamSelection { internal static class NamespaceMarker { } }
-namespace TaleWorlds.SaveSystem.Load { internal static class NamespaceMarker { } }
 namespace TaleWorlds.TwoDimension { internal static class NamespaceMarker { } }
 namespace TaleWorlds.TwoDimension.Standalone { internal static class NamespaceMarker { } }
 namespace TaleWorlds.GauntletUI.Data { internal static class NamespaceMarker { } }
