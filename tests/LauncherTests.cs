@@ -8,12 +8,6 @@ using Xunit;
 
 namespace BannerlordTogether.Tests
 {
-    /// <summary>The tests whose host listens on the module's fixed port: one at a time, alone.</summary>
-    [CollectionDefinition("Port 47770", DisableParallelization = true)]
-    public class Port47770Collection
-    {
-    }
-
     /// <summary>
     /// The stand-in launcher started twice, as the README says: a host that creates a sandbox co-op
     /// campaign through its menus, and a client that joins it by Direct IP over loopback. The client
