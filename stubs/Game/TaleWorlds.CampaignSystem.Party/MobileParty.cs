@@ -239,7 +239,7 @@ namespace TaleWorlds.CampaignSystem.Party
             Ai.AiBehaviorInteractable = interactablePoint;
         }
 
-        public void SetMoveModeHold() => SetMove(AiBehavior.Hold, null, null, Position);
+        public void SetMoveModeHold() => SetMove(AiBehavior.None, null, null, Position);
         public void SetMoveGoToPoint(CampaignVec2 point, NavigationType navigationType) => SetMove(AiBehavior.GoToPoint, null, null, point);
         public void SetMoveGoToSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingThePort) => SetMove(AiBehavior.GoToSettlement, settlement, null, settlement?.GatePosition ?? Position);
         public void SetMoveBesiegeSettlement(Settlement settlement, NavigationType navigationType) => SetMove(AiBehavior.BesiegeSettlement, settlement, null, settlement?.GatePosition ?? Position);

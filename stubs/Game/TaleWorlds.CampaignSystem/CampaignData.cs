@@ -5,7 +5,7 @@
 // builds. The form: <Campaign id time mainHero playerClan> with Cultures (their basic troops and party
 // template), Characters (troops and templates), Kingdoms,
 // Clans, Heroes, Settlements (Town, Castle, Village), Stances, Parties (Lord, Garrison, Militia,
-// Villager, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
+// Villager, Bandit, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -83,6 +83,7 @@ namespace TaleWorlds.CampaignSystem
                 clan.Kingdom = Find<Kingdom>(e, "kingdom");
                 clan.AddRenown(Float(e, "renown"), false);
                 clan.Influence = Float(e, "influence");
+                clan.IsBanditFaction = Bool(e, "bandit");
             }
 
             foreach (XElement e in Items(root, "Heroes"))
@@ -152,6 +153,7 @@ namespace TaleWorlds.CampaignSystem
                     case "Garrison": party = GarrisonPartyComponent.CreateGarrisonParty(Id(e), home); break;
                     case "Militia": party = MilitiaPartyComponent.CreateMilitiaParty(Id(e), home); break;
                     case "Villager": party = VillagerPartyComponent.CreateVillagerParty(Id(e), home.Village); break;
+                    case "Bandit": party = BanditPartyComponent.CreateLooterParty(Id(e), Find<Clan>(e, "clan"), home, false, null, Position(e)); break;
                     default:
                         Hero owner = Hero.Find((string)e.Attribute("owner"));
                         party = LordPartyComponent.CreateLordParty(Id(e), owner, Position(e), 0f, null, Hero.Find((string)e.Attribute("leader")) ?? owner);
@@ -206,7 +208,8 @@ namespace TaleWorlds.CampaignSystem
 
             root.Add(new XElement("Clans", campaign.Clans.Select(c => new XElement("Clan",
                 Attr("id", c.StringId), Attr("name", c.Name), Attr("culture", c.Culture?.StringId), Attr("kingdom", c.Kingdom?.StringId),
-                Attr("leader", c.Leader?.StringId), Attr("renown", c.Renown), Attr("influence", c.Influence), Attr("home", c.InitialHomeSettlement?.StringId)))));
+                Attr("leader", c.Leader?.StringId), Attr("renown", c.Renown), Attr("influence", c.Influence), Attr("home", c.InitialHomeSettlement?.StringId),
+                Attr("bandit", c.IsBanditFaction)))));
 
             root.Add(new XElement("Heroes", campaign.AliveHeroes.Concat(campaign.DeadOrDisabledHeroes).Select(h => new XElement("Hero",
                 Attr("id", h.StringId), Attr("name", h.Name), Attr("firstName", h.FirstName), Attr("clan", h.Clan?.StringId), Attr("companionOf", h.CompanionOf?.StringId),
@@ -226,7 +229,7 @@ namespace TaleWorlds.CampaignSystem
 
             root.Add(new XElement("Parties", campaign.MobileParties.Where(p => PartyType(p) != null).Select(p => new XElement("Party",
                 Attr("id", p.StringId), Attr("type", PartyType(p)), Attr("owner", p.LordPartyComponent?.Owner?.StringId),
-                Attr("leader", p.LordPartyComponent?.Leader?.StringId), Attr("home", p.LordPartyComponent == null ? p.HomeSettlement?.StringId : null),
+                Attr("leader", p.LordPartyComponent?.Leader?.StringId), Attr("home", p.LordPartyComponent == null ? p.HomeSettlement?.StringId : null), Attr("clan", p.IsBandit ? p.ActualClan?.StringId : null),
                 Attr("settlement", p.CurrentSettlement?.StringId), Attr("x", p.Position.x), Attr("y", p.Position.y),
                 Roster("Troop", p.MemberRoster), Roster("Prisoner", p.PrisonRoster)))));
 
@@ -240,7 +243,7 @@ namespace TaleWorlds.CampaignSystem
         }
 
         private static string PartyType(MobileParty party) =>
-            party.IsLordParty ? "Lord" : party.IsGarrison ? "Garrison" : party.IsMilitia ? "Militia" : party.IsVillager ? "Villager" : null;
+            party.IsLordParty ? "Lord" : party.IsGarrison ? "Garrison" : party.IsMilitia ? "Militia" : party.IsVillager ? "Villager" : party.IsBandit ? "Bandit" : null;
 
         private static IEnumerable<XElement> Roster(string name, TroopRoster roster) =>
             roster.GetTroopRoster().Select(t => new XElement(name, Attr("id", t.Character.StringId), Attr("count", t.Number), Attr("wounded", t.WoundedNumber)));
