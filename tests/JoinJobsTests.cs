@@ -42,6 +42,9 @@ namespace BannerlordTogether.Tests
             Assert.Contains("[BT] Spectator save shell loaded.", log);
             Assert.Contains("RunReady side=client role=Spectator state=Ready", log);
             Assert.DoesNotContain("Character creation", spectator.Output);
+            // The host's player shows on the spectator's map as a projected party.
+            WaitUntil(() => run.Log("spectator").Contains("[Ghost] Spawned party=bt_ghost_spectator_host name=Arin"),
+                () => "the host's projected party on the spectator's map\n" + run.Log("spectator"));
         }
 
         [Fact]

@@ -119,7 +119,9 @@ namespace BannerlordTogether
             // this spawn.
             var currentMode = ClanModeSyncBehavior.Instance?.CurrentMode ?? ScopeKind.Value0;
             var hasRemoteSnapshot = ClanModeSyncBehavior.Instance?.HasRemoteSnapshot == true;
-            if (ShouldDeferSpawn(currentMode, hasRemoteSnapshot))
+            // A spectator is never sent a player's clan identity (the spectator packet policy
+            // leaves it out), so its player projections spawn without waiting for it.
+            if (!CoopSession.IsSpectator && ShouldDeferSpawn(currentMode, hasRemoteSnapshot))
             {
                 DiagnosticLog2.Info($"[GHOST] SpawnDeferred reason=remote-identity-missing mode={currentMode} " +
                     $"party={state.PartyId} name=\"{Escape(state.Name ?? "")}\"");

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BannerlordTogether;
+using BannerlordTogether.Diagnostics;
 using Diagnostics;
 
 namespace Spectating
@@ -50,6 +51,7 @@ namespace Spectating
                 IsCaptive = packet.IsCaptive
             };
             ShowMovement(projection);
+            SpectatorMapAnchor.AnchorToHostProjection(packet);
         }
 
         internal void ApplySpectatorProjectionHeroData(SpectatorPlayerProjectionHeroDataPacket packet)
