@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using BannerlordTogether.Network;
 
@@ -80,8 +81,8 @@ namespace BannerlordTogether.Diagnostics
         }
 
         /// <summary>
-        /// Sends one spectator the latest packets of every projected player, movement first so the
-        /// party exists before its hero data, composition and stats arrive.
+        /// Sends one spectator the latest packets of every projected player; the spectator keeps
+        /// what arrives before the party exists and applies it once the movement spawns it.
         /// </summary>
         internal void SendSnapshot(int peerId, string reason)
         {
@@ -94,7 +95,10 @@ namespace BannerlordTogether.Diagnostics
             int sent = 0;
             foreach (ProjectionSource source in _sources.Values)
             {
-                foreach (byte[] data in new[] { source.Movement, source.HeroData, source.Composition, source.HeroStats })
+                // The packets share the source's sequence, and a spectator drops any numbered below
+                // one it already applied, so they go in the order they were numbered.
+                var cached = new[] { (source.MovementSequence, source.Movement), (source.HeroDataSequence, source.HeroData), (source.CompositionSequence, source.Composition), (source.HeroStatsSequence, source.HeroStats) };
+                foreach ((uint _, byte[] data) in cached.OrderBy(packet => packet.Item1))
                 {
                     if (data != null && server.SendToPeerReliableOrdered(peerId, data))
                     {
@@ -160,6 +164,7 @@ namespace BannerlordTogether.Diagnostics
                 MapStateReady = snapshot.MapStateReady,
                 IsCaptive = snapshot.IsCaptive
             });
+            source.MovementSequence = source.SequenceNumber;
             // Movement is sent every frame, so a lost update is simply replaced by the next one.
             CoopSession.Server?.BroadcastRawToSpectators(source.Movement);
         }
@@ -184,6 +189,7 @@ namespace BannerlordTogether.Diagnostics
                 BattleEquipmentCode = heroData.BattleEquipmentCode,
                 CivilianEquipmentCode = heroData.CivilianEquipmentCode
             });
+            source.HeroDataSequence = source.SequenceNumber;
             CoopSession.Server?.BroadcastRawReliableToSpectators(source.HeroData);
         }
 
@@ -210,6 +216,7 @@ namespace BannerlordTogether.Diagnostics
                 CompanionCivilianEquipmentCodes = composition.CompanionCivilianEquipmentCodes,
                 CompanionWounded = composition.CompanionWounded
             });
+            source.CompositionSequence = source.SequenceNumber;
             CoopSession.Server?.BroadcastRawReliableToSpectators(source.Composition);
         }
 
@@ -227,6 +234,7 @@ namespace BannerlordTogether.Diagnostics
                 AttributeValues = heroStats.AttributeValues,
                 PerkIds = heroStats.PerkIds
             });
+            source.HeroStatsSequence = source.SequenceNumber;
             CoopSession.Server?.BroadcastRawReliableToSpectators(source.HeroStats);
         }
 
@@ -266,6 +274,7 @@ namespace BannerlordTogether.Diagnostics
             internal byte[] HeroData;
             internal byte[] Composition;
             internal byte[] HeroStats;
+            internal uint MovementSequence, HeroDataSequence, CompositionSequence, HeroStatsSequence;
         }
     }
 }
