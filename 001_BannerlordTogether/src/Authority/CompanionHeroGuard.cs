@@ -178,45 +178,11 @@ namespace Authority
             string battleEquipmentCode,
             string civilianEquipmentCode)
         {
-            if (hero == null)
+            if (hero != null)
             {
-                return;
+                BannerlordTogether.CoopClientPlayerStateBehavior.ApplyCompanionSnapshot(
+                    hero, name, firstName, isFemale, cultureId, age, bodyPropertiesXml, battleEquipmentCode, civilianEquipmentCode);
             }
-
-            string resolvedName = !string.IsNullOrWhiteSpace(name)
-                ? name
-                : hero.Name?.ToString() ?? hero.StringId;
-            string resolvedFirstName = string.IsNullOrWhiteSpace(firstName) ? resolvedName : firstName;
-            hero.SetName(new TextObject(resolvedName), new TextObject(resolvedFirstName));
-            hero.IsFemale = isFemale;
-
-            if (!string.IsNullOrWhiteSpace(cultureId))
-            {
-                var culture = MBObjectManager.Instance.GetObject<CultureObject>(cultureId);
-                if (culture != null)
-                {
-                    hero.Culture = culture;
-                }
-            }
-
-            if (!string.IsNullOrWhiteSpace(bodyPropertiesXml) &&
-                BodyProperties.FromString(bodyPropertiesXml, out var bodyProperties))
-            {
-                hero.StaticBodyProperties = bodyProperties.StaticProperties;
-                hero.Weight = bodyProperties.DynamicProperties.Weight;
-                hero.Build = bodyProperties.DynamicProperties.Build;
-            }
-
-            if (age > 0f)
-            {
-                hero.SetBirthDay(CampaignTime.YearsFromNow(-age));
-            }
-
-            BannerlordTogether.CoopClientHeroDataBehavior.ApplyEquipmentAndBanner(
-                hero,
-                battleEquipmentCode ?? "",
-                civilianEquipmentCode ?? "",
-                "");
         }
 
         /// <summary>Records that the hero with this original id is owned by the other player.</summary>

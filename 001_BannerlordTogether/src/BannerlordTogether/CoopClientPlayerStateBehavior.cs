@@ -1685,7 +1685,7 @@ public class CoopClientPlayerStateBehavior : CampaignBehaviorBase
                CoopSession.IsClient && slot == LayerKind.Value1;
     }
 
-    private static void ApplyCompanionSnapshot(
+    internal static void ApplyCompanionSnapshot(
         Hero hero,
         string name,
         string firstName,
