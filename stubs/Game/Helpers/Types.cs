@@ -151,9 +151,6 @@ namespace Helpers
             Shared,
             Loot,
             Ransom,
-            PrisonerManage,
-            TroopsManage,
-            QuestTroopManage,
         }
 
         public delegate void PartyPresentationDoneButtonDelegate(PartyBase leftOwnerParty, TroopRoster leftMemberRoster, TroopRoster leftPrisonRoster,
@@ -196,7 +193,6 @@ namespace Helpers
             Default,
             Trade,
             Loot,
-            Stash,
             Warehouse,
         }
 

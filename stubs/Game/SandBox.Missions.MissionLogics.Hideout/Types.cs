@@ -11,9 +11,6 @@ namespace SandBox.Missions.MissionLogics.Hideout
     public enum HideoutMissionState
     {
         NotDecided,
-        WithoutBossFight,
-        InitialFadeOut,
-        CutSceneBegin,
         BossFightWithDuel,
         BossFightWithAll,
         StealthMode,
@@ -24,8 +21,6 @@ namespace SandBox.Missions.MissionLogics.Hideout
     public class HideoutMissionController : MissionLogic
     {
         private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.NotDecided;
-
-        public HideoutMissionState CurrentHideoutMissionState => _currentHideoutMissionState;
         public Agent BossAgent { get; private set; }
 
         /// <summary>Moves the current hideout mission to the boss fight with every troop.</summary>
@@ -90,11 +85,6 @@ namespace SandBox.Missions.MissionLogics.Hideout
         {
             private readonly BattleSideEnum _side;
 
-            public MissionSide(BattleSideEnum side)
-            {
-                _side = side;
-            }
-
             public void SpawnTroops()
             {
             }
@@ -111,8 +101,6 @@ namespace SandBox.Missions.MissionLogics.Hideout
         private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.StealthMode;
         private object _waitTimerToChangeStealthModeIntoBattle;
         private List<IAgentOriginBase> _priorAllyTroops = new List<IAgentOriginBase>();
-
-        public HideoutMissionState CurrentHideoutMissionState => _currentHideoutMissionState;
         public Agent BossAgent { get; private set; }
 
         public static void StartBossFightBattleMode()

@@ -6,7 +6,5 @@ namespace SandBox.Objects.Usables
     public class StealthAreaUsePoint : UsableMissionObject
     {
         private bool _isAlreadyUsed;
-
-        public bool IsAlreadyUsed => _isAlreadyUsed;
     }
 }

@@ -11,7 +11,6 @@ namespace SandBox.View.Map.Managers
         {
             Free,
             FollowParty,
-            MoveToPosition,
         }
 
         public CameraFollowMode CurrentCameraFollowMode { get; private set; } = CameraFollowMode.FollowParty;

@@ -34,11 +34,6 @@ namespace SandBox.ViewModelCollection.Map.Tracker
     {
         protected MapMarker TrackedObject;
 
-        public MapMarkerTrackerItemVM(MapMarker trackedObject)
-        {
-            TrackedObject = trackedObject;
-        }
-
         private bool IsVisibleOnMap()
         {
             return TrackedObject != null;

@@ -49,7 +49,6 @@ namespace SandBox
 
         public LoadResult LoadedGameResult { get; }
         public Action OnNewGameCreated { get; }
-        public bool IsLoadingSavedGame => LoadedGameResult != null;
     }
 }
 

@@ -75,9 +75,6 @@ namespace TaleWorlds.CampaignSystem.Actions
 
         public static void ApplyByLeaveKingdomAsMercenary(Clan mercenaryClan, bool showNotification = true) =>
             ApplyInternal(mercenaryClan, null, ChangeKingdomActionDetail.LeaveAsMercenary, 0, default, showNotification);
-
-        public static void ApplyByCreateKingdom(Clan clan, Kingdom newKingdom, bool showNotification = true) =>
-            ApplyInternal(clan, newKingdom, ChangeKingdomActionDetail.CreateKingdom, 0, default, showNotification);
     }
 
     /// <summary>Gives a settlement (with its bound villages) to a hero's clan.</summary>
@@ -87,12 +84,6 @@ namespace TaleWorlds.CampaignSystem.Actions
         {
             Default,
             BySiege,
-            ByBarter,
-            ByRevolt,
-            ByGift,
-            ByRebellion,
-            ByClanDestruction,
-            ByLeaveFaction,
         }
 
         private static void ApplyInternal(Settlement settlement, Hero newOwner, Hero capturerHero, ChangeOwnerOfSettlementDetail detail)
@@ -107,7 +98,6 @@ namespace TaleWorlds.CampaignSystem.Actions
 
         public static void ApplyByDefault(Hero hero, Settlement settlement) => ApplyInternal(settlement, hero, null, ChangeOwnerOfSettlementDetail.Default);
         public static void ApplyBySiege(Hero newOwner, Hero capturerHero, Settlement settlement) => ApplyInternal(settlement, newOwner, capturerHero, ChangeOwnerOfSettlementDetail.BySiege);
-        public static void ApplyByGift(Settlement settlement, Hero newOwner) => ApplyInternal(settlement, newOwner, null, ChangeOwnerOfSettlementDetail.ByGift);
     }
 
     public static class ChangeRomanticStateAction
@@ -134,10 +124,7 @@ namespace TaleWorlds.CampaignSystem.Actions
             Default,
             CausedByPlayerHostility,
             CausedByKingdomDecision,
-            CausedByRebellion,
             CausedByCrimeRatingChange,
-            CausedByKingdomCreation,
-            CausedByCallToWarAgreement,
         }
 
         private static void ApplyInternal(IFaction faction1, IFaction faction2, DeclareWarDetail declareWarDetail)
@@ -160,7 +147,6 @@ namespace TaleWorlds.CampaignSystem.Actions
         {
             Default,
             ByKingdomDecision,
-            ByPeaceOffer,
         }
 
         private static void ApplyInternal(IFaction faction1, IFaction faction2, int dailyTributeFrom1To2, int dailyTributeDuration, MakePeaceDetail detail)
@@ -196,7 +182,6 @@ namespace TaleWorlds.CampaignSystem.Actions
     public static class DisbandArmyAction
     {
         public static void ApplyByUnknownReason(Army army) { army?.DisbandArmy(); }
-        public static void ApplyByLeaderPartyRemoved(Army army) { army?.DisbandArmy(); }
     }
 
     public static class DisbandPartyAction
@@ -204,11 +189,6 @@ namespace TaleWorlds.CampaignSystem.Actions
         public static void StartDisband(MobileParty disbandParty)
         {
             if (disbandParty != null) disbandParty.IsDisbanding = true;
-        }
-
-        public static void CancelDisband(MobileParty disbandParty)
-        {
-            if (disbandParty != null) disbandParty.IsDisbanding = false;
         }
     }
 
@@ -240,8 +220,6 @@ namespace TaleWorlds.CampaignSystem.Actions
 
         public static void ApplyByReleasedAfterBattle(Hero character) => ApplyInternal(character, EndCaptivityDetail.ReleasedAfterBattle);
         public static void ApplyByPeace(Hero character, Hero facilitator = null) => ApplyInternal(character, EndCaptivityDetail.ReleasedAfterPeace, facilitator);
-        public static void ApplyByEscape(Hero character, Hero facilitator = null, bool showNotification = true) => ApplyInternal(character, EndCaptivityDetail.ReleasedAfterEscape, facilitator, showNotification);
-        public static void ApplyByRansom(Hero character, Hero facilitator) => ApplyInternal(character, EndCaptivityDetail.Ransom, facilitator);
         public static void ApplyByDeath(Hero character) => ApplyInternal(character, EndCaptivityDetail.Death);
     }
 
@@ -267,7 +245,6 @@ namespace TaleWorlds.CampaignSystem.Actions
         {
             ApplyByDefault,
             ApplyByLeavingKingdom,
-            ApplyByBecomingVassal,
         }
 
         public static void Apply(Clan clan, EndMercenaryServiceActionDetails details)
@@ -290,14 +267,6 @@ namespace TaleWorlds.CampaignSystem.Actions
             if (leader != null) leader.CurrentSettlement = settlement;
             CampaignEventDispatcher.Instance.OnSettlementEntered(mobileParty, settlement, leader);
         }
-
-        public static void ApplyForCharacterOnly(Hero hero, Settlement settlement)
-        {
-            if (hero == null || settlement == null) return;
-            settlement.AddHeroWithoutParty(hero);
-            hero.CurrentSettlement = settlement;
-            CampaignEventDispatcher.Instance.OnSettlementEntered(null, settlement, hero);
-        }
     }
 
     /// <summary>A party leaves its settlement and OnSettlementLeft is raised.</summary>
@@ -311,14 +280,6 @@ namespace TaleWorlds.CampaignSystem.Actions
             Hero leader = mobileParty.LeaderHero;
             if (leader != null && leader.CurrentSettlement == settlement) leader.CurrentSettlement = null;
             CampaignEventDispatcher.Instance.OnSettlementLeft(mobileParty, settlement);
-        }
-
-        public static void ApplyForCharacterOnly(Hero hero)
-        {
-            Settlement settlement = hero?.CurrentSettlement;
-            if (settlement == null) return;
-            settlement.RemoveHeroWithoutParty(hero);
-            hero.CurrentSettlement = null;
         }
     }
 
@@ -350,12 +311,6 @@ namespace TaleWorlds.CampaignSystem.Actions
             if (giverSettlement?.SettlementComponent != null) giverSettlement.SettlementComponent.Gold = Math.Max(0, giverSettlement.SettlementComponent.Gold - amount);
             if (recipientHero != null) recipientHero.Gold += amount;
         }
-
-        public static void ApplyForPartyToCharacter(PartyBase giverParty, Hero recipientHero, int amount, bool disableNotification = false)
-        {
-            if (giverParty?.MobileParty != null) giverParty.MobileParty.PartyTradeGold = Math.Max(0, giverParty.MobileParty.PartyTradeGold - amount);
-            if (recipientHero != null) recipientHero.Gold += amount;
-        }
     }
 
     /// <summary>Kills (or removes) a hero: he leaves his party and is dead from then on.</summary>
@@ -364,12 +319,7 @@ namespace TaleWorlds.CampaignSystem.Actions
         public enum KillCharacterActionDetail
         {
             None,
-            Murdered,
-            DiedInLabor,
-            DiedOfOldAge,
             DiedInBattle,
-            WoundedInBattle,
-            Executed,
             Lost,
         }
 
@@ -392,8 +342,6 @@ namespace TaleWorlds.CampaignSystem.Actions
 
         public static void ApplyByBattle(Hero victim, Hero killer, bool showNotification = true) => ApplyInternal(victim, killer, KillCharacterActionDetail.DiedInBattle, showNotification);
         public static void ApplyByRemove(Hero victim, bool showNotification = false, bool isForced = true) => ApplyInternal(victim, null, KillCharacterActionDetail.Lost, showNotification);
-        public static void ApplyByMurder(Hero victim, Hero killer = null, bool showNotification = true) => ApplyInternal(victim, killer, KillCharacterActionDetail.Murdered, showNotification);
-        public static void ApplyByOldAge(Hero victim, bool showNotification = true) => ApplyInternal(victim, null, KillCharacterActionDetail.DiedOfOldAge, showNotification);
     }
 
     /// <summary>Marries two heroes: they become spouses and the second joins the clan the marriage model gives.</summary>

@@ -58,7 +58,6 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public PartyBase Party => _party;
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed => _descriptor;
-        public bool IsUnderPlayersCommand => _isUnderPlayersCommand;
         public object BattleCombatant => _party;
     }
 
@@ -75,7 +74,6 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
 
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed { get; private set; }
-        public bool IsUnderPlayersCommand => false;
         public object BattleCombatant => null;
     }
 }

@@ -5,14 +5,6 @@ namespace TaleWorlds.CampaignSystem.BarterSystem.Barterables
 {
     public class MarriageBarterable
     {
-        public MarriageBarterable(Hero owner, Party.PartyBase ownerParty, Hero heroBeingProposedTo, Hero proposingHero)
-        {
-            OriginalOwner = owner;
-            HeroBeingProposedTo = heroBeingProposedTo;
-            ProposingHero = proposingHero;
-        }
-
-        public Hero OriginalOwner { get; private set; }
         public Hero HeroBeingProposedTo { get; private set; }
         public Hero ProposingHero { get; private set; }
 

@@ -56,25 +56,12 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             public Kingdom CalledKingdom;
             public Kingdom KingdomToCallToWarAgainst;
             public CampaignTime EndTime;
-
-            public CallToWarAgreement(Kingdom callingKingdom, Kingdom calledKingdom, Kingdom kingdomToCallToWarAgainst, CampaignTime endTime)
-            {
-                CallingKingdom = callingKingdom;
-                CalledKingdom = calledKingdom;
-                KingdomToCallToWarAgainst = kingdomToCallToWarAgainst;
-                EndTime = endTime;
-            }
         }
 
         private List<Alliance> _alliances = new List<Alliance>();
         private List<CallToWarAgreement> _callToWarAgreements = new List<CallToWarAgreement>();
 
         public override void RegisterEvents() { }
-
-        public bool IsAllyWithKingdom(Kingdom kingdom1, Kingdom kingdom2) =>
-            _alliances.Any(a => a.EndTime.IsFuture && ((a.Kingdom1 == kingdom1 && a.Kingdom2 == kingdom2) || (a.Kingdom1 == kingdom2 && a.Kingdom2 == kingdom1)));
-
-        public void StartAlliance(Kingdom kingdom1, Kingdom kingdom2, CampaignTime endTime) { _alliances.Add(new Alliance(kingdom1, kingdom2, endTime)); }
     }
 
     public class BuildingsCampaignBehavior : CampaignBehaviorBase
@@ -93,10 +80,6 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             public CraftingOrderSlots() { Slots = new CraftingOrder[MaxSlots]; }
 
             public CraftingOrder[] Slots { get; private set; }
-            public bool IsThereAvailableSlot() => Slots.Any(s => s == null);
-            public int GetAvailableSlot() => Array.FindIndex(Slots, s => s == null);
-            public void AddTownOrder(CraftingOrder order) { int i = GetAvailableSlot(); if (i >= 0) Slots[i] = order; }
-            public void RemoveTownOrder(CraftingOrder order) { int i = Array.IndexOf(Slots, order); if (i >= 0) Slots[i] = null; }
         }
 
         private Dictionary<Town, CraftingOrderSlots> _craftingOrders = new Dictionary<Town, CraftingOrderSlots>();
@@ -147,9 +130,6 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             }
             if (!parts.Contains(selectedPiece)) parts.Add(selectedPiece);
         }
-
-        public bool IsOpened(CraftingPiece craftingPiece, CraftingTemplate craftingTemplate) =>
-            craftingTemplate != null && _openedPartsDictionary.TryGetValue(craftingTemplate, out List<CraftingPiece> parts) && parts.Contains(craftingPiece);
     }
 
     public class DesertionCampaignBehavior : CampaignBehaviorBase

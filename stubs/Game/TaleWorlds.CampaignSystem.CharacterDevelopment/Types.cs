@@ -23,22 +23,12 @@ namespace TaleWorlds.CampaignSystem.CharacterDevelopment
 
         public static readonly SkillObject OneHanded = Create("OneHanded");
         public static readonly SkillObject TwoHanded = Create("TwoHanded");
-        public static readonly SkillObject Polearm = Create("Polearm");
-        public static readonly SkillObject Bow = Create("Bow");
-        public static readonly SkillObject Crossbow = Create("Crossbow");
-        public static readonly SkillObject Throwing = Create("Throwing");
         public static readonly SkillObject Riding = Create("Riding");
         public static readonly SkillObject Athletics = Create("Athletics");
-        public static readonly SkillObject Crafting = Create("Crafting");
-        public static readonly SkillObject Scouting = Create("Scouting");
-        public static readonly SkillObject Tactics = Create("Tactics");
-        public static readonly SkillObject Roguery = Create("Roguery");
-        public static readonly SkillObject Charm = Create("Charm");
         public static readonly SkillObject Leadership = Create("Leadership");
         public static readonly SkillObject Trade = Create("Trade");
         public static readonly SkillObject Steward = Create("Steward");
         public static readonly SkillObject Medicine = Create("Medicine");
-        public static readonly SkillObject Engineering = Create("Engineering");
 
         public static MBReadOnlyList<SkillObject> All => _all;
     }

@@ -24,8 +24,6 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
         public ClanFinanceModel ClanFinanceModel { get; set; } = new DefaultClanFinanceModel();
         public CharacterStatsModel CharacterStatsModel { get; set; } = new DefaultCharacterStatsModel();
         public PartyWageModel PartyWageModel { get; set; } = new DefaultPartyWageModel();
-        public PartySpeedModel PartySpeedCalculatingModel { get; set; } = new DefaultPartySpeedCalculatingModel();
-        public TroopSupplierProbabilityModel TroopSupplierProbabilityModel { get; set; } = new DefaultTroopSupplierProbabilityModel();
         public WorkshopModel WorkshopModel { get; set; } = new WorkshopModel();
         public SiegeLordsHallFightModel SiegeLordsHallFightModel { get; set; } = new SiegeLordsHallFightModel();
         public MapWeatherModel MapWeatherModel { get; set; } = new MapWeatherModel();
@@ -88,7 +86,6 @@ namespace TaleWorlds.CampaignSystem.ComponentInterfaces
         public virtual int InitialCapital => 10000;
         public virtual int MaximumWorkshopsPlayerCanHave => 4;
         public virtual int GetCostForNotable(Workshop workshop) => InitialCapital;
-        public virtual int GetCostForPlayer(Workshop workshop) => InitialCapital;
     }
 
     public class SiegeLordsHallFightModel

@@ -11,20 +11,8 @@ namespace TaleWorlds.CampaignSystem.Conversation
     /// <summary>Who takes part in a conversation.</summary>
     public struct ConversationCharacterData
     {
-        public ConversationCharacterData(CharacterObject character, PartyBase party = null, bool noHorse = false, bool noWeapon = false,
-            bool spawnAfterFight = false, bool isCivilianEquipmentRequiredForLeader = false, bool isCivilianEquipmentRequiredForBodyGuardCharacters = false,
-            bool noBodyguards = false)
-        {
-            Character = character;
-            Party = party;
-            NoHorse = noHorse;
-            NoWeapon = noWeapon;
-        }
-
         public CharacterObject Character;
         public PartyBase Party;
-        public bool NoHorse;
-        public bool NoWeapon;
     }
 
     /// <summary>The conversation going on, if any.</summary>

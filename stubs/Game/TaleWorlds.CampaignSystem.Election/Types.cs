@@ -25,9 +25,7 @@ namespace TaleWorlds.CampaignSystem.Election
         public bool IsAtWar { get; set; }
         public bool IsAllied { get; set; }
         public bool IsAtConstantWar { get; set; }
-        public bool IsNeutral => !IsAtWar && !IsAllied;
         public int DailyTributeInstallments { get; private set; }
-        public CampaignTime WarStartDate { get; set; }
 
         /// <summary>The tribute the faction pays each day (negative when it receives it).</summary>
         public int GetDailyTributeToPay(IFaction faction)
@@ -51,17 +49,12 @@ namespace TaleWorlds.CampaignSystem.Election
         /// <summary>The policies registered with the object manager.</summary>
         public static MBReadOnlyList<PolicyObject> All => MBObjectManager.Instance?.GetObjectTypeList<PolicyObject>() ?? new MBReadOnlyList<PolicyObject>();
 
-        public PolicyObject() { }
-        public PolicyObject(string stringId) : base(stringId) { }
-
         public TextObject Name { get; set; }
     }
 
     /// <summary>An outcome of a kingdom decision.</summary>
     public abstract class DecisionOutcome
     {
-        public float TotalSupportPoints { get; set; }
-        public Supporter SponsorClan { get; set; }
     }
 
     /// <summary>A clan's support in a kingdom decision.</summary>
@@ -70,18 +63,12 @@ namespace TaleWorlds.CampaignSystem.Election
         public enum SupportWeights
         {
             Choose,
-            StayNeutral,
-            SlightlyFavor,
-            StronglyFavor,
-            FullyPush,
         }
 
         public Supporter(Clan clan) { Clan = clan; }
 
         public Clan Clan { get; private set; }
         public Hero Name => Clan?.Leader;
-        public SupportWeights SupportWeight { get; set; }
-        public bool IsPlayer => Clan == Clan.PlayerClan;
     }
 
     /// <summary>A decision a kingdom's clans vote on.</summary>
@@ -97,8 +84,6 @@ namespace TaleWorlds.CampaignSystem.Election
         public Clan ProposerClan { get; private set; }
         public Kingdom Kingdom { get; protected set; }
         public CampaignTime TriggerTime { get; private set; }
-        public bool IsEnforced { get; set; }
-        public bool PlayerExamined { get; set; }
 
         /// <summary>The clans of the kingdom that vote.</summary>
         public IEnumerable<Supporter> DetermineSupporters()
@@ -155,6 +140,5 @@ namespace TaleWorlds.CampaignSystem.Election
     /// <summary>The alliances between kingdoms.</summary>
     public interface IAllianceCampaignBehavior
     {
-        bool IsAllyWithKingdom(Kingdom kingdom1, Kingdom kingdom2);
     }
 }

@@ -28,11 +28,6 @@ namespace TaleWorlds.CampaignSystem.Encounters
             TargetCampaign?.AddCampaignBehavior(campaignBehavior);
         }
 
-        public void RemoveBehaviors<T>() where T : CampaignBehaviorBase
-        {
-            _campaignBehaviors.RemoveAll(b => b is T);
-        }
-
         public GameMenu AddGameMenu(string menuId, string menuText, OnInitDelegate initDelegate,
             GameMenu.MenuOverlayType overlay = GameMenu.MenuOverlayType.None, GameMenu.MenuFlags menuFlags = GameMenu.MenuFlags.None, object relatedObject = null)
         {
@@ -48,5 +43,4 @@ namespace TaleWorlds.CampaignSystem.Encounters
             menu?.AddOption(new GameMenuOption(optionId, optionText, condition, consequence, isLeave, isRepeatable, relatedObject), index);
         }
     }
-
 }

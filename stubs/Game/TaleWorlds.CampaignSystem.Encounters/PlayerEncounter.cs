@@ -62,7 +62,6 @@ namespace TaleWorlds.CampaignSystem.Encounters
         public bool ForceRaid { get; set; }
         public bool ForceSupplies { get; set; }
         public bool ForceVolunteers { get; set; }
-        public bool ForceBlockadeSallyOutAttack { get; set; }
         public PlayerEncounterState EncounterState => _mapEventState;
 
         /// <summary>Binds the encounter to the battle the main party is already in.</summary>
@@ -201,14 +200,6 @@ namespace TaleWorlds.CampaignSystem.Encounters
                 current._mapEventState = PlayerEncounterState.LootParty;
         }
 
-        public static void FinalizeBattle()
-        {
-            PlayerEncounter current = Current;
-            if (current?._mapEvent == null) return;
-            current._mapEvent.FinalizeEvent();
-            current._mapEvent = null;
-        }
-
         public static void EnterSettlement()
         {
             Settlement settlement = EncounterSettlement;
@@ -233,8 +224,6 @@ namespace TaleWorlds.CampaignSystem.Encounters
         {
             if (Current != null) Current._meetingDone = true;
         }
-
-        public static bool MeetingDone => Current?._meetingDone ?? false;
 
         public static void StartAttackMission() { }
 
@@ -287,7 +276,6 @@ namespace TaleWorlds.CampaignSystem.Encounters
     /// <summary>A battle being resolved without a mission. The stand-in never simulates one.</summary>
     public class BattleSimulation
     {
-        public BattleSimulation(MapEvent mapEvent) { MapEvent = mapEvent; }
         public MapEvent MapEvent { get; private set; }
     }
 
@@ -341,7 +329,5 @@ namespace TaleWorlds.CampaignSystem.Encounters
         public void SetDoNotMakeNewDecisions(bool doNotMakeNewDecisions) { DoNotMakeNewDecisions = doNotMakeNewDecisions; }
         public void SetDoNotAttackMainParty(int hours) { DoNotAttackMainPartyUntil = CampaignTime.HoursFromNow(hours); }
         public void SetMoveModeHold() { _mobileParty?.SetMoveModeHold(); }
-        public void DisableAi() { DoNotMakeNewDecisions = true; }
-        public void EnableAi() { DoNotMakeNewDecisions = false; }
     }
 }

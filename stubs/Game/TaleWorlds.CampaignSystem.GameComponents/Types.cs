@@ -30,7 +30,6 @@ namespace TaleWorlds.CampaignSystem.GameComponents
         public float BaseNumber { get; private set; }
         public float ResultNumber => BaseNumber + _sum;
         public int RoundedResultNumber => (int)Math.Round(ResultNumber);
-        public bool IncludeDescriptions => _lines != null;
 
         public void Add(float value, TextObject description = null, TextObject variable = null)
         {
@@ -38,8 +37,6 @@ namespace TaleWorlds.CampaignSystem.GameComponents
             _sum += value;
             _lines?.Add((description?.ToString() ?? "", value));
         }
-
-        public string GetExplanations() => _lines == null ? "" : string.Join("\n", _lines.Select(l => l.Item1 + ": " + l.Item2));
     }
 
     /// <summary>Clan gold change: parties' wages against income; the economy is not simulated, so both

@@ -15,9 +15,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public enum MenuOverlayType
         {
             None,
-            SettlementWithParties,
-            SettlementWithCharacters,
-            SettlementWithBoth,
             Encounter,
         }
 
@@ -25,7 +22,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public enum MenuFlags
         {
             None = 0,
-            AutoSelectFirst = 1,
         }
 
         private readonly List<GameMenuOption> _menuItems = new List<GameMenuOption>();
@@ -55,8 +51,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
             if (index >= 0 && index <= _menuItems.Count) _menuItems.Insert(index, option);
             else _menuItems.Add(option);
         }
-
-        public GameMenuOption GetOption(string optionId) => _menuItems.FirstOrDefault(o => o.IdString == optionId);
 
         public void StartWait() { IsWaitActive = true; }
         public void EndWait() { IsWaitActive = false; }
@@ -97,29 +91,13 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         {
             Default,
             Mission,
-            Submenu,
-            BribeAndEscape,
-            Escape,
             Craft,
-            ForceToGiveGoods,
-            ForceToGiveTroops,
-            Bribe,
-            LeadAssault,
-            DonateTroops,
-            DonatePrisoners,
             Conversation,
-            DefendAction,
-            Devastate,
-            Pillage,
-            ShowMercy,
             Leave,
-            TakeToParty,
             Trade,
             Wait,
             Continue,
             HostileAction,
-            Surrender,
-            Recruit,
             Manage,
         }
 
@@ -221,8 +199,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         }
 
         public GameMenu GetGameMenu(string menuId) => menuId != null && _gameMenus.TryGetValue(menuId, out GameMenu menu) ? menu : null;
-
-        public IEnumerable<GameMenu> GameMenus => _gameMenus.Values;
 
         public int CurrentRepeatableIndex { get; private set; }
 

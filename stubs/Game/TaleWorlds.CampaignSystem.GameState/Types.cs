@@ -11,17 +11,7 @@ namespace TaleWorlds.CampaignSystem.GameState
     public enum AgentFlag : uint
     {
         None = 0,
-        Mountable = 1,
-        CanJump = 2,
-        CanRide = 4,
-        CanUseWeapons = 8,
-        CanDefend = 16,
-        RunsAwayWhenHit = 32,
-        CanGetScared = 64,
-        CanRetreat = 128,
         CanAttack = 256,
-        CanWieldWeapon = 512,
-        IsHumanoid = 1024,
     }
 
     public static class AgentFlagExtensions
@@ -57,7 +47,6 @@ namespace TaleWorlds.CampaignSystem.GameState
         {
             None = 99,
             Left = 0,
-            Right = 1,
         }
 
         public enum TroopType

@@ -26,14 +26,6 @@ namespace TaleWorlds.CampaignSystem.Issues
         {
             None,
             PlayerStartedIssueQuestClassicSolution,
-            IssueFinishedWithSuccess,
-            IssueFinishedWithBetrayal,
-            IssueFail,
-            IssueCancel,
-            IssueTimedOut,
-            SentTroops,
-            PlayerSentTroopsToQuest,
-            IssueFinishedByAILord,
         }
 
         public IssueBase(Hero issueOwner)

@@ -37,25 +37,7 @@ namespace TaleWorlds.CampaignSystem.Map
 
     public enum TerrainType
     {
-        Water,
-        Mountain,
-        Snow,
-        Steppe,
         Plain,
-        Desert,
-        Swamp,
-        Dune,
-        Bridge,
-        River,
-        Forest,
-        ShallowRiver,
-        Lake,
-        Canyon,
-        RuralArea,
-        Beach,
-        CoastalSea,
-        OpenSea,
-        Fording,
     }
 
     /// <summary>A face of the map's navigation mesh.</summary>

@@ -18,8 +18,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
     public enum MapEventState
     {
         Wait,
-        WaitForMission,
-        WaitForPlayerAction,
     }
 
     /// <summary>A battle on the map. Create it through a map event component's factory.</summary>
@@ -36,8 +34,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             Hideout,
             SallyOut,
             SiegeOutside,
-            BlockadeBattle,
-            BlockadeSallyOutBattle,
         }
 
         private static uint _nextId;
@@ -88,15 +84,10 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         public bool IsForcingSupplies { get; set; }
         public bool IsForcingVolunteers { get; set; }
         public bool IsWaiting => _isWaiting;
-
-        public bool IsFieldBattle => EventType == BattleTypes.FieldBattle;
         public bool IsRaid => EventType == BattleTypes.Raid;
         public bool IsSiegeAssault => EventType == BattleTypes.Siege;
         public bool IsSiegeOutside => EventType == BattleTypes.SiegeOutside;
         public bool IsSallyOut => EventType == BattleTypes.SallyOut;
-        public bool IsHideoutBattle => EventType == BattleTypes.Hideout;
-        public bool IsSiegeAmbush => false;
-        public bool IsNavalMapEvent => false;
 
         public MapEventSide AttackerSide => _sides[(int)BattleSideEnum.Attacker];
         public MapEventSide DefenderSide => _sides[(int)BattleSideEnum.Defender];
@@ -126,12 +117,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         public void SetOverrideWinner(BattleSideEnum winner) { _overrideWinner = winner; }
 
         internal void SetWinner(BattleSideEnum winner) { _winningSide = winner; }
-
-        public void SetRetreated(BattleSideEnum retreatingSide)
-        {
-            EndedByRetreat = true;
-            _winningSide = retreatingSide.GetOppositeSide();
-        }
 
         public void BeginWait() { _isWaiting = true; }
         public void EndWait() { _isWaiting = false; }
@@ -244,11 +229,8 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         public TroopRoster DiedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
         public TroopRoster WoundedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
         public TroopRoster RoutedInBattle { get; } = TroopRoster.CreateDummyTroopRoster();
-        public int ContributionToBattle { get; set; } = 1;
         public float GainedRenown { get; set; }
         public float GainedInfluence { get; set; }
-        public int PlunderedGold { get; set; }
-        public bool IsNpcParty => Party != PartyBase.MainParty;
 
         internal void Update()
         {
@@ -289,8 +271,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             element.SetState(RosterTroopState.Routed);
             RoutedInBattle.AddToCounts(element.Troop, 1);
         }
-
-        public CharacterObject GetTroop(UniqueTroopDescriptor troopSeed) => _roster.FindByDescriptor(troopSeed)?.Troop;
     }
 
     /// <summary>The battles of the campaign.</summary>
@@ -298,12 +278,8 @@ namespace TaleWorlds.CampaignSystem.MapEvents
     {
         private readonly List<MapEvent> _mapEvents = new List<MapEvent>();
 
-        public MBReadOnlyList<MapEvent> MapEvents => new MBReadOnlyList<MapEvent>(_mapEvents);
-
         internal void OnMapEventCreated(MapEvent mapEvent) { if (!_mapEvents.Contains(mapEvent)) _mapEvents.Add(mapEvent); }
         internal void OnMapEventFinalized(MapEvent mapEvent) { _mapEvents.Remove(mapEvent); }
-
-        public MapEvent GetMapEvent(string stringId) => _mapEvents.FirstOrDefault(m => m.StringId == stringId);
 
         /// <summary>Starts the battle outside a besieged settlement between an attacker and the besiegers.</summary>
         public MapEvent StartSiegeOutsideMapEvent(PartyBase attackerParty, PartyBase defenderParty)
@@ -360,7 +336,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         }
 
         public Settlement MapEventSettlement => MapEvent?.MapEventSettlement;
-        public float RaidDamage { get; set; }
 
         private void Update(ref bool finish)
         {
@@ -385,8 +360,6 @@ namespace TaleWorlds.CampaignSystem.MapEvents
 
         public bool PlayerVictory => _isEnemySideDepleted || _isEnemySideRetreating || _isEnemyDefenderPulledBack;
         public bool EnemyVictory => _isPlayerSideDepleted || _isPlayerSideRetreating;
-
-        public void ChangeCanCheckForEndCondition(bool canCheckForEndCondition) { }
 
         public override bool MissionEnded(ref MissionResult missionResult)
         {

@@ -8,15 +8,15 @@ namespace TaleWorlds.CampaignSystem.Overlay
     /// <summary>Whether a kingdom declares war on a faction.</summary>
     public class DeclareWarDecision : KingdomDecision
     {
+        public DeclareWarDecision(Clan proposerClan, IFaction factionToDeclareWarOn) : base(proposerClan)
+        {
+            FactionToDeclareWarOn = factionToDeclareWarOn;
+        }
+
         public class DeclareWarDecisionOutcome : DecisionOutcome
         {
             public DeclareWarDecisionOutcome(bool shouldWarBeDeclared) { ShouldWarBeDeclared = shouldWarBeDeclared; }
             public bool ShouldWarBeDeclared { get; private set; }
-        }
-
-        public DeclareWarDecision(Clan proposerClan, IFaction factionToDeclareWarOn) : base(proposerClan)
-        {
-            FactionToDeclareWarOn = factionToDeclareWarOn;
         }
 
         public IFaction FactionToDeclareWarOn { get; private set; }
@@ -40,17 +40,15 @@ namespace TaleWorlds.CampaignSystem.Overlay
     /// <summary>Whether a kingdom makes peace with a faction.</summary>
     public class MakePeaceKingdomDecision : KingdomDecision
     {
+        public MakePeaceKingdomDecision(Clan proposerClan, IFaction factionToMakePeaceWith) : base(proposerClan)
+        {
+            FactionToMakePeaceWith = factionToMakePeaceWith;
+        }
+
         public class MakePeaceDecisionOutcome : DecisionOutcome
         {
             public MakePeaceDecisionOutcome(bool shouldPeaceBeDeclared) { ShouldPeaceBeDeclared = shouldPeaceBeDeclared; }
             public bool ShouldPeaceBeDeclared { get; private set; }
-        }
-
-        public MakePeaceKingdomDecision(Clan proposerClan, IFaction factionToMakePeaceWith, int dailyTributeToBePaid = 0, int dailyTributeDuration = 0) : base(proposerClan)
-        {
-            FactionToMakePeaceWith = factionToMakePeaceWith;
-            DailyTributeToBePaid = dailyTributeToBePaid;
-            DailyTributeDuration = dailyTributeDuration;
         }
 
         public IFaction FactionToMakePeaceWith { get; private set; }
@@ -77,13 +75,6 @@ namespace TaleWorlds.CampaignSystem.Overlay
     public class PeaceOfferCampaignBehavior : CampaignBehaviorBase
     {
         private IFaction _opponentFaction;
-        private int _tributeAmount;
-
-        public void OfferPeace(IFaction opponentFaction, int tributeAmount)
-        {
-            _opponentFaction = opponentFaction;
-            _tributeAmount = tributeAmount;
-        }
 
         private void AcceptPeaceOffer()
         {

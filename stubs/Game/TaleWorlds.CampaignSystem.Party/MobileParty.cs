@@ -28,7 +28,6 @@ namespace TaleWorlds.CampaignSystem.Party
         RaidSettlement,
         BesiegeSettlement,
         EngageParty,
-        JoinParty,
         GoAroundParty,
         GoToPoint,
         FleeToPoint,
@@ -38,7 +37,6 @@ namespace TaleWorlds.CampaignSystem.Party
         EscortParty,
         DefendSettlement,
         GoAttackNearbyParty,
-        MoveToNearestLandOrPort,
     }
 
     /// <summary>A party on the campaign map. Create with <see cref="CreateParty"/> or a component's factory.</summary>
@@ -55,13 +53,7 @@ namespace TaleWorlds.CampaignSystem.Party
         public static MobileParty MainParty { get; set; }
 
         public static MBReadOnlyList<MobileParty> All => Campaign.Current?.MobileParties ?? new MBReadOnlyList<MobileParty>();
-        public static IEnumerable<MobileParty> AllLordParties => All.Where(p => p.IsLordParty);
         public static IEnumerable<MobileParty> AllCaravanParties => All.Where(p => p.IsCaravan);
-        public static IEnumerable<MobileParty> AllBanditParties => All.Where(p => p.IsBandit);
-        public static IEnumerable<MobileParty> AllVillagerParties => All.Where(p => p.IsVillager);
-        public static IEnumerable<MobileParty> AllMilitiaParties => All.Where(p => p.IsMilitia);
-        public static IEnumerable<MobileParty> AllGarrisonParties => All.Where(p => p.IsGarrison);
-        public static IEnumerable<MobileParty> AllPatrolParties => All.Where(p => p.PatrolPartyComponent != null);
 
         /// <summary>Creates a party with the component, registers it and raises MobilePartyCreated.</summary>
         public static MobileParty CreateParty(string stringId, PartyComponent component, Action<MobileParty> delegateFunction = null)
@@ -104,15 +96,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public MobilePartyAi Ai { get; private set; }
         public PartyComponent PartyComponent { get; private set; }
 
-        public void SetPartyComponent(PartyComponent component)
-        {
-            PartyComponent = component;
-            component?.InitializeInternal(this);
-        }
-
         public TextObject Name => PartyComponent?.Name ?? CustomName ?? new TextObject(StringId ?? "");
         public TextObject CustomName { get; private set; }
-        public void SetCustomName(TextObject name) { CustomName = name; }
         public TextObject GetName() => Name;
         public override string ToString() => StringId ?? "";
 
@@ -154,14 +139,10 @@ namespace TaleWorlds.CampaignSystem.Party
         public bool IsVillager => PartyComponent is VillagerPartyComponent;
         public bool IsMilitia => PartyComponent is MilitiaPartyComponent;
         public bool IsGarrison => PartyComponent is GarrisonPartyComponent;
-        public bool IsPatrolParty => PartyComponent is PatrolPartyComponent;
-        public CaravanPartyComponent CaravanPartyComponent => PartyComponent as CaravanPartyComponent;
         public BanditPartyComponent BanditPartyComponent => PartyComponent as BanditPartyComponent;
         public VillagerPartyComponent VillagerPartyComponent => PartyComponent as VillagerPartyComponent;
         public PatrolPartyComponent PatrolPartyComponent => PartyComponent as PatrolPartyComponent;
         public LordPartyComponent LordPartyComponent => PartyComponent as LordPartyComponent;
-        public WarPartyComponent WarPartyComponent => PartyComponent as WarPartyComponent;
-        public GarrisonPartyComponent GarrisonPartyComponent => PartyComponent as GarrisonPartyComponent;
 
         public bool IsActive
         {
@@ -177,9 +158,6 @@ namespace TaleWorlds.CampaignSystem.Party
         public bool IsPlayerGroupLeaderParty() => MainParty != null && this == (MainParty.Army?.LeaderParty ?? MainParty);
 
         public void SetNavalVisualAsDirty() { }
-
-        public int AddElementToMemberRoster(CharacterObject element, int numberToAdd, bool insertAtFront = false) =>
-            MemberRoster.AddToCounts(element, numberToAdd, insertAtFront);
         public bool IsInspected { get; set; }
         public bool IsDisbanding { get; set; }
         public bool IsCurrentlyUsedByAQuest { get; set; }
@@ -243,12 +221,9 @@ namespace TaleWorlds.CampaignSystem.Party
         public void SetMoveGoToPoint(CampaignVec2 point, NavigationType navigationType) => SetMove(AiBehavior.GoToPoint, null, null, point);
         public void SetMoveGoToSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingThePort) => SetMove(AiBehavior.GoToSettlement, settlement, null, settlement?.GatePosition ?? Position);
         public void SetMoveBesiegeSettlement(Settlement settlement, NavigationType navigationType) => SetMove(AiBehavior.BesiegeSettlement, settlement, null, settlement?.GatePosition ?? Position);
-        public void SetMoveRaidSettlement(Settlement settlement, NavigationType navigationType) => SetMove(AiBehavior.RaidSettlement, settlement, null, settlement?.GatePosition ?? Position);
         public void SetMoveDefendSettlement(Settlement settlement, bool isTargetingPort, NavigationType navigationType) => SetMove(AiBehavior.DefendSettlement, settlement, null, settlement?.GatePosition ?? Position);
         public void SetMoveEngageParty(MobileParty party, NavigationType navigationType) => SetMove(AiBehavior.EngageParty, null, party, party?.Position ?? Position);
         public void SetMoveEscortParty(MobileParty mobileParty, NavigationType navigationType, bool isTargetingPort) => SetMove(AiBehavior.EscortParty, null, mobileParty, mobileParty?.Position ?? Position);
-        public void SetMovePatrolAroundPoint(CampaignVec2 point, NavigationType navigationType) => SetMove(AiBehavior.PatrolAroundPoint, null, null, point);
-        public void SetMovePatrolAroundSettlement(Settlement settlement, NavigationType navigationType, bool isTargetingPort) => SetMove(AiBehavior.PatrolAroundPoint, settlement, null, settlement?.GatePosition ?? Position);
 
         /// <summary>The game moves the party toward its target here; the stand-in keeps the position.</summary>
         private void DoUpdatePosition() { }
@@ -326,13 +301,11 @@ namespace TaleWorlds.CampaignSystem.Party
         public float HasUnpaidWages { get; set; }
         public int PaymentLimit { get; set; } = int.MaxValue;
         public float Morale { get; set; } = 50f;
-        public float Food => ItemRoster.TotalFood;
 
         public int TotalWage => Campaign.Current?.Models?.PartyWageModel?.GetTotalWage(this, MemberRoster).RoundedResultNumber ?? 0;
 
         public int GetAvailableWageBudget() => PaymentLimit == int.MaxValue ? int.MaxValue : Math.Max(0, PaymentLimit - TotalWage);
         public bool HasLimitedWage() => PaymentLimit != int.MaxValue;
-        public void SetWagePaymentLimit(int paymentLimit) { PaymentLimit = paymentLimit; }
 
         /// <summary>Takes the party off the map: out of its settlement, army and registry.</summary>
         private void RemoveParty()

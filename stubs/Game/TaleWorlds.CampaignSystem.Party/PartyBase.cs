@@ -67,11 +67,8 @@ namespace TaleWorlds.CampaignSystem.Party
 
         public int NumberOfAllMembers => MemberRoster.TotalManCount;
         public int NumberOfHealthyMembers => MemberRoster.TotalHealthyCount;
-        public int NumberOfWoundedTotalMembers => MemberRoster.TotalWounded;
-        public int NumberOfPrisoners => PrisonRoster.TotalManCount;
         public int PartySizeLimit { get; set; } = 100;
         public int PrisonerSizeLimit { get; set; } = 20;
-        public float TotalStrength => MemberRoster.TotalHealthyCount;
 
         public MapEventSide MapEventSide
         {
@@ -109,8 +106,6 @@ namespace TaleWorlds.CampaignSystem.Party
 
         public void AddMember(CharacterObject element, int numberToAdd, int numberToAddWounded = 0) =>
             MemberRoster.AddToCounts(element, numberToAdd, false, numberToAddWounded);
-
-        public void AddPrisoner(CharacterObject element, int numberToAdd) => PrisonRoster.AddToCounts(element, numberToAdd);
     }
 
     /// <summary>An army: a leader party with the parties that follow it.</summary>
@@ -119,10 +114,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public enum ArmyTypes
         {
             Besieger,
-            Raider,
             Defender,
             Patrolling,
-            NumberOfArmyTypes,
         }
 
         private readonly List<MobileParty> _parties = new List<MobileParty>();
@@ -144,7 +137,6 @@ namespace TaleWorlds.CampaignSystem.Party
         public MobileParty LeaderParty { get; private set; }
         public ArmyTypes ArmyType { get; set; }
         public IMapPoint AiBehaviorObject { get; set; }
-        public float Cohesion { get; set; } = 100f;
         public float Morale => _parties.Count == 0 ? 0f : _parties.Average(p => p.Morale);
         public TextObject Name => new TextObject((LeaderParty?.LeaderHero?.Name?.ToString() ?? "") + "'s Army");
 

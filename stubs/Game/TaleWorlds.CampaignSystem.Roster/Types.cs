@@ -17,16 +17,8 @@ namespace TaleWorlds.CampaignSystem.Roster
     {
         Begin,
         Wait,
-        PrepareResults,
-        ApplyResults,
         PlayerVictory,
-        PlayerTotalDefeat,
-        CaptureHeroes,
-        FreeHeroes,
         LootParty,
-        LootInventory,
-        LootShips,
-        End,
     }
 
     /// <summary>A stack of one troop type in a roster.</summary>
@@ -44,7 +36,6 @@ namespace TaleWorlds.CampaignSystem.Roster
         public int Number { get; set; }
         public int WoundedNumber { get; set; }
         public int Xp { get; set; }
-        public int HealthyCount => Number - WoundedNumber;
     }
 
     /// <summary>The troops of a party: stacks of troop types with their counts, wounded and experience.</summary>
@@ -77,8 +68,6 @@ namespace TaleWorlds.CampaignSystem.Roster
         public int TotalWoundedRegulars => _data.Where(e => !e.Character.IsHero).Sum(e => e.WoundedNumber);
         public int TotalWoundedHeroes => _data.Where(e => e.Character.IsHero).Sum(e => e.WoundedNumber);
 
-        public MBList<Hero> GetHeroes() => new MBList<Hero>(_data.Where(e => e.Character.IsHero).Select(e => e.Character.HeroObject));
-
         public void RemoveTroop(CharacterObject troop, int numberToRemove = 1, UniqueTroopDescriptor troopSeed = default, int xp = 0)
         {
             int i = FindIndexOfTroop(troop);
@@ -93,8 +82,6 @@ namespace TaleWorlds.CampaignSystem.Roster
         public TroopRosterElement GetElementCopyAtIndex(int index) => _data[index];
         public CharacterObject GetCharacterAtIndex(int index) => _data[index].Character;
         internal CharacterObject GetCharacterAtIndexOrNull(int index) => index >= 0 && index < _data.Count ? _data[index].Character : null;
-        public int GetElementNumber(int index) => _data[index].Number;
-        public int GetElementWoundedNumber(int index) => _data[index].WoundedNumber;
         public int GetElementXp(int index) => _data[index].Xp;
 
         public int FindIndexOfTroop(CharacterObject character) => _data.FindIndex(e => e.Character == character);
@@ -151,11 +138,6 @@ namespace TaleWorlds.CampaignSystem.Roster
             }
         }
 
-        public void AddToCountsAtIndex(int index, int countChange, int woundedCountChange = 0, int xpChange = 0, bool removeDepleted = true)
-        {
-            AddToCounts(_data[index].Character, countChange, false, woundedCountChange, xpChange, removeDepleted);
-        }
-
         public void Add(TroopRoster troopRoster)
         {
             if (troopRoster == null) return;
@@ -184,8 +166,6 @@ namespace TaleWorlds.CampaignSystem.Roster
 
         public void SetElementXp(int index, int value) => AddXpToTroopAtIndex(index, value - _data[index].Xp);
 
-        public void WoundTroop(CharacterObject troop, int numberToWound = 1) => AddToCounts(troop, 0, false, numberToWound);
-
         /// <summary>Removes the stacks that match and returns them.</summary>
         public IEnumerable<TroopRosterElement> RemoveIf(Predicate<TroopRosterElement> match)
         {
@@ -208,8 +188,6 @@ namespace TaleWorlds.CampaignSystem.Roster
             foreach (TroopRosterElement e in _data) flattened.Add(e);
             return flattened;
         }
-
-        public IEnumerable<CharacterObject> ToMinimalList() => _data.Select(e => e.Character);
     }
 
     public enum RosterTroopState
@@ -291,7 +269,6 @@ namespace TaleWorlds.CampaignSystem.Roster
         private readonly List<ItemRosterElement> _data = new List<ItemRosterElement>();
 
         public int Count => _data.Count;
-        public int TotalFood => 0;
 
         public ItemRosterElement GetElementCopyAtIndex(int index) => _data[index];
         public ItemRosterElement this[int index] => _data[index];
@@ -349,12 +326,9 @@ namespace TaleWorlds.CampaignSystem.Roster
     public static class MBRandom
     {
         private static MBFastRandom Random { get; } = new MBFastRandom();
-
-        public static float RandomFloat => Random.NextFloat();
         public static int RandomInt() => Random.Next();
         public static int RandomInt(int maxValue) => Random.Next(maxValue);
         public static int RandomInt(int minValue, int maxValue) => Random.Next(minValue, maxValue);
-        public static float RandomFloatRanged(float minValue, float maxValue) => minValue + RandomFloat * (maxValue - minValue);
 
         public static void SetSeed(uint seed, uint seed2) { Random.SetSeed(seed, seed2); }
 

@@ -9,14 +9,10 @@ namespace TaleWorlds.CampaignSystem.Settlements.Locations
     {
         private readonly Dictionary<int, string> _sceneNames = new Dictionary<int, string>();
 
-        public Location(string stringId) { StringId = stringId; }
-
         public string StringId { get; private set; }
 
         public string GetSceneName(int upgradeLevel) =>
             _sceneNames.TryGetValue(upgradeLevel, out string name) ? name : _sceneNames.Values.FirstOrDefault() ?? "";
-
-        public void SetSceneName(int upgradeLevel, string sceneName) { _sceneNames[upgradeLevel] = sceneName; }
     }
 
     /// <summary>The locations of a settlement.</summary>
@@ -26,11 +22,7 @@ namespace TaleWorlds.CampaignSystem.Settlements.Locations
 
         public static LocationComplex Current => Settlement.CurrentSettlement?.LocationComplex;
 
-        public IEnumerable<Location> GetListOfLocations() => _locations;
-
         public Location GetLocationWithId(string id) => _locations.FirstOrDefault(l => l.StringId == id);
-
-        public void AddLocation(Location location) { if (location != null && !_locations.Contains(location)) _locations.Add(location); }
 
         public string GetScene(string stringId, int upgradeLevel) => GetLocationWithId(stringId)?.GetSceneName(upgradeLevel) ?? "";
     }

@@ -19,7 +19,6 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
 
         public TextObject Name { get; set; }
         public bool IsHidden { get; set; }
-        public int EquipmentCost { get; set; }
     }
 
     /// <summary>A workshop of a town. Its economy is not simulated: capital and profit hold what is set.</summary>
@@ -40,7 +39,6 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
         public int ProfitMade { get; set; }
         public int Expense { get; set; }
         public int Level { get; set; } = 1;
-        public bool IsRunning => Owner != null && WorkshopType != null;
 
         public void ChangeOwnerOfWorkshop(Hero newOwner, WorkshopType type, int capital)
         {
@@ -139,9 +137,6 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
 
         public static void ApplyByDeath(Workshop workshop, Hero newOwner) =>
             ApplyInternal(workshop, newOwner, workshop.WorkshopType, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);
-
-        public static void ApplyByPlayerBuying(Workshop workshop) =>
-            ApplyInternal(workshop, Hero.MainHero, workshop.WorkshopType, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? 0, Campaign.Current?.Models?.WorkshopModel?.GetCostForPlayer(workshop) ?? 0);
 
         public static void ApplyByPlayerSelling(Workshop workshop, Hero newOwner, WorkshopType type) =>
             ApplyInternal(workshop, newOwner, type, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);

@@ -71,7 +71,6 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public CultureObject Culture { get; set; }
         public CampaignVec2 Position { get; set; }
         public CampaignVec2 GatePosition { get; set; }
-        public CampaignVec2 PortPosition { get; set; }
         public Vec2 GetPosition2D => Position.ToVec2();
         public bool HasPort { get; set; }
         public bool IsVisible { get; set; }
@@ -126,8 +125,6 @@ namespace TaleWorlds.CampaignSystem.Settlements
             _heroesWithoutPartyCache.Remove(hero);
             if (hero != null && hero.StayingInSettlement == this) hero.StayingInSettlement = null;
         }
-
-        public void AddNotable(Hero hero) { if (hero != null && !_notablesCache.Contains(hero)) _notablesCache.Add(hero); }
 
         public MBReadOnlyList<Village> BoundVillages => new MBReadOnlyList<Village>(All.Where(s => s.Village != null && s.Village.Bound == this).Select(s => s.Village));
 
@@ -232,8 +229,6 @@ namespace TaleWorlds.CampaignSystem.Settlements
     public class Town : Fief
     {
         public static MBReadOnlyList<Town> AllTowns => new MBReadOnlyList<Town>(Settlement.All.Where(s => s.Town != null).Select(s => s.Town));
-        public static IEnumerable<Town> AllFiefs => AllTowns;
-        public static IEnumerable<Town> AllCastles => AllTowns.Where(t => t.IsCastle);
 
         public Town() { Workshops = Array.Empty<Workshop>(); }
 
@@ -256,8 +251,6 @@ namespace TaleWorlds.CampaignSystem.Settlements
         {
             Normal,
             BeingRaided,
-            ForcedForVolunteers,
-            ForcedForSupplies,
             Looted,
         }
 

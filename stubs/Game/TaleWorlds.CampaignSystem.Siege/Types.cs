@@ -93,9 +93,6 @@ namespace TaleWorlds.CampaignSystem.Siege
             public SiegeEngineConstructionProgress[] DeployedRangedSiegeEngines { get; private set; }
             public MBList<SiegeEngineConstructionProgress> ReservedSiegeEngines { get; } = new MBList<SiegeEngineConstructionProgress>();
 
-            public IEnumerable<SiegeEngineConstructionProgress> DeployedSiegeEngines =>
-                DeployedMeleeSiegeEngines.Concat(DeployedRangedSiegeEngines).Where(e => e != null);
-
             public void DeploySiegeEngineAtIndex(SiegeEngineConstructionProgress siegeEngine, int index)
             {
                 SiegeEngineConstructionProgress[] slots = siegeEngine.SiegeEngine.IsRanged ? DeployedRangedSiegeEngines : DeployedMeleeSiegeEngines;
@@ -208,7 +205,6 @@ namespace TaleWorlds.CampaignSystem.Siege
         public IFaction MapFaction => _leaderParty?.MapFaction;
         public bool IsPreparationComplete => SiegeEngines.SiegePreparations?.IsConstructed ?? false;
         public bool IsReadyToBesiege => _leaderParty != null;
-        public IEnumerable<MobileParty> GetInvolvedParties() => _besiegerParties;
 
         internal void SetLeaderParty(MobileParty leaderParty) { _leaderParty = leaderParty; }
 
@@ -242,8 +238,6 @@ namespace TaleWorlds.CampaignSystem.Siege
     public class SiegeEventManager
     {
         private readonly MBList<SiegeEvent> _siegeEvents = new MBList<SiegeEvent>();
-
-        public MBReadOnlyList<SiegeEvent> SiegeEvents => _siegeEvents;
 
         /// <summary>The party (with its army) besieges the settlement; SiegeEventStarted is raised.</summary>
         public SiegeEvent StartSiegeEvent(Settlement settlement, MobileParty besiegerParty)

@@ -97,7 +97,6 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinan
         }
 
         public ItemRoster[] Rosters => _rosters;
-        public InventoryScreenHelper.InventoryMode InventoryMode => _inventoryMode;
 
         /// <summary>The screen closes with its transfers kept.</summary>
         public bool DoneLogic() => true;

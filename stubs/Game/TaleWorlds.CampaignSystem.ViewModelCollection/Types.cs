@@ -26,13 +26,6 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection
             CampaignEventDispatcher.Instance.OnNewIssueCreated(issue);
         }
 
-        public void RemoveIssue(IssueBase issue)
-        {
-            if (issue?.IssueOwner == null) return;
-            _issues.Remove(issue.IssueOwner);
-            if (issue.IssueOwner.Issue == issue) issue.IssueOwner.Issue = null;
-        }
-
         /// <summary>The player takes the quest of the owner's issue.</summary>
         public bool StartIssueQuest(Hero issueOwner)
         {
@@ -54,9 +47,6 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection
             None = 0,
             AvailableIssue = 1,
             ActiveIssue = 2,
-            ActiveStoryQuest = 4,
-            TrackedIssue = 8,
-            TrackedStoryQuest = 16,
         }
 
         /// <summary>The issue and quest marks to show on a hero.</summary>

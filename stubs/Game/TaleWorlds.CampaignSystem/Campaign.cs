@@ -125,8 +125,6 @@ namespace TaleWorlds.CampaignSystem
             return default;
         }
 
-        public IEnumerable<T> GetCampaignBehaviors<T>() => _campaignBehaviors.OfType<T>();
-
         // Singletons of the running campaign.
         public GameModels Models { get; set; }
         public FactionManager FactionManager { get; set; }
@@ -243,7 +241,6 @@ namespace TaleWorlds.CampaignSystem
     public enum CampaignGameMode
     {
         Campaign,
-        Tutorial,
     }
 
     /// <summary>Holds the campaign clock.</summary>
@@ -265,8 +262,6 @@ namespace TaleWorlds.CampaignSystem
         private readonly List<object> _relations = new List<object>();
 
         public CampaignObjectManager(Campaign campaign) { _campaign = campaign; }
-
-        public List<object> Relations => _relations;
 
         public MBObjectBase GetObject(string id)
         {

@@ -30,8 +30,6 @@ namespace TaleWorlds.CampaignSystem
             _listeners.RemoveAll(l => ReferenceEquals(l.Key, owner));
         }
 
-        public int ListenerCount => _listeners.Count;
-
         protected IEnumerable<TDelegate> Listeners => _listeners.ConvertAll(l => l.Value);
     }
 
@@ -64,14 +62,6 @@ namespace TaleWorlds.CampaignSystem
         public void Invoke(T1 t1, T2 t2, T3 t3)
         {
             foreach (Action<T1, T2, T3> listener in Listeners) listener(t1, t2, t3);
-        }
-    }
-
-    public class MbEvent<T1, T2, T3, T4> : MbEventBase<Action<T1, T2, T3, T4>>
-    {
-        public void Invoke(T1 t1, T2 t2, T3 t3, T4 t4)
-        {
-            foreach (Action<T1, T2, T3, T4> listener in Listeners) listener(t1, t2, t3, t4);
         }
     }
 
@@ -275,24 +265,9 @@ namespace TaleWorlds.CampaignSystem
             CampaignEvents.OnClanChangedKingdomEvent.Invoke(clan, oldKingdom, newKingdom, detail, showNotification);
         }
 
-        public virtual void OnKingdomCreated(Kingdom createdKingdom)
-        {
-            CampaignEvents.KingdomCreatedEvent.Invoke(createdKingdom);
-        }
-
-        public virtual void OnKingdomDestroyed(Kingdom destroyedKingdom)
-        {
-            CampaignEvents.KingdomDestroyedEvent.Invoke(destroyedKingdom);
-        }
-
         public virtual void OnRulingClanChanged(Kingdom kingdom, Clan newRulingClan)
         {
             CampaignEvents.RulingClanChanged.Invoke(kingdom, newRulingClan);
-        }
-
-        public virtual void OnKingdomDecisionConcluded(KingdomDecision decision, DecisionOutcome chosenOutcome, bool isPlayerInvolved)
-        {
-            CampaignEvents.KingdomDecisionConcluded.Invoke(decision, chosenOutcome, isPlayerInvolved);
         }
 
         public virtual void OnMercenaryServiceStarted(Clan mercenaryClan, StartMercenaryServiceAction.StartMercenaryServiceActionDetails details)
@@ -320,11 +295,6 @@ namespace TaleWorlds.CampaignSystem
             CampaignEvents.WorkshopTypeChangedEvent.Invoke(workshop);
         }
 
-        public virtual void OnHideoutDeactivated(Settlement hideout)
-        {
-            CampaignEvents.OnHideoutDeactivatedEvent.Invoke(hideout);
-        }
-
         public virtual void OnNewIssueCreated(IssueBase issue)
         {
             CampaignEvents.OnNewIssueCreatedEvent.Invoke(issue);
@@ -333,21 +303,6 @@ namespace TaleWorlds.CampaignSystem
         public virtual void OnIssueUpdated(IssueBase issue, IssueBase.IssueUpdateDetails details, Hero issueSolver)
         {
             CampaignEvents.OnIssueUpdatedEvent.Invoke(issue, details, issueSolver);
-        }
-
-        public virtual void OnNewItemCrafted(ItemObject itemObject, ItemModifier overriddenItemModifier, bool isCraftingOrderItem)
-        {
-            CampaignEvents.OnNewItemCraftedEvent.Invoke(itemObject, overriddenItemModifier, isCraftingOrderItem);
-        }
-
-        public virtual void OnCollectLootItems(PartyBase winnerParty, ItemRoster gainedLoots)
-        {
-            CampaignEvents.OnCollectLootsItemsEvent.Invoke(winnerParty, gainedLoots);
-        }
-
-        public virtual void OnTroopsDeserted(MobileParty mobileParty, TroopRoster desertedTroops)
-        {
-            CampaignEvents.OnTroopsDesertedEvent.Invoke(mobileParty, desertedTroops);
         }
 
         public virtual void OnSiegeEventStarted(Siege.SiegeEvent siegeEvent)

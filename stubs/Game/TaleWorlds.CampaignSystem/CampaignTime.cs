@@ -18,12 +18,10 @@ namespace TaleWorlds.CampaignSystem
         internal long NumTicks => _numTicks;
 
         public static CampaignTime Zero => new CampaignTime(0L);
-        public static CampaignTime Never => new CampaignTime(long.MaxValue);
         public static CampaignTime Now => Campaign.Current?.CampaignTimeNow ?? Zero;
 
         public static CampaignTime Hours(float hours) => new CampaignTime((long)(hours * TimeTicksPerHour));
         public static CampaignTime Days(float days) => Hours(days * HoursInDay);
-        public static CampaignTime Years(float years) => Days(years * DaysInYear);
         public static CampaignTime HoursFromNow(float hours) => new CampaignTime(Now._numTicks + (long)(hours * TimeTicksPerHour));
         public static CampaignTime DaysFromNow(float days) => HoursFromNow(days * HoursInDay);
         public static CampaignTime YearsFromNow(float years) => DaysFromNow(years * DaysInYear);
@@ -34,10 +32,7 @@ namespace TaleWorlds.CampaignSystem
         public float CurrentHourInDay => (float)(ToHours % HoursInDay);
         public bool IsFuture => _numTicks > Now._numTicks;
         public bool IsPast => _numTicks < Now._numTicks;
-        public bool IsNow => _numTicks == Now._numTicks;
         public float RemainingHoursFromNow => (float)((double)(_numTicks - Now._numTicks) / TimeTicksPerHour);
-        public float ElapsedHoursUntilNow => (float)((double)(Now._numTicks - _numTicks) / TimeTicksPerHour);
-        public float ElapsedDaysUntilNow => ElapsedHoursUntilNow / HoursInDay;
 
         public static CampaignTime operator +(CampaignTime a, CampaignTime b) => new CampaignTime(a._numTicks + b._numTicks);
         public static CampaignTime operator -(CampaignTime a, CampaignTime b) => new CampaignTime(a._numTicks - b._numTicks);
@@ -77,8 +72,6 @@ namespace TaleWorlds.CampaignSystem
 
         public bool IsValid() => !float.IsNaN(x) && !float.IsNaN(y);
         public Vec2 ToVec2() => new Vec2(x, y);
-        public Vec3 AsVec3() => new Vec3(x, y, 0f);
-        public Vec3 ToVec3(float z = 0f) => new Vec3(x, y, z);
         public float Distance(CampaignVec2 other) => ToVec2().Distance(other.ToVec2());
         public float Distance(Vec2 other) => ToVec2().Distance(other);
         public float DistanceSquared(CampaignVec2 other) => ToVec2().DistanceSquared(other.ToVec2());

@@ -28,7 +28,6 @@ namespace TaleWorlds.CampaignSystem
         uint Color2 { get; }
         bool IsEliminated { get; }
         bool IsKingdomFaction { get; }
-        bool IsClan { get; }
         bool IsBanditFaction { get; }
         bool IsMinorFaction { get; }
         float CurrentTotalStrength { get; }
@@ -46,8 +45,6 @@ namespace TaleWorlds.CampaignSystem
         public static Clan PlayerClan { get; set; }
 
         public static MBReadOnlyList<Clan> All => Campaign.Current?.Clans ?? new MBReadOnlyList<Clan>();
-
-        public static IEnumerable<Clan> NonBanditFactions => All.Where(c => !c.IsBanditFaction);
 
         public static IEnumerable<Clan> BanditFactions => All.Where(c => c.IsBanditFaction);
 
@@ -118,11 +115,7 @@ namespace TaleWorlds.CampaignSystem
 
         public bool IsEliminated => _isEliminated;
 
-        /// <summary>Marks the clan eliminated (the launcher or an action does this).</summary>
-        public void DeactivateClan() { _isEliminated = true; }
-
         public bool IsKingdomFaction => false;
-        public bool IsClan => true;
         public bool IsBanditFaction { get; set; }
         public bool IsMinorFaction { get; set; }
         public bool IsNoble { get; set; }
@@ -187,7 +180,6 @@ namespace TaleWorlds.CampaignSystem
         internal void RemoveHeroInternal(Hero hero) { _heroes.Remove(hero); }
 
         public MBReadOnlyList<Hero> Heroes => _heroes;
-        public MBReadOnlyList<Hero> Lords => new MBReadOnlyList<Hero>(_heroes.Where(h => h.IsLord));
         public MBReadOnlyList<Hero> AliveLords => new MBReadOnlyList<Hero>(_heroes.Where(h => h.IsLord && h.IsAlive));
         public MBReadOnlyList<Hero> DeadLords => new MBReadOnlyList<Hero>(_heroes.Where(h => h.IsLord && h.IsDead));
 
@@ -243,9 +235,6 @@ namespace TaleWorlds.CampaignSystem
 
         public bool IsEliminated => _isEliminated;
 
-        /// <summary>Marks the kingdom eliminated (the launcher or an action does this).</summary>
-        public void DeactivateKingdom() { _isEliminated = true; }
-
         public void ReactivateKingdom() { _isEliminated = false; }
 
         private readonly MBList<Election.PolicyObject> _activePolicies = new MBList<Election.PolicyObject>();
@@ -262,7 +251,6 @@ namespace TaleWorlds.CampaignSystem
         public void UpdateAlliedKingdoms() { }
 
         public bool IsKingdomFaction => true;
-        public bool IsClan => false;
         public bool IsBanditFaction => false;
         public bool IsMinorFaction => false;
 
@@ -340,9 +328,6 @@ namespace TaleWorlds.CampaignSystem
             if (f1 == null || f2 == null) return false;
             return f1 == f2 || (Instance?._stances.Find(f1, f2)?.IsAllied ?? false);
         }
-
-        public static bool IsNeutralWithFaction(IFaction faction1, IFaction faction2) =>
-            !IsAtWarAgainstFaction(faction1, faction2) && !IsAlliedWithFaction(faction1, faction2);
 
         public static void DeclareWar(IFaction faction1, IFaction faction2, bool isAtConstantWar = false)
         {

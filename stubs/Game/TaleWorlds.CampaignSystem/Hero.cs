@@ -20,23 +20,15 @@ namespace TaleWorlds.CampaignSystem
 {
     public enum Occupation
     {
-        NotAssigned,
         Wanderer,
         Bandit,
         Gangster,
-        GoodsTrader,
         Artisan,
         Merchant,
-        Preacher,
-        Headman,
-        RuralNotable,
         Soldier,
         Lord,
-        Mercenary,
         LordsAlliesMercenary,
         InformalLeader,
-        Villager,
-        Townsfolk,
     }
 
     public enum ConversationContext
@@ -44,8 +36,6 @@ namespace TaleWorlds.CampaignSystem
         Default,
         CapturedLord,
         FreeOrCapturePrisonerHero,
-        PartyEncounter,
-        BreakIn,
     }
 
     /// <summary>A hero of the campaign. Create with <see cref="CreateHero"/>, which registers it.</summary>
@@ -60,7 +50,6 @@ namespace TaleWorlds.CampaignSystem
             Released,
             Dead,
             Disabled,
-            Traveling,
         }
 
         private static Hero _mainHero;
@@ -198,18 +187,12 @@ namespace TaleWorlds.CampaignSystem
         public bool IsFugitive => _heroState == CharacterStates.Fugitive;
         public bool IsDisabled => _heroState == CharacterStates.Disabled;
         public bool IsNotSpawned => _heroState == CharacterStates.NotSpawned;
-        public bool IsReleased => _heroState == CharacterStates.Released;
-        public bool IsTraveling => _heroState == CharacterStates.Traveling;
 
         public bool IsHumanPlayerCharacter => this == MainHero;
         public bool IsLord => Occupation == Occupation.Lord;
-        public bool IsWanderer => Occupation == Occupation.Wanderer;
-        public bool IsNotable => Occupation == Occupation.Merchant || Occupation == Occupation.Artisan || Occupation == Occupation.Gangster
-            || Occupation == Occupation.Headman || Occupation == Occupation.RuralNotable || Occupation == Occupation.Preacher;
         public bool IsPlayerCompanion => CompanionOf != null && CompanionOf == Clan.PlayerClan;
         public bool IsChild => Age < 18f;
         public bool IsClanLeader => Clan != null && Clan.Leader == this;
-        public bool IsFactionLeader => MapFaction != null && MapFaction.Leader == this;
 
         public bool CanLeadParty() => IsActive && !IsChild && PartyBelongedToAsPrisoner == null && !IsWounded;
 
@@ -454,7 +437,6 @@ namespace TaleWorlds.CampaignSystem
         public enum RomanceLevelEnum
         {
             Untested,
-            MatchMadeByFamily,
             CourtshipStarted,
             CoupleDecidedThatTheyAreCompatible,
             CoupleAgreedOnMarriage,
@@ -462,7 +444,6 @@ namespace TaleWorlds.CampaignSystem
             FailedInCompatibility,
             FailedInPracticalities,
             Ended,
-            Rejoin,
         }
 
         private static readonly Dictionary<(Hero, Hero), RomanceLevelEnum> _levels = new Dictionary<(Hero, Hero), RomanceLevelEnum>();

@@ -13,7 +13,5 @@ namespace TaleWorlds.Core
         public BasicCharacterObject Troop { get; }
 
         public UniqueTroopDescriptor UniqueSeed { get; set; }
-
-        public bool IsUnderPlayersCommand { get; set; }
     }
 }

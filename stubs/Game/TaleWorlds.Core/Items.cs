@@ -68,15 +68,6 @@ namespace TaleWorlds.Core
 
     public class CharacterAttribute : TaleWorlds.CampaignSystem.Barterables.PropertyObject
     {
-        public CharacterAttribute()
-        {
-        }
-
-        public CharacterAttribute(string stringId)
-            : base(stringId)
-        {
-        }
-
         public TextObject Name { get; set; }
     }
 }

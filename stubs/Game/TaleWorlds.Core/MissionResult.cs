@@ -11,14 +11,6 @@ namespace TaleWorlds.Core
 
     public class MissionResult
     {
-        public MissionResult(BattleState battleState, bool playerVictory, bool playerDefeated, bool enemyRetreated)
-        {
-            BattleState = battleState;
-            PlayerVictory = playerVictory;
-            PlayerDefeated = playerDefeated;
-            EnemyRetreated = enemyRetreated;
-        }
-
         public BattleState BattleState { get; }
         public bool PlayerVictory { get; }
         public bool PlayerDefeated { get; }

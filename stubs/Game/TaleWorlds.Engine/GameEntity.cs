@@ -38,14 +38,6 @@ namespace TaleWorlds.Engine
             _frame = frame;
         }
 
-        public void AddTag(string tag)
-        {
-            if (!_tags.Contains(tag))
-            {
-                _tags.Add(tag);
-            }
-        }
-
         public bool HasTag(string tag) => _tags.Contains(tag);
 
         /// <summary>Attaches a script (a mission object) to the entity.</summary>

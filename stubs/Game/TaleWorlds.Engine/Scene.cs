@@ -14,14 +14,6 @@ namespace TaleWorlds.Engine
         public float TimeOfDay { get; set; }
         public string AtmosphereName { get; private set; }
 
-        public void AddEntity(GameEntity entity)
-        {
-            if (entity != null && !_entities.Contains(entity))
-            {
-                _entities.Add(entity);
-            }
-        }
-
         public IEnumerable<GameEntity> FindEntitiesWithTag(string tag)
         {
             foreach (GameEntity entity in _entities)
@@ -65,8 +57,6 @@ namespace TaleWorlds.Engine
         public enum WorldPositionEnforcedCache
         {
             None,
-            NavMeshVec3,
-            GroundVec3,
         }
 
         private readonly Vec3 _position;

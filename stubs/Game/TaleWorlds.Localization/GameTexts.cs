@@ -8,12 +8,6 @@ namespace TaleWorlds.Localization
         private static readonly Dictionary<string, string> Texts = new Dictionary<string, string>();
         private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>();
 
-        /// <summary>Registers the text found under the id.</summary>
-        public static void AddText(string id, string text)
-        {
-            Texts[id] = text;
-        }
-
         /// <summary>A fresh copy of the text registered under the id (the id itself when none is).</summary>
         public static TextObject FindText(string id, string variation = null)
         {

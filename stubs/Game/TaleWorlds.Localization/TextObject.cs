@@ -30,8 +30,6 @@ namespace TaleWorlds.Localization
 
         public static TextObject GetEmpty() => new TextObject();
 
-        public bool IsEmpty() => string.IsNullOrEmpty(ToString());
-
         public TextObject SetTextVariable(string tag, TextObject variable)
         {
             _attributes[tag] = variable;
@@ -55,8 +53,6 @@ namespace TaleWorlds.Localization
             _attributes[tag] = variable;
             return this;
         }
-
-        public TextObject CopyTextObject() => new TextObject(Value, _attributes);
 
         /// <summary>The text without its "{=id}" prefix, with each {VARIABLE} replaced by its value
         /// (set on this text, else set globally through GameTexts.SetVariable); unknown slots stay as written.</summary>

@@ -7,22 +7,12 @@ namespace TaleWorlds.MountAndBlade.GauntletUI
     public interface ILoadingWindowManager
     {
         void Initialize();
-        void EnableLoadingWindow();
-        void DisableLoadingWindow();
         void Destroy();
     }
 
     public class GauntletDefaultLoadingWindowManager : ILoadingWindowManager
     {
         public void Initialize()
-        {
-        }
-
-        public void EnableLoadingWindow()
-        {
-        }
-
-        public void DisableLoadingWindow()
         {
         }
 
@@ -42,18 +32,6 @@ namespace TaleWorlds.MountAndBlade.GauntletUI
             var manager = new T();
             manager.Initialize();
             LoadingWindowManager = manager;
-        }
-
-        public static void EnableGlobalLoadingWindow()
-        {
-            IsLoadingWindowActive = true;
-            LoadingWindowManager?.EnableLoadingWindow();
-        }
-
-        public static void DisableGlobalLoadingWindow()
-        {
-            IsLoadingWindowActive = false;
-            LoadingWindowManager?.DisableLoadingWindow();
         }
 
         public static void Destroy()

@@ -19,6 +19,5 @@ namespace TaleWorlds.MountAndBlade.Network.Messages
     public class NetworkCommunicator
     {
         public int Index { get; set; }
-        public string UserName { get; set; }
     }
 }

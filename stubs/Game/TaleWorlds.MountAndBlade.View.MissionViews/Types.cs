@@ -10,7 +10,6 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
     public abstract class MissionView : MissionBehavior
     {
         public MissionScreen MissionScreen { get; set; }
-        public int ViewOrderPriority { get; set; }
         public bool IsSuspended { get; private set; }
 
         public override MissionBehaviorType BehaviorType => MissionBehaviorType.Other;
@@ -25,18 +24,6 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
 
         public virtual void OnMissionScreenTick(float dt)
         {
-        }
-
-        public void SuspendView()
-        {
-            IsSuspended = true;
-            OnSuspendView();
-        }
-
-        public void ResumeView()
-        {
-            IsSuspended = false;
-            OnResumeView();
         }
 
         protected virtual void OnSuspendView()
@@ -92,15 +79,6 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         public bool LockCameraMovement { get; private set; }
         public Agent LastFollowedAgent { get; private set; }
 
-        /// <summary>Adds a view to the screen and to its mission, and initializes it.</summary>
-        public void AddMissionView(MissionView missionView)
-        {
-            missionView.MissionScreen = this;
-            _missionViewsContainer.Add(missionView);
-            Mission?.AddMissionBehavior(missionView);
-            missionView.OnMissionScreenInitialize();
-        }
-
         public void SetCameraLockState(bool isLocked)
         {
             LockCameraMovement = isLocked;
@@ -114,19 +92,6 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         public void SetCustomAgentListToSpectateGatherer(Func<Agent, List<Agent>> gatherer)
         {
             _customAgentListToSpectateGatherer = gatherer;
-        }
-
-        /// <summary>The agents the spectator camera can move to, from the custom gatherer when one is set.</summary>
-        public List<Agent> GetAgentsToSpectate(Agent forcedAgentToInclude)
-        {
-            if (_customAgentListToSpectateGatherer != null) return _customAgentListToSpectateGatherer(forcedAgentToInclude);
-            var agents = new List<Agent>();
-            if (Mission == null) return agents;
-            foreach (var agent in Mission.Agents)
-            {
-                if (agent.IsCameraAttachable() || agent == forcedAgentToInclude) agents.Add(agent);
-            }
-            return agents;
         }
 
         public void UpdateFreeCamera(MatrixFrame frame)

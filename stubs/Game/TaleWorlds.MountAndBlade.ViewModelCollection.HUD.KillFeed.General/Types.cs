@@ -9,8 +9,7 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
     /// <summary>One line of the kill feed: who took whom out.</summary>
     public class SPGeneralKillNotificationItemVM : ViewModel
     {
-        private readonly Action<SPGeneralKillNotificationItemVM> _onRemove;
-
+        /// <summary>The module patches this constructor to colour its own kills.</summary>
         public SPGeneralKillNotificationItemVM(Agent affectedAgent, Agent affectorAgent, bool isHeadshot, bool isUnconscious, bool isPlayerTeam, Action<SPGeneralKillNotificationItemVM> onRemove)
         {
             AffectedAgent = affectedAgent;
@@ -18,7 +17,6 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
             IsHeadshot = isHeadshot;
             IsUnconscious = isUnconscious;
             IsPlayerTeam = isPlayerTeam;
-            _onRemove = onRemove;
         }
 
         public Agent AffectedAgent { get; }
@@ -27,11 +25,6 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
         public bool IsUnconscious { get; }
         public bool IsPlayerTeam { get; }
         public Color BackgroundColor { get; set; }
-
-        public void ExecuteRemove()
-        {
-            _onRemove?.Invoke(this);
-        }
     }
 
     /// <summary>The order-of-battle layout the player saved for each kind of battle.</summary>
@@ -39,8 +32,6 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.HUD.KillFeed.General
     {
         public class OrderOfBattleFormationData
         {
-            public Hero Captain;
-            public List<Hero> HeroTroops = new List<Hero>();
         }
 
         private readonly Dictionary<(bool, bool), List<OrderOfBattleFormationData>> _formationInfos = new Dictionary<(bool, bool), List<OrderOfBattleFormationData>>();

@@ -47,11 +47,6 @@ namespace TaleWorlds.MountAndBlade.ViewModelCollection.OrderOfBattle
             Captain = null;
         }
 
-        public void AddHeroTroop(OrderOfBattleHeroItemVM heroItem)
-        {
-            if (!HeroTroops.Contains(heroItem)) HeroTroops.Add(heroItem);
-        }
-
         public void RemoveHeroTroop(OrderOfBattleHeroItemVM heroItem)
         {
             HeroTroops.Remove(heroItem);

@@ -168,7 +168,6 @@ namespace TaleWorlds.MountAndBlade
         public bool HasMount => MountAgent != null;
         public bool IsMainAgent => Mission != null && Mission.MainAgent == this;
         public bool IsAIControlled => Controller == AgentControllerType.AI;
-        public bool IsPlayerControlled => Controller == AgentControllerType.Player;
         public bool IsPaused { get; private set; }
         public bool WalkMode { get; set; }
         public bool CrouchMode { get; private set; }
@@ -243,11 +242,6 @@ namespace TaleWorlds.MountAndBlade
             return null;
         }
 
-        public void AddComponent(AgentComponent component)
-        {
-            _components.Add(component);
-        }
-
         public T GetComponent<T>() where T : AgentComponent
         {
             foreach (var component in _components)
@@ -274,8 +268,6 @@ namespace TaleWorlds.MountAndBlade
         {
             _firingOrder = (int)order;
         }
-
-        public AIStateFlag AIStateFlags => _alarmState;
 
         /// <summary>Sets how alarmed the agent is and tells the mission's behaviors when it changes.</summary>
         public void SetAlarmState(AIStateFlag flag)
@@ -578,7 +570,6 @@ namespace TaleWorlds.MountAndBlade
     {
         None = 0,
     }
-
 
     public class AgentBuildData
     {

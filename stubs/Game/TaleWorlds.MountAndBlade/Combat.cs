@@ -19,17 +19,12 @@ namespace TaleWorlds.MountAndBlade
         None,
         StrikeAgent,
         Blocked,
-        Parried,
-        ChamberBlocked,
     }
 
     [System.Flags]
     public enum CombatHitResultFlags
     {
         NormalHit = 0,
-        HitWithStartOfTheAnimation = 1,
-        HitWithArm = 2,
-        HitWithBackOfTheWeapon = 4,
     }
 
     public struct BlowWeaponRecord
@@ -38,8 +33,6 @@ namespace TaleWorlds.MountAndBlade
         public WeaponComponentData WeaponData;
         public int AffectorWeaponSlotOrMissileIndex;
         public sbyte WeaponAttachBoneIndex;
-        public Vec3 StartingPosition;
-        public Vec3 CurrentPosition;
         public Vec3 Velocity;
         public bool IsMissile;
 
@@ -66,7 +59,6 @@ namespace TaleWorlds.MountAndBlade
         public int SelfInflictedDamage;
         public float BaseMagnitude;
         public float DefenderStunPeriod;
-        public float AttackerStunPeriod;
         public float AbsorbedByArmor;
         public float MovementSpeedDamageModifier;
         public StrikeType StrikeType;

@@ -205,11 +205,6 @@ namespace TaleWorlds.MountAndBlade
             get => _items[index1, index2];
             set => _items[index1, index2] = value;
         }
-
-        public void ResetWithNewCount(int newCount1, int newCount2)
-        {
-            _items = new T[newCount1, newCount2];
-        }
     }
 
     public struct FacingOrder
@@ -230,8 +225,6 @@ namespace TaleWorlds.MountAndBlade
         }
 
         public static FacingOrder FacingOrderLookAtEnemy => new FacingOrder(FacingOrderEnum.LookAtEnemy, default);
-
-        public static FacingOrder FacingOrderLookAtDirection(Vec2 direction) => new FacingOrder(FacingOrderEnum.LookAtDirection, direction);
 
         public Vec2 GetDirection(Formation formation, Agent targetAgent = null) => _lookAtDirection;
     }
@@ -376,11 +369,6 @@ namespace TaleWorlds.MountAndBlade
             }
         }
 
-        public void DeselectFormation(Formation formation)
-        {
-            _selectedFormations.Remove(formation);
-        }
-
         public void ClearSelectedFormations()
         {
             _selectedFormations.Clear();
@@ -478,7 +466,5 @@ namespace TaleWorlds.MountAndBlade
     {
         BehaviorSideNotSet = -1,
         Left,
-        Middle,
-        Right,
     }
 }

@@ -11,14 +11,11 @@ namespace TaleWorlds.MountAndBlade.Network.Messages
     {
         None,
         Mission,
-        MissionDetailed,
-        General
-    }
+        MissionDetailed    }
 
     public enum GameNetworkMessageSendType
     {
         FromServer,
-        FromClient,
         DebugFromServer
     }
 
@@ -111,9 +108,6 @@ namespace TaleWorlds.MountAndBlade.Network.Messages
         protected abstract bool OnRead();
         protected abstract MultiplayerMessageFilter OnGetLogFilter();
         protected abstract string OnGetLogFormat();
-
-        public MultiplayerMessageFilter GetLogFilter() => OnGetLogFilter();
-        public string GetLogFormat() => OnGetLogFormat();
 
         /// <summary>Writes the message into a new packet and returns its bytes.</summary>
         public byte[] Write()

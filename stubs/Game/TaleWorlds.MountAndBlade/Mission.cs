@@ -450,11 +450,6 @@ namespace TaleWorlds.MountAndBlade
         {
             _callbacks.Add(callback);
         }
-
-        public void RemoveInfoCallback(Delegate callback)
-        {
-            _callbacks.Remove(callback);
-        }
     }
 
     public static class MissionObjectExtensions

@@ -14,12 +14,6 @@ namespace TaleWorlds.MountAndBlade
         public int NumberOfRemainingAttackerTroops { get; set; }
         public int NumberOfRemainingDefenderTroops { get; set; }
 
-        /// <summary>Records reinforcements a side received and tells the listeners.</summary>
-        public void ReportReinforcementsSpawned(BattleSideEnum side, int count)
-        {
-            OnReinforcementsSpawned?.Invoke(side, count);
-        }
-
         public void OnSideDeploymentOver(BattleSideEnum battleSide)
         {
         }

@@ -34,11 +34,6 @@ namespace TaleWorlds.MountAndBlade
         {
             return _initialStateOptions.OrderBy(option => option.OrderIndex);
         }
-
-        public InitialStateOption GetInitialStateOptionWithId(string id)
-        {
-            return _initialStateOptions.FirstOrDefault(option => option.Id == id);
-        }
     }
 
     /// <summary>The main menu's game state.</summary>

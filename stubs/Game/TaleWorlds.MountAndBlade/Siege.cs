@@ -28,11 +28,6 @@ namespace TaleWorlds.MountAndBlade
         public bool HasAIMovingTo => MovingAgent != null;
         public List<Agent> DefendingAgents => _defendingAgents;
 
-        public void AddMovingAgent(Agent movingAgent)
-        {
-            MovingAgent = movingAgent;
-        }
-
         public void RemoveMovingAgent(Agent movingAgent)
         {
             if (MovingAgent == movingAgent) MovingAgent = null;
@@ -41,11 +36,6 @@ namespace TaleWorlds.MountAndBlade
         public void OnMoveToStopped(Agent movingAgent)
         {
             RemoveMovingAgent(movingAgent);
-        }
-
-        public void OnAIDefendBegin(Agent agent)
-        {
-            if (!_defendingAgents.Contains(agent)) _defendingAgents.Add(agent);
         }
 
         public void OnAIDefendEnd(Agent agent)
@@ -88,7 +78,6 @@ namespace TaleWorlds.MountAndBlade
         private int _currentStateIndex;
 
         public event OnHitTakenAndDestroyedDelegate OnDestroyed;
-        public event OnHitTakenAndDestroyedDelegate OnHitTaken;
 
         public BattleSideEnum BattleSide { get; set; } = BattleSideEnum.None;
         public float HitPoint { get; set; } = 100f;
@@ -106,19 +95,6 @@ namespace TaleWorlds.MountAndBlade
         public void SetDestructionLevel(int state, int forcedId, float blowMagnitude, Vec3 blowPosition, Vec3 blowDirection, bool noEffects = false)
         {
             _currentStateIndex = state;
-        }
-
-        /// <summary>Takes damage off the hit points and tells the listeners; at zero the part is destroyed.</summary>
-        public void TriggerOnHit(Agent attackerAgent, int inflictedDamage, MissionWeapon weapon)
-        {
-            if (IsDestroyed) return;
-            HitPoint -= inflictedDamage;
-            OnHitTaken?.Invoke(this, attackerAgent, ref weapon, null, inflictedDamage);
-            if (IsDestroyed)
-            {
-                _currentStateIndex = _destructionStates.Length;
-                OnDestroyed?.Invoke(this, attackerAgent, ref weapon, null, inflictedDamage);
-            }
         }
     }
 
@@ -157,8 +133,6 @@ namespace TaleWorlds.MountAndBlade
         {
             Open,
             Closed,
-            GateFalling,
-            GateFallingWallDestroyed,
         }
 
         private float _fallAngularSpeed;
@@ -186,8 +160,6 @@ namespace TaleWorlds.MountAndBlade
         public enum RamState
         {
             Stable,
-            Hitting,
-            AfterHit,
         }
 
         public RamState State { get; set; }
@@ -212,24 +184,13 @@ namespace TaleWorlds.MountAndBlade
     {
         public enum LadderState
         {
-            OnLand,
-            FallToLand,
-            BeingRaised,
-            BeingRaisedStartFromGround,
-            BeingRaisedStopped,
             OnWall,
-            FallToWall,
-            BeingPushedBack,
-            BeingPushedBackStartFromWall,
-            BeingPushedBackStopped,
             NumberOfStates,
         }
 
         public enum LadderAnimationState
         {
             Static,
-            Animated,
-            PhysicsFall,
             NumberOfStates,
         }
 
@@ -288,15 +249,6 @@ namespace TaleWorlds.MountAndBlade
         public enum WeaponState
         {
             Invalid = -1,
-            Idle,
-            WaitingBeforeProjectileLeaving,
-            Shooting,
-            WaitingAfterShooting,
-            WaitingBeforeReloading,
-            LoadingAmmo,
-            WaitingBeforeIdle,
-            Reloading,
-            ReloadingPaused,
         }
 
         private WeaponState _state;
@@ -382,8 +334,6 @@ namespace TaleWorlds.MountAndBlade
         public enum DeploymentPointType
         {
             BatteringRam,
-            TowerLadder,
-            Breach,
             Ranged,
         }
 
@@ -396,16 +346,6 @@ namespace TaleWorlds.MountAndBlade
         public IEnumerable<SynchedMissionObject> DeployableWeapons => _deployableWeapons;
 
         public DeploymentPointType GetDeploymentPointType() => _deploymentPointType;
-
-        public void SetDeploymentPointType(DeploymentPointType type)
-        {
-            _deploymentPointType = type;
-        }
-
-        public void AddDeployableWeapon(SynchedMissionObject weapon)
-        {
-            _deployableWeapons.Add(weapon);
-        }
 
         public void Deploy(SynchedMissionObject weapon)
         {
@@ -420,7 +360,6 @@ namespace TaleWorlds.MountAndBlade
 
     public interface IMissionSiegeWeaponsController
     {
-        int GetMaxDeployableWeaponCount(System.Type t);
     }
 
     /// <summary>The siege machines a side has deployed and has left to deploy.</summary>
@@ -436,8 +375,6 @@ namespace TaleWorlds.MountAndBlade
         }
 
         public BattleSideEnum Side { get; }
-
-        public int GetMaxDeployableWeaponCount(System.Type t) => _undeployedWeapons.Count;
 
         /// <summary>The machine class that stands for a deployed weapon.</summary>
         public static System.Type GetWeaponType(MissionObject weapon) => weapon?.GetType();

@@ -11,11 +11,6 @@ namespace TaleWorlds.ObjectSystem
         private MBList2D<IFormationUnit> _units2D = new MBList2D<IFormationUnit>(0, 0);
         private readonly MBList<IFormationUnit> _unpositionedUnits = new MBList<IFormationUnit>();
 
-        public ColumnFormation(IFormation ownerFormation)
-        {
-            owner = ownerFormation;
-        }
-
         public int UnitCount
         {
             get

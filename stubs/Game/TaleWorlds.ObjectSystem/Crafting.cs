@@ -9,15 +9,6 @@ namespace TaleWorlds.ObjectSystem
 {
     public class ItemModifier : MBObjectBase
     {
-        public ItemModifier()
-        {
-        }
-
-        public ItemModifier(string stringId)
-            : base(stringId)
-        {
-        }
-
         public TextObject Name { get; set; }
     }
 
@@ -29,7 +20,6 @@ namespace TaleWorlds.ObjectSystem
             Blade = 0,
             Guard = 1,
             Handle = 2,
-            Pommel = 3,
         }
 
         public CraftingPiece()

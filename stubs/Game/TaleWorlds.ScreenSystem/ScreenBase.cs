@@ -27,8 +27,6 @@ namespace TaleWorlds.ScreenSystem
     {
         private readonly List<ScreenLayer> _layers = new List<ScreenLayer>();
 
-        public IReadOnlyList<ScreenLayer> Layers => _layers;
-
         public void AddLayer(ScreenLayer layer)
         {
             if (layer != null && !_layers.Contains(layer))
