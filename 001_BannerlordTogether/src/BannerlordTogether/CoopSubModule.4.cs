@@ -865,7 +865,7 @@ namespace BannerlordTogether
 
         /// <summary>
         /// Names are matched exactly, including case. Any unknown or null initiator, such as "Host"
-        /// or "Client", maps to ManualPause, so all of them share one flag.
+        /// or "Client", maps to ServerForced, so all of them share one flag.
         /// </summary>
         private static PauseReason MapPauseReason(string initiator)
         {
@@ -880,8 +880,8 @@ namespace BannerlordTogether
             if (string.Equals(initiator, "BothPlayersBattle", StringComparison.Ordinal))
                 return PauseReason.BothPlayersBattle;
             if (string.Equals(initiator, "Loot", StringComparison.Ordinal))
-                return PauseReason.LootHold;
-            return PauseReason.ManualPause;
+                return PauseReason.Loot;
+            return PauseReason.ServerForced;
         }
     }
 }

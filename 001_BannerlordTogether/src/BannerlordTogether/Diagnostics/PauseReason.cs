@@ -9,8 +9,10 @@ namespace BannerlordTogether.Diagnostics
         Battle,
         BothPlayersBattle,
         TownWalk,
-        Loot,
         LootHold,
-        ServerForced
+        // Other names the callers use for the reasons above: a loot pause is the loot hold, and a
+        // pause asked for by the host or a client is the manual pause.
+        Loot = LootHold,
+        ServerForced = ManualPause
     }
 }
