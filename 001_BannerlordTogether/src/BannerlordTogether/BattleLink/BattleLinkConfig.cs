@@ -5,6 +5,8 @@ using System.Text.RegularExpressions;
 
 namespace BannerlordTogether.BattleLink
 {
+    using Diagnostics = global::Diagnostics;
+
     /// <summary>
     /// Parses BattleLinkConfig.json and BattleLinkServerInfo.json.
     /// The path is resolved from BattleLinkBehavior.BattleFolder unless an
@@ -55,14 +57,14 @@ namespace BannerlordTogether.BattleLink
                 if (!File.Exists(ConfigPath))
                 {
                     // Linking stays off because BattleLinkEnabled keeps its default of false.
-                    global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Missing config at {ConfigPath}; BattleLink disabled.");
+                    Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Missing config at {ConfigPath}; BattleLink disabled.");
                     return;
                 }
 
                 var json = File.ReadAllText(ConfigPath);
                 if (string.IsNullOrWhiteSpace(json))
                 {
-                    global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Empty config at {ConfigPath}; BattleLink disabled.");
+                    Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Empty config at {ConfigPath}; BattleLink disabled.");
                     return;
                 }
 
@@ -107,14 +109,14 @@ namespace BannerlordTogether.BattleLink
                         ServerName = nameMatch.Groups[1].Value.Trim();
                 }
 
-                global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Loaded: enabled={BattleLinkEnabled} port={ServerPort} name={ServerName} MaxBattleAgents={MaxBattleAgents} LiveBattleXpMultiplier={LiveBattleXpMultiplier}");
+                Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Loaded: enabled={BattleLinkEnabled} port={ServerPort} name={ServerName} MaxBattleAgents={MaxBattleAgents} LiveBattleXpMultiplier={LiveBattleXpMultiplier}");
             }
             catch (Exception ex)
             {
                 // A read or parse failure can come after some fields were already set, so
                 // everything is reset to keep the result all-or-nothing.
                 ResetDefaults();
-                global::Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Load failed: {ex.Message} — BattleLink disabled");
+                Diagnostics.DiagnosticLog.Log($"[BATTLELINK CONFIG] Load failed: {ex.Message} — BattleLink disabled");
             }
         }
 

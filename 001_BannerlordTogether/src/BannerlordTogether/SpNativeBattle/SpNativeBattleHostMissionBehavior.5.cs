@@ -1,7 +1,7 @@
 using BannerlordTogether;
-using Diagnostics;
-using Spectating;
-using TestCommands;
+using Battle2 = TestCommands;
+using BattlePacketFactory = Spectating;
+using Logger = Diagnostics;
 using System;
 using TaleWorlds.Core;
 using TaleWorlds.Engine;
@@ -66,7 +66,7 @@ namespace BannerlordTogether.SpNativeBattle
                 mount.Velocity,
                 Vec3.Up);
 
-            NativeBreadcrumbs.LogCall("host", "MountDown.RegisterBlow", mount, null,
+            Battle2.NativeBreadcrumbs.LogCall("host", "MountDown.RegisterBlow", mount, null,
                 $"damage={blow.InflictedDamage} owner={blow.OwnerId}", true);
             mount.RegisterBlow(blow, ref attackCollisionData);
         }
@@ -120,7 +120,7 @@ namespace BannerlordTogether.SpNativeBattle
                 victim.Velocity,
                 Vec3.Up);
 
-            NativeBreadcrumbs.LogCall("host", "ClientDamage.RegisterBlow", victim, null,
+            Battle2.NativeBreadcrumbs.LogCall("host", "ClientDamage.RegisterBlow", victim, null,
                 $"damage={blow.InflictedDamage} owner={blow.OwnerId}", true);
             victim.RegisterBlow(blow, ref attackCollisionData);
         }
@@ -221,8 +221,8 @@ namespace BannerlordTogether.SpNativeBattle
                 globalPosition.z += Math.Max(0.5f, victim.GetEyeGlobalHeight() * 0.5f);
             }
 
-            float baseMagnitude = BattleBlowReplayer.ClampBaseMagnitude(packet.BaseMagnitude, inflictedDamage);
-            float defenderStunPeriod = BattleBlowReplayer.ComputeStunPeriod(packet.DefenderStunPeriod, packet.BaseMagnitude, inflictedDamage);
+            float baseMagnitude = BattlePacketFactory.BattleBlowReplayer.ClampBaseMagnitude(packet.BaseMagnitude, inflictedDamage);
+            float defenderStunPeriod = BattlePacketFactory.BattleBlowReplayer.ComputeStunPeriod(packet.DefenderStunPeriod, packet.BaseMagnitude, inflictedDamage);
             BlowFlags blowFlags = (BlowFlags)packet.BlowFlags;
             // A blow that stuns must not carry ShrugOff, otherwise the victim would ignore the
             // stun that was just computed.
@@ -275,7 +275,7 @@ namespace BannerlordTogether.SpNativeBattle
                 0.5f, 0.5f, 0f, defenderStunPeriod, 0f, 0f, 0f, 0f,
                 Vec3.Up, swing, globalPosition, Vec3.Zero, Vec3.Zero, victim.Velocity, Vec3.Up);
 
-            NativeBreadcrumbs.LogCall(role, "PlayerBlow.RegisterBlow", victim, null,
+            Battle2.NativeBreadcrumbs.LogCall(role, "PlayerBlow.RegisterBlow", victim, null,
                 $"seq={packet.SequenceNumber} damage={blow.InflictedDamage} owner={blow.OwnerId} " +
                 $"baseMag={blow.BaseMagnitude:F1} stun={blow.DefenderStunPeriod:F2} flags={blow.BlowFlag}", true);
             victim.RegisterBlow(blow, ref attackCollisionData);
@@ -409,7 +409,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     AgentControllerType previousController = proxy.Controller;
                     proxy.Controller = AgentControllerType.None;
-                    DiagnosticLog2.Log(
+                    Logger.DiagnosticLog2.Log(
                         $"[HOST SPNATIVE CTRL] client proxy idx={proxy.Index} " +
                         $"controller {previousController} -> {proxy.Controller} (ghost driven by replicated inputs)");
                 }
@@ -423,7 +423,7 @@ namespace BannerlordTogether.SpNativeBattle
                     {
                         AgentControllerType previousMountController = horse.Controller;
                         horse.Controller = AgentControllerType.None;
-                        DiagnosticLog2.Log(
+                        Logger.DiagnosticLog2.Log(
                             $"[HOST SPNATIVE CTRL] client proxy mount idx={horse.Index} " +
                             $"controller {previousMountController} -> {horse.Controller}");
                     }
@@ -433,7 +433,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.Log(
+                Logger.DiagnosticLog2.Log(
                     $"[HOST SPNATIVE CTRL] client proxy Controller=None failed idx={proxy.Index}: {ex.Message}");
             }
         }
@@ -462,7 +462,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception e)
             {
-                DiagnosticLog2.Log("[HOST SPNATIVE] ApplyPendingInput failed: " + e.Message);
+                Logger.DiagnosticLog2.Log("[HOST SPNATIVE] ApplyPendingInput failed: " + e.Message);
             }
         }
 
@@ -622,14 +622,14 @@ namespace BannerlordTogether.SpNativeBattle
                 agent.MovementInputVector = Vec2.Zero;
                 agent.MovementFlags = ClearMoveFlags(agent.MovementFlags);
                 agent.EventControlFlags = ClearGaitEventFlags(agent.EventControlFlags);
-                NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetMaximumSpeedLimit(0)", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetMaximumSpeedLimit(0)", agent, null, "", true);
                 agent.SetMaximumSpeedLimit(0f, false);
                 if (mount != null && mount.IsActive())
                 {
                     mount.MovementInputVector = Vec2.Zero;
                     mount.MovementFlags = 0;
                     mount.EventControlFlags = ClearGaitEventFlags(mount.EventControlFlags);
-                    NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetMaximumSpeedLimit(0)", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetMaximumSpeedLimit(0)", mount, null, "", true);
                     mount.SetMaximumSpeedLimit(0f, false);
                 }
                 // The hold is set while the clamp flag is still false on the first tick, so its
@@ -637,7 +637,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ApplyClientProxyStoppedScriptedHold(agent, mount);
                 if (!_clientProxyStoppedClampActive)
                 {
-                    DiagnosticLog2.Log(
+                    Logger.DiagnosticLog2.Log(
                         $"[HOST SPNATIVE INPUT-STOP] clamp speed+anim idx={agent.Index} " +
                         $"pos=({_pendingPosition.x:F1},{_pendingPosition.y:F1},{_pendingPosition.z:F1})");
                     _clientProxyStoppedClampActive = true;
@@ -651,14 +651,14 @@ namespace BannerlordTogether.SpNativeBattle
             if (_clientProxyStoppedClampActive)
             {
                 ReleaseClientProxyStoppedScriptedHold(agent, mount);
-                NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetMaximumSpeedLimit(-1)", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetMaximumSpeedLimit(-1)", agent, null, "", true);
                 agent.SetMaximumSpeedLimit(-1f, false);
                 if (mount != null && mount.IsActive())
                 {
-                    NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetMaximumSpeedLimit(-1)", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetMaximumSpeedLimit(-1)", mount, null, "", true);
                     mount.SetMaximumSpeedLimit(-1f, false);
                 }
-                DiagnosticLog2.Log(
+                Logger.DiagnosticLog2.Log(
                     $"[HOST SPNATIVE INPUT-STOP] release speed idx={agent.Index}");
                 _clientProxyStoppedClampActive = false;
             }
@@ -688,10 +688,10 @@ namespace BannerlordTogether.SpNativeBattle
             try
             {
                 EnsureMountedPuppetController(agent);
-                NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetTargetPositionAndDirection", agent, null, "", false);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.SetTargetPositionAndDirection", agent, null, "", false);
                 agent.SetTargetPositionAndDirection(ref position, ref facingDirection);
                 WorldPosition worldPosition = agent.GetWorldPosition();
-                NativeBreadcrumbs.LogCall(
+                Battle2.NativeBreadcrumbs.LogCall(
                     "host",
                     "ClientProxyStopped.SetScriptedPositionAndDirection",
                     agent,
@@ -708,10 +708,10 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     EnsureMountedPuppetController(mount);
                     Vec2 mountPosition = mount.Position.AsVec2;
-                    NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetTargetPositionAndDirection", mount, null, "", false);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.SetTargetPositionAndDirection", mount, null, "", false);
                     mount.SetTargetPositionAndDirection(ref mountPosition, ref facingDirection);
                     WorldPosition mountWorldPosition = mount.GetWorldPosition();
-                    NativeBreadcrumbs.LogCall(
+                    Battle2.NativeBreadcrumbs.LogCall(
                         "host",
                         "ClientProxyStopped.Mount.SetScriptedPositionAndDirection",
                         mount,
@@ -727,7 +727,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.Log(
+                Logger.DiagnosticLog2.Log(
                     $"[HOST SPNATIVE INPUT-STOP] scripted hold failed idx={agent.Index}: {ex.Message}");
             }
         }
@@ -736,19 +736,19 @@ namespace BannerlordTogether.SpNativeBattle
         {
             try
             {
-                NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.DisableScriptedMovement", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.DisableScriptedMovement", agent, null, "", true);
                 agent.DisableScriptedMovement();
                 agent.ClearTargetFrame();
                 if (mount != null && mount.IsActive())
                 {
-                    NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.DisableScriptedMovement", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxyStopped.Mount.DisableScriptedMovement", mount, null, "", true);
                     mount.DisableScriptedMovement();
                     mount.ClearTargetFrame();
                 }
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.Log(
+                Logger.DiagnosticLog2.Log(
                     $"[HOST SPNATIVE INPUT-STOP] scripted hold release failed idx={agent.Index}: {ex.Message}");
             }
         }
@@ -765,34 +765,34 @@ namespace BannerlordTogether.SpNativeBattle
             Vec2 stoppedTarget = new Vec2(_pendingPlaybackPosition.x, _pendingPlaybackPosition.y);
             try
             {
-                NativeBreadcrumbs.LogCall("host", "ClientProxySettle.DisableScriptedMovement", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.DisableScriptedMovement", agent, null, "", true);
                 agent.DisableScriptedMovement();
                 agent.ClearTargetFrame();
-                NativeBreadcrumbs.LogCall("host", "ClientProxySettle.SetTargetPosition", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.SetTargetPosition", agent, null, "", true);
                 agent.SetTargetPosition(stoppedTarget);
                 agent.MovementInputVector = Vec2.Zero;
                 agent.MovementFlags = ClearMoveFlags(agent.MovementFlags);
                 agent.EventControlFlags = ClearGaitEventFlags(agent.EventControlFlags);
-                NativeBreadcrumbs.LogCall("host", "ClientProxySettle.SetMaximumSpeedLimit(0)", agent, null, "", true);
+                Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.SetMaximumSpeedLimit(0)", agent, null, "", true);
                 agent.SetMaximumSpeedLimit(0f, false);
 
                 if (mount != null && mount.IsActive())
                 {
-                    NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.DisableScriptedMovement", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.DisableScriptedMovement", mount, null, "", true);
                     mount.DisableScriptedMovement();
                     mount.ClearTargetFrame();
-                    NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.SetTargetPosition", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.SetTargetPosition", mount, null, "", true);
                     mount.SetTargetPosition(stoppedTarget);
                     mount.MovementInputVector = Vec2.Zero;
                     mount.MovementFlags = 0;
                     mount.EventControlFlags = ClearGaitEventFlags(mount.EventControlFlags);
-                    NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.SetMaximumSpeedLimit(0)", mount, null, "", true);
+                    Battle2.NativeBreadcrumbs.LogCall("host", "ClientProxySettle.Mount.SetMaximumSpeedLimit(0)", mount, null, "", true);
                     mount.SetMaximumSpeedLimit(0f, false);
                 }
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.Log(
+                Logger.DiagnosticLog2.Log(
                     $"[HOST SPNATIVE INPUT-STOP] settle pulse failed idx={agent.Index}: {ex.Message}");
                 // On failure the after-speed log is skipped, since the agents may be only partly
                 // updated.
@@ -801,7 +801,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             float riderAfter = PlanarSpeed(agent.MovementVelocity);
             float mountAfter = mount != null ? PlanarSpeed(mount.MovementVelocity) : 0f;
-            DiagnosticLog2.Log(
+            Logger.DiagnosticLog2.Log(
                 $"[HOST SPNATIVE INPUT-STOP] settle pulse idx={agent.Index} " +
                 $"riderSpeed={riderBefore:F2}->{riderAfter:F2} " +
                 $"mountSpeed={mountBefore:F2}->{mountAfter:F2} " +
