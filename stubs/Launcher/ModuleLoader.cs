@@ -24,16 +24,14 @@ namespace Launcher
 
         private static readonly List<string> BinFolders = new List<string>();
 
-        /// <summary>The repository root: the given folder, else the first folder up from the launcher's
-        /// own that holds BannerlordTogether.sln.</summary>
-        public static string FindModulesRoot(string given)
+        /// <summary>The repository root: the first folder up from the launcher's own that holds BannerlordTogether.sln.</summary>
+        public static string FindModulesRoot()
         {
-            if (given != null) return Path.GetFullPath(given);
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
                 if (File.Exists(Path.Combine(dir.FullName, "BannerlordTogether.sln"))) return dir.FullName;
             }
-            throw new DirectoryNotFoundException("No folder holding BannerlordTogether.sln above " + AppContext.BaseDirectory + "; give --launcher-modules-root DIR.");
+            throw new DirectoryNotFoundException("No folder holding BannerlordTogether.sln above " + AppContext.BaseDirectory + ".");
         }
 
         /// <summary>Loads every module under the root, dependencies first, and creates their SubModule classes.</summary>

@@ -3,7 +3,6 @@
 // main menu, inquiries and messages as text and reads the choices from standard input, and runs the
 // campaign a module starts. Its own command line is the modules' (they read the --coop-* flags);
 // launcher options start with --launcher-:
-//   --launcher-modules-root DIR   the folder holding the modules (default: the repository root)
 //   --launcher-save-dir DIR       the save folder (default: a per-user folder)
 //   --launcher-exit-after SECONDS ends the program after that time
 // It ends on Ctrl+C, at the end of standard input, on the main menu's Exit, or after --launcher-exit-after.
@@ -28,7 +27,6 @@ namespace Launcher
 
         private static int Main(string[] args)
         {
-            string modulesRoot = Option(args, "--launcher-modules-root");
             string saveDir = Option(args, "--launcher-save-dir");
             string exitAfter = Option(args, "--launcher-exit-after");
             double exitAfterSeconds = exitAfter == null ? double.PositiveInfinity : double.Parse(exitAfter, CultureInfo.InvariantCulture);
@@ -48,7 +46,7 @@ namespace Launcher
 
             var ui = new ConsoleUi();
             ui.Start();
-            List<MBSubModuleBase> modules = ModuleLoader.LoadAll(ModuleLoader.FindModulesRoot(modulesRoot));
+            List<MBSubModuleBase> modules = ModuleLoader.LoadAll(ModuleLoader.FindModulesRoot());
             foreach (MBSubModuleBase module in modules) module.OnSubModuleLoad();
             foreach (MBSubModuleBase module in modules) module.OnBeforeInitialModuleScreenSetAsRoot();
 
