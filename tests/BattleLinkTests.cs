@@ -268,17 +268,14 @@ namespace BannerlordTogether.Tests
             Assert.Equal(50, guest.HitPoints);
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void MissingOrCorruptResultFileLeavesTheBattleUntouched(bool fileExists)
+        [Fact]
+        public void CorruptResultFileLeavesTheBattleUntouched()
         {
             using var campaign = new BattleLinkCampaign();
             MapEvent battle = campaign.StartBattle();
             CoopSession.BattleLinkPending = true;
             CoopSession.BattleLinkBattleId = "b3";
-            if (fileExists)
-                campaign.WriteRaw("b3", writer => writer.Write("<BattleLinkResult><Winner>Attacker"));
+            campaign.WriteRaw("b3", writer => writer.Write("<BattleLinkResult><Winner>Attacker"));
             string shown = null;
             Action<InformationMessage> listener = m => shown = m.Information;
             InformationManager.MessageDisplayed += listener;

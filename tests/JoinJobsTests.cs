@@ -15,15 +15,34 @@ namespace BannerlordTogether.Tests
     }
 
     /// <summary>
-    /// The other ways to join, through the stand-in launcher as processes: a spectator by Direct IP, a client
-    /// through a Steam lobby (the Steamworks stand-in's lobbies and relay), and the Discord presence the module
-    /// sends to the Discord stand-in. Each test has its own temp folder (TMPDIR: Steam lobbies and relay
-    /// sockets, the Discord pipe), logs and saves.
+    /// The ways to join, through the stand-in launcher as processes, as the README says: a client by Direct IP
+    /// over loopback (with the Discord presence the module sends to the Discord stand-in), a spectator by
+    /// Direct IP, and a client through a Steam lobby (the Steamworks stand-in's lobbies and relay). Each test
+    /// has its own temp folder (TMPDIR: Steam lobbies and relay sockets, the Discord pipe), logs and saves.
     /// </summary>
     [Collection("Port 47770")]
     public class JoinJobsTests
     {
         private static readonly TimeSpan StepLimit = TimeSpan.FromSeconds(60);
+
+        [Fact]
+        public void ClientLoadsTheHostSaveAndDiscordShowsTheSession()
+        {
+            using var run = new Run();
+            Proc discord = run.Start(Path.Combine(RepositoryRoot, "stubs", "Discord", "bin", Configuration, "net10.0", "Discord.Stand-in.dll"), "", false);
+            discord.WaitFor("listening on discord-ipc-0");
+            Proc host = run.HostSandbox("Direct IP");
+            discord.WaitFor("\"state\":\"Bannerlord With Friends!\"");
+            Proc client = run.Launcher("--coop-client 127.0.0.1");
+            client.Answer("== Select Character ==", "1");
+            client.Answer("== Character creation ==", "Bryn");
+            client.WaitFor("[launcher] Loading saved game bt_received_host");
+            WaitUntil(() => run.Log("client").Contains("RunReady side=client"), () => "the client's log to tell it is ready\n" + client.Output);
+            client.WaitFor("== Campaign map == Bryn");
+            host.WaitFor("[BT] Client ready. Resuming game.");
+            Assert.Contains("SaveTransfer stage=hostComplete", run.Log("host"));
+            discord.WaitFor("\"state\":\"Exploring Calradia Together\"");
+        }
 
         [Fact]
         public void SpectatorLoadsTheHostSaveAsAShell()
@@ -68,21 +87,6 @@ namespace BannerlordTogether.Tests
             Assert.Contains("RunReady side=client role=GameplayClient state=Ready transport=SteamRelay", run.Log("client"));
         }
 
-        [Fact]
-        public void DiscordPresenceShowsTheSessionOnceAClientIsIn()
-        {
-            using var run = new Run();
-            Proc discord = run.Start(Path.Combine(RepositoryRoot, "stubs", "Discord", "bin", Configuration, "net10.0", "Discord.Stand-in.dll"), "", false);
-            discord.WaitFor("listening on discord-ipc-0");
-            Proc host = run.HostSandbox("Direct IP");
-            discord.WaitFor("\"state\":\"Bannerlord With Friends!\"");
-            Proc client = run.Launcher("--coop-client 127.0.0.1");
-            client.Answer("== Select Character ==", "1");
-            client.Answer("== Character creation ==", "Bryn");
-            host.WaitFor("[BT] Client ready. Resuming game.");
-            discord.WaitFor("\"state\":\"Exploring Calradia Together\"");
-        }
-
         private static string RepositoryRoot
         {
             get
@@ -95,7 +99,7 @@ namespace BannerlordTogether.Tests
 
         private static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
-        private static void WaitUntil(Func<bool> condition, Func<string> what)
+        internal static void WaitUntil(Func<bool> condition, Func<string> what)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
@@ -106,7 +110,7 @@ namespace BannerlordTogether.Tests
         }
 
         /// <summary>One test's folders and processes; all go at the end.</summary>
-        private sealed class Run : IDisposable
+        internal sealed class Run : IDisposable
         {
             private readonly List<Proc> _procs = new List<Proc>();
             public readonly string Dir = Path.Combine(Path.GetTempPath(), "bt-j" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -119,7 +123,11 @@ namespace BannerlordTogether.Tests
 
             public string Log(string side)
             {
-                string path = Path.Combine(Dir, "logs", "bt-sync-" + side + ".txt");
+                return Read(Path.Combine(Dir, "logs", "bt-sync-" + side + ".txt"));
+            }
+
+            public static string Read(string path)
+            {
                 if (!File.Exists(path)) return "";
                 using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 return new StreamReader(stream).ReadToEnd();
@@ -165,7 +173,7 @@ namespace BannerlordTogether.Tests
             }
 
             /// <summary>The host listens on the module's fixed port; another co-op host on this machine holds it.</summary>
-            private static void WaitForHostPortFree()
+            public static void WaitForHostPortFree()
             {
                 var clock = Stopwatch.StartNew();
                 while (true)
@@ -184,7 +192,7 @@ namespace BannerlordTogether.Tests
         }
 
         /// <summary>A program as a process: its output is kept line by line, its input answers prompts.</summary>
-        private sealed class Proc : IDisposable
+        internal sealed class Proc : IDisposable
         {
             private readonly Process _process;
             private readonly List<string> _lines = new List<string>();
@@ -238,14 +246,17 @@ namespace BannerlordTogether.Tests
             }
 
             /// <summary>The end of input ends the launcher (its modules unload); it is killed if it doesn't.</summary>
+            public void Stop()
+            {
+                if (_process.HasExited) return;
+                _process.StandardInput.Close();
+                if (!_endsWithInput || !_process.WaitForExit(10000)) _process.Kill(true);
+                _process.WaitForExit();
+            }
+
             public void Dispose()
             {
-                if (!_process.HasExited)
-                {
-                    _process.StandardInput.Close();
-                    if (!_endsWithInput || !_process.WaitForExit(10000)) _process.Kill(true);
-                    _process.WaitForExit();
-                }
+                Stop();
                 _process.Dispose();
             }
         }
