@@ -455,7 +455,7 @@ namespace BannerlordTogether.Patches
                 return;
             // Confirm the AI partner takeover is still active -- otherwise the AI partner has nothing
             // to drive and forcing the keep-alive would just keep the mission running indefinitely.
-            if (!TestCommands.CoopPartnerState.IsPartnerActive())
+            if (!TestCommands.CoopPartnerState.IsTakeoverActive())
                 return;
             // Override MissionEnded: return false and clear missionResult. Mission keeps ticking; AI partner drives
             // the assault.

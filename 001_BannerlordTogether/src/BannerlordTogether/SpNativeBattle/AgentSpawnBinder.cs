@@ -99,6 +99,8 @@ namespace BannerlordTogether.SpNativeBattle
             _lastManifest = null;
         }
 
+        internal static void F() => ClearEntitySnapshotsForBattleLifecycle();
+
         internal static void ClearEntitySnapshotsForBattleLifecycle()
         {
             _spawns.Clear();
@@ -178,6 +180,14 @@ namespace BannerlordTogether.SpNativeBattle
             }
             return board;
         }
+
+        internal static SideScoreboard B() => GetSideScoreboard();
+
+        internal static SideScoreboard CaptureScoreboard() => GetSideScoreboard();
+
+        internal static string h() => GetSummary();
+
+        internal static string I() => GetSummary();
 
         internal static string GetSummary()
         {

@@ -38,5 +38,7 @@ namespace TestCommands
         {
             return CoopSession.InSpNativeBattle && FindHostAgent() != null;
         }
+
+        public static bool IsTakeoverActive() => IsPartnerActive();
     }
 }

@@ -72,7 +72,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!ClientHideoutSceneObserved)
                 return;
 
-            var comp = AgentSpawnBinder.GetSideScoreboard();
+            var comp = AgentSpawnBinder.CaptureScoreboard();
             // A scoreboard with no right-side total is ignored, so an early capture before any
             // agents exist cannot mark the composition as captured.
             if (comp == null || comp.RightTotal <= 0)

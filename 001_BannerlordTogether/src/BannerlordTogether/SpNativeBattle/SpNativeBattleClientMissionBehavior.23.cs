@@ -684,7 +684,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// counterpart of TickTaldarixMountedLocomotionReplay. Records older than
         /// TaldarixFootReplayTtlSec are dropped.
         /// </summary>
-        private void TickTaldarixFootLocomotionReplay()
+        private void TickRyavnesFootLocomotionReplay()
         {
             Mission mission = Mission.Current;
             if (mission == null || _latestTaldarixFootReplayByHostIndex.Count == 0)
@@ -1026,6 +1026,9 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         private static class BodyHitMatcher
         {
+            public static bool A(BodyHitRecord record, ushort attackerHostIndex, ushort victimHostIndex, byte damageType, float now) =>
+                IsRecentLocalControlledBodyHit(record, attackerHostIndex, victimHostIndex, damageType, now);
+
             public static bool IsRecentLocalControlledBodyHit(
                 BodyHitRecord record,
                 ushort attackerHostIndex,

@@ -590,7 +590,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return false;
             }
 
-            if (!BodyHitMatcher.IsRecentLocalControlledBodyHit(
+            if (!BodyHitMatcher.A(
                     _lastAppliedHostControlledBodyHit,
                     hitRecord.Nt,
                     hitRecord.NU,

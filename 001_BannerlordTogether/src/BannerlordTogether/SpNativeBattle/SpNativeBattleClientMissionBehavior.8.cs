@@ -239,7 +239,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ClearLiveBattlePresentationCachesDuringDeployment("tick");
                 return;
             }
-            TickTaldarixFootLocomotionReplay();
+            TickRyavnesFootLocomotionReplay();
             TickTaldarixMountedLocomotionReplay();
 
             // Apply the last replicated look angle to host-driven foot agents.
@@ -533,7 +533,7 @@ namespace BannerlordTogether.SpNativeBattle
             try
             {
                 byte localPlayerId = LocalBattleControlPlayerId;
-                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.BuildCombatPacket(
+                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.a(
                     agent,
                     localPlayerId,
                     ++_clientPlayerCombatSequence);
@@ -630,14 +630,14 @@ namespace BannerlordTogether.SpNativeBattle
             }
             _compositionDiagnosticAccumulator = 0f;
 
-            SideScoreboard model = AgentSpawnBinder.GetSideScoreboard();
+            SideScoreboard model = AgentSpawnBinder.B();
             if (model.LeftTotal == 0 || model.LeftTotal == _compositionDiagnosticLastTotal)
             {
                 return;
             }
 
             _compositionDiagnosticLastTotal = model.LeftTotal;
-            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.GetSummary());
+            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.I());
             if (model.LeftTotal != _nativeRosterDiagnosticLastMappedTotal)
             {
                 _nativeRosterDiagnosticLastMappedTotal = model.LeftTotal;

@@ -364,7 +364,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             // The combat state is rebuilt from the host's view of the client body. Only the player
             // id and sequence number come from the incoming packet.
-            BattlePlayerCombatStatePacket clone = PlayerCombatSync.BuildCombatPacket(
+            BattlePlayerCombatStatePacket clone = PlayerCombatSync.BuildCombatStatePacket(
                 _clientControlledAgent,
                 packet.PlayerId,
                 packet.SequenceNumber);
