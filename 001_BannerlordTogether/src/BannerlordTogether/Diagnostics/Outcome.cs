@@ -7,6 +7,12 @@ namespace BannerlordTogether.Diagnostics
         Rejected_DisabledByHost,
         Rejected_SessionNotReady,
         Rejected_HostInBattle,
-        Rejected_ClientNotMapState
+        Rejected_ClientNotMapState,
+        // The names OutcomeSelector gives the same outcomes.
+        AuthoritativeHostControlled = Accepted,
+        BaseSingleplayer = Rejected_DisabledByHost,
+        MainParty = Rejected_SessionNotReady,
+        GhostCoopSpectator = Rejected_HostInBattle,
+        SuspendedNonAuthoritative = Rejected_ClientNotMapState
     }
 }

@@ -7,6 +7,12 @@ namespace BannerlordTogether.Diagnostics
         ResetElapsed,
         WaitForLoadingHandoff,
         WaitForGrace,
-        Cancelled
+        Cancelled,
+        // The names PartyCategoryResolver gives the same results.
+        MirrorControlled = StopTracking,
+        NotClient = ResetElapsed,
+        NotValidRemote = WaitForLoadingHandoff,
+        SilenceNotElapsed = WaitForGrace,
+        HostAuthoritativePresentationClear = Cancelled
     }
 }

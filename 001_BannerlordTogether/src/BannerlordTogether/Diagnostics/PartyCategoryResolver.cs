@@ -4,7 +4,7 @@ namespace BannerlordTogether.Diagnostics
     {
         /// <summary>
         /// Checks run in a fixed order and the first match wins. A party that is controlled or
-        /// pending is StopTracking even when it is also not a client or not a valid remote.
+        /// pending is MirrorControlled even when it is also not a client or not a valid remote.
         /// </summary>
         internal static PartyCategory Classify(
             bool isNotClient,
@@ -14,20 +14,20 @@ namespace BannerlordTogether.Diagnostics
             double minimumSilenceSeconds)
         {
             if (isControlledOrPending)
-                return PartyCategory.StopTracking;
+                return PartyCategory.MirrorControlled;
 
             if (isNotClient)
-                return PartyCategory.ResetElapsed;
+                return PartyCategory.NotClient;
 
             if (isNotValidRemote)
-                return PartyCategory.WaitForLoadingHandoff;
+                return PartyCategory.NotValidRemote;
 
-            // With elapsed 4.9 and minimum 5.0 this returns WaitForGrace. At exactly 5.0 it
-            // falls through to Cancelled.
+            // With elapsed 4.9 and minimum 5.0 this returns SilenceNotElapsed. At exactly 5.0 it
+            // falls through to clear.
             if (elapsedSeconds < minimumSilenceSeconds)
-                return PartyCategory.WaitForGrace;
+                return PartyCategory.SilenceNotElapsed;
 
-            return PartyCategory.Cancelled;
+            return PartyCategory.HostAuthoritativePresentationClear;
         }
     }
 }

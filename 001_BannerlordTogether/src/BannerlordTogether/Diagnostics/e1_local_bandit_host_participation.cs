@@ -144,28 +144,28 @@ namespace BannerlordTogether.Diagnostics
     internal static class OutcomeSelector
     {
         /// <summary>
-        /// Branches are checked top-down, so a non-client always gets Rejected_DisabledByHost even if
-        /// the later flags are set.
+        /// Branches are checked top-down, so a non-client always gets BaseSingleplayer even if the
+        /// later flags are set.
         /// </summary>
         internal static Outcome SelectOutcome(bool isMultiplayerClient, bool isNonMainParty, bool isGhostOrCoopSpectator, bool authoritativeControlAssertedLocally)
         {
             if (!isMultiplayerClient)
             {
-                return Outcome.Rejected_DisabledByHost;
+                return Outcome.BaseSingleplayer;
             }
             if (!isNonMainParty)
             {
-                return Outcome.Rejected_SessionNotReady;
+                return Outcome.MainParty;
             }
             if (isGhostOrCoopSpectator)
             {
-                return Outcome.Rejected_HostInBattle;
+                return Outcome.GhostCoopSpectator;
             }
             if (!authoritativeControlAssertedLocally)
             {
-                return Outcome.Rejected_ClientNotMapState;
+                return Outcome.SuspendedNonAuthoritative;
             }
-            return Outcome.Accepted;
+            return Outcome.AuthoritativeHostControlled;
         }
     }
 
