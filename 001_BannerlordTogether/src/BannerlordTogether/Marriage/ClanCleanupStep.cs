@@ -10,6 +10,8 @@ namespace BannerlordTogether.Marriage
         CompletionPartyCleanupAudit = 1 << 0,
         InfluencePiggyBankRoutingAudit = 1 << 1,
         GovernorCleanupAudit = 1 << 2,
-        PartyPrisonerCleanupAudit = 1 << 3
+        PartyPrisonerCleanupAudit = 1 << 3,
+        // The name the clan repair gives the party step.
+        PartyCleanup = CompletionPartyCleanupAudit
     }
 }

@@ -254,11 +254,11 @@ internal static class MarriageClanRepair
             // Only a party-cleanup blocker can be worked around, and only for preflight-passed
             // contexts. Any other blocker fails with the policy's reason.
             if (treatAlreadyLockedReactionAsSynced
-                && cleanup.Step == ClanCleanupStep.CompletionPartyCleanupAudit
+                && cleanup.Step == ClanCleanupStep.PartyCleanup
                 && TryRepairPartyCleanup(hero, clanAfterMarriage, out reason))
             {
                 // Blockers are cleared to record that the party step was resolved by the repair.
-                cleanup = new Bl002ClanAfterCleanupBlockers(ClanCleanupStep.CompletionPartyCleanupAudit, Array.Empty<string>());
+                cleanup = new Bl002ClanAfterCleanupBlockers(ClanCleanupStep.PartyCleanup, Array.Empty<string>());
                 return true;
             }
 
