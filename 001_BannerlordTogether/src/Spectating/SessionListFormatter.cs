@@ -41,12 +41,12 @@ namespace Spectating
         {
             // A trailing " *" marks password-protected sessions.
             var marker = entry.HasPassword ? " *" : "";
-            return $"{Truncate(entry.LobbyName, NameColumnWidth)} | {entry.PlayerCount}/{entry.PlayerCapacity} | {entry.SpectatorCount}/{entry.SpectatorCapacity}{marker}";
+            return $"{Truncate(entry.Name, NameColumnWidth)} | {entry.PlayerCount}/{entry.MaxPlayers} | {entry.SpectatorCount}/{entry.MaxSpectators}{marker}";
         }
 
         public static string FormatUnavailableRow(SteamLobby entry)
         {
-            return $"{Truncate(entry.LobbyName, NameColumnWidth)} | {entry.PlayerCount}/{entry.PlayerCapacity} | {entry.SpectatorCount}/{entry.SpectatorCapacity} | unavailable";
+            return $"{Truncate(entry.Name, NameColumnWidth)} | {entry.PlayerCount}/{entry.MaxPlayers} | {entry.SpectatorCount}/{entry.MaxSpectators} | unavailable";
         }
 
         public static string FormatSessionDetails(SteamLobby entry, CoopSessionRole role)
@@ -55,7 +55,7 @@ namespace Spectating
                 ? "Play as a Soldier uses spectator slots."
                 : "Player Mode uses the co-op player slot.";
             var passwordNote = entry.HasPassword ? " Password required." : "";
-            return $"Hosted by {entry.HostName}. {roleDescription} Players {entry.PlayerCount}/{entry.PlayerCapacity}; spectators {entry.SpectatorCount}/{entry.SpectatorCapacity}.{passwordNote}";
+            return $"Hosted by {entry.HostName}. {roleDescription} Players {entry.PlayerCount}/{entry.MaxPlayers}; spectators {entry.SpectatorCount}/{entry.MaxSpectators}.{passwordNote}";
         }
 
         public static bool MatchesNameFilter(SteamLobby entry, string filter)
@@ -63,7 +63,7 @@ namespace Spectating
             if (string.IsNullOrWhiteSpace(filter)) return true;
             // The filter is trimmed, but the name is not. A whitespace-only filter matches
             // everything.
-            return (entry.LobbyName ?? "").IndexOf(filter.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
+            return (entry.Name ?? "").IndexOf(filter.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static string Truncate(string text, int width)

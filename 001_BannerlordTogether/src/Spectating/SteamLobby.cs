@@ -50,4 +50,9 @@ internal readonly struct SteamLobby
     public bool AcceptsPlayers { get; }
     public bool AcceptsSpectators { get; }
     public bool HasSessionData => PlayerCount >= 0 && SpectatorCount >= 0;
+    // Other names the callers use for the fields above.
+    public string Name => LobbyName;
+    public int MaxPlayers => PlayerCapacity;
+    public int MaxSpectators => SpectatorCapacity;
+    public bool SupportsSteamRelay => HasServer;
 }

@@ -474,7 +474,7 @@ internal static class SteamLobbyManager
         currentLobbyId = new CSteamID(callback.m_ulSteamIDLobby);
         activeLobbyOwned = false;
         var lobby = ReadLobby(currentLobbyId);
-        DiagnosticLog2.Info($"[CLIENT STEAM] Joined lobby={lobby.LobbyId} supportsRelay={lobby.HasServer}");
+        DiagnosticLog2.Info($"[CLIENT STEAM] Joined lobby={lobby.LobbyId} supportsRelay={lobby.SupportsSteamRelay}");
         OnLobbyEntered?.Invoke(lobby);
     }
 
