@@ -48,10 +48,7 @@ namespace BannerlordTogether.Diagnostics
             Despawn(ClientSourceKey(peerId), reason);
         }
 
-        internal void RemovePeer(int peerId, string reason)
-        {
-            Despawn(ClientSourceKey(peerId), reason);
-        }
+        internal void RemovePeer(int peerId, string reason) => Relay(peerId, reason);
 
         // ── The host's own player ──
 
@@ -97,10 +94,9 @@ namespace BannerlordTogether.Diagnostics
             {
                 // The packets share the source's sequence, and a spectator drops any numbered below
                 // one it already applied, so they go in the order they were numbered.
-                var cached = new[] { (source.MovementSequence, source.Movement), (source.HeroDataSequence, source.HeroData), (source.CompositionSequence, source.Composition), (source.HeroStatsSequence, source.HeroStats) };
-                foreach ((uint _, byte[] data) in cached.OrderBy(packet => packet.Item1))
+                foreach ((uint _, byte[] data) in source.Latest.Values.OrderBy(packet => packet.Sequence))
                 {
-                    if (data != null && server.SendToPeerReliableOrdered(peerId, data))
+                    if (server.SendToPeerReliableOrdered(peerId, data))
                     {
                         sent++;
                     }
@@ -136,7 +132,8 @@ namespace BannerlordTogether.Diagnostics
         private static void PublishMovement(ProjectionSource source, WorldSnapshot snapshot)
         {
             source.PartyId = snapshot.PartyId ?? "";
-            source.Movement = PacketSerializer.SerializeSpectatorPlayerProjectionMovement(new SpectatorPlayerProjectionMovementPacket
+            // Movement is sent every frame, so a lost update is simply replaced by the next one.
+            Publish(source, reliable: false, PacketSerializer.SerializeSpectatorPlayerProjectionMovement(new SpectatorPlayerProjectionMovementPacket
             {
                 SourceKey = source.Key,
                 SourceKind = source.Kind,
@@ -163,10 +160,7 @@ namespace BannerlordTogether.Diagnostics
                 ActiveConversation = snapshot.ActiveConversation,
                 MapStateReady = snapshot.MapStateReady,
                 IsCaptive = snapshot.IsCaptive
-            });
-            source.MovementSequence = source.SequenceNumber;
-            // Movement is sent every frame, so a lost update is simply replaced by the next one.
-            CoopSession.Server?.BroadcastRawToSpectators(source.Movement);
+            }));
         }
 
         private static void PublishHeroData(ProjectionSource source, PlayerHeroDataPacket heroData)
@@ -176,7 +170,7 @@ namespace BannerlordTogether.Diagnostics
                 source.PartyId = heroData.PartyId;
             }
 
-            source.HeroData = PacketSerializer.SerializeSpectatorPlayerProjectionHeroData(new SpectatorPlayerProjectionHeroDataPacket
+            Publish(source, reliable: true, PacketSerializer.SerializeSpectatorPlayerProjectionHeroData(new SpectatorPlayerProjectionHeroDataPacket
             {
                 SourceKey = source.Key,
                 SourceKind = source.Kind,
@@ -188,14 +182,12 @@ namespace BannerlordTogether.Diagnostics
                 BannerCode = heroData.BannerCode,
                 BattleEquipmentCode = heroData.BattleEquipmentCode,
                 CivilianEquipmentCode = heroData.CivilianEquipmentCode
-            });
-            source.HeroDataSequence = source.SequenceNumber;
-            CoopSession.Server?.BroadcastRawReliableToSpectators(source.HeroData);
+            }));
         }
 
         private static void PublishComposition(ProjectionSource source, GhostCompositionPacket composition)
         {
-            source.Composition = PacketSerializer.SerializeSpectatorPlayerProjectionComposition(new SpectatorPlayerProjectionCompositionPacket
+            Publish(source, reliable: true, PacketSerializer.SerializeSpectatorPlayerProjectionComposition(new SpectatorPlayerProjectionCompositionPacket
             {
                 SourceKey = source.Key,
                 SourceKind = source.Kind,
@@ -215,14 +207,12 @@ namespace BannerlordTogether.Diagnostics
                 CompanionBattleEquipmentCodes = composition.CompanionBattleEquipmentCodes,
                 CompanionCivilianEquipmentCodes = composition.CompanionCivilianEquipmentCodes,
                 CompanionWounded = composition.CompanionWounded
-            });
-            source.CompositionSequence = source.SequenceNumber;
-            CoopSession.Server?.BroadcastRawReliableToSpectators(source.Composition);
+            }));
         }
 
         private static void PublishHeroStats(ProjectionSource source, GhostHeroStatsPacket heroStats)
         {
-            source.HeroStats = PacketSerializer.SerializeSpectatorPlayerProjectionHeroStats(new SpectatorPlayerProjectionHeroStatsPacket
+            Publish(source, reliable: true, PacketSerializer.SerializeSpectatorPlayerProjectionHeroStats(new SpectatorPlayerProjectionHeroStatsPacket
             {
                 SourceKey = source.Key,
                 SourceKind = source.Kind,
@@ -233,9 +223,21 @@ namespace BannerlordTogether.Diagnostics
                 AttributeIds = heroStats.AttributeIds,
                 AttributeValues = heroStats.AttributeValues,
                 PerkIds = heroStats.PerkIds
-            });
-            source.HeroStatsSequence = source.SequenceNumber;
-            CoopSession.Server?.BroadcastRawReliableToSpectators(source.HeroStats);
+            }));
+        }
+
+        /// <summary>Keeps the packet as the source's latest of its type and sends it to the spectators.</summary>
+        private static void Publish(ProjectionSource source, bool reliable, byte[] data)
+        {
+            source.Latest[data[0]] = (source.SequenceNumber, data);
+            if (reliable)
+            {
+                CoopSession.Server?.BroadcastRawReliableToSpectators(data);
+            }
+            else
+            {
+                CoopSession.Server?.BroadcastRawToSpectators(data);
+            }
         }
 
         /// <summary>A player nobody projected yet has nothing to remove, and nothing is sent.</summary>
@@ -270,11 +272,7 @@ namespace BannerlordTogether.Diagnostics
             internal SpectatorProjectionSourceKind Kind { get; }
             internal uint SequenceNumber;
             internal string PartyId = "";
-            internal byte[] Movement;
-            internal byte[] HeroData;
-            internal byte[] Composition;
-            internal byte[] HeroStats;
-            internal uint MovementSequence, HeroDataSequence, CompositionSequence, HeroStatsSequence;
+            internal readonly Dictionary<byte, (uint Sequence, byte[] Data)> Latest = new Dictionary<byte, (uint Sequence, byte[] Data)>();
         }
     }
 }
