@@ -24,7 +24,7 @@ namespace Spectating
                 return;
             }
 
-            projection.LastMovement = new WorldSnapshot
+            ShowMovement(projection, new WorldSnapshot
             {
                 PartyId = ProjectionPartyId(packet.SourceKey),
                 X = packet.X,
@@ -49,8 +49,7 @@ namespace Spectating
                 ActiveConversation = packet.ActiveConversation,
                 MapStateReady = packet.MapStateReady,
                 IsCaptive = packet.IsCaptive
-            };
-            ShowMovement(projection);
+            });
             SpectatorMapAnchor.AnchorToHostProjection(packet);
         }
 
@@ -194,9 +193,8 @@ namespace Spectating
             return true;
         }
 
-        private static void ShowMovement(Projection projection)
+        private static void ShowMovement(Projection projection, WorldSnapshot movement)
         {
-            WorldSnapshot movement = projection.LastMovement.Value;
             if (projection.Ghost.IsSpawned)
             {
                 projection.Ghost.UpdateState(movement);
@@ -238,7 +236,6 @@ namespace Spectating
         {
             internal readonly GhostPartyController Ghost = new GhostPartyController();
             internal uint LastSequence;
-            internal WorldSnapshot? LastMovement;
             internal PlayerHeroDataPacket? LastHeroData;
             internal GhostCompositionPacket? LastComposition;
         }
