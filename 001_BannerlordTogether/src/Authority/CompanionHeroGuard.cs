@@ -81,7 +81,7 @@ namespace Authority
             if (loadedHero != null &&
                 loadedHero != Hero.MainHero &&
                 loadedHero.IsAlive &&
-                !IsLocalPlayerHero(loadedHero))
+                !CompanionMirror.IsFamilyMemberCollision(loadedHero, out _))
             {
                 RemoteMirrorsByOriginalId[originalStringId] = loadedHero;
                 RepairRemoteIdentity(loadedHero, "remote-mirror-loaded-hero");
@@ -124,7 +124,7 @@ namespace Authority
         /// </summary>
         internal static bool RepairRemoteIdentity(Hero hero, string source)
         {
-            if (hero == null || hero == Hero.MainHero || IsLocalPlayerHero(hero))
+            if (hero == null || hero == Hero.MainHero || CompanionMirror.IsFamilyMemberCollision(hero, out _))
             {
                 return false;
             }
@@ -177,13 +177,8 @@ namespace Authority
             string bodyPropertiesXml,
             string battleEquipmentCode,
             string civilianEquipmentCode)
-        {
-            if (hero != null)
-            {
-                BannerlordTogether.CoopClientPlayerStateBehavior.ApplyCompanionSnapshot(
-                    hero, name, firstName, isFemale, cultureId, age, bodyPropertiesXml, battleEquipmentCode, civilianEquipmentCode);
-            }
-        }
+            => BannerlordTogether.CoopClientPlayerStateBehavior.ApplyCompanionSnapshot(
+                hero, name, firstName, isFemale, cultureId, age, bodyPropertiesXml, battleEquipmentCode, civilianEquipmentCode);
 
         /// <summary>Records that the hero with this original id is owned by the other player.</summary>
         internal static void MarkRemote(string originalStringId)
@@ -230,22 +225,8 @@ namespace Authority
 
         internal static bool TryGetRemoteMirrorOriginalHeroId(Hero hero, out string originalStringId)
         {
-            originalStringId = "";
-            if (hero == null)
-            {
-                return false;
-            }
-
-            foreach (KeyValuePair<string, Hero> pair in RemoteMirrorsByOriginalId)
-            {
-                if (ReferenceEquals(pair.Value, hero))
-                {
-                    originalStringId = pair.Key;
-                    return !string.IsNullOrEmpty(originalStringId);
-                }
-            }
-
-            return false;
+            originalStringId = hero == null ? "" : RemoteMirrorsByOriginalId.FirstOrDefault(pair => ReferenceEquals(pair.Value, hero)).Key ?? "";
+            return originalStringId.Length > 0;
         }
 
         /// <summary>A copy, so callers may prune mirrors while walking it.</summary>
@@ -308,13 +289,6 @@ namespace Authority
             RemoteMirrorsByOriginalId.Clear();
             RemoteOriginalIds.Clear();
             IdentityPendingHeroes.Clear();
-        }
-
-        private static bool IsLocalPlayerHero(Hero hero)
-        {
-            Clan player = Clan.PlayerClan;
-            return player != null &&
-                (ReferenceEquals(hero.Clan, player) || ReferenceEquals(hero.CompanionOf, player));
         }
 
         // Other names the callers use for the members above.

@@ -174,7 +174,7 @@ namespace Authority
         /// True when the hero is a companion of, a member of, or a troop in the main party of the
         /// local player clan; reason then lists all three for the log.
         /// </summary>
-        private static bool IsFamilyMemberCollision(Hero hero, out string reason)
+        internal static bool IsFamilyMemberCollision(Hero hero, out string reason)
         {
             reason = "";
             Clan player = Clan.PlayerClan;
