@@ -24,14 +24,9 @@ internal sealed class FinanceCacheStore
 
     private readonly Dictionary<ulong, Entry> entries = new Dictionary<ulong, Entry>();
 
-    /// <summary>Applies a snapshot or delta; sync id 0 never enters the cache.</summary>
+    /// <summary>Applies a snapshot or delta.</summary>
     internal void A(ClientWarPartyFinanceSnapshotPacket packet)
     {
-        if (packet.WorldPartySyncId == 0UL)
-        {
-            return;
-        }
-
         if (!entries.TryGetValue(packet.WorldPartySyncId, out var cache))
         {
             cache = new Entry();
