@@ -4,5 +4,7 @@ namespace Spectating;
 internal enum NetworkDefaults
 {
     FriendsOnly,
-    Public
+    Public,
+    // The name the direct-IP host start gives the default.
+    NewCampaignOption = FriendsOnly
 }
