@@ -1,12 +1,14 @@
 // The stand-in launcher: what the game would show, as text. Messages are printed as they come; the
 // inquiries the modules open are shown one at a time, numbered, and each line read from standard input
 // answers the one shown (or, when none is open, the main menu, the save list, a screen or the map).
+// `keys CHORD` at any prompt presses the chord's keys for one frame (see TaleWorlds.InputSystem.Input).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TaleWorlds.Core;
+using TaleWorlds.InputSystem;
 using TaleWorlds.Library;
 
 namespace Launcher
@@ -71,6 +73,13 @@ namespace Launcher
             }
             if (!_lines.TryDequeue(out string line)) return;
             if (Console.IsInputRedirected) Console.WriteLine("> " + line);
+            if (line.StartsWith("keys ", StringComparison.OrdinalIgnoreCase))
+            {
+                List<InputKey> chord = Chord(line.Substring(5));
+                if (chord != null) Input.PressChord(chord);
+                else Console.WriteLine("  No such keys: " + line.Substring(5) + " (e.g. keys Ctrl+Enter, keys Space, keys Escape, keys 1).");
+                return;
+            }
             if (current.Answer(line))
             {
                 _inquiries.Remove(current);
@@ -80,6 +89,25 @@ namespace Launcher
             {
                 current.Print();
             }
+        }
+
+        /// <summary>The keys a chord such as "Ctrl+Shift+R" names, in its order; null if one names no key.</summary>
+        private static List<InputKey> Chord(string text)
+        {
+            var keys = new List<InputKey>();
+            foreach (string name in text.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                string keyName = name.ToLowerInvariant() switch
+                {
+                    "ctrl" or "control" => "LeftControl",
+                    "shift" => "LeftShift",
+                    "esc" => "Escape",
+                    _ => name.Length == 1 && char.IsDigit(name[0]) ? "D" + name : name
+                };
+                if (!Enum.TryParse(keyName, true, out InputKey key) || !Enum.IsDefined(key) || key == InputKey.Invalid) return null;
+                keys.Add(key);
+            }
+            return keys.Count > 0 ? keys : null;
         }
 
         private sealed class InquiryPrompt : Prompt

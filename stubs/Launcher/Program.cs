@@ -65,6 +65,7 @@ namespace Launcher
                 double now = clock.Elapsed.TotalSeconds;
                 float dt = (float)(now - last);
                 last = now;
+                TaleWorlds.InputSystem.Input.NextFrame();
                 foreach (MBSubModuleBase module in modules) module.OnApplicationTick(dt);
                 ScreenManager.Tick(dt);
                 game.Tick(dt);
