@@ -28,6 +28,7 @@ namespace Launcher
         private Prompt _screenPrompt;
         private GameState _creation;
         private Prompt _creationPrompt;
+        private LayerPrompt _layers;
 
         public Menus(GameRunner game) { _game = game; }
 
@@ -42,8 +43,11 @@ namespace Launcher
             module.AddInitialStateOption(new InitialStateOption("Exit", new TextObject("Exit"), 9999, exit, null));
         }
 
+        /// <summary>What waits for input when no inquiry is open, with the top screen's layers over it.</summary>
+        public Prompt Current() => LayerPrompt.Over(Under(), ref _layers);
+
         /// <summary>What waits for input when no inquiry is open.</summary>
-        public Prompt Current()
+        private Prompt Under()
         {
             ScreenBase top = ScreenManager.TopScreen;
             if (top != null && !(top is MapScreen))
@@ -149,11 +153,12 @@ namespace Launcher
 
             public override void Print()
             {
-                Console.WriteLine("== " + _screen.GetType().Name + " == (nothing is drawn; Enter closes it)");
+                Console.WriteLine("== " + _screen.GetType().Name + " ==" + (LayerPrompt.HasMovies(_screen) ? "" : " (nothing is drawn; Enter closes it)"));
             }
 
             public override bool Answer(string line)
             {
+                if (LayerPrompt.HasMovies(_screen)) return false;
                 if (ScreenManager.TopScreen == _screen) ScreenManager.PopScreen();
                 return true;
             }

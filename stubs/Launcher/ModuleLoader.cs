@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.Loader;
 using System.Text.Json;
 using System.Xml.Linq;
+using TaleWorlds.Engine.GauntletUI;
 using TaleWorlds.MountAndBlade;
 
 namespace Launcher
@@ -46,6 +47,7 @@ namespace Launcher
             var subModules = new List<MBSubModuleBase>();
             foreach (ModuleInfo module in InDependencyOrder(modules))
             {
+                GauntletLayer.ModuleFolders.Add(module.Folder);
                 string bin = Path.Combine(module.Folder, "bin");
                 foreach ((string dllName, string classType) in module.SubModules)
                 {

@@ -1,5 +1,9 @@
-// Stand-in for the game's API: a UI layer showing a movie bound to a view model. Nothing is drawn.
+// Stand-in for the game's API: a UI layer showing a movie bound to a view model. The movie is read from the
+// loaded modules' GUI/Prefabs folders; nothing is drawn (the launcher prints a layer's movie as text).
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using TaleWorlds.InputSystem;
 using TaleWorlds.Library;
 using TaleWorlds.ScreenSystem;
@@ -13,12 +17,23 @@ namespace TaleWorlds.Engine.GauntletUI
             Name = name;
         }
 
+        /// <summary>The loaded modules' folders, where movies are looked for (set by the launcher as it loads them).</summary>
+        public static List<string> ModuleFolders { get; } = new List<string>();
+
         public string Name { get; }
         public string MovieName { get; private set; }
+        public XDocument Movie { get; private set; }
         public ViewModel DataSource { get; private set; }
 
+        /// <summary>Loads the movie &lt;movieName&gt;.xml from a loaded module's GUI/Prefabs folder; fails when none has it.</summary>
         public void LoadMovie(string movieName, ViewModel dataSource)
         {
+            string file = ModuleFolders.Select(folder => Path.Combine(folder, "GUI", "Prefabs"))
+                .Where(Directory.Exists)
+                .SelectMany(prefabs => Directory.GetFiles(prefabs, movieName + ".xml", SearchOption.AllDirectories))
+                .FirstOrDefault();
+            if (file == null) throw new FileNotFoundException("Movie " + movieName + " is not in the loaded modules' GUI/Prefabs folders.", movieName + ".xml");
+            Movie = XDocument.Load(file);
             MovieName = movieName;
             DataSource = dataSource;
         }

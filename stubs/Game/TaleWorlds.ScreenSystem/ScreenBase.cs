@@ -1,5 +1,5 @@
 // Stand-in for the game's API: screens and their layers. Nothing is drawn; the stack of screens is kept
-// so the top screen can be asked for and ticked.
+// so the top screen can be asked for and ticked, and each screen's layers so the launcher can print them.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -26,6 +26,8 @@ namespace TaleWorlds.ScreenSystem
     public class ScreenBase
     {
         private readonly List<ScreenLayer> _layers = new List<ScreenLayer>();
+
+        public IReadOnlyList<ScreenLayer> Layers => _layers;
 
         public void AddLayer(ScreenLayer layer)
         {
