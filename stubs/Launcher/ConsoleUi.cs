@@ -78,6 +78,7 @@ namespace Launcher
                 List<InputKey> chord = Chord(line.Substring(5));
                 if (chord != null) Input.PressChord(chord);
                 else Console.WriteLine("  No such keys: " + line.Substring(5) + " (e.g. keys Ctrl+Enter, keys Space, keys Escape, keys 1).");
+                _shown = null; // shown again once the keys took effect
                 return;
             }
             if (current.Answer(line))

@@ -1,7 +1,8 @@
 // The stand-in launcher: starts the game a module asked for through MBGameManager.StartNewGame (a new
 // sandbox campaign from the launcher's campaign.xml, or a loaded save's campaign), lets the modules add
-// their behaviors, raises the campaign's start events, opens character creation for a new game, shows the map, and
-// ticks the campaign while the map is the active state.
+// their behaviors (after the game's own that hold menus), raises the campaign's start events, opens character
+// creation for a new game, shows the map, and ticks the campaign and the player's encounter while the map is the
+// active state.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +11,7 @@ using System.Xml.Linq;
 using SandBox;
 using SandBox.View.Map;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.CampaignBehaviors;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.GameState;
 using TaleWorlds.CampaignSystem.Party;
@@ -44,7 +46,9 @@ namespace Launcher
                 Start(manager);
             }
 
-            if (IsOnMap) Campaign.Current.FrameTick(dt);
+            if (!IsOnMap) return;
+            Campaign.Current.FrameTick(dt);
+            PlayerEncounter.Update();
         }
 
         private void Start(SandBoxGameManager manager)
@@ -62,6 +66,11 @@ namespace Launcher
             CampaignData.Build(data);
 
             var starter = new CampaignGameStarter(Campaign.Current);
+            // The game's own behaviors with menus come first: their menus exist when the modules add options.
+            starter.AddBehavior(new EncounterGameMenuBehavior());
+            starter.AddBehavior(new PlayerTownVisitCampaignBehavior());
+            starter.AddBehavior(new HideoutCampaignBehavior());
+            starter.AddBehavior(new SiegeEventCampaignBehavior());
             foreach (MBSubModuleBase module in _modules) module.OnGameStart(Game.Current, starter);
             if (load != null)
             {

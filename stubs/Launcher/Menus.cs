@@ -1,5 +1,6 @@
 // The stand-in launcher: the game's own screens as text: the main menu (its initial state options),
-// character creation, the saved games' list, any other screen a module opens, and the campaign map.
+// character creation, the saved games' list, any other screen a module opens, and the campaign map with its
+// game menus (GameMenuPrompt).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +9,9 @@ using SandBox;
 using SandBox.View;
 using SandBox.View.Map;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
@@ -23,6 +26,7 @@ namespace Launcher
         private readonly GameRunner _game;
         private readonly Prompt _mainMenu = new MainMenuPrompt();
         private Prompt _map;
+        private GameMenuPrompt _menu;
         private Campaign _mapCampaign;
         private ScreenBase _screen;
         private Prompt _screenPrompt;
@@ -68,7 +72,10 @@ namespace Launcher
                     _mapCampaign = Campaign.Current;
                     _map = new MapPrompt();
                 }
-                return _map;
+                MenuContext menu = Campaign.Current.CurrentMenuContext;
+                if (menu?.GameMenu == null) return _map;
+                if (_menu?.Context != menu || _menu.Menu != menu.GameMenu) _menu = new GameMenuPrompt(menu);
+                return _menu;
             }
             return Game.Current == null ? _mainMenu : null;
         }
@@ -181,23 +188,50 @@ namespace Launcher
             }
         }
 
+        /// <summary>The map: where the main party is and goes, and the time control; `go NAME` gives the main
+        /// party the move order a click on a settlement or party gives.</summary>
         private sealed class MapPrompt : Prompt
         {
             public override void Print()
             {
                 MobileParty party = MobileParty.MainParty;
+                CampaignTimeControlMode mode = Campaign.Current.TimeControlMode;
+                object target = party?.DefaultBehavior == AiBehavior.None ? null : (object)party?.TargetSettlement?.Name ?? party?.TargetParty?.Name;
                 Console.WriteLine("== Campaign map == " + Hero.MainHero?.Name + " of " + Clan.PlayerClan?.Name
-                    + (party?.CurrentSettlement != null ? " in " + party.CurrentSettlement.Name : " at " + party?.Position)
-                    + ", " + party?.MemberRoster.TotalManCount + " men, day " + (int)CampaignTime.Now.ToDays + ".");
-                Console.WriteLine("  \"save NAME\" saves the campaign; Ctrl+C quits.");
+                    + (party?.CurrentSettlement != null ? " in " + party.CurrentSettlement.Name : " " + Where(party?.Position ?? CampaignVec2.Zero))
+                    + (target != null ? " going to " + target : "") + ", " + party?.MemberRoster.TotalManCount + " men, day " + (int)CampaignTime.Now.ToDays
+                    + ", time " + (mode == CampaignTimeControlMode.Stop || mode == CampaignTimeControlMode.FastForwardStop ? "paused"
+                        : mode.ToString().Contains("FastForward") ? "fast forward" : "playing") + ".");
+                Console.WriteLine("  Settlements: " + string.Join(", ", Settlement.All.Select(s => s.Name + " " + Where(s.Position))) + ".");
+                Console.WriteLine("  Parties: " + string.Join(", ", MobileParty.All.Where(p => p != party && p.IsActive && p.IsVisible && !p.IsGarrison && !p.IsMilitia)
+                    .Select(p => p.Name + (p.CurrentSettlement != null ? " in " + p.CurrentSettlement.Name : " " + Where(p.Position)))) + ".");
+                Console.WriteLine("  \"go NAME\" travels to a settlement or party (name or id); \"save NAME\" saves the campaign;");
+                Console.WriteLine("  keys Space pauses or plays, keys 1 plays, keys 2 or keys 3 fast-forwards; Ctrl+C quits.");
             }
 
             public override bool Answer(string line)
             {
+                string name = line.Length > 3 ? line.Substring(3).Trim() : "";
+                if (line.StartsWith("go ", StringComparison.OrdinalIgnoreCase) && name.Length > 0) return Go(name);
                 if (!line.StartsWith("save ", StringComparison.OrdinalIgnoreCase) || line.Length <= 5) return false;
                 Campaign.Current.SaveHandler.SaveAs(line.Substring(5).Trim());
                 Console.WriteLine("[launcher] Saved as " + line.Substring(5).Trim() + ".");
                 return true;
+            }
+
+            private static string Where(CampaignVec2 position) => "at (" + position.X.ToString("0") + ", " + position.Y.ToString("0") + ")";
+
+            private static bool Go(string name)
+            {
+                bool Named(object shown, string id) => string.Equals(shown?.ToString(), name, StringComparison.OrdinalIgnoreCase) || string.Equals(id, name, StringComparison.OrdinalIgnoreCase);
+                MobileParty main = MobileParty.MainParty;
+                Settlement settlement = Settlement.All.FirstOrDefault(s => Named(s.Name, s.StringId));
+                MobileParty party = settlement == null ? MobileParty.All.FirstOrDefault(p => p != main && p.IsActive && Named(p.Name, p.StringId)) : null;
+                if (settlement != null) main.SetMoveGoToSettlement(settlement, MobileParty.NavigationType.Default, false);
+                else if (party != null) main.SetMoveEngageParty(party, MobileParty.NavigationType.Default);
+                else Console.WriteLine("  No settlement or party is named " + name + ".");
+                if (settlement != null || party != null) Console.WriteLine("[launcher] Going to " + (settlement?.Name ?? party.Name) + ".");
+                return settlement != null || party != null;
             }
         }
     }

@@ -806,14 +806,14 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
+                    TrySendClientTimeControlCommand(1, "Client", showMessage: true,
                         toggleFastForward: false, togglePause: false);
                     return;
                 }
 
                 // For the host, the 1 key applies normal speed directly rather than going through
                 // the client command path.
-                TryApplyHostTimeControlCommand(0, "Host", true, false, true);
+                TryApplyHostTimeControlCommand(1, "Host", true, false, true);
             }
             if (Input.IsKeyPressed(InputKey.Space) || Input.IsKeyPressed(InputKey.ControllerRLeft))
             {

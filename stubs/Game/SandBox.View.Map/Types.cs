@@ -1,5 +1,8 @@
-// Stand-in for the game's API: the campaign map screen. Nothing is drawn.
+// Stand-in for the game's API: the campaign map screen. Nothing is drawn; its time keys set the campaign's
+// time control.
+using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.InputSystem;
 using TaleWorlds.ScreenSystem;
 using SandBox.View.Map.Managers;
 
@@ -15,6 +18,17 @@ namespace SandBox.View.Map
 
         private void StepSounds(MobileParty party)
         {
+        }
+
+        /// <summary>The map's time keys: Space pauses or plays, 1 plays, 2 and 3 fast-forward.</summary>
+        protected override void OnFrameTick(float dt)
+        {
+            Campaign campaign = Campaign.Current;
+            if (campaign == null) return;
+            bool stopped = campaign.TimeControlMode == CampaignTimeControlMode.Stop || campaign.TimeControlMode == CampaignTimeControlMode.FastForwardStop;
+            if (Input.IsKeyPressed(InputKey.Space)) campaign.TimeControlMode = stopped ? CampaignTimeControlMode.StoppablePlay : CampaignTimeControlMode.Stop;
+            else if (Input.IsKeyPressed(InputKey.D1)) campaign.TimeControlMode = CampaignTimeControlMode.StoppablePlay;
+            else if (Input.IsKeyPressed(InputKey.D2) || Input.IsKeyPressed(InputKey.D3)) campaign.TimeControlMode = CampaignTimeControlMode.StoppableFastForward;
         }
     }
 }

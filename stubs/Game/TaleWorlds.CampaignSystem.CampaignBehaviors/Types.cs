@@ -1,5 +1,6 @@
 // Stand-in for the game's API: the game's campaign behaviors that the modules look up or patch. They hold
-// the state the modules read; their menus answer from that state; AI and economy are not simulated.
+// the state the modules read; the launcher adds the ones with game menus, which register their menus when
+// the game starts and answer from that state; AI and economy are not simulated.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -137,9 +138,46 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void DailyTickParty(MobileParty mobileParty) { }
     }
 
-    /// <summary>The encounter menus.</summary>
+    /// <summary>The encounter menus (a party met, the meeting before it, a battle to join) and the
+    /// captivity wait, each with the plainest options a player needs to go on.</summary>
     public class EncounterGameMenuBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, AddGameMenus);
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, AddGameMenus);
+        }
+
+        private void AddGameMenus(CampaignGameStarter starter)
+        {
+            starter.AddGameMenu("encounter", "You have met another party.", null);
+            starter.AddGameMenuOption("encounter", "attack", "Attack!", game_menu_encounter_attack_on_condition, game_menu_encounter_attack_on_consequence);
+            starter.AddGameMenuOption("encounter", "leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
+            starter.AddGameMenu("encounter_meeting", "You meet the party's leader.", game_menu_encounter_meeting_on_init);
+            starter.AddGameMenu("join_encounter", "A battle is being fought here.", null);
+            starter.AddGameMenuOption("join_encounter", "leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
+            starter.AddGameMenu("prisoner_wait", "You are held prisoner.", null);
+        }
+
+        /// <summary>There is no conversation to hold: the meeting is done and the encounter goes on.</summary>
+        private void game_menu_encounter_meeting_on_init(MenuCallbackArgs args)
+        {
+            PlayerEncounter.DoMeeting();
+            GameMenu.SwitchToMenu("encounter");
+        }
+
+        private bool game_menu_encounter_attack_on_condition(MenuCallbackArgs args)
+        {
+            args.optionLeaveType = GameMenuOption.LeaveType.HostileAction;
+            return PlayerEncounter.Battle != null;
+        }
+
+        private void game_menu_encounter_attack_on_consequence(MenuCallbackArgs args)
+        {
+            PlayerEncounter.StartBattle();
+            PlayerEncounter.StartAttackMission();
+        }
+
         private void break_in_debrief_continue_on_consequence(MenuCallbackArgs args) { GameMenu.ExitToLast(); }
         private void break_in_leave_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
         private void break_in_menu_accept_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
@@ -196,6 +234,26 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
     /// <summary>The hideout menus: a hideout can be attacked at night, when it has bandits.</summary>
     public class HideoutCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, AddGameMenus);
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, AddGameMenus);
+        }
+
+        private void AddGameMenus(CampaignGameStarter starter)
+        {
+            starter.AddGameMenu("hideout_place", "You are at the bandits' hideout.", null);
+            starter.AddGameMenuOption("hideout_place", "attack", "Attack the hideout", game_menu_assault_hideout_parties_on_condition, game_menu_assault_hideout_parties_on_consequence);
+            starter.AddGameMenuOption("hideout_place", "leave", "Leave", null, args => PlayerEncounter.LeaveSettlement(), true);
+        }
+
+        /// <summary>The player's party goes in: the hideout battle starts and its mission opens.</summary>
+        private void game_menu_assault_hideout_parties_on_consequence(MenuCallbackArgs args)
+        {
+            PlayerEncounter.StartBattle();
+            CampaignMission.OpenHideoutBattleMission(Settlement.CurrentSettlement?.StringId, MobileParty.MainParty?.MemberRoster.ToFlattenedRoster(), false);
+        }
+
         private static bool IsNight()
         {
             float hour = CampaignTime.Now.CurrentHourInDay;
@@ -251,9 +309,24 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void DailyTickParty(MobileParty party) { }
     }
 
-    /// <summary>The menus of a town or village visit.</summary>
+    /// <summary>The menus of a town, castle or village visit.</summary>
     public class PlayerTownVisitCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, AddGameMenus);
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, AddGameMenus);
+        }
+
+        private void AddGameMenus(CampaignGameStarter starter)
+        {
+            foreach (string menu in new[] { "town", "castle", "village" })
+            {
+                starter.AddGameMenu(menu, "You are in the " + menu + ".", null);
+                starter.AddGameMenuOption(menu, "leave", "Leave", null, game_menu_settlement_leave_on_consequence, true);
+            }
+        }
+
         private void game_menu_settlement_leave_on_consequence(MenuCallbackArgs args)
         {
             PlayerEncounter.LeaveSettlement();
@@ -332,6 +405,18 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
     /// <summary>The siege menus and the sides' tactics.</summary>
     public class SiegeEventCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, AddGameMenus);
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, AddGameMenus);
+        }
+
+        private void AddGameMenus(CampaignGameStarter starter)
+        {
+            starter.AddGameMenu("menu_siege_strategies", "Your party is besieging the settlement.", null);
+            starter.AddGameMenuOption("menu_siege_strategies", "leave", "Leave", menu_siege_leave_on_condition, menu_siege_leave_on_consequence, true);
+        }
+
         private static SiegeEvent PlayerSiegeEvent => Siege.PlayerSiege.PlayerSiegeEvent ?? MobileParty.MainParty?.SiegeEvent;
 
         private bool game_menu_siege_strategies_lead_assault_on_condition(MenuCallbackArgs args) => PlayerSiegeEvent?.BesiegerCamp?.IsPreparationComplete ?? false;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.CampaignSystem.Map;
 using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Party;
@@ -25,15 +26,19 @@ namespace TaleWorlds.CampaignSystem.Encounters
             Campaign.Current.PlayerEncounter = new PlayerEncounter();
         }
 
-        /// <summary>Ends the encounter; the main party leaves a settlement it only met.</summary>
+        /// <summary>Ends the encounter; the main party leaves a settlement it only met, the battle it led and
+        /// never fought ends, and its menu closes (the map shows again).</summary>
         public static void Finish(bool forcePlayerOutFromSettlement = true)
         {
             PlayerEncounter current = Current;
             if (current == null) return;
             if (forcePlayerOutFromSettlement && current._encounterSettlement != null && MobileParty.MainParty?.CurrentSettlement == current._encounterSettlement && !current._enteredSettlement)
                 LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
+            MapEvent battle = current._mapEvent;
+            if (battle != null && !battle.HasWinner && battle.GetLeaderParty(current.PlayerSide) == PartyBase.MainParty) battle.FinalizeEvent();
             Campaign.Current.PlayerEncounter = null;
             Campaign.Current.LocationEncounter = null;
+            GameMenu.ExitToLast();
         }
 
         public static void RestartPlayerEncounter(PartyBase attackerParty, PartyBase defenderParty, bool forcePlayerOutFromSettlement = true)
@@ -151,7 +156,8 @@ namespace TaleWorlds.CampaignSystem.Encounters
 
         public static bool IsNavalEncounter() => MobileParty.MainParty?.IsCurrentlyAtSea ?? false;
 
-        /// <summary>Starts a battle of the main party against the encountered party.</summary>
+        /// <summary>Starts a battle of the main party against the encountered party (a hideout's is the
+        /// hideout battle).</summary>
         public static MapEvent StartBattle()
         {
             PlayerEncounter current = Current;
@@ -162,7 +168,9 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (main == null || other == null) return null;
             PartyBase attacker = current.PlayerSide == BattleSideEnum.Defender ? other : main;
             PartyBase defender = current.PlayerSide == BattleSideEnum.Defender ? main : other;
-            MapEvent mapEvent = other.MapEvent ?? MapEvent.StartFieldBattle(attacker, defender);
+            MapEvent mapEvent = other.MapEvent ?? (other.Settlement?.IsHideout == true
+                ? Siege.HideoutEventComponent.CreateHideoutEvent(attacker, defender, false).MapEvent
+                : MapEvent.StartFieldBattle(attacker, defender));
             if (main.MapEvent == null) main.MapEventSide = mapEvent.GetMapEventSide(current.PlayerSide);
             current._mapEvent = mapEvent;
             current._encounteredBattle = mapEvent;
@@ -190,14 +198,37 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (current != null) current._mapEvent = null;
         }
 
-        /// <summary>Moves the encounter on from its state; with no simulation it only finishes a battle
-        /// that is over.</summary>
+        /// <summary>Moves the encounter on from its state, as the map does each frame: a leave asked for ends
+        /// it; with no menu shown its menu opens; after the meeting a party at war is fought (the battle
+        /// starts); with no simulation a battle that is over only goes on to its loot.</summary>
         public static void Update()
         {
             PlayerEncounter current = Current;
             if (current == null) return;
+            if (current._leaveEncounter)
+            {
+                Finish();
+                return;
+            }
+            if (Campaign.Current.CurrentMenuContext == null) current.OpenMenu();
+            PartyBase other = current._encounteredParty;
+            if (current._meetingDone && current._mapEvent == null && other != null && other.IsMobile && other.MapEvent == null
+                && FactionManager.IsAtWarAgainstFaction(PartyBase.MainParty?.MapFaction, other.MapFaction))
+                StartBattle();
             if (current._mapEvent != null && current._mapEvent.HasWinner && current._mapEventState == PlayerEncounterState.Wait)
                 current._mapEventState = PlayerEncounterState.LootParty;
+        }
+
+        /// <summary>The menu of what was met: a settlement's own (entered first), a battle to join, else the
+        /// meeting and then the encounter.</summary>
+        private void OpenMenu()
+        {
+            Settlement settlement = _encounteredParty?.Settlement;
+            if (settlement != null && !_enteredSettlement && MobileParty.MainParty?.CurrentSettlement != settlement) EnterSettlement();
+            GameMenu.ActivateGameMenu(settlement != null
+                ? (settlement.IsHideout ? "hideout_place" : settlement.IsVillage ? "village" : settlement.IsCastle ? "castle" : "town")
+                : _encounteredParty?.MapEvent != null && PartyBase.MainParty?.MapEvent == null ? "join_encounter"
+                : _meetingDone ? "encounter" : "encounter_meeting");
         }
 
         public static void EnterSettlement()
@@ -208,11 +239,12 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (Current != null) Current._enteredSettlement = true;
         }
 
-        /// <summary>The main party leaves the settlement and the encounter ends.</summary>
+        /// <summary>The main party leaves the settlement, the encounter ends and the menu closes.</summary>
         public static void LeaveSettlement()
         {
             if (MobileParty.MainParty?.CurrentSettlement != null) LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
             Finish(false);
+            GameMenu.ExitToLast();
         }
 
         public static void SetMeetingDone()

@@ -1,5 +1,5 @@
 // Stand-in for the game's API: parties on the campaign map. No pathfinding: a move order sets the
-// party's behavior and target, and the position changes only when set.
+// party's behavior and target, and each campaign tick moves the party straight at it at one plain speed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -74,7 +74,7 @@ namespace TaleWorlds.CampaignSystem.Party
         private bool _besiegerCampResetStarted;
         private Army _army;
         private CampaignTime _ignoredUntilTime;
-        private float _lastCalculatedSpeed = 1f;
+        private float _lastCalculatedSpeed = 5f; // the stand-in's one plain speed, in map units a campaign hour
         private MobileParty _attachedTo;
         private readonly MBList<MobileParty> _attachedParties = new MBList<MobileParty>();
         private Clan _actualClan;
@@ -225,8 +225,44 @@ namespace TaleWorlds.CampaignSystem.Party
         public void SetMoveEngageParty(MobileParty party, NavigationType navigationType) => SetMove(AiBehavior.EngageParty, null, party, party?.Position ?? Position);
         public void SetMoveEscortParty(MobileParty mobileParty, NavigationType navigationType, bool isTargetingPort) => SetMove(AiBehavior.EscortParty, null, mobileParty, mobileParty?.Position ?? Position);
 
-        /// <summary>The game moves the party toward its target here; the stand-in keeps the position.</summary>
-        private void DoUpdatePosition() { }
+        /// <summary>The game finds the party's next point toward its target here; with no paths it is the
+        /// target itself (a party engaged or escorted where it is now).</summary>
+        private void DoUpdatePosition()
+        {
+            NextTargetPosition = _targetParty != null ? _targetParty.Position : TargetPosition;
+        }
+
+        /// <summary>One campaign tick of the party's move order: it leaves its settlement for a target elsewhere,
+        /// moves straight at its next point at its speed, and meets what it reached. An attached party goes
+        /// with the party it is attached to; one in a battle, a siege or the player's encounter stays.</summary>
+        internal void TickMovement(float hours)
+        {
+            if (_attachedTo != null)
+            {
+                Position = _attachedTo.Position;
+                return;
+            }
+            if (!IsActive || hours <= 0f || _defaultBehavior == AiBehavior.None || _defaultBehavior == AiBehavior.Hold || MapEvent != null
+                || _besiegerCamp != null || (IsMainParty && PlayerEncounter.Current != null)) return;
+            if (CurrentSettlement != null)
+            {
+                if (CurrentSettlement == _targetSettlement) return;
+                Actions.LeaveSettlementAction.ApplyForParty(this);
+            }
+            DoUpdatePosition();
+            Vec2 toNext = NextTargetPosition - Position;
+            float step = Speed * hours;
+            if (toNext.Length > step)
+            {
+                Bearing = toNext.Normalized();
+                Position += Bearing * step;
+            }
+            else
+            {
+                Position = NextTargetPosition;
+            }
+            EncounterManager.HandleEncounterForMobileParty(this, hours);
+        }
 
         public void IgnoreByOtherPartiesTill(CampaignTime time) { _ignoredUntilTime = time; }
         public void IgnoreForHours(float hours) { _ignoredUntilTime = CampaignTime.HoursFromNow(hours); }

@@ -217,8 +217,19 @@ namespace TaleWorlds.CampaignSystem.Party
             }
         }
 
-        /// <summary>The game looks for an encounter of the party here each tick; the stand-in has no map
-        /// movement, so encounters only start when asked for.</summary>
-        public static void HandleEncounterForMobileParty(MobileParty mobileParty, float dt) { }
+        /// <summary>The party's encounter once it has moved this tick: at the settlement or party its move
+        /// order aims at, it stops there and the encounter starts.</summary>
+        public static void HandleEncounterForMobileParty(MobileParty mobileParty, float dt)
+        {
+            if (mobileParty == null || !mobileParty.IsActive || mobileParty.MapEvent != null || mobileParty.CurrentSettlement != null) return;
+            Settlement settlement = mobileParty.DefaultBehavior == AiBehavior.GoToSettlement ? mobileParty.TargetSettlement : null;
+            MobileParty target = mobileParty.DefaultBehavior == AiBehavior.EngageParty ? mobileParty.TargetParty : null;
+            CampaignVec2 aim = settlement?.GatePosition ?? target?.Position ?? mobileParty.TargetPosition;
+            if (mobileParty.Position.Distance(aim) > 0.01f || target?.IsActive == false) return;
+            if (settlement == null && target == null && mobileParty.DefaultBehavior != AiBehavior.GoToPoint) return;
+            mobileParty.SetMoveModeHold();
+            if (settlement != null) StartSettlementEncounter(mobileParty, settlement);
+            else if (target != null) StartPartyEncounter(mobileParty.Party, target.Party);
+        }
     }
 }

@@ -199,14 +199,15 @@ namespace TaleWorlds.CampaignSystem
             _dt = realDt * speed;
         }
 
-        /// <summary>Advances the clock by the time RealTick gave and raises the tick event, with the hourly
-        /// and daily ticks on each hour and day passed.</summary>
+        /// <summary>Advances the clock by the time RealTick gave, moves the parties by it and raises the tick
+        /// event, with the hourly and daily ticks on each hour and day passed.</summary>
         internal void Tick()
         {
             CurrentTickCount++;
             float dt = _dt;
             _dt = 0f;
             if (dt > 0f) MapTimeTracker.Now = CampaignTime.Hours((float)MapTimeTracker.Now.ToHours + dt * CampaignHoursPerRealSecond);
+            foreach (MobileParty party in _mobileParties.ToList()) party.TickMovement(dt * CampaignHoursPerRealSecond);
             CampaignEventDispatcher.Instance.OnTick(dt);
             float hours = (float)MapTimeTracker.Now.ToHours;
             while (hours - _lastHourlyTick >= 1f)

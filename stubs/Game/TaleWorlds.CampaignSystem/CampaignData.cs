@@ -4,7 +4,7 @@
 // SaveHandler.SaveAs puts after the save's MetaData header, so a save the host writes is what a client
 // builds. The form: <Campaign id time mainHero playerClan> with Cultures (their basic troops and party
 // template), Characters (troops and templates), Kingdoms,
-// Clans, Heroes, Settlements (Town, Castle, Village), Stances, Parties (Lord, Garrison, Militia,
+// Clans, Heroes, Settlements (Town, Castle, Village, Hideout), Stances, Parties (Lord, Garrison, Militia,
 // Villager, Bandit, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
 using System;
 using System.Collections.Generic;
@@ -125,6 +125,8 @@ namespace TaleWorlds.CampaignSystem
                 string type = (string)e.Attribute("type");
                 if (type == "Village")
                     settlement.SetSettlementComponent(new Village { Hearth = Float(e, "hearth", 100f) });
+                else if (type == "Hideout")
+                    settlement.SetSettlementComponent(new Hideout());
                 else
                     settlement.SetSettlementComponent(new Town { IsCastle = type == "Castle", Prosperity = Float(e, "prosperity", 1000f) });
             }
@@ -218,11 +220,11 @@ namespace TaleWorlds.CampaignSystem
                 Attr("spouse", h.Spouse?.StringId), Attr("father", h.Father?.StringId), Attr("mother", h.Mother?.StringId),
                 Attr("settlement", h.PartyBelongedTo == null ? h.StayingInSettlement?.StringId : null)))));
 
-            root.Add(new XElement("Settlements", campaign.Settlements.Where(s => s.Town != null || s.Village != null).Select(s => new XElement("Settlement",
-                Attr("id", s.StringId), Attr("name", s.Name), Attr("type", s.IsVillage ? "Village" : s.IsCastle ? "Castle" : "Town"),
+            root.Add(new XElement("Settlements", campaign.Settlements.Where(s => s.Town != null || s.Village != null || s.IsHideout).Select(s => new XElement("Settlement",
+                Attr("id", s.StringId), Attr("name", s.Name), Attr("type", s.IsVillage ? "Village" : s.IsHideout ? "Hideout" : s.IsCastle ? "Castle" : "Town"),
                 Attr("culture", s.Culture?.StringId), Attr("owner", s.IsVillage ? null : s.OwnerClan?.StringId), Attr("bound", s.Village?.Bound?.StringId),
                 Attr("x", s.Position.x), Attr("y", s.Position.y),
-                s.Town != null ? Attr("prosperity", s.Town.Prosperity) : Attr("hearth", s.Village.Hearth)))));
+                s.Town != null ? Attr("prosperity", s.Town.Prosperity) : Attr("hearth", s.Village?.Hearth)))));
 
             root.Add(new XElement("Stances", campaign.FactionManager.Stances.Where(l => l.IsAtWar).Select(l => new XElement("Stance",
                 Attr("faction1", l.Faction1.StringId), Attr("faction2", l.Faction2.StringId), Attr("war", true)))));
