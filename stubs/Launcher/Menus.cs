@@ -227,11 +227,15 @@ namespace Launcher
                 MobileParty main = MobileParty.MainParty;
                 Settlement settlement = Settlement.All.FirstOrDefault(s => Named(s.Name, s.StringId));
                 MobileParty party = settlement == null ? MobileParty.All.FirstOrDefault(p => p != main && p.IsActive && Named(p.Name, p.StringId)) : null;
+                if (settlement == null && party == null)
+                {
+                    Console.WriteLine("  No settlement or party is named " + name + ".");
+                    return false;
+                }
                 if (settlement != null) main.SetMoveGoToSettlement(settlement, MobileParty.NavigationType.Default, false);
-                else if (party != null) main.SetMoveEngageParty(party, MobileParty.NavigationType.Default);
-                else Console.WriteLine("  No settlement or party is named " + name + ".");
-                if (settlement != null || party != null) Console.WriteLine("[launcher] Going to " + (settlement?.Name ?? party.Name) + ".");
-                return settlement != null || party != null;
+                else main.SetMoveEngageParty(party, MobileParty.NavigationType.Default);
+                Console.WriteLine("[launcher] Going to " + (settlement?.Name ?? party.Name) + ".");
+                return true;
             }
         }
     }
