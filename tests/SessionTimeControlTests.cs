@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using BannerlordTogether.Network;
+using HarmonyLib;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.MapEvents;
+using TaleWorlds.InputSystem;
 using Xunit;
 
 namespace BannerlordTogether.Tests
@@ -53,6 +57,49 @@ namespace BannerlordTogether.Tests
 
             Assert.False(CoopSession.IsPaused);
             Assert.Equal(CampaignTimeControlMode.UnstoppablePlay, Campaign.Current.TimeControlMode);
+        }
+
+        private static int _hostBroadcasts;
+        private static void CountBroadcast() => _hostBroadcasts++;
+
+        private static void HostPresses(params InputKey[] chord)
+        {
+            Input.PressChord(new List<InputKey>(chord));
+            Input.NextFrame();
+            SyncWorld.Call(new CoopSubModule(), "HandlePauseToggleHotkey");
+            Input.NextFrame();
+        }
+
+        [Fact]
+        public void HostCtrlPInBattlePausesOnlyTheHostAndOnTheMapTellsTheClient()
+        {
+            var harmony = new Harmony("tests.time.host-pause");
+            harmony.Patch(AccessTools.Method(typeof(CoopServer), nameof(CoopServer.BroadcastRawReliableOrdered)),
+                prefix: new HarmonyMethod(typeof(SessionTimeControlTests), nameof(CountBroadcast)));
+            try
+            {
+                var world = new SyncWorld();
+                MapEvent battle = FieldBattleEventComponent.CreateFieldBattleEvent(
+                    world.MainParty().Party, world.LordParty(world.Clan("enemy", "enemy_lord").Leader, 1f, 1f).Party).MapEvent;
+                CoopSession.IsHost = true;
+                CoopSession.Server = new CoopServer();
+                CoopSession.InSpNativeBattle = true;
+                _hostBroadcasts = 0;
+
+                HostPresses(InputKey.LeftControl, InputKey.P);
+                Assert.True(CoopSession.IsPaused);
+                Assert.Equal(0, _hostBroadcasts);
+
+                CoopSession.InSpNativeBattle = false;
+                world.MainParty().Party.MapEventSide = null;
+                HostPresses(InputKey.LeftControl, InputKey.P);
+                Assert.False(CoopSession.IsPaused);
+                Assert.Equal(1, _hostBroadcasts);
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
         }
 
         [Fact]

@@ -1272,7 +1272,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         }
     }
 
-    internal bool PrepareClientArmiesForNativeUi(string source, bool showBlockedWarning = true)
+    internal bool PrepareClientArmiesForNativeUi(string source, bool showBlockedWarning = true, bool logVerbose = true)
     {
         // Nothing to prepare off-client or without a campaign, so the UI is allowed.
         if (!CoopSession.IsClient || !CoopSession.IsActive || Campaign.Current == null)
@@ -1280,7 +1280,8 @@ public class ArmySyncBehavior : CampaignBehaviorBase
 
         var nowUtc = DateTime.UtcNow;
         // Detail lines are throttled to one burst per 30 s. The summary line is always logged.
-        var detailsThrottled = (nowUtc - _lastClientArmyUiAuditLogUtc).TotalSeconds < ClientArmyUiAuditLogIntervalSec;
+        // logVerbose false leaves the detail lines out altogether.
+        var detailsThrottled = !logVerbose || (nowUtc - _lastClientArmyUiAuditLogUtc).TotalSeconds < ClientArmyUiAuditLogIntervalSec;
         if (!detailsThrottled)
             _lastClientArmyUiAuditLogUtc = nowUtc;
 
@@ -1548,6 +1549,14 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         AddPartyToArmySilent(army, party, merge, out _);
         DiagnosticLog2.F($"[DEBUG] AddPartyToArmyForDebug party={party.StringId} " +
             $"leader={army.LeaderParty?.StringId ?? "none"} merge={merge} reason={reason}");
+    }
+
+    /// <summary>sendSnapshot sends the host's army snapshot right after the add.</summary>
+    internal static void AddPartyToArmyForDebug(Army army, MobileParty party, bool sendSnapshot, string reason, bool merge = true)
+    {
+        AddPartyToArmyForDebug(army, party, merge, reason);
+        if (sendSnapshot)
+            Instance?.SendFullSyncForTest(reason);
     }
 
     internal static Army? CreateArmyAllowingRemotePlayerProxyForDebug(Kingdom kingdom, MobileParty leaderParty, Army.ArmyTypes armyType, string reason)

@@ -246,7 +246,7 @@ namespace BannerlordTogether
                 if (resolvedIds.Contains(partyId))
                 {
                     var resolvedParty = Campaign.Current.MobileParties.FirstOrDefault(p => p.StringId == partyId);
-                    if (resolvedParty == null || !ShouldSkipLocalEncounterHoldParty(resolvedParty, activeSiegeSettlement, logSkip: true))
+                    if (resolvedParty == null || !ShouldSkipLocalEncounterHoldParty(resolvedParty, activeSiegeSettlement, allowActiveSiegeParticipants: true))
                         continue;
                 }
 
@@ -267,7 +267,7 @@ namespace BannerlordTogether
                     !party.IsActive ||
                     party == MobileParty.MainParty ||
                     CoopSession.GhostPartyIds.Contains(party.StringId) ||
-                    ShouldSkipLocalEncounterHoldParty(party, activeSiegeSettlement, logSkip: true))
+                    ShouldSkipLocalEncounterHoldParty(party, activeSiegeSettlement, allowActiveSiegeParticipants: true))
                     continue;
 
                 // Do not start a second encounter-hold wrapper for a party

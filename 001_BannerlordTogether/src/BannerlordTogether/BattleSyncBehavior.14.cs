@@ -131,11 +131,13 @@ namespace BannerlordTogether
         /// Besieger-camp members are always skipped. The other checks apply only while a siege
         /// settlement is active. They skip parties besieging it, heading to or defending it, or
         /// engaging its besieger leader or last attacker.
+        /// allowActiveSiegeParticipants turns those siege checks on.
         /// </summary>
         private static bool ShouldSkipLocalEncounterHoldParty(
             MobileParty party,
             Settlement activeSiegeSettlement,
-            bool logSkip = false)
+            bool logSkip = false,
+            bool allowActiveSiegeParticipants = false)
         {
             if (party.BesiegerCamp?.SiegeEvent != null)
             {
@@ -143,7 +145,7 @@ namespace BannerlordTogether
                 return true;
             }
 
-            if (activeSiegeSettlement == null)
+            if (activeSiegeSettlement == null || !allowActiveSiegeParticipants)
                 return false;
 
             if (IsSameSettlement(party.BesiegedSettlement, activeSiegeSettlement))

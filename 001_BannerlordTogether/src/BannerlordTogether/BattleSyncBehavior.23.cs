@@ -317,7 +317,7 @@ namespace BannerlordTogether
                     battleId,
                     encounteredParty,
                     "client-takeover-awaiting-host-ack",
-                    allowFinish: true))
+                    allowBattleInterruption: true))
             {
                 // Both the pending request and the adoption shell made above are rolled back, so a
                 // failed clear leaves no half-started takeover.
@@ -374,7 +374,7 @@ namespace BannerlordTogether
                     packet.BattleId,
                     encounteredParty,
                     "client-takeover-host-ack-before-adoption",
-                    allowFinish: false))
+                    allowBattleInterruption: false))
             {
                 AbortClientBattleJoinAfterHostAck(
                     packet.BattleId,

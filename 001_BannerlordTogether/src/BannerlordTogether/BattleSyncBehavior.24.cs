@@ -233,7 +233,8 @@ namespace BannerlordTogether
             uint battleId,
             MobileParty encounteredParty,
             string source,
-            bool allowFinish = true)
+            bool allowFinish = true,
+            bool allowBattleInterruption = false)
         {
             if (!CoopSession.IsClient || encounteredParty == null)
             {
@@ -262,7 +263,8 @@ namespace BannerlordTogether
 
             // An existing map event on either party means the encounter has moved on to a battle,
             // so it is left in place.
-            if (MobileParty.MainParty?.MapEvent != null || encounteredParty.MapEvent != null)
+            // allowBattleInterruption lets the caller finish the encounter all the same.
+            if (!allowBattleInterruption && (MobileParty.MainParty?.MapEvent != null || encounteredParty.MapEvent != null))
             {
                 DiagnosticLog.Info(
                     $"[CLIENT TAKEOVER] Pending encounter clear skipped battleId={battleId} " +

@@ -250,7 +250,7 @@ namespace BannerlordTogether
         /// can still be applied; the surface timestamp is always dropped.
         /// </summary>
         internal void ReleaseHostClientTakeoverFreeze(uint battleId, string reason,
-            bool preserveTakeoverTracking = false)
+            bool preserveTakeoverTracking = false, bool releaseParties = true)
         {
             // Battle id 0 is never released; it also serves as the cleared value of the pending
             // ghost merge id.
@@ -307,7 +307,9 @@ namespace BannerlordTogether
                 _pendingGhostMergeBattleId = 0;
 
             ReleaseBattleSimIgnore(battleId);
-            UnfreezeRemoteBattleParties(battleId);
+            // releaseParties false leaves the battle's parties frozen.
+            if (releaseParties)
+                UnfreezeRemoteBattleParties(battleId);
             DiagnosticLog.Log($"[HOST TAKEOVER] Release cleanup complete battleId={battleId} " +
                        $"frozenEventFound={frozenEvent != null} preserveTakeoverTracking={(preserveTakeoverTracking ? 1 : 0)} " +
                        $"reason={reason}");

@@ -454,7 +454,7 @@ namespace BannerlordTogether
                     ReleaseHostClientTakeoverFreeze(
                         kvp.Key,
                         $"adoption-timeout:{kvp.Value.Session}",
-                        preserveTakeoverTracking: false);
+                        releaseParties: false);
                 }
 
                 DiagnosticLog.Info($"[BATTLE ADOPT] BattleAdoptionTimeoutFinalize battleId={kvp.Key} kind={kvp.Value.Session} age={ageSec:F1}s");
@@ -515,7 +515,7 @@ namespace BannerlordTogether
                 ReleaseHostClientTakeoverFreeze(
                     battleId,
                     "watchdog-remote-out-of-battle",
-                    preserveTakeoverTracking: false);
+                    releaseParties: false);
             }
         }
 

@@ -775,7 +775,7 @@ namespace BannerlordTogether
                 // time control gate.
                 if (CoopSession.IsHost && TryBeginHostBattlePauseInput(out _))
                 {
-                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: false);
+                    ToggleHostManualPause("Host", forcePause: true, broadcast: false);
                     return;
                 }
 
@@ -786,12 +786,12 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
-                        toggleFastForward: false, togglePause: true);
+                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
+                        broadcast: false, pause: true);
                 }
                 else
                 {
-                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: true);
+                    ToggleHostManualPause("Host", forcePause: true, broadcast: true);
                 }
                 return;
             }
@@ -806,8 +806,8 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
-                        toggleFastForward: false, togglePause: false);
+                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
+                        broadcast: false, pause: false);
                     return;
                 }
 
@@ -824,12 +824,12 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsClient)
                 {
-                    TrySendClientTimeControlCommand(0, "Client", showMessage: true,
-                        toggleFastForward: false, togglePause: true);
+                    TrySendClientTimeControlCommand(0, "Client", userAction: true,
+                        broadcast: false, pause: true);
                 }
                 else
                 {
-                    ToggleHostManualPause("Host", showMessage: true, requireHostMapContext: true);
+                    ToggleHostManualPause("Host", forcePause: true, broadcast: true);
                 }
             }
         }
@@ -861,6 +861,17 @@ namespace BannerlordTogether
             // The broadcast is sent after local time is applied, so the host's own state is
             // already updated when clients receive it.
             BroadcastPauseState(initiator ?? "Host", true);
+        }
+
+        /// <summary>
+        /// The test harness's form: apply sets the pause as SetPaused does, broadcast included.
+        /// </summary>
+        public static void SetPaused(bool isPaused, string initiator, bool apply, bool broadcast = true)
+        {
+            if (apply)
+            {
+                SetPaused(isPaused, initiator, broadcast);
+            }
         }
 
         /// <summary>

@@ -300,6 +300,15 @@ namespace BannerlordTogether
             }
         }
 
+        /// <summary>
+        /// The hotkeys' form: a user action shows the feedback messages and pause sends the pause
+        /// command. A client's command goes to the host only, so it is never broadcast.
+        /// </summary>
+        public static bool TrySendClientTimeControlCommand(int selectedTimeSpeed, string initiator, bool userAction, bool broadcast, bool pause, bool toggleFastForward = false)
+        {
+            return TrySendClientTimeControlCommand(selectedTimeSpeed, initiator, userAction, toggleFastForward, pause);
+        }
+
         public static bool TrySendClientTimeControlCommand(int selectedTimeSpeed, string initiator, bool showMessage, bool toggleFastForward, bool togglePause = false)
         {
             if (!CoopSession.IsClient || CoopSession.Client == null)
@@ -545,9 +554,13 @@ namespace BannerlordTogether
 
         // ---- Manual pause handlers -----------------------------------------
 
-        private static bool ToggleHostManualPause(string initiator, bool showMessage, bool requireHostMapContext = true)
+        /// <summary>
+        /// forcePause toggles the manual pause outside the host's map context as well (the battle
+        /// hotkey); broadcast false keeps the change on the host.
+        /// </summary>
+        private static bool ToggleHostManualPause(string initiator, bool showMessage = true, bool requireHostMapContext = true, bool forcePause = false, bool broadcast = true)
         {
-            if (!CanHostControlCampaignTime(requireHostMapContext, out string _))
+            if (!CanHostControlCampaignTime(requireHostMapContext && !forcePause, out string _))
             {
                 return false;
             }
@@ -563,17 +576,17 @@ namespace BannerlordTogether
                 // safety valve for a missed loot/pause handoff: the host sees the
                 // menu is closed and releases LootHold even if the client's paired
                 // menu command was lost.
-                ApplyHostManualPauseState(false, initiator, showMessage);
+                ApplyHostManualPauseState(false, initiator, showMessage, broadcast);
                 return true;
             }
 
             // Toggles only the ManualPause reason; other reasons such as battle or walkaround
             // holds keep the game paused even after a manual unpause.
-            ApplyHostManualPauseState(!_pauseCoordinator.Contains(PauseReason.ManualPause), initiator, showMessage);
+            ApplyHostManualPauseState(!_pauseCoordinator.Contains(PauseReason.ManualPause), initiator, showMessage, broadcast);
             return true;
         }
 
-        private static void ApplyHostManualPauseState(bool paused, string initiator, bool showMessage)
+        private static void ApplyHostManualPauseState(bool paused, string initiator, bool showMessage, bool broadcast = true)
         {
             bool wasPaused = CoopSession.IsPaused;
             bool wasFastForward = CoopSession.IsFastForward;
@@ -584,7 +597,7 @@ namespace BannerlordTogether
                 ClearHostLootPauseForManualUnpause(initiator);
             }
 
-            SetPaused(paused, initiator, broadcast: true);
+            SetPaused(paused, initiator, broadcast);
 
             if (showMessage)
             {

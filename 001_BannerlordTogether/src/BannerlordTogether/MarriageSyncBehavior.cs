@@ -4,6 +4,7 @@ using BannerlordTogether.Network;
 using BannerlordTogether.Packets;
 using Diagnostics;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using static TaleWorlds.CampaignSystem.Romance;
@@ -21,6 +22,8 @@ namespace BannerlordTogether
         /// </summary>
         internal static bool IsApplyingIntentAtomic => RomanceStateApplier.IsApplying();
         private static uint _nextRequestId;
+        // Requests sent with applyNotification false; their results are not shown.
+        private static readonly HashSet<uint> _requestIdsWithoutNotification = new HashSet<uint>();
         private MarriageActionResultPacket _lastResult;
         private bool _hasLastResult;
 
@@ -90,7 +93,8 @@ namespace BannerlordTogether
             string proposerHeroId,
             string proposedSpouseHeroId,
             string context,
-            bool nativeApplyRequested = false)
+            bool nativeApplyRequested = false,
+            bool applyNotification = true)
         {
             if (!CoopSession.IsActive)
             {
@@ -129,6 +133,10 @@ namespace BannerlordTogether
                 Context = context ?? "",
                 NativeApplyRequested = nativeApplyRequested
             };
+            if (!applyNotification)
+            {
+                _requestIdsWithoutNotification.Add(packet.RequestId);
+            }
 
             // When the host is the initiator there is no round trip. The request is evaluated in
             // place, and the result is shown instead of broadcast.
@@ -521,7 +529,8 @@ namespace BannerlordTogether
         {
             // Messages are suppressed during automated test runs. A blank message means nothing
             // needs to be shown.
-            if (CoopSession.TestAutoRun || string.IsNullOrWhiteSpace(result.UserMessage))
+            if (_requestIdsWithoutNotification.Remove(result.RequestId) ||
+                CoopSession.TestAutoRun || string.IsNullOrWhiteSpace(result.UserMessage))
             {
                 return;
             }

@@ -32,7 +32,8 @@ namespace BannerlordTogether
         private bool TryValidateClientMergedAttackerWaitingMenuInputs(
             Settlement settlement,
             string source,
-            bool logWhenOk)
+            bool logWhenOk = false,
+            bool requireWaitingState = false)
         {
             if (!CoopSession.IsClient)
             {
@@ -70,7 +71,8 @@ namespace BannerlordTogether
             bool hasCampLeader = leaderParty != null;
             bool hasAttackerInvolvedParty = attackers.Any(IsValidNativeSiegeOverlayParty);
             bool hasDefenderInvolvedParty = defenders.Any(IsValidNativeSiegeOverlayParty);
-            bool isClientMergedAttackerWait =
+            // requireWaitingState applies the waiting checks below whatever the waiting fields say.
+            bool isClientMergedAttackerWait = requireWaitingState ||
                 string.Equals(_clientWaitingMergedSiegeSettlementId, settlementId, StringComparison.Ordinal) ||
                 string.Equals(_clientPendingMergedSiegeSettlementId, settlementId, StringComparison.Ordinal);
             // The main-party and ghost checks only apply while the client is waiting or pending on

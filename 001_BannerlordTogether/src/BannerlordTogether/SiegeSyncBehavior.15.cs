@@ -404,7 +404,7 @@ namespace BannerlordTogether
                 in presentationInput,
                 in presentationPlan,
                 "EnsureRemoteHostPlayerVisualSiege",
-                verboseWhenNoAction: true);
+                forceLog: true);
 
             // A placeholder snapshot is recorded only when none exists. Its id is kept in the
             // ghost-only set, so clearing later removes just this placeholder and not a real
@@ -545,7 +545,7 @@ namespace BannerlordTogether
                     in cleanupInput,
                     in cleanupPlan,
                     "ClearRemoteHostPlayerVisualSiege:" + reason,
-                    verboseWhenNoAction: true);
+                    forceLog: true);
 
                 // The whole siege is torn down only if a ghost leads the camp and this client
                 // built the ghost-only snapshot. Otherwise the ghost is only detached.

@@ -307,7 +307,8 @@ namespace BannerlordTogether
         in SiegePlanInput facts,
         in SiegePlanResult plan,
         string source,
-        bool verboseWhenNoAction = true)
+        bool verboseWhenNoAction = true,
+        bool forceLog = false)
     {
         string message =
             $"[SIEGE PLAN] {surface} action={plan.Action} reason={plan.ReasonCode} " +
@@ -317,7 +318,8 @@ namespace BannerlordTogether
             $"clientValidHostAuthority={facts.ClientHasValidHostMergedAuthority} " +
             $"remote={facts.RemoteDirectJoinPossible} ghostVisual={facts.GhostVisualAtSettlement} " +
             $"ghostCamp={facts.GhostPositionIsCamp} mirror={facts.SettlementMergedMirrorActive} source={source ?? "none"}";
-        if (plan.Action == PlanFlag.NoAction && verboseWhenNoAction)
+        // forceLog keeps a no-action plan at debug as well.
+        if (plan.Action == PlanFlag.NoAction && verboseWhenNoAction && !forceLog)
         {
             DiagnosticLog2.TraceMessage(message);
             return;

@@ -672,7 +672,7 @@ namespace BannerlordTogether
                         DiagnosticLog2.Info($"[MERGED SIEGE] Client: applied host siege snapshot settlement={settlementId}");
                     }
                     TrySetSiegeDefaultTactics(settlement.SiegeEvent);
-                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", logWhenOk: true);
+                    TryValidateClientMergedAttackerWaitingMenuInputs(settlement, "wait-enter-before-bt-menu", requireWaitingState: true);
                 }
                 else
                 {

@@ -37,19 +37,19 @@ namespace TestCommands
         /// <summary>
         /// Goes into the ring only and is never written to disk, whatever the eager flag.
         /// </summary>
-        internal static void LogCall(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool eager = false)
+        internal static void LogCall(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool force = false)
         {
-            Record("CALL", operation, side, agent, hostIndex, extra, eager, persist: false);
+            Record("CALL", operation, side, agent, hostIndex, extra, force, persist: false);
         }
 
-        internal static void LogBefore(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool eager = true)
+        internal static void LogBefore(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool force = true)
         {
-            Record("BEFORE", operation, side, agent, hostIndex, extra, eager, persist: true);
+            Record("BEFORE", operation, side, agent, hostIndex, extra, force, persist: true);
         }
 
-        internal static void LogAfter(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool eager = true)
+        internal static void LogAfter(string operation, string side, Agent agent = null, ushort? hostIndex = null, string extra = "", bool force = true)
         {
-            Record("AFTER", operation, side, agent, hostIndex, extra, eager, persist: true);
+            Record("AFTER", operation, side, agent, hostIndex, extra, force, persist: true);
         }
 
         internal static string GetLastBreadcrumb()

@@ -327,7 +327,7 @@ namespace BannerlordTogether.Patches
         /// The reason is packed as party:clan:reason, with "none" standing in for a null party or
         /// clan.
         /// </summary>
-        internal static void RecordFinancePerf(long startTimestamp, string hookName, bool suppressed, MobileParty party, Clan clan, string reason)
+        internal static void RecordFinancePerf(long startTimestamp, string hookName, bool didMutate, MobileParty party, Clan clan, string reason)
         {
             if (!PerfProbe.IsEnabled())
             {
@@ -338,7 +338,7 @@ namespace BannerlordTogether.Patches
                 startTimestamp,
                 "finance-hooks",
                 hookName,
-                suppressed,
+                didMutate,
                 (party?.StringId ?? "none") + ":" + (clan?.StringId ?? "none") + ":" + reason);
         }
     }

@@ -33,7 +33,7 @@ namespace BannerlordTogether.Patches
             // With no sync behaviour instance, preflight is treated as passed.
             bool preflightSafe = ArmySyncBehavior.Instance?.PrepareClientArmiesForNativeUi(
                 "kingdom-ui-create-data-source",
-                showBlockedWarning: false) ?? true;
+                logVerbose: false) ?? true;
             return KingdomArmyUiPreflightPolicy.ShouldRunNativeFactory(preflightSafe, false);
         }
     }

@@ -142,14 +142,14 @@ namespace BannerlordTogether.Patches
             if (proposedSpouse == null)
                 return false;
 
-            // The native apply request is turned off here; presumably the barter flow reaches
-            // MarriageAction.Apply, whose own route sends with it on.
+            // The notification is turned off here; presumably the barter flow reaches
+            // MarriageAction.Apply, whose own route sends with the notification on.
             bool sent = MarriageSyncBehavior.TryRequestMarriageAction(
                 MarriageAction2.Apply,
                 proposer.StringId,
                 proposedSpouse.StringId,
                 "dialog-final-barter-accept",
-                nativeApplyRequested: false);
+                applyNotification: false);
             DiagnosticLog2.Log(
                 "[MARRIAGE] FinalBarterAcceptRoute result=" + (sent ? "sent" : "suppressed") +
                 " source=" + source + " proposer=" + proposer.StringId +
@@ -195,7 +195,7 @@ namespace BannerlordTogether.Patches
                 proposer.StringId,
                 proposedSpouse.StringId,
                 "client-native-marriage-apply",
-                nativeApplyRequested: true);
+                applyNotification: true);
             DiagnosticLog2.Log(
                 "[MARRIAGE] NativeApplyIntentRoute result=" + (sent ? "sent" : "suppressed") +
                 " source=" + source + " " +

@@ -42,7 +42,7 @@ namespace BannerlordTogether.Patches
 				CoopFinanceHelper.ClearRemotePlayerFiefGarrisonUnpaidWageState(party);
 				CoopFinanceHelper.LogRemotePlayerFiefGarrisonGuard("AddPartyExpense", party, clan, null);
 				__result = 0;
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", suppressed: true, party, clan, "host-remote-player-fief-garrison");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", didMutate: true, party, clan, "host-remote-player-fief-garrison");
 				return false;
 			}
 
@@ -51,14 +51,14 @@ namespace BannerlordTogether.Patches
 			if (clan == Clan.PlayerClan && CaravanFinanceCache.ConsumeExpense(party, applyWithdrawals, out __result))
 			{
 				CoopFinanceHelper.LogFinanceProxyResult("CLIENT CARAVAN", "ClientCaravanFinanceExpense", party, __result, applyWithdrawals);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", suppressed: true, party, clan, "client-caravan-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", didMutate: true, party, clan, "client-caravan-proxy");
 				return false;
 			}
 
 			if (clan == Clan.PlayerClan && WarPartyFinanceBridge.TryGetExpense(party, applyWithdrawals, out __result))
 			{
 				CoopFinanceHelper.LogFinanceProxyResult("CLIENT WARPARTY", "ClientWarPartyFinanceExpense", party, __result, applyWithdrawals);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", suppressed: true, party, clan, "client-warparty-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", didMutate: true, party, clan, "client-warparty-proxy");
 				return false;
 			}
 
@@ -66,13 +66,13 @@ namespace BannerlordTogether.Patches
 			// calculation unchanged.
 			if (!CoopFinanceHelper.ShouldIgnorePartyForClanFinance(party, clan))
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", suppressed: false, party, clan, "pass-through");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", didMutate: false, party, clan, "pass-through");
 				return true;
 			}
 
 			CoopFinanceHelper.LogFallbackGhostFinanceMatch("AddPartyExpense", party, clan);
 			__result = 0;
-			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", suppressed: true, party, clan, "suppressed-proxy-party");
+			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense", didMutate: true, party, clan, "suppressed-proxy-party");
 			return false;
 		}
 
@@ -128,7 +128,7 @@ namespace BannerlordTogether.Patches
 			ClientWarPartyCreationBehavior.SendSeparateModeClientWarPartyExpense(party, clan, __result, applyWithdrawals);
 			if (PerfProbe.IsEnabled())
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense.Postfix", suppressed: false, party, clan, $"result={__result}");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddPartyExpense.Postfix", didMutate: false, party, clan, $"result={__result}");
 			}
 		}
 	}
@@ -144,7 +144,7 @@ namespace BannerlordTogether.Patches
 			// with a party. Everything else uses the native income.
 			if ((!CoopSession.IsHost && !CoopSession.IsClient) || clan != Clan.PlayerClan || party == null)
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", suppressed: false, party, clan, !(CoopSession.IsHost || CoopSession.IsClient) ? "inactive" : clan != Clan.PlayerClan ? "non-player-clan" : "party-null");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", didMutate: false, party, clan, !(CoopSession.IsHost || CoopSession.IsClient) ? "inactive" : clan != Clan.PlayerClan ? "non-player-clan" : "party-null");
 				return true;
 			}
 
@@ -160,14 +160,14 @@ namespace BannerlordTogether.Patches
 			if (CaravanFinanceCache.ConsumeIncome(party, applyWithdrawals, out __result))
 			{
 				CoopFinanceHelper.LogFinanceProxyResult("CLIENT CARAVAN", "ClientCaravanFinanceIncome", party, __result, applyWithdrawals);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", suppressed: true, party, clan, "client-caravan-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", didMutate: true, party, clan, "client-caravan-proxy");
 				return false;
 			}
 
 			if (WarPartyFinanceBridge.TryGetIncome(party, applyWithdrawals, out __result))
 			{
 				CoopFinanceHelper.LogFinanceProxyResult("CLIENT WARPARTY", "ClientWarPartyFinanceIncome", party, __result, applyWithdrawals);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", suppressed: true, party, clan, "client-warparty-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", didMutate: true, party, clan, "client-warparty-proxy");
 				return false;
 			}
 
@@ -176,11 +176,11 @@ namespace BannerlordTogether.Patches
 			if (CoopFinanceHelper.IsSuppressedFinanceProxyParty(party))
 			{
 				__result = 0;
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", suppressed: true, party, clan, "suppressed-proxy-party");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", didMutate: true, party, clan, "suppressed-proxy-party");
 				return false;
 			}
 
-			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", suppressed: false, party, clan, "pass-through");
+			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty", didMutate: false, party, clan, "pass-through");
 			return true;
 		}
 
@@ -222,7 +222,7 @@ namespace BannerlordTogether.Patches
 			ClientWarPartyCreationBehavior.SendSeparateModeClientWarPartyIncome(party, clan, __result, applyWithdrawals);
 			if (PerfProbe.IsEnabled())
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty.Postfix", suppressed: false, party, clan, $"result={__result}");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "AddIncomeFromParty.Postfix", didMutate: false, party, clan, $"result={__result}");
 			}
 		}
 	}
@@ -251,7 +251,7 @@ namespace BannerlordTogether.Patches
 			if (CaravanFinanceCache.GetOwnerIncome(caravan, out __result))
 			{
 				DiagnosticLog2.Log($"[CLIENT CARAVAN] ClientCaravanOwnerIncome party={caravan.StringId} result={__result}");
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", suppressed: true, caravan, caravan?.ActualClan, "client-caravan-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", didMutate: true, caravan, caravan?.ActualClan, "client-caravan-proxy");
 				return false;
 			}
 
@@ -259,11 +259,11 @@ namespace BannerlordTogether.Patches
 			{
 				CoopFinanceHelper.LogFallbackGhostFinanceMatch("CalculateOwnerIncomeFromCaravan", caravan, caravan?.ActualClan);
 				__result = 0;
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", suppressed: true, caravan, caravan?.ActualClan, "suppressed-proxy-party");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", didMutate: true, caravan, caravan?.ActualClan, "suppressed-proxy-party");
 				return false;
 			}
 
-			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", suppressed: false, caravan, caravan?.ActualClan, "pass-through");
+			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "CalculateOwnerIncomeFromCaravan", didMutate: false, caravan, caravan?.ActualClan, "pass-through");
 			return true;
 		}
 
@@ -300,13 +300,13 @@ namespace BannerlordTogether.Patches
 			long startTimestamp = PerfProbe.StartTimestamp();
 			if (!CoopSession.IsActive || __instance == null)
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", suppressed: false, __instance, __instance?.ActualClan, !CoopSession.IsActive ? "inactive" : "party-null");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: false, __instance, __instance?.ActualClan, !CoopSession.IsActive ? "inactive" : "party-null");
 				return true;
 			}
 
 			if (!CoopFinanceHelper.IsSuppressedFinanceProxyParty(__instance))
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", suppressed: false, __instance, __instance?.ActualClan, "pass-through");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: false, __instance, __instance?.ActualClan, "pass-through");
 				return true;
 			}
 
@@ -314,7 +314,7 @@ namespace BannerlordTogether.Patches
 			// the wage, and otherwise 0.
 			if (CaravanFinanceCache.GetWage(__instance, out __result))
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", suppressed: true, __instance, __instance?.ActualClan, "client-caravan-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: true, __instance, __instance?.ActualClan, "client-caravan-proxy");
 				return false;
 			}
 
@@ -322,12 +322,12 @@ namespace BannerlordTogether.Patches
 			// returned as the wage.
 			if (WarPartyFinanceBridge.TryGetOwnerIncome(__instance, out __result))
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", suppressed: true, __instance, __instance?.ActualClan, "client-warparty-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: true, __instance, __instance?.ActualClan, "client-warparty-proxy");
 				return false;
 			}
 
 			__result = 0;
-			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", suppressed: true, __instance, __instance?.ActualClan, "suppressed-proxy-party");
+			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: true, __instance, __instance?.ActualClan, "suppressed-proxy-party");
 			return false;
 		}
 	}
@@ -345,13 +345,13 @@ namespace BannerlordTogether.Patches
 			long startTimestamp = PerfProbe.StartTimestamp();
 			if (!CoopSession.IsActive)
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", suppressed: false, mobileParty, mobileParty?.ActualClan, "inactive");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: false, mobileParty, mobileParty?.ActualClan, "inactive");
 				return true;
 			}
 
 			if (!CoopFinanceHelper.IsSuppressedFinanceProxyParty(mobileParty))
 			{
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", suppressed: false, mobileParty, mobileParty?.ActualClan, "pass-through");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: false, mobileParty, mobileParty?.ActualClan, "pass-through");
 				return true;
 			}
 
@@ -359,21 +359,21 @@ namespace BannerlordTogether.Patches
 			if (CaravanFinanceCache.GetWage(mobileParty, out value))
 			{
 				__result = new ExplainedNumber(value, includeDescriptions);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", suppressed: true, mobileParty, mobileParty?.ActualClan, "client-caravan-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: true, mobileParty, mobileParty?.ActualClan, "client-caravan-proxy");
 				return false;
 			}
 
 			if (WarPartyFinanceBridge.TryGetOwnerIncome(mobileParty, out value))
 			{
 				__result = new ExplainedNumber(value, includeDescriptions);
-				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", suppressed: true, mobileParty, mobileParty?.ActualClan, "client-warparty-proxy");
+				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: true, mobileParty, mobileParty?.ActualClan, "client-warparty-proxy");
 				return false;
 			}
 
 			CoopFinanceHelper.LogFallbackGhostFinanceMatch("GetTotalWage", mobileParty, mobileParty?.ActualClan);
 			// A suppressed proxy with no cached wage costs nothing.
 			__result = new ExplainedNumber(0f, includeDescriptions);
-			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", suppressed: true, mobileParty, mobileParty?.ActualClan, "suppressed-proxy-party");
+			CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: true, mobileParty, mobileParty?.ActualClan, "suppressed-proxy-party");
 			return false;
 		}
 	}

@@ -720,7 +720,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"pos=({mountPosition.x:F1},{mountPosition.y:F1},{mountPosition.z:F1})", true);
                 mount.TeleportToPosition(mountPosition);
                 PrepareMountForRemount(mount);
-                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
+                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
 
                 NativeBreadcrumbs.LogCall(
                     "client", "MountIntent.TeleportRider", rider, packet.AgentIndex,
@@ -856,7 +856,7 @@ namespace BannerlordTogether.SpNativeBattle
                     wieldState.ActiveWeaponIndex,
                     wieldState.VisualWeaponIndex,
                     "wield-packet-visual-only",
-                    allowMissileDelay: true);
+                    debugLog: true);
 
                 MirrorFiringOrderFromVisualPrimary(targetAgent, packet.AgentIndex, wieldState.ActiveWeaponIndex);
             }

@@ -789,18 +789,18 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         agent.SetIsAIPaused(pauseAi);
     }
 
-    private static void RestoreAgentAfterDismountIntent(Agent agent, bool pauseAi)
+    private static void RestoreAgentAfterDismountIntent(Agent agent, bool pausedForHide)
     {
         NativeBreadcrumbs.LogCall(
             "client",
             "RestoreAgentAfterDismountIntent.SetMaximumSpeedLimit(-1)",
             agent,
             null,
-            $"pauseAi={pauseAi}",
+            $"pauseAi={pausedForHide}",
             false);
         // This undoes the 0 speed clamp set by StopAgentForDismount.
         agent.SetMaximumSpeedLimit(-1f, false);
-        agent.SetIsAIPaused(pauseAi);
+        agent.SetIsAIPaused(pausedForHide);
     }
 
     private static void PrepareMountForRemount(Agent mount)

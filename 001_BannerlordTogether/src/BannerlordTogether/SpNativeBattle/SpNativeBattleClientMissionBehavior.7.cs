@@ -87,7 +87,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "DismountForce.SetMountAgent(null)",
                     rider,
                     pending.RiderHostIndex,
-                    eager: true);
+                    force: true);
                 SetMountAgentMethod.Invoke(rider, new object[] { null });
                 if (!rider.HasMount) {
                     // The Dismount event flag is cleared once the rider is off, so a leftover
@@ -101,7 +101,7 @@ namespace BannerlordTogether.SpNativeBattle {
                             "DismountForce.TeleportToLastHostPosition",
                             rider,
                             pending.RiderHostIndex,
-                            $"pos=({pending.HoldPosition.x:F1},{pending.HoldPosition.y:F1},{pending.HoldPosition.z:F1})", eager: true);
+                            $"pos=({pending.HoldPosition.x:F1},{pending.HoldPosition.y:F1},{pending.HoldPosition.z:F1})", force: true);
                         rider.TeleportToPosition(pending.HoldPosition);
                         NativeBreadcrumbs.LogCall(
                             "client",
@@ -131,7 +131,7 @@ namespace BannerlordTogether.SpNativeBattle {
             bool riderPaused) {
             var rider = pending.Rider;
             try {
-                RestoreAgentAfterDismountIntent(rider, pauseAi: riderPaused);
+                RestoreAgentAfterDismountIntent(rider, pausedForHide: riderPaused);
             } catch (Exception ex) {
                 DiagnosticLog2.Debug(
                     $"[CLIENT SPNATIVE DISMOUNT] restore rider failed hostIdx={pending.RiderHostIndex}: {ex.Message}");
@@ -144,7 +144,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     // it is recorded as this rider's detached horse and pinned at its current
                     // position.
                     if (rider.HasMount) {
-                        RestoreAgentAfterDismountIntent(mount, pauseAi: true);
+                        RestoreAgentAfterDismountIntent(mount, pausedForHide: true);
                     } else {
                         _lastDetachedMountByRider[rider] = mount;
                         _detachedMountHoldPosition[mount] = mount.Position;
@@ -185,13 +185,13 @@ namespace BannerlordTogether.SpNativeBattle {
             if (pending.Attempts == 0) {
                 pending.Attempts = 1;
                 ReleaseMountForRemount(mount);
-                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
+                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "MountAttempt.TeleportRiderToAnchor",
                     rider,
                     pending.RiderHostIndex,
-                    $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", eager: true);
+                    $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", force: true);
                 rider.TeleportToPosition(pending.TargetPosition);
                 NativeBreadcrumbs.LogCall(
                     "client",
@@ -212,7 +212,7 @@ namespace BannerlordTogether.SpNativeBattle {
                         rider,
                         pending.RiderHostIndex,
                         "",
-                        eager: true);
+                        force: true);
                     rider.SetActionChannel(
                         0,
                         ActionIndexCache.act_none,
@@ -233,7 +233,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountAttempt.Mount",
                     rider,
                     pending.RiderHostIndex,
-                    $"mountLocalIdx={mount.Index}", eager: true);
+                    $"mountLocalIdx={mount.Index}", force: true);
                 rider.Mount(mount);
                 LogMountState("attempt-1", pending.RiderHostIndex, rider, mount);
             } else if (pending.ElapsedSec >= 0.1f) {
@@ -289,18 +289,18 @@ namespace BannerlordTogether.SpNativeBattle {
                     "MountForce.TeleportMountToAnchor",
                     mount,
                     pending.RiderHostIndex,
-                    $"pos=({pending.MountPosition.x:F1},{pending.MountPosition.y:F1},{pending.MountPosition.z:F1})", eager: true);
+                    $"pos=({pending.MountPosition.x:F1},{pending.MountPosition.y:F1},{pending.MountPosition.z:F1})", force: true);
                 // The horse is placed and unpaused before the rider is attached. The rider is
                 // teleported to its own anchor only after HasMount confirms the attach took.
                 mount.TeleportToPosition(pending.MountPosition);
-                RestoreAgentAfterDismountIntent(mount, pauseAi: false);
-                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
+                RestoreAgentAfterDismountIntent(mount, pausedForHide: false);
+                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "MountForce.SetMountAgent(mount)",
                     rider,
                     pending.RiderHostIndex,
-                    $"mountLocalIdx={mount.Index}", eager: true);
+                    $"mountLocalIdx={mount.Index}", force: true);
                 SetMountAgentMethod.Invoke(rider, new object[] { mount });
                 if (rider.HasMount) {
                     NativeBreadcrumbs.LogCall(
@@ -308,7 +308,7 @@ namespace BannerlordTogether.SpNativeBattle {
                         "MountForce.TeleportRiderToAnchor",
                         rider,
                         pending.RiderHostIndex,
-                        $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", eager: true);
+                        $"pos=({pending.TargetPosition.x:F1},{pending.TargetPosition.y:F1},{pending.TargetPosition.z:F1})", force: true);
                     rider.TeleportToPosition(pending.TargetPosition);
                     NativeBreadcrumbs.LogCall(
                         "client",
@@ -340,8 +340,8 @@ namespace BannerlordTogether.SpNativeBattle {
             try {
                 _lastDetachedMountByRider.Remove(rider);
                 _detachedMountHoldPosition.Remove(mount);
-                RestoreAgentAfterDismountIntent(mount, pauseAi: false);
-                RestoreAgentAfterDismountIntent(rider, pauseAi: false);
+                RestoreAgentAfterDismountIntent(mount, pausedForHide: false);
+                RestoreAgentAfterDismountIntent(rider, pausedForHide: false);
                 if (rider.HasMount) {
                     EnsureMountedPuppetController(rider);
                     if (forceRecovery) {
@@ -419,7 +419,8 @@ namespace BannerlordTogether.SpNativeBattle {
             int primaryWielded,
             int offhandWielded,
             string source,
-            bool allowMissileDelay) {
+            bool allowMissileDelay = true,
+            bool debugLog = false) {
             if (CoopSession.DisableSpNativeWieldVisualRefresh) {
                 DiagnosticLog2.Debug(
                     $"[CLIENT SPNATIVE DEBUG-GATE] wield-visual-refresh suppressed hostIdx={hostIndex} " +
@@ -469,39 +470,39 @@ namespace BannerlordTogether.SpNativeBattle {
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 NativeBreadcrumbs.LogBefore(
                     "client",
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 visuals.SetWieldedWeaponIndices(primaryWielded, offhandWielded);
                 NativeBreadcrumbs.LogAfter(
                     "client",
                     "Wield.Visuals.SetWieldedWeaponIndices",
                     agent,
                     hostIndex,
-                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 NativeBreadcrumbs.LogCall(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 NativeBreadcrumbs.LogBefore(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 visuals.LazyUpdateAgentRendererData();
                 NativeBreadcrumbs.LogAfter(
                     "client",
                     "Wield.Visuals.LazyUpdateAgentRendererData",
                     agent,
                     hostIndex,
-                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", eager: true);
+                    $"result=ok primary={primaryWielded} offhand={offhandWielded} source={source}", force: true);
                 if (CoopSession.EnableSpNativeWieldVisualSuccessLogging) {
                     DiagnosticLog2.Debug(
                         $"[CLIENT SPNATIVE WIELD-VIS] hostIdx={hostIndex} source={source} " +
@@ -515,7 +516,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     "Wield.Visuals.Refresh",
                     agent,
                     hostIndex,
-                    "result=exception type=" + ex.GetType().Name + " source=" + source, eager: true);
+                    "result=exception type=" + ex.GetType().Name + " source=" + source, force: true);
                 DiagnosticLog2.Debug(
                     $"[CLIENT SPNATIVE WIELD-VIS] hostIdx={hostIndex} source={source} " +
                     $"SetWieldedWeaponIndices failed: {ex.Message}");

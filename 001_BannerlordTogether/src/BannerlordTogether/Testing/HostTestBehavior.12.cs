@@ -164,12 +164,12 @@ namespace BannerlordTogether.Testing
             this.QueueClientWarPartyHostIntObservation(
                 "SharedClanBothClansAssets_HostClientWarPartyNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             this.QueueClientWarPartyRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientClientWarPartyNativeVisible",
                 "worldparty_native_clan_visible",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             // The caravan checks repeat the war party pattern in the same order: presence on both
             // sides, then owner slot, then clan, then native visibility.
@@ -206,12 +206,12 @@ namespace BannerlordTogether.Testing
             this.QueueClientCaravanHostIntObservation(
                 "SharedClanBothClansAssets_HostClientCaravanNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             this.QueueClientCaravanRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientClientCaravanNativeVisible",
                 "worldparty_native_clan_visible",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             // The host-owned fixtures are created only after the client-owned checks have passed,
             // so a failure can be tied to one owner's assets. The mirror wait is 25 seconds,
@@ -236,7 +236,7 @@ namespace BannerlordTogether.Testing
             this.QueueSharedClanHostCaravanHostIntObservation(
                 "SharedClanBothClansAssets_HostHostCaravanNativeVisible",
                 "worldparty_native_clan_visible",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             this.QueueSharedClanHostCaravanRemoteStringObservation(
                 "SharedClanBothClansAssets_ClientHostCaravanOwnerSlot",
@@ -251,14 +251,14 @@ namespace BannerlordTogether.Testing
             this.QueueSharedClanHostCaravanRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientHostCaravanNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             // On the client the mirrored host caravan must show a leader name rather than a raw
             // id. This is checked only on the client, where the caravan is a mirror.
             this.QueueSharedClanHostCaravanRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientHostCaravanLeaderNameNotRawId",
                 "client_caravan_leader_name_not_raw_id",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             // The war party fixture follows the caravan fixture and repeats its checks, including
             // the leader name check on the client.
@@ -280,7 +280,7 @@ namespace BannerlordTogether.Testing
             this.QueueSharedClanHostWarPartyHostIntObservation(
                 "SharedClanBothClansAssets_HostHostWarPartyNativeVisible",
                 "worldparty_native_clan_visible",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             this.QueueSharedClanHostWarPartyRemoteStringObservation(
                 "SharedClanBothClansAssets_ClientHostWarPartyOwnerSlot",
@@ -295,12 +295,12 @@ namespace BannerlordTogether.Testing
             this.QueueSharedClanHostWarPartyRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientHostWarPartyNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             this.QueueSharedClanHostWarPartyRemoteIntObservation(
                 "SharedClanBothClansAssets_ClientHostWarPartyLeaderNameNotRawId",
                 "client_warparty_leader_name_not_raw_id",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             // This comparison uses the untagged post-client-asset baseline. It shows that the
             // host-owned mirrors did not add anyone to the client's companion roster.
@@ -525,12 +525,12 @@ namespace BannerlordTogether.Testing
             this.QueueClientCaravanHostIntObservation(
                 "SharedClanMixedAssetStress_Join1HostClientCaravanNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             this.QueueSharedClanHostCaravanRemoteIntObservation(
                 "SharedClanMixedAssetStress_Join1ClientHostCaravanNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             // This client roster check still uses the untagged baseline recorded before the host
             // fixtures existed.

@@ -387,7 +387,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsSharedSave_SaveActiveFixture",
                 CoopSession.TestAutoLoadSaveName,
-                timeoutSeconds: 30f);
+                timeout: 30f);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsSharedReload_SaveActiveFixtureClean",
                 CoopSession.TestAutoLoadSaveName,
-                timeoutSeconds: 30f);
+                timeout: 30f);
         }
 
         /// <summary>
@@ -625,7 +625,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsLeaveRejoinSave_SaveActiveFixture",
                 CoopSession.TestAutoLoadSaveName,
-                timeoutSeconds: 30f);
+                timeout: 30f);
         }
 
         /// <summary>
@@ -738,7 +738,7 @@ namespace BannerlordTogether.Testing
             QueueHostSaveAs(
                 "SharedClanSymmetricAssetsLeaveRejoinReload_SaveActiveFixtureClean",
                 CoopSession.TestAutoLoadSaveName,
-                timeoutSeconds: 30f);
+                timeout: 30f);
         }
     }
 }

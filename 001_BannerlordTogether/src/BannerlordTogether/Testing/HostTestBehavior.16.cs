@@ -216,7 +216,7 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyHostIntObservation(
                 "SharedClanNativeCreateWarParty_HostCreatedClientWarPartyNativeHidden",
                 "worldparty_native_clan_visible",
-                expected: 0,
+                expectedInt: 0,
                 timeoutSeconds: 10f);
             QueueClientWarPartyRemoteStringObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedClientWarPartyLocalClan",
@@ -226,7 +226,7 @@ namespace BannerlordTogether.Testing
             QueueClientWarPartyRemoteIntObservation(
                 "SharedClanNativeCreateWarParty_ClientCreatedClientWarPartyNativeVisible",
                 "worldparty_native_clan_visible",
-                expected: 1,
+                expectedInt: 1,
                 timeoutSeconds: 10f);
             QueueNativeEngineStateAssertions("SharedClanNativeCreateWarParty_HostEngineAfterCreate", remote: false);
             QueueNativeEngineStateAssertions("SharedClanNativeCreateWarParty_ClientEngineAfterCreate", remote: true);

@@ -47,14 +47,14 @@ namespace BannerlordTogether.Testing
             _steps.Enqueue(() => StartHostWarPartyStringStep(testId, key, expected, timeoutSeconds));
         }
 
-        private void QueueClientWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueClientWarPartyRemoteIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() => StartClientWarPartyIntStep(testId, key, expected, timeoutSeconds));
+            _steps.Enqueue(() => StartClientWarPartyIntStep(testId, key, expectedInt, timeoutSeconds));
         }
 
-        private void QueueClientWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueClientWarPartyHostIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(() => StartHostWarPartyIntStep(testId, key, expected, timeoutSeconds));
+            _steps.Enqueue(() => StartHostWarPartyIntStep(testId, key, expectedInt, timeoutSeconds));
         }
 
         private void QueueClientWarPartyFinanceObservation(string testId, float timeoutSeconds)
@@ -275,7 +275,7 @@ namespace BannerlordTogether.Testing
                     // Periodic ticks are turned off before the companion joins, so nothing runs
                     // between the add and the full syncs below.
                     ArmySyncBehavior.DisableArmyPeriodicTicks(army);
-                    ArmySyncBehavior.AddPartyToArmyForDebug(army, companionParty, merge: true, "e2e client-warparty-army-siege");
+                    ArmySyncBehavior.AddPartyToArmyForDebug(army, companionParty, sendSnapshot: true, "e2e client-warparty-army-siege");
                     // A siege is started only if the settlement has none. An existing one is
                     // reused as it is.
                     if (settlement.SiegeEvent == null)
@@ -700,7 +700,7 @@ namespace BannerlordTogether.Testing
                         {
                             // No snapshot is sent here. The full syncs below carry the restored
                             // army.
-                            ArmySyncBehavior.AddPartyToArmyForDebug(previousArmy, leader, merge: false, "e2e client-warparty-army-siege restore previous army");
+                            ArmySyncBehavior.AddPartyToArmyForDebug(previousArmy, leader, sendSnapshot: false, "e2e client-warparty-army-siege restore previous army");
                             restoredArmyLeaderId = previousLeader.StringId;
                         }
                     }

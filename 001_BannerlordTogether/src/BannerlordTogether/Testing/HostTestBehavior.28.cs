@@ -235,14 +235,14 @@ namespace BannerlordTogether.Testing
             _steps.Enqueue(new SharedCaravanHostFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
-        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueSharedClanHostCaravanHostIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new SharedCaravanHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
+            _steps.Enqueue(new SharedCaravanHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds }.Execute);
         }
 
-        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueSharedClanHostCaravanRemoteIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new SharedCaravanRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
+            _steps.Enqueue(new SharedCaravanRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds }.Execute);
         }
 
         private void QueueSharedClanHostWarPartyRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
@@ -260,14 +260,14 @@ namespace BannerlordTogether.Testing
             _steps.Enqueue(new SharedWarPartyHostFieldStep { Host = this, TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds }.Execute);
         }
 
-        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueSharedClanHostWarPartyHostIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new SharedWarPartyHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
+            _steps.Enqueue(new SharedWarPartyHostIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds }.Execute);
         }
 
-        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueSharedClanHostWarPartyRemoteIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new SharedWarPartyRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds }.Execute);
+            _steps.Enqueue(new SharedWarPartyRemoteIntObservationClosure { Host = this, TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds }.Execute);
         }
         private void QueueClientCaravanRemoteObservation(string testId, int expectedPresent, float timeoutSeconds = 20f)
         {
@@ -288,14 +288,14 @@ namespace BannerlordTogether.Testing
             _steps.Enqueue(new ClientCaravanHostStringObservationClosure { TestId = testId, Key = key, ValueSelector = expected, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
-        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueClientCaravanRemoteIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new ClientCaravanRemoteIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds, Host = this }.Execute);
+            _steps.Enqueue(new ClientCaravanRemoteIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
-        private void QueueClientCaravanHostIntObservation(string testId, string key, int expected, float timeoutSeconds = 10f)
+        private void QueueClientCaravanHostIntObservation(string testId, string key, int expectedInt, float timeoutSeconds = 10f)
         {
-            _steps.Enqueue(new ClientCaravanHostIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expected, Timeout = timeoutSeconds, Host = this }.Execute);
+            _steps.Enqueue(new ClientCaravanHostIntObservationClosure { TestId = testId, Key = key, ExpectedInt = expectedInt, Timeout = timeoutSeconds, Host = this }.Execute);
         }
 
         private void QueueClientCaravanFinanceObservation(string testId, float timeoutSeconds)

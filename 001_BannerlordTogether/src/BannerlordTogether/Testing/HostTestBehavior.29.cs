@@ -749,11 +749,11 @@ namespace BannerlordTogether.Testing
 
         private void QueueSaveHealthLogMarker(
             string prefix,
-            bool isClient)
+            bool remote)
         {
             SaveHealthLogMarker state = new SaveHealthLogMarker();
             state.Prefix = prefix;
-            state.IsClient = isClient;
+            state.IsClient = remote;
             state.Host = this;
             _steps.Enqueue(state.MarkSaveHealthLog);
         }
@@ -761,7 +761,7 @@ namespace BannerlordTogether.Testing
         private void QueueSaveHealthLogCheck(
             string prefix,
             string testSuffix,
-            bool isClient,
+            bool remote,
             string patterns,
             int expectedCount)
         {
@@ -770,7 +770,7 @@ namespace BannerlordTogether.Testing
             state.Suffix = testSuffix;
             state.TargetId = patterns;
             state.ExpectedCount = expectedCount;
-            state.IsClient = isClient;
+            state.IsClient = remote;
             state.Host = this;
             _steps.Enqueue(state.CheckSaveHealthMarker);
         }

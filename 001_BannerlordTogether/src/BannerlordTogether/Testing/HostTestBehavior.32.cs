@@ -732,8 +732,8 @@ namespace BannerlordTogether.Testing
                 ExpectedInt = 1
             });
             QueueSharedClanNoEncounterAssertions("PartySyncDesync_Start");
-            QueuePartySyncDesyncTargetExists("PartySyncDesync_HostTargetExists", remote: false);
-            QueuePartySyncDesyncTargetExists("PartySyncDesync_ClientTargetExists", remote: true);
+            QueuePartySyncDesyncTargetExists("PartySyncDesync_HostTargetExists", expectClient: false);
+            QueuePartySyncDesyncTargetExists("PartySyncDesync_ClientTargetExists", expectClient: true);
             // Marking the party stale must set battle-tracked and frozen. The two checks that
             // follow confirm this before the host moves anything.
             QueuePartySyncDesyncClientStaleGuard("PartySyncDesync_ClientMarksTargetStale", enabled: true);
@@ -780,8 +780,8 @@ namespace BannerlordTogether.Testing
             QueueDelayPass("PartyMapConvergence_RewriteCandidateWarmup", 3f);
             QueuePartyMapConvergencePrepareRewriteTarget("PartyMapConvergence_PrepareRewriteTarget");
             QueueDelayPass("PartyMapConvergence_PreparedRewriteSyncWindow", 2f);
-            QueuePartySyncDesyncTargetExists("PartyMapConvergence_HostTargetExists", remote: false);
-            QueuePartySyncDesyncTargetExists("PartyMapConvergence_ClientTargetExists", remote: true);
+            QueuePartySyncDesyncTargetExists("PartyMapConvergence_HostTargetExists", expectClient: false);
+            QueuePartySyncDesyncTargetExists("PartyMapConvergence_ClientTargetExists", expectClient: true);
             // The first sample is taken with both flags false, while the later samples set the
             // first flag true.
             QueuePartyMapConvergenceSample("PartyMapConvergence_InitialSample", false, false);

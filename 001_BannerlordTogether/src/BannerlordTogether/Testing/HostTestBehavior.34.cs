@@ -364,7 +364,7 @@ namespace BannerlordTogether.Testing
                 "checking client battle lifecycle cleanup");
         }
 
-        private void QueuePartySyncDesyncTargetExists(string testId, bool remote)
+        private void QueuePartySyncDesyncTargetExists(string testId, bool expectClient)
         {
             this._steps.Enqueue(
                 delegate
@@ -375,7 +375,7 @@ namespace BannerlordTogether.Testing
                         {
                             return ExecuteCheckPartySyncDesyncTargetExists(
                                 testId,
-                                remote);
+                                expectClient);
                         });
                 });
         }

@@ -313,8 +313,8 @@ public partial class HostTestBehavior : CampaignBehaviorBase
             }, "checking client ghost exists before save-health resync");
             // Log markers are placed before the resync so the checks below can count only the
             // lines written after this point.
-            QueueSaveHealthLogMarker("SaveHealthDiagnostics", isClient: false);
-            QueueSaveHealthLogMarker("SaveHealthDiagnostics", isClient: true);
+            QueueSaveHealthLogMarker("SaveHealthDiagnostics", remote: false);
+            QueueSaveHealthLogMarker("SaveHealthDiagnostics", remote: true);
             QueueHostMutation("SaveHealthDiagnostics_HostOpensBtActionMenu", new TestCommandPacket
             {
                 TargetKind = TestTargetKind.Campaign,
@@ -356,11 +356,11 @@ public partial class HostTestBehavior : CampaignBehaviorBase
         });
         // Each log check passes the expected count: 1 means the Safe line must appear, and 0 means
         // none of the unsafe markers may appear.
-        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostResyncPreflightSafe", isClient: false, "[SAVE HEALTH] source=host-resync-preflight status=Safe", 1);
-        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostCaptureBeforeSaveSafe", isClient: false, "[SAVE HEALTH] source=host-resync-capture-before-save status=Safe", 1);
-        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostNoUnsafeSaveHealth", isClient: false, SaveHealthUnsafeMarkers, 0);
-        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "ClientLoadReadyAckSafe", isClient: true, "[SAVE HEALTH] source=client-load-ready-ack status=Safe", 1);
-        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "ClientNoUnsafeSaveHealth", isClient: true, ClientSaveHealthUnsafeMarkers, 0);
+        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostResyncPreflightSafe", remote: false, "[SAVE HEALTH] source=host-resync-preflight status=Safe", 1);
+        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostCaptureBeforeSaveSafe", remote: false, "[SAVE HEALTH] source=host-resync-capture-before-save status=Safe", 1);
+        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "HostNoUnsafeSaveHealth", remote: false, SaveHealthUnsafeMarkers, 0);
+        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "ClientLoadReadyAckSafe", remote: true, "[SAVE HEALTH] source=client-load-ready-ack status=Safe", 1);
+        QueueSaveHealthLogCheck("SaveHealthDiagnostics", "ClientNoUnsafeSaveHealth", remote: true, ClientSaveHealthUnsafeMarkers, 0);
         QueueHostObservation("SaveHealthDiagnostics_HostGhostExistsAfter", new TestCommandPacket
         {
             TargetKind = TestTargetKind.GhostParty,

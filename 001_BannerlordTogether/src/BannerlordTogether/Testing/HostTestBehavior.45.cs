@@ -65,9 +65,9 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         "SiegeSallyOut_HostAttacker_MapEventSallyOut",
                         cmd,
-                        "host-attacker",
-                        cmd.ExpectedString,
-                        actual);
+                        expected: "host-attacker",
+                        expectedRaw: cmd.ExpectedString,
+                        actualRaw: actual);
                 }
                 else
                 {
@@ -132,9 +132,9 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        "host-ai-led-live-assault",
-                        cmd.ExpectedString,
-                        actual + ";activeAssault=True");
+                        expected: "host-ai-led-live-assault",
+                        expectedRaw: cmd.ExpectedString,
+                        actualRaw: actual + ";activeAssault=True");
                 }
                 else
                 {
@@ -197,9 +197,9 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        "host-defender-live-assault",
-                        cmd.ExpectedString,
-                        actual + ";activeAssault=True");
+                        expected: "host-defender-live-assault",
+                        expectedRaw: cmd.ExpectedString,
+                        actualRaw: actual + ";activeAssault=True");
                 }
                 else
                 {
@@ -308,9 +308,9 @@ namespace BannerlordTogether.Testing
                     RecordPass(
                         testId,
                         cmd,
-                        "host-outside-interrupt",
-                        cmd.ExpectedString,
-                        actual + ";settlement=" + settlement.StringId + ";attacker=" + interrupter.StringId);
+                        expected: "host-outside-interrupt",
+                        expectedRaw: cmd.ExpectedString,
+                        actualRaw: actual + ";settlement=" + settlement.StringId + ";attacker=" + interrupter.StringId);
                 }
                 else
                 {
@@ -399,9 +399,9 @@ namespace BannerlordTogether.Testing
                 RecordPass(
                     testId,
                     cmd,
-                    "host-outside-interrupt",
-                    "finalized defender win",
-                    "winner=" + mapEvent.WinningSide + ";siegeActive=" + settlement.IsUnderSiege);
+                    expected: "host-outside-interrupt",
+                    expectedRaw: "finalized defender win",
+                    actualRaw: "winner=" + mapEvent.WinningSide + ";siegeActive=" + settlement.IsUnderSiege);
             }
             catch (Exception ex)
             {

@@ -360,7 +360,7 @@ namespace BannerlordTogether.Testing
                                 PlayerEncounter.Finish();
                             }
                             ReturnToMapStateForE2E(testId);
-                            CoopSubModule.SetPaused(paused: false, "E2ESimBattleCompositionFailure", broadcast: true);
+                            CoopSubModule.SetPaused(isPaused: false, "E2ESimBattleCompositionFailure", apply: true);
                             Behavior.RecordFailure(testId, new TestCommandPacket
                             {
                                 TargetKind = TestTargetKind.GhostParty,
@@ -401,7 +401,7 @@ namespace BannerlordTogether.Testing
                         }
                         DestroyPartyAction.Apply(mainParty.Party, bandit);
                     }
-                    CoopSubModule.SetPaused(paused: false, "E2ESimBattle", broadcast: true);
+                    CoopSubModule.SetPaused(isPaused: false, "E2ESimBattle", apply: true);
                     // Passes when no encounter or map event remains and the bandit is either gone
                     // or still holds men. An active bandit with no troops counts as a failed
                     // cleanup.
@@ -438,7 +438,7 @@ namespace BannerlordTogether.Testing
                             PlayerEncounter.Finish();
                         }
                         ReturnToMapStateForE2E(testId);
-                        CoopSubModule.SetPaused(paused: false, "E2ESimBattleException", broadcast: true);
+                        CoopSubModule.SetPaused(isPaused: false, "E2ESimBattleException", apply: true);
                     }
                     catch
                     {

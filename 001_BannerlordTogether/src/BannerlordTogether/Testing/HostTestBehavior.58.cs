@@ -83,10 +83,10 @@ namespace BannerlordTogether.Testing
                             Key = "local_player_main_party_army_leader_id",
                             ExpectedString = "fixture-leader"
                         },
-                        "host-fixture",
-                        "fixture-leader",
-                        "",
-                        "army fixture leader id was not recorded");
+                        hostObserved: "host-fixture",
+                        expected: "fixture-leader",
+                        actual: "",
+                        error: "army fixture leader id was not recorded");
                     Owner.RunNextStep();
                     return;
                 }
@@ -129,10 +129,11 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = ""
                         },
-                        "observe",
-                        "",
-                        "",
-                                                "army fixture leader id was not recorded");
+                        hostObserved: "observe",
+                        expected: "",
+                        actual: "",
+                        error:
+                        "army fixture leader id was not recorded");
 
                     Owner.RunNextStep();
                     return;
@@ -186,10 +187,11 @@ namespace BannerlordTogether.Testing
 
                             ExpectedString = "fixture-leader"
                         },
-                        "observe",
-                        "fixture-leader",
-                        "",
-                                                "army fixture leader id was not recorded");
+                        hostObserved: "observe",
+                        expected: "fixture-leader",
+                        actual: "",
+                        error:
+                        "army fixture leader id was not recorded");
 
                     Owner.RunNextStep();
                     return;
@@ -245,10 +247,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        "main party is unavailable");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: "main party is unavailable");
                     Owner.RunNextStep();
                     return;
                 }
@@ -262,10 +264,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        mainParty.Army.LeaderParty?.StringId ?? "",
-                        "main party already belongs to an army");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: mainParty.Army.LeaderParty?.StringId ?? "",
+                        error: "main party already belongs to an army");
                     Owner.RunNextStep();
                     return;
                 }
@@ -280,10 +282,11 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                                                "main party not clean settlement=" +
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error:
+                        "main party not clean settlement=" +
                         $"{mainParty.CurrentSettlement?.StringId ?? "none"} " +
                         $"mapEvent=" +
                         $"{mainParty.MapEvent?.EventType.ToString() ?? "none"} " +
@@ -301,10 +304,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        failure);
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: failure);
                     Owner.RunNextStep();
                     return;
                 }
@@ -317,10 +320,11 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                                                $"leader party '{leaderParty.StringId}' has no kingdom map faction");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error:
+                        $"leader party '{leaderParty.StringId}' has no kingdom map faction");
                     Owner.RunNextStep();
                     return;
                 }
@@ -382,10 +386,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        ex.GetBaseException().Message);
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -446,10 +450,12 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            "host-fixture-cleanup",
-                            "0",
-                                                        MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
-                                                        "main party still belongs to an army after cleanup");
+                            hostObserved: "host-fixture-cleanup",
+                            expected: "0",
+                            actual:
+                            MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
+                            error:
+                            "main party still belongs to an army after cleanup");
                 }
                 catch (Exception ex)
                 {
@@ -466,10 +472,11 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture-cleanup",
-                        "0",
-                                                MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
-                        ex.GetBaseException().Message);
+                        hostObserved: "host-fixture-cleanup",
+                        expected: "0",
+                        actual:
+                        MobileParty.MainParty?.Army?.LeaderParty?.StringId ?? "",
+                        error: ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -517,10 +524,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        "main party is unavailable");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: "main party is unavailable");
                     Owner.RunNextStep();
                     return;
                 }
@@ -530,10 +537,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        mainParty.BesiegerCamp.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
-                        "main party already belongs to a siege camp");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: mainParty.BesiegerCamp.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
+                        error: "main party already belongs to a siege camp");
                     Owner.RunNextStep();
                     return;
                 }
@@ -544,10 +551,11 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                                                $"main party not clean settlement={mainParty.CurrentSettlement?.StringId ?? "none"} " +
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error:
+                        $"main party not clean settlement={mainParty.CurrentSettlement?.StringId ?? "none"} " +
                         $"mapEvent={mainParty.MapEvent?.EventType.ToString() ?? "none"} " +
                         $"encounter={(PlayerEncounter.Current != null ? 1 : 0)}");
                     Owner.RunNextStep();
@@ -561,10 +569,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        "no clean fortification and AI lord party fixture found");
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: "no clean fortification and AI lord party fixture found");
                     Owner.RunNextStep();
                     return;
                 }
@@ -595,10 +603,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            "host-fixture",
-                            packet.ExpectedString,
-                            "",
-                            $"settlement '{settlement.StringId}' did not create a besieger camp");
+                            hostObserved: "host-fixture",
+                            expected: packet.ExpectedString,
+                            actual: "",
+                            error: $"settlement '{settlement.StringId}' did not create a besieger camp");
                         Owner.RunNextStep();
                         return;
                     }
@@ -628,10 +636,10 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            "host-fixture",
-                            settlement.StringId,
-                            observed,
-                            "main party did not attach to the fixture siege camp");
+                            hostObserved: "host-fixture",
+                            expected: settlement.StringId,
+                            actual: observed,
+                            error: "main party did not attach to the fixture siege camp");
                 }
                 catch (Exception ex)
                 {
@@ -648,10 +656,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture",
-                        packet.ExpectedString,
-                        "",
-                        ex.GetBaseException().Message);
+                        hostObserved: "host-fixture",
+                        expected: packet.ExpectedString,
+                        actual: "",
+                        error: ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();
@@ -745,10 +753,11 @@ namespace BannerlordTogether.Testing
                         Owner.RecordFailure(
                             testId,
                             packet,
-                            "host-fixture-cleanup",
-                            "",
-                            actualSettlement,
-                                                        "main party or settlement still attached settlement=" +
+                            hostObserved: "host-fixture-cleanup",
+                            expected: "",
+                            actual: actualSettlement,
+                            error:
+                            "main party or settlement still attached settlement=" +
                             $"{settlement?.StringId ?? "none"} active=" +
                             $"{(settlement != null ? settlement.IsUnderSiege.ToString() : "n/a")}");
                 }
@@ -761,10 +770,10 @@ namespace BannerlordTogether.Testing
                     Owner.RecordFailure(
                         testId,
                         packet,
-                        "host-fixture-cleanup",
-                        "",
-                        MobileParty.MainParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
-                        ex.GetBaseException().Message);
+                        hostObserved: "host-fixture-cleanup",
+                        expected: "",
+                        actual: MobileParty.MainParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? "",
+                        error: ex.GetBaseException().Message);
                 }
 
                 Owner.RunNextStep();

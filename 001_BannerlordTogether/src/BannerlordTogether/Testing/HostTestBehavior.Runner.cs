@@ -118,9 +118,9 @@ namespace BannerlordTogether.Testing
             _steps.Enqueue(new StabilityWaitStep { Behavior = this, TestId = testId, Seconds = seconds }.Execute);
         }
 
-        private void QueueHostSaveAs(string testId, string saveName, float timeoutSeconds)
+        private void QueueHostSaveAs(string testId, string saveName, float timeout)
         {
-            _steps.Enqueue(new HostSaveAsStep { Behavior = this, TestId = testId, SaveName = saveName, Timeout = timeoutSeconds }.Execute);
+            _steps.Enqueue(new HostSaveAsStep { Behavior = this, TestId = testId, SaveName = saveName, Timeout = timeout }.Execute);
         }
 
         private void QueueCleanMapStateForE2E(string testId, float timeoutSeconds)
@@ -233,11 +233,11 @@ namespace BannerlordTogether.Testing
 
         // ── Verdicts ──
 
-        private void RecordPass(string testId, TestCommandPacket command, string phase, string expected, string observed)
+        private void RecordPass(string testId, TestCommandPacket command, string expected, string expectedRaw, string actualRaw)
         {
             _passed++;
             _log.Add(ReportEntryFactory.BuildOutcomeLine(testId));
-            _log.Add(ReportEntryFactory.BuildTestLine(testId, "PASSED", phase, DescribeTarget(command), command.Key, expected, observed, ""));
+            _log.Add(ReportEntryFactory.BuildTestLine(testId, "PASSED", expected, DescribeTarget(command), command.Key, expectedRaw, actualRaw, ""));
             FlushLog();
             InformationManager.DisplayMessage(new InformationMessage("[BT TEST] " + testId + ": PASSED", Colors.Green));
         }
@@ -247,13 +247,13 @@ namespace BannerlordTogether.Testing
             RecordFailure(testId, command, phase, expected, "", reason);
         }
 
-        private void RecordFailure(string testId, TestCommandPacket command, string phase, string expected, string observed, string reason)
+        private void RecordFailure(string testId, TestCommandPacket command, string hostObserved, string expected, string actual, string error)
         {
             _failed++;
-            _log.Add(ReportEntryFactory.BuildOutcomeLine(testId, reason));
-            _log.Add(ReportEntryFactory.BuildTestLine(testId, "FAILED", phase, DescribeTarget(command), command.Key, expected, observed, reason ?? ""));
+            _log.Add(ReportEntryFactory.BuildOutcomeLine(testId, error));
+            _log.Add(ReportEntryFactory.BuildTestLine(testId, "FAILED", hostObserved, DescribeTarget(command), command.Key, expected, actual, error ?? ""));
             FlushLog();
-            InformationManager.DisplayMessage(new InformationMessage("[BT TEST] " + testId + ": FAILED - " + reason, Colors.Red));
+            InformationManager.DisplayMessage(new InformationMessage("[BT TEST] " + testId + ": FAILED - " + error, Colors.Red));
         }
 
         /// <summary>
