@@ -70,6 +70,34 @@ namespace BannerlordTogether.Tests
     [Collection("Static state")]
     public sealed class AuthorityRulesTests
     {
+        private static string Fixture(string key, string name)
+        {
+            var packet = new BannerlordTogether.Testing.TestCommandPacket { TargetKind = BannerlordTogether.Testing.TestTargetKind.Campaign, Key = key, AuxValue = name };
+            TestCommands.BattleJoinStateFixture.ApplyMutation(packet, out var observed, out string error);
+            return observed.ObservedValue + observed.ObservedState + error;
+        }
+
+        [Fact]
+        public void HarnessCompanionFixtureReusesItsNamedCompanionAndRemovesIt()
+        {
+            new SyncWorld().MainParty();
+            SyncWorld.Troop("looter");
+            CoopSession.IsHost = true;
+            try
+            {
+                Fixture("ensure_local_player_clan_companion_named", "Ann");
+                Assert.Contains("existing:", Fixture("ensure_local_player_clan_companion_named", "Ann"));
+                Assert.Single(Clan.PlayerClan.Companions, h => h.Name.ToString() == "Ann");
+
+                Assert.Contains("dismissed=1", Fixture("remove_local_player_clan_companion_named", "Ann"));
+                Assert.DoesNotContain(Clan.PlayerClan.Companions, h => h.Name.ToString() == "Ann");
+            }
+            finally
+            {
+                SyncWorld.Reset();
+            }
+        }
+
         [Fact]
         public void ClientPartyOwnershipBindsThroughTheProxyHeroAndSurvivesTheSaveMetadata()
         {

@@ -51,6 +51,21 @@ namespace BannerlordTogether.Tests
             }));
 
         [Fact]
+        public void HostsFirstTickSweepsOnlyGhostHeroesLeftInACoopRemoteClan()
+        {
+            var host = new SyncWorld();
+            host.MainParty();
+            CoopSession.IsHost = true;
+            Hero lordInTown = host.Clan("clan_b", "lord_b").Leader;
+            Hero oldGhost = host.Clan("bt_remote_client_player_faction", "old_ghost").Leader;
+
+            SyncWorld.Call(SyncWorld.AsInstance(new CoopCampaignBehavior()), "OnTick", 0.1f);
+
+            Assert.True(lordInTown.IsAlive);
+            Assert.False(oldGhost.IsAlive);
+        }
+
+        [Fact]
         public void HostPlayerAppearsOnTheClientMapAsAGhostPartyWhereHeIs()
         {
             var ghost = new GhostPartyController();

@@ -269,10 +269,14 @@ namespace Authority
             }
         }
 
-        /// <summary>A hero the other player owns: one marked remote by its id.</summary>
+        /// <summary>
+        /// A hero the other player owns: one marked remote by its id, or the local mirror made for
+        /// an id marked remote.
+        /// </summary>
         internal static bool IsCoopNpcHero(Hero hero)
         {
-            return hero != null && RemoteOriginalIds.Contains(hero.StringId ?? "");
+            return hero != null && (RemoteOriginalIds.Contains(hero.StringId ?? "") ||
+                RemoteMirrorsByOriginalId.Any(kvp => kvp.Value == hero && RemoteOriginalIds.Contains(kvp.Key)));
         }
 
         /// <summary>A hero standing in a ghost party, the enemy side co-op builds for a player.</summary>

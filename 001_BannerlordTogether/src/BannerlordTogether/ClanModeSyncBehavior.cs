@@ -1650,7 +1650,7 @@ namespace BannerlordTogether
                     "native-join-apply-probe");
             }
 
-            DiagnosticLog2.Runtime($"[CLAN-MODE] Mode source={source} mode={decision.Status} reason={decision.Reason} " +
+            DiagnosticLog2.Runtime($"[CLAN-MODE] Mode source={source} mode={decision.Status()} reason={decision.Reason()} " +
                        $"localRawClan={_lastLocalSnapshot.PartyKey} remoteRawClan={_lastRemoteSnapshot.PartyKey} " +
                        $"localLogicalClan={_lastLocalSnapshot.DisplayKey} remoteLogicalClan={_lastRemoteSnapshot.DisplayKey}");
             TelemetryLog.SafeInvoke(() => TelemetryLog.LogClanModeChange(

@@ -631,10 +631,15 @@ namespace BannerlordTogether
         /// </summary>
         private static class HeroPresencePolicy
         {
+            /// <summary>
+            /// What the orphan sweep spares: every hero but a co-op ghost left over from an earlier
+            /// session, that is a hero of a co-op remote clan other than the ghost hero in use.
+            /// </summary>
             internal static bool IsConfiguredCoopHuman(Hero hero)
             {
                 return hero != null &&
                        (hero == Hero.MainHero ||
+                        !Marriage.RemoteClanSync.IsRemoteKey(hero.Clan?.StringId) ||
                         (!string.IsNullOrEmpty(CoopSession.GhostHeroStringId) &&
                          string.Equals(hero.StringId, CoopSession.GhostHeroStringId, StringComparison.Ordinal)));
             }

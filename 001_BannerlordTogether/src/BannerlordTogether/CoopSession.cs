@@ -1295,11 +1295,13 @@ namespace BannerlordTogether
         public static string MyPartyId => TaleWorlds.CampaignSystem.Party.MobileParty.MainParty?.StringId ?? "";
 
         /// <summary>
-        /// A client companion that mirrors a hero of the host's world state.
+        /// A companion in the co-op companion form CompanionMirror gives a mirror of the other
+        /// side's hero (and the harness fixture gives its companions): the player clan's companion
+        /// with no clan of its own, on either side.
         /// </summary>
         internal static bool IsClientWorldStateMirror(TaleWorlds.CampaignSystem.Hero hero)
         {
-            return IsClient && hero != null && global::Authority.CompanionMirror.TryFindMirrorKey(hero, out _);
+            return hero != null && hero.Clan == null && ReferenceEquals(hero.CompanionOf, TaleWorlds.CampaignSystem.Clan.PlayerClan);
         }
 
         /// <summary>

@@ -1804,7 +1804,7 @@ namespace BannerlordTogether
         private static Clan ResolveOrCreateRemoteClan(Hero hero)
         {
             if (!RemoteClanSync.TryGetRemoteClanId(out string factionId))
-                factionId = RemoteClanSync.GetFactionKey(LayerKind.Value0);
+                factionId = RemoteClanSync.GetFactionKey(RemoteClanSync.GetLocalSlot() == LayerKind.Value1 ? LayerKind.Value2 : LayerKind.Value1);
             if (string.IsNullOrEmpty(factionId))
                 factionId = "bt_remote_player_faction";
 

@@ -387,7 +387,7 @@ namespace BannerlordTogether.SpNativeBattle {
                     // Mount intents of riders whose current Mount is the dead unit are dropped as
                     // well.
                     foreach (Agent rider in _mountIntent
-                        .Where(kvp => ReferenceEquals(kvp.Key.Mount, agent))
+                        .Where(kvp => ReferenceEquals(kvp.Key.MountAgent, agent))
                         .Select(kvp => kvp.Key)
                         .ToArray()) {
                         _mountIntent.Remove(rider);
