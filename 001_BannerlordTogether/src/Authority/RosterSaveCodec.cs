@@ -88,8 +88,8 @@ namespace Authority
                     w.Write(record.SlotId ?? "");
                     w.Write(record.Index);
                     w.Write(record.DisplayName ?? "");
-                    w.Write(record.Gold);
                     w.Write(record.ClanTier);
+                    w.Write(record.Gold);
                     w.Write(record.HeroData ?? "");
                     w.Write(record.PlayerState ?? "");
                     w.Write(record.UnsafePlayerState ?? "");
@@ -180,8 +180,8 @@ namespace Authority
                         record.SlotId = r.ReadString();
                         record.Index = r.ReadInt32();
                         record.DisplayName = r.ReadString();
-                        record.Gold = r.ReadInt32();
                         record.ClanTier = r.ReadInt32();
+                        record.Gold = r.ReadInt32();
                         record.HeroData = r.ReadString();
                         record.PlayerState = r.ReadString();
                         record.UnsafePlayerState = r.ReadString();

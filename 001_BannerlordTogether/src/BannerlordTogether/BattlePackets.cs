@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace BannerlordTogether;
 
 /// <summary>
@@ -24,6 +26,44 @@ public struct BattlePartyOutcome
     public float RenownGain;
     public float InfluenceGain;
     public string[] DeadHeroIds;
+
+    /// <summary>The party's id and its leader's, kept in Party.</summary>
+    public string PartyId { get => Party.PartyId; set => Party.PartyId = value; }
+    public string HeroId { get => Party.LeaderHeroId; set => Party.LeaderHeroId = value; }
+    public bool IsLord;
+    public bool SurrenderedToPlayer;
+    public int HeroesWounded;
+    public int PrisonersRecruited;
+    public HeroWoundInfo[] WoundedHeroes;
+
+    /// <summary>The troop stacks, kept in the parallel troop arrays.</summary>
+    public TroopResult[] Troops
+    {
+        set
+        {
+            TroopTypeIds = value.Select(t => t.TroopId).ToArray();
+            TroopCounts = value.Select(t => t.Remaining).ToArray();
+            TroopWounded = value.Select(t => t.Remaining - t.Wounded).ToArray();
+        }
+    }
+}
+
+/// <summary>
+/// One troop stack of a battle outcome. Wounded is the count of the stack's members that are not
+/// wounded, as BuildBattleResult fills it.
+/// </summary>
+public struct TroopResult
+{
+    public string TroopId;
+    public int Remaining;
+    public int Wounded;
+}
+
+/// <summary>A hero's health after a battle.</summary>
+public struct HeroWoundInfo
+{
+    public string HeroId;
+    public int HitPoints;
 }
 
 /// <summary>

@@ -358,10 +358,13 @@ namespace BannerlordTogether
             return true;
         }
 
+        /// <summary>Heroes' health after a battle, by battle id; BuildBattleResult takes them out.</summary>
+        private static readonly Dictionary<uint, HeroWoundInfo> _heroWoundHealth = new Dictionary<uint, HeroWoundInfo>();
+
         /// <summary>
         /// Returns null when there is no map event or no participating mobile party. Parties that
-        /// are not mobile are skipped. forceSurvivors keeps every party from being marked
-        /// destroyed.
+        /// are not mobile are skipped. forceSurvivors marks every outcome as surrendered to the
+        /// player.
         /// </summary>
         private static BattleResultPacket? BuildBattleResult(uint battleId, MapEvent mapEvent, bool forceSurvivors = false)
         {
@@ -371,17 +374,79 @@ namespace BannerlordTogether
             var side = CoopSession.IsHost ? "HOST" : "CLIENT";
             void AddSide(MapEventSide s)
             {
-                // The winning side, and every side when survivors are forced, never has a party
-                // marked destroyed.
-                var result = new BattleResult2
+                if (s == null) return;
+                foreach (var p in s.Parties)
                 {
-                    BattleId = battleId,
-                    IsVictory = forceSurvivors || (s != null && mapEvent.WinningSide == s.MissionSide),
-                    MapEvent = mapEvent,
-                    Summary = side,
-                    Outcomes = outcomes
-                };
-                CollectSideOutcomes(s, ref result);
+                    var party = p.Party?.MobileParty;
+                    if (party == null) continue;
+
+                    // When the party has no leader, the clan leader stands in, so the hero id can
+                    // be that of a hero who is absent from the party.
+                    var hero = party.LeaderHero ?? party.ActualClan?.Leader;
+                    var heroId = hero?.StringId ?? "";
+                    var partyId = party.StringId ?? "";
+                    bool isLord = hero != null && hero.IsLord;
+
+                    int heroesWounded = 0, prisonersRecruited = 0;
+                    var troops = new List<TroopResult>();
+
+                    void AddMember(TroopRosterElement m, bool isHeroLocal)
+                    {
+                        var id = m.Character?.StringId ?? "";
+                        if (string.IsNullOrEmpty(id)) return;
+                        if (!isHeroLocal)
+                        {
+                            int cnt = m.Number;
+                            // Wounded is filled with the count of troops in this stack that are
+                            // not wounded, not with the wounded count. For example, 12 troops with
+                            // 4 wounded gives Remaining 12 and Wounded 8.
+                            int wnd = m.Number - m.WoundedNumber;
+                            troops.Add(new TroopResult { TroopId = id, Remaining = cnt, Wounded = wnd });
+                        }
+                    }
+
+                    var mmr = party.MemberRoster;
+                    foreach (var m in mmr.GetTroopRoster())
+                    {
+                        var isH = m.Character?.HeroObject != null;
+                        // A stack whose every member is wounded is left out of the result. The
+                        // m.Number > 0 test keeps empty stacks from being skipped by this rule,
+                        // since 0 >= 0 would otherwise match.
+                        if (m.Number > 0 && m.WoundedNumber >= m.Number) continue;
+                        AddMember(m, isH);
+                    }
+
+                    var woundedHeroes = new List<HeroWoundInfo>();
+                    // This reads and then removes the wound entries for this battle while holding
+                    // the lock on _heroWoundHealth, so no other writer can change the dictionary
+                    // between the read and the removal.
+                    lock (_heroWoundHealth)
+                    {
+                        foreach (var kvp in _heroWoundHealth)
+                        {
+                            if (kvp.Key == battleId) woundedHeroes.Add(kvp.Value);
+                        }
+                        var toRemove = new List<uint>();
+                        foreach (var kvp in _heroWoundHealth)
+                        {
+                            if (kvp.Key == battleId) toRemove.Add(kvp.Key);
+                        }
+                        foreach (var k in toRemove) _heroWoundHealth.Remove(k);
+                    }
+
+                    outcomes.Add(new BattlePartyOutcome
+                    {
+                        PartyId = partyId,
+                        HeroId = heroId,
+                        IsLord = isLord,
+                        SurrenderedToPlayer = forceSurvivors,
+                        HeroesWounded = heroesWounded,
+                        PrisonersRecruited = prisonersRecruited,
+                        Troops = troops.ToArray(),
+                        WoundedHeroes = woundedHeroes.ToArray(),
+                    });
+
+                }
             }
 
             AddSide(mapEvent.AttackerSide);

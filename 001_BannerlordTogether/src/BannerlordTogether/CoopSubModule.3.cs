@@ -174,7 +174,7 @@ namespace BannerlordTogether {
             // Calls the host menu flow directly so the suite does not need to synthesize Gauntlet button clicks.
             try
             {
-                StartHostMenuFlow(CoopHostMode.DirectIp, NetworkDefaults.FriendsOnly, "");
+                StartHostMenuFlow(CoopHostMode.DirectIp, NetworkDefaults.NewCampaignOption, "");
             }
             catch (Exception ex)
             {

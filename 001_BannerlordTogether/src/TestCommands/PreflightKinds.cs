@@ -2,12 +2,14 @@ namespace TestCommands
 {
     /// <summary>
     /// A shared-clan preflight's verdict. It travels as one byte in the preflight result packet.
+    /// Ready2, the plan that may join now, is the default: EvaluatePreflight lets only the default
+    /// through, and the clan merge hands off assets only for it (Handoff).
     /// </summary>
     internal enum PreflightOutcome : byte
     {
-        Blocked,
-        Joining,
         Ready2,
+        Joining,
+        Blocked,
         // Other names the callers use for the outcomes above.
         Blocked2 = Blocked,
         Handoff = Ready2

@@ -24,8 +24,8 @@ namespace BannerlordTogether.BattleLink;
 /// Flow:
 /// 1. Read the result (from a finished folder or from a received packet)
 /// 2. Find the parties of the player's MapEvent by party id
-/// 3. Apply XP to the troops that survive
-/// 4. Apply casualties via MapEventParty.OnTroopKilled / OnTroopWounded / OnTroopRouted
+/// 3. Apply casualties via MapEventParty.OnTroopKilled / OnTroopWounded / OnTroopRouted
+/// 4. Apply XP to surviving troops
 /// 5. Call SetOverrideWinner and drive the encounter forward
 /// </summary>
 public class BattleLinkResultApplier : CampaignBehaviorBase
@@ -112,15 +112,6 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
             DiagnosticLog.Info("[CLIENT BATTLELINK] No active MapEvent — applying casualties directly to main party roster.");
 
             var mainParty = MobileParty.MainParty;
-            // XP is given before the casualties leave the roster, since it subtracts the killed
-            // from each troop's count.
-            var modifiedPartyResult = !string.IsNullOrEmpty(ghostPartyId)
-                ? result.PartyResults.FirstOrDefault(pr => pr.PartyId == ghostPartyId)
-                : null;
-            // A null party result means no kills are subtracted, so every member counts as a
-            // survivor for XP.
-            ApplyXpToRoster(mainParty.MemberRoster, result.XpPerSurvivor, modifiedPartyResult);
-
             // Without a ghost id there is no way to tell which PartyResult belongs to this client,
             // so no casualties are applied.
             if (!string.IsNullOrEmpty(ghostPartyId))
@@ -139,6 +130,14 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
             {
                 DiagnosticLog.Info("[CLIENT BATTLELINK] GhostPartyId not set — casualties skipped (old host version?)");
             }
+
+            // XP for surviving main-party soldiers.
+            var modifiedPartyResult = !string.IsNullOrEmpty(ghostPartyId)
+                ? result.PartyResults.FirstOrDefault(pr => pr.PartyId == ghostPartyId)
+                : null;
+            // A null party result means no kills are subtracted, so every member counts as a
+            // survivor for XP.
+            ApplyXpToRoster(mainParty.MemberRoster, result.XpPerSurvivor, modifiedPartyResult);
 
             // If the player's side lost, the main hero is taken prisoner.
             var playerSideStr = result.HostIsAttacker ? "Attacker" : "Defender";
@@ -193,8 +192,22 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
                  $"parties={result.PartyResults.Count} PlayerSide={mapEvent.PlayerSide} " +
                  $"BattleState={mapEvent.BattleState}");
 
-        // Apply XP to player party troops, before the casualties below take the killed out of
-        // the rosters it counts from
+        // Apply per-party casualties
+        foreach (var partyResult in result.PartyResults)
+        {
+            // A party missing from the MapEvent is skipped rather than failing, so the other
+            // parties still get their results.
+            var mep = FindMapEventParty(mapEvent, partyResult.PartyId);
+            if (mep == null)
+            {
+                DiagnosticLog.Info($"[BATTLELINK APPLY] Party not found in MapEvent: {partyResult.PartyId}");
+                continue;
+            }
+
+            ApplyCasualties(mep, partyResult);
+        }
+
+        // Apply XP to player party troops
         if (result.XpPerSurvivor > 0)
         {
             var playerSide = mapEvent.PlayerSide == BattleSideEnum.Attacker
@@ -213,21 +226,6 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
                         partyResult);
                 }
             }
-        }
-
-        // Apply per-party casualties
-        foreach (var partyResult in result.PartyResults)
-        {
-            // A party missing from the MapEvent is skipped rather than failing, so the other
-            // parties still get their results.
-            var mep = FindMapEventParty(mapEvent, partyResult.PartyId);
-            if (mep == null)
-            {
-                DiagnosticLog.Info($"[BATTLELINK APPLY] Party not found in MapEvent: {partyResult.PartyId}");
-                continue;
-            }
-
-            ApplyCasualties(mep, partyResult);
         }
 
         // Override the winner, force the encounter state to Wait and let
@@ -501,9 +499,9 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
 
             // A missing troop id leaves deadCount at 0, so all of its members count as survivors.
             killedCounts.TryGetValue(element.Character.StringId, out int deadCount);
-            // XP goes to members not reported killed, floored at 0. Example: Number 12, killed 4,
-            // xpPerSurvivor 25 gives 8 × 25 = 200 XP.
-            int survivors = Math.Max(0, element.Number - deadCount);
+            // The casualties have already left the roster, so every member still in it survived;
+            // deadCount is only logged. Example: 12 left, xpPerSurvivor 25 gives 12 × 25 = 300 XP.
+            int survivors = element.Number;
             if (survivors == 0) continue;
 
             int xpForTroop = survivors * xpPerSurvivor;

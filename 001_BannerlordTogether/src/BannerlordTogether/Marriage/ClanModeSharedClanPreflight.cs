@@ -133,8 +133,8 @@ namespace BannerlordTogether.Marriage
         internal static PreflightResult EvaluatePreflight(PreflightContext context)
         {
             var reasons = new List<string>();
-            // Any plan outcome other than a confirmed, unblocked plan (Ready2) blocks the join.
-            if (context.Clan.Outcome != PreflightOutcome.Ready2)
+            // Any plan outcome other than the default blocks the join.
+            if (context.Clan.Outcome != default)
             {
                 reasons.Add("preflight-not-allowed");
             }

@@ -92,7 +92,7 @@ namespace BannerlordTogether.Network
             try
             {
                 SteamNetworkingUtils.InitRelayNetworkAccess();
-                CoopSession.BeginActiveSession("client");
+                RelayDiagnostics.AbortJoin("client");
                 if (_steamStatusCallback == null)
                 {
                     // The callback is only registered once, so calling this again does not add a
@@ -319,9 +319,9 @@ namespace BannerlordTogether.Network
         }
 
         /// <summary>
-        /// While a native battle is running, only battle packets, the loot handshake, session status
-        /// and the test report (in test mode only) may leave. Everything else is suppressed until
-        /// the battle ends. Empty data is not blocked here.
+        /// While a native battle is running, only battle packets, loot handshakes, session control,
+        /// the test setup packet (in test mode only) and cursor updates may leave. Everything else
+        /// is suppressed until the battle ends. Empty data is not blocked here.
         /// </summary>
         static bool ShouldBlockSpNativeBattleOutbound(byte[] data)
         {
@@ -330,9 +330,10 @@ namespace BannerlordTogether.Network
 
             byte type = data[0];
             if (PacketTypeRanges.IsSpNativeBattlePacket(type)) return false;
-            if (type == (byte)PacketType.SpNativeBattleLootDone) return false;
-            if (type == (byte)PacketType.SessionStatus) return false;
-            if (CoopSession.IsTestMode && type == (byte)PacketType.TestReport) return false;
+            if (type == (byte)PacketType.SpNativeBattleLootTakeRequest || type == (byte)PacketType.SpNativeBattleLootTakeDone || type == (byte)PacketType.SpNativeBattleLootDone) return false;
+            if (type == (byte)PacketType.SessionStatus || type == (byte)PacketType.StartGame) return false;
+            if (CoopSession.IsTestMode && type == (byte)PacketType.TestScenarioSetup) return false;
+            if (type == (byte)PacketType.PlayerCursorPosition) return false;
             return true;
         }
 

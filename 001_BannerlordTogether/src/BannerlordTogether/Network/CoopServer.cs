@@ -1330,7 +1330,19 @@ namespace BannerlordTogether.Network
                 return false;
             }
 
-            if (packetType == (byte)PacketType.ClientConnected)
+            if (packetType == (byte)PacketType.BattleFinished
+                || packetType == (byte)PacketType.BattleReady
+                || packetType == (byte)PacketType.BattleEndResolved)
+            {
+                return false;
+            }
+
+            if (packetType == (byte)PacketType.KingdomDecisionResolved)
+            {
+                return false;
+            }
+
+            if (packetType == (byte)PacketType.PlayerSync)
             {
                 return false;
             }
@@ -1684,8 +1696,8 @@ namespace BannerlordTogether.Network
 
             if (pkt.Role == CoopSessionRole.GameplayClient)
             {
-                // Queues a one-byte ClientConnected request addressed to the new gameplay peer.
-                EnqueuePacket(new NetworkEnvelope(new byte[] { (byte)PacketType.ClientConnected }, peerId, DeliveryMethod.ReliableOrdered, 0));
+                // Queues a one-byte PlayerSync request addressed to the new gameplay peer.
+                EnqueuePacket(new NetworkEnvelope(new byte[] { (byte)PacketType.PlayerSync }, peerId, DeliveryMethod.ReliableOrdered, 0));
 
                 DiagnosticLog2.LogDiag($"[BT SESSION ROLE] Accepted gameplay client peerId={peerId}");
                 SendSessionRoleResult(peerId, pkt.Role, client.GetRole(), true, "accepted", pkt.DisplayName);

@@ -427,7 +427,9 @@ namespace BannerlordTogether.Network
 
         public static byte[] SerializeClientBattleJoinAbort(ClientBattleJoinAbortPacket p)
         {
-            var w = CreateWriter(PacketType.ClientBattleJoinAbort);
+            // This uses the BattleMergeEntryAbort packet type, not a ClientBattleJoin one; the
+            // dispatcher must route that type here.
+            var w = CreateWriter(PacketType.BattleMergeEntryAbort);
             w.Put(p.BattleId);
             w.Put(p.Reason ?? "");
             return w.CopyData();

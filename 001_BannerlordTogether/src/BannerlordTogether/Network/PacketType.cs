@@ -231,4 +231,21 @@ public enum PacketType : byte
     /// Code 2, listed last but the lowest value here.
     /// </summary>
     ClientConnected = 2,
+    /// <summary>
+    /// Other names callers give a message listed above: the same message and code.
+    /// </summary>
+    PlayerSync = ClientConnected,
+    BattleFinished = BattleEnd,
+    BattleMergeEntryAbort = ClientBattleJoinAbort,
+    TestScenarioSetup = TestReport,
+    /// <summary>
+    /// Messages the SP-native battle filters let through; no sender uses these codes yet.
+    /// </summary>
+    SpNativeBattleLootTakeRequest = 3,
+    SpNativeBattleLootTakeDone = 4,
+    StartGame = 5,
+    PlayerCursorPosition = 6,
+    BattleReady = 7,
+    BattleEndResolved = 8,
+    KingdomDecisionResolved = 9,
 }

@@ -616,6 +616,7 @@ namespace BannerlordTogether.SpNativeBattle
                 merged.MovementFlags = incoming.MovementFlags;
                 merged.MoveInputX = incoming.MoveInputX;
                 merged.MoveInputY = incoming.MoveInputY;
+                merged.LookPitchQ = incoming.LookPitchQ;
                 merged.ActionStage = incoming.ActionStage;
             }
 
@@ -625,7 +626,6 @@ namespace BannerlordTogether.SpNativeBattle
                 merged.LookDirX = incoming.LookDirX;
                 merged.LookDirY = incoming.LookDirY;
                 merged.LookDirZ = incoming.LookDirZ;
-                merged.LookPitchQ = incoming.LookPitchQ;
             }
 
             // Movement policy
