@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -84,6 +85,24 @@ namespace BannerlordTogether.Tests
             client.WaitFor("== Campaign map == Bryn");
             host.WaitFor("[BT] Client ready. Resuming game.");
             Assert.Contains("[CLIENT STEAM] Joined lobby=", run.Log("client"));
+            Assert.Contains("RunReady side=client role=GameplayClient state=Ready transport=SteamRelay", run.Log("client"));
+        }
+
+        [Fact]
+        public void ClientStartedFromASteamInviteJoinsTheInviteLobby()
+        {
+            using var run = new Run();
+            Proc host = run.HostSandbox("Steam Invite");
+            WaitUntil(() => host.Output.Contains("[BT] Steam relay lobby ready."), () => "the host's lobby\n" + host.Output);
+            string lobby = Regex.Match(run.Log("host"), @"\[HOST STEAM\] Lobby created id=(\d+)").Groups[1].Value;
+            Proc client = run.Launcher("+connect_lobby " + lobby);
+
+            client.Answer("== Select Character ==", "1");
+            client.Answer("== Character creation ==", "Bryn");
+            client.WaitFor("== Campaign map == Bryn");
+            host.WaitFor("[BT] Client ready. Resuming game.");
+            // Until the invite gives it a role the client logs as "solo".
+            Assert.Contains("[CLIENT STEAM] Invite role selected lobby=" + lobby + " role=GameplayClient players=1/2", run.Log("solo"));
             Assert.Contains("RunReady side=client role=GameplayClient state=Ready transport=SteamRelay", run.Log("client"));
         }
 

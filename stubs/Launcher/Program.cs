@@ -46,6 +46,7 @@ namespace Launcher
 
             var ui = new ConsoleUi();
             ui.Start();
+            Steamworks.SteamAPI.Init();
             List<MBSubModuleBase> modules = ModuleLoader.LoadAll(ModuleLoader.FindModulesRoot());
             foreach (MBSubModuleBase module in modules) module.OnSubModuleLoad();
             foreach (MBSubModuleBase module in modules) module.OnBeforeInitialModuleScreenSetAsRoot();

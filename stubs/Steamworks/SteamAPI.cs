@@ -1,5 +1,7 @@
 // Stand-in for Steamworks.NET: the callback pump. Results of the stand-in's calls are queued
 // and handed to the registered Callback<T>/CallResult<T> handlers when RunCallbacks is called.
+// Steam starts a game for an accepted lobby invite with `+connect_lobby <id>` on its command line;
+// the first Init queues that lobby's GameLobbyJoinRequested_t.
 using System;
 using System.Collections.Generic;
 
@@ -10,9 +12,18 @@ namespace Steamworks
         private static readonly object s_gate = new object();
         private static List<Action> s_queued = new List<Action>();
         private static ulong s_lastCall;
+        private static bool s_initialized;
 
         public static bool Init()
         {
+            string[] args = Environment.GetCommandLineArgs();
+            int at = Array.IndexOf(args, "+connect_lobby");
+            if (!s_initialized && at >= 0 && at + 1 < args.Length && ulong.TryParse(args[at + 1], out ulong lobby))
+            {
+                Post(new GameLobbyJoinRequested_t { m_steamIDLobby = new CSteamID(lobby) });
+            }
+
+            s_initialized = true;
             return true;
         }
 
