@@ -6,6 +6,7 @@
 //   --launcher-save-dir DIR       the save folder (default: a per-user folder)
 //   --launcher-exit-after SECONDS ends the program after that time
 // It ends on Ctrl+C, at the end of standard input, on the main menu's Exit, or after --launcher-exit-after.
+// Started with the game's /multiplayer arguments it is the game's multiplayer client (MultiplayerClient.cs).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -27,6 +28,7 @@ namespace Launcher
 
         private static int Main(string[] args)
         {
+            if (Array.IndexOf(args, "/multiplayer") >= 0) return MultiplayerClient.Run(args);
             string saveDir = Option(args, "--launcher-save-dir");
             string exitAfter = Option(args, "--launcher-exit-after");
             double exitAfterSeconds = exitAfter == null ? double.PositiveInfinity : double.Parse(exitAfter, CultureInfo.InvariantCulture);
