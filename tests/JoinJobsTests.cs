@@ -154,13 +154,14 @@ namespace BannerlordTogether.Tests
 
             public Proc Launcher(string args)
             {
-                return Start(Path.Combine(RepositoryRoot, "stubs", "Launcher", "bin", Configuration, "net10.0", "Launcher.dll"),
+                // The launcher's own executable, as `dotnet run` starts it: BattleLink starts the game's multiplayer mode as that.
+                return Start(Path.Combine(RepositoryRoot, "stubs", "Launcher", "bin", Configuration, "net10.0", "Launcher"),
                     args + " --launcher-save-dir \"" + Path.Combine(Dir, "saves") + "\" --launcher-exit-after 300", true);
             }
 
-            public Proc Start(string dll, string args, bool endsWithInput)
+            public Proc Start(string program, string args, bool endsWithInput)
             {
-                var proc = new Proc(dll, args, Path.Combine(Dir, "logs"), Path.Combine(Dir, "tmp"), endsWithInput);
+                var proc = new Proc(program, args, Path.Combine(Dir, "logs"), Path.Combine(Dir, "tmp"), endsWithInput);
                 _procs.Add(proc);
                 return proc;
             }
@@ -218,10 +219,12 @@ namespace BannerlordTogether.Tests
             private readonly bool _endsWithInput;
             private int _read;
 
-            public Proc(string dll, string args, string logDir, string tempDir, bool endsWithInput)
+            /// <summary>Runs a program, or a .dll through dotnet.</summary>
+            public Proc(string program, string args, string logDir, string tempDir, bool endsWithInput)
             {
                 _endsWithInput = endsWithInput;
-                var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "\"" + dll + "\" " + args)
+                bool dll = program.EndsWith(".dll");
+                var info = new ProcessStartInfo(dll ? Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet" : program, (dll ? "\"" + program + "\" " : "") + args)
                 {
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
