@@ -85,7 +85,8 @@ namespace BattleServerStandIn
             var sides = new[] { "Attacker", "Defender" };
             foreach (string side in sides)
             {
-                Say("  " + side + " (culture " + (string)export.Element(side).Element("CultureId") + "):");
+                string culture = (string)export.Element(side).Element("CultureId");
+                Say("  " + side + (culture.Length > 0 ? " (culture " + culture + ")" : "") + ":");
                 foreach (XElement party in Parties(export, side))
                 {
                     string who = (bool)party.Element("IsPlayerParty") ? " (host)" : (bool)party.Element("IsGhostParty") ? " (guest)" : "";
