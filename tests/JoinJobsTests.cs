@@ -106,7 +106,7 @@ namespace BannerlordTogether.Tests
             Assert.Contains("RunReady side=client role=GameplayClient state=Ready transport=SteamRelay", run.Log("client"));
         }
 
-        private static string RepositoryRoot
+        internal static string RepositoryRoot
         {
             get
             {
@@ -116,7 +116,7 @@ namespace BannerlordTogether.Tests
             }
         }
 
-        private static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        internal static string Configuration => new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
 
         internal static void WaitUntil(Func<bool> condition, Func<string> what)
         {
