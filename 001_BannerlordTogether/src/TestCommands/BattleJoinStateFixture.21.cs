@@ -615,6 +615,46 @@ namespace TestCommands
             return string.IsNullOrWhiteSpace(requested) ? "default" : requested.Trim();
         }
 
+        /// <summary>
+        /// Records the companion roster (with and without party data) that the baseline checks
+        /// compare against: under the label when one is given, else as the unlabelled baseline.
+        /// </summary>
+        private static string RecordCompanionRosterBaseline(string label)
+        {
+            string roster = GetPlayerCompanionNames(true);
+            string status = GetPlayerCompanionNames(false);
+            if (string.IsNullOrWhiteSpace(label))
+            {
+                _localCompanionRosterBaselineSignature = roster;
+                _localCompanionRosterStatusBaselineSignature = status;
+                canBuild = true;
+            }
+            else
+            {
+                _localCompanionRosterBaselineOverrides[label] = roster;
+                _localCompanionRosterStatusBaselineOverrides[label] = status;
+            }
+            return roster;
+        }
+
+        /// <summary>
+        /// Records the main hero's gold for the gold delta check, the same way.
+        /// </summary>
+        private static string RecordMainHeroGoldBaseline(string label)
+        {
+            int gold = Hero.MainHero?.Gold ?? 0;
+            if (string.IsNullOrWhiteSpace(label))
+            {
+                maxLevel = gold;
+                canSell = true;
+            }
+            else
+            {
+                _localMainHeroGoldBaselineOverrides[NormalizeOrDefault(label)] = gold;
+            }
+            return NormalizeOrDefault(label) + "=" + gold;
+        }
+
         private static bool EnsureMinimumGold(int targetGold, out string summary, out string detail)
         {
             summary = "";

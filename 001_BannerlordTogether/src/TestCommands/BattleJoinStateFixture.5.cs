@@ -131,6 +131,71 @@ namespace TestCommands
         }
 
         /// <summary>
+        /// The main party takes the camp of the settlement's running siege, as joining it from the
+        /// siege menu does; the client's siege poll tells the host. Reports the siege joined.
+        /// </summary>
+        private static bool JoinSiegeAsAttacker(string settlementId, out OperationStatus observed, out string error)
+        {
+            Settlement settlement = Settlement.Find(settlementId);
+            MobileParty main = MobileParty.MainParty;
+            error = main == null || settlement?.SiegeEvent?.BesiegerCamp == null ? $"settlement '{settlementId}' has no siege camp to join" : "";
+            if (error.Length == 0)
+            {
+                main.Position = settlement.GatePosition;
+                main.SetMoveModeHold();
+                main.BesiegerCamp = settlement.SiegeEvent.BesiegerCamp;
+            }
+            observed = Text(main?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? "");
+            return error.Length == 0;
+        }
+
+        /// <summary>
+        /// The main party breaks in to defend the besieged settlement, through the check the module
+        /// puts on the game's break-in: while the besiegers' lords are not ready on this client
+        /// that check asks for their repair and the party stays outside. Reports where it is.
+        /// </summary>
+        private static bool BreakInToSiegeDefense(string settlementId, out OperationStatus observed, out string error)
+        {
+            Settlement settlement = Settlement.Find(settlementId);
+            MobileParty main = MobileParty.MainParty;
+            error = main == null || settlement?.SiegeEvent == null ? $"settlement '{settlementId}' has no siege to defend" : "";
+            if (error.Length == 0)
+            {
+                main.Position = settlement.GatePosition;
+                main.SetMoveModeHold();
+                if (PlayerEncounter.Current == null)
+                    EncounterManager.StartSettlementEncounter(main, settlement);
+                if (SiegeSyncBehavior.Instance?.TryBlockUnsafeClientDefenderBreakIn("break_in_to_siege_defense") != true)
+                {
+                    if (main.CurrentSettlement != settlement)
+                        PlayerEncounter.EnterSettlement();
+                    TaleWorlds.CampaignSystem.Siege.PlayerSiege.StartPlayerSiege(BattleSideEnum.Defender, false, settlement);
+                    TaleWorlds.CampaignSystem.Siege.PlayerSiege.StartSiegePreparation();
+                }
+            }
+            observed = Text(main?.CurrentSettlement?.StringId ?? "");
+            return error.Length == 0;
+        }
+
+        /// <summary>
+        /// Leaves an attacker's siege camp or a defended settlement: the player siege ends, then the
+        /// encounter and settlement are left. Reports the siege or settlement still held ("" when
+        /// clear); leaving while already clear changes nothing.
+        /// </summary>
+        private static bool LeaveSiegeForTest(out OperationStatus observed, out string error)
+        {
+            error = "";
+            MobileParty main = MobileParty.MainParty;
+            if (TaleWorlds.CampaignSystem.Siege.PlayerSiege.PlayerSiegeEvent != null)
+                TaleWorlds.CampaignSystem.Siege.PlayerSiege.FinalizePlayerSiege();
+            if (main != null)
+                main.BesiegerCamp = null;
+            CleanupPlayerMapEvent();
+            observed = Text(main?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId ?? main?.CurrentSettlement?.StringId ?? "");
+            return true;
+        }
+
+        /// <summary>
         /// This needs an active ghost party and a village of a different faction. War is declared
         /// only when the two factions are not already at war, so running it again changes nothing.
         /// </summary>

@@ -22,6 +22,75 @@ namespace TestCommands
                     observed = K(packet.AuxValue);
                     error = observed.FailureReason;
                     return observed.Success;
+                case "cleanup_player_map_event":
+                    CleanupPlayerMapEvent();
+                    return Done(true, "", "", "", out observed, out error);
+                case "record_local_companion_roster_baseline":
+                    return Done(true, "recorded", "", RecordCompanionRosterBaseline(packet.AuxValue), out observed, out error);
+                case "record_local_main_hero_gold_baseline":
+                    return Done(true, "recorded", "", RecordMainHeroGoldBaseline(packet.AuxValue), out observed, out error);
+                case "open_bt_action_menu":
+                    message = "BT action menu is not available";
+                    return Done(PlayerTradeBehavior.Instance?.ShowBtActionMenuFromInteraction(CoopSession.IsHost ? BannerlordTogether.Packets.TradePeerSide.Client : BannerlordTogether.Packets.TradePeerSide.Host, out message) == true, "opened", message, "", out observed, out error);
+                case "select_bt_action_resync":
+                    message = "BT action menu is not available";
+                    return Done(PlayerTradeBehavior.Instance?.TrySelectBtActionForTest(Authority.ModuleKind.Value1, out message) == true, "selected", message, "", out observed, out error);
+                case "join_siege_as_attacker":
+                    return JoinSiegeAsAttacker(packet.TargetId, out observed, out error);
+                case "break_in_to_siege_defense":
+                    return BreakInToSiegeDefense(packet.TargetId, out observed, out error);
+                case "leave_siege":
+                case "leave_siege_defense":
+                    return LeaveSiegeForTest(out observed, out error);
+                case "try_leave_merged_defender_wait":
+                    // The defender wait menu offers no leave, so the attempt is expected to change nothing.
+                    BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.TryInvokeCurrentMenuOptionById("bt_merged_siege_wait_leave", out detail);
+                    return Done(true, SiegeSyncBehavior.Instance?.IsClientMergedSiegeWaiting(packet.TargetId) == true ? SiegeSyncBehavior.Instance.GetClientMergedSiegeWaitingMode().ToString() : "", "", detail, out observed, out error);
+                case "request_spnative_live_abort":
+                    // Ending the host mission before a result broadcasts the abort to the client;
+                    // with no mission open yet, the abort is sent and handled here.
+                    bool aborting = CoopSession.IsHost && CoopSession.InSpNativeBattle;
+                    detail = CoopSession.SpNativeBattleId ?? "";
+                    if (aborting && TaleWorlds.MountAndBlade.Mission.Current != null)
+                        TaleWorlds.MountAndBlade.Mission.Current.EndMission();
+                    else if (aborting)
+                    {
+                        BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.BroadcastBattleAbort(detail, packet.Key);
+                        BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.Instance?.HandleAbort(new BannerlordTogether.SpNativeBattle.BattleAbortPacket { BattleId = detail, Reason = packet.Key });
+                    }
+                    return Done(aborting, "aborted", "no live SP-native battle on the host to abort", detail, out observed, out error);
+                case "request_spnative_live_next_lords_hall_empty_defenders":
+                    BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.ArmE2ENextLordsHallEmptyDefenderRoster();
+                    return Done(CoopSession.IsTestMode, "armed", "not in test mode", "", out observed, out error);
+                case "request_spnative_live_arm_siege_open_guard_bad_map_state":
+                    BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.ArmE2ENextSiegeMissionOpenBadMapState();
+                    return Done(CoopSession.IsTestMode, "armed", "not in test mode", "", out observed, out error);
+                case "request_spnative_live_arm_empty_lords_hall_owner_not_attacker":
+                    return Done(SiegeSyncBehavior.ArmE2EHostEmptyLordsHallOwnerNotAttackerBlock(), "armed", "requires the host in test mode", "", out observed, out error);
+                case "request_spnative_hideout_force_win_deactivate":
+                    detail = "no hideout encounter";
+                    return Done(BanditSyncBehavior.Instance?.DeactivateHideoutAfterSpNativeWin((TaleWorlds.CampaignSystem.Encounters.PlayerEncounter.EncounterSettlement ?? TaleWorlds.CampaignSystem.Party.MobileParty.MainParty?.CurrentSettlement)?.StringId, "e2e-spnative-win", out detail) == true, "deactivated", detail, detail, out observed, out error);
+                case "request_spnative_live_preencounter_merge":
+                    detail = "no battle sync";
+                    return Done(BattleSyncBehavior.Instance?.RequestPreEncounterMergeForE2E(packet.TargetId, out detail) == true, "requested", detail, detail, out observed, out error);
+                case "request_spnative_deployment_force_start":
+                    return Done(DeploymentGate.TryE2EForceStart(out detail), "started", detail, detail, out observed, out error);
+                case "request_loading_window_forced_failure_probe":
+                    var probe = BannerlordTogether.Patches.LoadingWindowCrashGuardE2EProbe.RunForcedInitializeFailureProbe();
+                    return Done(probe.Safe, "safe", "unsafe " + probe.Detail, probe.Detail, out observed, out error);
+                case "set_host_stored_client_active_state_for_preflight_synthetic":
+                case "clear_host_stored_client_active_state_for_preflight_synthetic":
+                    bool storing = packet.Key.StartsWith("set_", StringComparison.Ordinal);
+                    var stateBehavior = CoopSession.IsHost ? TaleWorlds.CampaignSystem.Campaign.Current?.GetCampaignBehavior<CoopClientPlayerStateBehavior>() : null;
+                    stateBehavior?.SetPlayerState(BuildPlayerState(storing));
+                    return Done(stateBehavior != null, storing ? "stored" : "cleared", "no host client player-state behavior", "", out observed, out error);
+                case "send_client_player_state_now":
+                    return Done(TaleWorlds.CampaignSystem.Campaign.Current?.GetCampaignBehavior<CoopClientPlayerStateBehavior>()?.TrySendCurrentPlayerState(false) == true, "sent", "client player state not sent", "", out observed, out error);
+                case "request_worldparty_full_sync":
+                    WorldPartySyncBehavior.Instance?.SendFullSync();
+                    return Done(CoopSession.IsHost && WorldPartySyncBehavior.Instance != null, "sent", "no host world-party sync", "", out observed, out error);
+                case "invoke_current_menu_option":
+                    return Done(BannerlordTogether.SpNativeBattle.SpNativeBattleBehavior.TryInvokeCurrentMenuOptionById(packet.AuxValue, out detail), "invoked", detail, detail, out observed, out error);
                 case "request_battle_join_state_fixture":
                     return StageBattleJoinFixture(false, out observed, out error);
                 case "request_battle_join_state_lord_fixture":
