@@ -1,8 +1,8 @@
 // The stand-in launcher: starts the game a module asked for through MBGameManager.StartNewGame (a new
 // sandbox campaign from the launcher's campaign.xml, or a loaded save's campaign), lets the modules add
-// their behaviors (after the game's own that hold menus), raises the campaign's start events, opens character
-// creation for a new game, shows the map, and ticks the campaign and the player's encounter while the map is the
-// active state.
+// their behaviors (after the game's own: those that hold menus and the others the modules look up), raises
+// the campaign's start events, opens character creation for a new game, shows the map, and ticks the
+// campaign and the player's encounter while the map is the active state.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,6 +71,12 @@ namespace Launcher
             starter.AddBehavior(new PlayerTownVisitCampaignBehavior());
             starter.AddBehavior(new HideoutCampaignBehavior());
             starter.AddBehavior(new SiegeEventCampaignBehavior());
+            // Then the others of the game's sandbox that the modules look up.
+            starter.AddBehavior(new CraftingCampaignBehavior());
+            starter.AddBehavior(new TaleWorlds.CampaignSystem.Settlements.Workshops.WorkshopsCampaignBehavior());
+            starter.AddBehavior(new PrisonerReleaseCampaignBehavior());
+            starter.AddBehavior(new AllianceCampaignBehavior());
+            starter.AddBehavior(new PartyDiplomaticHandlerCampaignBehavior());
             foreach (MBSubModuleBase module in _modules) module.OnGameStart(Game.Current, starter);
             if (load != null)
             {

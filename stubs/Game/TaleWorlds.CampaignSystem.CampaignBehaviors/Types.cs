@@ -57,6 +57,14 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             public Kingdom CalledKingdom;
             public Kingdom KingdomToCallToWarAgainst;
             public CampaignTime EndTime;
+
+            public CallToWarAgreement(Kingdom callingKingdom, Kingdom calledKingdom, Kingdom kingdomToCallToWarAgainst, CampaignTime endTime)
+            {
+                CallingKingdom = callingKingdom;
+                CalledKingdom = calledKingdom;
+                KingdomToCallToWarAgainst = kingdomToCallToWarAgainst;
+                EndTime = endTime;
+            }
         }
 
         private List<Alliance> _alliances = new List<Alliance>();
@@ -88,7 +96,11 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
 
         public IReadOnlyDictionary<Town, CraftingOrderSlots> CraftingOrders => _craftingOrders;
 
-        public override void RegisterEvents() { }
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, starter => InitializeLists());
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, starter => InitializeLists());
+        }
 
         /// <summary>Gives every town its order slots.</summary>
         private void InitializeLists()
@@ -155,7 +167,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             starter.AddGameMenuOption("encounter", "leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
             starter.AddGameMenu("encounter_meeting", "You meet the party's leader.", game_menu_encounter_meeting_on_init);
             starter.AddGameMenu("join_encounter", "A battle is being fought here.", null);
-            starter.AddGameMenuOption("join_encounter", "leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
+            starter.AddGameMenuOption("join_encounter", "join_encounter_leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
             starter.AddGameMenu("prisoner_wait", "You are held prisoner.", null);
         }
 
@@ -346,6 +358,12 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
     /// <summary>Releases prisoners of factions that are no longer enemies.</summary>
     public class PrisonerReleaseCampaignBehavior : CampaignBehaviorBase
     {
+        public override void RegisterEvents()
+        {
+            CampaignEvents.MakePeace.AddNonSerializedListener(this, OnMakePeaceEvent);
+            CampaignEvents.OnClanChangedKingdomEvent.AddNonSerializedListener(this, ClanChangedKingdom);
+        }
+
         private void ClanChangedKingdom(Clan clan, Kingdom oldKingdom, Kingdom newKingdom, ChangeKingdomAction.ChangeKingdomActionDetail detail, bool showNotification = true)
         {
             ReleasePrisonersOfPeace(clan);

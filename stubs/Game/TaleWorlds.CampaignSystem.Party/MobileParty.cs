@@ -40,7 +40,7 @@ namespace TaleWorlds.CampaignSystem.Party
     }
 
     /// <summary>A party on the campaign map. Create with <see cref="CreateParty"/> or a component's factory.</summary>
-    public class MobileParty : MBObjectBase, IMapPoint
+    public class MobileParty : MBObjectBase, IMapPoint, Extensions.ITrackableCampaignObject
     {
         public enum NavigationType
         {
@@ -99,6 +99,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public TextObject Name => PartyComponent?.Name ?? CustomName ?? new TextObject(StringId ?? "");
         public TextObject CustomName { get; private set; }
         public TextObject GetName() => Name;
+        Vec3 Extensions.ITrackableBase.GetPosition() => new Vec3(Position.x, Position.y, 0f);
+        Banner Extensions.ITrackableCampaignObject.GetBanner() => Party.Banner;
         public override string ToString() => StringId ?? "";
 
         public TroopRoster MemberRoster => Party.MemberRoster;

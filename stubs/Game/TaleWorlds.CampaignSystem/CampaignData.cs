@@ -3,9 +3,9 @@
 // file or a save's payload); Capture writes the running campaign back in the same form, which is what
 // SaveHandler.SaveAs puts after the save's MetaData header, so a save the host writes is what a client
 // builds. The form: <Campaign id time mainHero playerClan> with Cultures (their basic troops and party
-// template), Characters (troops and templates), Kingdoms,
-// Clans, Heroes, Settlements (Town, Castle, Village, Hideout), Stances, Parties (Lord, Garrison, Militia,
-// Villager, Bandit, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
+// template), Characters (troops and templates), Kingdoms, Clans, Heroes, WorkshopTypes, Settlements (Town,
+// Castle, Village, Hideout; a town's Workshops), Stances, Parties (Lord, Garrison, Militia, Villager,
+// Bandit, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +16,7 @@ using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Party.PartyComponents;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Settlements.Workshops;
 using TaleWorlds.Library;
 using TaleWorlds.Localization;
 using TaleWorlds.ObjectSystem;
@@ -114,6 +115,9 @@ namespace TaleWorlds.CampaignSystem
             foreach (XElement e in Items(root, "Kingdoms"))
                 Kingdom.All.First(k => k.StringId == Id(e)).RulingClan = Find<Clan>(e, "rulingClan");
 
+            foreach (XElement e in Items(root, "WorkshopTypes"))
+                MBObjectManager.Instance.RegisterObject(new WorkshopType(Id(e)) { Name = Text(e) });
+
             foreach (XElement e in Items(root, "Settlements"))
             {
                 Settlement settlement = Settlement.CreateSettlement(Id(e));
@@ -129,6 +133,13 @@ namespace TaleWorlds.CampaignSystem
                     settlement.SetSettlementComponent(new Hideout());
                 else
                     settlement.SetSettlementComponent(new Town { IsCastle = type == "Castle", Prosperity = Float(e, "prosperity", 1000f) });
+                if (settlement.Town == null) continue;
+                settlement.Town.Workshops = e.Elements("Workshop").Select((w, i) =>
+                {
+                    var workshop = new Workshop(settlement, "workshop_" + i);
+                    workshop.ChangeOwnerOfWorkshop(Hero.Find((string)w.Attribute("owner")), Find<WorkshopType>(w, "type"), Int(w, "capital"));
+                    return workshop;
+                }).ToArray();
             }
             foreach (XElement e in Items(root, "Settlements").Where(s => s.Attribute("bound") != null))
                 Settlement.Find(Id(e)).Village.Bound = Settlement.Find((string)e.Attribute("bound"));
@@ -220,11 +231,14 @@ namespace TaleWorlds.CampaignSystem
                 Attr("spouse", h.Spouse?.StringId), Attr("father", h.Father?.StringId), Attr("mother", h.Mother?.StringId),
                 Attr("settlement", h.PartyBelongedTo == null ? h.StayingInSettlement?.StringId : null)))));
 
+            root.Add(new XElement("WorkshopTypes", MBObjectManager.Instance.GetObjectTypeList<WorkshopType>().Select(t => new XElement("WorkshopType", Attr("id", t.StringId), Attr("name", t.Name)))));
+
             root.Add(new XElement("Settlements", campaign.Settlements.Where(s => s.Town != null || s.Village != null || s.IsHideout).Select(s => new XElement("Settlement",
                 Attr("id", s.StringId), Attr("name", s.Name), Attr("type", s.IsVillage ? "Village" : s.IsHideout ? "Hideout" : s.IsCastle ? "Castle" : "Town"),
                 Attr("culture", s.Culture?.StringId), Attr("owner", s.IsVillage ? null : s.OwnerClan?.StringId), Attr("bound", s.Village?.Bound?.StringId),
                 Attr("x", s.Position.x), Attr("y", s.Position.y),
-                s.Town != null ? Attr("prosperity", s.Town.Prosperity) : Attr("hearth", s.Village?.Hearth)))));
+                s.Town != null ? Attr("prosperity", s.Town.Prosperity) : Attr("hearth", s.Village?.Hearth),
+                s.Town?.Workshops.Select(w => new XElement("Workshop", Attr("type", w.WorkshopType?.StringId), Attr("owner", w.Owner?.StringId), Attr("capital", w.Capital)))))));
 
             root.Add(new XElement("Stances", campaign.FactionManager.Stances.Where(l => l.IsAtWar).Select(l => new XElement("Stance",
                 Attr("faction1", l.Faction1.StringId), Attr("faction2", l.Faction2.StringId), Attr("war", true)))));
