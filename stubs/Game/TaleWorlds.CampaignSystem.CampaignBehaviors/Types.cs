@@ -102,11 +102,22 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, starter => InitializeLists());
         }
 
-        /// <summary>Gives every town its order slots.</summary>
+        /// <summary>Keeps the opened parts, as "template|piece" ids.</summary>
+        public override void SyncData(IDataStore dataStore)
+        {
+            string opened = string.Join(" ", _openedPartsDictionary.SelectMany(e => e.Value.Select(p => e.Key.StringId + "|" + p.StringId)));
+            if (!dataStore.SyncData("_openedPartsDictionary", ref opened) || dataStore.IsSaving) return;
+            foreach (string[] ids in opened.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split('|')))
+                OpenPart(MBObjectManager.Instance.GetObject<CraftingPiece>(ids[1]), MBObjectManager.Instance.GetObject<CraftingTemplate>(ids[0]), false);
+        }
+
+        /// <summary>Gives every town its order slots and every template its opened parts, at first those given by default.</summary>
         private void InitializeLists()
         {
             foreach (Town town in Town.AllTowns)
                 if (!_craftingOrders.ContainsKey(town)) _craftingOrders[town] = new CraftingOrderSlots();
+            foreach (CraftingTemplate template in CraftingTemplate.All)
+                if (!_openedPartsDictionary.ContainsKey(template)) _openedPartsDictionary[template] = template.Pieces.Where(p => p.IsGivenByDefault).ToList();
         }
 
         /// <summary>Replaces each town's orders whose owner is gone; orders are not otherwise renewed.</summary>

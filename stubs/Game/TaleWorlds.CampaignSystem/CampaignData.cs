@@ -3,9 +3,10 @@
 // file or a save's payload); Capture writes the running campaign back in the same form, which is what
 // SaveHandler.SaveAs puts after the save's MetaData header, so a save the host writes is what a client
 // builds. The form: <Campaign id time mainHero playerClan> with Cultures (their basic troops and party
-// template), Characters (troops and templates), Kingdoms, Clans, Heroes, WorkshopTypes, Settlements (Town,
-// Castle, Village, Hideout; a town's Workshops), Stances, Parties (Lord, Garrison, Militia, Villager,
-// Bandit, with their troops and prisoners) and Behaviors (the values each behavior keeps in SyncData).
+// template), Characters (troops and templates), Kingdoms, Clans, Heroes, WorkshopTypes, CraftingTemplates
+// (their build orders and pieces), Settlements (Town, Castle, Village, Hideout; a town's Workshops),
+// Stances, Parties (Lord, Garrison, Militia, Villager, Bandit, with their troops and prisoners) and
+// Behaviors (the values each behavior keeps in SyncData).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -117,6 +118,15 @@ namespace TaleWorlds.CampaignSystem
 
             foreach (XElement e in Items(root, "WorkshopTypes"))
                 MBObjectManager.Instance.RegisterObject(new WorkshopType(Id(e)) { Name = Text(e) });
+
+            foreach (XElement e in Items(root, "CraftingTemplates"))
+            {
+                CraftingTemplate template = MBObjectManager.Instance.RegisterObject(new CraftingTemplate(Id(e)));
+                template.BuildOrders = ((string)e.Attribute("buildOrders"))?.Split(' ').Select(System.Enum.Parse<CraftingPiece.PieceTypes>).ToArray();
+                foreach (XElement p in e.Elements("Piece"))
+                    template.Pieces.Add(MBObjectManager.Instance.GetObject<CraftingPiece>(Id(p)) ?? MBObjectManager.Instance.RegisterObject(
+                        new CraftingPiece(Id(p)) { PieceType = Enum<CraftingPiece.PieceTypes>(p, "type"), IsGivenByDefault = Bool(p, "default") }));
+            }
 
             foreach (XElement e in Items(root, "Settlements"))
             {
@@ -232,6 +242,10 @@ namespace TaleWorlds.CampaignSystem
                 Attr("settlement", h.PartyBelongedTo == null ? h.StayingInSettlement?.StringId : null)))));
 
             root.Add(new XElement("WorkshopTypes", MBObjectManager.Instance.GetObjectTypeList<WorkshopType>().Select(t => new XElement("WorkshopType", Attr("id", t.StringId), Attr("name", t.Name)))));
+
+            root.Add(new XElement("CraftingTemplates", CraftingTemplate.All.Select(t => new XElement("CraftingTemplate", Attr("id", t.StringId),
+                t.BuildOrders == null ? null : Attr("buildOrders", string.Join(" ", t.BuildOrders)),
+                t.Pieces.Select(p => new XElement("Piece", Attr("id", p.StringId), Attr("type", p.PieceType), Attr("default", p.IsGivenByDefault)))))));
 
             root.Add(new XElement("Settlements", campaign.Settlements.Where(s => s.Town != null || s.Village != null || s.IsHideout).Select(s => new XElement("Settlement",
                 Attr("id", s.StringId), Attr("name", s.Name), Attr("type", s.IsVillage ? "Village" : s.IsHideout ? "Hideout" : s.IsCastle ? "Castle" : "Town"),
