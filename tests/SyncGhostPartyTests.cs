@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BannerlordTogether.Network;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Map;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.ObjectSystem;
@@ -12,13 +13,12 @@ namespace BannerlordTogether.Tests
     [Collection("Static state")]
     public class SyncGhostPartyTests : IDisposable
     {
-        private readonly SyncWorld _client;
+        private readonly SyncWorld _host = new SyncWorld();
+        private readonly SyncWorld _client = new SyncWorld();
 
         public SyncGhostPartyTests()
         {
-            var host = new SyncWorld();
-            _client = new SyncWorld();
-            foreach (SyncWorld world in new[] { host, _client })
+            foreach (SyncWorld world in new[] { _host, _client })
             {
                 world.Enter();
                 var empire = MBObjectManager.Instance.RegisterObject(new CultureObject("empire") { DefaultPartyTemplate = new PartyTemplateObject("empire_template") });
@@ -27,7 +27,7 @@ namespace BannerlordTogether.Tests
                 SyncWorld.Troop("spc_wanderer").Occupation = Occupation.Wanderer;
             }
             // The remote player's ghost is spawned once the client knows his clan.
-            SyncWorld.ExchangeClanIdentity(_client, localIsHost: false, host);
+            SyncWorld.ExchangeClanIdentity(_client, localIsHost: false, _host);
             _client.Enter();
             CoopSession.IsClient = true;
         }
@@ -89,6 +89,25 @@ namespace BannerlordTogether.Tests
             ghost.UpdateState(Received("town_1"));
 
             Assert.Equal("town_1", MobileParty.All.Single(p => p.StringId == "bt_ghost_player_party").CurrentSettlement?.StringId);
+        }
+
+        [Fact]
+        public void InSharedClanModeTheClientMapTracksTheHostPlayerWhereHeIs()
+        {
+            foreach (SyncWorld world in new[] { _host, _client })
+            {
+                world.Enter();
+                Hero.MainHero.Clan = world.Clan("clan_shared", "lord_shared");
+            }
+            SyncWorld.ExchangeClanIdentity(_client, localIsHost: false, _host);
+            _client.Enter();
+            CoopSession.IsClient = true;
+
+            new GhostPartyController().Spawn(Received(""));
+
+            MapMarker marker = Campaign.Current.MapMarkerManager.GetMapMarkersByQuestId(GhostPartyController.SharedModeGhostTrackerQuestId).Single();
+            Assert.Equal(40f, marker.Position.x);
+            Assert.Equal(50f, marker.Position.y);
         }
     }
 }
