@@ -26,8 +26,8 @@ namespace TaleWorlds.CampaignSystem.Encounters
             Campaign.Current.PlayerEncounter = new PlayerEncounter();
         }
 
-        /// <summary>Ends the encounter; the main party leaves a settlement it only met, the battle it led and
-        /// never fought ends, and its menu closes (the map shows again).</summary>
+        /// <summary>Ends the encounter; the main party leaves a settlement it only met, the battle it led ends
+        /// (fought or not: nothing else ends it), and its menu closes (the map shows again).</summary>
         public static void Finish(bool forcePlayerOutFromSettlement = true)
         {
             PlayerEncounter current = Current;
@@ -35,7 +35,7 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (forcePlayerOutFromSettlement && current._encounterSettlement != null && MobileParty.MainParty?.CurrentSettlement == current._encounterSettlement && !current._enteredSettlement)
                 LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
             MapEvent battle = current._mapEvent;
-            if (battle != null && !battle.HasWinner && battle.GetLeaderParty(current.PlayerSide) == PartyBase.MainParty) battle.FinalizeEvent();
+            if (battle != null && battle.GetLeaderParty(current.PlayerSide) == PartyBase.MainParty) battle.FinalizeEvent();
             Campaign.Current.PlayerEncounter = null;
             Campaign.Current.LocationEncounter = null;
             GameMenu.ExitToLast();
