@@ -3755,7 +3755,9 @@ namespace BannerlordTogether
 {
     /// <summary>
     /// What kind of thing a shared-clan transition asset or blocking reason is about. Stored as a
-    /// byte in the packets; Unknown2 is the zero value of a reason that names no asset.
+    /// byte in the packets; Unknown2 is the zero value of a reason that names no asset. The
+    /// asset collectors and the preflight's classifier name some kinds differently; those names
+    /// share one value.
     /// </summary>
     public enum AssetKind : byte
     {
@@ -3763,31 +3765,31 @@ namespace BannerlordTogether
         Other,
         Settlement,
         Fief,
-        HostileSettlement,
-        HostileSettlementAsset,
+        HostileSettlement = Settlement,
+        HostileSettlementAsset = Settlement,
         SettlementGovernor,
-        Governor,
+        Governor = SettlementGovernor,
         Workshop,
-        WorkshopOrIndustry,
+        WorkshopOrIndustry = Workshop,
         Caravan,
         CompanionCaravan,
         WarParty,
         CompanionWarParty,
         CompanionHero,
         Army,
-        MainPartyArmy,
+        MainPartyArmy = Army,
         MapEvent,
-        MainPartyMapEvent,
+        MainPartyMapEvent = MapEvent,
         Encounter,
-        PlayerEncounter,
+        PlayerEncounter = Encounter,
         SiegeOrRaid,
-        MainPartySiegeRaid,
+        MainPartySiegeRaid = SiegeOrRaid,
         War,
-        ActiveWar,
+        ActiveWar = War,
         Captive,
-        MainHeroPrisoner,
+        MainHeroPrisoner = Captive,
         Fugitive,
-        MainHeroFugitive,
+        MainHeroFugitive = Fugitive,
     }
 
     /// <summary>

@@ -266,6 +266,69 @@ namespace TestCommands
                     return Done(EnsureCommanderSlots(packet.ExpectedInt, out detail, out message), "ready", message, detail, out observed, out error);
                 case "request_e2e_unplanned_bandit_encounter":
                     return Done(ProbeUnplannedEncounterSuppression(out message), "suppressed", message, "", out observed, out error);
+                case "select_bt_action_shared_clan_join":
+                case "select_bt_action_shared_clan_leave":
+                    return Done(SelectSharedClanBtAction(packet.Key.EndsWith("_join"), out message), "selected", message, "", out observed, out error);
+                case "confirm_host_shared_clan_preflight":
+                    return Done(ClanSync(out message)?.TryConfirmLastSharedClanPreflightForTest(out message) == true, "confirmed", message, "", out observed, out error);
+                case "apply_host_shared_clan_join":
+                    return Done(ClanSync(out message)?.TryApplyLastSharedClanJoinForTest(out message) == true, "requested", message, "", out observed, out error);
+                case "apply_host_shared_clan_leave":
+                    return Done(ClanSync(out message)?.TryApplyLastSharedClanLeaveForTest(out message) == true, "requested", message, "", out observed, out error);
+                case "request_shared_clan_preflight_local":
+                    return Done(ClanSync(out message)?.RequestLocalSharedClanPreflight(false) > 0, "requested", message, "", out observed, out error);
+                case "request_host_shared_clan_preflight_for_client":
+                    return Done(ClanSync(out message)?.RequestHostSharedClanPreflightForClient(false) > 0, "requested", message, "", out observed, out error);
+                case "request_host_shared_clan_preflight_fief_transfer_prototype":
+                    return Done(ClanSync(out message)?.RequestHostSharedClanPreflightForClient(false, FiefPolicy.Transfer) > 0, "requested", message, "", out observed, out error);
+                case "request_shared_clan_preflight_blocked":
+                case "request_shared_clan_preflight_release_blockers":
+                    return Done(RequestNamedAssetPreflight(packet.Key.EndsWith("_release_blockers"), out message), "requested", message, "", out observed, out error);
+                case "request_shared_clan_preflight_fief_transfer_prototype_synthetic":
+                case "request_shared_clan_preflight_kingdom_bound_synthetic":
+                case "request_shared_clan_preflight_war_hostile_asset_synthetic":
+                case "request_shared_clan_preflight_active_state_blockers_synthetic":
+                    return Done(PlanSyntheticPreflight(packet.Key), "planned", "", "", out observed, out error);
+                case "request_shared_clan_leave_preview_governor_synthetic":
+                    return Done(PlanSyntheticGovernorLeave(), "planned", "", "", out observed, out error);
+                case "request_shared_clan_spouse_migration_plan_safe":
+                case "request_shared_clan_spouse_migration_plan_governor_blocked":
+                case "request_shared_clan_spouse_migration_plan_live":
+                    return Done(PlanSpouseMigration(packet.Key), "planned", "", "", out observed, out error);
+                case "request_shared_clan_restore_if_needed":
+                    return Done(RestoreSharedClanIfNeeded(out message), "ready", message, "", out observed, out error);
+                case "request_shared_clan_fief_fixture_restore_owner":
+                    return Done(RestoreFiefFixture(out message), "restored", message, message, out observed, out error);
+                case "request_shared_clan_workshop_fixture_restore":
+                    return Done(RestoreWorkshopFixture(out message), "restored", message, message, out observed, out error);
+                case "request_shared_clan_client_war_declare":
+                case "request_local_player_war_declare":
+                case "request_local_player_peace":
+                    return ChangeLocalPlayerWar(packet, out observed, out error);
+                case "request_local_player_kingdom_service_fixture_set":
+                    return Done(ActivateKingdomServiceFixture(packet.AuxValue, out message, out detail), "set:" + NormalizeRole(packet.AuxValue), detail, message, out observed, out error);
+                case "request_local_player_kingdom_service_fixture_restore":
+                    return Done(RestoreKingdomServiceFixture(out message, out detail), "restored", detail, message, out observed, out error);
+                case "reset_finance_split_probe_counters":
+                    BannerlordTogether.Patches.CoopFinanceSplitDiagnostics.Reset();
+                    return Done(true, "reset", "", "", out observed, out error);
+                case "open_clan_screen":
+                case "close_clan_screen":
+                    return Done(SetClanScreenOpen(packet.Key == "open_clan_screen", out message), packet.Key == "open_clan_screen" ? "opened" : "closed", message, "", out observed, out error);
+                case "request_marriage_action_blocked":
+                case "request_marriage_action_preflight":
+                case "request_marriage_action_apply_probe":
+                case "request_marriage_action_synthetic_remote_apply_probe":
+                case "request_marriage_action_player_apply_probe":
+                case "request_marriage_native_apply_route_intent":
+                case "request_marriage_final_barter_accept_route_intent":
+                case "request_marriage_final_barter_accept_unsafe_clan_after_intent":
+                case "ensure_marriage_final_barter_accept_route_intent":
+                case "request_marriage_party_cleanup_probe_intent":
+                case "request_marriage_courtship_offer_intent":
+                case "request_marriage_courtship_stage1_success_intent":
+                case "request_marriage_courtship_stage2_success_intent":
+                    return RequestMarriageForTest(packet.Key, out observed, out error);
                 default:
                     error = $"unsupported campaign mutation '{packet.Key}'";
                     observed = Fail(error);
