@@ -3755,9 +3755,7 @@ namespace BannerlordTogether
 {
     /// <summary>
     /// What kind of thing a shared-clan transition asset or blocking reason is about. Stored as a
-    /// byte in the packets; Unknown2 is the zero value of a reason that names no asset. The
-    /// asset collectors and the preflight's classifier name some kinds differently; those names
-    /// share one value.
+    /// byte in the packets; Unknown2 is the zero value of a reason that names no asset.
     /// </summary>
     public enum AssetKind : byte
     {
@@ -3765,30 +3763,31 @@ namespace BannerlordTogether
         Other,
         Settlement,
         Fief,
-        HostileSettlement = Settlement,
-        HostileSettlementAsset = Settlement,
         SettlementGovernor,
-        Governor = SettlementGovernor,
         Workshop,
-        WorkshopOrIndustry = Workshop,
         Caravan,
         CompanionCaravan,
         WarParty,
         CompanionWarParty,
         CompanionHero,
         Army,
-        MainPartyArmy = Army,
         MapEvent,
-        MainPartyMapEvent = MapEvent,
         Encounter,
-        PlayerEncounter = Encounter,
         SiegeOrRaid,
-        MainPartySiegeRaid = SiegeOrRaid,
         War,
-        ActiveWar = War,
         Captive,
-        MainHeroPrisoner = Captive,
         Fugitive,
+        // Other names the callers use for the kinds above.
+        HostileSettlement = Settlement,
+        HostileSettlementAsset = Settlement,
+        Governor = SettlementGovernor,
+        WorkshopOrIndustry = Workshop,
+        MainPartyArmy = Army,
+        MainPartyMapEvent = MapEvent,
+        PlayerEncounter = Encounter,
+        MainPartySiegeRaid = SiegeOrRaid,
+        ActiveWar = War,
+        MainHeroPrisoner = Captive,
         MainHeroFugitive = Fugitive,
     }
 

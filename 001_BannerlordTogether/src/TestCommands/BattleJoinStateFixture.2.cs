@@ -38,6 +38,9 @@ namespace TestCommands
                 case "marriage_action_clan_after_present":
                 case "marriage_action_completion_applied":
                 case "marriage_action_completion_matches":
+                case "marriage_action_completion_clan_after_matches":
+                case "marriage_action_completion_spouse_has_party":
+                case "marriage_action_completion_spouse_is_fugitive":
                 case "local_main_party_troop_count_by_id":
                 case "bt_log_marker_count_after_at_least":
                 case "loading_window_guard_patch_applied":

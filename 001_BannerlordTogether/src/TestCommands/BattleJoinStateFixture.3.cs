@@ -381,6 +381,10 @@ namespace TestCommands
                 case "marriage_cleanup_fixture_spouse_has_party":
                 case "marriage_cleanup_fixture_spouse_is_fugitive":
                 case "marriage_cleanup_fixture_spouse_has_spouse":
+                case "marriage_action_completion_clan_after_matches":
+                case "marriage_action_completion_spouse_has_party":
+                case "marriage_action_completion_spouse_is_fugitive":
+                case "local_player_spouse_id_present":
                 case "client_caravan_present":
                 case "worldparty_native_clan_visible":
                 case "worldparty_caravan_native_visibility_mismatch_count":

@@ -434,16 +434,17 @@ namespace TaleWorlds.CampaignSystem
     /// <summary>The romantic state of each couple of heroes.</summary>
     public class Romance
     {
+        /// <summary>Numbered as the module's harness reads the levels: compatible 5, agreed 6, marriage 7.</summary>
         public enum RomanceLevelEnum
         {
+            FailedInCompatibility,
+            FailedInPracticalities,
+            Ended,
             Untested,
             CourtshipStarted,
             CoupleDecidedThatTheyAreCompatible,
             CoupleAgreedOnMarriage,
             Marriage,
-            FailedInCompatibility,
-            FailedInPracticalities,
-            Ended,
         }
 
         private static readonly Dictionary<(Hero, Hero), RomanceLevelEnum> _levels = new Dictionary<(Hero, Hero), RomanceLevelEnum>();
