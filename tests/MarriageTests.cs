@@ -167,7 +167,8 @@ namespace BannerlordTogether.Tests
             Assert.True(join.DormantClan.IsComplete);
 
             SharedClanJoinApplyResultPacket reply = JoinPacketBuilder.BuildJoinApplyResult(9, join, requestNativeApplyProbe: true);
-            Assert.Equal((byte)JoinApplyOutcome.Enabled, reply.Outcome);
+            // The client's native join applies only a reply it reads as Applied.
+            Assert.Equal((byte)JoinApplyOutcome.Applied, reply.Outcome);
             Assert.Equal((byte)LayerKind.Value1, reply.AuthoritySlot);
             Assert.Equal((byte)LayerKind.Value2, reply.JoiningSlot);
             Assert.Equal((byte)LayerKind.Value1, reply.TargetSlot);
@@ -181,6 +182,14 @@ namespace BannerlordTogether.Tests
             PreflightResult blocked = JoinPreflight(false);
             Assert.Equal((byte)JoinApplyOutcome.Disabled, JoinPacketBuilder.BuildJoinApplyResult(9, blocked).Outcome);
             Assert.Equal(0, JoinPacketBuilder.BuildJoinApplyResult(9, blocked, spouseTargetClanId: "clan_x").SpouseMigrationOutcome);
+
+            // The live asset collectors' kinds and authority as the classifier reads them: a party in an army
+            // blocks as active state, a client companion war party under world-party sync is preserved.
+            PreflightPlan collected = TestCommands.PreflightEvaluator.Evaluate(new PreflightRequest(Identity(LayerKind.Value1, "host_hero", "Host Clan"), Identity(LayerKind.Value2, "client_hero", "Client Clan"),
+                LayerKind.Value2, LayerKind.Value1, new[] { new MigrationPlan("army", AssetKind.MainPartyArmy, LayerKind.Value2, AssetAuthority.Native),
+                    new MigrationPlan("worldparty:7", AssetKind.CompanionWarParty, LayerKind.Value2, AssetAuthority.WorldPartySync) }, true));
+            Assert.Equal("unsupported-active-player-state", Assert.Single(collected.BlockingReasons).Code);
+            Assert.Equal(MigrationStepKind.Preserved, collected.Assets[1].Kind);
         }
     }
 }

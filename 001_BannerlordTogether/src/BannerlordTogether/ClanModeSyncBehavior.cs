@@ -3807,8 +3807,9 @@ namespace BannerlordTogether
     {
         Disabled,
         Enabled,
-        Applied,
-        Blocked,
+        // Other names the callers use for the outcomes above.
+        Blocked = Disabled,
+        Applied = Enabled,
     }
 
     public enum LeaveOutcome : byte

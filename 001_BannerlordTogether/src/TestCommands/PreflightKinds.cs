@@ -35,7 +35,8 @@ namespace TestCommands
     {
         Native,
         Host,
-        WorldPartySync
+        // The host's world-party sync is the host's authority: the collectors' name for Host.
+        WorldPartySync = Host
     }
 
     internal enum IssueKind
