@@ -344,7 +344,7 @@ namespace TaleWorlds.CampaignSystem.Actions
         public static void ApplyByRemove(Hero victim, bool showNotification = false, bool isForced = true) => ApplyInternal(victim, null, KillCharacterActionDetail.Lost, showNotification);
     }
 
-    /// <summary>Marries two heroes: they become spouses and the second joins the clan the marriage model gives.</summary>
+    /// <summary>Marries two heroes: they become spouses, gain the marriage model's relation, and the second joins the clan the marriage model gives.</summary>
     public static class MarriageAction
     {
         public static void Apply(Hero firstHero, Hero secondHero, bool showNotification = true)
@@ -353,6 +353,8 @@ namespace TaleWorlds.CampaignSystem.Actions
             firstHero.Spouse = secondHero;
             secondHero.Spouse = firstHero;
             Romance.SetRomanticState(firstHero, secondHero, Romance.RomanceLevelEnum.Marriage);
+            Helpers.ChangeRelationAction.ApplyRelationChangeBetweenHeroes(firstHero, secondHero,
+                Campaign.Current?.Models?.MarriageModel?.GetEffectiveRelationIncrease(firstHero, secondHero) ?? 0, false);
             Clan clan = Campaign.Current?.Models?.MarriageModel?.GetClanAfterMarriage(firstHero, secondHero) ?? firstHero.Clan;
             if (clan != null)
             {

@@ -14,10 +14,10 @@ namespace BannerlordTogether.Marriage
         ClanAfterReconciliation = 1 << 1,
         RelationReconciliation = 1 << 2,
         NativeCourtshipCleanup = 1 << 3,
-        NativeSelfMirrorSnapshot = 1 << 4,
+        PartyAndArmyCleanupAudit = 1 << 4,
         PlayerHeroAssignmentReconciliation = 1 << 5,
         GovernorCleanupAudit = 1 << 6,
-        PartyAndArmyCleanupAudit = 1 << 7,
+        NativeSelfMirrorSnapshot = 1 << 7,
         PrisonerCleanupAudit = 1 << 8,
         // Completed steps, as the host reads them back after the apply.
         SpousesLinked = SpouseAssignmentReconciliation,
