@@ -4,7 +4,6 @@ using BannerlordTogether.Network;
 using BannerlordTogether.Packets;
 using Diagnostics;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using static TaleWorlds.CampaignSystem.Romance;
@@ -22,8 +21,6 @@ namespace BannerlordTogether
         /// </summary>
         internal static bool IsApplyingIntentAtomic => RomanceStateApplier.IsApplying();
         private static uint _nextRequestId;
-        // Requests sent with applyNotification false; their results are not shown.
-        private static readonly HashSet<uint> _requestIdsWithoutNotification = new HashSet<uint>();
         private MarriageActionResultPacket _lastResult;
         private bool _hasLastResult;
 
@@ -93,8 +90,7 @@ namespace BannerlordTogether
             string proposerHeroId,
             string proposedSpouseHeroId,
             string context,
-            bool nativeApplyRequested = false,
-            bool applyNotification = true)
+            bool applyNotification = false)
         {
             if (!CoopSession.IsActive)
             {
@@ -131,12 +127,8 @@ namespace BannerlordTogether
                 ProposerHeroId = proposerHeroId ?? "",
                 ProposedSpouseHeroId = proposedSpouseHeroId ?? "",
                 Context = context ?? "",
-                NativeApplyRequested = nativeApplyRequested
+                NativeApplyRequested = applyNotification
             };
-            if (!applyNotification)
-            {
-                _requestIdsWithoutNotification.Add(packet.RequestId);
-            }
 
             // When the host is the initiator there is no round trip. The request is evaluated in
             // place, and the result is shown instead of broadcast.
@@ -529,8 +521,7 @@ namespace BannerlordTogether
         {
             // Messages are suppressed during automated test runs. A blank message means nothing
             // needs to be shown.
-            if (_requestIdsWithoutNotification.Remove(result.RequestId) ||
-                CoopSession.TestAutoRun || string.IsNullOrWhiteSpace(result.UserMessage))
+            if (CoopSession.TestAutoRun || string.IsNullOrWhiteSpace(result.UserMessage))
             {
                 return;
             }
