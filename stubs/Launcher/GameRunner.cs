@@ -46,6 +46,7 @@ namespace Launcher
                 Start(manager);
             }
 
+            if (GameStateManager.Current?.ActiveState is MissionState mission) mission.Tick(dt);
             if (!IsOnMap) return;
             Campaign.Current.FrameTick(dt);
             PlayerEncounter.Update();
@@ -64,6 +65,7 @@ namespace Launcher
             Game.Current = new Game { GameStateManager = states, ObjectManager = MBObjectManager.Instance };
             Campaign.Current = new Campaign();
             CampaignData.Build(data);
+            CampaignMission.MissionManager = new SandBoxMissionManager(_modules);
 
             var starter = new CampaignGameStarter(Campaign.Current);
             // The game's own behaviors with menus come first: their menus exist when the modules add options.

@@ -15,6 +15,7 @@ using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
+using TaleWorlds.MountAndBlade.View.MissionViews;
 using TaleWorlds.MountAndBlade.View.Tableaus;
 using TaleWorlds.SaveSystem;
 using TaleWorlds.ScreenSystem;
@@ -33,6 +34,7 @@ namespace Launcher
         private GameState _creation;
         private Prompt _creationPrompt;
         private LayerPrompt _layers;
+        private MissionPrompt _mission;
 
         public Menus(GameRunner game) { _game = game; }
 
@@ -54,6 +56,7 @@ namespace Launcher
         private Prompt Under()
         {
             ScreenBase top = ScreenManager.TopScreen;
+            if (top is MissionScreen missionScreen) return _mission?.Screen == missionScreen ? _mission : _mission = new MissionPrompt(missionScreen);
             if (top != null && !(top is MapScreen))
             {
                 if (top != _screen)

@@ -1,8 +1,12 @@
 // Stand-in for the game's API: the hideout mission controllers (assault and ambush) and the hideout
-// cinematic. The stages are plain state; no troops are spawned and no cinematic plays.
+// cinematic. Each side's troops spawn at the start (the ambush holds the player's companions back until
+// its battle); the stages are plain state and no cinematic plays.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.AgentOrigins;
+using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
 
@@ -20,8 +24,20 @@ namespace SandBox.Missions.MissionLogics.Hideout
     /// <summary>The assault on a hideout: the fight with the bandits, then with their boss.</summary>
     public class HideoutMissionController : MissionLogic
     {
+        private readonly FlattenedTroopRoster _playerTroops;
+        private readonly List<MissionSide> _missionSides = new List<MissionSide>();
         private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.NotDecided;
+        private bool _troopsSpawned;
         public Agent BossAgent { get; private set; }
+
+        public HideoutMissionController()
+        {
+        }
+
+        internal HideoutMissionController(FlattenedTroopRoster playerTroops)
+        {
+            _playerTroops = playerTroops;
+        }
 
         /// <summary>Moves the current hideout mission to the boss fight with every troop.</summary>
         public static void StartBossFightBattleMode()
@@ -43,6 +59,15 @@ namespace SandBox.Missions.MissionLogics.Hideout
 
         private void InitializeMission()
         {
+            _missionSides.Add(new MissionSide(BattleSideEnum.Defender, MissionAgentSpawnLogic.TroopsOfSide(BattleSideEnum.Defender)));
+            _missionSides.Add(new MissionSide(BattleSideEnum.Attacker, MissionAgentSpawnLogic.TroopsOfSide(BattleSideEnum.Attacker, _playerTroops)));
+        }
+
+        public override void OnMissionTick(float dt)
+        {
+            if (_troopsSpawned) return;
+            _troopsSpawned = true;
+            foreach (MissionSide side in _missionSides) side.SpawnTroops();
         }
 
         public override void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow blow)
@@ -84,9 +109,17 @@ namespace SandBox.Missions.MissionLogics.Hideout
         private class MissionSide
         {
             private readonly BattleSideEnum _side;
+            private readonly List<IAgentOriginBase> _troops;
+
+            public MissionSide(BattleSideEnum side, List<IAgentOriginBase> troops)
+            {
+                _side = side;
+                _troops = troops;
+            }
 
             public void SpawnTroops()
             {
+                foreach (IAgentOriginBase troop in _troops) Mission.Current.SpawnTroop(troop, _side);
             }
 
             public void SpawnRemainingTroopsForBossFight()
@@ -98,10 +131,20 @@ namespace SandBox.Missions.MissionLogics.Hideout
     /// <summary>The ambush of a hideout: the stealth stage, the battle, then the boss.</summary>
     public class HideoutAmbushMissionController : MissionLogic
     {
+        private readonly FlattenedTroopRoster _playerTroops;
         private HideoutMissionState _currentHideoutMissionState = HideoutMissionState.StealthMode;
         private object _waitTimerToChangeStealthModeIntoBattle;
         private List<IAgentOriginBase> _priorAllyTroops = new List<IAgentOriginBase>();
         public Agent BossAgent { get; private set; }
+
+        public HideoutAmbushMissionController()
+        {
+        }
+
+        internal HideoutAmbushMissionController(FlattenedTroopRoster playerTroops)
+        {
+            _playerTroops = playerTroops;
+        }
 
         public static void StartBossFightBattleMode()
         {
@@ -124,8 +167,16 @@ namespace SandBox.Missions.MissionLogics.Hideout
             InitializeTroops();
         }
 
+        /// <summary>The player sneaks in alone; the bandits stand at their posts and the player's other men
+        /// wait for the battle.</summary>
         private void InitializeTroops()
         {
+            foreach (IAgentOriginBase troop in MissionAgentSpawnLogic.TroopsOfSide(BattleSideEnum.Defender)) Mission.SpawnTroop(troop, BattleSideEnum.Defender);
+            foreach (IAgentOriginBase troop in MissionAgentSpawnLogic.TroopsOfSide(BattleSideEnum.Attacker, _playerTroops))
+            {
+                if (troop.Troop == Hero.MainHero?.CharacterObject) Mission.SpawnTroop(troop, BattleSideEnum.Attacker);
+                else _priorAllyTroops.Add(troop);
+            }
         }
 
         public override void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow blow)
@@ -137,6 +188,12 @@ namespace SandBox.Missions.MissionLogics.Hideout
         {
         }
 
+        /// <summary>A bandit that raises the alarm ends the stealth: the ambush becomes a battle.</summary>
+        public override void OnAgentAlarmedStateChanged(Agent agent, Agent.AIStateFlag flag)
+        {
+            if ((flag & Agent.AIStateFlag.Alarmed) != 0 && _currentHideoutMissionState == HideoutMissionState.StealthMode) ChangeHideoutMissionModeToBattle();
+        }
+
         protected override void OnEndMission()
         {
         }
@@ -146,6 +203,8 @@ namespace SandBox.Missions.MissionLogics.Hideout
         {
             _waitTimerToChangeStealthModeIntoBattle = null;
             _currentHideoutMissionState = HideoutMissionState.BattleMode;
+            foreach (IAgentOriginBase troop in _priorAllyTroops) Mission.SpawnTroop(troop, BattleSideEnum.Attacker);
+            _priorAllyTroops.Clear();
         }
 
         private Agent SelectBossAgent()

@@ -1,5 +1,7 @@
-// Stand-in for the game's API: where a mission agent comes from (a party or a plain character),
-// focusable objects and walking modes.
+// Stand-in for the game's API: where a mission agent comes from (a party, whose battle roster counts its
+// casualties, or a plain character), focusable objects and walking modes.
+using System.Linq;
+using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.Core;
 using TaleWorlds.Localization;
@@ -59,6 +61,13 @@ namespace TaleWorlds.CampaignSystem.AgentOrigins
         public BasicCharacterObject Troop => _troop;
         public UniqueTroopDescriptor UniqueSeed => _descriptor;
         public object BattleCombatant => _party;
+
+        /// <summary>The troop fell in the mission: its party's battle roster counts it.</summary>
+        public void SetKilled() => BattleParty?.OnTroopKilled(_descriptor);
+        public void SetWounded() => BattleParty?.OnTroopWounded(_descriptor);
+        public void SetRouted() => BattleParty?.OnTroopRouted(_descriptor);
+
+        private MapEventParty BattleParty => _party?.MapEventSide?.Parties.FirstOrDefault(p => p.Party == _party);
     }
 
     /// <summary>An agent made from a character only.</summary>

@@ -10,6 +10,7 @@ using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
+using TaleWorlds.MountAndBlade;
 
 namespace TaleWorlds.CampaignSystem.Encounters
 {
@@ -26,8 +27,8 @@ namespace TaleWorlds.CampaignSystem.Encounters
             Campaign.Current.PlayerEncounter = new PlayerEncounter();
         }
 
-        /// <summary>Ends the encounter; the main party leaves a settlement it only met, the battle it led ends
-        /// (fought or not: nothing else ends it), and its menu closes (the map shows again).</summary>
+        /// <summary>Ends the encounter; the main party leaves a settlement it only met, the battle that has its
+        /// winner or that it led ends (fought or not), and its menu closes (the map shows again).</summary>
         public static void Finish(bool forcePlayerOutFromSettlement = true)
         {
             PlayerEncounter current = Current;
@@ -35,7 +36,11 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (forcePlayerOutFromSettlement && current._encounterSettlement != null && MobileParty.MainParty?.CurrentSettlement == current._encounterSettlement && !current._enteredSettlement)
                 LeaveSettlementAction.ApplyForParty(MobileParty.MainParty);
             MapEvent battle = current._mapEvent;
-            if (battle != null && battle.GetLeaderParty(current.PlayerSide) == PartyBase.MainParty) battle.FinalizeEvent();
+            if (battle != null && (battle.HasWinner || battle.GetLeaderParty(current.PlayerSide) == PartyBase.MainParty))
+            {
+                battle.EndWait();
+                battle.FinalizeEvent();
+            }
             Campaign.Current.PlayerEncounter = null;
             Campaign.Current.LocationEncounter = null;
             GameMenu.ExitToLast();
@@ -257,7 +262,35 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (Current != null) Current._meetingDone = true;
         }
 
-        public static void StartAttackMission() { }
+        /// <summary>Opens the mission of the player's battle, unless a mission is already open: the assault of
+        /// a besieged settlement with deployment, the assault of a hideout, or a field battle on the scene of
+        /// the map patch the main party stands on.</summary>
+        public static void StartAttackMission()
+        {
+            MapEvent battle = Battle;
+            if (battle == null || Mission.Current != null) return;
+            Settlement settlement = battle.MapEventSettlement;
+            if (settlement != null && (battle.IsSiegeAssault || battle.IsSallyOut))
+            {
+                TaleWorlds.CampaignSystem.Siege.SiegeEvent siege = settlement.SiegeEvent;
+                CampaignMission.OpenSiegeMissionWithDeployment(settlement.LocationComplex.GetLocationWithId("center")?.GetSceneName(0),
+                    settlement.SettlementWallSectionHitPointsRatioList.ToArray(), false,
+                    siege?.GetPreparedAndActiveSiegeEngines(siege.GetSiegeEventSide(BattleSideEnum.Attacker)),
+                    siege?.GetPreparedAndActiveSiegeEngines(siege.GetSiegeEventSide(BattleSideEnum.Defender)),
+                    Current.PlayerSide == BattleSideEnum.Attacker, settlement.Town?.GetWallLevel() ?? 0, battle.IsSallyOut);
+            }
+            else if (settlement?.IsHideout == true)
+            {
+                CampaignMission.OpenHideoutBattleMission(settlement.LocationComplex.GetLocationWithId("hideout_center")?.GetSceneName(0), null, false);
+            }
+            else
+            {
+                CampaignVec2 position = MobileParty.MainParty.Position;
+                MapPatchData patch = Campaign.Current.MapSceneWrapper.GetMapPatchAtPosition(ref position);
+                CampaignMission.OpenBattleMission(new MissionInitializerRecord(Campaign.Current.Models.SceneModel.GetBattleSceneForMapPatch(patch, IsNavalEncounter()))
+                    { PlayingInCampaignMode = true });
+            }
+        }
 
         public static void SetPlayerVictorious()
         {

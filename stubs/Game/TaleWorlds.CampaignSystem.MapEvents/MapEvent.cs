@@ -349,7 +349,8 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         }
     }
 
-    /// <summary>Decides the end of a battle mission from its sides' state.</summary>
+    /// <summary>Decides the end of a battle mission from its sides' state: a side whose agents have all
+    /// fallen is depleted, and the side left standing wins.</summary>
     public class BattleEndLogic : MissionLogic
     {
         private bool _isEnemySideDepleted;
@@ -361,10 +362,24 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         public bool PlayerVictory => _isEnemySideDepleted || _isEnemySideRetreating || _isEnemyDefenderPulledBack;
         public bool EnemyVictory => _isPlayerSideDepleted || _isPlayerSideRetreating;
 
+        public override void OnMissionTick(float dt)
+        {
+            Team playerTeam = Mission.PlayerTeam;
+            if (playerTeam == null) return;
+            _isPlayerSideDepleted = IsDepleted(playerTeam.Side);
+            _isEnemySideDepleted = IsDepleted(playerTeam.Side.GetOppositeSide());
+        }
+
+        private bool IsDepleted(BattleSideEnum side) =>
+            Mission.AllAgents.Any(agent => agent.Team?.Side == side) && !Mission.Agents.Any(agent => agent.Team?.Side == side && agent.IsHuman);
+
         public override bool MissionEnded(ref MissionResult missionResult)
         {
-            missionResult = null;
-            return PlayerVictory || EnemyVictory;
+            BattleSideEnum playerSide = Mission.PlayerTeam?.Side ?? BattleSideEnum.None;
+            BattleSideEnum winner = PlayerVictory ? playerSide : EnemyVictory ? playerSide.GetOppositeSide() : BattleSideEnum.None;
+            missionResult = winner == BattleSideEnum.None ? null
+                : new MissionResult(winner == BattleSideEnum.Attacker ? BattleState.AttackerVictory : BattleState.DefenderVictory, PlayerVictory, !PlayerVictory, _isEnemySideRetreating);
+            return winner != BattleSideEnum.None;
         }
     }
 }

@@ -60,7 +60,7 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public Settlement(string stringId) : base(stringId)
         {
             Party = new PartyBase(this);
-            LocationComplex = new LocationComplex();
+            LocationComplex = new LocationComplex(this);
             IsVisible = true;
             CurrentSiegeState = SiegeState.OnTheWalls;
         }

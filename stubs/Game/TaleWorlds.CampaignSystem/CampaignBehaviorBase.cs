@@ -38,8 +38,8 @@ namespace TaleWorlds.CampaignSystem
         Location Location { get; }
     }
 
-    /// <summary>Opens the campaign's missions. The game's sandbox gives one; the stand-in has none, so
-    /// the open calls return null unless the launcher sets <see cref="CampaignMission.MissionManager"/>.</summary>
+    /// <summary>Opens the campaign's missions. The game's sandbox gives one (SandBox.SandBoxMissionManager),
+    /// which the launcher sets as <see cref="CampaignMission.MissionManager"/>; without it the open calls return null.</summary>
     public interface ICampaignMissionManager
     {
         IMission OpenBattleMission(MissionInitializerRecord rec);
@@ -52,6 +52,7 @@ namespace TaleWorlds.CampaignSystem
             int sceneUpgradeLevel, bool isSallyOut, bool isReliefForceAttack);
         IMission OpenConversationMission(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData,
             string specialScene, string sceneLevels, bool isMultiAgentConversation);
+        IMission OpenTownCenterMission(string scene, Location location, int townUpgradeLevel);
     }
 
     public static class CampaignMission
@@ -82,6 +83,9 @@ namespace TaleWorlds.CampaignSystem
         public static IMission OpenConversationMission(ConversationCharacterData playerCharacterData, ConversationCharacterData conversationPartnerData,
             string specialScene = "", string sceneLevels = "", bool isMultiAgentConversation = false) =>
             MissionManager?.OpenConversationMission(playerCharacterData, conversationPartnerData, specialScene, sceneLevels, isMultiAgentConversation);
+
+        public static IMission OpenTownCenterMission(string scene, Location location, int townUpgradeLevel) =>
+            MissionManager?.OpenTownCenterMission(scene, location, townUpgradeLevel);
     }
 
     /// <summary>The trade goods the modules name.</summary>

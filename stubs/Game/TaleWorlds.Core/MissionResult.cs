@@ -11,6 +11,14 @@ namespace TaleWorlds.Core
 
     public class MissionResult
     {
+        internal MissionResult(BattleState battleState, bool playerVictory, bool playerDefeated, bool enemyRetreated)
+        {
+            BattleState = battleState;
+            PlayerVictory = playerVictory;
+            PlayerDefeated = playerDefeated;
+            EnemyRetreated = enemyRetreated;
+        }
+
         public BattleState BattleState { get; }
         public bool PlayerVictory { get; }
         public bool PlayerDefeated { get; }

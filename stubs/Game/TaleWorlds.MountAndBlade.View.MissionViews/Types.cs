@@ -1,6 +1,7 @@
 // Stand-in for the game's API: the views of a mission and the mission's screen. Nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TaleWorlds.Library;
 using TaleWorlds.ScreenSystem;
 
@@ -97,6 +98,31 @@ namespace TaleWorlds.MountAndBlade.View.MissionViews
         public void UpdateFreeCamera(MatrixFrame frame)
         {
             CombatCamera.Frame = frame;
+        }
+
+        protected override void OnInitialize() => AddNewViews();
+
+        /// <summary>Ticks the mission's views, the ones its behaviors added since first.</summary>
+        protected override void OnFrameTick(float dt)
+        {
+            AddNewViews();
+            foreach (MissionView view in _missionViewsContainer.MissionViews.ToList()) view.OnMissionScreenTick(dt);
+        }
+
+        protected override void OnFinalize()
+        {
+            foreach (MissionView view in _missionViewsContainer.MissionViews.ToList()) view.OnMissionScreenFinalize();
+        }
+
+        private void AddNewViews()
+        {
+            foreach (MissionView view in Mission?.MissionBehaviors.OfType<MissionView>().ToList() ?? new List<MissionView>())
+            {
+                if (_missionViewsContainer.MissionViews.Contains(view)) continue;
+                view.MissionScreen = this;
+                _missionViewsContainer.Add(view);
+                view.OnMissionScreenInitialize();
+            }
         }
     }
 

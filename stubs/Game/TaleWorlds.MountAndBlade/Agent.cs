@@ -581,6 +581,7 @@ namespace TaleWorlds.MountAndBlade
         public AgentBuildData(IAgentOriginBase agentOrigin)
         {
             AgentOrigin = agentOrigin;
+            AgentCharacter = agentOrigin?.Troop;
         }
 
         public BasicCharacterObject AgentCharacter { get; private set; }

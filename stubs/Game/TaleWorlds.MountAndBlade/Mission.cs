@@ -1,16 +1,24 @@
 // Stand-in for the game's API: a mission (battle, hideout, town walk) that holds its behaviors, agents,
-// teams and mission objects. Simulation, physics and rendering are not rebuilt.
+// teams and mission objects, and the game state that runs it. Simulation, physics and rendering are not
+// rebuilt: agents stand where they spawn and are hurt only when code hurts them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.AgentOrigins;
+using TaleWorlds.CampaignSystem.Conversation;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.MapEvents;
 using TaleWorlds.Core;
 using TaleWorlds.Engine;
 using TaleWorlds.Library;
+using TaleWorlds.MountAndBlade.View.MissionViews;
 using TaleWorlds.ObjectSystem;
+using TaleWorlds.ScreenSystem;
 
 namespace TaleWorlds.MountAndBlade
 {
-    public class Mission
+    public class Mission : IMission
     {
         /// <summary>A missile in flight.</summary>
         public class Missile
@@ -44,6 +52,8 @@ namespace TaleWorlds.MountAndBlade
         private Dictionary<int, Missile> _missilesDictionary = new Dictionary<int, Missile>();
         private int _nextAgentIndex;
         private int _nextMissileIndex;
+        // A mission a state opens initializes its behaviors when it starts; one made on its own, as they are added.
+        private bool _behaviorsInitialized = true;
 
         public static Mission Current { get; set; }
 
@@ -57,6 +67,7 @@ namespace TaleWorlds.MountAndBlade
             SceneName = rec.SceneName;
             SceneLevels = rec.SceneLevels;
             MissionState = missionState;
+            _behaviorsInitialized = false;
         }
 
         public MissionInitializerRecord InitializerRecord { get; }
@@ -120,7 +131,7 @@ namespace TaleWorlds.MountAndBlade
         {
             missionBehavior.Mission = this;
             _missionBehaviors.Add(missionBehavior);
-            missionBehavior.OnBehaviorInitialize();
+            if (_behaviorsInitialized) missionBehavior.OnBehaviorInitialize();
         }
 
         public void RemoveMissionBehavior(MissionBehavior missionBehavior)
@@ -138,6 +149,16 @@ namespace TaleWorlds.MountAndBlade
         }
 
         public bool HasMissionBehavior<T>() where T : class => GetMissionBehavior<T>() != null;
+
+        /// <summary>Starts the mission its state opened: the modules add their behaviors, every behavior is
+        /// initialized, then started.</summary>
+        internal void Start(IEnumerable<MBSubModuleBase> modules)
+        {
+            foreach (var module in modules) module.OnBeforeMissionBehaviorInitialize(this);
+            _behaviorsInitialized = true;
+            foreach (var behavior in _missionBehaviors.ToList()) behavior.OnBehaviorInitialize();
+            AfterStart();
+        }
 
         /// <summary>Called once the mission has started: tells every behavior.</summary>
         public void AfterStart()
@@ -163,6 +184,7 @@ namespace TaleWorlds.MountAndBlade
                 Origin = agentBuildData.AgentOrigin,
                 Controller = agentBuildData.AgentController,
                 Formation = agentBuildData.AgentFormation,
+                NameTextObject = agentBuildData.AgentCharacter?.Name,
                 SpawnEquipment = agentBuildData.AgentOverridenSpawnEquipment,
                 BodyPropertiesValue = agentBuildData.AgentBodyProperties,
             };
@@ -177,6 +199,20 @@ namespace TaleWorlds.MountAndBlade
                 behavior.OnAgentBuild(agent, agentBuildData.AgentBanner);
             }
             return agent;
+        }
+
+        /// <summary>Spawns a troop of a side's party on that side's team, standing in its side's line; the
+        /// player's hero becomes the main agent.</summary>
+        internal Agent SpawnTroop(IAgentOriginBase origin, BattleSideEnum side)
+        {
+            Team team = side == BattleSideEnum.Attacker ? AttackerTeam : DefenderTeam;
+            bool isPlayer = origin.Troop != null && origin.Troop == Hero.MainHero?.CharacterObject && MainAgent == null;
+            int rank = _allAgents.Count(agent => agent.Team == team);
+            var position = new Vec3(rank % 20 * 2f, (side == BattleSideEnum.Attacker ? -50f : 50f) + rank / 20 * 2f, 0f);
+            var data = new AgentBuildData(origin).Team(team).InitialPosition(ref position)
+                .Controller(isPlayer ? AgentControllerType.Player : AgentControllerType.AI)
+                .Formation(team?.GetFormation(GetAgentTroopClass(side, origin.Troop)));
+            return SpawnAgent(data);
         }
 
         public Agent FindAgentWithIndex(int agentId)
@@ -205,10 +241,17 @@ namespace TaleWorlds.MountAndBlade
             }
         }
 
-        /// <summary>Takes a killed, knocked out or routed agent off the active list and tells the behaviors.</summary>
+        /// <summary>Takes a killed, knocked out or routed agent off the active list, counts it in its party's
+        /// battle roster and tells the behaviors.</summary>
         public void OnAgentRemoved(Agent affectedAgent, Agent affectorAgent, AgentState agentState, KillingBlow killingBlow)
         {
             _activeAgents.Remove(affectedAgent);
+            if (affectedAgent.Origin is PartyAgentOrigin origin)
+            {
+                if (agentState == AgentState.Killed) origin.SetKilled();
+                else if (agentState == AgentState.Unconscious) origin.SetWounded();
+                else if (agentState == AgentState.Routed) origin.SetRouted();
+            }
             if (MainAgent == affectedAgent) MainAgent = null;
             foreach (var behavior in _missionBehaviors.ToList())
             {
@@ -486,10 +529,44 @@ namespace TaleWorlds.MountAndBlade
         }
     }
 
-    /// <summary>The game state that runs a mission.</summary>
+    /// <summary>The game state that runs a mission. Its first frame starts the mission and shows it on a
+    /// mission screen, and each frame ticks it; once the mission has ended the state closes and the
+    /// player's battle takes the mission's result.</summary>
     public class MissionState : GameState
     {
+        private MissionScreen _screen;
+
+        /// <summary>The modules told before the mission's behaviors initialize.</summary>
+        internal IEnumerable<MBSubModuleBase> Modules { get; set; } = Enumerable.Empty<MBSubModuleBase>();
+
         public Mission CurrentMission { get; set; }
         public string MissionName { get; set; }
+
+        internal void Tick(float dt)
+        {
+            Mission mission = CurrentMission;
+            if (_screen == null)
+            {
+                mission.Start(Modules);
+                ScreenManager.PushScreen(_screen = new MissionScreen { Mission = mission });
+            }
+            if (!mission.MissionEnded) mission.Tick(dt);
+            if (mission.MissionEnded && GameStateManager.ActiveState == this) GameStateManager.PopState();
+        }
+
+        protected internal override void OnFinalize()
+        {
+            Mission mission = CurrentMission;
+            if (!mission.MissionEnded) mission.EndMission();
+            if (_screen != null && ScreenManager.TopScreen == _screen) ScreenManager.PopScreen();
+            CampaignMission.Current = null;
+            MapEvent battle = PlayerEncounter.Battle;
+            MissionResult result = mission.MissionResult;
+            BattleSideEnum side = mission.PlayerTeam?.Side ?? BattleSideEnum.None;
+            if (battle == null || battle.HasWinner || side == BattleSideEnum.None || result == null || !(result.PlayerVictory || result.PlayerDefeated)) return;
+            battle.SetWinner(result.PlayerVictory ? side : side.GetOppositeSide());
+            PlayerEncounter.CampaignBattleResult ??= CampaignBattleResult.GetResult(battle.BattleState);
+            PlayerEncounter.Update();
+        }
     }
 }
