@@ -133,6 +133,7 @@ namespace BannerlordTogether.Tests
         {
             private readonly List<Proc> _procs = new List<Proc>();
             public readonly string Dir = Path.Combine(Path.GetTempPath(), "bt-j" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            public string HostArgs = "--coop-host";
 
             public Run()
             {
@@ -170,7 +171,7 @@ namespace BannerlordTogether.Tests
             public Proc HostSandbox(string way, params string[] wayAnswers)
             {
                 WaitForHostPortFree();
-                Proc host = Launcher("--coop-host");
+                Proc host = Launcher(HostArgs);
                 host.Answer("== Main menu ==", "Host Co-op");
                 host.Answer("Choose how other players can find this session.", way);
                 for (int i = 0; i + 1 < wayAnswers.Length; i += 2) host.Answer(wayAnswers[i], wayAnswers[i + 1]);

@@ -21,7 +21,7 @@ namespace BannerlordTogether.Tests
 
             host.Answer("[BT] Client ready. Resuming game.", "go Northhold");
             host.WaitFor("== Menu town: Northhold ==");
-            host.WaitFor("1) Leave");
+            host.WaitFor(") Leave");
             Reprint(client, "== Campaign map == Bryn", shown => shown.Contains("Arin's Party in Northhold"));
         }
 
@@ -54,7 +54,7 @@ namespace BannerlordTogether.Tests
             Reprint(client, "== Campaign map == Bryn", shown => shown.Contains("time paused."));
         }
 
-        private static (Proc Host, Proc Client) Join(Run run)
+        internal static (Proc Host, Proc Client) Join(Run run)
         {
             Proc host = run.HostSandbox("Direct IP");
             Proc client = run.Launcher("--coop-client 127.0.0.1");
@@ -65,7 +65,7 @@ namespace BannerlordTogether.Tests
         }
 
         /// <summary>Shows the prompt again (an empty line) until its last showing holds what is looked for.</summary>
-        private static void Reprint(Proc proc, string header, Func<string, bool> holds)
+        internal static void Reprint(Proc proc, string header, Func<string, bool> holds)
         {
             WaitUntil(() =>
             {

@@ -12,6 +12,7 @@ using TaleWorlds.CampaignSystem.GameMenus;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.CampaignSystem.Settlements.Locations;
 using TaleWorlds.CampaignSystem.Settlements.Workshops;
 using TaleWorlds.Core;
 using TaleWorlds.ObjectSystem;
@@ -346,6 +347,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             foreach (string menu in new[] { "town", "castle", "village" })
             {
                 starter.AddGameMenu(menu, "You are in the " + menu + ".", null);
+                starter.AddGameMenuOption(menu, "walk", menu == "village" ? "Take a walk through the village" : "Take a walk around the center", null, game_menu_settlement_walk_on_consequence);
                 starter.AddGameMenuOption(menu, "leave", "Leave", null, game_menu_settlement_leave_on_consequence, true);
             }
         }
@@ -353,6 +355,14 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void game_menu_settlement_leave_on_consequence(MenuCallbackArgs args)
         {
             PlayerEncounter.LeaveSettlement();
+        }
+
+        /// <summary>The player walks the settlement's center: its mission opens.</summary>
+        private void game_menu_settlement_walk_on_consequence(MenuCallbackArgs args)
+        {
+            Settlement settlement = Settlement.CurrentSettlement;
+            Location center = settlement?.LocationComplex.GetLocationWithId(settlement.IsVillage ? "village_center" : "center");
+            CampaignMission.OpenTownCenterMission(center?.GetSceneName(0), center, settlement?.Town?.GetWallLevel() ?? 0);
         }
 
         private void game_menu_stop_waiting_at_village_on_consequence(MenuCallbackArgs args)

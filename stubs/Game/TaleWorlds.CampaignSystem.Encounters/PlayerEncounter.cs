@@ -262,13 +262,13 @@ namespace TaleWorlds.CampaignSystem.Encounters
             if (Current != null) Current._meetingDone = true;
         }
 
-        /// <summary>Opens the mission of the player's battle, unless a mission is already open: the assault of
+        /// <summary>Opens the mission of the player's battle, unless it is won or a mission is already open: the assault of
         /// a besieged settlement with deployment, the assault of a hideout, or a field battle on the scene of
         /// the map patch the main party stands on.</summary>
         public static void StartAttackMission()
         {
             MapEvent battle = Battle;
-            if (battle == null || Mission.Current != null) return;
+            if (battle == null || battle.HasWinner || Mission.Current != null) return;
             Settlement settlement = battle.MapEventSettlement;
             if (settlement != null && (battle.IsSiegeAssault || battle.IsSallyOut))
             {

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using TaleWorlds.CampaignSystem.Actions;
 using TaleWorlds.CampaignSystem.Map;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
@@ -149,15 +150,19 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             FinalizeEvent();
         }
 
-        /// <summary>Ends the battle: every party leaves its side, the battle is unregistered and
-        /// MapEventEnded is raised.</summary>
+        /// <summary>Ends the battle: every party leaves its side, a beaten party with no man left standing
+        /// (other than the player's) is destroyed, the battle is unregistered and MapEventEnded is raised.</summary>
         public void FinalizeEvent()
         {
             if (IsFinalized) return;
             IsFinalized = true;
             Component?.OnBeforeFinalizeInternal();
             CampaignEventDispatcher.Instance.OnMapEventEnded(this);
+            List<PartyBase> beaten = HasWinner ? PartiesOnSide(DefeatedSide).Select(p => p.Party).ToList() : new List<PartyBase>();
+            PartyBase winner = HasWinner ? GetLeaderParty(WinningSide) : null;
             foreach (PartyBase party in InvolvedParties.ToList()) party.MapEventSide = null;
+            foreach (PartyBase party in beaten)
+                if (party.MobileParty != null && party != PartyBase.MainParty && party.NumberOfHealthyMembers == 0) DestroyPartyAction.Apply(winner, party.MobileParty);
             Campaign.Current?.MapEventManager?.OnMapEventFinalized(this);
             Component?.OnFinalizeInternal();
         }

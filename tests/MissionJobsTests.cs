@@ -1,0 +1,71 @@
+using Xunit;
+using static BannerlordTogether.Tests.JoinJobsTests;
+using static BannerlordTogether.Tests.MapJobsTests;
+
+namespace BannerlordTogether.Tests
+{
+    /// <summary>
+    /// Missions as a player opens them, through the stand-in launcher as processes: the co-op battle the host
+    /// starts from the encounter menu with the client's party joined (the host's debug key K fells an enemy),
+    /// the same battle seen by a spectator, and a walk around a town's center.
+    /// </summary>
+    [Collection("Port 47770")]
+    public class MissionJobsTests
+    {
+        [Fact]
+        public void ANativeBattleWithAJoinedClientOpensAndEndsOnBothSides()
+        {
+            using var run = new Run { HostArgs = "--coop-host --coop-hotkeys" };
+            (Proc host, Proc client) = Join(run);
+            host.Answer("[BT] Client ready. Resuming game.", "go Looters");
+            host.Answer("You have met another party.", "");
+            client.Answer("== Campaign map == Bryn", "go Looters");
+            AttackTogether(host);
+
+            host.Answer("== Mission: Battle ==", "ready");
+            client.Answer("== Mission: Battle ==", "ready");
+            Reprint(client, "== Mission: Battle ==", shown => shown.Contains("Defender: 7 active of 7 agents.") && shown.Contains("Main agent: Bryn"));
+            for (int left = 7; left > 0; left--)
+            {
+                Reprint(host, "== Mission: Battle ==", shown => shown.Contains("Defender: " + left + " active"));
+                host.Answer("== Mission: Battle ==", "keys K");
+            }
+            client.WaitFor("[Live Battle] Victory!");
+            host.Answer("== Menu encounter: Looters ==", "Leave");
+            client.WaitFor("[BT] Battle concluded");
+            Assert.Contains("outcome=HostSideWon", run.Log("host"));
+        }
+
+        [Fact]
+        public void ASpectatorSeesTheHostsBattle()
+        {
+            using var run = new Run();
+            Proc host = run.HostSandbox("Direct IP");
+            Proc spectator = run.Launcher("--coop-spectator 127.0.0.1");
+            host.Answer("[BT] Save transfer complete.", "go Looters");
+            spectator.WaitFor("== Campaign map == Arin");
+            AttackTogether(host);
+
+            Reprint(spectator, "== Mission: Battle ==", shown => shown.Contains("Defender: 7 active of 7 agents."));
+        }
+
+        [Fact]
+        public void ATownWalkOpensForTheWalkingPlayer()
+        {
+            using var run = new Run();
+            (Proc host, Proc client) = Join(run);
+            client.Answer("== Campaign map == Bryn", "go Northhold");
+            client.Answer("== Menu town: Northhold ==", "Take a walk");
+
+            client.WaitFor("== Mission: TownCenter == scene town_north_center.");
+            WaitUntil(() => run.Log("client").Contains("[TOWN-WALK] Mission behavior injected"), () => "the town walk behaviour\n" + run.Log("client"));
+        }
+
+        /// <summary>Chooses the module's co-op attack once the encounter menu offers it.</summary>
+        private static void AttackTogether(Proc host)
+        {
+            Reprint(host, "== Menu encounter: Looters ==", shown => shown.Contains(") Attack! (SP Co-op Battle)\n"));
+            host.Answer("== Menu encounter: Looters ==", "Attack! (SP");
+        }
+    }
+}
