@@ -23,7 +23,7 @@ namespace Launcher
             Console.WriteLine("== Mission: " + mission.MissionState?.MissionName + " == scene " + mission.SceneName + (Deploying ? ", deployment" : "") + ".");
             foreach (Team team in mission.Teams.Where(t => mission.AllAgents.Any(a => a.Team == t)))
             {
-                Console.WriteLine("  " + team.Side + (team == mission.PlayerTeam ? " (your side)" : "") + ": " + team.ActiveAgents.Count(a => a.IsHuman)
+                Console.WriteLine("  " + team.Side + (team == mission.PlayerTeam ? " (yours)" : team == mission.PlayerAllyTeam ? " (allies)" : "") + ": " + team.ActiveAgents.Count(a => a.IsHuman)
                     + " active of " + mission.AllAgents.Count(a => a.Team == team && a.IsHuman) + " agents.");
             }
             Agent main = mission.MainAgent;

@@ -1,10 +1,11 @@
 // Stand-in for the game's API: the sandbox's mission manager, which opens the missions the campaign asks
 // for. Each opens as the sandbox opens it: a mission state pushed with a mission that holds the game's
-// own logics for its kind and its views, a team for each side (the player's side the player team) and
-// the place it is in; the state starts the mission on its next frame. The launcher sets it as
+// own logics for its kind and its views, a team for each side (the player's side the player team, and
+// an ally team for the troops of the other parties on that side) and the place it is in; the state starts the mission on its next frame. The launcher sets it as
 // CampaignMission.MissionManager.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SandBox.Conversation.MissionLogics;
 using SandBox.Missions;
 using SandBox.Missions.MissionLogics;
@@ -14,6 +15,7 @@ using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Conversation;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.MapEvents;
+using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Roster;
 using TaleWorlds.CampaignSystem.Settlements.Locations;
 using TaleWorlds.Core;
@@ -99,6 +101,8 @@ namespace SandBox
             mission.Teams.Add(BattleSideEnum.Defender);
             mission.Teams.Add(BattleSideEnum.Attacker);
             mission.PlayerTeam = playerSide == BattleSideEnum.Attacker ? mission.AttackerTeam : mission.DefenderTeam;
+            MapEventSide playerMapEventSide = (PlayerEncounter.Battle ?? MapEvent.PlayerMapEvent)?.GetMapEventSide(playerSide);
+            if (playerMapEventSide != null && playerMapEventSide.Parties.Any(p => p.Party != PartyBase.MainParty)) mission.Teams.Add(playerSide, isPlayerGeneral: false);
             foreach (MissionBehavior logic in logics) mission.AddMissionBehavior(logic);
             foreach (MissionView view in views?.Invoke(mission) ?? Array.Empty<MissionView>()) mission.AddMissionBehavior(view);
             CampaignMission.Current = new MissionPlace(location);

@@ -284,7 +284,7 @@ namespace TaleWorlds.CampaignSystem.Siege
         internal static void ClosePlayerSiege() => FinalizePlayerSiege();
     }
 
-    /// <summary>A battle at a hideout.</summary>
+    /// <summary>A battle at a hideout: the bandit parties in it defend it.</summary>
     public class HideoutEventComponent : MapEventComponent
     {
         public bool IsSendTroops { get; private set; }
@@ -293,6 +293,8 @@ namespace TaleWorlds.CampaignSystem.Siege
         {
             HideoutEventComponent component = Create(new HideoutEventComponent(), attackerParty, defenderParty, MapEvent.BattleTypes.Hideout);
             component.IsSendTroops = isSendTroops;
+            foreach (MobileParty bandit in defenderParty?.Settlement?.Parties.Where(p => p.IsBandit && p.MapEvent == null).ToList() ?? new List<MobileParty>())
+                bandit.Party.MapEventSide = component.MapEvent.DefenderSide;
             return component;
         }
     }

@@ -9,6 +9,7 @@ using TaleWorlds.CampaignSystem.AgentOrigins;
 using TaleWorlds.CampaignSystem.Conversation;
 using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.MapEvents;
+using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.Core;
 using TaleWorlds.Engine;
 using TaleWorlds.Library;
@@ -201,11 +202,12 @@ namespace TaleWorlds.MountAndBlade
             return agent;
         }
 
-        /// <summary>Spawns a troop of a side's party on that side's team, standing in its side's line; the
-        /// player's hero becomes the main agent.</summary>
+        /// <summary>Spawns a troop of a side's party on that side's team (an allied party's on the player's ally
+        /// team), standing in its side's line; the player's hero becomes the main agent.</summary>
         internal Agent SpawnTroop(IAgentOriginBase origin, BattleSideEnum side)
         {
             Team team = side == BattleSideEnum.Attacker ? AttackerTeam : DefenderTeam;
+            if (team == PlayerTeam && PlayerAllyTeam != null && origin is PartyAgentOrigin { Party: var party } && party != PartyBase.MainParty) team = PlayerAllyTeam;
             bool isPlayer = origin.Troop != null && origin.Troop == Hero.MainHero?.CharacterObject && MainAgent == null;
             int rank = _allAgents.Count(agent => agent.Team == team);
             var position = new Vec3(rank % 20 * 2f, (side == BattleSideEnum.Attacker ? -50f : 50f) + rank / 20 * 2f, 0f);

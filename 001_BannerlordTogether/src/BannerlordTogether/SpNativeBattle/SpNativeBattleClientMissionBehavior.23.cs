@@ -186,12 +186,16 @@ namespace BannerlordTogether.SpNativeBattle
 
         /// <summary>
         /// Spawns a local agent for a host spawn no local agent matched. Without host-authoritative
-        /// spawning the first packet only starts an OwnedAgentFallbackDelaySec grace window for the
-        /// vanilla spawn; the owner lane's debug flag can turn the fallback off.
+        /// spawning (a host-placed hideout defender or ambush troop is one) the first packet only starts an
+        /// OwnedAgentFallbackDelaySec grace window for the vanilla spawn; the owner lane's debug flag
+        /// can turn the fallback off.
         /// </summary>
         private Agent TrySpawnFallbackOwnedAgent(Mission mission, BattleAgentSpawnPacket packet)
         {
-            bool useHostAuthoritativeSpawn = UseHostAuthoritativeSpawn();
+            bool useHostAuthoritativeSpawn = UseHostAuthoritativeSpawn()
+                || SpNativeClientSpawnAuthority.IsHostAuthoritativeDefender(packet.TeamSide)
+                || SpNativeClientSpawnAuthority.IsHostAuthoritativeAmbushPlayerRepresentation(packet)
+                || SpNativeClientSpawnAuthority.IsHostAuthoritativeAmbushReinforcement(packet);
             bool clientOwned = packet.OwnerPlayerId == 1;
             bool disabled = clientOwned
                 ? CoopSession.DisableSpNativeClientOwnedFallback
