@@ -3,7 +3,6 @@
 // its battle); the stages are plain state and no cinematic plays.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.AgentOrigins;
 using TaleWorlds.CampaignSystem.Roster;

@@ -568,7 +568,6 @@ namespace TaleWorlds.MountAndBlade
             if (battle == null || battle.HasWinner || side == BattleSideEnum.None || result == null || !(result.PlayerVictory || result.PlayerDefeated)) return;
             battle.SetWinner(result.PlayerVictory ? side : side.GetOppositeSide());
             PlayerEncounter.CampaignBattleResult ??= CampaignBattleResult.GetResult(battle.BattleState);
-            PlayerEncounter.Update();
         }
     }
 }

@@ -8,6 +8,7 @@ using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
+using TestCommands;
 
 namespace BannerlordTogether.SpNativeBattle
 {
@@ -16,11 +17,17 @@ namespace BannerlordTogether.SpNativeBattle
         /// <summary>
         /// The host's per-frame work in a live battle: health snapshot first (so hits this frame
         /// can be undone), then control and input upkeep, native-state polls, and the throttled
-        /// broadcasts to the other peers.
+        /// broadcasts to the other peers. In test mode the harness's waits tick before all of it,
+        /// as the client's mission tick drives its commands.
         /// </summary>
         public override void OnMissionTick(float dt)
         {
             base.OnMissionTick(dt);
+            if (CoopSession.IsTestMode)
+            {
+                BannerlordTogether.Testing.HostTestBehavior.Instance?.TickActiveWaitFromMission(dt);
+                BattleJoinStateFixture.PulseOrderDriver(dt);
+            }
             if (!CoopSession.IsHost || !CoopSession.InSpNativeBattle || CoopSession.Server == null || Mission == null)
                 return;
 
