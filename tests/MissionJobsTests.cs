@@ -31,8 +31,8 @@ namespace BannerlordTogether.Tests
                 host.Answer("== Mission: Battle ==", "keys K");
             }
             client.WaitFor("[Live Battle] Victory!");
-            host.Answer("== Menu encounter: Looters ==", "Leave");
             client.WaitFor("[BT] Battle concluded");
+            host.WaitFor("== Campaign map == Arin");
             Assert.Contains("outcome=HostSideWon", run.Log("host"));
         }
 

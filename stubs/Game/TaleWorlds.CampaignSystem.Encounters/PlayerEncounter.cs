@@ -205,12 +205,13 @@ namespace TaleWorlds.CampaignSystem.Encounters
 
         /// <summary>Moves the encounter on from its state, as the map does each frame: a leave asked for ends
         /// it; with no menu shown its menu opens; after the meeting a party at war is fought (the battle
-        /// starts); with no simulation a battle that is over only goes on to its loot.</summary>
+        /// starts); with no simulation a battle that is over only goes on to its loot, and after its loot the
+        /// encounter ends with the battle.</summary>
         public static void Update()
         {
             PlayerEncounter current = Current;
             if (current == null) return;
-            if (current._leaveEncounter)
+            if (current._leaveEncounter || (current._mapEvent != null && current._mapEvent.HasWinner && current._mapEventState == PlayerEncounterState.LootParty))
             {
                 Finish();
                 return;

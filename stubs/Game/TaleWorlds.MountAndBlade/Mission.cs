@@ -357,9 +357,15 @@ namespace TaleWorlds.MountAndBlade
             }
         }
 
-        /// <summary>Ticks the behaviors and ends the mission when one of them is done.</summary>
+        /// <summary>Ticks the behaviors; once one of them has decided the mission's result, the mission ends
+        /// on the next frame.</summary>
         public void Tick(float dt)
         {
+            if (_resultDecided)
+            {
+                EndMission();
+                return;
+            }
             CurrentTime += dt;
             foreach (var behavior in _missionBehaviors.ToList())
             {
@@ -376,11 +382,11 @@ namespace TaleWorlds.MountAndBlade
                 if (behavior is MissionLogic logic && logic.MissionEnded(ref _pendingResult))
                 {
                     MissionResult = _pendingResult;
+                    _resultDecided = true;
                     foreach (var other in _missionBehaviors.ToList())
                     {
                         other.OnMissionResultReady(MissionResult);
                     }
-                    EndMission();
                     return true;
                 }
             }
@@ -388,6 +394,7 @@ namespace TaleWorlds.MountAndBlade
         }
 
         private MissionResult _pendingResult;
+        private bool _resultDecided;
 
         /// <summary>Ends the mission: each behavior is told, then the mission is no longer current.</summary>
         public void EndMission()
