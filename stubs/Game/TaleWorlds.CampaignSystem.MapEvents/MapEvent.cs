@@ -151,7 +151,8 @@ namespace TaleWorlds.CampaignSystem.MapEvents
         }
 
         /// <summary>Ends the battle: every party leaves its side, a beaten party with no man left standing
-        /// (other than the player's) is destroyed, the battle is unregistered and MapEventEnded is raised.</summary>
+        /// (other than the player's) is destroyed, a settlement whose assault its attackers won is theirs and
+        /// its siege ends, the battle is unregistered and MapEventEnded is raised.</summary>
         public void FinalizeEvent()
         {
             if (IsFinalized) return;
@@ -163,6 +164,11 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             foreach (PartyBase party in InvolvedParties.ToList()) party.MapEventSide = null;
             foreach (PartyBase party in beaten)
                 if (party.MobileParty != null && party != PartyBase.MainParty && party.NumberOfHealthyMembers == 0) DestroyPartyAction.Apply(winner, party.MobileParty);
+            if (IsSiegeAssault && WinningSide == BattleSideEnum.Attacker && MapEventSettlement != null)
+            {
+                ChangeOwnerOfSettlementAction.ApplyBySiege(winner?.LeaderHero, winner?.LeaderHero, MapEventSettlement);
+                MapEventSettlement.SiegeEvent?.FinalizeSiegeEvent();
+            }
             Campaign.Current?.MapEventManager?.OnMapEventFinalized(this);
             Component?.OnFinalizeInternal();
         }

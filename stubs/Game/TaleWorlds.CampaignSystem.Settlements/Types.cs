@@ -89,10 +89,12 @@ namespace TaleWorlds.CampaignSystem.Settlements
         public bool IsVillage => Village != null;
         public bool IsHideout => Hideout != null;
 
+        /// <summary>Gives the settlement its kind; a town's or castle's walls stand in two whole sections.</summary>
         public void SetSettlementComponent(SettlementComponent component)
         {
             SettlementComponent = component;
             component?.SetSettlement(this);
+            if (component is Town && _settlementWallSectionHitPointsRatioList.Count == 0) SetWallSectionHitPointsRatioAtIndex(1, 1f);
         }
 
         // Ownership.
