@@ -48,6 +48,8 @@ namespace BannerlordTogether.Tests
                 host.WaitFor("[multiplayer] Battle");
                 client.WaitFor("[BattleLink] Battle resolved by host.");
                 client.WaitFor("[multiplayer] Battle");
+                // The encounter ends with the battle it applied: the host's map shows again.
+                WaitUntil(() => host.Output.Substring(host.Output.IndexOf("Battle result applied")).Contains("== Campaign map =="), () => "the map after the battle\n" + host.Output);
                 string log = run.Log("host");
                 Assert.Contains("Casualties applied for party main_hero_party_1: killed=3", log);
                 Assert.Contains("Casualties applied for party looters_1: killed=4", log);
