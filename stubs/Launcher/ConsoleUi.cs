@@ -18,6 +18,9 @@ namespace Launcher
     {
         public abstract void Print();
 
+        /// <summary>True when what was printed no longer holds (shown again).</summary>
+        public virtual bool Stale => false;
+
         /// <summary>Runs the answer; false when the line answers nothing (the prompt is shown again).</summary>
         public abstract bool Answer(string line);
 
@@ -66,7 +69,7 @@ namespace Launcher
         {
             Prompt current = _inquiries.Count > 0 ? _inquiries[0] : otherwise;
             if (current == null) return;
-            if (current != _shown)
+            if (current != _shown || current.Stale)
             {
                 _shown = current;
                 current.Print();

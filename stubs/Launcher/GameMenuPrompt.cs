@@ -13,6 +13,8 @@ namespace Launcher
     internal sealed class GameMenuPrompt : Prompt
     {
         private List<GameMenuOption> _options = new List<GameMenuOption>();
+        private string _printed;
+        private DateTime _checked;
 
         public GameMenuPrompt(MenuContext context)
         {
@@ -23,9 +25,25 @@ namespace Launcher
         public MenuContext Context { get; }
         public GameMenu Menu { get; }
 
+        /// <summary>True when the options shown changed since they were printed (checked once a second, as the
+        /// game's menu screen shows its options as their conditions hold).</summary>
+        public override bool Stale
+        {
+            get
+            {
+                if (DateTime.UtcNow - _checked < TimeSpan.FromSeconds(1)) return false;
+                _checked = DateTime.UtcNow;
+                return Shown(Menu.MenuOptions.ToList().Where(o => o.GetConditionsHold(Context))) != _printed;
+            }
+        }
+
+        private static string Shown(IEnumerable<GameMenuOption> options) => string.Join("|", options.Select(o => o.Text + "/" + o.IsEnabled + "/" + o.Tooltip));
+
         public override void Print()
         {
             _options = Menu.MenuOptions.ToList().Where(o => o.GetConditionsHold(Context)).ToList();
+            _printed = Shown(_options);
+            _checked = DateTime.UtcNow;
             object place = (object)Settlement.CurrentSettlement?.Name ?? PlayerEncounter.EncounteredParty?.Name;
             Console.WriteLine("== Menu " + Menu.StringId + (place != null ? ": " + place : "") + " ==");
             Console.WriteLine(Menu.MenuTitle);

@@ -56,6 +56,8 @@ namespace Launcher
 
         private GauntletLayer Focus() => Layers().LastOrDefault(l => l.IsFocusLayer);
 
+        public override bool Stale => !_printedFocus && _under?.Stale == true;
+
         public override void Print()
         {
             _printedFocus = Focus() != null;
