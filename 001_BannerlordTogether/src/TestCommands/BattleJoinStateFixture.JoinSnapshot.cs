@@ -18,6 +18,9 @@ namespace TestCommands
         private static AgentRecord BuildSnapshot(TestCommandPacket command)
         {
             uint battleId = ResolveBattleId(command);
+            // The client tracks no fixture of its own: it takes the battle id from the host's snapshot.
+            if (battleId == 0u && ParseSnapshot(command.ExpectedString, out AgentRecord expected, out _))
+                battleId = expected.Seed;
             if (battleId == 0u)
                 battleId = ResolveTrackedBattleId();
             if (battleId == 0u)
