@@ -28,7 +28,7 @@ namespace BannerlordTogether
         private const float ResendIntervalSeconds = 10f;
 
         private float _sendTimer;
-        private uint _sequenceNumber;
+        private static uint _sequenceNumber; // one count per process: the client reloads its campaign within one session
         private uint _lastRemoteSequenceNumber;
         private DateTime _lastPassiveSnapshotPollUtc = DateTime.MinValue;
         private bool _hasLocalSnapshot;

@@ -138,11 +138,11 @@ namespace TestCommands
                 case "force_missing_lord_party_mirror":
                     return TryForceMissingLordMirror(packet, out observed, out error);
                 case "request_player_army_host_leads_join":
-                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.HostPlayer, PlayerArmyPlayerKind.ClientPlayer, false, packet.AuxValue, out observed, out error);
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.HostPlayer, PlayerArmyPlayerKind.ClientPlayer, true, packet.AuxValue, out observed, out error);
                 case "request_player_army_host_leads_leave":
                     return RequestPlayerArmyAction(PlayerArmyActionKind.Leave, PlayerArmyPlayerKind.HostPlayer, PlayerArmyPlayerKind.ClientPlayer, false, packet.AuxValue, out observed, out error);
                 case "request_player_army_client_leads_join":
-                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.ClientPlayer, PlayerArmyPlayerKind.HostPlayer, false, packet.AuxValue, out observed, out error);
+                    return RequestPlayerArmyAction(PlayerArmyActionKind.Join, PlayerArmyPlayerKind.ClientPlayer, PlayerArmyPlayerKind.HostPlayer, true, packet.AuxValue, out observed, out error);
                 case "request_player_army_client_leads_leave":
                     return RequestPlayerArmyAction(PlayerArmyActionKind.Leave, PlayerArmyPlayerKind.ClientPlayer, PlayerArmyPlayerKind.HostPlayer, false, packet.AuxValue, out observed, out error);
                 case "request_village_raid_war_fixture":
