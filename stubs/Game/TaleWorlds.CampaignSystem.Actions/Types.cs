@@ -264,6 +264,7 @@ namespace TaleWorlds.CampaignSystem.Actions
             Hero leader = mobileParty.LeaderHero;
             CampaignEventDispatcher.Instance.BeforeSettlementEntered(mobileParty, settlement, leader);
             mobileParty.CurrentSettlement = settlement;
+            mobileParty.Position = settlement.GatePosition; // the party stands at the settlement it entered
             if (leader != null) leader.CurrentSettlement = settlement;
             CampaignEventDispatcher.Instance.OnSettlementEntered(mobileParty, settlement, leader);
         }

@@ -185,6 +185,8 @@ namespace TaleWorlds.CampaignSystem
                 }
                 party.Position = Position(e);
                 party.CurrentSettlement = Settlement.Find((string)e.Attribute("settlement"));
+                // a lord or bandit party in a settlement went there, and holds that order while it stays
+                if (party.CurrentSettlement != null && !party.IsGarrison && !party.IsMilitia) party.SetMoveGoToSettlement(party.CurrentSettlement, MobileParty.NavigationType.Default, false);
                 if (party.LeaderHero != null) party.LeaderHero.CurrentSettlement = party.CurrentSettlement;
                 FillRoster(party, party.MemberRoster, e.Elements("Troop"));
                 FillRoster(party, party.PrisonRoster, e.Elements("Prisoner"));
