@@ -195,6 +195,10 @@ namespace TestCommands
                     return TrySendCaravanIntent(out observed, out error);
                 case "request_client_warparty_create_intent":
                     return TrySendWarPartyIntent(out observed, out error);
+                case "disband_client_warparty":
+                    TryParseNonZeroULong(packet.TargetId, out ulong disbandSyncId);
+                    return Done(ClientWarPartyCreationBehavior.TryRequestClientWarPartyDisband(WorldPartyRegistry.FindRegisteredParty(disbandSyncId, WorldPartyKind.WarParty), "e2e"),
+                        "requested", "client war party disband request was not sent syncId=" + packet.TargetId, "", out observed, out error);
                 case "request_local_hideout_deactivate_for_test":
                     return ClearHideoutDefenders(packet.TargetId, out observed, out error);
                 case "enter_hideout_menu_for_test":
