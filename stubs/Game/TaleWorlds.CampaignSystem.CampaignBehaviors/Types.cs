@@ -179,6 +179,8 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             starter.AddGameMenuOption("encounter", "leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
             starter.AddGameMenu("encounter_meeting", "You meet the party's leader.", game_menu_encounter_meeting_on_init);
             starter.AddGameMenu("join_encounter", "A battle is being fought here.", null);
+            starter.AddGameMenuOption("join_encounter", "join_encounter_help_attackers", "Help the attackers.", null, args => game_menu_join_encounter_help_on_consequence(BattleSideEnum.Attacker));
+            starter.AddGameMenuOption("join_encounter", "join_encounter_help_defenders", "Help the defenders.", null, args => game_menu_join_encounter_help_on_consequence(BattleSideEnum.Defender));
             starter.AddGameMenuOption("join_encounter", "join_encounter_leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
             starter.AddGameMenu("prisoner_wait", "You are held prisoner.", null);
         }
@@ -207,6 +209,13 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void break_in_menu_accept_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
         private void game_menu_encounter_abandon_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
         private void game_menu_encounter_leave_on_consequence(MenuCallbackArgs args) { PlayerEncounter.Finish(); }
+
+        /// <summary>The main party joins the battle on that side and its encounter menu follows.</summary>
+        private void game_menu_join_encounter_help_on_consequence(BattleSideEnum side)
+        {
+            PlayerEncounter.JoinBattle(side);
+            GameMenu.SwitchToMenu("encounter");
+        }
 
         private void game_menu_encounter_interrupted_siege_preparations_join_defend_on_consequence(MenuCallbackArgs args)
         {
