@@ -79,6 +79,8 @@ namespace TaleWorlds.CampaignSystem.Party
                 _mapEventSide?.RemovePartyInternal(this);
                 _mapEventSide = value;
                 _mapEventSide?.AddPartyInternal(this);
+                // the parties of an army attached to its leader go into (and out of) the battle with it
+                foreach (MobileParty attached in MobileParty?.AttachedParties.ToList() ?? new List<MobileParty>()) attached.Party.MapEventSide = value;
             }
         }
 
