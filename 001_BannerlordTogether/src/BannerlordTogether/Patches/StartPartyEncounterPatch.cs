@@ -977,6 +977,10 @@ namespace BannerlordTogether.Patches
                     StringComparison.OrdinalIgnoreCase)
                 || string.Equals(
                     suite,
+                    "party-battle-client-join-ai-army-full-gameplay-smoke",
+                    StringComparison.OrdinalIgnoreCase)
+                || string.Equals(
+                    suite,
                     "party-battle-client-join-result-smoke",
                     StringComparison.OrdinalIgnoreCase)
                 || string.Equals(
