@@ -143,6 +143,21 @@ namespace BannerlordTogether.Patches
         }
     }
 
+    [HarmonyPatch(typeof(PlayerEncounter), "Finish")]
+    public static class PlayerEncounterFinishJoinSurfacePatch
+    {
+        private static void Prefix(out (string Menu, MapEvent Battle, MobileParty Party) __state)
+        {
+            __state = (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId,
+                PlayerEncounter.EncounteredBattle, PlayerEncounter.EncounteredMobileParty);
+        }
+
+        private static void Postfix((string Menu, MapEvent Battle, MobileParty Party) __state)
+        {
+            BattleTakeoverManager.Instance?.TryAbortJoinSurfaceOnEncounterFinish(__state.Menu, __state.Battle, __state.Party);
+        }
+    }
+
     [HarmonyPatch(typeof(PlayerEncounter), "JoinBattle")]
     public static class PlayerEncounterJoinBattlePatch
     {
