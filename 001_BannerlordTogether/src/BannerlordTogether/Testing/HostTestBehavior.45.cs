@@ -661,7 +661,7 @@ namespace BannerlordTogether.Testing
             public string ClientWarPartyVisibleLeaderId => HostName;
             public string ClientWarPartyRegistryClientLeaderId => HostName;
             public string ClientWarPartyRegistryHostProxyId => ClientName;
-            public string ClientWarPartyCompanionOfId => ClientName;
+            public string ClientWarPartyCompanionOfId => Clan;
             public string ClientCaravanCompanionOfHeroId => ClientName;
             public string ClientWarPartyRegistryDebugLabel => Reason;
 
