@@ -18,6 +18,29 @@ namespace BannerlordTogether.Tests
         [Fact]
         public void PauseSmokeSuiteRunsBetweenHostAndClientAndPasses()
         {
+            string text = RunSuite("pause-smoke");
+            Assert.Contains("[BT TEST] Suite: pause-smoke", text);
+            // A step the client answers: the host's runner got the client's report back.
+            Assert.Contains("TEST|PauseSmoke_ClientPlayableAfterUnpause|PASSED|", text);
+            Match result = Regex.Match(text, @"^RESULT:(\d+)/(\d+):PASSED\r?$", RegexOptions.Multiline);
+            Assert.True(result.Success, text);
+            Assert.Equal(result.Groups[2].Value, result.Groups[1].Value);
+        }
+
+        /// <summary>
+        /// Leaving a host battle's join menu ends the client's takeover of it, so the client can
+        /// click the battle's parties again and gets the join menu anew.
+        /// </summary>
+        [Fact]
+        public void ClientJoinsAHostBattleAgainAfterLeavingItsJoinMenu()
+        {
+            string text = RunSuite("party-battle-client-join-full-gameplay-smoke");
+            Assert.Contains("TEST|PartyBattleClientJoinFullGameplay_ClientImmediateReClickLord|PASSED|", text);
+            Assert.Contains("TEST|PartyBattleClientJoinFullGameplay_ClientEnemyNativeContactJoin|PASSED|", text);
+        }
+
+        private static string RunSuite(string suite)
+        {
             using var run = new Run();
             string report = Path.Combine(run.Dir, "report.txt");
 
@@ -25,7 +48,7 @@ namespace BannerlordTogether.Tests
             run.HostSandbox("Direct IP").Stop();
             string save = Path.GetFileNameWithoutExtension(Directory.GetFiles(Path.Combine(run.Dir, "saves"), "*.sav").Single());
 
-            string harness = "--coop-test --coop-test-auto-run --coop-test-suite pause-smoke --coop-test-output \"" + report + "\"";
+            string harness = "--coop-test --coop-test-auto-run --coop-test-suite " + suite + " --coop-test-output \"" + report + "\"";
             Run.WaitForHostPortFree();
             Proc host = run.Launcher("--coop-host " + harness + " --coop-test-autoload-save " + save);
             host.WaitFor("[launcher] Loading saved game " + save);
@@ -33,14 +56,7 @@ namespace BannerlordTogether.Tests
             client.Answer("== Select Character ==", "1");
             client.Answer("== Character creation ==", "Bryn");
             WaitUntil(() => Run.Read(report).Contains("RESULT:"), () => "the harness's report\n" + host.Output + "\n" + client.Output);
-
-            string text = Run.Read(report);
-            Assert.Contains("[BT TEST] Suite: pause-smoke", text);
-            // A step the client answers: the host's runner got the client's report back.
-            Assert.Contains("TEST|PauseSmoke_ClientPlayableAfterUnpause|PASSED|", text);
-            Match result = Regex.Match(text, @"^RESULT:(\d+)/(\d+):PASSED\r?$", RegexOptions.Multiline);
-            Assert.True(result.Success, text);
-            Assert.Equal(result.Groups[2].Value, result.Groups[1].Value);
+            return Run.Read(report);
         }
     }
 }
