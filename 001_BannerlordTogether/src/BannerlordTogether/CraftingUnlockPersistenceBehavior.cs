@@ -47,6 +47,7 @@ namespace BannerlordTogether
         {
             Instance = this;
             LoadSidecar();
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, starter => RestoreAfterLoad());
         }
 
         public override void SyncData(IDataStore dataStore) { }

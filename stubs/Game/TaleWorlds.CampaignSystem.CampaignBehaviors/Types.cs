@@ -109,7 +109,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             string opened = string.Join(" ", _openedPartsDictionary.SelectMany(e => e.Value.Select(p => e.Key.StringId + "|" + p.StringId)));
             if (!dataStore.SyncData("_openedPartsDictionary", ref opened) || dataStore.IsSaving) return;
             foreach (string[] ids in opened.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Split('|')))
-                OpenPart(MBObjectManager.Instance.GetObject<CraftingPiece>(ids[1]), MBObjectManager.Instance.GetObject<CraftingTemplate>(ids[0]), false);
+                AddOpenedPart(MBObjectManager.Instance.GetObject<CraftingPiece>(ids[1]), MBObjectManager.Instance.GetObject<CraftingTemplate>(ids[0]));
         }
 
         /// <summary>Gives every town its order slots and every template its opened parts, at first those given by default.</summary>
@@ -145,7 +145,11 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             slots.Slots[orderSlot] = new CraftingOrder(orderOwner, orderSlot, MBRandom.RandomInt(1000));
         }
 
-        private void OpenPart(CraftingPiece selectedPiece, CraftingTemplate craftingTemplate, bool showNotification = true)
+        private void OpenPart(CraftingPiece selectedPiece, CraftingTemplate craftingTemplate, bool showNotification = true) =>
+            AddOpenedPart(selectedPiece, craftingTemplate);
+
+        /// <summary>A loaded part is kept as it was saved; only OpenPart is the player opening one.</summary>
+        private void AddOpenedPart(CraftingPiece selectedPiece, CraftingTemplate craftingTemplate)
         {
             if (selectedPiece == null || craftingTemplate == null) return;
             if (!_openedPartsDictionary.TryGetValue(craftingTemplate, out List<CraftingPiece> parts))

@@ -442,6 +442,16 @@ namespace BannerlordTogether.Patches
 		}
 	}
 
+	[HarmonyPatch(typeof(CraftingCampaignBehavior), "OpenPart")]
+	internal static class CraftingUnlockOpenPartCapturePatch
+	{
+		/// <summary>A part the player opens goes into the local unlock sidecar (piece, template).</summary>
+		private static void Postfix(CraftingPiece __0, CraftingTemplate __1)
+		{
+			CraftingUnlockPersistenceBehavior.Instance?.Capture(__1?.StringId, __0?.StringId);
+		}
+	}
+
 	[HarmonyPatch(typeof(CraftingCampaignBehavior), "InitializeLists")]
 	internal static class CraftingUnlockInitializeListsDiagnosticsPatch
 	{
