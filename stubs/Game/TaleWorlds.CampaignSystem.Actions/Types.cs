@@ -169,11 +169,14 @@ namespace TaleWorlds.CampaignSystem.Actions
         private static void ApplyInternal(PartyBase destroyerParty, MobileParty destroyedParty)
         {
             if (destroyedParty == null) return;
+            Settlement hideout = destroyedParty.IsBandit && destroyedParty.CurrentSettlement?.Hideout != null ? destroyedParty.CurrentSettlement : null;
             CampaignEventDispatcher.Instance.OnMobilePartyDestroyed(destroyedParty, destroyerParty);
             foreach (TroopRosterElement element in destroyedParty.MemberRoster.GetTroopRoster())
                 if (element.Character?.HeroObject != null && element.Character.HeroObject.PartyBelongedTo == destroyedParty)
                     element.Character.HeroObject.PartyBelongedTo = null;
             destroyedParty.RemovePartyInternal();
+            // A hideout whose last bandit party is destroyed is deactivated.
+            if (hideout != null && !hideout.Hideout.IsInfested) CampaignEventDispatcher.Instance.OnHideoutDeactivated(hideout);
         }
 
         public static void Apply(PartyBase destroyerParty, MobileParty destroyedParty) => ApplyInternal(destroyerParty, destroyedParty);

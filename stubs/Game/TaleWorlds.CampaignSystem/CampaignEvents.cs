@@ -240,6 +240,11 @@ namespace TaleWorlds.CampaignSystem
             CampaignEvents.MobilePartyDestroyed.Invoke(mobileParty, destroyerParty);
         }
 
+        public virtual void OnHideoutDeactivated(Settlement hideout)
+        {
+            CampaignEvents.OnHideoutDeactivatedEvent.Invoke(hideout);
+        }
+
         public virtual void OnMapEventStarted(MapEvent mapEvent, PartyBase attackerParty, PartyBase defenderParty)
         {
             CampaignEvents.MapEventStarted.Invoke(mapEvent, attackerParty, defenderParty);
