@@ -87,6 +87,8 @@ namespace TaleWorlds.CampaignSystem
         {
             _leader = leader;
             if (leader != null && leader.Clan != this) leader.Clan = this;
+            // A clan's leader is one of its lords.
+            if (leader != null) leader.Occupation = Occupation.Lord;
         }
 
         public Kingdom Kingdom
