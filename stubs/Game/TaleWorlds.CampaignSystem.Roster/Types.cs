@@ -135,6 +135,9 @@ namespace TaleWorlds.CampaignSystem.Roster
             {
                 if (isIn) hero.PartyBelongedTo = OwnerParty.MobileParty;
                 else if (hero.PartyBelongedTo == OwnerParty.MobileParty) hero.PartyBelongedTo = null;
+                // A hero who leaves the party no longer leads it.
+                var component = OwnerParty.MobileParty.PartyComponent;
+                if (!isIn && component?.Leader == hero) component.ChangePartyLeader(null);
             }
         }
 
