@@ -200,13 +200,17 @@ namespace BannerlordTogether.SpNativeBattle
                    $"fallback={_clientMainFallbacks}/{_hostFallbacks}/{_clientFallbacks} invalidNeutral={GetInvalidHostNeutralAgentSpawnCount()}";
         }
 
-        /// <summary>Troops (non-hero agents) and heroes of one owner.</summary>
+        /// <summary>
+        /// Troops (every agent, heroes among them, as the suites' "total|heroes" signature counts)
+        /// and heroes of one owner.
+        /// </summary>
         private static SpawnComposition Describe(byte owner)
         {
             var composition = new SpawnComposition();
             foreach (BattleAgentSpawnPacket packet in _spawns.Values.Where(p => p.OwnerPlayerId == owner))
             {
-                if (string.IsNullOrEmpty(packet.HeroStringId)) composition.Troops++; else composition.Heroes++;
+                composition.Troops++;
+                if (!string.IsNullOrEmpty(packet.HeroStringId)) composition.Heroes++;
             }
             return composition;
         }
@@ -229,20 +233,13 @@ namespace BannerlordTogether.SpNativeBattle
         }
 
         /// <summary>
-        /// Client: the composition the E2E scene expects, agents on the local player's side and
-        /// on the other side, and the non-client agents of side 0 (R0) and side 1 (R1).
+        /// Client: the composition the E2E scene expects, as the host checks it: the host's agents
+        /// and the client's (each its main hero, companions and troops), then the host's heroes
+        /// and the client's.
         /// </summary>
-        internal static bool a(int expectedFriendly, int expectedEnemy, int expectedR0Companions, int expectedR1Companions, out string detail)
+        internal static bool a(int expectedHostAgents, int expectedClientAgents, int expectedHostHeroes, int expectedClientHeroes, out string detail)
         {
-            byte localSide = (byte)(_spawns.Values.Where(p => p.ControllingPlayerId == 1).Select(p => (int)p.TeamSide).FirstOrDefault());
-            int friendly = _spawns.Values.Count(p => p.TeamSide == localSide);
-            int enemy = _spawns.Count - friendly;
-            int r0 = _spawns.Values.Count(p => p.TeamSide == 0 && p.OwnerPlayerId != 1);
-            int r1 = _spawns.Values.Count(p => p.TeamSide == 1 && p.OwnerPlayerId != 1);
-            detail = $"friendly={friendly}/{expectedFriendly};enemy={enemy}/{expectedEnemy};" +
-                     $"r0={r0}/{expectedR0Companions};r1={r1}/{expectedR1Companions}";
-            return friendly == expectedFriendly && enemy == expectedEnemy &&
-                   r0 == expectedR0Companions && r1 == expectedR1Companions;
+            return MatchesExpectedFromClient(expectedClientAgents, expectedHostAgents, expectedClientHeroes, expectedHostHeroes, out detail);
         }
 
         internal static SpawnComposition DescribeHostSpawnComposition() => Describe(255);
