@@ -45,7 +45,8 @@ namespace Authority
 
         /// <summary>
         /// Reuses the cached mirror, then a loaded hero with the same id that is not the local
-        /// player's, and otherwise creates one from a template. source names the path taken; null
+        /// player's nor the mirror of another original (ids made on two machines can meet), and
+        /// otherwise creates one from a template. source names the path taken; null
         /// is returned for an empty id, no campaign or no usable template.
         /// </summary>
         internal static Hero GetRemoteCompanion(
@@ -81,6 +82,7 @@ namespace Authority
             if (loadedHero != null &&
                 loadedHero != Hero.MainHero &&
                 loadedHero.IsAlive &&
+                !RemoteMirrorsByOriginalId.ContainsValue(loadedHero) &&
                 !CompanionMirror.IsFamilyMemberCollision(loadedHero, out _))
             {
                 RemoteMirrorsByOriginalId[originalStringId] = loadedHero;

@@ -1347,6 +1347,12 @@ namespace BannerlordTogether.Network
                 return false;
             }
 
+            // The harness's commands to the client go on in a battle (its in-battle checks).
+            if (packetType == (byte)PacketType.TestCommand)
+            {
+                return false;
+            }
+
             return true;
         }
 

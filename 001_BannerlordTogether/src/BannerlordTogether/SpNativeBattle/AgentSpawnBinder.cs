@@ -225,7 +225,8 @@ namespace BannerlordTogether.SpNativeBattle
                    client.Troops == clientTroops && client.Heroes == clientHeroes;
         }
 
-        internal static bool MatchesExpectedFromClient(int clientTroops, int hostTroops, int clientHeroes, int hostHeroes, out string detail)
+        /// <summary>Client: the host's check, handed the same pairing (the host's side first).</summary>
+        internal static bool MatchesExpectedFromClient(int hostTroops, int clientTroops, int hostHeroes, int clientHeroes, out string detail)
         {
             bool matches = MatchesExpected(hostTroops, clientTroops, hostHeroes, clientHeroes, out string composition);
             detail = "fromClient;" + composition;
@@ -239,7 +240,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         internal static bool a(int expectedHostAgents, int expectedClientAgents, int expectedHostHeroes, int expectedClientHeroes, out string detail)
         {
-            return MatchesExpectedFromClient(expectedClientAgents, expectedHostAgents, expectedClientHeroes, expectedHostHeroes, out detail);
+            return MatchesExpectedFromClient(expectedHostAgents, expectedClientAgents, expectedHostHeroes, expectedClientHeroes, out detail);
         }
 
         internal static SpawnComposition DescribeHostSpawnComposition() => Describe(255);
