@@ -99,7 +99,14 @@ namespace BannerlordTogether.SpNativeBattle
             _lastManifest = null;
         }
 
-        internal static void F() => ClearEntitySnapshotsForBattleLifecycle();
+        /// <summary>
+        /// The campaign's restore after a battle: the ledger stays for the checks read after the
+        /// battle's cleanup (the client's composition and neutral agents); the next battle's start
+        /// clears it.
+        /// </summary>
+        internal static void F()
+        {
+        }
 
         internal static void ClearEntitySnapshotsForBattleLifecycle()
         {
