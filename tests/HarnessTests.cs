@@ -39,6 +39,16 @@ namespace BannerlordTogether.Tests
             Assert.Contains("TEST|PartyBattleClientJoinFullGameplay_ClientEnemyNativeContactJoin|PASSED|", text);
         }
 
+        [Fact]
+        public void FieldBattleSuiteChecksTheClientWhileBothStandInTheBattle()
+        {
+            // A co-op field battle with the joined client: the host's commands reach the client in
+            // the battle, and the mission's kill cheat fells the 25 enemies the burst asks for.
+            string text = RunSuite("spnative-ts25-save-roster-field-smoke");
+            Assert.Contains("TEST|SpNativeTs25SaveRosterFieldSmoke_ClientSceneActive|PASSED|", text);
+            Assert.Contains("TEST|SpNativeTs25SaveRosterFieldSmoke_HostCheatKillEnemy|PASSED|", text);
+        }
+
         private static string RunSuite(string suite)
         {
             using var run = new Run();
@@ -55,8 +65,11 @@ namespace BannerlordTogether.Tests
             Proc client = run.Launcher("--coop-client 127.0.0.1 " + harness);
             client.Answer("== Select Character ==", "1");
             client.Answer("== Character creation ==", "Bryn");
-            WaitUntil(() => Run.Read(report).Contains("RESULT:"), () => "the harness's report\n" + host.Output + "\n" + client.Output);
-            return Run.Read(report);
+            // A battle suite runs past one wait's limit: each wait is for the report's next line.
+            string text;
+            while (!(text = Run.Read(report)).Contains("RESULT:"))
+                WaitUntil(() => Run.Read(report).Length > text.Length, () => "the harness's report\n" + host.Output + "\n" + client.Output);
+            return text;
         }
     }
 }
