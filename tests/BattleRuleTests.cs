@@ -35,7 +35,8 @@ namespace BannerlordTogether.Tests
                 AgentSpawnBinder.A(Spawn("b1", 5, 1, 255, "archer"));
                 AgentSpawnBinder.A(Spawn("b1", 6, 255, 255, "looter"));
 
-                Assert.True(AgentSpawnBinder.MatchesExpected(1, 2, 1, 1, out string detail), detail);
+                // Each owner's agents, heroes among them, and its heroes.
+                Assert.True(AgentSpawnBinder.MatchesExpected(2, 3, 1, 1, out string detail), detail);
                 Assert.False(AgentSpawnBinder.A(out _));
 
                 // A player's hero spawned from nobody's party makes the composition invalid.
@@ -45,7 +46,7 @@ namespace BannerlordTogether.Tests
 
                 // The first spawn of another battle starts a fresh ledger.
                 AgentSpawnBinder.A(Spawn("b2", 1, 0, 0, "host_lord", "host_lord"));
-                Assert.True(AgentSpawnBinder.MatchesExpected(0, 0, 1, 0, out detail), detail);
+                Assert.True(AgentSpawnBinder.MatchesExpected(1, 0, 1, 0, out detail), detail);
                 Assert.False(AgentSpawnBinder.A(out _));
             }
             finally
