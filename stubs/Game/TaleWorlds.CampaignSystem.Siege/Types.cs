@@ -218,6 +218,8 @@ namespace TaleWorlds.CampaignSystem.Siege
         {
             _besiegerParties.Remove(party);
             if (_leaderParty == party) _leaderParty = _besiegerParties.FirstOrDefault();
+            // A camp left with no party ends its siege.
+            if (_besiegerParties.Count == 0) SiegeEvent?.FinalizeSiegeEvent();
         }
 
         public IEnumerable<PartyBase> GetInvolvedPartiesForEventType(MapEvent.BattleTypes mapEventType = MapEvent.BattleTypes.Siege) =>
