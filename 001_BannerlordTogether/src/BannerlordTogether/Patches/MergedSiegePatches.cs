@@ -239,4 +239,17 @@ namespace BannerlordTogether.Patches
             return true;
         }
     }
+
+    /// <summary>
+    /// A sally-out against a remote player's ghost is taken over by the host's bridge, which asks
+    /// that player to start it; any other sally-out runs natively.
+    /// </summary>
+    [HarmonyPatch(typeof(TaleWorlds.CampaignSystem.Actions.StartBattleAction), nameof(TaleWorlds.CampaignSystem.Actions.StartBattleAction.ApplyStartSallyOut))]
+    internal static class BridgeGhostTargetedSallyOutPatch
+    {
+        private static bool Prefix(TaleWorlds.CampaignSystem.Settlements.Settlement settlement, TaleWorlds.CampaignSystem.Party.MobileParty defenderParty)
+        {
+            return BattleSyncBehavior.Instance?.TryBridgeGhostTargetedSallyOut(settlement, defenderParty) != true;
+        }
+    }
 }
