@@ -188,6 +188,7 @@ namespace TaleWorlds.MountAndBlade
                 NameTextObject = agentBuildData.AgentCharacter?.Name,
                 SpawnEquipment = agentBuildData.AgentOverridenSpawnEquipment,
                 BodyPropertiesValue = agentBuildData.AgentBodyProperties,
+                AgentFlags = TaleWorlds.CampaignSystem.GameState.AgentFlag.CanAttack,
             };
             if (agentBuildData.AgentInitialPositionSet) agent.Position = agentBuildData.AgentInitialPosition;
             agent.SetTeam(agentBuildData.AgentTeam, false);
@@ -302,7 +303,7 @@ namespace TaleWorlds.MountAndBlade
 
         public Vec2 GetClosestBoundaryPosition(Vec2 position) => position;
 
-        /// <summary>Kills the agents the flags name: every agent, the player's enemies, the mounts or the main agent.</summary>
+        /// <summary>Kills every agent, or one agent the flags name: an enemy of the player, a mount or the main agent.</summary>
         public bool KillCheats(bool killAll, bool killEnemy, bool killHorse, bool killYourself)
         {
             var killed = false;
@@ -315,6 +316,8 @@ namespace TaleWorlds.MountAndBlade
                 if (!kill) continue;
                 agent.MakeDead(true, ActionIndexCache.act_none);
                 killed = true;
+                // Short of killing all, each use of the cheat fells one agent.
+                if (!killAll) break;
             }
             return killed;
         }
