@@ -27,6 +27,7 @@ namespace TestCommands
                 case "spnative_live_host_neutral_agent_count_at_least":
                 case "spnative_live_client_neutral_agent_count_at_least":
                 case "settlement_garrison_total_at_least":
+                case "lords_hall_defender_priority_at_least":
                     // Passes only on exactly 1. Any other integer fails, including 2 or a raw
                     // count accidentally written in place of the flag.
                     return observation.IntValue == 1;
@@ -499,6 +500,7 @@ namespace TestCommands
                 case "owner_clan_id":
                 case "settlement_owner_clan_id":
                 case "settlement_map_faction_id":
+                case "current_siege_state":
                 case "settlement_garrison_roster_hash":
                 case "settlement_garrison_finance_snapshot":
                 case "clan_kingdom_id":

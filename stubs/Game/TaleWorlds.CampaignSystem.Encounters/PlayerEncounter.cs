@@ -300,7 +300,8 @@ namespace TaleWorlds.CampaignSystem.Encounters
             battle.SetWinner(Current.PlayerSide);
         }
 
-        public static void SetPlayerSiegeContinueWithDefenderPullBack() { }
+        /// <summary>The defenders pulled back into the keep: the siege of the settlement goes on in its lord's hall.</summary>
+        public static void SetPlayerSiegeContinueWithDefenderPullBack() { EncounterSettlement?.SetSiegeState(Settlement.SiegeState.InTheLordsHall); }
 
         public static void EndBattleByCheat(bool forcePlayerToRun)
         {

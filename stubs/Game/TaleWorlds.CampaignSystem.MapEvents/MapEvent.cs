@@ -386,6 +386,12 @@ namespace TaleWorlds.CampaignSystem.MapEvents
 
         public override bool MissionEnded(ref MissionResult missionResult)
         {
+            // Defenders who pulled back from the walls hold the keep: the siege goes on there.
+            if (_isEnemyDefenderPulledBack)
+            {
+                missionResult = new MissionResult(BattleState.DefenderPullBack, false, false, false);
+                return true;
+            }
             BattleSideEnum playerSide = Mission.PlayerTeam?.Side ?? BattleSideEnum.None;
             BattleSideEnum winner = PlayerVictory ? playerSide : EnemyVictory ? playerSide.GetOppositeSide() : BattleSideEnum.None;
             missionResult = winner == BattleSideEnum.None ? null
