@@ -1,5 +1,7 @@
 // Stand-in for the game's API: sandbox mission logics for battles, stealth areas and location agents.
 using System.Collections.Generic;
+using TaleWorlds.CampaignSystem.Encounters;
+using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.MountAndBlade;
 
@@ -52,11 +54,15 @@ namespace SandBox.Missions.MissionLogics
         }
     }
 
-    /// <summary>Applies a siege battle's outcome to the campaign's siege when the mission ends.</summary>
+    /// <summary>Applies a siege battle's outcome to the campaign's siege when the mission ends: attackers who
+    /// won the lord's hall are inside the settlement.</summary>
     public class CampaignSiegeStateHandler : MissionLogic
     {
         protected override void OnEndMission()
         {
+            Settlement settlement = PlayerEncounter.EncounterSettlement;
+            if (Mission.MissionResult?.BattleState == BattleState.AttackerVictory && settlement?.CurrentSiegeState == Settlement.SiegeState.InTheLordsHall)
+                settlement.SetSiegeState(Settlement.SiegeState.InsideSettlement);
         }
     }
 

@@ -74,7 +74,7 @@ namespace TaleWorlds.CampaignSystem.Encounters
         public bool ForceVolunteers { get; set; }
         public PlayerEncounterState EncounterState => _mapEventState;
 
-        /// <summary>Binds the encounter to the battle the main party is already in.</summary>
+        /// <summary>Binds the encounter to the battle the main party is already in; it waits on that battle.</summary>
         public static void Init()
         {
             PlayerEncounter current = Current;
@@ -87,6 +87,7 @@ namespace TaleWorlds.CampaignSystem.Encounters
             current.PlayerSide = main.Party.Side;
             current._encounteredParty = mapEvent.GetLeaderParty(main.Party.OpponentSide);
             current._encounterSettlement = mapEvent.MapEventSettlement;
+            current._mapEventState = PlayerEncounterState.Wait;
         }
 
         public void Init(PartyBase attackerParty, PartyBase defenderParty, Settlement settlement = null)
