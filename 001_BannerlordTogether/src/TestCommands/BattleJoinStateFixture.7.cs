@@ -1815,8 +1815,8 @@ namespace TestCommands
                         return false;
                     }
                     var localName = Clan.PlayerClan?.Name?.ToString() ?? "";
-                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanName, StringComparison.Ordinal) ? 1 : 0);
-                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName;
+                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanId, StringComparison.Ordinal) ? 1 : 0);
+                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanId;
                     return true;
                 case "local_player_clan_tier_matches_remote_snapshot":
                     var tierSync = ClanModeSyncBehavior.Instance;
