@@ -232,15 +232,16 @@ namespace TestCommands
                     return Done(ApplyWorkshopCapital(packet.ExpectedInt, true, out message), "set", message, message, out observed, out error);
                 case "request_shared_clan_workshop_fixture_set_capital_silent":
                     return Done(ApplyWorkshopCapital(packet.ExpectedInt, false, out message), "set", message, message, out observed, out error);
+                // The direct fixtures assign OwnerClan (changeClanOwner false); the native one runs the owner action.
                 case "request_shared_clan_fief_fixture_create_direct_owner":
-                    return Done(ActivateFiefFixture(true, out message, out detail), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_direct_owner_with_governor":
-                    return Done(ActivateFiefFixture(true, out message, out detail, requireGovernor: true), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail, setPlayerClanGovernor: true), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_direct_owner_no_governor":
                 case "request_shared_clan_fief_fixture_create_remote_owner_no_governor":
-                    return Done(ActivateFiefFixture(true, out message, out detail, requireVacantGovernor: true), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail, requireVacantGovernor: true, sameGovernorAlreadyActive: packet.Key.Contains("_remote_")), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_native_default_owner":
-                    return Done(ActivateFiefFixture(false, out message, out detail), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(true, out message, out detail), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_restore_from_sidecar":
                     return Done(LoadFiefFixtureFromSidecar(out message), "restored", message, message, out observed, out error);
                 case "request_shared_clan_fief_fixture_restore_owner_native_sync":

@@ -91,6 +91,8 @@ namespace TaleWorlds.CampaignSystem.Actions
             if (settlement == null) return;
             Hero oldOwner = settlement.Owner;
             settlement.OwnerClan = newOwner?.Clan;
+            // A governor of another clan leaves the town with its old owner.
+            if (settlement.Town?.Governor != null && settlement.Town.Governor.Clan != newOwner?.Clan) settlement.Town.Governor = null;
             foreach (Village village in settlement.BoundVillages)
                 village.Settlement.OwnerClan = newOwner?.Clan;
             CampaignEventDispatcher.Instance.OnSettlementOwnerChanged(settlement, false, newOwner, oldOwner, capturerHero, detail);

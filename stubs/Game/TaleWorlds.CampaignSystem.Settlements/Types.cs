@@ -236,7 +236,19 @@ namespace TaleWorlds.CampaignSystem.Settlements
 
         public bool IsCastle { get; set; }
         public bool IsTown => !IsCastle;
-        public Hero Governor { get; set; }
+        private Hero _governor;
+
+        /// <summary>The governor points back to the town it governs.</summary>
+        public Hero Governor
+        {
+            get => _governor;
+            set
+            {
+                if (_governor?.GovernorOf == this) _governor.GovernorOf = null;
+                _governor = value;
+                if (value != null) value.GovernorOf = this;
+            }
+        }
         public Workshop[] Workshops { get; set; }
         public float Prosperity { get; set; } = 1000f;
         public float Loyalty { get; set; } = 50f;
