@@ -138,8 +138,9 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
         public static void ApplyByDeath(Workshop workshop, Hero newOwner) =>
             ApplyInternal(workshop, newOwner, workshop.WorkshopType, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);
 
+        /// <summary>The buyer pays the player the workshop's price for a notable.</summary>
         public static void ApplyByPlayerSelling(Workshop workshop, Hero newOwner, WorkshopType type) =>
-            ApplyInternal(workshop, newOwner, type, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);
+            ApplyInternal(workshop, newOwner, type, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, Campaign.Current?.Models?.WorkshopModel?.GetCostForNotable(workshop) ?? 0);
     }
 
     public static class ChangeProductionTypeOfWorkshopAction

@@ -77,8 +77,6 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinan
         private void ExecuteSellWorkshop()
         {
             Hero buyer = Workshop.Settlement?.Notables.FirstOrDefault(h => h.IsAlive);
-            int price = Campaign.Current?.Models?.WorkshopModel?.GetCostForNotable(Workshop) ?? 0;
-            if (Hero.MainHero != null) Hero.MainHero.Gold += price;
             ChangeOwnerOfWorkshopAction.ApplyByPlayerSelling(Workshop, buyer, Workshop.WorkshopType);
             _onRefresh?.Invoke();
         }
