@@ -209,6 +209,9 @@ namespace TestCommands
                     return ProbeSyncIdCaravanFinance(out error, out observed);
                 case "request_client_caravan_finance_snapshot_payable_probe":
                     return ProbeClientCaravanPayout(packet.TargetId, out error, out observed);
+                case "request_workshop_caravan_full_sync":
+                    BannerlordTogether.WorkshopCaravanSyncBehavior.Instance?.SendFullSync();
+                    return Done(BannerlordTogether.WorkshopCaravanSyncBehavior.Instance != null, "requested", "workshop sync behavior not active", "", out observed, out error);
                 // The plain policy is the suites' non-default one: inputs from the warehouse, half the stock to it.
                 case "request_shared_clan_workshop_fixture_set_warehouse_policy":
                     return SetWorkshopWarehouseInputs(true, 0.5f, out error, out observed);
