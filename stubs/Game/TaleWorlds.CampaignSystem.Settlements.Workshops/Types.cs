@@ -66,7 +66,17 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
         private WorkshopData[] _workshopData = Array.Empty<WorkshopData>();
         private KeyValuePair<Settlement, ItemRoster>[] _warehouseRosterPerSettlement = Array.Empty<KeyValuePair<Settlement, ItemRoster>>();
 
-        public override void RegisterEvents() { }
+        /// <summary>Every town has its warehouse from the campaign's start.</summary>
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, starter => AddWarehouses());
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, starter => AddWarehouses());
+        }
+
+        private void AddWarehouses()
+        {
+            foreach (Settlement settlement in Settlement.All.Where(s => s.Town != null)) GetWarehouseRoster(settlement);
+        }
 
         public override void SyncData(IDataStore dataStore) { }
 

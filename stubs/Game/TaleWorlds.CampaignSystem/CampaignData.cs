@@ -118,6 +118,9 @@ namespace TaleWorlds.CampaignSystem
 
             foreach (XElement e in Items(root, "WorkshopTypes"))
                 MBObjectManager.Instance.RegisterObject(new WorkshopType(Id(e)) { Name = Text(e) });
+            foreach (XElement e in Items(root, "Items"))
+                if (MBObjectManager.Instance.GetObject<TaleWorlds.Core.ItemObject>(Id(e)) == null)
+                    MBObjectManager.Instance.RegisterObject(new TaleWorlds.Core.ItemObject(Id(e)) { Name = Text(e) });
 
             foreach (XElement e in Items(root, "CraftingTemplates"))
             {
@@ -242,6 +245,7 @@ namespace TaleWorlds.CampaignSystem
                 Attr("settlement", h.PartyBelongedTo == null ? h.StayingInSettlement?.StringId : null)))));
 
             root.Add(new XElement("WorkshopTypes", MBObjectManager.Instance.GetObjectTypeList<WorkshopType>().Select(t => new XElement("WorkshopType", Attr("id", t.StringId), Attr("name", t.Name)))));
+            root.Add(new XElement("Items", MBObjectManager.Instance.GetObjectTypeList<TaleWorlds.Core.ItemObject>().Where(i => !i.IsCraftedByPlayer).Select(i => new XElement("Item", Attr("id", i.StringId), Attr("name", i.Name)))));
 
             root.Add(new XElement("CraftingTemplates", CraftingTemplate.All.Select(t => new XElement("CraftingTemplate", Attr("id", t.StringId),
                 t.BuildOrders == null ? null : Attr("buildOrders", string.Join(" ", t.BuildOrders)),
