@@ -119,12 +119,15 @@ namespace TaleWorlds.CampaignSystem.Settlements
         {
             if (hero == null || _heroesWithoutPartyCache.Contains(hero)) return;
             _heroesWithoutPartyCache.Add(hero);
+            // The merchants, artisans and gang leaders who live in it are its notables.
+            if (hero.Occupation == Occupation.Merchant || hero.Occupation == Occupation.Artisan || hero.Occupation == Occupation.Gangster) _notablesCache.Add(hero);
             hero.StayingInSettlement = this;
         }
 
         public void RemoveHeroWithoutParty(Hero hero)
         {
             _heroesWithoutPartyCache.Remove(hero);
+            _notablesCache.Remove(hero);
             if (hero != null && hero.StayingInSettlement == this) hero.StayingInSettlement = null;
         }
 

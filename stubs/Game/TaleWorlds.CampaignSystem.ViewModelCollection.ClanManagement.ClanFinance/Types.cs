@@ -21,8 +21,28 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinan
     /// <summary>A choice among the warehouse percentages.</summary>
     public class WorkshopPercentageSelectorVM : ViewModel
     {
+        private readonly Action<WorkshopPercentageSelectorVM> _onChange;
+        private int _selectedIndex;
+
+        public WorkshopPercentageSelectorVM(int selectedIndex, Action<WorkshopPercentageSelectorVM> onChange)
+        {
+            _selectedIndex = selectedIndex;
+            _onChange = onChange;
+        }
+
         public MBBindingList<WorkshopPercentageSelectorItemVM> ItemList { get; } = new MBBindingList<WorkshopPercentageSelectorItemVM>();
-        public int SelectedIndex { get; set; }
+
+        /// <summary>A new choice calls the selector's owner back.</summary>
+        public int SelectedIndex
+        {
+            get => _selectedIndex;
+            set
+            {
+                if (_selectedIndex == value) return;
+                _selectedIndex = value;
+                _onChange?.Invoke(this);
+            }
+        }
     }
 
     /// <summary>A workshop in the clan finance screen: its warehouse use and its sale.</summary>
@@ -38,9 +58,10 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinan
             _onSelection = onSelection;
             _onRefresh = onRefresh;
             _openCardSelectionPopup = openCardSelectionPopup;
-            foreach (float p in new[] { 0f, 0.25f, 0.5f, 0.75f, 1f }) WarehousePercentageSelector.ItemList.Add(new WorkshopPercentageSelectorItemVM(p));
+            float[] percentages = { 0f, 0.25f, 0.5f, 0.75f, 1f };
             float current = Behavior?.GetStockProductionInWarehouseRatio(workshop) ?? 0f;
-            WarehousePercentageSelector.SelectedIndex = Math.Max(0, WarehousePercentageSelector.ItemList.ToList().FindIndex(i => Math.Abs(i.Percentage - current) < 0.001f));
+            WarehousePercentageSelector = new WorkshopPercentageSelectorVM(Math.Max(0, Array.FindIndex(percentages, p => Math.Abs(p - current) < 0.001f)), OnStoreOutputInWarehousePercentageUpdated);
+            foreach (float p in percentages) WarehousePercentageSelector.ItemList.Add(new WorkshopPercentageSelectorItemVM(p));
             ReceiveInputFromWarehouse = Behavior?.IsGettingInputsFromWarehouse(workshop) ?? false;
         }
 
@@ -48,7 +69,7 @@ namespace TaleWorlds.CampaignSystem.ViewModelCollection.ClanManagement.ClanFinan
 
         public Workshop Workshop { get; private set; }
         public bool ReceiveInputFromWarehouse { get; private set; }
-        public WorkshopPercentageSelectorVM WarehousePercentageSelector { get; } = new WorkshopPercentageSelectorVM();
+        public WorkshopPercentageSelectorVM WarehousePercentageSelector { get; }
 
         public void ExecuteToggleWarehouseUsage()
         {
