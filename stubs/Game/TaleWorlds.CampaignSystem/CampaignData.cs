@@ -62,11 +62,11 @@ namespace TaleWorlds.CampaignSystem
                 CultureObject culture = MBObjectManager.Instance.GetObject<CultureObject>(Id(e));
                 culture.BasicTroop = Find<CharacterObject>(e, "basicTroop");
                 culture.EliteBasicTroop = Find<CharacterObject>(e, "eliteTroop");
+                foreach (XElement caravan in e.Elements("CaravanTemplate"))
+                    culture.CaravanPartyTemplates.Add(Template(caravan));
                 XElement template = e.Element("PartyTemplate");
                 if (template == null) continue;
-                culture.DefaultPartyTemplate = MBObjectManager.Instance.RegisterObject(new PartyTemplateObject(Id(template)));
-                foreach (XElement stack in template.Elements("Stack"))
-                    culture.DefaultPartyTemplate.Stacks.Add(new PartyTemplateStack(Find<CharacterObject>(stack, "troop"), Int(stack, "min"), Int(stack, "max")));
+                culture.DefaultPartyTemplate = Template(template);
             }
 
             foreach (XElement e in Items(root, "Kingdoms"))
@@ -222,6 +222,8 @@ namespace TaleWorlds.CampaignSystem
             IEnumerable<CultureObject> cultures = MBObjectManager.Instance.GetObjectTypeList<CultureObject>();
             root.Add(new XElement("Cultures", cultures.Select(c => new XElement("Culture", Attr("id", c.StringId), Attr("name", c.Name),
                 Attr("basicTroop", c.BasicTroop?.StringId), Attr("eliteTroop", c.EliteBasicTroop?.StringId),
+                c.CaravanPartyTemplates.Select(t => new XElement("CaravanTemplate", Attr("id", t.StringId),
+                    t.Stacks.Select(s => new XElement("Stack", Attr("troop", s.Character?.StringId), Attr("min", s.MinValue), Attr("max", s.MaxValue))))),
                 c.DefaultPartyTemplate == null ? null : new XElement("PartyTemplate", Attr("id", c.DefaultPartyTemplate.StringId),
                     c.DefaultPartyTemplate.Stacks.Select(t => new XElement("Stack", Attr("troop", t.Character?.StringId), Attr("min", t.MinValue), Attr("max", t.MaxValue))))))));
 
@@ -299,6 +301,14 @@ namespace TaleWorlds.CampaignSystem
 
         private static IEnumerable<XElement> Items(XElement root, string list) => root.Element(list)?.Elements() ?? Enumerable.Empty<XElement>();
         private static string Id(XElement e) => (string)e.Attribute("id");
+
+        private static PartyTemplateObject Template(XElement e)
+        {
+            PartyTemplateObject template = MBObjectManager.Instance.RegisterObject(new PartyTemplateObject(Id(e)));
+            foreach (XElement stack in e.Elements("Stack"))
+                template.Stacks.Add(new PartyTemplateStack(Find<CharacterObject>(stack, "troop"), Int(stack, "min"), Int(stack, "max")));
+            return template;
+        }
         private static TextObject Text(XElement e) => new TextObject((string)e.Attribute("name") ?? Id(e));
         private static int Int(XElement e, string name, int fallback = 0) => e.Attribute(name) == null ? fallback : int.Parse((string)e.Attribute(name), Invariant);
         private static float Float(XElement e, string name, float fallback = 0f) => e.Attribute(name) == null ? fallback : float.Parse((string)e.Attribute(name), Invariant);
