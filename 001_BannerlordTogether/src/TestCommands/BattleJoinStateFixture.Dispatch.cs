@@ -209,6 +209,17 @@ namespace TestCommands
                     return ProbeSyncIdCaravanFinance(out error, out observed);
                 case "request_client_caravan_finance_snapshot_payable_probe":
                     return ProbeClientCaravanPayout(packet.TargetId, out error, out observed);
+                // The client's own destroy and disband of its asset, as the patched native actions route them to the host.
+                case "destroy_client_caravan":
+                case "disband_client_warparty":
+                    var caravan = packet.Key == "destroy_client_caravan";
+                    var clientParty = ulong.TryParse(packet.TargetId, out var clientPartySyncId)
+                        ? WorldPartyRegistry.FindRegisteredParty(clientPartySyncId, caravan ? BannerlordTogether.WorldPartyKind.Caravan : BannerlordTogether.WorldPartyKind.WarParty)
+                        : null;
+                    return Done(clientParty != null && (caravan
+                        ? BannerlordTogether.ClientCaravanCreationBehavior.TryRequestClientCaravanDisband(clientParty, packet.Key)
+                        : BannerlordTogether.ClientWarPartyCreationBehavior.TryRequestClientWarPartyDisband(clientParty, packet.Key)),
+                        "requested", "client party " + packet.TargetId + " not found or request refused", "", out observed, out error);
                 case "request_workshop_caravan_full_sync":
                     BannerlordTogether.WorkshopCaravanSyncBehavior.Instance?.SendFullSync();
                     return Done(BannerlordTogether.WorkshopCaravanSyncBehavior.Instance != null, "requested", "workshop sync behavior not active", "", out observed, out error);

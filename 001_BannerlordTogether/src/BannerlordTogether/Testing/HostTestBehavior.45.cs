@@ -661,8 +661,6 @@ namespace BannerlordTogether.Testing
             public string ClientWarPartyVisibleLeaderId => HostName;
             public string ClientWarPartyRegistryClientLeaderId => HostName;
             public string ClientWarPartyRegistryHostProxyId => ClientName;
-            public string ClientWarPartyCompanionOfId => ClientName;
-            public string ClientCaravanCompanionOfHeroId => ClientName;
             public string ClientWarPartyRegistryDebugLabel => Reason;
 
             // A client-owned asset sits in the client's owner slot on both peers.
@@ -678,6 +676,9 @@ namespace BannerlordTogether.Testing
             public string ClientWarPartyActualClanId => "player_faction";
             public string ClientCaravanActualClanId => "player_faction";
             public string Clan => "player_faction";
+            // On the client the asset's leader is a companion of that same player clan.
+            public string ClientWarPartyCompanionOfId => Clan;
+            public string ClientCaravanCompanionOfHeroId => Clan;
         }
 
         private sealed class PartyTestTarget
