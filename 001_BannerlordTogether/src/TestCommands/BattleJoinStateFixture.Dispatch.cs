@@ -195,10 +195,6 @@ namespace TestCommands
                     return TrySendCaravanIntent(out observed, out error);
                 case "request_client_warparty_create_intent":
                     return TrySendWarPartyIntent(out observed, out error);
-                case "disband_client_warparty":
-                    TryParseNonZeroULong(packet.TargetId, out ulong disbandSyncId);
-                    return Done(ClientWarPartyCreationBehavior.TryRequestClientWarPartyDisband(WorldPartyRegistry.FindRegisteredParty(disbandSyncId, WorldPartyKind.WarParty), "e2e"),
-                        "requested", "client war party disband request was not sent syncId=" + packet.TargetId, "", out observed, out error);
                 case "request_local_hideout_deactivate_for_test":
                     return ClearHideoutDefenders(packet.TargetId, out observed, out error);
                 case "enter_hideout_menu_for_test":
@@ -213,7 +209,23 @@ namespace TestCommands
                     return ProbeSyncIdCaravanFinance(out error, out observed);
                 case "request_client_caravan_finance_snapshot_payable_probe":
                     return ProbeClientCaravanPayout(packet.TargetId, out error, out observed);
+                // The client's own destroy and disband of its asset, as the patched native actions route them to the host.
+                case "destroy_client_caravan":
+                case "disband_client_warparty":
+                    var caravan = packet.Key == "destroy_client_caravan";
+                    var clientParty = ulong.TryParse(packet.TargetId, out var clientPartySyncId)
+                        ? WorldPartyRegistry.FindRegisteredParty(clientPartySyncId, caravan ? BannerlordTogether.WorldPartyKind.Caravan : BannerlordTogether.WorldPartyKind.WarParty)
+                        : null;
+                    return Done(clientParty != null && (caravan
+                        ? BannerlordTogether.ClientCaravanCreationBehavior.TryRequestClientCaravanDisband(clientParty, packet.Key)
+                        : BannerlordTogether.ClientWarPartyCreationBehavior.TryRequestClientWarPartyDisband(clientParty, packet.Key)),
+                        "requested", "client party " + packet.TargetId + " not found or request refused", "", out observed, out error);
+                case "request_workshop_caravan_full_sync":
+                    BannerlordTogether.WorkshopCaravanSyncBehavior.Instance?.SendFullSync();
+                    return Done(BannerlordTogether.WorkshopCaravanSyncBehavior.Instance != null, "requested", "workshop sync behavior not active", "", out observed, out error);
+                // The plain policy is the suites' non-default one: inputs from the warehouse, half the stock to it.
                 case "request_shared_clan_workshop_fixture_set_warehouse_policy":
+                    return SetWorkshopWarehouseInputs(true, 0.5f, out error, out observed);
                 case "request_shared_clan_workshop_fixture_set_warehouse_policy_value":
                     return SetWorkshopWarehouseInputs(packet.ExpectedInt != 0, packet.ExpectedFloat, out error, out observed);
                 case "request_shared_clan_workshop_fixture_apply_warehouse_vm_policy":
@@ -236,15 +248,16 @@ namespace TestCommands
                     return Done(ApplyWorkshopCapital(packet.ExpectedInt, true, out message), "set", message, message, out observed, out error);
                 case "request_shared_clan_workshop_fixture_set_capital_silent":
                     return Done(ApplyWorkshopCapital(packet.ExpectedInt, false, out message), "set", message, message, out observed, out error);
+                // The direct fixtures assign OwnerClan (changeClanOwner false); the native one runs the owner action.
                 case "request_shared_clan_fief_fixture_create_direct_owner":
-                    return Done(ActivateFiefFixture(true, out message, out detail), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_direct_owner_with_governor":
-                    return Done(ActivateFiefFixture(true, out message, out detail, requireGovernor: true), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail, setPlayerClanGovernor: true), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_direct_owner_no_governor":
                 case "request_shared_clan_fief_fixture_create_remote_owner_no_governor":
-                    return Done(ActivateFiefFixture(true, out message, out detail, requireVacantGovernor: true), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(false, out message, out detail, requireVacantGovernor: true, sameGovernorAlreadyActive: packet.Key.Contains("_remote_")), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_create_native_default_owner":
-                    return Done(ActivateFiefFixture(false, out message, out detail), "created", message, detail, out observed, out error);
+                    return Done(ActivateFiefFixture(true, out message, out detail), "created", message, detail, out observed, out error);
                 case "request_shared_clan_fief_fixture_restore_from_sidecar":
                     return Done(LoadFiefFixtureFromSidecar(out message), "restored", message, message, out observed, out error);
                 case "request_shared_clan_fief_fixture_restore_owner_native_sync":

@@ -66,7 +66,17 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
         private WorkshopData[] _workshopData = Array.Empty<WorkshopData>();
         private KeyValuePair<Settlement, ItemRoster>[] _warehouseRosterPerSettlement = Array.Empty<KeyValuePair<Settlement, ItemRoster>>();
 
-        public override void RegisterEvents() { }
+        /// <summary>Every town has its warehouse from the campaign's start.</summary>
+        public override void RegisterEvents()
+        {
+            CampaignEvents.OnNewGameCreatedEvent.AddNonSerializedListener(this, starter => AddWarehouses());
+            CampaignEvents.OnGameLoadedEvent.AddNonSerializedListener(this, starter => AddWarehouses());
+        }
+
+        private void AddWarehouses()
+        {
+            foreach (Settlement settlement in Settlement.All.Where(s => s.Town != null)) GetWarehouseRoster(settlement);
+        }
 
         public override void SyncData(IDataStore dataStore) { }
 
@@ -138,8 +148,9 @@ namespace TaleWorlds.CampaignSystem.Settlements.Workshops
         public static void ApplyByDeath(Workshop workshop, Hero newOwner) =>
             ApplyInternal(workshop, newOwner, workshop.WorkshopType, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);
 
+        /// <summary>The buyer pays the player the workshop's price for a notable.</summary>
         public static void ApplyByPlayerSelling(Workshop workshop, Hero newOwner, WorkshopType type) =>
-            ApplyInternal(workshop, newOwner, type, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, 0);
+            ApplyInternal(workshop, newOwner, type, Campaign.Current?.Models?.WorkshopModel?.InitialCapital ?? workshop.Capital, Campaign.Current?.Models?.WorkshopModel?.GetCostForNotable(workshop) ?? 0);
     }
 
     public static class ChangeProductionTypeOfWorkshopAction

@@ -119,12 +119,15 @@ namespace TaleWorlds.CampaignSystem.Settlements
         {
             if (hero == null || _heroesWithoutPartyCache.Contains(hero)) return;
             _heroesWithoutPartyCache.Add(hero);
+            // The merchants, artisans and gang leaders who live in it are its notables.
+            if (hero.Occupation == Occupation.Merchant || hero.Occupation == Occupation.Artisan || hero.Occupation == Occupation.Gangster) _notablesCache.Add(hero);
             hero.StayingInSettlement = this;
         }
 
         public void RemoveHeroWithoutParty(Hero hero)
         {
             _heroesWithoutPartyCache.Remove(hero);
+            _notablesCache.Remove(hero);
             if (hero != null && hero.StayingInSettlement == this) hero.StayingInSettlement = null;
         }
 
@@ -236,7 +239,19 @@ namespace TaleWorlds.CampaignSystem.Settlements
 
         public bool IsCastle { get; set; }
         public bool IsTown => !IsCastle;
-        public Hero Governor { get; set; }
+        private Hero _governor;
+
+        /// <summary>The governor points back to the town it governs.</summary>
+        public Hero Governor
+        {
+            get => _governor;
+            set
+            {
+                if (_governor?.GovernorOf == this) _governor.GovernorOf = null;
+                _governor = value;
+                if (value != null) value.GovernorOf = this;
+            }
+        }
         public Workshop[] Workshops { get; set; }
         public float Prosperity { get; set; } = 1000f;
         public float Loyalty { get; set; } = 50f;
