@@ -54,6 +54,22 @@ namespace BannerlordTogether.Tests
             Reprint(client, "== Campaign map == Bryn", shown => shown.Contains("time paused."));
         }
 
+        [Fact]
+        public void MeetingTheClientsPartyOpensThePlayerInteractionAndBothDeclareWar()
+        {
+            using var run = new Run();
+            (Proc host, Proc client) = Join(run);
+
+            host.Answer("[BT] Client ready. Resuming game.", "go Northhold");
+            host.WaitFor("== Menu town: Northhold ==");
+            host.Answer(") Leave", "Leave");
+            host.Answer("== Campaign map == Arin", "go Bryn's Party");
+            host.Answer("== Player Interaction ==", "Declare war");
+            client.Answer("== Player Interaction ==", "Declare war");
+            host.WaitFor("[BT] Player clans are now at war.");
+            client.WaitFor("[BT] Player clans are now at war.");
+        }
+
         internal static (Proc Host, Proc Client) Join(Run run)
         {
             Proc host = run.HostSandbox("Direct IP");

@@ -229,9 +229,9 @@ namespace TaleWorlds.CampaignSystem.Party
             CampaignVec2 aim = settlement?.GatePosition ?? target?.Position ?? mobileParty.TargetPosition;
             if (mobileParty.Position.Distance(aim) > 0.01f || target?.IsActive == false) return;
             if (settlement == null && target == null && mobileParty.DefaultBehavior != AiBehavior.GoToPoint) return;
-            mobileParty.SetMoveModeHold();
             if (settlement != null) StartSettlementEncounter(mobileParty, settlement);
             else if (target != null) StartPartyEncounter(mobileParty.Party, target.Party);
+            mobileParty.SetMoveModeHold();
         }
     }
 }
