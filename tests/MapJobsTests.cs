@@ -8,7 +8,7 @@ namespace BannerlordTogether.Tests
     /// <summary>
     /// The campaign map as a player uses it, through the stand-in launcher as processes: a host on a new sandbox
     /// campaign and a client by Direct IP; travel with `go NAME`, the game menus the module adds options to, and
-    /// the map's time keys.
+    /// the map's time keys, a trade the client opens with Ctrl+Y.
     /// </summary>
     [Collection("Port 47770")]
     public class MapJobsTests
@@ -52,6 +52,25 @@ namespace BannerlordTogether.Tests
             host.Answer("[BT] Client ready. Resuming game.", "keys Space");
             host.WaitFor("time paused.");
             Reprint(client, "== Campaign map == Bryn", shown => shown.Contains("time paused."));
+        }
+
+        [Fact]
+        public void TradedTroopsReachTheClientAndItsTradePanelCloses()
+        {
+            using var run = new Run();
+            (Proc host, Proc client) = Join(run);
+
+            client.Answer("[BT] Session ready", "keys Ctrl+Y");
+            client.Answer(") Trade", "Trade");
+            host.Answer("Client wants to trade with you.", "Accept");
+            host.Answer(") Add troop", "Add troop");
+            host.Answer("== Add Trade Troop ==", "Northern Recruit");
+            host.Answer("== Add Troop Quantity ==", "5");
+            host.Answer("- Northern Recruit x5", "Ready");
+            client.Answer("Host Offer [READY]", "keys Ctrl+Y");
+            client.Answer(") Ready", "Ready");
+            client.WaitFor("[BT] Trade completed.");
+            Reprint(client, "== Campaign map == Bryn", shown => shown.Contains(", 6 men,"));
         }
 
         internal static (Proc Host, Proc Client) Join(Run run)

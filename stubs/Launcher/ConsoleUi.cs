@@ -49,9 +49,9 @@ namespace Launcher
         public void Start()
         {
             InformationManager.MessageDisplayed += message => Console.WriteLine("[message] " + message.Information);
-            InformationManager.InquiryShown += data => _inquiries.Add(new InquiryPrompt(data));
-            InformationManager.TextInquiryShown += data => _inquiries.Add(new TextInquiryPrompt(data));
-            MBInformationManager.MultiSelectionInquiryShown += data => _inquiries.Add(new MultiSelectionPrompt(data));
+            InformationManager.InquiryShown += data => Queue(new InquiryPrompt(data));
+            InformationManager.TextInquiryShown += data => Queue(new TextInquiryPrompt(data));
+            MBInformationManager.MultiSelectionInquiryShown += data => Queue(new MultiSelectionPrompt(data));
             InformationManager.InquiryHidden += () =>
             {
                 if (_inquiries.Count > 0) _inquiries.RemoveAt(0);
@@ -62,6 +62,12 @@ namespace Launcher
                 while ((line = Console.ReadLine()) != null) _lines.Enqueue(line.Trim());
                 _inputEnded = true;
             }) { IsBackground = true, Name = "stdin" }.Start();
+        }
+
+        /// <summary>Queues an inquiry behind the open ones; one that shows the same as an open one is that one shown again.</summary>
+        private void Queue(Prompt inquiry)
+        {
+            if (!_inquiries.Any(open => open.ToString() == inquiry.ToString())) _inquiries.Add(inquiry);
         }
 
         /// <summary>Shows the open inquiry, else the given prompt, and gives it the next line read.</summary>
@@ -84,13 +90,14 @@ namespace Launcher
                 _shown = null; // shown again once the keys took effect
                 return;
             }
+            bool open = _inquiries.Remove(current); // an answered inquiry closes before its action runs
             if (current.Answer(line))
             {
-                _inquiries.Remove(current);
                 _shown = null;
             }
             else
             {
+                if (open) _inquiries.Insert(0, current);
                 current.Print();
             }
         }
@@ -119,6 +126,9 @@ namespace Launcher
             private readonly InquiryData _data;
 
             public InquiryPrompt(InquiryData data) { _data = data; }
+
+            /// <summary>What the inquiry shows.</summary>
+            public override string ToString() => _data.TitleText + "\n" + _data.Text + "\n" + string.Join("\n", Options().Select(o => o.Text));
 
             private List<(string Text, Action Action)> Options()
             {
@@ -151,6 +161,9 @@ namespace Launcher
             private readonly TextInquiryData _data;
 
             public TextInquiryPrompt(TextInquiryData data) { _data = data; }
+
+            /// <summary>What the inquiry shows.</summary>
+            public override string ToString() => _data.TitleText + "\n" + _data.Text;
 
             public override void Print()
             {
@@ -185,6 +198,10 @@ namespace Launcher
             private readonly MultiSelectionInquiryData _data;
 
             public MultiSelectionPrompt(MultiSelectionInquiryData data) { _data = data; }
+
+            /// <summary>What the inquiry shows.</summary>
+            public override string ToString() => _data.TitleText + "\n" + _data.DescriptionText + "\n"
+                + string.Join("\n", _data.InquiryElements.Select(e => e.Title + (e.IsEnabled ? "" : " (not available)")));
 
             public override void Print()
             {
