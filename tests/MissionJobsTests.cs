@@ -50,6 +50,22 @@ namespace BannerlordTogether.Tests
         }
 
         [Fact]
+        public void ASpectatorsKeyUTogglesItsNameplates()
+        {
+            using var run = new Run();
+            Proc host = run.HostSandbox("Direct IP");
+            Proc spectator = run.Launcher("--coop-spectator 127.0.0.1");
+            host.Answer("[BT] Save transfer complete.", "go Looters");
+            spectator.WaitFor("== Campaign map == Arin");
+            AttackTogether(host);
+
+            spectator.Answer("== Mission: Battle ==", "keys U");
+            spectator.WaitFor("[BT] Spectator nameplates off");
+            spectator.Answer("== Mission: Battle ==", "keys U");
+            spectator.WaitFor("[BT] Spectator nameplates on");
+        }
+
+        [Fact]
         public void ATownWalkOpensForTheWalkingPlayer()
         {
             using var run = new Run();

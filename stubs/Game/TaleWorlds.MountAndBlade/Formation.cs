@@ -65,14 +65,18 @@ namespace TaleWorlds.MountAndBlade
         public float Distance { get; set; } = 1f;
         public float UnitDiameter { get; set; } = 0.4f;
 
+        /// <summary>The unit joins the formation and its arrangement, unpositioned (positions are not simulated).</summary>
         internal void AddUnit(Agent unit)
         {
-            if (!_units.Contains(unit)) _units.Add(unit);
+            if (_units.Contains(unit)) return;
+            _units.Add(unit);
+            Arrangement.GetUnpositionedUnits().Add(unit);
         }
 
         internal void RemoveUnit(Agent unit)
         {
             _units.Remove(unit);
+            Arrangement.GetUnpositionedUnits().Remove(unit);
         }
 
         public void ApplyActionOnEachUnit(Action<Agent> action, Agent ignoreAgent = null)
