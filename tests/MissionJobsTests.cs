@@ -28,6 +28,7 @@ namespace BannerlordTogether.Tests
             for (int left = 7; left > 0; left--)
             {
                 Reprint(host, "== Mission: Battle ==", shown => shown.Contains("Defender: " + left + " active"));
+                Reprint(client, "== Mission: Battle ==", shown => shown.Contains("Defender: " + left + " active"));
                 host.Answer("== Mission: Battle ==", "keys K");
             }
             client.WaitFor("[Live Battle] Victory!");

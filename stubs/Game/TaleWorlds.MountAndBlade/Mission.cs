@@ -188,6 +188,7 @@ namespace TaleWorlds.MountAndBlade
                 NameTextObject = agentBuildData.AgentCharacter?.Name,
                 SpawnEquipment = agentBuildData.AgentOverridenSpawnEquipment,
                 BodyPropertiesValue = agentBuildData.AgentBodyProperties,
+                AgentVisuals = new MBAgentVisuals(),
                 AgentFlags = TaleWorlds.CampaignSystem.GameState.AgentFlag.CanAttack,
             };
             if (agentBuildData.AgentInitialPositionSet) agent.Position = agentBuildData.AgentInitialPosition;
