@@ -61,6 +61,24 @@ namespace BannerlordTogether.Tests
             WaitUntil(() => run.Log("client").Contains("[TOWN-WALK] Mission behavior injected"), () => "the town walk behaviour\n" + run.Log("client"));
         }
 
+        [Fact]
+        public void AClientJoinsTheHostsSiegeOfAnEnemyCastleAndItsBattleOpensOnBothSides()
+        {
+            using var run = new Run();
+            (Proc host, Proc client) = Join(run);
+            host.Answer("[BT] Client ready. Resuming game.", "go Southwatch");
+            host.Answer("== Menu castle_outside: Southwatch ==", "Besiege");
+            host.WaitFor("== Menu menu_siege_strategies");
+            client.Answer("== Campaign map == Bryn", "go Southwatch");
+            client.Answer("== Menu join_siege_event: Southwatch ==", "Join the siege");
+            client.WaitFor("== Menu bt_merged_siege_attacker_wait");
+            Reprint(host, "== Menu menu_siege_strategies", shown => shown.Contains(") Attack! (SP Co-op Battle)\n"));
+            host.Answer("== Menu menu_siege_strategies", "Attack! (SP");
+
+            host.WaitFor("== Mission: SiegeMissionWithDeployment ==");
+            Reprint(client, "== Mission: SiegeMissionWithDeployment ==", shown => shown.Contains("Defender: 40 active of 40 agents.") && shown.Contains("Main agent: Bryn"));
+        }
+
         /// <summary>Chooses the module's co-op attack once the encounter menu offers it.</summary>
         private static void AttackTogether(Proc host)
         {

@@ -166,7 +166,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void DailyTickParty(MobileParty mobileParty) { }
     }
 
-    /// <summary>The encounter menus (a party met, the meeting before it, a battle to join) and the
+    /// <summary>The encounter menus (a party met, the meeting before it, a battle or siege to join) and the
     /// captivity wait, each with the plainest options a player needs to go on.</summary>
     public class EncounterGameMenuBehavior : CampaignBehaviorBase
     {
@@ -186,6 +186,9 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             starter.AddGameMenuOption("join_encounter", "join_encounter_help_attackers", "Help the attackers.", null, args => game_menu_join_encounter_help_on_consequence(BattleSideEnum.Attacker));
             starter.AddGameMenuOption("join_encounter", "join_encounter_help_defenders", "Help the defenders.", null, args => game_menu_join_encounter_help_on_consequence(BattleSideEnum.Defender));
             starter.AddGameMenuOption("join_encounter", "join_encounter_leave", "Leave", null, game_menu_encounter_leave_on_consequence, true);
+            starter.AddGameMenu("join_siege_event", "The settlement is under siege.", game_menu_join_siege_event_on_init);
+            starter.AddGameMenuOption("join_siege_event", "join_siege_event", "Join the siege", game_menu_join_siege_event_on_condition, game_menu_join_siege_event_on_consequence);
+            starter.AddGameMenuOption("join_siege_event", "leave", "Leave", null, break_in_leave_consequence, true);
             starter.AddGameMenu("prisoner_wait", "You are held prisoner.", null);
         }
 
@@ -346,7 +349,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         private void DailyTickParty(MobileParty party) { }
     }
 
-    /// <summary>The menus of a town, castle or village visit.</summary>
+    /// <summary>The menus of a town, castle or village visit, and outside a town or castle at war.</summary>
     public class PlayerTownVisitCampaignBehavior : CampaignBehaviorBase
     {
         public override void RegisterEvents()
@@ -363,6 +366,24 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
                 starter.AddGameMenuOption(menu, "walk", menu == "village" ? "Take a walk through the village" : "Take a walk around the center", null, game_menu_settlement_walk_on_consequence);
                 starter.AddGameMenuOption(menu, "leave", "Leave", null, game_menu_settlement_leave_on_consequence, true);
             }
+            foreach (string menu in new[] { "town_outside", "castle_outside" })
+            {
+                starter.AddGameMenu(menu, "The gates are shut to you.", null);
+                starter.AddGameMenuOption(menu, "besiege", "Besiege", null, game_menu_besiege_on_consequence);
+                starter.AddGameMenuOption(menu, "leave", "Leave", null, game_menu_settlement_leave_on_consequence, true);
+            }
+        }
+
+        /// <summary>The main party lays siege to the settlement: the encounter ends, the player's siege starts (nothing
+        /// is simulated, so its camp stands prepared) and the siege menu opens.</summary>
+        private void game_menu_besiege_on_consequence(MenuCallbackArgs args)
+        {
+            Settlement settlement = PlayerEncounter.EncounterSettlement;
+            PlayerEncounter.Finish();
+            Campaign.Current.SiegeEventManager.StartSiegeEvent(settlement, MobileParty.MainParty);
+            Siege.PlayerSiege.StartPlayerSiege(BattleSideEnum.Attacker, false, settlement);
+            settlement.SiegeEvent.BesiegerCamp.SiegeEngines.SiegePreparations.SetProgress(1f);
+            GameMenu.ActivateGameMenu("menu_siege_strategies");
         }
 
         private void game_menu_settlement_leave_on_consequence(MenuCallbackArgs args)

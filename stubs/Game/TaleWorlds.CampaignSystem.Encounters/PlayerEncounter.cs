@@ -226,14 +226,16 @@ namespace TaleWorlds.CampaignSystem.Encounters
                 current._mapEventState = PlayerEncounterState.LootParty;
         }
 
-        /// <summary>The menu of what was met: a settlement's own (entered first), a battle to join, else the
-        /// meeting and then the encounter.</summary>
+        /// <summary>The menu of what was met: a settlement's own (entered first; a town or castle at war stays
+        /// shut: its siege to join, else its outside menu), a battle to join, else the meeting and then the encounter.</summary>
         private void OpenMenu()
         {
             Settlement settlement = _encounteredParty?.Settlement;
-            if (settlement != null && !_enteredSettlement && MobileParty.MainParty?.CurrentSettlement != settlement) EnterSettlement();
-            GameMenu.ActivateGameMenu(settlement != null
-                ? (settlement.IsHideout ? "hideout_place" : settlement.IsVillage ? "village" : settlement.IsCastle ? "castle" : "town")
+            bool arriving = settlement != null && !_enteredSettlement && MobileParty.MainParty?.CurrentSettlement != settlement;
+            bool outside = arriving && settlement.IsFortification && FactionManager.IsAtWarAgainstFaction(PartyBase.MainParty?.MapFaction, settlement.MapFaction);
+            if (arriving && !outside) EnterSettlement();
+            GameMenu.ActivateGameMenu(outside && settlement.SiegeEvent != null ? "join_siege_event"
+                : settlement != null ? (settlement.IsHideout ? "hideout_place" : settlement.IsVillage ? "village" : settlement.IsCastle ? "castle" : "town") + (outside ? "_outside" : "")
                 : _encounteredParty?.MapEvent != null && PartyBase.MainParty?.MapEvent == null ? "join_encounter"
                 : _meetingDone ? "encounter" : "encounter_meeting");
         }
