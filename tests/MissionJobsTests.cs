@@ -7,7 +7,8 @@ namespace BannerlordTogether.Tests
     /// <summary>
     /// Missions as a player opens them, through the stand-in launcher as processes: the co-op battle the host
     /// starts from the encounter menu with the client's party joined (the host's debug key K fells an enemy),
-    /// the same battle seen by a spectator, and a walk around a town's center.
+    /// the same battle seen by a spectator and its nameplate key, a walk around a town's center, and the siege
+    /// battle of an enemy castle the host besieges and the client joins.
     /// </summary>
     [Collection("Port 47770")]
     public class MissionJobsTests
