@@ -39,7 +39,7 @@ namespace BannerlordTogether.Tests
         }
 
         [Fact]
-        public void ASpectatorSeesTheHostsBattle()
+        public void ASpectatorSeesTheHostsBattleAndItsKeyUTogglesItsNameplates()
         {
             using var run = new Run();
             Proc host = run.HostSandbox("Direct IP");
@@ -49,18 +49,6 @@ namespace BannerlordTogether.Tests
             AttackTogether(host);
 
             Reprint(spectator, "== Mission: Battle ==", shown => shown.Contains("Defender: 7 active of 7 agents."));
-        }
-
-        [Fact]
-        public void ASpectatorsKeyUTogglesItsNameplates()
-        {
-            using var run = new Run();
-            Proc host = run.HostSandbox("Direct IP");
-            Proc spectator = run.Launcher("--coop-spectator 127.0.0.1");
-            host.Answer("[BT] Save transfer complete.", "go Looters");
-            spectator.WaitFor("== Campaign map == Arin");
-            AttackTogether(host);
-
             spectator.Answer("== Mission: Battle ==", "keys U");
             spectator.WaitFor("[BT] Spectator nameplates off");
             spectator.Answer("== Mission: Battle ==", "keys U");
