@@ -43,7 +43,7 @@ namespace BannerlordTogether.Tests
         {
             using var run = new Run();
             Proc host = run.HostSandbox("Direct IP");
-            Proc spectator = run.Launcher("--coop-spectator 127.0.0.1");
+            Proc spectator = run.Launcher("--coop-spectator 127.0.0.1 --coop-chat");
             host.Answer("[BT] Save transfer complete.", "go Looters");
             spectator.WaitFor("== Campaign map == Arin");
             AttackTogether(host);

@@ -95,12 +95,6 @@ namespace BannerlordTogether.Patches
                 return true;
             }
 
-            // The spectator's U hotkey answers with its nameplates' new state.
-            if (text.StartsWith("[BT] Spectator nameplates ", StringComparison.Ordinal))
-            {
-                return true;
-            }
-
             // Anything with the add-on prefix that matched no allowed category is hidden unless it
             // looks like an error.
             return IsErrorMessage(isRedMessage, text);
