@@ -177,7 +177,7 @@ namespace Authority
                 string resolvedStringId;
                 // A required garrisoner not named in the target keeps its current count, with at
                 // least 1 (0 present becomes 1, 3 stays 3).
-                requiredGarrisoner = global::BannerlordTogether.Diagnostics.HeroResolver.ResolveHero(requiredGarrisonerTypeId, out resolvedStringId)?.CharacterObject;
+                requiredGarrisoner = global::BannerlordTogether.Diagnostics.HeroResolver.ResolveHero(requiredGarrisonerTypeId, out resolvedStringId)?.CharacterObject ?? CharacterObject.Find(requiredGarrisonerTypeId);
                 if (requiredGarrisoner != null && !targetCounts.ContainsKey(requiredGarrisoner.StringId))
                 {
                     int existingCount = party.MemberRoster.GetTroopCount(requiredGarrisoner);
