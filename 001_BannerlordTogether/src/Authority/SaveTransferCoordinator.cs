@@ -3519,6 +3519,9 @@ namespace Authority
                 return;
             }
 
+            _hostSavePending = false;
+            _hostCaptureInProgress = false;
+            _hostWaitingClientPlayerState = false;
             _hostSendingSave = false;
             _hostWaitingLoadAck = false;
             _hostWaitingCharacterSlot = false;
@@ -4181,7 +4184,10 @@ namespace Authority
                     DiagnosticLog2.D("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=client-ack-error message=" + ack.Error);
                 }
 
+                CoopSubModule.SetPaused(false, "SaveSync", true);
+                _hostTransferMode = SaveTransferMode.InitialJoin;
                 ClearTransferTarget();
+                TryStartNextQueuedTransfer("client-ack-error");
                 return;
             }
 
@@ -4458,6 +4464,11 @@ namespace Authority
             {
                 _hostWaitingLoadAck = false;
                 _hostNextProgressLogUtc = DateTime.MinValue;
+                FailHostTransfer(
+                    "client-transfer-error-peer-" + peerId,
+                    string.IsNullOrWhiteSpace(error.Error) ? "Client reported a save transfer error." : error.Error,
+                    false);
+                return;
             }
             else if (CoopSession.IsClient)
             {
