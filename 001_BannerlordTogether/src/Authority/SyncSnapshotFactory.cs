@@ -41,10 +41,10 @@ internal static class SyncSnapshotFactory
             lastAcceptedBootstrap ?? SessionState.CreateDefault(),
             BuildClanLink(
                 bootstrap,
-                localClanIdentityAvailable,
-                localIdentity,
                 remoteClanIdentityAvailable,
-                remoteIdentity
+                remoteIdentity,
+                localClanIdentityAvailable,
+                localIdentity
             ));
     }
 
