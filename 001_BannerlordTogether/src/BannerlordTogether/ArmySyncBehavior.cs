@@ -1430,9 +1430,9 @@ public class ArmySyncBehavior : CampaignBehaviorBase
 
             if (IsSettlementBehaviorRequiringTarget(leader.DefaultBehavior))
             {
-                // This rule matches what the repair step can restore. A missing TargetSettlement
-                // still flags the army even after the AI object is set.
-                if (leader.TargetSettlement == null || army.AiBehaviorObject is not Settlement)
+                // This rule matches what the repair step can restore: a settlement AI object on
+                // the army.
+                if (army.AiBehaviorObject is not Settlement)
                     reasons.Add("settlement-behavior-target-missing");
             }
 
