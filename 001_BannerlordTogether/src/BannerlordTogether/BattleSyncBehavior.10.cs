@@ -187,7 +187,7 @@ namespace BannerlordTogether
                         StartProgress = nowHours,
                         EndProgress = nowHours,
                         StartTime = TryGetIgnoredUntil(party),
-                        IsComplete = party.Ai?.DoNotMakeNewDecisions ?? false
+                        IsComplete = !_heldChasers.Contains(party.StringId) && (party.Ai?.DoNotMakeNewDecisions ?? false)
                     };
                     _trackedFrozenParties[party.StringId] = state;
                 }
