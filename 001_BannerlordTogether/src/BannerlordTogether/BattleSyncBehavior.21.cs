@@ -47,14 +47,13 @@ namespace BannerlordTogether
                 return false;
             }
 
-            // An encounter already open at this same hideout is reused; any other settlement
+            // An encounter already open at this same hideout is reused; any other open encounter
             // blocks the start instead of being replaced.
             if (PlayerEncounter.Current != null
-                && PlayerEncounter.EncounterSettlement != null
                 && PlayerEncounter.EncounterSettlement != settlement)
             {
                 detail = "PlayerEncounter active at different settlement '"
-                    + PlayerEncounter.EncounterSettlement.StringId + "' (wanted '" + settlementId + "')";
+                    + (PlayerEncounter.EncounterSettlement?.StringId ?? "none") + "' (wanted '" + settlementId + "')";
                 return false;
             }
 
