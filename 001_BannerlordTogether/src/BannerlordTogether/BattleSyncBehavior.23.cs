@@ -507,7 +507,10 @@ namespace BannerlordTogether
 
             // The MapEvent is taken from the first available of: the reused event, the snapshot
             // party, the previous party, then the encountered party.
-            var localTakeoverMapEvent = reusedPresentationMapEvent ??
+            var localTakeoverMapEvent = (reusedPresentationMapEvent != null &&
+                                          !reusedPresentationMapEvent.IsFinalized
+                                             ? reusedPresentationMapEvent
+                                             : null) ??
                                          participantSnapshot.Party.MapEvent ??
                                          participantSnapshot.PreviousParty.MapEvent ??
                                          encounteredParty.MapEvent;
