@@ -1484,7 +1484,7 @@ namespace BannerlordTogether
                     {
                         if (_lastSharedClanPreflightRequestId == presentation.RequestId)
                         {
-                            RequestHostSharedClanPreflightForClient(scaryConfirmationAccepted: true);
+                            RequestHostSharedClanPreflightForClient(scaryConfirmationAccepted: true, fiefPolicy: _lastSharedClanPreflightFiefPolicy);
                         }
                         else
                         {
