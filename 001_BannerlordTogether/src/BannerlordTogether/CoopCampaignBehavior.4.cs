@@ -55,7 +55,6 @@ namespace BannerlordTogether
                     .Where(party =>
                         party.IsBandit
                         && party.IsActive
-                        && party.LeaderHero != null
                         && !party.IsPlayerGroupLeaderParty()
                     )
                     .OrderByDescending(party => party.MemberRoster.TotalManCount)
