@@ -1033,8 +1033,12 @@ namespace BannerlordTogether
                 }
                 Server.Start();
             }
-            catch
+            catch (System.Exception ex)
             {
+                global::Diagnostics.DiagnosticLog2.D("[BT] Host start failed error=" +
+                    ex.GetType().Name + ": " + ex.Message);
+                IsHost = false;
+                return;
             }
             TelemetryLog.SafeInvoke(() => TelemetryLog.LogEvent(
                 "SessionStarted",
