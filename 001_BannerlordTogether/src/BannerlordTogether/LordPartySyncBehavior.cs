@@ -240,6 +240,9 @@ namespace BannerlordTogether
             if (!CoopSession.IsClient)
                 return;
 
+            // A newer upsert supersedes any remove still queued for the same hero.
+            _pendingRemoves.Remove(packet.HeroId ?? "");
+
             if (!IsMapReady())
             {
                 _pendingUpserts[packet.HeroId ?? ""] = packet;
@@ -301,6 +304,13 @@ namespace BannerlordTogether
                 _pendingRemoves.Clear();
                 _deferredRemoveLogStates.Clear();
                 return;
+            }
+
+            // Queued single packets for heroes listed in this full sync are older than it.
+            foreach (var listed in packet.Parties ?? System.Array.Empty<LordPartyUpsertPacket>())
+            {
+                _pendingUpserts.Remove(listed.HeroId ?? "");
+                _pendingRemoves.Remove(listed.HeroId ?? "");
             }
 
             ApplyFullSync(packet);
