@@ -20,7 +20,7 @@ internal static class MarriageClanRepair
     /// Cast to Romance.RomanceLevelEnum for the married level. The final check and the snapshot
     /// both compare against this value.
     /// </summary>
-    private const byte MarriedRomanceLevel = 7;
+    private const byte MarriedRomanceLevel = (byte)Romance.RomanceLevelEnum.Marriage;
 
     internal const string ClanAfterNotAppliedReason = "clan-after-not-applied";
 
