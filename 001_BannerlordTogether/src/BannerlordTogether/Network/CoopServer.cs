@@ -461,12 +461,12 @@ namespace BannerlordTogether.Network
 
         public void Start()
         {
-            // DisconnectTimeout is set to int.MaxValue so LiteNetLib never times out idle peers
-            // itself. Staleness is handled by the spectator prune logic instead.
+            // DisconnectTimeout matches the spectator stale threshold, so LiteNetLib times out
+            // peers whose network died silently. Spectator staleness is also handled by the prune logic.
             _netManager = new NetManager(this)
             {
                 AutoRecycle = true,
-                DisconnectTimeout = int.MaxValue
+                DisconnectTimeout = (int)SpectatorStaleThreshold.TotalMilliseconds
             };
             bool started = _netManager.Start(HostPort);
             DiagnosticLog2.LogDiag($"[BT] Host network start port={HostPort} started={started}");
