@@ -29,7 +29,7 @@ namespace BannerlordTogether.Patches
         {
             __state = null;
 
-            if (!CoopSession.IsActive)
+            if (!CoopSession.IsActive || !CoopSession.IsClient)
             {
                 return true;
             }
