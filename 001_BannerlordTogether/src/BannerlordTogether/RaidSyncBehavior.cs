@@ -34,6 +34,8 @@ namespace BannerlordTogether
         private string _hostMirroredClientRaidSettlementId = "";
         private MapEvent _hostMirroredClientRaidMapEvent = null;
         private bool _isClearingHostMirroredClientRaidShell = false;
+        private MobileParty _hostMirroredDefenseRaiderParty = null;
+        private CampaignVec2 _hostMirroredDefenseRaiderOriginalPosition;
         /// <summary>
         /// Holds incoming village snapshots keyed by ordinal settlement id. Only the newest per
         /// village is kept while local authority holds it.
@@ -436,6 +438,7 @@ namespace BannerlordTogether
                 );
                 _hostMirroredClientRaidSettlementId = "";
                 _hostMirroredClientRaidMapEvent = null;
+                RestoreHostMirroredDefenseRaiderPosition();
 
                 if (!string.IsNullOrEmpty(_remoteClientRaidSettlementId))
                 {
@@ -1289,17 +1292,24 @@ namespace BannerlordTogether
             try
             {
                 // A raid event needs the raider and the village to be hostile. If their factions
-                // are at peace, war is declared between them first. This changes real diplomacy on
-                // the host's campaign.
-                if (raiderParty.MapFaction != null &&
-                    settlement.MapFaction != null &&
+                // are not at war, the shell is delayed and retried on a later tick.
+                if (raiderParty.MapFaction == null ||
+                    settlement.MapFaction == null ||
                     !FactionManager.IsAtWarAgainstFaction(raiderParty.MapFaction, settlement.MapFaction))
                 {
-                    FactionManager.DeclareWar(raiderParty.MapFaction, settlement.MapFaction);
+                    DiagnosticLog2.Log(
+                        $"[RAID] Host: delayed mirrored client raid defense shell settlement={settlementId} " +
+                        $"reason={reason} raiderAtWar=False"
+                    );
+                    return;
                 }
 
                 // The raider is placed at the village gate and held there, so the raid it is
                 // pulled into is drawn at the village and not wherever the party happened to be.
+                // Its original position is put back, and its AI asked to rethink, when the shell
+                // is cleared.
+                _hostMirroredDefenseRaiderParty = raiderParty;
+                _hostMirroredDefenseRaiderOriginalPosition = raiderParty.Position;
                 raiderParty.Position = settlement.GatePosition;
                 raiderParty.SetMoveModeHold();
 
@@ -1332,6 +1342,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
+                RestoreHostMirroredDefenseRaiderPosition();
                 DiagnosticLog2.LogHostility(
                     $"[RAID] Host: failed to create mirrored client raid defense shell settlement={settlementId} ex={ex}"
                 );
@@ -1391,6 +1402,7 @@ namespace BannerlordTogether
 
             _hostMirroredClientRaidSettlementId = "";
             _hostMirroredClientRaidMapEvent = null;
+            RestoreHostMirroredDefenseRaiderPosition();
             if (ghostParty != null)
             {
                 ClearRaidVisual(ghostParty, "Host: cleared mirrored client raid visual");
@@ -1399,6 +1411,18 @@ namespace BannerlordTogether
             DiagnosticLog2.LogHostility(
                 $"[RAID] Host: cleared mirrored client raid shell settlement={clearedSettlementId} reason={reason}"
             );
+        }
+
+        private void RestoreHostMirroredDefenseRaiderPosition()
+        {
+            MobileParty raider = _hostMirroredDefenseRaiderParty;
+            _hostMirroredDefenseRaiderParty = null;
+            if (raider != null && raider.IsActive && raider.MapEvent == null)
+            {
+                raider.Position = _hostMirroredDefenseRaiderOriginalPosition;
+                raider.Party?.SetVisualAsDirty();
+                BattleSyncBehavior.RequestReleasedPartyAiRethink(raider, "raid-defense-shell-clear");
+            }
         }
 
         private void ArmRemoteHostRaidEndCleanup(string settlementId, string reason)
@@ -1785,7 +1809,7 @@ namespace BannerlordTogether
                 return null;
             }
 
-            // Picks a free, idle, led party with healthy troops from a faction other than the
+            // Picks a free, idle, led party with healthy troops from a faction at war with the
             // village's to act as raider. Parties already in a map event, settlement, siege camp,
             // army or attachment are excluded, as are the ghost and the main party. Ordering by
             // StringId makes the choice deterministic for the same world state. Returns null when
@@ -1806,7 +1830,7 @@ namespace BannerlordTogether
                     party.MemberRoster.TotalHealthyCount > 0 &&
                     party.MapFaction != null &&
                     settlement.MapFaction != null &&
-                    !ReferenceEquals(party.MapFaction, settlement.MapFaction))
+                    FactionManager.IsAtWarAgainstFaction(party.MapFaction, settlement.MapFaction))
                 .OrderBy(party => party.StringId)
                 .FirstOrDefault();
         }
