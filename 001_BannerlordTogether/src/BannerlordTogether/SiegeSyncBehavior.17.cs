@@ -89,7 +89,7 @@ namespace BannerlordTogether
             _pendingClientSiegeEndApplies.Remove(settlementStringId);
             // A pending main-party teardown survives unless this call is the one allowed to
             // perform it, so a later call can still finish it.
-            if (!allowMainPartyTeardown)
+            if (allowMainPartyTeardown)
                 _pendingClientSiegeEndMainPartyTeardowns.Remove(settlementStringId);
             _activeSiegeSnapshots.Remove(settlementStringId);
             _clientGhostVisualSnapshotIds.Remove(settlementStringId);
