@@ -753,14 +753,15 @@ namespace BannerlordTogether
         }
 
         /// <summary>
-        /// Rebuilds tracked snapshots exactly as SendFullSync does, then sends reliably to a single
-        /// peer past the battle gate. An empty result is logged and no packet is sent.
+        /// Builds snapshots from live state as SendFullSync does, leaving tracked snapshots as they
+        /// are, then sends reliably to a single peer past the battle gate. An empty result is
+        /// logged and no packet is sent.
         /// </summary>
         public void SendFullSyncToPeerBypassBattleGate(int peerId, string reason)
         {
             if (!CoopSession.IsHost || CoopSession.Server == null) return;
 
-            _activeSiegeSnapshots.Clear();
+            var peerSnapshots = new Dictionary<string, SiegeSnapshot>();
             foreach (var settlement in Settlement.All)
             {
                 if (settlement == null) continue;
@@ -775,16 +776,16 @@ namespace BannerlordTogether
                         DescribeHostSiegeMirrorDecision(mirrorDecision));
                     continue;
                 }
-                _activeSiegeSnapshots[settlement.StringId] = BuildSiegeSnapshot(settlement, siegeEvent);
+                peerSnapshots[settlement.StringId] = BuildSiegeSnapshot(settlement, siegeEvent);
             }
 
-            if (_activeSiegeSnapshots.Count == 0)
+            if (peerSnapshots.Count == 0)
             {
                 DiagnosticLog2.Info($"[BT SPECTATOR SYNC] Siege full sync targetPeer={peerId} count=0 reason={reason}");
                 return;
             }
 
-            var snapshots = _activeSiegeSnapshots.Values.ToArray();
+            var snapshots = peerSnapshots.Values.ToArray();
             var sent = CoopSession.Server.SendToPeerReliableOrderedBypassBattleGate(
                 peerId,
                 PacketSerializer.SerializeSiegeFullSync(snapshots));
