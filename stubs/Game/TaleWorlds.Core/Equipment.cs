@@ -20,6 +20,7 @@ namespace TaleWorlds.Core
         Body = 6,
         Horse = 10,
         HorseHarness = 11,
+        NumEquipmentSetSlots = 12,
     }
 
     public struct EquipmentElement

@@ -527,12 +527,12 @@ namespace BannerlordTogether.SpNativeBattle {
         /// </summary>
         private static Equipment BuildEquipmentFromManifest(BattleEquipmentSlot[] manifest, string context) {
             // A null manifest yields an empty Equipment. Slots with an empty item id or an index
-            // at or beyond NumAllWeaponSlots are skipped silently.
+            // at or beyond NumEquipmentSetSlots are skipped silently.
             var eq = new Equipment();
             if (manifest == null) return eq;
             foreach (var slot in manifest) {
                 if (string.IsNullOrEmpty(slot.ItemStringId)) continue;
-                if (slot.SlotIndex >= (ushort)EquipmentIndex.NumAllWeaponSlots) continue;
+                if (slot.SlotIndex >= (ushort)EquipmentIndex.NumEquipmentSetSlots) continue;
 
                 ItemObject item = MBObjectManager.Instance.GetObject<ItemObject>(slot.ItemStringId);
                 // Unknown item ids are logged and skipped, so the rest of the manifest still
