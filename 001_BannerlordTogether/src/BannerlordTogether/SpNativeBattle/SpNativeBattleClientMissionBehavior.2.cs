@@ -116,7 +116,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
     {
         if (agents == null || _spectatorControlledHostAgentIndices.Count == 0) return;
 
-        // Copy the set first; the loop may remove entries from the label map, and a snapshot keeps
+        // Copy the set first; the loop may remove entries from this set, and a snapshot keeps
         // this pass independent of set changes made while callers react to the markers.
         var indices = new ushort[_spectatorControlledHostAgentIndices.Count];
         _spectatorControlledHostAgentIndices.CopyTo(indices);
@@ -124,10 +124,14 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         {
             if (!TryGetValidSpectatorControlledAgent(hostIndex, out var agent))
             {
-                // A label is removed only when the claim is stale. An agent that is briefly
-                // invalid keeps its label and is just left out of this pass.
+                // The controlled mark is dropped only when the claim is stale; the label entry is
+                // kept for sequence checks. An agent that is briefly invalid keeps its mark and is
+                // just left out of this pass.
                 if (IsStaleSpectatorControlClaim(hostIndex))
-                    _spectatorControlLabelsByHostIndex.Remove(hostIndex);
+                {
+                    _spectatorControlledHostAgentIndices.Remove(hostIndex);
+                    _spectatorControlledHostAgentLastSeenSec.Remove(hostIndex);
+                }
                 continue;
             }
 
