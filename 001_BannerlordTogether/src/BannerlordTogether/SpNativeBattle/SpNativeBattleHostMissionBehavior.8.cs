@@ -316,8 +316,10 @@ public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
             return true;
         }
 
-        if (TryFindConsumableAmmoSlot(
+        if (usageItem != null &&
+            TryFindConsumableAmmoSlot(
                 shooter,
+                usageItem.AmmoClass,
                 out EquipmentIndex ammoSlotIndex,
                 out MissionWeapon ammoWeapon))
         {
@@ -349,6 +351,7 @@ public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
 
     private static bool TryFindConsumableAmmoSlot(
         Agent shooter,
+        WeaponClass ammoClass,
         out EquipmentIndex ammoSlotIndex,
         out MissionWeapon ammoWeapon)
     {
@@ -362,7 +365,8 @@ public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
             if (!candidate.IsEmpty &&
                 candidate.Amount > 0 &&
                 candidateItem != null &&
-                candidateItem.IsConsumable)
+                candidateItem.IsConsumable &&
+                candidateItem.WeaponClass == ammoClass)
             {
                 ammoSlotIndex = (EquipmentIndex)i;
                 ammoWeapon = candidate;
