@@ -72,13 +72,15 @@ namespace BannerlordTogether.SpNativeBattle
             AtmosphereSync.ApplyPendingWeather("spectator-tick");
             // Drain queued spawns each tick (mission may not be live at
             // packet-arrival time).
-            while (_pendingSpawns.Count > 0)
+            int pendingCount = _pendingSpawns.Count;
+            while (pendingCount-- > 0)
             {
                 var p = _pendingSpawns.Dequeue();
                 // An agent bound or spawned after this packet was queued leaves the index mapped,
                 // so the queued copy is dropped here.
-                if (!_agentsByHostIndex.ContainsKey(p.AgentIndex))
-                    TrySpawn(p);
+                if (!_agentsByHostIndex.ContainsKey(p.AgentIndex)
+                    && !TryBindExistingAgent(p) && !TrySpawnFallbackAfterGrace(p))
+                    _pendingSpawns.Enqueue(p);
             }
             // Replay runs every tick without moving the agent, so movement input, facing and speed
             // limits the local AI may overwrite are reapplied between state packets.
@@ -190,7 +192,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             Team team = ResolvePacketCommandTeamOrNull(mission, packet, "BT SPECTATOR");
-            // Without a routed team no agent is spawned, and the packet is not requeued.
+            // Without a routed team no agent is spawned; the caller keeps the packet queued.
             if (team == null || team == Team.Invalid) return false;
 
             Vec3 pos = new Vec3(packet.SpawnPositionX, packet.SpawnPositionY, packet.SpawnPositionZ);
