@@ -215,8 +215,8 @@ namespace BannerlordTogether.Testing
             // seconds, each comparing a key against one descriptor field.
             QueueClientCaravanHostStringObservation("CompanionAssetDisband_HostCaravanClientLeaderBound", "client_caravan_registry_client_leader_id", d => d.HeroId, 5f);
             QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanOwnerBound", "client_caravan_owner_id", d => d.HeroId, 20f);
-            QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanActualClanBound", "client_caravan_actual_clan_id", d => d.PartyId, 20f);
-            QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanCompanionBound", "client_caravan_companion_of_id", d => d.SettlementId, 20f);
+            QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanActualClanBound", "client_caravan_actual_clan_id", d => d.ClientCaravanActualClanId, 20f);
+            QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanCompanionBound", "client_caravan_companion_of_id", d => d.ClientCaravanCompanionOfHeroId, 20f);
             QueueClientCaravanRemoteStringObservation("CompanionAssetDisband_ClientCaravanDebugLabelBound", "client_caravan_registry_debug_label", BuildCaravanRegistryDebugLabelExpectation, 20f);
         }
 
