@@ -192,7 +192,7 @@ namespace BannerlordTogether.Testing
                                          !PartyIdHelper.IsKnownClanPartyId(party.StringId) &&
                                          party.Party?.Owner == null &&
                                          party.LeaderHero?.PartyBelongedToAsPrisoner == null &&
-                                         !party.LeaderHero.IsPlayerCompanion &&
+                                         party.LeaderHero?.IsPlayerCompanion == false &&
                                          party.MapFaction is Kingdom &&
                                          party.MapEvent == null &&
                                          party.Party?.MapEventSide == null &&
@@ -249,7 +249,7 @@ namespace BannerlordTogether.Testing
                                 party.MemberRoster.TotalManCount > 0 &&
                                 party.Party?.Owner == null &&
                                 party.LeaderHero?.PartyBelongedToAsPrisoner == null &&
-                                !party.LeaderHero.IsPlayerCompanion &&
+                                party.LeaderHero?.IsPlayerCompanion == false &&
                                 !PartyIdHelper.IsKnownClanPartyId(party.StringId) &&
                                 party.MapFaction == leader.MapFaction &&
                                 party.MapEvent == null &&
