@@ -532,7 +532,7 @@ namespace BannerlordTogether.Testing
                 return;
             }
             var party = Campaign.Current?.MobileParties.FirstOrDefault(p => p.StringId == target.TargetId);
-            var firstTroopEntry = party?.MemberRoster.GetTroopRoster().FirstOrDefault(e => e.Character != null);
+            var firstTroopEntry = party?.MemberRoster.GetTroopRoster().FirstOrDefault(e => e.Character != null && !e.Character.IsHero);
             if (party == null || firstTroopEntry is not TroopRosterElement entry || entry.Character == null)
             {
                 RecordSkip("AiTroopTotal_HostToClient", "AI party could not be reloaded");
@@ -567,8 +567,8 @@ namespace BannerlordTogether.Testing
                 return;
             }
             var party = Campaign.Current?.MobileParties.FirstOrDefault(p => p.StringId == target.TargetId);
-            // Heroes are left out so the bulk add lands on a regular troop entry; the plain AI
-            // test takes the first entry of any kind.
+            // Heroes are left out so the bulk add lands on a regular troop entry, as in the plain
+            // AI test.
             var firstTroopEntry = party?.MemberRoster.GetTroopRoster().FirstOrDefault(e => e.Character != null && !e.Character.IsHero);
             if (party == null || firstTroopEntry is not TroopRosterElement entry || entry.Character == null)
             {
