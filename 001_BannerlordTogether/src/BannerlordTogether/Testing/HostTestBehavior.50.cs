@@ -295,9 +295,21 @@ namespace BannerlordTogether.Testing
                     return;
                 }
                 global::Authority.PartyLookup.CaravanAsset caravan;
-                // The result of the lookup is not checked here. The entry already passed the
-                // caravan-kind filter, and the asset accessors below are used as they come back.
-                global::Authority.PartyLookup.A(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan);
+                // The entry already passed the caravan-kind filter, but the lookup can still fail.
+                // In that case the capture is recorded as a failure and no fixture is stored.
+                if (!global::Authority.PartyLookup.A(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan))
+                {
+                    this.Host._total = this.Host._total + 1;
+                    this.Host.RecordFailure(this.TestId + "_HostCapturesCanonicalClientCaravan", new TestCommandPacket
+                    {
+                        TargetKind = TestTargetKind.Campaign,
+                        TargetId = entry.SyncId.ToString(),
+                        Key = "client_caravan_present",
+                        ExpectedInt = 1
+                    }, "host-fixture", "created", "missing", "new client caravan entry did not resolve to a caravan asset");
+                    this.Host.RunNextStep();
+                    return;
+                }
                 // Token holds the sync id that later steps send as TargetId. HostName holds the
                 // client leader, and Scenario holds the value reported as "home".
                 this.Host._companionCaravanSmokeTarget = new HostTestBehavior.SmokeTarget
