@@ -990,9 +990,9 @@ namespace BannerlordTogether
             {
                 try
                 {
-                    if (snap.GarrisonTroopIds != null && snap.GarrisonTroopIds.Length > 0)
+                    if (snap.GarrisonTroopIds != null)
                     {
-                        if (t.GarrisonParty == null) settlement.AddGarrisonParty();
+                        if (t.GarrisonParty == null && snap.GarrisonTroopIds.Length > 0) settlement.AddGarrisonParty();
                         var garrison = t.GarrisonParty;
                         if (garrison != null)
                         {
