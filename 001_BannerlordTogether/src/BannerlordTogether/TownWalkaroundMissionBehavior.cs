@@ -397,6 +397,12 @@ namespace BannerlordTogether
                 return;
             }
 
+            if (!_toPose.HasValue)
+            {
+                _fromPose = _toPose = new TimedPose(latestPose);
+                _lastConsumedRemotePoseSequence = latestPose.SequenceNumber;
+            }
+
             TownWalkaroundPosePacket pose = GetInterpolatedPose();
             ApplyRemotePose(pose, dt);
         }
