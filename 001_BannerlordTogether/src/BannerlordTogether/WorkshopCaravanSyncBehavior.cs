@@ -209,7 +209,7 @@ namespace BannerlordTogether
                     OwnerHeroStringId     = comp.Owner.StringId,
                     HomeSettlementStringId = comp.HomeSettlement?.StringId ?? "",
                     IsElite               = comp.IsElite,
-                    IsNaval               = party.IsInRaftState,
+                    IsNaval               = party.HasNavalNavigationCapability,
                 };
                 byte[] data = PacketSerializer.SerializeCaravanSpawn(cpkt);
 
@@ -491,10 +491,14 @@ namespace BannerlordTogether
             if (ShouldSuppressGenericSync("caravan-disband-packet",
                     $"owner={pkt.OwnerHeroStringId} home={pkt.HomeSettlementStringId}")) return;
 
+            Hero ownerHero = HeroResolver.ResolveHero(pkt.OwnerHeroStringId, out _);
+            if (ownerHero == null || ownerHero.IsHumanPlayerCharacter)
+                ownerHero = Hero.MainHero;
+
             var party = System.Linq.Enumerable.FirstOrDefault(
                 Campaign.Current.MobileParties, p =>
                     p.IsCaravan &&
-                    (p.PartyComponent as CaravanPartyComponent)?.Owner?.StringId == pkt.OwnerHeroStringId &&
+                    (p.PartyComponent as CaravanPartyComponent)?.Owner?.StringId == ownerHero?.StringId &&
                     (p.PartyComponent as CaravanPartyComponent)?.HomeSettlement?.StringId == pkt.HomeSettlementStringId);
 
             if (party == null) return;
@@ -548,7 +552,7 @@ namespace BannerlordTogether
                     OwnerHeroStringId     = comp.Owner.StringId,
                     HomeSettlementStringId = comp.HomeSettlement?.StringId ?? "",
                     IsElite               = comp.IsElite,
-                    IsNaval               = party.IsInRaftState,
+                    IsNaval               = party.HasNavalNavigationCapability,
                 };
                 byte[] cdata = PacketSerializer.SerializeCaravanSpawn(cpkt);
                 CoopSession.Server?.BroadcastRawReliable(cdata);
@@ -595,7 +599,7 @@ namespace BannerlordTogether
                     OwnerHeroStringId = comp.Owner.StringId,
                     HomeSettlementStringId = comp.HomeSettlement?.StringId ?? "",
                     IsElite = comp.IsElite,
-                    IsNaval = party.IsInRaftState,
+                    IsNaval = party.HasNavalNavigationCapability,
                 };
                 if (CoopSession.Server.SendToPeerReliableOrderedBypassBattleGate(
                         peerId,

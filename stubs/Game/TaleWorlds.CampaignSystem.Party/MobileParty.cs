@@ -186,6 +186,7 @@ namespace TaleWorlds.CampaignSystem.Party
         public bool IsCurrentlyAtSea { get; set; }
         public bool IsInRaftState { get; set; }
         public bool HasLandNavigationCapability => NavigationCapability != NavigationType.Naval;
+        public bool HasNavalNavigationCapability => NavigationCapability == NavigationType.Naval || NavigationCapability == NavigationType.All;
         public NavigationType NavigationCapability { get; set; } = NavigationType.Default;
         public float Speed => _lastCalculatedSpeed;
 
