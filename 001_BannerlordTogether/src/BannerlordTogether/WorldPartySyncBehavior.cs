@@ -137,6 +137,8 @@ namespace BannerlordTogether
                 return;
             }
 
+            _pendingUpserts.Remove(packet.WorldPartySyncId);
+
             if (!IsMapReady())
             {
                 _pendingRemoves[packet.WorldPartySyncId] = packet;
