@@ -326,8 +326,8 @@ namespace Diagnostics
                 // Both sides are formatted before the backrefs are cleared. Clearing sets the
                 // leader's MapEventSide to null, so formatting afterwards would always report the
                 // leader as detached.
-                string attackerSide = FormatSide(entry.Item1.AttackerSide);
-                string defenderSide = FormatSide(entry.Item1.DefenderSide);
+                string attackerSide = ReadString(() => FormatSide(entry.Item1.AttackerSide)) ?? "unknown";
+                string defenderSide = ReadString(() => FormatSide(entry.Item1.DefenderSide)) ?? "unknown";
                 // Party links to the event are cleared even if Remove then fails. Parties must not
                 // keep pointing at an event that is no longer in the manager's list.
                 int clearedBackrefs = ClearOrphanMapEventPartyBackrefs(entry.Item1);
@@ -533,8 +533,15 @@ namespace Diagnostics
             }
 
             HashSet<PartyBase> parties = new HashSet<PartyBase>();
-            AddMapEventSideParties(mapEvent.AttackerSide, parties);
-            AddMapEventSideParties(mapEvent.DefenderSide, parties);
+            try
+            {
+                AddMapEventSideParties(mapEvent.AttackerSide, parties);
+                AddMapEventSideParties(mapEvent.DefenderSide, parties);
+            }
+            catch
+            {
+                // An unreadable side is skipped; the scan below still finds linked parties.
+            }
             // Parties are also found by scanning every mobile party and settlement, because a
             // party can still point at the event after dropping out of the side's Parties list.
             // The HashSet removes parties found more than once.
