@@ -723,11 +723,12 @@ namespace Spectating
 
         /// <summary>
         /// Resets every session battle flag, the buffered scene and the spawn queue, then lets the
-        /// campaign clock run again. The retry session is left as is.
+        /// campaign clock run again. The retry session is cleared as well.
         /// </summary>
         private static void ClearBattleState(string reason)
         {
             SpectatorBattleController.CleanupSpectatorProxies(reason);
+            OpenRetrySession = null;
             CoopSession.InSpNativeBattle = false;
             CoopSession.SpNativeBattleId = null;
             CoopSession.SpNativeBattleSpectatorOnly = false;
