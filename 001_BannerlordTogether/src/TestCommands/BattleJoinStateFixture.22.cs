@@ -507,7 +507,7 @@ namespace TestCommands
 
 		private static bool IsLocalOwnerSlot(LayerKind owner)
 		{
-			return IsHostOwnerSlot(owner);
+			return owner == (CoopSession.IsHost ? LayerKind.Value1 : LayerKind.Value2);
 		}
 
 		private static bool IsHostOwnerSlot(LayerKind owner)
@@ -516,10 +516,10 @@ namespace TestCommands
 			{
 				return false;
 			}
-			// The host owns slot Value1 and a client owns Value2, so a slot is local only when it
-			// matches this side's role.
-			LayerKind localOwnerSlot = (CoopSession.IsHost ? LayerKind.Value1 : LayerKind.Value2);
-			return owner == localOwnerSlot;
+			// The host owns slot Value1 and a client owns Value2, so the host slot is Value1 on
+			// either side.
+			LayerKind hostOwnerSlot = LayerKind.Value1;
+			return owner == hostOwnerSlot;
 		}
 	}
 }
