@@ -277,7 +277,7 @@ namespace TestCommands
                 }
 
                 // Push changed value to peer.
-                if (settlement.IsTown)
+                if (settlement.IsTown || settlement.IsCastle)
                 {
                     CoopSession.Client?.SendTownSnapshot(TownSyncBehavior.BuildTownSnapshot(settlement));
                 }
