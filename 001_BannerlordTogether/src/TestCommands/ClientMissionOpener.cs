@@ -99,9 +99,10 @@ internal static class ClientMissionOpener
 		MapEvent shadowMapEvent = ClientSiegeSync.CreateShadowMapEvent(packet);
 		if (shadowMapEvent == null)
 		{
-			// Unlike the siege branches, this failure neither broadcasts an abort nor restores
-			// state.
+			// As in the siege branches, this failure broadcasts an abort and restores state.
 			DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent not built — cannot open mission");
+			SpNativeBattleBehavior.BroadcastBattleAbort(packet.BattleId, "client shadow MapEvent creation failed");
+			SpNativeBattleBehavior.RestoreCampaignState("client shadow MapEvent creation failed");
 			return;
 		}
 		SpNativeBattleClientMissionBehavior.CapturePendingOwnedRosterBaseline("client shadow before OpenMission");
