@@ -105,6 +105,7 @@ namespace TestCommands
 				if (mapEvent == null && !ClientSiegeSync.TryStartSiegeAssault(packet, settlement, side, out mapEvent, out startReason))
 				{
 					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": local siege assault not created reason=" + startReason);
+					ClientSiegeSync.CleanupLocalSiege("prepare rejected siege assault not created battleId=" + packet.BattleId + ": " + startReason, true, true);
 					ClientSiegeSync.FinalizeLocalSiegeEvent(packet.BattleId, "prepare rejected: " + startReason);
 					return null;
 				}
