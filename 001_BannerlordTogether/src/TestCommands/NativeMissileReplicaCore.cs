@@ -232,7 +232,7 @@ namespace TestCommands
 
         internal static bool AnyFlag(bool first, bool second, bool third, bool fourth, bool fifth)
         {
-            return first | third | fourth | fifth;
+            return first | second | third | fourth | fifth;
         }
 
         internal static bool IsEndWaitActive
