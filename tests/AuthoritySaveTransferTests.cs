@@ -23,6 +23,7 @@ namespace BannerlordTogether.Tests
     {
         private static readonly List<byte[]> HostSent = new List<byte[]>();
         private static readonly List<byte[]> ClientSent = new List<byte[]>();
+        private static readonly List<(int Peer, byte[] Data)> PeerSent = new List<(int Peer, byte[] Data)>();
         private readonly Harmony _harmony = new Harmony("tests.authority.save-transfer");
         private readonly string _saveFolder = Path.Combine(Path.GetTempPath(), "bt-tests-" + Guid.NewGuid().ToString("N"));
         private readonly string _previousSaveFolder = FileDriver.SaveFolder;
@@ -31,10 +32,13 @@ namespace BannerlordTogether.Tests
         {
             HostSent.Clear();
             ClientSent.Clear();
+            PeerSent.Clear();
             _harmony.Patch(AccessTools.Method(typeof(CoopServer), nameof(CoopServer.BroadcastRawReliableOrdered)),
                 prefix: new HarmonyMethod(typeof(AuthoritySaveTransferTests), nameof(CaptureHost)));
             _harmony.Patch(AccessTools.Method(typeof(CoopClient), nameof(CoopClient.SendRaw)),
                 prefix: new HarmonyMethod(typeof(AuthoritySaveTransferTests), nameof(CaptureClient)));
+            _harmony.Patch(AccessTools.Method(typeof(CoopServer), nameof(CoopServer.SendToPeerReliableOrdered)),
+                prefix: new HarmonyMethod(typeof(AuthoritySaveTransferTests), nameof(CapturePeer)));
             FileDriver.SaveFolder = _saveFolder;
             CoopSession.Reset(false);
             SaveTransferCoordinator.ResetTransferState();
@@ -44,6 +48,7 @@ namespace BannerlordTogether.Tests
         {
             _harmony.UnpatchAll(_harmony.Id);
             SaveTransferCoordinator.ResetTransferState();
+            CoopSubModule.SetPaused(false, "SaveSync", false);
             CoopSession.Reset(false);
             MBGameManager.Current = null;
             FileDriver.SaveFolder = _previousSaveFolder;
@@ -65,9 +70,21 @@ namespace BannerlordTogether.Tests
             return false;
         }
 
+        private static bool CapturePeer(int peerId, byte[] data, ref bool __result)
+        {
+            PeerSent.Add((peerId, data));
+            __result = true;
+            return false;
+        }
+
         private sealed class QueueClient : CoopClient
         {
             public void Receive(byte[] data) => EnqueueReceivedPacket(data);
+        }
+
+        private sealed class QueueServer : CoopServer
+        {
+            public void Receive(byte[] data, int peerId) => EnqueueReceivedPacket(new NetworkEnvelope(data, peerId, LiteNetLib.DeliveryMethod.ReliableOrdered));
         }
 
         /// <summary>A stand-in save file: its header with the game id, then 20 000 bytes of game data.</summary>
@@ -220,6 +237,47 @@ namespace BannerlordTogether.Tests
             Assert.True(SaveTransferGuard.IsBusyError(PacketSerializer.DeserializeSaveTransferError(PacketSerializer.SerializeSaveTransferError(busy))));
             Assert.False(SaveTransferGuard.IsBusyError(new SaveTransferErrorPacket { Error = busy.Error, TransferEpoch = 3 }));
             Assert.False(SaveTransferGuard.IsBusyError(new SaveTransferErrorPacket { Error = "Save hash mismatch" }));
+        }
+
+        [Theory]
+        [InlineData("client-left")]
+        [InlineData("client-transfer-error")]
+        [InlineData("client-load-failed")]
+        public void AFailedJoinStopsTheSendResumesTheHostAndLetsTheNextClientIn(string failure)
+        {
+            var server = new QueueServer();
+            byte[] request = PacketSerializer.SerializeSaveTransferRequest(new SaveTransferRequestPacket());
+            CoopSession.IsHost = true;
+            CoopSession.Server = server;
+            CoopSession.ActiveTransport = CoopTransportKind.LiteNetLibDirect;
+            server.Receive(request, 1);
+            SaveTransferCoordinator.TickSaveTransfer();
+            // The capture pauses the host before the save goes out to client 1.
+            CoopSubModule.SetPaused(true, "SaveSync", false);
+            typeof(SaveTransferCoordinator).GetMethod("StartHostSaveTransfer", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { BuildSave(out _) });
+            if (failure == "client-load-failed")
+            {
+                SaveTransferCoordinator.TickSaveTransfer();
+            }
+
+            PeerSent.Clear();
+            switch (failure)
+            {
+                case "client-left":
+                    SaveTransferCoordinator.OnPeerDisconnected(1, false, "peer-disconnected");
+                    break;
+                case "client-transfer-error":
+                    server.Receive(PacketSerializer.SerializeSaveTransferError(new SaveTransferErrorPacket { Error = "Out-of-order chunk: got 2, expected 1" }), 1);
+                    break;
+                case "client-load-failed":
+                    server.Receive(PacketSerializer.SerializeSaveTransferAck(new SaveTransferAckPacket { Success = false, Error = "Load failed" }), 1);
+                    break;
+            }
+            server.Receive(request, 2);
+            SaveTransferCoordinator.TickSaveTransfer();
+
+            Assert.False(CoopSession.IsPaused);
+            Assert.DoesNotContain(PeerSent, p => PacketSerializer.Dispatch(p.Data) is PacketType.SaveTransferChunk or PacketType.SaveTransferError);
         }
     }
 }
