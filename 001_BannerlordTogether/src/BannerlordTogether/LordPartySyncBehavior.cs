@@ -269,6 +269,9 @@ namespace BannerlordTogether
                 return;
             }
 
+            // A newer remove supersedes any upsert still queued for the same hero.
+            _pendingUpserts.Remove(packet.HeroId ?? "");
+
             DiagnosticLog2.Info($"[LORDSYNC] ClientRemoveRecv hero={packet.HeroId ?? ""} party={packet.PartyId ?? ""} " +
                            $"mapReady={IsMapReady()}");
             BattleSyncBehavior.Instance?.NoteLordShellRemoveReceived(
