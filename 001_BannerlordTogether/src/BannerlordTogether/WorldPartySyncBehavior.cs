@@ -166,6 +166,12 @@ namespace BannerlordTogether
                 return;
             }
 
+            // Queued single packets for parties listed in this full sync are older than it.
+            foreach (var listed in packet.Parties ?? Array.Empty<WorldPartyUpsertPacket>())
+            {
+                _pendingUpserts.Remove(listed.WorldPartySyncId);
+            }
+
             ApplyFullSync(packet);
         }
 
