@@ -58,6 +58,17 @@ namespace BannerlordTogether.Tests
             CoopSession.IsClient = false;
         }
 
+        /// <summary>Packets the client receives while its map still loads are queued for a later tick.</summary>
+        private static void WhileMapLoads(Action receive)
+        {
+            var map = Campaign.Current.MapSceneWrapper;
+            Campaign.Current.MapSceneWrapper = null;
+            receive();
+            Campaign.Current.MapSceneWrapper = map;
+        }
+
+        private static bool HasActiveParty(string heroId) => MobileParty.All.Any(p => p.IsActive && p.LeaderHero == H(heroId));
+
         [Fact]
         public void HostLordPartyIsCreatedOnTheClientWithItsLeaderPositionAndRoster()
         {
@@ -107,6 +118,41 @@ namespace BannerlordTogether.Tests
 
             Assert.NotNull(H("lord_a").PartyBelongedTo);
             Assert.DoesNotContain(MobileParty.All, p => p.IsActive && p.LeaderHero == H("lord_b"));
+        }
+
+        /// <summary>A remove and an upsert for the same lord, the first queued while the map loads: the
+        /// later one decides whether his party stands after the next tick.</summary>
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheLaterOfAQueuedRemoveAndUpsertDecidesTheLordsParty(bool upsertLast)
+        {
+            LordPartyUpsertPacket upsert = Build(HostParty("lord_a", 1f, 1f, 5, 0));
+            var remove = new LordPartyRemovePacket { HeroId = "lord_a", PartyId = upsert.PartyId };
+
+            ClientApplies(b =>
+            {
+                WhileMapLoads(() => { if (upsertLast) b.HandleLordPartyRemove(remove); else b.HandleLordPartyUpsert(upsert); });
+                if (upsertLast) b.HandleLordPartyUpsert(upsert); else b.HandleLordPartyRemove(remove);
+                SyncWorld.Call(b, "OnClientTick", 0f);
+            });
+
+            Assert.Equal(upsertLast, HasActiveParty("lord_a"));
+        }
+
+        [Fact]
+        public void FullSyncListingALordOverridesHisRemoveQueuedBeforeIt()
+        {
+            LordPartyUpsertPacket upsert = Build(HostParty("lord_a", 1f, 1f, 5, 0));
+
+            ClientApplies(b =>
+            {
+                WhileMapLoads(() => b.HandleLordPartyRemove(new LordPartyRemovePacket { HeroId = "lord_a", PartyId = upsert.PartyId }));
+                b.HandleLordPartyFullSync(new LordPartyFullSyncPacket { Parties = new[] { upsert } });
+                SyncWorld.Call(b, "OnClientTick", 0f);
+            });
+
+            Assert.True(HasActiveParty("lord_a"));
         }
 
         [Theory]
