@@ -83,6 +83,24 @@ namespace BannerlordTogether.Tests
             Assert.Equal(3, left.MemberRoster.GetTroopCount(SyncWorld.Troop("villager")));
         }
 
+        [Fact]
+        public void RemoveDropsTheUpsertQueuedForThePartyWhileTheMapLoaded()
+        {
+            WorldPartyUpsertPacket upsert = HostVillagers(1f, 1f, 3);
+
+            ClientApplies(b =>
+            {
+                var map = Campaign.Current.MapSceneWrapper;
+                Campaign.Current.MapSceneWrapper = null;
+                b.HandleWorldPartyUpsert(upsert);
+                Campaign.Current.MapSceneWrapper = map;
+                b.HandleWorldPartyRemove(new WorldPartyRemovePacket { WorldPartySyncId = upsert.WorldPartySyncId, Kind = upsert.Kind });
+                SyncWorld.Call(b, "OnClientTick", 0f);
+            });
+
+            Assert.DoesNotContain(MobileParty.All, p => p.IsVillager && p.IsActive);
+        }
+
         [Theory]
         [InlineData("lord")]
         [InlineData("ghost")]
