@@ -60,6 +60,22 @@ namespace BannerlordTogether.Tests
             Assert.Equal(4, garrison.WoundedNumber);
         }
 
+        [Fact]
+        public void GarrisonTheHostEmptiedIsEmptiedOnTheClient()
+        {
+            _client.Enter();
+            Town1.AddGarrisonParty().MemberRoster.AddToCounts(SyncWorld.Troop("recruit"), 30);
+            _host.Enter();
+            Town1.AddGarrisonParty();
+            byte[] data = PacketSerializer.SerializeTownSnapshot(TownSyncBehavior.BuildTownSnapshot(Town1));
+
+            _client.Enter();
+            CoopSession.IsClient = true;
+            new TownSyncBehavior().HandleTownSnapshot(data);
+
+            Assert.Equal(0, Town1.Town.GarrisonParty.MemberRoster.TotalManCount);
+        }
+
         /// <summary>A town the host's player clan takes goes, on the client, to the clan that stands for
         /// the host player (Separate) or to the client's own player clan when they share one (Shared).</summary>
         [Theory]
