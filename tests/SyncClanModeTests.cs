@@ -1,6 +1,7 @@
 using System;
 using Authority;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.Library;
 using Xunit;
 
 namespace BannerlordTogether.Tests
@@ -31,6 +32,31 @@ namespace BannerlordTogether.Tests
             ClanModeSyncBehavior behavior = SyncWorld.ExchangeClanIdentity(client, localIsHost: false, host);
 
             Assert.Equal((ScopeKind)expected, behavior.CurrentMode);
+        }
+
+        /// <summary>The host's clan action asks the shared-clan preflight with the fief policy Skip2; the
+        /// join confirmed in its inquiry asks it again with that policy.</summary>
+        [Fact]
+        public void ConfirmedSharedClanPreflightKeepsTheRequestedFiefPolicy()
+        {
+            var host = new SyncWorld();
+            ClanModeSyncBehavior behavior = SyncWorld.ExchangeClanIdentity(host, localIsHost: true, new SyncWorld());
+            host.Enter();
+            CoopSession.IsHost = true;
+            InquiryData shown = null;
+            Action<InquiryData> show = data => shown = data;
+            InformationManager.InquiryShown += show;
+            try
+            {
+                behavior.RequestHostSharedClanPreflightForClient(false, FiefPolicy.Skip2);
+                shown.AffirmativeAction();
+            }
+            finally
+            {
+                InformationManager.InquiryShown -= show;
+            }
+
+            Assert.Equal((byte)FiefPolicy.Skip2, behavior.LastSharedClanPreflightResult.FiefPolicy);
         }
     }
 }
