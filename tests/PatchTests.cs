@@ -4,6 +4,9 @@ using System.Linq;
 using System.Reflection;
 using BannerlordTogether.SpNativeBattle;
 using HarmonyLib;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Actions;
+using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.Library;
 using TaleWorlds.MountAndBlade;
 using TestCommands;
@@ -78,6 +81,32 @@ namespace BannerlordTogether.Tests
             {
                 DeploymentGate.ClearReadyGate("test");
                 CoopSession.Reset(false);
+            }
+        }
+
+        /// <summary>The captivity release shield is the client's: on the host, peace frees the main hero
+        /// although its captor fights the client's party.</summary>
+        [Fact]
+        public void HostMainHeroIsReleasedByPeaceWhileItsCaptorFightsTheClient()
+        {
+            try
+            {
+                var host = new SyncWorld();
+                host.MainParty();
+                MobileParty captor = host.LordParty(host.Clan("clan_captor", "lord_captor").Leader, 0f, 0f);
+                MobileParty ghost = host.LordParty(host.Clan("clan_ghost", "lord_ghost").Leader, 1f, 0f);
+                CoopSession.GhostPartyIds.Add(ghost.StringId);
+                TakePrisonerAction.Apply(captor.Party, Hero.MainHero);
+                StartBattleAction.ApplyStartBattle(captor, ghost);
+                CoopSession.IsHost = true;
+
+                EndCaptivityAction.ApplyByPeace(Hero.MainHero);
+
+                Assert.False(Hero.MainHero.IsPrisoner);
+            }
+            finally
+            {
+                SyncWorld.Reset();
             }
         }
     }
