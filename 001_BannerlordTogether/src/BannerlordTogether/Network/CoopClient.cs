@@ -75,7 +75,7 @@ namespace BannerlordTogether.Network
             _netManager = new LiteNetLib.NetManager(this)
             {
                 AutoRecycle = true,
-                DisconnectTimeout = int.MaxValue
+                DisconnectTimeout = (int)CoopServer.SpectatorStaleThreshold.TotalMilliseconds
             };
             bool started = _netManager.Start();
             DiagnosticLog2.Log($"[BT] Client network start started={started} transport=direct port={47770}");
