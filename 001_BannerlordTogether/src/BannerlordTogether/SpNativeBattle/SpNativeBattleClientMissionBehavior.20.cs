@@ -512,7 +512,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 // Unless the weapon is itself a ranged consumable, the native spawn needs the ammo item
                 // rather than the launcher: use the launcher's AmmoWeapon, or else the first consumable
-                // slot that still carries ammo.
+                // slot of the launcher's ammo class that still carries ammo.
                 MissionWeapon weaponForNative = weapon;
                 // The damage bonus comes from the packet; packets without one (0) fall back to
                 // the weapon's own thrust damage.
@@ -530,14 +530,15 @@ namespace BannerlordTogether.SpNativeBattle
                     weaponForNative = weapon.AmmoWeapon;
                     if (weaponForNative.IsEmpty)
                     {
-                        // Fallback: the first consumable slot that still carries ammo.
+                        // Fallback: the first consumable slot of the launcher's ammo class that
+                        // still carries ammo.
                         for (int ai = 0; ai <= 4; ai++)
                         {
                             var candidate = shooter.Equipment[(EquipmentIndex)ai];
                             if (candidate.IsEmpty || candidate.Amount <= 0)
                                 continue;
                             var cu = candidate.CurrentUsageItem;
-                            if (cu != null && cu.IsConsumable)
+                            if (cu != null && cu.IsConsumable && cu.WeaponClass == weaponUsageForResolve?.AmmoClass)
                             {
                                 weaponForNative = candidate;
                                 break;
