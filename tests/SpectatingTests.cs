@@ -117,6 +117,45 @@ namespace BannerlordTogether.Tests
             Assert.True(ShellGuard.FindPartyProblem(party.Party, null, out reason));
             Assert.Equal("inactive", reason);
         }
+
+        [Fact]
+        public void SpectatorWaitsForTheVanillaAgentOfAQueuedSpawnInsteadOfSpawningASecondOne()
+        {
+            var mission = new TaleWorlds.MountAndBlade.Mission();
+            var spectator = new SpNativeBattleSpectatorMissionBehavior();
+            try
+            {
+                new SyncWorld();
+                CoopSession.IsClient = true;
+                CoopSession.RequestedSessionRole = CoopSessionRole.Spectator;
+                TaleWorlds.MountAndBlade.Mission.Current = mission;
+                mission.PlayerTeam = mission.Teams.Add(BattleSideEnum.Attacker);
+                TaleWorlds.MountAndBlade.Team enemies = mission.Teams.Add(BattleSideEnum.Defender);
+                CharacterObject looter = SyncWorld.Troop("looter");
+                mission.AddMissionBehavior(spectator);
+
+                // The host's enemy troop is announced before the spectator's own mission has spawned it.
+                spectator.HandleSpawn(new BattleAgentSpawnPacket
+                {
+                    BattleId = "b1", AgentIndex = 7, CharacterStringId = "looter", OwnerPlayerId = 255, ControllingPlayerId = 255,
+                    CommandTeamRole = (byte)SpNativeCommandTeamRole.Enemy, TeamSide = 1,   // 1: the defenders
+                });
+                mission.CurrentTime = 0.1f;
+                spectator.OnMissionTick(0.1f);
+                TaleWorlds.MountAndBlade.Agent vanilla = mission.SpawnAgent(new TaleWorlds.MountAndBlade.AgentBuildData(looter).Team(enemies));
+                mission.CurrentTime = 0.2f;
+                spectator.OnMissionTick(0.1f);
+
+                Assert.Same(vanilla, spectator.GetAgentByHostIndex(7));
+                Assert.Single(mission.Agents);
+            }
+            finally
+            {
+                mission.RemoveMissionBehavior(spectator);
+                TaleWorlds.MountAndBlade.Mission.Current = null;
+                SyncWorld.Reset();
+            }
+        }
     }
 
     /// <summary>The spectator's packet router, fed through its client's queue.</summary>
