@@ -127,5 +127,33 @@ namespace BannerlordTogether.Tests
                 CoopSession.Reset(false);
             }
         }
+
+        [Fact]
+        public void ClientLeavesAFieldBattleWhoseLocalCopyCannotBeBuilt()
+        {
+            try
+            {
+                new SyncWorld().MainParty();
+                CoopSession.IsClient = true;
+                CoopSession.InSpNativeBattle = true;
+                CoopSession.SpNativeBattleId = "field_1";
+
+                // No empty id marks the client's own party on either side, so its copy of the battle is not built.
+                TestCommands.ClientMissionOpener.OpenClientMission(new SceneIdentityPacket
+                {
+                    BattleId = "field_1",
+                    MissionKind = (byte)SpNativeMissionKind.FieldBattle,
+                    AttackerPartyStringIds = new[] { "main_hero" },
+                    DefenderPartyStringIds = new[] { "looters_1" },
+                });
+
+                Assert.False(CoopSession.InSpNativeBattle);
+                Assert.Null(CoopSession.SpNativeBattleId);
+            }
+            finally
+            {
+                SyncWorld.Reset();
+            }
+        }
     }
 }
