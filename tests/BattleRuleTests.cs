@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BannerlordTogether.SpNativeBattle;
+using TaleWorlds.Core;
 using TaleWorlds.Engine;
 using TaleWorlds.MountAndBlade;
 using Xunit;
@@ -125,6 +126,30 @@ namespace BannerlordTogether.Tests
                 mission.RemoveMissionBehavior(sync);
                 Mission.Current = null;
                 CoopSession.Reset(false);
+            }
+        }
+
+        [Fact]
+        public void SpectatorBoundHeroKeepsTheArmorAndHorseOfItsSpawnManifest()
+        {
+            try
+            {
+                new SyncWorld();
+                var hero = new Agent();
+                var manifest = new[]
+                {
+                    new BattleEquipmentSlot { SlotIndex = (byte)EquipmentIndex.Body, ItemStringId = SyncWorld.Item("mail").StringId },
+                    new BattleEquipmentSlot { SlotIndex = (byte)EquipmentIndex.Horse, ItemStringId = SyncWorld.Item("mare").StringId },
+                };
+
+                SyncWorld.Call(typeof(SpNativeBattleClientMissionBehavior), "ApplyEquipmentManifest", hero, manifest);
+
+                Assert.Equal("mail", hero.SpawnEquipment[EquipmentIndex.Body].Item?.StringId);
+                Assert.Equal("mare", hero.SpawnEquipment[EquipmentIndex.Horse].Item?.StringId);
+            }
+            finally
+            {
+                SyncWorld.Reset();
             }
         }
 
