@@ -51,5 +51,30 @@ namespace BannerlordTogether.Tests
             Assert.Equal(16, roster.GetTroopCount(SyncWorld.Troop("recruit")));
             Assert.DoesNotContain(MobileParty.All, p => p.StringId == "looters_1" && p.IsActive);
         }
+
+        [Fact]
+        public void PartyChasingTheGhostDecidesAgainAfterTheClientsRemoteBattle()
+        {
+            var host = new SyncWorld();
+            CoopSession.IsHost = true;
+            MobileParty ghost = host.LordParty(host.Clan("ghost_clan", "ghost_hero").Leader, 10f, 10f);
+            CoopSession.GhostPartyIds.Add(ghost.StringId);
+            MobileParty enemy = host.LordParty(host.Clan("clan_b", "lord_b").Leader, 10.5f, 10f);
+            MobileParty chaser = host.LordParty(host.Clan("clan_a", "lord_a").Leader, 11f, 10f);
+            chaser.SetMoveEngageParty(ghost, MobileParty.NavigationType.Default);
+
+            var battle = new BattleSyncBehavior();
+            battle.ApplyBattleStart(new BattleStartPacket
+            {
+                BattleId = 9,
+                AttackerParties = new[] { BattleSyncBehavior.BuildPartyRef(ghost) },
+                DefenderParties = new[] { BattleSyncBehavior.BuildPartyRef(enemy) },
+            });
+            Assert.True(chaser.Ai.DoNotMakeNewDecisions);
+            battle.ApplyBattleEnd(new BattleEndPacket { BattleId = 9 });
+            battle.ApplyBattleResult(new BattleResultPacket { BattleId = 9, Parties = Array.Empty<BattlePartyOutcome>() });
+
+            Assert.False(chaser.Ai.DoNotMakeNewDecisions);
+        }
     }
 }
