@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using BannerlordTogether.Network;
+using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
@@ -38,6 +40,44 @@ namespace BannerlordTogether.Tests
             town = Settlement.Find("town_1");
             Assert.True(town.IsUnderSiege);
             Assert.Same(town.SiegeEvent, Hero.Find("lord_a").PartyBelongedTo.BesiegerCamp?.SiegeEvent);
+        }
+
+        private static readonly List<SiegeEventChangedPacket> HostBroadcasts = new List<SiegeEventChangedPacket>();
+        private static void RecordBroadcast(SiegeEventChangedPacket pkt) => HostBroadcasts.Add(pkt);
+
+        [Fact]
+        public void SiegeEndHeldWhileTheTownIsFrozenStillReachesClientsAfterASpectatorJoins()
+        {
+            var harmony = new Harmony("tests.siege.peer-full-sync");
+            harmony.Patch(AccessTools.Method(typeof(CoopServer), nameof(CoopServer.BroadcastSiegeEventChanged)),
+                prefix: new HarmonyMethod(typeof(SyncSiegeTests), nameof(RecordBroadcast)));
+            try
+            {
+                var host = new SyncWorld();
+                MobileParty main = host.MainParty(10f, 10f);
+                Kingdom vlandia = host.Kingdom("vlandia", host.Clan("clan_b", "lord_b"));
+                FactionManager.DeclareWar(Clan.PlayerClan, vlandia);
+                Settlement town = host.Town("town_1", Clan.FindFirst(c => c.StringId == "clan_b"));
+                CoopSession.IsHost = true;
+                CoopSession.Server = new CoopServer();
+                var siegeSync = new SiegeSyncBehavior();
+                var siege = Campaign.Current.SiegeEventManager.StartSiegeEvent(town, main);
+                SyncWorld.Call(siegeSync, "HostPollSieges");
+
+                siegeSync.FreezeHostSettlementSync("town_1", "test");
+                siege.FinalizeSiegeEvent();
+                SyncWorld.Call(siegeSync, "HostPollSieges");
+                siegeSync.SendFullSyncToPeerBypassBattleGate(2, "spectator-join");
+                siegeSync.UnfreezeHostSettlementSync("town_1", "test");
+                HostBroadcasts.Clear();
+                SyncWorld.Call(siegeSync, "HostPollSieges");
+
+                Assert.Contains(HostBroadcasts, p => p.SettlementStringId == "town_1" && !p.IsSiegeStarted);
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
         }
     }
 }
