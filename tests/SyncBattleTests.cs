@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
+using TaleWorlds.CampaignSystem.Encounters;
 using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Party.PartyComponents;
 using TaleWorlds.CampaignSystem.Settlements;
@@ -75,6 +76,24 @@ namespace BannerlordTogether.Tests
             battle.ApplyBattleResult(new BattleResultPacket { BattleId = 9, Parties = Array.Empty<BattlePartyOutcome>() });
 
             Assert.False(chaser.Ai.DoNotMakeNewDecisions);
+        }
+
+        [Fact]
+        public void HideoutAmbushIsNotStartedOnAnOpenEncounterWithAParty()
+        {
+            var host = new SyncWorld();
+            MobileParty main = host.MainParty(10f, 10f);
+            Settlement hideout = host.Hideout("hideout_1", "looters");
+            hideout.Hideout.SetNextPossibleAttackTime(CampaignTime.HoursFromNow(-1f));
+            Clan looters = Clan.FindFirst(c => c.StringId == "looters");
+            BanditPartyComponent.CreateBanditParty("looters_1", looters, hideout.Hideout, false, looters.DefaultPartyTemplate, new CampaignVec2(new Vec2(30f, 30f), true)).CurrentSettlement = hideout;
+            MobileParty lord = host.LordParty(host.Clan("clan_a", "lord_a").Leader, 10.5f, 10f);
+            CoopSession.IsHost = true;
+            PlayerEncounter.Start();
+            PlayerEncounter.Current.SetupFields(main.Party, lord.Party);
+
+            Assert.False(new BattleSyncBehavior().StartCoopHideoutBattle("hideout_1", true, out _));
+            Assert.Null(main.MapEvent);
         }
     }
 }
