@@ -124,5 +124,45 @@ namespace BannerlordTogether.Tests
 
             Assert.Equal("clan_a", Town1.OwnerClan.StringId);
         }
+
+        private static readonly System.Collections.Generic.List<TownSnapshot> ClientSent = new System.Collections.Generic.List<TownSnapshot>();
+
+        private static bool CaptureClient(TownSnapshot snap)
+        {
+            ClientSent.Add(snap);
+            return false;
+        }
+
+        /// <summary>A test change the client makes to a castle is pushed to the host, as for a town.</summary>
+        [Fact]
+        public void ClientTestChangeToACastleIsSentToTheHost()
+        {
+            _client.Enter();
+            _client.Town("castle_1", Clan.FindFirst(c => c.StringId == "clan_a")).Town.IsCastle = true;
+            CoopSession.IsClient = true;
+            CoopSession.Client = new CoopClient();
+            ClientSent.Clear();
+            var harmony = new HarmonyLib.Harmony("tests.town.castle-mutation");
+            harmony.Patch(HarmonyLib.AccessTools.Method(typeof(CoopClient), nameof(CoopClient.SendTownSnapshot)),
+                prefix: new HarmonyLib.HarmonyMethod(typeof(SyncTownTests), nameof(CaptureClient)));
+            try
+            {
+                TestCommands.BattleJoinStateFixture.ApplyMutation(new Testing.TestCommandPacket
+                {
+                    TargetKind = Testing.TestTargetKind.Settlement,
+                    TargetId = "castle_1",
+                    Key = "town_loyalty",
+                    ExpectedFloat = 33f
+                }, out _, out _);
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+            }
+
+            TownSnapshot sent = Assert.Single(ClientSent);
+            Assert.Equal("castle_1", sent.SettlementStringId);
+            Assert.Equal(33f, sent.Loyalty);
+        }
     }
 }
