@@ -49,6 +49,18 @@ namespace BannerlordTogether.Tests
             Assert.Contains("TEST|SpNativeTs25SaveRosterFieldSmoke_HostCheatKillEnemy|PASSED|", text);
         }
 
+        /// <summary>
+        /// The client's mirror of its own caravan stands in the client's player clan, led by a
+        /// companion of that clan: the harness compares both with that clan.
+        /// </summary>
+        [Fact]
+        public void CompanionAssetDisbandSuiteFindsTheClientCaravanInTheClientsClan()
+        {
+            string text = RunSuite("companion-asset-disband-smoke");
+            Assert.Contains("TEST|CompanionAssetDisband_ClientCaravanActualClanBound|PASSED|", text);
+            Assert.Contains("TEST|CompanionAssetDisband_ClientCaravanCompanionBound|PASSED|", text);
+        }
+
         private static string RunSuite(string suite)
         {
             using var run = new Run();
