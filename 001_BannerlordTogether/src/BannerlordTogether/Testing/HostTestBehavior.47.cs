@@ -190,8 +190,13 @@ namespace BannerlordTogether.Testing
                 }
                 PartyRegistry.PartyRecord warRecord;
                 PartyLookup.CaravanAsset caravanAsset;
-                PartyRegistry.TryGetRecord(warParty.Party(), out warRecord);
-                PartyLookup.A(caravan.Party(), out caravanAsset);
+                if (!PartyRegistry.TryGetRecord(warParty.Party(), out warRecord) || !PartyLookup.A(caravan.Party(), out caravanAsset))
+                {
+                    Owner._total++;
+                    Owner.RecordFailure(testName, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", "war=" + warParty.Entry().SyncId + ";caravan=" + caravan.Entry().SyncId, "existing client-owned war party or caravan did not resolve to its ownership record");
+                    Owner.RunNextStep();
+                    return;
+                }
                 // The smoke targets are set only after both lookups succeed, so a failed capture
                 // leaves the earlier targets in place.
                 Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.Entry().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.Entry().DebugLabel ?? "" };
