@@ -1,8 +1,0 @@
-using TaleWorlds.CampaignSystem;
-
-namespace BannerlordTogether
-{
-    public partial class CoopCampaignBehavior : CampaignBehaviorBase
-    {
-    }
-}
