@@ -31,7 +31,7 @@ namespace BannerlordTogether.Tests
                 CoopSession.IsClient = client;
                 CoopSession.RequestedSessionRole = requested;
 
-                DiagnosticLog2.A();
+                DiagnosticLog2.InitializeLog();
                 DiagnosticLog2.Log("peer 192.168.1.20 joined");
 
                 string text = File.ReadAllText(Path.Combine(logDir, $"bt-sync-{role}.txt"));

@@ -50,7 +50,7 @@ internal static class CaravanFinanceCache
             cache.ownerIncome = Math.Max(0, packet.OwnerIncome);
             cache.wage = Math.Max(0, packet.Wage);
             cache.hasSnapshot = true;
-            DiagnosticLog2.G(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CARAVAN] ClientCaravanFinanceCache syncId={packet.WorldPartySyncId} snapshot=1 " +
                 $"income={cache.income} expense={cache.expense} ownerIncome={cache.ownerIncome} wage={cache.wage} " +
                 $"pendingIncome={cache.pendingIncome} pendingExpense={cache.pendingExpense}");
@@ -81,7 +81,7 @@ internal static class CaravanFinanceCache
             cache.wage = Math.Max(0, packet.Wage);
         }
 
-        DiagnosticLog2.G(
+        DiagnosticLog2.WriteLine(
             $"[CLIENT CARAVAN] ClientCaravanFinanceCache syncId={packet.WorldPartySyncId} snapshot=0 " +
             $"income={cache.income} expense={cache.expense} ownerIncome={cache.ownerIncome} wage={cache.wage} " +
             $"pendingIncome={cache.pendingIncome} pendingExpense={cache.pendingExpense}");

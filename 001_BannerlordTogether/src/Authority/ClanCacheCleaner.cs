@@ -26,7 +26,7 @@ namespace Authority
                 removed += DeduplicateCache(clan, field);
 
             if (removed > 0)
-                global::Diagnostics.DiagnosticLog2.B("[CLAN CACHE] Deduplicated source=" + (source ?? "")
+                global::Diagnostics.DiagnosticLog2.WriteLine("[CLAN CACHE] Deduplicated source=" + (source ?? "")
                     + " clan=" + clan.StringId
                     + string.Format(" removed={0}", removed));
             return removed;
@@ -45,7 +45,7 @@ namespace Authority
             removed += DeduplicateClanCaches(clan, source);
 
             if (removed > 0)
-                global::Diagnostics.DiagnosticLog2.B("[CLAN CACHE] RemovedLordCacheEntry source=" + source + " clan=" + clan.StringId
+                global::Diagnostics.DiagnosticLog2.WriteLine("[CLAN CACHE] RemovedLordCacheEntry source=" + source + " clan=" + clan.StringId
                     + string.Format(" hero={0} removed={1}", hero.StringId ?? "", removed));
             return removed;
         }
@@ -57,7 +57,7 @@ namespace Authority
             removed += RemoveHeroFromCache(clan, "_companionsCache", hero);
             removed += DeduplicateClanCaches(clan, source);
             if (removed > 0)
-                global::Diagnostics.DiagnosticLog2.B("[CLAN CACHE] RemovedCompanionCacheEntry source=" + source + " clan=" + clan.StringId
+                global::Diagnostics.DiagnosticLog2.WriteLine("[CLAN CACHE] RemovedCompanionCacheEntry source=" + source + " clan=" + clan.StringId
                     + string.Format(" hero={0} removed={1}", hero.StringId ?? "", removed));
             return removed;
         }

@@ -94,7 +94,7 @@ namespace Authority
             // Overwrites any earlier record for the party; the log line below is written on every
             // call, including restores.
             hostParties[party.StringId] = record;
-            DiagnosticLog2.B($"[CLIENT WARPARTY] RegisterHostParty source={source ?? ""} party={party.StringId} ownerSlot={record.OwnerSlot()} " + $"hostOwner={record.HostOwner()} hostProxy={record.HostProxy()} " + $"clientLeader={record.ClientLeader()} request={record.Request()}");
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] RegisterHostParty source={source ?? ""} party={party.StringId} ownerSlot={record.OwnerSlot()} " + $"hostOwner={record.HostOwner()} hostProxy={record.HostProxy()} " + $"clientLeader={record.ClientLeader()} request={record.Request()}");
         }
 
         internal static bool IsTracked(MobileParty party)
@@ -184,7 +184,7 @@ namespace Authority
                 RegisterHostParty(mobileParty, persisted.Record(), "restore:" + source);
                 num++;
             }
-            DiagnosticLog2.B($"[CLIENT WARPARTY] RestorePersistentMetadata source={source} restored={num} missing={num2} invalid={num3}");
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] RestorePersistentMetadata source={source} restored={num} missing={num2} invalid={num3}");
             return num;
         }
 
@@ -217,7 +217,7 @@ namespace Authority
                 if (IsRemoteClanParty(party, lordPartyComponent) && IsNativeLordParty(party, lordPartyComponent))
                 {
                     num2++;
-                    DiagnosticLog2.B("[CLIENT WARPARTY] RecoverOrphanMetadataSkipped source=" + source + " reason=native-lord party=" + party.StringId + " leader=" + (party.LeaderHero?.StringId ?? "none") + " leaderClan=" + (party.LeaderHero?.Clan?.StringId ?? "none") + " leaderOccupation=" + (party.LeaderHero?.CharacterObject?.Occupation.ToString() ?? "none") + " lordOwner=" + (lordPartyComponent.Owner?.StringId ?? "none") + " lordOwnerClan=" + (lordPartyComponent.Owner?.Clan?.StringId ?? "none") + " actualClan=" + (party.ActualClan?.StringId ?? "none") + " mapFaction=" + (((party.MapFaction as Clan)?.StringId) ?? (party.MapFaction?.StringId ?? "none")));
+                    DiagnosticLog2.WriteLine("[CLIENT WARPARTY] RecoverOrphanMetadataSkipped source=" + source + " reason=native-lord party=" + party.StringId + " leader=" + (party.LeaderHero?.StringId ?? "none") + " leaderClan=" + (party.LeaderHero?.Clan?.StringId ?? "none") + " leaderOccupation=" + (party.LeaderHero?.CharacterObject?.Occupation.ToString() ?? "none") + " lordOwner=" + (lordPartyComponent.Owner?.StringId ?? "none") + " lordOwnerClan=" + (lordPartyComponent.Owner?.Clan?.StringId ?? "none") + " actualClan=" + (party.ActualClan?.StringId ?? "none") + " mapFaction=" + (((party.MapFaction as Clan)?.StringId) ?? (party.MapFaction?.StringId ?? "none")));
                 }
                 else
                 {
@@ -238,7 +238,7 @@ namespace Authority
             }
             if (num > 0 || num2 > 0)
             {
-                DiagnosticLog2.B($"[CLIENT WARPARTY] RecoverOrphanMetadata source={source} recovered={num} " + $"skippedNativeLords={num2}");
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] RecoverOrphanMetadata source={source} recovered={num} " + $"skippedNativeLords={num2}");
             }
             return num;
         }

@@ -100,7 +100,7 @@ namespace Authority
                     {
                         BannerlordTogether.Diagnostics.PartyRegistry.RegistryEntry cleared;
                         BannerlordTogether.Diagnostics.PartyRegistry.TryRemoveEntry(leaderHeroId, out cleared);
-                        global::Diagnostics.DiagnosticLog2.B("[LORDSYNC] healed stale registry hero=" + leaderHeroId + " staleParty=" + cleared.Alias());
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[LORDSYNC] healed stale registry hero=" + leaderHeroId + " staleParty=" + cleared.Alias());
                     }
 
                     // The stale alias is still kept so the final miss detail shows which party the

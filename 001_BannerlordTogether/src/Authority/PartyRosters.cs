@@ -133,7 +133,7 @@ namespace Authority
                 string previousLeader = party.LeaderHero?.StringId ?? "null";
                 party.ChangePartyLeader(leaderHero);
                 reason = "restored";
-                global::Diagnostics.DiagnosticLog2.A(
+                global::Diagnostics.DiagnosticLog2.Write(
                     global::Diagnostics.SlotKind.Value1,
                     logPrefix + " restored snapshot leader hero=" + (leaderHero.StringId ?? "unknown") +
                     " party=" + (party.StringId ?? "none") +
@@ -145,7 +145,7 @@ namespace Authority
             {
                 // Keeps the type and root message so the caller can log a short reason.
                 reason = $"{ex.GetType().Name}:{ex.GetBaseException().Message}";
-                global::Diagnostics.DiagnosticLog2.A(global::Diagnostics.SlotKind.Value2, logPrefix + " snapshot leader restore failed hero=" + (leaderHero.StringId ?? "unknown") +
+                global::Diagnostics.DiagnosticLog2.Write(global::Diagnostics.SlotKind.Value2, logPrefix + " snapshot leader restore failed hero=" + (leaderHero.StringId ?? "unknown") +
                     " party=" + (party.StringId ?? "none") + " reason=" + reason);
                 return false;
             }
@@ -250,14 +250,14 @@ namespace Authority
             Hero leaderHero = global::BannerlordTogether.Diagnostics.HeroResolver.ResolveHero(leaderHeroId, out resolveReason);
             if (leaderHero?.CharacterObject == null)
             {
-                global::Diagnostics.DiagnosticLog2.B(logPrefix + " leader restore skipped hero=" + leaderHeroId + " party=" + party.StringId + " heroResolve=" + resolveReason);
+                global::Diagnostics.DiagnosticLog2.WriteLine(logPrefix + " leader restore skipped hero=" + leaderHeroId + " party=" + party.StringId + " heroResolve=" + resolveReason);
                 return;
             }
 
             string reason;
             if (!ValidateLeaderHero(party, leaderHero, out reason))
             {
-                global::Diagnostics.DiagnosticLog2.B(logPrefix + " leader restore skipped hero=" + leaderHeroId + " party=" + party.StringId + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine(logPrefix + " leader restore skipped hero=" + leaderHeroId + " party=" + party.StringId + " " +
                     $"reason={reason} mapEvent={party.MapEvent != null} active={party.IsActive} " +
                     $"dead={leaderHero.IsDead} prisoner={leaderHero.IsPrisoner}");
                 return;
@@ -279,11 +279,11 @@ namespace Authority
 
                 string oldLeaderId = party.LeaderHero?.StringId ?? "null";
                 party.ChangePartyLeader(leaderHero);
-                global::Diagnostics.DiagnosticLog2.B(logPrefix + " restored leader hero=" + leaderHero.StringId + " party=" + party.StringId + " previousLeader=" + oldLeaderId);
+                global::Diagnostics.DiagnosticLog2.WriteLine(logPrefix + " restored leader hero=" + leaderHero.StringId + " party=" + party.StringId + " previousLeader=" + oldLeaderId);
             }
             catch (System.Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B(logPrefix + " leader restore failed hero=" + leaderHeroId + " party=" + party.StringId + " ex=" + ex.Message);
+                global::Diagnostics.DiagnosticLog2.WriteLine(logPrefix + " leader restore failed hero=" + leaderHeroId + " party=" + party.StringId + " ex=" + ex.Message);
             }
         }
 

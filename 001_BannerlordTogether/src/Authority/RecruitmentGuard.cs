@@ -114,7 +114,7 @@ namespace Authority
                 return;
 
             Hero leader = party.LeaderHero;
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[PARTY_SANITY] invalid recruiter-ready party partyId="
                 + party.StringId
                 + " leaderHeroId="
@@ -144,7 +144,7 @@ namespace Authority
             if (!TryThrottle(recruitThrottle, key, recruitThrottleInterval))
                 return;
 
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[RECRUITGUARD] RecruitPrisonersAi skipped partyId="
                 + OrNone(party?.StringId)
                 + " leaderHeroId="
@@ -177,7 +177,7 @@ namespace Authority
             if (!TryThrottle(recruitThrottle, key, recruitThrottleInterval))
                 return;
 
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[RECRUITGUARD] OnTroopRecruited skipped recruiterId="
                 + OrNone(recruiter?.StringId)
                 + " partyId="

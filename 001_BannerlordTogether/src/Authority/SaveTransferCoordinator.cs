@@ -468,7 +468,7 @@ namespace Authority
             // Takes a sorted copy first, because CompleteSpectatorResyncWait removes entries from
             // _pendingLoadAckPeers while the loop runs.
             int[] peerIds = _pendingLoadAckPeers.OrderBy(peerId => peerId).ToArray();
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT RESYNC] SpectatorWaitSkipped epoch=" + _hostTransferEpoch + " " +
                 "pending=" + string.Join(",", peerIds));
             foreach (int peerId in peerIds)
@@ -498,7 +498,7 @@ namespace Authority
             bool ok = includeSpectators ? TryBeginSpectatorResync(out message) : TryBeginResync(out message);
             if (!ok)
             {
-                DiagnosticLog2.D("[BT RESYNC] Blocked reason=" + message);
+                DiagnosticLog2.WriteLine("[BT RESYNC] Blocked reason=" + message);
                 return false;
             }
 
@@ -513,7 +513,7 @@ namespace Authority
             // Fan-out is only enabled when at least one spectator target was actually found.
             // Otherwise the resync behaves like a gameplay-only one.
             _hostResyncIncludesSpectators = includeSpectators && _hostSpectatorTargets.Length != 0;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT RESYNC] Requested currentEpoch=" + _hostTransferEpoch + " " +
                 "includeSpectators=" + (_hostResyncIncludesSpectators ? 1 : 0) + " " +
                 "spectatorTargets=" + string.Join(",", _hostSpectatorTargets));
@@ -532,7 +532,7 @@ namespace Authority
             {
                 if (_hostHardResyncLoading || _hostHardResyncTransferAfterLoad)
                 {
-                    DiagnosticLog2.D("[BT RESYNC] HostReloadCampaignLoaded epoch=" + _hostTransferEpoch);
+                    DiagnosticLog2.WriteLine("[BT RESYNC] HostReloadCampaignLoaded epoch=" + _hostTransferEpoch);
                 }
 
                 _hostHardResyncLoading = false;
@@ -606,7 +606,7 @@ namespace Authority
                     PublishHostFacingLog(
                         "[BT] Spectator save shell loaded. Waiting for live battle.",
                         Colors.Cyan);
-                    DiagnosticLog2.D("[BT SPECTATOR] Save shell loaded; hero creation and campaign sync skipped");
+                    DiagnosticLog2.WriteLine("[BT SPECTATOR] Save shell loaded; hero creation and campaign sync skipped");
                     return;
                 }
 
@@ -619,7 +619,7 @@ namespace Authority
                 if (_clientRequiresHeroCreation)
                 {
                     SaveTransferStartPacket start = _clientTransferStart.GetValueOrDefault();
-                    DiagnosticLog2.D("[BT CHARACTER] Skipped stored client restore for fresh selected slot slot=" + start.SelectedCharacterSlotId);
+                    DiagnosticLog2.WriteLine("[BT CHARACTER] Skipped stored client restore for fresh selected slot slot=" + start.SelectedCharacterSlotId);
                 }
                 else
                 {
@@ -635,7 +635,7 @@ namespace Authority
                     CoopSession.State = CoopSessionState.Client_HeroCreation;
                     SendClientAck(true, "");
                     PublishHostFacingLog("[BT] Save loaded. Waiting for host to request hero creation.", Colors.Cyan);
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[BT] Client load ACK sent before map ready for hero creation reason=" +
                         message + " transferRequiresHeroCreation=" + _clientRequiresHeroCreation);
                     if (!_clientHeroCreationActive && !_clientHeroCreationScheduled)
@@ -838,7 +838,7 @@ namespace Authority
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"Control packet error role={(fromHost ? "host" : "client")} type={type} " +
+                DiagnosticLog2.WriteLine($"Control packet error role={(fromHost ? "host" : "client")} type={type} " +
                     $"len={(data == null ? -1 : data.Length)} ex={ex}");
             }
         }
@@ -911,7 +911,7 @@ namespace Authority
                         // The message talks about spectators, but this timeout branch runs for any
                         // client role.
                         string message = $"Spectator frontend was not ready for save-shell request after {saveRequestWaitSeconds:F1}s ({saveRequestReason}).";
-                        DiagnosticLog2.D($"[BT SPECTATOR] Spectator save-shell request failed reason=frontend-not-ready-timeout lastReason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
+                        DiagnosticLog2.WriteLine($"[BT SPECTATOR] Spectator save-shell request failed reason=frontend-not-ready-timeout lastReason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
                         PublishHostFacingLog("[BT] " + message, Colors.Red);
                     }
                     else if (now >= _clientNextSaveRequestLogUtc)
@@ -919,11 +919,11 @@ namespace Authority
                         _clientNextSaveRequestLogUtc = now.AddSeconds(2.0);
                         if (CoopSession.IsSpectator)
                         {
-                            DiagnosticLog2.D($"[BT SPECTATOR] Spectator save-shell request deferred reason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
+                            DiagnosticLog2.WriteLine($"[BT SPECTATOR] Spectator save-shell request deferred reason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
                         }
                         else
                         {
-                            DiagnosticLog2.D($"[BT SESSION ROLE] Initial save request deferred reason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
+                            DiagnosticLog2.WriteLine($"[BT SESSION ROLE] Initial save request deferred reason={saveRequestReason} waitSeconds={saveRequestWaitSeconds:F1}");
                         }
                     }
                     return;
@@ -943,13 +943,13 @@ namespace Authority
                     ModListHash = ""
                 };
                 CoopSession.Client.SendRaw(PacketSerializer.SerializeSaveTransferRequest(saveRequest));
-                DiagnosticLog2.D($"[BT MODULE PARITY] JoinManifest side=client phase=save-request role={CoopSession.AcceptedSessionRole} " +
+                DiagnosticLog2.WriteLine($"[BT MODULE PARITY] JoinManifest side=client phase=save-request role={CoopSession.AcceptedSessionRole} " +
                     "clientVersion=" + saveRequest.ClientVersion + " " +
                     "modHash=" + (string.IsNullOrEmpty(saveRequest.ModListHash) ? "missing" : saveRequest.ModListHash) + " " +
                     "moduleCount=unknown reason=no-save-request-manifest");
                 if (CoopSession.IsSpectator)
                 {
-                    DiagnosticLog2.D("[BT SPECTATOR] Role accepted; requesting host save for spectator mission shell");
+                    DiagnosticLog2.WriteLine("[BT SPECTATOR] Role accepted; requesting host save for spectator mission shell");
                 }
                 PublishHostFacingLog("[BT] Requested host save...", Colors.Cyan);
             }
@@ -991,7 +991,7 @@ namespace Authority
                 {
                     // Deferral logging is throttled to one line every 5 seconds.
                     _clientNextLoadAckLogUtc = DateTime.UtcNow.AddSeconds(5.0);
-                    DiagnosticLog2.D("[BT] Client load ACK deferred reason=" + reason);
+                    DiagnosticLog2.WriteLine("[BT] Client load ACK deferred reason=" + reason);
                 }
                 return;
             }
@@ -1008,7 +1008,7 @@ namespace Authority
             CoopSession.State = CoopSessionState.Ready;
             SendClientAck(true, "");
             PublishHostFacingLog("[BT] Save loaded. Waiting for host to resume.", Colors.Cyan);
-            DiagnosticLog2.D("[BT] Client load ACK sent after map ready.");
+            DiagnosticLog2.WriteLine("[BT] Client load ACK sent after map ready.");
         }
 
         /// <summary>
@@ -1149,7 +1149,7 @@ namespace Authority
         private static void ProcessSaveTransferRequest(SaveTransferRequestPacket request, int peerId)
         {
             bool spectator = CoopSession.Server?.IsSpectatorPeer(peerId) ?? false;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT MODULE PARITY] JoinManifest side=host phase=save-request peerId=" + peerId + " " +
                 "role=" + (spectator ? CoopSessionRole.Spectator : CoopSessionRole.GameplayClient) + " " +
                 "clientVersion=" + (request.ClientVersion ?? "") + " hostSaveVersion=" + MBSaveLoad.CurrentVersion + " " +
@@ -1170,7 +1170,7 @@ namespace Authority
                 string kind = spectator ? "SpectatorShell" : "GameplayInitialJoin";
                 // position 0 means the peer was already the active target or already queued.
                 string positionText = position > 0 ? "position=" + position : "already-queued=1";
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT JOIN QUEUE] Queued save transfer request peerId=" + peerId + " kind=" + kind + " " +
                     positionText + " queued=" + _joinQueue.Count);
                 LogSaveTransfer(
@@ -1191,7 +1191,7 @@ namespace Authority
             if (!SaveTransferGuard.TryBeginTransfer(CaptureTransferState(), peerId, spectator, out SaveTransferState nextState, out string busyState))
             {
                 string kind = spectator ? "SpectatorShell" : "GameplayInitialJoin";
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT JOIN] Rejected save transfer request peerId=" + peerId + " kind=" + kind + " " +
                     "reason=transfer-busy state=" + busyState);
                 LogSaveTransfer(
@@ -1209,7 +1209,7 @@ namespace Authority
 
             ApplyTransferState(nextState);
             CoopSession.SharedSaveMode = true;
-            DiagnosticLog2.D("[BT] Save transfer requested peerId=" + peerId + " spectator=" + _hostTargetIsSpectator);
+            DiagnosticLog2.WriteLine("[BT] Save transfer requested peerId=" + peerId + " spectator=" + _hostTargetIsSpectator);
             LogSaveTransfer(
                 "requested",
                 "host",
@@ -1250,7 +1250,7 @@ namespace Authority
 
             ApplyTransferState(nextState);
             CoopSession.SharedSaveMode = true;
-            DiagnosticLog2.D("[BT] Save transfer requested peerId=" + peerId + " spectator=" + _hostTargetIsSpectator + " source=" + source);
+            DiagnosticLog2.WriteLine("[BT] Save transfer requested peerId=" + peerId + " spectator=" + _hostTargetIsSpectator + " source=" + source);
             LogSaveTransfer(
                 "requested",
                 "host",
@@ -1333,7 +1333,7 @@ namespace Authority
                 _joinQueue.Enqueue(remaining.Dequeue());
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT JOIN QUEUE] Removed queued save transfer peerId=" + peerId + " reason=" + reason + " " +
                 "remaining=" + _joinQueue.Count);
             PublishJoinQueueStatus("remove-" + reason, "removed-peer-" + peerId);
@@ -1386,7 +1386,7 @@ namespace Authority
             _peerChunkAcks.Remove(peerId);
             _hostAckedChunks = GetAckedChunkCount();
             string skipMessage = message ?? "Spectator skipped during resync.";
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT RESYNC] SpectatorSkipped peerId=" + peerId + " epoch=" + _hostTransferEpoch + " " +
                 "reason=" + reason + " message=" + skipMessage);
             PublishHostFacingLog("[BT] " + skipMessage + " peer=" + peerId, Colors.Yellow);
@@ -1406,7 +1406,7 @@ namespace Authority
                 PeerSession peer = default;
                 if (CoopSession.Server?.TryGetPeer(peerId, out peer) != true || !peer.GetAccepted())
                 {
-                    DiagnosticLog2.D("[BT JOIN QUEUE] Skipped queued peer peerId=" + peerId + " reason=peer-missing-or-unaccepted source=" + source);
+                    DiagnosticLog2.WriteLine("[BT JOIN QUEUE] Skipped queued peer peerId=" + peerId + " reason=peer-missing-or-unaccepted source=" + source);
                     PublishJoinQueueStatus("skip-" + source, "skipped-peer-" + peerId);
                     continue;
                 }
@@ -1414,14 +1414,14 @@ namespace Authority
                 bool spectator = peer.IsSpectator();
                 if (!spectator)
                 {
-                    DiagnosticLog2.D("[BT JOIN QUEUE] Skipped queued peer peerId=" + peerId + " reason=not-spectator source=" + source);
+                    DiagnosticLog2.WriteLine("[BT JOIN QUEUE] Skipped queued peer peerId=" + peerId + " reason=not-spectator source=" + source);
                     PublishJoinQueueStatus("skip-" + source, "skipped-peer-" + peerId);
                     continue;
                 }
 
                 if (TryStartTransferForPeer(peerId, spectator, "queued-" + source))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[BT JOIN QUEUE] Started queued save transfer peerId=" + peerId + " " +
                         "spectator=" + spectator + " remaining=" + _joinQueue.Count + " source=" + source);
                     PublishJoinQueueStatus("start-" + source, "started-peer-" + peerId);
@@ -1432,7 +1432,7 @@ namespace Authority
                 // processing stops. Peers that were behind it move ahead.
                 _joinQueue.Enqueue(new JoinQueueEntry(peerId, spectator));
                 _queuedPeerIds.Add(peerId);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT JOIN QUEUE] Could not start queued save transfer peerId=" + peerId + " " +
                     "source=" + source + "; host still busy");
                 PublishJoinQueueStatus("busy-" + source, "waiting-peer-" + peerId);
@@ -1487,7 +1487,7 @@ namespace Authority
                 if (DateTime.UtcNow >= _hostNextJoinWaitLogUtc)
                 {
                     _hostNextJoinWaitLogUtc = DateTime.UtcNow.AddSeconds(5.0);
-                    DiagnosticLog2.D("[BT] Initial join waiting source=" + source + " reason=" + reason);
+                    DiagnosticLog2.WriteLine("[BT] Initial join waiting source=" + source + " reason=" + reason);
                     PublishHostFacingLog("[BT] Client is waiting to join: " + reason, Colors.Yellow);
                     BroadcastSessionStatus("Client waiting: " + reason);
                 }
@@ -1535,7 +1535,7 @@ namespace Authority
             CoopSession.Server?.SendToPeerReliableOrdered(_hostTargetPeerId, PacketSerializer.SerializeClientCharacterRosterSummary(summary));
             CoopSession.State = CoopSessionState.Hosting_SaveLoaded;
             PublishHostFacingLog("[BT] Client is choosing a character slot.", Colors.Cyan);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Sent roster summary peerId=" + _hostTargetPeerId + " " +
                 "source=" + source + " requestId=" + summary.RequestId + " epoch=" + summary.RosterEpoch + " hash=" + summary.RosterHash);
         }
@@ -1603,7 +1603,7 @@ namespace Authority
             }
 
             ShowCharacterSlotInquiry(summary);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Received roster summary requestId=" + summary.RequestId + " " +
                 "epoch=" + summary.RosterEpoch + " hash=" + summary.RosterHash + " slots=" + (summary.Slots?.Length ?? 0));
         }
@@ -1619,13 +1619,13 @@ namespace Authority
                 .FirstOrDefault();
             if (string.IsNullOrWhiteSpace(slot.SlotId))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT CHARACTER] Test auto-select skipped requestId=" + summary.RequestId + " " +
                     "epoch=" + summary.RosterEpoch + " reason=no-safe-populated-slot slots=" + slots.Length);
                 return false;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Test auto-select slot=" + slot.SlotId + " displayIndex=" + slot.DisplayIndex + " " +
                 "requestId=" + summary.RequestId + " epoch=" + summary.RosterEpoch);
             SendCharacterSlotSelection(summary, slot, false);
@@ -1739,7 +1739,7 @@ namespace Authority
             PublishHostFacingLog(
                 cancel ? "[BT] Character selection cancelled." : "[BT] Character selected. Waiting for host save...",
                 cancel ? Colors.Yellow : Colors.Cyan);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Sent slot selection requestId=" + selection.RequestId + " " +
                 "slot=" + selection.SlotId + " kind=" + selection.Kind);
         }
@@ -1841,7 +1841,7 @@ namespace Authority
             _slotLocks[_selectedSlotId] = peerId;
             _hostWaitingCharacterSlot = false;
             SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Accepted, requiresHeroCreation, "Character selected.");
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Accepted slot selection peerId=" + peerId + " " +
                 "slot=" + _selectedSlotId + " requiresHeroCreation=" + requiresHeroCreation);
             TryBeginInitialJoinTransfer("character-slot-selected");
@@ -1884,7 +1884,7 @@ namespace Authority
             _clientChoosingCharacter = false;
             string message = string.IsNullOrWhiteSpace(result.Message) ? "Character selection rejected." : result.Message;
             PublishHostFacingLog("[BT] " + message, Colors.Yellow);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Slot selection result status=" + result.Status + " " +
                 "slot=" + result.SlotId + " message=" + message);
         }
@@ -1980,7 +1980,7 @@ namespace Authority
             CoopSubModule.SetPaused(true, "SaveSync", true);
             if (_hostTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D("[BT RESYNC] CaptureStarted epoch=" + _hostTransferEpoch);
+                DiagnosticLog2.WriteLine("[BT RESYNC] CaptureStarted epoch=" + _hostTransferEpoch);
                 DropQueuedHostPackets("capture-start");
             }
 
@@ -2044,7 +2044,7 @@ namespace Authority
             }
             else
             {
-                DiagnosticLog2.D("[BT SPECTATOR] Skipped ghost-party save cleanup for spectator shell capture");
+                DiagnosticLog2.WriteLine("[BT SPECTATOR] Skipped ghost-party save cleanup for spectator shell capture");
             }
 
             PublishHostFacingLog(
@@ -2077,7 +2077,7 @@ namespace Authority
                 SelectedCharacterSlotId = _selectedSlotId ?? "",
                 SelectedCharacterSlotIsEmpty = _selectedSlotIsEmpty
             };
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[BT] Save transfer metadata requiresClientHeroCreation={requiresHeroCreation} " +
                 $"reason={reason} mode={_hostTransferMode} epoch={_hostTransferEpoch} " +
                 $"slot={_hostTransferStart.SelectedCharacterSlotId} slotEmpty={_hostTransferStart.SelectedCharacterSlotIsEmpty}");
@@ -2305,7 +2305,7 @@ namespace Authority
 
             if (releasedSlotIds.Length != 0)
             {
-                DiagnosticLog2.D("[BT CHARACTER] Released slot locks peerId=" + peerId +
+                DiagnosticLog2.WriteLine("[BT CHARACTER] Released slot locks peerId=" + peerId +
                     " reason=" + (reason ?? "") +
                     " slots=" + string.Join(",", releasedSlotIds));
             }
@@ -2324,7 +2324,7 @@ namespace Authority
                 return;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT CHARACTER] Cleared pending character creation slot=" + slotId +
                 " reason=" + reason);
         }
@@ -2401,7 +2401,7 @@ namespace Authority
             DropQueuedHostPackets("host-before-hard-load");
             CoopSession.ClearVolatileRuntimeStateForResyncLoad("host-hard-resync-before-load");
             PublishHostFacingLog("[BT] Resync reloading host campaign...", Colors.Cyan);
-            DiagnosticLog2.D("[BT RESYNC] HostReloadStarted epoch=" + _hostTransferEpoch);
+            DiagnosticLog2.WriteLine("[BT RESYNC] HostReloadStarted epoch=" + _hostTransferEpoch);
             try
             {
                 LoadResult result = MBSaveLoad.LoadSaveGameData(HostTransferSaveName);
@@ -2451,7 +2451,7 @@ namespace Authority
                 : CoopSessionState.Ready;
             CoopSubModule.SetPaused(false, "SaveSync", true);
             string message = returnReason ?? "Host resync reload failed.";
-            DiagnosticLog2.D("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
+            DiagnosticLog2.WriteLine("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
             PublishHostFacingLog("[BT] Resync cancelled: " + message, Colors.Red);
             BroadcastSessionStatus("Resync cancelled. Session ready");
             _hostTransferMode = SaveTransferMode.InitialJoin;
@@ -2724,7 +2724,7 @@ namespace Authority
             }
 
             CoopServer server = CoopSession.Server;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT] Steam save transfer pacing reason=" + reason +
                 " nextChunk=" + _hostNextChunkIndex + "/" + _hostTotalChunks +
                 " acked=" + _hostAckedChunks +
@@ -2776,7 +2776,7 @@ namespace Authority
 
             if (_clientTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT RESYNC UI] ClientResyncStart epoch=" + _clientTransferEpoch + " " +
                     PartyScreenInteractionGuard.BuildResyncUiSnapshot());
                 DropQueuedClientPackets("start");
@@ -2797,7 +2797,7 @@ namespace Authority
             _clientRequiresHeroCreation = start.RequiresClientHeroCreation;
             _clientNextProgressLogUtc = DateTime.UtcNow.AddSeconds(1.0);
             CoopSession.State = CoopSessionState.Transferring;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[BT] Save transfer start metadata requiresClientHeroCreation={start.RequiresClientHeroCreation} " +
                 $"mode={start.TransferMode} epoch={start.TransferEpoch} " +
                 $"slot={start.SelectedCharacterSlotId ?? ""} slotEmpty={start.SelectedCharacterSlotIsEmpty}");
@@ -2816,7 +2816,7 @@ namespace Authority
 
             if (_clientTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D($"[BT RESYNC] ClientLoadStarted epoch={_clientTransferEpoch}");
+                DiagnosticLog2.WriteLine($"[BT RESYNC] ClientLoadStarted epoch={_clientTransferEpoch}");
             }
             PublishHostFacingLog(
                 _clientTransferMode == SaveTransferMode.InSessionResync
@@ -2839,7 +2839,7 @@ namespace Authority
             if (chunk.TransferEpoch != 0 &&
                 chunk.TransferEpoch != _clientTransferEpoch)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[BT] Ignored stale save chunk epoch={chunk.TransferEpoch} expected={_clientTransferEpoch} index={chunk.Index}");
                 return;
             }
@@ -2920,7 +2920,7 @@ namespace Authority
             if (ack.TransferEpoch != 0 &&
                 ack.TransferEpoch != _hostTransferEpoch)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[BT] Ignored stale save chunk ACK epoch={ack.TransferEpoch} expected={_hostTransferEpoch}");
                 return;
             }
@@ -2928,7 +2928,7 @@ namespace Authority
             if (ack.TotalChunks != _hostTotalChunks ||
                 !string.Equals(ack.Sha256 ?? "", _hostTransferStart.Sha256 ?? "", StringComparison.OrdinalIgnoreCase))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[BT] Ignored stale save chunk ACK chunks={ack.ChunksReceived}/{ack.TotalChunks} " +
                     $"expectedTotal={_hostTotalChunks}");
                 return;
@@ -2936,7 +2936,7 @@ namespace Authority
 
             if (ack.ChunksReceived > _hostTotalChunks)
             {
-                DiagnosticLog2.D($"[BT] Ignored impossible save chunk ACK chunks={ack.ChunksReceived}/{_hostTotalChunks}");
+                DiagnosticLog2.WriteLine($"[BT] Ignored impossible save chunk ACK chunks={ack.ChunksReceived}/{_hostTotalChunks}");
                 return;
             }
 
@@ -2944,7 +2944,7 @@ namespace Authority
             {
                 if (!_peerChunkAcks.ContainsKey(peerId))
                 {
-                    DiagnosticLog2.D($"[BT] Ignored save chunk ACK from non-tracked fanout peerId={peerId}");
+                    DiagnosticLog2.WriteLine($"[BT] Ignored save chunk ACK from non-tracked fanout peerId={peerId}");
                     return;
                 }
 
@@ -2984,7 +2984,7 @@ namespace Authority
             if (completePacket.TransferEpoch != 0 &&
                 completePacket.TransferEpoch != _clientTransferEpoch)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[BT] Ignored stale save complete epoch={completePacket.TransferEpoch} expected={_clientTransferEpoch}");
                 return;
             }
@@ -3099,7 +3099,7 @@ namespace Authority
             }
             if (Campaign.Current == null || Hero.MainHero == null)
             {
-                DiagnosticLog2.D("[BT] Client hero creation request still waiting reason=campaign-or-hero-null");
+                DiagnosticLog2.WriteLine("[BT] Client hero creation request still waiting reason=campaign-or-hero-null");
                 return;
             }
             CoopClientHeroDataBehavior heroDataBehavior = Campaign.Current.GetCampaignBehavior<CoopClientHeroDataBehavior>();
@@ -3139,7 +3139,7 @@ namespace Authority
                     : CoopSession.ActiveTransport == CoopTransportKind.SteamRelay ? 2 : 1;
             _clientNextHeroCreationLogUtc = DateTime.MinValue;
             GameStateManager gameState = GameStateManager.Current;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT] Scheduling client hero creation source=" + source + " " +
                 $"transport={CoopSession.ActiveTransport} activeState={gameState?.ActiveState?.GetType().Name ?? "null"} " +
                 $"hasMapState={(gameState?.LastOrDefault<MapState>() != null)} mapScreenReady={(MapScreen.Instance?.IsReady ?? false)} " +
@@ -3176,7 +3176,7 @@ namespace Authority
                 if (DateTime.UtcNow >= _clientNextHeroCreationLogUtc)
                 {
                     _clientNextHeroCreationLogUtc = DateTime.UtcNow.AddSeconds(HeroCreationLaunchLogIntervalSeconds);
-                    DiagnosticLog2.D($"[BT] Client hero creation launch waiting activeState={gameState?.ActiveState?.GetType().Name ?? "null"} campaign={(Campaign.Current != null)} hero={(Hero.MainHero != null)}");
+                    DiagnosticLog2.WriteLine($"[BT] Client hero creation launch waiting activeState={gameState?.ActiveState?.GetType().Name ?? "null"} campaign={(Campaign.Current != null)} hero={(Hero.MainHero != null)}");
                 }
                 return;
             }
@@ -3213,7 +3213,7 @@ namespace Authority
             {
                 _hostWaitingClientPlayerState = true;
                 _hostPlayerStateDeadlineUtc = DateTime.UtcNow.AddSeconds(2.0);
-                DiagnosticLog2.D("[BT] Waiting for fresh client player-state after hero creation before save capture");
+                DiagnosticLog2.WriteLine("[BT] Waiting for fresh client player-state after hero creation before save capture");
                 // The hero-creation pause is lifted on both paths. The SaveSync pause set by the
                 // capture is separate.
                 CoopSubModule.SetPaused(false, "HeroCreation", true);
@@ -3296,7 +3296,7 @@ namespace Authority
                 if (_selectedSlotIsEmpty)
                 {
                     _selectedSlotIsEmpty = false;
-                    DiagnosticLog2.D("[BT CHARACTER] Selected empty slot now has client player-state slot=" + _selectedSlotId);
+                    DiagnosticLog2.WriteLine("[BT CHARACTER] Selected empty slot now has client player-state slot=" + _selectedSlotId);
                 }
             }
 
@@ -3341,7 +3341,7 @@ namespace Authority
                 return;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST PLAYERSTATE] ClientStateReceived seq={playerState.StoredPlayerStateSequence} " +
                 $"sig={PlayerStateSignatureText(newSignatureText)} changed={(signatureChanged ? 1 : 0)} " +
                 $"unsupported={(stateData.UnsupportedDueToCaptivity ? 1 : 0)} " +
@@ -3441,7 +3441,7 @@ namespace Authority
             CoopSession.State = Campaign.Current == null ? CoopSessionState.Hosting_NoSave : CoopSessionState.Hosting_SaveLoaded;
             CoopSubModule.SetPaused(false, "SaveSync", true);
             string message = returnReason ?? "Save transfer was cancelled.";
-            DiagnosticLog2.D("[BT] Save transfer cancelled reason=" + reason + " message=" + message);
+            DiagnosticLog2.WriteLine("[BT] Save transfer cancelled reason=" + reason + " message=" + message);
             LogSaveTransfer(
                 "cancelled",
                 "host",
@@ -3454,7 +3454,7 @@ namespace Authority
             // This branch cannot run here, because resync returned earlier.
             if (_hostTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
+                DiagnosticLog2.WriteLine("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
             }
 
             PublishHostFacingLog("[BT] Save transfer cancelled: " + message, Colors.Red);
@@ -3491,7 +3491,7 @@ namespace Authority
             CoopSession.State = Campaign.Current == null ? CoopSessionState.Hosting_NoSave : CoopSessionState.Ready;
             CoopSubModule.SetPaused(false, "SaveSync", true);
             string message = returnReason ?? "Resync was cancelled.";
-            DiagnosticLog2.D("[BT RESYNC] Blocked epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
+            DiagnosticLog2.WriteLine("[BT RESYNC] Blocked epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
             LogSaveTransfer(
                 "cancelled",
                 "host",
@@ -3543,7 +3543,7 @@ namespace Authority
             CoopSession.State = CoopSessionState.Error;
             CoopSubModule.SetPaused(false, "SaveSync", true);
             string message = returnReason ?? "Save transfer failed.";
-            DiagnosticLog2.D("[BT] Save transfer failed reason=" + reason + " message=" + message);
+            DiagnosticLog2.WriteLine("[BT] Save transfer failed reason=" + reason + " message=" + message);
             LogSaveTransfer(
                 "failed",
                 "host",
@@ -3555,7 +3555,7 @@ namespace Authority
                 reason: reason);
             if (_hostTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
+                DiagnosticLog2.WriteLine("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=" + reason + " message=" + message);
             }
 
             PublishHostFacingLog("[BT] Save transfer failed: " + message, Colors.Red);
@@ -3594,7 +3594,7 @@ namespace Authority
             CoopSession.State = Campaign.Current == null ? CoopSessionState.Hosting_NoSave : CoopSessionState.Ready;
             CoopSubModule.SetPaused(false, "SaveSync", true);
             string message = returnReason ?? "Spectator save shell transfer failed.";
-            DiagnosticLog2.D("[BT SPECTATOR] Spectator save shell transfer failed reason=" + reason + " message=" + message);
+            DiagnosticLog2.WriteLine("[BT SPECTATOR] Spectator save shell transfer failed reason=" + reason + " message=" + message);
             LogSaveTransfer(
                 "failed",
                 "host",
@@ -3657,7 +3657,7 @@ namespace Authority
             SendHeroCreationData(data);
             playerStateBehavior?.TrySendCurrentPlayerState(true);
             PublishHostFacingLog("[BT] Hero created. Sending to host...", Colors.Cyan);
-            DiagnosticLog2.D("[BT] Client hero creation finalized and data sent freshCharacter=" + (freshCharacter ? 1 : 0));
+            DiagnosticLog2.WriteLine("[BT] Client hero creation finalized and data sent freshCharacter=" + (freshCharacter ? 1 : 0));
         }
 
         /// <summary>
@@ -3697,7 +3697,7 @@ namespace Authority
             CoopSession.State = CoopSessionState.Client_HeroCreation;
             _clientHeroCreationActive = true;
             CharacterCreationState creationState = gameState.CreateState<CharacterCreationState>();
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT] Starting client hero creation activeState=" + (gameState.ActiveState?.GetType().Name ?? "null") + " " +
                 $"hasMapState={(gameState.LastOrDefault<MapState>() != null)} mapScreenReady={(MapScreen.Instance?.IsReady ?? false)}");
             gameState.PushState(creationState, 0);
@@ -3731,7 +3731,7 @@ namespace Authority
                         }
                         catch (Exception ex)
                         {
-                            DiagnosticLog2.B(
+                            DiagnosticLog2.WriteLine(
                                 "[SAVE-XFER] RestoreClientHeroBaseline leave settlement failed party=" + (party.StringId ?? "null") +
                                 " settlement=" + (party.CurrentSettlement?.StringId ?? "null") +
                                 " error=" + ex.GetType().Name + ": " + ex.Message);
@@ -3771,7 +3771,7 @@ namespace Authority
             }
             else if (clan != null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT] Preserved newly created client clan presentation clan=" + (clan.StringId ?? "null") +
                     " name=\"" + clan.Name?.ToString() + "\"");
             }
@@ -3789,7 +3789,7 @@ namespace Authority
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         "[SAVE-XFER] MovePartyToSettlementGate leave settlement failed party=" + (party.StringId ?? "null") +
                         " settlement=" + (party.CurrentSettlement?.StringId ?? "null") +
                         " targetSettlement=" + settlement.StringId +
@@ -3835,7 +3835,7 @@ namespace Authority
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     "[SAVE-XFER] RestoreClanHome failed clan=" + (clan?.StringId ?? "null") +
                     " home=" + (home?.StringId ?? "null") +
                     " mid=" + (midSettlement?.StringId ?? "null") +
@@ -3941,16 +3941,16 @@ namespace Authority
                         civilianCode = playerCharacter.FirstCivilianEquipment?.CalculateEquipmentCode() ?? "";
                     }
 
-                    DiagnosticLog2.B("[HERO] CC capture playerChar battleItems=" + playerBattleItems + " civItems=" + playerCivilianItems);
+                    DiagnosticLog2.WriteLine("[HERO] CC capture playerChar battleItems=" + playerBattleItems + " civItems=" + playerCivilianItems);
                 }
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B("[HERO] CC capture playerChar sync failed hero=" + hero.StringId + " error=" + ex.GetType().Name + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[HERO] CC capture playerChar sync failed hero=" + hero.StringId + " error=" + ex.GetType().Name + ": " + ex.Message);
             }
 
-            DiagnosticLog2.B($"[HERO] CC capture hero battleItems={battleItems} civItems={civilianItems} battleCodeLen={battleCode.Length} civCodeLen={civilianCode.Length}");
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine($"[HERO] CC capture hero battleItems={battleItems} civItems={civilianItems} battleCodeLen={battleCode.Length} civCodeLen={civilianCode.Length}");
+            DiagnosticLog2.WriteLine(
                 "[CLAN-BOOTSTRAP] CC capture clanId=" + (clan?.StringId ?? "null") + " name=\"" + clanName + "\" " +
                 $"culture={clanCultureId} renown={clan?.Renown ?? 0f:F1} influence={clan?.Influence ?? 0f:F1} " +
                 $"bannerLen={clanBannerCode.Length}");
@@ -4047,7 +4047,7 @@ namespace Authority
             CoopClientCharacterRosterBehavior roster = Campaign.Current.GetCampaignBehavior<CoopClientCharacterRosterBehavior>();
             if (roster == null)
             {
-                DiagnosticLog2.D("[BT CHARACTER] Client transfer slot activation skipped reason=missing-roster slot=" + slotId);
+                DiagnosticLog2.WriteLine("[BT CHARACTER] Client transfer slot activation skipped reason=missing-roster slot=" + slotId);
                 return;
             }
 
@@ -4055,11 +4055,11 @@ namespace Authority
             // host already checked them.
             if (roster.TrySelectActiveSlot(slotId, null, -1, out string reason))
             {
-                DiagnosticLog2.D("[BT CHARACTER] Client transfer slot activated slot=" + slotId);
+                DiagnosticLog2.WriteLine("[BT CHARACTER] Client transfer slot activated slot=" + slotId);
                 return;
             }
 
-            DiagnosticLog2.D("[BT CHARACTER] Client transfer slot activation failed slot=" + slotId + " reason=" + reason);
+            DiagnosticLog2.WriteLine("[BT CHARACTER] Client transfer slot activation failed slot=" + slotId + " reason=" + reason);
         }
 
         private static void ApplyStoredClientPlayerState()
@@ -4132,7 +4132,7 @@ namespace Authority
         {
             if (ack.TransferEpoch != 0 && ack.TransferEpoch != _hostTransferEpoch)
             {
-                DiagnosticLog2.D($"[BT] Ignored stale save transfer ACK epoch={ack.TransferEpoch} expected={_hostTransferEpoch}");
+                DiagnosticLog2.WriteLine($"[BT] Ignored stale save transfer ACK epoch={ack.TransferEpoch} expected={_hostTransferEpoch}");
                 return;
             }
 
@@ -4181,7 +4181,7 @@ namespace Authority
                 PublishHostFacingLog("[BT] Client failed to load save: " + ack.Error, Colors.Red);
                 if (_hostTransferMode == SaveTransferMode.InSessionResync)
                 {
-                    DiagnosticLog2.D("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=client-ack-error message=" + ack.Error);
+                    DiagnosticLog2.WriteLine("[BT RESYNC] Failed epoch=" + _hostTransferEpoch + " reason=client-ack-error message=" + ack.Error);
                 }
 
                 CoopSubModule.SetPaused(false, "SaveSync", true);
@@ -4208,7 +4208,7 @@ namespace Authority
                 CoopSession.State = CoopSessionState.Ready;
                 _hostSavePending = false;
                 _hostWaitingLoadAck = false;
-                DiagnosticLog2.D("[BT SPECTATOR] Spectator save-transfer ACK accepted; skipped hero creation and sent read-only full sync");
+                DiagnosticLog2.WriteLine("[BT SPECTATOR] Spectator save-transfer ACK accepted; skipped hero creation and sent read-only full sync");
                 LogSaveTransfer(
                     "hostComplete",
                     "host",
@@ -4253,12 +4253,12 @@ namespace Authority
                     CoopSession.State = CoopSessionState.Hosting_SaveLoaded;
                     CoopSubModule.SetPaused(true, "HeroCreation", true);
                     SendHeroCreationRequest();
-                    DiagnosticLog2.D("[BT] Requesting client hero creation reason=" + heroReason);
+                    DiagnosticLog2.WriteLine("[BT] Requesting client hero creation reason=" + heroReason);
                     PublishHostFacingLog("[BT] Waiting for client hero creation...", Colors.Yellow);
                     return;
                 }
 
-                DiagnosticLog2.D("[BT] Client hero creation skipped reason=" + heroReason);
+                DiagnosticLog2.WriteLine("[BT] Client hero creation skipped reason=" + heroReason);
             }
 
             CoopSession.State = CoopSessionState.Ready;
@@ -4286,7 +4286,7 @@ namespace Authority
             if (_hostTransferMode == SaveTransferMode.InSessionResync)
             {
                 _lastCompletedResyncEpoch = _hostTransferEpoch;
-                DiagnosticLog2.D("[BT RESYNC] Completed epoch=" + _hostTransferEpoch);
+                DiagnosticLog2.WriteLine("[BT RESYNC] Completed epoch=" + _hostTransferEpoch);
             }
 
             LogSaveTransfer(
@@ -4322,11 +4322,11 @@ namespace Authority
                 CoopSession.Server?.MarkSpectatorShellReady(peerId);
                 CoopCampaignBehavior.SendSpectatorReadOnlyFullSync(peerId, "spectator-resync-ack");
                 SpNativeBattleBehavior.ReplayActiveBattleToReadySpectator(peerId);
-                DiagnosticLog2.D("[BT RESYNC] SpectatorAck peerId=" + peerId + " epoch=" + _hostTransferEpoch);
+                DiagnosticLog2.WriteLine("[BT RESYNC] SpectatorAck peerId=" + peerId + " epoch=" + _hostTransferEpoch);
             }
             else
             {
-                DiagnosticLog2.D("[BT RESYNC] SpectatorSkipped peerId=" + peerId + " epoch=" + _hostTransferEpoch + " reason=" + (reason ?? ""));
+                DiagnosticLog2.WriteLine("[BT RESYNC] SpectatorSkipped peerId=" + peerId + " epoch=" + _hostTransferEpoch + " reason=" + (reason ?? ""));
                 PublishHostFacingLog("[BT] Spectator resync skipped peer " + peerId + ": " + reason, Colors.Yellow);
             }
 
@@ -4362,7 +4362,7 @@ namespace Authority
             _hostWaitingLoadAck = false;
             CoopCampaignBehavior.SendInitialFullSync("save-transfer-fanout-ack");
             _lastCompletedResyncEpoch = _hostTransferEpoch;
-            DiagnosticLog2.D("[BT RESYNC] Completed epoch=" + _hostTransferEpoch + " spectators=" + _hostSpectatorTargets.Length);
+            DiagnosticLog2.WriteLine("[BT RESYNC] Completed epoch=" + _hostTransferEpoch + " spectators=" + _hostSpectatorTargets.Length);
             LogSaveTransfer(
                 "hostComplete",
                 "host",
@@ -4397,7 +4397,7 @@ namespace Authority
                 int expectedEpoch = CoopSession.IsHost ? _hostTransferEpoch : _clientTransferEpoch;
                 if (error.TransferEpoch != expectedEpoch)
                 {
-                    DiagnosticLog2.D($"[BT] Ignored stale save transfer error epoch={error.TransferEpoch} expected={expectedEpoch}");
+                    DiagnosticLog2.WriteLine($"[BT] Ignored stale save transfer error epoch={error.TransferEpoch} expected={expectedEpoch}");
                     return;
                 }
             }
@@ -4414,7 +4414,7 @@ namespace Authority
                 if (!SaveTransferGuard.AllClear(_clientReceiving, _clientTransferStart.HasValue, _clientLoadStarted, _clientReadyAckPending))
                 {
                     _clientSaveRequested = true;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[BT JOIN] Ignored retryable save transfer busy error during active client flow " +
                         $"transferActive={_clientReceiving} transferStarted={_clientTransferStart.HasValue} " +
                         $"loadStarted={_clientLoadStarted} readyAckPending={_clientReadyAckPending} " +
@@ -4433,7 +4433,7 @@ namespace Authority
                 CoopSession.SharedSaveMode = true;
                 CoopSession.State = CoopSessionState.Client_WaitingSave;
                 PublishHostFacingLog("[BT] Save transfer busy; retrying shortly. " + error.Error, Colors.Yellow);
-                DiagnosticLog2.D($"[BT JOIN] Retryable save transfer busy error accepted; request rearmed delaySeconds={BusySaveRetryDelaySeconds:F1} message={error.Error}");
+                DiagnosticLog2.WriteLine($"[BT JOIN] Retryable save transfer busy error accepted; request rearmed delaySeconds={BusySaveRetryDelaySeconds:F1} message={error.Error}");
                 return;
             }
 
@@ -4488,7 +4488,7 @@ namespace Authority
             if (CoopSession.IsHost && _hostTransferMode == SaveTransferMode.InSessionResync ||
                 CoopSession.IsClient && _clientTransferMode == SaveTransferMode.InSessionResync)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT RESYNC] Failed epoch=" + (CoopSession.IsHost ? _hostTransferEpoch : _clientTransferEpoch) + " " +
                     "reason=transfer-error message=" + error.Error);
             }
@@ -4512,7 +4512,7 @@ namespace Authority
 
             if (_hostTargetPeerId == -1)
             {
-                DiagnosticLog2.D($"[BT] Ignored save transfer {kind} from peerId={peerId} reason=no-active-target");
+                DiagnosticLog2.WriteLine($"[BT] Ignored save transfer {kind} from peerId={peerId} reason=no-active-target");
                 return false;
             }
 
@@ -4521,7 +4521,7 @@ namespace Authority
                 return true;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[BT] Ignored save transfer {kind} from non-target peerId={peerId} " +
                 $"targetPeer={_hostTargetPeerId} targetSpectator={_hostTargetIsSpectator}");
             return false;
@@ -4554,7 +4554,7 @@ namespace Authority
 
             if (_clientTransferMode == SaveTransferMode.InSessionResync && success)
             {
-                DiagnosticLog2.D("[BT RESYNC] ClientAck epoch=" + _clientTransferEpoch);
+                DiagnosticLog2.WriteLine("[BT RESYNC] ClientAck epoch=" + _clientTransferEpoch);
             }
         }
 
@@ -4619,7 +4619,7 @@ namespace Authority
                 ? "<empty>"
                 : string.Join(",", entries.Select((entry, index) =>
                     string.Format("{0}:{1}:{2}", index + 1, entry.GetPeerId(), entry.GetSpectatorFlag() ? "spectator" : "client")));
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT JOIN QUEUE] Status source=" + source + " action=" + action + " " +
                 "active=" + (active ? 1 : 0) + " activePeer=" + DescribeActiveTransfer() + " " +
                 "waiting=" + waiting + " order=" + order);
@@ -4675,7 +4675,7 @@ namespace Authority
                 return;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT] Dropped queued client campaign packets source=" + source + " " +
                 $"state={CoopSession.State} epoch={_clientTransferEpoch} dropped={dropped} preserved={preserved}");
         }
@@ -4708,7 +4708,7 @@ namespace Authority
                 return;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT] Dropped queued host campaign packets source=" + source + " " +
                 $"state={CoopSession.State} epoch={_hostTransferEpoch} dropped={dropped} preserved={preserved}");
         }
@@ -4842,7 +4842,7 @@ namespace Authority
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT] Save transfer UniqueGameId metadata read failed bytes=" + (saveData != null ? saveData.Length : 0) + " " +
                     "error=" + ex.GetType().Name + ": " + ex.Message);
                 return "";
@@ -4876,7 +4876,7 @@ namespace Authority
                 _clientNextSaveRequestLogUtc = DateTime.MinValue;
                 CoopSession.SharedSaveMode = true;
                 CoopSession.State = CoopSessionState.Client_WaitingSave;
-                DiagnosticLog2.D("[BT SPECTATOR] Role accepted; waiting for frontend before spectator mission shell request");
+                DiagnosticLog2.WriteLine("[BT SPECTATOR] Role accepted; waiting for frontend before spectator mission shell request");
                 return;
             }
 
@@ -4884,7 +4884,7 @@ namespace Authority
             _clientSaveRequested = false;
             CoopSession.SharedSaveMode = true;
             CoopSession.State = CoopSessionState.Client_WaitingSave;
-            DiagnosticLog2.D("[BT SESSION ROLE] Gameplay client role accepted");
+            DiagnosticLog2.WriteLine("[BT SESSION ROLE] Gameplay client role accepted");
         }
 
         private static void ProcessSessionRoleRejected(SessionRoleRejectedPacket rejected)
@@ -4905,7 +4905,7 @@ namespace Authority
                     TelemetryLog.CreateField("sharedSaveMode", CoopSession.SharedSaveMode)
                 }));
             PublishHostFacingLog("[BT] Connection rejected: " + rejected.Reason, Colors.Red);
-            DiagnosticLog2.D($"[BT SESSION ROLE] Role rejected role={rejected.Role} reason={rejected.Reason}");
+            DiagnosticLog2.WriteLine($"[BT SESSION ROLE] Role rejected role={rejected.Role} reason={rejected.Reason}");
         }
 
         /// <summary>
@@ -5117,12 +5117,12 @@ namespace Authority
             if (CoopSession.IsClient &&
                 (_clientHeroCreationActive || GameStateManager.Current?.ActiveState is CharacterCreationState))
             {
-                DiagnosticLog2.D(message + " display=suppressed-character-creation");
+                DiagnosticLog2.WriteLine(message + " display=suppressed-character-creation");
                 return;
             }
 
             InformationManager.DisplayMessage(new InformationMessage(message, color));
-            DiagnosticLog2.D(message);
+            DiagnosticLog2.WriteLine(message);
         }
 
         /// <summary>

@@ -217,7 +217,7 @@ namespace Authority
                 logThrottle[stateKey] = now.Add(logThrottleInterval);
             }
 
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[CLIENT SETTLEMENT AUTH] AllowedResidentSettlementAttach reason=resident-home-native-enter party="
                 + partyId
                 + " component="
@@ -278,7 +278,7 @@ namespace Authority
                 logThrottle[stateKey] = now.Add(logThrottleInterval);
             }
 
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[CLIENT SETTLEMENT AUTH] BlockedNativeSettlementMutation action="
                 + action
                 + " reason="

@@ -216,7 +216,7 @@ namespace Authority
 
         private static void LogRepair(string action, string menuId, Settlement settlement, string source)
         {
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[CLIENT SETTLEMENT MENU] "
                 + action
                 + " menu="
@@ -231,7 +231,7 @@ namespace Authority
 
         private static void LogFailClosed(string action, string menuId, string reason, string rejected)
         {
-            Diagnostics.DiagnosticLog2.B(
+            Diagnostics.DiagnosticLog2.WriteLine(
                 "[CLIENT SETTLEMENT MENU] "
                 + action
                 + " menu="

@@ -23,14 +23,14 @@ namespace Authority
             if (!encounterMenu && !hasEncounterSettlement) return;
             try
             {
-                global::Diagnostics.DiagnosticLog2.B(source + ": closing stale settlement state"
+                global::Diagnostics.DiagnosticLog2.WriteLine(source + ": closing stale settlement state"
                     + " menu=" + (menuId ?? "null")
                     + " encounterSettlement=" + (PlayerEncounter.EncounterSettlement?.StringId ?? "null"));
                 PlayerEncounter.Finish(false);
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B(source + ": PlayerEncounter.Finish failed"
+                global::Diagnostics.DiagnosticLog2.WriteLine(source + ": PlayerEncounter.Finish failed"
                     + " menu=" + (menuId ?? "null")
                     + " encounterSettlement=" + (PlayerEncounter.EncounterSettlement?.StringId ?? "null")
                     + " ex=" + ex.Message);
@@ -42,12 +42,12 @@ namespace Authority
                     if (Game.Current?.GameStateManager?.ActiveState is MapState ms && ms.AtMenu)
                     {
                         ms.ExitMenuMode();
-                        global::Diagnostics.DiagnosticLog2.B(source + ": fallback ExitMenuMode succeeded menu=" + (menuId ?? "null"));
+                        global::Diagnostics.DiagnosticLog2.WriteLine(source + ": fallback ExitMenuMode succeeded menu=" + (menuId ?? "null"));
                     }
                 }
                 catch (Exception ex2)
                 {
-                    global::Diagnostics.DiagnosticLog2.B(source + ": fallback ExitMenuMode failed menu=" + (menuId ?? "null") + " ex=" + ex2.Message);
+                    global::Diagnostics.DiagnosticLog2.WriteLine(source + ": fallback ExitMenuMode failed menu=" + (menuId ?? "null") + " ex=" + ex2.Message);
                 }
             }
         }

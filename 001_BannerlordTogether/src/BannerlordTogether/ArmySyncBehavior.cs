@@ -206,7 +206,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         _lastBroadcastArmyCount = currentArmies.Length;
         _lastFullBroadcast = DateTime.UtcNow;
         _lastArmyLeaderSetFingerprint = BuildArmyLeaderSetFingerprint(currentArmies.Select(entry => entry.LeaderPartyId));
-        DiagnosticLog2.F($"[DEBUG] SendFullSyncForTest armies={currentArmies.Length} sequence={snapshot.SequenceNumber} reason={reason}");
+        DiagnosticLog2.WriteLine($"[DEBUG] SendFullSyncForTest armies={currentArmies.Length} sequence={snapshot.SequenceNumber} reason={reason}");
     }
 
     private static ArmyEntry[] BuildCurrentArmyEntries()
@@ -513,7 +513,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
 
             if (!TryResolveArmyParty(leaderRef, "leader", out var leader, out var leaderResolve))
             {
-                DiagnosticLog2.F($"Leader not found, skipping army: {DescribeArmyPartyRef(leaderRef)} resolve={leaderResolve}");
+                DiagnosticLog2.WriteLine($"Leader not found, skipping army: {DescribeArmyPartyRef(leaderRef)} resolve={leaderResolve}");
                 continue;
             }
 
@@ -523,11 +523,11 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             bool useGhostLeader = leaderRef.PartyRef.IsPlayerParty && CoopSession.IsClient && CoopSession.GhostPartyIds.Contains(leader.StringId);
             if (CoopSession.GhostPartyIds.Contains(leader.StringId) && !useGhostLeader)
             {
-                DiagnosticLog2.F($"Skipped ghost as army leader leaderPartyId={e.LeaderPartyId} resolved={leader.StringId} - likely dialog desync");
+                DiagnosticLog2.WriteLine($"Skipped ghost as army leader leaderPartyId={e.LeaderPartyId} resolved={leader.StringId} - likely dialog desync");
                 continue;
             }
             if (CoopSession.GhostPartyIds.Contains(leader.StringId) && useGhostLeader)
-                DiagnosticLog2.F($"Using remote player ghost as army leader leaderPartyId={e.LeaderPartyId} resolved={leader.StringId}");
+                DiagnosticLog2.WriteLine($"Using remote player ghost as army leader leaderPartyId={e.LeaderPartyId} resolved={leader.StringId}");
 
             expectedLeaderIds.Add(leader.StringId);
 
@@ -538,7 +538,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                 if (leader.Army != null)
                 {
                     try { DisbandArmyAction.ApplyByUnknownReason(leader.Army); }
-                    catch (Exception ex) { DiagnosticLog2.F($"Disband error leader={leader.StringId}: {ex.Message}"); }
+                    catch (Exception ex) { DiagnosticLog2.WriteLine($"Disband error leader={leader.StringId}: {ex.Message}"); }
                 }
 
                 // A null result means no kingdom could be found or construction threw. The entry
@@ -547,10 +547,10 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                 var newArmy = CreateClientArmy(leader, (Army.ArmyTypes)e.ArmyType, e.KingdomId);
                 if (newArmy == null)
                 {
-                    DiagnosticLog2.F($"CreateClientArmy null leader={leader.StringId} kingdom={e.KingdomId}");
+                    DiagnosticLog2.WriteLine($"CreateClientArmy null leader={leader.StringId} kingdom={e.KingdomId}");
                     continue;
                 }
-                DiagnosticLog2.F($"Created army for {leader.StringId}");
+                DiagnosticLog2.WriteLine($"Created army for {leader.StringId}");
             }
 
             var expectedMergedIds = ResolveArmyPartyIds(e.MergedPartyRefs, e.MergedPartyIds, e.MergedIsRemotePlayerProxy, "merged");
@@ -563,7 +563,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                 if (!TryResolveArmyParty(memberRef, "member", out var mp, out var memberResolve))
                 {
                     unresolvedMembers++;
-                    DiagnosticLog2.H($"[ARMY] Member not found leader={leader.StringId} member={DescribeArmyPartyRef(memberRef)} resolve={memberResolve}");
+                    DiagnosticLog2.WriteLine($"[ARMY] Member not found leader={leader.StringId} member={DescribeArmyPartyRef(memberRef)} resolve={memberResolve}");
                     continue;
                 }
                 expectedArmyIds.Add(mp.StringId);
@@ -584,7 +584,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                     if (shouldMerge && mp.AttachedTo != leader && mp.CurrentSettlement == null)
                     {
                         try { leader.Army.AddPartyToMergedParties(mp); }
-                        catch (Exception ex) { DiagnosticLog2.F($"Merge error member={mp.StringId}: {ex.Message}"); }
+                        catch (Exception ex) { DiagnosticLog2.WriteLine($"Merge error member={mp.StringId}: {ex.Message}"); }
                     }
                     else if (!shouldMerge && mp.AttachedTo == leader)
                     {
@@ -599,11 +599,11 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                     continue;
                 }
 
-                DiagnosticLog2.F($"[ARMY] Add member failed leader={leader.StringId} member={mp.StringId} reason={addReason}");
+                DiagnosticLog2.WriteLine($"[ARMY] Add member failed leader={leader.StringId} member={mp.StringId} reason={addReason}");
             }
 
             if (addedMembers > 0)
-                DiagnosticLog2.F($"Added {addedMembers} members to {leader.StringId} (total: {leader.Army!.Parties.Count})");
+                DiagnosticLog2.WriteLine($"Added {addedMembers} members to {leader.StringId} (total: {leader.Army!.Parties.Count})");
 
             // Removing parties the host did not list is safe only when every listed member
             // resolved locally. With any member unresolved, a present party may be that member
@@ -622,7 +622,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             }
             else
             {
-                DiagnosticLog2.H($"[ARMY] Removal deferred leader={leader.StringId} unresolvedMembers={unresolvedMembers}");
+                DiagnosticLog2.WriteLine($"[ARMY] Removal deferred leader={leader.StringId} unresolvedMembers={unresolvedMembers}");
             }
         }
 
@@ -643,7 +643,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (army?.LeaderParty != null && !expectedLeaderIds.Contains(army.LeaderParty.StringId))
             {
                 try { DisbandArmyAction.ApplyByUnknownReason(army); }
-                catch (Exception ex) { DiagnosticLog2.F($"Dissolve error leader={army.LeaderParty?.StringId}: {ex.Message}"); }
+                catch (Exception ex) { DiagnosticLog2.WriteLine($"Dissolve error leader={army.LeaderParty?.StringId}: {ex.Message}"); }
             }
         }
     }
@@ -830,7 +830,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         }
 
         CoopSession.Client?.SendRaw(PacketSerializer.SerializePlayerArmyIntent(intent));
-        DiagnosticLog2.F($"[PLAYER ARMY] Sent intent id={intent.IntentId} action={intent.ActionKind} " +
+        DiagnosticLog2.WriteLine($"[PLAYER ARMY] Sent intent id={intent.IntentId} action={intent.ActionKind} " +
             $"leader={leaderKind} member={memberKind} merge={merge} context={intent.Context}");
     }
 
@@ -855,7 +855,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         }
 
         CoopSession.Client?.SendRaw(PacketSerializer.SerializePlayerArmyIntent(intent));
-        DiagnosticLog2.F($"[PLAYER ARMY] Sent intent id={intent.IntentId} action={intent.ActionKind} " +
+        DiagnosticLog2.WriteLine($"[PLAYER ARMY] Sent intent id={intent.IntentId} action={intent.ActionKind} " +
             $"leader={leaderKind} member={memberKind} context={intent.Context}");
     }
 
@@ -864,7 +864,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         if (!CoopSession.IsHost)
             return;
 
-        DiagnosticLog2.F($"[PLAYER ARMY] Handling intent id={intent.IntentId} action={intent.ActionKind} " +
+        DiagnosticLog2.WriteLine($"[PLAYER ARMY] Handling intent id={intent.IntentId} action={intent.ActionKind} " +
             $"leader={intent.LeaderKind} member={intent.MemberKind} context={intent.Context}");
 
         var result = BuildPlayerArmyResult(intent, applyOnHost: true);
@@ -884,14 +884,14 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         // ignored. Rejected results never advance the revision.
         if (result.MembershipRevision <= _lastAppliedPlayerArmyMembershipRevision)
         {
-            DiagnosticLog2.F($"[PLAYER ARMY] Ignored stale result id={result.IntentId} rev={result.MembershipRevision} " +
+            DiagnosticLog2.WriteLine($"[PLAYER ARMY] Ignored stale result id={result.IntentId} rev={result.MembershipRevision} " +
                   $"lastApplied={_lastAppliedPlayerArmyMembershipRevision}");
             return;
         }
 
         if (!TryApplyPlayerArmyResultLocal(result, out var localReason))
         {
-            DiagnosticLog2.F($"[PLAYER ARMY] Local apply failed id={result.IntentId} rev={result.MembershipRevision} reason={localReason}");
+            DiagnosticLog2.WriteLine($"[PLAYER ARMY] Local apply failed id={result.IntentId} rev={result.MembershipRevision} reason={localReason}");
             return;
         }
 
@@ -919,7 +919,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
     {
         _lastPlayerArmyResult = result;
         _hasLastPlayerArmyResult = true;
-        DiagnosticLog2.F($"[PLAYER ARMY] Result id={result.IntentId} rev={result.MembershipRevision} " +
+        DiagnosticLog2.WriteLine($"[PLAYER ARMY] Result id={result.IntentId} rev={result.MembershipRevision} " +
             $"action={result.ActionKind} accepted={result.Accepted} leader={result.LeaderKind} " +
             $"member={result.MemberKind} reason={result.Reason}");
     }
@@ -1061,12 +1061,12 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                 catch (Exception ex)
                 {
                     reason = "merge-existing-member-failed party=" + member.StringId + ": " + ex.GetBaseException().Message;
-                    DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+                    DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
                     return false;
                 }
             }
 
-            DiagnosticLog2.F("[PLAYER ARMY] Applied join leader=" + leader.StringId +
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] Applied join leader=" + leader.StringId +
                 " member=" + member.StringId +
                 $" merge={result.Merge} parties={army.Parties.Count}");
             return true;
@@ -1081,14 +1081,14 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             {
                 reason = "leave-member-in-unrelated-army member=" + member.StringId +
                          " armyLeader=" + (member.Army.LeaderParty?.StringId ?? "none");
-                DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+                DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
                 return false;
             }
             if (army != null && army.LeaderParty != leader)
             {
                 reason = "leave-army-leader-mismatch leader=" + leader.StringId +
                          " armyLeader=" + (army.LeaderParty?.StringId ?? "none");
-                DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+                DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
                 return false;
             }
 
@@ -1103,7 +1103,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                     return false;
             }
 
-            DiagnosticLog2.F("[PLAYER ARMY] Applied leave leader=" + leader.StringId + " member=" + member.StringId);
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] Applied leave leader=" + leader.StringId + " member=" + member.StringId);
             return true;
         }
 
@@ -1267,7 +1267,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.F($"Create army error leader={leaderParty.StringId}: {ex.Message}");
+            DiagnosticLog2.WriteLine($"Create army error leader={leaderParty.StringId}: {ex.Message}");
             return null;
         }
     }
@@ -1303,7 +1303,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             {
                 repairedCount++;
                 if (!detailsThrottled)
-                    DiagnosticLog2.F($"[KINGDOM][ARMYUI] RepairedArmy source={source} reason={repairReason} target={repairTarget} {BuildNativeArmyUiIdentityLog(army)}");
+                    DiagnosticLog2.WriteLine($"[KINGDOM][ARMYUI] RepairedArmy source={source} reason={repairReason} target={repairTarget} {BuildNativeArmyUiIdentityLog(army)}");
             }
         }
 
@@ -1316,10 +1316,10 @@ public class ArmySyncBehavior : CampaignBehaviorBase
 
             suspiciousCount++;
             if (!detailsThrottled)
-                DiagnosticLog2.F(BuildNativeArmyUiAuditLog(source, army, reason));
+                DiagnosticLog2.WriteLine(BuildNativeArmyUiAuditLog(source, army, reason));
         }
 
-        DiagnosticLog2.F($"[KINGDOM][ARMYUI] PreflightComplete source={source} " +
+        DiagnosticLog2.WriteLine($"[KINGDOM][ARMYUI] PreflightComplete source={source} " +
             $"armies={armies.Count} repaired={repairedCount} suspicious={suspiciousCount} throttledDetails={(detailsThrottled ? 1 : 0)} role=client");
 
         if (suspiciousCount == 0)
@@ -1328,12 +1328,12 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         if (showBlockedWarning)
         {
             ShowClientArmyUiBlockedWarning(nowUtc);
-            DiagnosticLog2.F($"[KINGDOM][ARMYUI] NativeUiBlocked source={source} " +
+            DiagnosticLog2.WriteLine($"[KINGDOM][ARMYUI] NativeUiBlocked source={source} " +
                 $"armies={armies.Count} repaired={repairedCount} suspicious={suspiciousCount} role=client");
         }
         else
         {
-            DiagnosticLog2.C($"[KINGDOM][ARMYUI] NativeUiRiskDetected source={source} " +
+            DiagnosticLog2.WriteLine($"[KINGDOM][ARMYUI] NativeUiRiskDetected source={source} " +
                 $"armies={armies.Count} repaired={repairedCount} suspicious={suspiciousCount} " +
                 "role=client action=allow-native-factory");
         }
@@ -1539,7 +1539,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.F($"Disable tick error leader={army.LeaderParty?.StringId ?? "none"}: {ex.Message}");
+            DiagnosticLog2.WriteLine($"Disable tick error leader={army.LeaderParty?.StringId ?? "none"}: {ex.Message}");
         }
     }
 
@@ -1547,7 +1547,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
     internal static void AddPartyToArmyForDebug(Army army, MobileParty party, bool merge, string reason)
     {
         AddPartyToArmySilent(army, party, merge, out _);
-        DiagnosticLog2.F($"[DEBUG] AddPartyToArmyForDebug party={party.StringId} " +
+        DiagnosticLog2.WriteLine($"[DEBUG] AddPartyToArmyForDebug party={party.StringId} " +
             $"leader={army.LeaderParty?.StringId ?? "none"} merge={merge} reason={reason}");
     }
 
@@ -1571,13 +1571,13 @@ public class ArmySyncBehavior : CampaignBehaviorBase
                 s_hostGhostArmyInsertionScope++;
             var army = new Army(kingdom, leaderParty, armyType);
             DisableArmyPeriodicTicks(army);
-            DiagnosticLog2.F($"[DEBUG] CreateArmyAllowingRemotePlayerProxyForDebug leader={leaderParty.StringId} " +
+            DiagnosticLog2.WriteLine($"[DEBUG] CreateArmyAllowingRemotePlayerProxyForDebug leader={leaderParty.StringId} " +
                 $"ghostLeader={ghostLeader} reason={reason}");
             return army;
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.F($"[DEBUG] CreateArmyAllowingRemotePlayerProxyForDebug failed leader={leaderParty.StringId} " +
+            DiagnosticLog2.WriteLine($"[DEBUG] CreateArmyAllowingRemotePlayerProxyForDebug failed leader={leaderParty.StringId} " +
                 $"reason={reason}: {ex.Message}");
             return null;
         }
@@ -1598,11 +1598,11 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             s_armyField.SetValue(party, null);
             if (party.AttachedTo != null)
                 party.AttachedTo = null!;
-            DiagnosticLog2.F($"[HOST] Cleared blocked ghost army reference party={party.StringId} reason={reason}");
+            DiagnosticLog2.WriteLine($"[HOST] Cleared blocked ghost army reference party={party.StringId} reason={reason}");
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.F($"[HOST] Failed to clear blocked ghost army reference party={party.StringId}: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[HOST] Failed to clear blocked ghost army reference party={party.StringId}: {ex.Message}");
         }
     }
 
@@ -1625,7 +1625,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (list == null)
             {
                 reason = "add-party-list-missing party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             if (!list.Contains(party)) list.Add(party);
@@ -1636,19 +1636,19 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (party.Army != army)
             {
                 reason = "add-party-army-not-set party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             if (!list.Contains(party))
             {
                 reason = "add-party-list-not-updated party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             if (merge && party.CurrentSettlement == null && party.AttachedTo != army.LeaderParty)
             {
                 reason = "add-party-merge-not-attached party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             return true;
@@ -1656,7 +1656,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         catch (Exception ex)
         {
             reason = "add-party-failed party=" + party.StringId + ": " + ex.GetBaseException().Message;
-            DiagnosticLog2.F(reason);
+            DiagnosticLog2.WriteLine(reason);
             return false;
         }
     }
@@ -1680,13 +1680,13 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (party.Army != null)
             {
                 reason = "remove-party-army-not-cleared party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             if (list?.Contains(party) == true)
             {
                 reason = "remove-party-list-not-cleared party=" + party.StringId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
             return true;
@@ -1694,7 +1694,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         catch (Exception ex)
         {
             reason = "remove-party-failed party=" + party.StringId + ": " + ex.GetBaseException().Message;
-            DiagnosticLog2.F(reason);
+            DiagnosticLog2.WriteLine(reason);
             return false;
         }
     }
@@ -1718,12 +1718,12 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         {
             campaign?.CurrentMenuContext?.GameMenu?.EndWait();
             GameMenu.ExitToLast();
-            DiagnosticLog2.F("[PLAYER ARMY] Exited local army wait menu source=" + source + " menu=" + menuId);
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] Exited local army wait menu source=" + source + " menu=" + menuId);
         }
         catch (Exception ex)
         {
             reason = "exit-army-wait-menu-failed menu=" + menuId + ": " + ex.GetBaseException().Message;
-            DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
             return false;
         }
 
@@ -1735,12 +1735,12 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             {
                 var activeMenuId = campaign.CurrentMenuContext?.GameMenu?.StringId ?? "none";
                 (GameStateManager.Current?.ActiveState as MapState)?.ExitMenuMode();
-                DiagnosticLog2.F("[PLAYER ARMY] Forced local army wait menu exit source=" + source + " menu=" + activeMenuId);
+                DiagnosticLog2.WriteLine("[PLAYER ARMY] Forced local army wait menu exit source=" + source + " menu=" + activeMenuId);
             }
             catch (Exception ex)
             {
                 reason = "force-exit-army-wait-menu-failed menu=" + menuId + ": " + ex.GetBaseException().Message;
-                DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+                DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
                 return false;
             }
         }
@@ -1748,7 +1748,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
         if (campaign?.CurrentMenuContext != null)
         {
             reason = "army-wait-menu-still-active menu=" + (campaign.CurrentMenuContext.GameMenu?.StringId ?? "none");
-            DiagnosticLog2.F("[PLAYER ARMY] " + reason);
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] " + reason);
             return false;
         }
 
@@ -1765,7 +1765,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (parties == null)
             {
                 reason = "clear-army-list-missing leader=" + leaderId;
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
 
@@ -1783,7 +1783,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (parties.Count != 0)
             {
                 reason = $"clear-army-list-not-empty leader={leaderId} count={parties.Count}";
-                DiagnosticLog2.F(reason);
+                DiagnosticLog2.WriteLine(reason);
                 return false;
             }
 
@@ -1791,13 +1791,13 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             // kingdom instead of disbanding it through the native action.
             army.Kingdom = null!;
             DisableArmyPeriodicTicks(army);
-            DiagnosticLog2.F("[PLAYER ARMY] Cleared player army leader=" + leaderId);
+            DiagnosticLog2.WriteLine("[PLAYER ARMY] Cleared player army leader=" + leaderId);
             return true;
         }
         catch (Exception ex)
         {
             reason = "clear-army-failed: " + ex.GetBaseException().Message;
-            DiagnosticLog2.F(reason);
+            DiagnosticLog2.WriteLine(reason);
             return false;
         }
     }
@@ -1812,16 +1812,16 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             if (army.LeaderParty == party)
             {
                 DisbandArmyAction.ApplyByUnknownReason(army);
-                DiagnosticLog2.F($"Detached destroyed leader party={party.StringId} by disbanding army reason={reason}");
+                DiagnosticLog2.WriteLine($"Detached destroyed leader party={party.StringId} by disbanding army reason={reason}");
                 return;
             }
 
             RemovePartyFromArmySilent(army, party, out _);
-            DiagnosticLog2.F($"Detached party={party.StringId} from army leader={army.LeaderParty?.StringId ?? "none"} reason={reason}");
+            DiagnosticLog2.WriteLine($"Detached party={party.StringId} from army leader={army.LeaderParty?.StringId ?? "none"} reason={reason}");
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.F($"Detach party error party={party.StringId} reason={reason}: {ex.Message}");
+            DiagnosticLog2.WriteLine($"Detach party error party={party.StringId} reason={reason}: {ex.Message}");
         }
     }
     /// <summary>

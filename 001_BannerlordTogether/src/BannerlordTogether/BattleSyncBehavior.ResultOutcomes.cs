@@ -44,7 +44,7 @@ namespace BannerlordTogether
                     {
                         idempotentRemovedCount++;
                         IncrementBattleFamilyCount(idempotentByFamily, diagnosis.GetSyncKey());
-                        DiagnosticLog2.H(
+                        DiagnosticLog2.WriteLine(
                             $"[{tag}] BattleResult: RESOLVED-ALREADY-REMOVED battleId={result.BattleId} " +
                             $"family={diagnosis.GetSyncKey()} partyId={partyRef.PartyId} worldPartySyncId={partyRef.WorldPartySyncId} " +
                             $"worldPartyKind={(WorldPartyKind)partyRef.WorldPartyKind} via=already-removed-destroyed " +
@@ -72,7 +72,7 @@ namespace BannerlordTogether
                     // same missing party do not flood the log.
                     if (ShouldLogUnresolvedRef(result.BattleId, $"result:{partyRef.PartyId}", 10000))
                     {
-                        DiagnosticLog2.H(
+                        DiagnosticLog2.WriteLine(
                             $"[{tag}] BattleResult: MISSING-MIRROR battleId={result.BattleId} family={diagnosis.GetSyncKey()} missingClass={missingClass} destroyed={outcome.IsDestroyed} survivorTroops={survivorTroops} " +
                             $"partyId={partyRef.PartyId} worldPartySyncId={partyRef.WorldPartySyncId} worldPartyKind={(WorldPartyKind)partyRef.WorldPartyKind} leaderHeroId={ValueOrNone(partyRef.LeaderHeroId)} " +
                             $"militiaHomeSettlementId={ValueOrNone(partyRef.MilitiaHomeSettlementId)} villageStringId={ValueOrNone(partyRef.VillageStringId)} caravanOwnerHeroId={ValueOrNone(partyRef.CaravanOwnerHeroId)} pos=({partyRef.X:F2},{partyRef.Y:F2}) " +
@@ -111,7 +111,7 @@ namespace BannerlordTogether
                     {
                         LogDroppedStaleBattleOutcome(result.BattleId, outcome, resolved, skipReason, activeTrackedBattles, activeMapEventBattleId);
                     }
-                    DiagnosticLog2.H($"[{tag}] BattleResult: STALE-SKIP partyId={partyRef.PartyId} -> {resolved.StringId} via={viaPath} reason={skipReason} activeTrackedBattles={activeTrackedBattles} activeMapEventBattleId={activeMapEventBattleId}");
+                    DiagnosticLog2.WriteLine($"[{tag}] BattleResult: STALE-SKIP partyId={partyRef.PartyId} -> {resolved.StringId} via={viaPath} reason={skipReason} activeTrackedBattles={activeTrackedBattles} activeMapEventBattleId={activeMapEventBattleId}");
                     continue;
                 }
 
@@ -137,14 +137,14 @@ namespace BannerlordTogether
                     // on to phase 3.
                     if (!(isMain || isGhost))
                 {
-                    DiagnosticLog2.H($"[{tag}] BattleResult: RESOLVED partyId={partyRef.PartyId} → {resolved.StringId} via={viaPath}");
+                    DiagnosticLog2.WriteLine($"[{tag}] BattleResult: RESOLVED partyId={partyRef.PartyId} → {resolved.StringId} via={viaPath}");
                     resolvedPartyByOutcome.Add(new PendingPartyOutcome { outcome = outcome, party = resolved, reason = viaPath });
                 }
             }
 
             if (unresolvedByFamily.Count > 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[{tag}] BATTLE_UNRESOLVED_SUMMARY battleId={result.BattleId} " +
                     $"lords={GetBattleFamilyCount(unresolvedByFamily, "lord")} militia={GetBattleFamilyCount(unresolvedByFamily, "militia")} " +
                     $"deserter={GetBattleFamilyCount(unresolvedByFamily, "deserter")} other={GetBattleFamilyCount(unresolvedByFamily, "other") + GetBattleFamilyCount(unresolvedByFamily, "bandit") + GetBattleFamilyCount(unresolvedByFamily, "patrol") + GetBattleFamilyCount(unresolvedByFamily, "villager") + GetBattleFamilyCount(unresolvedByFamily, "caravan")}"
@@ -153,7 +153,7 @@ namespace BannerlordTogether
 
             if (idempotentByFamily.Count > 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[{tag}] BATTLE_IDEMPOTENT_REMOVED_SUMMARY battleId={result.BattleId} " +
                     $"lords={GetBattleFamilyCount(idempotentByFamily, "lord")} militia={GetBattleFamilyCount(idempotentByFamily, "militia")} " +
                     $"deserter={GetBattleFamilyCount(idempotentByFamily, "deserter")} other={GetBattleFamilyCount(idempotentByFamily, "other") + GetBattleFamilyCount(idempotentByFamily, "bandit") + GetBattleFamilyCount(idempotentByFamily, "patrol") + GetBattleFamilyCount(idempotentByFamily, "villager") + GetBattleFamilyCount(idempotentByFamily, "caravan")}"
@@ -162,7 +162,7 @@ namespace BannerlordTogether
 
             if (missingDestroyedNoCreateByFamily.Count > 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[{tag}] BATTLE_MISSING_DESTROYED_NO_CREATE_SUMMARY battleId={result.BattleId} " +
                     $"lords={GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "lord")} militia={GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "militia")} " +
                     $"deserter={GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "deserter")} other={GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "other") + GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "bandit") + GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "patrol") + GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "villager") + GetBattleFamilyCount(missingDestroyedNoCreateByFamily, "caravan")}"
@@ -171,7 +171,7 @@ namespace BannerlordTogether
 
             if (missingSurvivedFutureUpsertByFamily.Count > 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[{tag}] BATTLE_MISSING_SURVIVED_FUTURE_UPSERT_SUMMARY battleId={result.BattleId} " +
                     $"lords={GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "lord")} militia={GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "militia")} " +
                     $"deserter={GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "deserter")} other={GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "other") + GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "bandit") + GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "patrol") + GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "villager") + GetBattleFamilyCount(missingSurvivedFutureUpsertByFamily, "caravan")}"
@@ -296,7 +296,7 @@ namespace BannerlordTogether
                         }
                         catch (Exception ex)
                         {
-                            DiagnosticLog2.bjw($"EndCaptivityAction failed for {hero.StringId}: {ex.Message}");
+                            DiagnosticLog2.WriteLine($"EndCaptivityAction failed for {hero.StringId}: {ex.Message}");
                         }
                     }
                     try
@@ -399,7 +399,7 @@ namespace BannerlordTogether
                 }
             }
 
-            DiagnosticLog2.H(
+            DiagnosticLog2.WriteLine(
                 $"[{tag}] BATTLE_RESULT_APPLY_SUMMARY battleId={result.BattleId} " +
                 $"outcomes={result.Parties.Length} resolved={resolvedCount} " +
                 $"idempotentAlreadyRemoved={idempotentRemovedCount} unresolved={unresolvedCount} " +

@@ -93,13 +93,13 @@ namespace BannerlordTogether
                 return false;
             if (CoopSession.Client == null)
             {
-                DiagnosticLog2.B("[CLIENT WARPARTY] ClientDisbandIntent result=not-sent reason=no-client " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] ClientDisbandIntent result=not-sent reason=no-client " +
                     $"party={party.StringId} syncId={syncId}");
                 return false;
             }
             if (!_pendingDisbandRequestSyncIds.Add(syncId))
             {
-                DiagnosticLog2.H("[CLIENT WARPARTY] ClientDisbandIntent result=already-pending " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] ClientDisbandIntent result=already-pending " +
                     $"party={party.StringId} syncId={syncId} reason={reason}");
                 return true;
             }
@@ -110,7 +110,7 @@ namespace BannerlordTogether
                     WorldPartySyncId = syncId,
                     Reason = reason ?? "",
                 }));
-            DiagnosticLog2.B("[CLIENT WARPARTY] ClientDisbandIntent result=sent " +
+            DiagnosticLog2.WriteLine("[CLIENT WARPARTY] ClientDisbandIntent result=sent " +
                 $"party={party.StringId} syncId={syncId} reason={reason}");
             InformationManager.DisplayMessage(new InformationMessage(
                 "[BT] War party disband request sent to host.", Colors.Cyan));
@@ -123,7 +123,7 @@ namespace BannerlordTogether
             _pendingHero = hero;
             _pendingPartyIds.Add(party.StringId);
             CoopSession.SyncedCaravanIds.Add(party.StringId);
-            DiagnosticLog2.B($"[CLIENT WARPARTY] PendingCreation party={party.StringId} hero={hero.StringId}");
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] PendingCreation party={party.StringId} hero={hero.StringId}");
         }
 
         private void OnTick(float dt)
@@ -168,7 +168,7 @@ namespace BannerlordTogether
             _pendingRequestToPartyId[requestId] = party.StringId;
             CoopSession.Client?.SendRaw(PacketSerializer.SerializeClientWarPartyCreateRequest(packet));
 
-            DiagnosticLog2.B($"[CLIENT WARPARTY] ClientWarPartyIntent request={requestId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] ClientWarPartyIntent request={requestId} " +
                 $"leader={packet.LeaderHeroId} troops={troops.Length} " +
                 $"leaderGold={packet.LeaderGold} spawn={packet.SpawnSettlementId} " +
                 $"pos=({packet.SpawnX:F0},{packet.SpawnY:F0})");
@@ -183,7 +183,7 @@ namespace BannerlordTogether
             var mainHero = Hero.MainHero;
             if (mainHero == null || leaderGoldBefore >= threshold)
             {
-                DiagnosticLog2.B($"[CLIENT WARPARTY] LeaderGoldReserve result=noop leader={hero.StringId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] LeaderGoldReserve result=noop leader={hero.StringId} " +
                     $"leaderGold={leaderGoldBefore} threshold={threshold} mainGold={mainHero?.Gold ?? 0}");
                 return leaderGoldBefore;
             }
@@ -194,7 +194,7 @@ namespace BannerlordTogether
 
             int leaderGoldAfter = Math.Max(0, hero.Gold);
             int mainGoldAfter = Math.Max(0, mainHero.Gold);
-            DiagnosticLog2.B($"[CLIENT WARPARTY] LeaderGoldReserve result=applied leader={hero.StringId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] LeaderGoldReserve result=applied leader={hero.StringId} " +
                 $"needed={needed} transferred={leaderGoldAfter - leaderGoldBefore} " +
                 $"leaderGold={leaderGoldBefore}->{leaderGoldAfter} mainGold={mainGoldBefore}->{mainGoldAfter} " +
                 $"threshold={threshold}");
@@ -269,7 +269,7 @@ namespace BannerlordTogether
                 int syncedLeaderGold = Math.Max(0, packet.LeaderGold);
                 if (leaderProxy.Gold != syncedLeaderGold)
                 {
-                    DiagnosticLog2.B($"[CLIENT WARPARTY] HostLeaderGoldApply leaderProxy={leaderProxy.StringId} " +
+                    DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostLeaderGoldApply leaderProxy={leaderProxy.StringId} " +
                         $"clientLeader={packet.LeaderHeroId} gold={leaderProxy.Gold}->{syncedLeaderGold}");
                     leaderProxy.Gold = syncedLeaderGold;
                 }
@@ -298,7 +298,7 @@ namespace BannerlordTogether
                         Reason = "created",
                     }));
 
-                DiagnosticLog2.B($"[CLIENT WARPARTY] HostClientWarPartyCreate request={packet.RequestId} result=created " +
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostClientWarPartyCreate request={packet.RequestId} result=created " +
                     $"syncId={syncedId} party={party.StringId} remoteClan={remoteClan.StringId} " +
                     $"leaderProxy={leaderProxy.StringId} clientLeader={packet.LeaderHeroId} " +
                     $"troops={packet.TroopCount} leaderGold={leaderProxy.Gold} partyTradeGold={party.PartyTradeGold}");
@@ -308,7 +308,7 @@ namespace BannerlordTogether
             {
                 PartyRegistry.UnregisterProxy(pendingLeaderHeroId);
                 Reject(packet, $"exception:{ex.GetType().Name}");
-                DiagnosticLog2.B($"[CLIENT WARPARTY] HostClientWarPartyCreate exception request={packet.RequestId} ex={ex}");
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostClientWarPartyCreate exception request={packet.RequestId} ex={ex}");
             }
         }
 
@@ -324,7 +324,7 @@ namespace BannerlordTogether
                     _pendingPartyIds.Remove(partyId);
                 }
 
-                DiagnosticLog2.B($"[CLIENT WARPARTY] ClientWarPartyAccepted request={packet.RequestId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] ClientWarPartyAccepted request={packet.RequestId} " +
                     $"syncId={packet.WorldPartySyncId} reason={packet.Reason}");
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[BT] Host created your companion's war party.", Colors.Cyan));
@@ -342,11 +342,11 @@ namespace BannerlordTogether
                     {
                         ReturnTroopsToMainParty(failedParty);
                         DestroyPartyAction.Apply(null, failedParty);
-                        DiagnosticLog2.B($"[CLIENT WARPARTY] ClientWarPartyRejected request={packet.RequestId} " +
+                        DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] ClientWarPartyRejected request={packet.RequestId} " +
                             $"reason={packet.Reason} party={partyId} troopsReturned=true");
                     }
                     else
-                        DiagnosticLog2.B($"[CLIENT WARPARTY] ClientWarPartyRejected request={packet.RequestId} " +
+                        DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] ClientWarPartyRejected request={packet.RequestId} " +
                             $"reason={packet.Reason} party={partyId} troopsReturned=false (party gone)");
                 }
 
@@ -390,7 +390,7 @@ namespace BannerlordTogether
                 resultReason = "rejected:not-found";
                 if (sendNotification)
                     SendDisbandNotification(worldPartySyncId, resultReason, "");
-                DiagnosticLog2.B("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-found " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-found " +
                     $"syncId={worldPartySyncId} requestReason={reason}");
                 return false;
             }
@@ -400,7 +400,7 @@ namespace BannerlordTogether
                 resultReason = "rejected:not-warparty";
                 if (sendNotification)
                     SendDisbandNotification(worldPartySyncId, resultReason, "");
-                DiagnosticLog2.B("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-warparty " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-warparty " +
                     $"syncId={worldPartySyncId} kind={entry.Kind} requestReason={reason}");
                 return false;
             }
@@ -411,7 +411,7 @@ namespace BannerlordTogether
                 resultReason = "rejected:party-missing";
                 if (sendNotification)
                     SendDisbandNotification(worldPartySyncId, resultReason, "");
-                DiagnosticLog2.B("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=party-missing " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=party-missing " +
                     $"syncId={worldPartySyncId} requestReason={reason}");
                 return false;
             }
@@ -421,12 +421,12 @@ namespace BannerlordTogether
                 resultReason = "rejected:not-client-warparty";
                 if (sendNotification)
                     SendDisbandNotification(worldPartySyncId, resultReason, party.LeaderHero?.StringId ?? "");
-                DiagnosticLog2.B("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-client-warparty " +
+                DiagnosticLog2.WriteLine("[CLIENT WARPARTY] HostDisbandRequest result=rejected reason=not-client-warparty " +
                     $"syncId={worldPartySyncId} party={party.StringId} requestReason={reason}");
                 return false;
             }
 
-            DiagnosticLog2.B($"[CLIENT WARPARTY] HostDisbandRequest result=accepted syncId={worldPartySyncId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostDisbandRequest result=accepted syncId={worldPartySyncId} " +
                 $"party={party.StringId} reason={reason}");
             string companionHeroId = party.LeaderHero?.StringId ?? "";
             DestroyPartyAction.Apply(null, party);
@@ -440,7 +440,7 @@ namespace BannerlordTogether
         {
             if (!CoopSession.IsClient) return;
             _pendingDisbandRequestSyncIds.Remove(packet.WorldPartySyncId);
-            DiagnosticLog2.B($"[CLIENT WARPARTY] ClientDisbandNotification syncId={packet.WorldPartySyncId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] ClientDisbandNotification syncId={packet.WorldPartySyncId} " +
                 $"reason={packet.Reason} companion={packet.CompanionHeroId}");
 
             if (packet.Reason?.StartsWith("rejected:", StringComparison.Ordinal) == true)
@@ -466,7 +466,7 @@ namespace BannerlordTogether
 
             WarPartyFinanceBridge.LogFinanceSnapshot(packet);
 
-            DiagnosticLog2.G("[CLIENT WARPARTY] FinanceSnapshot syncId=" + packet.WorldPartySyncId +
+            DiagnosticLog2.WriteLine("[CLIENT WARPARTY] FinanceSnapshot syncId=" + packet.WorldPartySyncId +
                 " snapshot=" + (packet.IsSnapshot ? 1 : 0) +
                 " income=" + packet.Income + " expense=" + packet.Expense +
                 " ownerIncome=" + packet.OwnerIncome + " wage=" + packet.Wage);
@@ -530,7 +530,7 @@ namespace BannerlordTogether
                     Wage = Math.Max(0, party.TotalWage),
                     IsSnapshot = false,
                 }));
-            DiagnosticLog2.G($"[CLIENT WARPARTY] HostWarPartyFinanceDelta syncId={syncId} party={party.StringId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostWarPartyFinanceDelta syncId={syncId} party={party.StringId} " +
                 $"source={source} delta={delta} wage={Math.Max(0, party.TotalWage)} " +
                 "clientLeader=" + registration.ClientLeader() + " clan=" + (clan?.StringId ?? "none"));
         }
@@ -583,7 +583,7 @@ namespace BannerlordTogether
 
             CoopSession.Server.BroadcastRawReliable(
                 PacketSerializer.SerializeClientWarPartyFinanceSnapshot(packet));
-            DiagnosticLog2.G($"[CLIENT WARPARTY] HostWarPartyFinanceSnapshot syncId={syncId} party={party.StringId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostWarPartyFinanceSnapshot syncId={syncId} party={party.StringId} " +
                 $"source={source} income={income} expense={expense} ownerIncome={0} " +
                 $"wage={wage} tradeGold={party.PartyTradeGold}");
         }
@@ -616,7 +616,7 @@ namespace BannerlordTogether
                     WorldPartySyncId = 0,
                     Reason = reason,
                 }));
-            DiagnosticLog2.B($"[CLIENT WARPARTY] HostClientWarPartyCreate request={packet.RequestId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostClientWarPartyCreate request={packet.RequestId} " +
                 $"result=rejected reason={reason} leader={packet.LeaderHeroId}");
         }
 
@@ -669,7 +669,7 @@ namespace BannerlordTogether
             if (!string.IsNullOrEmpty(packet.LeaderHeroId))
                 LeaderProxiesByClientLeaderId[packet.LeaderHeroId] = leader;
 
-            DiagnosticLog2.B($"[CLIENT WARPARTY] CreatedLeaderProxy proxy={leader.StringId} clientLeader={packet.LeaderHeroId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] CreatedLeaderProxy proxy={leader.StringId} clientLeader={packet.LeaderHeroId} " +
                 $"template={template.StringId} clan={remoteClan.StringId}");
             return leader;
         }
@@ -729,7 +729,7 @@ namespace BannerlordTogether
 
                 PartyRegistry.PartyRecord registration;
                 PartyRegistry.TryGetRecord(party, out registration);
-                DiagnosticLog2.B($"[CLIENT WARPARTY] HostWarPartyIdentity party={party.StringId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] HostWarPartyIdentity party={party.StringId} " +
                     $"leaderProxy={leader.StringId} " +
                     $"actualClan={party.ActualClan?.StringId ?? "none"} " +
                     $"mapFaction={party.MapFaction?.StringId ?? "none"} " +
@@ -775,7 +775,7 @@ namespace BannerlordTogether
                 var character = MBObjectManager.Instance.GetObject<CharacterObject>(entry.StringId);
                 if (character == null)
                 {
-                    DiagnosticLog2.B($"[CLIENT WARPARTY] TroopNotFound stringId={entry.StringId} count={entry.Count}");
+                    DiagnosticLog2.WriteLine($"[CLIENT WARPARTY] TroopNotFound stringId={entry.StringId} count={entry.Count}");
                     continue;
                 }
                 int wounded = Math.Max(0, Math.Min(entry.WoundedCount, entry.Count));

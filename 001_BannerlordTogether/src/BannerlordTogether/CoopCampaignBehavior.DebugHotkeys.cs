@@ -57,7 +57,7 @@ namespace BannerlordTogether
             {
                 string oldKingdomId = hotkeyClan.Kingdom.StringId;
                 ChangeKingdomAction.ApplyByLeaveKingdomAsMercenary(hotkeyClan, true);
-                DiagnosticLog2.H("[MERC HOTKEY] leave clan=" + hotkeyClan.StringId + " kingdom=" + oldKingdomId +
+                DiagnosticLog2.WriteLine("[MERC HOTKEY] leave clan=" + hotkeyClan.StringId + " kingdom=" + oldKingdomId +
                     " battleTarget=" + (preferredBattleKingdom?.StringId ?? "none"));
                 message = hotkeyClan.Name + " left mercenary service from " + oldKingdomId;
                 color = Colors.Yellow;
@@ -82,7 +82,7 @@ namespace BannerlordTogether
                 awardMultiplier,
                 true);
 
-            DiagnosticLog2.H("[MERC HOTKEY] join clan=" + hotkeyClan.StringId +
+            DiagnosticLog2.WriteLine("[MERC HOTKEY] join clan=" + hotkeyClan.StringId +
                 " kingdom=" + joinKingdom.StringId +
                 " awardMultiplier=" + awardMultiplier +
                 " battleTarget=" + (preferredBattleKingdom?.StringId ?? "none"));
@@ -166,7 +166,7 @@ namespace BannerlordTogether
             }
 
             StartBattleAction.ApplyStartSallyOut(settlement, besiegerParty);
-            DiagnosticLog2.B("[SIEGE HOTKEY] Forced sally-out" +
+            DiagnosticLog2.WriteLine("[SIEGE HOTKEY] Forced sally-out" +
                 " settlement=" + settlement.StringId +
                 " targetKind=" + targetKind +
                 " targetParty=" + besiegerParty.StringId +
@@ -218,7 +218,7 @@ namespace BannerlordTogether
             // Pushes the clan state at once so the peer sees the new kingdom without waiting for
             // the next regular snapshot.
             ClanModeSyncBehavior.Instance?.ForceSendLocalSnapshot("ctrl-n-join-kingdom");
-            DiagnosticLog2.B("[BT HOTKEY] Ctrl+N joined kingdom" +
+            DiagnosticLog2.WriteLine("[BT HOTKEY] Ctrl+N joined kingdom" +
                 " role=" + (CoopSession.IsHost ? "host" : CoopSession.IsClient ? "client" : "solo") + " " +
                 $"clan={playerClan.StringId} kingdom={targetKingdom.StringId} influence={playerClan.Influence:F1}");
             color = Colors.Green;
@@ -296,7 +296,7 @@ namespace BannerlordTogether
 
                 targetArmy = new Army(debugKingdom, leader, Army.ArmyTypes.Patrolling);
                 createdArmy = true;
-                DiagnosticLog2.F("[DEBUG] Created army for client war-party test leader=" + leader.StringId +
+                DiagnosticLog2.WriteLine("[DEBUG] Created army for client war-party test leader=" + leader.StringId +
                     " kingdom=" + debugKingdom.StringId);
             }
 

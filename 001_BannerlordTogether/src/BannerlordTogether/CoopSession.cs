@@ -1021,7 +1021,7 @@ namespace BannerlordTogether
             ActiveTransport = CoopTransportKind.None;
             // Logging and telemetry are reset before Start, so anything Start logs belongs to the
             // new session.
-            global::Diagnostics.DiagnosticLog2.A();
+            global::Diagnostics.DiagnosticLog2.InitializeLog();
             TelemetryLog.ResetState();
             try
             {
@@ -1035,7 +1035,7 @@ namespace BannerlordTogether
             }
             catch (System.Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.D("[BT] Host start failed error=" +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[BT] Host start failed error=" +
                     ex.GetType().Name + ": " + ex.Message);
                 IsHost = false;
                 return;
@@ -1077,7 +1077,7 @@ namespace BannerlordTogether
             // default.
             HostIp = string.IsNullOrWhiteSpace(ip) ? "127.0.0.1" : ip;
             ActiveTransport = CoopTransportKind.LiteNetLibDirect;
-            global::Diagnostics.DiagnosticLog2.A();
+            global::Diagnostics.DiagnosticLog2.InitializeLog();
             TelemetryLog.ResetState();
             try
             {
@@ -1116,7 +1116,7 @@ namespace BannerlordTogether
             AcceptedSessionRole = CoopSessionRole.Unknown;
             HostSteamId = hostSteamId;
             ActiveTransport = CoopTransportKind.SteamRelay;
-            global::Diagnostics.DiagnosticLog2.A();
+            global::Diagnostics.DiagnosticLog2.InitializeLog();
             TelemetryLog.ResetState();
             try
             {
@@ -1221,7 +1221,7 @@ namespace BannerlordTogether
                 catch (System.Exception ex)
                 {
                     // Best-effort: state is already being reset by the caller.
-                    global::Diagnostics.DiagnosticLog2.D("[BT] Client stop failed during session reset error=" +
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[BT] Client stop failed during session reset error=" +
                         ex.GetType().Name + ": " + ex.Message);
                 }
             }
@@ -1233,7 +1233,7 @@ namespace BannerlordTogether
                 }
                 catch (System.Exception ex)
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[BT] Host stop failed during session reset error=" +
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[BT] Host stop failed during session reset error=" +
                         ex.GetType().Name + ": " + ex.Message);
                 }
             }
@@ -1283,7 +1283,7 @@ namespace BannerlordTogether
             // The reason string goes to every behaviour and to the closing log line, so one resync
             // can be followed across the logs.
             CoopSubModule.ClearRemoteClientBattlePresence(reason);
-            global::Diagnostics.DiagnosticLog2.D("[BT RESYNC] Cleared volatile runtime state reason=" + reason);
+            global::Diagnostics.DiagnosticLog2.WriteLine("[BT RESYNC] Cleared volatile runtime state reason=" + reason);
         }
 
         /// <summary>

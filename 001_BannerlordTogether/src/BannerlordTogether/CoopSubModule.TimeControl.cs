@@ -32,7 +32,7 @@ namespace BannerlordTogether
             if (!ShouldLogPauseReasonDiagnostic(signature, shouldLogLifecycle))
                 return;
 
-            DiagnosticLog2.D($"[BT TIME] PauseReasonUpdate initiator={NormalizeDiagnosticValue(initiator)} reason={reason} " +
+            DiagnosticLog2.WriteLine($"[BT TIME] PauseReasonUpdate initiator={NormalizeDiagnosticValue(initiator)} reason={reason} " +
                   $"requestedActive={requestedActive} reasonChanged={reasonChanged} paused={CoopSession.IsPaused} " +
                   $"wasPaused={wasPaused} fast={CoopSession.IsFastForward} wasFast={wasFastForward} " +
                   $"broadcast={broadcast} activeReasons={_pauseCoordinator.Describe()} {BuildPauseDiagnosticContext()}");
@@ -136,7 +136,7 @@ namespace BannerlordTogether
 
             _lastTimeControlInputIgnoredSignature = signature;
             _nextTimeControlInputIgnoredLogUtc = now.Add(PauseDiagnosticRepeatInterval);
-            DiagnosticLog2.D($"[BT TIME] LocalInputIgnored input={NormalizeDiagnosticValue(inputName)} " +
+            DiagnosticLog2.WriteLine($"[BT TIME] LocalInputIgnored input={NormalizeDiagnosticValue(inputName)} " +
                   $"reason={NormalizeDiagnosticValue(reason)} {BuildLocalTimeControlContext()}");
         }
 
@@ -206,7 +206,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[BT TIME] HostBattlePauseContext currentBattleSimulation failed error=" + ex.GetType().Name + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[BT TIME] HostBattlePauseContext currentBattleSimulation failed error=" + ex.GetType().Name + ": " + ex.Message);
             }
 
             try
@@ -220,7 +220,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[BT TIME] HostBattlePauseContext playerMapEvent failed error=" + ex.GetType().Name + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[BT TIME] HostBattlePauseContext playerMapEvent failed error=" + ex.GetType().Name + ": " + ex.Message);
             }
 
             try
@@ -233,7 +233,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[BT TIME] HostBattlePauseContext mainPartyMapEvent failed error=" + ex.GetType().Name + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[BT TIME] HostBattlePauseContext mainPartyMapEvent failed error=" + ex.GetType().Name + ": " + ex.Message);
             }
 
             return false;
@@ -318,7 +318,7 @@ namespace BannerlordTogether
 
             if (!IsLocalCampaignMapTimeControlContext(out string reason))
             {
-                DiagnosticLog2.D($"[BT TIME] ClientCommandNotSent reason={NormalizeDiagnosticValue(reason)} " +
+                DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandNotSent reason={NormalizeDiagnosticValue(reason)} " +
                       $"speed={selectedTimeSpeed} togglePause={togglePause} toggleFast={toggleFastForward} " +
                       $"initiator={NormalizeDiagnosticValue(initiator ?? "Client")} {BuildLocalTimeControlContext()}");
                 return false;
@@ -355,7 +355,7 @@ namespace BannerlordTogether
                 ClientContext = BuildLocalTimeControlContext()
             };
             CoopSession.Client.SendRaw(PacketSerializer.SerializeTimeControlCommand(pkt));
-            DiagnosticLog2.D($"[BT TIME] ClientCommandSent speed={selectedTimeSpeed} togglePause={togglePause} " +
+            DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandSent speed={selectedTimeSpeed} togglePause={togglePause} " +
                   $"toggleFast={toggleFastForward} initiator={initiator ?? "Client"} " +
                   $"clientState={NormalizeDiagnosticValue(pkt.ClientActiveState)} clientMission={pkt.ClientMissionActive}");
             return true;
@@ -368,7 +368,7 @@ namespace BannerlordTogether
                 return;
             }
 
-            DiagnosticLog2.D($"[BT TIME] ClientCommandReceived speed={pkt.SelectedTimeSpeed} " +
+            DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandReceived speed={pkt.SelectedTimeSpeed} " +
                   $"togglePause={pkt.TogglePause} toggleFast={pkt.ToggleFastForward} " +
                   $"initiator={NormalizeDiagnosticValue(pkt.Initiator ?? "")} clientState={NormalizeDiagnosticValue(pkt.ClientActiveState)} " +
                   $"clientMission={pkt.ClientMissionActive} clientContext={NormalizeDiagnosticValue(pkt.ClientContext)}");
@@ -385,17 +385,17 @@ namespace BannerlordTogether
             switch (decision)
             {
                 case Outcome.Rejected_DisabledByHost:
-                    DiagnosticLog2.D("[BT TIME] ClientCommandRejected reason=disabled");
+                    DiagnosticLog2.WriteLine("[BT TIME] ClientCommandRejected reason=disabled");
                     return;
                 case Outcome.Rejected_SessionNotReady:
-                    DiagnosticLog2.D($"[BT TIME] ClientCommandRejected reason=session-not-ready state={CoopSession.State}");
+                    DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandRejected reason=session-not-ready state={CoopSession.State}");
                     return;
                 case Outcome.Rejected_HostInBattle:
-                    DiagnosticLog2.D($"[BT TIME] ClientCommandRejected reason=host-in-battle:{NormalizeDiagnosticValue(hostBattleReason)} " +
+                    DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandRejected reason=host-in-battle:{NormalizeDiagnosticValue(hostBattleReason)} " +
                           $"clientState={NormalizeDiagnosticValue(pkt.ClientActiveState)} clientMission={pkt.ClientMissionActive}");
                     return;
                 case Outcome.Rejected_ClientNotMapState:
-                    DiagnosticLog2.D($"[BT TIME] ClientCommandRejected reason={NormalizeDiagnosticValue(clientMapReason)} " +
+                    DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandRejected reason={NormalizeDiagnosticValue(clientMapReason)} " +
                           $"clientState={NormalizeDiagnosticValue(pkt.ClientActiveState)} clientMission={pkt.ClientMissionActive} " +
                           $"clientContext={NormalizeDiagnosticValue(pkt.ClientContext)}");
                     return;
@@ -418,11 +418,11 @@ namespace BannerlordTogether
 
             if (!applied)
             {
-                DiagnosticLog2.D("[BT TIME] ClientCommandRejected reason=host-time-control-unavailable");
+                DiagnosticLog2.WriteLine("[BT TIME] ClientCommandRejected reason=host-time-control-unavailable");
                 return;
             }
 
-            DiagnosticLog2.D($"[BT TIME] ClientCommandApplied paused={CoopSession.IsPaused} " +
+            DiagnosticLog2.WriteLine($"[BT TIME] ClientCommandApplied paused={CoopSession.IsPaused} " +
                   $"fastForward={CoopSession.IsFastForward}");
         }
 
@@ -443,7 +443,7 @@ namespace BannerlordTogether
             // The broadcast is forced so that the client learns of the new permission even when
             // pause and speed are unchanged.
             BroadcastPauseState("ClientTimeControlToggle", force: true);
-            DiagnosticLog2.D($"[BT TIME] ClientControlToggled enabled={enabled}");
+            DiagnosticLog2.WriteLine($"[BT TIME] ClientControlToggled enabled={enabled}");
             return true;
         }
 
@@ -641,7 +641,7 @@ namespace BannerlordTogether
 
             bool cleared = SpNativeRewardController.OverrideHostLootPause(initiator);
             _pauseCoordinator.SetFlag(PauseReason.LootHold, false);
-            DiagnosticLog2.D("[BT TIME] HostManualUnpauseClearedLootPause " +
+            DiagnosticLog2.WriteLine("[BT TIME] HostManualUnpauseClearedLootPause " +
                   "initiator=" + (initiator ?? "Host") + " " +
                   $"sessionCleared={cleared}");
         }
@@ -865,13 +865,13 @@ namespace BannerlordTogether
                 // The initiator names the pause reason used by SetPaused, so the merged battle,
                 // walkaround and both-players holds can overlap without clearing each other.
                 SetPaused(paused: true, initiator: "Battle", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Merged battle started — auto-pausing simulation");
+                DiagnosticLog2.WriteLine($"[HOST] Merged battle started — auto-pausing simulation");
             }
             else if (!mergedBattleActive && _mergedBattleAutoPauseActive)
             {
                 _mergedBattleAutoPauseActive = false;
                 SetPaused(paused: false, initiator: "Battle", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Merged battle ended — released battle auto-pause");
+                DiagnosticLog2.WriteLine($"[HOST] Merged battle ended — released battle auto-pause");
             }
         }
 
@@ -900,13 +900,13 @@ namespace BannerlordTogether
             {
                 _townWalkaroundAutoPauseActive = true;
                 SetPaused(paused: true, initiator: "TownWalk", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Both players are in supported walkaround missions — auto-pausing simulation");
+                DiagnosticLog2.WriteLine($"[HOST] Both players are in supported walkaround missions — auto-pausing simulation");
             }
             else if (!walkaroundActive && _townWalkaroundAutoPauseActive)
             {
                 _townWalkaroundAutoPauseActive = false;
                 SetPaused(paused: false, initiator: "TownWalk", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Shared walkaround pause ended — released walkaround auto-pause");
+                DiagnosticLog2.WriteLine($"[HOST] Shared walkaround pause ended — released walkaround auto-pause");
             }
         }
 
@@ -933,7 +933,7 @@ namespace BannerlordTogether
             {
                 _bothPlayersBattleAutoPauseActive = true;
                 SetPaused(paused: true, initiator: "BothPlayersBattle", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Both players in same battle — auto-pausing simulation " +
+                DiagnosticLog2.WriteLine($"[HOST] Both players in same battle — auto-pausing simulation " +
                       $"battleId={hostBattleId} hostContext={hostContextSummary} " +
                       $"clientState={_remoteClientBattlePresenceActiveState} clientContext={_remoteClientBattlePresenceContext}");
             }
@@ -941,7 +941,7 @@ namespace BannerlordTogether
             {
                 _bothPlayersBattleAutoPauseActive = false;
                 SetPaused(paused: false, initiator: "BothPlayersBattle", broadcast: true);
-                DiagnosticLog2.D($"[HOST] Both-player battle pause ended — released battle auto-pause");
+                DiagnosticLog2.WriteLine($"[HOST] Both-player battle pause ended — released battle auto-pause");
             }
         }
 
@@ -959,7 +959,7 @@ namespace BannerlordTogether
                 return true;
             }
 
-            DiagnosticLog2.D($"[HOST] Remote client battle presence timed out " +
+            DiagnosticLog2.WriteLine($"[HOST] Remote client battle presence timed out " +
                   $"lastSeq={_remoteClientBattlePresenceSequence} " +
                   $"battleId={_remoteClientBattlePresenceBattleId} context={_remoteClientBattlePresenceContext}");
             // Clearing presence is a side effect of this query: a stale report is dropped the

@@ -97,7 +97,7 @@ namespace BannerlordTogether
                 CraftingTemplate template = MBObjectManager.Instance.GetObject<CraftingTemplate>(def.TemplateId);
                 if (template == null)
                 {
-                    DiagnosticLog2.B("[CRAFTED-REPL] template missing id=" + def.TemplateId + " for item=" + def.ItemId);
+                    DiagnosticLog2.WriteLine("[CRAFTED-REPL] template missing id=" + def.TemplateId + " for item=" + def.ItemId);
                     return false;
                 }
 
@@ -107,7 +107,7 @@ namespace BannerlordTogether
                 int maxSlots = 4;
                 if (n == 0 || n > maxSlots)
                 {
-                    DiagnosticLog2.B("[CRAFTED-REPL] invalid design piece count=" + n + " for item=" + def.ItemId);
+                    DiagnosticLog2.WriteLine("[CRAFTED-REPL] invalid design piece count=" + n + " for item=" + def.ItemId);
                     return false;
                 }
 
@@ -120,7 +120,7 @@ namespace BannerlordTogether
                     int scale = def.PieceScales != null && i < def.PieceScales.Length ? def.PieceScales[i] : 100;
                     if (!TryResolveDesignPiece(template, i, pieceId, scale, out WeaponDesignElement element, out string failure))
                     {
-                        DiagnosticLog2.B("[CRAFTED-REPL] piece missing id=" + pieceId + " slot=" + i + " reason=" + failure + " for item=" + def.ItemId);
+                        DiagnosticLog2.WriteLine("[CRAFTED-REPL] piece missing id=" + pieceId + " slot=" + i + " reason=" + failure + " for item=" + def.ItemId);
                         return false;
                     }
                     pieces[i] = element;
@@ -138,7 +138,7 @@ namespace BannerlordTogether
                 // under the crafted id.
                 if (crafted == null || crafted == CampaignDefaultItems.Trash)
                 {
-                    DiagnosticLog2.B("[CRAFTED-REPL] GenerateItem produced trash/null for item=" + def.ItemId);
+                    DiagnosticLog2.WriteLine("[CRAFTED-REPL] GenerateItem produced trash/null for item=" + def.ItemId);
                     return false;
                 }
 
@@ -152,13 +152,13 @@ namespace BannerlordTogether
                 }
 
                 bool resolved = MBObjectManager.Instance.GetObject<ItemObject>(def.ItemId) != null;
-                DiagnosticLog2.B("[CRAFTED-REPL] reconstructed item=" + def.ItemId + " template=" + def.TemplateId
+                DiagnosticLog2.WriteLine("[CRAFTED-REPL] reconstructed item=" + def.ItemId + " template=" + def.TemplateId
                     + " pieces=" + n + " resolved=" + resolved);
                 return resolved;
             }
             catch (Exception e)
             {
-                DiagnosticLog2.B("[CRAFTED-REPL] ReconstructAndRegister error item=" + def.ItemId + ": " + e.GetType().Name + ": " + e.Message);
+                DiagnosticLog2.WriteLine("[CRAFTED-REPL] ReconstructAndRegister error item=" + def.ItemId + ": " + e.GetType().Name + ": " + e.Message);
                 return false;
             }
         }

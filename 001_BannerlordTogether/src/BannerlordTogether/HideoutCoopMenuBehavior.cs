@@ -103,7 +103,7 @@ namespace BannerlordTogether
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] OnTick presence poll threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] OnTick presence poll threw: " + ex.GetBaseException().Message);
                 // A failed poll skips the presence update, so the last broadcast presence stays in
                 // effect for that tick.
                 return;
@@ -137,11 +137,11 @@ namespace BannerlordTogether
                     try
                     {
                         GameMenu.SwitchToMenu("coop_hideout_waiting");
-                        DiagnosticLog2.D("[HIDEOUT COOP MENU] client switched to coop_hideout_waiting (was " + curMenu + ") settlement=" + settlement.StringId);
+                        DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client switched to coop_hideout_waiting (was " + curMenu + ") settlement=" + settlement.StringId);
                     }
                     catch (System.Exception ex)
                     {
-                        DiagnosticLog2.D("[HIDEOUT COOP MENU] SwitchToMenu(coop_hideout_waiting) threw: " + ex.GetBaseException().Message);
+                        DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] SwitchToMenu(coop_hideout_waiting) threw: " + ex.GetBaseException().Message);
                     }
                 }
                 return;
@@ -153,12 +153,12 @@ namespace BannerlordTogether
             try
             {
                 GameMenu.SwitchToMenu("hideout_place");
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] client switched back to hideout_place (merge ended) settlement="
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client switched back to hideout_place (merge ended) settlement="
                     + (settlement?.StringId ?? "(none)"));
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] SwitchToMenu(hideout_place) threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] SwitchToMenu(hideout_place) threw: " + ex.GetBaseException().Message);
             }
         }
 
@@ -182,7 +182,7 @@ namespace BannerlordTogether
                 && !string.Equals(_localPresenceSettlementId, _activeFlowSettlementId, System.StringComparison.Ordinal)
                 && string.Equals(previous, _activeFlowSettlementId, System.StringComparison.Ordinal))
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] aborting active flow settlement=" + _activeFlowSettlementId
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] aborting active flow settlement=" + _activeFlowSettlementId
                     + " reason=local host left the hideout"
                     + $" (hostReady={_hostReady} clientReady={_clientReady})");
                 ResetReadyState(clearPendingRoster: true);
@@ -198,7 +198,7 @@ namespace BannerlordTogether
             {
                 BroadcastPresence(_localPresenceSettlementId, present: true);
             }
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] local presence updated previous='" + previous
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] local presence updated previous='" + previous
                 + "' current='" + _localPresenceSettlementId + "' remote='" + _remotePresenceSettlementId + "'");
 
             try
@@ -228,7 +228,7 @@ namespace BannerlordTogether
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] BroadcastPresence threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] BroadcastPresence threw: " + ex.GetBaseException().Message);
             }
         }
 
@@ -246,7 +246,7 @@ namespace BannerlordTogether
                 _remotePresenceSettlementId = string.Empty;
             }
 
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] remote presence updated remote='" + _remotePresenceSettlementId
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] remote presence updated remote='" + _remotePresenceSettlementId
                 + "' local='" + _localPresenceSettlementId + "'");
 
             // Host-side abort: if the active flow's hideout is the one the remote peer just
@@ -257,7 +257,7 @@ namespace BannerlordTogether
                 && !string.Equals(_remotePresenceSettlementId, _activeFlowSettlementId, System.StringComparison.Ordinal)
                 && string.Equals(previousRemote, _activeFlowSettlementId, System.StringComparison.Ordinal))
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] aborting active flow settlement=" + _activeFlowSettlementId
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] aborting active flow settlement=" + _activeFlowSettlementId
                     + " reason=remote peer left the hideout"
                     + $" (hostReady={_hostReady} clientReady={_clientReady})");
                 try
@@ -296,7 +296,7 @@ namespace BannerlordTogether
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] RefreshMenuOptions threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] RefreshMenuOptions threw: " + ex.GetBaseException().Message);
             }
         }
 
@@ -314,7 +314,7 @@ namespace BannerlordTogether
 
         public static void RegisterMenuOptions(CampaignGameStarter starter)
         {
-            DiagnosticLog2.B("[HIDEOUT COOP MENU] RegisterMenuOptions called - adding coop_assault + coop_sneak to hideout_place and hideout_after_wait");
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] RegisterMenuOptions called - adding coop_assault + coop_sneak to hideout_place and hideout_after_wait");
 
             starter.AddGameMenuOption(
                 "hideout_place",
@@ -375,7 +375,7 @@ namespace BannerlordTogether
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] registration display message failed: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] registration display message failed: " + ex.GetBaseException().Message);
             }
         }
 
@@ -391,7 +391,7 @@ namespace BannerlordTogether
             {
                 if (_seenConditionFirstFire.Add(optionStringId))
                 {
-                    DiagnosticLog2.B("[HIDEOUT COOP MENU] condition first fire option='" + optionStringId
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] condition first fire option='" + optionStringId
                         + "' settlement='" + (Settlement.CurrentSettlement?.StringId ?? "(none)")
                         + "' isHideout=" + (Settlement.CurrentSettlement?.IsHideout ?? false)
                         + " isHost=" + CoopSession.IsHost + " isClient=" + CoopSession.IsClient);
@@ -418,7 +418,7 @@ namespace BannerlordTogether
                     if (!shouldShow) return false;
                     args.IsEnabled = false;
                     args.Tooltip = vanillaTooltip;
-                    DiagnosticLog2.D("[HIDEOUT COOP MENU] option='" + optionStringId + "' disabled by vanilla gate: " + vanillaProblem);
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] option='" + optionStringId + "' disabled by vanilla gate: " + vanillaProblem);
                     return true;
                 }
 
@@ -446,7 +446,7 @@ namespace BannerlordTogether
 
                 if (!TryValidateVanillaHideoutAttack(hideout, isAmbush, out var vanillaProblem, out var vanillaTooltip, out var shouldShow))
                 {
-                    DiagnosticLog2.D("[HIDEOUT COOP MENU] consequence refused by vanilla gate settlement=" + hideout.StringId + " isAmbush=" + isAmbush + ": " + vanillaProblem);
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] consequence refused by vanilla gate settlement=" + hideout.StringId + " isAmbush=" + isAmbush + ": " + vanillaProblem);
                     InformationManager.DisplayMessage(new InformationMessage("[Coop Hideout] Cannot start: " + vanillaProblem, new TaleWorlds.Library.Color(1f, 0.4f, 0.4f, 1f)));
                     return;
                 }
@@ -481,14 +481,14 @@ namespace BannerlordTogether
             try
             {
                 CoopSession.Client?.SendRaw(PacketSerializer.SerializeHideoutCoopAssaultRequest(packet));
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] client sent assault request settlement=" + settlementId + " isAmbush=" + isAmbush);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client sent assault request settlement=" + settlementId + " isAmbush=" + isAmbush);
                 InformationManager.DisplayMessage(new InformationMessage(
                     "{=*}Co-op hideout request sent. Waiting for host to start the battle...".ToString(),
                     new TaleWorlds.Library.Color(0.6f, 0.9f, 0.6f, 1f)));
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] SendAssaultRequest threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] SendAssaultRequest threw: " + ex.GetBaseException().Message);
             }
         }
 
@@ -512,7 +512,7 @@ namespace BannerlordTogether
             if (hideout?.Hideout == null
                 || !TryValidateVanillaHideoutAttack(hideout, packet.IsAmbush, out problem, out _, out _))
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] assault request refused settlement=" + packet.SettlementStringId +
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] assault request refused settlement=" + packet.SettlementStringId +
                     " isAmbush=" + packet.IsAmbush + " detail=" + problem);
                 return;
             }
@@ -554,7 +554,7 @@ namespace BannerlordTogether
             if (hideout?.Hideout == null
                 || !TryValidateVanillaHideoutAttack(hideout, isAmbush, out problem, out _, out _))
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] HostBeginTroopSelection refused settlement=" + settlementId +
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] HostBeginTroopSelection refused settlement=" + settlementId +
                     " isAmbush=" + isAmbush + " detail=" + problem);
                 return;
             }
@@ -567,7 +567,7 @@ namespace BannerlordTogether
                 && _activeFlowIsAmbush == isAmbush
                 && _hostReady)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] HostBeginTroopSelection ignored: host already ready, waiting on client "
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] HostBeginTroopSelection ignored: host already ready, waiting on client "
                     + $"settlement={settlementId} isAmbush={isAmbush} clientReady={_clientReady}");
                 return;
             }
@@ -594,12 +594,12 @@ namespace BannerlordTogether
                     MinCount = minCount,
                 };
                 CoopSession.Server?.BroadcastRawReliable(PacketSerializer.SerializeHideoutCoopStartTroopSelection(packet));
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] host began troop selection settlement=" + settlementId +
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] host began troop selection settlement=" + settlementId +
                     " isAmbush=" + isAmbush + " max=" + maxCount + " min=" + minCount);
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] HostBeginTroopSelection broadcast threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] HostBeginTroopSelection broadcast threw: " + ex.GetBaseException().Message);
             }
 
             // The host opens its own selection after telling the client, so both dialogs are open
@@ -610,7 +610,7 @@ namespace BannerlordTogether
         public void HandleStartTroopSelection(HideoutCoopStartTroopSelectionPacket packet)
         {
             if (!CoopSession.IsClient) return;
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] client received StartTroopSelection " +
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client received StartTroopSelection " +
                 "settlement=" + packet.SettlementStringId + " isAmbush=" + packet.IsAmbush +
                 " max=" + packet.MaxCount + " min=" + packet.MinCount);
 
@@ -627,7 +627,7 @@ namespace BannerlordTogether
                 var ctx = Campaign.Current?.CurrentMenuContext;
                 if (ctx == null)
                 {
-                    DiagnosticLog2.D("[HIDEOUT COOP MENU] OpenLocalTroopSelection: no active menu context, falling back to direct ready");
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] OpenLocalTroopSelection: no active menu context, falling back to direct ready");
                     // With no menu context there is no dialog to show, so the peer reports ready
                     // at once with an empty roster; NormalizeReadyRoster then adds the player if
                     // unwounded.
@@ -641,7 +641,7 @@ namespace BannerlordTogether
 
                 if (CoopSession.IsTestMode)
                 {
-                    DiagnosticLog2.D("[HIDEOUT COOP MENU] test auto-accepted preselected troops " +
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] test auto-accepted preselected troops " +
                         $"settlement={settlementId} isAmbush={isAmbush} max={maxCount} min={minCount} " +
                         $"selected={initialSelected.TotalManCount}");
                     LocalReady(settlementId, isAmbush, initialSelected);
@@ -656,12 +656,12 @@ namespace BannerlordTogether
                     maxCount,
                     minCount);
 
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] opened local OpenTroopSelection " +
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] opened local OpenTroopSelection " +
                     $"settlement={settlementId} isAmbush={isAmbush} max={maxCount} min={minCount}");
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] OpenLocalTroopSelection threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] OpenLocalTroopSelection threw: " + ex.GetBaseException().Message);
             }
         }
 
@@ -767,7 +767,7 @@ namespace BannerlordTogether
             // Normalizing first means an unwounded player is always counted even if the dialog let
             // them be deselected. A null selection becomes an empty roster.
             chosen = NormalizeReadyRoster(chosen, out var restoredPlayer);
-            DiagnosticLog2.D("[HIDEOUT SELECTION BUDGET] ready role=" + (CoopSession.IsHost ? "HOST" : CoopSession.IsClient ? "CLIENT" : "PEER") +
+            DiagnosticLog2.WriteLine("[HIDEOUT SELECTION BUDGET] ready role=" + (CoopSession.IsHost ? "HOST" : CoopSession.IsClient ? "CLIENT" : "PEER") +
                 $" settlement={settlementId} isAmbush={isAmbush} includesPlayer={RosterIncludesLocalPlayer(chosen)}" +
                 $" types={chosen?.GetTroopRoster()?.Count ?? 0} total={chosen?.TotalManCount ?? 0}" +
                 $" normalizedPlayer={restoredPlayer}");
@@ -794,7 +794,7 @@ namespace BannerlordTogether
                 }
                 catch (System.Exception ex)
                 {
-                    DiagnosticLog2.D("[HIDEOUT COOP MENU] client ready send threw: " + ex.GetBaseException().Message);
+                    DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client ready send threw: " + ex.GetBaseException().Message);
                 }
             }
         }
@@ -847,7 +847,7 @@ namespace BannerlordTogether
 
             roster.AddToCounts(player, 1, false, 0, 0, true);
             restoredPlayer = true;
-            DiagnosticLog2.D("[HIDEOUT SELECTION BUDGET] restored local player to ready roster character=" + player.StringId);
+            DiagnosticLog2.WriteLine("[HIDEOUT SELECTION BUDGET] restored local player to ready roster character=" + player.StringId);
             return roster;
         }
 
@@ -886,13 +886,13 @@ namespace BannerlordTogether
                 !string.Equals(_activeFlowSettlementId, packet.SettlementStringId, System.StringComparison.Ordinal) ||
                 _activeFlowIsAmbush != packet.IsAmbush)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] dropped stale client ready: packet settlement=" + packet.SettlementStringId +
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] dropped stale client ready: packet settlement=" + packet.SettlementStringId +
                     " isAmbush=" + packet.IsAmbush + " vs active settlement=" + _activeFlowSettlementId +
                     " isAmbush=" + _activeFlowIsAmbush);
                 return;
             }
 
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] host received client ready settlement=" + packet.SettlementStringId +
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] host received client ready settlement=" + packet.SettlementStringId +
                 " isAmbush=" + packet.IsAmbush + " types=" + (packet.CharacterStringIds?.Length ?? 0));
             _clientReady = true;
             _clientReadyPacket = packet;
@@ -944,7 +944,7 @@ namespace BannerlordTogether
                         if (character == null)
                         {
                             clientUnknownChars++;
-                            DiagnosticLog2.D("[HIDEOUT COOP MENU] client roster entry skipped: unknown CharacterObject '" + stringId +
+                            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client roster entry skipped: unknown CharacterObject '" + stringId +
                                 "' count=" + count + " - host has no matching definition (modded char missing on host)");
                             continue;
                         }
@@ -964,7 +964,7 @@ namespace BannerlordTogether
                         int remaining = _activeFlowMaxCount - clientContribution;
                         if (remaining <= 0)
                         {
-                            DiagnosticLog2.D("[HIDEOUT COOP MENU] client roster entry skipped: selection budget of " + _activeFlowMaxCount +
+                            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] client roster entry skipped: selection budget of " + _activeFlowMaxCount +
                                 " reached character='" + stringId + "' count=" + count);
                             continue;
                         }
@@ -990,16 +990,16 @@ namespace BannerlordTogether
                     else
                     {
                         clientPlayerMissing = true;
-                        DiagnosticLog2.D("[HIDEOUT SELECTION BUDGET] client player budget unresolved on host: remote ghost character missing");
+                        DiagnosticLog2.WriteLine("[HIDEOUT SELECTION BUDGET] client player budget unresolved on host: remote ghost character missing");
                     }
                 }
             }
             catch (System.Exception ex)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] merged roster build threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] merged roster build threw: " + ex.GetBaseException().Message);
             }
 
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] merge breakdown hostContrib=" + hostContribution
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] merge breakdown hostContrib=" + hostContribution
                 + " clientContrib=" + clientContribution
                 + " clientResolvedTypes=" + clientResolvedTypes
                 + " clientUnknownChars=" + clientUnknownChars
@@ -1011,7 +1011,7 @@ namespace BannerlordTogether
             // a missing ghost never starts a battle without the client's player.
             if (clientPlayerMissing)
             {
-                DiagnosticLog2.D("[HIDEOUT SELECTION BUDGET] aborting hideout start: client player selected but host remote ghost character is unresolved");
+                DiagnosticLog2.WriteLine("[HIDEOUT SELECTION BUDGET] aborting hideout start: client player selected but host remote ghost character is unresolved");
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[Coop Hideout] Cannot start: the remote player body is not ready yet.",
                     new TaleWorlds.Library.Color(1f, 0.4f, 0.4f, 1f)));
@@ -1022,7 +1022,7 @@ namespace BannerlordTogether
             var mergedTotal = merged.TotalManCount;
             if (mergedTotal <= 0)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] both peers ready but merged roster is empty - aborting battle start");
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] both peers ready but merged roster is empty - aborting battle start");
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[Coop Hideout] Cannot start: both peers selected zero troops.",
                     new TaleWorlds.Library.Color(1f, 0.4f, 0.4f, 1f)));
@@ -1035,14 +1035,14 @@ namespace BannerlordTogether
             PendingMergedHideoutTroops = merged;
             BannerlordTogether.Patches.HideoutCoopSelectionRegistry.SetForHost(
                 priorities, hostPick, clientPriorities, includesPlayer);
-            DiagnosticLog2.D("[HIDEOUT COOP MENU] both peers ready - starting battle settlement=" + _activeFlowSettlementId +
+            DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] both peers ready - starting battle settlement=" + _activeFlowSettlementId +
                 " isAmbush=" + _activeFlowIsAmbush + " mergedTroopTypes=" + (merged.GetTroopRoster()?.Count ?? 0) +
                 " mergedTotal=" + mergedTotal);
 
             var bt = BattleSyncBehavior.Instance;
             if (bt == null)
             {
-                DiagnosticLog2.D("[HIDEOUT COOP MENU] StartCoopHideoutBattle skipped: BattleSyncBehavior unavailable");
+                DiagnosticLog2.WriteLine("[HIDEOUT COOP MENU] StartCoopHideoutBattle skipped: BattleSyncBehavior unavailable");
                 ResetReadyState(clearPendingRoster: true);
                 return;
             }
@@ -1051,7 +1051,7 @@ namespace BannerlordTogether
                 _activeFlowSettlementId,
                 _activeFlowIsAmbush,
                 out string detail);
-            DiagnosticLog2.D($"[HIDEOUT COOP MENU] StartCoopHideoutBattle ok={ok} detail='{detail ?? "(null)"}'");
+            DiagnosticLog2.WriteLine($"[HIDEOUT COOP MENU] StartCoopHideoutBattle ok={ok} detail='{detail ?? "(null)"}'");
 
             if (!ok)
             {

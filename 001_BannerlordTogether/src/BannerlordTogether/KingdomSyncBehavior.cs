@@ -155,14 +155,14 @@ namespace BannerlordTogether
                 var pkt = BuildSnapshot();
                 bool sent = CoopSession.Server.SendToPeerReliableOrderedBypassBattleGate(
                     peerId, PacketSerializer.SerializeKingdomFullSync(pkt));
-                global::Diagnostics.DiagnosticLog2.B(
+                global::Diagnostics.DiagnosticLog2.WriteLine(
                     $"[BT SPECTATOR SYNC] Kingdom full sync targetPeer={peerId} sent={sent} " +
                     $"kingdoms={pkt.Kingdoms?.Length ?? 0} stances={pkt.Stances?.Length ?? 0} " +
                     $"clans={pkt.ClanMemberships?.Length ?? 0} reason={reason}");
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[BT SPECTATOR SYNC] Kingdom full sync failed targetPeer={peerId} reason={reason} error={ex.Message}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[BT SPECTATOR SYNC] Kingdom full sync failed targetPeer={peerId} reason={reason} error={ex.Message}");
             }
         }
 
@@ -181,14 +181,14 @@ namespace BannerlordTogether
             if (clan == Clan.PlayerClan)
             {
                 var playerMode = ClanModeSyncBehavior.Instance?.CurrentMode ?? global::Authority.ScopeKind.Value0;
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][DRIFT] PlayerMercenaryProjectionRepair state={state} detail={detail} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][DRIFT] PlayerMercenaryProjectionRepair state={state} detail={detail} " +
                     $"mode={playerMode} kingdom={clan.Kingdom?.StringId ?? "none"} merc={(clan.IsUnderMercenaryService ? 1 : 0)} award={clan.MercenaryAwardMultiplier}");
                 QueueOrBroadcastKingdomState();
                 RepairPlayerWarProjectionDrift(playerMode, forceRefresh: true, reason: $"player-mercenary-{state}");
                 return;
             }
 
-            global::Diagnostics.DiagnosticLog2.H("[KINGDOM][CLANSTATE] HostMercenaryServiceChanged " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[KINGDOM][CLANSTATE] HostMercenaryServiceChanged " +
                 $"clan={clan.StringId} kingdom={clan.Kingdom?.StringId ?? "none"} state={state} detail={detail} " +
                 $"minor={(clan.IsMinorFaction ? 1 : 0)} award={clan.MercenaryAwardMultiplier}");
             QueueOrBroadcastKingdomState();
@@ -205,7 +205,7 @@ namespace BannerlordTogether
             var mode = ClanModeSyncBehavior.Instance?.CurrentMode;
             if (mode == global::Authority.ScopeKind.Value1)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANKINGDOM] SuppressedSend mode=Separate detail={detail} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANKINGDOM] SuppressedSend mode=Separate detail={detail} " +
                           $"kingdom={newKingdom?.StringId ?? "none"} " +
                           $"oldKingdom={oldKingdom?.StringId ?? "none"}");
                 return;
@@ -223,7 +223,7 @@ namespace BannerlordTogether
                 CoopSession.Server?.BroadcastPlayerClanAction(pkt);
             else
                 CoopSession.Client?.SendPlayerClanAction(pkt);
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction sent: {detail}, kingdom={pkt.KingdomStringId} mercAward={pkt.MercenaryAwardFactor}");
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction sent: {detail}, kingdom={pkt.KingdomStringId} mercAward={pkt.MercenaryAwardFactor}");
         }
 
         public void HandlePlayerClanAction(byte[] data)
@@ -232,7 +232,7 @@ namespace BannerlordTogether
             var mode = ClanModeSyncBehavior.Instance?.CurrentMode;
             if (mode == global::Authority.ScopeKind.Value1)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANKINGDOM] SuppressedRecv mode=Separate (dropped incoming PlayerClanAction)");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANKINGDOM] SuppressedRecv mode=Separate (dropped incoming PlayerClanAction)");
                 return;
             }
 
@@ -273,9 +273,9 @@ namespace BannerlordTogether
                     IsApplyingPlayerClanSync = false;
                 }
 
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction applied: {detail}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction applied: {detail}");
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] HandlePlayerClanAction error: {ex.Message}"); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] HandlePlayerClanAction error: {ex.Message}"); }
         }
 
         // ── Client-direct player-clan kingdom action ─────────────────────────
@@ -338,7 +338,7 @@ namespace BannerlordTogether
         {
             if (IsPlayerClanActionAlreadyApplied(detail, newKingdom))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction no-op on host detail={detail} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction no-op on host detail={detail} " +
                           $"kingdom={newKingdom?.StringId ?? "none"}");
                 return false;
             }
@@ -350,7 +350,7 @@ namespace BannerlordTogether
                     case ChangeKingdomAction.ChangeKingdomActionDetail.JoinKingdom:
                         if (newKingdom == null)
                         {
-                            global::Diagnostics.DiagnosticLog2.B("[KINGDOM] PlayerClanAction join kingdom missing target kingdom");
+                            global::Diagnostics.DiagnosticLog2.WriteLine("[KINGDOM] PlayerClanAction join kingdom missing target kingdom");
                             return false;
                         }
                         ChangeKingdomAction.ApplyByJoinToKingdom(Clan.PlayerClan, newKingdom, default, true);
@@ -359,7 +359,7 @@ namespace BannerlordTogether
                     case ChangeKingdomAction.ChangeKingdomActionDetail.JoinKingdomByDefection:
                         if (newKingdom == null)
                         {
-                            global::Diagnostics.DiagnosticLog2.B("[KINGDOM] PlayerClanAction defection missing target kingdom");
+                            global::Diagnostics.DiagnosticLog2.WriteLine("[KINGDOM] PlayerClanAction defection missing target kingdom");
                             return false;
                         }
 
@@ -372,7 +372,7 @@ namespace BannerlordTogether
                     case ChangeKingdomAction.ChangeKingdomActionDetail.JoinAsMercenary:
                         if (newKingdom == null)
                         {
-                            global::Diagnostics.DiagnosticLog2.B("[KINGDOM] PlayerClanAction mercenary join missing target kingdom");
+                            global::Diagnostics.DiagnosticLog2.WriteLine("[KINGDOM] PlayerClanAction mercenary join missing target kingdom");
                             return false;
                         }
 
@@ -397,11 +397,11 @@ namespace BannerlordTogether
                         break;
 
                     default:
-                        global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction detail not handled on host: {detail}");
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction detail not handled on host: {detail}");
                         return false;
                 }
 
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction vanilla-applied on host detail={detail} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction vanilla-applied on host detail={detail} " +
                           $"kingdom={newKingdom?.StringId ?? "none"} " +
                           $"oldKingdom={oldKingdom?.StringId ?? "none"} " +
                           $"mercAward={mercenaryAwardFactor}");
@@ -409,7 +409,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] PlayerClanAction host apply failed detail={detail} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] PlayerClanAction host apply failed detail={detail} " +
                           $"kingdom={newKingdom?.StringId ?? "none"} " +
                           $"oldKingdom={oldKingdom?.StringId ?? "none"} " +
                           $"mercAward={mercenaryAwardFactor} ex={ex.GetBaseException().Message}");
@@ -446,7 +446,7 @@ namespace BannerlordTogether
 
             if (CoopSession.State != CoopSessionState.Ready)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][RENOWN] SuppressedSend state={CoopSession.State} delta={deltaRenown:F3}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][RENOWN] SuppressedSend state={CoopSession.State} delta={deltaRenown:F3}");
                 return;
             }
 
@@ -460,7 +460,7 @@ namespace BannerlordTogether
             else
                 CoopSession.Client?.SendPlayerClanRenown(pkt);
 
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][RENOWN] Send role={(CoopSession.IsHost ? "host" : "client")} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][RENOWN] Send role={(CoopSession.IsHost ? "host" : "client")} " +
                       $"delta={deltaRenown:F3} {DescribeClanState(Clan.PlayerClan)}");
         }
 
@@ -477,7 +477,7 @@ namespace BannerlordTogether
                 var mode = ClanModeSyncBehavior.Instance?.CurrentMode;
                 if (mode == global::Authority.ScopeKind.Value1)
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][RENOWN] SuppressedRecv mode=Separate delta={pkt.DeltaRenown:F3}");
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][RENOWN] SuppressedRecv mode=Separate delta={pkt.DeltaRenown:F3}");
                     return;
                 }
 
@@ -485,7 +485,7 @@ namespace BannerlordTogether
                 float beforeRenown = clan?.Renown ?? 0f;
                 int beforeTier = clan?.Tier ?? 0;
                 float beforeStrength = clan?.CurrentTotalStrength ?? 0f;
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][RENOWN] Recv role={(CoopSession.IsHost ? "host" : "client")} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][RENOWN] Recv role={(CoopSession.IsHost ? "host" : "client")} " +
                           $"delta={pkt.DeltaRenown:F3} beforeRenown={beforeRenown:F3} beforeTier={beforeTier} " +
                           $"beforeStrength={beforeStrength:F1}");
 
@@ -494,10 +494,10 @@ namespace BannerlordTogether
                     Clan.PlayerClan?.AddRenown(pkt.DeltaRenown, false);
                 });
 
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][RENOWN] Applied role={(CoopSession.IsHost ? "host" : "client")} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][RENOWN] Applied role={(CoopSession.IsHost ? "host" : "client")} " +
                           $"delta={pkt.DeltaRenown:F3} {DescribeClanState(Clan.PlayerClan)}");
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] HandlePlayerClanRenown error: {ex.Message}"); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] HandlePlayerClanRenown error: {ex.Message}"); }
         }
 
         public void SendPlayerClanInfluence(float deltaInfluence)
@@ -506,7 +506,7 @@ namespace BannerlordTogether
 
             if (CoopSession.State != CoopSessionState.Ready)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][INFLUENCE] SuppressedSend state={CoopSession.State} delta={deltaInfluence:F3}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][INFLUENCE] SuppressedSend state={CoopSession.State} delta={deltaInfluence:F3}");
                 return;
             }
 
@@ -520,7 +520,7 @@ namespace BannerlordTogether
             else
                 CoopSession.Client?.SendPlayerClanInfluence(pkt);
 
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][INFLUENCE] Send role={(CoopSession.IsHost ? "host" : "client")} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][INFLUENCE] Send role={(CoopSession.IsHost ? "host" : "client")} " +
                       $"delta={deltaInfluence:F3} {DescribeClanState(Clan.PlayerClan)}");
         }
 
@@ -537,12 +537,12 @@ namespace BannerlordTogether
                 var mode = ClanModeSyncBehavior.Instance?.CurrentMode;
                 if (mode == global::Authority.ScopeKind.Value1)
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][INFLUENCE] SuppressedRecv mode=Separate delta={pkt.DeltaInfluence:F3}");
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][INFLUENCE] SuppressedRecv mode=Separate delta={pkt.DeltaInfluence:F3}");
                     return;
                 }
 
                 float beforeInfluence = Clan.PlayerClan?.Influence ?? 0f;
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][INFLUENCE] Recv role={(CoopSession.IsHost ? "host" : "client")} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][INFLUENCE] Recv role={(CoopSession.IsHost ? "host" : "client")} " +
                           $"delta={pkt.DeltaInfluence:F3} beforeInfluence={beforeInfluence:F3}");
 
                 RunWithPlayerClanInfluenceSyncGuard(() =>
@@ -554,10 +554,10 @@ namespace BannerlordTogether
                     }
                 });
 
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][INFLUENCE] Applied role={(CoopSession.IsHost ? "host" : "client")} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][INFLUENCE] Applied role={(CoopSession.IsHost ? "host" : "client")} " +
                           $"delta={pkt.DeltaInfluence:F3} {DescribeClanState(Clan.PlayerClan)}");
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] HandlePlayerClanInfluence error: {ex.Message}"); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] HandlePlayerClanInfluence error: {ex.Message}"); }
         }
 
         // ── Periodic full sync ───────────────────────────────────────────────
@@ -584,7 +584,7 @@ namespace BannerlordTogether
             var pkt = _pendingFullSync.Value;
             if (pkt.SequenceNumber <= _lastAppliedSequence)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Drop deferred full sync stale: seq={pkt.SequenceNumber} appliedSeq={_lastAppliedSequence}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Drop deferred full sync stale: seq={pkt.SequenceNumber} appliedSeq={_lastAppliedSequence}");
                 ClearPendingFullSync();
                 return;
             }
@@ -600,7 +600,7 @@ namespace BannerlordTogether
 
             try
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Flush deferred full sync: seq={pkt.SequenceNumber} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Flush deferred full sync: seq={pkt.SequenceNumber} " +
                           $"reason={_pendingFullSyncReason} source={source}");
                 ClearPendingFullSync();
                 ApplyReceivedKingdomFullSync(pkt);
@@ -608,7 +608,7 @@ namespace BannerlordTogether
             catch (Exception ex)
             {
                 ClearPendingFullSync();
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Deferred full sync apply error: {ex.Message}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Deferred full sync apply error: {ex.Message}");
             }
         }
 
@@ -645,7 +645,7 @@ namespace BannerlordTogether
             {
                 var packet = BuildSnapshot();
                 CoopSession.Server?.BroadcastKingdomFullSync(packet);
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Broadcast: {packet.Kingdoms?.Length ?? 0} kingdoms, " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Broadcast: {packet.Kingdoms?.Length ?? 0} kingdoms, " +
                           $"{packet.Stances?.Length ?? 0} war/tribute stances, " +
                           $"{packet.ClanMemberships?.Length ?? 0} clans, " +
                           $"{packet.Alliances?.Length ?? 0} alliances, " +
@@ -654,7 +654,7 @@ namespace BannerlordTogether
                 if (playerClanEntry.HasValue)
                 {
                     var playerEntry = playerClanEntry.Value;
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] Broadcast " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] Broadcast " +
                               $"seq={packet.SequenceNumber} clan={playerEntry.ClanStringId} " +
                               $"renown={playerEntry.Renown:F3} tier={playerEntry.Tier} " +
                               $"strength={playerEntry.CurrentTotalStrength:F1} influence={playerEntry.Influence:F1} " +
@@ -662,7 +662,7 @@ namespace BannerlordTogether
                               $"merc={(playerEntry.IsUnderMercenaryService ? 1 : 0)}");
                 }
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] BroadcastKingdomState error: {ex.Message}"); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] BroadcastKingdomState error: {ex.Message}"); }
         }
 
         private KingdomFullSyncPacket BuildSnapshot()
@@ -799,7 +799,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Existing stance reflection skipped: {ex.Message}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Existing stance reflection skipped: {ex.Message}");
             }
 
             return result;
@@ -855,7 +855,7 @@ namespace BannerlordTogether
             _knownPlayerWarProjectionKeys.RemoveWhere(key => !currentKeys.Contains(key));
             if (projected > 0)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][DRIFT] PlayerWarProjectionRepair reason={reason} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][DRIFT] PlayerWarProjectionRepair reason={reason} " +
                           $"mode={mode} force={(forceRefresh ? 1 : 0)} projected={projected} totalWars={wars.Count}");
             }
         }
@@ -957,7 +957,7 @@ namespace BannerlordTogether
                 // to revert state.
                 if (pkt.SequenceNumber <= _lastAppliedSequence)
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Drop full sync stale: " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Drop full sync stale: " +
                               $"seq={pkt.SequenceNumber} appliedSeq={_lastAppliedSequence}");
                     return;
                 }
@@ -967,7 +967,7 @@ namespace BannerlordTogether
                     uint pendingSequence = _pendingFullSync.Value.SequenceNumber;
                     if (pkt.SequenceNumber <= pendingSequence)
                     {
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Drop full sync stale: " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Drop full sync stale: " +
                                   $"seq={pkt.SequenceNumber} pendingSeq={pendingSequence}");
                         return;
                     }
@@ -977,7 +977,7 @@ namespace BannerlordTogether
                 if (playerEntry.HasValue)
                 {
                     var entry = playerEntry.Value;
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] RecvFullSync " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] RecvFullSync " +
                               $"seq={pkt.SequenceNumber} clan={entry.ClanStringId} " +
                               $"renown={entry.Renown:F3} tier={entry.Tier} " +
                               $"strength={entry.CurrentTotalStrength:F1} influence={entry.Influence:F1} " +
@@ -999,13 +999,13 @@ namespace BannerlordTogether
                 if (_pendingFullSync.HasValue)
                 {
                     uint pendingSequence = _pendingFullSync.Value.SequenceNumber;
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Drop deferred full sync stale: " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Drop deferred full sync stale: " +
                               $"seq={pendingSequence} supersededBy={pkt.SequenceNumber}");
                     ClearPendingFullSync();
                 }
                 ApplyReceivedKingdomFullSync(pkt);
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] HandleKingdomFullSync error: {ex.Message}"); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] HandleKingdomFullSync error: {ex.Message}"); }
         }
 
         private void QueueOrBroadcastKingdomState()
@@ -1019,7 +1019,7 @@ namespace BannerlordTogether
         {
             if (pkt.SequenceNumber <= _lastAppliedSequence)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] Skip apply stale full sync: " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Skip apply stale full sync: " +
                           $"seq={pkt.SequenceNumber} appliedSeq={_lastAppliedSequence}");
                 return;
             }
@@ -1036,12 +1036,12 @@ namespace BannerlordTogether
             _pendingFullSyncReason = reason;
             if (replaced)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Deferred full sync replaced: " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Deferred full sync replaced: " +
                           $"oldSeq={previousSeq} newSeq={pkt.SequenceNumber} reason={reason}");
             }
             else
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Deferred full sync: seq={pkt.SequenceNumber} reason={reason}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Deferred full sync: seq={pkt.SequenceNumber} reason={reason}");
             }
         }
 
@@ -1173,11 +1173,11 @@ namespace BannerlordTogether
 
             RefreshMapVisuals();
             TownSyncBehavior.Instance?.ReplayPendingSettlementOwnerChanges("kingdom-full-sync");
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] Applied: {calls} kingdoms changed, " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] Applied: {calls} kingdoms changed, " +
                       $"{stanceChanges} stances changed, {clanChanges} clan memberships changed, " +
                       $"{rulingClanRepairs} ruling-clan repairs, " +
                       $"{alliancesApplied} alliances applied, {callToWarApplied} call-to-war applied");
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM] FullSyncSummary kingdoms={pkt.Kingdoms?.Length ?? 0} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] FullSyncSummary kingdoms={pkt.Kingdoms?.Length ?? 0} " +
                       $"stances={pkt.Stances?.Length ?? 0} clans={pkt.ClanMemberships?.Length ?? 0} " +
                       $"alliances={pkt.Alliances?.Length ?? 0} callToWar={pkt.CallToWarAgreements?.Length ?? 0}");
         }
@@ -1200,7 +1200,7 @@ namespace BannerlordTogether
             int refreshed = BannerlordTogether.Patches.SettlementNameplateRefreshBridgePatch.RefreshLiveInstances();
             if (refreshed > 0)
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] DirectSettlementNameplateRefresh instances={refreshed}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] DirectSettlementNameplateRefresh instances={refreshed}");
             }
         }
 
@@ -1248,7 +1248,7 @@ namespace BannerlordTogether
                         missingRulingClanRefs++;
                         AddCappedSample(missingRulingClanSamples,
                             kingdom.StringId + "->" + entry.RulingClanStringId);
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] MissingRulingClanReference " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] MissingRulingClanReference " +
                                   $"kingdom={kingdom.StringId} rulingClan={entry.RulingClanStringId}");
                     }
                 }
@@ -1292,7 +1292,7 @@ namespace BannerlordTogether
 
             if (missingKingdomRefs > 0 || missingRulingClanRefs > 0)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][CLANSTATE] MissingKingdomEntryReferences " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] MissingKingdomEntryReferences " +
                           $"missingKingdoms={missingKingdomRefs} missingKingdomSamples={string.Join(",", missingKingdomSamples)} " +
                           $"missingRulingClans={missingRulingClanRefs} missingRulingClanSamples={string.Join(",", missingRulingClanSamples)}");
             }
@@ -1316,7 +1316,7 @@ namespace BannerlordTogether
                         || Marriage.RemoteClanSync.IsRemoteKey(entry.Faction1StringId)
                         || Marriage.RemoteClanSync.IsRemoteKey(entry.Faction2StringId)))
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][STANCE] SkipPlayerFaction mode=Separate " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] SkipPlayerFaction mode=Separate " +
                               $"f1={entry.Faction1StringId} f2={entry.Faction2StringId} atWar={entry.IsAtWar}");
                     continue;
                 }
@@ -1329,7 +1329,7 @@ namespace BannerlordTogether
                     if (SiegeSyncBehavior.Instance?.ShouldPreserveClientMergedAttackerSiegeStance(
                             f1, f2, out string preserveReason) == true)
                     {
-                        global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] PreserveMergedSiegeStance reason={preserveReason} " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] PreserveMergedSiegeStance reason={preserveReason} " +
                                   $"f1={f1.StringId} f2={f2.StringId} atWar={entry.IsAtWar}");
                     }
                     else
@@ -1338,13 +1338,13 @@ namespace BannerlordTogether
                         if (entry.IsAtWar && !vanillaWar)
                         {
                             FactionManager.DeclareWar(f1, f2);
-                            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] DeclareWar applied: {f1.StringId} vs {f2.StringId}");
+                            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] DeclareWar applied: {f1.StringId} vs {f2.StringId}");
                             changes++;
                         }
                         else if (!entry.IsAtWar && vanillaWar)
                         {
                             FactionManager.SetNeutral(f1, f2);
-                            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] SetNeutral applied: {f1.StringId} vs {f2.StringId}");
+                            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] SetNeutral applied: {f1.StringId} vs {f2.StringId}");
                             changes++;
                         }
 
@@ -1402,7 +1402,7 @@ namespace BannerlordTogether
                         continue;
 
                     FactionManager.SetNeutral(peaceCandidateKingdoms[i], peaceCandidateKingdoms[j]);
-                    global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] SetNeutral (stale war cleared): " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] SetNeutral (stale war cleared): " +
                               $"{peaceCandidateKingdoms[i].StringId} vs {peaceCandidateKingdoms[j].StringId}");
                     changes++;
                 }
@@ -1428,14 +1428,14 @@ namespace BannerlordTogether
                         || Marriage.RemoteClanSync.IsRemoteKey(faction1.StringId)
                         || Marriage.RemoteClanSync.IsRemoteKey(faction2.StringId)))
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][STANCE] PreservePlayerFactionWar mode=Separate " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] PreservePlayerFactionWar mode=Separate " +
                               $"f1={faction1.StringId} f2={faction2.StringId}");
                     continue;
                 }
                 if (SiegeSyncBehavior.Instance?.ShouldPreserveClientMergedAttackerSiegeStance(
                         faction1, faction2, out string preserveReason) == true)
                 {
-                    global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] PreserveMergedSiegeStance reason={preserveReason} " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] PreserveMergedSiegeStance reason={preserveReason} " +
                               $"f1={faction1.StringId} f2={faction2.StringId}");
                     continue;
                 }
@@ -1445,7 +1445,7 @@ namespace BannerlordTogether
                     continue;
 
                 FactionManager.SetNeutral(faction1, faction2);
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][STANCE] SetNeutral (stale faction war cleared): " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][STANCE] SetNeutral (stale faction war cleared): " +
                           $"{faction1.StringId} vs {faction2.StringId}");
                 changes++;
             }
@@ -1466,7 +1466,7 @@ namespace BannerlordTogether
             {
                 if (Marriage.RemoteClanSync.IsRemoteKey(entry.ClanStringId))
                 {
-                    global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] SkipSyntheticRemoteClan " +
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] SkipSyntheticRemoteClan " +
                               $"clan={entry.ClanStringId}");
                     continue;
                 }
@@ -1550,7 +1550,7 @@ namespace BannerlordTogether
                     if (clan.IsUnderMercenaryService == entry.IsUnderMercenaryService)
                     {
                         changes++;
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM] ApplyAiMercenaryState clan={clan.StringId} kingdom={clan.Kingdom?.StringId ?? "none"} " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM] ApplyAiMercenaryState clan={clan.StringId} kingdom={clan.Kingdom?.StringId ?? "none"} " +
                                   $"before={(beforeMercenary ? 1 : 0)} after={(clan.IsUnderMercenaryService ? 1 : 0)} " +
                                   $"minor={(clan.IsMinorFaction ? 1 : 0)} award={clan.MercenaryAwardMultiplier}");
                     }
@@ -1563,7 +1563,7 @@ namespace BannerlordTogether
                         || beforeMercenaryAward != clan.MercenaryAwardMultiplier;
                     if (membershipChanged || mercenaryChanged)
                     {
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] ApplyMinorMercenaryFullSync clan={clan.StringId} " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] ApplyMinorMercenaryFullSync clan={clan.StringId} " +
                                   $"kingdom={(string.IsNullOrEmpty(beforeKingdom) ? "none" : beforeKingdom)}->{clan.Kingdom?.StringId ?? "none"} " +
                                   $"merc={(beforeMercenary ? 1 : 0)}->{(clan.IsUnderMercenaryService ? 1 : 0)} " +
                                   $"award={beforeMercenaryAward}->{clan.MercenaryAwardMultiplier}");
@@ -1574,7 +1574,7 @@ namespace BannerlordTogether
                 {
                     if (skipPlayerClanFields)
                     {
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] SkipPlayerClan mode={mode} " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] SkipPlayerClan mode={mode} " +
                                   $"localRenown={clan.Renown:F3} remoteRenown={entry.Renown:F3} " +
                                   $"localTier={clan.Tier} remoteTier={entry.Tier} " +
                                   $"localInfluence={clan.Influence:F1} remoteInfluence={entry.Influence:F1}");
@@ -1587,7 +1587,7 @@ namespace BannerlordTogether
                         Math.Abs(beforeInfluence - clan.Influence) > 0.5f ||
                         beforeMercenary != clan.IsUnderMercenaryService)
                     {
-                        global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][CLANSTATE] ApplyFullSync " +
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] ApplyFullSync " +
                                   $"beforeRenown={beforeRenown:F3} afterRenown={clan.Renown:F3} " +
                                   $"beforeTier={beforeTier} afterTier={clan.Tier} " +
                                   $"beforeStrength={beforeStrength:F1} afterStrength={clan.CurrentTotalStrength:F1} " +
@@ -1601,7 +1601,7 @@ namespace BannerlordTogether
 
             if (missingClanRefs > 0)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][CLANSTATE] MissingClanMembershipReferences " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] MissingClanMembershipReferences " +
                           $"missingClans={missingClanRefs} missingClanSamples={string.Join(",", missingClanSamples)} " +
                           $"missingRebelClans={missingRebelClanRefs} missingRebelClanSamples={string.Join(",", missingRebelClanSamples)}");
             }
@@ -1639,7 +1639,7 @@ namespace BannerlordTogether
 
             var before = kingdom.RulingClan?.StringId ?? "";
             kingdom.RulingClan = replacement;
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][CLANSTATE] RepairedMissingRulingClan source={source} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][CLANSTATE] RepairedMissingRulingClan source={source} " +
                       $"kingdom={kingdom.StringId} before={(string.IsNullOrEmpty(before) ? "none" : before)} " +
                       $"after={replacement.StringId} leader={replacement.Leader.StringId}");
             return true;
@@ -1736,7 +1736,7 @@ namespace BannerlordTogether
         {
             if (FactionManager.IsAtWarAgainstFaction(faction1, faction2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] Already at war — dropping source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] Already at war — dropping source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail}");
                 return false;
             }
@@ -1744,7 +1744,7 @@ namespace BannerlordTogether
             EnsureReflectionCache();
             if (_declareWarApplyInternalMethod == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] ApplyInternal reflection missing — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] ApplyInternal reflection missing — dropping");
                 return false;
             }
 
@@ -1752,13 +1752,13 @@ namespace BannerlordTogether
             {
                 _declareWarApplyInternalMethod.Invoke(null, new object[] { faction1, faction2, detail });
                 RefreshMapVisuals();
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] ApplyInternal applied source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] ApplyInternal applied source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail}");
                 return true;
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] ApplyInternal failed source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] ApplyInternal failed source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} ex={ex.GetBaseException().Message}");
                 return false;
             }
@@ -1777,7 +1777,7 @@ namespace BannerlordTogether
         {
             if (!FactionManager.IsAtWarAgainstFaction(faction1, faction2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] Not at war — dropping source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] Not at war — dropping source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration}");
                 return false;
@@ -1786,7 +1786,7 @@ namespace BannerlordTogether
             EnsureReflectionCache();
             if (_makePeaceApplyInternalMethod == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] ApplyInternal reflection missing — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] ApplyInternal reflection missing — dropping");
                 return false;
             }
 
@@ -1797,14 +1797,14 @@ namespace BannerlordTogether
                     faction1, faction2, dailyTributeFrom1To2, dailyTributeDuration, detail
                 });
                 RefreshMapVisuals();
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] ApplyInternal applied source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] ApplyInternal applied source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration}");
                 return true;
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] ApplyInternal failed source={source} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] ApplyInternal failed source={source} " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration} " +
                           $"ex={ex.GetBaseException().Message}");
@@ -1858,7 +1858,7 @@ namespace BannerlordTogether
                 DeclareWarDetail = (int)detail
             };
             CoopSession.Server.BroadcastWarDeclaration(pkt);
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] BroadcastPlayerWarProjection source={source} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] BroadcastPlayerWarProjection source={source} " +
                       $"remote={pkt.Faction1StringId} vs {pkt.Faction2StringId} detail={detail}");
         }
 
@@ -1880,7 +1880,7 @@ namespace BannerlordTogether
             CoopSession.Server.BroadcastWarDeclaration(pkt);
             RememberPlayerWarProjection(faction1, faction2);
 
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] BroadcastWarProjection local={faction1.StringId} vs {faction2.StringId} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] BroadcastWarProjection local={faction1.StringId} vs {faction2.StringId} " +
                       $"remote={remoteFaction1Id} vs {remoteFaction2Id} detail={detail}");
         }
 
@@ -1906,7 +1906,7 @@ namespace BannerlordTogether
             CoopSession.Server.BroadcastPeaceDeclaration(pkt);
             ForgetPlayerWarProjection(faction1, faction2);
 
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] BroadcastPeaceProjection local={faction1.StringId} vs {faction2.StringId} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] BroadcastPeaceProjection local={faction1.StringId} vs {faction2.StringId} " +
                       $"remote={remoteFaction1Id} vs {remoteFaction2Id} detail={detail} " +
                       $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration}");
         }
@@ -1926,7 +1926,7 @@ namespace BannerlordTogether
 
             string forwardedF1 = Marriage.RemoteClanSync.ResolveLocalFactionKey(f1.StringId);
             string forwardedF2 = Marriage.RemoteClanSync.ResolveLocalFactionKey(f2.StringId);
-            global::Diagnostics.DiagnosticLog2.B($"[CLIENT WAR] Forwarding war declaration to host: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[CLIENT WAR] Forwarding war declaration to host: " +
                       $"{f1.StringId} vs {f2.StringId} forwarded={forwardedF1} vs {forwardedF2} " +
                       $"detail={detail} source=client-forward");
             CoopSession.Client.SendWarDeclaration(forwardedF1, forwardedF2, (int)detail);
@@ -1949,12 +1949,12 @@ namespace BannerlordTogether
                 IsApplyingSync = true;
                 FactionManager.DeclareWar(faction1, faction2);
                 RefreshMapVisuals();
-                global::Diagnostics.DiagnosticLog2.B($"[CLIENT WAR] Optimistic local war applied: " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[CLIENT WAR] Optimistic local war applied: " +
                           $"{faction1.StringId} vs {faction2.StringId} detail={detail} source=client-forward-preview");
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[CLIENT WAR] Optimistic local war failed: " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[CLIENT WAR] Optimistic local war failed: " +
                           $"{faction1.StringId} vs {faction2.StringId} detail={detail} ex={ex.GetBaseException().Message}");
             }
             finally
@@ -1974,7 +1974,7 @@ namespace BannerlordTogether
 
             string forwardedF1 = Marriage.RemoteClanSync.ResolveLocalFactionKey(f1.StringId);
             string forwardedF2 = Marriage.RemoteClanSync.ResolveLocalFactionKey(f2.StringId);
-            global::Diagnostics.DiagnosticLog2.B($"[CLIENT PEACE] Forwarding peace declaration to host: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[CLIENT PEACE] Forwarding peace declaration to host: " +
                       $"{f1.StringId} vs {f2.StringId} forwarded={forwardedF1} vs {forwardedF2} detail={detail} " +
                       $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration} " +
                       $"source=client-forward");
@@ -2003,7 +2003,7 @@ namespace BannerlordTogether
             var f2 = FindFactionById(mappedFaction2Id);
             var detail = (DeclareWarAction.DeclareWarDetail)pkt.DeclareWarDetail;
 
-            global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] WarDeclaration received: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] WarDeclaration received: " +
                       $"{pkt.Faction1StringId} vs {pkt.Faction2StringId} " +
                       $"mapped={mappedFaction1Id} vs {mappedFaction2Id} detail={detail} source=client-forward");
 
@@ -2013,7 +2013,7 @@ namespace BannerlordTogether
             {
                 // In Separate mode a player_faction id still unresolved after mapping
                 // is not applied on the host.
-                global::Diagnostics.DiagnosticLog2.H($"[HOST WAR] SuppressedRecv mode=Separate " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] SuppressedRecv mode=Separate " +
                           $"f1={pkt.Faction1StringId} f2={pkt.Faction2StringId} detail={detail} " +
                           $"reason=remote-clan-unresolved");
                 return;
@@ -2021,13 +2021,13 @@ namespace BannerlordTogether
 
             if (f1 == null || f2 == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] Unknown faction — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] Unknown faction — dropping");
                 return;
             }
 
             if (FactionManager.IsAtWarAgainstFaction(f1, f2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] Already at war — broadcasting kingdom state repair " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] Already at war — broadcasting kingdom state repair " +
                           $"f1={f1.StringId} f2={f2.StringId} detail={detail}");
                 BroadcastKingdomState();
                 return;
@@ -2043,7 +2043,7 @@ namespace BannerlordTogether
 
             if (!applied) return;
 
-            global::Diagnostics.DiagnosticLog2.B($"[HOST WAR] Broadcasting kingdom state after client-forward war");
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST WAR] Broadcasting kingdom state after client-forward war");
             BroadcastKingdomState();
         }
 
@@ -2064,7 +2064,7 @@ namespace BannerlordTogether
             var f2 = FindFactionById(mappedFaction2Id);
             var detail = (MakePeaceAction.MakePeaceDetail)pkt.MakePeaceDetail;
 
-            global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] PeaceDeclaration received: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] PeaceDeclaration received: " +
                       $"{pkt.Faction1StringId} vs {pkt.Faction2StringId} " +
                       $"mapped={mappedFaction1Id} vs {mappedFaction2Id} detail={detail} " +
                       $"dailyTributeFrom1To2={pkt.DailyTributeFrom1To2} dailyTributeDuration={pkt.DailyTributeDuration}");
@@ -2074,7 +2074,7 @@ namespace BannerlordTogether
                 && (mappedFaction1Id == "player_faction" || mappedFaction2Id == "player_faction"))
             {
                 // See HandleForwardedWarDeclaration.
-                global::Diagnostics.DiagnosticLog2.H($"[HOST PEACE] SuppressedRecv mode=Separate " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] SuppressedRecv mode=Separate " +
                           $"f1={pkt.Faction1StringId} f2={pkt.Faction2StringId} detail={detail} " +
                           $"reason=remote-clan-unresolved");
                 return;
@@ -2082,13 +2082,13 @@ namespace BannerlordTogether
 
             if (f1 == null || f2 == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] Unknown faction — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] Unknown faction — dropping");
                 return;
             }
 
             if (!FactionManager.IsAtWarAgainstFaction(f1, f2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] Not at war — broadcasting kingdom state repair " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] Not at war — broadcasting kingdom state repair " +
                           $"f1={f1.StringId} f2={f2.StringId} detail={detail}");
                 BroadcastKingdomState();
                 return;
@@ -2113,7 +2113,7 @@ namespace BannerlordTogether
 
             if (!applied) return;
 
-            global::Diagnostics.DiagnosticLog2.B($"[HOST PEACE] Broadcasting kingdom state after client-forward peace " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST PEACE] Broadcasting kingdom state after client-forward peace " +
                       $"detail={detail} dailyTributeFrom1To2={pkt.DailyTributeFrom1To2} " +
                       $"dailyTributeDuration={pkt.DailyTributeDuration}");
             BroadcastKingdomState();
@@ -2133,18 +2133,18 @@ namespace BannerlordTogether
             var f1 = FindFactionById(faction1Id);
             var f2 = FindFactionById(faction2Id);
             var detail = (DeclareWarAction.DeclareWarDetail)pkt.DeclareWarDetail;
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection received: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection received: " +
                       $"{pkt.Faction1StringId} vs {pkt.Faction2StringId} mapped={faction1Id} vs {faction2Id} detail={detail}");
 
             if (!IsRemotePlayerStanceProjectionMode())
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][REMOTE STANCE] WarProjection dropped mode=" +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection dropped mode=" +
                           $"{ClanModeSyncBehavior.Instance?.CurrentMode.ToString() ?? "unknown"}");
                 return;
             }
             if (f1 == null || f2 == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection unknown faction — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection unknown faction — dropping");
                 return;
             }
 
@@ -2200,19 +2200,19 @@ namespace BannerlordTogether
             var f1 = FindFactionById(faction1Id);
             var f2 = FindFactionById(faction2Id);
             var detail = (MakePeaceAction.MakePeaceDetail)pkt.MakePeaceDetail;
-            global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection received: " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection received: " +
                       $"{pkt.Faction1StringId} vs {pkt.Faction2StringId} mapped={faction1Id} vs {faction2Id} detail={detail} " +
                       $"dailyTributeFrom1To2={pkt.DailyTributeFrom1To2} dailyTributeDuration={pkt.DailyTributeDuration}");
 
             if (!IsRemotePlayerStanceProjectionMode())
             {
-                global::Diagnostics.DiagnosticLog2.H($"[KINGDOM][REMOTE STANCE] PeaceProjection dropped mode=" +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection dropped mode=" +
                           $"{ClanModeSyncBehavior.Instance?.CurrentMode.ToString() ?? "unknown"}");
                 return;
             }
             if (f1 == null || f2 == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection unknown faction — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection unknown faction — dropping");
                 return;
             }
 
@@ -2243,7 +2243,7 @@ namespace BannerlordTogether
         {
             if (FactionManager.IsAtWarAgainstFaction(faction1, faction2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection already at war — dropping " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection already at war — dropping " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail}");
                 return false;
             }
@@ -2251,7 +2251,7 @@ namespace BannerlordTogether
             EnsureReflectionCache();
             if (_declareWarApplyInternalMethod == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection ApplyInternal reflection missing — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection ApplyInternal reflection missing — dropping");
                 return false;
             }
 
@@ -2259,13 +2259,13 @@ namespace BannerlordTogether
             {
                 _declareWarApplyInternalMethod.Invoke(null, new object[] { faction1, faction2, detail });
                 RefreshMapVisuals();
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection applied " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection applied " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail}");
                 return true;
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] WarProjection failed " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] WarProjection failed " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"ex={ex.GetBaseException().Message}");
                 return false;
@@ -2285,7 +2285,7 @@ namespace BannerlordTogether
         {
             if (!FactionManager.IsAtWarAgainstFaction(faction1, faction2))
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection not at war — dropping " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection not at war — dropping " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration}");
                 return false;
@@ -2294,7 +2294,7 @@ namespace BannerlordTogether
             EnsureReflectionCache();
             if (_makePeaceApplyInternalMethod == null)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection ApplyInternal reflection missing — dropping");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection ApplyInternal reflection missing — dropping");
                 return false;
             }
 
@@ -2305,14 +2305,14 @@ namespace BannerlordTogether
                     faction1, faction2, dailyTributeFrom1To2, dailyTributeDuration, detail
                 });
                 RefreshMapVisuals();
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection applied " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection applied " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration}");
                 return true;
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][REMOTE STANCE] PeaceProjection failed " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][REMOTE STANCE] PeaceProjection failed " +
                           $"f1={faction1.StringId} f2={faction2.StringId} detail={detail} " +
                           $"dailyTributeFrom1To2={dailyTributeFrom1To2} dailyTributeDuration={dailyTributeDuration} " +
                           $"ex={ex.GetBaseException().Message}");
@@ -2477,14 +2477,14 @@ namespace BannerlordTogether
                                as AllianceCampaignBehavior;
                 if (behavior == null || AlliancesField == null || CallToWarField == null)
                 {
-                    global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Alliance behavior reflection unavailable — skipping replay");
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][ALLIANCE] Alliance behavior reflection unavailable — skipping replay");
                     return 0;
                 }
 
                 if (!(Activator.CreateInstance(AlliancesField.FieldType) is IList replayedAlliances)
                     || !(Activator.CreateInstance(CallToWarField.FieldType) is IList replayedCallToWar))
                 {
-                    global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Failed to create replay lists — skipping replay");
+                    global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][ALLIANCE] Failed to create replay lists — skipping replay");
                     return 0;
                 }
 
@@ -2497,7 +2497,7 @@ namespace BannerlordTogether
 
                     if (AllianceConstructor == null)
                     {
-                        global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Alliance constructor reflection unavailable — skipping replay");
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][ALLIANCE] Alliance constructor reflection unavailable — skipping replay");
                         break;
                     }
 
@@ -2519,7 +2519,7 @@ namespace BannerlordTogether
 
                     if (CallToWarConstructor == null)
                     {
-                        global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Call-to-war constructor reflection unavailable — skipping replay");
+                        global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][ALLIANCE] Call-to-war constructor reflection unavailable — skipping replay");
                         break;
                     }
 
@@ -2580,7 +2580,7 @@ namespace BannerlordTogether
                         KingdomSyncBehavior.AllianceSyncWarningInterval))
                     return;
 
-                global::Diagnostics.DiagnosticLog2.B($"[KINGDOM][ALLIANCE] Skip unresolved {collection} reference kingdom={stringId}");
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[KINGDOM][ALLIANCE] Skip unresolved {collection} reference kingdom={stringId}");
             }
         }
 

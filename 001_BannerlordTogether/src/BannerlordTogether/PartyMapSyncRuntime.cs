@@ -544,7 +544,7 @@ namespace BannerlordTogether
                     if (exitParty != null)
                     {
                         entries.Add(BuildPartyMapRewriteReleaseEntry(exitParty));
-                        DiagnosticLog2.H("[HOST PARTYREWRITE] ReleaseOwnership party=" + id + " reason=host-domain-exit");
+                        DiagnosticLog2.WriteLine("[HOST PARTYREWRITE] ReleaseOwnership party=" + id + " reason=host-domain-exit");
                     }
                     ReleaseHostPartyMapRewriteOwnershipToLegacy(id);
                 }
@@ -562,7 +562,7 @@ namespace BannerlordTogether
             };
 
             var partyBytes = PacketSerializer.SerializePartyMapSyncBatch(batch);
-            DiagnosticLog2.H(
+            DiagnosticLog2.WriteLine(
                 "[HOST PARTYREWRITE] SendCorrection seq=" + batch.SequenceNumber +
                 " count=" + entries.Count +
                 " candidates=" + candidateCount +
@@ -763,9 +763,9 @@ namespace BannerlordTogether
                 if (party == null)
                 {
                     missed++;
-                    if (DiagnosticLog2.B())
+                    if (DiagnosticLog2.IsVerboseEnabled())
                     {
-                        DiagnosticLog2.H("[CLIENT PARTYREWRITE] Unmatched seq=" + batch.SequenceNumber +
+                        DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] Unmatched seq=" + batch.SequenceNumber +
                             " key=" + entry.PartyKey +
                             " partyId=" + ValueOrNone(entry.PartyId) +
                             " leader=" + ValueOrNone(entry.LeaderHeroId));
@@ -805,8 +805,8 @@ namespace BannerlordTogether
                 if (entry.IsReleaseEntry)
                 {
                     ApplyPartyMapRewriteReleaseEntry(party, entry, map);
-                    if (DiagnosticLog2.B())
-                        DiagnosticLog2.H("[CLIENT PARTYREWRITE] ReleaseOwnership seq=" + batch.SequenceNumber + " party=" + party.StringId + " reason=host-domain-exit");
+                    if (DiagnosticLog2.IsVerboseEnabled())
+                        DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ReleaseOwnership seq=" + batch.SequenceNumber + " party=" + party.StringId + " reason=host-domain-exit");
                     applied++;
                     continue;
                 }
@@ -937,13 +937,13 @@ namespace BannerlordTogether
                 RecoverPartyMapRewriteVisibility(party, entry);
                 // AI decisions are frozen so local AI cannot replace the host's behaviour between
                 // corrections. A failure is logged and does not stop the apply.
-                try { party.Ai?.SetDoNotMakeNewDecisions(true); } catch (Exception ex) { DiagnosticLog2.e("PartyMapSync SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message); }
+                try { party.Ai?.SetDoNotMakeNewDecisions(true); } catch (Exception ex) { DiagnosticLog2.WriteLine("PartyMapSync SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message); }
                 RecordPartyMapRewriteApplyDecision(party.StringId, "apply", "host-owned-correction");
                 applied++;
 
-                if (DiagnosticLog2.B())
+                if (DiagnosticLog2.IsVerboseEnabled())
                 {
-                    DiagnosticLog2.H("[CLIENT PARTYREWRITE] ApplyCorrection seq=" + batch.SequenceNumber + " party=" + party.StringId + " " +
+                    DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ApplyCorrection seq=" + batch.SequenceNumber + " party=" + party.StringId + " " +
                         "epoch=" + entry.ActivityEpoch +
                         " correction=" + entry.CorrectionSequence +
                         " tier=" + tier +
@@ -953,9 +953,9 @@ namespace BannerlordTogether
                 }
             }
 
-            if ((applied > 0 || deferred > 0 || missed > 0) && DiagnosticLog2.B())
+            if ((applied > 0 || deferred > 0 || missed > 0) && DiagnosticLog2.IsVerboseEnabled())
             {
-                DiagnosticLog2.H("[CLIENT PARTYREWRITE] Batch seq=" + batch.SequenceNumber + ": applied=" + applied + " deferred=" + deferred + " missed=" + missed);
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] Batch seq=" + batch.SequenceNumber + ": applied=" + applied + " deferred=" + deferred + " missed=" + missed);
             }
         }
 
@@ -1035,7 +1035,7 @@ namespace BannerlordTogether
                 {
                     _battleMutationSuppressedSinceUtc.Remove(party.StringId);
                     _partyMapRewriteStaleGuardRecoveredParties.Add(party.StringId);
-                    DiagnosticLog2.B("[CLIENT PARTYREWRITE] HostMovementClearedRemoteBattleGuard party=" + party.StringId + " " +
+                    DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] HostMovementClearedRemoteBattleGuard party=" + party.StringId + " " +
                         "battleId=" + emergencyBattleId + " tracked=" + tracked + " frozen=" + frozen + " reason=" + emergencyReason + " " +
                         "entryBehavior=" + (AiBehavior)entry.DefaultBehavior + "/" + (AiBehavior)entry.ShortTermBehavior + " " +
                         "moveTarget=(" + entry.MoveTargetX.ToString("F2") + "," + entry.MoveTargetY.ToString("F2") + ")");
@@ -1049,8 +1049,8 @@ namespace BannerlordTogether
             BattleMembership.RemovePartyEverywhere(party.StringId);
             _battleMutationSuppressedSinceUtc.Remove(party.StringId);
             _partyMapRewriteStaleGuardRecoveredParties.Add(party.StringId);
-            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.e("PartyMapSync host movement stale guard dirty failed party=" + party.StringId + ": " + ex.Message); }
-            DiagnosticLog2.B("[CLIENT PARTYREWRITE] HostMovementClearedStaleBattleGuard party=" + party.StringId + " " +
+            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.WriteLine("PartyMapSync host movement stale guard dirty failed party=" + party.StringId + ": " + ex.Message); }
+            DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] HostMovementClearedStaleBattleGuard party=" + party.StringId + " " +
                 "tracked=" + tracked + " frozen=" + frozen + " battleId=" + battleIdText + " suppressedSec=" + suppressedSeconds.ToString("F1") + " " +
                 "activeState=" + gameStateManager.ActiveState.GetType().Name + " " +
                 "entryBehavior=" + (AiBehavior)entry.DefaultBehavior + "/" + (AiBehavior)entry.ShortTermBehavior + " " +
@@ -1118,9 +1118,9 @@ namespace BannerlordTogether
             BattleMembership.RemovePartyEverywhere(party.StringId);
             if (source == "PartyMapSync" || source == "PartyMapSyncRelease")
                 _partyMapRewriteStaleGuardRecoveredParties.Add(party.StringId);
-            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.e("StaleBattleGuardRecovered visual dirty failed party=" + party.StringId + ": " + ex.Message); }
+            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.WriteLine("StaleBattleGuardRecovered visual dirty failed party=" + party.StringId + ": " + ex.Message); }
 
-            DiagnosticLog2.B("[CLIENT AISYNC] StaleBattleGuardRecovered source=" + source + " party=" + party.StringId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT AISYNC] StaleBattleGuardRecovered source=" + source + " party=" + party.StringId + " " +
                 "leader=" + (party.LeaderHero?.StringId ?? "none") + " tracked=" + tracked + " frozen=" + frozen + " battleId=" + battleIdText + " " +
                 "mapEvent=none mapEventSide=0 suppressedSec=" + suppressedSeconds.ToString("F1") +
                 " activeState=" + gameStateManager.ActiveState.GetType().Name);
@@ -1147,7 +1147,7 @@ namespace BannerlordTogether
             }
             _staleBattleGuardPreserveLogTimes[key] = now;
 
-            DiagnosticLog2.B("[CLIENT AISYNC] StaleBattleGuardPreserved source=" + source + " party=" + party.StringId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT AISYNC] StaleBattleGuardPreserved source=" + source + " party=" + party.StringId + " " +
                 "leader=" + (party.LeaderHero?.StringId ?? "none") + " tracked=" + tracked + " frozen=" + frozen + " battleId=" + battleId + " " +
                 "mapEvent=none mapEventSide=0 suppressedSec=" + suppressedSeconds.ToString("F1") +
                 " activeState=" + activeStateName +
@@ -1171,7 +1171,7 @@ namespace BannerlordTogether
             {
                 string targetParty = party.TargetParty?.StringId ?? party.ShortTermTargetParty?.StringId ?? "none";
                 string targetSettlement = party.TargetSettlement?.StringId ?? party.ShortTermTargetSettlement?.StringId ?? "none";
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT AISYNC] ApplySuppressed source={source} party={party.StringId} " +
                     $"leader={party.LeaderHero?.StringId ?? "none"} tracked={tracked} frozen={frozen} " +
                     $"battleId={battleIdText} mapEvent={mapEvent} mapEventSide={mapEventSide} " +
@@ -1193,11 +1193,11 @@ namespace BannerlordTogether
 
             if (eventName == "HostSendSuppressed")
             {
-                DiagnosticLog2.B($"[HOST AISYNC] SendSuppressed seq={sequence} reason={reason} partyCount={partyCount}");
+                DiagnosticLog2.WriteLine($"[HOST AISYNC] SendSuppressed seq={sequence} reason={reason} partyCount={partyCount}");
                 return;
             }
 
-            DiagnosticLog2.B($"[CLIENT AISYNC] BatchRejected seq={sequence} lastSeq={lastSequence} reason={reason} partyCount={partyCount}");
+            DiagnosticLog2.WriteLine($"[CLIENT AISYNC] BatchRejected seq={sequence} lastSeq={lastSequence} reason={reason} partyCount={partyCount}");
         }
 
         private static Vec2 GetLodReferencePosition()
@@ -1415,7 +1415,7 @@ namespace BannerlordTogether
             Settlement home = ResolveResidentSettlement(party);
             if (home == null)
             {
-                DiagnosticLog2.e("[CLIENT PARTYREWRITE] ResidentSettlementRepairSkipped party=" + (party.StringId ?? "none") +
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ResidentSettlementRepairSkipped party=" + (party.StringId ?? "none") +
                     " source=" + source + " reason=no-home component=" + (party.PartyComponent?.GetType().Name ?? "none"));
                 return;
             }
@@ -1432,17 +1432,17 @@ namespace BannerlordTogether
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.e("[CLIENT PARTYREWRITE] ResidentSettlementRepair pre-align failed party=" + party.StringId + ": " + ex.Message);
+                        DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ResidentSettlementRepair pre-align failed party=" + party.StringId + ": " + ex.Message);
                     }
                     EnterSettlementAction.ApplyForParty(party, home);
                 }
                 party.Party?.SetVisualAsDirty();
-                DiagnosticLog2.e("[CLIENT PARTYREWRITE] ResidentSettlementRepair party=" + (party.StringId ?? "none") +
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ResidentSettlementRepair party=" + (party.StringId ?? "none") +
                     " source=" + source + " settlement=" + home.StringId + " component=" + (party.PartyComponent?.GetType().Name ?? "none"));
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.e("[CLIENT PARTYREWRITE] ResidentSettlementRepairFailed party=" + (party.StringId ?? "none") +
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] ResidentSettlementRepairFailed party=" + (party.StringId ?? "none") +
                     " source=" + source + " settlement=" + home.StringId + " ex=" + ex.GetBaseException().Message);
             }
         }
@@ -1794,7 +1794,7 @@ namespace BannerlordTogether
                         }
                         catch (Exception ex)
                         {
-                            DiagnosticLog2.e("PartyMapSync SetMoveGoToSettlement failed party=" + party.StringId + ": " + ex.Message);
+                            DiagnosticLog2.WriteLine("PartyMapSync SetMoveGoToSettlement failed party=" + party.StringId + ": " + ex.Message);
                         }
                         EnterSettlementAction.ApplyForParty(party, targetSettlement);
                     }
@@ -1813,7 +1813,7 @@ namespace BannerlordTogether
                 InformationManager.DisplayMessage(
                     new InformationMessage("[BT] PartyMapSync: settlement error (" + party.StringId + "): " + ex.Message,
                         Colors.Red));
-                DiagnosticLog2.e("PartyMapSync settlement apply failed party=" + party.StringId + ": " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("PartyMapSync settlement apply failed party=" + party.StringId + ": " + ex.GetBaseException().Message);
                 return false;
             }
         }
@@ -1838,7 +1838,7 @@ namespace BannerlordTogether
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.e("PartyMapSync SetMoveModeHold activity failed party=" + party.StringId + ": " + ex.Message);
+                    DiagnosticLog2.WriteLine("PartyMapSync SetMoveModeHold activity failed party=" + party.StringId + ": " + ex.Message);
                 }
             }
 
@@ -1858,7 +1858,7 @@ namespace BannerlordTogether
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.e("PartyMapSync SetMoveGoToSettlement activity failed party=" + party.StringId + " settlement=" + targetSettlement.StringId + ": " + ex.Message);
+                        DiagnosticLog2.WriteLine("PartyMapSync SetMoveGoToSettlement activity failed party=" + party.StringId + " settlement=" + targetSettlement.StringId + ": " + ex.Message);
                     }
                 }
             }
@@ -1936,7 +1936,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.e("PartyMapSync behavior apply failed party=" + party.StringId + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("PartyMapSync behavior apply failed party=" + party.StringId + ": " + ex.Message);
             }
 
             // The interactable is cleared so the AI drops any object it was acting on.
@@ -1997,7 +1997,7 @@ namespace BannerlordTogether
             ApplyPartyMapRewriteActivity(party, entry);
             RecoverPartyMapRewriteVisibility(party, entry);
 
-            try { party.Ai?.SetDoNotMakeNewDecisions(true); } catch (Exception ex) { DiagnosticLog2.e("PartyMapSync release SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message); }
+            try { party.Ai?.SetDoNotMakeNewDecisions(true); } catch (Exception ex) { DiagnosticLog2.WriteLine("PartyMapSync release SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message); }
         }
 
         private void RecoverPartyMapRewriteVisibility(MobileParty party, PartyMapSyncEntry entry)
@@ -2022,7 +2022,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.e("PartyMapSync visibility recovery failed party=" + party.StringId + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("PartyMapSync visibility recovery failed party=" + party.StringId + ": " + ex.Message);
             }
 
             // The visual is marked dirty only when visibility actually changed, which avoids a
@@ -2030,8 +2030,8 @@ namespace BannerlordTogether
             if (!visibilityChanged)
                 return;
 
-            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.e("PartyMapSync visibility dirty failed party=" + party.StringId + ": " + ex.Message); }
-            DiagnosticLog2.B("[CLIENT PARTYREWRITE] BadStateRecovered party=" + party.StringId + " " +
+            try { party.Party?.SetVisualAsDirty(); } catch (Exception ex) { DiagnosticLog2.WriteLine("PartyMapSync visibility dirty failed party=" + party.StringId + ": " + ex.Message); }
+            DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] BadStateRecovered party=" + party.StringId + " " +
                 "action=restore-visible " +
                 "path=PartyMapSyncBatch " +
                 "epoch=" + entry.ActivityEpoch + " seq=" + entry.CorrectionSequence);
@@ -2401,7 +2401,7 @@ namespace BannerlordTogether
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.e("PartyMapSync maintenance SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message);
+                    DiagnosticLog2.WriteLine("PartyMapSync maintenance SetDoNotMakeNewDecisions failed party=" + party.StringId + ": " + ex.Message);
                 }
                 if (perfProfiling)
                     perfAiDecisionMs += PerfProbe.ElapsedSince(part);
@@ -2672,7 +2672,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[CLIENT PARTYREWRITE] VisualFrameApply failed party=" + party.StringId + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] VisualFrameApply failed party=" + party.StringId + ": " + ex.Message);
             }
         }
 
@@ -2855,7 +2855,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[PARTY HEADING PROBE] write failed role=" + role + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[PARTY HEADING PROBE] write failed role=" + role + ": " + ex.Message);
             }
         }
 
@@ -2969,7 +2969,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[CLIENT PARTYREWRITE] Bearing apply failed party=" + party.StringId + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] Bearing apply failed party=" + party.StringId + ": " + ex.Message);
             }
         }
 
@@ -3029,7 +3029,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[CLIENT PARTYREWRITE] Bearing apply failed party=" + party.StringId + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[CLIENT PARTYREWRITE] Bearing apply failed party=" + party.StringId + ": " + ex.Message);
             }
         }
 

@@ -93,7 +93,7 @@ namespace BannerlordTogether
 
             if (string.IsNullOrWhiteSpace(packet.Text))
             {
-                DiagnosticLog2.B("[BT CHAT] ReceiveIgnored reason=empty");
+                DiagnosticLog2.WriteLine("[BT CHAT] ReceiveIgnored reason=empty");
                 return;
             }
 
@@ -101,12 +101,12 @@ namespace BannerlordTogether
             // duplicates.
             if (!RememberMessageId(packet.MessageId))
             {
-                DiagnosticLog2.B("[BT CHAT] ReceiveIgnored reason=duplicate id=" + packet.MessageId);
+                DiagnosticLog2.WriteLine("[BT CHAT] ReceiveIgnored reason=duplicate id=" + packet.MessageId);
                 return;
             }
 
             Display(packet);
-            DiagnosticLog2.B($"[BT CHAT] Received id={packet.MessageId} senderSide={packet.SenderSide} name=\"{packet.SenderHeroName}\" chars={packet.Text.Length}");
+            DiagnosticLog2.WriteLine($"[BT CHAT] Received id={packet.MessageId} senderSide={packet.SenderSide} name=\"{packet.SenderHeroName}\" chars={packet.Text.Length}");
 
             // Only non-host messages are relayed; host messages were already broadcast by their
             // sender, so relaying them again would echo every host line back to clients.
@@ -187,7 +187,7 @@ namespace BannerlordTogether
             // return.
             RememberMessageId(packet.MessageId);
             Display(packet);
-            DiagnosticLog2.B($"[BT CHAT] Sent id={packet.MessageId} senderSide={packet.SenderSide} name=\"{packet.SenderHeroName}\" chars={packet.Text.Length}");
+            DiagnosticLog2.WriteLine($"[BT CHAT] Sent id={packet.MessageId} senderSide={packet.SenderSide} name=\"{packet.SenderHeroName}\" chars={packet.Text.Length}");
 
             byte[] bytes = PacketSerializer.SerializePlayerChat(packet);
             // Clients send only to the host, which relays to everyone else; the host broadcasts
@@ -348,7 +348,7 @@ namespace BannerlordTogether
         private static void ShowInfo(string text, Color color)
         {
             InformationManager.DisplayMessage(new InformationMessage(text, color));
-            DiagnosticLog2.B($"[BT CHAT] Info text=\"{text}\"");
+            DiagnosticLog2.WriteLine($"[BT CHAT] Info text=\"{text}\"");
         }
     }
 }

@@ -144,7 +144,7 @@ namespace BannerlordTogether
             // packet's kind, so it must run after the packet is built.
             CoopSession.Server?.BroadcastRawReliable(PacketSerializer.SerializeMergedSiegeAftermath(pkt));
             CleanupHostMergedDefenseGhostState(settlement, pkt);
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine(
                 $"[MERGED SIEGE] Host: sent aftermath settlement={settlement.StringId} mode={mode} " +
                 $"kind={aftermathKind} menu={aftermathMenuId} ownerChanged={ownerChanged} prisoner={ghostCaptured}");
         }
@@ -267,7 +267,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Client: aftermath settlement restore failed settlement={settlement.StringId} " +
                     $"kind={pkt.AftermathKind} ex={ex.Message}");
             }
@@ -287,7 +287,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Client: aftermath menu switch failed settlement={settlementId} " +
                     $"kind={aftermathKind} menu={menuId} ex={ex.Message}");
             }
@@ -332,7 +332,7 @@ namespace BannerlordTogether
             {
                 if (!CanBeginMergedSiege(id, MergedSiegeMode.Attacker, out var reason))
                 {
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[MERGED SIEGE] Host: click merge rejected settlement={id} reason={reason}");
                     return true;
                 }
@@ -360,9 +360,9 @@ namespace BannerlordTogether
                 InformationManager.DisplayMessage(
                     new InformationMessage("[BT] Requested to join the host's siege under their command.",
                         Colors.Yellow));
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Client: sent merge request settlement={id}");
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE JOIN] RequestSent settlement={id} side=Attacker phase=pre-assault menu=ghost-click source=ghost-click");
                 return true;
             }
@@ -421,7 +421,7 @@ namespace BannerlordTogether
                     SiegeEngines = Array.Empty<SiegeEngineEntry>()
                 };
                 _clientGhostVisualSnapshotIds.Add(settlementId);
-                DiagnosticLog2.B($"[SIEGE] Client: recorded ghost-only visual siege snapshot settlement={settlementId} ghost={ghostParty.StringId}");
+                DiagnosticLog2.WriteLine($"[SIEGE] Client: recorded ghost-only visual siege snapshot settlement={settlementId} ghost={ghostParty.StringId}");
             }
 
             try
@@ -434,7 +434,7 @@ namespace BannerlordTogether
                     if (existingCamp != null && ghostParty.BesiegerCamp != existingCamp)
                     {
                         ghostParty.BesiegerCamp = existingCamp;
-                        DiagnosticLog2.B($"[SIEGE] Client: attached ghost visual siege party={ghostParty.StringId} settlement={settlementId} existingLeader={existingCamp.LeaderParty?.StringId ?? "none"}");
+                        DiagnosticLog2.WriteLine($"[SIEGE] Client: attached ghost visual siege party={ghostParty.StringId} settlement={settlementId} existingLeader={existingCamp.LeaderParty?.StringId ?? "none"}");
                     }
                 }
                 else
@@ -443,12 +443,12 @@ namespace BannerlordTogether
                     // another call can try again.
                     if (ghostParty.LeaderHero == null)
                     {
-                        DiagnosticLog2.B($"[SIEGE] Client: visual siege deferred settlement={settlementId} reason=ghost-leader-null");
+                        DiagnosticLog2.WriteLine($"[SIEGE] Client: visual siege deferred settlement={settlementId} reason=ghost-leader-null");
                         return;
                     }
 
                     Campaign.Current.SiegeEventManager.StartSiegeEvent(settlement, ghostParty);
-                    DiagnosticLog2.B($"[SIEGE] Client: created ghost-led visual siege settlement={settlementId} ghost={ghostParty.StringId} troops={ghostParty.MemberRoster.TotalManCount}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] Client: created ghost-led visual siege settlement={settlementId} ghost={ghostParty.StringId} troops={ghostParty.MemberRoster.TotalManCount}");
                 }
 
                 EnsureMergedAttackerWarStance(ghostParty, settlement, "client-remote-visual");
@@ -468,7 +468,7 @@ namespace BannerlordTogether
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B($"[SIEGE] Client: EnsureRemoteHostPlayerVisualSiege failed settlement={settlementId} ghost={DescribeParty(ghostParty)} ex={ex}");
+                DiagnosticLog2.WriteLine($"[SIEGE] Client: EnsureRemoteHostPlayerVisualSiege failed settlement={settlementId} ghost={DescribeParty(ghostParty)} ex={ex}");
             }
         }
 
@@ -495,7 +495,7 @@ namespace BannerlordTogether
                 return;
 
             army.AiBehaviorObject = settlement;
-            DiagnosticLog2.F(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT] Repaired player army siege target leader={army.LeaderParty?.StringId ?? "none"} " +
                 $"ghost={ghostParty.StringId} settlement={settlement.StringId}");
         }
@@ -566,7 +566,7 @@ namespace BannerlordTogether
                             out var replacementLeader))
                     {
                         SetBesiegerCampLeader(settlement.SiegeEvent?.BesiegerCamp, replacementLeader);
-                        DiagnosticLog2.B(
+                        DiagnosticLog2.WriteLine(
                             $"[SIEGE] Client: replaced ghost visual siege leader during clear settlement={settlementId} " +
                             $"replacement={DescribeParty(replacementLeader)} reason={reason}");
                     }
@@ -579,15 +579,15 @@ namespace BannerlordTogether
                 if (hadVisualSnapshot)
                     _activeSiegeSnapshots.Remove(settlementId);
                 else
-                    DiagnosticLog2.B($"[SIEGE] Client: preserved canonical siege snapshot during ghost visual clear settlement={settlementId} reason={reason}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] Client: preserved canonical siege snapshot during ghost visual clear settlement={settlementId} reason={reason}");
                 settlement.Party.SetLevelMaskIsDirty();
                 settlement.Party.SetVisualAsDirty();
 
-                DiagnosticLog2.B($"[SIEGE] Client: cleared remote host visual siege settlement={settlementId} reason={reason} ghost={(ghostParty != null ? DescribeParty(ghostParty) : "null")}");
+                DiagnosticLog2.WriteLine($"[SIEGE] Client: cleared remote host visual siege settlement={settlementId} reason={reason} ghost={(ghostParty != null ? DescribeParty(ghostParty) : "null")}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B($"[SIEGE] Client: ClearRemoteHostPlayerVisualSiege failed settlement={settlementId} reason={reason} ex={ex}");
+                DiagnosticLog2.WriteLine($"[SIEGE] Client: ClearRemoteHostPlayerVisualSiege failed settlement={settlementId} reason={reason} ex={ex}");
             }
         }
 
@@ -606,7 +606,7 @@ namespace BannerlordTogether
             var ids = pkt.BesiegerPartyIds ?? Array.Empty<string>();
             var refs = pkt.BesiegerPartyRefs ?? Array.Empty<BattlePartyRef>();
             string localMainPartyId = MobileParty.MainParty?.StringId;
-            DiagnosticLog2.H(
+            DiagnosticLog2.WriteLine(
                 $"[SIEGE AUTH] Client siege-start settlement={pkt.SettlementStringId} " +
                 $"layer={SiegeAuthorityPlanner.DetermineAuthorityLayer(authorityContext)} " +
                 $"scenario={SiegeAuthorityPlanner.DetermineScenario(authorityContext)} " +
@@ -619,7 +619,7 @@ namespace BannerlordTogether
             {
                 if (DateTime.UtcNow < preflightRetryAfterUtc)
                 {
-                    DiagnosticLog2.H(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Client: siege start preflight still deferred settlement={pkt.SettlementStringId} " +
                         $"remaining={(preflightRetryAfterUtc - DateTime.UtcNow).TotalSeconds:F1}s");
                     return false;
@@ -665,7 +665,7 @@ namespace BannerlordTogether
             // If no listed besieger is loaded yet, the start is deferred and not half-applied.
             if (!sawLocalMainParty && ids.Length > 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE AUTH] Client siege-start deferred settlement={pkt.SettlementStringId} " +
                     $"reason=no-besieger-party-loaded parties={FormatPartyIds(ids)}");
                 return false;
@@ -700,7 +700,7 @@ namespace BannerlordTogether
                     // scenario the defender menu repair is also queued.
                     _clientSiegeStartPreflightDeferredUntilUtc[pkt.SettlementStringId] =
                         DateTime.UtcNow.AddSeconds(5);
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Client: siege start deferred " +
                         $"settlement={pkt.SettlementStringId} reason={preflightReason} " +
                         $"detail={preflightDetail} leader={DescribeParty(leader)} " +
@@ -724,7 +724,7 @@ namespace BannerlordTogether
                     // retry cleanly.
                     ForceResetPartyBesiegerCampState(leader, "client siege start failure at " + pkt.SettlementStringId);
                     ForceTeardownClientSiege(settlement, "client siege start failure for " + pkt.SettlementStringId);
-                    DiagnosticLog2.B($"[SIEGE] TryApplySiegeStart failed settlement={pkt.SettlementStringId} parties={FormatPartyIds(pkt.BesiegerPartyIds)} leader={DescribeParty(leader)} resolved={DescribeResolvedParties(pkt.BesiegerPartyIds, pkt.BesiegerPartyRefs)} ex={ex}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] TryApplySiegeStart failed settlement={pkt.SettlementStringId} parties={FormatPartyIds(pkt.BesiegerPartyIds)} leader={DescribeParty(leader)} resolved={DescribeResolvedParties(pkt.BesiegerPartyIds, pkt.BesiegerPartyRefs)} ex={ex}");
                     ShowClientSiegeError(
                         "start-failed",
                         pkt.SettlementStringId,
@@ -742,11 +742,11 @@ namespace BannerlordTogether
                 // host's side is shown through the ghost visual.
                 if (!hasRemoteBesieger)
                 {
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Client: host-player-only siege at {pkt.SettlementStringId}; skipping local camp creation");
                     return true;
                 }
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE] Client: no safe siege leader yet for settlement={pkt.SettlementStringId} " +
                     $"presentationOnly={keepClientSiegePresentationOnly} parties={FormatPartyIds(pkt.BesiegerPartyIds)} " +
                     $"resolved={DescribeResolvedParties(pkt.BesiegerPartyIds, pkt.BesiegerPartyRefs)}");
@@ -755,7 +755,7 @@ namespace BannerlordTogether
 
             if (keepClientSiegePresentationOnly)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE AUTH] Client presentation-only settlement={pkt.SettlementStringId} " +
                     $"scenario={SiegeAuthorityPlanner.DetermineScenario(authorityContext)} " +
                     $"layer={SiegeAuthorityPlanner.DetermineAuthorityLayer(authorityContext)}");
@@ -775,7 +775,7 @@ namespace BannerlordTogether
             var settlement = Settlement.Find(snap.SettlementStringId);
             if (settlement == null)
             {
-                DiagnosticLog2.B($"[SIEGE] ApplySiegeSnapshot: settlement not found id={snap.SettlementStringId}");
+                DiagnosticLog2.WriteLine($"[SIEGE] ApplySiegeSnapshot: settlement not found id={snap.SettlementStringId}");
                 return;
             }
 
@@ -790,13 +790,13 @@ namespace BannerlordTogether
                 // on a settlement with three walls writes indices 0 to 2 and logs the mismatch.
                 int applyCount = Math.Min(snap.WallSectionHpRatios.Length, wallCount);
                 if (applyCount != snap.WallSectionHpRatios.Length)
-                    DiagnosticLog2.B($"[SIEGE] Wall section count mismatch: snap={snap.WallSectionHpRatios.Length} settlement={wallCount} id={snap.SettlementStringId}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] Wall section count mismatch: snap={snap.WallSectionHpRatios.Length} settlement={wallCount} id={snap.SettlementStringId}");
                 for (int i = 0; i < applyCount; i++)
                     SetWallSectionHpRatio(settlement, i, snap.WallSectionHpRatios[i]);
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B($"[SIEGE] ApplySiegeSnapshot error id={snap.SettlementStringId}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[SIEGE] ApplySiegeSnapshot error id={snap.SettlementStringId}: {ex.Message}");
                 ShowClientSiegeError(
                     "apply-snapshot-error",
                     snap.SettlementStringId,

@@ -52,7 +52,7 @@ namespace BannerlordTogether
 
             int attackerCount = engines.Count(e => e.BattleSide == 0);
             int defenderCount = engines.Count(e => e.BattleSide != 0);
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine(
                 $"[SIEGE] Client: cached battle-start siege visuals settlement={settlementId} " +
                 $"attacker={attackerCount} defender={defenderCount} prep={siegePreparationProgress:F2}");
         }
@@ -74,7 +74,7 @@ namespace BannerlordTogether
             // own. Other sieges are logged and dropped without a reply.
             if (!decision.IsMainParty)
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE] Host: ignored siege state request settlement={settlementId} " +
                     DescribeHostSiegeMirrorDecision(decision));
                 return;
@@ -89,7 +89,7 @@ namespace BannerlordTogether
             {
                 int sent = CoopSession.Server.BroadcastRawReliableToSpectatorsBypassBattleGate(
                     PacketSerializer.SerializeSiegeSnapshot(snapshot));
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[BT SPECTATOR SYNC] Siege state request spectator bypass settlement={settlementId} " +
                     $"sent={sent} reason=spnative-battle");
             }
@@ -113,7 +113,7 @@ namespace BannerlordTogether
                     bool playableSnapshotApplied = TryCacheAndApplyClientPlayableSiegeVisualSnapshot(
                         snap,
                         "ignored-siege-full-sync");
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Client: ignored remote full-sync snapshot for locally authoritative siege " +
                         $"settlement={snap.SettlementStringId} prep={snap.SiegePreparationProgress:F2} " +
                         "visualSnapshot=" + (playableSnapshotApplied ? "applied" : "skipped"));
@@ -144,7 +144,7 @@ namespace BannerlordTogether
                         }
                         catch (Exception ex)
                         {
-                            DiagnosticLog2.B(
+                            DiagnosticLog2.WriteLine(
                                 $"[SIEGE] Client full-sync reconcile failed settlement={snap.SettlementStringId} " +
                                 $"parties={FormatPartyIds(snap.BesiegerPartyIds)} resolved={DescribeResolvedParties(snap.BesiegerPartyIds, snap.BesiegerPartyRefs)} ex={ex}");
                             ShowClientSiegeError(
@@ -239,7 +239,7 @@ namespace BannerlordTogether
             // dropped so they cannot fight the host.
             if (IsHostSuppressingClientSiegeAuthority(packet.SettlementStringId))
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Host: ignored client siege event settlement={packet.SettlementStringId} " +
                     $"started={packet.IsSiegeStarted} reason=merged-host-authority");
                 return;
@@ -256,7 +256,7 @@ namespace BannerlordTogether
                     _pendingClientSiegeStarts[packet.SettlementStringId] = packet;
                     if (!_pendingClientSiegeStartAddedUtc.ContainsKey(packet.SettlementStringId))
                         _pendingClientSiegeStartAddedUtc[packet.SettlementStringId] = DateTime.UtcNow;
-                    DiagnosticLog2.B($"[SIEGE] Host: ghost not ready — queued client siege at {packet.SettlementStringId}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] Host: ghost not ready — queued client siege at {packet.SettlementStringId}");
                     return;
                 }
                 if (ghost.LeaderHero == null)
@@ -264,7 +264,7 @@ namespace BannerlordTogether
                     _pendingClientSiegeStarts[packet.SettlementStringId] = packet;
                     if (!_pendingClientSiegeStartAddedUtc.ContainsKey(packet.SettlementStringId))
                         _pendingClientSiegeStartAddedUtc[packet.SettlementStringId] = DateTime.UtcNow;
-                    DiagnosticLog2.B($"[SIEGE] Host: ghost LeaderHero null — queued client siege at {packet.SettlementStringId}");
+                    DiagnosticLog2.WriteLine($"[SIEGE] Host: ghost LeaderHero null — queued client siege at {packet.SettlementStringId}");
                     return;
                 }
 
@@ -281,7 +281,7 @@ namespace BannerlordTogether
                             "client-siege-start-ignore:" + ignoreReason);
                         _pendingClientSiegeStarts.Remove(packet.SettlementStringId);
                         _pendingClientSiegeStartAddedUtc.Remove(packet.SettlementStringId);
-                        DiagnosticLog2.B(
+                        DiagnosticLog2.WriteLine(
                             $"[SIEGE] Host: ignored client siege start settlement={packet.SettlementStringId} " +
                             $"reason={ignoreReason} ghost={DescribeParty(ghost)} parties={FormatPartyIds(packet.BesiegerPartyIds)}");
                         return;
@@ -310,7 +310,7 @@ namespace BannerlordTogether
                     MobilePartyDefaultBehaviorField?.SetValue(ghost, AiBehavior.DefendSettlement);
                     MobilePartyTargetSettlementField?.SetValue(ghost, settlement);
                     ghost.Party.SetVisualAsDirty();
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Host: ghost party now sieging {packet.SettlementStringId} " +
                         $"createdNew={createdNewSiege} ghost={DescribeParty(ghost)} " +
                         $"troops={ghost.MemberRoster.TotalManCount} wounded={ghost.MemberRoster.TotalWounded} " +
@@ -331,7 +331,7 @@ namespace BannerlordTogether
                             settlement,
                             "host ghost siege start failure for " + packet.SettlementStringId);
                     }
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         $"[SIEGE] Host: StartSiegeEvent failed settlement={packet.SettlementStringId} " +
                         $"parties={FormatPartyIds(packet.BesiegerPartyIds)} ghost={DescribeParty(ghost)} ex={ex}");
                 }
@@ -349,7 +349,7 @@ namespace BannerlordTogether
                     ghost.BesiegerCamp = null;
                 if (ghost != null)
                     AccessTools.Field(typeof(MobileParty), "_defaultBehavior")?.SetValue(ghost, AiBehavior.None);
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE] Host: client siege ended at {packet.SettlementStringId} ghost={(ghost != null ? DescribeParty(ghost) : "null")} " +
                     $"troops={ghost?.MemberRoster.TotalManCount ?? 0} wounded={ghost?.MemberRoster.TotalWounded ?? 0}");
             }
@@ -362,7 +362,7 @@ namespace BannerlordTogether
             SiegeSnapshot snapshot = PacketSerializer.DeserializeClientSiegeSnapshot(data);
             if (IsHostSuppressingClientSiegeAuthority(snapshot.SettlementStringId))
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Host: ignored client siege snapshot settlement={snapshot.SettlementStringId} " +
                     "reason=merged-host-authority");
                 return;
@@ -385,7 +385,7 @@ namespace BannerlordTogether
             {
                 if (now - _pendingMergedSiegeTakeoversUtc[key] <= PendingMergedSiegeTakeoverTtl) continue;
                 _pendingMergedSiegeTakeoversUtc.Remove(key);
-                DiagnosticLog2.B("[MERGED SIEGE] Host: expired pending takeover settlement=" + key);
+                DiagnosticLog2.WriteLine("[MERGED SIEGE] Host: expired pending takeover settlement=" + key);
                 ReleaseHostPreAssaultSiegeJoinWindow(key, "takeover-timeout");
                 ReleaseHostFrozenSettlementInvalidationStateIfUnfrozen(key, "MergedSiegeTakeover:timeout");
                 SendMergedSiegeState(key, MergedSiegeMode.Attacker, MergedSiegeStateKind.Cancelled, "unspecified");
@@ -444,7 +444,7 @@ namespace BannerlordTogether
             // would reopen a siege that has already ended.
             if (IsNativeSettlementCaptureAftermathMenu(activeMenu))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     "[MERGED SIEGE] Host: defender auto-activate skipped reason=native-capture-aftermath " +
                     $"menu={activeMenu ?? "none"}");
                 return;
@@ -460,7 +460,7 @@ namespace BannerlordTogether
 
             if (!EnsureHostMergedDefenseAuthority(hostDefenderSettlement, ghost, out string suppressionReason))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Host: defender auto-activate skipped settlement={hostDefenderSettlement.StringId} " +
                     $"reason={suppressionReason}");
                 return;
@@ -496,7 +496,7 @@ namespace BannerlordTogether
                     "state-machine:active-send-guard:auto-merged-defense");
                 return;
             }
-            DiagnosticLog2.B($"[MERGED SIEGE] Host: auto-activated merged defense settlement={hostDefenderSettlement.StringId} ghost={DescribeParty(ghost)} {DescribeBesiegerRoster(hostDefenderSettlement.SiegeEvent)}");
+            DiagnosticLog2.WriteLine($"[MERGED SIEGE] Host: auto-activated merged defense settlement={hostDefenderSettlement.StringId} ghost={DescribeParty(ghost)} {DescribeBesiegerRoster(hostDefenderSettlement.SiegeEvent)}");
         }
         private bool CanBeginMergedSiege(string settlementId, MergedSiegeMode mode, out string reason)
         {
@@ -584,7 +584,7 @@ namespace BannerlordTogether
             string settlementId = settlement.StringId;
             if (!CanClientRequestMergedSiege(settlementId, MergedSiegeMode.DefenderInsideSettlement, out string reason))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE JOIN] ClientDeclined settlement={settlementId} phase=pre-assault " +
                     $"side=Defender reason={reason} source={source}");
                 return false;
@@ -603,7 +603,7 @@ namespace BannerlordTogether
                     out string refDetail))
             {
                 DeferClientDefenderMenuRepair(settlement, source, "missing-besieger-lord", refDetail);
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[SIEGE JOIN] ClientDeclined settlement={settlementId} phase=defender-merge-request " +
                     $"reason=missing-besieger-lord source={source} detail={refDetail}");
                 return false;
@@ -627,7 +627,7 @@ namespace BannerlordTogether
                 "host-should-open-pending-takeover",
                 "request-sent",
                 source);
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine(
                 $"[SIEGE JOIN] RequestSent settlement={settlementId} side=Defender " +
                 $"phase=pre-assault menu={Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none"} source={source}");
             return true;
@@ -663,8 +663,8 @@ namespace BannerlordTogether
             };
             CoopSession.Server?.BroadcastRawReliable(PacketSerializer.SerializeMergedSiegeTakeover(packet));
             InformationManager.DisplayMessage(new InformationMessage("[BT] Joining the merged siege.", Colors.Yellow));
-            DiagnosticLog2.B($"[MERGED SIEGE] Host: sent takeover settlement={settlementId} mode={mode} reason={reason}");
-            DiagnosticLog2.B($"[SIEGE JOIN] HostAccepted settlement={settlementId} " +
+            DiagnosticLog2.WriteLine($"[MERGED SIEGE] Host: sent takeover settlement={settlementId} mode={mode} reason={reason}");
+            DiagnosticLog2.WriteLine($"[SIEGE JOIN] HostAccepted settlement={settlementId} " +
                   $"phase=pre-assault mode={mode} reason={reason}");
         }
 
@@ -685,7 +685,7 @@ namespace BannerlordTogether
             if (state == MergedSiegeStateKind.Active &&
                 !TryValidateHostMergedSiegeActiveSend(settlementId, mode, source, out guardReason))
             {
-                DiagnosticLog2.B(
+                DiagnosticLog2.WriteLine(
                     $"[MERGED SIEGE] Host: blocked Active state settlement={settlementId} " +
                     $"mode={mode} reason={guardReason} source={source}");
                 return false;
@@ -699,7 +699,7 @@ namespace BannerlordTogether
                 State = state
             };
             CoopSession.Server?.BroadcastRawReliable(PacketSerializer.SerializeMergedSiegeState(packet));
-            DiagnosticLog2.B($"[MERGED SIEGE] Host: sent state settlement={settlementId} mode={mode} state={state}");
+            DiagnosticLog2.WriteLine($"[MERGED SIEGE] Host: sent state settlement={settlementId} mode={mode} state={state}");
             LogShadowObservation(
                 DescribeMergedSiegeStateSurface(state),
                 settlementId,

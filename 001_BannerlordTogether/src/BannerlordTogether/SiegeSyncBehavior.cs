@@ -131,7 +131,7 @@ namespace BannerlordTogether
                 return;
 
             _e2eHostMergedAttackerParticipantDriftSettlementId = settlementId;
-            DiagnosticLog2.B("[SIEGE E2E] ArmedHostParticipantDrift settlement=" + settlementId);
+            DiagnosticLog2.WriteLine("[SIEGE E2E] ArmedHostParticipantDrift settlement=" + settlementId);
         }
 
         /// <summary>
@@ -147,7 +147,7 @@ namespace BannerlordTogether
 
             // Stays armed for the rest of the process; nothing in this method clears it.
             _e2eBlockHostEmptyLordsHallNativeCompletion = true;
-            DiagnosticLog2.B("[SIEGE E2E] ArmedHostEmptyLordsHallOwnerNotAttackerBlock");
+            DiagnosticLog2.WriteLine("[SIEGE E2E] ArmedHostEmptyLordsHallOwnerNotAttackerBlock");
             return true;
         }
 
@@ -191,7 +191,7 @@ namespace BannerlordTogether
             // Reassigning the owner clan puts the settlement back under its original owner after
             // the native owner event has already fired.
             settlement.Town.OwnerClan = restoreTarget;
-            DiagnosticLog2.B("[SIEGE E2E] HostEmptyLordsHallOwnerNotAttackerBlock restored original owner after native owner event "
+            DiagnosticLog2.WriteLine("[SIEGE E2E] HostEmptyLordsHallOwnerNotAttackerBlock restored original owner after native owner event "
                 + "settlement=" + settlementId
                 + " newOwner=" + newOwner.Clan.StringId
                 + " restoredOwner=" + restoreTarget.StringId
@@ -275,7 +275,7 @@ namespace BannerlordTogether
                             // The visual state is applied only after a deferred start succeeds and
                             // its entry is removed.
                             TryApplyClientPlayableSiegeVisualState(key, "deferred-siege-start");
-                            DiagnosticLog2.B($"[SIEGE] Client: deferred siege start succeeded for {key}");
+                            DiagnosticLog2.WriteLine($"[SIEGE] Client: deferred siege start succeeded for {key}");
                         }
                     }
                 }
@@ -315,7 +315,7 @@ namespace BannerlordTogether
 
             // Every client-initiated siege is cleared, not just the one tied to this ghost.
             _clientInitiatedSieges.Clear();
-            DiagnosticLog2.B($"[SIEGE] Host: ghost despawned — cleared _clientInitiatedSieges");
+            DiagnosticLog2.WriteLine($"[SIEGE] Host: ghost despawned — cleared _clientInitiatedSieges");
         }
 
         private void OnSessionLaunched(CampaignGameStarter starter)
@@ -431,7 +431,7 @@ namespace BannerlordTogether
             // without opening a window.
             if (mode != MergedSiegeMode.Attacker)
             {
-                DiagnosticLog2.B($"[SIEGE JOIN] HostDeclined settlement={settlementId} " +
+                DiagnosticLog2.WriteLine($"[SIEGE JOIN] HostDeclined settlement={settlementId} " +
                     $"phase=pre-assault reason=unsupported-mode:{mode} source={source}");
                 return;
             }
@@ -451,7 +451,7 @@ namespace BannerlordTogether
 
             if (wasFresh)
             {
-                DiagnosticLog2.B($"[SIEGE JOIN] HostFreezeAcquire settlement={settlementId} " +
+                DiagnosticLog2.WriteLine($"[SIEGE JOIN] HostFreezeAcquire settlement={settlementId} " +
                     $"phase=pre-assault activeAssault={isActiveAssaultWindow} menu={menuId ?? "none"} " +
                     $"source={source}");
                 // Frozen-settlement targets are invalidated only when the window first opens, not
@@ -461,7 +461,7 @@ namespace BannerlordTogether
             }
             else
             {
-                DiagnosticLog2.H($"[SIEGE JOIN] HostFreezeRefresh settlement={settlementId} " +
+                DiagnosticLog2.WriteLine($"[SIEGE JOIN] HostFreezeRefresh settlement={settlementId} " +
                     $"phase=pre-assault activeAssault={isActiveAssaultWindow} menu={menuId ?? "none"} " +
                     $"source={source}");
             }
@@ -478,7 +478,7 @@ namespace BannerlordTogether
             if (!_hostPreAssaultSiegeJoinWindowsUtc.Remove(settlementId))
                 return;
 
-            DiagnosticLog2.B($"[SIEGE JOIN] FreezeRelease settlement={settlementId} " +
+            DiagnosticLog2.WriteLine($"[SIEGE JOIN] FreezeRelease settlement={settlementId} " +
                 $"phase=pre-assault reason={reason}");
             // Invalidation state is released only if the settlement is no longer frozen, so
             // another freeze on the same settlement keeps its state.

@@ -313,8 +313,6 @@ namespace Diagnostics
         }
 
         // Other names the callers use for the writers above.
-        internal static void A() => InitializeLog();
-        internal static void A(SlotKind severity, string message) => Write(severity, message);
         internal static void Write(string message) => WriteLine(message);
         internal static void Info(string message) => WriteInfo(message);
         internal static void LogInfo(string message) => WriteInfo(message);
@@ -374,15 +372,6 @@ namespace Diagnostics
         internal static void Siege(string message) => WriteLine(message);
         internal static void MergedSiege(string message) => WriteLine(message);
         internal static void Raid(string message) => WriteLine(message);
-        internal static void B(string message) => WriteLine(message);
-        internal static void C(string message) => WriteLine(message);
-        internal static void D(string message) => WriteLine(message);
-        internal static void F(string message) => WriteLine(message);
-        internal static void G(string message) => WriteLine(message);
-        internal static void H(string message) => WriteLine(message);
-        internal static void e(string message) => WriteLine(message);
-        internal static void bjw(string message) => WriteLine(message);
-        internal static bool B() => IsVerboseEnabled();
         internal static bool Brief() => IsVerboseEnabled();
         internal static bool Enabled() => IsVerboseEnabled();
         internal static bool IsEnabled() => IsVerboseEnabled();

@@ -35,7 +35,7 @@ namespace Diagnostics
             aQ.a(aa.WorldPartySyncId, out wage);
 
             // Only logs the cached values; no local gold or troops are changed.
-            DiagnosticLog2.G(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT WARPARTY] ClientWarPartyFinanceCache syncId="
                 + aa.WorldPartySyncId
                 + " snapshot="

@@ -32,7 +32,7 @@ namespace Spectating
             {
                 if (mission == null)
                 {
-                    DiagnosticLog2.D($"[{role} SPNATIVE AGENTS] battleId={battleId} stage={stage} mission=none");
+                    DiagnosticLog2.WriteLine($"[{role} SPNATIVE AGENTS] battleId={battleId} stage={stage} mission=none");
                     return;
                 }
 
@@ -59,7 +59,7 @@ namespace Spectating
                     groups[key] = count + 1;
                 }
 
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[{role} SPNATIVE AGENTS] battleId={battleId} stage={stage} " +
                     $"total={total} tracked={tracked} untracked={total - tracked} " +
                     "groups=[" + string.Join(",", groups.Select(g => g.Key + "=" + g.Value)) + "]");
@@ -93,14 +93,14 @@ namespace Spectating
             {
                 string[] ids = partyIds ?? Array.Empty<string>();
                 BattlePartyRef[] refs = partyRefs ?? Array.Empty<BattlePartyRef>();
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[{role} SPNATIVE MANIFEST] battleId={battleId} context={context} side={side} " +
                     $"ids={ids.Length} refs={refs.Length} " +
                     $"healthy={refs.Sum(r => r.HealthyCount)} partyIds=[" + string.Join(",", ids) + "]");
                 for (int i = 0; i < refs.Length; i++)
                 {
                     BattlePartyRef r = refs[i];
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[{role} SPNATIVE MANIFEST] battleId={battleId} context={context} side={side}[{i}] " +
                         $"id={(i < ids.Length ? ids[i] : "none")} party={r.PartyId ?? "none"} " +
                         $"syncId={r.WorldPartySyncId} kind={r.WorldPartyKind} leader={r.LeaderHeroId ?? "none"} " +
@@ -124,7 +124,7 @@ namespace Spectating
         {
             TelemetryLog.SafeInvoke(() =>
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[{role} SPNATIVE MANIFEST] battleId={battleId} context={context} side={side}[{index}] " +
                     $"marker={marker ?? "none"} party={party?.StringId ?? "none"} " +
                     $"members={party?.MemberRoster?.TotalManCount ?? 0} wounded={party?.MemberRoster?.TotalWounded ?? 0} " +

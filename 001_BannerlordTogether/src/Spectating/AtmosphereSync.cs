@@ -58,7 +58,7 @@ internal static class AtmosphereSync
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.D("[SPNATIVE] Difficulty model lookup failed, using 1.0: " + ex.Message);
+			DiagnosticLog2.WriteLine("[SPNATIVE] Difficulty model lookup failed, using 1.0: " + ex.Message);
 			val.DamageToFriendsMultiplier = 1f;
 			val.DamageFromPlayerToFriendsMultiplier = 1f;
 		}
@@ -70,7 +70,7 @@ internal static class AtmosphereSync
 			{
 				AtmosphereInfo atmosphereOnCampaign = FromSnapshot(d.AtmosphereSnapshot);
 				val.AtmosphereOnCampaign = atmosphereOnCampaign;
-				DiagnosticLog2.D("[SPNATIVE WEATHER] Applied full initializer atmosphere battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00} " + $"fog={d.AtmosphereSnapshot.FogDensity:0.00} season={d.AtmosphereSnapshot.Season} " + "atmo=" + d.AtmosphereSnapshot.AtmosphereName + " interp=" + d.AtmosphereSnapshot.InterpolatedAtmosphereName);
+				DiagnosticLog2.WriteLine("[SPNATIVE WEATHER] Applied full initializer atmosphere battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00} " + $"fog={d.AtmosphereSnapshot.FogDensity:0.00} season={d.AtmosphereSnapshot.Season} " + "atmo=" + d.AtmosphereSnapshot.AtmosphereName + " interp=" + d.AtmosphereSnapshot.InterpolatedAtmosphereName);
 			}
 			else if (Campaign.Current != null && MobileParty.MainParty != null)
 			{
@@ -80,7 +80,7 @@ internal static class AtmosphereSync
 					// Only time of day, rain and snow are overwritten; everything else stays
 					// local.
 					OverrideAtmosphere(ref atmosphereModel, d);
-					DiagnosticLog2.D("[SPNATIVE WEATHER] Applied initializer atmosphere battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00}");
+					DiagnosticLog2.WriteLine("[SPNATIVE WEATHER] Applied initializer atmosphere battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00}");
 				}
 				val.AtmosphereOnCampaign = atmosphereModel;
 			}
@@ -89,7 +89,7 @@ internal static class AtmosphereSync
 		{
 			// A failure here leaves the record's default atmosphere, and the battle can still be
 			// set up.
-			DiagnosticLog2.D("[SPNATIVE] Local atmosphere computation failed: " + ex2.Message);
+			DiagnosticLog2.WriteLine("[SPNATIVE] Local atmosphere computation failed: " + ex2.Message);
 		}
 		return val;
 	}
@@ -116,7 +116,7 @@ internal static class AtmosphereSync
 		}
 		catch (Exception ex)
 		{
-			DiagnosticLog2.D("[SPNATIVE WEATHER] Scene weather apply failed context=" + e + ": " + ex.GetType().Name + ": " + ex.Message);
+			DiagnosticLog2.WriteLine("[SPNATIVE WEATHER] Scene weather apply failed context=" + e + ": " + ex.GetType().Name + ": " + ex.Message);
 		}
 	}
 
@@ -136,7 +136,7 @@ internal static class AtmosphereSync
 			if (!waitingLogged)
 			{
 				waitingLogged = true;
-				DiagnosticLog2.D("[SPNATIVE WEATHER EVIDENCE] Waiting for scene to compare weather consumer=" + d + " context=" + pendingContext + " battleId=" + value.BattleId + " scene=" + value.SceneName);
+				DiagnosticLog2.WriteLine("[SPNATIVE WEATHER EVIDENCE] Waiting for scene to compare weather consumer=" + d + " context=" + pendingContext + " battleId=" + value.BattleId + " scene=" + value.SceneName);
 			}
 		}
 		else
@@ -151,7 +151,7 @@ internal static class AtmosphereSync
 		pendingPacket = d;
 		pendingContext = e;
 		waitingLogged = false;
-		DiagnosticLog2.D("[SPNATIVE WEATHER EVIDENCE] Queued scene weather comparison context=" + e + " reason=" + f + " battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00}");
+		DiagnosticLog2.WriteLine("[SPNATIVE WEATHER EVIDENCE] Queued scene weather comparison context=" + e + " reason=" + f + " battleId=" + d.BattleId + " scene=" + d.SceneName + $" tod={d.TimeOfDay:0.00} rain={d.RainDensity:0.00} snow={d.SnowDensity:0.00}");
 	}
 
 	private static void ClearPending()
@@ -188,7 +188,7 @@ internal static class AtmosphereSync
 		float snowDensity = d.GetSnowDensity();
 		// Deltas compare against the clamped wanted values, so a sent rain of 1.5 read back as 1.0
 		// logs a delta of 0.
-		DiagnosticLog2.D("[SPNATIVE WEATHER EVIDENCE] Scene weather comparison context=" + f + $" wantedTod={e.TimeOfDay:0.00} wantedRain={e.RainDensity:0.00} wantedSnow={e.SnowDensity:0.00} " + $"actualTod={timeOfDay:0.00} actualRain={rainDensity:0.00} actualSnow={snowDensity:0.00} " + $"deltaTod={Math.Abs(Clamp(e.TimeOfDay, 0f, 24f) - timeOfDay):0.00} " + $"deltaRain={Math.Abs(Clamp01(e.RainDensity) - rainDensity):0.00} " + $"deltaSnow={Math.Abs(Clamp01(e.SnowDensity) - snowDensity):0.00}");
+		DiagnosticLog2.WriteLine("[SPNATIVE WEATHER EVIDENCE] Scene weather comparison context=" + f + $" wantedTod={e.TimeOfDay:0.00} wantedRain={e.RainDensity:0.00} wantedSnow={e.SnowDensity:0.00} " + $"actualTod={timeOfDay:0.00} actualRain={rainDensity:0.00} actualSnow={snowDensity:0.00} " + $"deltaTod={Math.Abs(Clamp(e.TimeOfDay, 0f, 24f) - timeOfDay):0.00} " + $"deltaRain={Math.Abs(Clamp01(e.RainDensity) - rainDensity):0.00} " + $"deltaSnow={Math.Abs(Clamp01(e.SnowDensity) - snowDensity):0.00}");
 	}
 
 	private static void OverrideAtmosphere(ref AtmosphereInfo d, SceneIdentityPacket e)

@@ -144,7 +144,7 @@ namespace Spectating
                 if (!handleBlowAuxWarned)
                 {
                     handleBlowAuxWarned = true;
-                    DiagnosticLog2.D("[" + side + " SPNATIVE PLAYER-REACTION] HandleBlowAux reflection unavailable; dropping cosmetic blow replay");
+                    DiagnosticLog2.WriteLine("[" + side + " SPNATIVE PLAYER-REACTION] HandleBlowAux reflection unavailable; dropping cosmetic blow replay");
                 }
                 return false;
             }
@@ -156,7 +156,7 @@ namespace Spectating
                 // The blow is boxed into the argument array, so changes the engine makes to it are
                 // not seen by this code.
                 handleBlow.Invoke(victim, args);
-                DiagnosticLog2.D("[" + side + " SPNATIVE PLAYER-REACTION] applied zero-damage reaction seq=" +
+                DiagnosticLog2.WriteLine("[" + side + " SPNATIVE PLAYER-REACTION] applied zero-damage reaction seq=" +
                     packet.SequenceNumber + " " +
                     "victimIdx=" + victim.Index + " affectorIdx=" + attacker.Index + " " +
                     "sourceDamage=" + packet.SourceDamage + " " +

@@ -191,7 +191,7 @@ namespace Spectating
             s_preMissionResultBattleId = battleId ?? string.Empty;
             s_preMissionResultTerminalUtc = DateTime.UtcNow;
             s_preMissionResultMapReadyStableTicks = 0;
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] pre-mission result terminal state recorded battleId=" + s_preMissionResultBattleId);
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] pre-mission result terminal state recorded battleId=" + s_preMissionResultBattleId);
         }
 
         internal static void QueueHostTrainingReward(SpNativeBattle.BattleRewardPacket packet)
@@ -204,7 +204,7 @@ namespace Spectating
 
             s_pendingHostTrainingReward = packet;
             var memberXp = Sum(packet.TroopXp);
-            DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] queued local training reward battleId=" +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE PVP-XP] queued local training reward battleId=" +
                        (packet.BattleId ?? "(none)") + " " +
                        "entries=" + (packet.TroopXp?.Length ?? 0) + " " +
                        "total=" + memberXp);
@@ -221,7 +221,7 @@ namespace Spectating
             s_pendingHostTrainingReward = null;
             if (packet.Source != (byte)SpNativeBattle.BattleRewardSource.FriendlyPvpTraining)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] pending training reward ignored reason=wrong-source " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE PVP-XP] pending training reward ignored reason=wrong-source " +
                            "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " applyReason=" + reason);
                 return;
             }
@@ -229,7 +229,7 @@ namespace Spectating
             var mainParty = MobileParty.MainParty;
             if (mainParty == null)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] pending training reward skipped reason=no-main-party battleId=" +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE PVP-XP] pending training reward skipped reason=no-main-party battleId=" +
                            (packet.BattleId ?? "(none)") + " applyReason=" + reason);
                 return;
             }
@@ -244,13 +244,13 @@ namespace Spectating
             // ignored for the whole process lifetime.
             if (!s_appliedRewards.Add(key))
             {
-                DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] duplicate ignored key=" + key);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE PVP-XP] duplicate ignored key=" + key);
                 return;
             }
 
             var appliedXp = ApplyClientTrainingXp(mainParty, packet.TroopXp, "[HOST SPNATIVE PVP-XP]");
             NotifyTrainingXp(appliedXp);
-            DiagnosticLog2.D("[HOST SPNATIVE PVP-XP] applied local training reward battleId=" +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE PVP-XP] applied local training reward battleId=" +
                        (packet.BattleId ?? "(none)") + " " +
                        "xp=" + appliedXp + " reason=" + reason);
         }
@@ -259,7 +259,7 @@ namespace Spectating
         {
             if (CoopSession.InFriendlyPvpDuel)
             {
-                DiagnosticLog2.D("[SPNATIVE PVP] reward build suppressed duelId=" + (CoopSession.FriendlyPvpDuelId ?? "(none)"));
+                DiagnosticLog2.WriteLine("[SPNATIVE PVP] reward build suppressed duelId=" + (CoopSession.FriendlyPvpDuelId ?? "(none)"));
                 return;
             }
 
@@ -270,7 +270,7 @@ namespace Spectating
 
             s_pendingBattleId = battleId;
             s_armedMapEvent = mapEvent;
-            DiagnosticLog2.D("[HOST SPNATIVE REWARD] armed battleId=" + battleId +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] armed battleId=" + battleId +
                        " mapEvent=" + (mapEvent.StringId ?? "(none)"));
         }
 
@@ -313,7 +313,7 @@ namespace Spectating
                 var defeatedMembers = SumTroops(capture.defeatedParties, entry => entry.members);
                 var defeatedPrisoners = SumTroops(capture.defeatedParties, entry => entry.prisoners);
                 var defeatedItems = SumItems(capture.defeatedParties, entry => entry.items);
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] pre-snapshot battleId=" + capture.battleId +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] pre-snapshot battleId=" + capture.battleId +
                            " mapEvent=" + capture.mapEventId +
                            " ghost=" + capture.ghostPartyId + " " +
                            "ghostWinner=" + capture.ghostWon + " " +
@@ -324,7 +324,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] prefix failed: " + ex);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] prefix failed: " + ex);
             }
         }
 
@@ -352,7 +352,7 @@ namespace Spectating
                     var defeatedMembers = SumTroops(capture.defeatedParties, entry => entry.members);
                     var defeatedPrisoners = SumTroops(capture.defeatedParties, entry => entry.prisoners);
                     var defeatedItems = SumItems(capture.defeatedParties, entry => entry.items);
-                    DiagnosticLog2.D("[HOST SPNATIVE REWARD] no rewards to send battleId=" + capture.battleId +
+                    DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] no rewards to send battleId=" + capture.battleId +
                                " mapEvent=" + capture.mapEventId + " " +
                                "snapshotEmpty=" + (capture.defeatedParties.Count == 0 ? 1 : 0) + " " +
                                "defeatedParties=" + capture.defeatedParties.Count + " " +
@@ -368,7 +368,7 @@ namespace Spectating
                 // The packet is broadcast reliably to every connected client. A null server means
                 // the reward is silently not delivered.
                 CoopSession.Server?.BroadcastRawReliable(raw);
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] sent battleId=" + packet.BattleId + " " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] sent battleId=" + packet.BattleId + " " +
                            "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " " +
                            "gold=" + packet.GoldGain + " " +
                            "items=" + (packet.Items?.Length ?? 0) + " members=" + (packet.MemberRewards?.Length ?? 0) + " " +
@@ -380,7 +380,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] postfix failed: " + ex);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] postfix failed: " + ex);
             }
         }
 
@@ -390,7 +390,7 @@ namespace Spectating
                 return;
 
             s_clientQueue.Enqueue(packet);
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] queued battleId=" + (packet.BattleId ?? "(none)") + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] queued battleId=" + (packet.BattleId ?? "(none)") + " " +
                        "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " " +
                        "gold=" + packet.GoldGain + " " +
                        "items=" + (packet.Items?.Length ?? 0) + " members=" + (packet.MemberRewards?.Length ?? 0) + " " +
@@ -427,7 +427,7 @@ namespace Spectating
             if (!CanClientOpenLootNow(s_clientQueue.Peek(), out var reason))
             {
                 if (CoopSession.EnableVerboseLogging)
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] waiting reason=" + reason);
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] waiting reason=" + reason);
                 return;
             }
 
@@ -455,25 +455,25 @@ namespace Spectating
                     string.Equals(s_lastForcedReleaseBattleId, packet.BattleId ?? string.Empty, StringComparison.Ordinal) &&
                     DateTime.UtcNow - s_lastForcedReleaseUtc <= ForcedLootCompletedCleanupWindow)
                 {
-                    DiagnosticLog2.D("[HOST SPNATIVE LOOT] client done observed after force-release battleId=" + (packet.BattleId ?? "(none)") + " " +
+                    DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] client done observed after force-release battleId=" + (packet.BattleId ?? "(none)") + " " +
                                "elapsed=" + (DateTime.UtcNow - s_lastForcedReleaseUtc).TotalSeconds.ToString("0.0") + "s " +
                                "forceReason=" + s_lastForcedReleaseReason);
                     return;
                 }
 
-                DiagnosticLog2.D("[HOST SPNATIVE LOOT] client done ignored reason=no-session battleId=" + (packet.BattleId ?? "(none)"));
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] client done ignored reason=no-session battleId=" + (packet.BattleId ?? "(none)"));
                 return;
             }
 
             if (!string.Equals(s_hostSession.battleId, packet.BattleId ?? string.Empty, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D("[HOST SPNATIVE LOOT] client done ignored reason=battle-mismatch packet=" + (packet.BattleId ?? "(none)") +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] client done ignored reason=battle-mismatch packet=" + (packet.BattleId ?? "(none)") +
                            " active=" + s_hostSession.battleId);
                 return;
             }
 
             s_hostSession.clientDone = true;
-            DiagnosticLog2.D("[HOST SPNATIVE LOOT] client done battleId=" + packet.BattleId);
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] client done battleId=" + packet.BattleId);
             TryReleaseHostLootPause();
         }
 
@@ -487,7 +487,7 @@ namespace Spectating
             {
                 s_hostSession.hostDone = true;
                 s_hostSession.hostDoneAt = DateTime.UtcNow;
-                DiagnosticLog2.D("[HOST SPNATIVE LOOT] host done battleId=" + s_hostSession.battleId);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] host done battleId=" + s_hostSession.battleId);
             }
 
             // The timeout is checked before the normal release, so an expired session is always
@@ -510,7 +510,7 @@ namespace Spectating
             // The session is dropped without unpausing or recording a forced release. Callers must
             // handle the pause themselves.
             s_hostSession = null;
-            DiagnosticLog2.D("[HOST SPNATIVE LOOT] pause manually overridden battleId=" + session.battleId + " " +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] pause manually overridden battleId=" + session.battleId + " " +
                        "initiator=" + (initiator ?? "Host") + " hostDone=" + session.hostDone + " clientDone=" + session.clientDone);
             return true;
         }
@@ -583,7 +583,7 @@ namespace Spectating
             // Troop XP is never sent with battle rewards. It only travels in training packets.
             packet.TroopXp = Array.Empty<SpNativeBattle.BattleRewardXpEntry>();
 
-            DiagnosticLog2.D("[HOST SPNATIVE REWARD] party-size share battleId=" + capture.battleId + " " +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] party-size share battleId=" + capture.battleId + " " +
                        "clientSize=" + clientWinnerSize + " winnerSize=" + ghostWinnerSize + " " +
                        "share=" + winnerSizeShare.ToString("0.000"));
             return packet;
@@ -691,7 +691,7 @@ namespace Spectating
             // grants twice.
             if (!s_appliedRewards.Add(key))
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] duplicate ignored key=" + key);
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] duplicate ignored key=" + key);
                 return;
             }
 
@@ -713,7 +713,7 @@ namespace Spectating
                 heroGold.ChangeHeroGold(packet.GoldGain);
             }
 
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] reward ready battleId=" + packet.BattleId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] reward ready battleId=" + packet.BattleId + " " +
                        "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " " +
                        "gold=" + packet.GoldGain + " " +
                        "items=" + appliedItems + " members=" + appliedMembers + " prisoners=" + appliedPrisoners + " " +
@@ -724,7 +724,7 @@ namespace Spectating
             if (trainingPvpReward && packet.GoldGain <= 0 && appliedItems == 0 && appliedMembers == 0 && appliedPrisoners == 0)
             {
                 NotifyTrainingXp(appliedXp);
-                DiagnosticLog2.D("[CLIENT SPNATIVE PVP-XP] applied training reward battleId=" + packet.BattleId + " xp=" + appliedXp);
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE PVP-XP] applied training reward battleId=" + packet.BattleId + " xp=" + appliedXp);
                 return;
             }
 
@@ -752,7 +752,7 @@ namespace Spectating
                     DirectGrantFallback(session, "pre-mission-result-fallback");
                     SendHostLootDone(session.battleId);
                     ClearPreMissionResultTerminalState(session.battleId);
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] pre-mission fallback reward complete battleId=" + session.battleId + " " +
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] pre-mission fallback reward complete battleId=" + session.battleId + " " +
                                "gold=" + session.goldGain + " items=" + session.itemCount + " members=" + session.memberCount + " " +
                                "prisoners=" + session.prisonerCount + " xp=" + session.xpTotal);
                     return;
@@ -766,7 +766,7 @@ namespace Spectating
             // With nothing to choose, loot-done is sent at once so the host pause can release.
             SendHostLootDone(packet.BattleId ?? string.Empty);
             ClearPreMissionResultTerminalState(packet.BattleId);
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] applied battleId=" + packet.BattleId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] applied battleId=" + packet.BattleId + " " +
                        "source=" + (SpNativeBattle.BattleRewardSource)packet.Source + " " +
                        "gold=" + packet.GoldGain + " " +
                        "items=0 members=0 prisoners=0 xp=" + appliedXp);
@@ -862,7 +862,7 @@ namespace Spectating
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D(logPrefix + " gainable XP check failed troop=" + entry.TroopStringId + ": " + ex.Message);
+                    DiagnosticLog2.WriteLine(logPrefix + " gainable XP check failed troop=" + entry.TroopStringId + ": " + ex.Message);
                     troopCanGainXp = false;
                     gainableXp = 0;
                 }
@@ -887,7 +887,7 @@ namespace Spectating
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.D(logPrefix + " shared XP generation failed troop=" + entry.TroopStringId + ": " + ex.Message);
+                        DiagnosticLog2.WriteLine(logPrefix + " shared XP generation failed troop=" + entry.TroopStringId + ": " + ex.Message);
                         leaderSkillXp = 0;
                     }
 
@@ -917,7 +917,7 @@ namespace Spectating
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.D(logPrefix + " leader xp apply failed troop=" + entry.TroopStringId + ": " + ex.Message);
+                        DiagnosticLog2.WriteLine(logPrefix + " leader xp apply failed troop=" + entry.TroopStringId + ": " + ex.Message);
                     }
                 }
 
@@ -934,7 +934,7 @@ namespace Spectating
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D(logPrefix + " shared xp apply failed: " + ex.Message);
+                    DiagnosticLog2.WriteLine(logPrefix + " shared xp apply failed: " + ex.Message);
                 }
             }
 
@@ -975,7 +975,7 @@ namespace Spectating
                     session.waitingForUi = true;
                     if (CoopSession.EnableVerboseLogging)
                     {
-                        DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] waiting to open loot screen battleId=" + session.battleId +
+                        DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] waiting to open loot screen battleId=" + session.battleId +
                                    " reason=" + reason + " " +
                                    "pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
                     }
@@ -997,7 +997,7 @@ namespace Spectating
                     session.prePrisonerCounts = BuildTroopCountMap(mainParty?.PrisonRoster);
                     session.chosenMemberCounts = BuildTroopCountMap(session.memberRoster);
                     session.chosenPrisonerCounts = BuildTroopCountMap(session.prisonerRoster);
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] opening party loot screen battleId=" + session.battleId + " " +
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] opening party loot screen battleId=" + session.battleId + " " +
                                "members=" + session.memberCount + " prisoners=" + session.prisonerCount + " " +
                                "preMembers=" + Sum(session.preMemberCounts) + " " +
                                "prePrisoners=" + Sum(session.prePrisonerCounts) + " " +
@@ -1009,7 +1009,7 @@ namespace Spectating
                         Math.Max(0, session.memberRoster.TotalManCount + session.prisonerRoster.TotalManCount),
                         (leftPartyBase, leftMemberRoster, leftPrisonerRoster, rightPartyBase, rightMemberRoster, rightPrisonerRoster, fromCancel) =>
                         {
-                            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] party loot closed battleId=" + (s_clientSession?.battleId ?? "(none)") + " " +
+                            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] party loot closed battleId=" + (s_clientSession?.battleId ?? "(none)") + " " +
                                        "fromCancel=" + fromCancel + " pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
                             if (s_clientSession != null)
                             {
@@ -1026,18 +1026,18 @@ namespace Spectating
                             }
                         });
                     session.partyScreenOpened = true;
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] party loot screen opened battleId=" + session.battleId + " " + BuildStateDebugSuffix());
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] party loot screen opened battleId=" + session.battleId + " " + BuildStateDebugSuffix());
                     return;
                 }
 
                 if (!session.itemScreenOpened && session.itemCount > 0)
                 {
                     session.openedAt = DateTime.UtcNow;
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] opening item loot screen battleId=" + session.battleId + " " +
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] opening item loot screen battleId=" + session.battleId + " " +
                                "items=" + session.itemCount + " pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
                     InventoryScreenHelper.OpenScreenAsReceiveItems(session.itemRoster, new TextObject("{=BT_spnative_loot_items}Battle Loot"), () =>
                     {
-                        DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] item loot closed battleId=" + (s_clientSession?.battleId ?? "(none)") + " " +
+                        DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] item loot closed battleId=" + (s_clientSession?.battleId ?? "(none)") + " " +
                                    "pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
                         if (s_clientSession != null)
                         {
@@ -1046,7 +1046,7 @@ namespace Spectating
                         }
                     });
                     session.itemScreenOpened = true;
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] item loot screen opened battleId=" + session.battleId + " " + BuildStateDebugSuffix());
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] item loot screen opened battleId=" + session.battleId + " " + BuildStateDebugSuffix());
                 }
                 else
                 {
@@ -1055,7 +1055,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] loot screen open failed " +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] loot screen open failed " +
                            "session=" + DescribeClientSession(session) + " " + BuildStateDebugSuffix() + " ex=" + ex);
                 // On a failure, anything whose screen never opened is granted directly so the
                 // reward is not lost.
@@ -1075,7 +1075,7 @@ namespace Spectating
             s_clientSession = null;
             SendHostLootDone(session.battleId);
             ClearPreMissionResultTerminalState(session.battleId);
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] loot complete battleId=" + session.battleId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] loot complete battleId=" + session.battleId + " " +
                        "gold=" + session.goldGain + " items=" + session.itemCount + " members=" + session.memberCount + " " +
                        "prisoners=" + session.prisonerCount + " xp=" + session.xpTotal + " " +
                        "pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
@@ -1091,7 +1091,7 @@ namespace Spectating
             // directly.
             if (DateTime.UtcNow - session.openedAt >= ClientLootUiAdvanceTimeout)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] loot UI advance timeout battleId=" + session.battleId + " " +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] loot UI advance timeout battleId=" + session.battleId + " " +
                            "itemsOpened=" + session.itemScreenOpened + " partyOpened=" + session.partyScreenOpened);
                 DirectGrantFallback(session, "ui-advance-timeout");
                 FinishClientLootSession();
@@ -1124,7 +1124,7 @@ namespace Spectating
                 if (!session.staleRecoveryLogged)
                 {
                     session.staleRecoveryLogged = true;
-                    DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] stale recovery deferred reason=active-player-choice " +
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] stale recovery deferred reason=active-player-choice " +
                                "session=" + DescribeClientSession(session) + " " +
                                "elapsed=" + elapsed.TotalSeconds.ToString("0.0") + "s " +
                                "pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
@@ -1144,7 +1144,7 @@ namespace Spectating
                 return false;
             }
 
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] stale loot session recovered " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] stale loot session recovered " +
                        "session=" + DescribeClientSession(session) + " " +
                        "elapsed=" + elapsed.TotalSeconds.ToString("0.0") + "s " +
                        "pending=" + s_clientQueue.Count + " reason=lost-ui-callback " +
@@ -1165,7 +1165,7 @@ namespace Spectating
                 return;
 
             session.staleRecoveryDeferred = true;
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] stale recovery deferred reason=" + reason + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] stale recovery deferred reason=" + reason + " " +
                        "session=" + DescribeClientSession(session) + " " +
                        "elapsed=" + elapsed.TotalSeconds.ToString("0.0") + "s " +
                        "pending=" + s_clientQueue.Count + " " + BuildStateDebugSuffix());
@@ -1273,7 +1273,7 @@ namespace Spectating
                 return;
             }
 
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] pre-mission result terminal state cleared battleId=" + s_preMissionResultBattleId);
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] pre-mission result terminal state cleared battleId=" + s_preMissionResultBattleId);
             s_preMissionResultBattleId = string.Empty;
             s_preMissionResultTerminalUtc = DateTime.MinValue;
             s_preMissionResultMapReadyStableTicks = 0;
@@ -1327,7 +1327,7 @@ namespace Spectating
                 PlayerId = 1
             };
             CoopSession.Client.SendRaw(PacketSerializer.SerializeSpNativeBattleLootDone(packet));
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] sent loot done battleId=" + packet.BattleId);
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] sent loot done battleId=" + packet.BattleId);
         }
 
         private static void NotifyHostRewardSent(string battleId, bool waitForClient)
@@ -1339,7 +1339,7 @@ namespace Spectating
             // host session is created.
             if (SiegeSyncBehavior.Instance?.ShouldBypassHostSpNativeLootPauseForPendingLordsHallAttackerVictory(battleId) == true)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE LOOT] pause bypassed battleId=" + battleId + " " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] pause bypassed battleId=" + battleId + " " +
                            "waitForClient=" + waitForClient + " " +
                            "reason=pending-lords-hall-terminal-capture");
                 return;
@@ -1361,7 +1361,7 @@ namespace Spectating
             InformationManager.DisplayMessage(new InformationMessage(
                 "[BT] Game paused until both players finish looting",
                 Colors.Yellow));
-            DiagnosticLog2.D("[HOST SPNATIVE LOOT] pause started battleId=" + battleId + " waitForClient=" + waitForClient);
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] pause started battleId=" + battleId + " waitForClient=" + waitForClient);
         }
 
         private static void TryReleaseHostLootPause()
@@ -1372,7 +1372,7 @@ namespace Spectating
 
             s_hostSession = null;
             CoopSubModule.SetPaused(false, "Loot", true);
-            DiagnosticLog2.D("[HOST SPNATIVE LOOT] pause released battleId=" + session.battleId);
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] pause released battleId=" + session.battleId);
         }
 
         private static bool TryGetLootSessionTimeoutReason(HostLootPause session, out string reason)
@@ -1410,7 +1410,7 @@ namespace Spectating
             s_lastForcedReleaseUtc = DateTime.UtcNow;
             s_lastForcedReleaseReason = reason ?? string.Empty;
             CoopSubModule.SetPaused(false, "Loot", true);
-            DiagnosticLog2.D("[HOST SPNATIVE LOOT] pause force released battleId=" + session.battleId + " " +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE LOOT] pause force released battleId=" + session.battleId + " " +
                        "reason=" + reason + " hostDone=" + session.hostDone + " clientDone=" + session.clientDone);
         }
 
@@ -1425,7 +1425,7 @@ namespace Spectating
             var mainParty = MobileParty.MainParty;
             if (mainParty == null)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] direct fallback skipped battleId=" + session.battleId +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] direct fallback skipped battleId=" + session.battleId +
                            " reason=no-main-party");
                 return;
             }
@@ -1447,7 +1447,7 @@ namespace Spectating
                 appliedPrisoners = AddTroopRoster(mainParty.PrisonRoster, session.prisonerRoster);
             }
 
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] direct fallback applied battleId=" + session.battleId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] direct fallback applied battleId=" + session.battleId + " " +
                        "reason=" + reason + " items=" + appliedItems + " members=" + appliedMembers +
                        " prisoners=" + appliedPrisoners);
         }
@@ -1507,7 +1507,7 @@ namespace Spectating
             var mainParty = MobileParty.MainParty;
             if (mainParty == null)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] party loot reconcile skipped battleId=" + session.battleId +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] party loot reconcile skipped battleId=" + session.battleId +
                            " reason=no-main-party");
                 return;
             }
@@ -1529,7 +1529,7 @@ namespace Spectating
             // On cancel, nothing is added. The chosen totals are only logged.
             if (fromCancel)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] party loot reconcile skipped battleId=" + session.battleId +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] party loot reconcile skipped battleId=" + session.battleId +
                            " reason=cancel chosenMembers=" + chosenMembers +
                            " chosenPrisoners=" + chosenPrisoners +
                            " liveMembers=" + Sum(liveMembersOnClose) +
@@ -1553,7 +1553,7 @@ namespace Spectating
             var appliedMembers = AddTroopChoices(mainParty.MemberRoster, missingMembers);
             var appliedPrisoners = AddTroopChoices(mainParty.PrisonRoster, missingPrisoners);
 
-            DiagnosticLog2.D("[CLIENT SPNATIVE REWARD] party loot reconciled battleId=" + session.battleId + " " +
+            DiagnosticLog2.WriteLine("[CLIENT SPNATIVE REWARD] party loot reconciled battleId=" + session.battleId + " " +
                        "chosenMembers=" + chosenMembers + " chosenPrisoners=" + chosenPrisoners + " " +
                        "missingMembers=" + appliedMembers + " missingPrisoners=" + appliedPrisoners + " " +
                        "rightMembers=" + Sum(rightMembersOnCloseMap) + " rightPrisoners=" + Sum(rightPrisonersOnCloseMap) + " " +
@@ -1653,12 +1653,12 @@ namespace Spectating
 
                 party.MapEventSide = null;
                 var partyName = party.MobileParty?.StringId ?? party.LeaderHero?.StringId ?? "(unknown)";
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] removed ghost from vanilla reward distribution party=" + partyName);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] removed ghost from vanilla reward distribution party=" + partyName);
                 return true;
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] ghost reward removal failed: " + ex.Message);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] ghost reward removal failed: " + ex.Message);
                 return false;
             }
         }
@@ -1945,7 +1945,7 @@ namespace Spectating
             for (int index = 0; index < selected; index++)
                 AddItemEntry(result, candidates[index].itemId, candidates[index].modifierId, 1);
 
-            DiagnosticLog2.D("[HOST SPNATIVE REWARD] party-size item pool battleId=" + battleId + " " +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] party-size item pool battleId=" + battleId + " " +
                        "inventoryCandidates=" + inventoryCandidates + " casualtyCandidates=" + casualtyCandidates + " " +
                        "totalCandidates=" + candidates.Count + " selected=" + selected);
             return result;
@@ -2001,7 +2001,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] casualty loot candidate failed troop=" + (troop?.StringId ?? "(none)") + " error=" + ex.Message);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] casualty loot candidate failed troop=" + (troop?.StringId ?? "(none)") + " error=" + ex.Message);
                 return false;
             }
         }
@@ -2255,7 +2255,7 @@ namespace Spectating
             catch (Exception ex)
             {
                 var partyName = party?.MobileParty?.StringId ?? party?.Settlement?.StringId ?? "(unknown)";
-                DiagnosticLog2.D("[HOST SPNATIVE REWARD] plundered gold estimate failed party=" + partyName + " ex=" + ex.Message);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE REWARD] plundered gold estimate failed party=" + partyName + " ex=" + ex.Message);
                 return 0;
             }
         }

@@ -99,7 +99,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT SPECTATOR STANDIN] shell visibility/AI guard failed " +
                     "battleId=" + battleId + " reason=" + reason + ": " +
                     ex.GetType().Name + ": " + ex.Message);
@@ -154,7 +154,7 @@ namespace Spectating
             if (force || changed)
             {
                 Hero hero = Hero.MainHero;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT SPECTATOR STANDIN] ensured shell " +
                     "battleId=" + battleId + " reason=" + reason + " " +
                     "party=" + (party.StringId ?? "none") + " " +
@@ -284,7 +284,7 @@ namespace Spectating
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[BT SPECTATOR STANDIN] main hero state repair failed " +
                     "hero=" + (hero.StringId ?? "unknown") + ": " +
                     ex.GetType().Name + ": " + ex.Message);
@@ -400,7 +400,7 @@ namespace Spectating
             string message)
         {
             if (RepairLeaderLatch.TryAcquire(key, DateTime.UtcNow, RepairLeaderLogInterval))
-                DiagnosticLog2.A(kind, message);
+                DiagnosticLog2.Write(kind, message);
         }
     }
 }

@@ -125,7 +125,7 @@ namespace TestCommands
                 MissionResult missionResult = current.MissionResult;
                 bool valueOrDefault2 = SpNativeBattleHostMissionBehavior.Instance?.AuthoritativeResultBroadcast ?? false;
                 string text = $"ended={(valueOrDefault ? 1 : 0)};broadcast={(valueOrDefault2 ? 1 : 0)};" + "battleState=" + (missionResult?.BattleState.ToString() ?? "none") + ";" + $"playerVictory={((missionResult?.PlayerVictory ?? false) ? 1 : 0)};" + $"playerDefeated={((missionResult?.PlayerDefeated ?? false) ? 1 : 0)};" + $"enemyRetreated={((missionResult?.EnemyRetreated ?? false) ? 1 : 0)};" + $"playerSide={battleSideEnum};woundedPlayerSide={num};" + "mapEvent=" + (mapEvent.StringId ?? "none");
-                DiagnosticLog2.B("[BT TEST] SP-native live field player defeat forced: " + text);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native live field player defeat forced: " + text);
                 // Success needs all three: the mission ended, a MissionResult exists, and the host
                 // behaviour reports the result as broadcast. A local end that clients never
                 // received still fails.
@@ -205,7 +205,7 @@ namespace TestCommands
                 string arg = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "";
                 CampaignBattleResult campaignBattleResult = ((PlayerEncounter.Current != null) ? PlayerEncounter.CampaignBattleResult : null);
                 string text = $"wasFinalized={(isFinalized ? 1 : 0)};hadWinner={(hasWinner ? 1 : 0)};" + $"previousWinner={winningSide};forcedWinner={battleSideEnum2};" + $"playerHealthyBefore={num};playerHealthyHeroesBefore={num2};" + $"wounded={num3};playerHealthyAfter={num4};" + $"playerHealthyHeroesAfter={num5};" + $"battleState={mapEvent.BattleState};finalized={(flag ? 1 : 0)};" + $"encounterActive={(flag2 ? 1 : 0)};mainMapEvent={(flag3 ? 1 : 0)};" + $"menu={arg};campaignResult={((campaignBattleResult != null) ? 1 : 0)};" + $"campaignDefeat={((campaignBattleResult?.PlayerDefeat ?? false) ? 1 : 0)}";
-                DiagnosticLog2.B("[BT TEST] SP-native live field campaign defeat finalized: " + text);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native live field campaign defeat finalized: " + text);
                 // The encounter ending without the event being marked finalized still counts as
                 // success. Only a live encounter with an unfinalized event fails.
                 result = A((!flag && flag2) ? 0 : 1, text);
@@ -353,7 +353,7 @@ namespace TestCommands
                 MissionResult missionResult = current.MissionResult;
                 bool valueOrDefault2 = SpNativeBattleHostMissionBehavior.Instance?.AuthoritativeResultBroadcast ?? false;
                 string text = $"key={result};ended={(valueOrDefault ? 1 : 0)};broadcast={(valueOrDefault2 ? 1 : 0)};" + "battleState=" + (missionResult?.BattleState.ToString() ?? "none") + ";" + $"playerVictory={((missionResult?.PlayerVictory ?? false) ? 1 : 0)};" + $"playerDefeated={((missionResult?.PlayerDefeated ?? false) ? 1 : 0)};" + $"enemyRetreated={((missionResult?.EnemyRetreated ?? false) ? 1 : 0)};" + $"woundedDefenders={num};mapEvent={mapEvent.StringId ?? "none"};" + "settlement=" + (mapEvent.MapEventSettlement?.StringId ?? "none");
-                DiagnosticLog2.B("[BT TEST] SP-native live siege mission result forced: " + text);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native live siege mission result forced: " + text);
                 // The success rule is the same as for the field defeat: ended, a result exists,
                 // and it was broadcast.
                 jc = A((valueOrDefault && missionResult != null && valueOrDefault2) ? 1 : 0, text);
@@ -408,7 +408,7 @@ namespace TestCommands
                 SetPrivateField(battleEndLogic, "_isPlayerSideRetreating", value: false);
                 current.NextCheckTimeEndMission = -1f;
                 string text = $"key={result};battleId={CoopSession.SpNativeBattleId ?? ""};mode={current.Mode};" + $"woundedDefenders={num};mapEvent={mapEvent.StringId ?? "none"};" + $"settlement={mapEvent.MapEventSettlement?.StringId ?? "none"};" + $"nextCheck={current.NextCheckTimeEndMission:0.00}";
-                DiagnosticLog2.B("[BT TEST] SP-native live siege mission result armed for native tick: " + text);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native live siege mission result armed for native tick: " + text);
                 jc = A(1, text);
                 return true;
             }
@@ -448,7 +448,7 @@ namespace TestCommands
                 deploymentMissionController.FinishDeployment();
                 MissionMode mode2 = current.Mode;
                 string text = $"role={(CoopSession.IsHost ? "host" : CoopSession.IsClient ? "client" : CoopSession.IsSpectator ? "spectator" : "solo")};" + $"before={mode};after={mode2};battleId={CoopSession.SpNativeBattleId ?? ""}";
-                DiagnosticLog2.B("[BT TEST] SP-native deployment ready click invoked: " + text);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native deployment ready click invoked: " + text);
                 result = A(1, text);
                 return true;
             }
@@ -520,7 +520,7 @@ namespace TestCommands
                     num += num3;
                 }
             }
-            DiagnosticLog2.B("[BT TEST] Wounded healthy map-event side for SP-native result " + $"battle={mapEvent.StringId ?? "none"} side={side} wounded={num} reason={reason}");
+            DiagnosticLog2.WriteLine("[BT TEST] Wounded healthy map-event side for SP-native result " + $"battle={mapEvent.StringId ?? "none"} side={side} wounded={num} reason={reason}");
             return num;
         }
     }

@@ -67,7 +67,7 @@ namespace TestCommands
                     definition.ItemId,
                     definition.PieceIds?.Length ?? 0,
                     localResolved);
-                global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] test replicate -> " + result.ObservedValue);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[CRAFTED-REPL] test replicate -> " + result.ObservedValue);
             }
             catch (Exception ex)
             {
@@ -87,7 +87,7 @@ namespace TestCommands
             ItemObject item = MBObjectManager.Instance.GetObject<ItemObject>(ClientCraftTestKey);
             result = k((object)item != null ? "resolved" : "missing");
             result.ObservedValue = "item=" + (item?.StringId ?? "null");
-            global::Diagnostics.DiagnosticLog2.B("[CRAFTED-REPL] host resolves test craft -> " + result.RawValue);
+            global::Diagnostics.DiagnosticLog2.WriteLine("[CRAFTED-REPL] host resolves test craft -> " + result.RawValue);
             return true;
         }
 

@@ -698,7 +698,7 @@ namespace TestCommands {
 							selectable = orderController.IsFormationSelectable(formation);
 						}
 						catch (Exception ex) {
-							DiagnosticLog2.D("[BT TEST] SP-native random battle order selectable check failed " + string.Format("formation={0} reason={1}", (int)formation.FormationIndex, ex.GetBaseException().Message));
+							DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order selectable check failed " + string.Format("formation={0} reason={1}", (int)formation.FormationIndex, ex.GetBaseException().Message));
 							selectable = false;
 						}
 						if (!selectable) {

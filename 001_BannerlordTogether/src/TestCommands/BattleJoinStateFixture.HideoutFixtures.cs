@@ -319,7 +319,7 @@ namespace TestCommands
             catch (Exception e)
             {
                 enterFailure = e.GetBaseException().Message;
-                DiagnosticLog2.B("[BT TEST] Enter hideout menu probe caught exception settlement=" + settlement.StringId + ": " + enterFailure);
+                DiagnosticLog2.WriteLine("[BT TEST] Enter hideout menu probe caught exception settlement=" + settlement.StringId + ": " + enterFailure);
             }
 
             string menu = Campaign.Current.CurrentMenuContext?.GameMenu?.StringId ?? "none";
@@ -341,7 +341,7 @@ namespace TestCommands
                 return false;
             }
 
-            DiagnosticLog2.B("[BT TEST] Entered hideout menu for test " + result.ObservedValue);
+            DiagnosticLog2.WriteLine("[BT TEST] Entered hideout menu for test " + result.ObservedValue);
             return true;
         }
 

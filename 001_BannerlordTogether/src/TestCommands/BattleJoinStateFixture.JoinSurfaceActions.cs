@@ -132,7 +132,7 @@ namespace TestCommands
             // after every AddToCounts call.
             BattleSyncBehavior.RepairTroopRosterCacheIfNeeded(party, "battle-join-state-" + reason);
             party.Party?.SetVisualAsDirty();
-            DiagnosticLog2.B("[BT TEST] BattleJoinState " + "Ctrl+A fixture reinforced party=" + ((MBObjectBase)party).StringId + " reason=" + reason + " troop=" + ((MBObjectBase)troopRosterElement.Character).StringId + " " + $"add={num} healthy={healthy}->{targetHealthy}");
+            DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState " + "Ctrl+A fixture reinforced party=" + ((MBObjectBase)party).StringId + " reason=" + reason + " troop=" + ((MBObjectBase)troopRosterElement.Character).StringId + " " + $"add={num} healthy={healthy}->{targetHealthy}");
         }
 
         private static void ReinforceFixturePair(MobileParty attacker, MobileParty defender)
@@ -173,7 +173,7 @@ namespace TestCommands
             defender.MemberRoster.AddToCounts(troopRosterElement.Character, num3, false, 0, 0, true, -1);
             BattleSyncBehavior.RepairTroopRosterCacheIfNeeded(defender, "battle-join-state-lord-fixture-reinforce");
             defender.Party?.SetVisualAsDirty();
-            DiagnosticLog2.B("[BT TEST] BattleJoinState lord fixture reinforced defender=" + ((MBObjectBase)defender).StringId + " " + $"troop={((MBObjectBase)troopRosterElement.Character).StringId} add={num3} healthy={num1}->{num2}");
+            DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState lord fixture reinforced defender=" + ((MBObjectBase)defender).StringId + " " + $"troop={((MBObjectBase)troopRosterElement.Character).StringId} add={num3} healthy={num1}->{num2}");
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace TestCommands
             mobileParty.Party?.SetVisualAsDirty();
             int healthyCount2 = mobileParty.MemberRoster.TotalHealthyCount;
             int num3 = mobileParty.MemberRoster.TotalManCount;
-            DiagnosticLog2.B($"[BT TEST] BattleJoinState host attrition battleId={activeBattleId} " + "party=" + ((MBObjectBase)mobileParty).StringId + " troop=" + ((MBObjectBase)troopRosterElement.Character).StringId + " remove=" + num2 + " " + $"healthy={healthyCount}->{healthyCount2} roster={num1}->{num3}");
+            DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState host attrition battleId={activeBattleId} " + "party=" + ((MBObjectBase)mobileParty).StringId + " troop=" + ((MBObjectBase)troopRosterElement.Character).StringId + " remove=" + num2 + " " + $"healthy={healthyCount}->{healthyCount2} roster={num1}->{num3}");
             response = k("mutated");
             return true;
         }
@@ -288,7 +288,7 @@ namespace TestCommands
 
             extraAttackerPartyId = ((MBObjectBase)target).StringId;
             string str = string.Join(",", mapEvent.AttackerSide.Parties.Select<MapEventParty, string>(p => p.Party.Id));
-            DiagnosticLog2.B($"[BT TEST] BattleJoinState host expansion battleId={activeBattleId} " + "extraAttacker=" + ((MBObjectBase)target).StringId + " attacker=" + ((MBObjectBase)mobileParty1).StringId + " defender=" + ((MBObjectBase)mobileParty2).StringId + " mapEvent=" + ((MBObjectBase)mapEvent).StringId + " attackers=" + str);
+            DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState host expansion battleId={activeBattleId} " + "extraAttacker=" + ((MBObjectBase)target).StringId + " attacker=" + ((MBObjectBase)mobileParty1).StringId + " defender=" + ((MBObjectBase)mobileParty2).StringId + " mapEvent=" + ((MBObjectBase)mapEvent).StringId + " attackers=" + str);
             response = k("expanded");
             return true;
         }
@@ -431,7 +431,7 @@ namespace TestCommands
                 return false;
             }
 
-            DiagnosticLog2.B($"[BT TEST] BattleJoinState client pre-battle join requested battleId={snapshot.Seed} " + "target=" + str + " " + $"playerEncounter={(PlayerEncounter.Current != null ? 1 : 0)} " + $"mainMapEvent={(MobileParty.MainParty.MapEvent != null ? 1 : 0)} " + "currentMenu=" + a + " " + $"conversation={(flag3 ? 1 : 0)} context={str2} " + $"awaitingHostAck={(flag2 ? 1 : 0)} " + $"contactLoop={(string.Equals(packet.Key, "request_battle_join_state_client_contact_loop", StringComparison.Ordinal) ? 1 : 0)} " + $"enemyContactLoop={(enemyContact ? 1 : 0)} " + $"reverseOrder={(string.Equals(packet.Key, "request_battle_join_state_client_join_reverse", StringComparison.Ordinal) ? 1 : 0)}");
+            DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState client pre-battle join requested battleId={snapshot.Seed} " + "target=" + str + " " + $"playerEncounter={(PlayerEncounter.Current != null ? 1 : 0)} " + $"mainMapEvent={(MobileParty.MainParty.MapEvent != null ? 1 : 0)} " + "currentMenu=" + a + " " + $"conversation={(flag3 ? 1 : 0)} context={str2} " + $"awaitingHostAck={(flag2 ? 1 : 0)} " + $"contactLoop={(string.Equals(packet.Key, "request_battle_join_state_client_contact_loop", StringComparison.Ordinal) ? 1 : 0)} " + $"enemyContactLoop={(enemyContact ? 1 : 0)} " + $"reverseOrder={(string.Equals(packet.Key, "request_battle_join_state_client_join_reverse", StringComparison.Ordinal) ? 1 : 0)}");
             response = k("joined");
             return true;
         }
@@ -490,7 +490,7 @@ namespace TestCommands
                 return false;
             }
 
-            DiagnosticLog2.B("[BT TEST] BattleJoinState join surface leave invoked beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
+            DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState join surface leave invoked beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
             response = k("left");
             return true;
         }
@@ -543,7 +543,7 @@ namespace TestCommands
                 return false;
             }
 
-            DiagnosticLog2.B("[BT TEST] BattleJoinState join surface help invoked option=" + optionId + " beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
+            DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState join surface help invoked option=" + optionId + " beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
             response = k("helped");
             return true;
         }
@@ -587,7 +587,7 @@ namespace TestCommands
             }
 
             string str = Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none";
-            DiagnosticLog2.B("[BT TEST] BattleJoinState send troops invoked beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
+            DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState send troops invoked beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
             if (Campaign.Current != null)
             {
                 Campaign.Current.SetTimeControlModeLock(false);

@@ -326,7 +326,7 @@ namespace TestCommands
                     "selected=" + string.Join(",", selected.Select(formation => ((int)formation.FormationIndex).ToString(CultureInfo.InvariantCulture)).ToArray()) +
                     ";" +
                     string.Format("battleId={0};mode={1}", CoopSession.SpNativeBattleId ?? "", mission.Mode);
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order issued: " + payload);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order issued: " + payload);
                 au = A(1, payload);
                 return true;
             }
@@ -353,7 +353,7 @@ namespace TestCommands
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D("[BT TEST] SP-native random battle order selection restore failed: " + ex.GetBaseException().Message);
+                    DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order selection restore failed: " + ex.GetBaseException().Message);
                 }
             }
         }
@@ -414,7 +414,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 av = ex.GetBaseException().Message;
-                DiagnosticLog2.D("[BT TEST] request_spnative_host_kill_enemy_cheat failed: " + av);
+                DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat failed: " + av);
                 return false;
             }
 
@@ -426,7 +426,7 @@ namespace TestCommands
                 string.Format("killed={0};", killed) +
                 string.Format("enemyActive={0}->{1};", before, after) +
                 string.Format("friendlyActive={0}->{1}", friendlyBefore, friendlyAfter);
-            DiagnosticLog2.D("[BT TEST] request_spnative_host_kill_enemy_cheat " + post);
+            DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat " + post);
             au = A(killed, post);
             // A short kill count is reported as a failure, with the full before/after detail as
             // the error text.
@@ -494,7 +494,7 @@ namespace TestCommands
             if (driverSecondsLeft <= 0f)
             {
                 driverArmed = false;
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order driver expired");
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver expired");
                 return;
             }
 
@@ -512,11 +512,11 @@ namespace TestCommands
             string err;
             if (!TryApplyRandomOrder(post, out result, out err))
             {
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order driver pulse failed role=" + DescribeRole() + ";payload=" + post + ";error=" + err + ";observed=" + result.ObservedValue);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver pulse failed role=" + DescribeRole() + ";payload=" + post + ";error=" + err + ";observed=" + result.ObservedValue);
             }
             else
             {
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order driver pulse " +
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver pulse " +
                     string.Format("role={0};pulse={1};payload={2};observed={3}", DescribeRole(), itemCount + 1, post, result.ObservedValue));
             }
             // The pulse counter advances even when the order failed, so logged pulse numbers stay
@@ -572,7 +572,7 @@ namespace TestCommands
             var arg = "armed role=" + DescribeRole() + ";" +
                 "seconds=" + seconds.ToString("0.#", CultureInfo.InvariantCulture) + ";" + 
                 string.Format("firstDelay=5;seed={0}", seed);
-            DiagnosticLog2.D("[BT TEST] SP-native random battle order driver " + arg);
+            DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver " + arg);
             au = A(1, arg);
             return true;
         }
@@ -711,7 +711,7 @@ namespace TestCommands
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D("[BT TEST] SP-native random battle order participation probe failed formation=" + (int)formation.FormationIndex + " reason=" + ex.GetBaseException().Message);
+                    DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order participation probe failed formation=" + (int)formation.FormationIndex + " reason=" + ex.GetBaseException().Message);
                     continue;
                 }
                 if (selectable || selected)
@@ -739,7 +739,7 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[BT TEST] SP-native random battle order select failed formation=" + (formation != null ? ((int)formation.FormationIndex).ToString(CultureInfo.InvariantCulture) : "null") + " reason=" + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order select failed formation=" + (formation != null ? ((int)formation.FormationIndex).ToString(CultureInfo.InvariantCulture) : "null") + " reason=" + ex.GetBaseException().Message);
                 return false;
             }
         }

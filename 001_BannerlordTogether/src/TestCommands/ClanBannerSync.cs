@@ -32,7 +32,7 @@ namespace TestCommands
                 {
                     // A bad banner string is logged and skipped, but the colours below are still
                     // applied.
-                    DiagnosticLog2.B($"[CLAN-MODE] {logPrefix}BannerSkipped reason={ex.GetType().Name}");
+                    DiagnosticLog2.WriteLine($"[CLAN-MODE] {logPrefix}BannerSkipped reason={ex.GetType().Name}");
                 }
             }
 
@@ -67,19 +67,19 @@ namespace TestCommands
                     catch (Exception ex)
                     {
                         skippedParties++;
-                        DiagnosticLog2.H($"[CLAN-MODE] {logPrefix}WarPartyVisualDirtyItemSkipped " +
+                        DiagnosticLog2.WriteLine($"[CLAN-MODE] {logPrefix}WarPartyVisualDirtyItemSkipped " +
                                  $"clan={clan.StringId} reason={ex.GetType().Name}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B($"[CLAN-MODE] {logPrefix}WarPartyVisualDirtySkipped " +
+                DiagnosticLog2.WriteLine($"[CLAN-MODE] {logPrefix}WarPartyVisualDirtySkipped " +
                          $"clan={clan.StringId} reason={ex.GetType().Name}");
                 return;
             }
 
-            DiagnosticLog2.H($"[CLAN-MODE] {logPrefix}BannerApplied clan={clan.StringId} " +
+            DiagnosticLog2.WriteLine($"[CLAN-MODE] {logPrefix}BannerApplied clan={clan.StringId} " +
                      $"bannerLen={clan.Banner?.BannerCode?.Length ?? 0} " +
                      $"color={color} color2={color2} " +
                      $"dirtiedWarParties={dirtyParties} skippedWarParties={skippedParties}");

@@ -39,7 +39,7 @@ internal static class ClientMissionOpener
 			MapEvent keepMapEvent = ClientSiegeSync.PrepareSiegeMapEvent(packet);
 			if (keepMapEvent == null)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE KEEP] Siege MapEvent not prepared - cannot open lord's hall mission");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE KEEP] Siege MapEvent not prepared - cannot open lord's hall mission");
 				SpNativeBattleBehavior.BroadcastBattleAbort(packet.BattleId, "client keep MapEvent preparation failed");
 				SpNativeBattleBehavior.RestoreCampaignState("client keep MapEvent preparation failed");
 				return;
@@ -50,7 +50,7 @@ internal static class ClientMissionOpener
 			// state is restored.
 			if (!ClientSiegeSync.EnsureDefenderPresence(packet, keepMapEvent, out var reason))
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE KEEP] Defender preflight failed - cannot open lord's hall mission battleId=" + packet.BattleId + " reason=" + reason);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE KEEP] Defender preflight failed - cannot open lord's hall mission battleId=" + packet.BattleId + " reason=" + reason);
 				SpNativeBattleBehavior.BroadcastBattleAbort(packet.BattleId, "client keep defender preflight failed: " + reason);
 				ClientSiegeSync.CleanupLocalSiege("client keep defender preflight failed battleId=" + packet.BattleId + ": " + reason, true, true);
 				SpNativeBattleBehavior.MarkE2EClientKeepDefenderPreflightCleanup("battleId=" + packet.BattleId + ": " + reason);
@@ -70,7 +70,7 @@ internal static class ClientMissionOpener
 			MapEvent siegeMapEvent = ClientSiegeSync.PrepareSiegeMapEvent(packet);
 			if (siegeMapEvent == null)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Siege MapEvent not prepared - cannot open siege mission");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Siege MapEvent not prepared - cannot open siege mission");
 				SpNativeBattleBehavior.BroadcastBattleAbort(packet.BattleId, "client siege MapEvent preparation failed");
 				SpNativeBattleBehavior.RestoreCampaignState("client siege MapEvent preparation failed");
 				return;
@@ -100,7 +100,7 @@ internal static class ClientMissionOpener
 		if (shadowMapEvent == null)
 		{
 			// As in the siege branches, this failure broadcasts an abort and restores state.
-			DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent not built — cannot open mission");
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent not built — cannot open mission");
 			SpNativeBattleBehavior.BroadcastBattleAbort(packet.BattleId, "client shadow MapEvent creation failed");
 			SpNativeBattleBehavior.RestoreCampaignState("client shadow MapEvent creation failed");
 			return;
@@ -180,7 +180,7 @@ internal static class ClientMissionOpener
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] merged-roster build failed, using MainParty default: " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] merged-roster build failed, using MainParty default: " + ex.Message);
 			}
 			Mission mission = null;
 			bool openedAmbush = false;
@@ -194,13 +194,13 @@ internal static class ClientMissionOpener
 				if (hideoutSettlement != null && PlayerEncounter.LocationEncounter == null)
 				{
 					PlayerEncounter.LocationEncounter = new HideoutEncounter(hideoutSettlement);
-					DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] created LocationEncounter for settlement='" + hideoutSettlement.StringId + "'");
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] created LocationEncounter for settlement='" + hideoutSettlement.StringId + "'");
 				}
 				// A missing hideout_center location falls through to the assault opener below,
 				// without aborting.
 				if (location == null)
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] ambush fallback to assault: missing hideout_center Location for settlement='" + settlementId + "'");
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] ambush fallback to assault: missing hideout_center Location for settlement='" + settlementId + "'");
 				}
 				else
 				{
@@ -214,7 +214,7 @@ internal static class ClientMissionOpener
 						string exceptionText = ex2.GetBaseException().ToString();
 						// Falling back to an assault here would leave this client in a different
 						// battle type from the host, so the battle is aborted instead.
-						DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] OpenHideoutAmbushMission THREW; ABORTING (cannot diverge to assault while host runs ambush). settlement='" + settlementId + "' scene='" + packet.SceneName + "' exception=" + exceptionText);
+						DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] OpenHideoutAmbushMission THREW; ABORTING (cannot diverge to assault while host runs ambush). settlement='" + settlementId + "' scene='" + packet.SceneName + "' exception=" + exceptionText);
 						// Showing the message must not stop the abort broadcast and state restore
 						// that follow.
 						try
@@ -237,7 +237,7 @@ internal static class ClientMissionOpener
 			AtmosphereSync.ApplySceneWeather(packet, "client-hideout", mission);
 			// Sets the scene-parity latch that was reset at the start of the hideout branch.
 			SpNativeBattleBehavior.MarkClientHideoutSceneObserved(packet.SceneName);
-			DiagnosticLog2.D($"[CLIENT SPNATIVE HIDEOUT] opened hideout mission scene='{packet.SceneName}' isAmbush={packet.HideoutIsAmbush} (scene-parity latch set)");
+			DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE HIDEOUT] opened hideout mission scene='{packet.SceneName}' isAmbush={packet.HideoutIsAmbush} (scene-parity latch set)");
 		}
 		else if (missionKind == SpNativeMissionKind.VillageBattle)
 		{
@@ -274,7 +274,7 @@ internal static class ClientMissionOpener
 		if (!packet.IsMergedSiegeInterruption)
 		{
 			string missingMetadataReason = "client merged-siege wait received field battle without interrupt metadata";
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " " + $"sourceEvent={(MapEvent.BattleTypes)packet.SourceMapEventType} reason={missingMetadataReason}");
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " " + $"sourceEvent={(MapEvent.BattleTypes)packet.SourceMapEventType} reason={missingMetadataReason}");
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, missingMetadataReason);
 			SpNativeBattleBehavior.RestoreCampaignState(missingMetadataReason);
 			return false;
@@ -283,7 +283,7 @@ internal static class ClientMissionOpener
 		if (!SiegeSyncBehavior.IsMergedSiegeFieldInterruptionSource(sourceMapEventType))
 		{
 			string unexpectedSourceReason = $"unexpected source event {sourceMapEventType}";
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + unexpectedSourceReason);
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + unexpectedSourceReason);
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, unexpectedSourceReason);
 			SpNativeBattleBehavior.RestoreCampaignState(unexpectedSourceReason);
 			return false;
@@ -291,7 +291,7 @@ internal static class ClientMissionOpener
 		if (string.IsNullOrWhiteSpace(settlementId))
 		{
 			string missingSettlementReason = "missing merged-siege interruption settlement";
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " reason=" + missingSettlementReason);
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " reason=" + missingSettlementReason);
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, missingSettlementReason);
 			SpNativeBattleBehavior.RestoreCampaignState(missingSettlementReason);
 			return false;
@@ -299,7 +299,7 @@ internal static class ClientMissionOpener
 		if (!packet.MergedSiegeInterruptionClientParticipates)
 		{
 			string notParticipantReason = "client not marked participant settlement=" + settlementId;
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " reason=" + notParticipantReason);
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " reason=" + notParticipantReason);
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, notParticipantReason);
 			SpNativeBattleBehavior.RestoreCampaignState(notParticipantReason);
 			return false;
@@ -308,7 +308,7 @@ internal static class ClientMissionOpener
 		if (instance.GetClientMergedSiegeWaitingMode() != default)
 		{
 			string unsupportedModeReason = $"unsupported wait mode {instance.GetClientMergedSiegeWaitingMode()}";
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + unsupportedModeReason);
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + unsupportedModeReason);
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, unsupportedModeReason);
 			SpNativeBattleBehavior.RestoreCampaignState(unsupportedModeReason);
 			return false;
@@ -316,12 +316,12 @@ internal static class ClientMissionOpener
 		if (!instance.TrySuspendClientMergedAttackerWaitForSpNativeFieldInterruption(settlementId, battleId, packet.SourceMapEventType, out var reason))
 		{
 			string suspendFailedReason = "failed to suspend merged attacker wait: " + reason;
-			DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + suspendFailedReason);
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Rejecting field mission battleId=" + battleId + " settlement=" + settlementId + " reason=" + suspendFailedReason);
 			SpNativeBattleBehavior.BroadcastBattleAbort(battleId, suspendFailedReason);
 			SpNativeBattleBehavior.RestoreCampaignState(suspendFailedReason);
 			return false;
 		}
-		DiagnosticLog2.D("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Prepared field handoff battleId=" + battleId + " " + $"settlement={settlementId} sourceEvent={sourceMapEventType}");
+		DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MERGED-SIEGE INTERRUPT] Prepared field handoff battleId=" + battleId + " " + $"settlement={settlementId} sourceEvent={sourceMapEventType}");
 		return true;
 	}
 
@@ -349,7 +349,7 @@ internal static class ClientMissionOpener
 			testReportPacket.FailReason = (passed ? "" : (result.FailureReason ?? "client keep preflight cleanup marker/state missing"));
 			client.SendTestReport(testReportPacket);
 		}
-		DiagnosticLog2.D("[BT TEST] SpNativeLiveSiegeKeepPreflightCleanup_ClientStateClearAfterPreflightAbort: immediate keep preflight cleanup report " + $"passed={(passed ? 1 : 0)} observed={result.ObservedValue ?? ""}");
+		DiagnosticLog2.WriteLine("[BT TEST] SpNativeLiveSiegeKeepPreflightCleanup_ClientStateClearAfterPreflightAbort: immediate keep preflight cleanup report " + $"passed={(passed ? 1 : 0)} observed={result.ObservedValue ?? ""}");
 	}
 
 	/// <summary>
@@ -367,7 +367,7 @@ internal static class ClientMissionOpener
 		{
 			MobileParty.MainParty.Party.MapEventSide = null;
 		}
-		DiagnosticLog2.D("[BT TEST] Applied bad siege mission-open map state battleId=" + packet.BattleId + " detail=" + detail + ";before=" + beforeState + ";afterMainMapEvent=" + (MobileParty.MainParty?.MapEvent?.StringId ?? "none") + ";" + $"afterMapEventSide={((MobileParty.MainParty?.Party?.MapEventSide != null) ? 1 : 0)}");
+		DiagnosticLog2.WriteLine("[BT TEST] Applied bad siege mission-open map state battleId=" + packet.BattleId + " detail=" + detail + ";before=" + beforeState + ";afterMainMapEvent=" + (MobileParty.MainParty?.MapEvent?.StringId ?? "none") + ";" + $"afterMapEventSide={((MobileParty.MainParty?.Party?.MapEventSide != null) ? 1 : 0)}");
 	}
 
 	/// <summary>
@@ -397,7 +397,7 @@ internal static class ClientMissionOpener
 			CharacterObject character = MBObjectManager.Instance?.GetObject<CharacterObject>(characterId);
 			if ((object)character == null)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] selected roster skipped missing character='" + characterId + "'");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] selected roster skipped missing character='" + characterId + "'");
 				continue;
 			}
 			flattenedTroopRoster.Add(character, count);
@@ -431,7 +431,7 @@ internal static class ClientMissionOpener
 		{
 			return null;
 		}
-		DiagnosticLog2.D($"[CLIENT SPNATIVE HIDEOUT] using host selected hideout roster types={packet.HideoutTroopCharacterIds.Length} " + $"total={total} localPlayer={(hasLocalPlayer ? 1 : 0)} remoteGhost={(hasRemoteGhost ? 1 : 0)}");
+		DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE HIDEOUT] using host selected hideout roster types={packet.HideoutTroopCharacterIds.Length} " + $"total={total} localPlayer={(hasLocalPlayer ? 1 : 0)} remoteGhost={(hasRemoteGhost ? 1 : 0)}");
 		return flattenedTroopRoster;
 	}
 

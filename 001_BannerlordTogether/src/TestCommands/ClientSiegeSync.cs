@@ -35,14 +35,14 @@ namespace TestCommands
 			Settlement settlement = string.IsNullOrEmpty(packet.SettlementId) ? null : Settlement.Find(packet.SettlementId);
 			if (settlement == null || !settlement.IsFortification)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": settlement='" + packet.SettlementId + "' missing or not fortification");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": settlement='" + packet.SettlementId + "' missing or not fortification");
 				return null;
 			}
 			MobileParty mainParty = MobileParty.MainParty;
 			PartyBase partyBase = (mainParty != null) ? mainParty.Party : null;
 			if (partyBase == null)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": MainParty missing");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": MainParty missing");
 				return null;
 			}
 			try
@@ -52,7 +52,7 @@ namespace TestCommands
 				// needed for that, either the main party or one found from the packet.
 				if (!ClientSiegeSync.EnsureLocalSiegeEvent(packet, settlement, side, out siegeReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": local SiegeEvent not available reason=" + siegeReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": local SiegeEvent not available reason=" + siegeReason);
 					// Before the assault exists, only the locally created SiegeEvent needs
 					// undoing. Later failures use the full CleanupLocalSiege instead.
 					ClientSiegeSync.FinalizeLocalSiegeEvent(packet.BattleId, "prepare rejected: no local SiegeEvent");
@@ -65,7 +65,7 @@ namespace TestCommands
 				// state as the assault will see it.
 				if (ShellGuard.FindSiegeProblem(settlement, out guardReason, out guardDetail))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE GUARD] Prepare rejected battleId=" + packet.BattleId + ": unsafe settlement defender state reason=" + guardReason + " " + guardDetail);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE GUARD] Prepare rejected battleId=" + packet.BattleId + ": unsafe settlement defender state reason=" + guardReason + " " + guardDetail);
 					ClientSiegeSync.FinalizeLocalSiegeEvent(packet.BattleId, "prepare rejected: unsafe defender state");
 					return null;
 				}
@@ -104,7 +104,7 @@ namespace TestCommands
 				string startReason;
 				if (mapEvent == null && !ClientSiegeSync.TryStartSiegeAssault(packet, settlement, side, out mapEvent, out startReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": local siege assault not created reason=" + startReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": local siege assault not created reason=" + startReason);
 					ClientSiegeSync.CleanupLocalSiege("prepare rejected siege assault not created battleId=" + packet.BattleId + ": " + startReason, true, true);
 					ClientSiegeSync.FinalizeLocalSiegeEvent(packet.BattleId, "prepare rejected: " + startReason);
 					return null;
@@ -116,7 +116,7 @@ namespace TestCommands
 				string attachReason;
 				if (!ClientSiegeSync.AttachPacketParties(mapEvent, packet, out attachReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": packet party attach failed reason=" + attachReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": packet party attach failed reason=" + attachReason);
 					ClientSiegeSync.CleanupLocalSiege("prepare rejected packet party attach failed battleId=" + packet.BattleId + ": " + attachReason, true, true);
 					return null;
 				}
@@ -124,7 +124,7 @@ namespace TestCommands
 				string bindReason;
 				if (!ClientSiegeSync.BindMainPartyToSiege(packet, settlement, mapEvent, side, out bindReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": bind failed reason=" + bindReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": bind failed reason=" + bindReason);
 					ClientSiegeSync.CleanupLocalSiege("prepare rejected bind failed battleId=" + packet.BattleId + ": " + bindReason, true, true);
 					return null;
 				}
@@ -132,12 +132,12 @@ namespace TestCommands
 				string validationReason;
 				if (!ClientSiegeSync.ValidateSiegeMapEvent(mapEvent, packet, side, out validationReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": " + validationReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Prepare rejected battleId=" + packet.BattleId + ": " + validationReason);
 					ClientSiegeSync.CleanupLocalSiege("prepare rejected validation failed battleId=" + packet.BattleId + ": " + validationReason, true, true);
 					return null;
 				}
 				ClientSiegeSync.LogSiegeDiagnostics("validated-before-open", packet, settlement, mapEvent, side);
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE] Prepared siege MapEvent battleId=",
 					packet.BattleId,
@@ -150,7 +150,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE] Prepare failed battleId=",
 					packet.BattleId,
@@ -184,7 +184,7 @@ namespace TestCommands
 			// A non-empty native priority list passes without touching any roster.
 			if (priorityBefore > 0)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE KEEP] Defender preflight passed battleId=",
 					packet.BattleId,
@@ -209,7 +209,7 @@ namespace TestCommands
 			}
 			int added = ClientSiegeSync.RepairDefenderRoster(packet, defenderSide, target);
 			int priorityAfter = ClientSiegeSync.GetDefenderPriorityCount(mapEvent);
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE KEEP] Defender roster repair battleId=",
 				packet.BattleId,
@@ -245,7 +245,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE KEEP] Defender priority probe failed mapEvent=",
 					((mapEvent != null) ? mapEvent.StringId : null) ?? "none",
@@ -340,7 +340,7 @@ namespace TestCommands
 			// another battle.
 			if (party.Party.MapEventSide != null && party.Party.MapEventSide != side)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE KEEP] Defender materialization candidate busy ",
 					string.Format("party={0} source={1} side={2} ", party.StringId ?? "none", source, party.Party.MapEventSide.MissionSide),
@@ -352,7 +352,7 @@ namespace TestCommands
 			try
 			{
 				party.Party.MapEventSide = side;
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE KEEP] Defender materialization party attached ",
 					string.Format("party={0} source={1} side={2} ", party.StringId ?? "none", source, side.MissionSide),
@@ -362,7 +362,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE KEEP] Defender materialization party attach failed party=",
 					party.StringId ?? "none",
@@ -398,11 +398,11 @@ namespace TestCommands
 					CharacterObject character = MBObjectManager.Instance?.GetObject<CharacterObject>(characterId);
 					if (character == null)
 					{
-						DiagnosticLog2.D("[CLIENT SPNATIVE KEEP] Defender repair skipped missing character id='" + characterId + "'");
+						DiagnosticLog2.WriteLine("[CLIENT SPNATIVE KEEP] Defender repair skipped missing character id='" + characterId + "'");
 					}
 					else if (character.IsHero)
 					{
-						DiagnosticLog2.D("[CLIENT SPNATIVE KEEP] Defender repair skipped hero character id='" + characterId + "'");
+						DiagnosticLog2.WriteLine("[CLIENT SPNATIVE KEEP] Defender repair skipped hero character id='" + characterId + "'");
 					}
 					else
 					{
@@ -474,7 +474,7 @@ namespace TestCommands
 					reason = "StartSiegeEvent produced no settlement SiegeEvent";
 					return false;
 				}
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE] Created local SiegeEvent battleId=",
 					packet.BattleId,
@@ -498,7 +498,7 @@ namespace TestCommands
 			{
 				return;
 			}
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE SIEGE] Clearing stale defender BesiegerCamp battleId=",
 				battleId,
@@ -519,14 +519,14 @@ namespace TestCommands
 			PartyBase clientMain = (MobileParty.MainParty != null) ? MobileParty.MainParty.Party : null;
 			if (clientMain == null)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent: MainParty has no PartyBase");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent: MainParty has no PartyBase");
 				return null;
 			}
 			// The host's packet must include the client's main-party marker. Without it, the
 			// client could not be placed in the battle.
 			if (!EmptyPartyIdChecker.HasEmptyPartyId(packet))
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE] Shadow MapEvent rejected battleId=",
 					packet.BattleId,
@@ -549,10 +549,10 @@ namespace TestCommands
 				hideoutSettlementStandIn = (hideout != null) ? hideout.Party : null;
 				if (hideoutSettlementStandIn == null)
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE HIDEOUT] cannot resolve hideout settlement '" + packet.HideoutSettlementId + "' for shadow defender leader — aborting shadow build");
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE HIDEOUT] cannot resolve hideout settlement '" + packet.HideoutSettlementId + "' for shadow defender leader — aborting shadow build");
 					return null;
 				}
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE HIDEOUT] resolved defender settlement='",
 					hideoutSettlementStandIn.Settlement?.StringId ?? "?",
@@ -561,7 +561,7 @@ namespace TestCommands
 				}));
 			}
 			string ghostIds = string.Join(",", CoopSession.GhostPartyIds);
-			DiagnosticLog2.D("[CLIENT SPNATIVE] GhostPartyIds=[" + ghostIds + "] hostStandInParty='" + (hostStandIn?.MobileParty?.StringId ?? "(null)") + "'");
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] GhostPartyIds=[" + ghostIds + "] hostStandInParty='" + (hostStandIn?.MobileParty?.StringId ?? "(null)") + "'");
 			List<PartyBase> attackers = ClientSiegeSync.ResolveSideParties(packet.AttackerPartyStringIds, "attacker", clientMain, hostStandIn, hideoutSettlementStandIn);
 			List<PartyBase> defenders = ClientSiegeSync.ResolveSideParties(packet.DefenderPartyStringIds, "defender", clientMain, hostStandIn, hideoutSettlementStandIn);
 			// Null is checked for robustness, but ResolveSideParties returns an empty list rather
@@ -572,7 +572,7 @@ namespace TestCommands
 			}
 			if (attackers.Count == 0 || defenders.Count == 0)
 			{
-				DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] Shadow MapEvent: empty side roster (att={0} def={1})", attackers.Count, defenders.Count));
+				DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] Shadow MapEvent: empty side roster (att={0} def={1})", attackers.Count, defenders.Count));
 				return null;
 			}
 			// Rosters are copied before the event is created, so the event's side totals start
@@ -588,7 +588,7 @@ namespace TestCommands
 				village = ClientSiegeSync.FindVillageSettlement(packet);
 				if (((village != null) ? village.Party : null) == null)
 				{
-					DiagnosticLog2.D(string.Concat(new string[]
+					DiagnosticLog2.WriteLine(string.Concat(new string[]
 					{
 						"[CLIENT SPNATIVE VILLAGE] Shadow MapEvent rejected battleId=",
 						packet.BattleId,
@@ -635,13 +635,13 @@ namespace TestCommands
 				string rejectReason;
 				if (!ClientSiegeSync.ValidateShadowMapEvent(mapEvent, packet, out rejectReason))
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent rejected before mission open: " + rejectReason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent rejected before mission open: " + rejectReason);
 					// A rejected shadow event is finalized at once so that it does not stay
 					// attached to the main party.
 					ClientSiegeSync.FinalizeShadowEvent(mapEvent);
 					return null;
 				}
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE] Shadow MapEvent created: id=",
 					mapEvent.StringId,
@@ -654,7 +654,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent creation failed: " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent creation failed: " + ex.Message);
 			}
 			return null;
 		}
@@ -679,7 +679,7 @@ namespace TestCommands
 				{
 					if (hideoutSettlementStandIn == null)
 					{
-						DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: hideout settlement marker but settlement not resolved, skipping", sideLabel, index));
+						DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: hideout settlement marker but settlement not resolved, skipping", sideLabel, index));
 						continue;
 					}
 					partyBase = hideoutSettlementStandIn;
@@ -694,7 +694,7 @@ namespace TestCommands
 				{
 					if (hostStandIn == null)
 					{
-						DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: host stand-in marker but no local ghost-representing-host found, skipping", sideLabel, index));
+						DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: host stand-in marker but no local ghost-representing-host found, skipping", sideLabel, index));
 						continue;
 					}
 					partyBase = hostStandIn;
@@ -724,7 +724,7 @@ namespace TestCommands
 						}
 						if (((worldParty != null) ? worldParty.Party : null) == null)
 						{
-							DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: world party syncId={2} kind={3} ", new object[] { sideLabel, index, syncId, kind }) + "fallback='" + fallbackId + "' not found locally, skipping");
+							DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: world party syncId={2} kind={3} ", new object[] { sideLabel, index, syncId, kind }) + "fallback='" + fallbackId + "' not found locally, skipping");
 							continue;
 						}
 						partyBase = worldParty.Party;
@@ -734,7 +734,7 @@ namespace TestCommands
 						MobileParty mobileParty = Enumerable.FirstOrDefault<MobileParty>(MobileParty.All, (MobileParty candidate) => candidate != null && candidate.StringId == marker);
 						if (((mobileParty != null) ? mobileParty.Party : null) == null)
 						{
-							DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: party '{2}' not found locally, skipping", sideLabel, index, marker));
+							DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: party '{2}' not found locally, skipping", sideLabel, index, marker));
 							continue;
 						}
 						partyBase = mobileParty.Party;
@@ -743,7 +743,7 @@ namespace TestCommands
 				}
 				if (list.Contains(partyBase))
 				{
-					DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: resolved party (source={2}) already added, skipping duplicate", sideLabel, index, source));
+					DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: resolved party (source={2}) already added, skipping duplicate", sideLabel, index, source));
 				}
 				else
 				{
@@ -754,12 +754,12 @@ namespace TestCommands
 						string problem;
 						if (ShellGuard.FindPartyProblem(partyBase, partyBase.MobileParty?.CurrentSettlement, out problem))
 						{
-							DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE SIEGE GUARD] {0}[{1}]: unsafe defender resolved ", sideLabel, index) + "id='" + marker + "' source=" + source + " reason=" + problem + " party=" + ShellGuard.DescribeParty(partyBase.MobileParty));
+							DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE SIEGE GUARD] {0}[{1}]: unsafe defender resolved ", sideLabel, index) + "id='" + marker + "' source=" + source + " reason=" + problem + " party=" + ShellGuard.DescribeParty(partyBase.MobileParty));
 							continue;
 						}
 					}
 					list.Add(partyBase);
-					DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] {0}[{1}]: resolved id='{2}' source={3} party='{4}'", new object[]
+					DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] {0}[{1}]: resolved id='{2}' source={3} party='{4}'", new object[]
 					{
 						sideLabel,
 						index,
@@ -795,7 +795,7 @@ namespace TestCommands
 			int defenderRefs = (packet.DefenderPartyRefs != null) ? packet.DefenderPartyRefs.Length : 0;
 			if (attackerRefs > 0 || defenderRefs > 0)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE COMPOSITION] Applied host manifest battleId=" + packet.BattleId + " " + string.Format("context={0} attackerApplied={1}/{2} ", context, attackerApplied, attackerRefs) + string.Format("defenderApplied={0}/{1}", defenderApplied, defenderRefs));
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE COMPOSITION] Applied host manifest battleId=" + packet.BattleId + " " + string.Format("context={0} attackerApplied={1}/{2} ", context, attackerApplied, attackerRefs) + string.Format("defenderApplied={0}/{1}", defenderApplied, defenderRefs));
 			}
 		}
 
@@ -821,7 +821,7 @@ namespace TestCommands
 			int count = Math.Min(markers.Length, refs.Length);
 			if (markers.Length != refs.Length)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE COMPOSITION] Manifest length mismatch battleId=" + battleId + " " + string.Format("side={0} markers={1} refs={2}", sideLabel, markers.Length, refs.Length));
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE COMPOSITION] Manifest length mismatch battleId=" + battleId + " " + string.Format("side={0} markers={1} refs={2}", sideLabel, markers.Length, refs.Length));
 			}
 			int applied = 0;
 			for (int index = 0; index < count; index++)
@@ -837,7 +837,7 @@ namespace TestCommands
 				MobileParty mobileParty = ClientSiegeSync.ResolveMarkerParty(marker, clientStandIn, hostStandIn, hideoutSettlementStandIn, out source)?.MobileParty;
 				if (((mobileParty != null) ? mobileParty.MemberRoster : null) == null)
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE COMPOSITION] Skip roster apply battleId=" + battleId + " " + string.Format("context={0} side={1}[{2}] marker={3} ", new object[] { context, sideLabel, index, ClientSiegeSync.DescribeMarker(marker) }) + "source=" + source + " reason=no-mobile-roster");
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE COMPOSITION] Skip roster apply battleId=" + battleId + " " + string.Format("context={0} side={1}[{2}] marker={3} ", new object[] { context, sideLabel, index, ClientSiegeSync.DescribeMarker(marker) }) + "source=" + source + " reason=no-mobile-roster");
 				}
 				else
 				{
@@ -848,7 +848,7 @@ namespace TestCommands
 					}
 					else
 					{
-						DiagnosticLog2.D("[CLIENT SPNATIVE COMPOSITION] Roster apply failed battleId=" + battleId + " " + string.Format("context={0} side={1}[{2}] party={3} ", new object[]
+						DiagnosticLog2.WriteLine("[CLIENT SPNATIVE COMPOSITION] Roster apply failed battleId=" + battleId + " " + string.Format("context={0} side={1}[{2}] party={3} ", new object[]
 						{
 							context,
 							sideLabel,
@@ -937,7 +937,7 @@ namespace TestCommands
 				}
 				// The visuals are marked dirty so that the map shows the new roster size.
 				party.Party?.SetVisualAsDirty();
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE COMPOSITION] Applied roster battleId=",
 					battleId,
@@ -1027,7 +1027,7 @@ namespace TestCommands
 			{
 				return true;
 			}
-			DiagnosticLog2.D("[CLIENT SPNATIVE] Clearing stale encounter before shadow battleId=" + battleId + " " + ClientSiegeSync.DescribeEncounterState("before"));
+			DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Clearing stale encounter before shadow battleId=" + battleId + " " + ClientSiegeSync.DescribeEncounterState("before"));
 			try
 			{
 				if (PlayerEncounter.Current != null)
@@ -1037,7 +1037,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] PlayerEncounter.Finish failed before shadow battleId=" + battleId + ": " + ex.GetType().Name + ": " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] PlayerEncounter.Finish failed before shadow battleId=" + battleId + ": " + ex.GetType().Name + ": " + ex.Message);
 			}
 			try
 			{
@@ -1049,7 +1049,7 @@ namespace TestCommands
 			}
 			catch (Exception ex2)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] PlayerMapEvent finalize failed before shadow battleId=" + battleId + ": " + ex2.GetType().Name + ": " + ex2.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] PlayerMapEvent finalize failed before shadow battleId=" + battleId + ": " + ex2.GetType().Name + ": " + ex2.Message);
 			}
 			try
 			{
@@ -1061,12 +1061,12 @@ namespace TestCommands
 			}
 			catch (Exception ex3)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] MainParty MapEventSide clear failed before shadow battleId=" + battleId + ": " + ex3.GetType().Name + ": " + ex3.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] MainParty MapEventSide clear failed before shadow battleId=" + battleId + ": " + ex3.GetType().Name + ": " + ex3.Message);
 			}
 			// State is re-read after the attempts, because a step can fail silently or leave state
 			// behind.
 			bool survived = PlayerEncounter.Current != null || MapEvent.PlayerMapEvent != null || ((MobileParty.MainParty != null) ? MobileParty.MainParty.MapEvent : null) != null;
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE] Stale encounter clear result battleId=",
 				battleId,
@@ -1075,7 +1075,7 @@ namespace TestCommands
 			}));
 			if (survived)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent rejected: stale encounter survived cleanup battleId=" + battleId);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent rejected: stale encounter survived cleanup battleId=" + battleId);
 				return false;
 			}
 			return true;
@@ -1116,7 +1116,7 @@ namespace TestCommands
 		/// </summary>
 		internal static void LogSiegeDiagnostics(string stage, SceneIdentityPacket packet, Settlement settlement, MapEvent mapEvent, BattleSideEnum side)
 		{
-			if (!DiagnosticLog2.B())
+			if (!DiagnosticLog2.IsVerboseEnabled())
 			{
 				return;
 			}
@@ -1136,7 +1136,7 @@ namespace TestCommands
 				string localSiege = settlement?.SiegeEvent?.BesiegedSettlement?.StringId ?? "none";
 				string playerSiege = PlayerSiege.BesiegedSettlement?.StringId ?? "none";
 				string playerSiegeSide = (PlayerSiege.PlayerSiegeEvent != null) ? PlayerSiege.PlayerSide.ToString() : "none";
-				DiagnosticLog2.H(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE VERBOSE] stage=",
 					stage,
@@ -1186,7 +1186,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.H(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE VERBOSE] stage=",
 					stage,
@@ -1322,7 +1322,7 @@ namespace TestCommands
 			int troopCount = mapEventSide.TroopCount;
 			int healthyRegulars = mapEventSide.GetTotalHealthyTroopCountOfSide();
 			int healthyHeroes = mapEventSide.GetTotalHealthyHeroCountOfSide();
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE] Shadow MapEvent preflight side=",
 				clientSide.ToString(),
@@ -1410,7 +1410,7 @@ namespace TestCommands
 				}
 				catch (Exception ex)
 				{
-					DiagnosticLog2.D(string.Concat(new string[]
+					DiagnosticLog2.WriteLine(string.Concat(new string[]
 					{
 						"[CLIENT SPNATIVE SIEGE] PlayerEncounter.Finish before bind failed battleId=",
 						packet.BattleId,
@@ -1546,7 +1546,7 @@ namespace TestCommands
 			int troopCount = mapEventSide.TroopCount;
 			int healthyRegulars = mapEventSide.GetTotalHealthyTroopCountOfSide();
 			int healthyHeroes = mapEventSide.GetTotalHealthyHeroCountOfSide();
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				string.Format("[CLIENT SPNATIVE SIEGE] Siege preflight side={0} hasMain={1} ", side, hasMain),
 				string.Format("sideParties={0} sideTroops={1} ", mapEventSide.Parties.Count, troopCount),
@@ -1567,7 +1567,7 @@ namespace TestCommands
 			int enemyTroops = (enemySide != null) ? enemySide.TroopCount : 0;
 			int enemyRegulars = (enemySide != null) ? enemySide.GetTotalHealthyTroopCountOfSide() : 0;
 			int enemyHeroes = (enemySide != null) ? enemySide.GetTotalHealthyHeroCountOfSide() : 0;
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				string.Format("[CLIENT SPNATIVE SIEGE] Siege enemy preflight side={0} ", oppositeSide),
 				string.Format("sideParties={0} sideTroops={1} ", (enemySide != null) ? enemySide.Parties.Count : 0, enemyTroops),
@@ -1627,7 +1627,7 @@ namespace TestCommands
 			{
 				return false;
 			}
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE SIEGE] Attached packet parties battleId=",
 				packet.BattleId,
@@ -1664,7 +1664,7 @@ namespace TestCommands
 					try
 					{
 						party.MapEventSide = side;
-						DiagnosticLog2.D(string.Concat(new string[]
+						DiagnosticLog2.WriteLine(string.Concat(new string[]
 						{
 							string.Format("[CLIENT SPNATIVE SIEGE] Attached packet party side={0}[{1}] ", sideLabel, index),
 							"party=",
@@ -1804,7 +1804,7 @@ namespace TestCommands
 				LeaveSettlementAction.ApplyForParty(party);
 			}
 			EnterSettlementAction.ApplyForParty(party, settlement);
-			DiagnosticLog2.D(string.Concat(new string[]
+			DiagnosticLog2.WriteLine(string.Concat(new string[]
 			{
 				"[CLIENT SPNATIVE SIEGE] Entered defended settlement for siege join battleId=",
 				battleId,
@@ -1863,7 +1863,7 @@ namespace TestCommands
 				}
 				catch (Exception ex)
 				{
-					DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] MapEventSide assign failed for '{0}' on {1}: ", parties[index].MobileParty?.StringId ?? "?", side.MissionSide) + ex.GetType().Name + ": " + ex.Message);
+					DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] MapEventSide assign failed for '{0}' on {1}: ", parties[index].MobileParty?.StringId ?? "?", side.MissionSide) + ex.GetType().Name + ": " + ex.Message);
 				}
 			}
 		}
@@ -1910,11 +1910,11 @@ namespace TestCommands
 			try
 			{
 				mapEvent.FinalizeEvent();
-				DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent finalized: id=" + mapEvent.StringId);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent finalized: id=" + mapEvent.StringId);
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE] Shadow MapEvent finalize failed: " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Shadow MapEvent finalize failed: " + ex.Message);
 			}
 		}
 
@@ -1952,7 +1952,7 @@ namespace TestCommands
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup map event failed reason=" + reason + ": " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup map event failed reason=" + reason + ": " + ex.Message);
 			}
 			try
 			{
@@ -1963,13 +1963,13 @@ namespace TestCommands
 			}
 			catch (Exception ex2)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup MapEventSide failed reason=" + reason + ": " + ex2.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup MapEventSide failed reason=" + reason + ": " + ex2.Message);
 			}
 			// A light cleanup stops after detaching the map event side. The player siege, camp,
 			// settlement, encounter and local SiegeEvent are left in place.
 			if (!fullCleanup)
 			{
-				DiagnosticLog2.D(string.Concat(new string[]
+				DiagnosticLog2.WriteLine(string.Concat(new string[]
 				{
 					"[CLIENT SPNATIVE SIEGE] Light cleanup detached local siege state ",
 					string.Format("reason={0} finalizeMapEvent={1}", reason, finalizeMapEvent)
@@ -1985,13 +1985,13 @@ namespace TestCommands
 			}
 			catch (Exception ex3)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup PlayerSiege failed reason=" + reason + ": " + ex3.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup PlayerSiege failed reason=" + reason + ": " + ex3.Message);
 			}
 			try
 			{
 				if (mainParty?.BesiegerCamp != null)
 				{
-					DiagnosticLog2.D(string.Concat(new string[]
+					DiagnosticLog2.WriteLine(string.Concat(new string[]
 					{
 						"[CLIENT SPNATIVE SIEGE] Cleanup clearing BesiegerCamp reason=",
 						reason,
@@ -2003,7 +2003,7 @@ namespace TestCommands
 			}
 			catch (Exception ex4)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup BesiegerCamp failed reason=" + reason + ": " + ex4.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup BesiegerCamp failed reason=" + reason + ": " + ex4.Message);
 			}
 			try
 			{
@@ -2011,7 +2011,7 @@ namespace TestCommands
 				{
 					string settlementId = mainParty.CurrentSettlement.StringId ?? "";
 					LeaveSettlementAction.ApplyForParty(mainParty);
-					DiagnosticLog2.D(string.Concat(new string[]
+					DiagnosticLog2.WriteLine(string.Concat(new string[]
 					{
 						"[CLIENT SPNATIVE SIEGE] Cleanup left current settlement reason=",
 						reason,
@@ -2022,7 +2022,7 @@ namespace TestCommands
 			}
 			catch (Exception ex5)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup leave settlement failed reason=" + reason + ": " + ex5.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup leave settlement failed reason=" + reason + ": " + ex5.Message);
 				// If the leave action throws, the current settlement is cleared directly so that
 				// the party is not left inside the town.
 				try
@@ -2034,7 +2034,7 @@ namespace TestCommands
 				}
 				catch (Exception ex6)
 				{
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup direct settlement clear failed reason=" + reason + ": " + ex6.Message);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup direct settlement clear failed reason=" + reason + ": " + ex6.Message);
 				}
 			}
 			try
@@ -2042,12 +2042,12 @@ namespace TestCommands
 				if (PlayerEncounter.Current != null)
 				{
 					PlayerEncounter.Finish(false);
-					DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup finished PlayerEncounter reason=" + reason);
+					DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup finished PlayerEncounter reason=" + reason);
 				}
 			}
 			catch (Exception ex7)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup PlayerEncounter.Finish failed reason=" + reason + ": " + ex7.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup PlayerEncounter.Finish failed reason=" + reason + ": " + ex7.Message);
 			}
 			// The session battle id takes precedence, and the recorded local id is used when there
 			// is none. FinalizeLocalSiegeEvent skips the finalize when its id does not match.
@@ -2065,7 +2065,7 @@ namespace TestCommands
 			if (string.IsNullOrEmpty(ClientSiegeSync.deferredCleanupReason))
 			{
 				ClientSiegeSync.deferredCleanupReason = reason;
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Deferred live-siege cleanup queued reason=" + reason);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Deferred live-siege cleanup queued reason=" + reason);
 			}
 		}
 
@@ -2087,7 +2087,7 @@ namespace TestCommands
 			// this cleanup is dropped rather than kept for a later call.
 			if (SiegeSyncBehavior.Instance?.IsClientMergedSiegeWaiting(null) ?? false)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Deferred live-siege cleanup skipped reason=" + reason + " mergedWaitActive=1");
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Deferred live-siege cleanup skipped reason=" + reason + " mergedWaitActive=1");
 				return;
 			}
 			// finalizeMapEvent is false here. The main party's map event is left as it is, while
@@ -2117,11 +2117,11 @@ namespace TestCommands
 				// The besieger camp is finalized before the settlement's own siege state.
 				siegeEvent?.BesiegerCamp?.FinalizeSiegeEvent();
 				settlement?.FinalizeSiegeEvent();
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup finalized local SiegeEvent battleId=" + ClientSiegeSync.localSiegeBattleId + " settlement=" + ClientSiegeSync.localSiegeSettlementId + " reason=" + reason);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup finalized local SiegeEvent battleId=" + ClientSiegeSync.localSiegeBattleId + " settlement=" + ClientSiegeSync.localSiegeSettlementId + " reason=" + reason);
 			}
 			catch (Exception ex)
 			{
-				DiagnosticLog2.D("[CLIENT SPNATIVE SIEGE] Cleanup local SiegeEvent failed battleId=" + ClientSiegeSync.localSiegeBattleId + " settlement=" + ClientSiegeSync.localSiegeSettlementId + " reason=" + reason + ": " + ex.Message);
+				DiagnosticLog2.WriteLine("[CLIENT SPNATIVE SIEGE] Cleanup local SiegeEvent failed battleId=" + ClientSiegeSync.localSiegeBattleId + " settlement=" + ClientSiegeSync.localSiegeSettlementId + " reason=" + reason + ": " + ex.Message);
 			}
 			finally
 			{

@@ -74,7 +74,7 @@ namespace TestCommands
             DeploymentGate.deploymentReadySent = false;
             DeploymentGate.nextSpectatorRecoveryUtc = DateTime.MinValue;
             DeploymentGate.SnapshotExpectedPeers();
-            global::Diagnostics.DiagnosticLog2.D("[SPNATIVE DEPLOY] reset ready gate battleId=" + DeploymentGate.gateBattleId + " " + string.Format("sendDeploymentToGameplayClients={0} ", DeploymentGate.sendDeploymentToGameplayClients ? 1 : 0) + "expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
+            global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE DEPLOY] reset ready gate battleId=" + DeploymentGate.gateBattleId + " " + string.Format("sendDeploymentToGameplayClients={0} ", DeploymentGate.sendDeploymentToGameplayClients ? 1 : 0) + "expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
         }
 
         public static void ClearReadyGate(string reason)
@@ -100,7 +100,7 @@ namespace TestCommands
             DeploymentGate.sceneOpenedSent = false;
             DeploymentGate.deploymentReadySent = false;
             DeploymentGate.nextSpectatorRecoveryUtc = DateTime.MinValue;
-            global::Diagnostics.DiagnosticLog2.D("[SPNATIVE DEPLOY] cleared ready gate reason=" + reason);
+            global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE DEPLOY] cleared ready gate reason=" + reason);
         }
 
         public static bool IsDeploymentMode()
@@ -170,7 +170,7 @@ namespace TestCommands
             // through the bypass.
             if (DeploymentGate.pendingRemoteStart)
             {
-                global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] draining buffered DeploymentStart on FinishDeployment prefix");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] draining buffered DeploymentStart on FinishDeployment prefix");
                 DeploymentGate.ReleaseFinishDeployment(controller, "pending-remote-start");
                 DeploymentGate.pendingRemoteStart = false;
                 return false;
@@ -183,7 +183,7 @@ namespace TestCommands
             {
                 DeploymentGate.clientReadyClicks++;
                 InformationManager.DisplayMessage(new InformationMessage("[Live Battle] Spectating. Waiting for the host to begin deployment.", new TaleWorlds.Library.Color(0.4f, 1f, 0.4f, 1f)));
-                global::Diagnostics.DiagnosticLog2.D("[BT SPECTATOR DEPLOY] spectator Begin Mission blocked; no Ready authority sent " + string.Format("clicks={0} spectatorForceStart=0", (object)DeploymentGate.clientReadyClicks));
+                global::Diagnostics.DiagnosticLog2.WriteLine("[BT SPECTATOR DEPLOY] spectator Begin Mission blocked; no Ready authority sent " + string.Format("clicks={0} spectatorForceStart=0", (object)DeploymentGate.clientReadyClicks));
                 return false;
             }
 
@@ -197,12 +197,12 @@ namespace TestCommands
                 if (DeploymentGate.clientReadyClicks >= DeploymentGate.ForceStartClickThreshold)
                 {
                     InformationManager.DisplayMessage(new InformationMessage("[Live Battle] Force-starting deployment after repeated Ready presses.", new TaleWorlds.Library.Color(1f, 0.65f, 0.2f, 1f)));
-                    global::Diagnostics.DiagnosticLog2.D("[CLIENT SPNATIVE DEPLOY] force releasing local deployment gate after " + string.Format("{0} Ready clicks without host start battleId={1}", (object)DeploymentGate.clientReadyClicks, (object)DeploymentGate.CurrentBattleIdForLog()));
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[CLIENT SPNATIVE DEPLOY] force releasing local deployment gate after " + string.Format("{0} Ready clicks without host start battleId={1}", (object)DeploymentGate.clientReadyClicks, (object)DeploymentGate.CurrentBattleIdForLog()));
                     DeploymentGate.ReleaseFinishDeployment(controller, "client-ready-force-clicks");
                     return false;
                 }
                 InformationManager.DisplayMessage(new InformationMessage(string.Format("[Live Battle] Ready. Waiting for host to begin. Press Ready {0} more times to force start.", (object)DeploymentGate.RemainingForceClicks(DeploymentGate.clientReadyClicks)), new TaleWorlds.Library.Color(0.4f, 1f, 0.4f, 1f)));
-                global::Diagnostics.DiagnosticLog2.D("[CLIENT SPNATIVE DEPLOY] Ready clicked; local FinishDeployment blocked until host start packet " + string.Format("clicks={0}/{1}", (object)DeploymentGate.clientReadyClicks, (object)DeploymentGate.ForceStartClickThreshold));
+                global::Diagnostics.DiagnosticLog2.WriteLine("[CLIENT SPNATIVE DEPLOY] Ready clicked; local FinishDeployment blocked until host start packet " + string.Format("clicks={0}/{1}", (object)DeploymentGate.clientReadyClicks, (object)DeploymentGate.ForceStartClickThreshold));
                 return false;
             }
 
@@ -223,7 +223,7 @@ namespace TestCommands
                     if (DeploymentGate.hostReadyClicks >= DeploymentGate.ForceStartClickThreshold)
                     {
                         InformationManager.DisplayMessage(new InformationMessage("[Live Battle] Force-starting deployment after repeated Ready presses.", new TaleWorlds.Library.Color(1f, 0.65f, 0.2f, 1f)));
-                        global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] force releasing deployment gate after " + string.Format("{0} Ready clicks battleId={1} ", (object)DeploymentGate.hostReadyClicks, (object)DeploymentGate.CurrentBattleIdForLog()) + string.Format("missingPeers={0} clientReady={1} ", (object)DeploymentGate.DescribeMissingPeers(), (object)DeploymentGate.clientReady) + DeploymentGate.DescribePeerState());
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] force releasing deployment gate after " + string.Format("{0} Ready clicks battleId={1} ", (object)DeploymentGate.hostReadyClicks, (object)DeploymentGate.CurrentBattleIdForLog()) + string.Format("missingPeers={0} clientReady={1} ", (object)DeploymentGate.DescribeMissingPeers(), (object)DeploymentGate.clientReady) + DeploymentGate.DescribePeerState());
                         DeploymentGate.BroadcastDeploymentStart();
                         // This is set after the broadcast so that TryBuildStartPacket and
                         // ReplayDeploymentStartToPeer treat the battle as started, and so any
@@ -242,7 +242,7 @@ namespace TestCommands
                 // here.
                 DeploymentGate.BroadcastDeploymentStart();
                 DeploymentGate.deploymentReleased = true;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] host released deployment gate; vanilla FinishDeployment running locally");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] host released deployment gate; vanilla FinishDeployment running locally");
                 return true;
             }
 
@@ -280,7 +280,7 @@ namespace TestCommands
             {
                 return;
             }
-            global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] draining buffered DeploymentStart from deployment tick");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] draining buffered DeploymentStart from deployment tick");
             DeploymentGate.ReleaseFinishDeployment(DeploymentGate.deploymentController, "tick-drain");
             DeploymentGate.pendingRemoteStart = false;
         }
@@ -294,13 +294,13 @@ namespace TestCommands
         {
             if (!DeploymentGate.IsCurrentBattle(packet.BattleId))
             {
-                global::Diagnostics.DiagnosticLog2.D("[SPNATIVE DEPLOY] ignored stale DeploymentReady battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
+                global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE DEPLOY] ignored stale DeploymentReady battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
                 return;
             }
             if (CoopSession.IsHost)
             {
                 DeploymentGate.clientReady = packet.IsReady;
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] client ready={0}", (object)DeploymentGate.clientReady));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] client ready={0}", (object)DeploymentGate.clientReady));
                 if (DeploymentGate.hostClickedReady && !DeploymentGate.ShouldBlockStart() && (object)DeploymentGate.deploymentController != null)
                 {
                     DeploymentGate.BroadcastDeploymentStart();
@@ -311,7 +311,7 @@ namespace TestCommands
             else if (CoopSession.IsClient)
             {
                 DeploymentGate.hostReady = packet.IsReady;
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE DEPLOY] host ready={0}", (object)DeploymentGate.hostReady));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE DEPLOY] host ready={0}", (object)DeploymentGate.hostReady));
             }
         }
 
@@ -329,7 +329,7 @@ namespace TestCommands
             }
             if (!DeploymentGate.IsCurrentBattle(packet.BattleId))
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] ignored stale peer load state peerId={0} ", (object)peerId) + string.Format("state={0} battleId={1} current={2}", (object)packet.State, (object)(packet.BattleId ?? "(null)"), (object)DeploymentGate.CurrentBattleIdForLog()));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] ignored stale peer load state peerId={0} ", (object)peerId) + string.Format("state={0} battleId={1} current={2}", (object)packet.State, (object)(packet.BattleId ?? "(null)"), (object)DeploymentGate.CurrentBattleIdForLog()));
                 return;
             }
             bool isSpectator = CoopSession.Server?.IsSpectatorPeer(peerId) ?? false;
@@ -340,7 +340,7 @@ namespace TestCommands
             if (!DeploymentGate.expectedPeers.Contains(peerId) && !DeploymentGate.deploymentStartBroadcast && ((DeploymentGate.sendDeploymentToGameplayClients && isGameplayTarget) || isSpectator))
             {
                 DeploymentGate.expectedPeers.Add(peerId);
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] added late expected peer peerId={0} ", (object)peerId) + string.Format("state={0} expectedPeers={1}", (object)packet.State, (object)DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers)));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] added late expected peer peerId={0} ", (object)peerId) + string.Format("state={0} expectedPeers={1}", (object)packet.State, (object)DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers)));
             }
             if (!DeploymentGate.expectedPeers.Contains(peerId))
             {
@@ -351,7 +351,7 @@ namespace TestCommands
                 {
                     return;
                 }
-                global::Diagnostics.DiagnosticLog2.H(string.Format("[HOST SPNATIVE DEPLOY] ignored non-target peer load state peerId={0} state={1}", (object)peerId, (object)packet.State));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] ignored non-target peer load state peerId={0} state={1}", (object)peerId, (object)packet.State));
                 return;
             }
 
@@ -391,7 +391,7 @@ namespace TestCommands
             }
             else if (packet.State == (byte)BattlePeerLoadState.SceneOpenFailed)
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] peer scene open failed peerId={0} ", (object)peerId) + "battleId=" + (packet.BattleId ?? "(null)") + " expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] peer scene open failed peerId={0} ", (object)peerId) + "battleId=" + (packet.BattleId ?? "(null)") + " expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
                 // A peer whose load failed is removed so it cannot hold the gate forever. The
                 // removal itself may trigger the release.
                 DeploymentGate.RemovePeerFromGate(peerId, "scene-open-failed");
@@ -399,11 +399,11 @@ namespace TestCommands
             }
             else
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] ignored unknown peer load state peerId={0} state={1}", (object)peerId, (object)packet.State));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] ignored unknown peer load state peerId={0} state={1}", (object)peerId, (object)packet.State));
                 return;
             }
 
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] peer load state peerId={0} state={1} ", (object)peerId, (object)(BattlePeerLoadState)packet.State) + "sceneOpened=" + DeploymentGate.FormatPeerIds(DeploymentGate.sceneOpenedPeers) + " deploymentReady=" + DeploymentGate.FormatPeerIds(DeploymentGate.deploymentReadyPeers) + " expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] peer load state peerId={0} state={1} ", (object)peerId, (object)(BattlePeerLoadState)packet.State) + "sceneOpened=" + DeploymentGate.FormatPeerIds(DeploymentGate.sceneOpenedPeers) + " deploymentReady=" + DeploymentGate.FormatPeerIds(DeploymentGate.deploymentReadyPeers) + " expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
             if (DeploymentGate.hostClickedReady && !DeploymentGate.ShouldBlockStart() && (object)DeploymentGate.deploymentController != null)
             {
                 DeploymentGate.BroadcastDeploymentStart();
@@ -419,7 +419,7 @@ namespace TestCommands
         {
             if (!DeploymentGate.IsCurrentBattle(packet.BattleId))
             {
-                global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] ignored stale DeploymentStart battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
+                global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] ignored stale DeploymentStart battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
                 return;
             }
             if (!CoopSession.IsClient)
@@ -428,7 +428,7 @@ namespace TestCommands
             }
             if (!CoopSession.InSpNativeBattle)
             {
-                global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] ignored DeploymentStart while not in SP-native battle battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
+                global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] ignored DeploymentStart while not in SP-native battle battleId=" + (packet.BattleId ?? "(null)") + " current=" + DeploymentGate.CurrentBattleIdForLog());
                 return;
             }
             if ((object)DeploymentGate.deploymentController == null)
@@ -438,10 +438,10 @@ namespace TestCommands
             if ((object)DeploymentGate.deploymentController == null)
             {
                 DeploymentGate.pendingRemoteStart = true;
-                global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] buffered DeploymentStart; deployment controller not attached yet");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] buffered DeploymentStart; deployment controller not attached yet");
                 return;
             }
-            global::Diagnostics.DiagnosticLog2.D("[" + DeploymentGate.ClientLogTag() + "] received DeploymentStart; invoking vanilla FinishDeployment locally");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + DeploymentGate.ClientLogTag() + "] received DeploymentStart; invoking vanilla FinishDeployment locally");
             DeploymentGate.ReleaseFinishDeployment(DeploymentGate.deploymentController, "remote-start");
         }
 
@@ -508,7 +508,7 @@ namespace TestCommands
             DeploymentGate.ReleaseFinishDeployment(DeploymentGate.deploymentController, "e2e-force-start-after-peer-load-ready");
             TaleWorlds.Core.MissionMode modeAfter = Mission.Current?.Mode ?? TaleWorlds.Core.MissionMode.StartUp;
             detail = string.Format("before={0};after={1};battleId={2};", (object)modeBefore, (object)modeAfter, (object)DeploymentGate.CurrentBattleIdForLog()) + "sceneOpened=" + DeploymentGate.FormatPeerIds(DeploymentGate.sceneOpenedPeers) + ";deploymentReady=" + DeploymentGate.FormatPeerIds(DeploymentGate.deploymentReadyPeers) + ";expected=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers);
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] E2E force-start requested: " + detail);
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] E2E force-start requested: " + detail);
             return true;
         }
 
@@ -550,7 +550,7 @@ namespace TestCommands
 
             if (DeploymentGate.expectedPeers.Add(peerId))
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] registered late expected peer peerId={0} ", (object)peerId) + "reason=" + reason + " expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] registered late expected peer peerId={0} ", (object)peerId) + "reason=" + reason + " expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
             }
         }
 
@@ -640,7 +640,7 @@ namespace TestCommands
                 State = (byte)state
             };
             CoopSession.Client?.SendRaw(PacketSerializer.SerializeSpNativeBattlePeerLoadState(packet));
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[{0}] sent peer load state state={1} ", (object)DeploymentGate.ClientLogTag(), (object)state) + "battleId=" + (packet.BattleId ?? "(null)") + " reason=" + reason);
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[{0}] sent peer load state state={1} ", (object)DeploymentGate.ClientLogTag(), (object)state) + "battleId=" + (packet.BattleId ?? "(null)") + " reason=" + reason);
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace TestCommands
             {
                 DeploymentGate.deploymentStartSentPeers.Add(peerId);
             }
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] replayed DeploymentStart to peerId={0} ", (object)peerId) + string.Format("battleId={0} sent={1} reason={2}", (object)(packet.BattleId ?? "(null)"), (object)(sent ? 1 : 0), (object)reason));
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] replayed DeploymentStart to peerId={0} ", (object)peerId) + string.Format("battleId={0} sent={1} reason={2}", (object)(packet.BattleId ?? "(null)"), (object)(sent ? 1 : 0), (object)reason));
         }
 
         /// <summary>
@@ -696,14 +696,14 @@ namespace TestCommands
             string replayKey = DeploymentGate.BaselineReplayKey(peerId);
             if (DeploymentGate.replayedBaselineKeys.Contains(replayKey))
             {
-                global::Diagnostics.DiagnosticLog2.H(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay skipped peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " reason=already-replayed source=" + source);
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay skipped peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " reason=already-replayed source=" + source);
                 return;
             }
 
             // This is drained before the replay, so that updates suppressed for this peer while it
             // loaded are logged.
             string suppressedCounts = CoopSession.Server.DrainSuppressionSummary(peerId, DeploymentGate.CurrentBattleId());
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[BT SPECTATOR ADMIT] scene-open suppressed-summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " counts=" + suppressedCounts + " reason=" + source);
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[BT SPECTATOR ADMIT] scene-open suppressed-summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " counts=" + suppressedCounts + " reason=" + source);
 
             global::Spectating.ShellOutcome objectOutcome = SpNativeSiegeObjectSyncBehavior.ReplayCurrentBaselineToSpectatorPeer(peerId, source);
             global::Spectating.ShellOutcome ladderOutcome = SpNativeSiegeLadderSyncBehavior.ReplayCurrentBaselineToSpectatorPeer(peerId, source);
@@ -719,7 +719,7 @@ namespace TestCommands
             {
                 DeploymentGate.replayedBaselineKeys.Add(replayKey);
             }
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind, (object)objectOutcome.Detail) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count, (object)objectOutcome.WoundedCount) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind, (object)ladderOutcome.Detail) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount, (object)(retry ? 1 : 0)));
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE SIEGE BASELINE] replay summary peerId={0} ", (object)peerId) + "battleId=" + DeploymentGate.CurrentBattleIdForLog() + " source=" + source + " " + string.Format("objectsStatus={0} objectsReason={1} ", (object)objectOutcome.Kind, (object)objectOutcome.Detail) + string.Format("deploymentSlots={0} objects={1} ", (object)objectOutcome.Count, (object)objectOutcome.WoundedCount) + string.Format("laddersStatus={0} laddersReason={1} ", (object)ladderOutcome.Kind, (object)ladderOutcome.Detail) + string.Format("ladders={0} retry={1}", (object)ladderOutcome.HealthyCount, (object)(retry ? 1 : 0)));
         }
 
         /// <summary>
@@ -740,7 +740,7 @@ namespace TestCommands
                 DeploymentGate.deploymentReadyPeers.Add(peerId);
             }
 
-            global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] recovered non-expected spectator scene-open peerId={0} ", (object)peerId) + string.Format("state={0} battleId={1} ", (object)(BattlePeerLoadState)packet.State, (object)(packet.BattleId ?? "(null)")) + "sceneOpened=" + DeploymentGate.FormatPeerIds(DeploymentGate.sceneOpenedPeers) + " deploymentReady=" + DeploymentGate.FormatPeerIds(DeploymentGate.deploymentReadyPeers));
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] recovered non-expected spectator scene-open peerId={0} ", (object)peerId) + string.Format("state={0} battleId={1} ", (object)(BattlePeerLoadState)packet.State, (object)(packet.BattleId ?? "(null)")) + "sceneOpened=" + DeploymentGate.FormatPeerIds(DeploymentGate.sceneOpenedPeers) + " deploymentReady=" + DeploymentGate.FormatPeerIds(DeploymentGate.deploymentReadyPeers));
             if (firstSceneOpen)
             {
                 SpNativeBattleBehavior.ReplayCachedAgentSpawnsToPeer(peerId, "spectator-scene-open-recovery");
@@ -812,7 +812,7 @@ namespace TestCommands
             }
             else
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] skipped DeploymentReady broadcast for spectator-only battleId=" + packet.BattleId);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] skipped DeploymentReady broadcast for spectator-only battleId=" + packet.BattleId);
             }
         }
 
@@ -849,7 +849,7 @@ namespace TestCommands
             {
                 DeploymentGate.deploymentStartSentPeers.Add(peerId);
             }
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] broadcast DeploymentStart battleId=" + packet.BattleId + " " + string.Format("sendGameplay={0} targets={1} ", DeploymentGate.sendDeploymentToGameplayClients ? 1 : 0, (object)targets) + DeploymentGate.DescribePeerState());
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] broadcast DeploymentStart battleId=" + packet.BattleId + " " + string.Format("sendGameplay={0} targets={1} ", DeploymentGate.sendDeploymentToGameplayClients ? 1 : 0, (object)targets) + DeploymentGate.DescribePeerState());
         }
 
         /// <summary>
@@ -865,7 +865,7 @@ namespace TestCommands
             }
             if (DeploymentGate.deploymentReleased)
             {
-                global::Diagnostics.DiagnosticLog2.D("[SPNATIVE DEPLOY] ignored duplicate FinishDeployment release reason=" + reason);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE DEPLOY] ignored duplicate FinishDeployment release reason=" + reason);
                 return;
             }
 
@@ -873,12 +873,12 @@ namespace TestCommands
             {
                 DeploymentGate.deploymentReleased = true;
                 DeploymentGate.allowNextFinishDeployment = true;
-                global::Diagnostics.DiagnosticLog2.D("[SPNATIVE DEPLOY] invoking vanilla FinishDeployment reason=" + reason);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE DEPLOY] invoking vanilla FinishDeployment reason=" + reason);
                 controller.FinishDeployment();
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[SPNATIVE DEPLOY] vanilla FinishDeployment failed reason={0}: {1}", (object)reason, (object)ex));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[SPNATIVE DEPLOY] vanilla FinishDeployment failed reason={0}: {1}", (object)reason, (object)ex));
             }
             finally
             {
@@ -924,7 +924,7 @@ namespace TestCommands
             }
 
             DeploymentGate.lastBlockedLogSecond = second;
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] Begin Mission blocked; " + string.Format("hostReady={0} clientReady={1} ", (object)DeploymentGate.hostReady, (object)DeploymentGate.clientReady) + string.Format("clicks={0}/{1} battleId={2} ", (object)clicks, (object)DeploymentGate.ForceStartClickThreshold, (object)DeploymentGate.CurrentBattleIdForLog()) + "missingPeers=" + DeploymentGate.DescribeMissingPeers() + " missingSpectators=" + DeploymentGate.DescribeMissingSpectators() + " " + DeploymentGate.DescribePeerState());
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] Begin Mission blocked; " + string.Format("hostReady={0} clientReady={1} ", (object)DeploymentGate.hostReady, (object)DeploymentGate.clientReady) + string.Format("clicks={0}/{1} battleId={2} ", (object)clicks, (object)DeploymentGate.ForceStartClickThreshold, (object)DeploymentGate.CurrentBattleIdForLog()) + "missingPeers=" + DeploymentGate.DescribeMissingPeers() + " missingSpectators=" + DeploymentGate.DescribeMissingSpectators() + " " + DeploymentGate.DescribePeerState());
         }
 
         private static string DescribePeerState()
@@ -956,7 +956,7 @@ namespace TestCommands
                                      select id).ToArray();
                     if (gameplayPeers.Length != 0)
                     {
-                        global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE DEPLOY] recovered gameplay expected peers from connected peers peers=" + DeploymentGate.FormatPeerIds(new HashSet<int>(gameplayPeers)));
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE DEPLOY] recovered gameplay expected peers from connected peers peers=" + DeploymentGate.FormatPeerIds(new HashSet<int>(gameplayPeers)));
                     }
                 }
 
@@ -991,7 +991,7 @@ namespace TestCommands
             DeploymentGate.replayedBaselineKeys.Remove(DeploymentGate.BaselineReplayKey(peerId));
             if (wasExpected)
             {
-                global::Diagnostics.DiagnosticLog2.D(string.Format("[HOST SPNATIVE DEPLOY] removed expected peer peerId={0} ", (object)peerId) + "reason=" + reason + " missingPeers=" + DeploymentGate.DescribeMissingPeers() + " expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST SPNATIVE DEPLOY] removed expected peer peerId={0} ", (object)peerId) + "reason=" + reason + " missingPeers=" + DeploymentGate.DescribeMissingPeers() + " expectedPeers=" + DeploymentGate.FormatPeerIds(DeploymentGate.expectedPeers));
                 if (CoopSession.IsHost && DeploymentGate.hostClickedReady && !DeploymentGate.ShouldBlockStart() && (object)DeploymentGate.deploymentController != null)
                 {
                     DeploymentGate.BroadcastDeploymentStart();

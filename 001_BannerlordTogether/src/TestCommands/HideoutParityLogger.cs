@@ -77,7 +77,7 @@ namespace TestCommands
                     + $"attackerSample=[{string.Join(",", attackerSample)}] "
                     + $"defenderSample=[{string.Join(",", defenderSample)}]";
 
-                Diagnostics.DiagnosticLog2.D(summary);
+                Diagnostics.DiagnosticLog2.WriteLine(summary);
             }
             catch { }
         }

@@ -35,7 +35,7 @@ namespace TestCommands
                 if (settlement?.Hideout != null)
                     return BuildHideoutSceneIdentity(d, e, settlement);
 
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] Cannot build hideout scene identity: encounterSettlement=" + (PlayerEncounter.EncounterSettlement?.StringId ?? "none") + " mapEventSettlement=" + (d.MapEventSettlement?.StringId ?? "none"));
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] Cannot build hideout scene identity: encounterSettlement=" + (PlayerEncounter.EncounterSettlement?.StringId ?? "none") + " mapEventSettlement=" + (d.MapEventSettlement?.StringId ?? "none"));
             }
 
             LogSceneIdentitySource(d, e);
@@ -53,7 +53,7 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] Scene resolution failed, using fallback: " + ex.Message);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] Scene resolution failed, using fallback: " + ex.Message);
             }
 
             int terrainType = (int)Campaign.Current.MapSceneWrapper.GetFaceTerrainType(MobileParty.MainParty.CurrentNavigationFace);
@@ -96,7 +96,7 @@ namespace TestCommands
                 missionKind = SpNativeMissionKind.SiegeWithDeployment;
                 settlementId = siegeSettlement.StringId ?? "";
                 sceneName = identityScene;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE SIEGE] Built SiegeSceneIdentity battleId=" + e + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE SIEGE] Built SiegeSceneIdentity battleId=" + e + " " +
                     $"settlement={settlementId} scene={sceneName} wallLevel={sceneUpgradeLevel} " +
                     $"playerSide={d.PlayerSide} hasTower={(hasAnySiegeTower ? 1 : 0)} " +
                     $"wallSections={wallHitPoints.Length} " +
@@ -108,7 +108,7 @@ namespace TestCommands
                 missionKind = SpNativeMissionKind.SiegeLordsHall;
                 settlementId = siegeSettlement.StringId ?? "";
                 sceneName = identityScene;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE KEEP] Built SiegeLordsHallSceneIdentity battleId=" + e + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE KEEP] Built SiegeLordsHallSceneIdentity battleId=" + e + " " +
                     $"settlement={settlementId} scene={sceneName} wallLevel={sceneUpgradeLevel} " +
                     $"selectedTypes={hideoutTroopCharacterIds.Length} selectedTotal={hideoutTroopCounts.Sum()} " +
                     $"defenderTypes={lordsHallDefenderTroopCharacterIds.Length} defenderTotal={lordsHallDefenderTroopCounts.Sum()}");
@@ -118,17 +118,17 @@ namespace TestCommands
                 missionKind = SpNativeMissionKind.VillageBattle;
                 settlementId = villageBattleSettlement.StringId ?? "";
                 sceneName = villageScene;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE VILLAGE] Built VillageBattle SceneIdentity battleId=" + e + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE VILLAGE] Built VillageBattle SceneIdentity battleId=" + e + " " +
                     $"settlement={settlementId} scene={sceneName} upgradeLevel={sceneUpgradeLevel} " +
                     $"eventType={d.EventType} isRaid={(d.IsRaid ? 1 : 0)} playerSide={d.PlayerSide}");
             }
             else if (d.EventType == MapEvent.BattleTypes.Siege || d.IsSiegeAssault)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE SIEGE] Siege identity fallback to field battle battleId=" + e + ": " + identityReason);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE SIEGE] Siege identity fallback to field battle battleId=" + e + ": " + identityReason);
             }
             else if (d.IsRaid || (d.MapEventSettlement?.IsVillage ?? false))
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE VILLAGE] Refusing field-battle mission kind for raid/village event " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE VILLAGE] Refusing field-battle mission kind for raid/village event " +
                     $"battleId={e} eventType={d.EventType} isRaid={(d.IsRaid ? 1 : 0)} " +
                     $"settlement={d.MapEventSettlement?.StringId ?? "none"} fieldScene={sceneName} reason={villageBattleReason}. Native village raid fights use StartVillageBattleMission/OpenBattleMission(scene,true).");
                 throw new InvalidOperationException("Cannot start raid/village battle without a village scene identity: " + villageBattleReason);
@@ -153,7 +153,7 @@ namespace TestCommands
                     out mergedSiegeInterruptionReason) == true)
             {
                 isMergedSiegeInterruption = true;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE MERGED-SIEGE INTERRUPT] Field battle handoff battleId=" + e + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE MERGED-SIEGE INTERRUPT] Field battle handoff battleId=" + e + " " +
                     $"sourceEvent={d.EventType} settlement={mergedSiegeInterruptionSettlementId} " +
                     $"clientParticipates={(mergedSiegeInterruptionClientParticipates ? 1 : 0)} " +
                     "reason=" + mergedSiegeInterruptionReason);
@@ -163,7 +163,7 @@ namespace TestCommands
                 SiegeSyncBehavior.IsMergedSiegeFieldInterruptionSource(d.EventType))
             {
                 // A merged siege is active but no interruption context was found for this field battle.
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE MERGED-SIEGE INTERRUPT] MetadataSkipped battleId=" + e + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE MERGED-SIEGE INTERRUPT] MetadataSkipped battleId=" + e + " " +
                     $"sourceEvent={d.EventType} settlement={d.MapEventSettlement?.StringId ?? "none"} " +
                     $"playerSide={d.PlayerSide} " +
                     $"attackerLeader={d.AttackerSide?.LeaderParty?.MobileParty?.StringId ?? "none"} " +
@@ -182,10 +182,10 @@ namespace TestCommands
             BattlePartyRef[] attackerComposition = BuildSideComposition(d.AttackerSide, attackerManifest, "attacker");
             BattlePartyRef[] defenderComposition = BuildSideComposition(d.DefenderSide, defenderManifest, "defender", lordsHallFullRosters, siegeSettlement);
             string joined = string.Join(",", CoopSession.GhostPartyIds);
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] GhostPartyIds=[" + joined + "]");
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] AttackerPartyIds=[" + string.Join(",", attackerManifest.Select(new Func<string, string>(DisplayPartyId))) + "]");
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] DefenderPartyIds=[" + string.Join(",", defenderManifest.Select(new Func<string, string>(DisplayPartyId))) + "]");
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] CompositionManifest battleId=" + e + " " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] GhostPartyIds=[" + joined + "]");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] AttackerPartyIds=[" + string.Join(",", attackerManifest.Select(new Func<string, string>(DisplayPartyId))) + "]");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] DefenderPartyIds=[" + string.Join(",", defenderManifest.Select(new Func<string, string>(DisplayPartyId))) + "]");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] CompositionManifest battleId=" + e + " " +
                 $"attackerParties={attackerComposition.Length} attackerHealthy={attackerComposition.Sum(x => x.HealthyCount)} " +
                 $"defenderParties={defenderComposition.Length} defenderHealthy={defenderComposition.Sum(x => x.HealthyCount)}");
             global::Spectating.AgentTelemetry.A("HOST", e, "build-send", "attacker", attackerManifest, attackerComposition);
@@ -462,7 +462,7 @@ namespace TestCommands
                 // OpenLordsHallMission reads through BuildPacketRoster.
                 TroopRoster selectedAttackers = SelectLordsHallAttackers(mapEvent, requestedTotal);
                 CollectRosterTypes(selectedAttackers, out attackerTroopIds, out attackerTroopCounts);
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE KEEP] LordsHall roster battle=" + (mapEvent.StringId ?? "none") + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE KEEP] LordsHall roster battle=" + (mapEvent.StringId ?? "none") + " " +
                     $"defenderPriority={rosterTotal} attackerCap={requestedTotal} " +
                     $"selectedTotal={selectedAttackers.TotalManCount} defenderSelectedTotal={defenderTroopCounts.Sum()}");
                 reason = "ok";
@@ -563,8 +563,8 @@ namespace TestCommands
             SceneAtmosphereSnapshot atmosphereSnapshot = default;
             bool hasAtmosphere = TryCaptureAtmosphere("hideout", out timeOfDay, out rainDensity, out snowDensity, out atmosphereSnapshot);
             string joined = string.Join(",", CoopSession.GhostPartyIds);
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] GhostPartyIds=[" + joined + "]");
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] settlement=" + (f?.StringId ?? "?") + " scene='" + sceneName + "' " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] GhostPartyIds=[" + joined + "]");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] settlement=" + (f?.StringId ?? "?") + " scene='" + sceneName + "' " +
                 $"hostIsAttacker={hostIsAttacker} attacker=[{string.Join(",", attackerManifest.Select(new Func<string, string>(DisplayPartyId)))}] " +
                 "defender=[" + string.Join(",", defenderManifest.Select(new Func<string, string>(DisplayPartyId))) + "]");
             CollectHealthyRosterTypes(HideoutCoopMenuBehavior.PendingMergedHideoutTroops, out string[] troopIds, out int[] troopCounts);
@@ -606,7 +606,7 @@ namespace TestCommands
                 rainDensity = atmosphere.RainInfo.Density;
                 snowDensity = atmosphere.SnowInfo.Density;
                 snapshot = global::Spectating.AtmosphereSync.ToSnapshot(atmosphere);
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE WEATHER] Captured " + context + " atmosphere " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE WEATHER] Captured " + context + " atmosphere " +
                     $"tod={timeOfDay:0.00} rain={rainDensity:0.00} snow={snowDensity:0.00} " +
                     $"fog={snapshot.FogDensity:0.00} season={snapshot.Season} " +
                     "atmo=" + snapshot.AtmosphereName + " interp=" + snapshot.InterpolatedAtmosphereName);
@@ -614,7 +614,7 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE WEATHER] Atmosphere capture failed context=" + context + ": " + ex.Message);
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE WEATHER] Atmosphere capture failed context=" + context + ": " + ex.Message);
                 return false;
             }
         }
@@ -693,7 +693,7 @@ namespace TestCommands
             }
             troopIds = ids.ToArray();
             troopCounts = counts.ToArray();
-            global::Diagnostics.DiagnosticLog2.D($"[HOST SPNATIVE HIDEOUT] scene identity carries selected roster types={troopIds.Length} total={troopCounts.Sum()}");
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[HOST SPNATIVE HIDEOUT] scene identity carries selected roster types={troopIds.Length} total={troopCounts.Sum()}");
         }
 
         // The hideout battle is fought in the hideout_center location scene, not in the settlement's outer scene.
@@ -705,9 +705,9 @@ namespace TestCommands
                 string direct = settlement?.LocationComplex?.GetLocationWithId("hideout_center")?.GetSceneName(0);
                 if (!string.IsNullOrEmpty(direct))
                     return direct;
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] hideout_center location/scene missing for '" + (settlement?.StringId ?? "?") + "'");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] hideout_center location/scene missing for '" + (settlement?.StringId ?? "?") + "'");
             }
-            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] Scene resolution failed: " + ex.Message); }
+            catch (Exception ex) { global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] Scene resolution failed: " + ex.Message); }
             // Fixed fallback scene used when the hideout_center lookup fails or throws.
             return "hideout_sea_a";
         }
@@ -721,7 +721,7 @@ namespace TestCommands
             // On the host, a roster chosen in the hideout menu overrides the merge below.
             if (CoopSession.IsHost && pendingHost != null && pendingHost.TotalManCount > 0)
             {
-                global::Diagnostics.DiagnosticLog2.D($"[{roleTag} SPNATIVE HIDEOUT] using MENU-2 chosen roster types={pendingHost.GetTroopRoster()?.Count ?? 0} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[{roleTag} SPNATIVE HIDEOUT] using MENU-2 chosen roster types={pendingHost.GetTroopRoster()?.Count ?? 0} " +
                     $"total={pendingHost.TotalManCount}");
                 return pendingHost.ToFlattenedRoster();
             }
@@ -734,7 +734,7 @@ namespace TestCommands
                     .GetMaximumTroopCountForHideoutMission(main, true));
             }
             catch (Exception ex)
-            { global::Diagnostics.DiagnosticLog2.D($"[{roleTag} SPNATIVE HIDEOUT] max-troop model failed, using 1: " + ex.Message); }
+            { global::Diagnostics.DiagnosticLog2.WriteLine($"[{roleTag} SPNATIVE HIDEOUT] max-troop model failed, using 1: " + ex.Message); }
 
             var attackerParties = new List<MobileParty>();
             if (d?.AttackerSide != null)
@@ -762,11 +762,11 @@ namespace TestCommands
                 TroopRoster taken = MobilePartyHelper.GetStrongestAndPriorTroops(party, perPartyCap, isMain);
                 if (taken != null)
                     roster.Add(taken);
-                global::Diagnostics.DiagnosticLog2.D($"[{roleTag} SPNATIVE HIDEOUT] merged-roster party='{party.StringId}' isMain={isMain} " +
+                global::Diagnostics.DiagnosticLog2.WriteLine($"[{roleTag} SPNATIVE HIDEOUT] merged-roster party='{party.StringId}' isMain={isMain} " +
                     $"took={taken?.TotalManCount ?? 0}");
             }
 
-            global::Diagnostics.DiagnosticLog2.D($"[{roleTag} SPNATIVE HIDEOUT] merged playerTroops parties={attackerParties.Count} perParty={perPartyCap} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[{roleTag} SPNATIVE HIDEOUT] merged playerTroops parties={attackerParties.Count} perParty={perPartyCap} " +
                 $"maxTotal={maxTroops} total={roster.TotalManCount}");
             // Null makes the native opener use its own default roster.
             return roster.TotalManCount > 0 ? roster.ToFlattenedRoster() : null;
@@ -841,7 +841,7 @@ namespace TestCommands
             // with the party ids.
             if (index != manifest.Length)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] Composition manifest marker count mismatch side=" + role + " " +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] Composition manifest marker count mismatch side=" + role + " " +
                     $"markers={manifest.Length} refs={refs.Count} consumed={index}");
             }
 
@@ -860,14 +860,14 @@ namespace TestCommands
                 // is dropped rather than given an id the peers never received.
                 if (index >= manifest.Length)
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": composition marker overflow side=" + role + " " + $"marker={DisplayPartyId(text)} markers={manifest.Length}");
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": composition marker overflow side=" + role + " " + $"marker={DisplayPartyId(text)} markers={manifest.Length}");
                     return;
                 }
 
                 string expected = manifest[index++];
                 if (!string.Equals(text, expected, StringComparison.Ordinal))
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": composition marker mismatch side=" + role + " expected=" + DisplayPartyId(expected) + " actual=" + DisplayPartyId(text));
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": composition marker mismatch side=" + role + " expected=" + DisplayPartyId(expected) + " actual=" + DisplayPartyId(text));
                     // The manifest id wins over the freshly encoded one, so the ref carries the
                     // same marker as the id list sent beside it.
                     text = expected;
@@ -892,7 +892,7 @@ namespace TestCommands
 
             if (logSkip)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE SIEGE GUARD] Skip unsafe defender party settlement=" + (siegeSettlement?.StringId ?? "none") +
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE SIEGE GUARD] Skip unsafe defender party settlement=" + (siegeSettlement?.StringId ?? "none") +
                     " trace=" + trace + " reason=" + reason + " party=" + global::Spectating.ShellGuard.DescribeParty(party?.MobileParty));
             }
             return true;
@@ -911,7 +911,7 @@ namespace TestCommands
         {
             if (party == null)
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": party is null");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": party is null");
                 return null;
             }
 
@@ -919,7 +919,7 @@ namespace TestCommands
             string text2 = party.Name?.ToString() ?? "?";
             bool flag = !string.IsNullOrEmpty(text) && CoopSession.GhostPartyIds.Contains(text);
             bool flag2 = party == PartyBase.MainParty;
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": name='" + text2 + "' mobileId='" + text + "' " + $"isGhost={flag} isHostMainParty={flag2}");
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": name='" + text2 + "' mobileId='" + text + "' " + $"isGhost={flag} isHostMainParty={flag2}");
             if (flag2)
             {
                 // The host's own main party always maps to the fixed host marker, checked before
@@ -931,7 +931,7 @@ namespace TestCommands
             {
                 // Parties without a MobileParty id are left out of the manifest entirely, so the
                 // list can be shorter than the side's party count.
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": non-mobile party omitted from SceneIdentity roster");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": non-mobile party omitted from SceneIdentity roster");
                 return null;
             }
 
@@ -946,7 +946,7 @@ namespace TestCommands
             WorldPartyKind kind;
             if (WorldPartySyncBehavior.TryGetWorldPartyIdentity(party.MobileParty, out syncId, out kind))
             {
-                global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] " + traceLabel + ": emitting world-party marker " + $"syncId={syncId} kind={kind} fallback={text}");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] " + traceLabel + ": emitting world-party marker " + $"syncId={syncId} kind={kind} fallback={text}");
                 // A party known to world-party sync is sent as a sync marker; its StringId is kept
                 // inside the marker as a fallback.
                 return PartyStandInMarkers.WorldParty(syncId, kind, text);
@@ -958,7 +958,7 @@ namespace TestCommands
         // Host: opens the native mission that matches the packet's mission kind.
         public static void DispatchOpenMission(SceneIdentityPacket d)
         {
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] OpenMission dispatch battleId=" + d.BattleId + " " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] OpenMission dispatch battleId=" + d.BattleId + " " +
                 $"missionKind={(SpNativeMissionKind)d.MissionKind} scene={d.SceneName ?? ""} " +
                 "settlement=" + d.SettlementId);
             // Mission kind values used here: 1 is siege, 2 hideout, 3 keep, 4 village; anything
@@ -990,7 +990,7 @@ namespace TestCommands
                 }
                 catch (Exception exExact)
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] merged-roster build failed, using MainParty default: " + exExact.Message);
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] merged-roster build failed, using MainParty default: " + exExact.Message);
                 }
                 Mission hideoutMission = null;
 
@@ -1003,7 +1003,7 @@ namespace TestCommands
                     Location ambushLoc = Settlement.Find(ambushSettlementId)?.LocationComplex?.GetLocationWithId("hideout_center");
                     if (ambushLoc == null)
                     {
-                        global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] ambush fallback to assault: missing hideout_center Location for settlement='" + ambushSettlementId + "'");
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] ambush fallback to assault: missing hideout_center Location for settlement='" + ambushSettlementId + "'");
                     }
                     else
                     {
@@ -1016,7 +1016,7 @@ namespace TestCommands
                         {
                             // Clients may already be running the ambush, so the battle is aborted for
                             // everyone and the campaign state restored instead of falling back to an assault.
-                            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE HIDEOUT] OpenHideoutAmbushMission THREW; ABORTING (cannot diverge to assault while client runs ambush). settlement='" + ambushSettlementId + "' scene='" + d.SceneName + "' " + $"exception={exAmbush.GetBaseException()}");
+                            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE HIDEOUT] OpenHideoutAmbushMission THREW; ABORTING (cannot diverge to assault while client runs ambush). settlement='" + ambushSettlementId + "' scene='" + d.SceneName + "' " + $"exception={exAmbush.GetBaseException()}");
                             try { InformationManager.DisplayMessage(new InformationMessage("[BT] Sneak-in failed to open; aborting battle: " + exAmbush.GetBaseException().Message, new Color(1f, 0.4f, 0.4f, 1f))); } catch { }
                             SpNativeBattleBehavior.BroadcastBattleAbort(
                                 d.BattleId,
@@ -1045,7 +1045,7 @@ namespace TestCommands
             }
 
             MissionInitializerRecord rec = global::Spectating.AtmosphereSync.CreateInitializerRecord(d);
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] OpenBattleMission(field) battleId=" + d.BattleId + " " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] OpenBattleMission(field) battleId=" + d.BattleId + " " +
                 $"scene={d.SceneName ?? ""} missionKind={(SpNativeMissionKind)d.MissionKind}");
             // Field battles open from the initializer record built from the packet's terrain, seed
             // and weather values, so peers match.
@@ -1070,7 +1070,7 @@ namespace TestCommands
             if (settlement?.IsVillage != true)
                 throw new InvalidOperationException("Village battle settlement was missing or not a village: " + d.SettlementId);
 
-            global::Diagnostics.DiagnosticLog2.D("[" + roleTag.ToUpperInvariant() + " SPNATIVE VILLAGE] OpenBattleMission(village,true) battleId=" + d.BattleId +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + roleTag.ToUpperInvariant() + " SPNATIVE VILLAGE] OpenBattleMission(village,true) battleId=" + d.BattleId +
                 " settlement=" + d.SettlementId + " " +
                 $"scene={d.SceneName ?? ""} upgradeLevel={d.SceneUpgradeLevel}");
             Mission m = CampaignMission.OpenBattleMission(d.SceneName, true) as Mission;
@@ -1079,7 +1079,7 @@ namespace TestCommands
 
         private static void LogSceneIdentitySource(MapEvent d, string e)
         {
-            global::Diagnostics.DiagnosticLog2.D("[HOST SPNATIVE] BuildSceneIdentity source battleId=" + e + " " +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] BuildSceneIdentity source battleId=" + e + " " +
                 $"mapEvent={d.StringId ?? "none"} type={d.EventType} isRaid={(d.IsRaid ? 1 : 0)} " +
                 "settlement=" + (d.MapEventSettlement?.StringId ?? "none") + " " +
                 $"playerSide={d.PlayerSide} attackerLeader={d.AttackerSide?.LeaderParty?.MobileParty?.StringId ?? "none"} " +
@@ -1103,7 +1103,7 @@ namespace TestCommands
             if (!ValidateSiegeMissionOpen(d, roleTag, true, selectedRoster, out string preflightReason))
                 AbortMissionOpen(d, roleTag, "keep", preflightReason);
 
-            global::Diagnostics.DiagnosticLog2.D("[" + roleTag.ToUpperInvariant() + " SPNATIVE KEEP] OpenSiegeLordsHallFightMission battleId=" + d.BattleId +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + roleTag.ToUpperInvariant() + " SPNATIVE KEEP] OpenSiegeLordsHallFightMission battleId=" + d.BattleId +
                 " settlement=" + d.SettlementId + " " +
                 $"scene={d.SceneName ?? ""} selected={(selectedRoster != null ? selectedRoster.Troops.Count<CharacterObject>() : 0)}");
 
@@ -1134,7 +1134,7 @@ namespace TestCommands
                 CharacterObject character = objects?.GetObject<CharacterObject>(id);
                 if (character == null)
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[SPNATIVE SELECTED TROOPS] skipped missing character source=" + trace + " id='" + id + "'");
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE SELECTED TROOPS] skipped missing character source=" + trace + " id='" + id + "'");
                     continue;
                 }
 
@@ -1142,7 +1142,7 @@ namespace TestCommands
                 total += count;
             }
 
-            global::Diagnostics.DiagnosticLog2.D($"[SPNATIVE SELECTED TROOPS] built source={trace} types={d.HideoutTroopCharacterIds.Length} total={total}");
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[SPNATIVE SELECTED TROOPS] built source={trace} types={d.HideoutTroopCharacterIds.Length} total={total}");
             // Null when nothing resolved, so callers can fall back.
             return total > 0 ? flattened : null;
         }
@@ -1180,7 +1180,7 @@ namespace TestCommands
                 AbortMissionOpen(d, roleTag, "wall", siegeReason);
             }
 
-            global::Diagnostics.DiagnosticLog2.D("[" + roleTag.ToUpperInvariant() + " SPNATIVE SIEGE] OpenSiegeMissionWithDeployment battleId=" + d.BattleId +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + roleTag.ToUpperInvariant() + " SPNATIVE SIEGE] OpenSiegeMissionWithDeployment battleId=" + d.BattleId +
                 " settlement=" + d.SettlementId + " scene=" + d.SceneName + " " +
                 $"isPlayerAttacker={(isPlayerAttacker ? 1 : 0)} wallLevel={d.SceneUpgradeLevel} " +
                 $"walls={wallHitPoints.Length} attackerEngines={FormatSiegeWeapons(localAttackerEngines)} " +
@@ -1450,7 +1450,7 @@ namespace TestCommands
         {
             string detail = "phase=" + phase + ";role=" + roleTag + ";battleId=" + d.BattleId +
                 ";settlement=" + d.SettlementId + ";reason=" + reason;
-            global::Diagnostics.DiagnosticLog2.D("[" + (roleTag ?? "").ToUpperInvariant() +
+            global::Diagnostics.DiagnosticLog2.WriteLine("[" + (roleTag ?? "").ToUpperInvariant() +
                 " SPNATIVE SIEGE GUARD] Abort before native siege mission open " + detail);
             // Marks the rejection before throwing, so the open is recorded as refused even though
             // the exception ends the call here.
@@ -1487,7 +1487,7 @@ namespace TestCommands
                 var type = FindSiegeEngineType(entry.SiegeEngineTypeId ?? "");
                 if (type == null)
                 {
-                    global::Diagnostics.DiagnosticLog2.D("[SPNATIVE SIEGE] Skipped packet siege engine trace=" + source +
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[SPNATIVE SIEGE] Skipped packet siege engine trace=" + source +
                         " type=" + entry.SiegeEngineTypeId + " reason=unresolved");
                     continue;
                 }

@@ -330,7 +330,7 @@ namespace TestCommands
             SyncIdsByPartyId[party.StringId] = syncId;
             // A fresh registration supersedes any pending record left under the same id.
             _ = PendingEntries.Remove(syncId);
-            Diagnostics.DiagnosticLog2.B($"[WORLDPARTY] register syncId={syncId} kind={partyKind} debug={state.DebugLabel} party={party.StringId}");
+            Diagnostics.DiagnosticLog2.WriteLine($"[WORLDPARTY] register syncId={syncId} kind={partyKind} debug={state.DebugLabel} party={party.StringId}");
             return true;
         }
 
@@ -556,7 +556,7 @@ namespace TestCommands
             registeredParty.DebugLabel = BuildPartyDebugLabel(party);
             EntriesBySyncId[syncId] = registeredParty;
             SyncIdsByPartyId[party.StringId] = syncId;
-            Diagnostics.DiagnosticLog2.B($"[WORLDPARTY] repair syncId={syncId} kind={registeredParty.Kind} party={party.StringId} debug={registeredParty.DebugLabel}");
+            Diagnostics.DiagnosticLog2.WriteLine($"[WORLDPARTY] repair syncId={syncId} kind={registeredParty.Kind} party={party.StringId} debug={registeredParty.DebugLabel}");
             return party;
         }
 

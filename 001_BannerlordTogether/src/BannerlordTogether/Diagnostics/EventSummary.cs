@@ -71,7 +71,7 @@ namespace BannerlordTogether.Diagnostics
 
             if (line != null)
             {
-                global::Diagnostics.DiagnosticLog2.B(line);
+                global::Diagnostics.DiagnosticLog2.WriteLine(line);
             }
         }
 

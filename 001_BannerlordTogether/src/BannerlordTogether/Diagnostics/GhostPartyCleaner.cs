@@ -22,13 +22,13 @@ internal static class GhostPartyCleaner
 	{
 		if (party == null)
 		{
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PartyCleanupState marker=" + marker + " source=" + source + " party=none");
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PartyCleanupState marker=" + marker + " source=" + source + " party=none");
 			return;
 		}
 		string partyId = ReadText(() => party.StringId, "");
 		Hero leaderHero = ReadOrNull(() => party.LeaderHero);
 		Hero owner = ReadOrNull(() => GetPartyOwner(party));
-		global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PartyCleanupState marker=" + marker + " source=" + source + " " + $"party={partyId} active={ReadFlag(() => party.IsActive)} visible={ReadFlag(() => party.IsVisible)} " + $"inspected={ReadFlag(() => party.IsInspected)} leader={ReadText(() => leaderHero?.StringId)} " + "leaderState=" + ReadText(() => leaderHero?.HeroState.ToString(), "none") + " leaderClan=" + ReadText(() => leaderHero?.Clan?.StringId, "none") + " leaderCulture=" + ReadText(() => leaderHero?.Culture?.StringId ?? leaderHero?.CharacterObject?.Culture?.StringId, "none") + " owner=" + ReadText(() => owner?.StringId) + " ownerCulture=" + ReadText(() => owner?.Culture?.StringId ?? owner?.CharacterObject?.Culture?.StringId, "none") + " partyCulture=" + GetPartyCultureId(party) + " faction=" + ReadText(() => party.MapFaction?.StringId, "none") + " " + $"mapEvent={ReadFlag(() => party.MapEvent != null)} mapEventSide={ReadFlag(() => party.Party?.MapEventSide != null)} " + "currentSettlement=" + ReadText(() => party.CurrentSettlement?.StringId, "none") + " siege=" + ReadText(() => party.SiegeEvent?.BesiegedSettlement?.StringId, "none") + " " + $"memberCount={ReadCount(() => party.MemberRoster?.TotalManCount ?? 0)} memberTypes={ReadCount(() => party.MemberRoster?.Count ?? 0)} " + $"prisonerCount={ReadCount(() => party.PrisonRoster?.TotalManCount ?? 0)} prisonerTypes={ReadCount(() => party.PrisonRoster?.Count ?? 0)} " + $"inAll={ReadFlag(() => Campaign.Current?.MobileParties.Contains(party) ?? false)} ghostId={((CoopSession.GhostPartyIds.Contains(partyId)) ? 1 : 0)} " + $"projectionId={((CoopSession.SpectatorProjectionPartyIds.Contains(partyId)) ? 1 : 0)}");
+		global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PartyCleanupState marker=" + marker + " source=" + source + " " + $"party={partyId} active={ReadFlag(() => party.IsActive)} visible={ReadFlag(() => party.IsVisible)} " + $"inspected={ReadFlag(() => party.IsInspected)} leader={ReadText(() => leaderHero?.StringId)} " + "leaderState=" + ReadText(() => leaderHero?.HeroState.ToString(), "none") + " leaderClan=" + ReadText(() => leaderHero?.Clan?.StringId, "none") + " leaderCulture=" + ReadText(() => leaderHero?.Culture?.StringId ?? leaderHero?.CharacterObject?.Culture?.StringId, "none") + " owner=" + ReadText(() => owner?.StringId) + " ownerCulture=" + ReadText(() => owner?.Culture?.StringId ?? owner?.CharacterObject?.Culture?.StringId, "none") + " partyCulture=" + GetPartyCultureId(party) + " faction=" + ReadText(() => party.MapFaction?.StringId, "none") + " " + $"mapEvent={ReadFlag(() => party.MapEvent != null)} mapEventSide={ReadFlag(() => party.Party?.MapEventSide != null)} " + "currentSettlement=" + ReadText(() => party.CurrentSettlement?.StringId, "none") + " siege=" + ReadText(() => party.SiegeEvent?.BesiegedSettlement?.StringId, "none") + " " + $"memberCount={ReadCount(() => party.MemberRoster?.TotalManCount ?? 0)} memberTypes={ReadCount(() => party.MemberRoster?.Count ?? 0)} " + $"prisonerCount={ReadCount(() => party.PrisonRoster?.TotalManCount ?? 0)} prisonerTypes={ReadCount(() => party.PrisonRoster?.Count ?? 0)} " + $"inAll={ReadFlag(() => Campaign.Current?.MobileParties.Contains(party) ?? false)} ghostId={((CoopSession.GhostPartyIds.Contains(partyId)) ? 1 : 0)} " + $"projectionId={((CoopSession.SpectatorProjectionPartyIds.Contains(partyId)) ? 1 : 0)}");
 	}
 
 	/// <summary>
@@ -56,7 +56,7 @@ internal static class GhostPartyCleaner
 		}
 		catch (Exception ex)
 		{
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy map-event-side clear failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex.GetType().Name + ": " + ex.GetBaseException().Message);
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy map-event-side clear failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex.GetType().Name + ": " + ex.GetBaseException().Message);
 		}
 		try
 		{
@@ -70,7 +70,7 @@ internal static class GhostPartyCleaner
 		}
 		catch (Exception ex2)
 		{
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy leave-settlement failed marker=" + marker + " source=" + source + " party=" + partyId + " settlement=" + ReadText(() => party.CurrentSettlement?.StringId, "none") + " error=" + ex2.GetType().Name + ": " + ex2.GetBaseException().Message);
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy leave-settlement failed marker=" + marker + " source=" + source + " party=" + partyId + " settlement=" + ReadText(() => party.CurrentSettlement?.StringId, "none") + " error=" + ex2.GetType().Name + ": " + ex2.GetBaseException().Message);
 			// Falls back to nulling the settlement directly when the leave action throws.
 			try
 			{
@@ -79,7 +79,7 @@ internal static class GhostPartyCleaner
 			}
 			catch (Exception ex3)
 			{
-				global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy settlement clear failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex3.GetType().Name + ": " + ex3.GetBaseException().Message);
+				global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy settlement clear failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex3.GetType().Name + ": " + ex3.GetBaseException().Message);
 			}
 		}
 		try
@@ -91,7 +91,7 @@ internal static class GhostPartyCleaner
 		}
 		catch (Exception ex4)
 		{
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy hide failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex4.GetType().Name + ": " + ex4.GetBaseException().Message);
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy hide failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex4.GetType().Name + ": " + ex4.GetBaseException().Message);
 		}
 		try
 		{
@@ -105,9 +105,9 @@ internal static class GhostPartyCleaner
 		}
 		catch (Exception ex5)
 		{
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy ai-hold failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex5.GetType().Name + ": " + ex5.GetBaseException().Message);
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy ai-hold failed marker=" + marker + " source=" + source + " party=" + partyId + " error=" + ex5.GetType().Name + ": " + ex5.GetBaseException().Message);
 		}
-		global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] PrepareDestroy marker=" + marker + " source=" + source + " " + $"party={partyId} mapEventSideCleared={mapEventSideCleared} settlementCleared={settlementCleared} " + $"hidden={hidden} aiHeld={aiHeld}");
+		global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] PrepareDestroy marker=" + marker + " source=" + source + " " + $"party={partyId} mapEventSideCleared={mapEventSideCleared} settlementCleared={settlementCleared} " + $"hidden={hidden} aiHeld={aiHeld}");
 	}
 
 	/// <summary>
@@ -146,7 +146,7 @@ internal static class GhostPartyCleaner
 			}
 			catch (Exception ex)
 			{
-				global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] DestroyParty failed source=" + source + " party=" + item.StringId + " error=" + ex.GetType().Name + ": " + ex.Message);
+				global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] DestroyParty failed source=" + source + " party=" + item.StringId + " error=" + ex.GetType().Name + ": " + ex.Message);
 			}
 			// Logged after destruction too, so the save log shows whether the party left the
 			// campaign list.
@@ -184,7 +184,7 @@ internal static class GhostPartyCleaner
 				{
 				}
 				leaderCount++;
-				global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] DetachedGhostHero source=" + source + " " + $"hero={ghostLeader.StringId ?? ""} oldClan={oldClanId} state={ghostLeader.HeroState}");
+				global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] DetachedGhostHero source=" + source + " " + $"hero={ghostLeader.StringId ?? ""} oldClan={oldClanId} state={ghostLeader.HeroState}");
 			}
 			foreach (Hero rosterHero in rosterHeroes)
 			{
@@ -237,7 +237,7 @@ internal static class GhostPartyCleaner
 				{
 				}
 				rosterHeroCount++;
-				global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] DetachedGhostRosterHero source=" + source + " " + $"hero={rosterHero.StringId ?? ""} oldClan={oldClanId2} state={rosterHero.HeroState}");
+				global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] DetachedGhostRosterHero source=" + source + " " + $"hero={rosterHero.StringId ?? ""} oldClan={oldClanId2} state={rosterHero.HeroState}");
 			}
 		}
 		// Session ghost state and sync clients are reset only when something was actually
@@ -256,7 +256,7 @@ internal static class GhostPartyCleaner
 			{
 				PacketDispatcher.GetInstance().Reset("ghost-save-cleanup");
 			}
-			global::Diagnostics.DiagnosticLog2.B("[GHOST SAVE] StripGhostPartiesForSave source=" + source + " " + $"parties={list.Count} leaders={leaderCount} rosterHeroes={rosterHeroCount}");
+			global::Diagnostics.DiagnosticLog2.WriteLine("[GHOST SAVE] StripGhostPartiesForSave source=" + source + " " + $"parties={list.Count} leaders={leaderCount} rosterHeroes={rosterHeroCount}");
 			// Runs after the id sets are cleared, so only prefix matches or parties re-registered
 			// since can still be reported here.
 			AuditRemainingGhostParties(source);
@@ -273,7 +273,7 @@ internal static class GhostPartyCleaner
 		List<MobileParty> list = Campaign.Current.MobileParties.Where((MobileParty m) => m != null && (CoopSession.GhostPartyIds.Contains(m.StringId) || CoopSession.SpectatorProjectionPartyIds.Contains(m.StringId) || m.StringId.StartsWith("bt_ghost_", StringComparison.Ordinal))).ToList();
 		if (list.Count != 0)
 		{
-			global::Diagnostics.DiagnosticLog2.B($"[GHOST SAVE] RemainingGhostPartyAudit source={source ?? ""} count={list.Count}");
+			global::Diagnostics.DiagnosticLog2.WriteLine($"[GHOST SAVE] RemainingGhostPartyAudit source={source ?? ""} count={list.Count}");
 			{
 				foreach (MobileParty item in list)
 				{

@@ -102,7 +102,7 @@ namespace BannerlordTogether.Diagnostics
 
             if (str != null)
             {
-                global::Diagnostics.DiagnosticLog2.B(str);
+                global::Diagnostics.DiagnosticLog2.WriteLine(str);
             }
         }
 

@@ -402,7 +402,7 @@ namespace BannerlordTogether.Diagnostics
             {
                 if (logWhenSafe)
                 {
-                    global::Diagnostics.DiagnosticLog2.B(string.Format(
+                    global::Diagnostics.DiagnosticLog2.WriteLine(string.Format(
                         "[SAVE HEALTH] source={0} status=Safe scannedParties={1}",
                         source,
                         report.ScannedParties()));
@@ -411,7 +411,7 @@ namespace BannerlordTogether.Diagnostics
                 return;
             }
 
-            global::Diagnostics.DiagnosticLog2.B(string.Format(
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format(
                     "[SAVE HEALTH] source={0} status={1} ",
                     source,
                     report.Severity()) +
@@ -424,7 +424,7 @@ namespace BannerlordTogether.Diagnostics
             // lines and then omittedFindings=3.
             foreach (var finding in report.Findings().Take(MaxLoggedFindings))
             {
-                global::Diagnostics.DiagnosticLog2.B(string.Format(
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format(
                         "[SAVE HEALTH] source={0} severity={1} ",
                         source,
                         finding.Severity()) +
@@ -436,7 +436,7 @@ namespace BannerlordTogether.Diagnostics
             var omitted = report.Findings().Count - MaxLoggedFindings;
             if (omitted > 0)
             {
-                global::Diagnostics.DiagnosticLog2.B(string.Format(
+                global::Diagnostics.DiagnosticLog2.WriteLine(string.Format(
                     "[SAVE HEALTH] source={0} omittedFindings={1}",
                     source,
                     omitted));

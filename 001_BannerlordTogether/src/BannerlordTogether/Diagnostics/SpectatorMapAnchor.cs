@@ -102,7 +102,7 @@ internal static class SpectatorMapAnchor
 		// Each key logs at most once per five seconds, since anchor packets arrive continuously.
 		if (Throttle.TryAcquire(key, DateTime.UtcNow, ThrottleInterval))
 		{
-			global::Diagnostics.DiagnosticLog2.D(message);
+			global::Diagnostics.DiagnosticLog2.WriteLine(message);
 		}
 	}
 }

@@ -102,7 +102,7 @@ namespace BannerlordTogether.Diagnostics
 
             try
             {
-                global::Diagnostics.DiagnosticLog2.A(level, FormatEventLine(eventName, fields));
+                global::Diagnostics.DiagnosticLog2.Write(level, FormatEventLine(eventName, fields));
             }
             catch (Exception ex)
             {
@@ -137,7 +137,7 @@ namespace BannerlordTogether.Diagnostics
                     return;
                 }
 
-                global::Diagnostics.DiagnosticLog2.A(level, FormatEventLine(eventName, fields));
+                global::Diagnostics.DiagnosticLog2.Write(level, FormatEventLine(eventName, fields));
             }
             catch (Exception ex)
             {
@@ -332,7 +332,7 @@ namespace BannerlordTogether.Diagnostics
 
             try
             {
-                global::Diagnostics.DiagnosticLog2.C(line);
+                global::Diagnostics.DiagnosticLog2.WriteLine(line);
             }
             catch (Exception)
             {

@@ -85,14 +85,14 @@ namespace BannerlordTogether.Diagnostics
                 // Logs only when something changed, so repeated calls stay quiet.
                 if (changedData || changedWarehouses)
                 {
-                    global::Diagnostics.DiagnosticLog2.G(
+                    global::Diagnostics.DiagnosticLog2.WriteLine(
                         $"[WORKSHOP REPAIR] reason={reason} owned={ownedWorkshops.Count} " +
                         $"data={dataSummary} warehouse={warehouseSummary}");
                 }
             }
             catch (Exception ex)
             {
-                global::Diagnostics.DiagnosticLog2.G(
+                global::Diagnostics.DiagnosticLog2.WriteLine(
                     $"[WORKSHOP REPAIR] failed reason={reason} ex={ex.GetType().Name}:{ex.Message}");
             }
         }

@@ -243,7 +243,7 @@ namespace BannerlordTogether.Marriage
                 }
                 clan.Kingdom = null;
                 result = oldKingdomId + "->none";
-                DiagnosticLog2.B("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
+                DiagnosticLog2.WriteLine("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
                 return true;
             }
 
@@ -252,7 +252,7 @@ namespace BannerlordTogether.Marriage
             if (kingdom == null)
             {
                 result = "kingdom-missing:" + snapshot.CultureId;
-                DiagnosticLog2.B("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
+                DiagnosticLog2.WriteLine("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
                 return false;
             }
 
@@ -271,7 +271,7 @@ namespace BannerlordTogether.Marriage
             }
             clan.Kingdom = kingdom;
             result = previousKingdomId + "->" + kingdom.StringId;
-            DiagnosticLog2.B("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
+            DiagnosticLog2.WriteLine("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
             return true;
         }
     }

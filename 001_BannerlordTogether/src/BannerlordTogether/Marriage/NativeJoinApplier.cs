@@ -75,7 +75,7 @@ internal static class NativeJoinApplier
         _clanRenownField?.SetValue(clan, party.Speed);
 
         reason = "applied";
-        global::Diagnostics.DiagnosticLog2.B(
+        global::Diagnostics.DiagnosticLog2.WriteLine(
             "[CLAN-MODE] NativeJoinApplyProbeApplied clan=" + clan.StringId +
             " leader=" + (clan.Leader?.StringId ?? "none") +
             " localHero=" + localHero.StringId +

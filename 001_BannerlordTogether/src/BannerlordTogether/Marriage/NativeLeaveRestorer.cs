@@ -82,7 +82,7 @@ internal static class NativeLeaveRestorer
         reason = "applied";
         // The log includes the snapshot owner slot and hero id so a restore can be matched to its
         // saved record.
-        global::Diagnostics.DiagnosticLog2.B(
+        global::Diagnostics.DiagnosticLog2.WriteLine(
             "[CLAN-MODE] NativeLeaveRestoreProbeApplied clan=" + clan.StringId +
             " leader=" + (clan.Leader?.StringId ?? "none") +
             " localHero=" + localHero.StringId + " " +

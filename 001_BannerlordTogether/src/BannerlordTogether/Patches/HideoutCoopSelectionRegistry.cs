@@ -82,7 +82,7 @@ namespace BannerlordTogether.Patches
             _clientWorking = null;
             _clientWorkingKey = null;
             _mode = SelMode.Host;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HIDEOUT SELECTION BUDGET] registry armed mode=HOST " +
                 $"mainTypes={mainSelection?.Count ?? 0} mainRegular={_hostMainSelection.RegularBudget} " +
                 $"mainIncludesPlayer={includesMainPlayer} mainTotal={_hostMainSelection.TotalBudget} " +
@@ -101,7 +101,7 @@ namespace BannerlordTogether.Patches
             _hostMainSelection = null;
             _hostGhostSelection = null;
             _mode = SelMode.Client;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HIDEOUT SELECTION BUDGET] registry armed mode=CLIENT mergedTypes={merged?.Count ?? 0} " +
                 $"mergedRegular={_clientMerged.RegularBudget} includesPartyPlayer={includesPartyPlayer} " +
                 $"mergedTotalPerParty={_clientMerged.TotalBudget}");
@@ -121,7 +121,7 @@ namespace BannerlordTogether.Patches
             _clientWorking = null;
             _clientWorkingKey = null;
             if (wasActive)
-                DiagnosticLog2.D("[HIDEOUT SELECTION] registry cleared");
+                DiagnosticLog2.WriteLine("[HIDEOUT SELECTION] registry cleared");
         }
         private static SelectionBudget ResolveCap(MapEventParty battleParty, object priorityTroopsKey)
         {
@@ -282,7 +282,7 @@ namespace BannerlordTogether.Patches
                     : (CoopSession.IsClient ? "CLIENT" : "PEER");
                 string pid = battleParty.Party?.MobileParty?.StringId ?? "non-mobile";
                 string unmetSummary = BuildUnmetSummary(budget, playerCap > 0 && !playerEnqueued);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[{label} HIDEOUT SELECTION BUDGET] enqueue party='{pid}' kind={budget.Label} " +
                     $"capTotal={budget.TotalBudget} playerBudget={(budget.IncludesPartyPlayer ? 1 : 0)} " +
                     $"enqueuedPlayer={enqueuedPlayer} enqueuedRegulars={enqueuedRegs} enqueuedTotal={enqueued} " +
@@ -407,7 +407,7 @@ namespace BannerlordTogether.Patches
                 .RecordClientAssaultCheckBattleResolvedSuppression();
             if (DateTime.UtcNow >= _nextLogUtc)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT HIDEOUT BOSS] suppressing regular assault HideoutMissionController.CheckBattleResolved; " +
                     $"host-authoritative hideout bandits own boss phase count={BannerlordTogether.SpNativeBattle.HideoutStageSyncBehavior.ClientAssaultCheckBattleResolvedSuppressions} " +
                     $"battleId={CoopSession.SpNativeBattleId}");
@@ -461,7 +461,7 @@ namespace BannerlordTogether.Patches
             // the assault.
             missionResult = null;
             __result = false;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HIDEOUT KEEP-ALIVE] BattleEndLogic.MissionEnded overridden on host; host hero dead, partner agent alive");
         }
         private static bool IsLocalHostHeroDead(Mission mission)

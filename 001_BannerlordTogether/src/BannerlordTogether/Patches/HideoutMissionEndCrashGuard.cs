@@ -39,7 +39,7 @@ namespace BannerlordTogether.Patches
             {
                 if (CoopSession.IsHost)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[HOST SPNATIVE HIDEOUT END-GUARD] host NRE in " + where +
                         "; propagating and broadcasting abort ex=" + ex.GetBaseException().Message);
                     try
@@ -52,7 +52,7 @@ namespace BannerlordTogether.Patches
                     }
                     catch (Exception e)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             "[HOST SPNATIVE HIDEOUT END-GUARD] abort broadcast failed after " + where +
                             ": " + e.GetBaseException().Message);
                     }
@@ -73,7 +73,7 @@ namespace BannerlordTogether.Patches
             // Swallowed exceptions are logged at most once every 3 seconds.
             if (DateTime.UtcNow >= _nextLogUtc)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE HIDEOUT END-GUARD] swallowed " + where +
                     " NRE on client synthetic encounter " +
                     $"count={SwallowedCount} assaultBossCallbacks={ClientAssaultNativeBossCallbackNreSuppressions} " +
@@ -109,7 +109,7 @@ namespace BannerlordTogether.Patches
                 return false;
             if (DateTime.UtcNow >= _nextBattleAgentBuildLogUtc)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[SPNATIVE HIDEOUT END-GUARD] suppressed " + where +
                     "; mission still ticking after PlayerMapEvent teardown");
                 _nextBattleAgentBuildLogUtc = DateTime.UtcNow.AddSeconds(3);

@@ -26,7 +26,7 @@ namespace BannerlordTogether.Patches
                 return true;
 
             PreserveGhostPartyState(destroyedParty);
-            DiagnosticLog2.B("[RAID] Host: prevented ghost DestroyPartyAction during mirrored client raid party="
+            DiagnosticLog2.WriteLine("[RAID] Host: prevented ghost DestroyPartyAction during mirrored client raid party="
                 + destroyedParty.StringId
                 + " destroyer=" + GetPartyBaseId(destroyerParty)
                 + " settlement=" + (RaidSyncBehavior.Instance?.GetRemoteClientRaidSettlementIdForDebug() ?? "none"));
@@ -71,7 +71,7 @@ namespace BannerlordTogether.Patches
                 return true;
 
             PreserveGhostDuringMirroredRaidDestroyPartyPatch.PreserveGhostPartyState(__instance);
-            DiagnosticLog2.B("[RAID] Host: prevented ghost RemoveParty during mirrored client raid party="
+            DiagnosticLog2.WriteLine("[RAID] Host: prevented ghost RemoveParty during mirrored client raid party="
                 + __instance.StringId
                 + " settlement=" + (RaidSyncBehavior.Instance?.GetRemoteClientRaidSettlementIdForDebug() ?? "none"));
             return false;

@@ -41,7 +41,7 @@ namespace BannerlordTogether.Patches
             var rotHelperType = AccessTools.TypeByName("ROT.HarmonyPatches.Core.FactionHelperPatches");
             if (rotHelperType == null)
             {
-                DiagnosticLog2.H("[ROT CHARACTER] ClanNameGuard skipped reason=rot-factionhelper-patch-not-loaded");
+                DiagnosticLog2.WriteLine("[ROT CHARACTER] ClanNameGuard skipped reason=rot-factionhelper-patch-not-loaded");
                 // A missing third-party mod is treated as success, since there is nothing to
                 // guard.
                 return true;
@@ -52,13 +52,13 @@ namespace BannerlordTogether.Patches
                 .GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static);
             if (target == null || prefix == null)
             {
-                DiagnosticLog2.B("[ROT CHARACTER] ClanNameGuard failed reason=method-not-found");
+                DiagnosticLog2.WriteLine("[ROT CHARACTER] ClanNameGuard failed reason=method-not-found");
                 return false;
             }
 
             harmony.Patch(target, prefix: new HarmonyMethod(prefix));
             _isPatched = true;
-            DiagnosticLog2.B("[ROT CHARACTER] ClanNameGuard applied target=ROT.HarmonyPatches.Core.FactionHelperPatches.Postfix");
+            DiagnosticLog2.WriteLine("[ROT CHARACTER] ClanNameGuard applied target=ROT.HarmonyPatches.Core.FactionHelperPatches.Postfix");
             return true;
         }
 
@@ -80,7 +80,7 @@ namespace BannerlordTogether.Patches
                 // Logging is throttled per state and culture key to one entry every ten seconds.
                 if (LogGate.TryAcquire("rot-clan-name-guard|" + activeStateName + "|" + playerCultureId, DateTime.UtcNow, LogInterval))
                 {
-                    DiagnosticLog2.B(
+                    DiagnosticLog2.WriteLine(
                         "[ROT CHARACTER] ClanNamePostfixSkipped reason=vlandia-null-settlement-crash "
                         + "activeState=" + activeStateName
                         + " playerCulture=" + playerCultureId);
@@ -89,7 +89,7 @@ namespace BannerlordTogether.Patches
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.B("[ROT CHARACTER] ClanNameGuard failed-open error=" + ex.GetType().Name + ": " + ex.Message);
+                DiagnosticLog2.WriteLine("[ROT CHARACTER] ClanNameGuard failed-open error=" + ex.GetType().Name + ": " + ex.Message);
                 return true;
             }
         }

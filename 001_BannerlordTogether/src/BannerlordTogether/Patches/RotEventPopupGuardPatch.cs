@@ -138,7 +138,7 @@ namespace BannerlordTogether.Patches
             var eventBaseType = AccessTools.TypeByName("ROT.Events.EventBase");
             if (eventBaseType == null)
             {
-                DiagnosticLog2.H("[ROT EVENT] PopupGuard skipped reason=rot-eventbase-not-loaded");
+                DiagnosticLog2.WriteLine("[ROT EVENT] PopupGuard skipped reason=rot-eventbase-not-loaded");
                 return true;
             }
 
@@ -147,13 +147,13 @@ namespace BannerlordTogether.Patches
                 .GetMethod(nameof(Prefix), BindingFlags.NonPublic | BindingFlags.Static);
             if (target == null || prefix == null)
             {
-                DiagnosticLog2.B("[ROT EVENT] PopupGuard failed reason=method-not-found");
+                DiagnosticLog2.WriteLine("[ROT EVENT] PopupGuard failed reason=method-not-found");
                 return false;
             }
 
             harmony.Patch(target, prefix: new HarmonyMethod(prefix));
             _isPatched = true;
-            DiagnosticLog2.B("[ROT EVENT] PopupGuard applied target=ROT.Events.EventBase.OpenPopup");
+            DiagnosticLog2.WriteLine("[ROT EVENT] PopupGuard applied target=ROT.Events.EventBase.OpenPopup");
             return true;
         }
 
@@ -213,7 +213,7 @@ namespace BannerlordTogether.Patches
 
             _lastBlockedLogKey = key;
             _nextBlockedLogUtc = DateTime.UtcNow.Add(LogInterval);
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine(
                 "[ROT EVENT] PopupBlocked reason=" + reason
                 + " event=" + eventType
                 + " title=\"" + title + "\""

@@ -45,7 +45,7 @@ namespace BannerlordTogether.Patches
 
             if (battle == null)
             {
-                DiagnosticLog2.D($"[{side} SPNATIVE DEPLOY ERROR] cannot initialize OoB troop types: no PlayerEncounter.Battle or MapEvent fallback");
+                DiagnosticLog2.WriteLine($"[{side} SPNATIVE DEPLOY ERROR] cannot initialize OoB troop types: no PlayerEncounter.Battle or MapEvent fallback");
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[Live Battle] Deployment setup failed: no battle map event.",
                     new Color(1f, 0.2f, 0.2f)));
@@ -57,13 +57,13 @@ namespace BannerlordTogether.Patches
             try
             {
                 __result = GetAvailableTroopTypesFromBattle(battle);
-                DiagnosticLog2.D($"[{side} SPNATIVE DEPLOY] supplied OoB troop types from MapEvent fallback " +
+                DiagnosticLog2.WriteLine($"[{side} SPNATIVE DEPLOY] supplied OoB troop types from MapEvent fallback " +
                          $"battle={battle.StringId ?? "(null)"} count={__result?.Count ?? 0}");
                 return false;
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[{side} SPNATIVE DEPLOY ERROR] MapEvent OoB troop-type scan failed: {ex}");
+                DiagnosticLog2.WriteLine($"[{side} SPNATIVE DEPLOY ERROR] MapEvent OoB troop-type scan failed: {ex}");
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[Live Battle] Deployment setup failed while scanning troops.",
                     new Color(1f, 0.2f, 0.2f)));
@@ -169,7 +169,7 @@ namespace BannerlordTogether.Patches
                           (CoopSession.IsClient ? "CLIENT" :
                           (CoopSession.IsHost ? "HOST" : "PEER"));
             string key = read ? "slot" : "count";
-            DiagnosticLog2.D($"[{role} SPNATIVE DEPLOY] suppressed native saved OoB {accessKind} during co-op " +
+            DiagnosticLog2.WriteLine($"[{role} SPNATIVE DEPLOY] suppressed native saved OoB {accessKind} during co-op " +
                      $"battleId={CoopSession.SpNativeBattleId ?? ""} {key}={slotOrCount} " +
                      $"siege={(isSiegeBattle ? 1 : 0)} army={(isInArmy ? 1 : 0)}");
         }
@@ -266,7 +266,7 @@ namespace BannerlordTogether.Patches
                 InformationManager.DisplayMessage(new InformationMessage(
                     "[Live Battle] Client order-of-battle UI failed readiness; check bt-sync-client.txt.",
                     new Color(1f, 0.2f, 0.2f)));
-                DiagnosticLog2.D($"[CLIENT SPNATIVE DEPLOY ERROR] OoB IsReady failed; " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DEPLOY ERROR] OoB IsReady failed; " +
                          $"not forcing view readiness ({_logCount}/{LogCap}) detail={__exception}");
             }
 
@@ -290,7 +290,7 @@ namespace BannerlordTogether.Patches
 
             vm.CanStartMission = false;
             vm.BeginMissionText = "Waiting for Host";
-            DiagnosticLog2.H($"[BT SPECTATOR DEPLOY] disabled spectator Begin Mission UI source={source}");
+            DiagnosticLog2.WriteLine($"[BT SPECTATOR DEPLOY] disabled spectator Begin Mission UI source={source}");
         }
 
         static bool Prefix()
@@ -308,7 +308,7 @@ namespace BannerlordTogether.Patches
                 _nextMessageUtc = System.DateTime.UtcNow.AddSeconds(3);
             }
 
-            DiagnosticLog2.D("[BT SPECTATOR DEPLOY] blocked spectator OrderOfBattle ExecuteBeginMission");
+            DiagnosticLog2.WriteLine("[BT SPECTATOR DEPLOY] blocked spectator OrderOfBattle ExecuteBeginMission");
             return false;
         }
     }
@@ -334,7 +334,7 @@ namespace BannerlordTogether.Patches
             // Treating the spectator as not deployed lets the UI close without the native code
             // giving the spectator a player role.
             playerDeployed = false;
-            DiagnosticLog2.D("[BT SPECTATOR DEPLOY] finalized OoB as spectator UI teardown; skipped native player-role assignment");
+            DiagnosticLog2.WriteLine("[BT SPECTATOR DEPLOY] finalized OoB as spectator UI teardown; skipped native player-role assignment");
         }
     }
 
@@ -397,14 +397,14 @@ namespace BannerlordTogether.Patches
                     // Only the first five removals are logged one by one; the total is logged once
                     // after the loop.
                     if (removed <= 5)
-                        DiagnosticLog2.D($"[SPNATIVE DEPLOY] stripped remote player hero from OoB hero list hero={hero?.StringId ?? "(null)"} char={hero?.CharacterObject?.StringId ?? "(null)"}");
+                        DiagnosticLog2.WriteLine($"[SPNATIVE DEPLOY] stripped remote player hero from OoB hero list hero={hero?.StringId ?? "(null)"} char={hero?.CharacterObject?.StringId ?? "(null)"}");
                 }
                 if (removed > 0)
-                    DiagnosticLog2.D($"[SPNATIVE DEPLOY] removed {removed} remote player hero portrait(s) from OoB");
+                    DiagnosticLog2.WriteLine($"[SPNATIVE DEPLOY] removed {removed} remote player hero portrait(s) from OoB");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[SPNATIVE DEPLOY] remote hero OoB strip failed: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[SPNATIVE DEPLOY] remote hero OoB strip failed: {ex.Message}");
             }
         }
 
@@ -529,7 +529,7 @@ namespace BannerlordTogether.Patches
                         return;
                 }
 
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[SPNATIVE KILLFEED] color override role={role} " +
                     $"source={source} affectorIdx={affectorAgent.Index} " +
                     $"victimIdx={affectedAgent?.Index ?? -1} hostIdx={hostIndex}");
@@ -542,7 +542,7 @@ namespace BannerlordTogether.Patches
                     // failure is logged at most once every 10 seconds.
                     string failureKey = (ex.GetType().FullName ?? ex.GetType().Name) + "|" + ex.Message;
                     if (FailureLogGate.TryAcquire(failureKey, DateTime.UtcNow, FailureLogInterval))
-                        DiagnosticLog2.D($"[SPNATIVE KILLFEED] color override failed type={ex.GetType().Name} message={ex.Message}");
+                        DiagnosticLog2.WriteLine($"[SPNATIVE KILLFEED] color override failed type={ex.GetType().Name} message={ex.Message}");
                 }
                 catch { }
             }
@@ -587,7 +587,7 @@ namespace BannerlordTogether.Patches
                     CoopSession.IsSpectator, CoopSession.SpNativeBattleId, Mission.Current?.CurrentTime ?? -1f);
                 if (System.DateTime.UtcNow >= _nextTerminalLogUtc)
                 {
-                    DiagnosticLog2.D("[CLIENT SPNATIVE END] suppressing terminal BattleEndLogic.MissionEnded; BT owns host-authored result/end flags=" + flags);
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE END] suppressing terminal BattleEndLogic.MissionEnded; BT owns host-authored result/end flags=" + flags);
                     _nextTerminalLogUtc = System.DateTime.UtcNow.AddSeconds(5);
                 }
                 return false;
@@ -595,7 +595,7 @@ namespace BannerlordTogether.Patches
 
             if (System.DateTime.UtcNow >= _nextPollLogUtc)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE END] suppressing non-terminal BattleEndLogic.MissionEnded poll; live packet gate remains open flags=" + flags);
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE END] suppressing non-terminal BattleEndLogic.MissionEnded poll; live packet gate remains open flags=" + flags);
                 _nextPollLogUtc = System.DateTime.UtcNow.AddSeconds(5);
             }
             return false;
@@ -666,7 +666,7 @@ namespace BannerlordTogether.Patches
 
             if (System.DateTime.UtcNow >= _nextLogUtc)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE END] suppressed native CampaignSiegeStateHandler.OnEndMission; host owns siege state");
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE END] suppressed native CampaignSiegeStateHandler.OnEndMission; host owns siege state");
                 _nextLogUtc = System.DateTime.UtcNow.AddSeconds(5);
             }
             return false;
@@ -695,7 +695,7 @@ namespace BannerlordTogether.Patches
                 // Only the machine type and standing-point count are logged, at most once every 5
                 // seconds.
                 int standingPoints = __instance?.StandingPoints?.Count ?? 0;
-                DiagnosticLog2.D("[CLIENT SPNATIVE END] suppressed UsableMachine.OnMissionEnded during siege mission teardown " +
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE END] suppressed UsableMachine.OnMissionEnded during siege mission teardown " +
                          $"machine={__instance?.GetType().Name ?? "unknown"} standingPoints={standingPoints}");
                 _nextLogUtc = System.DateTime.UtcNow.AddSeconds(5);
             }

@@ -45,7 +45,7 @@ namespace BannerlordTogether.Patches
                         Mission.Current?.GetMissionBehavior<HideoutAmbushMissionController>();
                     int hostAllyBefore = Mission.Current != null
                         ? HideoutAmbushReinforcementSync.CountPlayerTeamAgents(Mission.Current) : -1;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[HOST SPNATIVE HIDEOUT REINF] object-use apply begin source=host battleId="
                         + CoopSession.SpNativeBattleId + " "
                         + $"area={hostApplyAreaIndex} controllerState={HideoutAmbushReinforcementSync.DescribeControllerState(hostApplyController)} "
@@ -70,7 +70,7 @@ namespace BannerlordTogether.Patches
             // dropped entirely rather than applied locally.
             if (areaIndex < 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE HIDEOUT REINF] blocked local-only reinforcement reason=cannot-map-use-point battleId="
                     + CoopSession.SpNativeBattleId);
                 return false;
@@ -78,7 +78,7 @@ namespace BannerlordTogether.Patches
             object ambushState = HideoutAmbushReinforcementSync.TryGetAreaByIndex(__instance, areaIndex);
             HideoutAmbushMissionController ambushController =
                 Mission.Current?.GetMissionBehavior<HideoutAmbushMissionController>();
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT SPNATIVE HIDEOUT REINF] object-use relay begin battleId="
                 + CoopSession.SpNativeBattleId + " "
                 + $"area={areaIndex} missionTime={(Mission.Current?.CurrentTime ?? 0f):F2} "
@@ -93,13 +93,13 @@ namespace BannerlordTogether.Patches
                 // value.
                 CoopSession.Client?.SendRaw(PacketSerializer.SerializeHideoutStealthReinforcementCall(
                     CoopSession.SpNativeBattleId ?? "", areaIndex));
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE HIDEOUT REINF] object-use relay end action=suppressed area={areaIndex} "
                     + "localControllerTransition=0 reason=sent-to-host");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE HIDEOUT REINF] object-use relay end action=failed area={areaIndex} reason={ex.GetType().Name}:{ex.Message}");
             }
             // Vanilla is always skipped on the client, whether the relay was sent or failed, so
@@ -132,7 +132,7 @@ namespace BannerlordTogether.Patches
 
                 int allyCountAfter = Mission.Current != null
                     ? HideoutAmbushReinforcementSync.CountPlayerTeamAgents(Mission.Current) : -1;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE HIDEOUT REINF] object-use apply end source=host area={areaIndex} "
                     + $"controllerState={HideoutAmbushReinforcementSync.DescribeControllerState(ambushController)} "
                     + $"timerArmed={(HideoutAmbushReinforcementSync.IsControllerTimerArmed(ambushController) ? 1 : 0)} "
@@ -158,7 +158,7 @@ namespace BannerlordTogether.Patches
             if (!SpNativeClientSpawnAuthority.SuppressHideoutAmbushReinforcement) return true;
             if (usedObject is not StealthAreaUsePoint) return true;
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT SPNATIVE HIDEOUT REINF] suppressed local ambush controller use-point transition; waiting for host AmbushBattleStart battleId="
                 + CoopSession.SpNativeBattleId);
             return false;
@@ -182,7 +182,7 @@ namespace BannerlordTogether.Patches
             // lets that call through while blocking every local transition.
             if (HideoutStageSyncBehavior.IsApplyingHostAmbushBattleStart) return true;
             HideoutStageSyncBehavior.RecordClientLocalAmbushBattleTransitionSuppression();
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT SPNATIVE HIDEOUT REINF] suppressed local ambush battle transition; waiting for host stage battleId="
                 + CoopSession.SpNativeBattleId);
             return false;
@@ -208,7 +208,7 @@ namespace BannerlordTogether.Patches
                 PartyBase ghostParty = HideoutAmbushReinforcementSync.ResolveHostGhostParty();
                 if (ghostParty == null)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[HOST SPNATIVE HIDEOUT] reinforcement owner-fix skipped: no ghost party");
                     return;
                 }
@@ -243,13 +243,13 @@ namespace BannerlordTogether.Patches
                 }
 
                 // heldBack is the whole list length, including entries that were not re-origined.
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE HIDEOUT] reinforcement owner-fix: re-origined={reoriginCount} "
                     + $"descriptorPreserved={descriptorPreservedCount} descriptorDefaulted={descriptorDefaultedCount} heldBack={priorAlly.Count}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE HIDEOUT] reinforcement owner-fix failed: {ex.GetType().Name}: {ex.Message}");
             }
         }
@@ -268,7 +268,7 @@ namespace BannerlordTogether.Patches
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE HIDEOUT] reinforcement descriptor reflection failed: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE HIDEOUT] reinforcement descriptor reflection failed: {ex.GetType().Name}: {ex.Message}");
                 descriptor = default;
                 return false;
             }
@@ -286,14 +286,14 @@ namespace BannerlordTogether.Patches
         {
             // Outside a co-op SP-native battle the vanilla duel runs unchanged.
             if (!CoopSession.InSpNativeBattle) return true;
-            DiagnosticLog2.D("[HIDEOUT BOSS] redirecting StartBossFightDuelMode -> StartBossFightBattleMode (co-op SP-native; partner cannot 1v1 boss authoritatively)");
+            DiagnosticLog2.WriteLine("[HIDEOUT BOSS] redirecting StartBossFightDuelMode -> StartBossFightBattleMode (co-op SP-native; partner cannot 1v1 boss authoritatively)");
             try
             {
                 HideoutMissionController.StartBossFightBattleMode();
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HIDEOUT BOSS] redirect threw, falling through to vanilla DuelMode: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HIDEOUT BOSS] redirect threw, falling through to vanilla DuelMode: {ex.GetBaseException().Message}");
                 return true; // vanilla DuelMode still tries; better than silent stall
             }
             // Returning false skips the duel only after the battle mode started without throwing.
@@ -311,14 +311,14 @@ namespace BannerlordTogether.Patches
         {
             // Outside a co-op SP-native battle the vanilla ambush duel runs unchanged.
             if (!CoopSession.InSpNativeBattle) return true;
-            DiagnosticLog2.D("[HIDEOUT BOSS/AMBUSH] redirecting StartBossFightDuelMode -> StartBossFightBattleMode (co-op SP-native)");
+            DiagnosticLog2.WriteLine("[HIDEOUT BOSS/AMBUSH] redirecting StartBossFightDuelMode -> StartBossFightBattleMode (co-op SP-native)");
             try
             {
                 HideoutAmbushMissionController.StartBossFightBattleMode();
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HIDEOUT BOSS/AMBUSH] redirect threw, falling through to vanilla DuelMode: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HIDEOUT BOSS/AMBUSH] redirect threw, falling through to vanilla DuelMode: {ex.GetBaseException().Message}");
                 return true;
             }
             return false;
@@ -343,7 +343,7 @@ namespace BannerlordTogether.Patches
             if (IsClientHostAuthRegularAssaultHideout())
             {
                 HideoutStageSyncBehavior.RecordUnexpectedLocalAssaultBossBattleSync();
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[HIDEOUT BOSS] unexpected client regular assault StartBossFightBattleMode; suppressing HideoutCoopBossBattleSync(IsAmbush=false) because host owns assault boss phase "
                     + $"count={HideoutStageSyncBehavior.ClientUnexpectedLocalAssaultBossBattleSyncs} battleId=" + CoopSession.SpNativeBattleId);
                 return;
@@ -356,11 +356,11 @@ namespace BannerlordTogether.Patches
                 };
                 CoopSession.Client?.SendRaw(
                     PacketSerializer.SerializeHideoutCoopBossBattleSync(packet));
-                DiagnosticLog2.D("[HIDEOUT BOSS] client sent HideoutCoopBossBattleSync(IsAmbush=false) to host");
+                DiagnosticLog2.WriteLine("[HIDEOUT BOSS] client sent HideoutCoopBossBattleSync(IsAmbush=false) to host");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HIDEOUT BOSS] client BossBattle broadcast threw: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HIDEOUT BOSS] client BossBattle broadcast threw: {ex.GetBaseException().Message}");
             }
         }
 
@@ -397,11 +397,11 @@ namespace BannerlordTogether.Patches
                 };
                 CoopSession.Client?.SendRaw(
                     PacketSerializer.SerializeHideoutCoopBossBattleSync(packet));
-                DiagnosticLog2.D("[HIDEOUT BOSS/AMBUSH] client sent HideoutCoopBossBattleSync(IsAmbush=true) to host");
+                DiagnosticLog2.WriteLine("[HIDEOUT BOSS/AMBUSH] client sent HideoutCoopBossBattleSync(IsAmbush=true) to host");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HIDEOUT BOSS/AMBUSH] client BossBattle broadcast threw: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HIDEOUT BOSS/AMBUSH] client BossBattle broadcast threw: {ex.GetBaseException().Message}");
             }
         }
     }
@@ -417,7 +417,7 @@ namespace BannerlordTogether.Patches
             // Packets reaching a non-host are ignored, so a client never starts the boss battle
             // from a relayed request.
             if (!CoopSession.IsHost) return;
-            DiagnosticLog2.D($"[HIDEOUT BOSS] host received HideoutCoopBossBattleSync(IsAmbush={packet.IsAmbush}); calling StartBossFightBattleMode locally");
+            DiagnosticLog2.WriteLine($"[HIDEOUT BOSS] host received HideoutCoopBossBattleSync(IsAmbush={packet.IsAmbush}); calling StartBossFightBattleMode locally");
             try
             {
                 // IsAmbush picks which controller starts the battle; it matches the controller
@@ -429,7 +429,7 @@ namespace BannerlordTogether.Patches
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HIDEOUT BOSS] host StartBossFightBattleMode apply threw: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HIDEOUT BOSS] host StartBossFightBattleMode apply threw: {ex.GetBaseException().Message}");
             }
         }
     }

@@ -105,7 +105,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // The latch is cleared even with no MainAgent, so this recovery runs at most once
                 // per lock. Nothing retries it later.
                 _clientBossDialogLockedAtUtcTicks = 0;
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] boss-dialog lock recovery skipped: no MainAgent " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] boss-dialog lock recovery skipped: no MainAgent " +
                          $"(elapsed={elapsed.TotalSeconds:F1}s) - clearing latch");
                 return;
             }
@@ -114,7 +114,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 mainAgent.Controller = AgentControllerType.Player;
                 _clientBossDialogLockedAtUtcTicks = 0;
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] boss-dialog lock recovery: BossDialogEnd never arrived " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] boss-dialog lock recovery: BossDialogEnd never arrived " +
                          $"after {elapsed.TotalSeconds:F1}s - restored MainAgent idx={mainAgent.Index}");
 
                 try
@@ -130,7 +130,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] boss-dialog lock recovery threw: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] boss-dialog lock recovery threw: " + ex.GetBaseException().Message);
                 _clientBossDialogLockedAtUtcTicks = 0;
             }
         }
@@ -280,7 +280,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 CoopSession.Server.BroadcastRawReliable(Network.PacketSerializer.SerializeHideoutStage(packet));
                 HostStagesBroadcast++;
-                DiagnosticLog2.D($"[HOST HIDEOUT STAGE] broadcast {marker} battleId={packet.BattleId} " +
+                DiagnosticLog2.WriteLine($"[HOST HIDEOUT STAGE] broadcast {marker} battleId={packet.BattleId} " +
                          $"ambush={packet.IsAmbush} trans={packet.TransitionDuration:F2} " +
                          $"state={packet.StateDuration:F2} cin={packet.CinematicDuration:F2} " +
                          $"force={packet.ForceDismountAgents} bossIdx={packet.BossAgentIndex} " +
@@ -288,7 +288,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST HIDEOUT STAGE] broadcast {marker} failed: {ex.GetBaseException().Message}");
+                DiagnosticLog2.WriteLine($"[HOST HIDEOUT STAGE] broadcast {marker} failed: {ex.GetBaseException().Message}");
             }
         }
 
@@ -308,7 +308,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!CoopSession.InSpNativeBattle
                 || !string.Equals(packet.BattleId ?? "", CoopSession.SpNativeBattleId ?? "", StringComparison.Ordinal))
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] reject stale kind={packet.Kind} " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] reject stale kind={packet.Kind} " +
                          $"pktBattle={packet.BattleId} localBattle={CoopSession.SpNativeBattleId} " +
                          $"inSpNative={CoopSession.InSpNativeBattle}");
                 return;
@@ -336,7 +336,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Unknown kinds return before the bookkeeping below, so they never overwrite the
                 // "last stage" values.
                 default:
-                    DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] unknown kind={packet.Kind}");
+                    DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] unknown kind={packet.Kind}");
                     return;
             }
 
@@ -391,7 +391,7 @@ namespace BannerlordTogether.SpNativeBattle
             float effectiveTransition = Math.Max(0f, packet.TransitionDuration - lagCompensationSeconds);
             float effectiveState = Math.Max(0f, packet.StateDuration - lagCompensationSeconds);
             float effectiveCinematic = Math.Max(0f, packet.CinematicDuration - lagCompensationSeconds);
-            DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] cinematicStart battleId={packet.BattleId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] cinematicStart battleId={packet.BattleId} " +
                      $"ambush={packet.IsAmbush} trans={packet.TransitionDuration:F2}->{effectiveTransition:F2} " +
                      $"state={packet.StateDuration:F2}->{effectiveState:F2} " +
                      $"cin={packet.CinematicDuration:F2}->{effectiveCinematic:F2} lag={lagCompensationSeconds:F2}s");
@@ -427,17 +427,17 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     mainAgent.Controller = AgentControllerType.None;
                     _clientBossDialogLockedAtUtcTicks = DateTime.UtcNow.Ticks;
-                    DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogStart locked MainAgent " +
+                    DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogStart locked MainAgent " +
                              $"idx={mainAgent.Index} bossIdx={packet.BossAgentIndex} ambush={packet.IsAmbush}");
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogStart lock failed: " + ex.GetBaseException().Message);
+                    DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogStart lock failed: " + ex.GetBaseException().Message);
                 }
             }
             else
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] bossDialogStart no MainAgent (mission={Mission.Current != null}) " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] bossDialogStart no MainAgent (mission={Mission.Current != null}) " +
                          $"bossIdx={packet.BossAgentIndex}");
             }
         }
@@ -461,17 +461,17 @@ namespace BannerlordTogether.SpNativeBattle
                 try
                 {
                     mainAgent.Controller = AgentControllerType.Player;
-                    DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd restored MainAgent " +
+                    DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd restored MainAgent " +
                              $"idx={mainAgent.Index} ambush={packet.IsAmbush}");
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd restore failed: " + ex.GetBaseException().Message);
+                    DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd restore failed: " + ex.GetBaseException().Message);
                 }
             }
             else
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] bossDialogEnd no MainAgent (mission={Mission.Current != null})");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] bossDialogEnd no MainAgent (mission={Mission.Current != null})");
             }
         }
 
@@ -506,7 +506,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (ageSeconds > FcPendingCinematicStartTimeoutSeconds)
             {
                 ClientRegularAssaultCinematicStartFailures++;
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] regular assault cinematic start failed: timed out waiting for boss binding " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] regular assault cinematic start failed: timed out waiting for boss binding " +
                          $"battleId={packet.BattleId} bossIdx={_clientBossAgentIndex} age={ageSeconds:F1}s trigger={trigger}");
                 _fcPendingCinematicStart = false;
                 return;
@@ -534,7 +534,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 _fcPendingCinematicStart = false;
                 _fcPendingCinematicStartApplied = true;
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] regular assault cinematic already active battleId={packet.BattleId} trigger={trigger}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] regular assault cinematic already active battleId={packet.BattleId} trigger={trigger}");
                 return;
             }
 
@@ -603,7 +603,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ClientRegularAssaultCinematicStarts++;
                 _fcPendingCinematicStart = false;
                 _fcPendingCinematicStartApplied = true;
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] regular assault cinematic start applied " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] regular assault cinematic start applied " +
                          $"battleId={packet.BattleId} trigger={trigger} bossHostIdx={_clientBossAgentIndex} " +
                          $"bossLocalIdx={bossAgent.Index} mainIdx={playerAgent.Index} " +
                          $"trans={effectiveTransition:F2} state={effectiveState:F2} cin={effectiveCinematic:F2} " +
@@ -613,7 +613,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 ClientRegularAssaultCinematicStartFailures++;
                 _fcPendingCinematicStart = false;
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] regular assault cinematic start failed battleId={packet.BattleId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] regular assault cinematic start failed battleId={packet.BattleId} " +
                          $"trigger={trigger}: {ex.GetBaseException().GetType().Name}: {ex.GetBaseException().Message}");
             }
         }
@@ -719,7 +719,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] regular assault cinematic stop-use skipped " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] regular assault cinematic stop-use skipped " +
                          $"idx={agent.Index}: {ex.GetBaseException().Message}");
             }
         }
@@ -783,7 +783,7 @@ namespace BannerlordTogether.SpNativeBattle
             bossAgentForRestore = resolvedBossAgent;
             enemyFormationTeammates = GetLivingHumanTeammates(mission, enemyTeam, resolvedBossAgent, includeClientOwned: false);
 
-            DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] regular assault cinematic callback " +
+            DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] regular assault cinematic callback " +
                      $"battleId={packet.BattleId} callbacks={ClientRegularAssaultCinematicCallbacks} " +
                      $"mainIdx={playerAgent.Index} bossIdx={resolvedBossAgent.Index} " +
                      $"playerCompanions={playerFormationTeammates.Count} bossCompanions={enemyFormationTeammates.Count}");
@@ -794,7 +794,7 @@ namespace BannerlordTogether.SpNativeBattle
             Mission mission = Mission.Current;
             if (mission == null)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] bossDialogEnd hostility skipped: no mission ambush={packet.IsAmbush}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] bossDialogEnd hostility skipped: no mission ambush={packet.IsAmbush}");
                 return;
             }
 
@@ -816,7 +816,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 if (playerTeam == null || enemyTeam == null || enemyTeam == playerTeam)
                 {
-                    DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd hostility skipped: " +
+                    DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd hostility skipped: " +
                              $"playerTeam={playerTeam?.TeamIndex.ToString() ?? "none"} " +
                              $"enemyTeam={enemyTeam?.TeamIndex.ToString() ?? "none"} " +
                              $"ambush={packet.IsAmbush}");
@@ -826,7 +826,7 @@ namespace BannerlordTogether.SpNativeBattle
                 bool wasEnemy = playerTeam.IsEnemyOf(enemyTeam);
                 playerTeam.SetIsEnemyOf(enemyTeam, true);
                 enemyTeam.SetIsEnemyOf(playerTeam, true);
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd restored hostility " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd restored hostility " +
                          $"playerTeam={playerTeam.TeamIndex} enemyTeam={enemyTeam.TeamIndex} " +
                          $"wasEnemy={(wasEnemy ? 1 : 0)} " +
                          $"nowPlayerEnemy={(playerTeam.IsEnemyOf(enemyTeam) ? 1 : 0)} " +
@@ -835,7 +835,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd hostility restore failed: " + ex.GetBaseException().Message);
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd hostility restore failed: " + ex.GetBaseException().Message);
             }
         }
 
@@ -849,7 +849,7 @@ namespace BannerlordTogether.SpNativeBattle
             Mission mission = Mission.Current;
             if (mission == null)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] bossDialogEnd orders skipped: no mission battleId={packet.BattleId}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] bossDialogEnd orders skipped: no mission battleId={packet.BattleId}");
                 return;
             }
 
@@ -859,7 +859,7 @@ namespace BannerlordTogether.SpNativeBattle
                 Team currentTeam = mission.PlayerTeam ?? mission.MainAgent?.Team;
                 if (currentTeam == null)
                 {
-                    DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] bossDialogEnd orders skipped: no player team battleId={packet.BattleId}");
+                    DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] bossDialogEnd orders skipped: no player team battleId={packet.BattleId}");
                     return;
                 }
 
@@ -901,12 +901,12 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                 }
 
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd restored regular assault orders " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd restored regular assault orders " +
                          $"battleId={packet.BattleId} teams={sideTeamsApplied} formations={ordersApplied}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[CLIENT HIDEOUT STAGE] bossDialogEnd regular assault orders failed " +
+                DiagnosticLog2.WriteLine("[CLIENT HIDEOUT STAGE] bossDialogEnd regular assault orders failed " +
                          $"battleId={packet.BattleId}: {ex.GetBaseException().Message}");
             }
         }
@@ -914,7 +914,7 @@ namespace BannerlordTogether.SpNativeBattle
         private static void OnRegularAssaultCinematicFinished()
         {
             ClientRegularAssaultCinematicFinishes++;
-            DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] regular assault cinematic finished " +
+            DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] regular assault cinematic finished " +
                      $"finishes={ClientRegularAssaultCinematicFinishes}");
         }
 
@@ -928,13 +928,13 @@ namespace BannerlordTogether.SpNativeBattle
         {
             if (!packet.IsAmbush)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart rejected: IsAmbush=0 battleId={packet.BattleId}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart rejected: IsAmbush=0 battleId={packet.BattleId}");
                 return;
             }
 
             if (ClientObservedAmbushBattleStart)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart duplicate ignored battleId={packet.BattleId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart duplicate ignored battleId={packet.BattleId} " +
                          $"area={packet.AmbushAreaIndex} applied={ClientAmbushBattleStartApplied}");
                 return;
             }
@@ -943,18 +943,18 @@ namespace BannerlordTogether.SpNativeBattle
             HideoutAmbushMissionController controller = mission?.GetMissionBehavior<HideoutAmbushMissionController>();
             if (controller == null)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart failed: no HideoutAmbushMissionController battleId={packet.BattleId}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart failed: no HideoutAmbushMissionController battleId={packet.BattleId}");
                 return;
             }
 
             MethodInfo method = AccessTools.Method(typeof(HideoutAmbushMissionController), "ChangeHideoutMissionModeToBattle");
             if (method == null)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart failed: missing ChangeHideoutMissionModeToBattle reflection target battleId={packet.BattleId}");
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart failed: missing ChangeHideoutMissionModeToBattle reflection target battleId={packet.BattleId}");
                 return;
             }
 
-            DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply begin battleId={packet.BattleId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply begin battleId={packet.BattleId} " +
                      $"area={packet.AmbushAreaIndex} suppressions={ClientLocalAmbushBattleTransitionSuppressions}");
 
             try
@@ -965,12 +965,12 @@ namespace BannerlordTogether.SpNativeBattle
                 method.Invoke(controller, null);
                 ClientObservedAmbushBattleStart = true;
                 ClientAmbushBattleStartApplied++;
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply end battleId={packet.BattleId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply end battleId={packet.BattleId} " +
                          $"area={packet.AmbushAreaIndex} applied={ClientAmbushBattleStartApplied}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply failed battleId={packet.BattleId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT HIDEOUT STAGE] ambushBattleStart apply failed battleId={packet.BattleId} " +
                          $"area={packet.AmbushAreaIndex}: {ex.GetBaseException().GetType().Name}: {ex.GetBaseException().Message}");
             }
             finally
@@ -1005,12 +1005,12 @@ namespace BannerlordTogether.SpNativeBattle
                     agent.SetAlarmState(Agent.AIStateFlag.Cautious | Agent.AIStateFlag.Alarmed);
                 }
 
-                DiagnosticLog2.D($"[CLIENT SPNATIVE HIDEOUT REINF] released late host reinforcement after battle-start " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE HIDEOUT REINF] released late host reinforcement after battle-start " +
                          $"area={packet.HideoutReinforcementAreaIndex} hostIdx={packet.AgentIndex} localIdx={agent.Index}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE HIDEOUT REINF] late reinforcement release failed " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE HIDEOUT REINF] late reinforcement release failed " +
                          $"area={packet.HideoutReinforcementAreaIndex} hostIdx={packet.AgentIndex}: {ex.GetType().Name}: {ex.Message}");
             }
         }

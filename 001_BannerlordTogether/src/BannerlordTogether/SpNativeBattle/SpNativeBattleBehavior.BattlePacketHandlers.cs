@@ -31,7 +31,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // through to the client assignment path.
                 if (!CoopSession.IsHost)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE COMMAND] ignored client-to-host assignment control kind={packet.MessageKind} " +
                         $"battleId={packet.BattleId} reason=not-host");
                     return;
@@ -40,7 +40,7 @@ namespace BannerlordTogether.SpNativeBattle
                 SpNativeBattleHostMissionBehavior hostBeh = SpNativeBattleHostMissionBehavior.Instance;
                 if (hostBeh == null)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE COMMAND] ignored client assignment control kind={packet.MessageKind} " +
                         $"battleId={packet.BattleId} reason=host-mission-behavior-null");
                     return;
@@ -51,19 +51,19 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (!CoopSession.InSpNativeBattle)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE COMMAND] ignored assignment battleId={packet.BattleId} reason=no-live-battle");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE COMMAND] ignored assignment battleId={packet.BattleId} reason=no-live-battle");
                 return;
             }
             if (CoopSession.IsSpectator)
             {
-                DiagnosticLog2.D($"[BT SPECTATOR COMMAND] ignored host command assignment battleId={packet.BattleId} reason=spectator-no-command-authority");
+                DiagnosticLog2.WriteLine($"[BT SPECTATOR COMMAND] ignored host command assignment battleId={packet.BattleId} reason=spectator-no-command-authority");
                 return;
             }
             // This gate is checked before the mission behavior lookup, so a packet blocked during
             // end-wait is dropped outright instead of being buffered for later.
             if (ShouldBlockClientNativeEndWaitLivePacket(PacketType.SpNativeBattleCommandAssignment))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE COMMAND] blocked assignment by live-packet gate " +
                     $"battleId={packet.BattleId} current={CoopSession.SpNativeBattleId}");
                 return;
@@ -196,7 +196,7 @@ namespace BannerlordTogether.SpNativeBattle
             byte[] data = PacketSerializer.SerializeSpNativeBattleAbort(packet);
             CoopSession.Server?.BroadcastRawReliablePriority(data);
             CoopSession.Client?.SendRaw(data);
-            DiagnosticLog2.D($"[SPNATIVE] BroadcastBattleAbort battleId={battleId ?? "(none)"} reason={reason ?? "(none)"}");
+            DiagnosticLog2.WriteLine($"[SPNATIVE] BroadcastBattleAbort battleId={battleId ?? "(none)"} reason={reason ?? "(none)"}");
         }
 
         public void HandleBattleResult(BattleResultPacket packet)
@@ -210,7 +210,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 // The spectator never owns the battle, so the client's completion ceremony
                 // does not fit. Just close the observer mission.
-                DiagnosticLog2.D($"[BT SPECTATOR] Battle result received battleId={packet.BattleId ?? "(none)"}; closing observer mission");
+                DiagnosticLog2.WriteLine($"[BT SPECTATOR] Battle result received battleId={packet.BattleId ?? "(none)"}; closing observer mission");
                 // The teardown bracket is closed in the finally block, so the gate is released
                 // even when restore or EndMission throws.
                 SpNativeEndWaitGate.BeginNativeTeardown("spectator BattleResult");
@@ -221,7 +221,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D($"[BT SPECTATOR] EndMission after result failed: {ex.GetType().Name}: {ex.Message}");
+                    DiagnosticLog2.WriteLine($"[BT SPECTATOR] EndMission after result failed: {ex.GetType().Name}: {ex.Message}");
                 }
                 finally
                 {
@@ -229,7 +229,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 return;
             }
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE END] HandleBattleResult battleId={packet.BattleId ?? "(none)"} " +
                 $"outcome={packet.Outcome} hostWasAttacker={packet.HostSideWasAttacker} " +
                 $"parties={packet.PartyResults?.Length ?? 0} heroes={packet.HeroResults?.Length ?? 0} " +
@@ -244,7 +244,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Mission behavior is not there. Fall back to
                 // a direct restore + log so the player isn't stuck in
                 // "loading" forever.
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE END] HandleBattleResult arrived before mission init; restoring directly");
                 // Recording the result here lets the reward controller know that this battle
                 // already ended before any mission existed.
@@ -254,7 +254,7 @@ namespace BannerlordTogether.SpNativeBattle
         }
         public void HandleBattleReward(BattleRewardPacket packet)
         {
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE REWARD] HandleBattleReward battleId={packet.BattleId ?? "(none)"} " +
                 $"gold={packet.GoldGain} items={packet.Items?.Length ?? 0} " +
                 $"members={packet.MemberRewards?.Length ?? 0} prisoners={packet.PrisonerRewards?.Length ?? 0} " +
@@ -278,7 +278,7 @@ namespace BannerlordTogether.SpNativeBattle
                     !string.IsNullOrEmpty(CoopSession.SpNativeBattleId) &&
                     packet.BattleId != CoopSession.SpNativeBattleId)
                 {
-                    DiagnosticLog2.D($"[{role} SPNATIVE FORM-MEMBER] ignored stale battleId={packet.BattleId} " +
+                    DiagnosticLog2.WriteLine($"[{role} SPNATIVE FORM-MEMBER] ignored stale battleId={packet.BattleId} " +
                                     $"current={CoopSession.SpNativeBattleId} seq={packet.SequenceNumber}");
                     return;
                 }
@@ -286,7 +286,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     // Host-only authority. If a host sent us a membership packet,
                     // ignore it here instead of clobbering our own orders locally.
-                    DiagnosticLog2.D($"[CLIENT SPNATIVE FORM-MEMBER] ignored receiver=client seq={packet.SequenceNumber} " +
+                    DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE FORM-MEMBER] ignored receiver=client seq={packet.SequenceNumber} " +
                                     $"entries={packet.Entries?.Length ?? 0}");
                     return;
                 }
@@ -296,7 +296,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[{role} SPNATIVE FORM-MEMBER] apply failed seq={packet.SequenceNumber}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[{role} SPNATIVE FORM-MEMBER] apply failed seq={packet.SequenceNumber}: {ex.Message}");
             }
         }
 
@@ -304,7 +304,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             string role = CoopSession.IsClient ? "CLIENT" : "HOST";
             if (ShouldBlockClientNativeEndWaitLivePacket(PacketType.SpNativeBattleOrder)) return;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[{role} SPNATIVE] Order packet received variant={packet.Variant} " +
                 $"orderType={(OrderType)packet.OrderType} side={packet.Side} " +
                 $"formationMask=0x{packet.FormationMask:X4} issuer={packet.IssuerPlayerId} " +
@@ -320,7 +320,7 @@ namespace BannerlordTogether.SpNativeBattle
                         (packet.ContextFlags & 1) != 0,
                         out previewCooldownReason))
                 {
-                    DiagnosticLog2.D($"[{role} SPNATIVE] Order packet ignored reason={previewCooldownReason} " +
+                    DiagnosticLog2.WriteLine($"[{role} SPNATIVE] Order packet ignored reason={previewCooldownReason} " +
                                     $"orderType={(OrderType)packet.OrderType} issuer={packet.IssuerPlayerId}");
                     return;
                 }
@@ -338,7 +338,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[{role} SPNATIVE] Order apply failed: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[{role} SPNATIVE] Order apply failed: {ex.Message}");
             }
             finally
             {
@@ -380,7 +380,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     if (CoopSession.EnableVerboseLogging)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE TEAM-ROUTE] host order skip team={team.TeamIndex} " +
                             $"role={(SpNativeCommandTeamRole)packet.CommandTeamRole} " +
                             $"reason=team-role-mismatch " +
@@ -411,7 +411,7 @@ namespace BannerlordTogether.SpNativeBattle
             // nothing is replayed.
             if (byTeam.Count == 0)
             {
-                DiagnosticLog2.D("[CLIENT SPNATIVE] Host order ignored: no host-owned formations on this client");
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE] Host order ignored: no host-owned formations on this client");
                 return;
             }
 
@@ -469,7 +469,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // in the finally block only when they were disabled here.
                     gesturesBackup = controller.BackupAndDisableGesturesEnabled();
                     gesturesDisabled = true;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE ORDER-GUARD] spectator host-order replay team={team.TeamIndex} " +
                         $"orderType={(OrderType)packet.OrderType} variant={(BattleOrderVariant)packet.Variant} " +
                         $"side={packet.Side} formationMask=0x{packet.FormationMask:X4} " +
@@ -583,7 +583,7 @@ namespace BannerlordTogether.SpNativeBattle
                             }
                             else
                             {
-                                DiagnosticLog2.D(
+                                DiagnosticLog2.WriteLine(
                                     $"[CLIENT SPNATIVE] Host order WithFormationAndNumber: target formation " +
                                     $"class {packet.TargetFormationClass} not found in team={team.TeamIndex}");
                             }
@@ -597,14 +597,14 @@ namespace BannerlordTogether.SpNativeBattle
                             if (target != null)
                             {
                                 controller.SetOrderWithAgent(orderType, target);
-                                DiagnosticLog2.D(
+                                DiagnosticLog2.WriteLine(
                                     $"[CLIENT SPNATIVE] Host order WithAgent resolved " +
                                     $"hostIdx={packet.TargetHostAgentIndex} localIdx={target.Index} " +
                                     $"char={target.Character?.StringId ?? "?"}");
                             }
                             else
                             {
-                                DiagnosticLog2.D(
+                                DiagnosticLog2.WriteLine(
                                     $"[CLIENT SPNATIVE] Host order WithAgent: hostIdx={packet.TargetHostAgentIndex} " +
                                     $"not bound locally");
                             }
@@ -625,7 +625,7 @@ namespace BannerlordTogether.SpNativeBattle
                         "client-host-order-after",
                         BuildRefreshFormations(selectedForTeam, resolvedFormation),
                         stateBefore);
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE] Host order applied team={team.TeamIndex} type={orderType} " +
                         $"formations={selectedForTeam.Count} variant={(BattleOrderVariant)packet.Variant}");
                 }
@@ -656,7 +656,7 @@ namespace BannerlordTogether.SpNativeBattle
                                     fallbackOwner))
                             {
                                 snapshotFormation.PlayerOwner = snapshot.Value;
-                                DiagnosticLog2.H(
+                                DiagnosticLog2.WriteLine(
                                     $"[CLIENT SPNATIVE ORDER-GUARD] restored formation owner " +
                                     $"team={team.TeamIndex} formation={(int)snapshotFormation.FormationIndex} " +
                                     $"owner={FormatOrderAgentForLog(snapshot.Value)}");
@@ -667,7 +667,7 @@ namespace BannerlordTogether.SpNativeBattle
                     controller.Owner = priorOwner;
                     if (spectatorReplay)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE ORDER-GUARD] spectator host-order replay restored " +
                             $"team={team.TeamIndex} owner={FormatOrderAgentForLog(priorOwner)} " +
                             $"gesturesRestored={(gesturesDisabled ? 1 : 0)} " +

@@ -28,7 +28,7 @@ namespace BannerlordTogether.SpNativeBattle
             var hostBeh = SpNativeBattleHostMissionBehavior.Instance;
             if (hostBeh == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[HOST SPNATIVE FORM-MEMBER] skipped: no host mission behavior");
                 return;
             }
@@ -105,7 +105,7 @@ namespace BannerlordTogether.SpNativeBattle
                     wrongTeam++;
                     if (CoopSession.EnableVerboseLogging)
                     {
-                        DiagnosticLog2.D($"[HOST SPNATIVE FORM-MEMBER] skipped wrong command team seq={packet.SequenceNumber} " +
+                        DiagnosticLog2.WriteLine($"[HOST SPNATIVE FORM-MEMBER] skipped wrong command team seq={packet.SequenceNumber} " +
                             $"hostIdx={entry.HostAgentIndex} issuer={packet.IssuerPlayerId} role={(SpNativeCommandTeamRole)issuerRole} " +
                             $"agentTeam={TeamRouter.DescribeTeamRouting(mission, agent.Team)}");
                     }
@@ -215,7 +215,7 @@ namespace BannerlordTogether.SpNativeBattle
                 wrongTeam > 0 || badFormation > 0 || controlledSkipped > 0 ||
                 notApproved > 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE FORM-MEMBER] applied seq={packet.SequenceNumber} " +
                     $"entries={entries.Length} " +
                     $"role={(SpNativeCommandTeamRole)issuerRole} " +
@@ -242,7 +242,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[HOST SPNATIVE FORM-MEMBER] TriggerOnFormationsChanged failed " +
                     $"team={formation.Team?.TeamIndex ?? -1} formation={(int)formation.FormationIndex}: {ex.Message}");
             }
@@ -258,7 +258,7 @@ namespace BannerlordTogether.SpNativeBattle
             var hostBeh = SpNativeBattleHostMissionBehavior.Instance;
             if (hostBeh == null)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE] Order apply skipped: no host mission behavior");
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE] Order apply skipped: no host mission behavior");
                 return;
             }
 
@@ -293,7 +293,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     if (CoopSession.EnableVerboseLogging)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[HOST SPNATIVE TEAM-ROUTE] client order skip team={team.TeamIndex} " +
                             $"role={(SpNativeCommandTeamRole)packet.CommandTeamRole} reason=team-role-mismatch " +
                             $"teamRoute={TeamRouter.DescribeTeamRouting(mission, team)}");
@@ -312,7 +312,7 @@ namespace BannerlordTogether.SpNativeBattle
                     var classification = ClassifyFormationOwnership(f, hostBeh.AgentOwnerByIndex);
                     if (!IsIssuerAllowedForFormation(packet, f, classification, hostBeh))
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[HOST SPNATIVE] Order skip team={team.TeamIndex} formation idx={(int)f.FormationIndex} " +
                             $"reason={classification} (issuer={packet.IssuerPlayerId})");
                         continue;
@@ -328,7 +328,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (resolvedTeams.Count == 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE] Order ignored: no owned formations for issuer={packet.IssuerPlayerId}");
                 return;
             }
@@ -418,7 +418,7 @@ namespace BannerlordTogether.SpNativeBattle
                             if (target != null)
                                 oc.SetOrderWithFormation(ot, target);
                             else
-                                DiagnosticLog2.D($"[HOST SPNATIVE] Order WithFormation: target formation class {packet.TargetFormationClass} not found in team={team.TeamIndex}");
+                                DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Order WithFormation: target formation class {packet.TargetFormationClass} not found in team={team.TeamIndex}");
                             break;
                         }
                         case 5:
@@ -435,7 +435,7 @@ namespace BannerlordTogether.SpNativeBattle
                                         target,
                                         hostBeh))
                                 {
-                                    DiagnosticLog2.D(
+                                    DiagnosticLog2.WriteLine(
                                         $"[HOST SPNATIVE] Order WithFormationAndNumber skipped target formation class {packet.TargetFormationClass} " +
                                         $"team={team.TeamIndex}: client not approved for command assignment");
                                     break;
@@ -453,7 +453,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 singleFormationTarget = target;
                             }
                             else
-                                DiagnosticLog2.D($"[HOST SPNATIVE] Order WithFormationAndNumber: target formation class {packet.TargetFormationClass} not found in team={team.TeamIndex}");
+                                DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Order WithFormationAndNumber: target formation class {packet.TargetFormationClass} not found in team={team.TeamIndex}");
                             break;
                         }
                         case 4:
@@ -462,14 +462,14 @@ namespace BannerlordTogether.SpNativeBattle
                             if (agent != null)
                             {
                                 oc.SetOrderWithAgent(ot, agent);
-                                DiagnosticLog2.D($"[HOST SPNATIVE] Order WithAgent resolved hostIdx={packet.TargetHostAgentIndex} char={agent.Character?.StringId ?? "?"}");
+                                DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Order WithAgent resolved hostIdx={packet.TargetHostAgentIndex} char={agent.Character?.StringId ?? "?"}");
                             }
                             else
-                                DiagnosticLog2.D($"[HOST SPNATIVE] Order WithAgent: target agent idx={packet.TargetHostAgentIndex} not found");
+                                DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Order WithAgent: target agent idx={packet.TargetHostAgentIndex} not found");
                             break;
                         }
                         default:
-                            DiagnosticLog2.D($"[HOST SPNATIVE] Order apply: unknown variant {packet.Variant}");
+                            DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Order apply: unknown variant {packet.Variant}");
                             break;
                     }
                     // The flag true makes the refresh return early when an order controller
@@ -483,7 +483,7 @@ namespace BannerlordTogether.SpNativeBattle
                         packet.IssuerPlayerId,
                         nativeDeploymentOrderAlreadyApplied: true);
                     SpNativeFormProbe.LogFormations("host-client-order-after", BuildRefreshFormations(formations, singleFormationTarget), orderTrace);
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE] Order applied team={team.TeamIndex} type={ot} formations={formations.Count} " +
                         $"variant={(BattleOrderVariant)packet.Variant} issuer={packet.IssuerPlayerId}");
                 }
@@ -599,7 +599,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (CoopSession.EnableVerboseLogging)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[{receiverRole.ToUpperInvariant()} SPNATIVE DEPLOY] " +
                         $"skipped duplicate remote deployment refresh orderType={orderType} issuer={issuerPlayerId} " +
                         $"formations={formations.Count}");
@@ -663,7 +663,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (forcedFormations > 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[{receiverRole.ToUpperInvariant()} SPNATIVE DEPLOY] forced remote deployment placement " +
                     $"orderType={orderType} issuer={issuerPlayerId} formations={forcedFormations} units={refresher.RefreshedCount}");
             }
@@ -752,7 +752,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     if (CoopSession.EnableVerboseLogging)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             "[HOST SPNATIVE TEAM-ROUTE] accepting client+AI mixed formation " +
                             $"team={formation?.Team?.TeamIndex ?? -1} formation={(formation != null ? (int)formation.FormationIndex : -1)} " +
                             $"issuer={packet.IssuerPlayerId} role={(SpNativeCommandTeamRole)packet.CommandTeamRole}; " +
@@ -781,7 +781,7 @@ namespace BannerlordTogether.SpNativeBattle
             tally.OtherCount = 0;
             f.ApplyActionOnEachUnit(new Action<Agent>(tally.Tally), null);
             if (CoopSession.EnableVerboseLogging)
-                DiagnosticLog2.D($"[HOST SPNATIVE] Classify formation idx={(int)f.FormationIndex} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Classify formation idx={(int)f.FormationIndex} " +
                     $"countOfUnits={f.CountOfUnits} sawIterated={tally.Total} " +
                     $"sawHost={tally.HasSideZero} sawClient={tally.HasSideOne} sawAi={tally.OtherCount} notInTable={tally.UnknownCount}");
             bool anyUnowned = tally.OtherCount > 0 || tally.UnknownCount > 0;
@@ -816,7 +816,7 @@ namespace BannerlordTogether.SpNativeBattle
         public void HandleAbort(BattleAbortPacket packet)
         {
             SpNativeEndWaitGate.LogTerminalPacket(PacketType.SpNativeBattleAbort, packet.BattleId);
-            DiagnosticLog2.D($"[SPNATIVE] HandleAbort battleId={packet.BattleId ?? "(none)"} reason={packet.Reason ?? "(none)"}");
+            DiagnosticLog2.WriteLine($"[SPNATIVE] HandleAbort battleId={packet.BattleId ?? "(none)"} reason={packet.Reason ?? "(none)"}");
 
             // In a friendly duel, campaign state is restored even when EndMission throws.
             if (CoopSession.InFriendlyPvpDuel && Mission.Current != null)
@@ -828,7 +828,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D($"[SPNATIVE PVP] HandleAbort: EndMission failed: {ex.Message}");
+                    DiagnosticLog2.WriteLine($"[SPNATIVE PVP] HandleAbort: EndMission failed: {ex.Message}");
                 }
                 finally
                 {
@@ -854,7 +854,7 @@ namespace BannerlordTogether.SpNativeBattle
             catch (Exception ex)
             {
                 endMissionThrew = true;
-                DiagnosticLog2.D($"[SPNATIVE] HandleAbort: EndMission failed: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[SPNATIVE] HandleAbort: EndMission failed: {ex.Message}");
             }
             finally
             {

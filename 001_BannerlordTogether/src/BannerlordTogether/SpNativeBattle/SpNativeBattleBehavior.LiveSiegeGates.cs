@@ -116,7 +116,7 @@ namespace BannerlordTogether.SpNativeBattle
             // is only logged.
             if (tooltip == null)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE SIEGE] AttackLiveCondition hidden: {reason}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SIEGE] AttackLiveCondition hidden: {reason}");
                 return false;
             }
 
@@ -144,7 +144,7 @@ namespace BannerlordTogether.SpNativeBattle
             MapEvent battle = ResolveLiveSiegeAssaultMapEvent(settlement);
             if (!ShouldApplyLiveSiegeWallAssaultGate(settlement, battle, out string scopeReason))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed by encounter gate reason={scopeReason} {DescribeLiveSiegeGateContext(settlement, battle)}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed by encounter gate reason={scopeReason} {DescribeLiveSiegeGateContext(settlement, battle)}");
                 return false;
             }
 
@@ -162,7 +162,7 @@ namespace BannerlordTogether.SpNativeBattle
             // nothing else here blocks the option.
             if (IsCurrentNativeAttackOptionSelectable(out string nativeReason))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed by native attack parity {nativeReason} {DescribeLiveSiegeGateContext(settlement, battle)}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed by native attack parity {nativeReason} {DescribeLiveSiegeGateContext(settlement, battle)}");
                 return false;
             }
 
@@ -184,7 +184,7 @@ namespace BannerlordTogether.SpNativeBattle
                     return true;
                 }
 
-                DiagnosticLog2.H($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed AI-led active assault join reason={aiLedReason} {DescribeAiLedActiveAssaultJoin(aiLedJoin)}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SIEGE] AttackLiveCondition allowed AI-led active assault join reason={aiLedReason} {DescribeAiLedActiveAssaultJoin(aiLedJoin)}");
                 return false;
             }
 
@@ -413,7 +413,7 @@ namespace BannerlordTogether.SpNativeBattle
                     return false;
                 }
 
-                DiagnosticLog2.D("[HOST SPNATIVE SIEGE] Prepared strategy-menu assault " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE SIEGE] Prepared strategy-menu assault " +
                       $"settlement={settlement.StringId} mapEvent={battle.StringId} side={PlayerEncounter.Current.PlayerSide}");
                 return true;
             }
@@ -459,7 +459,7 @@ namespace BannerlordTogether.SpNativeBattle
                     return false;
                 }
 
-                DiagnosticLog2.D("[HOST SPNATIVE SIEGE] Prepared AI-led active assault join " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE SIEGE] Prepared AI-led active assault join " +
                       $"{DescribeAiLedActiveAssaultJoin(join)} side={PlayerEncounter.Current.PlayerSide}");
                 return true;
             }

@@ -97,7 +97,7 @@ namespace BannerlordTogether.SpNativeBattle
             // Friendly PvP: clean up duel state if restoring from a duel
             if (CoopSession.InFriendlyPvpDuel)
             {
-                DiagnosticLog2.D($"[SPNATIVE PVP] RestoreCampaignState: clearing friendly PvP duel (reason={reason}, duelId={CoopSession.FriendlyPvpDuelId ?? "(none)"})");
+                DiagnosticLog2.WriteLine($"[SPNATIVE PVP] RestoreCampaignState: clearing friendly PvP duel (reason={reason}, duelId={CoopSession.FriendlyPvpDuelId ?? "(none)"})");
                 CleanupFriendlyPvpSyntheticMapEvent("restore:" + reason);
                 // The duel's training reward is applied before its rosters are cleared.
                 SpNativeRewardController.ApplyHostTrainingReward("restore:" + reason);
@@ -108,7 +108,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (CoopSession.InSpNativeBattle)
             {
-                DiagnosticLog2.D($"[SPNATIVE] RestoreCampaignState: clearing InSpNativeBattle (reason={reason}, battleId={CoopSession.SpNativeBattleId ?? "(none)"})");
+                DiagnosticLog2.WriteLine($"[SPNATIVE] RestoreCampaignState: clearing InSpNativeBattle (reason={reason}, battleId={CoopSession.SpNativeBattleId ?? "(none)"})");
                 TelemetryLog.SafeInvoke(() => MissionRehydrationState.ClearMissionSpawnedForCurrentBattle("RestoreCampaignState:" + reason));
                 CoopSession.InSpNativeBattle = false;
                 CoopSession.SpNativeBattleId = null;
@@ -119,7 +119,7 @@ namespace BannerlordTogether.SpNativeBattle
             // kept.
             if (Campaign.Current != null && Campaign.Current.TimeControlMode == CampaignTimeControlMode.Stop)
             {
-                DiagnosticLog2.D($"[SPNATIVE] RestoreCampaignState: restoring TimeControlMode to UnstoppablePlay (reason={reason})");
+                DiagnosticLog2.WriteLine($"[SPNATIVE] RestoreCampaignState: restoring TimeControlMode to UnstoppablePlay (reason={reason})");
                 Campaign.Current.TimeControlMode = CampaignTimeControlMode.UnstoppablePlay;
             }
             SpNativeBattleBehavior.Instance?.ClearSpawnBuffer();
@@ -139,7 +139,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (Mission.Current != null)
                 {
-                    DiagnosticLog2.D($"[SPNATIVE HIDEOUT] delaying LocationEncounter clear until mission finalize completes (reason={reason})");
+                    DiagnosticLog2.WriteLine($"[SPNATIVE HIDEOUT] delaying LocationEncounter clear until mission finalize completes (reason={reason})");
                 }
                 else
                 {
@@ -176,7 +176,7 @@ namespace BannerlordTogether.SpNativeBattle
             // nothing is changed or recorded and the caller gets false.
             if (temporaryHitPoints <= hero.WoundedHealthLimit)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PRE-WOUNDED] cannot temporarily heal host main hero battleId={battleId} hero={hero.StringId ?? "unknown"} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PRE-WOUNDED] cannot temporarily heal host main hero battleId={battleId} hero={hero.StringId ?? "unknown"} " +
                               $"hp={originalHitPoints}/{hero.MaxHitPoints} woundedLimit={hero.WoundedHealthLimit}");
                 return false;
             }
@@ -197,7 +197,7 @@ namespace BannerlordTogether.SpNativeBattle
             // HP is raised only after the state is stored, so every heal has a matching record
             // that later re-wounds the hero.
             hero.HitPoints = temporaryHitPoints;
-            DiagnosticLog2.D($"[HOST SPNATIVE PRE-WOUNDED] temporarily healed host main hero for mission spawn battleId={battleId} hero={hero.StringId ?? "unknown"} " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE PRE-WOUNDED] temporarily healed host main hero for mission spawn battleId={battleId} hero={hero.StringId ?? "unknown"} " +
                           $"hp={originalHitPoints}->{hero.HitPoints}/{hero.MaxHitPoints} " +
                           $"woundedLimit={hero.WoundedHealthLimit}");
             return true;
@@ -223,12 +223,12 @@ namespace BannerlordTogether.SpNativeBattle
             if (hero != null && string.Equals(hero.StringId ?? "", _hostPreBattleWoundedState.PartyId, StringComparison.Ordinal))
             {
                 hero.MakeWounded(null, KillCharacterAction.KillCharacterActionDetail.None);
-                DiagnosticLog2.D($"[HOST SPNATIVE PRE-WOUNDED] restored campaign wounded state after mission spawn reason={reason} battleId={_hostPreBattleWoundedState.BattleId} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PRE-WOUNDED] restored campaign wounded state after mission spawn reason={reason} battleId={_hostPreBattleWoundedState.BattleId} " +
                               $"hero={hero.StringId ?? "unknown"} hp={hero.HitPoints}/{hero.MaxHitPoints}");
             }
             else
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PRE-WOUNDED] could not restore campaign wounded state reason={reason} expectedHero={_hostPreBattleWoundedState.PartyId} actualHero={hero?.StringId ?? "none"}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PRE-WOUNDED] could not restore campaign wounded state reason={reason} expectedHero={_hostPreBattleWoundedState.PartyId} actualHero={hero?.StringId ?? "none"}");
             }
 
             return true;
@@ -252,7 +252,7 @@ namespace BannerlordTogether.SpNativeBattle
                 !hero.IsWounded)
             {
                 hero.MakeWounded(null, KillCharacterAction.KillCharacterActionDetail.None);
-                DiagnosticLog2.D($"[HOST SPNATIVE PRE-WOUNDED] cleanup restored wounded host main hero reason={reason} battleId={_hostPreBattleWoundedState.BattleId} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PRE-WOUNDED] cleanup restored wounded host main hero reason={reason} battleId={_hostPreBattleWoundedState.BattleId} " +
                               $"hero={hero.StringId ?? "unknown"} originalHp={_hostPreBattleWoundedState.WoundedCount} " +
                               $"temporaryHp={_hostPreBattleWoundedState.PrisonerCount}");
             }
@@ -299,7 +299,7 @@ namespace BannerlordTogether.SpNativeBattle
                     _preBattleRosters[stringId] = troops;
                 }
             }
-            DiagnosticLog2.D($"[HOST SPNATIVE] PreBattleRosters captured: parties={_preBattleRosters.Count}");
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE] PreBattleRosters captured: parties={_preBattleRosters.Count}");
         }
 
         private bool TryBeginPreOpenRosterGate(MapEvent battle, out string reason)
@@ -346,7 +346,7 @@ namespace BannerlordTogether.SpNativeBattle
             // number of retries.
             pending.RetryCount = sent;
             _pendingPreOpenRosterGate = pending;
-            DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateStarted gateId={pending.Reason} " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateStarted gateId={pending.Reason} " +
                           $"mapEvent={pending.BattleId} peers={sent} baselineSeq={baselineSequence} " +
                           $"deadlineMs={(int)(PreOpenRosterFreshnessWaitSeconds * 1000)}");
             InformationManager.DisplayMessage(new InformationMessage(
@@ -383,11 +383,11 @@ namespace BannerlordTogether.SpNativeBattle
             if (sent <= 0)
             {
                 reason = "send-failed";
-                DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] RequestSendFailed gateId={pending.Reason} phase={phase} reason={reason}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] RequestSendFailed gateId={pending.Reason} phase={phase} reason={reason}");
                 return false;
             }
 
-            DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] RequestSent gateId={pending.Reason} " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] RequestSent gateId={pending.Reason} " +
                           $"phase={phase} peers={sent}");
             return true;
         }
@@ -405,14 +405,14 @@ namespace BannerlordTogether.SpNativeBattle
             if (!CoopSession.IsHost || Campaign.Current == null)
             {
                 _pendingPreOpenRosterGate = null;
-                DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=host-session-not-ready");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=host-session-not-ready");
                 return;
             }
 
             if (CoopSession.InSpNativeBattle)
             {
                 _pendingPreOpenRosterGate = null;
-                DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=battle-already-active");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=battle-already-active");
                 return;
             }
 
@@ -421,7 +421,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (PlayerEncounter.Battle != pending.MapEvent || pending.MapEvent.IsFinalized)
             {
                 _pendingPreOpenRosterGate = null;
-                DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=encounter-changed " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateCancelled gateId={pending.Reason} reason=encounter-changed " +
                               $"current={PlayerEncounter.Battle?.StringId ?? "none"} pending={pending.BattleId ?? ""} " +
                               $"finalized={(pending.MapEvent.IsFinalized ? 1 : 0)}");
                 InformationManager.DisplayMessage(new InformationMessage(
@@ -458,12 +458,12 @@ namespace BannerlordTogether.SpNativeBattle
                 if (SendPreOpenRosterRequest(pending, $"retry-{pending.AttemptCount}", out int sent, out string retryReason))
                 {
                     pending.RetryCount = sent;
-                    DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateRetry gateId={pending.Reason} " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateRetry gateId={pending.Reason} " +
                                   $"retry={pending.AttemptCount} seq={currentSequence} baseline={pending.TimestampTicks}");
                     return;
                 }
 
-                DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateRetrySendFailed gateId={pending.Reason} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateRetrySendFailed gateId={pending.Reason} " +
                               $"retry={pending.AttemptCount} reason={retryReason}");
             }
 
@@ -480,7 +480,7 @@ namespace BannerlordTogether.SpNativeBattle
             _pendingPreOpenRosterGate = null;
             _resumePreOpenRosterGateOnce = true;
             _preOpenRosterGateResumeReason = reason ?? "";
-            DiagnosticLog2.D($"[HOST SPNATIVE PREOPEN ROSTER] GateResume gateId={pending.Reason} " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE PREOPEN ROSTER] GateResume gateId={pending.Reason} " +
                           $"mapEvent={pending.BattleId} reason={_preOpenRosterGateResumeReason}");
             StartLiveBattle();
         }

@@ -26,7 +26,7 @@ namespace BannerlordTogether.SpNativeBattle
                 CoopSession.InSpNativeBattle = true;
                 SpNativeFormProbe.LogBattleState("scene-identity");
                 DeploymentGate.ResetReadyGate(packet.BattleId, true);
-                DiagnosticLog2.D($"[SPNATIVE] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName} " +
+                DiagnosticLog2.WriteLine($"[SPNATIVE] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName} " +
                     $"requestedRole={CoopSession.RequestedSessionRole} acceptedRole={CoopSession.AcceptedSessionRole} isSpectator={CoopSession.IsSpectator}");
                 if (CoopSession.IsSpectator)
                 {
@@ -35,7 +35,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // marked as in a battle it never opened.
                     if (packet.MissionKind == 2)
                     {
-                        DiagnosticLog2.D($"[BT SPECTATOR] Ignoring hideout SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}: unsupported mission kind");
+                        DiagnosticLog2.WriteLine($"[BT SPECTATOR] Ignoring hideout SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}: unsupported mission kind");
                         InformationManager.DisplayMessage(new InformationMessage("[Live Battle] Hideout spectator support is not available yet.", Colors.Yellow));
                         CoopSession.InSpNativeBattle = false;
                         CoopSession.SpNativeBattleId = null;
@@ -58,7 +58,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // Campaign time is stopped so the map does not advance while the battle runs.
                     if (Campaign.Current != null)
                         Campaign.Current.TimeControlMode = CampaignTimeControlMode.Stop;
-                    DiagnosticLog2.D($"[BT SPECTATOR] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}");
+                    DiagnosticLog2.WriteLine($"[BT SPECTATOR] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}");
                     SpectatorMissionOpener.OpenSpectatorMission(packet);
                     InformationManager.DisplayMessage(new InformationMessage(
                         $"[Live Battle] Spectating ({packet.BattleId})...",
@@ -80,7 +80,7 @@ namespace BannerlordTogether.SpNativeBattle
                         MobileParty.MainParty,
                         ResolveFriendlyPvpGhostParty());
                     PvpDuelBehavior.Instance?.NoteMissionLaunchStarted(packet.BattleId, "remote-scene-identity");
-                    DiagnosticLog2.D($"[SPNATIVE PVP] Client entering friendly PvP duel battleId={packet.BattleId}");
+                    DiagnosticLog2.WriteLine($"[SPNATIVE PVP] Client entering friendly PvP duel battleId={packet.BattleId}");
                 }
                 TelemetryLog.SafeInvoke(delegate
                 {
@@ -95,7 +95,7 @@ namespace BannerlordTogether.SpNativeBattle
                 });
                 if (Campaign.Current != null)
                     Campaign.Current.TimeControlMode = CampaignTimeControlMode.Stop;
-                DiagnosticLog2.D($"[CLIENT SPNATIVE] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE] Received SceneIdentity battleId={packet.BattleId} scene={packet.SceneName}");
                 ClientMissionOpener.OpenClientMission(packet);
                 InformationManager.DisplayMessage(new InformationMessage(
                     $"[Live Battle] Joining ({packet.BattleId})...",
@@ -107,14 +107,14 @@ namespace BannerlordTogether.SpNativeBattle
                 // abort, so it does not end the battle for the other participants.
                 if (CoopSession.IsSpectator)
                 {
-                    DiagnosticLog2.D($"[BT SPECTATOR] HandleSceneIdentity failed battleId={packet.BattleId}: {ex}");
+                    DiagnosticLog2.WriteLine($"[BT SPECTATOR] HandleSceneIdentity failed battleId={packet.BattleId}: {ex}");
                     DeploymentGate.ReportSceneOpenFailed(packet.BattleId, "spectator HandleSceneIdentity failure: " + ex.GetBaseException().Message);
                     InformationManager.DisplayMessage(new InformationMessage($"[Live Battle] Failed to spectate: {ex.Message}", new Color(1f, 0f, 0f, 1f)));
                     RestoreCampaignState("spectator HandleSceneIdentity failure");
                     return;
                 }
 
-                DiagnosticLog2.D($"[CLIENT SPNATIVE] HandleSceneIdentity failed: {ex}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE] HandleSceneIdentity failed: {ex}");
                 InformationManager.DisplayMessage(new InformationMessage($"[Live Battle] Failed to join: {ex.Message}", new Color(1f, 0f, 0f, 1f)));
                 BroadcastBattleAbort(packet.BattleId, "client HandleSceneIdentity: " + ex.GetType().Name);
                 // Siege-type kinds (1 and 3) need local siege state cleaned up only when the
@@ -148,7 +148,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             if (drained > 0)
-                DiagnosticLog2.D($"[BT SPECTATOR] Drained {drained} buffered spawn packet(s)");
+                DiagnosticLog2.WriteLine($"[BT SPECTATOR] Drained {drained} buffered spawn packet(s)");
         }
 
         private string _lastVillageAdmissionNoMapEventLogKey = "";
@@ -271,14 +271,14 @@ namespace BannerlordTogether.SpNativeBattle
 
                     RestoreLeader(reason);
                     Party.Party?.SetVisualAsDirty();
-                    DiagnosticLog2.D($"[SPNATIVE PVP] Restored party snapshot party={PartyId} reason={reason} " +
+                    DiagnosticLog2.WriteLine($"[SPNATIVE PVP] Restored party snapshot party={PartyId} reason={reason} " +
                         $"members={MemberEntries.Length} prisoners={PrisonerEntries.Length} heroes={HeroSnapshots.Length} " +
                         $"leader={Party.LeaderHero?.StringId ?? "none"}");
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D($"[SPNATIVE PVP] Party snapshot restore failed party={PartyId} reason={reason}: {ex.GetType().Name}: {ex.Message}");
+                    DiagnosticLog2.WriteLine($"[SPNATIVE PVP] Party snapshot restore failed party={PartyId} reason={reason}: {ex.GetType().Name}: {ex.Message}");
                     return false;
                 }
             }
@@ -293,7 +293,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // The leader is not changed if the restored roster no longer contains the hero.
                 if (!Party.MemberRoster.Contains(LeaderHero.CharacterObject))
                 {
-                    DiagnosticLog2.D($"[SPNATIVE PVP] Leader restore skipped party={PartyId} reason={reason} " +
+                    DiagnosticLog2.WriteLine($"[SPNATIVE PVP] Leader restore skipped party={PartyId} reason={reason} " +
                         $"leader={LeaderHero.StringId ?? "unknown"} cause=leader-not-in-member-roster");
                     return;
                 }
@@ -305,7 +305,7 @@ namespace BannerlordTogether.SpNativeBattle
                     return;
 
                 Party.ChangePartyLeader(LeaderHero);
-                DiagnosticLog2.D($"[SPNATIVE PVP] Restored party leader party={PartyId} reason={reason} " +
+                DiagnosticLog2.WriteLine($"[SPNATIVE PVP] Restored party leader party={PartyId} reason={reason} " +
                     $"before={before?.StringId ?? "none"} after={Party.LeaderHero?.StringId ?? "none"}");
             }
 

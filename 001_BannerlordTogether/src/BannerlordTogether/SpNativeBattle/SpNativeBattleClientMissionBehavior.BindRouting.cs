@@ -92,7 +92,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE TEAM-ROUTE] host-command relocation failed hostIdx={packet.AgentIndex} " +
                     $"localIdx={agent.Index} reason={reason}:target-formation error={ex.GetType().Name}:{ex.Message} " +
                     $"role={(SpNativeCommandTeamRole)packet.CommandTeamRole} route={route} " +
@@ -125,7 +125,7 @@ namespace BannerlordTogether.SpNativeBattle
                 int movedTotal = ++this._hostCommandRelocationTotal;
                 if (ShouldLogHostCommandRelocationProof(movedTotal))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE TEAM-ROUTE] host-command bind relocation hostIdx={packet.AgentIndex} " +
                         $"localIdx={agent.Index} char={agent.Character?.StringId ?? ""} owner={packet.OwnerPlayerId} " +
                         $"ctrl={packet.ControllingPlayerId} side={packet.TeamSide} role={(SpNativeCommandTeamRole)packet.CommandTeamRole} " +
@@ -139,7 +139,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE TEAM-ROUTE] host-command relocation failed hostIdx={packet.AgentIndex} " +
                     $"localIdx={agent.Index} reason={reason}:move error={ex.GetType().Name}:{ex.Message} " +
                     $"role={(SpNativeCommandTeamRole)packet.CommandTeamRole} route={route} " +
@@ -236,7 +236,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // At most 64 of these binds are logged per behaviour instance.
                 if (this._spectatorSideOwnerBindLogs++ < 64)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[BT SPECTATOR BIND] side-owner compatibility bind hostIdx={packet.AgentIndex} " +
                         $"localIdx={agent.Index} char={characterId} owner={packet.OwnerPlayerId} " +
                         $"ctrl={packet.ControllingPlayerId} role={(SpNativeCommandTeamRole)packet.CommandTeamRole} " +
@@ -329,7 +329,7 @@ namespace BannerlordTogether.SpNativeBattle
             string route = string.IsNullOrWhiteSpace(routePolicy)
                 ? ""
                 : $" route={routePolicy}";
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[{logPrefix} TEAM-ROUTE] unresolved hostIdx={packet.AgentIndex} " +
                 $"role={(SpNativeCommandTeamRole)packet.CommandTeamRole}{route} side={packet.TeamSide} " +
                 $"owner={packet.OwnerPlayerId} ctrl={packet.ControllingPlayerId} formHost={packet.FormationIndex} action=skip");

@@ -170,7 +170,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 byte[] serializedPacket = PacketSerializer.SerializeSpNativeBattleAgentMountDown(packet);
                 CoopSession.Client.SendRawReliableUnordered(serializedPacket);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE MOUNT-DOWN] sent seq={packet.SequenceNumber} " +
                     $"riderHostIdx={packet.RiderAgentIndex} riderLocalIdx={riderAgent.Index} " +
                     $"mountLocalIdx={mount.Index} damage={blow.InflictedDamage} " +
@@ -181,7 +181,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // After a failed send, the rider is removed from the reported set so a later hit
                 // can try again.
                 _reportedLocalMountDownRiderIndices.Remove(riderHostIndex);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE MOUNT-DOWN] send failed riderHostIdx={riderHostIndex} " +
                     $"mountLocalIdx={mount.Index}: {exception.Message}");
             }
@@ -288,7 +288,7 @@ namespace BannerlordTogether.SpNativeBattle
                 };
                 byte[] payload = PacketSerializer.SerializeSpNativeBattleClientDamage(packet);
                 CoopSession.Client.SendRawReliableUnordered(payload);
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE DAMAGE] sent seq={packet.SequenceNumber} " +
                     $"affectorHostIdx={packet.AffectorAgentIndex} victimHostIdx={packet.VictimAgentIndex} " +
                     $"damage={packet.Damage:F1} type={(DamageTypes)packet.DamageType} localFatal={packet.LocalFatal}");
@@ -296,7 +296,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE DAMAGE] send failed victimHostIdx={victimHostIndex}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DAMAGE] send failed victimHostIdx={victimHostIndex}: {ex.Message}");
                 return false;
             }
         }
@@ -349,7 +349,7 @@ namespace BannerlordTogether.SpNativeBattle
                     return true;
                 }
             }
-            catch (Exception ex) { DiagnosticLog2.H($"[CLIENT SPNATIVE DAMAGE] enemy side check failed: {ex.GetType().Name}: {ex.Message}"); }
+            catch (Exception ex) { DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DAMAGE] enemy side check failed: {ex.GetType().Name}: {ex.Message}"); }
 
             BattleSideEnum firstSide = first.Team?.Side ?? BattleSideEnum.None;
             BattleSideEnum secondSide = second.Team?.Side ?? BattleSideEnum.None;
@@ -434,7 +434,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Presentation is cosmetic, so it goes unreliable. The authoritative blow below
                 // goes reliable.
                 CoopSession.Client.SendRawUnreliable(presentationPayload);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] sent client->host seq={presentationRequest.SequenceNumber} " +
                     $"attackerHostIdx={presentationRequest.AttackerAgentIndex} victimHostIdx={presentationRequest.VictimAgentIndex} " +
                     $"sourceDamage={presentationRequest.SourceDamage} pvp={CoopSession.InFriendlyPvpDuel} enemies={enemiesAtSend}");
@@ -467,7 +467,7 @@ namespace BannerlordTogether.SpNativeBattle
                     localFatal);
                 byte[] payload = PacketSerializer.SerializeSpNativeBattlePlayerBlow(packet);
                 CoopSession.Client.SendRawReliableUnordered(payload);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PVP-BLOW] sent client->host seq={packet.SequenceNumber} " +
                     $"battleId={packet.BattleId ?? "(none)"} attackerHostIdx={packet.AttackerAgentIndex} " +
                     $"victimHostIdx={packet.VictimAgentIndex} damage={packet.InflictedDamage} " +
@@ -476,7 +476,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE PVP-BLOW] send failed victimHostIdx={victimHostIndex}: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PVP-BLOW] send failed victimHostIdx={victimHostIndex}: {ex.GetType().Name}: {ex.Message}");
                 return false;
             }
         }
@@ -505,14 +505,14 @@ namespace BannerlordTogether.SpNativeBattle
                 // The authoritative health cache is kept in step with the restored value, so later
                 // health syncs do not reapply the undone loss.
                 _authoritativeHealthByAgent[victim] = restoredHealth;
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] restored visual-only hit direction={direction} " +
                     $"victimHostIdx={victimHostIndex} localIdx={victim.Index} damage={inflictedDamage} " +
                     $"healthAfterLocal={healthAfterLocalHit:F1}/{victim.HealthLimit:F1} restoreHealth={restoredHealth:F1}");
             }
             catch (Exception exception)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] visual-only restore failed direction={direction} " +
                     $"victimHostIdx={victimHostIndex}: {exception.GetType().Name}: {exception.Message}");
             }
@@ -540,14 +540,14 @@ namespace BannerlordTogether.SpNativeBattle
                 string.IsNullOrEmpty(currentBattleId) ||
                 !string.Equals(packet.BattleId, currentBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] drop stale battleId={packet.BattleId} " +
                     $"current={currentBattleId} seq={packet.SequenceNumber}");
                 return;
             }
             if (IsHostPlayerBlowPresentationAlreadySeen(packet.SequenceNumber))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] drop stale/duplicate host seq={packet.SequenceNumber} " +
                     $"last={_lastAppliedHostPlayerBlowPresentationSequence}");
                 return;
@@ -557,7 +557,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (packet.AttackerPlayerId != 0 ||
                 packet.VictimPlayerId != 1)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] drop wrong players seq={packet.SequenceNumber} " +
                     $"attacker={packet.AttackerPlayerId} victim={packet.VictimPlayerId}");
                 return;
@@ -566,14 +566,14 @@ namespace BannerlordTogether.SpNativeBattle
             Agent localMainAgent = Mission.Current?.MainAgent ?? _ourHeroAgent;
             if (localMainAgent == null || !localMainAgent.IsActive())
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-REACTION] drop missing local main seq={packet.SequenceNumber}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-REACTION] drop missing local main seq={packet.SequenceNumber}");
                 return;
             }
             // The packet's victim index must map to this client's own main agent.
             if (!_hostIndexByAgent.TryGetValue(localMainAgent, out ushort localHostIndex) ||
                 localHostIndex != packet.VictimAgentIndex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] drop victim index mismatch seq={packet.SequenceNumber} " +
                     $"packetVictim={packet.VictimAgentIndex} localMainHostIdx={(_hostIndexByAgent.TryGetValue(localMainAgent, out ushort currentHostIndex) ? currentHostIndex.ToString() : "none")}");
                 return;
@@ -584,7 +584,7 @@ namespace BannerlordTogether.SpNativeBattle
                 hostPlayerIndex != packet.AttackerAgentIndex ||
                 hostPlayerAgent == null || !hostPlayerAgent.IsActive() || hostPlayerAgent == localMainAgent)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] drop missing host player affector seq={packet.SequenceNumber} " +
                     $"attackerHostIdx={packet.AttackerAgentIndex}");
                 return;
@@ -594,7 +594,7 @@ namespace BannerlordTogether.SpNativeBattle
             // not replay it again.
             if (RecentlySuppressedHostRepresentationHitOnLocalMain())
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] skip seq={packet.SequenceNumber} " +
                     "reason=local-sim-already-reacted");
                 _hostPlayerBlowPresentationSequenceSeen = true;
@@ -613,7 +613,7 @@ namespace BannerlordTogether.SpNativeBattle
                     packet,
                     out string failure))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] apply failed seq={packet.SequenceNumber} reason={failure}");
             }
         }
@@ -649,14 +649,14 @@ namespace BannerlordTogether.SpNativeBattle
             // presentation packet has not been applied yet.
             if (IsHostPlayerBlowPresentationAlreadySeen(packet.SequenceNumber))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] skip from-damage seq={packet.SequenceNumber} " +
                     "reason=presentation-already-applied");
                 return;
             }
             if (RecentlySuppressedHostRepresentationHitOnLocalMain())
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] skip from-damage seq={packet.SequenceNumber} " +
                     "reason=local-sim-already-reacted");
                 // As with the presentation path, the sequence is consumed so the presentation
@@ -677,7 +677,7 @@ namespace BannerlordTogether.SpNativeBattle
                     presentationPacket,
                     out string failure))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE PLAYER-REACTION] apply from-damage failed seq={packet.SequenceNumber} reason={failure}");
             }
         }

@@ -127,7 +127,7 @@ namespace BannerlordTogether.SpNativeBattle
                 nowSec - _taldarixMountedTickSummaryLastLogSec >= 1.0f)
             {
                 _taldarixMountedTickSummaryLastLogSec = nowSec;
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE TALDARIX-MOUNTED-TICK] " +
                     $"applied={appliedCount} soft={softCorrectedCount} hard={hardCorrectedCount} " +
                     $"threatSkip={stalePathSkippedCount} worstCorrection={worstCorrectionDistance:F2}m " +
@@ -189,7 +189,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // repeat.
                 if (_taldarixFootPuppetControllerClaims.Add(hostIndex))
                 {
-                    DiagnosticLog2.H(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE TALDARIX-FOOT] claimed puppet controller hostIdx={hostIndex} " +
                         $"char={agent.Character?.StringId ?? "?"} clientOwned={_clientOwnedAgents.Contains(agent)} " +
                         $"previousController={previousController}"
@@ -202,7 +202,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // so a later successful claim for that index logs nothing.
                 if (_taldarixFootPuppetControllerClaims.Add(hostIndex))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE TALDARIX-FOOT] puppet controller claim failed hostIdx={hostIndex} " +
                         $"char={agent.Character?.StringId ?? "?"} clientOwned={_clientOwnedAgents.Contains(agent)} " +
                         $"previousController={previousController}: {ex.GetType().Name}: {ex.Message}"
@@ -245,7 +245,7 @@ namespace BannerlordTogether.SpNativeBattle
                 mount.Controller = AgentControllerType.None;
                 if (_taldarixMountedPuppetControllerClaims.Add(hostIndex))
                 {
-                    DiagnosticLog2.H(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE TALDARIX-MOUNTED] claimed puppet controller hostIdx={hostIndex} " +
                         $"char={agent.Character?.StringId ?? "?"} clientOwned={_clientOwnedAgents.Contains(agent)} " +
                         $"riderController={previousRiderController}->{agent.Controller} " +
@@ -257,7 +257,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (_taldarixMountedPuppetControllerClaims.Add(hostIndex))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE TALDARIX-MOUNTED] puppet controller claim failed hostIdx={hostIndex} " +
                         $"char={agent.Character?.StringId ?? "?"} clientOwned={_clientOwnedAgents.Contains(agent)} " +
                         $"riderController={previousRiderController} mountController={previousMountController}: " +

@@ -98,7 +98,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return false;
             if (!IsSpectatorLocalBattleControlBody(agent, hostIndex))
                 return false;
-            DiagnosticLog2.H($"[BT SPECTATOR CONTROL] skipped echoed {packetKind} presentation for local controlled body " +
+            DiagnosticLog2.WriteLine($"[BT SPECTATOR CONTROL] skipped echoed {packetKind} presentation for local controlled body " +
                                    $"localIdx={agent.Index} hostIdx={hostIndex}");
             return true;
         }
@@ -113,7 +113,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     var oldController = agent.Controller;
                     agent.Controller = AgentControllerType.None;
-                    DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE CTRL] hostIdx={0} ", hostIndex)
+                    DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE CTRL] hostIdx={0} ", hostIndex)
                         + string.Format("controller {0} -> {1} (player presentation snapshot owner)", oldController, agent.Controller));
                 }
                 // The AI is unpaused even when the controller was already None, because the agent
@@ -128,7 +128,7 @@ namespace BannerlordTogether.SpNativeBattle
                     {
                         var oldMountController = mount.Controller;
                         mount.Controller = AgentControllerType.None;
-                        DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE CTRL] mount of hostIdx={0} ", hostIndex)
+                        DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE CTRL] mount of hostIdx={0} ", hostIndex)
                             + string.Format("controller {0} -> {1} (player presentation snapshot owner)", oldMountController, mount.Controller));
                     }
                     mount.SetIsAIPaused(false);
@@ -136,7 +136,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE CTRL] player presentation puppet failed hostIdx={0}: {1}", hostIndex, ex.Message));
+                DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE CTRL] player presentation puppet failed hostIdx={0}: {1}", hostIndex, ex.Message));
             }
         }
 
@@ -199,7 +199,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D($"[ARCHER-DIAG] dump failed for hostIdx={kvp.Key}: {ex.Message}");
+                    DiagnosticLog2.WriteLine($"[ARCHER-DIAG] dump failed for hostIdx={kvp.Key}: {ex.Message}");
                 }
             }
         }
@@ -304,7 +304,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex) { sb.Append("FORMATION-PROBE-ERR: " + ex.Message); }
 
-            DiagnosticLog2.D(sb.ToString());
+            DiagnosticLog2.WriteLine(sb.ToString());
         }
 
         public void HandleAgentEvent(BattleAgentEventPacket packet)
@@ -329,7 +329,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE] HandleAgentEvent idx={0} flags=0x{1:X4} failed: {2}", packet.AgentIndex, packet.EventFlags, ex.Message));
+                DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE] HandleAgentEvent idx={0} flags=0x{1:X4} failed: {2}", packet.AgentIndex, packet.EventFlags, ex.Message));
             }
         }
 
@@ -391,7 +391,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (_clientPlayerMissileSendLogCount < 20 || (_clientPlayerMissileSendLogCount % 60) == 0)
             {
                 _clientPlayerMissileSendLogCount++;
-                DiagnosticLog2.D("[CLIENT SPNATIVE MISSILE] sent local-player missile to host "
+                DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MISSILE] sent local-player missile to host "
                     + $"hostIdx={hostIdx} missileIdx={resolvedMissileIndex} weaponIdx={(byte)weaponIndex} "
                     + $"speed={velocity.Length:F2} damageBonus={damageBonus:F2}");
             }
@@ -456,7 +456,7 @@ namespace BannerlordTogether.SpNativeBattle
                     EnqueuePendingMissile(packet, mission.CurrentTime);
                     return;
                 }
-                DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE MISSILE] miss: no agent for hostIdx={0} (missileIdx={1})",
+                DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE MISSILE] miss: no agent for hostIdx={0} (missileIdx={1})",
                     packet.ShooterAgentIndex, packet.MissileIndex));
                 return;
             }
@@ -475,7 +475,7 @@ namespace BannerlordTogether.SpNativeBattle
                     if (_clientPlayerMissileSendLogCount < 20 || (_clientPlayerMissileSendLogCount % 60) == 0)
                     {
                         _clientPlayerMissileSendLogCount++;
-                        DiagnosticLog2.D("[CLIENT SPNATIVE MISSILE] skipped echoed spectator missile "
+                        DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MISSILE] skipped echoed spectator missile "
                             + $"hostIdx={packet.ShooterAgentIndex} missileIdx={packet.MissileIndex}");
                     }
                     return;
@@ -502,7 +502,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // before any equipment lookup.
                 if ((int)weaponEquipmentIndex < 0 || (int)weaponEquipmentIndex > 4)
                 {
-                    DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE MISSILE] reject: bad weaponIdx={0} for hostIdx={1}",
+                    DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE MISSILE] reject: bad weaponIdx={0} for hostIdx={1}",
                         (byte)weaponEquipmentIndex, packet.ShooterAgentIndex));
                     return;
                 }
@@ -550,7 +550,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // empty weapon.
                 if (weaponForNative.IsEmpty)
                 {
-                    DiagnosticLog2.D(string.Format(
+                    DiagnosticLog2.WriteLine(string.Format(
                         "[CLIENT SPNATIVE MISSILE] reject: ammo empty for hostIdx={0} weaponIdx={1} (carrier={2} carrierAmmoEmpty={3})",
                         packet.ShooterAgentIndex,
                         (byte)weaponEquipmentIndex,
@@ -614,7 +614,7 @@ namespace BannerlordTogether.SpNativeBattle
                             }
                             catch (Exception bindEx)
                             {
-                                DiagnosticLog2.D(string.Format("[CLIENT SPNATIVE MISSILE] AmmoWeapon pre-bind failed idx={0}: {1}",
+                                DiagnosticLog2.WriteLine(string.Format("[CLIENT SPNATIVE MISSILE] AmmoWeapon pre-bind failed idx={0}: {1}",
                                     packet.ShooterAgentIndex, bindEx.Message));
                             }
                         }
@@ -626,7 +626,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // log the suppressed missile and skip the native spawn.
                 if (CoopSession.DisableSpNativeClientMissileSpawn)
                 {
-                    DiagnosticLog2.D("[CLIENT SPNATIVE DEBUG-GATE] missile-spawn suppressed "
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE DEBUG-GATE] missile-spawn suppressed "
                         + $"missileIdx={packet.MissileIndex} hostIdx={packet.ShooterAgentIndex} "
                         + $"char={shooter.Character?.StringId ?? "?"} weaponIdx={(byte)weaponEquipmentIndex}");
                     return;
@@ -637,7 +637,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (!MissileSpawnHelper.TryAddMissile(
                     mission, shooter, weaponForNative, pos, vel, orientation, baseSpeed, launchSpeed, packet.HasRigidBody, packet.IsPrimaryWeaponShot, clientDamageBonus, -1, out int localMissileIndex, out string bonusFailure))
                 {
-                    DiagnosticLog2.D("[CLIENT SPNATIVE MISSILE] damage-bonus replay failed; falling back to AddCustomMissile "
+                    DiagnosticLog2.WriteLine("[CLIENT SPNATIVE MISSILE] damage-bonus replay failed; falling back to AddCustomMissile "
                         + $"hostIdx={packet.ShooterAgentIndex} missileIdx={packet.MissileIndex} reason={bonusFailure}");
                     // In the fallback path the damage bonus is not applied, and the host's missile
                     // index is recorded in place of a local one.
@@ -657,7 +657,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // the replay threw.
                 NativeBreadcrumbs.LogAfter("client", "Missile.HandleMissileSpawn", shooter, packet.ShooterAgentIndex,
                     $"result=exception stage={stage} missileIdx={packet.MissileIndex} type={ex.GetType().Name}", true);
-                DiagnosticLog2.D($"[CLIENT SPNATIVE MISSILE] FAILED at stage='{stage}' missileIdx={packet.MissileIndex} hostIdx={packet.ShooterAgentIndex} weaponIdx={packet.WeaponIndex} char={shooter.Character?.StringId ?? "?"}: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE MISSILE] FAILED at stage='{stage}' missileIdx={packet.MissileIndex} hostIdx={packet.ShooterAgentIndex} weaponIdx={packet.WeaponIndex} char={shooter.Character?.StringId ?? "?"}: {ex.GetType().Name}: {ex.Message}");
             }
         }
     }

@@ -81,7 +81,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE] ApplyEquipmentManifestArmorOnly agent idx={0} failed: {1}",
                         agent?.Index ?? -1,
@@ -97,7 +97,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             if (agent == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE EQUIP-VIS] CALLED with null agent");
                 return false;
             }
@@ -111,7 +111,7 @@ namespace BannerlordTogether.SpNativeBattle
             // caller retry later.
             if (visuals == (MBAgentVisuals)null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE EQUIP-VIS] agent idx={0} char={1} AgentVisuals=NULL — will retry on first wield",
                         agentIdx, charId));
@@ -156,7 +156,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         string.Format(
                             "[CLIENT SPNATIVE EQUIP-VIS] AddWeaponToAgentEntity slot={0} failed: {1}",
                             slot, ex.Message));
@@ -183,7 +183,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE EQUIP-VIS] SetWieldedWeaponIndices failed: " + ex.Message);
             }
 
@@ -197,13 +197,13 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE EQUIP-VIS] WieldInitialWeapons failed for idx={0}: {1}",
                         agent.Index, ex.Message));
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 string.Format(
                     "[CLIENT SPNATIVE EQUIP-VIS] agent idx={0} char={1} created={2} empty={3} slots=[{4}]",
                     agent.Index, charId, created, skippedEmpty, slotSb));
@@ -329,7 +329,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // The rider index is recorded even when skipped, so the report counts as handled
                 // whether or not a mount was still present.
                 _reportedLocalMountDownRiderIndices.Add(packet.RiderAgentIndex);
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE MOUNT-DOWN] skipped seq={packet.SequenceNumber} " +
                     $"riderHostIdx={packet.RiderAgentIndex} reason=no-active-mount");
                 return;
@@ -384,7 +384,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _forceRemountedRiders.Remove(rider);
                 _lastDetachedMountByRider.Remove(rider);
 
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE MOUNT-DOWN] applied seq={packet.SequenceNumber} " +
                     $"riderHostIdx={packet.RiderAgentIndex} riderLocalIdx={rider.Index} " +
                     $"mountLocalIdx={mount.Index} state={(AgentState)packet.AgentState} killed={packet.IsKilled} " +
@@ -405,7 +405,7 @@ namespace BannerlordTogether.SpNativeBattle
                 SpNativeFormProbe.LogAgentEvent(
                     "client-mount-down-exception-mount", mount, null,
                     $"seq={packet.SequenceNumber} riderHost={packet.RiderAgentIndex} type={ex.GetType().Name}");
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE MOUNT-DOWN] apply failed seq={packet.SequenceNumber} " +
                     $"riderHostIdx={packet.RiderAgentIndex}: {ex.GetType().Name}: {ex.Message}");
             }
@@ -530,7 +530,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // against the host's state.
                     if (_mountIntent.Remove(local))
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE MOUNT-TOPO] cancelled pending remount hostIdx={entry.AgentIndex}: host now unmounted");
                     }
 
@@ -586,7 +586,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (cancelledRemount)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE DISMOUNT] cancelled pending remount hostIdx={packet.AgentIndex}: dismount packet received");
             }
 
@@ -650,7 +650,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE] HandleAgentDismount idx={0} failed: {1}",
                         packet.AgentIndex,
@@ -684,7 +684,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (rider.HasMount)
                 {
-                    DiagnosticLog2.D(string.Format(
+                    DiagnosticLog2.WriteLine(string.Format(
                         "[CLIENT SPNATIVE MOUNT] already mounted hostIdx={0} localIdx={1}",
                         packet.AgentIndex,
                         rider.Index));
@@ -696,7 +696,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // With no mount within range the packet is dropped and no intent is left behind.
                 if (!TryResolveMountForRemount(rider, mountPosition, out Agent mount))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE MOUNT] missing remount mount hostIdx={packet.AgentIndex} localIdx={rider.Index}");
                     return;
                 }
@@ -738,7 +738,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE] HandleAgentMount idx={0} failed: {1}",
                         packet.AgentIndex,
@@ -777,7 +777,7 @@ namespace BannerlordTogether.SpNativeBattle
                 try { c2 = GameNetwork.IsClient; } catch (Exception ex) { err += "client=" + ex.GetType().Name + ";"; }
                 try { c3 = GameNetwork.IsReplay; } catch (Exception ex) { err += "replay=" + ex.GetType().Name + ";"; }
                 try { c4 = GameNetwork.IsServer; } catch (Exception ex) { err += "server=" + ex.GetType().Name + ";"; }
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE WIELD-CONTEXT] first wield packet " +
                     $"hostIdx={packet.AgentIndex} slot=0x{packet.SlotIndex:X2} " +
                     $"GameNetwork.IsClientOrReplay={c1} " +
@@ -787,7 +787,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (CoopSession.DisableSpNativeWieldApply)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE DEBUG-GATE] wield-apply suppressed " +
                     $"hostIdx={packet.AgentIndex} localIdx={targetAgent.Index} " +
                     $"slot=0x{packet.SlotIndex:X2} offhand={packet.IsOffHand} " +
@@ -805,7 +805,7 @@ namespace BannerlordTogether.SpNativeBattle
                     if (wieldSlotForValidation < EquipmentIndex.WeaponItemBeginSlot
                         || wieldSlotForValidation > EquipmentIndex.Weapon4)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             "[CLIENT SPNATIVE WIELD] packet ignored; invalid visual slot " +
                             $"hostIdx={packet.AgentIndex} slot=0x{packet.SlotIndex:X2}");
                         return;
@@ -862,7 +862,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[CLIENT SPNATIVE] HandleAgentWielded idx={0} slot={1} failed: {2}",
                         packet.AgentIndex,
@@ -895,7 +895,7 @@ namespace BannerlordTogether.SpNativeBattle
             // accepted for wield packets.
             if (packet.SlotIndex < 0 || packet.SlotIndex > 4)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE EQUIP-REMOVE] ignored invalid slot hostIdx={packet.AgentIndex} slot={packet.SlotIndex}");
                 return;
             }
@@ -950,13 +950,13 @@ namespace BannerlordTogether.SpNativeBattle
                         false);
                 }
 
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE EQUIP-REMOVE] applied hostIdx={packet.AgentIndex} " +
                     $"slot={packet.SlotIndex} visualChanged={removedWieldVisual}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE EQUIP-REMOVE] failed hostIdx={packet.AgentIndex} " +
                     $"slot={packet.SlotIndex}: {ex.Message}");
             }

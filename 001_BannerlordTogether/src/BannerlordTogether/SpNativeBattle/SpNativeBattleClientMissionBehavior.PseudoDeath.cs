@@ -39,7 +39,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             else
                 CoopSession.Client.SendRawReliableUnordered(payload);
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE PLAYER-DOWN] sent client-local down seq={packet.SequenceNumber} " +
                 $"hostIdx={packet.AgentIndex} localIdx={agent.Index} " +
                 $"affectorHostIdx={FormatAffectorIndex(packet.AffectorAgentIndex)} " +
@@ -48,7 +48,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE PLAYER-DOWN] send failed hostIdx={packet.AgentIndex} " +
                 $"seq={packet.SequenceNumber}: {ex.Message}");
         }
@@ -115,7 +115,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         {
             ReleaseSpectatorLocalBattleControlBodyForDown(hostIndex, agent, "blocked-spectator-pseudo-death");
             ClearLocalMainPseudoDeathState();
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT SPNATIVE PLAYER-DOWN] blocked spectator pseudo-death path " +
                 $"hostIdx={hostIndex} localIdx={agent.Index} packetState={(AgentState)packet.AgentState} " +
                 $"isKilled={packet.IsKilled}");
@@ -163,7 +163,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
 
         TickLocalMainPseudoDeathHold(Mission.Current?.CurrentTime ?? 0f);
-        DiagnosticLog2.D(
+        DiagnosticLog2.WriteLine(
             $"[CLIENT SPNATIVE PLAYER-DOWN] local MainAgent pseudo-death hostIdx={hostIndex} " +
             $"packetState={(AgentState)packet.AgentState} isKilled={packet.IsKilled} " +
             $"affectorIdx={FormatAffectorIndex(packet.AffectorAgentIndex)} " +
@@ -216,7 +216,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             if (agent != null)
                 ReleaseSpectatorLocalBattleControlBodyForDown(hostIndex, agent, "spectator-pseudo-death-tick");
             ClearLocalMainPseudoDeathState();
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] cleared spectator pseudo-death hold hostIdx={FormatAffectorIndex(hostIndex)} localIdx={(agent != null ? agent.Index.ToString() : "null")}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] cleared spectator pseudo-death hold hostIdx={FormatAffectorIndex(hostIndex)} localIdx={(agent != null ? agent.Index.ToString() : "null")}");
             return;
         }
 
@@ -309,7 +309,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] hold teleport failed: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] hold teleport failed: {ex.Message}");
             }
         }
 
@@ -319,7 +319,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         {
             _localMainPseudoDeathLastDiagTime = missionNow;
             Vec3 pos = agent.Position;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE PLAYER-DOWN] hold tick health={agent.Health:F1}/{agent.HealthLimit:F1} " +
                 $"pos=({pos.x:F1},{pos.y:F1},{pos.z:F1}) " +
                 $"hold=({_localMainPseudoDeathHoldPosition.x:F1},{_localMainPseudoDeathHoldPosition.y:F1},{_localMainPseudoDeathHoldPosition.z:F1}) " +
@@ -356,7 +356,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             // have already applied.
             _localMainPseudoDeathCameraFrameVersion++;
             Vec3 origin = _localMainPseudoDeathCameraFrame.origin;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE PLAYER-DOWN] captured death camera frame " +
                 $"version={_localMainPseudoDeathCameraFrameVersion} " +
                 $"origin=({origin.x:F1},{origin.y:F1},{origin.z:F1}) " +
@@ -366,7 +366,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         {
             // After a failed capture, TryGetLocalMainPseudoDeathCameraFrame reports false.
             _localMainPseudoDeathCameraFrameSet = false;
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] capture death camera frame failed: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] capture death camera frame failed: {ex.Message}");
         }
     }
 
@@ -419,7 +419,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
 
         Vec3 park = ProjectPseudoDeathParkToGround(mission, bestCandidate, agentPosition.z);
-        DiagnosticLog2.D(
+        DiagnosticLog2.WriteLine(
             $"[CLIENT SPNATIVE PLAYER-DOWN] selected boundary park " +
             $"from=({agentPosition.x:F1},{agentPosition.y:F1},{agentPosition.z:F1}) " +
             $"center=({battleCenter.x:F1},{battleCenter.y:F1}) " +
@@ -632,14 +632,14 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
                 missionNow - _localMainPseudoDeathLastMountDetachLogTime >= 2f)
             {
                 _localMainPseudoDeathLastMountDetachLogTime = missionNow;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE PLAYER-DOWN] detached local MainAgent mount for parking " +
                     $"localIdx={agent.Index} mountIdx={mount.Index}");
             }
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] mount detach for parking failed: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] mount detach for parking failed: {ex.Message}");
         }
     }
 
@@ -690,7 +690,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] SetPlayerRole sergeant release failed: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] SetPlayerRole sergeant release failed: {ex.Message}");
         }
 
         try
@@ -718,7 +718,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] formation sergeant release failed: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] formation sergeant release failed: {ex.Message}");
         }
 
         try
@@ -727,7 +727,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         }
         catch (Exception ex)
         {
-            DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] DelegateCommandToAI failed: {ex.Message}");
+            DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] DelegateCommandToAI failed: {ex.Message}");
         }
 
         _localMainPseudoDeathLastSergeantReleaseTime = missionNow;
@@ -735,7 +735,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         _localMainPseudoDeathSergeantsReleased = true;
         if (firstRelease || force)
         {
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE PLAYER-DOWN] released local command to sergeants " +
                 $"team={team.Side} clearedOwners={clearedFormationOwners} aiControlled={aiControlledFormations} " +
                 $"isPlayerGeneral={team.IsPlayerGeneral} isPlayerSergeant={team.IsPlayerSergeant} " +
@@ -756,7 +756,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
                 $"mountSpeed={mountMoveVel.Length:F2} " +
                 $"mountAction0={mount.GetCurrentActionType(0)}";
         }
-        DiagnosticLog2.D(
+        DiagnosticLog2.WriteLine(
             $"[CLIENT SPNATIVE DISMOUNT] {stage} hostIdx={hostIdx} localIdx={agent.Index} " +
             $"char={agent.Character?.StringId ?? "?"} active={agent.IsActive()} " +
             $"hasMount={agent.HasMount} riderPaused={agent.IsPaused} " +

@@ -568,7 +568,7 @@ namespace BannerlordTogether.SpNativeBattle
                 catch (Exception ex)
                 {
                     _pendingEmergencyGlides.Remove(agent);
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE GLIDE] failed hostIdx={glide.HostIndex} reason={glide.Reason}: {ex.GetType().Name}: {ex.Message}");
                     continue;
                 }
@@ -743,7 +743,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (appliedCount > 0 && nowSec - _taldarixFootTickSummaryLastLogSec >= 1f)
             {
                 _taldarixFootTickSummaryLastLogSec = nowSec;
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE TALDARIX-FOOT-TICK] " +
                     $"applied={appliedCount} soft={softCorrectedCount} hard={hardCorrectedCount} " +
                     $"worstCorrection={worstCorrectionDistance:F2}m maxAge={maxReceiveAgeSec:F2}s");

@@ -25,7 +25,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!_spectatorHeroEligibilityRejectLogs.Add(key))
                 return;
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT SPECTATOR] Hero " + lane + " candidate rejected " +
                 $"localIdx={agent.Index} hostIdx={hostIndex} " +
                 "team=" + (agent.Team?.Side.ToString() ?? "null") +
@@ -141,7 +141,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ? controllerValue
                 : byte.MaxValue;
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[BT SPECTATOR CONTROL] Local battle body active localIdx={mainAgent.Index} " +
                 $"hostIdx={hostIndex} owner={owner} ctrl={controller} hero={mainAgent.Character?.IsHero == true} " +
                 "team=" + (mainAgent.Team?.Side.ToString() ?? "null") +
@@ -213,7 +213,7 @@ namespace BannerlordTogether.SpNativeBattle
                 !ReferenceEquals(_spectatorBattleControlAgent, agent))
                 return;
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[BT SPECTATOR CONTROL] cleared local battle body latch " +
                 $"localIdx={agent.Index} hostIdx={_spectatorBattleControlHostIndex} reason={reason}");
             _spectatorControlledHostAgentIndices.Remove(_spectatorBattleControlHostIndex);
@@ -315,14 +315,14 @@ namespace BannerlordTogether.SpNativeBattle
                     victim.Health = Math.Max(1f, Math.Min(victim.HealthLimit, 1f));
                     _authoritativeHealthByAgent[victim] = 1f;
                     if (fatalOrDown)
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE PLAYER-DOWN] restored local fatal hit while pseudo-dead hostIdx={hostIndex} " +
                             $"localIdx={victim.Index} damage={blow.InflictedDamage} " +
                             $"healthAfterLocal={healthAfterLocalHit:F1}");
                 }
                 catch (Exception err)
                 {
-                    DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] pseudo-dead restore failed hostIdx={hostIndex}: {err.Message}");
+                    DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] pseudo-dead restore failed hostIdx={hostIndex}: {err.Message}");
                 }
                 return;
             }
@@ -357,7 +357,7 @@ namespace BannerlordTogether.SpNativeBattle
                 var healthAfterLocalClamp = Math.Max(0f, Math.Min(victim.HealthLimit, healthAfterLocalHit));
                 if (fatalOrDown || blow.InflictedDamage > 0)
                 {
-                    DiagnosticLog2.D(BuildLocalMainHitDiagnostic(
+                    DiagnosticLog2.WriteLine(BuildLocalMainHitDiagnostic(
                         hostIndex,
                         victim,
                         affectorAgent,
@@ -407,7 +407,7 @@ namespace BannerlordTogether.SpNativeBattle
                         // Dropped from the cache so nothing later restores health on a body that
                         // has been released.
                         _authoritativeHealthByAgent.Remove(victim);
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             "[CLIENT SPNATIVE PLAYER-DOWN] spectator body down sent; native death allowed " +
                             $"hostIdx={hostIndex} localIdx={victim.Index} " +
                             $"damage={localDamage} rawDamage={blow.InflictedDamage} " +
@@ -425,7 +425,7 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                     catch (Exception restoreExc)
                     {
-                        DiagnosticLog2.D($"[CLIENT SPNATIVE PLAYER-DOWN] local fatal clamp failed hostIdx={hostIndex}: {restoreExc.Message}");
+                        DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE PLAYER-DOWN] local fatal clamp failed hostIdx={hostIndex}: {restoreExc.Message}");
                     }
 
                     TrySendClientPlayerDown(downPacket, victim, healthAfterLocalHit, localDamage, false);
@@ -443,7 +443,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // The cached health is floored at 1 even though the agent may be lower, so a later
                 // restore never writes 0.
                 _authoritativeHealthByAgent[victim] = Math.Max(1f, healthAfterLocalClamp);
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE DAMAGE] accepted local-main incoming hit hostIdx={hostIndex} " +
                     $"localIdx={victim.Index} damage={localDamage} rawDamage={blow.InflictedDamage} " +
                     $"healthAfterLocal={healthAfterLocalHit:F1}/{victim.HealthLimit:F1} " +
@@ -469,7 +469,7 @@ namespace BannerlordTogether.SpNativeBattle
                     victim.Health = deathPendingRestoreHealth;
                     if (fatalOrDown || blow.InflictedDamage > 0)
                     {
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE DAMAGE-GUARD] suppressed hit to death-pending hostIdx={hostIndex} " +
                             $"localIdx={victim.Index} damage={blow.InflictedDamage} " +
                             $"healthAfterLocal={healthAfterLocalHit:F1} restoreHealth={deathPendingRestoreHealth:F1} " +
@@ -478,7 +478,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception restoreExc)
                 {
-                    DiagnosticLog2.D($"[CLIENT SPNATIVE DAMAGE-GUARD] death-pending restore failed hostIdx={hostIndex}: {restoreExc.Message}");
+                    DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DAMAGE-GUARD] death-pending restore failed hostIdx={hostIndex}: {restoreExc.Message}");
                 }
                 return;
             }
@@ -517,7 +517,7 @@ namespace BannerlordTogether.SpNativeBattle
                     {
                         victim.Health = restoreHealth;
                         _authoritativeHealthByAgent[victim] = restoreHealth;
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE DAMAGE-GUARD] deferred local fatal to host hostIdx={hostIndex} " +
                             $"localIdx={victim.Index} damage={blow.InflictedDamage} " +
                             $"healthAfterLocal={healthAfterLocalHit:F1} restoreHealth={restoreHealth:F1} " +
@@ -525,7 +525,7 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                     catch (Exception restoreExc)
                     {
-                        DiagnosticLog2.D($"[CLIENT SPNATIVE DAMAGE-GUARD] fatal defer restore failed hostIdx={hostIndex}: {restoreExc.Message}");
+                        DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DAMAGE-GUARD] fatal defer restore failed hostIdx={hostIndex}: {restoreExc.Message}");
                     }
                 }
                 else
@@ -548,7 +548,7 @@ namespace BannerlordTogether.SpNativeBattle
                 victim.Health = restoreHealth1f;
                 if (fatalOrDown)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE DAMAGE-GUARD] restored local fatal hit hostIdx={hostIndex} " +
                         $"localIdx={victim.Index} damage={blow.InflictedDamage} " +
                         $"healthAfterLocal={healthAfterLocalHit:F1} restoreHealth={restoreHealth1f:F1} " +
@@ -557,7 +557,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception restoreExc)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE DAMAGE-GUARD] restore failed hostIdx={hostIndex}: {restoreExc.Message}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DAMAGE-GUARD] restore failed hostIdx={hostIndex}: {restoreExc.Message}");
             }
         }
 
@@ -610,7 +610,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 victim.Health = restoreHealth;
                 _authoritativeHealthByAgent[victim] = restoreHealth;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE CONTROLLED-BLOW] suppressed duplicate local controlled-body hit after host blow " +
                     $"attackerHostIdx={hitRecord.Nt} victimHostIdx={hitRecord.NU} " +
                     $"damage={blow.InflictedDamage} healthAfterLocal={healthAfterLocalHit:F1}/{victim.HealthLimit:F1} " +
@@ -619,7 +619,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception err)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE CONTROLLED-BLOW] duplicate local controlled-body restore failed " +
                     $"victimHostIdx={victimHostIndex}: {err.GetType().Name}: {err.Message}");
                 return false;
@@ -697,7 +697,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception err)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE CONTROLLED-BLOW] local controlled-body enemy check failed " +
                     $"attackerHostIdx={affectorHostIndex} victimHostIdx={victimHostIndex}: " +
                     $"{err.GetType().Name}: {err.Message}");
@@ -754,7 +754,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _authoritativeHealthByAgent[victim] = restoreHealth;
                 // -1000 marks that no mission time was available.
                 _lastSuppressedHostRepresentationHitOnLocalMainTime = Mission.Current?.CurrentTime ?? -1000f;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE PVP-BLOW] suppressed local host-representation damage; waiting for host blow packet " +
                     $"localHostIdx={victimHostIndex} hostPlayerIdx={remotePlayerHostIndex} " +
                     $"damage={blow.InflictedDamage} healthAfterLocal={healthAfterLocalHit:F1}/{victim.HealthLimit:F1} " +
@@ -763,7 +763,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception err)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE PVP-BLOW] suppress host-representation damage failed " +
                     $"hostIdx={victimHostIndex}: {err.GetType().Name}: {err.Message}");
                 return false;

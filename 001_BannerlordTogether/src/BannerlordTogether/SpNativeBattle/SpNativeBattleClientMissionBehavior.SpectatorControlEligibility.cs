@@ -195,7 +195,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         if (packet.IsActive)
         {
             MarkSpectatorControlledHostAgent(packet.AgentIndex);
-            global::Diagnostics.DiagnosticLog2.D($"[BT SPECTATOR CONTROL] label active hostIdx={packet.AgentIndex} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[BT SPECTATOR CONTROL] label active hostIdx={packet.AgentIndex} " +
                 $"peerId={packet.SpectatorPeerId} displayName='{label.Text}' seq={packet.SequenceNumber}");
         }
         else
@@ -204,7 +204,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
             // entry, now unpinned, so later sequence checks still have a stored value.
             _spectatorControlledHostAgentIndices.Remove(packet.AgentIndex);
             _spectatorControlledHostAgentLastSeenSec.Remove(packet.AgentIndex);
-            global::Diagnostics.DiagnosticLog2.D($"[BT SPECTATOR CONTROL] label cleared hostIdx={packet.AgentIndex} " +
+            global::Diagnostics.DiagnosticLog2.WriteLine($"[BT SPECTATOR CONTROL] label cleared hostIdx={packet.AgentIndex} " +
                 $"peerId={packet.SpectatorPeerId} seq={packet.SequenceNumber}");
         }
     }
@@ -531,7 +531,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         if (!_spectatorTakeoverPreflightRejectLogs.Add(logKey))
             return;
 
-        global::Diagnostics.DiagnosticLog2.D("[BT SPECTATOR CONTROL] takeover-preflight result=reject reason=" + reason +
+        global::Diagnostics.DiagnosticLog2.WriteLine("[BT SPECTATOR CONTROL] takeover-preflight result=reject reason=" + reason +
             " detail=" + detail);
     }
 

@@ -41,7 +41,7 @@ namespace BannerlordTogether.SpNativeBattle
                 bool found21 = false;
                 for (int i = 0; i < cnt; i++)
                 { if (packet.Entries[i].AgentIndex == 21) { found21 = true; break; } }
-                DiagnosticLog2.H($"[CLIENT SPNATIVE BATCH] seq={packet.SequenceNumber} entries={cnt} has_idx21={found21} bound_count={_agentsByHostIndex.Count}");
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE BATCH] seq={packet.SequenceNumber} entries={cnt} has_idx21={found21} bound_count={_agentsByHostIndex.Count}");
             }
             // This is the local player's own agent. Its position is still sampled for drift
             // diagnostics, but it is never moved from host state.
@@ -381,7 +381,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 // applied, but the glide is skipped.
                                 if (CoopSession.DisableSpNativeEmergencyTeleport)
                                 {
-                                    DiagnosticLog2.D(
+                                    DiagnosticLog2.WriteLine(
                                         $"[CLIENT SPNATIVE DEBUG-GATE] emergency-teleport suppressed hostIdx={entry.AgentIndex} " +
                                         $"reason=client-owned-emergency dist={(float)Math.Sqrt(ownedPostDriftSq):F1}m");
                                     applied++;
@@ -402,7 +402,7 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog2.D($"[CLIENT SPNATIVE] client-owned position sync idx={entry.AgentIndex} failed: {ex.Message}");
+                        DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE] client-owned position sync idx={entry.AgentIndex} failed: {ex.Message}");
                     }
                     continue;
                 }
@@ -418,7 +418,7 @@ namespace BannerlordTogether.SpNativeBattle
                     if (_act1NonReloadSeen.Add(actionKey) && _act1NonReloadLogCount < 30L)
                     {
                         _act1NonReloadLogCount++;
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE ANIM-RECV] hostIdx={entry.AgentIndex} " +
                             $"char={agent.Character?.StringId ?? "?"} " +
                             $"action1Idx={entry.Action1Idx} " +
@@ -489,7 +489,7 @@ namespace BannerlordTogether.SpNativeBattle
                             float hostSpeedBatch = (float)Math.Sqrt(
                                 hostVelocity.x * hostVelocity.x +
                                 hostVelocity.y * hostVelocity.y);
-                            DiagnosticLog2.D(
+                            DiagnosticLog2.WriteLine(
                                 $"[CLIENT SPNATIVE MOUNTED] hostIdx={entry.AgentIndex} " +
                                 $"char={agent.Character?.StringId ?? "?"} " +
                                 $"controller={agent.Controller} isAI={agent.IsAIControlled} " +
@@ -549,7 +549,7 @@ namespace BannerlordTogether.SpNativeBattle
                                     float hostSpeed = PlanarSpeed(new Vec2(
                                         entry.VelocityX,
                                         entry.VelocityY));
-                                    DiagnosticLog2.D(
+                                    DiagnosticLog2.WriteLine(
                                         $"[CLIENT SPNATIVE TALDARIX-MOUNTED-GAP] hostIdx={entry.AgentIndex} " +
                                         $"char={agent.Character?.StringId ?? "?"} gap={receiveGap:F2}s " +
                                         $"seq={packet.SequenceNumber} " +
@@ -712,7 +712,7 @@ namespace BannerlordTogether.SpNativeBattle
                         // diagnostic has not already logged this batch.
                         if (packet.SequenceNumber % 20 == 0 && !mountedBatchLogged)
                         {
-                            DiagnosticLog2.H(
+                            DiagnosticLog2.WriteLine(
                                 $"[CLIENT SPNATIVE POS-MOUNT] hostIdx={entry.AgentIndex} " +
                                 $"char={agent.Character?.StringId ?? "?"} " +
                                 $"path={mountedPath} " +
@@ -757,7 +757,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 float hostSpeed = PlanarSpeed(new Vec2(
                                     entry.VelocityX,
                                     entry.VelocityY));
-                                DiagnosticLog2.D(
+                                DiagnosticLog2.WriteLine(
                                     $"[CLIENT SPNATIVE TALDARIX-FOOT-GAP] hostIdx={entry.AgentIndex} " +
                                     $"char={agent.Character?.StringId ?? "?"} gap={receiveGap:F2}s " +
                                     $"seq={packet.SequenceNumber} " +
@@ -852,7 +852,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 {
                                     if (CoopSession.DisableSpNativeEmergencyTeleport)
                                     {
-                                        DiagnosticLog2.D(
+                                        DiagnosticLog2.WriteLine(
                                             $"[CLIENT SPNATIVE DEBUG-GATE] emergency-teleport suppressed hostIdx={entry.AgentIndex} " +
                                             $"reason=mounted-emergency dist={(float)Math.Sqrt(postDriftSq):F1}m");
                                     }
@@ -920,7 +920,7 @@ namespace BannerlordTogether.SpNativeBattle
                             {
                                 if (CoopSession.DisableSpNativeEmergencyTeleport)
                                 {
-                                    DiagnosticLog2.D(
+                                    DiagnosticLog2.WriteLine(
                                         $"[CLIENT SPNATIVE DEBUG-GATE] emergency-teleport suppressed hostIdx={entry.AgentIndex} " +
                                         $"reason=emergency dist={(float)Math.Sqrt(postDriftSq):F1}m");
                                     // Skipping here also skips the look-angle and input writes
@@ -1010,7 +1010,7 @@ namespace BannerlordTogether.SpNativeBattle
                                 int a0Idx = ca0.Index;
                                 ca0 = agent.GetCurrentAction(1);
                                 int a1Idx = ca0.Index;
-                                DiagnosticLog2.H(
+                                DiagnosticLog2.WriteLine(
                                     $"[NET] [CLIENT SPNATIVE VERIFY] hostIdx={entry.AgentIndex} " +
                                     $"controller={agent.Controller} " +
                                     $"flags=0x{(uint)(int)replicatedFlags:X4} " +
@@ -1032,7 +1032,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D($"[CLIENT SPNATIVE] State apply idx={entry.AgentIndex} failed: {ex.Message}");
+                    DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE] State apply idx={entry.AgentIndex} failed: {ex.Message}");
                 }
             }
 
@@ -1057,13 +1057,13 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (stateMovementSuppressed > 0 && packet.SequenceNumber % 20 == 0)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE DEBUG-GATE] state-movement suppressed seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DEBUG-GATE] state-movement suppressed seq={packet.SequenceNumber} " +
                     $"count={stateMovementSuppressed} skippedMain={skippedLocalMain} missing={missing} " +
                     $"bound={_agentsByHostIndex.Count}");
             }
             if (CoopSession.DisableSpNativeFootCatchup && catchupSuppressed > 0 && packet.SequenceNumber % 20 == 0)
             {
-                DiagnosticLog2.D($"[CLIENT SPNATIVE DEBUG-GATE] foot-catchup suppressed seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE DEBUG-GATE] foot-catchup suppressed seq={packet.SequenceNumber} " +
                     $"count={catchupSuppressed}");
             }
             // The Taldarix summaries are throttled by mission time to one line per second.
@@ -1071,7 +1071,7 @@ namespace BannerlordTogether.SpNativeBattle
                 missionNowForBatchDiagnostics - _taldarixFootSummaryLastLogSec >= 1f)
             {
                 _taldarixFootSummaryLastLogSec = missionNowForBatchDiagnostics;
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE TALDARIX-FOOT] seq={packet.SequenceNumber} " +
                     $"applied={taldarixFootApplied} clientOwned={taldarixFootClientOwned} " +
                     $"soft={taldarixFootSoft} hard={taldarixFootHard} worstCorrection={taldarixFootWorst:F2}m");
@@ -1080,7 +1080,7 @@ namespace BannerlordTogether.SpNativeBattle
                 missionNowForBatchDiagnostics - _taldarixMountedSummaryLastLogSec >= 1f)
             {
                 _taldarixMountedSummaryLastLogSec = missionNowForBatchDiagnostics;
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE TALDARIX-MOUNTED] seq={packet.SequenceNumber} " +
                     $"applied={taldarixMountedApplied} clientOwned={taldarixMountedClientOwned} " +
                     $"soft={taldarixMountedSoft} " +
@@ -1096,7 +1096,7 @@ namespace BannerlordTogether.SpNativeBattle
                 missionNowForBatchDiagnostics - _catchupSummaryLastLogSec >= 1f)
             {
                 _catchupSummaryLastLogSec = missionNowForBatchDiagnostics;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE CATCHUP] seq={packet.SequenceNumber} " +
                     $"soft={catchupApplied} gaitRun={catchupRunApplied} " +
                     $"combatSkip={catchupCombatSkipped} " +
@@ -1108,7 +1108,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (correctionOccurred || localMainThreatsRouted > 0)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE DRIFT-CORR] seq={packet.SequenceNumber} " +
                         $"soft={catchupApplied} " +
                         $"combatSkip={catchupCombatSkipped} catchupSuppressed={catchupSuppressed} " +
@@ -1120,12 +1120,12 @@ namespace BannerlordTogether.SpNativeBattle
                 !string.IsNullOrEmpty(mountedWorstDriftDetails) &&
                 packet.SequenceNumber % 20 == 0)
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[NET] [CLIENT SPNATIVE MOUNT-DIR] seq={packet.SequenceNumber} " +
                     $"samples={mountedDirectionSamples} worst={mountedWorstDriftDetails}");
             }
             if (CoopSession.EnableVerboseLogging && packet.SequenceNumber % 50 == 0)
-                DiagnosticLog2.D($"[CLIENT SPNATIVE] State batch seq={packet.SequenceNumber} applied={applied} " +
+                DiagnosticLog2.WriteLine($"[CLIENT SPNATIVE] State batch seq={packet.SequenceNumber} applied={applied} " +
                     $"skippedMain={skippedLocalMain} missing={missing} " +
                     $"stateMoveSuppressed={stateMovementSuppressed} " +
                     $"deploymentClientOwnedSkipped={deploymentClientOwnedSkipped}");

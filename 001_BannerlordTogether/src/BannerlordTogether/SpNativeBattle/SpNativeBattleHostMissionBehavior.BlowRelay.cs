@@ -135,7 +135,7 @@ namespace BannerlordTogether.SpNativeBattle
                     in attackCollisionData);
                 byte[] presentationPayload = PacketSerializer.SerializeSpNativeBattlePlayerBlowPresentation(presentationPacket);
                 CoopSession.Server.BroadcastRaw(presentationPayload);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] sent host->client seq={presentationPacket.SequenceNumber} " +
                     $"attackerIdx={presentationPacket.AttackerAgentIndex} victimIdx={presentationPacket.VictimAgentIndex} " +
                     $"sourceDamage={presentationPacket.SourceDamage} pvp={CoopSession.InFriendlyPvpDuel} enemies={enemies}");
@@ -157,7 +157,7 @@ namespace BannerlordTogether.SpNativeBattle
                     proxyHealthAfterHit < 1f);
                 byte[] payload = PacketSerializer.SerializeSpNativeBattlePlayerBlow(packet);
                 CoopSession.Server.BroadcastRawReliable(payload);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] sent host->client seq={packet.SequenceNumber} " +
                     $"battleId={(packet.BattleId ?? "(none)")} attackerIdx={packet.AttackerAgentIndex} " +
                     $"victimIdx={packet.VictimAgentIndex} damage={packet.InflictedDamage} " +
@@ -167,7 +167,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PVP-BLOW] send failed: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PVP-BLOW] send failed: {ex.GetType().Name}: {ex.Message}");
                 return false;
             }
         }
@@ -206,7 +206,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (TryGetSpectatorStateForHostIndex(attackerHostIndex, out spectatorPeerId, out spectatorState)
                 && !ShouldAllowFriendlyPvpSpectatorControlBlowAgainstControlledVictim(victim, hostTruthAttacker, victimPlayerId))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE CONTROLLED-BLOW] rejected spectator attacker " +
                     $"attackerIdx={attackerHostIndex} victimIdx={victim.Index} " +
                     $"victimPlayer={victimPlayerId} pvp={CoopSession.InFriendlyPvpDuel} attackerSide={hostTruthAttacker.Team?.Side.ToString() ?? "null"} victimSide={victim.Team?.Side.ToString() ?? "null"}");
@@ -241,7 +241,7 @@ namespace BannerlordTogether.SpNativeBattle
                     CoopSession.Server.BroadcastRawReliable(payload);
                     sent = true;
                 }
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE CONTROLLED-BLOW] sent seq={packet.SequenceNumber} " +
                     $"targetPeer={(targetPeerId.HasValue ? targetPeerId.Value.ToString() + "+observers" : "broadcast")} " +
                     $"attackerPlayer={packet.AttackerPlayerId} victimPlayer={packet.VictimPlayerId} " +
@@ -251,7 +251,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE CONTROLLED-BLOW] send failed victimPlayer={victimPlayerId} victimIdx={victim.Index}: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CONTROLLED-BLOW] send failed victimPlayer={victimPlayerId} victimIdx={victim.Index}: {ex.GetType().Name}: {ex.Message}");
                 return false;
             }
         }
@@ -359,7 +359,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // record as long past, unless the current time is read the same way.
                 _lastSuppressedClientProxyHitOnHostMainTime = Mission.Current?.CurrentTime ?? -1000f;
 
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[HOST SPNATIVE PVP-BLOW] suppressed local proxy damage to host main; waiting for client blow packet " +
                     $"hostIdx={affectedAgent.Index} clientProxyIdx={attacker.Index} rawAffectorIdx={affectorAgent.Index} " +
                     $"damage={blow.InflictedDamage} healthAfterLocal={beforeHealth:F1}/{affectedAgent.HealthLimit:F1} " +
@@ -368,7 +368,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PVP-BLOW] suppress proxy damage failed: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PVP-BLOW] suppress proxy damage failed: {ex.GetType().Name}: {ex.Message}");
                 return false;
             }
         }
@@ -385,7 +385,7 @@ namespace BannerlordTogether.SpNativeBattle
             // means case and culture are never folded.
             if (string.IsNullOrEmpty(packet.BattleId) || string.IsNullOrEmpty(activeBattleId) || !string.Equals(packet.BattleId, activeBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] drop stale battleId={packet.BattleId} " +
                     $"current={activeBattleId} seq={packet.SequenceNumber}");
                 return;
@@ -393,7 +393,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (IsClientPlayerBlowPresentationAlreadySeen(packet.SequenceNumber))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE PLAYER-REACTION] drop stale/duplicate client seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PLAYER-REACTION] drop stale/duplicate client seq={packet.SequenceNumber} " +
                       $"last={_lastAppliedClientPlayerBlowPresentationSequence}");
                 return;
             }
@@ -401,7 +401,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (packet.AttackerPlayerId != 1
                 || packet.VictimPlayerId != 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] drop wrong players seq={packet.SequenceNumber} " +
                     $"attacker={packet.AttackerPlayerId} victim={packet.VictimPlayerId}");
                 return;
@@ -411,7 +411,7 @@ namespace BannerlordTogether.SpNativeBattle
             Agent hostMain = Mission.Current?.MainAgent;
             if (clientProxy == null || hostMain == null || !clientProxy.IsActive() || !hostMain.IsActive())
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] drop missing players seq={packet.SequenceNumber} " +
                     $"affector={(clientProxy != null ? clientProxy.Index.ToString() : "none")} victim={(hostMain != null ? hostMain.Index.ToString() : "none")}");
                 return;
@@ -422,7 +422,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (packet.AttackerAgentIndex != unchecked((ushort)Math.Max(0, clientProxy.Index))
                 || packet.VictimAgentIndex != unchecked((ushort)Math.Max(0, hostMain.Index)))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] drop index mismatch seq={packet.SequenceNumber} " +
                     $"packetAttacker={packet.AttackerAgentIndex} clientProxy={clientProxy.Index} " +
                     $"packetVictim={packet.VictimAgentIndex} hostMain={hostMain.Index}");
@@ -433,7 +433,7 @@ namespace BannerlordTogether.SpNativeBattle
             // recorded so the matching damage packet does not replay it.
             if (RecentlySuppressedClientProxyHitOnHostMain())
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE PLAYER-REACTION] skip seq={packet.SequenceNumber} reason=local-sim-already-reacted");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PLAYER-REACTION] skip seq={packet.SequenceNumber} reason=local-sim-already-reacted");
                 _clientPlayerBlowPresentationSequenceSeen = true;
                 _lastAppliedClientPlayerBlowPresentationSequence = packet.SequenceNumber;
                 return;
@@ -446,7 +446,7 @@ namespace BannerlordTogether.SpNativeBattle
             string presentationFailureReason;
             if (!BattleBlowReplayer.TryReplayBlow("HOST", hostMain, clientProxy, packet, out presentationFailureReason))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] apply failed seq={packet.SequenceNumber} " +
                     $"reason={presentationFailureReason}");
             }
@@ -476,7 +476,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             if (IsClientPlayerBlowPresentationAlreadySeen(packet.SequenceNumber))
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] skip from-damage seq={packet.SequenceNumber} " +
                     $"reason=presentation-already-applied");
                 return;
@@ -484,7 +484,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (RecentlySuppressedClientProxyHitOnHostMain())
             {
-                DiagnosticLog2.H(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] skip from-damage seq={packet.SequenceNumber} " +
                     $"reason=local-sim-already-reacted");
                 _clientPlayerBlowPresentationSequenceSeen = true;
@@ -498,7 +498,7 @@ namespace BannerlordTogether.SpNativeBattle
             string presentationFailureReason;
             if (!BattleBlowReplayer.TryReplayBlow("HOST", victim, affector, presentationPacket, out presentationFailureReason))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PLAYER-REACTION] apply from-damage failed seq={packet.SequenceNumber} " +
                     $"reason={presentationFailureReason}");
             }
@@ -516,7 +516,7 @@ namespace BannerlordTogether.SpNativeBattle
             string activeBattleId = CoopSession.SpNativeBattleId ?? "";
             if (string.IsNullOrEmpty(packet.BattleId) || string.IsNullOrEmpty(activeBattleId) || !string.Equals(packet.BattleId, activeBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] drop stale battleId={packet.BattleId} " +
                     $"current={activeBattleId} seq={packet.SequenceNumber}");
                 return;
@@ -526,7 +526,7 @@ namespace BannerlordTogether.SpNativeBattle
             // a duplicate on this path.
             if (_clientPlayerBlowSequenceSeen && IsSequenceStale(packet.SequenceNumber, _lastAppliedClientPlayerBlowSequence))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE PVP-BLOW] drop stale client seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PVP-BLOW] drop stale client seq={packet.SequenceNumber} " +
                       $"last={_lastAppliedClientPlayerBlowSequence}");
                 return;
             }
@@ -534,7 +534,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (packet.AttackerPlayerId != 1
                 || packet.VictimPlayerId != 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] drop wrong players seq={packet.SequenceNumber} " +
                     $"attacker={packet.AttackerPlayerId} victim={packet.VictimPlayerId}");
                 return;
@@ -544,7 +544,7 @@ namespace BannerlordTogether.SpNativeBattle
             Agent hostMain = Mission.Current?.MainAgent;
             if (clientProxy == null || hostMain == null || !clientProxy.IsActive() || !hostMain.IsActive())
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] drop missing players seq={packet.SequenceNumber} " +
                     $"affector={(clientProxy != null ? clientProxy.Index.ToString() : "none")} victim={(hostMain != null ? hostMain.Index.ToString() : "none")}");
                 return;
@@ -553,7 +553,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (packet.AttackerAgentIndex != unchecked((ushort)Math.Max(0, clientProxy.Index))
                 || packet.VictimAgentIndex != unchecked((ushort)Math.Max(0, hostMain.Index)))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] drop index mismatch seq={packet.SequenceNumber} " +
                     $"packetAttacker={packet.AttackerAgentIndex} clientProxy={clientProxy.Index} " +
                     $"packetVictim={packet.VictimAgentIndex} hostMain={hostMain.Index}");
@@ -570,12 +570,12 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PVP-BLOW] enemy validation failed seq={packet.SequenceNumber}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PVP-BLOW] enemy validation failed seq={packet.SequenceNumber}: {ex.Message}");
                 return;
             }
             if (!enemies)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] drop non-enemy players seq={packet.SequenceNumber} " +
                     $"attackerIdx={clientProxy.Index} victimIdx={hostMain.Index}");
                 return;
@@ -604,13 +604,13 @@ namespace BannerlordTogether.SpNativeBattle
                     _authoritativePlayerBlowApplyDepth--;
                 }
 
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE PVP-BLOW] applied client->host seq={packet.SequenceNumber} " +
                     $"damage={packet.InflictedDamage} hostHealth={hostMain.Health:F1}/{hostMain.HealthLimit:F1}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE PVP-BLOW] apply failed seq={packet.SequenceNumber}: {ex.GetType().Name}: {ex.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE PVP-BLOW] apply failed seq={packet.SequenceNumber}: {ex.GetType().Name}: {ex.Message}");
             }
         }
 
@@ -666,7 +666,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // client applies the damage.
                     float restoredHealth = Math.Max(1f, affectedAgent.HealthLimit);
                     affectedAgent.Health = restoredHealth;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE CLIENT-DAMAGE-GUARD] ignored host-local damage to client proxy idx={affectedAgent.Index} " +
                         $"char={affectedAgent.Character?.StringId ?? "?"} healthAfterHit={healthAfterHit:F1}/{affectedAgent.HealthLimit:F1} " +
                         $"restoreHealth={restoredHealth:F1} affectorIdx={(affectorAgent != null ? affectorAgent.Index.ToString() : "none")} affector={affectorAgent?.Character?.StringId ?? "none"} " +
@@ -697,7 +697,7 @@ namespace BannerlordTogether.SpNativeBattle
                             spectatorPeerId);
                         float restoredHealth = Math.Max(1f, affectedAgent.HealthLimit);
                         affectedAgent.Health = restoredHealth;
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[HOST SPNATIVE SPECTATOR-DAMAGE-GUARD] ignored host-local damage to spectator proxy idx={affectedAgent.Index} " +
                             $"char={affectedAgent.Character?.StringId ?? "?"} healthAfterHit={healthAfterHit:F1}/{affectedAgent.HealthLimit:F1} " +
                             $"restoreHealth={restoredHealth:F1} affectorIdx={(affectorAgent != null ? affectorAgent.Index.ToString() : "none")} affector={affectorAgent?.Character?.StringId ?? "none"} " +
@@ -726,7 +726,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE] OnAgentHit broadcast failed: " + ex.Message);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE] OnAgentHit broadcast failed: " + ex.Message);
             }
         }
     }

@@ -19,7 +19,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             if (!TryResolveRemoteControlAgent(packet.AffectorAgentIndex, "damage-affector", peerId, out var affectorAgent, out var spectatorPacket, out var spectatorState))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} " +
                                $"victimIdx={packet.VictimAgentIndex} affectorIdx={packet.AffectorAgentIndex} reason=no-valid-affector");
                 return;
             }
@@ -28,7 +28,7 @@ namespace BannerlordTogether.SpNativeBattle
             // check.
             if (!spectatorPacket && _clientPlayerDown)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
                                $"reason=client-player-down downHostIdx={FormatNullableHostIndex(_clientPlayerDownAgentIndex)}");
                 return;
             }
@@ -61,17 +61,17 @@ namespace BannerlordTogether.SpNativeBattle
             var victimAgent = Mission.Current?.FindAgentWithIndex(packet.VictimAgentIndex);
             if (victimAgent == null || !victimAgent.IsActive() || victimAgent.Character == null)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} reason=no-active-victim");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} reason=no-active-victim");
                 return;
             }
             if (ReferenceEquals(victimAgent, affectorAgent))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} reason=victim-is-affector");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} reason=victim-is-affector");
                 return;
             }
             if (!AreEnemiesOrFriendlyPvpOppositeSides(victimAgent, affectorAgent))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] dropped seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
                                $"reason=not-enemy victimSide={victimAgent.Team?.Side.ToString() ?? "null"} " +
                                $"affectorSide={affectorAgent.Team?.Side.ToString() ?? "null"}");
                 return;
@@ -102,7 +102,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"seq={packet.SequenceNumber} affectorIdx={packet.AffectorAgentIndex} " +
                     $"affectorLocal={affectorAgent.Index} source={(spectatorPacket ? "spectator" : "client")} damage={damage:F1} localFatal={(packet.LocalFatal ? 1 : 0)}");
                 ApplySyntheticClientDamageBlow(victimAgent, affectorAgent, damage, damageType);
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] applied seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] applied seq={packet.SequenceNumber} victimIdx={packet.VictimAgentIndex} " +
                                $"affectorIdx={packet.AffectorAgentIndex} source={(spectatorPacket ? "spectator" : "client")} " +
                                $"victim={victimAgent.Character?.StringId ?? "?"} damage={damage:F1} type={damageType} " +
                                $"localFatal={packet.LocalFatal} healthNow={victimAgent.Health:F1}/{victimAgent.HealthLimit:F1} " +
@@ -115,7 +115,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 SpNativeFormProbe.LogAgentEvent("host-client-damage-exception", victimAgent, (ushort)Math.Max(0, victimAgent.Index),
                     $"seq={packet.SequenceNumber} affectorIdx={packet.AffectorAgentIndex} type={e.GetType().Name}");
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DAMAGE] apply failed seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] apply failed seq={packet.SequenceNumber} " +
                               $"victimIdx={packet.VictimAgentIndex}: {e.GetType().Name}: {e.Message}");
             }
         }
@@ -139,7 +139,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception e)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DAMAGE] enemy side check failed: {e.GetType().Name}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DAMAGE] enemy side check failed: {e.GetType().Name}: {e.Message}");
             }
 
             // An agent without a team is treated as side None, which never counts as an opposing
@@ -161,7 +161,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             if (!TryResolveRemoteControlAgent(packet.AffectorAgentIndex, "mount-down-affector", peerId, out var affectorAgent, out var spectatorPacket, out var spectatorState))
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
                                $"riderIdx={packet.RiderAgentIndex} affectorIdx={packet.AffectorAgentIndex} reason=no-valid-affector");
                 return;
             }
@@ -188,7 +188,7 @@ namespace BannerlordTogether.SpNativeBattle
             var riderAgent = Mission.Current?.FindAgentWithIndex(packet.RiderAgentIndex);
             if (riderAgent == null || !riderAgent.IsActive() || riderAgent.Character == null)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
                                $"riderIdx={packet.RiderAgentIndex} reason=no-active-rider");
                 return;
             }
@@ -199,14 +199,14 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (!riderAgent.IsEnemyOf(affectorAgent))
                 {
-                    DiagnosticLog2.H($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
                                    $"riderIdx={packet.RiderAgentIndex} reason=not-enemy");
                     return;
                 }
             }
             catch (Exception e)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
                                $"riderIdx={packet.RiderAgentIndex} reason=enemy-check-failed:{e.GetType().Name}");
                 return;
             }
@@ -216,7 +216,7 @@ namespace BannerlordTogether.SpNativeBattle
             var mountAgent = riderAgent.MountAgent;
             if (mountAgent == null || !mountAgent.IsActive())
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] dropped seq={packet.SequenceNumber} " +
                                $"riderIdx={packet.RiderAgentIndex} reason=no-active-mount");
                 return;
             }
@@ -228,7 +228,7 @@ namespace BannerlordTogether.SpNativeBattle
                 SpNativeFormProbe.LogAgentEvent("host-mount-down-mount-before", mountAgent, null,
                     $"seq={packet.SequenceNumber} riderIdx={packet.RiderAgentIndex} source={(spectatorPacket ? "spectator" : "client")} affectorIdx={packet.AffectorAgentIndex}");
                 ApplySyntheticMountDownBlow(mountAgent, affectorAgent, packet.IsKilled);
-                DiagnosticLog2.D($"[HOST SPNATIVE MOUNT-DOWN] applied seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] applied seq={packet.SequenceNumber} " +
                               $"source={(spectatorPacket ? "spectator" : "client")} affectorIdx={packet.AffectorAgentIndex} " +
                               $"riderIdx={packet.RiderAgentIndex} rider={riderAgent.Character?.StringId ?? "?"} " +
                               $"mountIdx={mountAgent.Index} state={(AgentState)packet.AgentState} killed={packet.IsKilled}");
@@ -243,7 +243,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"seq={packet.SequenceNumber} type={e.GetType().Name}");
                 SpNativeFormProbe.LogAgentEvent("host-mount-down-exception-mount", mountAgent, null,
                     $"seq={packet.SequenceNumber} riderIdx={packet.RiderAgentIndex} type={e.GetType().Name}");
-                DiagnosticLog2.D($"[HOST SPNATIVE MOUNT-DOWN] apply failed seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE MOUNT-DOWN] apply failed seq={packet.SequenceNumber} " +
                               $"riderIdx={packet.RiderAgentIndex}: {e.GetType().Name}: {e.Message}");
             }
         }
@@ -264,7 +264,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 else
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] dropped unlatched spectator down " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] dropped unlatched spectator down " +
                                   $"peerId={peerId} seq={packet.SequenceNumber} packetIdx={packet.AgentIndex}");
                 }
                 return;
@@ -280,7 +280,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (_clientPlayerDown)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE CLIENT-DOWN] duplicate client-local down dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] duplicate client-local down dropped seq={packet.SequenceNumber} " +
                                $"downHostIdx={FormatNullableHostIndex(_clientPlayerDownAgentIndex)}");
                 return;
             }
@@ -292,7 +292,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 _clientPlayerDown = true;
                 _clientPlayerDownAgentIndex = packet.AgentIndex;
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] client-local down received without active proxy " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] client-local down received without active proxy " +
                               $"seq={packet.SequenceNumber} packetIdx={packet.AgentIndex} " +
                               $"affectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)}");
                 return;
@@ -301,7 +301,7 @@ namespace BannerlordTogether.SpNativeBattle
             var hostIndex = (ushort)Math.Max(0, clientAgent.Index);
             if (packet.AgentIndex != hostIndex)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] dropped index mismatch " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] dropped index mismatch " +
                               $"seq={packet.SequenceNumber} packetIdx={packet.AgentIndex} clientProxyIdx={hostIndex}");
                 return;
             }
@@ -317,7 +317,7 @@ namespace BannerlordTogether.SpNativeBattle
             _pendingEventControlFlags = 0;
             ReleaseClientOwnedFormationsToAi(clientAgent, "client-local-player-down");
             ApplyClientLocalDownToHostProxy(clientAgent, packet);
-            DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] accepted client-local player down " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] accepted client-local player down " +
                           $"seq={packet.SequenceNumber} hostIdx={hostIndex} packetIdx={packet.AgentIndex} " +
                           $"affectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)} " +
                           $"state={(AgentState)packet.AgentState} killed={packet.IsKilled} char={clientAgent.Character?.StringId ?? "?"}");
@@ -340,7 +340,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (state.IsGhostControlled)
             {
-                DiagnosticLog2.H($"[HOST SPNATIVE SPECTATOR-DOWN] duplicate spectator-local down dropped seq={packet.SequenceNumber} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] duplicate spectator-local down dropped seq={packet.SequenceNumber} " +
                                $"peerId={peerId} downHostIdx={FormatNullableHostIndex(state.PendingIndex)}");
                 return;
             }
@@ -352,7 +352,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // down is dropped as a duplicate.
                 state.IsGhostControlled = true;
                 ClearSpectatorControlLabel(peerId, state, "spectator-local-down-no-active-proxy");
-                DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] spectator-local down received without active proxy " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] spectator-local down received without active proxy " +
                               $"peerId={peerId} seq={packet.SequenceNumber} packetIdx={packet.AgentIndex} " +
                               $"affectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)}");
                 return;
@@ -361,7 +361,7 @@ namespace BannerlordTogether.SpNativeBattle
             state.IsGhostControlled = true;
             ClearSpectatorControlLabel(peerId, state, "spectator-local-down");
             ApplySpectatorLocalDownToHostBody(spectatorAgent, packet);
-            DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] accepted spectator-local body down " +
+            DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] accepted spectator-local body down " +
                           $"peerId={peerId} seq={packet.SequenceNumber} hostIdx={packet.AgentIndex} " +
                           $"affectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)} " +
                           $"state={(AgentState)packet.AgentState} killed={packet.IsKilled} char={spectatorAgent.Character?.StringId ?? "?"}");
@@ -404,13 +404,13 @@ namespace BannerlordTogether.SpNativeBattle
                     mount.SetMovementDirection(direction);
                 }
 
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] parked host proxy out of play reason={reason} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] parked host proxy out of play reason={reason} " +
                               $"idx={agent.Index} pos=({position.x:F1},{position.y:F1},{position.z:F1}) " +
                               $"hold=({holdPosition.x:F1},{holdPosition.y:F1},{holdPosition.z:F1})");
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] park host proxy failed reason={reason}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] park host proxy failed reason={reason}: {e.Message}");
             }
         }
 
@@ -427,7 +427,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // blow still has an affector.
                 if (!TryResolveClientDownAffector(clientAgent, packet.AffectorAgentIndex, out var affectorAgent))
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] no affector for host proxy death; self-fatal fallback " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] no affector for host proxy death; self-fatal fallback " +
                                   $"idx={clientAgent.Index} packetAffectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)}");
                     affectorAgent = clientAgent;
                 }
@@ -438,7 +438,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 if (clientAgent.IsActive())
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] host proxy synthetic death left agent active; MakeDead fallback " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] host proxy synthetic death left agent active; MakeDead fallback " +
                                   $"idx={clientAgent.Index} healthBefore={healthBefore:F1} healthAfter={clientAgent.Health:F1} " +
                                   $"affectorIdx={affectorAgent.Index}");
                     ForceHostProxyDeadFallback(clientAgent, "client-local-player-down-still-active");
@@ -449,13 +449,13 @@ namespace BannerlordTogether.SpNativeBattle
                     }
                 }
 
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] host proxy killed after client-local down " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] host proxy killed after client-local down " +
                               $"idx={clientAgent.Index} healthBefore={healthBefore:F1} " +
                               $"affectorIdx={affectorAgent.Index} affector={affectorAgent.Character?.StringId ?? "?"}");
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] host proxy death failed idx={clientAgent.Index}: {e.GetType().Name}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] host proxy death failed idx={clientAgent.Index}: {e.GetType().Name}: {e.Message}");
                 ForceHostProxyDeadFallback(clientAgent, "client-local-player-down-exception");
                 if (clientAgent.IsActive())
                 {
@@ -477,7 +477,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"state={(AgentState)packet.AgentState} killed={(packet.IsKilled ? 1 : 0)}");
                 if (!TryResolveClientDownAffector(spectatorAgent, packet.AffectorAgentIndex, out var affectorAgent))
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] no affector for spectator body death; self-fatal fallback " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] no affector for spectator body death; self-fatal fallback " +
                                   $"idx={spectatorAgent.Index} packetAffectorIdx={FormatNullableHostIndex(packet.AffectorAgentIndex)}");
                     affectorAgent = spectatorAgent;
                 }
@@ -499,13 +499,13 @@ namespace BannerlordTogether.SpNativeBattle
 
                 if (spectatorAgent.IsActive())
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body synthetic death left agent active; MakeDead fallback " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body synthetic death left agent active; MakeDead fallback " +
                                   $"idx={spectatorAgent.Index} healthBefore={healthBefore:F1} healthAfter={spectatorAgent.Health:F1} " +
                                   $"affectorIdx={affectorAgent.Index}");
                     ForceSpectatorControlledBodyDeadFallback(spectatorAgent, "spectator-local-body-down-still-active");
                 }
 
-                DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body killed after spectator-local down " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body killed after spectator-local down " +
                               $"idx={spectatorAgent.Index} healthBefore={healthBefore:F1} " +
                               $"affectorIdx={affectorAgent.Index} affector={affectorAgent.Character?.StringId ?? "?"}");
                 SpNativeFormProbe.LogAgentEvent("host-spectator-down-after", spectatorAgent, packet.AgentIndex,
@@ -515,7 +515,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 SpNativeFormProbe.LogAgentEvent("host-spectator-down-exception", spectatorAgent, packet.AgentIndex,
                     $"seq={packet.SequenceNumber} type={e.GetType().Name}");
-                DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body death failed idx={spectatorAgent.Index}: {e.GetType().Name}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] spectator body death failed idx={spectatorAgent.Index}: {e.GetType().Name}: {e.Message}");
                 ForceSpectatorControlledBodyDeadFallback(spectatorAgent, "spectator-local-body-down-exception");
             }
         }
@@ -541,12 +541,12 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 SpNativeFormProbe.LogAgentEvent("host-spectator-down-makedead-after", agent, (ushort)Math.Max(0, agent.Index),
                     $"reason={reason}");
-                DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] MakeDead fallback applied reason={reason} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] MakeDead fallback applied reason={reason} " +
                               $"idx={agent.Index} healthBefore={healthBefore:F1} stillActive={agent.IsActive()} state={agent.State}");
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE SPECTATOR-DOWN] MakeDead fallback failed reason={reason} idx={agent?.Index.ToString() ?? "null"}: {e.GetType().Name}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE SPECTATOR-DOWN] MakeDead fallback failed reason={reason} idx={agent?.Index.ToString() ?? "null"}: {e.GetType().Name}: {e.Message}");
             }
         }
 
@@ -559,12 +559,12 @@ namespace BannerlordTogether.SpNativeBattle
 
                 var healthBefore = clientAgent.Health;
                 clientAgent.MakeDead(false, ActionIndexCache.act_none);
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] MakeDead fallback applied reason={reason} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] MakeDead fallback applied reason={reason} " +
                               $"idx={clientAgent.Index} healthBefore={healthBefore:F1} stillActive={clientAgent.IsActive()} state={clientAgent.State}");
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D($"[HOST SPNATIVE CLIENT-DOWN] MakeDead fallback failed reason={reason} idx={clientAgent?.Index.ToString() ?? "null"}: {e.GetType().Name}: {e.Message}");
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CLIENT-DOWN] MakeDead fallback failed reason={reason} idx={clientAgent?.Index.ToString() ?? "null"}: {e.GetType().Name}: {e.Message}");
             }
         }
 

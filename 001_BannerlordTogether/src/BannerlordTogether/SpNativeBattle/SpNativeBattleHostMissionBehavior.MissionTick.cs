@@ -164,7 +164,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (relay != _lastSteamRelayPressureCadenceActive)
             {
                 _lastSteamRelayPressureCadenceActive = relay;
-                DiagnosticLog2.D($"[HOST SPNATIVE CADENCE] steam relay cadence active={(relay ? 1 : 0)} " +
+                DiagnosticLog2.WriteLine($"[HOST SPNATIVE CADENCE] steam relay cadence active={(relay ? 1 : 0)} " +
                                  $"multiplier={SteamRelayPressureCadenceMultiplier:F1}");
             }
             return relay ? baseIntervalSec * SteamRelayPressureCadenceMultiplier : baseIntervalSec;
@@ -219,7 +219,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return;
 
             Settlement settlement = battle.MapEventSettlement;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HOST SPNATIVE END] defender siege loss stage=" + stage +
                 $" battleState={missionResult.BattleState} playerDefeated={(missionResult.PlayerDefeated ? 1 : 0)} " +
                 $"enemyRetreated={(missionResult.EnemyRetreated ? 1 : 0)} settlement={settlement?.StringId ?? "none"} " +
@@ -254,7 +254,7 @@ namespace BannerlordTogether.SpNativeBattle
             _completeMergedSiegeLordsHallAttackerVictoryOnEndMission = true;
             _completeMergedSiegeLordsHallBattleId = battleId ?? "";
             _completeMergedSiegeLordsHallSettlementId = settlement.StringId ?? "";
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HOST SPNATIVE END] armed lord's hall attacker victory completion battleId=" + battleId +
                 " settlement=" + settlement.StringId);
         }

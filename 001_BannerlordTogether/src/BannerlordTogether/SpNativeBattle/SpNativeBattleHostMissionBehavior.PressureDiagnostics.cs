@@ -145,7 +145,7 @@ namespace BannerlordTogether.SpNativeBattle
             _nextZeroMaskHostOrderLogUtc = now.AddSeconds(10.0);
             var count = _skippedZeroMaskHostOrdersSinceLog;
             _skippedZeroMaskHostOrdersSinceLog = 0;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE ORDER] suppressed zero-mask order count={count} " +
                 $"variant={variant} orderType={orderType} deployment={issuedDuringDeployment} " +
                 $"targetForm={targetForm} targetNumber={targetNumber}");
@@ -244,7 +244,7 @@ namespace BannerlordTogether.SpNativeBattle
                     : agents < 600
                         ? "300-599"
                         : "600+";
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[SPNATIVE PRESSURE] HostInterval missionTime={Mission?.CurrentTime.ToString("F1") ?? "none"} " +
                 $"agents={agents} bucket={agentBucket} " +
                 $"stateBatches={_pressureStateBatches} stateMaxChunks={_pressureStateMaxChunks} " +
@@ -351,7 +351,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // replaces the default -1.
                     packet.SpawnContext = 1;
                     packet.HideoutReinforcementAreaIndex = hideoutReinforcementAreaIndex;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE HIDEOUT REINF] spawn packet area={hideoutReinforcementAreaIndex} " +
                         $"idx={packet.AgentIndex} char={packet.CharacterStringId} hero={packet.HeroStringId} " +
                         $"owner={packet.OwnerPlayerId} ctrl={packet.ControllingPlayerId} source={hideoutSource}");
@@ -365,7 +365,7 @@ namespace BannerlordTogether.SpNativeBattle
                     !ReferenceEquals(_clientControlledAgent, agent) &&
                     _clientControlledAgent.IsActive())
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE HIDEOUT REINF] duplicate client hero spawn demoted " +
                         $"hostIdx={packet.AgentIndex} hero={packet.HeroStringId} existingIdx={_clientControlledAgent.Index}");
                     packet.ControllingPlayerId = 255;
@@ -382,7 +382,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (IsReinforcementTraceActive())
                 {
                     var missionTime = Mission?.CurrentTime.ToString("F1", CultureInfo.InvariantCulture) ?? "none";
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE REINFORCEMENT TRACE] spawn wave={_reinforcementTraceWaveId} " +
                         $"waveSide={_reinforcementTraceSide} missionTime={missionTime} " +
                         $"idx={packet.AgentIndex} char={packet.CharacterStringId} hero={packet.HeroStringId} " +
@@ -418,7 +418,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     _clientControlledAgent = agent;
                     EnsureClientProxyManagedPuppet();
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE] Captured client-controlled agent idx={packet.AgentIndex} hero={packet.HeroStringId}");
                 }
 
@@ -431,7 +431,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 if (CoopSession.EnableVerboseLogging)
                 {
-                    DiagnosticLog2.D($"[HOST SPNATIVE] Spawn idx={packet.AgentIndex} char={packet.CharacterStringId} " +
+                    DiagnosticLog2.WriteLine($"[HOST SPNATIVE] Spawn idx={packet.AgentIndex} char={packet.CharacterStringId} " +
                         $"hero={packet.HeroStringId} team={packet.TeamSide} ctrlPlayer={packet.ControllingPlayerId} owner={packet.OwnerPlayerId} role={(SpNativeCommandTeamRole)packet.CommandTeamRole} formIdx={packet.FormationIndex} " +
                         $"teamRoute={TeamRouter.DescribeTeamRouting(Mission, agent.Team)} " +
                         $"pos=({packet.SpawnPositionX:F1},{packet.SpawnPositionY:F1},{packet.SpawnPositionZ:F1}) mounted={packet.IsMounted}");
@@ -441,7 +441,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 // Any failure only logs the message. The agent still spawns on the host, but none
                 // of the later steps run for it: broadcast, owner map, wield handler, capture.
-                DiagnosticLog2.D("[HOST SPNATIVE] OnAgentBuild broadcast failed: " + ex.Message);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE] OnAgentBuild broadcast failed: " + ex.Message);
             }
         }
 
@@ -569,7 +569,7 @@ namespace BannerlordTogether.SpNativeBattle
                     out originalCompanionHeroId);
             if (isClientCompanionMirror)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE] Remapped client companion mirror spawn identity " +
                     $"mirrorHero={heroId} mirrorChar={characterId} original={originalCompanionHeroId} ghostHero={CoopSession.GhostHeroStringId}");
                 // A client companion mirror is sent under the original companion's id, for both

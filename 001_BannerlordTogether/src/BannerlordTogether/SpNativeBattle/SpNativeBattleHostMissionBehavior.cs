@@ -396,7 +396,7 @@ namespace BannerlordTogether.SpNativeBattle
             string mergedSiegeSettlementId = _completeMergedSiegeLordsHallSettlementId ?? string.Empty;
             if (hostTerminalAbortNeeded)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE END] host mission ended without authoritative terminal packet; broadcasting abort battleId=" + terminalBattleId);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] host mission ended without authoritative terminal packet; broadcasting abort battleId=" + terminalBattleId);
                 try
                 {
                     SpNativeBattleBehavior.BroadcastBattleAbort(terminalBattleId, "host mission ended before authoritative result");
@@ -407,7 +407,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog2.D("[HOST SPNATIVE END] terminal abort broadcast failed: " + ex.Message);
+                    DiagnosticLog2.WriteLine("[HOST SPNATIVE END] terminal abort broadcast failed: " + ex.Message);
                 }
             }
             FlushBattleLodDistanceDiagnostics("host OnEndMission");
@@ -518,7 +518,7 @@ namespace BannerlordTogether.SpNativeBattle
             // The logic instance is stored so that unsubscription detaches from the same object
             // even if the mission's behaviours change.
             _subscribedReinforcementSpawnLogic = logic;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HOST SPNATIVE REINFORCEMENT] subscribed battleId=" +
                 CoopSession.SpNativeBattleId +
                 " scene=" + Mission.SceneName);
@@ -565,7 +565,7 @@ namespace BannerlordTogether.SpNativeBattle
             LastObservedNativeReinforcementDetail = detail;
             LastObservedNativeReinforcementBattleId =
                 CoopSession.SpNativeBattleId ?? "";
-            DiagnosticLog2.D("[HOST SPNATIVE REINFORCEMENT] " + detail);
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE REINFORCEMENT] " + detail);
             if (CoopSession.EnableVerboseLogging)
             {
                 float missionTime = Mission?.CurrentTime ?? 0f;
@@ -575,7 +575,7 @@ namespace BannerlordTogether.SpNativeBattle
                     missionTime + ReinforcementTraceWindowSeconds;
                 _reinforcementTraceWaveId = _nativeReinforcementWaveCount;
                 _reinforcementTraceSide = side;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format(
                         "[HOST SPNATIVE REINFORCEMENT TRACE] wave-start wave={0} ",
                         _reinforcementTraceWaveId) +
@@ -614,14 +614,14 @@ namespace BannerlordTogether.SpNativeBattle
             // result-ready call returns here instead of mirroring or broadcasting twice.
             if (_resultBroadcast) return;
             _resultBroadcast = true;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HOST SPNATIVE END] OnMissionResultReady fired. " +
                 string.Format("BattleState={0} ", missionResult.BattleState) +
                 string.Format("PlayerVictory={0} ", missionResult.PlayerVictory) +
                 string.Format("PlayerDefeated={0} ", missionResult.PlayerDefeated) +
                 string.Format("EnemyRetreated={0} ", missionResult.EnemyRetreated) +
                 string.Format("PlayerTeamSide={0}", Mission.PlayerTeam?.Side));
-            DiagnosticLog2.D("[HOST SPNATIVE COMPOSITION] result-ready " +
+            DiagnosticLog2.WriteLine("[HOST SPNATIVE COMPOSITION] result-ready " +
                 AgentSpawnBinder.h());
             // The mirror runs outside the try below and rethrows its own failures. A throw here
             // leaves this method with _authoritativeResultBroadcast still false, so OnEndMission
@@ -636,7 +636,7 @@ namespace BannerlordTogether.SpNativeBattle
                 string duelId = CoopSession.SpNativeBattleId ?? "";
                 string outcomeText = BuildFriendlyPvpOutcomeText(missionResult);
                 float durationSec = Math.Max(0f, Mission?.CurrentTime ?? 0f);
-                DiagnosticLog2.D("[SPNATIVE PVP] Friendly PvP result-ready duelId=" + duelId + " " +
+                DiagnosticLog2.WriteLine("[SPNATIVE PVP] Friendly PvP result-ready duelId=" + duelId + " " +
                     string.Format("outcome={0} duration={1:0.0}s; suppressing durable BattleResult and normal rewards",
                         outcomeText,
                         durationSec));
@@ -651,7 +651,7 @@ namespace BannerlordTogether.SpNativeBattle
             // out, and no roster or reward state is armed.
             if (AgentSpawnBinder.A(out compositionFailure))
             {
-                DiagnosticLog2.D("[HOST SPNATIVE END] aborting BattleResult broadcast due to invalid host spawn composition: " + compositionFailure);
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] aborting BattleResult broadcast due to invalid host spawn composition: " + compositionFailure);
                 SpNativeBattleBehavior.BroadcastBattleAbort(CoopSession.SpNativeBattleId ?? "", "invalid host spawn composition");
                 _authoritativeResultBroadcast = true;
                 _missionEndRequested = true;
@@ -684,7 +684,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // The payload goes out on the reliable priority channel, because the other player
                 // must not miss the single terminal packet.
                 CoopSession.Server.BroadcastRawReliablePriority(payload);
-                DiagnosticLog2.D("[HOST SPNATIVE END] broadcast BattleResult battleId=" +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] broadcast BattleResult battleId=" +
                     packet.BattleId + " " +
                     string.Format("outcome={0} parties={1} ",
                         (BattleOutcomeKind)packet.Outcome,
@@ -704,11 +704,11 @@ namespace BannerlordTogether.SpNativeBattle
                 ArmMergedSiegeLordsHallAttackerVictoryCompletion(
                     missionResult,
                     packet.BattleId);
-                DiagnosticLog2.D("[HOST SPNATIVE END] scheduled Mission.EndMission after authoritative result broadcast");
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] scheduled Mission.EndMission after authoritative result broadcast");
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     string.Format("[HOST SPNATIVE END] BattleResult build/broadcast failed: {0}", e));
                 // The abort has its own try, and its failure is swallowed. In that case
                 // _authoritativeResultBroadcast stays false and OnEndMission tries the abort once
@@ -742,7 +742,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // throw.
                 if (!PlayerEncounter.IsActive || PlayerEncounter.Battle == null)
                 {
-                    DiagnosticLog2.D("[HOST SPNATIVE END] campaign result mirror skipped " +
+                    DiagnosticLog2.WriteLine("[HOST SPNATIVE END] campaign result mirror skipped " +
                         string.Format("encounterActive={0} ", PlayerEncounter.IsActive ? 1 : 0) +
                         string.Format("battle={0}", PlayerEncounter.Battle != null ? 1 : 0));
                     return;
@@ -764,7 +764,7 @@ namespace BannerlordTogether.SpNativeBattle
                     missionResult.BattleState,
                     missionResult.EnemyRetreated);
                 var mirrored = PlayerEncounter.CampaignBattleResult;
-                DiagnosticLog2.D("[HOST SPNATIVE END] campaign result mirrored " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] campaign result mirrored " +
                     string.Format("battleState={0} enemyRetreated={1} ",
                         missionResult.BattleState,
                         missionResult.EnemyRetreated ? 1 : 0) +
@@ -777,7 +777,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception e)
             {
-                DiagnosticLog2.D("[HOST SPNATIVE END] campaign result mirror failed: " +
+                DiagnosticLog2.WriteLine("[HOST SPNATIVE END] campaign result mirror failed: " +
                     e.GetBaseException().Message);
                 // The exception is rethrown after logging, so the caller skips building and
                 // sending a result from an encounter that was not updated.

@@ -256,7 +256,7 @@ namespace BannerlordTogether.SpNativeBattle
                 !string.IsNullOrEmpty(CoopSession.SpNativeBattleId) &&
                 !string.Equals(packet.BattleId, CoopSession.SpNativeBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[SPNATIVE SIEGE OBJECT] ignored stale battleId=" +
                     packet.BattleId +
                     " " +
@@ -270,7 +270,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (instance == null)
             {
                 PendingPackets.Enqueue(packet);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[SPNATIVE SIEGE OBJECT] buffered packet kind={packet.ObjectKind} id={packet.MissionObjectId} " +
                     $"state={packet.State} seq={packet.SequenceNumber} queue={PendingPackets.Count}");
                 return;
@@ -290,7 +290,7 @@ namespace BannerlordTogether.SpNativeBattle
                 !string.IsNullOrEmpty(CoopSession.SpNativeBattleId) &&
                 !string.Equals(packet.BattleId, CoopSession.SpNativeBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[SPNATIVE SIEGE DEPLOY] ignored stale battleId=" +
                     packet.BattleId +
                     " " +
@@ -302,7 +302,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (instance == null)
             {
                 EnqueuePendingDeployment(packet);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[SPNATIVE SIEGE DEPLOY] buffered slots={packet.Slots?.Length ?? 0} " +
                     $"seq={packet.SequenceNumber} queue={PendingDeploymentPackets.Count}");
                 return;
@@ -322,7 +322,7 @@ namespace BannerlordTogether.SpNativeBattle
                 !string.IsNullOrEmpty(CoopSession.SpNativeBattleId) &&
                 !string.Equals(packet.BattleId, CoopSession.SpNativeBattleId, StringComparison.Ordinal))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[SPNATIVE SIEGE PROJECTILE] ignored stale battleId=" +
                     packet.BattleId +
                     " " +
@@ -334,7 +334,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (instance == null)
             {
                 EnqueuePendingProjectile(packet);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[SPNATIVE SIEGE PROJECTILE] buffered id={packet.SourceMissionObjectId} " +
                     $"item={packet.MissileItemStringId ?? ""} seq={packet.SequenceNumber} queue={PendingProjectilePackets.Count}");
                 return;
@@ -367,7 +367,7 @@ namespace BannerlordTogether.SpNativeBattle
             SpNativeSiegeObjectSyncBehavior instance = _instance;
             if (instance == null || instance.Mission == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE BASELINE] replay skipped peerId={peerId} " +
                     $"battleId={CoopSession.SpNativeBattleId ?? "(none)"} reason=no-instance");
                 return ShellOutcome.Blocked("no-instance");
@@ -379,7 +379,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             string replayReason = "spectator-scene-open-replay:" + (reason ?? "unknown");
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE SIEGE BASELINE] replay start peerId={peerId} " +
                 $"battleId={CoopSession.SpNativeBattleId ?? "(none)"} " +
                 $"scene={instance.Mission?.SceneName ?? "(none)"} " +
@@ -438,7 +438,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (!TryResolveRangedSource(missionObjectToIgnore, out RangedSiegeWeapon source) || source == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[HOST SPNATIVE SIEGE PROJECTILE] skipped reason=no-ranged-source ignore=" +
                     DescribeMissionObject(missionObjectToIgnore) + " shooter=" + DescribeAgent(shooterAgent));
                 return;
@@ -447,14 +447,14 @@ namespace BannerlordTogether.SpNativeBattle
             ItemObject item = missileWeapon.Item;
             if (missileWeapon.IsEmpty || item == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE PROJECTILE] skipped source={source.Id.Id} reason=empty-missile-weapon");
                 return;
             }
 
             if (speed <= 0.01f || direction.LengthSquared < 0.0001f)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE PROJECTILE] skipped source={source.Id.Id} reason=bad-speed speed={speed:0.00}");
                 return;
             }
@@ -497,7 +497,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (instance._projectileSendLogCount < 20 || instance._projectileSendLogCount % 60 == 0)
             {
                 instance._projectileSendLogCount++;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE PROJECTILE] sent seq={packet.SequenceNumber} source={packet.SourceMissionObjectId} " +
                     $"createdAtRuntime={packet.SourceCreatedAtRuntime} {DescribeRangedWeapon(source)} " +
                     $"shooter={packet.ShooterAgentIndex} item={packet.MissileItemStringId} speed={packet.Speed:0.00}");
@@ -518,7 +518,7 @@ namespace BannerlordTogether.SpNativeBattle
                 drained++;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[SPNATIVE SIEGE OBJECT] drained buffered packets count={drained}");
         }
 
@@ -536,7 +536,7 @@ namespace BannerlordTogether.SpNativeBattle
                 drained++;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[SPNATIVE SIEGE PROJECTILE] drained buffered packets count={drained}");
         }
 
@@ -554,7 +554,7 @@ namespace BannerlordTogether.SpNativeBattle
                 drained++;
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[SPNATIVE SIEGE DEPLOY] drained buffered packets count={drained}");
         }
 
@@ -573,14 +573,14 @@ namespace BannerlordTogether.SpNativeBattle
 
             BattleSiegeDeploymentStatePacket packet = BuildDeploymentPacket(slots, reason);
             CoopSession.Server.BroadcastRawReliable(PacketSerializer.SerializeSpNativeBattleSiegeDeploymentState(packet));
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[HOST SPNATIVE SIEGE DEPLOY] sent mapping reason=" +
                 packet.Reason +
                 " " +
                 $"seq={packet.SequenceNumber} slots={slots.Length} scene={packet.SceneName}");
             foreach (SiegeDeploymentSlotEntry slot in slots)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE DEPLOY] slot side={(BattleSideEnum)slot.BattleSide} " +
                     $"pointType={(DeploymentPoint.DeploymentPointType)slot.DeploymentPointType} " +
                     $"weaponSide={(BehaviorSide)slot.WeaponSide} type={slot.WeaponTypeName ?? ""} " +
@@ -619,7 +619,7 @@ namespace BannerlordTogether.SpNativeBattle
             hadDeploymentSlots = slots.Length != 0;
             if (slots.Length == 0)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[HOST SPNATIVE SIEGE BASELINE] replay deployment peerId={peerId} sent=0 " +
                     $"slots=0 seq=0 reason={reason}");
                 return 0;
@@ -630,7 +630,7 @@ namespace BannerlordTogether.SpNativeBattle
                 peerId,
                 PacketSerializer.SerializeSpNativeBattleSiegeDeploymentState(packet));
             sendFailed = !sent;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE SIEGE BASELINE] replay deployment peerId={peerId} sent={(sent ? 1 : 0)} " +
                 $"slots={slots.Length} seq={packet.SequenceNumber} reason={packet.Reason ?? ""}");
             return sent ? slots.Length : 0;
@@ -693,7 +693,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!string.IsNullOrEmpty(packet.SceneName) &&
                 !string.Equals(packet.SceneName, Mission?.SceneName ?? string.Empty, StringComparison.OrdinalIgnoreCase))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE SIEGE DEPLOY] ignored scene mismatch packetScene=" +
                     packet.SceneName +
                     " " +
@@ -717,7 +717,7 @@ namespace BannerlordTogether.SpNativeBattle
                     E2ELastDeploymentPreflightDetail =
                         $"seq={packet.SequenceNumber};reason={preflight.FailureReason};scene={Mission?.SceneName ?? "(none)"};" +
                         $"slots={packet.Slots?.Length ?? 0};topology={preflight.Topology}";
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE DEPLOY] preflight rejected seq={packet.SequenceNumber} " +
                         "reason=" + preflight.FailureReason + " scene=" + (Mission?.SceneName ?? "(none)") + " " +
                         $"slots={packet.Slots?.Length ?? 0} topology={preflight.Topology}");
@@ -729,7 +729,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"seq={packet.SequenceNumber};reason={packet.Reason ?? ""};scene={Mission?.SceneName ?? "(none)"};" +
                     $"slots={packet.Slots?.Length ?? 0};disbandCount={preflight.DisbandCount};" +
                     $"deployCount={preflight.DeployCount};topology={preflight.Topology}";
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] preflight accepted seq={packet.SequenceNumber} " +
                     "reason=" + packet.Reason + " scene=" + (Mission?.SceneName ?? "(none)") + " " +
                     $"slots={packet.Slots?.Length ?? 0} disbandCount={preflight.DisbandCount} " +
@@ -749,14 +749,14 @@ namespace BannerlordTogether.SpNativeBattle
                 // The sequence advances even if some slots failed to apply; a later packet must
                 // carry a newer number to be tried again.
                 _lastAppliedDeploymentSequence = packet.SequenceNumber;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE SIEGE DEPLOY] applied mapping reason=" +
                     packet.Reason + " " +
                     $"seq={packet.SequenceNumber} slots={packet.Slots?.Length ?? 0} applied={applied}");
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] apply failed seq={packet.SequenceNumber} " +
                     $"slots={packet.Slots?.Length ?? 0}: {ex.GetType().Name}: {ex.Message}");
             }
@@ -1095,7 +1095,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 SynchedMissionObject currentWeapon = point.DeployedWeapon;
                 point.Disband();
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] disbanded unexpected point side={point.Side} " +
                     $"pointType={point.GetDeploymentPointType()} weaponSide={GetWeaponSide(currentWeapon)} " +
                     $"weapon={DescribeMissionObject(currentWeapon)}");
@@ -1110,7 +1110,7 @@ namespace BannerlordTogether.SpNativeBattle
             DeploymentPoint point = FindDeploymentPoint(slot);
             if (point == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] missing deployment point side={(BattleSideEnum)slot.BattleSide} " +
                     $"pointType={(DeploymentPoint.DeploymentPointType)slot.DeploymentPointType} " +
                     $"weaponSide={(BehaviorSide)slot.WeaponSide} dp={slot.DeploymentPointMissionObjectId}");
@@ -1120,7 +1120,7 @@ namespace BannerlordTogether.SpNativeBattle
             SiegeWeapon desiredWeapon = FindDeployableWeapon(point, slot);
             if (desiredWeapon == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] missing deployable weapon dp={point.Id.Id} " +
                     $"type={slot.WeaponTypeName} engine={slot.SiegeEngineTypeId} " +
                     $"weaponSide={(BehaviorSide)slot.WeaponSide}");
@@ -1136,13 +1136,13 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 SynchedMissionObject currentWeapon = point.DeployedWeapon;
                 point.Disband();
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DEPLOY] disbanded mismatched point dp={point.Id.Id} " +
                     $"old={DescribeMissionObject(currentWeapon)}");
             }
 
             point.Deploy(desiredWeapon);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE SIEGE DEPLOY] deployed dp={point.Id.Id} side={point.Side} " +
                 $"pointType={point.GetDeploymentPointType()} weaponSide={GetWeaponSide(desiredWeapon)} " +
                 $"weapon={DescribeMissionObject(desiredWeapon)}");
@@ -1167,7 +1167,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 if (sent > 0)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE SIEGE OBJECT] sent batch reason={reason} count={sent} " +
                         "scene=" + (Mission?.SceneName ?? "(none)"));
                     _logAccumulator = 0f;
@@ -1230,7 +1230,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE SIEGE BASELINE] replay objects peerId={peerId} sent={sent} attempted={attempted} " +
                 "scene=" + (Mission?.SceneName ?? "(none)") + " reason=" + reason);
             return sent;
@@ -1278,7 +1278,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             _hostObjectEdgeLogCount++;
             string detail = DescribePacketObject(packet);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE SIEGE OBJECT] edge kind={packet.ObjectKind} id={packet.MissionObjectId} " +
                 $"createdAtRuntime={packet.CreatedAtRuntime} reason={packet.Reason ?? ""} " +
                 $"state={packet.State} open={packet.Bool1} destroyed={packet.Bool2} " +
@@ -1303,7 +1303,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!string.IsNullOrEmpty(packet.SceneName) &&
                 !string.Equals(packet.SceneName, Mission?.SceneName ?? string.Empty, StringComparison.OrdinalIgnoreCase))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE OBJECT] ignored scene mismatch packetScene={packet.SceneName} " +
                     $"localScene={Mission?.SceneName ?? "(none)"} kind={packet.ObjectKind} id={packet.MissionObjectId}");
                 return;
@@ -1319,7 +1319,7 @@ namespace BannerlordTogether.SpNativeBattle
             MissionObject missionObject = FindObject(packet);
             if (missionObject == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE OBJECT] no local object kind={packet.ObjectKind} " +
                     $"id={packet.MissionObjectId} createdAtRuntime={packet.CreatedAtRuntime} seq={packet.SequenceNumber}");
                 LogMissingLocalDestructibleParity(packet);
@@ -1359,7 +1359,7 @@ namespace BannerlordTogether.SpNativeBattle
                         ApplyStonePile((StonePile)missionObject, packet);
                         break;
                     default:
-                        DiagnosticLog2.D(
+                        DiagnosticLog2.WriteLine(
                             $"[CLIENT SPNATIVE SIEGE OBJECT] ignored unknown kind={packet.ObjectKind} id={packet.MissionObjectId}");
                         return;
                 }
@@ -1370,7 +1370,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _lastAppliedSequenceByObject[key] = packet.SequenceNumber;
                 if (!string.Equals(packet.Reason, "heartbeat", StringComparison.Ordinal))
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE OBJECT] applied reason={packet.Reason ?? ""} seq={packet.SequenceNumber} " +
                         $"kind={packet.ObjectKind} id={packet.MissionObjectId} createdAtRuntime={packet.CreatedAtRuntime} " +
                         $"state={packet.State} forceId={packet.ForceMissionObjectId} " +
@@ -1379,7 +1379,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE OBJECT] apply failed stage={stage} kind={packet.ObjectKind} " +
                     $"id={packet.MissionObjectId} seq={packet.SequenceNumber} {DescribePacketObject(packet)}: " +
                     ex.GetType().Name + ": " + ex.Message);
@@ -1583,7 +1583,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (ShouldLogDestructibleApply(packet, beforeState, beforeDestroyed, beforeHp, afterState, afterDestroyed))
             {
                 _destructibleApplyLogCount++;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DESTRUCTIBLE] apply seq={packet.SequenceNumber} id={packet.MissionObjectId} " +
                     $"createdAtRuntime={packet.CreatedAtRuntime} reason={packet.Reason ?? ""} " +
                     $"packetState={packet.State} packetDestroyed={packet.Bool2} " +
@@ -1610,7 +1610,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 MissionWeapon weapon = MissionWeapon.Invalid;
                 onDestroyed(destructible, null, ref weapon, null, 0);
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE SIEGE DESTRUCTIBLE] invoked destroyed side-effects " +
                     $"id={packet.MissionObjectId} state={packet.State} hp={packet.HitPoint:0.0} " +
                     $"reason={packet.Reason} name={GetEntityName(destructible)} guid={GetEntityGuid(destructible)}");
@@ -1618,7 +1618,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE DESTRUCTIBLE] destroyed side-effects failed " +
                     $"id={packet.MissionObjectId} state={packet.State} hp={packet.HitPoint:0.0}: " +
                     ex.GetType().Name + ": " + ex.Message);
@@ -1641,7 +1641,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (_gateApplyLogCount < 40 || _gateApplyLogCount % 120 == 0)
                 {
                     _gateApplyLogCount++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         "[CLIENT SPNATIVE SIEGE GATE] skip native door toggle for destroyed gate " +
                         $"id={packet.MissionObjectId} current={current} desired={desired} hp={packet.HitPoint:0.0}");
                 }
@@ -1664,7 +1664,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (_gateApplyLogCount < 40 || _gateApplyLogCount % 120 == 0)
             {
                 _gateApplyLogCount++;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE GATE] applied gate state id={packet.MissionObjectId} " +
                     $"current={current} desired={desired} destroyed={packet.Bool2} hp={packet.HitPoint:0.0}");
             }
@@ -1735,7 +1735,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (packet.Bool1 || _arrivalApplyLogCount < 20 || sw.ElapsedMilliseconds >= 10)
                 {
                     _arrivalApplyLogCount++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE OBJECT] arrival-mirror kind={packet.ObjectKind} " +
                         $"id={packet.MissionObjectId} path={path} previous={previousArrival} arrived={packet.Bool1} " +
                         $"distance={movement?.GetTotalDistanceTraveledForPathTracker() ?? 0f:0.00} " +
@@ -1807,7 +1807,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (_movementHardCorrectionLogCount < 20 || _movementHardCorrectionLogCount % 60 == 0)
             {
                 _movementHardCorrectionLogCount++;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE OBJECT] hard-correct movement kind={packet.ObjectKind} " +
                     $"id={packet.MissionObjectId} reason={packet.Reason ?? ""} arrived={packet.Bool1} " +
                     $"destroyed={packet.Bool2} current={beforeDistance:0.00} host={packet.Distance:0.00} " +
@@ -1850,7 +1850,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             _lastMovementProgressLogTimeByObject[key] = now;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE SIEGE OBJECT] move-progress kind={packet.ObjectKind} " +
                 $"id={packet.MissionObjectId} reason={packet.Reason ?? ""} path={path} " +
                 $"arrived={packet.Bool1} destroyed={packet.Bool2} state={packet.State} " +
@@ -1912,7 +1912,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (!string.IsNullOrEmpty(packet.SceneName) &&
                 !string.Equals(packet.SceneName, Mission?.SceneName ?? string.Empty, StringComparison.OrdinalIgnoreCase))
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE PROJECTILE] ignored scene mismatch packetScene={packet.SceneName} " +
                     $"localScene={Mission?.SceneName ?? "(none)"} id={packet.SourceMissionObjectId}");
                 return;
@@ -1941,7 +1941,7 @@ namespace BannerlordTogether.SpNativeBattle
             RangedSiegeWeapon source = FindRangedWeapon(packet.SourceMissionObjectId, packet.SourceCreatedAtRuntime);
             if (source == null)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE PROJECTILE] no local source id={packet.SourceMissionObjectId} " +
                     $"createdAtRuntime={packet.SourceCreatedAtRuntime} seq={packet.SequenceNumber}");
                 return;
@@ -1953,7 +1953,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ItemObject item = Game.Current?.ObjectManager.GetObject<ItemObject>(packet.MissileItemStringId);
                 if (item == null)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE PROJECTILE] reject missing item={packet.MissileItemStringId} " +
                         $"source={packet.SourceMissionObjectId}");
                     return;
@@ -1963,7 +1963,7 @@ namespace BannerlordTogether.SpNativeBattle
                 var direction = new Vec3(packet.DirectionX, packet.DirectionY, packet.DirectionZ);
                 if (packet.Speed <= 0.01f || direction.LengthSquared < 0.0001f)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE PROJECTILE] reject bad speed={packet.Speed:0.00} " +
                         $"source={packet.SourceMissionObjectId}");
                     return;
@@ -1971,7 +1971,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                 if (packet.BaseSpeed <= 0.01f)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE PROJECTILE] reject bad baseSpeed={packet.BaseSpeed:0.00} " +
                         $"source={packet.SourceMissionObjectId} seq={packet.SequenceNumber}");
                     return;
@@ -1995,7 +1995,7 @@ namespace BannerlordTogether.SpNativeBattle
                 bool logProjectileApply = _projectileApplyLogCount < 20 || _projectileApplyLogCount % 60 == 0;
                 if (logProjectileApply)
                 {
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE PROJECTILE] replay-enter seq={packet.SequenceNumber} " +
                         $"source={packet.SourceMissionObjectId} {DescribeRangedWeapon(source)} item={packet.MissileItemStringId} " +
                         $"baseSpeed={packet.BaseSpeed:0.00} speed={packet.Speed:0.00} addRigidBody={packet.AddRigidBody} " +
@@ -2020,7 +2020,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (logProjectileApply)
                 {
                     _projectileApplyLogCount++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[CLIENT SPNATIVE SIEGE PROJECTILE] replayed seq={packet.SequenceNumber} " +
                         $"source={packet.SourceMissionObjectId} {DescribeRangedWeapon(source)} shooter={packet.ShooterAgentIndex} " +
                         $"resolvedShooter={(resolvedShooter != null ? resolvedShooter.Index.ToString() : "null")} " +
@@ -2030,7 +2030,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE PROJECTILE] replay failed stage={stage} " +
                     $"source={packet.SourceMissionObjectId} seq={packet.SequenceNumber} item={packet.MissileItemStringId} " +
                     $"scene={replayKey.SceneName}: {ex.GetType().Name}: {ex.Message}");
@@ -2066,7 +2066,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (state.SkipCount == 1 || state.SkipCount == 10 || state.SkipCount % 60 == 0 || now >= state.NextSkipLogTime)
             {
                 state.NextSkipLogTime = now + ProjectileReplaySkipAggregateLogIntervalSec;
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE SIEGE PROJECTILE] replay skipped disabled " +
                     $"source={packet.SourceMissionObjectId} createdAtRuntime={packet.SourceCreatedAtRuntime} " +
                     $"sourceDetail={state.SourceDetail ?? "unknown"} item={packet.MissileItemStringId} " +
@@ -2107,7 +2107,7 @@ namespace BannerlordTogether.SpNativeBattle
             state.NextSkipLogTime = state.DisabledAtTime + ProjectileReplaySkipAggregateLogIntervalSec;
             _projectileReplayFailures[key] = state;
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 "[CLIENT SPNATIVE SIEGE PROJECTILE] replay disabled " +
                 $"source={packet.SourceMissionObjectId} createdAtRuntime={packet.SourceCreatedAtRuntime} " +
                 $"sourceDetail={state.SourceDetail} item={packet.MissileItemStringId} scene={key.SceneName} " +
@@ -2256,7 +2256,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             _hostDestructibleParityLogCount++;
             string focus = GetDestructibleFocusTag(packet, destructible);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[HOST SPNATIVE SIEGE DESTRUCTIBLE PARITY] send seq={packet.SequenceNumber} reason={packet.Reason ?? ""} " +
                 $"focus={focus} id={packet.MissionObjectId} createdAtRuntime={packet.CreatedAtRuntime} " +
                 $"packetState={packet.State} packetDestroyed={packet.Bool2} " +
@@ -2292,7 +2292,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             _clientDestructibleParityLogCount++;
             string focus = GetDestructibleFocusTag(packet, destructible);
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE SIEGE DESTRUCTIBLE PARITY] apply seq={packet.SequenceNumber} reason={packet.Reason ?? ""} " +
                 $"focus={focus} id={packet.MissionObjectId} createdAtRuntime={packet.CreatedAtRuntime} " +
                 $"packetState={packet.State} packetDestroyed={packet.Bool2} " +
@@ -2315,7 +2315,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             _clientDestructibleParityLogCount++;
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT SPNATIVE SIEGE DESTRUCTIBLE PARITY] missing-local seq={packet.SequenceNumber} reason={packet.Reason ?? ""} " +
                 $"focus=report-id id={packet.MissionObjectId} createdAtRuntime={packet.CreatedAtRuntime} " +
                 $"packetState={packet.State} packetDestroyed={packet.Bool2} " +
@@ -2538,7 +2538,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is DestructableComponent destructible)
                 {
                     destructibles++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} destructible id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} hp={destructible.HitPoint:0.0}/{destructible.MaxHitPoint:0.0} " +
@@ -2549,7 +2549,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is CastleGate gate)
                 {
                     gates++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} gate id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} state={gate.State} open={gate.IsGateOpen} " +
@@ -2559,7 +2559,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is BatteringRam ram)
                 {
                     rams++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} ram id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} side={ram.WeaponSide} state={ram.State} " +
@@ -2570,7 +2570,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is SiegeTower tower)
                 {
                     towers++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} tower id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} side={tower.WeaponSide} state={tower.State} " +
@@ -2581,7 +2581,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is RangedSiegeWeapon rangedSiegeWeapon)
                 {
                     ranged++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} ranged id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} type={rangedSiegeWeapon.GetType().Name} " +
@@ -2593,14 +2593,14 @@ namespace BannerlordTogether.SpNativeBattle
                 if (missionObject is StonePile stonePile)
                 {
                     stonePiles++;
-                    DiagnosticLog2.D(
+                    DiagnosticLog2.WriteLine(
                         $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} stonePile id={missionObject.Id.Id} " +
                         $"createdAtRuntime={missionObject.Id.CreatedAtRuntime} name={GetEntityName(missionObject)} " +
                         $"guid={GetEntityGuid(missionObject)} ammo={stonePile.AmmoCount} destroyed={stonePile.IsDestroyed}");
                 }
             }
 
-            DiagnosticLog2.D(
+            DiagnosticLog2.WriteLine(
                 $"[SPNATIVE SIEGE OBJECT] {RoleTag()} {reason} scene={Mission?.SceneName ?? "(none)"} " +
                 $"destructibles={destructibles} gates={gates} rams={rams} towers={towers} " +
                 $"ranged={ranged} stonePiles={stonePiles}");
@@ -2733,7 +2733,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[SPNATIVE SIEGE PROJECTILE] source resolve failed id={missionObjectToIgnore.Id.Id}: " +
                     ex.GetType().Name + ": " + ex.Message);
                 return false;
@@ -2774,7 +2774,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.D(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT SPNATIVE SIEGE OBJECT] projectile entity count failed id={weapon.Id.Id}: " +
                     ex.GetType().Name + ": " + ex.Message);
                 return 0;
@@ -2831,7 +2831,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             catch (Exception ex)
             {
-                DiagnosticLog2.H("[SPNATIVE SIEGE OBJECT] root-guid lookup failed objectType=" +
+                DiagnosticLog2.WriteLine("[SPNATIVE SIEGE OBJECT] root-guid lookup failed objectType=" +
                                  missionObject.GetType().Name + " error=" + ex.GetType().Name +
                                  ": " + ex.Message);
             }

@@ -454,7 +454,7 @@ namespace BannerlordTogether.Testing
                         }
                         catch (Exception ex)
                         {
-                            global::Diagnostics.DiagnosticLog2.F("[BT TEST] " + Prefix + ": disband failed " + ex.Message);
+                            global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + Prefix + ": disband failed " + ex.Message);
                         }
                     }
                     // A party can still hold an army after disbanding, for example when disbanding

@@ -70,7 +70,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception ex)
                     {
-                        global::Diagnostics.DiagnosticLog2.e("PartyMapConvergence prepare SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("PartyMapConvergence prepare SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
                     }
                     mobileParty.Party.SetVisualAsDirty();
                 }
@@ -153,7 +153,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception ex)
                     {
-                        global::Diagnostics.DiagnosticLog2.e("PartyMapLordConvergence prepare SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("PartyMapLordConvergence prepare SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
                     }
                     mobileParty.Party.SetVisualAsDirty();
                 }
@@ -374,7 +374,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception ex)
                     {
-                        global::Diagnostics.DiagnosticLog2.e("PartyMapConvergence live move SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("PartyMapConvergence live move SetDoNotMakeNewDecisions failed party=" + mobileParty.StringId + ": " + ex.Message);
                     }
                     mobileParty.Party.SetVisualAsDirty();
                     // TimeoutSeconds and PollIntervalSeconds on the cached target carry the new

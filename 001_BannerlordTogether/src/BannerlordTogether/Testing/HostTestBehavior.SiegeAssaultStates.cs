@@ -62,7 +62,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception decisionEx)
                     {
-                        global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + siegeTestId + ": SetDoNotMakeNewDecisions failed party=" + aiSiegeLeader.StringId + " ex=" + decisionEx.GetBaseException().Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + siegeTestId + ": SetDoNotMakeNewDecisions failed party=" + aiSiegeLeader.StringId + " ex=" + decisionEx.GetBaseException().Message);
                     }
                     try
                     {
@@ -72,7 +72,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception doNotAttackEx)
                     {
-                        global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + siegeTestId + ": SetDoNotAttackMainParty failed party=" + aiSiegeLeader.StringId + " ex=" + doNotAttackEx.GetBaseException().Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + siegeTestId + ": SetDoNotAttackMainParty failed party=" + aiSiegeLeader.StringId + " ex=" + doNotAttackEx.GetBaseException().Message);
                     }
 
                     // A new siege event is started only when the settlement has none, so an
@@ -90,7 +90,7 @@ namespace BannerlordTogether.Testing
                     {
                         HostTestBehavior.TrySeedHostSiegeEnginesForTest(settlement, siegeTestId, AttackerRole, out hostDefenderEngineDiagnostic);
                     }
-                    global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + siegeTestId + ": host defender siege prepared settlement=" + settlement.StringId + " leader=" + aiSiegeLeader.StringId + " preparation=" + preparationDiagnostic + " engines=" + hostDefenderEngineDiagnostic);
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + siegeTestId + ": host defender siege prepared settlement=" + settlement.StringId + " leader=" + aiSiegeLeader.StringId + " preparation=" + preparationDiagnostic + " engines=" + hostDefenderEngineDiagnostic);
 
                     // Entering the siege as defender is the real precondition for this test. If it
                     // fails, the test fails against the main party's current settlement, with an
@@ -127,7 +127,7 @@ namespace BannerlordTogether.Testing
                     }
                     catch (Exception cleanupEx)
                     {
-                        global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + siegeTestId + ": ForceEndSiegeForTest cleanup failed settlement=" + settlement.StringId + " party=" + aiSiegeLeader.StringId + " ex=" + cleanupEx.GetBaseException().Message);
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + siegeTestId + ": ForceEndSiegeForTest cleanup failed settlement=" + settlement.StringId + " party=" + aiSiegeLeader.StringId + " ex=" + cleanupEx.GetBaseException().Message);
                     }
                     // The AI is unfrozen after the siege is force-ended, so the leader does not
                     // start making decisions while the test siege still exists.
@@ -527,7 +527,7 @@ namespace BannerlordTogether.Testing
                         + "battle=" + ((PlayerEncounter.Battle != null) ? 1 : 0) + ";"
                         + "playerSide=" + (PlayerEncounter.Current?.PlayerSide.ToString() ?? "none") + ";"
                         + "expectedSide=" + ExpectedSide;
-                    global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + menuTestId + ": exception during SP-native siege invoke: " + ex.ToString());
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + menuTestId + ": exception during SP-native siege invoke: " + ex.ToString());
                     Owner.RecordFailure(menuTestId, menuPacket, "host-live-siege-menu", "spnative_attack enabled", exceptionCtx, ex.GetBaseException().Message);
                 }
 

@@ -510,7 +510,7 @@ namespace BannerlordTogether.Testing
                     LordPartySyncBehavior.Instance?.SendFullSync();
                     ArmySyncBehavior.Instance?.SendFullSyncForTest("e2e siege missing lord repair");
                     SiegeSyncBehavior.Instance?.SendFullSync();
-                    global::Diagnostics.DiagnosticLog2.B("[BT TEST] " + testId + ": host two-lord defender siege prepared settlement=" + settlement.StringId +
+                    global::Diagnostics.DiagnosticLog2.WriteLine("[BT TEST] " + testId + ": host two-lord defender siege prepared settlement=" + settlement.StringId +
                         " leader=" + leader.StringId + " member=" + member.StringId + " memberHero=" + target.Notes);
                 }
                 catch (Exception e)

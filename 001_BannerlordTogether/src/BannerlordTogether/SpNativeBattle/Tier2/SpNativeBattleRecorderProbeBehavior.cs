@@ -76,7 +76,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
 
             bool probeEnabled = IsEnabled();
             bool isHost = CoopSession.IsHost;
-            DiagnosticLog2.B(
+            DiagnosticLog2.WriteLine(
                 "[TIER2 PROBE] TryInject scene=" + (mission.SceneName ?? "null") + " " +
                 "isHost=" + isHost + " enabled=" + probeEnabled + " " +
                 "sessionEnabled=" + CoopSession.Tier2RecorderProbeEnabled + " " +
@@ -99,7 +99,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             // Block the flip variant; baseline-only probes are still safe.
             if (ShouldFlipGameType())
             {
-                DiagnosticLog2.B("[TIER2 PROBE] Flip variant blocked: Tier 2 in-process flip is confirmed dead " +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Flip variant blocked: Tier 2 in-process flip is confirmed dead " +
                       "(3 probes, 3 native crashes). See docsv2/projects/sp-native-battle-sync/" +
                       "tier-2-runtime-probe-notes-2026-05-06.md. Pass nothing or just " +
                       "--bt-tier2-recorder-probe to run baseline-only.");
@@ -109,7 +109,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             // Injection logs the settings as they are at this moment. They are read again on every
             // check, so a later change to the flags or environment takes effect.
             mission.AddMissionBehavior(new SpNativeBattleRecorderProbeBehavior());
-            DiagnosticLog2.B("[TIER2 PROBE] Mission behavior injected scene=" + (mission.SceneName ?? "null") +
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] Mission behavior injected scene=" + (mission.SceneName ?? "null") +
                   " flipGameType=" + ShouldFlipGameType() +
                   " backup=" + ShouldBackup() +
                   " fullBootstrap=" + ShouldFullBootstrap() + ".");
@@ -128,10 +128,10 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                 string sceneName = SanitizeFileName(mission.SceneName ?? "unknown-scene");
                 _filePrefix = "BT_Tier2Probe_" + battleId + "_" + sceneName + "_" +
                     DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + System.Diagnostics.Process.GetCurrentProcess().Id;
-                DiagnosticLog2.B("[TIER2 PROBE] Initialize scene=" + (mission.SceneName ?? "null") +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Initialize scene=" + (mission.SceneName ?? "null") +
                       " sceneLevels=" + (mission.SceneLevels ?? "null") +
                       " currentGameType=" + MBCommon.CurrentGameType + ".");
-                DiagnosticLog2.B("[TIER2 PROBE] Armed. Waiting for initial deployment to settle before " +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Armed. Waiting for initial deployment to settle before " +
                       "flip/start minMissionTime=" + StartupMinMissionTimeSeconds.ToString("0.0") +
                       "s stableAgents=" + StartupAgentStableSeconds.ToString("0.0") + "s.");
             }
@@ -140,7 +140,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                 // If initialization fails the probe is disabled, so no tick ever touches the
                 // recorder.
                 _disabled = true;
-                DiagnosticLog2.B("[TIER2 PROBE] Initialize FAILED type=" + e.GetType().FullName +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Initialize FAILED type=" + e.GetType().FullName +
                       " message=" + e.Message + " stack=" + e.StackTrace);
             }
         }
@@ -173,7 +173,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                     // at the 0.02 s interval.
                     if (_recordedFrames == 1 || _recordedFrames % 250 == 0)
                     {
-                        DiagnosticLog2.B("[TIER2 PROBE] RecordCurrentState OK frames=" + _recordedFrames +
+                        DiagnosticLog2.WriteLine("[TIER2 PROBE] RecordCurrentState OK frames=" + _recordedFrames +
                               " missionTime=" + Mission.CurrentTime.ToString("0.000") +
                               " currentGameType=" + MBCommon.CurrentGameType +
                               " agents=" + Mission.AllAgents.Count + ".");
@@ -184,7 +184,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                     // The probe is disabled before the game type is restored, so a recorder
                     // failure cannot repeat on later ticks.
                     _disabled = true;
-                    DiagnosticLog2.B("[TIER2 PROBE] RecordCurrentState FAILED frame=" + _recordedFrames +
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] RecordCurrentState FAILED frame=" + _recordedFrames +
                           " type=" + e.GetType().FullName +
                           " message=" + e.Message +
                           " stack=" + e.StackTrace);
@@ -220,7 +220,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             {
                 _lastAgentCount = agentCount;
                 _agentCountStableSince = mission.CurrentTime;
-                DiagnosticLog2.B("[TIER2 PROBE] Waiting: agent count changed agents=" + agentCount +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Waiting: agent count changed agents=" + agentCount +
                       " missionTime=" + mission.CurrentTime.ToString("0.000") + ".");
                 return;
             }
@@ -234,7 +234,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
 
             try
             {
-                DiagnosticLog2.B("[TIER2 PROBE] Starting recorder after deployment settle agents=" + agentCount +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] Starting recorder after deployment settle agents=" + agentCount +
                       " stableFor=" + stableFor.ToString("0.000") +
                       "s missionTime=" + mission.CurrentTime.ToString("0.000") +
                       " currentGameType=" + MBCommon.CurrentGameType + ".");
@@ -252,7 +252,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                         catch (Exception bootEx)
                         {
                             _disabled = true;
-                            DiagnosticLog2.B("[TIER2 PROBE] Bootstrap FAILED type=" + bootEx.GetType().FullName +
+                            DiagnosticLog2.WriteLine("[TIER2 PROBE] Bootstrap FAILED type=" + bootEx.GetType().FullName +
                                   " message=" + bootEx.Message + " stack=" + bootEx.StackTrace);
                             return;
                         }
@@ -261,20 +261,20 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                     // and it also marks that a restore is needed.
                     _previousGameType = MBCommon.CurrentGameType;
                     MBCommon.CurrentGameType = MBCommon.GameType.SingleRecord;
-                    DiagnosticLog2.B("[TIER2 PROBE] CurrentGameType flipped " +
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] CurrentGameType flipped " +
                           _previousGameType.Value + " -> " +
                           MBCommon.CurrentGameType + " bootstrapped=" + _bootstrappedNetwork + ".");
                 }
                 else
                 {
-                    DiagnosticLog2.B("[TIER2 PROBE] CurrentGameType left unchanged. Use --bt-tier2-recorder-probe-flip to test SingleRecord.");
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] CurrentGameType left unchanged. Use --bt-tier2-recorder-probe-flip to test SingleRecord.");
                 }
 
                 mission.Recorder.StartRecording();
                 // This is set only after StartRecording returns. If StartRecording throws, the
                 // catch below restores the game type and the probe stays unstarted.
                 _recordingStarted = true;
-                DiagnosticLog2.B("[TIER2 PROBE] StartRecording OK.");
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] StartRecording OK.");
 
                 // For non-flip baseline: try one RecordCurrentState now, then disable further
                 // polling so we don't spam the log.
@@ -283,12 +283,12 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                     try
                     {
                         mission.Recorder.RecordCurrentState();
-                        DiagnosticLog2.B("[TIER2 PROBE] RecordCurrentState returned in Single mode baseline. " +
+                        DiagnosticLog2.WriteLine("[TIER2 PROBE] RecordCurrentState returned in Single mode baseline. " +
                               "Disabling probe to avoid script-error spam.");
                     }
                     catch (Exception probeEx)
                     {
-                        DiagnosticLog2.B("[TIER2 PROBE] RecordCurrentState baseline FAILED type=" + probeEx.GetType().FullName +
+                        DiagnosticLog2.WriteLine("[TIER2 PROBE] RecordCurrentState baseline FAILED type=" + probeEx.GetType().FullName +
                               " message=" + probeEx.Message + " stack=" + probeEx.StackTrace);
                     }
                     // The baseline path always disables the probe, whether the single record
@@ -299,7 +299,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             catch (Exception e)
             {
                 _disabled = true;
-                DiagnosticLog2.B("[TIER2 PROBE] StartRecording FAILED type=" + e.GetType().FullName +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] StartRecording FAILED type=" + e.GetType().FullName +
                       " message=" + e.Message + " stack=" + e.StackTrace);
                 RestoreGameType("StartRecording failure");
             }
@@ -347,7 +347,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             {
                 string gameType = Game.Current?.GameType?.GetType().Name ?? "unknown";
                 Mission.Recorder.BackupRecordToFile(fileName, gameType, Mission.SceneLevels ?? "");
-                DiagnosticLog2.B("[TIER2 PROBE] BackupRecordToFile OK fileName=" + fileName +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] BackupRecordToFile OK fileName=" + fileName +
                       " gameType=" + gameType +
                       " sceneLevels=" + (Mission.SceneLevels ?? "null") +
                       " frames=" + _recordedFrames +
@@ -356,7 +356,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             }
             catch (Exception e)
             {
-                DiagnosticLog2.B("[TIER2 PROBE] BackupRecordToFile FAILED fileName=" + fileName +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] BackupRecordToFile FAILED fileName=" + fileName +
                       " type=" + e.GetType().FullName +
                       " message=" + e.Message +
                       " stack=" + e.StackTrace);
@@ -377,7 +377,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             MBCommon.GameType previous = MBCommon.CurrentGameType;
             MBCommon.CurrentGameType = _previousGameType.Value;
             _restored = true;
-            DiagnosticLog2.B("[TIER2 PROBE] CurrentGameType restored " + previous + " -> " +
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] CurrentGameType restored " + previous + " -> " +
                   MBCommon.CurrentGameType + " reason=" + reason + ".");
             TeardownEngineNetworkIfBootstrapped(reason);
         }
@@ -409,15 +409,15 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
 
         private void BootstrapEngineNetworkForRecorder()
         {
-            DiagnosticLog2.B("[TIER2 PROBE] Bootstrap step 1: InitializeCompressionInfos");
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] Bootstrap step 1: InitializeCompressionInfos");
             // The order matters here: compression infos first, then handler initialization, then
             // the server side. Each step depends on the one before it.
             GameNetwork.InitializeCompressionInfos();
 
-            DiagnosticLog2.B("[TIER2 PROBE] Bootstrap step 2: GameNetwork.Initialize(stub)");
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] Bootstrap step 2: GameNetwork.Initialize(stub)");
             GameNetwork.Initialize(new CoopGameNetworkHandlerStub());
 
-            DiagnosticLog2.B("[TIER2 PROBE] Bootstrap step 3: InitializeServerSide(0) via reflection");
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] Bootstrap step 3: InitializeServerSide(0) via reflection");
             // InitializeServerSide is non-public, so it is found through reflection. If it is
             // missing, the method throws and the caller disables the probe.
             System.Reflection.MethodInfo initSide = typeof(GameNetwork).GetMethod(
@@ -434,7 +434,7 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
             // This is set only after the server side is initialized, so teardown never terminates
             // a server side that was not started.
             _bootstrappedNetwork = true;
-            DiagnosticLog2.B("[TIER2 PROBE] Bootstrap complete. NetworkPeers should now be non-null.");
+            DiagnosticLog2.WriteLine("[TIER2 PROBE] Bootstrap complete. NetworkPeers should now be non-null.");
         }
 
         private void TeardownEngineNetworkIfBootstrapped(string reason)
@@ -455,16 +455,16 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                 if (termServer != null)
                 {
                     termServer.Invoke(null, null);
-                    DiagnosticLog2.B("[TIER2 PROBE] TerminateServerSide invoked reason=" + reason);
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] TerminateServerSide invoked reason=" + reason);
                 }
                 else
                 {
-                    DiagnosticLog2.B("[TIER2 PROBE] TerminateServerSide not found via reflection reason=" + reason);
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] TerminateServerSide not found via reflection reason=" + reason);
                 }
             }
             catch (Exception e)
             {
-                DiagnosticLog2.B("[TIER2 PROBE] TerminateServerSide FAILED type=" + e.GetType().FullName +
+                DiagnosticLog2.WriteLine("[TIER2 PROBE] TerminateServerSide FAILED type=" + e.GetType().FullName +
                       " message=" + e.Message);
             }
             finally
@@ -520,14 +520,14 @@ namespace BannerlordTogether.SpNativeBattle.Tier2
                     foreach (string path in Directory.EnumerateFiles(root, fileName + "*", SearchOption.AllDirectories))
                     {
                         FileInfo info = new FileInfo(path);
-                        DiagnosticLog2.B("[TIER2 PROBE] Replay file candidate path=" + path +
+                        DiagnosticLog2.WriteLine("[TIER2 PROBE] Replay file candidate path=" + path +
                               " bytes=" + info.Length +
                               " lastWriteUtc=" + info.LastWriteTimeUtc.ToString("O") + ".");
                     }
                 }
                 catch (Exception e)
                 {
-                    DiagnosticLog2.B("[TIER2 PROBE] Replay file search skipped root=" + root +
+                    DiagnosticLog2.WriteLine("[TIER2 PROBE] Replay file search skipped root=" + root +
                           " type=" + e.GetType().Name +
                           " message=" + e.Message);
                 }
