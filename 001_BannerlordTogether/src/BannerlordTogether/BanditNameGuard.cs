@@ -38,7 +38,7 @@ namespace BannerlordTogether
                 // At most one log line per 30 seconds, so a getter polled every frame does not
                 // flood the log.
                 _nextLogUtc = now.AddSeconds(30);
-                global::Diagnostics.DiagnosticLog.b("[SAVE-REPAIR] Guarded BanditPartyComponent.Name with null MobileParty backpointer.");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[SAVE-REPAIR] Guarded BanditPartyComponent.Name with null MobileParty backpointer.");
             }
 
             return false;
@@ -68,7 +68,7 @@ namespace BannerlordTogether
             if (now >= _nextLogUtc)
             {
                 _nextLogUtc = now.AddSeconds(30);
-                global::Diagnostics.DiagnosticLog.b("[SAVE-REPAIR] Guarded BanditPartyComponent.PartyOwner with null MobileParty backpointer.");
+                global::Diagnostics.DiagnosticLog2.WriteLine("[SAVE-REPAIR] Guarded BanditPartyComponent.PartyOwner with null MobileParty backpointer.");
             }
 
             return false;

@@ -63,7 +63,7 @@ namespace BannerlordTogether
             // parties to report.
             if (!result.HasValue || result.Value.Parties == null || result.Value.Parties.Length == 0)
             {
-                DiagnosticLog.b($"[CLIENT TAKEOVER] Partial result has no outcomes battleId={battleId} " +
+                DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] Partial result has no outcomes battleId={battleId} " +
                     "source=" + source + "; sending release-only partial packet");
                 result = new BattleResultPacket
                 {
@@ -81,7 +81,7 @@ namespace BannerlordTogether
             // unmarked and a later call can try again.
             ClientAiBattleJoinCoordinator.MarkPartial(battleId);
             ClientAiBattleJoinCoordinator.RemoveSurfaceTimestamp(battleId);
-            DiagnosticLog.b($"[CLIENT TAKEOVER] Sent partial local takeover result battleId={battleId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] Sent partial local takeover result battleId={battleId} " +
                 $"source={source} outcomes={partialResult.Parties.Length} winner={mapEvent.WinningSide} " +
                 $"hasWinner={mapEvent.HasWinner} finalized={mapEvent.IsFinalized}");
             LogClientTakeoverEncounterSnapshot("PartialResult:after-send", battleId, mapEvent, null, $"source={source} outcomes={partialResult.Parties.Length}");
@@ -156,7 +156,7 @@ namespace BannerlordTogether
             AddPartyToBattleSnapshot(mapEventSettlement?.MilitiaPartyComponent?.MobileParty, ref snapshot);
             AddPartyToBattleSnapshot(mapEventSettlement?.Town?.GarrisonParty, ref snapshot);
 
-            DiagnosticLog.b($"[CLIENT TAKEOVER] Tracked local takeover participants battleId={battleId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] Tracked local takeover participants battleId={battleId} " +
                 $"source={source} count={trackedParties.Count} parties={string.Join(",", trackedParties)}");
         }
 
@@ -313,7 +313,7 @@ namespace BannerlordTogether
             string playerMapEventType = MapEvent.PlayerMapEvent?.EventType.ToString() ?? "none";
             string playerMapEventState = MapEvent.PlayerMapEvent?.State.ToString() ?? "none";
             string playerMapEventSettlement = MapEvent.PlayerMapEvent?.MapEventSettlement?.StringId ?? "none";
-            DiagnosticLog.C("[CLIENT GARRISON TRACE] " +
+            DiagnosticLog2.WriteLine("[CLIENT GARRISON TRACE] " +
                  $"{phase} party={party.StringId} active={party.IsActive} " +
                  $"visible={party.IsVisible} disbanding={party.IsDisbanding} " +
                  $"total={totalMembers} healthy={healthyMembers} wounded={wounded} " +
@@ -467,7 +467,7 @@ namespace BannerlordTogether
                 }
 
                 _pendingGhostSallyOutRequestsUtc.Remove(pending.Key);
-                DiagnosticLog.b("[SIEGE] Host: pending sally-out cleared settlement=" + pending.Key + " reason=timeout");
+                DiagnosticLog2.WriteLine("[SIEGE] Host: pending sally-out cleared settlement=" + pending.Key + " reason=timeout");
             }
         }
 
@@ -508,7 +508,7 @@ namespace BannerlordTogether
                 }
 
                 _pendingGhostSallyOutRequestsUtc.Remove(settlementId);
-                DiagnosticLog.b("[SIEGE] Host: pending sally-out cleared settlement=" + settlementId + " reason=battle-start source=" + source + " " +
+                DiagnosticLog2.WriteLine("[SIEGE] Host: pending sally-out cleared settlement=" + settlementId + " reason=battle-start source=" + source + " " +
                     $"battleId={packet.BattleId} playerParty={playerRef.Value.PartyId} ghost={ghostParty.StringId}");
             }
         }
@@ -672,7 +672,7 @@ namespace BannerlordTogether
         {
             string action = outcome.IsDestroyed ? "DropDestroy" : "DropOutcome";
             string side = CoopSession.IsHost ? "HOST" : "CLIENT";
-            DiagnosticLog.b($"[{side}][BATTLE STALE RESULT] {action} resultBattleId={resultBattleId} " +
+            DiagnosticLog2.WriteLine($"[{side}][BATTLE STALE RESULT] {action} resultBattleId={resultBattleId} " +
                 $"resolvedParty={party.StringId} remotePartyId={outcome.Party.PartyId} " +
                 $"partyMapEvent={party.MapEvent != null} activeMapEventBattleId={activeMapEventBattleId} " +
                 $"activeTrackedBattles={activeTrackedBattles} reason={reason} " +
@@ -697,7 +697,7 @@ namespace BannerlordTogether
             // Shows whether the party is still inside the frozen map event held by the cleanup
             // context when the outcome is dropped.
             bool stillInFrozenEvent = context.mapEvent != null && party.MapEvent == context.mapEvent;
-            DiagnosticLog.b($"[HOST TAKEOVER] Cleanup drop battleId={resultBattleId} " +
+            DiagnosticLog2.WriteLine($"[HOST TAKEOVER] Cleanup drop battleId={resultBattleId} " +
                 $"party={party.StringId} remotePartyId={outcome.Party.PartyId} destroy={outcome.IsDestroyed} " +
                 $"reason={reason} stillInFrozenEvent={stillInFrozenEvent} " +
                 $"activeTrackedBattles={activeTrackedBattles} activeMapEventBattleId={activeMapEventBattleId}");

@@ -103,7 +103,7 @@ namespace BannerlordTogether
             }
 
             _pendingTakeoverEnemyCarryOverPartyIds[battleId] = normalized;
-            global::Diagnostics.DiagnosticLog.b(string.Format("[HOST MERGE] Pending enemy carryover stored battleId={0} ", battleId)
+            global::Diagnostics.DiagnosticLog2.WriteLine(string.Format("[HOST MERGE] Pending enemy carryover stored battleId={0} ", battleId)
                 + "source=" + source
                 + " primary=" + ValueOrNone(primaryEnemyPartyId)
                 + " parties=" + string.Join(",", normalized));
@@ -458,7 +458,7 @@ namespace BannerlordTogether
                     }
                     catch (Exception ex)
                     {
-                        global::Diagnostics.DiagnosticLog.b("[ENCOUNTER HOLD] Joiner refresh fallback encountered="
+                        global::Diagnostics.DiagnosticLog2.WriteLine("[ENCOUNTER HOLD] Joiner refresh fallback encountered="
                             + (encountered?.StringId ?? "none")
                             + " reason=" + ex.GetType().Name + ": " + ex.Message);
 
@@ -591,7 +591,7 @@ namespace BannerlordTogether
             }
 
             ApplyClientRecentLocalBanditBattleLock(party, "recent-local-bandit-battle:" + source);
-            global::Diagnostics.DiagnosticLog.b("[CLIENT] SuppressRecentLocalBanditBattleReengage party=" + party.StringId + " "
+            global::Diagnostics.DiagnosticLog2.WriteLine("[CLIENT] SuppressRecentLocalBanditBattleReengage party=" + party.StringId + " "
                 + string.Format("source={0} remaining={1:F1}s ", source, (holdUntilUtc - nowUtc).TotalSeconds)
                 + string.Format("troops={0} active={1} ", party.MemberRoster?.TotalManCount ?? -1, party.IsActive)
                 + string.Format("mapEvent={0} tracked={1} ", party.MapEvent != null, global::Diagnostics.BattleMembership.IsTrackedParty(party.StringId))

@@ -235,7 +235,7 @@ namespace BannerlordTogether
                             }
                             catch (Exception ex)
                             {
-                                DiagnosticLog.b($"[{tag}] BattleResult: KillCharacterAction failed for {heroId}: {ex.Message}");
+                                DiagnosticLog2.WriteLine($"[{tag}] BattleResult: KillCharacterAction failed for {heroId}: {ex.Message}");
                             }
                         }
                     }
@@ -266,7 +266,7 @@ namespace BannerlordTogether
                             }
                             catch (Exception ex)
                             {
-                                DiagnosticLog.b($"[{tag}] BattleResult: EndCaptivityAction failed for {hero.StringId}: {ex.Message}");
+                                DiagnosticLog2.WriteLine($"[{tag}] BattleResult: EndCaptivityAction failed for {hero.StringId}: {ex.Message}");
                             }
                         }
                     }
@@ -305,7 +305,7 @@ namespace BannerlordTogether
                     }
                     catch (Exception ex)
                     {
-                        DiagnosticLog.b($"[{tag}] BattleResult: TakePrisonerAction failed for {hero.StringId}: {ex.Message}");
+                        DiagnosticLog2.WriteLine($"[{tag}] BattleResult: TakePrisonerAction failed for {hero.StringId}: {ex.Message}");
                     }
                 }
             }
@@ -366,16 +366,16 @@ namespace BannerlordTogether
                         {
                             if (takeoverContext != null)
                             {
-                                DiagnosticLog.b($"[HOST TAKEOVER] Cleanup apply battleId={result.BattleId} party={party.StringId} action=destroy");
+                                DiagnosticLog2.WriteLine($"[HOST TAKEOVER] Cleanup apply battleId={result.BattleId} party={party.StringId} action=destroy");
                             }
-                            DiagnosticLog.b($"[{tag}] BattleResult: destroying {party.StringId}");
+                            DiagnosticLog2.WriteLine($"[{tag}] BattleResult: destroying {party.StringId}");
                             try
                             {
                                 DestroyPartyAction.Apply(null, party);
                             }
                             catch (Exception ex)
                             {
-                                DiagnosticLog.b($"  DestroyPartyAction failed for {party.StringId}: {ex.Message}");
+                                DiagnosticLog2.WriteLine($"  DestroyPartyAction failed for {party.StringId}: {ex.Message}");
                             }
                         }
                     }
@@ -384,9 +384,9 @@ namespace BannerlordTogether
                 {
                     if (takeoverContext != null)
                     {
-                            DiagnosticLog.b($"[HOST TAKEOVER] Cleanup apply battleId={result.BattleId} party={party.StringId} action=update");
+                            DiagnosticLog2.WriteLine($"[HOST TAKEOVER] Cleanup apply battleId={result.BattleId} party={party.StringId} action=update");
                     }
-                    DiagnosticLog.b($"[{tag}] BattleResult: updating roster for {party.StringId} ({outcome.TroopTypeIds?.Length ?? 0} types)");
+                    DiagnosticLog2.WriteLine($"[{tag}] BattleResult: updating roster for {party.StringId} ({outcome.TroopTypeIds?.Length ?? 0} types)");
                     // The banner scope is resolved from the packet's identity fields and passed to
                     // both the roster restore and the leader restore, so both act on the same
                     // synced identity.
@@ -443,7 +443,7 @@ namespace BannerlordTogether
                     KingdomSyncBehavior.RunWithPlayerClanRenownSyncGuard(() =>
                     {
                         GainRenownAction.Apply(hero, (float)Math.Round(outcome.RenownGain, 2), true);
-                        DiagnosticLog.b($"  +Renown ({outcome.RenownGain:F2}) for {hero.StringId}");
+                        DiagnosticLog2.WriteLine($"  +Renown ({outcome.RenownGain:F2}) for {hero.StringId}");
                     });
                 }
 
@@ -452,7 +452,7 @@ namespace BannerlordTogether
                     KingdomSyncBehavior.RunWithPlayerClanInfluenceSyncGuard(() =>
                     {
                         hero.AddInfluenceWithKingdom((float)Math.Round(outcome.InfluenceGain, 2));
-                        DiagnosticLog.b($"  +Influence ({outcome.InfluenceGain:F2}) for {hero.StringId}");
+                        DiagnosticLog2.WriteLine($"  +Influence ({outcome.InfluenceGain:F2}) for {hero.StringId}");
                     });
                 }
             }
@@ -497,7 +497,7 @@ namespace BannerlordTogether
                 if (!outcome.IsDestroyed
                     && OutcomeListsHeroAsPrisoner(outcome, mainHero))
                 {
-                    DiagnosticLog.b(
+                    DiagnosticLog2.WriteLine(
                         $"[{role}] BattleResult: local main hero remains captive " +
                         $"battleId={result.BattleId} captor={currentCaptor.StringId}");
                     return;
@@ -511,14 +511,14 @@ namespace BannerlordTogether
                     Instance?.ClearClientBtCapturedMainHeroState(
                         $"battle-result-release:{result.BattleId}",
                         currentCaptor.StringId);
-                    DiagnosticLog.b(
+                    DiagnosticLog2.WriteLine(
                         $"[{role}] BattleResult: released local main hero after co-op rescue " +
                         $"battleId={result.BattleId} captor={currentCaptor.StringId} " +
                         $"destroyed={(outcome.IsDestroyed ? 1 : 0)}");
                 }
                 catch (Exception ex)
                 {
-                    DiagnosticLog.b(
+                    DiagnosticLog2.WriteLine(
                         $"[{role}] BattleResult: local main hero release failed " +
                         $"battleId={result.BattleId} captor={currentCaptor.StringId} ex={ex.Message}");
                 }
@@ -542,7 +542,7 @@ namespace BannerlordTogether
             _clientBtCapturedMainHeroBattleId = battleId;
             _clientBtCapturedMainHeroCaptorPartyId = captorPartyId;
             _clientBtCapturedMainHeroRecordedUtc = DateTime.UtcNow;
-            DiagnosticLog.b(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CAPTURE OUTCOME] GuardRecorded battleId={battleId} " +
                 $"captor={captorPartyId}");
         }
@@ -561,14 +561,14 @@ namespace BannerlordTogether
             if (!string.IsNullOrWhiteSpace(captorPartyId)
                 && !string.Equals(_clientBtCapturedMainHeroCaptorPartyId, captorPartyId, StringComparison.Ordinal))
             {
-                DiagnosticLog.b(
+                DiagnosticLog2.WriteLine(
                     $"[CLIENT CAPTURE OUTCOME] GuardClearSkipped reason={reason} " +
                     $"captor={captorPartyId} guardedCaptor={_clientBtCapturedMainHeroCaptorPartyId} " +
                     $"captureBattleId={_clientBtCapturedMainHeroBattleId}");
                 return;
             }
 
-            DiagnosticLog.b(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CAPTURE OUTCOME] GuardCleared reason={reason} " +
                 $"captureBattleId={_clientBtCapturedMainHeroBattleId} " +
                 $"captor={_clientBtCapturedMainHeroCaptorPartyId}");
@@ -591,7 +591,7 @@ namespace BannerlordTogether
             var ageSec = _clientBtCapturedMainHeroRecordedUtc == DateTime.MinValue
                 ? -1d
                 : (DateTime.UtcNow - _clientBtCapturedMainHeroRecordedUtc).TotalSeconds;
-            DiagnosticLog.b(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CAPTURE OUTCOME] ReleaseDecision role={role} " +
                 $"battleId={result.BattleId} captureBattleId={_clientBtCapturedMainHeroBattleId} " +
                 $"guardActive={(_clientBtCapturedMainHeroActive ? 1 : 0)} " +
@@ -640,7 +640,7 @@ namespace BannerlordTogether
             var ageSec = _clientBtCapturedMainHeroRecordedUtc == DateTime.MinValue
                 ? -1d
                 : (DateTime.UtcNow - _clientBtCapturedMainHeroRecordedUtc).TotalSeconds;
-            DiagnosticLog.b(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CAPTURE OUTCOME] ReleaseSkipped reason=same-battle-client-captured " +
                 $"battleId={result.BattleId} captureBattleId={_clientBtCapturedMainHeroBattleId} " +
                 $"captor={captorPartyId} packetCaptor={ValueOrNone(result.ClientHeroCaptorPartyId)} " +
@@ -679,7 +679,7 @@ namespace BannerlordTogether
             var ageSec = _clientBtCapturedMainHeroRecordedUtc == DateTime.MinValue
                 ? -1d
                 : (DateTime.UtcNow - _clientBtCapturedMainHeroRecordedUtc).TotalSeconds;
-            DiagnosticLog.b(
+            DiagnosticLog2.WriteLine(
                 $"[CLIENT CAPTURE OUTCOME] skip release reason=uncorrelated-captor-result " +
                 $"battleId={result.BattleId} captureBattleId={_clientBtCapturedMainHeroBattleId} " +
                 $"captor={captorPartyId} destroyed={(outcome.IsDestroyed ? 1 : 0)} " +

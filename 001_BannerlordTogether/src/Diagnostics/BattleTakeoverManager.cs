@@ -53,7 +53,7 @@ namespace Diagnostics
                 return;
             }
 
-            DiagnosticLog.b($"[CLIENT TAKEOVER] OnClientBattleJoinAck battleId={packet.BattleId} " +
+            DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] OnClientBattleJoinAck battleId={packet.BattleId} " +
                                 $"accepted={packet.Accepted} reason={packet.Reason ?? ""} " +
                                 $"attackers={packet.AttackerParties?.Length ?? 0} defenders={packet.DefenderParties?.Length ?? 0}");
 
@@ -62,7 +62,7 @@ namespace Diagnostics
             // duplicate or late ack changes nothing.
             if (!TryGetPendingRequest(packet.BattleId, out var surfaceId, out var joinSource))
             {
-                DiagnosticLog.b($"[CLIENT TAKEOVER] Join ack ignored battleId={packet.BattleId} reason=no-pending-request");
+                DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] Join ack ignored battleId={packet.BattleId} reason=no-pending-request");
                 return;
             }
 
@@ -72,7 +72,7 @@ namespace Diagnostics
             {
                 RemovePendingRequest(packet.BattleId);
                 behavior.DiscardClientBattleAdoption(packet.BattleId);
-                DiagnosticLog.b($"[CLIENT TAKEOVER] Join rejected battleId={packet.BattleId} reason={packet.Reason ?? ""}");
+                DiagnosticLog2.WriteLine($"[CLIENT TAKEOVER] Join rejected battleId={packet.BattleId} reason={packet.Reason ?? ""}");
                 return;
             }
 
@@ -90,7 +90,7 @@ namespace Diagnostics
                 return;
             }
 
-            DiagnosticLog.b($"[HOST TAKEOVER] OnClientBattleJoinAbort battleId={packet.BattleId} " +
+            DiagnosticLog2.WriteLine($"[HOST TAKEOVER] OnClientBattleJoinAbort battleId={packet.BattleId} " +
                                 $"reason={packet.Reason}");
             // The release reason is prefixed with "abort:" so logs can tell it apart from other
             // release paths.
@@ -99,7 +99,7 @@ namespace Diagnostics
 
         internal void SendClientBattleJoinAck(BannerlordTogether.ClientBattleJoinAckPacket packet)
         {
-            DiagnosticLog.b($"[HOST TAKEOVER] SendClientBattleJoinAck battleId={packet.BattleId} " +
+            DiagnosticLog2.WriteLine($"[HOST TAKEOVER] SendClientBattleJoinAck battleId={packet.BattleId} " +
                                 $"accepted={packet.Accepted} reason={packet.Reason ?? ""} " +
                                 $"attackers={packet.AttackerParties?.Length ?? 0} defenders={packet.DefenderParties?.Length ?? 0}");
             SendRaw(BannerlordTogether.Network.PacketSerializer.SerializeClientBattleJoinAck(packet));
@@ -363,7 +363,7 @@ namespace Diagnostics
             // A session that is neither host nor client is labelled SOLO.
             var side = BannerlordTogether.CoopSession.IsHost ? "HOST" : (BannerlordTogether.CoopSession.IsClient ? "CLIENT" : "SOLO");
             
-            DiagnosticLog.b($"[{side} TAKEOVER] " +
+            DiagnosticLog2.WriteLine($"[{side} TAKEOVER] " +
                                 $"Join surface ownership armed " +
                                 $"battleId={battleId} source={source}");
         }

@@ -56,8 +56,6 @@ namespace Diagnostics
         internal static void LogThrottled(string message) => DiagnosticLog2.WriteLine(message);
         internal static void ExpectedOnce(string message) => DiagnosticLog2.WriteLine(message);
         internal static void Always(string message) => DiagnosticLog2.WriteLine(message);
-        internal static void b(string message) => DiagnosticLog2.WriteLine(message);
-        internal static void C(string message) => DiagnosticLog2.WriteLine(message);
         internal static void Important(string message) => DiagnosticLog2.WriteInfo(message);
         internal static void Warn(string message) => DiagnosticLog2.WriteWarning(message);
         internal static void Debug(string message) => DiagnosticLog2.WriteVerbose(message);
