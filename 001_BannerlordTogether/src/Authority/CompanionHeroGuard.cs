@@ -309,8 +309,5 @@ namespace Authority
         internal static void AssignToRemoteClan(Hero hero, string source) => RepairRemoteIdentity(hero, source);
         internal static bool RepairCompanionIdentity(Hero hero, string source) => RepairRemoteIdentity(hero, source);
         internal static bool TryGetRemote(Hero hero, out string originalStringId) => TryGetRemoteMirrorOriginalHeroId(hero, out originalStringId);
-        internal static bool A(Hero hero, string source) => TryReleaseRemoteCompanion(hero, source);
-        internal static bool A(string originalStringId, out Hero mirror) => TryResolveHero(originalStringId, out mirror);
-        internal static void a() => ClearState();
     }
 }

@@ -1183,7 +1183,7 @@ namespace BannerlordTogether
             global::Authority.PartyLookup.a();
             global::Authority.PartyRegistry.Clear();
             global::Authority.CompanionMirror.ClearMirrors();
-            global::Authority.CompanionHeroGuard.a();
+            global::Authority.CompanionHeroGuard.ClearState();
             global::Authority.CaravanFinanceCache.Clear();
             global::Diagnostics.WarPartyFinanceBridge.ClearCache();
             ClientCaravanCreationBehavior.ResetRuntimeState();
@@ -1256,7 +1256,7 @@ namespace BannerlordTogether
             global::Authority.PartyLookup.a();
             global::Authority.PartyRegistry.Clear();
             global::Authority.CompanionMirror.ClearMirrors();
-            global::Authority.CompanionHeroGuard.a();
+            global::Authority.CompanionHeroGuard.ClearState();
             global::Authority.CaravanFinanceCache.Clear();
             global::Diagnostics.WarPartyFinanceBridge.ClearCache();
             ClientCaravanCreationBehavior.ResetRuntimeState();

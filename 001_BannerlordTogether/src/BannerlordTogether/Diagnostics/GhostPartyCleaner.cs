@@ -193,7 +193,7 @@ internal static class GhostPartyCleaner
 					continue;
 				}
 				// Heroes the guard claims are counted but left attached to their clan and alive.
-				if (global::Authority.CompanionHeroGuard.A(rosterHero, source ?? ""))
+				if (global::Authority.CompanionHeroGuard.TryReleaseRemoteCompanion(rosterHero, source ?? ""))
 				{
 					rosterHeroCount++;
 					continue;

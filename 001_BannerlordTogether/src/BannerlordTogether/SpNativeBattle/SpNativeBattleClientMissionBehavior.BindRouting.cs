@@ -408,7 +408,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             if (packet.OwnerPlayerId == (byte)0 &&
-                CompanionHeroGuard.A(packet.HeroStringId, out Hero ownerHero) &&
+                CompanionHeroGuard.TryResolveHero(packet.HeroStringId, out Hero ownerHero) &&
                 ownerHero?.CharacterObject != null)
             {
                 hostOwnedRemoteMirrorCharacterId = ownerHero.CharacterObject.StringId ?? "";
