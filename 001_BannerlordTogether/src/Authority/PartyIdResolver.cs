@@ -28,7 +28,7 @@ namespace Authority
                 return hostOwner;
             }
 
-            if (PartyLookup.A(party, out var caravan) && !string.IsNullOrEmpty(caravan.a())) {
+            if (PartyLookup.TryGetClientCaravanMetadata(party, out var caravan) && !string.IsNullOrEmpty(caravan.a())) {
                 return caravan.a();
             }
             return party.LeaderHero?.StringId ?? "";

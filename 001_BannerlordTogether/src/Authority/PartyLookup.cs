@@ -211,15 +211,12 @@ namespace Authority
         }
 
         // Other names the callers use for the lookups above.
-        internal static bool A(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
         internal static bool TryGetPlayerCaravan(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
         internal static bool TryReadMetadata(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
         internal static bool TryGetClaim(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
         internal static bool TryGetClientSpawnedHostMetadata(MobileParty party, out CaravanAsset metadata) => TryGetClientCaravanMetadata(party, out metadata);
-        internal static bool A(MobileParty party) => IsVerifiedCaravan(party);
         internal static bool IsClientCaravan(MobileParty party) => IsVerifiedCaravan(party);
         internal static bool IsClientCaravanParty(MobileParty party) => IsVerifiedCaravan(party);
-        internal static void a() => ResetState();
 
         internal static void ResetState()
         {

@@ -1180,7 +1180,7 @@ namespace BannerlordTogether
             RemoteClanStringId = "";
             SyncedCaravanIds.Clear();
             global::TestCommands.WorldPartyRegistry.ClearAll();
-            global::Authority.PartyLookup.a();
+            global::Authority.PartyLookup.ResetState();
             global::Authority.PartyRegistry.Clear();
             global::Authority.CompanionMirror.ClearMirrors();
             global::Authority.CompanionHeroGuard.ClearState();
@@ -1253,7 +1253,7 @@ namespace BannerlordTogether
             RemoteClanStringId = "";
             SyncedCaravanIds.Clear();
             global::TestCommands.WorldPartyRegistry.ClearAll();
-            global::Authority.PartyLookup.a();
+            global::Authority.PartyLookup.ResetState();
             global::Authority.PartyRegistry.Clear();
             global::Authority.CompanionMirror.ClearMirrors();
             global::Authority.CompanionHeroGuard.ClearState();

@@ -450,7 +450,7 @@ namespace BannerlordTogether
                     party,
                     out worldPartySyncId,
                     out worldPartyKind);
-                bool isPlayerAsset = PartyLookup.A(party, out PartyLookup.CaravanAsset caravanAsset);
+                bool isPlayerAsset = PartyLookup.TryGetClientCaravanMetadata(party, out PartyLookup.CaravanAsset caravanAsset);
 
                 PartyMapSyncEntry entry = new PartyMapSyncEntry
                 {
@@ -580,7 +580,7 @@ namespace BannerlordTogether
                 party,
                 out worldPartySyncId,
                 out worldPartyKind);
-            bool isPlayerAsset = PartyLookup.A(party, out PartyLookup.CaravanAsset caravanAsset);
+            bool isPlayerAsset = PartyLookup.TryGetClientCaravanMetadata(party, out PartyLookup.CaravanAsset caravanAsset);
             bool hasTargetSide = party.TargetParty != null || party.ShortTermTargetParty != null;
             bool hasTargetSettlement = party.TargetSettlement != null || party.ShortTermTargetSettlement != null;
             return new PartyMapSyncEntry
@@ -1626,7 +1626,7 @@ namespace BannerlordTogether
             if (Authority.PartyRegistry.IsTracked(party))
                 return true;
 
-            if (PartyLookup.A(party))
+            if (PartyLookup.IsVerifiedCaravan(party))
                 return true;
 
             if (WorldPartyRegistry.IsClanModeWarParty(party))

@@ -459,7 +459,7 @@ namespace TestCommands {
 			public string homeSettlementId;
 
 			internal bool MatchesCaravanHeroAndHome(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> at) {
-				if (PartyLookup.A(at.Party(), out PartyLookup.CaravanAsset asset)) {
+				if (PartyLookup.TryGetClientCaravanMetadata(at.Party(), out PartyLookup.CaravanAsset asset)) {
 					// An empty heroId or homeSettlementId acts as a wildcard that matches any
 					// value.
 					bool assetHeroMatches = string.IsNullOrEmpty(heroId) || string.Equals(asset.a(), heroId, StringComparison.Ordinal);

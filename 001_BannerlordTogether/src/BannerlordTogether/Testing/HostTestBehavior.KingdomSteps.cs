@@ -190,7 +190,7 @@ namespace BannerlordTogether.Testing
                 }
                 PartyRegistry.PartyRecord warRecord;
                 PartyLookup.CaravanAsset caravanAsset;
-                if (!PartyRegistry.TryGetRecord(warParty.Party(), out warRecord) || !PartyLookup.A(caravan.Party(), out caravanAsset))
+                if (!PartyRegistry.TryGetRecord(warParty.Party(), out warRecord) || !PartyLookup.TryGetClientCaravanMetadata(caravan.Party(), out caravanAsset))
                 {
                     Owner._total++;
                     Owner.RecordFailure(testName, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", "war=" + warParty.Entry().SyncId + ";caravan=" + caravan.Entry().SyncId, "existing client-owned war party or caravan did not resolve to its ownership record");
@@ -585,7 +585,7 @@ namespace BannerlordTogether.Testing
                         MobileParty caravan = WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan);
                         // The same rule as for war parties, with the PartyLookup check standing in
                         // for PartyRegistry.
-                        if (caravan?.IsActive == true && PartyLookup.A(caravan))
+                        if (caravan?.IsActive == true && PartyLookup.IsVerifiedCaravan(caravan))
                         {
                             string reason;
                             if (ClientCaravanCreationBehavior.Instance?.TryDisbandHostClientCaravanForSharedClanCleanup(entry.SyncId, "e2e-asset-diplomacy-preclean", out reason) ?? false)

@@ -178,7 +178,7 @@ namespace BannerlordTogether.Testing
                     // An entry counts only if it resolves to a caravan asset and that asset
                     // reports LayerKind.Value2. Entries that fail to resolve are left out of the
                     // baseline.
-                    if (global::Authority.PartyLookup.A(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan) && caravan.A() == global::Authority.LayerKind.Value2)
+                    if (global::Authority.PartyLookup.TryGetClientCaravanMetadata(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan) && caravan.A() == global::Authority.LayerKind.Value2)
                     {
                         // These sync ids are what IsUncapturedCaravan later excludes. Only
                         // caravans registered after this step can be captured as the new client
@@ -297,7 +297,7 @@ namespace BannerlordTogether.Testing
                 global::Authority.PartyLookup.CaravanAsset caravan;
                 // The entry already passed the caravan-kind filter, but the lookup can still fail.
                 // In that case the capture is recorded as a failure and no fixture is stored.
-                if (!global::Authority.PartyLookup.A(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan))
+                if (!global::Authority.PartyLookup.TryGetClientCaravanMetadata(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan))
                 {
                     this.Host._total = this.Host._total + 1;
                     this.Host.RecordFailure(this.TestId + "_HostCapturesCanonicalClientCaravan", new TestCommandPacket
