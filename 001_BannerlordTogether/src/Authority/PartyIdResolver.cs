@@ -28,8 +28,8 @@ namespace Authority
                 return hostOwner;
             }
 
-            if (PartyLookup.TryGetClientCaravanMetadata(party, out var caravan) && !string.IsNullOrEmpty(caravan.a())) {
-                return caravan.a();
+            if (PartyLookup.TryGetClientCaravanMetadata(party, out var caravan) && !string.IsNullOrEmpty(caravan.ClientLeader)) {
+                return caravan.ClientLeader;
             }
             return party.LeaderHero?.StringId ?? "";
         }

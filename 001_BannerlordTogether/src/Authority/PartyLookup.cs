@@ -296,14 +296,11 @@ namespace Authority
             public int Request => requestId;
 
             // Other names the callers use for the fields above.
-            public LayerKind A() => role;
             public LayerKind GetMode() => role;
-            public string a() => clientLeader;
             public string LeaderHeroId() => clientLeader;
             public string GetClientLeaderHeroId() => clientLeader;
             public string ClientLeaderHeroId => clientLeader;
             public string OwnerHeroId => hostOwner;
-            public string b() => home;
         }
 
         internal readonly struct CaravanRecord

@@ -462,8 +462,8 @@ namespace TestCommands {
 				if (PartyLookup.TryGetClientCaravanMetadata(at.Party(), out PartyLookup.CaravanAsset asset)) {
 					// An empty heroId or homeSettlementId acts as a wildcard that matches any
 					// value.
-					bool assetHeroMatches = string.IsNullOrEmpty(heroId) || string.Equals(asset.a(), heroId, StringComparison.Ordinal);
-					bool assetHomeMatches = string.IsNullOrEmpty(homeSettlementId) || string.Equals(asset.b(), homeSettlementId, StringComparison.Ordinal);
+					bool assetHeroMatches = string.IsNullOrEmpty(heroId) || string.Equals(asset.ClientLeader, heroId, StringComparison.Ordinal);
+					bool assetHomeMatches = string.IsNullOrEmpty(homeSettlementId) || string.Equals(asset.Home, homeSettlementId, StringComparison.Ordinal);
 					if (assetHeroMatches && assetHomeMatches) {
 						return true;
 					}

@@ -137,7 +137,7 @@ namespace BannerlordTogether.Testing
                 // This is true only if the party is still registered as a caravan, the lookup
                 // succeeds, and the name matches exactly (ordinal).
                 return global::Authority.PartyLookup.TryGetClientCaravanMetadata(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out asset)
-                       && string.Equals(asset.a(), ExpectedName, StringComparison.Ordinal);
+                       && string.Equals(asset.ClientLeader, ExpectedName, StringComparison.Ordinal);
             }
         }
 

@@ -200,7 +200,7 @@ namespace BannerlordTogether.Testing
                 // The smoke targets are set only after both lookups succeed, so a failed capture
                 // leaves the earlier targets in place.
                 Owner._companionAssetSmokeTarget = new SmokeTarget { Token = warParty.Entry().SyncId, HostName = warRecord.ClientLeader(), ClientName = warRecord.HostProxy(), Reason = warParty.Entry().DebugLabel ?? "" };
-                Owner._companionCaravanSmokeTarget = new SmokeTarget { Token = caravan.Entry().SyncId, HostName = caravanAsset.a(), Scenario = caravanAsset.b(), Reason = caravan.Entry().DebugLabel ?? "" };
+                Owner._companionCaravanSmokeTarget = new SmokeTarget { Token = caravan.Entry().SyncId, HostName = caravanAsset.ClientLeader, Scenario = caravanAsset.Home, Reason = caravan.Entry().DebugLabel ?? "" };
                 Owner._total++;
                 Owner.RecordPass(testName, new TestCommandPacket { TargetKind = TestTargetKind.Campaign, Key = "client_warparty_present", ExpectedInt = 1 }, "host-fixture", "captured", $"war={warParty.Entry().SyncId}:{warParty.Entry().PartyId};caravan={caravan.Entry().SyncId}:{caravan.Entry().PartyId}");
                 Owner.RunNextStep();

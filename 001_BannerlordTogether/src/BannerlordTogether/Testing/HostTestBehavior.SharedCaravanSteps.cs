@@ -178,7 +178,7 @@ namespace BannerlordTogether.Testing
                     // An entry counts only if it resolves to a caravan asset and that asset
                     // reports LayerKind.Value2. Entries that fail to resolve are left out of the
                     // baseline.
-                    if (global::Authority.PartyLookup.TryGetClientCaravanMetadata(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan) && caravan.A() == global::Authority.LayerKind.Value2)
+                    if (global::Authority.PartyLookup.TryGetClientCaravanMetadata(global::TestCommands.WorldPartyRegistry.FindRegisteredParty(entry.SyncId, WorldPartyKind.Caravan), out caravan) && caravan.OwnerSlot() == global::Authority.LayerKind.Value2)
                     {
                         // These sync ids are what IsUncapturedCaravan later excludes. Only
                         // caravans registered after this step can be captured as the new client
@@ -315,14 +315,14 @@ namespace BannerlordTogether.Testing
                 this.Host._companionCaravanSmokeTarget = new HostTestBehavior.SmokeTarget
                 {
                     Token = entry.SyncId,
-                    HostName = caravan.a(),
-                    Scenario = caravan.b(),
+                    HostName = caravan.ClientLeader,
+                    Scenario = caravan.Home,
                     Reason = string.Concat(new string[]
                     {
                         "caravan:",
                         (Hero.MainHero != null ? Hero.MainHero.StringId : null) ?? "main_hero",
                         ":",
-                        caravan.b()
+                        caravan.Home
                     })
                 };
                 this.Host._total = this.Host._total + 1;
@@ -336,8 +336,8 @@ namespace BannerlordTogether.Testing
                 {
                     entry.SyncId,
                     entry.PartyId,
-                    caravan.a(),
-                    caravan.b()
+                    caravan.ClientLeader,
+                    caravan.Home
                 }));
                 this.Host.RunNextStep();
             }
