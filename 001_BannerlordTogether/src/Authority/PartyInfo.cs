@@ -59,8 +59,6 @@ internal readonly struct PartyInfo
 
     public string HeroId => heroId;
 
-    public string a() => heroId;
-
     public string HeroName => heroName;
 
     public string PartyId => partyId;

@@ -354,7 +354,7 @@ namespace BannerlordTogether.Marriage
             if (BannerlordTogether.CoopSession.IsHost && authoritySlot == LayerKind.Value2
                 && BannerlordTogether.ClanModeSyncBehavior.Instance?.HasRemoteSnapshot == true
                 && string.Equals(
-                    BannerlordTogether.ClanModeSyncBehavior.Instance.RemoteSnapshot.a(),
+                    BannerlordTogether.ClanModeSyncBehavior.Instance.RemoteSnapshot.HeroId,
                     heroId,
                     StringComparison.Ordinal))
             {
