@@ -323,7 +323,7 @@ namespace BannerlordTogether
                 return;
 
             PeerSession connectedClient = null;
-            if (CoopSession.Server?.A(senderPeerId, out connectedClient) == true)
+            if (CoopSession.Server?.TryGetPeer(senderPeerId, out connectedClient) == true)
                 SenderSanitizer.ApplySenderRole(ref packet, connectedClient);
         }
 

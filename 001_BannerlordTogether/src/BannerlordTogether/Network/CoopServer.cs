@@ -80,8 +80,6 @@ namespace BannerlordTogether.Network
                 && CheckTransportConnected(client, out _);
         }
 
-        internal bool A(int peerId, out PeerSession client) => TryGetPeer(peerId, out client);
-
         internal bool TryGetPeer(int peerId, out PeerSession client)
         {
             return _clients.TryGetValue(peerId, out client);
