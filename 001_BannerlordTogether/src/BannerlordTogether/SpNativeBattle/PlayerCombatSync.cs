@@ -40,8 +40,6 @@ namespace BannerlordTogether.SpNativeBattle
             _role = role ?? "";
         }
 
-        public static BattlePlayerCombatStatePacket a(Agent agent, byte playerId, ushort sequence) => BuildCombatPacket(agent, playerId, sequence);
-
         public static BattlePlayerCombatStatePacket BuildCombatStatePacket(Agent agent, byte playerId, ushort sequence) => BuildCombatPacket(agent, playerId, sequence);
 
         public static BattlePlayerCombatStatePacket BuildCombatPacket(Agent agent, byte playerId, ushort sequence)

@@ -533,7 +533,7 @@ namespace BannerlordTogether.SpNativeBattle
             try
             {
                 byte localPlayerId = LocalBattleControlPlayerId;
-                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.a(
+                BattlePlayerCombatStatePacket playerCombat = PlayerCombatSync.BuildCombatPacket(
                     agent,
                     localPlayerId,
                     ++_clientPlayerCombatSequence);
