@@ -398,7 +398,7 @@ namespace BannerlordTogether
             presentationInput.A(SiegeClientRole.ck);
             presentationInput.H(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             presentationInput.h(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
-            SiegePlanResult presentationPlan = SiegePlanner.A(in presentationInput);
+            SiegePlanResult presentationPlan = SiegePlanner.Plan(in presentationInput);
             LogSiegePlan(
                 "RemotePresentation",
                 in presentationInput,
@@ -539,7 +539,7 @@ namespace BannerlordTogether
                 cleanupInput.H(true);
                 cleanupInput.h(ghostParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
                 cleanupInput.I(true);
-                SiegePlanResult cleanupPlan = SiegePlanner.A(in cleanupInput);
+                SiegePlanResult cleanupPlan = SiegePlanner.Plan(in cleanupInput);
                 LogSiegePlan(
                     "RemotePresentation",
                     in cleanupInput,

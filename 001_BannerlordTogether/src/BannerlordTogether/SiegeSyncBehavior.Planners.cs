@@ -469,8 +469,6 @@ private static class SiegePlanner
 {
     internal static SiegePlanResult Evaluate(in SiegePlanInput facts) => Plan(in facts);
 
-    internal static SiegePlanResult A(in SiegePlanInput facts) => Plan(in facts);
-
     internal static SiegePlanResult Plan(in SiegePlanInput facts)
     {
         PlanFlag releasePause = facts.HostPauseOwned ? PlanFlag.ReleaseHostPause | PlanFlag.UnpauseGame : PlanFlag.NoAction;
