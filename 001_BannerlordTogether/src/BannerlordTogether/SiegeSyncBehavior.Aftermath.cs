@@ -393,9 +393,9 @@ namespace BannerlordTogether
                 return;
 
             SiegePlanInput presentationInput = default(SiegePlanInput);
-            presentationInput.a(true);
-            presentationInput.A(settlementId);
-            presentationInput.A(SiegeClientRole.ck);
+            presentationInput.SetIsClient(true);
+            presentationInput.SetSettlementId(settlementId);
+            presentationInput.SetClientRole(SiegeClientRole.ck);
             presentationInput.H(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             presentationInput.h(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             SiegePlanResult presentationPlan = SiegePlanner.Plan(in presentationInput);
@@ -533,12 +533,12 @@ namespace BannerlordTogether
                 bool hadVisualSnapshot = _clientGhostVisualSnapshotIds.Contains(settlementId);
 
                 SiegePlanInput cleanupInput = default(SiegePlanInput);
-                cleanupInput.a(true);
-                cleanupInput.A(settlementId);
-                cleanupInput.A(SiegeClientRole.cK);
+                cleanupInput.SetIsClient(true);
+                cleanupInput.SetSettlementId(settlementId);
+                cleanupInput.SetClientRole(SiegeClientRole.cK);
                 cleanupInput.H(true);
                 cleanupInput.h(ghostParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
-                cleanupInput.I(true);
+                cleanupInput.SetIsTerminal(true);
                 SiegePlanResult cleanupPlan = SiegePlanner.Plan(in cleanupInput);
                 LogSiegePlan(
                     "RemotePresentation",

@@ -371,12 +371,8 @@ private struct SiegePlanInput
     public void SetIsActive(bool value) => IsActive = value;
     public void SetAwaitingHost(bool value) => AwaitingHost = value;
     public void SetCanRetry(bool value) => CanRetry = value;
-    public void a(bool value) => IsClient = value;
-    public void A(string value) => SettlementId = value;
-    public void A(SiegeClientRole value) => Role = value;
     public void H(bool value) => GhostVisualAtSettlement = value;
     public void h(bool value) => GhostPositionIsCamp = value;
-    public void I(bool value) => IsTerminal = value;
 }
 
 /// <summary>
