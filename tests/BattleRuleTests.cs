@@ -28,25 +28,25 @@ namespace BannerlordTogether.Tests
             try
             {
                 AgentSpawnBinder.ClearEntitySnapshotsForNewBattle("b1");
-                AgentSpawnBinder.A(Spawn("b1", 1, 0, 0, "host_lord", "host_lord"));
-                AgentSpawnBinder.A(Spawn("b1", 2, 0, 255, "recruit"));
-                AgentSpawnBinder.A(Spawn("b1", 2, 0, 255, "recruit"));   // the same agent sent again
-                AgentSpawnBinder.A(Spawn("b1", 3, 1, 1, "guest_lord", "guest_lord"));
-                AgentSpawnBinder.A(Spawn("b1", 4, 1, 255, "archer"));
-                AgentSpawnBinder.A(Spawn("b1", 5, 1, 255, "archer"));
-                AgentSpawnBinder.A(Spawn("b1", 6, 255, 255, "looter"));
+                AgentSpawnBinder.Record(Spawn("b1", 1, 0, 0, "host_lord", "host_lord"));
+                AgentSpawnBinder.Record(Spawn("b1", 2, 0, 255, "recruit"));
+                AgentSpawnBinder.Record(Spawn("b1", 2, 0, 255, "recruit"));   // the same agent sent again
+                AgentSpawnBinder.Record(Spawn("b1", 3, 1, 1, "guest_lord", "guest_lord"));
+                AgentSpawnBinder.Record(Spawn("b1", 4, 1, 255, "archer"));
+                AgentSpawnBinder.Record(Spawn("b1", 5, 1, 255, "archer"));
+                AgentSpawnBinder.Record(Spawn("b1", 6, 255, 255, "looter"));
 
                 // Each owner's agents, heroes among them, and its heroes.
                 Assert.True(AgentSpawnBinder.MatchesExpected(2, 3, 1, 1, out string detail), detail);
                 Assert.False(AgentSpawnBinder.A(out _));
 
                 // A player's hero spawned from nobody's party makes the composition invalid.
-                AgentSpawnBinder.A(Spawn("b1", 7, 255, 1, "guest_lord", "guest_lord"));
+                AgentSpawnBinder.Record(Spawn("b1", 7, 255, 1, "guest_lord", "guest_lord"));
                 Assert.True(AgentSpawnBinder.A(out string failure));
                 Assert.Equal("guest_lord:1", failure);
 
                 // The first spawn of another battle starts a fresh ledger.
-                AgentSpawnBinder.A(Spawn("b2", 1, 0, 0, "host_lord", "host_lord"));
+                AgentSpawnBinder.Record(Spawn("b2", 1, 0, 0, "host_lord", "host_lord"));
                 Assert.True(AgentSpawnBinder.MatchesExpected(1, 0, 1, 0, out detail), detail);
                 Assert.False(AgentSpawnBinder.A(out _));
             }

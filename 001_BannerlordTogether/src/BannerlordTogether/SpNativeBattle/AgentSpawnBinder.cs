@@ -35,12 +35,6 @@ namespace BannerlordTogether.SpNativeBattle
 
         // ── Recording ──────────────────────────────────────────────────────────
 
-        /// <summary>Host: records a spawn as it is broadcast.</summary>
-        internal static void A(BattleAgentSpawnPacket packet)
-        {
-            Record(packet);
-        }
-
         /// <summary>
         /// Client: records a host spawn bound to a local agent and puts the agent where and as the
         /// host spawned it.
@@ -70,7 +64,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _hostFallbacks++;
         }
 
-        private static void Record(BattleAgentSpawnPacket packet)
+        internal static void Record(BattleAgentSpawnPacket packet)
         {
             string battleId = packet.BattleId ?? "";
             if (battleId != _battleId)
@@ -188,13 +182,7 @@ namespace BannerlordTogether.SpNativeBattle
             return board;
         }
 
-        internal static SideScoreboard B() => GetSideScoreboard();
-
         internal static SideScoreboard CaptureScoreboard() => GetSideScoreboard();
-
-        internal static string h() => GetSummary();
-
-        internal static string I() => GetSummary();
 
         internal static string GetSummary()
         {
@@ -238,16 +226,6 @@ namespace BannerlordTogether.SpNativeBattle
             bool matches = MatchesExpected(hostTroops, clientTroops, hostHeroes, clientHeroes, out string composition);
             detail = "fromClient;" + composition;
             return matches;
-        }
-
-        /// <summary>
-        /// Client: the composition the E2E scene expects, as the host checks it: the host's agents
-        /// and the client's (each its main hero, companions and troops), then the host's heroes
-        /// and the client's.
-        /// </summary>
-        internal static bool a(int expectedHostAgents, int expectedClientAgents, int expectedHostHeroes, int expectedClientHeroes, out string detail)
-        {
-            return MatchesExpectedFromClient(expectedHostAgents, expectedClientAgents, expectedHostHeroes, expectedClientHeroes, out detail);
         }
 
         internal static SpawnComposition DescribeHostSpawnComposition() => Describe(255);

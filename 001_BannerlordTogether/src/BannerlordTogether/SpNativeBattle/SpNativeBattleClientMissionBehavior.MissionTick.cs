@@ -630,14 +630,14 @@ namespace BannerlordTogether.SpNativeBattle
             }
             _compositionDiagnosticAccumulator = 0f;
 
-            SideScoreboard model = AgentSpawnBinder.B();
+            SideScoreboard model = AgentSpawnBinder.GetSideScoreboard();
             if (model.LeftTotal == 0 || model.LeftTotal == _compositionDiagnosticLastTotal)
             {
                 return;
             }
 
             _compositionDiagnosticLastTotal = model.LeftTotal;
-            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.I());
+            DiagnosticLog2.Debug("[CLIENT SPNATIVE COMPOSITION] tick " + AgentSpawnBinder.GetSummary());
             if (model.LeftTotal != _nativeRosterDiagnosticLastMappedTotal)
             {
                 _nativeRosterDiagnosticLastMappedTotal = model.LeftTotal;
@@ -709,7 +709,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             // The composition reports wait until the binder's check passes. The scene report above
             // is sent regardless of this check.
-            if (!AgentSpawnBinder.a(expectedFriendlyAgents, expectedEnemyAgents, expectedR0Companions, expectedR1Companions, out string detail))
+            if (!AgentSpawnBinder.MatchesExpectedFromClient(expectedFriendlyAgents, expectedEnemyAgents, expectedR0Companions, expectedR1Companions, out string detail))
             {
                 return;
             }

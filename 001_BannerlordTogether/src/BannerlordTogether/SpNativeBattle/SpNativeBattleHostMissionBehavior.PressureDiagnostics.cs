@@ -395,7 +395,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Order matters here. The packet is finished first, then serialized once, and the
                 // same bytes go to the replay record and the broadcast. That way a late replay
                 // matches exactly what was sent live.
-                AgentSpawnBinder.A(packet);
+                AgentSpawnBinder.Record(packet);
                 var bytes = PacketSerializer.SerializeSpNativeBattleAgentSpawn(packet);
                 SpNativeBattleBehavior.RecordHostAgentSpawnForReplay(packet, bytes);
                 CoopSession.Server.BroadcastRawReliableOrdered(bytes);

@@ -622,7 +622,7 @@ namespace BannerlordTogether.SpNativeBattle
                 string.Format("EnemyRetreated={0} ", missionResult.EnemyRetreated) +
                 string.Format("PlayerTeamSide={0}", Mission.PlayerTeam?.Side));
             DiagnosticLog2.WriteLine("[HOST SPNATIVE COMPOSITION] result-ready " +
-                AgentSpawnBinder.h());
+                AgentSpawnBinder.GetSummary());
             // The mirror runs outside the try below and rethrows its own failures. A throw here
             // leaves this method with _authoritativeResultBroadcast still false, so OnEndMission
             // sends the abort instead.
