@@ -1030,9 +1030,6 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         private static class BodyHitMatcher
         {
-            public static bool A(BodyHitRecord record, ushort attackerHostIndex, ushort victimHostIndex, byte damageType, float now) =>
-                IsRecentLocalControlledBodyHit(record, attackerHostIndex, victimHostIndex, damageType, now);
-
             public static bool IsRecentLocalControlledBodyHit(
                 BodyHitRecord record,
                 ushort attackerHostIndex,

@@ -590,7 +590,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return false;
             }
 
-            if (!BodyHitMatcher.A(
+            if (!BodyHitMatcher.IsRecentLocalControlledBodyHit(
                     _lastAppliedHostControlledBodyHit,
                     hitRecord.Nt,
                     hitRecord.NU,
