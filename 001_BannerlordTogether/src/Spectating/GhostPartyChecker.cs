@@ -17,6 +17,5 @@ namespace Spectating
 
         // Other names the callers use for the check above.
         internal static bool PartyHasNoMapId(string partyStringId) => IsCohortProxyPartyStringId(partyStringId);
-        internal static bool C(string partyStringId) => IsCohortProxyPartyStringId(partyStringId);
     }
 }

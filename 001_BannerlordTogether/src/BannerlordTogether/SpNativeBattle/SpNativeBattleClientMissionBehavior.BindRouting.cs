@@ -490,7 +490,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Ghost IDs rejected by GhostPartyChecker are excluded even if listed or prefixed
                 // with bt_ghost_.
                 if (!string.IsNullOrEmpty(partyId) &&
-                    !GhostPartyChecker.C(partyId) &&
+                    !GhostPartyChecker.IsCohortProxyPartyStringId(partyId) &&
                     (CoopSession.GhostPartyIds.Contains(partyId) ||
                      partyId.StartsWith("bt_ghost_", StringComparison.Ordinal)))
                 {
