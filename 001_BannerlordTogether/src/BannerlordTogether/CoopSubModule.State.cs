@@ -108,9 +108,9 @@ namespace BannerlordTogether
             // State is set to waiting-for-save before the client starts, so anything the
             // connection raises at once already sees the client state.
             CoopSession.State = CoopSessionState.Client_WaitingSave;
-            // lobby.pt is passed through as it stands; the relay connection is keyed on it rather
-            // than on an address.
-            CoopSession.StartSteamClient(lobby.pt, role);
+            // lobby.HostSteamId is passed through as it stands; the relay connection is keyed on
+            // it rather than on an address.
+            CoopSession.StartSteamClient(lobby.HostSteamId, role);
             InformationManager.DisplayMessage(new InformationMessage("[BT] Connecting through Steam relay...", Colors.Green));
         }
 

@@ -32,9 +32,8 @@ internal readonly struct SteamLobby
     public ulong LobbyId { get; }
     public string HostName { get; }
     public string LobbyName { get; }
-    public ulong HostSteamId { get; }
     /// <summary>The host's Steam id, which the relay connection is keyed on.</summary>
-    public ulong pt => HostSteamId;
+    public ulong HostSteamId { get; }
     /// <summary>True when the host published a Steam relay route.</summary>
     public bool HasServer { get; }
     public bool IsJoinable { get; }
