@@ -66,17 +66,6 @@ namespace Spectating
             });
         }
 
-        internal static void A(
-            string role,
-            string battleId,
-            string stage,
-            Mission mission,
-            Func<Agent, string> ownerOf,
-            Func<Agent, bool> isTracked)
-        {
-            SnapshotBattleAgents(role, battleId, stage, mission, ownerOf, isTracked);
-        }
-
         /// <summary>
         /// Logs one side's party manifest: the party ids and, per party reference, its identity
         /// and roster counts.

@@ -378,7 +378,7 @@ namespace BannerlordTogether.SpNativeBattle
 
         private void LogNativeMissionRosterList(string stage)
         {
-            AgentTelemetry.A(
+            AgentTelemetry.SnapshotBattleAgents(
                 "CLIENT",
                 CoopSession.SpNativeBattleId ?? "",
                 stage,
