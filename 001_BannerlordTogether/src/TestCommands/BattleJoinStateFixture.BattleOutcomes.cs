@@ -25,12 +25,12 @@ namespace TestCommands
         private static OperationStatus ReportTroopCounts()
         {
             if (!fixtureLoaded)
-                return A(0, "fixture=missing");
+                return BuildIntResult(0, "fixture=missing");
             MobileParty mobileParty = MobileParty.MainParty;
             CharacterObject characterObject = FindTroop(fixtureMemberStringId);
             CharacterObject characterObject2 = FindTroop(fixturePrisonerStringId);
             if (mobileParty == null || characterObject == null || characterObject2 == null)
-                return A(0, "main-party-or-troops=missing");
+                return BuildIntResult(0, "main-party-or-troops=missing");
             int troopCount = mobileParty.MemberRoster.GetTroopCount(characterObject);
             int troopCount2 = mobileParty.PrisonRoster.GetTroopCount(characterObject2);
             int num = troopCount - fixtureMemberBefore;
@@ -43,7 +43,7 @@ namespace TestCommands
             // was taken, even if it matched the chosen amount.
             bool flag = num == num3 && num2 == num4 && num < fixtureMemberCount && num2 < fixturePrisonerCount;
             string text = "battleId=" + battleId + ";" + string.Format("member={0};before={1};", characterObject.StringId, fixtureMemberBefore) + string.Format("chosen={0};offer={1};", maxStock, fixtureMemberCount) + string.Format("delta={0};expectedDelta={1};final={2};", num, num3, troopCount) + string.Format("prisoner={0};before={1};", characterObject2.StringId, fixturePrisonerBefore) + string.Format("chosen={0};offer={1};", minStock, fixturePrisonerCount) + string.Format("delta={0};expectedDelta={1};final={2}", num2, num4, troopCount2);
-            return A(flag ? 1 : 0, text);
+            return BuildIntResult(flag ? 1 : 0, text);
         }
 
         /// <summary>
@@ -75,12 +75,12 @@ namespace TestCommands
         /// </summary>
         private static bool TriggerFieldDefeat(out OperationStatus result, out string error)
         {
-            result = L("");
+            result = BuildUnavailableResult("");
             error = "";
             if (!CoopSession.IsHost)
             {
                 error = "SP-native live field defeat trigger requires host";
-                result = A(0, "role=not-host");
+                result = BuildIntResult(0, "role=not-host");
                 return false;
             }
             Mission current = Mission.Current;
@@ -91,7 +91,7 @@ namespace TestCommands
             if (!CoopSession.InSpNativeBattle || current == null || battleEndLogic == null || mapEvent == null)
             {
                 error = $"missing live field mission context inSpNative={(CoopSession.InSpNativeBattle ? 1 : 0)} " + $"mission={((current != null) ? 1 : 0)} battleEndLogic={((battleEndLogic != null) ? 1 : 0)} " + "mapEvent=" + (mapEvent?.StringId ?? "none");
-                result = A(0, error);
+                result = BuildIntResult(0, error);
                 return false;
             }
             // When both the encounter and the map event report None, side is found by membership.
@@ -117,7 +117,7 @@ namespace TestCommands
                 if (method == null)
                 {
                     error = "Mission.CheckMissionEnded reflection target missing";
-                    result = A(0, error);
+                    result = BuildIntResult(0, error);
                     return false;
                 }
                 // A non-bool or null return counts as not ended.
@@ -129,7 +129,7 @@ namespace TestCommands
                 // Success needs all three: the mission ended, a MissionResult exists, and the host
                 // behaviour reports the result as broadcast. A local end that clients never
                 // received still fails.
-                result = A((valueOrDefault && missionResult != null && valueOrDefault2) ? 1 : 0, text);
+                result = BuildIntResult((valueOrDefault && missionResult != null && valueOrDefault2) ? 1 : 0, text);
                 if (!valueOrDefault || missionResult == null || !valueOrDefault2)
                 {
                     error = "native field mission result did not complete/broadcast: " + text;
@@ -140,7 +140,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 error = ex.GetBaseException().Message;
-                result = A(0, ex.GetType().Name + ":" + error);
+                result = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
         }
@@ -152,19 +152,19 @@ namespace TestCommands
         /// </summary>
         private static bool FinalizeFieldDefeat(out OperationStatus result, out string error)
         {
-            result = L("");
+            result = BuildUnavailableResult("");
             error = "";
             if (!CoopSession.IsHost)
             {
                 error = "SP-native live field campaign finalization requires host";
-                result = A(0, "role=not-host");
+                result = BuildIntResult(0, "role=not-host");
                 return false;
             }
             MapEvent mapEvent = PlayerEncounter.Battle ?? MapEvent.PlayerMapEvent ?? MobileParty.MainParty?.MapEvent;
             if (PlayerEncounter.Current == null || mapEvent == null)
             {
                 error = $"missing player encounter campaign context encounter={((PlayerEncounter.Current != null) ? 1 : 0)} mapEvent=" + (mapEvent?.StringId ?? "none");
-                result = A(0, error);
+                result = BuildIntResult(0, error);
                 return false;
             }
             BattleSideEnum battleSideEnum = ((PlayerEncounter.Current.PlayerSide != BattleSideEnum.None) ? PlayerEncounter.Current.PlayerSide : mapEvent.PlayerSide);
@@ -208,7 +208,7 @@ namespace TestCommands
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native live field campaign defeat finalized: " + text);
                 // The encounter ending without the event being marked finalized still counts as
                 // success. Only a live encounter with an unfinalized event fails.
-                result = A((!flag && flag2) ? 0 : 1, text);
+                result = BuildIntResult((!flag && flag2) ? 0 : 1, text);
                 if (!flag && flag2)
                 {
                     error = "native campaign finalization did not complete: " + text;
@@ -219,7 +219,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 error = ex.GetBaseException().Message;
-                result = A(0, ex.GetType().Name + ":" + error);
+                result = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
         }
@@ -307,12 +307,12 @@ namespace TestCommands
         /// </summary>
         private static bool TriggerSiegeResult(string result, out OperationStatus jc, out string error)
         {
-            jc = L("");
+            jc = BuildUnavailableResult("");
             error = "";
             if (!CoopSession.IsHost)
             {
                 error = "SP-native live siege result trigger requires host";
-                jc = A(0, "role=not-host");
+                jc = BuildIntResult(0, "role=not-host");
                 return false;
             }
             Mission current = Mission.Current;
@@ -321,7 +321,7 @@ namespace TestCommands
             if (!CoopSession.InSpNativeBattle || current == null || battleEndLogic == null || mapEvent == null)
             {
                 error = $"missing live mission context inSpNative={(CoopSession.InSpNativeBattle ? 1 : 0)} " + $"mission={((current != null) ? 1 : 0)} battleEndLogic={((battleEndLogic != null) ? 1 : 0)} " + "mapEvent=" + (mapEvent?.StringId ?? "none");
-                jc = A(0, error);
+                jc = BuildIntResult(0, error);
                 return false;
             }
             bool flag = result == "request_spnative_live_wall_attacker_victory_empty_keep" || result == "request_spnative_live_wall_attacker_victory_keep_defenders" || result == "request_spnative_live_keep_attacker_victory";
@@ -346,7 +346,7 @@ namespace TestCommands
                 if (method == null)
                 {
                     error = "Mission.CheckMissionEnded reflection target missing";
-                    jc = A(0, error);
+                    jc = BuildIntResult(0, error);
                     return false;
                 }
                 bool valueOrDefault = ((method.Invoke(current, Array.Empty<object>()) as bool?).GetValueOrDefault());
@@ -356,7 +356,7 @@ namespace TestCommands
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native live siege mission result forced: " + text);
                 // The success rule is the same as for the field defeat: ended, a result exists,
                 // and it was broadcast.
-                jc = A((valueOrDefault && missionResult != null && valueOrDefault2) ? 1 : 0, text);
+                jc = BuildIntResult((valueOrDefault && missionResult != null && valueOrDefault2) ? 1 : 0, text);
                 if (!valueOrDefault || missionResult == null || !valueOrDefault2)
                 {
                     error = "native mission result did not complete/broadcast: " + text;
@@ -367,7 +367,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 error = ex.GetBaseException().Message;
-                jc = A(0, ex.GetType().Name + ":" + error);
+                jc = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
         }
@@ -379,12 +379,12 @@ namespace TestCommands
         /// </summary>
         private static bool ArmSiegeResult(string result, out OperationStatus jc, out string error)
         {
-            jc = L("");
+            jc = BuildUnavailableResult("");
             error = "";
             if (!CoopSession.IsHost)
             {
                 error = "SP-native live siege result arm requires host";
-                jc = A(0, "role=not-host");
+                jc = BuildIntResult(0, "role=not-host");
                 return false;
             }
             Mission current = Mission.Current;
@@ -393,7 +393,7 @@ namespace TestCommands
             if (!CoopSession.InSpNativeBattle || current == null || battleEndLogic == null || mapEvent == null)
             {
                 error = $"missing live mission context inSpNative={(CoopSession.InSpNativeBattle ? 1 : 0)} " + $"mission={((current != null) ? 1 : 0)} battleEndLogic={((battleEndLogic != null) ? 1 : 0)} " + "mapEvent=" + (mapEvent?.StringId ?? "none");
-                jc = A(0, error);
+                jc = BuildIntResult(0, error);
                 return false;
             }
             try
@@ -409,13 +409,13 @@ namespace TestCommands
                 current.NextCheckTimeEndMission = -1f;
                 string text = $"key={result};battleId={CoopSession.SpNativeBattleId ?? ""};mode={current.Mode};" + $"woundedDefenders={num};mapEvent={mapEvent.StringId ?? "none"};" + $"settlement={mapEvent.MapEventSettlement?.StringId ?? "none"};" + $"nextCheck={current.NextCheckTimeEndMission:0.00}";
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native live siege mission result armed for native tick: " + text);
-                jc = A(1, text);
+                jc = BuildIntResult(1, text);
                 return true;
             }
             catch (Exception ex)
             {
                 error = ex.GetBaseException().Message;
-                jc = A(0, ex.GetType().Name + ":" + error);
+                jc = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
         }
@@ -426,12 +426,12 @@ namespace TestCommands
         /// </summary>
         private static bool ClickDeploymentReady(out OperationStatus result, out string error)
         {
-            result = L("");
+            result = BuildUnavailableResult("");
             error = "";
             if (!CoopSession.InSpNativeBattle)
             {
                 error = "not in SP-native battle";
-                result = A(0, "inSpNative=0");
+                result = BuildIntResult(0, "inSpNative=0");
                 return false;
             }
             Mission current = Mission.Current;
@@ -439,7 +439,7 @@ namespace TestCommands
             if (current == null || deploymentMissionController == null)
             {
                 error = $"missing deployment context mission={((current != null) ? 1 : 0)} " + $"controller={((deploymentMissionController != null) ? 1 : 0)}";
-                result = A(0, error);
+                result = BuildIntResult(0, error);
                 return false;
             }
             try
@@ -449,13 +449,13 @@ namespace TestCommands
                 MissionMode mode2 = current.Mode;
                 string text = $"role={(CoopSession.IsHost ? "host" : CoopSession.IsClient ? "client" : CoopSession.IsSpectator ? "spectator" : "solo")};" + $"before={mode};after={mode2};battleId={CoopSession.SpNativeBattleId ?? ""}";
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native deployment ready click invoked: " + text);
-                result = A(1, text);
+                result = BuildIntResult(1, text);
                 return true;
             }
             catch (Exception ex)
             {
                 error = ex.GetBaseException().Message;
-                result = A(0, ex.GetType().Name + ":" + error);
+                result = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
         }

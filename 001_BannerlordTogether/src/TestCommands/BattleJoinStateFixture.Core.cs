@@ -62,7 +62,6 @@ namespace TestCommands
         private static OperationStatus Ok(int value, string detail = null) => BuildIntResult(value, detail);
         private static OperationStatus Ok(float value, string detail = null) => BuildFloatResult(value, detail);
         private static OperationStatus Ok(string value) => BuildStringResult(value);
-        private static OperationStatus A(int value, string detail) => BuildIntResult(value, detail);
         internal static OperationStatus ValueResult(int value, string detail) => BuildIntResult(value, detail);
         internal static OperationStatus ValueResult(float value, string detail) => BuildFloatResult(value, detail);
         private static OperationStatus TestResult(int value, string detail) => BuildIntResult(value, detail);
@@ -71,7 +70,6 @@ namespace TestCommands
         private static OperationStatus FromValue(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus ResultFloat(float value, string detail) => BuildFloatResult(value, detail);
         private static OperationStatus Text(string value) => BuildStringResult(value);
-        private static OperationStatus k(string value) => BuildStringResult(value);
         private static OperationStatus StateResult(string value) => BuildStringResult(value);
         private static OperationStatus MakeStatus(string value) => BuildStringResult(value);
         private static OperationStatus Status(string value) => BuildStringResult(value);
@@ -84,14 +82,12 @@ namespace TestCommands
         private static OperationStatus FromOutcome(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus Success(int value, string detail) => BuildIntResult(value, detail);
         private static OperationStatus SuccessString(string value) => BuildStringResult(value);
-        private static OperationStatus g(string value, string detail) => BuildStringResult(value, detail);
         private static OperationStatus E2EClientActionWithStatus(string value) => BuildStringResult(value);
         private static OperationStatus E2EClientAction(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus FailResult(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Failure(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Missing(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus Fail(string reason) => BuildUnavailableResult(reason);
-        private static OperationStatus L(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus TestResult(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus MakeError(string reason) => BuildUnavailableResult(reason);
         private static OperationStatus ResultInvalid(string reason) => BuildUnavailableResult(reason);

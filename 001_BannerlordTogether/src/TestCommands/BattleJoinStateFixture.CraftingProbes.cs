@@ -51,7 +51,7 @@ namespace TestCommands
                 BannerlordTogether.CraftedItemReplication.Definition definition;
                 if (!TryBuildTestDefinition(ClientCraftTestKey, out definition))
                 {
-                    result = L("");
+                    result = BuildUnavailableResult("");
                     error = "could not build crafted design";
                     // False only when the design cannot be built; every other outcome, including
                     // an exception, returns true and carries the detail in result.
@@ -61,7 +61,7 @@ namespace TestCommands
                 // Sending is skipped when no replication behavior is running; the local result is
                 // still reported.
                 BannerlordTogether.CraftedItemReplicationBehavior.Instance?.SendDefinition(definition);
-                result = k("replicated");
+                result = BuildStringResult("replicated");
                 result.ObservedValue = string.Format(
                     "itemId={0};pieces={1};localResolved={2}",
                     definition.ItemId,
@@ -71,7 +71,7 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                result = k("exception");
+                result = BuildStringResult("exception");
                 result.ObservedValue = ex.GetType().Name + ":" + ex.Message;
             }
             // Exceptions are reported through result rather than the return value, so callers must
@@ -85,7 +85,7 @@ namespace TestCommands
         private static bool ResolveTestCraft(out OperationStatus result)
         {
             ItemObject item = MBObjectManager.Instance.GetObject<ItemObject>(ClientCraftTestKey);
-            result = k((object)item != null ? "resolved" : "missing");
+            result = BuildStringResult((object)item != null ? "resolved" : "missing");
             result.ObservedValue = "item=" + (item?.StringId ?? "null");
             global::Diagnostics.DiagnosticLog2.WriteLine("[CRAFTED-REPL] host resolves test craft -> " + result.RawValue);
             return true;
@@ -102,7 +102,7 @@ namespace TestCommands
             CraftingCampaignBehavior craftingBehavior = Campaign.Current?.GetCampaignBehavior<CraftingCampaignBehavior>();
             if (craftingBehavior == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "CraftingCampaignBehavior missing";
                 return true;
             }
@@ -120,7 +120,7 @@ namespace TestCommands
                 BindingFlags.Instance | BindingFlags.NonPublic);
             if (dailyTick == null || initializeLists == null || heroSettlementField == null || partySettlementField == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = string.Format(
                     "reflection missing dailyTick={0};",
                     dailyTick != null ? 1 : 0)
@@ -142,7 +142,7 @@ namespace TestCommands
                     out RandomSeedScope savedScope,
                     out string captureError))
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = captureError;
                 return true;
             }
@@ -201,7 +201,7 @@ namespace TestCommands
                     // block still restores all state.
                     if (!townOrders.Value.Slots.Any(p0 => p0 != null))
                     {
-                        result = k("invalid");
+                        result = BuildStringResult("invalid");
                         result.ObservedValue = "failed to create deterministic crafting orders town=" + town.StringId;
                         return true;
                     }
@@ -223,7 +223,7 @@ namespace TestCommands
                     // in a TargetInvocationException and is unwrapped by the first catch.
                     dailyTick.Invoke(craftingBehavior, Array.Empty<object>());
 
-                    result = k("safe");
+                    result = BuildStringResult("safe");
                     result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + string.Format("seed={0};result=completed", seed);
@@ -233,7 +233,7 @@ namespace TestCommands
                 }
                 catch (TargetInvocationException invocationEx) when (invocationEx.InnerException != null)
                 {
-                    result = k("exception");
+                    result = BuildStringResult("exception");
                     result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + "invalid=order-owner-current-settlement-null;ex="
@@ -242,7 +242,7 @@ namespace TestCommands
                 }
                 catch (Exception ex)
                 {
-                    result = k("exception");
+                    result = BuildStringResult("exception");
                     result.ObservedValue = "path=CraftingCampaignBehavior.DailyTick->ReplaceCraftingOrder->CreateTownOrder;"
                         + string.Format("town={0};ownerCandidates={1};", town.StringId, heroes.Count + parties.Count)
                         + "invalid=order-owner-current-settlement-null;ex="
@@ -270,7 +270,7 @@ namespace TestCommands
             }
             // Reached only when no town has a hero or party leader in it; nothing was changed in
             // that case.
-            result = k("invalid");
+            result = BuildStringResult("invalid");
             result.ObservedValue = "no town with crafting order owner candidates found";
             return true;
         }
@@ -286,13 +286,13 @@ namespace TestCommands
             Clan remoteClan = global::BannerlordTogether.Marriage.RemoteClanSync.FindRemoteClan();
             if (remoteClan == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "remote synthetic clan not found";
                 return true;
             }
             if (!global::BannerlordTogether.Marriage.RemoteClanSync.IsRemoteKey(remoteClan.StringId))
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "remote clan is not synthetic id=" + remoteClan.StringId;
                 return true;
             }
@@ -301,7 +301,7 @@ namespace TestCommands
                 BindingFlags.Instance | BindingFlags.NonPublic);
             if (midSettlementField == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "reflection missing Clan._midSettlement";
                 return true;
             }
@@ -317,7 +317,7 @@ namespace TestCommands
             // that case.
             if (fief?.OwnerClan?.Kingdom == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "no clean non-player kingdom fief found";
                 return true;
             }
@@ -361,7 +361,7 @@ namespace TestCommands
                     && Math.Abs(support) <= 0.001f;
                 if (!candidateIncluded && neutral)
                 {
-                    result = k("safe");
+                    result = BuildStringResult("safe");
                     result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                         + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                         + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
@@ -369,7 +369,7 @@ namespace TestCommands
                         + string.Format("candidateIncluded=0;support={0:0.###};result=safe", support);
                     return true;
                 }
-                result = k(candidateIncluded ? "candidate-included" : "support-non-neutral");
+                result = BuildStringResult(candidateIncluded ? "candidate-included" : "support-non-neutral");
                 result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
@@ -384,7 +384,7 @@ namespace TestCommands
             }
             catch (NullReferenceException nullEx)
             {
-                result = k("exception");
+                result = BuildStringResult("exception");
                 result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
@@ -395,7 +395,7 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                result = k("exception");
+                result = BuildStringResult("exception");
                 result.ObservedValue = "path=SettlementClaimantDecision.DetermineSupport->"
                     + "DefaultSettlementValueModel.GeographicalAdvantageForFaction;"
                     + "settlement=" + fief.StringId + ";kingdom=" + targetKingdom.StringId + ";"
@@ -448,14 +448,14 @@ namespace TestCommands
             }
             if (!BannerlordTogether.CoopSession.IsClient)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "client-only probe";
                 CacheResult(result);
                 return true;
             }
             if (Campaign.Current == null || MobileParty.MainParty == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "campaign or main party missing";
                 CacheResult(result);
                 return true;
@@ -463,7 +463,7 @@ namespace TestCommands
             BannerlordTogether.BattleSyncBehavior battleSync = BannerlordTogether.BattleSyncBehavior.Instance;
             if (battleSync == null)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "battle sync behavior not active";
                 CacheResult(result);
                 return true;
@@ -482,7 +482,7 @@ namespace TestCommands
             // whatever the failed call left in its out values.
             if (!badCreated || !protectedCreated)
             {
-                result = k("invalid");
+                result = BuildStringResult("invalid");
                 result.ObservedValue = "createBad=" + badCreateDetail + ";createProtected=" + protectedCreateDetail;
                 RemoveLordShell(badParty, badHero);
                 RemoveLordShell(protectedParty, protectedHero);
@@ -507,14 +507,14 @@ namespace TestCommands
                 bool protectedQuarantined = MarkShellQuarantined(battleSync, protectedParty, battleId, "e2e-protected", out string protectedQuarantineDetail);
                 if (!badQuarantined || !protectedQuarantined)
                 {
-                    result = k("invalid");
+                    result = BuildStringResult("invalid");
                     result.ObservedValue = "quarantineBad=" + badQuarantineDetail + ";quarantineProtected=" + protectedQuarantineDetail;
                     CacheResult(result);
                     return true;
                 }
                 if (!RunQuarantineWatchdog(battleSync, out string watchdogDetail))
                 {
-                    result = k("invalid");
+                    result = BuildStringResult("invalid");
                     result.ObservedValue = "watchdog=" + watchdogDetail;
                     CacheResult(result);
                     return true;
@@ -542,19 +542,19 @@ namespace TestCommands
                 // is still active, led, manned, excluded and tracked.
                 if (badCleaned && protectedActive && protectedHasLeader && protectedHasMembers && protectedFrozen && protectedTracked)
                 {
-                    result = k("safe");
+                    result = BuildStringResult("safe");
                     result.ObservedValue = detail + ";result=safe";
                     CacheResult(result);
                     return true;
                 }
-                result = k("stale");
+                result = BuildStringResult("stale");
                 result.ObservedValue = detail;
                 CacheResult(result);
                 return true;
             }
             catch (Exception ex)
             {
-                result = k("exception");
+                result = BuildStringResult("exception");
                 result.ObservedValue = "ex=" + ex.GetType().Name + ":" + ex.Message;
                 CacheResult(result);
                 return true;
@@ -592,7 +592,7 @@ namespace TestCommands
             // result detail.
             string strippedHeroId = StripPartyIdSuffix(heroId);
             MobileParty party = FindPartyForIds(partyId, strippedHeroId, out string resolveDetail);
-            return g(
+            return BuildStringResult(
                 party == null ? "missing" : "present",
                 "party=" + partyId + ";hero=" + strippedHeroId + ";resolve=" + resolveDetail + ";resolvedParty=" + party?.StringId);
         }

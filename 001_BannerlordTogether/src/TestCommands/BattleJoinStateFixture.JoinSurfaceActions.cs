@@ -183,7 +183,7 @@ namespace TestCommands
         /// </summary>
         private static bool ApplyHostAttrition(out OperationStatus response, out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsHost)
             {
@@ -227,7 +227,7 @@ namespace TestCommands
             int healthyCount2 = mobileParty.MemberRoster.TotalHealthyCount;
             int num3 = mobileParty.MemberRoster.TotalManCount;
             DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState host attrition battleId={activeBattleId} " + "party=" + ((MBObjectBase)mobileParty).StringId + " troop=" + ((MBObjectBase)troopRosterElement.Character).StringId + " remove=" + num2 + " " + $"healthy={healthyCount}->{healthyCount2} roster={num1}->{num3}");
-            response = k("mutated");
+            response = BuildStringResult("mutated");
             return true;
         }
 
@@ -237,7 +237,7 @@ namespace TestCommands
         /// </summary>
         private static bool ExpandHostBattle(out OperationStatus response, out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsHost)
             {
@@ -289,7 +289,7 @@ namespace TestCommands
             extraAttackerPartyId = ((MBObjectBase)target).StringId;
             string str = string.Join(",", mapEvent.AttackerSide.Parties.Select<MapEventParty, string>(p => p.Party.Id));
             DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState host expansion battleId={activeBattleId} " + "extraAttacker=" + ((MBObjectBase)target).StringId + " attacker=" + ((MBObjectBase)mobileParty1).StringId + " defender=" + ((MBObjectBase)mobileParty2).StringId + " mapEvent=" + ((MBObjectBase)mapEvent).StringId + " attackers=" + str);
-            response = k("expanded");
+            response = BuildStringResult("expanded");
             return true;
         }
 
@@ -304,7 +304,7 @@ namespace TestCommands
           out OperationStatus response,
           out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsClient)
             {
@@ -432,7 +432,7 @@ namespace TestCommands
             }
 
             DiagnosticLog2.WriteLine($"[BT TEST] BattleJoinState client pre-battle join requested battleId={snapshot.Seed} " + "target=" + str + " " + $"playerEncounter={(PlayerEncounter.Current != null ? 1 : 0)} " + $"mainMapEvent={(MobileParty.MainParty.MapEvent != null ? 1 : 0)} " + "currentMenu=" + a + " " + $"conversation={(flag3 ? 1 : 0)} context={str2} " + $"awaitingHostAck={(flag2 ? 1 : 0)} " + $"contactLoop={(string.Equals(packet.Key, "request_battle_join_state_client_contact_loop", StringComparison.Ordinal) ? 1 : 0)} " + $"enemyContactLoop={(enemyContact ? 1 : 0)} " + $"reverseOrder={(string.Equals(packet.Key, "request_battle_join_state_client_join_reverse", StringComparison.Ordinal) ? 1 : 0)}");
-            response = k("joined");
+            response = BuildStringResult("joined");
             return true;
         }
 
@@ -442,7 +442,7 @@ namespace TestCommands
         /// </summary>
         private static bool LeaveJoinSurface(BannerlordTogether.Testing.TestCommandPacket packet, out OperationStatus response, out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsClient)
             {
@@ -491,13 +491,13 @@ namespace TestCommands
             }
 
             DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState join surface leave invoked beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
-            response = k("left");
+            response = BuildStringResult("left");
             return true;
         }
 
         private static bool HelpJoinSurface(BannerlordTogether.Testing.TestCommandPacket packet, out OperationStatus response, out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsClient)
             {
@@ -544,7 +544,7 @@ namespace TestCommands
             }
 
             DiagnosticLog2.WriteLine("[BT TEST] BattleJoinState join surface help invoked option=" + optionId + " beforeMenu=" + a + " afterMenu=" + str + " detail=" + detail1);
-            response = k("helped");
+            response = BuildStringResult("helped");
             return true;
         }
 
@@ -556,7 +556,7 @@ namespace TestCommands
         /// </summary>
         private static bool SendTroopsOrder(BannerlordTogether.Testing.TestCommandPacket packet, out OperationStatus response, out string detail)
         {
-            response = L("");
+            response = BuildUnavailableResult("");
             detail = "";
             if (!CoopSession.IsClient)
             {
@@ -595,7 +595,7 @@ namespace TestCommands
                 Campaign.Current.SetTimeControlModeLock(true);
             }
 
-            response = k("sent");
+            response = BuildStringResult("sent");
             return true;
         }
     }

@@ -30,7 +30,7 @@ namespace TestCommands
         /// </summary>
         private static bool TryCloseActiveStateScreen(out OperationStatus at, out string au)
         {
-            at = L("");
+            at = BuildUnavailableResult("");
             au = "";
             var state = GameStateManager.Current?.ActiveState;
             if (state is InventoryState)
@@ -39,7 +39,7 @@ namespace TestCommands
                 catch (Exception ex)
                 {
                     au = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = A(0, au);
+                    at = BuildIntResult(0, au);
                     return false;
                 }
                 // CloseScreen can return without switching state, so success is judged only by the
@@ -49,10 +49,10 @@ namespace TestCommands
                 if (!closed)
                 {
                     au = "inventory loot screen remained active after Done; " + post;
-                    at = A(0, post);
+                    at = BuildIntResult(0, post);
                     return false;
                 }
-                at = A(1, post);
+                at = BuildIntResult(1, post);
                 return true;
             }
 
@@ -61,7 +61,7 @@ namespace TestCommands
             {
                 var stateName = state?.GetType().Name ?? "none";
                 au = "active state is not InventoryState or PartyState; state=" + stateName;
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -70,7 +70,7 @@ namespace TestCommands
             if (party.PartyScreenMode != Helpers.PartyScreenHelper.PartyScreenMode.Loot)
             {
                 au = string.Format("active party screen is not loot mode; mode={0}", party.PartyScreenMode);
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -78,7 +78,7 @@ namespace TestCommands
             catch (Exception ex)
             {
                 au = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -89,11 +89,11 @@ namespace TestCommands
             if (stillOpen)
             {
                 au = "party loot screen remained active after Done; " + str;
-                at = A(0, str);
+                at = BuildIntResult(0, str);
                 return false;
             }
 
-            at = A(1, str);
+            at = BuildIntResult(1, str);
             return true;
         }
 
@@ -104,12 +104,12 @@ namespace TestCommands
         /// </summary>
         private static bool TryCloseAnyPostBattleScreen(out OperationStatus at, out string au)
         {
-            at = L("");
+            at = BuildUnavailableResult("");
             au = "";
             string scoreboardDetail;
             if (TryQuitVisibleScoreboard(out scoreboardDetail, out au))
             {
-                at = A(1, "scoreboard:" + scoreboardDetail);
+                at = BuildIntResult(1, "scoreboard:" + scoreboardDetail);
                 return true;
             }
 
@@ -117,7 +117,7 @@ namespace TestCommands
             // be quit; that is reported instead of falling through to the other screens.
             if (!string.IsNullOrWhiteSpace(au))
             {
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -129,13 +129,13 @@ namespace TestCommands
                     Helpers.InventoryScreenHelper.CloseScreen(false);
                     // Unlike TryCloseActiveStateScreen, this does not check whether the state
                     // actually changed; it only records the state it ends up in.
-                    at = A(1, "inventory-closed state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                    at = BuildIntResult(1, "inventory-closed state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                     return true;
                 }
                 catch (Exception ex)
                 {
                     au = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = A(0, au);
+                    at = BuildIntResult(0, au);
                     return false;
                 }
             }
@@ -146,13 +146,13 @@ namespace TestCommands
                 try
                 {
                     Helpers.PartyScreenHelper.CloseScreen(false, false);
-                    at = A(1, string.Format("party-screen-closed mode={0} ", partyState.PartyScreenMode) + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                    at = BuildIntResult(1, string.Format("party-screen-closed mode={0} ", partyState.PartyScreenMode) + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                     return true;
                 }
                 catch (Exception ex)
                 {
                     au = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = A(0, au);
+                    at = BuildIntResult(0, au);
                     return false;
                 }
             }
@@ -167,14 +167,14 @@ namespace TestCommands
                 {
                     if (SpNativeBattleBehavior.TryInvokeCurrentMenuOptionById(id, out var menuDetail))
                     {
-                        at = A(1, "menu-option=" + id + ";" + menuDetail);
+                        at = BuildIntResult(1, "menu-option=" + id + ";" + menuDetail);
                         return true;
                     }
                 }
                 catch (Exception ex)
                 {
                     au = id + " invoke failed: " + ex.GetBaseException().Message;
-                    at = A(0, au);
+                    at = BuildIntResult(0, au);
                     return false;
                 }
             }
@@ -184,13 +184,13 @@ namespace TestCommands
             if (Mission.Current != null)
             {
                 au = string.Format("mission still active mode={0} scene={1}", Mission.Current.Mode, Mission.Current.SceneName ?? "");
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
             // Nothing left to close also counts as success, so this can be called repeatedly while
             // waiting.
-            at = A(1, "no-post-battle-screen state=" + (state?.GetType().Name ?? "none") + " menu=" + (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none"));
+            at = BuildIntResult(1, "no-post-battle-screen state=" + (state?.GetType().Name ?? "none") + " menu=" + (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none"));
             return true;
         }
 
@@ -202,24 +202,24 @@ namespace TestCommands
         /// </summary>
         private static bool TryApplyRandomOrder(string at, out OperationStatus au, out string av)
         {
-            au = L("");
+            au = BuildUnavailableResult("");
             av = "";
             if (!CoopSession.InSpNativeBattle || Mission.Current == null)
             {
-                au = A(1, "no-op mission-ended-or-not-spnative");
+                au = BuildIntResult(1, "no-op mission-ended-or-not-spnative");
                 return true;
             }
 
             if (CoopSession.IsSpectator)
             {
-                au = A(1, "no-op spectator-no-command-authority");
+                au = BuildIntResult(1, "no-op spectator-no-command-authority");
                 return true;
             }
 
             Mission mission = Mission.Current;
             if (mission.Mode == MissionMode.Deployment)
             {
-                au = A(1, "no-op deployment");
+                au = BuildIntResult(1, "no-op deployment");
                 return true;
             }
 
@@ -227,7 +227,7 @@ namespace TestCommands
             OrderController playerOrderController = playerTeam?.PlayerOrderController;
             if (playerTeam == null || playerOrderController == null)
             {
-                au = A(1, string.Format("no-op missing-team-or-controller team={0} controller={1}", playerTeam != null ? 1 : 0, playerOrderController != null ? 1 : 0));
+                au = BuildIntResult(1, string.Format("no-op missing-team-or-controller team={0} controller={1}", playerTeam != null ? 1 : 0, playerOrderController != null ? 1 : 0));
                 return true;
             }
 
@@ -239,14 +239,14 @@ namespace TestCommands
             if (!TryParseOrderPayload(at, out type, out formationIndex, out parseError))
             {
                 av = parseError;
-                au = A(0, parseError);
+                au = BuildIntResult(0, parseError);
                 return false;
             }
 
             Agent owner = playerOrderController.Owner ?? mission.MainAgent;
             if (owner == null)
             {
-                au = A(1, "no-op missing-order-owner");
+                au = BuildIntResult(1, "no-op missing-order-owner");
                 return true;
             }
 
@@ -310,7 +310,7 @@ namespace TestCommands
                     string requested = formationIndex.HasValue
                         ? formationIndex.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)
                         : null;
-                    au = A(1, string.Format(format, orderValue, requested ?? "all"));
+                    au = BuildIntResult(1, string.Format(format, orderValue, requested ?? "all"));
                     return true;
                 }
 
@@ -327,13 +327,13 @@ namespace TestCommands
                     ";" +
                     string.Format("battleId={0};mode={1}", CoopSession.SpNativeBattleId ?? "", mission.Mode);
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order issued: " + payload);
-                au = A(1, payload);
+                au = BuildIntResult(1, payload);
                 return true;
             }
             catch (Exception ex)
             {
                 av = ex.GetBaseException().Message;
-                au = A(0, ex.GetType().Name + ":" + av);
+                au = BuildIntResult(0, ex.GetType().Name + ":" + av);
                 return false;
             }
             finally
@@ -365,7 +365,7 @@ namespace TestCommands
         /// </summary>
         private static bool TryRunHostKillProbe(int at, out OperationStatus au, out string av)
         {
-            au = L("");
+            au = BuildUnavailableResult("");
             av = "";
 
             if (!CoopSession.IsHost)
@@ -427,7 +427,7 @@ namespace TestCommands
                 string.Format("enemyActive={0}->{1};", before, after) +
                 string.Format("friendlyActive={0}->{1}", friendlyBefore, friendlyAfter);
             DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat " + post);
-            au = A(killed, post);
+            au = BuildIntResult(killed, post);
             // A short kill count is reported as a failure, with the full before/after detail as
             // the error text.
             if (killed < requested)
@@ -533,13 +533,13 @@ namespace TestCommands
         /// </summary>
         private static bool ArmOrderDriver(string at, out OperationStatus au, out string av)
         {
-            au = L("");
+            au = BuildUnavailableResult("");
             av = "";
             var dictionary = ParsePayload(at);
             if (dictionary.TryGetValue("enabled", out var text) && string.Equals(text, "0", StringComparison.OrdinalIgnoreCase))
             {
                 driverArmed = false;
-                au = A(1, "disabled role=" + DescribeRole());
+                au = BuildIntResult(1, "disabled role=" + DescribeRole());
                 return true;
             }
 
@@ -550,7 +550,7 @@ namespace TestCommands
                 (!float.TryParse(secondsText, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || seconds < 30f))
             {
                 av = "invalid-seconds seconds=" + secondsText;
-                au = A(0, av);
+                au = BuildIntResult(0, av);
                 return false;
             }
 
@@ -573,7 +573,7 @@ namespace TestCommands
                 "seconds=" + seconds.ToString("0.#", CultureInfo.InvariantCulture) + ";" + 
                 string.Format("firstDelay=5;seed={0}", seed);
             DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver " + arg);
-            au = A(1, arg);
+            au = BuildIntResult(1, arg);
             return true;
         }
 
@@ -758,12 +758,12 @@ namespace TestCommands
         /// </summary>
         private static bool StartRewardReconciliationFixture(out OperationStatus at, out string au)
         {
-            at = L("");
+            at = BuildUnavailableResult("");
             au = "";
             if (!CoopSession.IsClient)
             {
                 au = "SP-native reward reconciliation fixture must run on the client";
-                at = A(0, "role=not-client");
+                at = BuildIntResult(0, "role=not-client");
                 return false;
             }
             // A mission, encounter or open party/inventory UI would leave it unclear which screen
@@ -771,7 +771,7 @@ namespace TestCommands
             if (Mission.Current != null || PlayerEncounter.Current != null)
             {
                 au = "client is not on a clean campaign surface";
-                at = A(0, string.Format("mission={0};encounter={1}", Mission.Current != null ? 1 : 0, PlayerEncounter.Current != null ? 1 : 0));
+                at = BuildIntResult(0, string.Format("mission={0};encounter={1}", Mission.Current != null ? 1 : 0, PlayerEncounter.Current != null ? 1 : 0));
                 return false;
             }
 
@@ -779,7 +779,7 @@ namespace TestCommands
             if (state is PartyState || state is InventoryState)
             {
                 au = "reward/party UI already active";
-                at = A(0, "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                at = BuildIntResult(0, "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                 return false;
             }
 
@@ -788,7 +788,7 @@ namespace TestCommands
             if (main == null || mainParty == null)
             {
                 au = "main party missing";
-                at = A(0, "main-party=missing");
+                at = BuildIntResult(0, "main-party=missing");
                 return false;
             }
 
@@ -797,13 +797,13 @@ namespace TestCommands
             if (main.MemberRoster.TotalManCount + 1 > mainParty.PartySizeLimit)
             {
                 au = "main party has no member capacity for reward fixture";
-                at = A(0, string.Format("members={0};limit={1}", main.MemberRoster.TotalManCount, mainParty.PartySizeLimit));
+                at = BuildIntResult(0, string.Format("members={0};limit={1}", main.MemberRoster.TotalManCount, mainParty.PartySizeLimit));
                 return false;
             }
             if (main.PrisonRoster.TotalManCount + 1 > mainParty.PrisonerSizeLimit)
             {
                 au = "main party has no prisoner capacity for reward fixture";
-                at = A(0, string.Format("prisoners={0};limit={1}", main.PrisonRoster.TotalManCount, mainParty.PrisonerSizeLimit));
+                at = BuildIntResult(0, string.Format("prisoners={0};limit={1}", main.PrisonRoster.TotalManCount, mainParty.PrisonerSizeLimit));
                 return false;
             }
 
@@ -814,7 +814,7 @@ namespace TestCommands
             if (member == null || prisoner == null)
             {
                 au = "could not find two clean non-hero reward fixture troops";
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -856,7 +856,7 @@ namespace TestCommands
             var post = "battleId=" + battleId + ";" +
                 "member=" + member.StringId + ";" +
                 string.Format("prisoner={0};partyLootOpen={1}", prisoner.StringId, partyOpen ? 1 : 0);
-            at = A(partyOpen ? 1 : 0, post);
+            at = BuildIntResult(partyOpen ? 1 : 0, post);
             if (!partyOpen)
             {
                 au = "production reward packet did not open the party loot screen";
@@ -873,12 +873,12 @@ namespace TestCommands
         /// </summary>
         private static bool VerifyRewardReconciliation(out OperationStatus at, out string au)
         {
-            at = L("");
+            at = BuildUnavailableResult("");
             au = "";
             if (!fixtureLoaded)
             {
                 au = "reward reconciliation fixture is not active";
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -888,7 +888,7 @@ namespace TestCommands
             if (party == null || party.PartyScreenMode != Helpers.PartyScreenHelper.PartyScreenMode.Loot || logic == null)
             {
                 au = "active state is not party loot; state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none");
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -897,7 +897,7 @@ namespace TestCommands
             if (member == null || prisoner == null)
             {
                 au = "fixture troops no longer resolve";
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -910,7 +910,7 @@ namespace TestCommands
             if (leftMembersBefore < 1 || leftPrisonersBefore < 1)
             {
                 au = string.Format("left reward roster missing offered troops; leftMembers={0};leftPrisoners={1}", leftMembersBefore, leftPrisonersBefore);
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -927,7 +927,7 @@ namespace TestCommands
             if (!logic.ValidateCommand(memberCommand))
             {
                 au = "native member transfer command was not valid";
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -942,7 +942,7 @@ namespace TestCommands
             if (!logic.ValidateCommand(prisonerCommand))
             {
                 au = "native prisoner transfer command was not valid";
-                at = A(0, au);
+                at = BuildIntResult(0, au);
                 return false;
             }
 
@@ -968,7 +968,7 @@ namespace TestCommands
                 string.Format("prisoner={0}:{1}->{2};", prisoner.StringId, rightPrisonerBefore, rightPrisonerAfter) +
                 string.Format("leftMembersBefore={0};leftPrisonersBefore={1};", leftMembersBefore, leftPrisonersBefore) +
                 "commandWarning=" + commandWarning;
-            at = A(selected ? 1 : 0, post);
+            at = BuildIntResult(selected ? 1 : 0, post);
             if (!selected)
             {
                 au = "native party-screen transfer did not select exactly one member and one prisoner";
