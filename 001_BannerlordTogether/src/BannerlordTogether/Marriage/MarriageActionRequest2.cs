@@ -135,7 +135,7 @@ namespace BannerlordTogether.Marriage
                 blockingReasons.Add("initiator-slot-required");
             }
 
-            if (request.Action() != MarriageAction2.iT && request.Action() != MarriageAction2.it && request.Action() != MarriageAction2.iU)
+            if (request.Action() != MarriageAction2.StartCourtship && request.Action() != MarriageAction2.Apply && request.Action() != MarriageAction2.RequestBetrothal)
             {
                 blockingReasons.Add("action-required");
             }

@@ -190,7 +190,7 @@ namespace BannerlordTogether.Marriage
             return result.IsReady()
                    && !result.NativeApplyRequested()
                    && TryGetLevel(result.Context(), out _)
-                   && (result.ActionKind() == MarriageAction2.iT || result.ActionKind() == MarriageAction2.iU);
+                   && (result.ActionKind() == MarriageAction2.StartCourtship || result.ActionKind() == MarriageAction2.RequestBetrothal);
         }
 
         internal static BannerlordTogether.Packets.MarriageActionResultPacket ApplyRomanceRequest(
