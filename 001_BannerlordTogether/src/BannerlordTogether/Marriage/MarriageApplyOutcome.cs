@@ -57,14 +57,17 @@ namespace BannerlordTogether.Marriage
         internal static MarriageApplyOutcome PlanApply(MarriageCompletionState preflight, bool productionApplyReady)
         {
             var blockingReasons = new List<string>();
-            var mandatoryGateMask = MarriageApplyFlags.iJ;
+            var mandatoryGateMask = MarriageApplyFlags.None;
             if (preflight.IsApplied())
             {
-                mandatoryGateMask |= MarriageApplyFlags.ij | MarriageApplyFlags.ik | MarriageApplyFlags.iL | MarriageApplyFlags.iN;
+                mandatoryGateMask |= MarriageApplyFlags.SpouseAssignmentReconciliation
+                    | MarriageApplyFlags.RelationReconciliation
+                    | MarriageApplyFlags.NativeCourtshipCleanup
+                    | MarriageApplyFlags.NativeSelfMirrorSnapshot;
                 // The extra gate is added when the preflight is host-side or has romance captured.
                 if (preflight.IsHostSide() || preflight.IsRomanceCaptured())
                 {
-                    mandatoryGateMask |= MarriageApplyFlags.iK;
+                    mandatoryGateMask |= MarriageApplyFlags.ClanAfterReconciliation;
                 }
 
                 // Passing preflight alone is not enough; without production readiness the plan
@@ -95,12 +98,12 @@ namespace BannerlordTogether.Marriage
         /// </summary>
         private static MarriageApplyFlags BuildFlags(IReadOnlyList<string> blockingReasons)
         {
-            var mask = MarriageApplyFlags.iJ;
+            var mask = MarriageApplyFlags.None;
             if (blockingReasons.Any(reason => reason.IndexOf(
                     "player",
                     StringComparison.Ordinal) >= 0))
             {
-                mask |= MarriageApplyFlags.@in;
+                mask |= MarriageApplyFlags.PlayerHeroAssignmentReconciliation;
             }
 
             if (blockingReasons.Any(reason =>
@@ -108,28 +111,28 @@ namespace BannerlordTogether.Marriage
                     || reason.IndexOf("clan-after", StringComparison.Ordinal) >= 0
                     || reason.IndexOf("synthetic-remote-clan", StringComparison.Ordinal) >= 0))
             {
-                mask |= MarriageApplyFlags.iK;
+                mask |= MarriageApplyFlags.ClanAfterReconciliation;
             }
 
             if (blockingReasons.Any(reason => reason.IndexOf(
                     "governor",
                     StringComparison.Ordinal) >= 0))
             {
-                mask |= MarriageApplyFlags.il;
+                mask |= MarriageApplyFlags.GovernorCleanupAudit;
             }
 
             if (blockingReasons.Any(reason => reason.IndexOf(
                     "party",
                     StringComparison.Ordinal) >= 0))
             {
-                mask |= MarriageApplyFlags.iM;
+                mask |= MarriageApplyFlags.PartyAndArmyCleanupAudit;
             }
 
             if (blockingReasons.Any(reason => reason.IndexOf(
                     "prisoner",
                     StringComparison.Ordinal) >= 0))
             {
-                mask |= MarriageApplyFlags.im;
+                mask |= MarriageApplyFlags.PrisonerCleanupAudit;
             }
 
             return mask;
