@@ -102,7 +102,7 @@ namespace BannerlordTogether.Tests
             Assert.False(preflight.IsApplied());
             Assert.Contains(blocker, preflight.CleanupBlockers());
 
-            var request = new MarriageActionDecision(MarriageOutcome.iV, MarriageAction2.Apply, LayerKind.Value2, LayerKind.Value1,
+            var request = new MarriageActionDecision(MarriageOutcome.Planned, MarriageAction2.Apply, LayerKind.Value2, LayerKind.Value1,
                 lord.StringId, spouseId, MarriageContexts.ClientNativeApplyContext, true, Array.Empty<string>(), "", false);
             MarriageActionDecision refused = MarriagePreflight.ApplyPreflight(request, preflight);
             Assert.Equal(MarriageOutcome.Blocked, refused.Status());

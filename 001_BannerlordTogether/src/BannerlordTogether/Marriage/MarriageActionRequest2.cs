@@ -113,7 +113,7 @@ namespace BannerlordTogether.Marriage
         /// blockers is not ready.
         /// </summary>
         [System.Runtime.CompilerServices.SpecialName]
-        public bool IsReady() { return Status() == MarriageOutcome.iV && BlockingReasons().Count == 0; }
+        public bool IsReady() { return Status() == MarriageOutcome.Planned && BlockingReasons().Count == 0; }
     }
 
     internal static class MarriageRequestValidator
@@ -172,7 +172,7 @@ namespace BannerlordTogether.Marriage
 
             var accepted = blockingReasons.Count == 0;
             return new MarriageActionDecision(
-                accepted ? MarriageOutcome.iV : MarriageOutcome.iu,
+                accepted ? MarriageOutcome.Planned : MarriageOutcome.Blocked,
                 request.Action(),
                 request.InitiatorSlot(),
                 LayerKind.Value1,

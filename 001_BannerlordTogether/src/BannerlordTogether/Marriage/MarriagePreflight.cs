@@ -163,7 +163,7 @@ namespace BannerlordTogether.Marriage
             if (preflight.IsApplied())
             {
                 return new MarriageActionDecision(
-                    MarriageOutcome.iV,
+                    MarriageOutcome.Planned,
                     request.ActionKind(),
                     request.InitiatorRole(),
                     request.AuthorityRole(),
@@ -178,7 +178,7 @@ namespace BannerlordTogether.Marriage
 
             string[] blockingReasons = preflight.CleanupBlockers().ToArray();
             return new MarriageActionDecision(
-                MarriageOutcome.iu,
+                MarriageOutcome.Blocked,
                 request.ActionKind(),
                 request.InitiatorRole(),
                 request.AuthorityRole(),

@@ -589,7 +589,7 @@ namespace BannerlordTogether.Testing
             {
                 TargetKind = TestTargetKind.Campaign,
                 Key = "marriage_action_last_outcome",
-                ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.iu.ToString(),
+                ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.Blocked.ToString(),
                 TimeoutSeconds = 20f
             });
             // Exactly one blocker is expected. A request that picks up extra blockers fails here
@@ -631,7 +631,7 @@ namespace BannerlordTogether.Testing
                     Mode = TestCommandMode.Observe,
                     TargetKind = TestTargetKind.Campaign,
                     Key = "marriage_action_last_outcome",
-                    ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.iu.ToString(),
+                    ExpectedString = global::BannerlordTogether.Marriage.MarriageOutcome.Blocked.ToString(),
                     TimeoutSeconds = 20f
                 },
                 "checking client observed unsafe marriage block");
