@@ -25,7 +25,7 @@ internal sealed class FinanceCacheStore
     private readonly Dictionary<ulong, Entry> entries = new Dictionary<ulong, Entry>();
 
     /// <summary>Applies a snapshot or delta.</summary>
-    internal void A(ClientWarPartyFinanceSnapshotPacket packet)
+    internal void Apply(ClientWarPartyFinanceSnapshotPacket packet)
     {
         if (!entries.TryGetValue(packet.WorldPartySyncId, out var cache))
         {
@@ -67,7 +67,7 @@ internal sealed class FinanceCacheStore
     }
 
     /// <summary>Income: with consume, the pending total, which is then reset; otherwise the last income.</summary>
-    internal bool A(ulong syncId, bool consume, out int income)
+    internal bool TryGetIncome(ulong syncId, bool consume, out int income)
     {
         income = 0;
         if (!entries.TryGetValue(syncId, out var cache))
@@ -89,7 +89,7 @@ internal sealed class FinanceCacheStore
     }
 
     /// <summary>Expense, read like income; expense figures are zero or negative.</summary>
-    internal bool a(ulong syncId, bool consume, out int expense)
+    internal bool TryGetExpense(ulong syncId, bool consume, out int expense)
     {
         expense = 0;
         if (!entries.TryGetValue(syncId, out var cache))
@@ -111,7 +111,7 @@ internal sealed class FinanceCacheStore
     }
 
     /// <summary>Owner income.</summary>
-    internal bool A(ulong syncId, out int ownerIncome)
+    internal bool TryGetOwnerIncome(ulong syncId, out int ownerIncome)
     {
         ownerIncome = 0;
         if (!entries.TryGetValue(syncId, out var cache))
@@ -124,7 +124,7 @@ internal sealed class FinanceCacheStore
     }
 
     /// <summary>Wage.</summary>
-    internal bool a(ulong syncId, out int wage)
+    internal bool TryGetWage(ulong syncId, out int wage)
     {
         wage = 0;
         if (!entries.TryGetValue(syncId, out var cache))
@@ -137,13 +137,13 @@ internal sealed class FinanceCacheStore
     }
 
     /// <summary>Removes one party's figures.</summary>
-    internal void A(ulong syncId)
+    internal void Remove(ulong syncId)
     {
         entries.Remove(syncId);
     }
 
     /// <summary>Removes every party's figures.</summary>
-    internal void A()
+    internal void Clear()
     {
         entries.Clear();
     }

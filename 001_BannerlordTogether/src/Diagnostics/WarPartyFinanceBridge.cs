@@ -9,7 +9,7 @@ namespace Diagnostics
     // Client-side cache of server-authored war party finance figures.
     internal static class WarPartyFinanceBridge
     {
-        private static readonly global::Authority.FinanceCacheStore aQ = new global::Authority.FinanceCacheStore();
+        private static readonly global::Authority.FinanceCacheStore _cache = new global::Authority.FinanceCacheStore();
 
         internal static void LogFinanceSnapshot(ClientWarPartyFinanceSnapshotPacket aa)
         {
@@ -20,19 +20,19 @@ namespace Diagnostics
                 return;
             }
 
-            aQ.A(aa);
+            _cache.Apply(aa);
 
             int ignoredIncome;
             int ignoredExpense;
             // The false flag passed here is the same argument callers pass as ab to TryGetIncome
             // and TryGetExpense.
-            aQ.A(aa.WorldPartySyncId, false, out ignoredIncome);
-            aQ.a(aa.WorldPartySyncId, false, out ignoredExpense);
+            _cache.TryGetIncome(aa.WorldPartySyncId, false, out ignoredIncome);
+            _cache.TryGetExpense(aa.WorldPartySyncId, false, out ignoredExpense);
 
             int ownerIncome;
             int wage;
-            aQ.A(aa.WorldPartySyncId, out ownerIncome);
-            aQ.a(aa.WorldPartySyncId, out wage);
+            _cache.TryGetOwnerIncome(aa.WorldPartySyncId, out ownerIncome);
+            _cache.TryGetWage(aa.WorldPartySyncId, out wage);
 
             // Only logs the cached values; no local gold or troops are changed.
             DiagnosticLog2.WriteLine(
@@ -61,7 +61,7 @@ namespace Diagnostics
                 return false;
             }
 
-            return aQ.A(ad, ab, out ac);
+            return _cache.TryGetIncome(ad, ab, out ac);
         }
 
         internal static bool TryGetExpense(MobileParty aa, bool ab, out int ac)
@@ -73,7 +73,7 @@ namespace Diagnostics
                 return false;
             }
 
-            return aQ.a(ad, ab, out ac);
+            return _cache.TryGetExpense(ad, ab, out ac);
         }
 
         internal static bool TryGetOwnerIncome(MobileParty aa, out int ab)
@@ -85,7 +85,7 @@ namespace Diagnostics
                 return false;
             }
 
-            return aQ.a(ac, out ab);
+            return _cache.TryGetWage(ac, out ab);
         }
 
         private static bool TryResolveSyncId(MobileParty aa, out UInt64 ab)
@@ -111,12 +111,12 @@ namespace Diagnostics
 
         internal static void ClearCache()
         {
-            aQ.A();
+            _cache.Clear();
         }
 
         internal static void RemoveCacheEntry(UInt64 aa)
         {
-            aQ.A(aa);
+            _cache.Remove(aa);
         }
     }
 }
