@@ -11,35 +11,35 @@ namespace Diagnostics
     {
         private static readonly global::Authority.FinanceCacheStore _cache = new global::Authority.FinanceCacheStore();
 
-        internal static void LogFinanceSnapshot(ClientWarPartyFinanceSnapshotPacket aa)
+        internal static void LogFinanceSnapshot(ClientWarPartyFinanceSnapshotPacket packet)
         {
             // A sync id of zero marks an unidentified party, so the packet is dropped before it
             // reaches the cache.
-            if (aa.WorldPartySyncId == 0UL)
+            if (packet.WorldPartySyncId == 0UL)
             {
                 return;
             }
 
-            _cache.Apply(aa);
+            _cache.Apply(packet);
 
             int ignoredIncome;
             int ignoredExpense;
-            // The false flag passed here is the same argument callers pass as ab to TryGetIncome
-            // and TryGetExpense.
-            _cache.TryGetIncome(aa.WorldPartySyncId, false, out ignoredIncome);
-            _cache.TryGetExpense(aa.WorldPartySyncId, false, out ignoredExpense);
+            // The false flag passed here is the same argument callers pass as consume to
+            // TryGetIncome and TryGetExpense.
+            _cache.TryGetIncome(packet.WorldPartySyncId, false, out ignoredIncome);
+            _cache.TryGetExpense(packet.WorldPartySyncId, false, out ignoredExpense);
 
             int ownerIncome;
             int wage;
-            _cache.TryGetOwnerIncome(aa.WorldPartySyncId, out ownerIncome);
-            _cache.TryGetWage(aa.WorldPartySyncId, out wage);
+            _cache.TryGetOwnerIncome(packet.WorldPartySyncId, out ownerIncome);
+            _cache.TryGetWage(packet.WorldPartySyncId, out wage);
 
             // Only logs the cached values; no local gold or troops are changed.
             DiagnosticLog2.WriteLine(
                 "[CLIENT WARPARTY] ClientWarPartyFinanceCache syncId="
-                + aa.WorldPartySyncId
+                + packet.WorldPartySyncId
                 + " snapshot="
-                + (aa.IsSnapshot ? 1 : 0)
+                + (packet.IsSnapshot ? 1 : 0)
                 + " income="
                 + ignoredIncome
                 + " expense="
@@ -50,63 +50,63 @@ namespace Diagnostics
                 + wage);
         }
 
-        internal static bool TryGetIncome(MobileParty aa, bool ab, out int ac)
+        internal static bool TryGetIncome(MobileParty party, bool consume, out int income)
         {
             // The out value is zeroed first so callers read zero whenever resolution or lookup
             // fails.
-            ac = 0;
-            UInt64 ad;
-            if (!TryResolveSyncId(aa, out ad))
+            income = 0;
+            UInt64 syncId;
+            if (!TryResolveSyncId(party, out syncId))
             {
                 return false;
             }
 
-            return _cache.TryGetIncome(ad, ab, out ac);
+            return _cache.TryGetIncome(syncId, consume, out income);
         }
 
-        internal static bool TryGetExpense(MobileParty aa, bool ab, out int ac)
+        internal static bool TryGetExpense(MobileParty party, bool consume, out int expense)
         {
-            ac = 0;
-            UInt64 ad;
-            if (!TryResolveSyncId(aa, out ad))
+            expense = 0;
+            UInt64 syncId;
+            if (!TryResolveSyncId(party, out syncId))
             {
                 return false;
             }
 
-            return _cache.TryGetExpense(ad, ab, out ac);
+            return _cache.TryGetExpense(syncId, consume, out expense);
         }
 
-        internal static bool TryGetOwnerIncome(MobileParty aa, out int ab)
+        internal static bool TryGetOwnerIncome(MobileParty party, out int wage)
         {
-            ab = 0;
-            UInt64 ac;
-            if (!TryResolveSyncId(aa, out ac))
+            wage = 0;
+            UInt64 syncId;
+            if (!TryResolveSyncId(party, out syncId))
             {
                 return false;
             }
 
-            return _cache.TryGetWage(ac, out ab);
+            return _cache.TryGetWage(syncId, out wage);
         }
 
-        private static bool TryResolveSyncId(MobileParty aa, out UInt64 ab)
+        private static bool TryResolveSyncId(MobileParty party, out UInt64 syncId)
         {
-            ab = 0UL;
-            if ((object)aa == null) return false;
+            syncId = 0UL;
+            if ((object)party == null) return false;
             if (!CoopSession.IsClient) return false;
             // Only parties listed in the synced caravan ids are answered from the cache; any other
             // party gets false with a zero result.
-            if (!CoopSession.SyncedCaravanIds.Contains(aa.StringId)) return false;
+            if (!CoopSession.SyncedCaravanIds.Contains(party.StringId)) return false;
 
-            WorldPartyKind ac;
-            if (!WorldPartySyncBehavior.TryGetWorldPartyIdentity(aa, out ab, out ac)) return false;
+            WorldPartyKind kind;
+            if (!WorldPartySyncBehavior.TryGetWorldPartyIdentity(party, out syncId, out kind)) return false;
             // Identities of any other world party kind are rejected, so only war parties resolve
             // to a sync id.
-            if (ac != WorldPartyKind.WarParty) return false;
+            if (kind != WorldPartyKind.WarParty) return false;
 
-            global::TestCommands.WorldPartyRegistry.RegistryEntry ad;
+            global::TestCommands.WorldPartyRegistry.RegistryEntry entry;
             // A registered party is resolved only when its registry authority is not active
             // locally; an unregistered id still resolves, so cached figures answer for it.
-            return !global::TestCommands.WorldPartyRegistry.TryGetEntry(ab, out ad) || !global::TestCommands.WorldPartyRegistry.IsActiveAuthority(ad.Authority);
+            return !global::TestCommands.WorldPartyRegistry.TryGetEntry(syncId, out entry) || !global::TestCommands.WorldPartyRegistry.IsActiveAuthority(entry.Authority);
         }
 
         internal static void ClearCache()
@@ -114,9 +114,9 @@ namespace Diagnostics
             _cache.Clear();
         }
 
-        internal static void RemoveCacheEntry(UInt64 aa)
+        internal static void RemoveCacheEntry(UInt64 syncId)
         {
-            _cache.Remove(aa);
+            _cache.Remove(syncId);
         }
     }
 }
