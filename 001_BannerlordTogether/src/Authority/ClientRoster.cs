@@ -61,41 +61,40 @@ namespace Authority
         private readonly int clanTier;
         private readonly bool isOccupied;
         private readonly bool isRequested;
-        private readonly bool isCustom;
-        private readonly bool hasClanName;
+        private readonly bool restoreSuppressed;
+        private readonly bool hasUnsafePlayerState;
         private readonly bool isLocked;
         private readonly int lockedBy;
         /// <summary>
-        /// Arguments are stored by position. The fourth, named level, becomes Gold and the fifth,
-        /// named gold, becomes ClanTier, which is the order Snapshot passes them in.
+        /// Arguments are stored by position, in the order ListSummaries passes them.
         /// </summary>
-        public SlotSummary(string id, int slot, string name, int level, int gold, bool occupied,
-                  bool simulated, bool member, bool online, bool claimedByYou, int lockHeroId)
+        public SlotSummary(string id, int slot, string name, int gold, int clanTier, bool occupied,
+                  bool requested, bool restoreSuppressed, bool hasUnsafePlayerState, bool locked, int lockedBy)
         {
             slotId = id ?? "";
             index = slot;
             displayName = name ?? "";
-            this.gold = level;
-            clanTier = gold;
+            this.gold = gold;
+            this.clanTier = clanTier;
             isOccupied = occupied;
-            isRequested = simulated;
-            isCustom = member;
-            hasClanName = online;
-            isLocked = claimedByYou;
-            lockedBy = lockHeroId;
+            isRequested = requested;
+            this.restoreSuppressed = restoreSuppressed;
+            this.hasUnsafePlayerState = hasUnsafePlayerState;
+            isLocked = locked;
+            this.lockedBy = lockedBy;
         }
 
-        public string A() => slotId;
-        public int a() => index;
-        public string B() => displayName;
-        public int b() => gold;
-        public int C() => clanTier;
-        public bool c() => isOccupied;
+        public string SlotId() => slotId;
+        public int Index() => index;
+        public string DisplayName() => displayName;
+        public int Gold() => gold;
+        public int ClanTier() => clanTier;
+        public bool IsOccupied() => isOccupied;
         public bool IsRequested => isRequested;
-        public bool d() => isCustom;
-        public bool E() => hasClanName;
-        public bool e() => isLocked;
-        public int F() => lockedBy;
+        public bool RestoreSuppressed() => restoreSuppressed;
+        public bool HasUnsafePlayerState() => hasUnsafePlayerState;
+        public bool IsLocked() => isLocked;
+        public int LockedBy() => lockedBy;
     }
 
     internal sealed class ClientRoster

@@ -1544,16 +1544,16 @@ namespace Authority
         {
             return new ClientCharacterRosterSlotSummaryPacket
             {
-                DisplayIndex = slot.a(),
-                SlotId = slot.A(),
-                IsPopulated = slot.c(),
-                IsUnsafe = slot.E() || slot.d(),
-                RestoreSuppressed = slot.d(),
-                IsLocked = slot.e(),
-                LockedByPeerId = slot.F(),
-                DisplayName = slot.B(),
-                Gold = slot.b(),
-                ClanTier = slot.C()
+                DisplayIndex = slot.Index(),
+                SlotId = slot.SlotId(),
+                IsPopulated = slot.IsOccupied(),
+                IsUnsafe = slot.HasUnsafePlayerState() || slot.RestoreSuppressed(),
+                RestoreSuppressed = slot.RestoreSuppressed(),
+                IsLocked = slot.IsLocked(),
+                LockedByPeerId = slot.LockedBy(),
+                DisplayName = slot.DisplayName(),
+                Gold = slot.Gold(),
+                ClanTier = slot.ClanTier()
             };
         }
 
@@ -1796,8 +1796,8 @@ namespace Authority
             }
 
             SlotSummary slot = roster.ListSummaries(_slotLocks)
-                .FirstOrDefault(summary => string.Equals(summary.A(), selection.SlotId ?? "", StringComparison.Ordinal));
-            if (string.IsNullOrWhiteSpace(slot.A()))
+                .FirstOrDefault(summary => string.Equals(summary.SlotId(), selection.SlotId ?? "", StringComparison.Ordinal));
+            if (string.IsNullOrWhiteSpace(slot.SlotId()))
             {
                 SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Rejected, false, "Selected slot no longer exists.");
                 SendCharacterRosterSummary("missing-selection");
@@ -1805,14 +1805,14 @@ namespace Authority
             }
 
             // A slot already locked by the same peer may be picked again.
-            if (slot.e() && slot.F() != peerId)
+            if (slot.IsLocked() && slot.LockedBy() != peerId)
             {
                 SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.Busy, false, "Selected character is already taken.");
                 SendCharacterRosterSummary("locked-selection");
                 return;
             }
 
-            if (slot.E() || slot.d())
+            if (slot.HasUnsafePlayerState() || slot.RestoreSuppressed())
             {
                 SendSlotSelectionResult(peerId, selection, ClientCharacterSlotSelectionStatus.UnsafeSlot, false, "Selected character is in an unsafe state.");
                 SendCharacterRosterSummary("unsafe-selection");
@@ -1828,7 +1828,7 @@ namespace Authority
 
             // Choosing an empty slot leads to hero creation after load. The slot is marked as
             // pending creation so others see it as taken.
-            bool requiresHeroCreation = !slot.c();
+            bool requiresHeroCreation = !slot.IsOccupied();
             if (requiresHeroCreation)
             {
                 roster.TryMarkPendingCreation(selection.SlotId ?? "");
