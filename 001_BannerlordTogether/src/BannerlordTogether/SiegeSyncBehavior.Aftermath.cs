@@ -396,8 +396,8 @@ namespace BannerlordTogether
             presentationInput.SetIsClient(true);
             presentationInput.SetSettlementId(settlementId);
             presentationInput.SetClientRole(SiegeClientRole.ck);
-            presentationInput.H(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
-            presentationInput.h(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
+            presentationInput.SetGhostVisualAtSettlement(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
+            presentationInput.SetGhostPositionIsCamp(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             SiegePlanResult presentationPlan = SiegePlanner.Plan(in presentationInput);
             LogSiegePlan(
                 "RemotePresentation",
@@ -536,8 +536,8 @@ namespace BannerlordTogether
                 cleanupInput.SetIsClient(true);
                 cleanupInput.SetSettlementId(settlementId);
                 cleanupInput.SetClientRole(SiegeClientRole.cK);
-                cleanupInput.H(true);
-                cleanupInput.h(ghostParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
+                cleanupInput.SetGhostVisualAtSettlement(true);
+                cleanupInput.SetGhostPositionIsCamp(ghostParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
                 cleanupInput.SetIsTerminal(true);
                 SiegePlanResult cleanupPlan = SiegePlanner.Plan(in cleanupInput);
                 LogSiegePlan(

@@ -371,8 +371,8 @@ private struct SiegePlanInput
     public void SetIsActive(bool value) => IsActive = value;
     public void SetAwaitingHost(bool value) => AwaitingHost = value;
     public void SetCanRetry(bool value) => CanRetry = value;
-    public void H(bool value) => GhostVisualAtSettlement = value;
-    public void h(bool value) => GhostPositionIsCamp = value;
+    public void SetGhostVisualAtSettlement(bool value) => GhostVisualAtSettlement = value;
+    public void SetGhostPositionIsCamp(bool value) => GhostPositionIsCamp = value;
 }
 
 /// <summary>
