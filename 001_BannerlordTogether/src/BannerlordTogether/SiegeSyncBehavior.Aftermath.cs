@@ -395,7 +395,7 @@ namespace BannerlordTogether
             SiegePlanInput presentationInput = default(SiegePlanInput);
             presentationInput.SetIsClient(true);
             presentationInput.SetSettlementId(settlementId);
-            presentationInput.SetClientRole(SiegeClientRole.ck);
+            presentationInput.SetClientRole(SiegeClientRole.Presentation);
             presentationInput.SetGhostVisualAtSettlement(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             presentationInput.SetGhostPositionIsCamp(ghostParty.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
             SiegePlanResult presentationPlan = SiegePlanner.Plan(in presentationInput);
@@ -535,7 +535,7 @@ namespace BannerlordTogether
                 SiegePlanInput cleanupInput = default(SiegePlanInput);
                 cleanupInput.SetIsClient(true);
                 cleanupInput.SetSettlementId(settlementId);
-                cleanupInput.SetClientRole(SiegeClientRole.cK);
+                cleanupInput.SetClientRole(SiegeClientRole.Cleanup);
                 cleanupInput.SetGhostVisualAtSettlement(true);
                 cleanupInput.SetGhostPositionIsCamp(ghostParty?.BesiegerCamp?.SiegeEvent?.BesiegedSettlement?.StringId == settlementId);
                 cleanupInput.SetIsTerminal(true);

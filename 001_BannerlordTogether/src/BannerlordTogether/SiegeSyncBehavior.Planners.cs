@@ -432,8 +432,8 @@ private enum SiegeClientRole
     Requester,
     Waiting,
     Merged,
-    cK,
-    ck,
+    Cleanup,
+    Presentation,
 }
 
 private enum PlannerMirrorKind
