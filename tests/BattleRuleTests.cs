@@ -38,17 +38,17 @@ namespace BannerlordTogether.Tests
 
                 // Each owner's agents, heroes among them, and its heroes.
                 Assert.True(AgentSpawnBinder.MatchesExpected(2, 3, 1, 1, out string detail), detail);
-                Assert.False(AgentSpawnBinder.A(out _));
+                Assert.False(AgentSpawnBinder.HasInvalidComposition(out _));
 
                 // A player's hero spawned from nobody's party makes the composition invalid.
                 AgentSpawnBinder.Record(Spawn("b1", 7, 255, 1, "guest_lord", "guest_lord"));
-                Assert.True(AgentSpawnBinder.A(out string failure));
+                Assert.True(AgentSpawnBinder.HasInvalidComposition(out string failure));
                 Assert.Equal("guest_lord:1", failure);
 
                 // The first spawn of another battle starts a fresh ledger.
                 AgentSpawnBinder.Record(Spawn("b2", 1, 0, 0, "host_lord", "host_lord"));
                 Assert.True(AgentSpawnBinder.MatchesExpected(1, 0, 1, 0, out detail), detail);
-                Assert.False(AgentSpawnBinder.A(out _));
+                Assert.False(AgentSpawnBinder.HasInvalidComposition(out _));
             }
             finally
             {

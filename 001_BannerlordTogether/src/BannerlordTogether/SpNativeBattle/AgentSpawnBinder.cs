@@ -98,7 +98,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// battle's cleanup (the client's composition and neutral agents); the next battle's start
         /// clears it.
         /// </summary>
-        internal static void F()
+        internal static void OnCampaignStateRestored()
         {
         }
 
@@ -253,7 +253,7 @@ namespace BannerlordTogether.SpNativeBattle
         }
 
         /// <summary>Host: true (with the offending spawns) when the composition is invalid.</summary>
-        internal static bool A(out string failure)
+        internal static bool HasInvalidComposition(out string failure)
         {
             failure = GetInvalidHostNeutralAgentSpawnSignature();
             return GetInvalidHostNeutralAgentSpawnCount() > 0;

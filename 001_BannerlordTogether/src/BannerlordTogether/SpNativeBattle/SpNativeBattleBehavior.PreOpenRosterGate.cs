@@ -130,7 +130,7 @@ namespace BannerlordTogether.SpNativeBattle
             // Re-wounds a host hero who was temporarily healed for spawning, if the mission never
             // got to do it.
             RestoreHostPreBattleWoundedState("restore:" + reason);
-            AgentSpawnBinder.F();
+            AgentSpawnBinder.OnCampaignStateRestored();
             DeploymentGate.ClearReadyGate(reason);
             NextHideoutIsAmbush = false;
             // While a mission is still running, the hideout LocationEncounter is left in place; it

@@ -649,7 +649,7 @@ namespace BannerlordTogether.SpNativeBattle
             string compositionFailure;
             // When this returns true, the composition is treated as invalid. Only an abort goes
             // out, and no roster or reward state is armed.
-            if (AgentSpawnBinder.A(out compositionFailure))
+            if (AgentSpawnBinder.HasInvalidComposition(out compositionFailure))
             {
                 DiagnosticLog2.WriteLine("[HOST SPNATIVE END] aborting BattleResult broadcast due to invalid host spawn composition: " + compositionFailure);
                 SpNativeBattleBehavior.BroadcastBattleAbort(CoopSession.SpNativeBattleId ?? "", "invalid host spawn composition");
