@@ -70,7 +70,7 @@ namespace Spectating
         /// Logs one side's party manifest: the party ids and, per party reference, its identity
         /// and roster counts.
         /// </summary>
-        internal static void A(
+        internal static void LogPartyManifest(
             string role,
             string battleId,
             string context,
@@ -101,7 +101,7 @@ namespace Spectating
         }
 
         /// <summary>Logs a party's roster counts as they stand now.</summary>
-        internal static void A(
+        internal static void LogPartyRoster(
             string role,
             string battleId,
             string context,

@@ -787,8 +787,8 @@ namespace TestCommands
 
 		internal static void ApplyCompositionManifest(SceneIdentityPacket packet, string context, PartyBase clientStandIn, PartyBase hostStandIn, PartyBase hideoutSettlementStandIn)
 		{
-			AgentTelemetry.A("CLIENT", packet.BattleId, context, "attacker", packet.AttackerPartyStringIds, packet.AttackerPartyRefs);
-			AgentTelemetry.A("CLIENT", packet.BattleId, context, "defender", packet.DefenderPartyStringIds, packet.DefenderPartyRefs);
+			AgentTelemetry.LogPartyManifest("CLIENT", packet.BattleId, context, "attacker", packet.AttackerPartyStringIds, packet.AttackerPartyRefs);
+			AgentTelemetry.LogPartyManifest("CLIENT", packet.BattleId, context, "defender", packet.DefenderPartyStringIds, packet.DefenderPartyRefs);
 			int attackerApplied = ClientSiegeSync.ApplySideManifest(packet.BattleId, packet.AttackerPartyStringIds, packet.AttackerPartyRefs, "attacker", context, clientStandIn, hostStandIn, hideoutSettlementStandIn);
 			int defenderApplied = ClientSiegeSync.ApplySideManifest(packet.BattleId, packet.DefenderPartyStringIds, packet.DefenderPartyRefs, "defender", context, clientStandIn, hostStandIn, hideoutSettlementStandIn);
 			int attackerRefs = (packet.AttackerPartyRefs != null) ? packet.AttackerPartyRefs.Length : 0;
@@ -960,7 +960,7 @@ namespace TestCommands
 						snapshot.TroopRosterHash ?? ""
 					})
 				}));
-				AgentTelemetry.A("CLIENT", battleId, context + ":after-apply", sideLabel, index, marker, party, "sourceHostHash=" + snapshot.TroopRosterHash);
+				AgentTelemetry.LogPartyRoster("CLIENT", battleId, context + ":after-apply", sideLabel, index, marker, party, "sourceHostHash=" + snapshot.TroopRosterHash);
 				return true;
 			}
 			catch (Exception ex)

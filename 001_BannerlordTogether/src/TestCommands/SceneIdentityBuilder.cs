@@ -188,8 +188,8 @@ namespace TestCommands
             global::Diagnostics.DiagnosticLog2.WriteLine("[HOST SPNATIVE] CompositionManifest battleId=" + e + " " +
                 $"attackerParties={attackerComposition.Length} attackerHealthy={attackerComposition.Sum(x => x.HealthyCount)} " +
                 $"defenderParties={defenderComposition.Length} defenderHealthy={defenderComposition.Sum(x => x.HealthyCount)}");
-            global::Spectating.AgentTelemetry.A("HOST", e, "build-send", "attacker", attackerManifest, attackerComposition);
-            global::Spectating.AgentTelemetry.A("HOST", e, "build-send", "defender", defenderManifest, defenderComposition);
+            global::Spectating.AgentTelemetry.LogPartyManifest("HOST", e, "build-send", "attacker", attackerManifest, attackerComposition);
+            global::Spectating.AgentTelemetry.LogPartyManifest("HOST", e, "build-send", "defender", defenderManifest, defenderComposition);
             return new SceneIdentityPacket
             {
                 BattleId = e,
