@@ -62,7 +62,7 @@ namespace BannerlordTogether
             _battleAttackerPartyIds.TryGetValue(battleId, out HashSet<string> attackerPartyIds);
             _battleDefenderPartyIds.TryGetValue(battleId, out HashSet<string> defenderPartyIds);
 
-            string[] selected = global::Diagnostics.CarryOverSelector.A(
+            string[] selected = global::Diagnostics.CarryOverSelector.GetOpposingSideCarryOverPartyIds(
                 playerPartyId,
                 attackerPartyIds,
                 defenderPartyIds,

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Diagnostics
 {
     /// <summary>
-    /// Both overloads return ids that are non-empty, unique, and neither the source nor a ghost. If
+    /// Both methods return ids that are non-empty, unique, and neither the source nor a ghost. If
     /// neither the source nor the anchor is on a side, they return an empty array.
     /// </summary>
     internal static class CarryOverSelector
@@ -22,7 +22,7 @@ namespace Diagnostics
             bool useAnchorSide,
             IEnumerable<string> ghostPartyIds = null)
         {
-            // Null inputs count as empty sets. This overload sends to the source's own side:
+            // Null inputs count as empty sets. This method sends to the source's own side:
             // source p1, attackers {p1,p2}, defenders {p3} gives [p2].
             var attackers = new HashSet<string>(attackerIds ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
             var defenders = new HashSet<string>(defenderIds ?? Enumerable.Empty<string>(), StringComparer.Ordinal);
@@ -83,11 +83,11 @@ namespace Diagnostics
         }
 
         /// <summary>
-        /// Unlike the overload above, a known source sends to the opposing side: source p1,
-        /// attackers {p1,p2}, defenders {p3} gives [p3]. The anchor fallback always uses the
-        /// anchor's own side.
+        /// Unlike GetSameSideFriendlyCarryOverPartyIds, a known source sends to the opposing side:
+        /// source p1, attackers {p1,p2}, defenders {p3} gives [p3]. The anchor fallback always uses
+        /// the anchor's own side.
         /// </summary>
-        public static string[] A(
+        public static string[] GetOpposingSideCarryOverPartyIds(
             string sourcePartyId,
             IEnumerable<string> attackerIds,
             IEnumerable<string> defenderIds,
