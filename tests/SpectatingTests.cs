@@ -66,9 +66,9 @@ namespace BannerlordTogether.Tests
             Assert.False(ClientGhostPolicy.AllowsLiveBattleStart(false, false));
             Assert.True(ClientGhostPolicy.IsSpectatorShellReady(false, true));
             Assert.False(ClientGhostPolicy.IsSpectatorShellReady(false, false));
-            Assert.True(ClientGhostPolicy.a(true, false));
-            Assert.False(ClientGhostPolicy.a(true, true));
-            Assert.False(ClientGhostPolicy.a(false, false));
+            Assert.True(ClientGhostPolicy.ShouldWaitForClientReady(true, false));
+            Assert.False(ClientGhostPolicy.ShouldWaitForClientReady(true, true));
+            Assert.False(ClientGhostPolicy.ShouldWaitForClientReady(false, false));
         }
 
         [Fact]

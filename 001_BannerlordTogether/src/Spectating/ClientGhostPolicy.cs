@@ -66,7 +66,7 @@ namespace Spectating
         /// Deployment start waits for the gameplay client's ready while deployment is delivered
         /// to gameplay clients.
         /// </summary>
-        internal static bool a(bool sendDeploymentToGameplayClients, bool clientReady)
+        internal static bool ShouldWaitForClientReady(bool sendDeploymentToGameplayClients, bool clientReady)
         {
             return sendDeploymentToGameplayClients && !clientReady;
         }

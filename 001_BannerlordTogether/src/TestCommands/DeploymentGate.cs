@@ -519,7 +519,7 @@ namespace TestCommands
         /// </summary>
         private static bool ShouldBlockStart()
         {
-            return global::Spectating.ClientGhostPolicy.a(DeploymentGate.sendDeploymentToGameplayClients, DeploymentGate.clientReady) || DeploymentGate.HasMissingPeers();
+            return global::Spectating.ClientGhostPolicy.ShouldWaitForClientReady(DeploymentGate.sendDeploymentToGameplayClients, DeploymentGate.clientReady) || DeploymentGate.HasMissingPeers();
         }
 
         public static void RegisterExpectedPeer(int peerId, string reason)
