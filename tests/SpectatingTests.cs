@@ -83,10 +83,10 @@ namespace BannerlordTogether.Tests
             // "b": fully arrived. "c" was never offered.
             List<TroopChoice> missing = TroopChoiceBuilder.A(preOpen, rightOnClose, live, offer);
             TroopChoice a = Assert.Single(missing);
-            Assert.Equal(("a", 3, 1), (a.A(), a.b(), a.B()));
+            Assert.Equal(("a", 3, 1), (a.TroopId(), a.Count(), a.WoundedCount()));
 
             List<TroopChoice> nothingArrived = TroopChoiceBuilder.A(preOpen, rightOnClose, new Dictionary<string, TroopHeadCount>(), offer);
-            Assert.Equal(new[] { ("a", 4, 1), ("b", 2, 0) }, nothingArrived.Select(c => (c.A(), c.b(), c.B())));
+            Assert.Equal(new[] { ("a", 4, 1), ("b", 2, 0) }, nothingArrived.Select(c => (c.TroopId(), c.Count(), c.WoundedCount())));
             Assert.Empty(TroopChoiceBuilder.A(preOpen, rightOnClose, live, null));
         }
 

@@ -1570,22 +1570,22 @@ namespace Spectating
             var added = 0;
             foreach (var choice in choices)
             {
-                if (choice.b() <= 0 || string.IsNullOrWhiteSpace(choice.A()))
+                if (choice.Count() <= 0 || string.IsNullOrWhiteSpace(choice.TroopId()))
                     continue;
 
-                var troop = MBObjectManager.Instance.GetObject<CharacterObject>(choice.A());
+                var troop = MBObjectManager.Instance.GetObject<CharacterObject>(choice.TroopId());
                 if (troop == null || troop.IsHero)
                     continue;
 
                 target.AddToCounts(
                     troop,
-                    choice.b(),
+                    choice.Count(),
                     false,
-                    choice.B(),
+                    choice.WoundedCount(),
                     0,
                     true,
                     -1);
-                added += choice.b();
+                added += choice.Count();
             }
 
             target.RemoveZeroCounts();
@@ -1640,7 +1640,7 @@ namespace Spectating
                 offer);
             var total = 0;
             foreach (var choice in choices)
-                total += choice.b();
+                total += choice.Count();
             return total;
         }
 

@@ -15,19 +15,19 @@ namespace Spectating
         }
 
         /// <summary>Troop character string id.</summary>
-        public string A()
+        public string TroopId()
         {
             return troopId;
         }
 
         /// <summary>Number of troops, wounded included.</summary>
-        public int b()
+        public int Count()
         {
             return count;
         }
 
         /// <summary>How many of them are wounded.</summary>
-        public int B()
+        public int WoundedCount()
         {
             return woundedCount;
         }
