@@ -81,13 +81,13 @@ namespace BannerlordTogether.Tests
 
             // "a": 6 taken, capped at the 4 offered (1 wounded); 1 healthy already arrived.
             // "b": fully arrived. "c" was never offered.
-            List<TroopChoice> missing = TroopChoiceBuilder.A(preOpen, rightOnClose, live, offer);
+            List<TroopChoice> missing = TroopChoiceBuilder.BuildMissingChoices(preOpen, rightOnClose, live, offer);
             TroopChoice a = Assert.Single(missing);
             Assert.Equal(("a", 3, 1), (a.TroopId(), a.Count(), a.WoundedCount()));
 
-            List<TroopChoice> nothingArrived = TroopChoiceBuilder.A(preOpen, rightOnClose, new Dictionary<string, TroopHeadCount>(), offer);
+            List<TroopChoice> nothingArrived = TroopChoiceBuilder.BuildMissingChoices(preOpen, rightOnClose, new Dictionary<string, TroopHeadCount>(), offer);
             Assert.Equal(new[] { ("a", 4, 1), ("b", 2, 0) }, nothingArrived.Select(c => (c.TroopId(), c.Count(), c.WoundedCount())));
-            Assert.Empty(TroopChoiceBuilder.A(preOpen, rightOnClose, live, null));
+            Assert.Empty(TroopChoiceBuilder.BuildMissingChoices(preOpen, rightOnClose, live, null));
         }
 
         [Fact]

@@ -1539,12 +1539,12 @@ namespace Spectating
 
             // Troops the player moved to their side but that are not in the live roster are added
             // back here. This covers screens that close without committing.
-            var missingMembers = TroopChoiceBuilder.A(
+            var missingMembers = TroopChoiceBuilder.BuildMissingChoices(
                 session.preMemberCounts,
                 rightMembersOnCloseMap,
                 liveMembersOnClose,
                 session.chosenMemberCounts);
-            var missingPrisoners = TroopChoiceBuilder.A(
+            var missingPrisoners = TroopChoiceBuilder.BuildMissingChoices(
                 session.prePrisonerCounts,
                 rightPrisonersOnCloseMap,
                 livePrisonersOnClose,
@@ -1633,7 +1633,7 @@ namespace Spectating
             Dictionary<string, TroopHeadCount> rightOnClose,
             Dictionary<string, TroopHeadCount> offer)
         {
-            var choices = TroopChoiceBuilder.A(
+            var choices = TroopChoiceBuilder.BuildMissingChoices(
                 preOpen,
                 rightOnClose,
                 new Dictionary<string, TroopHeadCount>(StringComparer.Ordinal),

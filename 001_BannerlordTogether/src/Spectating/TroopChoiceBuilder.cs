@@ -11,7 +11,7 @@ namespace Spectating
         /// already gained over that same baseline counts as applied; the rest is returned. With an
         /// empty live map the result is the whole choice.
         /// </summary>
-        public static List<TroopChoice> A(
+        public static List<TroopChoice> BuildMissingChoices(
             Dictionary<string, TroopHeadCount> preOpen,
             Dictionary<string, TroopHeadCount> rightOnClose,
             Dictionary<string, TroopHeadCount> live,
