@@ -1624,7 +1624,7 @@ namespace Spectating
 
             var sum = 0;
             foreach (var count in counts.Values)
-                sum += count.B();
+                sum += count.Total();
             return sum;
         }
 

@@ -27,9 +27,9 @@ namespace Spectating
                 var right = Get(rightOnClose, entry.Key);
                 var now = Get(live, entry.Key);
 
-                int chosen = Math.Min(Math.Max(0, right.B() - pre.B()), entry.Value.B());
+                int chosen = Math.Min(Math.Max(0, right.Total() - pre.Total()), entry.Value.Total());
                 int chosenWounded = Math.Min(Math.Max(0, right.Wounded - pre.Wounded), Math.Min(entry.Value.Wounded, chosen));
-                int applied = Math.Min(Math.Max(0, now.B() - pre.B()), chosen);
+                int applied = Math.Min(Math.Max(0, now.Total() - pre.Total()), chosen);
                 int appliedWounded = Math.Min(Math.Max(0, now.Wounded - pre.Wounded), chosenWounded);
 
                 int missing = chosen - applied;

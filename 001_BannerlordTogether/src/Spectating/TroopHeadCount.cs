@@ -14,7 +14,7 @@ namespace Spectating
         public int Wounded { get; }
 
         /// <summary>Total head count, healthy plus wounded.</summary>
-        public int B()
+        public int Total()
         {
             return Healthy + Wounded;
         }
