@@ -1,23 +1,23 @@
 namespace TestCommands
 {
     /// <summary>
-    /// One controlled-body hit: attacker and victim host indices (Nt, NU), damage type (Nu),
-    /// mission time (Nv) and damage.
+    /// One controlled-body hit: attacker and victim host indices, damage type, mission time and
+    /// damage.
     /// </summary>
     internal readonly struct BodyHitRecord
     {
-        public readonly ushort Nt;
-        public readonly ushort NU;
-        public readonly byte Nu;
-        public readonly float Nv;
+        public readonly ushort AttackerHostIndex;
+        public readonly ushort VictimHostIndex;
+        public readonly byte DamageType;
+        public readonly float MissionTime;
         public readonly int InflictedDamage;
 
         public BodyHitRecord(ushort attackerHostIndex, ushort victimHostIndex, byte damageType, float missionTime, int inflictedDamage)
         {
-            Nt = attackerHostIndex;
-            NU = victimHostIndex;
-            Nu = damageType;
-            Nv = missionTime;
+            AttackerHostIndex = attackerHostIndex;
+            VictimHostIndex = victimHostIndex;
+            DamageType = damageType;
+            MissionTime = missionTime;
             InflictedDamage = inflictedDamage;
         }
     }

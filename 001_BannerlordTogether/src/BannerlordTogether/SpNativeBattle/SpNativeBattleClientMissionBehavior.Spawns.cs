@@ -1038,10 +1038,10 @@ namespace BannerlordTogether.SpNativeBattle
                 float now)
             {
                 return record.InflictedDamage > 0
-                    && record.Nt == attackerHostIndex
-                    && record.NU == victimHostIndex
-                    && record.Nu == damageType
-                    && Math.Abs(now - record.Nv) <= PvpReactionDuplicateSuppressSeconds;
+                    && record.AttackerHostIndex == attackerHostIndex
+                    && record.VictimHostIndex == victimHostIndex
+                    && record.DamageType == damageType
+                    && Math.Abs(now - record.MissionTime) <= PvpReactionDuplicateSuppressSeconds;
             }
         }
     }

@@ -592,10 +592,10 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (!BodyHitMatcher.IsRecentLocalControlledBodyHit(
                     _lastAppliedHostControlledBodyHit,
-                    hitRecord.Nt,
-                    hitRecord.NU,
-                    hitRecord.Nu,
-                    hitRecord.Nv))
+                    hitRecord.AttackerHostIndex,
+                    hitRecord.VictimHostIndex,
+                    hitRecord.DamageType,
+                    hitRecord.MissionTime))
             {
                 return false;
             }
@@ -612,7 +612,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _authoritativeHealthByAgent[victim] = restoreHealth;
                 DiagnosticLog2.WriteLine(
                     "[CLIENT SPNATIVE CONTROLLED-BLOW] suppressed duplicate local controlled-body hit after host blow " +
-                    $"attackerHostIdx={hitRecord.Nt} victimHostIdx={hitRecord.NU} " +
+                    $"attackerHostIdx={hitRecord.AttackerHostIndex} victimHostIdx={hitRecord.VictimHostIndex} " +
                     $"damage={blow.InflictedDamage} healthAfterLocal={healthAfterLocalHit:F1}/{victim.HealthLimit:F1} " +
                     $"restoreHealth={restoreHealth:F1}");
                 return true;
