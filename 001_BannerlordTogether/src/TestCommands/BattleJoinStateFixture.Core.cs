@@ -183,7 +183,7 @@ namespace TestCommands
         /// <summary>
         /// Writes a marker line to this peer's BT log; later probes count the lines after it.
         /// </summary>
-        internal static OperationStatus K(string marker)
+        internal static OperationStatus WriteLogMarker(string marker)
         {
             if (string.IsNullOrEmpty(marker))
                 return Fail("empty log marker");

@@ -19,7 +19,7 @@ namespace TestCommands
             switch (packet.Key)
             {
                 case "write_bt_log_marker":
-                    observed = K(packet.AuxValue);
+                    observed = WriteLogMarker(packet.AuxValue);
                     error = observed.FailureReason;
                     return observed.Success;
                 case "cleanup_player_map_event":

@@ -563,7 +563,7 @@ namespace BannerlordTogether.Testing
                     // The ordinal comparison against "marked" is the only success test. Any other
                     // status counts as a failure, and LT and Lt are reported as the actual value
                     // and the error.
-                    OperationStatus marked = BattleJoinStateFixture.K(marker);
+                    OperationStatus marked = BattleJoinStateFixture.WriteLogMarker(marker);
                     if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                     {
                         Host.RecordPass(
@@ -862,7 +862,7 @@ namespace BannerlordTogether.Testing
                         Key = "write_bt_log_marker",
                         ExpectedString = "marked",
                     };
-                    OperationStatus marked = BattleJoinStateFixture.K(marker);
+                    OperationStatus marked = BattleJoinStateFixture.WriteLogMarker(marker);
                     if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                     {
                         Host.RecordPass(
@@ -989,7 +989,7 @@ namespace BannerlordTogether.Testing
                     Prefix,
                     target.SettlementId
                 );
-                OperationStatus marked = BattleJoinStateFixture.K(marker);
+                OperationStatus marked = BattleJoinStateFixture.WriteLogMarker(marker);
                 if (string.Equals(marked.RawValue, "marked", StringComparison.Ordinal))
                 {
                     Host.RecordPass(
