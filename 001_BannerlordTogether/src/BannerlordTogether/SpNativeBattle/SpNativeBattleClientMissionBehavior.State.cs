@@ -247,7 +247,7 @@ namespace BannerlordTogether.SpNativeBattle
             null);
 
         /// <summary>IsHostOwnedCompanionAgent guarded by null and activity checks.</summary>
-        private bool brk(Agent agent)
+        private bool IsActiveHostOwnedCompanionAgent(Agent agent)
         {
             // The null check has to come before IsActive, and the activity check has to come
             // before the companion lookup, so inactive agents never reach
