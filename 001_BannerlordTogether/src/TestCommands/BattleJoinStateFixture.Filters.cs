@@ -27,45 +27,45 @@ namespace TestCommands {
 			public Func<Hero, KeyValuePair<Hero, Settlement>> heroPairSelector;
 			public Func<MobileParty, KeyValuePair<MobileParty, Settlement>> partyPairSelector;
 
-			internal KeyValuePair<Hero, Settlement> PairHeroWithSettlement(Hero at) {
-				return new KeyValuePair<Hero, Settlement>(at, (Settlement)heroSettlementField.GetValue(at));
+			internal KeyValuePair<Hero, Settlement> PairHeroWithSettlement(Hero hero) {
+				return new KeyValuePair<Hero, Settlement>(hero, (Settlement)heroSettlementField.GetValue(hero));
 			}
 
-			internal KeyValuePair<MobileParty, Settlement> PairPartyWithSettlement(MobileParty at) {
-				return new KeyValuePair<MobileParty, Settlement>(at, (Settlement)partySettlementField.GetValue(at));
+			internal KeyValuePair<MobileParty, Settlement> PairPartyWithSettlement(MobileParty party) {
+				return new KeyValuePair<MobileParty, Settlement>(party, (Settlement)partySettlementField.GetValue(party));
 			}
 		}
 
 		private sealed class SettlementOccupantFilter {
 			public Settlement targetSettlement;
 
-			internal bool IsHeroAtSettlement(Hero at) {
-				return at != null && at.CurrentSettlement == targetSettlement;
+			internal bool IsHeroAtSettlement(Hero hero) {
+				return hero != null && hero.CurrentSettlement == targetSettlement;
 			}
 
-			internal bool IsPartyAtSettlement(MobileParty at) {
+			internal bool IsPartyAtSettlement(MobileParty party) {
 				// The main party and parties without a leader hero never count as occupants.
-				return at != null && !at.IsMainParty && at.LeaderHero != null && at.CurrentSettlement == targetSettlement;
+				return party != null && !party.IsMainParty && party.LeaderHero != null && party.CurrentSettlement == targetSettlement;
 			}
 		}
 
 		private sealed class ClanProbeContext {
 			public Clan excludedClan;
 
-			internal bool IsRivalTownOrCastle(Settlement at) {
-				if (at?.Town != null && (at.IsTown || at.IsCastle)) {
+			internal bool IsRivalTownOrCastle(Settlement settlement) {
+				if (settlement?.Town != null && (settlement.IsTown || settlement.IsCastle)) {
 					// Only towns and castles held by a non-player clan other than excludedClan
 					// qualify; that clan's kingdom must still exist with a ruling clan, and the
 					// settlement must be free of siege, raid and any map event.
-					if (at.OwnerClan != null && at.OwnerClan != Clan.PlayerClan && at.OwnerClan != excludedClan && at.OwnerClan.Kingdom != null && at.OwnerClan.Kingdom.RulingClan != null && !at.OwnerClan.Kingdom.IsEliminated && at.SiegeEvent == null && !at.IsUnderSiege && !at.IsUnderRaid) {
-						return at.Party?.MapEvent == null;
+					if (settlement.OwnerClan != null && settlement.OwnerClan != Clan.PlayerClan && settlement.OwnerClan != excludedClan && settlement.OwnerClan.Kingdom != null && settlement.OwnerClan.Kingdom.RulingClan != null && !settlement.OwnerClan.Kingdom.IsEliminated && settlement.SiegeEvent == null && !settlement.IsUnderSiege && !settlement.IsUnderRaid) {
+						return settlement.Party?.MapEvent == null;
 					}
 				}
 				return false;
 			}
 
-			internal bool IsExcludedClanOutcome(SettlementClaimantDecision.ClanAsDecisionOutcome at) {
-				return at.Clan == excludedClan;
+			internal bool IsExcludedClanOutcome(SettlementClaimantDecision.ClanAsDecisionOutcome outcome) {
+				return outcome.Clan == excludedClan;
 			}
 		}
 
@@ -73,15 +73,15 @@ namespace TestCommands {
 			public string targetPartyId;
 			public string leaderOrOwnerId;
 
-			internal bool IsPartyWithTargetId(MobileParty at) {
-				return at.StringId == targetPartyId;
+			internal bool IsPartyWithTargetId(MobileParty party) {
+				return party.StringId == targetPartyId;
 			}
 
-			internal bool IsPartyLedOrOwnedBy(MobileParty at) {
+			internal bool IsPartyLedOrOwnedBy(MobileParty party) {
 				// The leader hero is tested first; LordPartyComponent ownership is the fallback
 				// for parties whose leader does not match.
-				if (!(at.LeaderHero?.StringId == leaderOrOwnerId)) {
-					return (at.PartyComponent as LordPartyComponent)?.Owner?.StringId == leaderOrOwnerId;
+				if (!(party.LeaderHero?.StringId == leaderOrOwnerId)) {
+					return (party.PartyComponent as LordPartyComponent)?.Owner?.StringId == leaderOrOwnerId;
 				}
 				return true;
 			}
@@ -90,18 +90,18 @@ namespace TestCommands {
 		private sealed class ActivePartyFilter {
 			public MobileParty comparedParty;
 
-			internal bool IsSameParty(MobileParty at) {
+			internal bool IsSameParty(MobileParty party) {
 				// Matching by StringId as well as reference also accepts a different object
 				// instance that stands for the same party.
-				return at == comparedParty || at.StringId == comparedParty.StringId;
+				return party == comparedParty || party.StringId == comparedParty.StringId;
 			}
 		}
 
 		private sealed class ClanFilterContext {
 			public TestCommandPacket commandPacket;
 
-			internal bool IsClanWithTargetId(Clan at) {
-				return at.StringId == commandPacket.TargetId;
+			internal bool IsClanWithTargetId(Clan clan) {
+				return clan.StringId == commandPacket.TargetId;
 			}
 		}
 
@@ -110,34 +110,34 @@ namespace TestCommands {
 			public string leaderId;
 			public string villageSettlementId;
 
-			internal bool IsPartyWithId(MobileParty at) {
-				return at.StringId == partyId;
+			internal bool IsPartyWithId(MobileParty party) {
+				return party.StringId == partyId;
 			}
 
-			internal bool IsLeaderWithId(MobileParty at) {
-				return at.LeaderHero?.StringId == leaderId;
+			internal bool IsLeaderWithId(MobileParty party) {
+				return party.LeaderHero?.StringId == leaderId;
 			}
 
-			internal bool IsVillagerPartyInSettlement(MobileParty at) {
+			internal bool IsVillagerPartyInSettlement(MobileParty party) {
 				// Parties that are not villager parties yield null here and so never match, unless
 				// villageSettlementId is itself null.
-				return (at.PartyComponent as VillagerPartyComponent)?.Village.Settlement.StringId == villageSettlementId;
+				return (party.PartyComponent as VillagerPartyComponent)?.Village.Settlement.StringId == villageSettlementId;
 			}
 		}
 
 		private sealed class SinglePartyIdMatcher {
 			public string partyStringId;
 
-			internal bool IsPartyWithStringId(MobileParty at) {
-				return at.StringId == partyStringId;
+			internal bool IsPartyWithStringId(MobileParty party) {
+				return party.StringId == partyStringId;
 			}
 		}
 
 		private sealed class SettlementGateDistanceSelector {
 			public MobileParty referenceParty;
 
-			internal float DistanceSquaredToGate(Settlement at) {
-				return at.GatePosition.DistanceSquared(referenceParty.Position);
+			internal float DistanceSquaredToGate(Settlement settlement) {
+				return settlement.GatePosition.DistanceSquared(referenceParty.Position);
 			}
 		}
 
@@ -145,23 +145,23 @@ namespace TestCommands {
 			public Vec2 origin;
 			public MobileParty referenceParty;
 
-			internal float DistanceSquaredFromOrigin(MobileParty at) {
-				return at.Position.ToVec2().DistanceSquared(origin);
+			internal float DistanceSquaredFromOrigin(MobileParty party) {
+				return party.Position.ToVec2().DistanceSquared(origin);
 			}
 
-			internal bool IsAtWarWithReference(MobileParty at) {
-				return FactionManager.IsAtWarAgainstFaction(at.MapFaction, referenceParty.MapFaction);
+			internal bool IsAtWarWithReference(MobileParty party) {
+				return FactionManager.IsAtWarAgainstFaction(party.MapFaction, referenceParty.MapFaction);
 			}
 
-			internal bool IsUnattachedAvailableParty(MobileParty at) {
+			internal bool IsUnattachedAvailableParty(MobileParty party) {
 				// A candidate opponent must be a free, active, non-main party outside settlements,
 				// battles, armies and sieges that has at least one troop and is not tracked,
 				// excluded or a ghost party; a null StringId is checked as an empty string.
-				if (at != null && at != referenceParty && at != MobileParty.MainParty && !at.IsMainParty && at.IsActive && at.Party != null && at.Party.IsActive && at.CurrentSettlement == null && at.MapEvent == null && at.Party.MapEventSide == null && at.Army == null && at.AttachedTo == null) {
-					if ((at.AttachedParties?.Count ?? 0) == 0 && at.BesiegedSettlement == null && at.BesiegerCamp == null) {
-						if (!BattleMembership.IsTrackedParty(at.StringId ?? "")) {
-							if (!BattleMembership.IsExcluded(at.StringId ?? "") && at.MemberRoster.TotalManCount > 0) {
-								return !CoopSession.GhostPartyIds.Contains(at.StringId ?? "");
+				if (party != null && party != referenceParty && party != MobileParty.MainParty && !party.IsMainParty && party.IsActive && party.Party != null && party.Party.IsActive && party.CurrentSettlement == null && party.MapEvent == null && party.Party.MapEventSide == null && party.Army == null && party.AttachedTo == null) {
+					if ((party.AttachedParties?.Count ?? 0) == 0 && party.BesiegedSettlement == null && party.BesiegerCamp == null) {
+						if (!BattleMembership.IsTrackedParty(party.StringId ?? "")) {
+							if (!BattleMembership.IsExcluded(party.StringId ?? "") && party.MemberRoster.TotalManCount > 0) {
+								return !CoopSession.GhostPartyIds.Contains(party.StringId ?? "");
 							}
 						}
 					}
@@ -173,13 +173,13 @@ namespace TestCommands {
 		private sealed class KingdomIdPairMatcher {
 			public string[] allowedKingdomIds;
 
-			internal bool MatchesFirstKingdomId(Kingdom at) {
+			internal bool MatchesFirstKingdomId(Kingdom kingdom) {
 				// allowedKingdomIds must hold at least two entries, or the second matcher throws.
-				return at.StringId == allowedKingdomIds[0];
+				return kingdom.StringId == allowedKingdomIds[0];
 			}
 
-			internal bool MatchesSecondKingdomId(Kingdom at) {
-				return at.StringId == allowedKingdomIds[1];
+			internal bool MatchesSecondKingdomId(Kingdom kingdom) {
+				return kingdom.StringId == allowedKingdomIds[1];
 			}
 		}
 
@@ -187,9 +187,9 @@ namespace TestCommands {
 			public Agent excludedAgent;
 			public SpNativeBattleClientMissionBehavior clientBehavior;
 
-			internal bool IsClientOwnedHeroAgent(Agent at) {
-				if (at != null && at != excludedAgent && at.IsActive() && !at.IsMount && clientBehavior.IsClientOwned(at)) {
-					return (at.Character as CharacterObject)?.HeroObject != null;
+			internal bool IsClientOwnedHeroAgent(Agent agent) {
+				if (agent != null && agent != excludedAgent && agent.IsActive() && !agent.IsMount && clientBehavior.IsClientOwned(agent)) {
+					return (agent.Character as CharacterObject)?.HeroObject != null;
 				}
 				return false;
 			}
@@ -198,9 +198,9 @@ namespace TestCommands {
 		private sealed class HostCompanionScanState {
 			public SpNativeBattleClientMissionBehavior hostBehavior;
 
-			internal bool IsHostOwnedHeroAgent(Agent at) {
-				if (at != null && at.IsActive() && !at.IsMount && hostBehavior.IsHostOwnedCompanionAgent(at)) {
-					return (at.Character as CharacterObject)?.HeroObject != null;
+			internal bool IsHostOwnedHeroAgent(Agent agent) {
+				if (agent != null && agent.IsActive() && !agent.IsMount && hostBehavior.IsHostOwnedCompanionAgent(agent)) {
+					return (agent.Character as CharacterObject)?.HeroObject != null;
 				}
 				return false;
 			}
@@ -209,98 +209,98 @@ namespace TestCommands {
 		private sealed class OppositeGenderHeroFilter {
 			public Hero referenceHero;
 
-			internal bool HasOppositeGender(Hero at) {
-				return at.IsFemale != referenceHero.IsFemale;
+			internal bool HasOppositeGender(Hero hero) {
+				return hero.IsFemale != referenceHero.IsFemale;
 			}
 		}
 
 		private sealed class EligibleSuitorFilter {
 			public Hero referenceHero;
 
-			internal bool IsEligibleOppositeGenderLord(Hero at) {
-				return at != null && !at.IsHumanPlayerCharacter && at.Clan != null && at.Clan != Clan.PlayerClan && !RemoteClanSync.IsRemoteKey(at.Clan.StringId) && at.Spouse == null && at.IsLord && at.GovernorOf == null && at.PartyBelongedTo == null && at.PartyBelongedToAsPrisoner == null && at.IsFemale != referenceHero.IsFemale;
+			internal bool IsEligibleOppositeGenderLord(Hero hero) {
+				return hero != null && !hero.IsHumanPlayerCharacter && hero.Clan != null && hero.Clan != Clan.PlayerClan && !RemoteClanSync.IsRemoteKey(hero.Clan.StringId) && hero.Spouse == null && hero.IsLord && hero.GovernorOf == null && hero.PartyBelongedTo == null && hero.PartyBelongedToAsPrisoner == null && hero.IsFemale != referenceHero.IsFemale;
 			}
 		}
 
 		private sealed class EligiblePartyLeaderFilter {
 			public Hero referenceHero;
 
-			internal bool IsEligiblePartyLeaderOppositeGender(Hero at) {
-				return at != null && !at.IsHumanPlayerCharacter && at.Clan != null && at.Clan != Clan.PlayerClan && !RemoteClanSync.IsRemoteKey(at.Clan.StringId) && at.Spouse == null && at.IsLord && at.IsFemale != referenceHero.IsFemale && at.PartyBelongedTo != null && at.PartyBelongedTo.LeaderHero == at;
+			internal bool IsEligiblePartyLeaderOppositeGender(Hero hero) {
+				return hero != null && !hero.IsHumanPlayerCharacter && hero.Clan != null && hero.Clan != Clan.PlayerClan && !RemoteClanSync.IsRemoteKey(hero.Clan.StringId) && hero.Spouse == null && hero.IsLord && hero.IsFemale != referenceHero.IsFemale && hero.PartyBelongedTo != null && hero.PartyBelongedTo.LeaderHero == hero;
 			}
 		}
 
 		private sealed class FixtureClosure {
 			public string heroId;
 
-			internal bool HasHeroId(Hero at) {
-				return string.Equals(at.StringId, heroId, StringComparison.Ordinal);
+			internal bool HasHeroId(Hero hero) {
+				return string.Equals(hero.StringId, heroId, StringComparison.Ordinal);
 			}
 		}
 
 		private sealed class CompletionClosure {
 			public string heroStringId;
 
-			internal bool HasHeroStringId(Hero at) {
-				return string.Equals(at.StringId, heroStringId, StringComparison.Ordinal);
+			internal bool HasHeroStringId(Hero hero) {
+				return string.Equals(hero.StringId, heroStringId, StringComparison.Ordinal);
 			}
 		}
 
 		private sealed class KingdomClosure {
 			public string kingdomId;
 
-			internal bool IsKingdomWithId(Kingdom at) {
-				return string.Equals(at.StringId, kingdomId, StringComparison.Ordinal);
+			internal bool IsKingdomWithId(Kingdom kingdom) {
+				return string.Equals(kingdom.StringId, kingdomId, StringComparison.Ordinal);
 			}
 		}
 
 		private sealed class CaravanClosure {
 			public LayerKind targetOwner;
 
-			internal bool IsCaravanOrWarPartyOf(WorldPartyRegistry.RegistryEntry at) {
-				return at.Authority == targetOwner && (at.Kind == WorldPartyKind.Caravan || at.Kind == WorldPartyKind.WarParty);
+			internal bool IsCaravanOrWarPartyOf(WorldPartyRegistry.RegistryEntry entry) {
+				return entry.Authority == targetOwner && (entry.Kind == WorldPartyKind.Caravan || entry.Kind == WorldPartyKind.WarParty);
 			}
 		}
 
 		private sealed class KingdomServiceContext {
 			public Clan ownerClan;
 
-			internal bool IsOtherActiveKingdom(Kingdom at) {
+			internal bool IsOtherActiveKingdom(Kingdom kingdom) {
 				// Excludes the owner clan's own kingdom and any kingdom whose ruling clan is the
 				// owner clan, besides eliminated kingdoms and kingdoms without an id.
-				return at != null && !at.IsEliminated && !string.IsNullOrEmpty(at.StringId) && at != ownerClan.Kingdom && at.RulingClan != ownerClan;
+				return kingdom != null && !kingdom.IsEliminated && !string.IsNullOrEmpty(kingdom.StringId) && kingdom != ownerClan.Kingdom && kingdom.RulingClan != ownerClan;
 			}
 		}
 
 		private sealed class ClanIdMatcher {
 			public string clanId;
 
-			internal bool HasClanId(Clan at) {
-				return string.Equals(at.StringId ?? "", clanId, StringComparison.Ordinal);
+			internal bool HasClanId(Clan clan) {
+				return string.Equals(clan.StringId ?? "", clanId, StringComparison.Ordinal);
 			}
 		}
 
 		private sealed class WorkshopOwnerFilter {
 			public Workshop workshop;
 
-			internal bool IsNotWorkshopOwner(Hero at) {
-				return at != null && at != workshop.Owner;
+			internal bool IsNotWorkshopOwner(Hero hero) {
+				return hero != null && hero != workshop.Owner;
 			}
 		}
 
 		private sealed class GhostHeroSearch {
 			public string heroId;
 
-			internal bool IsHeroWithId(Hero at) {
-				if (at != null) {
-					return string.Equals(at.StringId ?? "", heroId, StringComparison.Ordinal);
+			internal bool IsHeroWithId(Hero hero) {
+				if (hero != null) {
+					return string.Equals(hero.StringId ?? "", heroId, StringComparison.Ordinal);
 				}
 				return false;
 			}
 
-			internal bool IsHeroIdMatch(Hero at) {
-				if (at != null) {
-					return string.Equals(at.StringId ?? "", heroId, StringComparison.Ordinal);
+			internal bool IsHeroIdMatch(Hero hero) {
+				if (hero != null) {
+					return string.Equals(hero.StringId ?? "", heroId, StringComparison.Ordinal);
 				}
 				return false;
 			}
@@ -310,22 +310,22 @@ namespace TestCommands {
 			public EncyclopediaPage encyclopediaPage;
 			public Clan clan;
 
-			internal bool IsValidEncyclopediaHero(Hero at) {
+			internal bool IsValidEncyclopediaHero(Hero hero) {
 				// With no encyclopedia page every hero counts as valid.
-				return encyclopediaPage?.IsValidEncyclopediaItem(at) ?? true;
+				return encyclopediaPage?.IsValidEncyclopediaItem(hero) ?? true;
 			}
 
-			internal bool IsNotClanLeader(Hero at) {
-				return at != clan.Leader;
+			internal bool IsNotClanLeader(Hero hero) {
+				return hero != clan.Leader;
 			}
 		}
 
 		private sealed class HeroIdFilter {
 			public string heroId;
 
-			internal bool IsHeroWithStringId(Hero at) {
-				if (at != null) {
-					return string.Equals(at.StringId ?? "", heroId, StringComparison.Ordinal);
+			internal bool IsHeroWithStringId(Hero hero) {
+				if (hero != null) {
+					return string.Equals(hero.StringId ?? "", heroId, StringComparison.Ordinal);
 				}
 				return false;
 			}
@@ -334,17 +334,17 @@ namespace TestCommands {
 		private sealed class CompanionNameFormatter {
 			public bool useFullName;
 
-			internal string GetHeroDisplayName(Hero at) {
-				return DescribeHeroState(at, useFullName);
+			internal string GetHeroDisplayName(Hero hero) {
+				return DescribeHeroState(hero, useFullName);
 			}
 		}
 
 		private sealed class CompanionNameFilter {
 			public string heroName;
 
-			internal bool HasHeroName(Hero at) {
-				if (at != null) {
-					return string.Equals(at.Name?.ToString() ?? "", heroName, StringComparison.Ordinal);
+			internal bool HasHeroName(Hero hero) {
+				if (hero != null) {
+					return string.Equals(hero.Name?.ToString() ?? "", heroName, StringComparison.Ordinal);
 				}
 				return false;
 			}
@@ -354,9 +354,9 @@ namespace TestCommands {
 			public string heroName;
 			public Func<Hero, bool> fallbackHeroFilter;
 
-			internal bool HasHeroNameMatching(Hero at) {
-				if (at != null) {
-					return string.Equals(at.Name?.ToString() ?? "", heroName, StringComparison.Ordinal);
+			internal bool HasHeroNameMatching(Hero hero) {
+				if (hero != null) {
+					return string.Equals(hero.Name?.ToString() ?? "", heroName, StringComparison.Ordinal);
 				}
 				return false;
 			}
@@ -365,32 +365,32 @@ namespace TestCommands {
 		private sealed class HeroLookupContext {
 			public Hero leaderHero;
 
-			internal bool IsActiveNonMainPartyLedBy(MobileParty at) {
-				return at?.IsActive == true && at.LeaderHero == leaderHero && at != MobileParty.MainParty;
+			internal bool IsActiveNonMainPartyLedBy(MobileParty party) {
+				return party?.IsActive == true && party.LeaderHero == leaderHero && party != MobileParty.MainParty;
 			}
 		}
 
 		private sealed class HeroLookupState {
 			public Hero leaderHero;
 
-			internal bool IsActiveNonMainPartyOfLeader(MobileParty at) {
-				return at?.IsActive == true && at.LeaderHero == leaderHero && at != MobileParty.MainParty;
+			internal bool IsActiveNonMainPartyOfLeader(MobileParty party) {
+				return party?.IsActive == true && party.LeaderHero == leaderHero && party != MobileParty.MainParty;
 			}
 		}
 
 		private sealed class CaravanOwnerFilter {
 			public LayerKind ownerFaction;
 
-			internal bool IsCaravanOwnedBy(WorldPartyRegistry.RegistryEntry at) {
-				return at.Kind == WorldPartyKind.Caravan && at.Authority == ownerFaction;
+			internal bool IsCaravanOwnedBy(WorldPartyRegistry.RegistryEntry entry) {
+				return entry.Kind == WorldPartyKind.Caravan && entry.Authority == ownerFaction;
 			}
 		}
 
 		private sealed class OwnerPartyFilterAlt {
 			public LayerKind ownerFaction;
 
-			internal bool IsWarPartyOwnedBy(WorldPartyRegistry.RegistryEntry at) {
-				return at.Kind == WorldPartyKind.WarParty && at.Authority == ownerFaction;
+			internal bool IsWarPartyOwnedBy(WorldPartyRegistry.RegistryEntry entry) {
+				return entry.Kind == WorldPartyKind.WarParty && entry.Authority == ownerFaction;
 			}
 		}
 
@@ -398,21 +398,21 @@ namespace TestCommands {
 			public MobileParty referenceParty;
 			public Func<CaravanPartyComponent, bool> caravanMatchPredicate;
 
-			internal bool HasMatchingCaravanOwned(Hero at) {
-				if (at.OwnedCaravans != null) {
+			internal bool HasMatchingCaravanOwned(Hero hero) {
+				if (hero.OwnedCaravans != null) {
 					// The caravan predicate is built once and cached in caravanMatchPredicate, so
 					// repeated Any calls reuse the same delegate.
-					return at.OwnedCaravans.Any(caravanMatchPredicate ?? (caravanMatchPredicate = IsCaravanOfParty));
+					return hero.OwnedCaravans.Any(caravanMatchPredicate ?? (caravanMatchPredicate = IsCaravanOfParty));
 				}
 				return false;
 			}
 
-			internal bool IsCaravanOfParty(CaravanPartyComponent at) {
-				return at?.MobileParty == referenceParty;
+			internal bool IsCaravanOfParty(CaravanPartyComponent component) {
+				return component?.MobileParty == referenceParty;
 			}
 
-			internal bool IsWarPartyOfParty(WarPartyComponent at) {
-				return at?.MobileParty == referenceParty;
+			internal bool IsWarPartyOfParty(WarPartyComponent component) {
+				return component?.MobileParty == referenceParty;
 			}
 		}
 
@@ -424,9 +424,9 @@ namespace TestCommands {
 			/// hero's gold. Example: threshold 5000 and hero gold 3000 need the main hero to have
 			/// more than 2000. With no main hero the comparison is against null and yields false.
 			/// </summary>
-			internal bool HasEnoughCombinedGold(Hero at) {
+			internal bool HasEnoughCombinedGold(Hero hero) {
 				int? mainHeroGold = Hero.MainHero?.Gold;
-				int missingGold = goldThreshold - at.Gold;
+				int missingGold = goldThreshold - hero.Gold;
 				return mainHeroGold > missingGold;
 			}
 		}
@@ -435,10 +435,10 @@ namespace TestCommands {
 			public string heroId;
 			public string clanId;
 
-			internal bool MatchesCaravanOwnerIds(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> at) {
+			internal bool MatchesCaravanOwnerIds(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) {
 				// Registry records are checked first; the leader hero's mirror key, or failing
 				// that its StringId, is used only when no record matches.
-				if (PartyRegistry.TryGetRecord(at.Party(), out PartyRegistry.PartyRecord record)) {
+				if (PartyRegistry.TryGetRecord(pair.Party(), out PartyRegistry.PartyRecord record)) {
 					if (!string.IsNullOrEmpty(heroId) && string.Equals(record.ClientLeader(), heroId, StringComparison.Ordinal)) {
 						return true;
 					}
@@ -446,7 +446,7 @@ namespace TestCommands {
 						return true;
 					}
 				}
-				Hero leader = at.Party()?.LeaderHero;
+				Hero leader = pair.Party()?.LeaderHero;
 				// A mirrored companion is matched by its mirror key rather than its local
 				// StringId, so a hero id from the remote side still matches.
 				string leaderId = CompanionMirror.TryFindMirrorKey(leader, out string mirrorKey) ? mirrorKey : (leader?.StringId ?? "");
@@ -458,8 +458,8 @@ namespace TestCommands {
 			public string heroId;
 			public string homeSettlementId;
 
-			internal bool MatchesCaravanHeroAndHome(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> at) {
-				if (PartyLookup.TryGetClientCaravanMetadata(at.Party(), out PartyLookup.CaravanAsset asset)) {
+			internal bool MatchesCaravanHeroAndHome(PartyPair<WorldPartyRegistry.RegistryEntry, MobileParty> pair) {
+				if (PartyLookup.TryGetClientCaravanMetadata(pair.Party(), out PartyLookup.CaravanAsset asset)) {
 					// An empty heroId or homeSettlementId acts as a wildcard that matches any
 					// value.
 					bool assetHeroMatches = string.IsNullOrEmpty(heroId) || string.Equals(asset.ClientLeader, heroId, StringComparison.Ordinal);
@@ -470,9 +470,9 @@ namespace TestCommands {
 				}
 				// The fallback applies the same wildcard rules to the live party's leader and its
 				// caravan home settlement.
-				Hero leader = at.Party()?.LeaderHero;
+				Hero leader = pair.Party()?.LeaderHero;
 				string leaderId = CompanionMirror.TryFindMirrorKey(leader, out string mirrorKey) ? mirrorKey : (leader?.StringId ?? "");
-				string homeId = (at.Party()?.PartyComponent as CaravanPartyComponent)?.HomeSettlement?.StringId ?? "";
+				string homeId = (pair.Party()?.PartyComponent as CaravanPartyComponent)?.HomeSettlement?.StringId ?? "";
 				bool heroMatches = string.IsNullOrEmpty(heroId) || string.Equals(leaderId, heroId, StringComparison.Ordinal);
 				bool homeMatches = string.IsNullOrEmpty(homeSettlementId) || string.Equals(homeId, homeSettlementId, StringComparison.Ordinal);
 				return heroMatches && homeMatches;
@@ -482,8 +482,8 @@ namespace TestCommands {
 		private sealed class HideoutFixture {
 			public Settlement targetSettlement;
 
-			internal bool IsSameCultureAsSettlement(Clan at) {
-				return at.Culture == targetSettlement.Culture;
+			internal bool IsSameCultureAsSettlement(Clan clan) {
+				return clan.Culture == targetSettlement.Culture;
 			}
 		}
 
