@@ -11,12 +11,12 @@ namespace TestCommands
         /// check's key. Each key reads exactly one of ExpectedInt, ExpectedString or ExpectedFloat,
         /// or yields a fixed label, so the fields a key doesn't use have no effect on its text.
         /// </summary>
-        internal static string FormatExpectedValue(TestCommandPacket at)
+        internal static string FormatExpectedValue(TestCommandPacket packet)
         {
             // Keys are matched exactly and case-sensitively. A key may appear in only one case
             // label, since the compiler rejects duplicate labels in a switch. Moving a key to
             // another group changes which expected field is shown for it.
-            switch (at.Key)
+            switch (packet.Key)
             {
                 // Every key in this group shows ExpectedInt as a plain whole number. That includes
                 // flag-like keys such as "siege_active" or "harmony_bootstrap_complete", so an
@@ -390,11 +390,11 @@ namespace TestCommands
                     // The invariant culture keeps the number's text, including the minus sign, the
                     // same on every machine locale. For example, -3 shows as "-3" and 1200 as
                     // "1200".
-                    return at.ExpectedInt.ToString(CultureInfo.InvariantCulture);
+                    return packet.ExpectedInt.ToString(CultureInfo.InvariantCulture);
                 case "local_player_first_workshop_capital_greater_than":
                     // This is a lower-bound check shown with a ">" prefix, so an ExpectedInt of
                     // 500 shows as ">500".
-                    return ">" + at.ExpectedInt.ToString(CultureInfo.InvariantCulture);
+                    return ">" + packet.ExpectedInt.ToString(CultureInfo.InvariantCulture);
                 // For these keys, ExpectedInt acts as a flag, shown as "true" or "false".
                 case "ghost_exists":
                 case "ghost_actual_clan_present":
@@ -405,12 +405,12 @@ namespace TestCommands
                 case "ghost_count":
                     // Only exactly 1 gives "true"; 0, -1 and 2 all give "false". "ghost_count" is
                     // in this group, so an expected count of 2 shows as "false".
-                    return at.ExpectedInt == 1 ? "true" : "false";
+                    return packet.ExpectedInt == 1 ? "true" : "false";
                 case "time_control_mode":
                     // The number is cast to the game's time-control enum and shown by name. A
                     // number with no matching member comes out as its digits, because that is what
                     // enum ToString does for undefined values.
-                    return ((CampaignTimeControlMode)at.ExpectedInt).ToString();
+                    return ((CampaignTimeControlMode)packet.ExpectedInt).ToString();
                 // These keys carry ids, names, modes or request arguments as free text in
                 // ExpectedString.
                 case "clan_mode":
@@ -653,7 +653,7 @@ namespace TestCommands
                 case "request_shared_clan_fief_fixture_create_direct_owner_with_governor":
                     // A null ExpectedString shows as an empty string, so null and "" look the same
                     // in the output.
-                    return at.ExpectedString ?? "";
+                    return packet.ExpectedString ?? "";
                 // Snapshot checks record state rather than compare against a value, so they always
                 // show the fixed label "snapshot" and ignore every expected field.
                 case "battle_join_state_snapshot":
@@ -665,21 +665,21 @@ namespace TestCommands
                 case "party_map_all_health_verdict":
                     // A verdict check shows "recorded" when AllowsMismatch accepts this packet and
                     // "match" otherwise. No expected field is printed.
-                    return AllowsMismatch(at) ? "recorded" : "match";
+                    return AllowsMismatch(packet) ? "recorded" : "match";
                 // These fixture keys are formatted the same way as the text group above:
                 // ExpectedString, with null shown as an empty string.
                 case "request_battle_join_state_ctrl_a_fixture":
                 case "battle_join_state_ai_army_fixture_status":
                 case "request_battle_join_state_client_contact_loop":
                 case "request_battle_join_state_ctrl_a_ai_army_fixture":
-                    return at.ExpectedString ?? "";
+                    return packet.ExpectedString ?? "";
                 default:
                     // Any key not listed above falls through to here and is shown from
                     // ExpectedFloat. The format keeps at most three decimals and drops trailing
                     // zeros, so 2.5 shows as "2.5", 3.0 as "3", and 1.23456 rounds to "1.235". A
                     // whole-number key left out of the lists above would therefore show
                     // ExpectedFloat here instead of ExpectedInt.
-                    return at.ExpectedFloat.ToString("0.###", CultureInfo.InvariantCulture);
+                    return packet.ExpectedFloat.ToString("0.###", CultureInfo.InvariantCulture);
             }
         }
     }
