@@ -25,21 +25,21 @@ namespace TestCommands
     {
         /// <summary>
         /// Closes the native inventory or party-loot screen as if Done were pressed, then re-reads
-        /// the active state to confirm it really left. Returns false with a reason in au when
+        /// the active state to confirm it really left. Returns false with a reason in error when
         /// nothing closable is active, the party screen is not in loot mode, or the close throws.
         /// </summary>
-        private static bool TryCloseActiveStateScreen(out OperationStatus at, out string au)
+        private static bool TryCloseActiveStateScreen(out OperationStatus observed, out string error)
         {
-            at = BuildUnavailableResult("");
-            au = "";
+            observed = BuildUnavailableResult("");
+            error = "";
             var state = GameStateManager.Current?.ActiveState;
             if (state is InventoryState)
             {
                 try { Helpers.InventoryScreenHelper.CloseScreen(false); }
                 catch (Exception ex)
                 {
-                    au = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = BuildIntResult(0, au);
+                    error = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
+                    observed = BuildIntResult(0, error);
                     return false;
                 }
                 // CloseScreen can return without switching state, so success is judged only by the
@@ -48,11 +48,11 @@ namespace TestCommands
                 var post = "closed=" + (closed ? "1" : "0") + " " + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none");
                 if (!closed)
                 {
-                    au = "inventory loot screen remained active after Done; " + post;
-                    at = BuildIntResult(0, post);
+                    error = "inventory loot screen remained active after Done; " + post;
+                    observed = BuildIntResult(0, post);
                     return false;
                 }
-                at = BuildIntResult(1, post);
+                observed = BuildIntResult(1, post);
                 return true;
             }
 
@@ -60,8 +60,8 @@ namespace TestCommands
             if (party == null)
             {
                 var stateName = state?.GetType().Name ?? "none";
-                au = "active state is not InventoryState or PartyState; state=" + stateName;
-                at = BuildIntResult(0, au);
+                error = "active state is not InventoryState or PartyState; state=" + stateName;
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -69,16 +69,16 @@ namespace TestCommands
             // count as success for the wrong screen.
             if (party.PartyScreenMode != Helpers.PartyScreenHelper.PartyScreenMode.Loot)
             {
-                au = string.Format("active party screen is not loot mode; mode={0}", party.PartyScreenMode);
-                at = BuildIntResult(0, au);
+                error = string.Format("active party screen is not loot mode; mode={0}", party.PartyScreenMode);
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
             try { Helpers.PartyScreenHelper.CloseScreen(false, false); }
             catch (Exception ex)
             {
-                au = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                at = BuildIntResult(0, au);
+                error = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -88,12 +88,12 @@ namespace TestCommands
             var str = "closed=" + (stillOpen ? "0" : "1") + " " + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none");
             if (stillOpen)
             {
-                au = "party loot screen remained active after Done; " + str;
-                at = BuildIntResult(0, str);
+                error = "party loot screen remained active after Done; " + str;
+                observed = BuildIntResult(0, str);
                 return false;
             }
 
-            at = BuildIntResult(1, str);
+            observed = BuildIntResult(1, str);
             return true;
         }
 
@@ -102,22 +102,22 @@ namespace TestCommands
         /// screen, then known menu options. It returns true on the first thing it handles and also
         /// when nothing is left. It fails only on an error or while a mission is still running.
         /// </summary>
-        private static bool TryCloseAnyPostBattleScreen(out OperationStatus at, out string au)
+        private static bool TryCloseAnyPostBattleScreen(out OperationStatus observed, out string error)
         {
-            at = BuildUnavailableResult("");
-            au = "";
+            observed = BuildUnavailableResult("");
+            error = "";
             string scoreboardDetail;
-            if (TryQuitVisibleScoreboard(out scoreboardDetail, out au))
+            if (TryQuitVisibleScoreboard(out scoreboardDetail, out error))
             {
-                at = BuildIntResult(1, "scoreboard:" + scoreboardDetail);
+                observed = BuildIntResult(1, "scoreboard:" + scoreboardDetail);
                 return true;
             }
 
             // A false return with a non-empty reason means the scoreboard was found but could not
             // be quit; that is reported instead of falling through to the other screens.
-            if (!string.IsNullOrWhiteSpace(au))
+            if (!string.IsNullOrWhiteSpace(error))
             {
-                at = BuildIntResult(0, au);
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -129,13 +129,13 @@ namespace TestCommands
                     Helpers.InventoryScreenHelper.CloseScreen(false);
                     // Unlike TryCloseActiveStateScreen, this does not check whether the state
                     // actually changed; it only records the state it ends up in.
-                    at = BuildIntResult(1, "inventory-closed state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                    observed = BuildIntResult(1, "inventory-closed state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    au = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = BuildIntResult(0, au);
+                    error = "InventoryScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
+                    observed = BuildIntResult(0, error);
                     return false;
                 }
             }
@@ -146,13 +146,13 @@ namespace TestCommands
                 try
                 {
                     Helpers.PartyScreenHelper.CloseScreen(false, false);
-                    at = BuildIntResult(1, string.Format("party-screen-closed mode={0} ", partyState.PartyScreenMode) + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                    observed = BuildIntResult(1, string.Format("party-screen-closed mode={0} ", partyState.PartyScreenMode) + "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                     return true;
                 }
                 catch (Exception ex)
                 {
-                    au = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
-                    at = BuildIntResult(0, au);
+                    error = "PartyScreenHelper.CloseScreen failed: " + ex.GetBaseException().Message;
+                    observed = BuildIntResult(0, error);
                     return false;
                 }
             }
@@ -167,14 +167,14 @@ namespace TestCommands
                 {
                     if (SpNativeBattleBehavior.TryInvokeCurrentMenuOptionById(id, out var menuDetail))
                     {
-                        at = BuildIntResult(1, "menu-option=" + id + ";" + menuDetail);
+                        observed = BuildIntResult(1, "menu-option=" + id + ";" + menuDetail);
                         return true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    au = id + " invoke failed: " + ex.GetBaseException().Message;
-                    at = BuildIntResult(0, au);
+                    error = id + " invoke failed: " + ex.GetBaseException().Message;
+                    observed = BuildIntResult(0, error);
                     return false;
                 }
             }
@@ -183,14 +183,14 @@ namespace TestCommands
             // reached its post-battle surface yet.
             if (Mission.Current != null)
             {
-                au = string.Format("mission still active mode={0} scene={1}", Mission.Current.Mode, Mission.Current.SceneName ?? "");
-                at = BuildIntResult(0, au);
+                error = string.Format("mission still active mode={0} scene={1}", Mission.Current.Mode, Mission.Current.SceneName ?? "");
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
             // Nothing left to close also counts as success, so this can be called repeatedly while
             // waiting.
-            at = BuildIntResult(1, "no-post-battle-screen state=" + (state?.GetType().Name ?? "none") + " menu=" + (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none"));
+            observed = BuildIntResult(1, "no-post-battle-screen state=" + (state?.GetType().Name ?? "none") + " menu=" + (Campaign.Current?.CurrentMenuContext?.GameMenu?.StringId ?? "none"));
             return true;
         }
 
@@ -200,26 +200,26 @@ namespace TestCommands
         /// returns true as a no-op, so the random driver keeps running. Only bad payloads and
         /// exceptions return false.
         /// </summary>
-        private static bool TryApplyRandomOrder(string at, out OperationStatus au, out string av)
+        private static bool TryApplyRandomOrder(string orderPayload, out OperationStatus observed, out string error)
         {
-            au = BuildUnavailableResult("");
-            av = "";
+            observed = BuildUnavailableResult("");
+            error = "";
             if (!CoopSession.InSpNativeBattle || Mission.Current == null)
             {
-                au = BuildIntResult(1, "no-op mission-ended-or-not-spnative");
+                observed = BuildIntResult(1, "no-op mission-ended-or-not-spnative");
                 return true;
             }
 
             if (CoopSession.IsSpectator)
             {
-                au = BuildIntResult(1, "no-op spectator-no-command-authority");
+                observed = BuildIntResult(1, "no-op spectator-no-command-authority");
                 return true;
             }
 
             Mission mission = Mission.Current;
             if (mission.Mode == MissionMode.Deployment)
             {
-                au = BuildIntResult(1, "no-op deployment");
+                observed = BuildIntResult(1, "no-op deployment");
                 return true;
             }
 
@@ -227,7 +227,7 @@ namespace TestCommands
             OrderController playerOrderController = playerTeam?.PlayerOrderController;
             if (playerTeam == null || playerOrderController == null)
             {
-                au = BuildIntResult(1, string.Format("no-op missing-team-or-controller team={0} controller={1}", playerTeam != null ? 1 : 0, playerOrderController != null ? 1 : 0));
+                observed = BuildIntResult(1, string.Format("no-op missing-team-or-controller team={0} controller={1}", playerTeam != null ? 1 : 0, playerOrderController != null ? 1 : 0));
                 return true;
             }
 
@@ -236,17 +236,17 @@ namespace TestCommands
             string parseError;
             // The payload is parsed only after the no-op checks, so a malformed payload is not
             // reported while there is nothing to order.
-            if (!TryParseOrderPayload(at, out type, out formationIndex, out parseError))
+            if (!TryParseOrderPayload(orderPayload, out type, out formationIndex, out parseError))
             {
-                av = parseError;
-                au = BuildIntResult(0, parseError);
+                error = parseError;
+                observed = BuildIntResult(0, parseError);
                 return false;
             }
 
             Agent owner = playerOrderController.Owner ?? mission.MainAgent;
             if (owner == null)
             {
-                au = BuildIntResult(1, "no-op missing-order-owner");
+                observed = BuildIntResult(1, "no-op missing-order-owner");
                 return true;
             }
 
@@ -310,7 +310,7 @@ namespace TestCommands
                     string requested = formationIndex.HasValue
                         ? formationIndex.GetValueOrDefault().ToString(CultureInfo.InvariantCulture)
                         : null;
-                    au = BuildIntResult(1, string.Format(format, orderValue, requested ?? "all"));
+                    observed = BuildIntResult(1, string.Format(format, orderValue, requested ?? "all"));
                     return true;
                 }
 
@@ -327,13 +327,13 @@ namespace TestCommands
                     ";" +
                     string.Format("battleId={0};mode={1}", CoopSession.SpNativeBattleId ?? "", mission.Mode);
                 DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order issued: " + payload);
-                au = BuildIntResult(1, payload);
+                observed = BuildIntResult(1, payload);
                 return true;
             }
             catch (Exception ex)
             {
-                av = ex.GetBaseException().Message;
-                au = BuildIntResult(0, ex.GetType().Name + ":" + av);
+                error = ex.GetBaseException().Message;
+                observed = BuildIntResult(0, ex.GetType().Name + ":" + error);
                 return false;
             }
             finally
@@ -359,42 +359,42 @@ namespace TestCommands
         }
 
         /// <summary>
-        /// Host-only debug kill: calls the mission's kill cheat up to `at` times (at least once)
-        /// and compares active enemy and friendly counts before and after. It fails if fewer kills
-        /// happened than requested; au still carries the achieved count.
+        /// Host-only debug kill: calls the mission's kill cheat up to `killCount` times (at least
+        /// once) and compares active enemy and friendly counts before and after. It fails if fewer
+        /// kills happened than requested; observed still carries the achieved count.
         /// </summary>
-        private static bool TryRunHostKillProbe(int at, out OperationStatus au, out string av)
+        private static bool TryRunHostKillProbe(int killCount, out OperationStatus observed, out string error)
         {
-            au = BuildUnavailableResult("");
-            av = "";
+            observed = BuildUnavailableResult("");
+            error = "";
 
             if (!CoopSession.IsHost)
             {
-                av = "host cheat kill probe must run on host";
+                error = "host cheat kill probe must run on host";
                 return false;
             }
 
             if (!CoopSession.InSpNativeBattle)
             {
-                av = "not in SP-native battle";
+                error = "not in SP-native battle";
                 return false;
             }
 
             Mission mission = Mission.Current;
             if (mission == null)
             {
-                av = "Mission.Current is null";
+                error = "Mission.Current is null";
                 return false;
             }
 
             if (mission.Mode == MissionMode.Deployment)
             {
-                av = "mission is still in deployment";
+                error = "mission is still in deployment";
                 return false;
             }
 
-            // Zero or negative requests are raised to 1, so at=0 still kills one enemy.
-            int requested = Math.Max(1, at);
+            // Zero or negative requests are raised to 1, so killCount=0 still kills one enemy.
+            int requested = Math.Max(1, killCount);
             int before = CountActiveAgents(mission, true);
             int friendlyBefore = CountActiveAgents(mission, false);
             int killed = 0;
@@ -413,8 +413,8 @@ namespace TestCommands
             }
             catch (Exception ex)
             {
-                av = ex.GetBaseException().Message;
-                DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat failed: " + av);
+                error = ex.GetBaseException().Message;
+                DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat failed: " + error);
                 return false;
             }
 
@@ -427,12 +427,12 @@ namespace TestCommands
                 string.Format("enemyActive={0}->{1};", before, after) +
                 string.Format("friendlyActive={0}->{1}", friendlyBefore, friendlyAfter);
             DiagnosticLog2.WriteLine("[BT TEST] request_spnative_host_kill_enemy_cheat " + post);
-            au = BuildIntResult(killed, post);
+            observed = BuildIntResult(killed, post);
             // A short kill count is reported as a failure, with the full before/after detail as
             // the error text.
             if (killed < requested)
             {
-                av = post;
+                error = post;
                 return false;
             }
 
@@ -471,11 +471,11 @@ namespace TestCommands
         }
 
         /// <summary>
-        /// Per-tick driver. `at` is the frame time in seconds; negative values are clamped to 0. It
+        /// Per-tick driver. `dt` is the frame time in seconds; negative values are clamped to 0. It
         /// disarms itself permanently when the battle ends. Spectator and deployment ticks pause
         /// both timers without disarming.
         /// </summary>
-        internal static void PulseOrderDriver(float at)
+        internal static void PulseOrderDriver(float dt)
         {
             if (!driverArmed || !CoopSession.IsTestMode) return;
 
@@ -490,7 +490,7 @@ namespace TestCommands
 
             // The total lifetime runs down only on ticks that get past the pause checks, so time
             // spent in deployment does not count.
-            driverSecondsLeft -= Math.Max(0f, at);
+            driverSecondsLeft -= Math.Max(0f, dt);
             if (driverSecondsLeft <= 0f)
             {
                 driverArmed = false;
@@ -498,7 +498,7 @@ namespace TestCommands
                 return;
             }
 
-            accumulatedTime -= Math.Max(0f, at);
+            accumulatedTime -= Math.Max(0f, dt);
             // accumulatedTime is the countdown to the next pulse; an order is sent only when it
             // reaches zero.
             if (accumulatedTime > 0f) return;
@@ -531,15 +531,15 @@ namespace TestCommands
         /// "seconds" sets its lifetime (default 7200, at least 30). "seed" fixes the random
         /// sequence.
         /// </summary>
-        private static bool ArmOrderDriver(string at, out OperationStatus au, out string av)
+        private static bool ArmOrderDriver(string payload, out OperationStatus observed, out string error)
         {
-            au = BuildUnavailableResult("");
-            av = "";
-            var dictionary = ParsePayload(at);
+            observed = BuildUnavailableResult("");
+            error = "";
+            var dictionary = ParsePayload(payload);
             if (dictionary.TryGetValue("enabled", out var text) && string.Equals(text, "0", StringComparison.OrdinalIgnoreCase))
             {
                 driverArmed = false;
-                au = BuildIntResult(1, "disabled role=" + DescribeRole());
+                observed = BuildIntResult(1, "disabled role=" + DescribeRole());
                 return true;
             }
 
@@ -549,8 +549,8 @@ namespace TestCommands
             if (dictionary.TryGetValue("seconds", out string secondsText) &&
                 (!float.TryParse(secondsText, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds) || seconds < 30f))
             {
-                av = "invalid-seconds seconds=" + secondsText;
-                au = BuildIntResult(0, av);
+                error = "invalid-seconds seconds=" + secondsText;
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -573,7 +573,7 @@ namespace TestCommands
                 "seconds=" + seconds.ToString("0.#", CultureInfo.InvariantCulture) + ";" + 
                 string.Format("firstDelay=5;seed={0}", seed);
             DiagnosticLog2.WriteLine("[BT TEST] SP-native random battle order driver " + arg);
-            au = BuildIntResult(1, arg);
+            observed = BuildIntResult(1, arg);
             return true;
         }
 
@@ -581,22 +581,22 @@ namespace TestCommands
         /// Builds a payload in the format TryParseOrderPayload accepts. The order names and the
         /// 0..7 range must stay inside its whitelist and bounds, or every pulse fails parsing.
         /// </summary>
-        private static string BuildRandomOrderPayload(Random at)
+        private static string BuildRandomOrderPayload(Random random)
         {
             string[] array = new string[4] { "Charge", "AIControlOn", "HoldFire", "FireAtWill" };
             int[] array2 = new int[8] { 0, 1, 2, 3, 4, 5, 6, 7 };
-            int num = array2[at.Next(0, array2.Length)];
-            return "order=" + array[at.Next(0, array.Length)] + ";" + "formation=" + num.ToString(CultureInfo.InvariantCulture);
+            int num = array2[random.Next(0, array2.Length)];
+            return "order=" + array[random.Next(0, array.Length)] + ";" + "formation=" + num.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
         /// Splits on ';', then on the first '='; keys are trimmed and case-insensitive. Pieces
         /// without a key are dropped. A repeated key keeps its last value.
         /// </summary>
-        private static Dictionary<string, string> ParsePayload(string at)
+        private static Dictionary<string, string> ParsePayload(string payload)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string text in (at ?? "").Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string text in (payload ?? "").Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int num = text.IndexOf('=');
                 if (num > 0)
@@ -632,16 +632,16 @@ namespace TestCommands
 
         /// <summary>
         /// Parses "order=&lt;OrderType&gt;;formation=&lt;0..7|all&gt;". A missing formation or
-        /// "all" leaves av null, meaning every selectable formation. Order names match
-        /// case-insensitively but must be one of the four supported orders.
+        /// "all" leaves formationIndex null, meaning every selectable formation. Order names
+        /// match case-insensitively but must be one of the four supported orders.
         /// </summary>
-        private static bool TryParseOrderPayload(string at, out OrderType au, out int? av, out string aw)
+        private static bool TryParseOrderPayload(string payload, out OrderType orderType, out int? formationIndex, out string error)
         {
-            au = OrderType.Charge;
-            av = null;
-            aw = "";
+            orderType = OrderType.Charge;
+            formationIndex = null;
+            error = "";
             Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string text in (at ?? "").Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string text in (payload ?? "").Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int num = text.IndexOf('=');
                 if (num > 0)
@@ -650,17 +650,17 @@ namespace TestCommands
                 }
             }
 
-            if (!dictionary.TryGetValue("order", out var value) || !Enum.TryParse<OrderType>(value, true, out au))
+            if (!dictionary.TryGetValue("order", out var value) || !Enum.TryParse<OrderType>(value, true, out orderType))
             {
-                aw = "invalid-order payload=" + at;
+                error = "invalid-order payload=" + payload;
                 return false;
             }
 
             // Enum.TryParse accepts any OrderType name, and also numeric strings, so the whitelist
             // is enforced separately here.
-            if (au != OrderType.Charge && au != OrderType.AIControlOn && au != OrderType.HoldFire && au != OrderType.FireAtWill)
+            if (orderType != OrderType.Charge && orderType != OrderType.AIControlOn && orderType != OrderType.HoldFire && orderType != OrderType.FireAtWill)
             {
-                aw = string.Format("unsupported-order order={0}", au);
+                error = string.Format("unsupported-order order={0}", orderType);
                 return false;
             }
 
@@ -668,11 +668,11 @@ namespace TestCommands
             {
                 if (!int.TryParse(value2, NumberStyles.Integer, CultureInfo.InvariantCulture, out var result) || result < 0 || result > 7)
                 {
-                    aw = "invalid-formation formation=" + value2;
+                    error = "invalid-formation formation=" + value2;
                     return false;
                 }
 
-                av = result;
+                formationIndex = result;
             }
 
             return true;
@@ -756,30 +756,30 @@ namespace TestCommands
         /// queue and expects the native party loot screen to open. It records fixture state for
         /// VerifyRewardReconciliation.
         /// </summary>
-        private static bool StartRewardReconciliationFixture(out OperationStatus at, out string au)
+        private static bool StartRewardReconciliationFixture(out OperationStatus observed, out string error)
         {
-            at = BuildUnavailableResult("");
-            au = "";
+            observed = BuildUnavailableResult("");
+            error = "";
             if (!CoopSession.IsClient)
             {
-                au = "SP-native reward reconciliation fixture must run on the client";
-                at = BuildIntResult(0, "role=not-client");
+                error = "SP-native reward reconciliation fixture must run on the client";
+                observed = BuildIntResult(0, "role=not-client");
                 return false;
             }
             // A mission, encounter or open party/inventory UI would leave it unclear which screen
             // the reward opened, so the fixture requires an idle campaign map.
             if (Mission.Current != null || PlayerEncounter.Current != null)
             {
-                au = "client is not on a clean campaign surface";
-                at = BuildIntResult(0, string.Format("mission={0};encounter={1}", Mission.Current != null ? 1 : 0, PlayerEncounter.Current != null ? 1 : 0));
+                error = "client is not on a clean campaign surface";
+                observed = BuildIntResult(0, string.Format("mission={0};encounter={1}", Mission.Current != null ? 1 : 0, PlayerEncounter.Current != null ? 1 : 0));
                 return false;
             }
 
             var state = GameStateManager.Current?.ActiveState;
             if (state is PartyState || state is InventoryState)
             {
-                au = "reward/party UI already active";
-                at = BuildIntResult(0, "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
+                error = "reward/party UI already active";
+                observed = BuildIntResult(0, "state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none"));
                 return false;
             }
 
@@ -787,8 +787,8 @@ namespace TestCommands
             PartyBase mainParty = PartyBase.MainParty;
             if (main == null || mainParty == null)
             {
-                au = "main party missing";
-                at = BuildIntResult(0, "main-party=missing");
+                error = "main party missing";
+                observed = BuildIntResult(0, "main-party=missing");
                 return false;
             }
 
@@ -796,14 +796,14 @@ namespace TestCommands
             // member and one prisoner into the party.
             if (main.MemberRoster.TotalManCount + 1 > mainParty.PartySizeLimit)
             {
-                au = "main party has no member capacity for reward fixture";
-                at = BuildIntResult(0, string.Format("members={0};limit={1}", main.MemberRoster.TotalManCount, mainParty.PartySizeLimit));
+                error = "main party has no member capacity for reward fixture";
+                observed = BuildIntResult(0, string.Format("members={0};limit={1}", main.MemberRoster.TotalManCount, mainParty.PartySizeLimit));
                 return false;
             }
             if (main.PrisonRoster.TotalManCount + 1 > mainParty.PrisonerSizeLimit)
             {
-                au = "main party has no prisoner capacity for reward fixture";
-                at = BuildIntResult(0, string.Format("prisoners={0};limit={1}", main.PrisonRoster.TotalManCount, mainParty.PrisonerSizeLimit));
+                error = "main party has no prisoner capacity for reward fixture";
+                observed = BuildIntResult(0, string.Format("prisoners={0};limit={1}", main.PrisonRoster.TotalManCount, mainParty.PrisonerSizeLimit));
                 return false;
             }
 
@@ -813,8 +813,8 @@ namespace TestCommands
             CharacterObject prisoner = FindTransferableTroop(member?.StringId);
             if (member == null || prisoner == null)
             {
-                au = "could not find two clean non-hero reward fixture troops";
-                at = BuildIntResult(0, au);
+                error = "could not find two clean non-hero reward fixture troops";
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -856,10 +856,10 @@ namespace TestCommands
             var post = "battleId=" + battleId + ";" +
                 "member=" + member.StringId + ";" +
                 string.Format("prisoner={0};partyLootOpen={1}", prisoner.StringId, partyOpen ? 1 : 0);
-            at = BuildIntResult(partyOpen ? 1 : 0, post);
+            observed = BuildIntResult(partyOpen ? 1 : 0, post);
             if (!partyOpen)
             {
-                au = "production reward packet did not open the party loot screen";
+                error = "production reward packet did not open the party loot screen";
                 return false;
             }
 
@@ -871,14 +871,14 @@ namespace TestCommands
         /// (reward) roster to the right (party) roster using native commands. Passes only if the
         /// right side grows by exactly 1 each, e.g. 3-&gt;4 members and 0-&gt;1 prisoners.
         /// </summary>
-        private static bool VerifyRewardReconciliation(out OperationStatus at, out string au)
+        private static bool VerifyRewardReconciliation(out OperationStatus observed, out string error)
         {
-            at = BuildUnavailableResult("");
-            au = "";
+            observed = BuildUnavailableResult("");
+            error = "";
             if (!fixtureLoaded)
             {
-                au = "reward reconciliation fixture is not active";
-                at = BuildIntResult(0, au);
+                error = "reward reconciliation fixture is not active";
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -887,8 +887,8 @@ namespace TestCommands
             PartyScreenLogic logic = party?.PartyScreenLogic;
             if (party == null || party.PartyScreenMode != Helpers.PartyScreenHelper.PartyScreenMode.Loot || logic == null)
             {
-                au = "active state is not party loot; state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none");
-                at = BuildIntResult(0, au);
+                error = "active state is not party loot; state=" + (GameStateManager.Current?.ActiveState?.GetType().Name ?? "none");
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -896,8 +896,8 @@ namespace TestCommands
             CharacterObject prisoner = FindTroop(fixturePrisonerStringId);
             if (member == null || prisoner == null)
             {
-                au = "fixture troops no longer resolve";
-                at = BuildIntResult(0, au);
+                error = "fixture troops no longer resolve";
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -909,8 +909,8 @@ namespace TestCommands
             int leftPrisonersBefore = logic.PrisonerRosters[0].GetTroopCount(prisoner);
             if (leftMembersBefore < 1 || leftPrisonersBefore < 1)
             {
-                au = string.Format("left reward roster missing offered troops; leftMembers={0};leftPrisoners={1}", leftMembersBefore, leftPrisonersBefore);
-                at = BuildIntResult(0, au);
+                error = string.Format("left reward roster missing offered troops; leftMembers={0};leftPrisoners={1}", leftMembersBefore, leftPrisonersBefore);
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -926,8 +926,8 @@ namespace TestCommands
             // leave a member already moved.
             if (!logic.ValidateCommand(memberCommand))
             {
-                au = "native member transfer command was not valid";
-                at = BuildIntResult(0, au);
+                error = "native member transfer command was not valid";
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -941,8 +941,8 @@ namespace TestCommands
                 -1);
             if (!logic.ValidateCommand(prisonerCommand))
             {
-                au = "native prisoner transfer command was not valid";
-                at = BuildIntResult(0, au);
+                error = "native prisoner transfer command was not valid";
+                observed = BuildIntResult(0, error);
                 return false;
             }
 
@@ -968,10 +968,10 @@ namespace TestCommands
                 string.Format("prisoner={0}:{1}->{2};", prisoner.StringId, rightPrisonerBefore, rightPrisonerAfter) +
                 string.Format("leftMembersBefore={0};leftPrisonersBefore={1};", leftMembersBefore, leftPrisonersBefore) +
                 "commandWarning=" + commandWarning;
-            at = BuildIntResult(selected ? 1 : 0, post);
+            observed = BuildIntResult(selected ? 1 : 0, post);
             if (!selected)
             {
-                au = "native party-screen transfer did not select exactly one member and one prisoner";
+                error = "native party-screen transfer did not select exactly one member and one prisoner";
                 return false;
             }
 
