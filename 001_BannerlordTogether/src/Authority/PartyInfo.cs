@@ -9,107 +9,107 @@ namespace Authority;
 internal readonly struct PartyInfo
 {
     private readonly LayerKind side;
-    private readonly string heroId;
-    private readonly string heroName;
-    private readonly string partyId;
-    private readonly string partyName;
-    private readonly string clanId;
+    private readonly string playerHeroId;
+    private readonly string playerPartyId;
+    private readonly string playerClanId;
+    private readonly string heroClanId;
     private readonly string clanName;
-    private readonly int tier;
-    private readonly float strength;
-    private readonly float morale;
+    private readonly string clanBannerCode;
+    private readonly int clanTier;
+    private readonly float clanRenown;
+    private readonly float clanInfluence;
+    private readonly string kingdomId;
     private readonly string cultureId;
-    private readonly string cultureName;
-    private readonly string settlementId;
-    private readonly string settlementName;
-    private readonly string placeId;
-    private readonly string placeName;
-    private readonly uint rank;
-    private readonly uint rankPoints;
-    private readonly string tag;
-    private readonly bool isMounted;
-    private readonly float speed;
+    private readonly string gameMode;
+    private readonly string gameType;
+    private readonly string clanInformalName;
+    private readonly string clanLeaderHeroId;
+    private readonly uint clanColor;
+    private readonly uint clanColor2;
+    private readonly string clanOriginalBannerCode;
+    private readonly bool isUnderMercenaryService;
+    private readonly float currentStrength;
 
-    public PartyInfo(LayerKind role, string localClanId, string localFactionId, string remoteClanId, string remoteFactionId, string clanIdSource, string featureFlags, int mainHeroLevel, float smithingProgress, float kingdomInfluence, string mapMode, string scene, string worldPosition, string currentLocalId, string rejoinLocalId = "", string worldPartySyncId = "", uint sceneRuntimeKey = 0u, uint placementProfileId = 0u, string recoveryState = "", bool recoveryComplete = false, float recoveryMobilePartyX = 0f)
+    public PartyInfo(LayerKind side, string playerHeroId, string playerPartyId, string playerClanId, string heroClanId, string clanName, string clanBannerCode, int clanTier, float clanRenown, float clanInfluence, string kingdomId, string cultureId, string gameMode, string gameType, string clanInformalName = "", string clanLeaderHeroId = "", uint clanColor = 0u, uint clanColor2 = 0u, string clanOriginalBannerCode = "", bool isUnderMercenaryService = false, float currentStrength = 0f)
     {
-        side = role;
-        heroId = localClanId ?? "";
-        heroName = localFactionId ?? "";
-        partyId = remoteClanId ?? "";
-        partyName = remoteFactionId ?? "";
-        clanId = clanIdSource ?? "";
-        clanName = featureFlags ?? "";
-        tier = mainHeroLevel;
-        strength = smithingProgress;
-        morale = kingdomInfluence;
-        cultureId = mapMode ?? "";
-        cultureName = scene ?? "";
-        settlementId = worldPosition ?? "";
-        settlementName = currentLocalId ?? "";
-        placeId = rejoinLocalId ?? "";
-        placeName = worldPartySyncId ?? "";
-        rank = sceneRuntimeKey;
-        rankPoints = placementProfileId;
-        tag = recoveryState ?? "";
-        isMounted = recoveryComplete;
-        speed = recoveryMobilePartyX;
+        this.side = side;
+        this.playerHeroId = playerHeroId ?? "";
+        this.playerPartyId = playerPartyId ?? "";
+        this.playerClanId = playerClanId ?? "";
+        this.heroClanId = heroClanId ?? "";
+        this.clanName = clanName ?? "";
+        this.clanBannerCode = clanBannerCode ?? "";
+        this.clanTier = clanTier;
+        this.clanRenown = clanRenown;
+        this.clanInfluence = clanInfluence;
+        this.kingdomId = kingdomId ?? "";
+        this.cultureId = cultureId ?? "";
+        this.gameMode = gameMode ?? "";
+        this.gameType = gameType ?? "";
+        this.clanInformalName = clanInformalName ?? "";
+        this.clanLeaderHeroId = clanLeaderHeroId ?? "";
+        this.clanColor = clanColor;
+        this.clanColor2 = clanColor2;
+        this.clanOriginalBannerCode = clanOriginalBannerCode ?? "";
+        this.isUnderMercenaryService = isUnderMercenaryService;
+        this.currentStrength = currentStrength;
     }
 
     public LayerKind Side => side;
 
-    public string HeroId => heroId;
+    public string PlayerHeroId => playerHeroId;
 
-    public string HeroName => heroName;
+    public string PlayerPartyId => playerPartyId;
 
-    public string PartyId => partyId;
+    public string PlayerClanId => playerClanId;
 
-    public string PartyName => partyName;
-
-    public string ClanId => clanId;
+    public string HeroClanId => heroClanId;
 
     public string ClanName => clanName;
 
-    public int Tier => tier;
+    public string ClanBannerCode => clanBannerCode;
 
-    public float Strength => strength;
+    public int ClanTier => clanTier;
 
-    public float Morale => morale;
+    public float ClanRenown => clanRenown;
+
+    public float ClanInfluence => clanInfluence;
+
+    public string KingdomId => kingdomId;
 
     public string CultureId => cultureId;
 
-    public string CultureName => cultureName;
+    public string GameMode => gameMode;
 
-    public string SettlementId => settlementId;
+    public string GameType => gameType;
 
-    public string SettlementName => settlementName;
+    public string ClanInformalName => clanInformalName;
 
-    public string PlaceId => placeId;
+    public string ClanLeaderHeroId => clanLeaderHeroId;
 
-    public string PlaceName => placeName;
+    public uint ClanColor => clanColor;
 
-    public uint Rank => rank;
+    public uint ClanColor2 => clanColor2;
 
-    public uint RankPoints => rankPoints;
+    public string ClanOriginalBannerCode => clanOriginalBannerCode;
 
-    public string Tag => tag;
+    public bool IsUnderMercenaryService => isUnderMercenaryService;
 
-    public bool IsMounted => isMounted;
-
-    public float Speed => speed;
+    public float CurrentStrength => currentStrength;
 
     /// <summary>
-    /// Falls back to PartyId when PartyName is blank.
+    /// Falls back to PlayerClanId when HeroClanId is blank.
     /// </summary>
     public string PartyKey
     {
         get
         {
-            if (string.IsNullOrWhiteSpace(PartyName))
+            if (string.IsNullOrWhiteSpace(HeroClanId))
             {
-                return PartyId;
+                return PlayerClanId;
             }
 
-            return PartyName;
+            return HeroClanId;
         }
     }
 
@@ -145,25 +145,25 @@ internal readonly struct PartyInfo
     {
         return string.Join("|",
             Side,
-            HeroId,
-            HeroName,
-            PartyId,
-            PartyName,
-            ClanId,
+            PlayerHeroId,
+            PlayerPartyId,
+            PlayerClanId,
+            HeroClanId,
             ClanName,
-            Tier,
-            Strength.ToString("0.###"),
-            Morale.ToString("0.###"),
+            ClanBannerCode,
+            ClanTier,
+            ClanRenown.ToString("0.###"),
+            ClanInfluence.ToString("0.###"),
+            KingdomId,
             CultureId,
-            CultureName,
-            SettlementId,
-            SettlementName,
-            PlaceId,
-            PlaceName,
-            Rank,
-            RankPoints,
-            Tag,
-            IsMounted ? "1" : "0",
-            Speed.ToString("0.###"));
+            GameMode,
+            GameType,
+            ClanInformalName,
+            ClanLeaderHeroId,
+            ClanColor,
+            ClanColor2,
+            ClanOriginalBannerCode,
+            IsUnderMercenaryService ? "1" : "0",
+            CurrentStrength.ToString("0.###"));
     }
 }

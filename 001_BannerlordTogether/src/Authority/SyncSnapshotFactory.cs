@@ -76,8 +76,8 @@ internal static class SyncSnapshotFactory
     {
         return new SyncedIdentity(
             identity.Side,
-            identity.HeroId,
-            identity.HeroName,
+            identity.PlayerHeroId,
+            identity.PlayerPartyId,
             identity.PartyKey,
             identity.DisplayKey,
             authorityCampaignClanId);

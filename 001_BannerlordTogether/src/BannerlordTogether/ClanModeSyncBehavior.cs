@@ -1715,27 +1715,27 @@ namespace BannerlordTogether
         private static void LogLocalSnapshot(PartyInfo snapshot)
         {
             DiagnosticLog2.Runtime($"[CLAN-MODE] LocalIdentity role={GetRoleLabel()} slot={snapshot.Side} " +
-                       $"gameMode={snapshot.SettlementId} gameType={snapshot.SettlementName} " +
-                       $"hero={snapshot.HeroId} party={snapshot.HeroName} playerClan={snapshot.PartyId} " +
-                       $"heroClan={snapshot.PartyName} effectiveClan={snapshot.PartyKey} logicalClan={snapshot.DisplayKey} " +
-                       $"name=\"{snapshot.ClanId}\" informal=\"{snapshot.PlaceId}\" leader={EmptyAsNone(snapshot.PlaceName)} " +
-                       $"tier={snapshot.Tier} renown={snapshot.Strength:F1} influence={snapshot.Morale:F1} strength={snapshot.Speed:F1} " +
-                       $"kingdom={EmptyAsNone(snapshot.CultureId)} merc={(snapshot.IsMounted ? 1 : 0)} culture={EmptyAsNone(snapshot.CultureName)} " +
-                       $"color={snapshot.Rank} color2={snapshot.RankPoints} originalBannerLen={(snapshot.Tag?.Length ?? 0)} " +
-                       $"bannerLen={(snapshot.ClanName?.Length ?? 0)}");
+                       $"gameMode={snapshot.GameMode} gameType={snapshot.GameType} " +
+                       $"hero={snapshot.PlayerHeroId} party={snapshot.PlayerPartyId} playerClan={snapshot.PlayerClanId} " +
+                       $"heroClan={snapshot.HeroClanId} effectiveClan={snapshot.PartyKey} logicalClan={snapshot.DisplayKey} " +
+                       $"name=\"{snapshot.ClanName}\" informal=\"{snapshot.ClanInformalName}\" leader={EmptyAsNone(snapshot.ClanLeaderHeroId)} " +
+                       $"tier={snapshot.ClanTier} renown={snapshot.ClanRenown:F1} influence={snapshot.ClanInfluence:F1} strength={snapshot.CurrentStrength:F1} " +
+                       $"kingdom={EmptyAsNone(snapshot.KingdomId)} merc={(snapshot.IsUnderMercenaryService ? 1 : 0)} culture={EmptyAsNone(snapshot.CultureId)} " +
+                       $"color={snapshot.ClanColor} color2={snapshot.ClanColor2} originalBannerLen={(snapshot.ClanOriginalBannerCode?.Length ?? 0)} " +
+                       $"bannerLen={(snapshot.ClanBannerCode?.Length ?? 0)}");
         }
 
         private static void LogRemoteSnapshot(uint sequenceNumber, PartyInfo snapshot)
         {
             DiagnosticLog2.Runtime($"[CLAN-MODE] RemoteIdentity seq={sequenceNumber} slot={snapshot.Side} " +
-                       $"gameMode={snapshot.SettlementId} gameType={snapshot.SettlementName} " +
-                       $"hero={snapshot.HeroId} party={snapshot.HeroName} playerClan={snapshot.PartyId} " +
-                       $"heroClan={snapshot.PartyName} effectiveClan={snapshot.PartyKey} logicalClan={snapshot.DisplayKey} " +
-                       $"name=\"{snapshot.ClanId}\" informal=\"{snapshot.PlaceId}\" leader={EmptyAsNone(snapshot.PlaceName)} " +
-                       $"tier={snapshot.Tier} renown={snapshot.Strength:F1} influence={snapshot.Morale:F1} strength={snapshot.Speed:F1} " +
-                       $"kingdom={EmptyAsNone(snapshot.CultureId)} merc={(snapshot.IsMounted ? 1 : 0)} culture={EmptyAsNone(snapshot.CultureName)} " +
-                       $"color={snapshot.Rank} color2={snapshot.RankPoints} originalBannerLen={(snapshot.Tag?.Length ?? 0)} " +
-                       $"bannerLen={(snapshot.ClanName?.Length ?? 0)}");
+                       $"gameMode={snapshot.GameMode} gameType={snapshot.GameType} " +
+                       $"hero={snapshot.PlayerHeroId} party={snapshot.PlayerPartyId} playerClan={snapshot.PlayerClanId} " +
+                       $"heroClan={snapshot.HeroClanId} effectiveClan={snapshot.PartyKey} logicalClan={snapshot.DisplayKey} " +
+                       $"name=\"{snapshot.ClanName}\" informal=\"{snapshot.ClanInformalName}\" leader={EmptyAsNone(snapshot.ClanLeaderHeroId)} " +
+                       $"tier={snapshot.ClanTier} renown={snapshot.ClanRenown:F1} influence={snapshot.ClanInfluence:F1} strength={snapshot.CurrentStrength:F1} " +
+                       $"kingdom={EmptyAsNone(snapshot.KingdomId)} merc={(snapshot.IsUnderMercenaryService ? 1 : 0)} culture={EmptyAsNone(snapshot.CultureId)} " +
+                       $"color={snapshot.ClanColor} color2={snapshot.ClanColor2} originalBannerLen={(snapshot.ClanOriginalBannerCode?.Length ?? 0)} " +
+                       $"bannerLen={(snapshot.ClanBannerCode?.Length ?? 0)}");
         }
 
         private static PlayerClanIdentitySnapshotPacket ToPacket(uint sequenceNumber, PartyInfo snapshot)
@@ -1744,26 +1744,26 @@ namespace BannerlordTogether
             {
                 SequenceNumber = sequenceNumber,
                 Slot = (byte)snapshot.Side,
-                PlayerHeroId = snapshot.HeroId,
-                PlayerPartyId = snapshot.HeroName,
-                PlayerClanId = snapshot.PartyId,
-                HeroClanId = snapshot.PartyName,
-                ClanName = snapshot.ClanId,
-                ClanBannerCode = snapshot.ClanName,
-                ClanTier = snapshot.Tier,
-                ClanRenown = snapshot.Strength,
-                ClanInfluence = snapshot.Morale,
-                KingdomId = snapshot.CultureId,
-                CultureId = snapshot.CultureName,
-                GameMode = snapshot.SettlementId,
-                GameType = snapshot.SettlementName,
-                ClanInformalName = snapshot.PlaceId,
-                ClanLeaderHeroId = snapshot.PlaceName,
-                ClanColor = snapshot.Rank,
-                ClanColor2 = snapshot.RankPoints,
-                ClanOriginalBannerCode = snapshot.Tag,
-                IsUnderMercenaryService = snapshot.IsMounted,
-                CurrentStrength = snapshot.Speed
+                PlayerHeroId = snapshot.PlayerHeroId,
+                PlayerPartyId = snapshot.PlayerPartyId,
+                PlayerClanId = snapshot.PlayerClanId,
+                HeroClanId = snapshot.HeroClanId,
+                ClanName = snapshot.ClanName,
+                ClanBannerCode = snapshot.ClanBannerCode,
+                ClanTier = snapshot.ClanTier,
+                ClanRenown = snapshot.ClanRenown,
+                ClanInfluence = snapshot.ClanInfluence,
+                KingdomId = snapshot.KingdomId,
+                CultureId = snapshot.CultureId,
+                GameMode = snapshot.GameMode,
+                GameType = snapshot.GameType,
+                ClanInformalName = snapshot.ClanInformalName,
+                ClanLeaderHeroId = snapshot.ClanLeaderHeroId,
+                ClanColor = snapshot.ClanColor,
+                ClanColor2 = snapshot.ClanColor2,
+                ClanOriginalBannerCode = snapshot.ClanOriginalBannerCode,
+                IsUnderMercenaryService = snapshot.IsUnderMercenaryService,
+                CurrentStrength = snapshot.CurrentStrength
             };
         }
 
@@ -1838,8 +1838,8 @@ namespace BannerlordTogether
                     Outcome = (byte)PreflightOutcome.Blocked,
                     AuthoritySlot = (byte)LayerKind.Value1,
                     PreserveLocalNativeLeaders = true,
-                    HostNativeLeaderHeroId = _lastLocalSnapshot.HeroId,
-                    ClientNativeLeaderHeroId = _lastRemoteSnapshot.HeroId,
+                    HostNativeLeaderHeroId = _lastLocalSnapshot.PlayerHeroId,
+                    ClientNativeLeaderHeroId = _lastRemoteSnapshot.PlayerHeroId,
                     FiefPolicy = packet.FiefPolicy,
                     BlockingReasonCount = 1,
                     BlockingReasons = new[]
@@ -2140,17 +2140,17 @@ namespace BannerlordTogether
 
             if (_hasLocalSnapshot && _lastLocalSnapshot.Side == slot)
             {
-                return ResolveHeroByStringId(_lastLocalSnapshot.HeroId);
+                return ResolveHeroByStringId(_lastLocalSnapshot.PlayerHeroId);
             }
 
             if (_hasRemoteSnapshot && _lastRemoteSnapshot.Side == slot)
             {
-                if (string.Equals(_lastRemoteSnapshot.HeroId, Hero.MainHero?.StringId ?? "", StringComparison.Ordinal))
+                if (string.Equals(_lastRemoteSnapshot.PlayerHeroId, Hero.MainHero?.StringId ?? "", StringComparison.Ordinal))
                 {
                     return null;
                 }
 
-                return ResolveHeroByStringId(_lastRemoteSnapshot.HeroId);
+                return ResolveHeroByStringId(_lastRemoteSnapshot.PlayerHeroId);
             }
 
             return null;
@@ -3493,16 +3493,16 @@ namespace BannerlordTogether
             }
 
             var presentationUiChanged =
-                !string.Equals(_lastLocalSnapshot.ClanId, _lastRemoteSnapshot.ClanId, StringComparison.Ordinal) ||
-                !string.Equals(_lastLocalSnapshot.PlaceId, _lastRemoteSnapshot.PlaceId, StringComparison.Ordinal) ||
-                !string.Equals(_lastLocalSnapshot.CultureName, _lastRemoteSnapshot.CultureName, StringComparison.Ordinal) ||
                 !string.Equals(_lastLocalSnapshot.ClanName, _lastRemoteSnapshot.ClanName, StringComparison.Ordinal) ||
-                !string.Equals(_lastLocalSnapshot.Tag, _lastRemoteSnapshot.Tag, StringComparison.Ordinal) ||
-                _lastLocalSnapshot.Rank != _lastRemoteSnapshot.Rank ||
-                _lastLocalSnapshot.RankPoints != _lastRemoteSnapshot.RankPoints ||
-                _lastLocalSnapshot.Tier != _lastRemoteSnapshot.Tier ||
-                Math.Abs(_lastLocalSnapshot.Strength - _lastRemoteSnapshot.Strength) > 0.01f ||
-                Math.Abs(_lastLocalSnapshot.Morale - _lastRemoteSnapshot.Morale) > 0.01f;
+                !string.Equals(_lastLocalSnapshot.ClanInformalName, _lastRemoteSnapshot.ClanInformalName, StringComparison.Ordinal) ||
+                !string.Equals(_lastLocalSnapshot.CultureId, _lastRemoteSnapshot.CultureId, StringComparison.Ordinal) ||
+                !string.Equals(_lastLocalSnapshot.ClanBannerCode, _lastRemoteSnapshot.ClanBannerCode, StringComparison.Ordinal) ||
+                !string.Equals(_lastLocalSnapshot.ClanOriginalBannerCode, _lastRemoteSnapshot.ClanOriginalBannerCode, StringComparison.Ordinal) ||
+                _lastLocalSnapshot.ClanColor != _lastRemoteSnapshot.ClanColor ||
+                _lastLocalSnapshot.ClanColor2 != _lastRemoteSnapshot.ClanColor2 ||
+                _lastLocalSnapshot.ClanTier != _lastRemoteSnapshot.ClanTier ||
+                Math.Abs(_lastLocalSnapshot.ClanRenown - _lastRemoteSnapshot.ClanRenown) > 0.01f ||
+                Math.Abs(_lastLocalSnapshot.ClanInfluence - _lastRemoteSnapshot.ClanInfluence) > 0.01f;
             if (!presentationUiChanged)
             {
                 return;

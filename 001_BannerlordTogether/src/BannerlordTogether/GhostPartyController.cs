@@ -1875,20 +1875,20 @@ namespace BannerlordTogether
                 return;
 
             PartyInfo snapshot = sync.RemoteSnapshot;
-            if (!string.IsNullOrEmpty(snapshot.ClanId))
+            if (!string.IsNullOrEmpty(snapshot.ClanName))
             {
-                string informalName = string.IsNullOrWhiteSpace(snapshot.PlaceId) ? snapshot.ClanId : snapshot.PlaceId;
-                clan.ChangeClanName(new TextObject(snapshot.ClanId), new TextObject(informalName));
+                string informalName = string.IsNullOrWhiteSpace(snapshot.ClanInformalName) ? snapshot.ClanName : snapshot.ClanInformalName;
+                clan.ChangeClanName(new TextObject(snapshot.ClanName), new TextObject(informalName));
             }
 
-            if (!string.IsNullOrEmpty(snapshot.CultureName))
+            if (!string.IsNullOrEmpty(snapshot.CultureId))
             {
-                var culture = MBObjectManager.Instance.GetObject<CultureObject>(snapshot.CultureName);
+                var culture = MBObjectManager.Instance.GetObject<CultureObject>(snapshot.CultureId);
                 if (culture != null)
                     clan.Culture = culture;
             }
 
-            string bannerCode = !string.IsNullOrEmpty(snapshot.Tag) ? snapshot.Tag : snapshot.ClanName;
+            string bannerCode = !string.IsNullOrEmpty(snapshot.ClanOriginalBannerCode) ? snapshot.ClanOriginalBannerCode : snapshot.ClanBannerCode;
             if (!string.IsNullOrEmpty(bannerCode))
             {
                 try
@@ -1900,23 +1900,23 @@ namespace BannerlordTogether
 
             // Colours are taken only when at least one is non-zero, so an empty snapshot does not
             // reset them to zero.
-            if (snapshot.Rank != 0u || snapshot.RankPoints != 0u)
+            if (snapshot.ClanColor != 0u || snapshot.ClanColor2 != 0u)
             {
-                clan.Color = snapshot.Rank;
-                clan.Color2 = snapshot.RankPoints;
+                clan.Color = snapshot.ClanColor;
+                clan.Color2 = snapshot.ClanColor2;
             }
 
-            if (snapshot.Tier > 0)
-                AccessTools.Field(typeof(Clan), "_tier")?.SetValue(clan, snapshot.Tier);
+            if (snapshot.ClanTier > 0)
+                AccessTools.Field(typeof(Clan), "_tier")?.SetValue(clan, snapshot.ClanTier);
 
-            if (snapshot.Strength > 0f)
-                clan.Renown = snapshot.Strength;
+            if (snapshot.ClanRenown > 0f)
+                clan.Renown = snapshot.ClanRenown;
 
-            if (snapshot.Morale > 0f)
-                clan.Influence = snapshot.Morale;
+            if (snapshot.ClanInfluence > 0f)
+                clan.Influence = snapshot.ClanInfluence;
 
-            DiagnosticLog2.Info("[GHOST] RemoteClanIdentityApplied id=" + clan.StringId + " snapshotLeader=" + snapshot.PlaceName + " " +
-                $"informal=\"{snapshot.PlaceId}\" color={clan.Color} color2={clan.Color2}");
+            DiagnosticLog2.Info("[GHOST] RemoteClanIdentityApplied id=" + clan.StringId + " snapshotLeader=" + snapshot.ClanLeaderHeroId + " " +
+                $"informal=\"{snapshot.ClanInformalName}\" color={clan.Color} color2={clan.Color2}");
             RemoteClanSync.TryApplyKingdomSnapshot(clan, snapshot, "ghost-clan-snapshot", out string kingdomDetail);
         }
 

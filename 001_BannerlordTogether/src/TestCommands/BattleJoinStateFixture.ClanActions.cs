@@ -60,7 +60,7 @@ namespace TestCommands
             var kingdomBound = key == "request_shared_clan_preflight_kingdom_bound_synthetic";
             var fiefTransfer = key == "request_shared_clan_preflight_fief_transfer_prototype_synthetic";
             var host = new PartyInfo(LayerKind.Value1, "synthetic-host-leader", "", "", "", "", "Synthetic host clan", 0, 0f, 0f, kingdomBound ? "synthetic_kingdom" : "", "", "", "");
-            var client = new PartyInfo(LayerKind.Value2, "synthetic-client-leader", "", "", "", "", "Synthetic client clan", 0, 0f, 0f, "", "", "", "", recoveryComplete: kingdomBound);
+            var client = new PartyInfo(LayerKind.Value2, "synthetic-client-leader", "", "", "", "", "Synthetic client clan", 0, 0f, 0f, "", "", "", "", isUnderMercenaryService: kingdomBound);
             var kinds = fiefTransfer ? new[] { AssetKind.Fief }
                 : key == "request_shared_clan_preflight_war_hostile_asset_synthetic" ? new[] { AssetKind.ActiveWar, AssetKind.HostileSettlementAsset }
                 : key == "request_shared_clan_preflight_active_state_blockers_synthetic" ? new[] { AssetKind.Encounter, AssetKind.MapEvent, AssetKind.SiegeOrRaid, AssetKind.Army, AssetKind.Captive, AssetKind.Fugitive }

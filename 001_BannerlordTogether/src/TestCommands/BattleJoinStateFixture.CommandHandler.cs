@@ -1815,8 +1815,8 @@ namespace TestCommands
                         return false;
                     }
                     var localName = Clan.PlayerClan?.Name?.ToString() ?? "";
-                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanId, StringComparison.Ordinal) ? 1 : 0);
-                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanId;
+                    result = Ok(string.Equals(localName, nameSync.RemoteSnapshot.ClanName, StringComparison.Ordinal) ? 1 : 0);
+                    result.ObservedValue = localName + "|expected:" + nameSync.RemoteSnapshot.ClanName;
                     return true;
                 case "local_player_clan_tier_matches_remote_snapshot":
                     var tierSync = ClanModeSyncBehavior.Instance;
@@ -1826,7 +1826,7 @@ namespace TestCommands
                         return false;
                     }
                     var localTier = Clan.PlayerClan?.Tier ?? 0;
-                    var expectedTier = tierSync.RemoteSnapshot.Tier;
+                    var expectedTier = tierSync.RemoteSnapshot.ClanTier;
                     result = Ok(localTier == expectedTier ? 1 : 0);
                     result.ObservedValue = localTier.ToString(CultureInfo.InvariantCulture) + "|expected:" + expectedTier.ToString(CultureInfo.InvariantCulture);
                     return true;
@@ -1838,7 +1838,7 @@ namespace TestCommands
                         return false;
                     }
                     var localRenown = Clan.PlayerClan?.Renown ?? 0f;
-                    var expectedRenown = renownSync.RemoteSnapshot.Strength;
+                    var expectedRenown = renownSync.RemoteSnapshot.ClanRenown;
                     var renownMatches = Math.Abs(localRenown - expectedRenown) <= Math.Max(request.Tolerance, 0.01f);
                     result = Ok(renownMatches ? 1 : 0);
                     result.ObservedValue = localRenown.ToString("0.###", CultureInfo.InvariantCulture) + "|expected:" + expectedRenown.ToString("0.###", CultureInfo.InvariantCulture);

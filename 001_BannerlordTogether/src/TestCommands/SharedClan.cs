@@ -157,7 +157,7 @@ namespace TestCommands
             // The first argument is always true here, so every plan asks to preserve each peer's
             // local native leader. The joining hero becomes HostNativeLeaderHeroId and the target
             // hero becomes ClientNativeLeaderHeroId, in that argument order.
-            var nativeLeaders = new NativeLeaderSelection(true, request.JoiningHero.HeroId, request.TargetHero.HeroId);
+            var nativeLeaders = new NativeLeaderSelection(true, request.JoiningHero.PlayerHeroId, request.TargetHero.PlayerHeroId);
 
             // Any blocking reason wins over confirmation. Only with zero reasons does
             // ScaryConfirmationAccepted choose between Ready2 and Joining. For example, one fief
@@ -265,19 +265,20 @@ namespace TestCommands
 
         /// <summary>
         /// A player whose Side is the default value is skipped entirely. Otherwise a reason is
-        /// added only when there is a CultureId or IsMounted is set. IsMounted picks the wording
-        /// "mercenary" over "kingdom", and a blank CultureId is shown as "unknown".
+        /// added only when there is a KingdomId or IsUnderMercenaryService is set.
+        /// IsUnderMercenaryService picks the wording "mercenary" over "kingdom", and a blank
+        /// KingdomId is shown as "unknown".
         /// </summary>
         private static void AddKingdomBoundReason(List<BlockingReason> blockingReasons, PartyInfo player)
         {
             if (player.Side == default)
                 return;
 
-            if (string.IsNullOrWhiteSpace(player.CultureId) && !player.IsMounted)
+            if (string.IsNullOrWhiteSpace(player.KingdomId) && !player.IsUnderMercenaryService)
                 return;
 
-            string owner = player.IsMounted ? "mercenary" : "kingdom";
-            string ownerId = string.IsNullOrWhiteSpace(player.CultureId) ? "unknown" : player.CultureId;
+            string owner = player.IsUnderMercenaryService ? "mercenary" : "kingdom";
+            string ownerId = string.IsNullOrWhiteSpace(player.KingdomId) ? "unknown" : player.KingdomId;
             blockingReasons.Add(new BlockingReason(KingdomBoundCode, string.Format("{0} is {1}-bound to {2}. Leave service before merging shared clans.", player.Side, owner, ownerId), player.DisplayKey, AssetKind.Unknown2));
         }
 

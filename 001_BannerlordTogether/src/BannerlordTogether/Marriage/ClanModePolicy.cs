@@ -226,8 +226,8 @@ namespace BannerlordTogether.Marriage
                 return false;
             }
 
-            // An empty culture id in the snapshot means the clan should belong to no kingdom.
-            if (string.IsNullOrEmpty(snapshot.CultureId))
+            // An empty kingdom id in the snapshot means the clan should belong to no kingdom.
+            if (string.IsNullOrEmpty(snapshot.KingdomId))
             {
                 if (clan.Kingdom == null && !clan.IsUnderMercenaryService)
                 {
@@ -248,10 +248,10 @@ namespace BannerlordTogether.Marriage
             }
 
             var kingdom = TaleWorlds.CampaignSystem.Kingdom.All.FirstOrDefault(candidate =>
-                string.Equals(candidate.StringId, snapshot.CultureId, StringComparison.Ordinal));
+                string.Equals(candidate.StringId, snapshot.KingdomId, StringComparison.Ordinal));
             if (kingdom == null)
             {
-                result = "kingdom-missing:" + snapshot.CultureId;
+                result = "kingdom-missing:" + snapshot.KingdomId;
                 DiagnosticLog2.WriteLine("[REMOTE CLAN] KingdomSnapshot source=" + source + " clan=" + clan.StringId + " " + result);
                 return false;
             }

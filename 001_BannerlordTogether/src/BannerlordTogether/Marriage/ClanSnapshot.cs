@@ -98,16 +98,16 @@ internal readonly struct ClanSnapshot
             party.Side,
             party.PartyKey,
             party.DisplayKey,
-            party.ClanId,
-            party.PlaceId,
             party.ClanName,
-            party.Tag,
-            party.Tier,
-            party.Strength,
-            party.Morale,
-            party.CultureName,
-            party.Rank,
-            party.RankPoints,
-            party.Speed);
+            party.ClanInformalName,
+            party.ClanBannerCode,
+            party.ClanOriginalBannerCode,
+            party.ClanTier,
+            party.ClanRenown,
+            party.ClanInfluence,
+            party.CultureId,
+            party.ClanColor,
+            party.ClanColor2,
+            party.CurrentStrength);
     }
 }

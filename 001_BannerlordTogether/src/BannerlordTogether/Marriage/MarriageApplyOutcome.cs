@@ -357,7 +357,7 @@ namespace BannerlordTogether.Marriage
             if (BannerlordTogether.CoopSession.IsHost && authoritySlot == LayerKind.Value2
                 && BannerlordTogether.ClanModeSyncBehavior.Instance?.HasRemoteSnapshot == true
                 && string.Equals(
-                    BannerlordTogether.ClanModeSyncBehavior.Instance.RemoteSnapshot.HeroId,
+                    BannerlordTogether.ClanModeSyncBehavior.Instance.RemoteSnapshot.PlayerHeroId,
                     heroId,
                     StringComparison.Ordinal))
             {

@@ -514,7 +514,7 @@ internal static class MarriageClanRepair
         if (CoopSession.IsHost
             && layer == LayerKind.Value2
             && (ClanModeSyncBehavior.Instance?.HasRemoteSnapshot ?? false)
-            && string.Equals(ClanModeSyncBehavior.Instance.RemoteSnapshot.HeroId, stableId, StringComparison.Ordinal))
+            && string.Equals(ClanModeSyncBehavior.Instance.RemoteSnapshot.PlayerHeroId, stableId, StringComparison.Ordinal))
         {
             return CoopCampaignBehavior.Instance?.RemoteGhostHero;
         }

@@ -203,7 +203,7 @@ namespace BannerlordTogether.Marriage
             if (CoopSession.IsHost && authoritySlot == LayerKind.Value2
                 && ClanModeSyncBehavior.Instance?.HasRemoteSnapshot == true
                 && string.Equals(
-                    ClanModeSyncBehavior.Instance.RemoteSnapshot.HeroId,
+                    ClanModeSyncBehavior.Instance.RemoteSnapshot.PlayerHeroId,
                     heroId,
                     StringComparison.Ordinal))
             {

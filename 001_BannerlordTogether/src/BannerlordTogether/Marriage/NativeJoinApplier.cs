@@ -41,17 +41,17 @@ internal static class NativeJoinApplier
         var oldInfluence = clan.Influence;
         var oldTier = clan.Tier;
 
-        if (!string.IsNullOrWhiteSpace(party.ClanId))
+        if (!string.IsNullOrWhiteSpace(party.ClanName))
         {
-            var name = new TextObject(party.ClanId);
+            var name = new TextObject(party.ClanName);
             // Falls back to the name text for initials when no place id is given.
-            var initials = new TextObject(string.IsNullOrWhiteSpace(party.PlaceId) ? party.ClanId : party.PlaceId);
+            var initials = new TextObject(string.IsNullOrWhiteSpace(party.ClanInformalName) ? party.ClanName : party.ClanInformalName);
             clan.ChangeClanName(name, initials);
         }
 
-        if (!string.IsNullOrWhiteSpace(party.CultureName))
+        if (!string.IsNullOrWhiteSpace(party.CultureId))
         {
-            var culture = MBObjectManager.Instance.GetObject<CultureObject>(party.CultureName);
+            var culture = MBObjectManager.Instance.GetObject<CultureObject>(party.CultureId);
             // A culture id that is not registered leaves the current culture unchanged instead of
             // failing the apply.
             if (culture != null)
@@ -62,17 +62,17 @@ internal static class NativeJoinApplier
 
         ClanBannerSync.ApplyClanVisuals(
             clan,
-            party.ClanName,
-            party.Rank,
-            party.RankPoints,
+            party.ClanBannerCode,
+            party.ClanColor,
+            party.ClanColor2,
             "NativeJoinApplyProbe");
 
-        clan.Renown = party.Strength;
-        clan.Influence = party.Morale;
+        clan.Renown = party.ClanRenown;
+        clan.Influence = party.ClanInfluence;
         // Private fields are set by reflection; if the field lookup failed, that value is silently
         // left as it was.
-        _clanTierField?.SetValue(clan, party.Tier);
-        _clanRenownField?.SetValue(clan, party.Speed);
+        _clanTierField?.SetValue(clan, party.ClanTier);
+        _clanRenownField?.SetValue(clan, party.CurrentStrength);
 
         reason = "applied";
         global::Diagnostics.DiagnosticLog2.WriteLine(
