@@ -451,23 +451,23 @@ namespace TestCommands {
       }
 
       internal bool IsAlreadyGood(PartyRecord record) {
-        return record.RemoteName == "already-good";
+        return record.NoOpReason == "already-good";
       }
 
       internal bool IsValidlyHeld(PartyRecord record) {
-        return record.RemoteName == "validly-held";
+        return record.NoOpReason == "validly-held";
       }
 
       internal bool IsFlagOne(PartyRecord record) {
-        return record.TagLabel == "1";
+        return record.BadStateFlag == "1";
       }
 
       internal bool IsProductionRecovered(PartyRecord record) {
-        return record.LocalName == "production-recovered";
+        return record.RecoveryAction == "production-recovered";
       }
 
       internal string RecordKey(PartyRecord record) {
-        return record.ItemNote;
+        return record.Family;
       }
 
       internal string HasMultipleKeys(System.Linq.IGrouping<string, PartyRecord> group) {
@@ -480,7 +480,7 @@ namespace TestCommands {
       }
 
       internal string RecordKeyB(PartyRecord record) {
-        return record.ItemGroup;
+        return record.LifecycleFamily;
       }
 
       internal string IsDuplicatedHeroGroupAlt(System.Linq.IGrouping<string, PartyRecord> group) {
@@ -492,7 +492,7 @@ namespace TestCommands {
       }
 
       internal string RecordSlotText(PartyRecord record) {
-        return record.ItemKey + "/" + record.ItemValue + " slot=" + BattleJoinStateFixture.OrNone(record.ItemSlot);
+        return record.NewOwner + "/" + record.FallbackOwner + " slot=" + BattleJoinStateFixture.OrNone(record.OwnerSlot);
       }
 
       internal string HasNamedGroupMultiple(System.Linq.IGrouping<string, PartyRecord> group) {
@@ -528,11 +528,11 @@ namespace TestCommands {
       }
 
       internal bool IsFlagOneB(PartyRecord record) {
-        return record.TagLabel == "1";
+        return record.BadStateFlag == "1";
       }
 
       internal bool IsFlagOneC(PartyRecord record) {
-        return record.TagLabel == "1";
+        return record.BadStateFlag == "1";
       }
 
       internal bool GetKeyName(
@@ -550,19 +550,19 @@ namespace TestCommands {
       internal bool IsProductionRecoveredUnflagged(PartyRecord record) {
         // A record passes only when it is production-recovered and its flag is not "1". The
         // comparison is exact and ordinal, so "01" and "1 " do not count as the flag.
-        return record.LocalName == "production-recovered" && record.TagLabel != "1";
+        return record.RecoveryAction == "production-recovered" && record.BadStateFlag != "1";
       }
 
       internal bool IsValidlyHeldB(PartyRecord record) {
-        return record.RemoteName == "validly-held";
+        return record.NoOpReason == "validly-held";
       }
 
       internal bool IsAlreadyGoodB(PartyRecord record) {
-        return record.RemoteName == "already-good";
+        return record.NoOpReason == "already-good";
       }
 
       internal bool HasNonEmptyReason(PartyRecord record) {
-        return !string.IsNullOrEmpty(record.TagAlias);
+        return !string.IsNullOrEmpty(record.FixtureMutation);
       }
 
       internal bool IsPositionField(string field) {

@@ -15,7 +15,7 @@ namespace TestCommands
         /// </summary>
         private static bool IsNearbyScopeEitherSide(PartyRecord host, PartyRecord client)
         {
-            return IsNearbyScopeValue(host.SecondaryAlias) || IsNearbyScopeValue(client.SecondaryAlias);
+            return IsNearbyScopeValue(host.NearestPlayerProximity) || IsNearbyScopeValue(client.NearestPlayerProximity);
         }
 
         private static bool IsNearbyScopeValue(string value)
@@ -31,15 +31,15 @@ namespace TestCommands
         /// </summary>
         private static float ResolveSampleInterval(PartyRecord host, PartyRecord client)
         {
-            float tolerance = Math.Max(TierIntervalSeconds(host.DisplayName), TierIntervalSeconds(client.DisplayName));
+            float tolerance = Math.Max(TierIntervalSeconds(host.SyncTier), TierIntervalSeconds(client.SyncTier));
             float authoritative;
-            if (TryParseFloat(host.InternalName, out authoritative))
+            if (TryParseFloat(host.CorrectionSampleIntervalSeconds, out authoritative))
             {
                 tolerance = Math.Max(tolerance, authoritative);
             }
 
             float clientAuthoritative;
-            if (TryParseFloat(client.InternalName, out clientAuthoritative))
+            if (TryParseFloat(client.CorrectionSampleIntervalSeconds, out clientAuthoritative))
             {
                 tolerance = Math.Max(tolerance, clientAuthoritative);
             }
@@ -192,12 +192,12 @@ namespace TestCommands
         /// </summary>
         private static bool IsValidlyHeldStatePair(PartyRecord host, PartyRecord client)
         {
-            return string.Equals(host.TagLabel, "0", StringComparison.Ordinal)
-                && string.Equals(client.TagLabel, "0", StringComparison.Ordinal)
-                && string.Equals(host.RemoteName, "validly-held", StringComparison.Ordinal)
-                && string.Equals(client.RemoteName, "validly-held", StringComparison.Ordinal)
-                && !string.Equals(host.ExtraName, "none", StringComparison.Ordinal)
-                && !string.Equals(client.ExtraName, "none", StringComparison.Ordinal);
+            return string.Equals(host.BadStateFlag, "0", StringComparison.Ordinal)
+                && string.Equals(client.BadStateFlag, "0", StringComparison.Ordinal)
+                && string.Equals(host.NoOpReason, "validly-held", StringComparison.Ordinal)
+                && string.Equals(client.NoOpReason, "validly-held", StringComparison.Ordinal)
+                && !string.Equals(host.ScopedReason, "none", StringComparison.Ordinal)
+                && !string.Equals(client.ScopedReason, "none", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -209,34 +209,34 @@ namespace TestCommands
             List<string> fields = new List<string>();
             // Position counts as different only beyond 20 world units of straight-line distance.
             // This is the same tolerance logged as positionTolerance.
-            if (Distance2D(host.ItemMinimum, host.ItemMaximum, client.ItemMinimum, client.ItemMaximum) > 20f) { fields.Add("position"); }
+            if (Distance2D(host.X, host.Y, client.X, client.Y) > 20f) { fields.Add("position"); }
             if (IsPositionDrifted(host, client)) { fields.Add("targetPosition"); }
-            AddIfChanged(fields, "targetSettlementId", host.SenaryAlias, client.SenaryAlias);
+            AddIfChanged(fields, "targetSettlementId", host.TargetSettlementId, client.TargetSettlementId);
             if (IsTargetPartyChanged(host, client)) { fields.Add("targetPartyId"); }
-            AddIfChanged(fields, "activity", host.QuinaryName, client.QuinaryName);
-            AddIfChanged(fields, "shortActivity", host.QuinaryAlias, client.QuinaryAlias);
+            AddIfChanged(fields, "activity", host.Activity, client.Activity);
+            AddIfChanged(fields, "shortActivity", host.ShortActivity, client.ShortActivity);
             // A client that has stopped making decisions while the host has not is ignored here
             // when that state is explained by a recognised suppression owner.
-            if (!IsExpectedSuppression(host, client)) { AddIfChanged(fields, "doNotMakeNewDecisions", host.TrailAlias, client.TrailAlias); }
-            AddIfChanged(fields, "hidden", host.MainName, client.MainName);
-            AddIfChanged(fields, "active", host.MainAlias, client.MainAlias);
-            AddIfChanged(fields, "currentSettlementId", host.SenaryName, client.SenaryName);
-            AddIfChanged(fields, "armyLeaderId", host.OctonaryName, client.OctonaryName);
-            AddIfChanged(fields, "attachedTo", host.OctonaryAlias, client.OctonaryAlias);
-            AddIfChanged(fields, "battleTracked", host.LeadAlias, client.LeadAlias);
-            AddIfChanged(fields, "frozen", host.TrailName, client.TrailName);
-            AddIfChanged(fields, "battleId", host.NonaryAlias, client.NonaryAlias);
+            if (!IsExpectedSuppression(host, client)) { AddIfChanged(fields, "doNotMakeNewDecisions", host.DoNotMakeNewDecisions, client.DoNotMakeNewDecisions); }
+            AddIfChanged(fields, "hidden", host.Hidden, client.Hidden);
+            AddIfChanged(fields, "active", host.Active, client.Active);
+            AddIfChanged(fields, "currentSettlementId", host.CurrentSettlementId, client.CurrentSettlementId);
+            AddIfChanged(fields, "armyLeaderId", host.ArmyLeaderId, client.ArmyLeaderId);
+            AddIfChanged(fields, "attachedTo", host.AttachedTo, client.AttachedTo);
+            AddIfChanged(fields, "battleTracked", host.BattleTracked, client.BattleTracked);
+            AddIfChanged(fields, "frozen", host.Frozen, client.Frozen);
+            AddIfChanged(fields, "battleId", host.BattleId, client.BattleId);
             // Map-event presence is skipped when the client is explained by host AI evidence for
             // the same event, or by a remote battle freeze. In both cases the client is expected
             // to show no map event while the host shows one.
             if (!IsWorldPartyMatch(host, client) && !IsRemoteBattleFreeze(host, client))
             {
-                AddIfChanged(fields, "mapEventPresence", host.DecimaryName, client.DecimaryName);
-                AddIfChanged(fields, "mapEventSidePresence", host.DecimaryAlias, client.DecimaryAlias);
+                AddIfChanged(fields, "mapEventPresence", host.MapEventPresence, client.MapEventPresence);
+                AddIfChanged(fields, "mapEventSidePresence", host.MapEventSidePresence, client.MapEventSidePresence);
             }
-            AddIfChanged(fields, "oldOwner", host.ItemState, client.ItemState);
-            AddIfChanged(fields, "newOwner", host.ItemKey, client.ItemKey);
-            AddIfChanged(fields, "fallbackOwner", host.ItemValue, client.ItemValue);
+            AddIfChanged(fields, "oldOwner", host.OldOwner, client.OldOwner);
+            AddIfChanged(fields, "newOwner", host.NewOwner, client.NewOwner);
+            AddIfChanged(fields, "fallbackOwner", host.FallbackOwner, client.FallbackOwner);
             return fields;
         }
 
@@ -250,21 +250,21 @@ namespace TestCommands
             PartyRecord host,
             PartyRecord client)
         {
-            if (string.Equals(host.DecimaryName, "none", StringComparison.Ordinal)) { return false; }
-            if (!string.Equals(client.DecimaryName, "none", StringComparison.Ordinal)) { return false; }
-            if (string.IsNullOrEmpty(client.TertiaryName)) { return false; }
-            if (!string.Equals(host.DecimaryName, client.TertiaryName, StringComparison.Ordinal))
+            if (string.Equals(host.MapEventPresence, "none", StringComparison.Ordinal)) { return false; }
+            if (!string.Equals(client.MapEventPresence, "none", StringComparison.Ordinal)) { return false; }
+            if (string.IsNullOrEmpty(client.HostAiEvidenceEventType)) { return false; }
+            if (!string.Equals(host.MapEventPresence, client.HostAiEvidenceEventType, StringComparison.Ordinal))
             {
                 return false;
             }
-            if (string.Equals(host.DecimaryAlias, "present", StringComparison.Ordinal)
-                && string.IsNullOrEmpty(client.TertiaryAlias))
+            if (string.Equals(host.MapEventSidePresence, "present", StringComparison.Ordinal)
+                && string.IsNullOrEmpty(client.HostAiEvidenceSide))
             {
                 return false;
             }
-            return string.IsNullOrEmpty(host.SenaryAlias)
-                || string.IsNullOrEmpty(client.QuaternaryName)
-                || string.Equals(host.SenaryAlias, client.QuaternaryName, StringComparison.Ordinal);
+            return string.IsNullOrEmpty(host.TargetSettlementId)
+                || string.IsNullOrEmpty(client.HostAiEvidenceSettlementId)
+                || string.Equals(host.TargetSettlementId, client.HostAiEvidenceSettlementId, StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -276,26 +276,26 @@ namespace TestCommands
             PartyRecord host,
             PartyRecord client)
         {
-            if (!string.Equals(host.DecimaryName, "FieldBattle", StringComparison.Ordinal)
-                || !string.Equals(client.DecimaryName, "none", StringComparison.Ordinal))
+            if (!string.Equals(host.MapEventPresence, "FieldBattle", StringComparison.Ordinal)
+                || !string.Equals(client.MapEventPresence, "none", StringComparison.Ordinal))
             {
                 return false;
             }
 
-            return string.Equals(host.LeadAlias, "1", StringComparison.Ordinal)
-                && string.Equals(client.LeadAlias, "1", StringComparison.Ordinal)
-                && !string.IsNullOrWhiteSpace(host.NonaryAlias)
-                && string.Equals(host.NonaryAlias, client.NonaryAlias, StringComparison.Ordinal)
-                && string.Equals(client.ExtraName, "active-remote-battle", StringComparison.Ordinal)
-                && string.Equals(client.LongAlias, "RemoteBattleFreeze", StringComparison.Ordinal)
-                && !string.IsNullOrEmpty(client.CustomName)
-                && !string.Equals(client.CustomName, "none", StringComparison.Ordinal)
-                && !string.IsNullOrWhiteSpace(client.RemoteAlias)
-                && client.RemoteAlias.IndexOf(
+            return string.Equals(host.BattleTracked, "1", StringComparison.Ordinal)
+                && string.Equals(client.BattleTracked, "1", StringComparison.Ordinal)
+                && !string.IsNullOrWhiteSpace(host.BattleId)
+                && string.Equals(host.BattleId, client.BattleId, StringComparison.Ordinal)
+                && string.Equals(client.ScopedReason, "active-remote-battle", StringComparison.Ordinal)
+                && string.Equals(client.SuppressionOwner, "RemoteBattleFreeze", StringComparison.Ordinal)
+                && !string.IsNullOrEmpty(client.ExpectedReleasePath)
+                && !string.Equals(client.ExpectedReleasePath, "none", StringComparison.Ordinal)
+                && !string.IsNullOrWhiteSpace(client.RemoteBattleGuardReasonAge)
+                && client.RemoteBattleGuardReasonAge.IndexOf(
                     "remoteAuthority=True",
                     StringComparison.Ordinal) >= 0
-                && client.RemoteAlias.IndexOf(
-                    "battleId=" + host.NonaryAlias,
+                && client.RemoteBattleGuardReasonAge.IndexOf(
+                    "battleId=" + host.BattleId,
                     StringComparison.Ordinal) >= 0;
         }
 
@@ -308,21 +308,21 @@ namespace TestCommands
             PartyRecord host,
             PartyRecord client)
         {
-            if (!string.Equals(host.DecimaryName, "FieldBattle", StringComparison.Ordinal)
-                || !string.Equals(client.DecimaryName, "FieldBattle", StringComparison.Ordinal))
+            if (!string.Equals(host.MapEventPresence, "FieldBattle", StringComparison.Ordinal)
+                || !string.Equals(client.MapEventPresence, "FieldBattle", StringComparison.Ordinal))
             {
                 return false;
             }
 
-            return string.Equals(host.DecimaryAlias, client.DecimaryAlias, StringComparison.Ordinal)
-                && string.Equals(host.LeadAlias, "1", StringComparison.Ordinal)
-                && string.Equals(client.LeadAlias, "1", StringComparison.Ordinal)
-                && !string.IsNullOrWhiteSpace(host.NonaryAlias)
-                && string.Equals(host.NonaryAlias, client.NonaryAlias, StringComparison.Ordinal)
-                && string.Equals(client.ExtraName, "active-local-mapevent", StringComparison.Ordinal)
-                && string.Equals(client.LongAlias, "LocalMapEvent", StringComparison.Ordinal)
-                && !string.IsNullOrEmpty(client.CustomName)
-                && !string.Equals(client.CustomName, "none", StringComparison.Ordinal);
+            return string.Equals(host.MapEventSidePresence, client.MapEventSidePresence, StringComparison.Ordinal)
+                && string.Equals(host.BattleTracked, "1", StringComparison.Ordinal)
+                && string.Equals(client.BattleTracked, "1", StringComparison.Ordinal)
+                && !string.IsNullOrWhiteSpace(host.BattleId)
+                && string.Equals(host.BattleId, client.BattleId, StringComparison.Ordinal)
+                && string.Equals(client.ScopedReason, "active-local-mapevent", StringComparison.Ordinal)
+                && string.Equals(client.SuppressionOwner, "LocalMapEvent", StringComparison.Ordinal)
+                && !string.IsNullOrEmpty(client.ExpectedReleasePath)
+                && !string.Equals(client.ExpectedReleasePath, "none", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -338,12 +338,12 @@ namespace TestCommands
             float hostAuthoritativeY;
             float clientAuthoritativeX;
             float clientAuthoritativeY;
-            if ((string.Equals(host.ItemKey, "PartyMapSyncRewrite", StringComparison.Ordinal)
-                    || string.Equals(client.ItemKey, "PartyMapSyncRewrite", StringComparison.Ordinal))
-                && TryParseFloat(host.ShortName, out hostAuthoritativeX)
-                && TryParseFloat(host.ShortAlias, out hostAuthoritativeY)
-                && TryParseFloat(client.ShortName, out clientAuthoritativeX)
-                && TryParseFloat(client.ShortAlias, out clientAuthoritativeY))
+            if ((string.Equals(host.NewOwner, "PartyMapSyncRewrite", StringComparison.Ordinal)
+                    || string.Equals(client.NewOwner, "PartyMapSyncRewrite", StringComparison.Ordinal))
+                && TryParseFloat(host.AuthoritativeTargetX, out hostAuthoritativeX)
+                && TryParseFloat(host.AuthoritativeTargetY, out hostAuthoritativeY)
+                && TryParseFloat(client.AuthoritativeTargetX, out clientAuthoritativeX)
+                && TryParseFloat(client.AuthoritativeTargetY, out clientAuthoritativeY))
             {
                 return Distance2D(
                     hostAuthoritativeX,
@@ -352,7 +352,7 @@ namespace TestCommands
                     clientAuthoritativeY) > 20f;
             }
 
-            return Distance2D(host.ItemOffset, host.ItemScale, client.ItemOffset, client.ItemScale) > 20f;
+            return Distance2D(host.TargetX, host.TargetY, client.TargetX, client.TargetY) > 20f;
         }
 
         /// <summary>
@@ -363,12 +363,12 @@ namespace TestCommands
             PartyRecord host,
             PartyRecord client)
         {
-            if (!string.IsNullOrEmpty(host.SeptenaryAlias) || !string.IsNullOrEmpty(client.SeptenaryAlias))
+            if (!string.IsNullOrEmpty(host.TargetPartyIdentityKey) || !string.IsNullOrEmpty(client.TargetPartyIdentityKey))
             {
-                return !string.Equals(host.SeptenaryAlias ?? "", client.SeptenaryAlias ?? "", StringComparison.Ordinal);
+                return !string.Equals(host.TargetPartyIdentityKey ?? "", client.TargetPartyIdentityKey ?? "", StringComparison.Ordinal);
             }
 
-            return !string.Equals(host.SeptenaryName ?? "", client.SeptenaryName ?? "", StringComparison.Ordinal);
+            return !string.Equals(host.TargetPartyId ?? "", client.TargetPartyId ?? "", StringComparison.Ordinal);
         }
 
         /// <summary>
@@ -379,13 +379,13 @@ namespace TestCommands
         /// </summary>
         private static bool IsExpectedSuppression(PartyRecord host, PartyRecord client)
         {
-            if (!string.Equals(host.TrailAlias, "0", StringComparison.Ordinal)
-                || !string.Equals(client.TrailAlias, "1", StringComparison.Ordinal))
+            if (!string.Equals(host.DoNotMakeNewDecisions, "0", StringComparison.Ordinal)
+                || !string.Equals(client.DoNotMakeNewDecisions, "1", StringComparison.Ordinal))
             {
                 return false;
             }
 
-            if (!string.Equals(client.TagLabel, "0", StringComparison.Ordinal))
+            if (!string.Equals(client.BadStateFlag, "0", StringComparison.Ordinal))
             {
                 return false;
             }
@@ -400,20 +400,20 @@ namespace TestCommands
                 return true;
             }
 
-            if (!string.Equals(client.LongAlias, "PartyMapSyncMirror", StringComparison.Ordinal)
-                && !string.Equals(client.LongAlias, "LegacyAiPositionMirror", StringComparison.Ordinal))
+            if (!string.Equals(client.SuppressionOwner, "PartyMapSyncMirror", StringComparison.Ordinal)
+                && !string.Equals(client.SuppressionOwner, "LegacyAiPositionMirror", StringComparison.Ordinal))
             {
                 return false;
             }
 
-            if (!string.Equals(client.ExtraName, "host-owned-map-sync", StringComparison.Ordinal)
-                && !string.Equals(client.ExtraName, "legacy-ai-position-owner", StringComparison.Ordinal)
-                && !string.Equals(client.ExtraName, "host-ai-event-evidence", StringComparison.Ordinal))
+            if (!string.Equals(client.ScopedReason, "host-owned-map-sync", StringComparison.Ordinal)
+                && !string.Equals(client.ScopedReason, "legacy-ai-position-owner", StringComparison.Ordinal)
+                && !string.Equals(client.ScopedReason, "host-ai-event-evidence", StringComparison.Ordinal))
             {
                 return false;
             }
 
-            return !string.IsNullOrEmpty(client.CustomName) && !string.Equals(client.CustomName, "none", StringComparison.Ordinal);
+            return !string.IsNullOrEmpty(client.ExpectedReleasePath) && !string.Equals(client.ExpectedReleasePath, "none", StringComparison.Ordinal);
         }
 
         private static bool TryParseFloat(string value, out float number)
@@ -453,7 +453,7 @@ namespace TestCommands
 
         private static string FormatOwner(PartyRecord sample)
         {
-            return OrNone(sample.ItemKey) + "/" + OrNone(sample.ItemValue) + " old=" + OrNone(sample.ItemState) + " slot=" + OrNone(sample.ItemSlot) + " path=" + OrNone(sample.ExtraNote);
+            return OrNone(sample.NewOwner) + "/" + OrNone(sample.FallbackOwner) + " old=" + OrNone(sample.OldOwner) + " slot=" + OrNone(sample.OwnerSlot) + " path=" + OrNone(sample.ProductionPath);
         }
 
         /// <summary>
@@ -462,11 +462,11 @@ namespace TestCommands
         /// </summary>
         private static string FormatPartyIdentity(PartyRecord sample)
         {
-            if (!string.IsNullOrWhiteSpace(sample.ItemOwner) && !string.Equals(sample.ItemOwner, "0", StringComparison.Ordinal))
+            if (!string.IsNullOrWhiteSpace(sample.WorldPartySyncId) && !string.Equals(sample.WorldPartySyncId, "0", StringComparison.Ordinal))
             {
-                return "world:" + OrNone(sample.ItemLabel) + ":" + sample.ItemOwner;
+                return "world:" + OrNone(sample.WorldPartyKind) + ":" + sample.WorldPartySyncId;
             }
-            return "party:" + OrNone(sample.ItemTag);
+            return "party:" + OrNone(sample.PartyId);
         }
 
         /// <summary>
@@ -550,20 +550,20 @@ namespace TestCommands
                 JsonFloatField("activeFailureDurationSeconds", failure.Ratio),
                 JsonIntField("activeFailureSamples", failure.Count),
                 JsonStringField("identityKey", key),
-                JsonStringField("partyId", sample.ItemTag),
-                JsonStringField("hostPartyId", host.HasValue ? host.Value.ItemTag ?? "" : ""),
-                JsonStringField("clientPartyId", client.HasValue ? client.Value.ItemTag ?? "" : ""),
-                JsonStringField("partyFamily", sample.ItemNote),
-                JsonStringField("lifecycleFamily", sample.ItemGroup),
-                JsonStringField("componentKind", sample.ItemSource),
-                JsonStringField("leaderHeroId", sample.ItemTarget),
-                JsonStringField("worldPartySyncId", sample.ItemOwner),
-                JsonStringField("worldPartyKind", sample.ItemLabel),
-                JsonStringField("ownerSlot", sample.ItemSlot),
-                JsonStringField("caravanOwnerHeroId", sample.ItemFilter),
-                JsonStringField("caravanHomeSettlementId", sample.ItemScope),
-                JsonStringField("villageSettlementId", sample.ItemMode),
-                JsonStringField("militiaHomeSettlementId", sample.ItemRole),
+                JsonStringField("partyId", sample.PartyId),
+                JsonStringField("hostPartyId", host.HasValue ? host.Value.PartyId ?? "" : ""),
+                JsonStringField("clientPartyId", client.HasValue ? client.Value.PartyId ?? "" : ""),
+                JsonStringField("partyFamily", sample.Family),
+                JsonStringField("lifecycleFamily", sample.LifecycleFamily),
+                JsonStringField("componentKind", sample.ComponentKind),
+                JsonStringField("leaderHeroId", sample.LeaderHeroId),
+                JsonStringField("worldPartySyncId", sample.WorldPartySyncId),
+                JsonStringField("worldPartyKind", sample.WorldPartyKind),
+                JsonStringField("ownerSlot", sample.OwnerSlot),
+                JsonStringField("caravanOwnerHeroId", sample.CaravanOwnerHeroId),
+                JsonStringField("caravanHomeSettlementId", sample.CaravanHomeSettlementId),
+                JsonStringField("villageSettlementId", sample.VillageSettlementId),
+                JsonStringField("militiaHomeSettlementId", sample.MilitiaHomeSettlementId),
                 JsonIntField("hostCount", hostPopulation),
                 JsonIntField("clientCount", clientPopulation),
                 JsonBoolField("hostPresent", host.HasValue),
@@ -573,28 +573,28 @@ namespace TestCommands
                 JsonStringField("clientOwner", client.HasValue ? FormatOwner(client.Value) : ""),
                 JsonStringField(
                     "hostScopedReason",
-                    host.HasValue ? host.Value.ExtraName ?? "" : ""),
+                    host.HasValue ? host.Value.ScopedReason ?? "" : ""),
                 JsonStringField(
                     "clientScopedReason",
-                    client.HasValue ? client.Value.ExtraName ?? "" : ""),
+                    client.HasValue ? client.Value.ScopedReason ?? "" : ""),
                 JsonStringField(
                     "hostSuppressionOwner",
-                    host.HasValue ? host.Value.LongAlias ?? "" : ""),
+                    host.HasValue ? host.Value.SuppressionOwner ?? "" : ""),
                 JsonStringField(
                     "clientSuppressionOwner",
-                    client.HasValue ? client.Value.LongAlias ?? "" : ""),
+                    client.HasValue ? client.Value.SuppressionOwner ?? "" : ""),
                 JsonStringField(
                     "hostExpectedReleasePath",
-                    host.HasValue ? host.Value.CustomName ?? "" : ""),
+                    host.HasValue ? host.Value.ExpectedReleasePath ?? "" : ""),
                 JsonStringField(
                     "clientExpectedReleasePath",
-                    client.HasValue ? client.Value.CustomName ?? "" : ""),
+                    client.HasValue ? client.Value.ExpectedReleasePath ?? "" : ""),
                 JsonStringField(
                     "hostPosition",
-                    host.HasValue ? FormatVector(host.Value.ItemMinimum, host.Value.ItemMaximum) : ""),
+                    host.HasValue ? FormatVector(host.Value.X, host.Value.Y) : ""),
                 JsonStringField(
                     "clientPosition",
-                    client.HasValue ? FormatVector(client.Value.ItemMinimum, client.Value.ItemMaximum) : ""),
+                    client.HasValue ? FormatVector(client.Value.X, client.Value.Y) : ""),
                 JsonStringField(
                     "hostActivityTarget",
                     host.HasValue ? FormatActivityTarget(host.Value) : ""),
@@ -615,8 +615,8 @@ namespace TestCommands
         {
             // Both deltas are always logged, even when the position-drift check compared the
             // authoritative pair instead of these raw targets.
-            float positionDelta = Distance2D(host.ItemMinimum, host.ItemMaximum, client.ItemMinimum, client.ItemMaximum);
-            float targetDelta = Distance2D(host.ItemOffset, host.ItemScale, client.ItemOffset, client.ItemScale);
+            float positionDelta = Distance2D(host.X, host.Y, client.X, client.Y);
+            float targetDelta = Distance2D(host.TargetX, host.TargetY, client.TargetX, client.TargetY);
             List<string> parts = new List<string>
             {
                 JsonStringField("rowType", "state-diff"),
@@ -641,19 +641,19 @@ namespace TestCommands
                 JsonStringField("phase", summary.Subtitle),
                 JsonStringField("sampleUtc", summary.Summary),
                 JsonStringField("identityKey", FormatPartyIdentity(host)),
-                JsonStringField("partyId", host.ItemTag),
-                JsonStringField("hostPartyId", host.ItemTag),
-                JsonStringField("clientPartyId", client.ItemTag),
-                JsonStringField("partyFamily", string.IsNullOrEmpty(client.ItemNote) ? host.ItemNote : client.ItemNote),
-                JsonStringField("lifecycleFamily", string.IsNullOrEmpty(client.ItemGroup) ? host.ItemGroup : client.ItemGroup),
-                JsonStringField("componentKind", string.IsNullOrEmpty(client.ItemSource) ? host.ItemSource : client.ItemSource),
-                JsonStringField("leaderHeroId", string.IsNullOrEmpty(client.ItemTarget) ? host.ItemTarget : client.ItemTarget),
-                JsonStringField("hostWorldPartySyncId", host.ItemOwner),
-                JsonStringField("clientWorldPartySyncId", client.ItemOwner),
-                JsonStringField("hostWorldPartyKind", host.ItemLabel),
-                JsonStringField("clientWorldPartyKind", client.ItemLabel),
-                JsonStringField("hostOwnerSlot", host.ItemSlot),
-                JsonStringField("clientOwnerSlot", client.ItemSlot),
+                JsonStringField("partyId", host.PartyId),
+                JsonStringField("hostPartyId", host.PartyId),
+                JsonStringField("clientPartyId", client.PartyId),
+                JsonStringField("partyFamily", string.IsNullOrEmpty(client.Family) ? host.Family : client.Family),
+                JsonStringField("lifecycleFamily", string.IsNullOrEmpty(client.LifecycleFamily) ? host.LifecycleFamily : client.LifecycleFamily),
+                JsonStringField("componentKind", string.IsNullOrEmpty(client.ComponentKind) ? host.ComponentKind : client.ComponentKind),
+                JsonStringField("leaderHeroId", string.IsNullOrEmpty(client.LeaderHeroId) ? host.LeaderHeroId : client.LeaderHeroId),
+                JsonStringField("hostWorldPartySyncId", host.WorldPartySyncId),
+                JsonStringField("clientWorldPartySyncId", client.WorldPartySyncId),
+                JsonStringField("hostWorldPartyKind", host.WorldPartyKind),
+                JsonStringField("clientWorldPartyKind", client.WorldPartyKind),
+                JsonStringField("hostOwnerSlot", host.OwnerSlot),
+                JsonStringField("clientOwnerSlot", client.OwnerSlot),
                 JsonStringField("mismatchFields", string.Join(",", fields)),
                 JsonFloatField("positionDelta", positionDelta),
                 JsonFloatField("targetDelta", targetDelta),
@@ -661,104 +661,104 @@ namespace TestCommands
                 JsonFloatField("targetPositionTolerance", 20f),
                 JsonStringField("hostOwner", FormatOwner(host)),
                 JsonStringField("clientOwner", FormatOwner(client)),
-                JsonStringField("hostPosition", FormatVector(host.ItemMinimum, host.ItemMaximum)),
-                JsonStringField("clientPosition", FormatVector(client.ItemMinimum, client.ItemMaximum)),
-                JsonStringField("hostTargetPosition", FormatVector(host.ItemOffset, host.ItemScale)),
-                JsonStringField("clientTargetPosition", FormatVector(client.ItemOffset, client.ItemScale)),
-                JsonStringField("hostDistanceToMainParty", host.PrimaryName),
-                JsonStringField("clientDistanceToMainParty", client.PrimaryName),
-                JsonStringField("hostDistanceToRemotePlayer", host.PrimaryAlias),
-                JsonStringField("clientDistanceToRemotePlayer", client.PrimaryAlias),
-                JsonStringField("hostNearestPlayerDistance", host.SecondaryName),
-                JsonStringField("clientNearestPlayerDistance", client.SecondaryName),
-                JsonStringField("hostNearestPlayerProximity", host.SecondaryAlias),
-                JsonStringField("clientNearestPlayerProximity", client.SecondaryAlias),
-                JsonStringField("hostHostAiEvidenceEventType", host.TertiaryName),
-                JsonStringField("clientHostAiEvidenceEventType", client.TertiaryName),
-                JsonStringField("hostHostAiEvidenceSide", host.TertiaryAlias),
-                JsonStringField("clientHostAiEvidenceSide", client.TertiaryAlias),
-                JsonStringField("hostHostAiEvidenceSettlementId", host.QuaternaryName),
-                JsonStringField("clientHostAiEvidenceSettlementId", client.QuaternaryName),
-                JsonStringField("hostHostAiEvidenceAgeSeconds", host.QuaternaryAlias),
-                JsonStringField("clientHostAiEvidenceAgeSeconds", client.QuaternaryAlias),
-                JsonStringField("hostActivity", host.QuinaryName),
-                JsonStringField("clientActivity", client.QuinaryName),
-                JsonStringField("hostShortActivity", host.QuinaryAlias),
-                JsonStringField("clientShortActivity", client.QuinaryAlias),
-                JsonStringField("hostTargetSettlementId", host.SenaryAlias),
-                JsonStringField("clientTargetSettlementId", client.SenaryAlias),
-                JsonStringField("hostTargetPartyId", host.SeptenaryName),
-                JsonStringField("clientTargetPartyId", client.SeptenaryName),
-                JsonStringField("hostTargetPartyIdentityKey", host.SeptenaryAlias),
-                JsonStringField("clientTargetPartyIdentityKey", client.SeptenaryAlias),
-                JsonStringField("hostCurrentSettlementId", host.SenaryName),
-                JsonStringField("clientCurrentSettlementId", client.SenaryName),
-                JsonStringField("hostArmyLeaderId", host.OctonaryName),
-                JsonStringField("clientArmyLeaderId", client.OctonaryName),
-                JsonStringField("hostAttachedTo", host.OctonaryAlias),
-                JsonStringField("clientAttachedTo", client.OctonaryAlias),
-                JsonStringField("hostBattleId", host.NonaryAlias),
-                JsonStringField("clientBattleId", client.NonaryAlias),
-                JsonStringField("hostBattleTracked", host.LeadAlias),
-                JsonStringField("clientBattleTracked", client.LeadAlias),
-                JsonStringField("hostFrozen", host.TrailName),
-                JsonStringField("clientFrozen", client.TrailName),
-                JsonStringField("hostMapEventPresence", host.DecimaryName),
-                JsonStringField("clientMapEventPresence", client.DecimaryName),
-                JsonStringField("hostMapEventSidePresence", host.DecimaryAlias),
-                JsonStringField("clientMapEventSidePresence", client.DecimaryAlias),
-                JsonStringField("hostAiEventEvidence", host.LeadName),
-                JsonStringField("clientHostAiEventEvidence", client.LeadName),
-                JsonStringField("hostDoNotMakeNewDecisions", host.TrailAlias),
-                JsonStringField("clientDoNotMakeNewDecisions", client.TrailAlias),
-                JsonStringField("hostHidden", host.MainName),
-                JsonStringField("clientHidden", client.MainName),
-                JsonStringField("hostActive", host.MainAlias),
-                JsonStringField("clientActive", client.MainAlias),
-                JsonStringField("hostInteractable", host.SubName),
-                JsonStringField("clientInteractable", client.SubName),
-                JsonStringField("hostScopedReason", host.ExtraName),
-                JsonStringField("clientScopedReason", client.ExtraName),
-                JsonStringField("hostSuppressionOwner", host.LongAlias),
-                JsonStringField("clientSuppressionOwner", client.LongAlias),
-                JsonStringField("hostSuppressionOwnerId", host.DefaultName),
-                JsonStringField("clientSuppressionOwnerId", client.DefaultName),
-                JsonStringField("hostSuppressionVerdict", host.BaseAlias),
-                JsonStringField("clientSuppressionVerdict", client.BaseAlias),
-                JsonStringField("hostExpectedReleasePath", host.CustomName),
-                JsonStringField("clientExpectedReleasePath", client.CustomName),
-                JsonStringField("hostLastApplyPath", host.CustomAlias),
-                JsonStringField("clientLastApplyPath", client.CustomAlias),
-                JsonStringField("hostLastReleasePath", host.BaseName),
-                JsonStringField("clientLastReleasePath", client.BaseName),
-                JsonStringField("hostActivityEpoch", host.PublicName),
-                JsonStringField("clientActivityEpoch", client.PublicName),
-                JsonStringField("hostCorrectionSequence", host.PublicAlias),
-                JsonStringField("clientCorrectionSequence", client.PublicAlias),
+                JsonStringField("hostPosition", FormatVector(host.X, host.Y)),
+                JsonStringField("clientPosition", FormatVector(client.X, client.Y)),
+                JsonStringField("hostTargetPosition", FormatVector(host.TargetX, host.TargetY)),
+                JsonStringField("clientTargetPosition", FormatVector(client.TargetX, client.TargetY)),
+                JsonStringField("hostDistanceToMainParty", host.DistanceToMainParty),
+                JsonStringField("clientDistanceToMainParty", client.DistanceToMainParty),
+                JsonStringField("hostDistanceToRemotePlayer", host.DistanceToRemotePlayer),
+                JsonStringField("clientDistanceToRemotePlayer", client.DistanceToRemotePlayer),
+                JsonStringField("hostNearestPlayerDistance", host.NearestPlayerDistance),
+                JsonStringField("clientNearestPlayerDistance", client.NearestPlayerDistance),
+                JsonStringField("hostNearestPlayerProximity", host.NearestPlayerProximity),
+                JsonStringField("clientNearestPlayerProximity", client.NearestPlayerProximity),
+                JsonStringField("hostHostAiEvidenceEventType", host.HostAiEvidenceEventType),
+                JsonStringField("clientHostAiEvidenceEventType", client.HostAiEvidenceEventType),
+                JsonStringField("hostHostAiEvidenceSide", host.HostAiEvidenceSide),
+                JsonStringField("clientHostAiEvidenceSide", client.HostAiEvidenceSide),
+                JsonStringField("hostHostAiEvidenceSettlementId", host.HostAiEvidenceSettlementId),
+                JsonStringField("clientHostAiEvidenceSettlementId", client.HostAiEvidenceSettlementId),
+                JsonStringField("hostHostAiEvidenceAgeSeconds", host.HostAiEvidenceAgeSeconds),
+                JsonStringField("clientHostAiEvidenceAgeSeconds", client.HostAiEvidenceAgeSeconds),
+                JsonStringField("hostActivity", host.Activity),
+                JsonStringField("clientActivity", client.Activity),
+                JsonStringField("hostShortActivity", host.ShortActivity),
+                JsonStringField("clientShortActivity", client.ShortActivity),
+                JsonStringField("hostTargetSettlementId", host.TargetSettlementId),
+                JsonStringField("clientTargetSettlementId", client.TargetSettlementId),
+                JsonStringField("hostTargetPartyId", host.TargetPartyId),
+                JsonStringField("clientTargetPartyId", client.TargetPartyId),
+                JsonStringField("hostTargetPartyIdentityKey", host.TargetPartyIdentityKey),
+                JsonStringField("clientTargetPartyIdentityKey", client.TargetPartyIdentityKey),
+                JsonStringField("hostCurrentSettlementId", host.CurrentSettlementId),
+                JsonStringField("clientCurrentSettlementId", client.CurrentSettlementId),
+                JsonStringField("hostArmyLeaderId", host.ArmyLeaderId),
+                JsonStringField("clientArmyLeaderId", client.ArmyLeaderId),
+                JsonStringField("hostAttachedTo", host.AttachedTo),
+                JsonStringField("clientAttachedTo", client.AttachedTo),
+                JsonStringField("hostBattleId", host.BattleId),
+                JsonStringField("clientBattleId", client.BattleId),
+                JsonStringField("hostBattleTracked", host.BattleTracked),
+                JsonStringField("clientBattleTracked", client.BattleTracked),
+                JsonStringField("hostFrozen", host.Frozen),
+                JsonStringField("clientFrozen", client.Frozen),
+                JsonStringField("hostMapEventPresence", host.MapEventPresence),
+                JsonStringField("clientMapEventPresence", client.MapEventPresence),
+                JsonStringField("hostMapEventSidePresence", host.MapEventSidePresence),
+                JsonStringField("clientMapEventSidePresence", client.MapEventSidePresence),
+                JsonStringField("hostAiEventEvidence", host.HostAiEventEvidence),
+                JsonStringField("clientHostAiEventEvidence", client.HostAiEventEvidence),
+                JsonStringField("hostDoNotMakeNewDecisions", host.DoNotMakeNewDecisions),
+                JsonStringField("clientDoNotMakeNewDecisions", client.DoNotMakeNewDecisions),
+                JsonStringField("hostHidden", host.Hidden),
+                JsonStringField("clientHidden", client.Hidden),
+                JsonStringField("hostActive", host.Active),
+                JsonStringField("clientActive", client.Active),
+                JsonStringField("hostInteractable", host.Interactable),
+                JsonStringField("clientInteractable", client.Interactable),
+                JsonStringField("hostScopedReason", host.ScopedReason),
+                JsonStringField("clientScopedReason", client.ScopedReason),
+                JsonStringField("hostSuppressionOwner", host.SuppressionOwner),
+                JsonStringField("clientSuppressionOwner", client.SuppressionOwner),
+                JsonStringField("hostSuppressionOwnerId", host.SuppressionOwnerId),
+                JsonStringField("clientSuppressionOwnerId", client.SuppressionOwnerId),
+                JsonStringField("hostSuppressionVerdict", host.SuppressionVerdict),
+                JsonStringField("clientSuppressionVerdict", client.SuppressionVerdict),
+                JsonStringField("hostExpectedReleasePath", host.ExpectedReleasePath),
+                JsonStringField("clientExpectedReleasePath", client.ExpectedReleasePath),
+                JsonStringField("hostLastApplyPath", host.LastApplyPath),
+                JsonStringField("clientLastApplyPath", client.LastApplyPath),
+                JsonStringField("hostLastReleasePath", host.LastReleasePath),
+                JsonStringField("clientLastReleasePath", client.LastReleasePath),
+                JsonStringField("hostActivityEpoch", host.ActivityEpoch),
+                JsonStringField("clientActivityEpoch", client.ActivityEpoch),
+                JsonStringField("hostCorrectionSequence", host.CorrectionSequence),
+                JsonStringField("clientCorrectionSequence", client.CorrectionSequence),
                 JsonIntField("hostCorrectionSequenceNumber", difference.Priority),
                 JsonIntField("clientCorrectionSequenceNumber", difference.Rank),
-                JsonStringField("hostLastCanApplyDecision", host.PrivateName),
-                JsonStringField("clientLastCanApplyDecision", client.PrivateName),
-                JsonStringField("hostLastCanApplyReason", host.PrivateAlias),
-                JsonStringField("clientLastCanApplyReason", client.PrivateAlias),
-                JsonStringField("hostSyncTier", host.DisplayName),
-                JsonStringField("clientSyncTier", client.DisplayName),
-                JsonStringField("hostCorrectionAgeSeconds", host.DisplayAlias),
-                JsonStringField("clientCorrectionAgeSeconds", client.DisplayAlias),
+                JsonStringField("hostLastCanApplyDecision", host.LastCanApplyDecision),
+                JsonStringField("clientLastCanApplyDecision", client.LastCanApplyDecision),
+                JsonStringField("hostLastCanApplyReason", host.LastCanApplyReason),
+                JsonStringField("clientLastCanApplyReason", client.LastCanApplyReason),
+                JsonStringField("hostSyncTier", host.SyncTier),
+                JsonStringField("clientSyncTier", client.SyncTier),
+                JsonStringField("hostCorrectionAgeSeconds", host.CorrectionAgeSeconds),
+                JsonStringField("clientCorrectionAgeSeconds", client.CorrectionAgeSeconds),
                 JsonFloatField("hostCorrectionAgeSecondsNumber", difference.Weight),
                 JsonFloatField("clientCorrectionAgeSecondsNumber", difference.Scale),
-                JsonStringField("hostMoveTargetMode", host.InternalAlias),
-                JsonStringField("clientMoveTargetMode", client.InternalAlias),
-                JsonStringField("hostAuthoritativeTarget", FormatPair(host.ShortName, host.ShortAlias)),
-                JsonStringField("clientAuthoritativeTarget", FormatPair(client.ShortName, client.ShortAlias)),
-                JsonStringField("hostInterpolationMode", host.LongName),
-                JsonStringField("clientInterpolationMode", client.LongName),
-                JsonStringField("hostRemoteBattleGuardReasonAge", host.RemoteAlias),
-                JsonStringField("clientRemoteBattleGuardReasonAge", client.RemoteAlias),
-                JsonStringField("hostNoOpReason", host.RemoteName),
-                JsonStringField("clientNoOpReason", client.RemoteName),
-                JsonStringField("hostRecoveryAction", host.LocalName),
-                JsonStringField("clientRecoveryAction", client.LocalName)
+                JsonStringField("hostMoveTargetMode", host.MoveTargetMode),
+                JsonStringField("clientMoveTargetMode", client.MoveTargetMode),
+                JsonStringField("hostAuthoritativeTarget", FormatPair(host.AuthoritativeTargetX, host.AuthoritativeTargetY)),
+                JsonStringField("clientAuthoritativeTarget", FormatPair(client.AuthoritativeTargetX, client.AuthoritativeTargetY)),
+                JsonStringField("hostInterpolationMode", host.InterpolationMode),
+                JsonStringField("clientInterpolationMode", client.InterpolationMode),
+                JsonStringField("hostRemoteBattleGuardReasonAge", host.RemoteBattleGuardReasonAge),
+                JsonStringField("clientRemoteBattleGuardReasonAge", client.RemoteBattleGuardReasonAge),
+                JsonStringField("hostNoOpReason", host.NoOpReason),
+                JsonStringField("clientNoOpReason", client.NoOpReason),
+                JsonStringField("hostRecoveryAction", host.RecoveryAction),
+                JsonStringField("clientRecoveryAction", client.RecoveryAction)
             };
             return "{" + string.Join(",", parts) + "}";
         }
@@ -777,7 +777,7 @@ namespace TestCommands
 
         private static string FormatActivityTarget(PartyRecord sample)
         {
-            return sample.QuinaryName + "/" + sample.QuinaryAlias + ";settlement=" + OrNone(sample.SenaryAlias) + ";party=" + OrNone(sample.SeptenaryName);
+            return sample.Activity + "/" + sample.ShortActivity + ";settlement=" + OrNone(sample.TargetSettlementId) + ";party=" + OrNone(sample.TargetPartyId);
         }
 
         /// <summary>
@@ -789,86 +789,86 @@ namespace TestCommands
             {
                 JsonStringField("rowType", "party"),
                 JsonIntField("sampleSequence", row.Sequence),
-                JsonStringField("role", row.ItemName),
-                JsonStringField("scenario", row.ItemKind),
-                JsonStringField("phase", row.ItemPath),
-                JsonStringField("sampleUtc", row.ItemCode),
-                JsonFloatField("simulationTimeHours", row.ItemWeight),
-                JsonStringField("partyId", row.ItemTag),
-                JsonStringField("partyFamily", row.ItemNote),
-                JsonStringField("componentKind", row.ItemSource),
-                JsonStringField("leaderHeroId", row.ItemTarget),
-                JsonStringField("worldPartySyncId", row.ItemOwner),
-                JsonStringField("worldPartyKind", row.ItemLabel),
-                JsonStringField("ownerSlot", row.ItemSlot),
-                JsonStringField("oldOwner", row.ItemState),
-                JsonStringField("newOwner", row.ItemKey),
-                JsonStringField("fallbackOwner", row.ItemValue),
-                JsonFloatField("x", row.ItemMinimum),
-                JsonFloatField("y", row.ItemMaximum),
-                JsonFloatField("targetX", row.ItemOffset),
-                JsonFloatField("targetY", row.ItemScale),
-                JsonStringField("distanceToMainParty", row.PrimaryName),
-                JsonStringField("distanceToRemotePlayer", row.PrimaryAlias),
-                JsonStringField("nearestPlayerDistance", row.SecondaryName),
-                JsonStringField("nearestPlayerProximity", row.SecondaryAlias),
-                JsonStringField("hostAiEvidenceEventType", row.TertiaryName),
-                JsonStringField("hostAiEvidenceSide", row.TertiaryAlias),
-                JsonStringField("hostAiEvidenceSettlementId", row.QuaternaryName),
-                JsonStringField("hostAiEvidenceAgeSeconds", row.QuaternaryAlias),
-                JsonStringField("activity", row.QuinaryName),
-                JsonStringField("shortActivity", row.QuinaryAlias),
-                JsonStringField("currentSettlementId", row.SenaryName),
-                JsonStringField("targetSettlementId", row.SenaryAlias),
-                JsonStringField("targetPartyId", row.SeptenaryName),
-                JsonStringField("targetPartyIdentityKey", row.SeptenaryAlias),
-                JsonStringField("armyLeaderId", row.OctonaryName),
-                JsonStringField("attachedTo", row.OctonaryAlias),
-                JsonStringField("besiegerCamp", row.NonaryName),
-                JsonStringField("battleId", row.NonaryAlias),
-                JsonStringField("mapEventPresence", row.DecimaryName),
-                JsonStringField("mapEventSidePresence", row.DecimaryAlias),
-                JsonStringField("hostAiEventEvidence", row.LeadName),
-                JsonStringField("battleTracked", row.LeadAlias),
-                JsonStringField("frozen", row.TrailName),
-                JsonStringField("doNotMakeNewDecisions", row.TrailAlias),
-                JsonStringField("hidden", row.MainName),
-                JsonStringField("active", row.MainAlias),
-                JsonStringField("interactable", row.SubName),
-                JsonStringField("playerEncounterGuard", row.SubAlias),
-                JsonStringField("scopedReason", row.ExtraName),
-                JsonStringField("reasonOwner", row.ExtraAlias),
-                JsonStringField("reasonAge", row.AltName),
-                JsonStringField("releaseEligibility", row.AltAlias),
-                JsonStringField("recoveryAction", row.LocalName),
-                JsonStringField("postRecoveryActivityTarget", row.LocalAlias),
-                JsonStringField("noOpReason", row.RemoteName),
-                JsonStringField("remoteBattleGuardReasonAge", row.RemoteAlias),
-                JsonStringField("activityEpoch", row.PublicName),
-                JsonStringField("correctionSequence", row.PublicAlias),
-                JsonStringField("lastCanApplyDecision", row.PrivateName),
-                JsonStringField("lastCanApplyReason", row.PrivateAlias),
-                JsonStringField("syncTier", row.DisplayName),
-                JsonStringField("correctionAgeSeconds", row.DisplayAlias),
-                JsonStringField("correctionSampleIntervalSeconds", row.InternalName),
-                JsonStringField("moveTargetMode", row.InternalAlias),
-                JsonStringField("authoritativeTargetX", row.ShortName),
-                JsonStringField("authoritativeTargetY", row.ShortAlias),
-                JsonStringField("interpolationMode", row.LongName),
-                JsonStringField("suppressionOwner", row.LongAlias),
-                JsonStringField("suppressionOwnerId", row.DefaultName),
-                JsonStringField("suppressionAgeSec", row.DefaultAlias),
-                JsonStringField("expectedReleasePath", row.CustomName),
-                JsonStringField("lastApplyPath", row.CustomAlias),
-                JsonStringField("lastReleasePath", row.BaseName),
-                JsonStringField("suppressionVerdict", row.BaseAlias),
-                JsonStringField("missing", row.ResolvedName),
-                JsonStringField("duplicate", row.ResolvedAlias),
-                JsonStringField("staleGuardFlag", row.RawName),
-                JsonStringField("staleSideFlag", row.RawAlias),
-                JsonStringField("badStateFlag", row.TagLabel),
-                JsonStringField("fixtureMutation", row.TagAlias),
-                JsonStringField("productionPath", row.ExtraNote)
+                JsonStringField("role", row.Role),
+                JsonStringField("scenario", row.Scenario),
+                JsonStringField("phase", row.Phase),
+                JsonStringField("sampleUtc", row.SampleUtc),
+                JsonFloatField("simulationTimeHours", row.SimulationTimeHours),
+                JsonStringField("partyId", row.PartyId),
+                JsonStringField("partyFamily", row.Family),
+                JsonStringField("componentKind", row.ComponentKind),
+                JsonStringField("leaderHeroId", row.LeaderHeroId),
+                JsonStringField("worldPartySyncId", row.WorldPartySyncId),
+                JsonStringField("worldPartyKind", row.WorldPartyKind),
+                JsonStringField("ownerSlot", row.OwnerSlot),
+                JsonStringField("oldOwner", row.OldOwner),
+                JsonStringField("newOwner", row.NewOwner),
+                JsonStringField("fallbackOwner", row.FallbackOwner),
+                JsonFloatField("x", row.X),
+                JsonFloatField("y", row.Y),
+                JsonFloatField("targetX", row.TargetX),
+                JsonFloatField("targetY", row.TargetY),
+                JsonStringField("distanceToMainParty", row.DistanceToMainParty),
+                JsonStringField("distanceToRemotePlayer", row.DistanceToRemotePlayer),
+                JsonStringField("nearestPlayerDistance", row.NearestPlayerDistance),
+                JsonStringField("nearestPlayerProximity", row.NearestPlayerProximity),
+                JsonStringField("hostAiEvidenceEventType", row.HostAiEvidenceEventType),
+                JsonStringField("hostAiEvidenceSide", row.HostAiEvidenceSide),
+                JsonStringField("hostAiEvidenceSettlementId", row.HostAiEvidenceSettlementId),
+                JsonStringField("hostAiEvidenceAgeSeconds", row.HostAiEvidenceAgeSeconds),
+                JsonStringField("activity", row.Activity),
+                JsonStringField("shortActivity", row.ShortActivity),
+                JsonStringField("currentSettlementId", row.CurrentSettlementId),
+                JsonStringField("targetSettlementId", row.TargetSettlementId),
+                JsonStringField("targetPartyId", row.TargetPartyId),
+                JsonStringField("targetPartyIdentityKey", row.TargetPartyIdentityKey),
+                JsonStringField("armyLeaderId", row.ArmyLeaderId),
+                JsonStringField("attachedTo", row.AttachedTo),
+                JsonStringField("besiegerCamp", row.BesiegerCamp),
+                JsonStringField("battleId", row.BattleId),
+                JsonStringField("mapEventPresence", row.MapEventPresence),
+                JsonStringField("mapEventSidePresence", row.MapEventSidePresence),
+                JsonStringField("hostAiEventEvidence", row.HostAiEventEvidence),
+                JsonStringField("battleTracked", row.BattleTracked),
+                JsonStringField("frozen", row.Frozen),
+                JsonStringField("doNotMakeNewDecisions", row.DoNotMakeNewDecisions),
+                JsonStringField("hidden", row.Hidden),
+                JsonStringField("active", row.Active),
+                JsonStringField("interactable", row.Interactable),
+                JsonStringField("playerEncounterGuard", row.PlayerEncounterGuard),
+                JsonStringField("scopedReason", row.ScopedReason),
+                JsonStringField("reasonOwner", row.ReasonOwner),
+                JsonStringField("reasonAge", row.ReasonAge),
+                JsonStringField("releaseEligibility", row.ReleaseEligibility),
+                JsonStringField("recoveryAction", row.RecoveryAction),
+                JsonStringField("postRecoveryActivityTarget", row.PostRecoveryActivityTarget),
+                JsonStringField("noOpReason", row.NoOpReason),
+                JsonStringField("remoteBattleGuardReasonAge", row.RemoteBattleGuardReasonAge),
+                JsonStringField("activityEpoch", row.ActivityEpoch),
+                JsonStringField("correctionSequence", row.CorrectionSequence),
+                JsonStringField("lastCanApplyDecision", row.LastCanApplyDecision),
+                JsonStringField("lastCanApplyReason", row.LastCanApplyReason),
+                JsonStringField("syncTier", row.SyncTier),
+                JsonStringField("correctionAgeSeconds", row.CorrectionAgeSeconds),
+                JsonStringField("correctionSampleIntervalSeconds", row.CorrectionSampleIntervalSeconds),
+                JsonStringField("moveTargetMode", row.MoveTargetMode),
+                JsonStringField("authoritativeTargetX", row.AuthoritativeTargetX),
+                JsonStringField("authoritativeTargetY", row.AuthoritativeTargetY),
+                JsonStringField("interpolationMode", row.InterpolationMode),
+                JsonStringField("suppressionOwner", row.SuppressionOwner),
+                JsonStringField("suppressionOwnerId", row.SuppressionOwnerId),
+                JsonStringField("suppressionAgeSec", row.SuppressionAgeSec),
+                JsonStringField("expectedReleasePath", row.ExpectedReleasePath),
+                JsonStringField("lastApplyPath", row.LastApplyPath),
+                JsonStringField("lastReleasePath", row.LastReleasePath),
+                JsonStringField("suppressionVerdict", row.SuppressionVerdict),
+                JsonStringField("missing", row.Missing),
+                JsonStringField("duplicate", row.Duplicate),
+                JsonStringField("staleGuardFlag", row.StaleGuardFlag),
+                JsonStringField("staleSideFlag", row.StaleSideFlag),
+                JsonStringField("badStateFlag", row.BadStateFlag),
+                JsonStringField("fixtureMutation", row.FixtureMutation),
+                JsonStringField("productionPath", row.ProductionPath)
             };
             return "{" + string.Join(",", parts) + "}";
         }

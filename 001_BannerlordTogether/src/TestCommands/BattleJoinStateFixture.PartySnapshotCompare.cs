@@ -15,78 +15,78 @@ namespace TestCommands
         {
             string[] parts = new string[]
             {
-                EscapeKeyValue("partyId", record.ItemTag),
-                EscapeKeyValue("family", record.ItemNote),
-                EscapeKeyValue("lifecycleFamily", record.ItemGroup),
-                EscapeKeyValue("componentKind", record.ItemSource),
-                EscapeKeyValue("leaderHeroId", record.ItemTarget),
-                EscapeKeyValue("worldPartySyncId", record.ItemOwner),
-                EscapeKeyValue("worldPartyKind", record.ItemLabel),
-                EscapeKeyValue("ownerSlot", record.ItemSlot),
-                EscapeKeyValue("caravanOwnerHeroId", record.ItemFilter),
-                EscapeKeyValue("caravanHomeSettlementId", record.ItemScope),
-                EscapeKeyValue("villageSettlementId", record.ItemMode),
-                EscapeKeyValue("militiaHomeSettlementId", record.ItemRole),
-                EscapeKeyValue("oldOwner", record.ItemState),
-                EscapeKeyValue("newOwner", record.ItemKey),
-                EscapeKeyValue("fallbackOwner", record.ItemValue),
-                EscapeKeyValue("x", record.ItemMinimum.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
-                EscapeKeyValue("y", record.ItemMaximum.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
-                EscapeKeyValue("targetX", record.ItemOffset.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
-                EscapeKeyValue("targetY", record.ItemScale.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
-                EscapeKeyValue("distanceToMainParty", record.PrimaryName),
-                EscapeKeyValue("distanceToRemotePlayer", record.PrimaryAlias),
-                EscapeKeyValue("nearestPlayerDistance", record.SecondaryName),
-                EscapeKeyValue("nearestPlayerProximity", record.SecondaryAlias),
-                EscapeKeyValue("hostAiEvidenceEventType", record.TertiaryName),
-                EscapeKeyValue("hostAiEvidenceSide", record.TertiaryAlias),
-                EscapeKeyValue("hostAiEvidenceSettlementId", record.QuaternaryName),
-                EscapeKeyValue("hostAiEvidenceAgeSeconds", record.QuaternaryAlias),
-                EscapeKeyValue("activity", record.QuinaryName),
-                EscapeKeyValue("shortActivity", record.QuinaryAlias),
-                EscapeKeyValue("currentSettlementId", record.SenaryName),
-                EscapeKeyValue("targetSettlementId", record.SenaryAlias),
-                EscapeKeyValue("targetPartyId", record.SeptenaryName),
-                EscapeKeyValue("targetPartyIdentityKey", record.SeptenaryAlias),
-                EscapeKeyValue("armyLeaderId", record.OctonaryName),
-                EscapeKeyValue("attachedTo", record.OctonaryAlias),
-                EscapeKeyValue("besiegerCamp", record.NonaryName),
-                EscapeKeyValue("battleId", record.NonaryAlias),
-                EscapeKeyValue("mapEventPresence", record.DecimaryName),
-                EscapeKeyValue("mapEventSidePresence", record.DecimaryAlias),
-                EscapeKeyValue("hostAiEventEvidence", record.LeadName),
-                EscapeKeyValue("battleTracked", record.LeadAlias),
-                EscapeKeyValue("frozen", record.TrailName),
-                EscapeKeyValue("doNotMakeNewDecisions", record.TrailAlias),
-                EscapeKeyValue("hidden", record.MainName),
-                EscapeKeyValue("active", record.MainAlias),
-                EscapeKeyValue("scopedReason", record.ExtraName),
-                EscapeKeyValue("recoveryAction", record.LocalName),
-                EscapeKeyValue("noOpReason", record.RemoteName),
-                EscapeKeyValue("remoteBattleGuardReasonAge", record.RemoteAlias),
-                EscapeKeyValue("activityEpoch", record.PublicName),
-                EscapeKeyValue("correctionSequence", record.PublicAlias),
-                EscapeKeyValue("lastCanApplyDecision", record.PrivateName),
-                EscapeKeyValue("lastCanApplyReason", record.PrivateAlias),
-                EscapeKeyValue("syncTier", record.DisplayName),
-                EscapeKeyValue("correctionAgeSeconds", record.DisplayAlias),
-                EscapeKeyValue("correctionSampleIntervalSeconds", record.InternalName),
-                EscapeKeyValue("moveTargetMode", record.InternalAlias),
-                EscapeKeyValue("authoritativeTargetX", record.ShortName),
-                EscapeKeyValue("authoritativeTargetY", record.ShortAlias),
-                EscapeKeyValue("interpolationMode", record.LongName),
-                EscapeKeyValue("suppressionOwner", record.LongAlias),
-                EscapeKeyValue("suppressionOwnerId", record.DefaultName),
-                EscapeKeyValue("suppressionAgeSec", record.DefaultAlias),
-                EscapeKeyValue("expectedReleasePath", record.CustomName),
-                EscapeKeyValue("lastApplyPath", record.CustomAlias),
-                EscapeKeyValue("lastReleasePath", record.BaseName),
-                EscapeKeyValue("suppressionVerdict", record.BaseAlias),
-                EscapeKeyValue("staleGuardFlag", record.RawName),
-                EscapeKeyValue("staleSideFlag", record.RawAlias),
-                EscapeKeyValue("badStateFlag", record.TagLabel),
-                EscapeKeyValue("fixtureMutation", record.TagAlias),
-                EscapeKeyValue("productionPath", record.ExtraNote)
+                EscapeKeyValue("partyId", record.PartyId),
+                EscapeKeyValue("family", record.Family),
+                EscapeKeyValue("lifecycleFamily", record.LifecycleFamily),
+                EscapeKeyValue("componentKind", record.ComponentKind),
+                EscapeKeyValue("leaderHeroId", record.LeaderHeroId),
+                EscapeKeyValue("worldPartySyncId", record.WorldPartySyncId),
+                EscapeKeyValue("worldPartyKind", record.WorldPartyKind),
+                EscapeKeyValue("ownerSlot", record.OwnerSlot),
+                EscapeKeyValue("caravanOwnerHeroId", record.CaravanOwnerHeroId),
+                EscapeKeyValue("caravanHomeSettlementId", record.CaravanHomeSettlementId),
+                EscapeKeyValue("villageSettlementId", record.VillageSettlementId),
+                EscapeKeyValue("militiaHomeSettlementId", record.MilitiaHomeSettlementId),
+                EscapeKeyValue("oldOwner", record.OldOwner),
+                EscapeKeyValue("newOwner", record.NewOwner),
+                EscapeKeyValue("fallbackOwner", record.FallbackOwner),
+                EscapeKeyValue("x", record.X.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
+                EscapeKeyValue("y", record.Y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
+                EscapeKeyValue("targetX", record.TargetX.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
+                EscapeKeyValue("targetY", record.TargetY.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)),
+                EscapeKeyValue("distanceToMainParty", record.DistanceToMainParty),
+                EscapeKeyValue("distanceToRemotePlayer", record.DistanceToRemotePlayer),
+                EscapeKeyValue("nearestPlayerDistance", record.NearestPlayerDistance),
+                EscapeKeyValue("nearestPlayerProximity", record.NearestPlayerProximity),
+                EscapeKeyValue("hostAiEvidenceEventType", record.HostAiEvidenceEventType),
+                EscapeKeyValue("hostAiEvidenceSide", record.HostAiEvidenceSide),
+                EscapeKeyValue("hostAiEvidenceSettlementId", record.HostAiEvidenceSettlementId),
+                EscapeKeyValue("hostAiEvidenceAgeSeconds", record.HostAiEvidenceAgeSeconds),
+                EscapeKeyValue("activity", record.Activity),
+                EscapeKeyValue("shortActivity", record.ShortActivity),
+                EscapeKeyValue("currentSettlementId", record.CurrentSettlementId),
+                EscapeKeyValue("targetSettlementId", record.TargetSettlementId),
+                EscapeKeyValue("targetPartyId", record.TargetPartyId),
+                EscapeKeyValue("targetPartyIdentityKey", record.TargetPartyIdentityKey),
+                EscapeKeyValue("armyLeaderId", record.ArmyLeaderId),
+                EscapeKeyValue("attachedTo", record.AttachedTo),
+                EscapeKeyValue("besiegerCamp", record.BesiegerCamp),
+                EscapeKeyValue("battleId", record.BattleId),
+                EscapeKeyValue("mapEventPresence", record.MapEventPresence),
+                EscapeKeyValue("mapEventSidePresence", record.MapEventSidePresence),
+                EscapeKeyValue("hostAiEventEvidence", record.HostAiEventEvidence),
+                EscapeKeyValue("battleTracked", record.BattleTracked),
+                EscapeKeyValue("frozen", record.Frozen),
+                EscapeKeyValue("doNotMakeNewDecisions", record.DoNotMakeNewDecisions),
+                EscapeKeyValue("hidden", record.Hidden),
+                EscapeKeyValue("active", record.Active),
+                EscapeKeyValue("scopedReason", record.ScopedReason),
+                EscapeKeyValue("recoveryAction", record.RecoveryAction),
+                EscapeKeyValue("noOpReason", record.NoOpReason),
+                EscapeKeyValue("remoteBattleGuardReasonAge", record.RemoteBattleGuardReasonAge),
+                EscapeKeyValue("activityEpoch", record.ActivityEpoch),
+                EscapeKeyValue("correctionSequence", record.CorrectionSequence),
+                EscapeKeyValue("lastCanApplyDecision", record.LastCanApplyDecision),
+                EscapeKeyValue("lastCanApplyReason", record.LastCanApplyReason),
+                EscapeKeyValue("syncTier", record.SyncTier),
+                EscapeKeyValue("correctionAgeSeconds", record.CorrectionAgeSeconds),
+                EscapeKeyValue("correctionSampleIntervalSeconds", record.CorrectionSampleIntervalSeconds),
+                EscapeKeyValue("moveTargetMode", record.MoveTargetMode),
+                EscapeKeyValue("authoritativeTargetX", record.AuthoritativeTargetX),
+                EscapeKeyValue("authoritativeTargetY", record.AuthoritativeTargetY),
+                EscapeKeyValue("interpolationMode", record.InterpolationMode),
+                EscapeKeyValue("suppressionOwner", record.SuppressionOwner),
+                EscapeKeyValue("suppressionOwnerId", record.SuppressionOwnerId),
+                EscapeKeyValue("suppressionAgeSec", record.SuppressionAgeSec),
+                EscapeKeyValue("expectedReleasePath", record.ExpectedReleasePath),
+                EscapeKeyValue("lastApplyPath", record.LastApplyPath),
+                EscapeKeyValue("lastReleasePath", record.LastReleasePath),
+                EscapeKeyValue("suppressionVerdict", record.SuppressionVerdict),
+                EscapeKeyValue("staleGuardFlag", record.StaleGuardFlag),
+                EscapeKeyValue("staleSideFlag", record.StaleSideFlag),
+                EscapeKeyValue("badStateFlag", record.BadStateFlag),
+                EscapeKeyValue("fixtureMutation", record.FixtureMutation),
+                EscapeKeyValue("productionPath", record.ProductionPath)
             };
             // The ';' and '=' separators can only be trusted if EscapeKeyValue keeps them out of
             // values. TryParseRecord unescapes values only, never keys.
@@ -154,90 +154,90 @@ namespace TestCommands
                 }
             }
             
-            record.ItemTag = CountKey(values, "partyId");
+            record.PartyId = CountKey(values, "partyId");
             // partyId is the only required key, because every other field may be absent.
-            if (string.IsNullOrEmpty(record.ItemTag))
+            if (string.IsNullOrEmpty(record.PartyId))
             {
                 return false;
             }
             
-            record.ItemNote = CountKey(values, "family");
-            record.ItemGroup = CountKey(values, "lifecycleFamily");
-            record.ItemSource = CountKey(values, "componentKind");
-            record.ItemTarget = CountKey(values, "leaderHeroId");
-            record.ItemOwner = CountKey(values, "worldPartySyncId");
-            record.ItemLabel = CountKey(values, "worldPartyKind");
-            record.ItemSlot = CountKey(values, "ownerSlot");
-            record.ItemFilter = CountKey(values, "caravanOwnerHeroId");
-            record.ItemScope = CountKey(values, "caravanHomeSettlementId");
-            record.ItemMode = CountKey(values, "villageSettlementId");
-            record.ItemRole = CountKey(values, "militiaHomeSettlementId");
-            record.ItemState = CountKey(values, "oldOwner");
-            record.ItemKey = CountKey(values, "newOwner");
-            record.ItemValue = CountKey(values, "fallbackOwner");
-            record.ItemMinimum = GetFloat(values, "x");
-            record.ItemMaximum = GetFloat(values, "y");
-            record.ItemOffset = GetFloat(values, "targetX");
-            record.ItemScale = GetFloat(values, "targetY");
-            record.PrimaryName = CountKey(values, "distanceToMainParty");
-            record.PrimaryAlias = CountKey(values, "distanceToRemotePlayer");
-            record.SecondaryName = CountKey(values, "nearestPlayerDistance");
-            record.SecondaryAlias = CountKey(values, "nearestPlayerProximity");
-            record.TertiaryName = CountKey(values, "hostAiEvidenceEventType");
-            record.TertiaryAlias = CountKey(values, "hostAiEvidenceSide");
-            record.QuaternaryName = CountKey(values, "hostAiEvidenceSettlementId");
-            record.QuaternaryAlias = CountKey(values, "hostAiEvidenceAgeSeconds");
-            record.QuinaryName = CountKey(values, "activity");
-            record.QuinaryAlias = CountKey(values, "shortActivity");
-            record.SenaryName = CountKey(values, "currentSettlementId");
-            record.SenaryAlias = CountKey(values, "targetSettlementId");
-            record.SeptenaryName = CountKey(values, "targetPartyId");
-            record.SeptenaryAlias = CountKey(values, "targetPartyIdentityKey");
-            record.OctonaryName = CountKey(values, "armyLeaderId");
-            record.OctonaryAlias = CountKey(values, "attachedTo");
-            record.NonaryName = CountKey(values, "besiegerCamp");
-            record.NonaryAlias = CountKey(values, "battleId");
-            record.DecimaryName = CountKey(values, "mapEventPresence");
-            record.DecimaryAlias = CountKey(values, "mapEventSidePresence");
-            record.LeadName = CountKey(values, "hostAiEventEvidence");
-            record.LeadAlias = CountKey(values, "battleTracked");
-            record.TrailName = CountKey(values, "frozen");
-            record.TrailAlias = CountKey(values, "doNotMakeNewDecisions");
-            record.MainName = CountKey(values, "hidden");
-            record.MainAlias = CountKey(values, "active");
-            record.SubName = CountKey(values, "interactable");
-            record.SubAlias = CountKey(values, "playerEncounterGuard");
-            record.ExtraName = CountKey(values, "scopedReason");
-            record.ExtraAlias = CountKey(values, "reasonOwner");
-            record.AltName = CountKey(values, "reasonAge");
-            record.AltAlias = CountKey(values, "releaseEligibility");
-            record.LocalName = CountKey(values, "recoveryAction");
-            record.LocalAlias = CountKey(values, "postRecoveryActivityTarget");
-            record.RemoteName = CountKey(values, "noOpReason");
-            record.RemoteAlias = CountKey(values, "remoteBattleGuardReasonAge");
-            record.PublicName = CountKey(values, "activityEpoch");
-            record.PublicAlias = CountKey(values, "correctionSequence");
-            record.PrivateName = CountKey(values, "lastCanApplyDecision");
-            record.PrivateAlias = CountKey(values, "lastCanApplyReason");
-            record.DisplayName = CountKey(values, "syncTier");
-            record.DisplayAlias = CountKey(values, "correctionAgeSeconds");
-            record.InternalName = CountKey(values, "correctionSampleIntervalSeconds");
-            record.InternalAlias = CountKey(values, "moveTargetMode");
-            record.ShortName = CountKey(values, "authoritativeTargetX");
-            record.ShortAlias = CountKey(values, "authoritativeTargetY");
-            record.LongName = CountKey(values, "interpolationMode");
-            record.LongAlias = CountKey(values, "suppressionOwner");
-            record.DefaultName = CountKey(values, "suppressionOwnerId");
-            record.DefaultAlias = CountKey(values, "suppressionAgeSec");
-            record.CustomName = CountKey(values, "expectedReleasePath");
-            record.CustomAlias = CountKey(values, "lastApplyPath");
-            record.BaseName = CountKey(values, "lastReleasePath");
-            record.BaseAlias = CountKey(values, "suppressionVerdict");
-            record.RawName = CountKey(values, "staleGuardFlag");
-            record.RawAlias = CountKey(values, "staleSideFlag");
-            record.TagLabel = CountKey(values, "badStateFlag");
-            record.TagAlias = CountKey(values, "fixtureMutation");
-            record.ExtraNote = CountKey(values, "productionPath");
+            record.Family = CountKey(values, "family");
+            record.LifecycleFamily = CountKey(values, "lifecycleFamily");
+            record.ComponentKind = CountKey(values, "componentKind");
+            record.LeaderHeroId = CountKey(values, "leaderHeroId");
+            record.WorldPartySyncId = CountKey(values, "worldPartySyncId");
+            record.WorldPartyKind = CountKey(values, "worldPartyKind");
+            record.OwnerSlot = CountKey(values, "ownerSlot");
+            record.CaravanOwnerHeroId = CountKey(values, "caravanOwnerHeroId");
+            record.CaravanHomeSettlementId = CountKey(values, "caravanHomeSettlementId");
+            record.VillageSettlementId = CountKey(values, "villageSettlementId");
+            record.MilitiaHomeSettlementId = CountKey(values, "militiaHomeSettlementId");
+            record.OldOwner = CountKey(values, "oldOwner");
+            record.NewOwner = CountKey(values, "newOwner");
+            record.FallbackOwner = CountKey(values, "fallbackOwner");
+            record.X = GetFloat(values, "x");
+            record.Y = GetFloat(values, "y");
+            record.TargetX = GetFloat(values, "targetX");
+            record.TargetY = GetFloat(values, "targetY");
+            record.DistanceToMainParty = CountKey(values, "distanceToMainParty");
+            record.DistanceToRemotePlayer = CountKey(values, "distanceToRemotePlayer");
+            record.NearestPlayerDistance = CountKey(values, "nearestPlayerDistance");
+            record.NearestPlayerProximity = CountKey(values, "nearestPlayerProximity");
+            record.HostAiEvidenceEventType = CountKey(values, "hostAiEvidenceEventType");
+            record.HostAiEvidenceSide = CountKey(values, "hostAiEvidenceSide");
+            record.HostAiEvidenceSettlementId = CountKey(values, "hostAiEvidenceSettlementId");
+            record.HostAiEvidenceAgeSeconds = CountKey(values, "hostAiEvidenceAgeSeconds");
+            record.Activity = CountKey(values, "activity");
+            record.ShortActivity = CountKey(values, "shortActivity");
+            record.CurrentSettlementId = CountKey(values, "currentSettlementId");
+            record.TargetSettlementId = CountKey(values, "targetSettlementId");
+            record.TargetPartyId = CountKey(values, "targetPartyId");
+            record.TargetPartyIdentityKey = CountKey(values, "targetPartyIdentityKey");
+            record.ArmyLeaderId = CountKey(values, "armyLeaderId");
+            record.AttachedTo = CountKey(values, "attachedTo");
+            record.BesiegerCamp = CountKey(values, "besiegerCamp");
+            record.BattleId = CountKey(values, "battleId");
+            record.MapEventPresence = CountKey(values, "mapEventPresence");
+            record.MapEventSidePresence = CountKey(values, "mapEventSidePresence");
+            record.HostAiEventEvidence = CountKey(values, "hostAiEventEvidence");
+            record.BattleTracked = CountKey(values, "battleTracked");
+            record.Frozen = CountKey(values, "frozen");
+            record.DoNotMakeNewDecisions = CountKey(values, "doNotMakeNewDecisions");
+            record.Hidden = CountKey(values, "hidden");
+            record.Active = CountKey(values, "active");
+            record.Interactable = CountKey(values, "interactable");
+            record.PlayerEncounterGuard = CountKey(values, "playerEncounterGuard");
+            record.ScopedReason = CountKey(values, "scopedReason");
+            record.ReasonOwner = CountKey(values, "reasonOwner");
+            record.ReasonAge = CountKey(values, "reasonAge");
+            record.ReleaseEligibility = CountKey(values, "releaseEligibility");
+            record.RecoveryAction = CountKey(values, "recoveryAction");
+            record.PostRecoveryActivityTarget = CountKey(values, "postRecoveryActivityTarget");
+            record.NoOpReason = CountKey(values, "noOpReason");
+            record.RemoteBattleGuardReasonAge = CountKey(values, "remoteBattleGuardReasonAge");
+            record.ActivityEpoch = CountKey(values, "activityEpoch");
+            record.CorrectionSequence = CountKey(values, "correctionSequence");
+            record.LastCanApplyDecision = CountKey(values, "lastCanApplyDecision");
+            record.LastCanApplyReason = CountKey(values, "lastCanApplyReason");
+            record.SyncTier = CountKey(values, "syncTier");
+            record.CorrectionAgeSeconds = CountKey(values, "correctionAgeSeconds");
+            record.CorrectionSampleIntervalSeconds = CountKey(values, "correctionSampleIntervalSeconds");
+            record.MoveTargetMode = CountKey(values, "moveTargetMode");
+            record.AuthoritativeTargetX = CountKey(values, "authoritativeTargetX");
+            record.AuthoritativeTargetY = CountKey(values, "authoritativeTargetY");
+            record.InterpolationMode = CountKey(values, "interpolationMode");
+            record.SuppressionOwner = CountKey(values, "suppressionOwner");
+            record.SuppressionOwnerId = CountKey(values, "suppressionOwnerId");
+            record.SuppressionAgeSec = CountKey(values, "suppressionAgeSec");
+            record.ExpectedReleasePath = CountKey(values, "expectedReleasePath");
+            record.LastApplyPath = CountKey(values, "lastApplyPath");
+            record.LastReleasePath = CountKey(values, "lastReleasePath");
+            record.SuppressionVerdict = CountKey(values, "suppressionVerdict");
+            record.StaleGuardFlag = CountKey(values, "staleGuardFlag");
+            record.StaleSideFlag = CountKey(values, "staleSideFlag");
+            record.BadStateFlag = CountKey(values, "badStateFlag");
+            record.FixtureMutation = CountKey(values, "fixtureMutation");
+            record.ProductionPath = CountKey(values, "productionPath");
             return true;
         }
         
@@ -320,7 +320,7 @@ namespace TestCommands
             {
                 PartyRecord hostOnly = entry.Value[0];
                 CountKey(fieldCounts, "missing-on-client");
-                CountKey(familyCounts, hostOnly.ItemNote);
+                CountKey(familyCounts, hostOnly.Family);
                 CountKey(ownerCounts, FormatOwner(hostOnly));
                 FailureTiming timing = RecordFailureTiming("missing-on-client|" + entry.Key, clientSnapshot.Summary, failureKeys);
                 maxFailureRatio = Math.Max(maxFailureRatio, timing.Ratio);
@@ -332,7 +332,7 @@ namespace TestCommands
             {
                 PartyRecord clientOnly = entry.Value[0];
                 CountKey(fieldCounts, "observed-only-on-client");
-                CountKey(familyCounts, clientOnly.ItemNote);
+                CountKey(familyCounts, clientOnly.Family);
                 CountKey(ownerCounts, FormatOwner(clientOnly));
                 FailureTiming timing = RecordFailureTiming("observed-only-on-client|" + entry.Key, clientSnapshot.Summary, failureKeys);
                 maxFailureRatio = Math.Max(maxFailureRatio, timing.Ratio);
@@ -468,14 +468,14 @@ namespace TestCommands
                 
                 // The family falls back to the host's value when the client left it empty, so the
                 // family tally still has a name.
-                CountKey(familyCounts, string.IsNullOrEmpty(clientRecord.ItemNote) ? hostRecord.ItemNote : clientRecord.ItemNote);
+                CountKey(familyCounts, string.IsNullOrEmpty(clientRecord.Family) ? hostRecord.Family : clientRecord.Family);
                 CountKey(ownerCounts, FormatOwner(clientRecord));
                 rows.Add(BuildStateDiffRow(clientSnapshot, hostRecord, clientRecord, fields, assessment, stateTiming));
                 // At most six per-party entries go into the summary. The count entries appended
                 // below are added after this cap and are not limited by it.
                 if (summaryParts.Count < 6)
                 {
-                    summaryParts.Add(assessment.ValueName + ":" + mismatchKind + ":" + hostRecord.ItemTag);
+                    summaryParts.Add(assessment.ValueName + ":" + mismatchKind + ":" + hostRecord.PartyId);
                 }
             }
             
@@ -608,12 +608,12 @@ namespace TestCommands
                 return "owner-handoff-mismatch";
             }
             
-            if (string.Equals(host.ItemKey, "PartyMapSyncRewrite", StringComparison.Ordinal) || string.Equals(client.ItemKey, "PartyMapSyncRewrite", StringComparison.Ordinal))
+            if (string.Equals(host.NewOwner, "PartyMapSyncRewrite", StringComparison.Ordinal) || string.Equals(client.NewOwner, "PartyMapSyncRewrite", StringComparison.Ordinal))
             {
                 return "rewrite-owned-state-mismatch";
             }
             
-            if (string.Equals(host.ItemNote, "lord", StringComparison.Ordinal) || string.Equals(client.ItemNote, "lord", StringComparison.Ordinal) || string.Equals(host.ItemNote, "army-leader", StringComparison.Ordinal) || string.Equals(client.ItemNote, "army-leader", StringComparison.Ordinal) || string.Equals(host.ItemNote, "army-member", StringComparison.Ordinal) || string.Equals(client.ItemNote, "army-member", StringComparison.Ordinal))
+            if (string.Equals(host.Family, "lord", StringComparison.Ordinal) || string.Equals(client.Family, "lord", StringComparison.Ordinal) || string.Equals(host.Family, "army-leader", StringComparison.Ordinal) || string.Equals(client.Family, "army-leader", StringComparison.Ordinal) || string.Equals(host.Family, "army-member", StringComparison.Ordinal) || string.Equals(client.Family, "army-member", StringComparison.Ordinal))
             {
                 return "legacy-lord-army-surface-mismatch";
             }
@@ -633,13 +633,13 @@ namespace TestCommands
             int parsedHostSequence;
             // A missing or unparsable sequence reads as 0. Two zero sequences therefore skip the
             // equal-sequence branch, which requires a positive sequence.
-            int hostSequence = TryParseInt(host.PublicAlias, out parsedHostSequence) ? parsedHostSequence : 0;
+            int hostSequence = TryParseInt(host.CorrectionSequence, out parsedHostSequence) ? parsedHostSequence : 0;
             int parsedClientSequence;
-            int clientSequence = TryParseInt(client.PublicAlias, out parsedClientSequence) ? parsedClientSequence : 0;
+            int clientSequence = TryParseInt(client.CorrectionSequence, out parsedClientSequence) ? parsedClientSequence : 0;
             float parsedHostAge;
-            float hostAge = TryParseFloat(host.DisplayAlias, out parsedHostAge) ? parsedHostAge : 0f;
+            float hostAge = TryParseFloat(host.CorrectionAgeSeconds, out parsedHostAge) ? parsedHostAge : 0f;
             float parsedClientAge;
-            float clientAge = TryParseFloat(client.DisplayAlias, out parsedClientAge) ? parsedClientAge : 0f;
+            float clientAge = TryParseFloat(client.CorrectionAgeSeconds, out parsedClientAge) ? parsedClientAge : 0f;
             float sampleInterval = ResolveSampleInterval(host, client);
             // The grace window is the sample interval plus 2 seconds. For example, an interval of
             // 1 gives 3 s, and a host correction age of 2.5 s with a newer host sequence is judged
@@ -699,12 +699,12 @@ namespace TestCommands
         {
             // Ownership by map sync is detected from any one of three fields, checked on both host
             // and client by the caller.
-            return string.Equals(record.ItemKey, "PartyMapSyncRewrite", StringComparison.Ordinal) || string.Equals(record.CustomAlias, "PartyMapSyncBatch", StringComparison.Ordinal) || string.Equals(record.ExtraNote, "PartyMapSyncBatch", StringComparison.Ordinal);
+            return string.Equals(record.NewOwner, "PartyMapSyncRewrite", StringComparison.Ordinal) || string.Equals(record.LastApplyPath, "PartyMapSyncBatch", StringComparison.Ordinal) || string.Equals(record.ProductionPath, "PartyMapSyncBatch", StringComparison.Ordinal);
         }
         
         private static bool IsAiPositionOwned(PartyRecord record)
         {
-            return string.Equals(record.ItemState, "AiPositionBatch", StringComparison.Ordinal) || string.Equals(record.ItemValue, "old", StringComparison.Ordinal) || string.Equals(record.LongAlias, "LegacyAiPositionMirror", StringComparison.Ordinal);
+            return string.Equals(record.OldOwner, "AiPositionBatch", StringComparison.Ordinal) || string.Equals(record.FallbackOwner, "old", StringComparison.Ordinal) || string.Equals(record.SuppressionOwner, "LegacyAiPositionMirror", StringComparison.Ordinal);
         }
         
         private static bool AllEntriesQualify(System.Collections.Generic.List<string> fields)
@@ -732,24 +732,24 @@ namespace TestCommands
                 return false;
             }
             
-            if (!string.Equals(client.ExtraName, "host-ai-event-evidence", StringComparison.Ordinal))
+            if (!string.Equals(client.ScopedReason, "host-ai-event-evidence", StringComparison.Ordinal))
             {
                 return false;
             }
             
-            if (string.IsNullOrWhiteSpace(client.LeadName))
+            if (string.IsNullOrWhiteSpace(client.HostAiEventEvidence))
             {
                 return false;
             }
             
-            bool hostInMapEvent = !string.IsNullOrWhiteSpace(host.DecimaryName) && !string.Equals(host.DecimaryName, "none", StringComparison.OrdinalIgnoreCase);
-            bool clientInMapEvent = !string.IsNullOrWhiteSpace(client.DecimaryName) && !string.Equals(client.DecimaryName, "none", StringComparison.OrdinalIgnoreCase);
+            bool hostInMapEvent = !string.IsNullOrWhiteSpace(host.MapEventPresence) && !string.Equals(host.MapEventPresence, "none", StringComparison.OrdinalIgnoreCase);
+            bool clientInMapEvent = !string.IsNullOrWhiteSpace(client.MapEventPresence) && !string.Equals(client.MapEventPresence, "none", StringComparison.OrdinalIgnoreCase);
             if (!hostInMapEvent || clientInMapEvent)
             {
                 return false;
             }
             
-            if (!string.IsNullOrWhiteSpace(host.DecimaryName) && client.LeadName.IndexOf(host.DecimaryName, StringComparison.OrdinalIgnoreCase) < 0)
+            if (!string.IsNullOrWhiteSpace(host.MapEventPresence) && client.HostAiEventEvidence.IndexOf(host.MapEventPresence, StringComparison.OrdinalIgnoreCase) < 0)
             {
                 return false;
             }
@@ -780,23 +780,23 @@ namespace TestCommands
         }
 
         // Record verdicts as the batch summary counts them: a bad-state flag of "1", and the
-        // health state carried in BaseAlias.
-        private static bool IsFlagOneB(PartyRecord record) => string.Equals(record.TagLabel, "1", StringComparison.Ordinal);
+        // health state carried in SuppressionVerdict.
+        private static bool IsFlagOneB(PartyRecord record) => string.Equals(record.BadStateFlag, "1", StringComparison.Ordinal);
 
-        private static bool IsFlagOneC(PartyRecord record) => string.Equals(record.TagLabel, "1", StringComparison.Ordinal);
+        private static bool IsFlagOneC(PartyRecord record) => string.Equals(record.BadStateFlag, "1", StringComparison.Ordinal);
 
         private static bool IsProductionRecoveredUnflagged(PartyRecord record) =>
-            string.Equals(record.BaseAlias, "production-recovered", StringComparison.Ordinal) && !IsFlagOneB(record);
+            string.Equals(record.SuppressionVerdict, "production-recovered", StringComparison.Ordinal) && !IsFlagOneB(record);
 
-        private static bool IsValidlyHeldB(PartyRecord record) => string.Equals(record.BaseAlias, "validly-held", StringComparison.Ordinal);
+        private static bool IsValidlyHeldB(PartyRecord record) => string.Equals(record.SuppressionVerdict, "validly-held", StringComparison.Ordinal);
 
-        private static bool IsAlreadyGoodB(PartyRecord record) => string.Equals(record.BaseAlias, "already-good", StringComparison.Ordinal);
+        private static bool IsAlreadyGoodB(PartyRecord record) => string.Equals(record.SuppressionVerdict, "already-good", StringComparison.Ordinal);
 
         /// <summary>
         /// A record that carries a scoped or no-op reason.
         /// </summary>
         private static bool HasNonEmptyReason(PartyRecord record) =>
-            !string.IsNullOrEmpty(record.ExtraName) || !string.IsNullOrEmpty(record.RemoteName);
+            !string.IsNullOrEmpty(record.ScopedReason) || !string.IsNullOrEmpty(record.NoOpReason);
 
         /// <summary>
         /// The mismatched fields that describe the party itself, leaving out presence, duplicate,
