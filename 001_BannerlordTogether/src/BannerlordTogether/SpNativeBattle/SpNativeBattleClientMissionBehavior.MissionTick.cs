@@ -239,7 +239,7 @@ namespace BannerlordTogether.SpNativeBattle
                 ClearLiveBattlePresentationCachesDuringDeployment("tick");
                 return;
             }
-            TickRyavnesFootLocomotionReplay();
+            TickTaldarixFootLocomotionReplay();
             TickTaldarixMountedLocomotionReplay();
 
             // Apply the last replicated look angle to host-driven foot agents.

@@ -688,7 +688,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// counterpart of TickTaldarixMountedLocomotionReplay. Records older than
         /// TaldarixFootReplayTtlSec are dropped.
         /// </summary>
-        private void TickRyavnesFootLocomotionReplay()
+        private void TickTaldarixFootLocomotionReplay()
         {
             Mission mission = Mission.Current;
             if (mission == null || _latestTaldarixFootReplayByHostIndex.Count == 0)
