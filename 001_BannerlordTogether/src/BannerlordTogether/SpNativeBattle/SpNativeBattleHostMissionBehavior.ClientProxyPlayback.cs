@@ -499,7 +499,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 _clientTransformSamples.RemoveAt(0);
             }
-            while (_clientTransformSamples.Count > 3 && nowSec - _clientTransformSamples[0].Speed > 0.35f)
+            while (_clientTransformSamples.Count > 3 && nowSec - _clientTransformSamples[0].Time > 0.35f)
             {
                 _clientTransformSamples.RemoveAt(0);
             }
@@ -509,8 +509,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// Picks the transform the proxy should show, and returns false only when no sample has
         /// been buffered yet. In that case position and bodyFacing keep the last pending packet
         /// values. Playback runs ClientTransformPlaybackDelaySec behind mission time so there is
-        /// usually a sample on each side of the target to blend between. Here each sample's Speed
-        /// is compared against mission time and its Time is used as the body facing.
+        /// usually a sample on each side of the target to blend between.
         /// </summary>
         private bool TryGetClientPlaybackTransform(out Vec3 position, out float bodyFacing)
         {
@@ -526,16 +525,16 @@ namespace BannerlordTogether.SpNativeBattle
             // The playback stopped state always follows the newest sample, even when an older
             // sample is the one played back, so a stop takes effect without waiting out the
             // playback delay.
-            _pendingPlaybackStopped = latest.IsMounted;
-            float nowSec = Mission?.CurrentTime ?? latest.Speed;
+            _pendingPlaybackStopped = latest.IsStopped;
+            float nowSec = Mission?.CurrentTime ?? latest.Time;
             // With fewer than three samples there is no history to interpolate reliably. A stopped
             // sample is shown where it is, so the frozen proxy does not drift toward older
             // positions.
-            if (latest.IsMounted || count < 3)
+            if (latest.IsStopped || count < 3)
             {
                 position = latest.Position;
-                bodyFacing = latest.Time;
-                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - latest.Speed);
+                bodyFacing = latest.BodyFacing;
+                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - latest.Time);
                 return true;
             }
 
@@ -543,11 +542,11 @@ namespace BannerlordTogether.SpNativeBattle
             ClientTransformSample first = _clientTransformSamples[0];
             // The target time is older than the whole buffer, so the oldest sample is shown rather
             // than extrapolating backwards.
-            if (targetTime <= first.Speed)
+            if (targetTime <= first.Time)
             {
                 position = first.Position;
-                bodyFacing = first.Time;
-                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - first.Speed);
+                bodyFacing = first.BodyFacing;
+                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - first.Time);
                 return true;
             }
 
@@ -557,7 +556,7 @@ namespace BannerlordTogether.SpNativeBattle
             int nextIndex = -1;
             for (int i = 1; i < count; i++)
             {
-                if (_clientTransformSamples[i].Speed >= targetTime)
+                if (_clientTransformSamples[i].Time >= targetTime)
                 {
                     nextIndex = i;
                     break;
@@ -568,14 +567,14 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 // No sample reaches the playback time yet: hold the newest transform.
                 position = latest.Position;
-                bodyFacing = latest.Time;
-                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - latest.Speed);
+                bodyFacing = latest.BodyFacing;
+                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - latest.Time);
                 return true;
             }
 
             ClientTransformSample prev = _clientTransformSamples[nextIndex - 1];
             ClientTransformSample next = _clientTransformSamples[nextIndex];
-            float span = next.Speed - prev.Speed;
+            float span = next.Time - prev.Time;
             // The samples are not blended when their times are effectively equal (which would
             // divide by almost zero), more than the maximum interval apart, or more than 3 m apart
             // on the ground (a teleport). In those cases the later sample is shown.
@@ -584,16 +583,16 @@ namespace BannerlordTogether.SpNativeBattle
                 || PlanarDistanceSquared(prev.Position, next.Position) > 3f * 3f)
             {
                 position = next.Position;
-                bodyFacing = next.Time;
-                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - next.Speed);
+                bodyFacing = next.BodyFacing;
+                _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - next.Time);
                 return true;
             }
 
             // For example, prev at 10.0 s, next at 10.1 s and a target of 10.04 s give blend 0.4.
             // The clamp keeps rounding from pushing blend outside 0..1.
-            float blend = Math.Max(0f, Math.Min(1f, (targetTime - prev.Speed) / span));
+            float blend = Math.Max(0f, Math.Min(1f, (targetTime - prev.Time) / span));
             position = Lerp(prev.Position, next.Position, blend);
-            bodyFacing = LerpAngleRadians(prev.Time, next.Time, blend);
+            bodyFacing = LerpAngleRadians(prev.BodyFacing, next.BodyFacing, blend);
             // The age is measured from the target time, so after a normal blend it equals the
             // playback delay.
             _pendingPlaybackTargetAgeSec = Math.Max(0f, nowSec - targetTime);

@@ -747,16 +747,16 @@ namespace BannerlordTogether.SpNativeBattle
         private struct ClientTransformSample
         {
             public readonly Vec3 Position;
+            public readonly float BodyFacing;
             public readonly float Time;
-            public readonly float Speed;
-            public readonly bool IsMounted;
+            public readonly bool IsStopped;
 
-            public ClientTransformSample(Vec3 position, float time, float speed, bool isMounted)
+            public ClientTransformSample(Vec3 position, float bodyFacing, float time, bool isStopped)
             {
                 Position = position;
+                BodyFacing = bodyFacing;
                 Time = time;
-                Speed = speed;
-                IsMounted = isMounted;
+                IsStopped = isStopped;
             }
         }
 
