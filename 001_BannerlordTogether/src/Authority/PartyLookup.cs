@@ -13,13 +13,13 @@ namespace Authority
     internal static class PartyLookup
     {
         // Queues host metadata for an AI caravan created while processing a client request.
-        internal static void RecordClientCaravanOwnershipForNextCreate(Hero clientLeader, string hostOwner, string home, uint troopCount, int requestId)
+        internal static void RecordClientCaravanOwnershipForNextCreate(Hero hostOwner, string home, string clientLeader, uint requestId, int goldCost)
         {
-            // A null leader drops the request silently and queues nothing.
-            if (clientLeader == null)
+            // A null owner drops the request silently and queues nothing.
+            if (hostOwner == null)
                 return;
 
-            pendingMetadata.Add(new CaravanAsset(LayerKind.Value2, home, clientLeader.StringId, hostOwner, troopCount, requestId));
+            pendingMetadata.Add(new CaravanAsset(LayerKind.Value2, clientLeader, hostOwner.StringId, home, requestId, goldCost));
         }
 
         // Keeps host-side ownership and client-leader identity current after AI refresh.
@@ -33,7 +33,7 @@ namespace Authority
             hostParties[party.StringId] = metadata;
             DiagnosticLog2.WriteLine($"[CLIENT CARAVAN] RegisterHostParty party={party.StringId} ownerSlot={metadata.OwnerSlot()} " +
                        $"hostOwner={metadata.HostOwner} clientLeader={metadata.ClientLeader} " +
-                       $"home={metadata.Home} request={metadata.Amount}");
+                       $"home={metadata.Home} request={metadata.RequestId}");
         }
 
         // Resolves metadata by party ID first, then by owner and home for fresh caravans.
@@ -106,7 +106,7 @@ namespace Authority
 
                 var metadata = pair.Value;
                 // Field order must match the indices read in TryParseRecord: 0 party ID, 1 role, 2
-                // client leader, 3 host owner, 4 home, 5 troop count, 6 request ID. The role is
+                // client leader, 3 host owner, 4 home, 5 request ID, 6 gold cost. The role is
                 // written as a byte to match byte.TryParse on restore.
                 records.Add(FieldCodec.JoinFields(new[]
                 {
@@ -115,8 +115,8 @@ namespace Authority
                     metadata.ClientLeader,
                     metadata.HostOwner,
                     metadata.Home,
-                    metadata.Amount.ToString(),
-                    metadata.Request.ToString()
+                    metadata.RequestId.ToString(),
+                    metadata.GoldCost.ToString()
                 }));
             }
 
@@ -192,15 +192,15 @@ namespace Authority
                 // then to an empty string.
                 var leader = party.LeaderHero?.StringId ??
                              component.Owner?.StringId ?? "";
-                // Troop count and request ID cannot be recovered from a saved caravan, so both are
+                // Request ID and gold cost cannot be recovered from a saved caravan, so both are
                 // stored as 0.
                 var metadata = new CaravanAsset(
                     role: (LayerKind)recoveredRole,
-                    owner: leader,
+                    clientLeader: leader,
                     hostOwner: component.Owner?.StringId ?? "",
                     home: component.HomeSettlement?.StringId ?? "",
-                    troopCount: 0,
-                    requestId: 0);
+                    requestId: 0,
+                    goldCost: 0);
                 RegisterHostParty(party, metadata);
                 recovered++;
             }
@@ -246,16 +246,16 @@ namespace Authority
             record = default(CaravanRecord);
             if (!FieldCodec.TrySplitFields(line, 7, out var fields))
                 return false;
-            // A role that does not parse rejects the whole record, while a bad troop count or
-            // request ID only falls back to 0.
+            // A role that does not parse rejects the whole record, while a bad request ID or gold
+            // cost only falls back to 0.
             if (!byte.TryParse(fields[1], out var role))
                 return false;
-            if (!uint.TryParse(fields[5], out var troopCount))
-                troopCount = 0;
-            if (!int.TryParse(fields[6], out var requestId))
+            if (!uint.TryParse(fields[5], out var requestId))
                 requestId = 0;
+            if (!int.TryParse(fields[6], out var goldCost))
+                goldCost = 0;
 
-            var metadata = new CaravanAsset((LayerKind)role, fields[2], fields[3], fields[4], troopCount, requestId);
+            var metadata = new CaravanAsset((LayerKind)role, fields[2], fields[3], fields[4], requestId, goldCost);
             record = new CaravanRecord(fields[0], metadata);
             // A record with an empty party ID is rejected even when every other field parses.
             return !string.IsNullOrEmpty(record.Key);
@@ -270,17 +270,17 @@ namespace Authority
             private readonly string clientLeader;
             private readonly string hostOwner;
             private readonly string home;
-            private readonly uint troopCount;
-            private readonly int requestId;
-            public CaravanAsset(LayerKind role, string owner, string hostOwner, string home, uint troopCount, int requestId)
+            private readonly uint requestId;
+            private readonly int goldCost;
+            public CaravanAsset(LayerKind role, string clientLeader, string hostOwner, string home, uint requestId, int goldCost)
             {
                 this.role = role;
                 // Null strings are stored as empty, so exported fields are never null.
-                clientLeader = owner ?? "";
+                this.clientLeader = clientLeader ?? "";
                 this.hostOwner = hostOwner ?? "";
                 this.home = home ?? "";
-                this.troopCount = troopCount;
                 this.requestId = requestId;
+                this.goldCost = goldCost;
             }
 
             public LayerKind OwnerSlot() => role;
@@ -291,9 +291,9 @@ namespace Authority
 
             public string Home => home;
 
-            public uint Amount => troopCount;
+            public uint RequestId => requestId;
 
-            public int Request => requestId;
+            public int GoldCost => goldCost;
 
             // Other names the callers use for the fields above.
             public LayerKind GetMode() => role;
