@@ -891,10 +891,9 @@ namespace BannerlordTogether
                 _tiers = BandTable.CreateBands(Campaign.MapDiagonal);
             }
 
-            // Despite its name, IsValidRange returning true is the reject path: a batch whose
-            // sequence is not newer than the last applied one is dropped before any party is
-            // touched. The wrap-aware comparison lives in BandTable.
-            if (BandTable.IsValidRange(batch.SequenceNumber, _lastAppliedSequence))
+            // A batch whose sequence is not newer than the last applied one is dropped before any
+            // party is touched. The wrap-aware comparison lives in BandTable.
+            if (BandTable.IsStaleSequence(batch.SequenceNumber, _lastAppliedSequence))
             {
                 LogBatchRejected("ClientBatchRejected", batch.SequenceNumber, _lastAppliedSequence, "stale", batch.Parties?.Length ?? 0);
                 RecordAiPositionApplyPerf(
@@ -1458,7 +1457,7 @@ namespace BannerlordTogether
         {
             // Composition batches keep their own sequence counter, separate from position batches.
             // A duplicate or older composition batch is ignored silently, with no log entry.
-            if (BandTable.IsValidRange(batch.SequenceNumber, _lastAppliedCompositionSequence)) return;
+            if (BandTable.IsStaleSequence(batch.SequenceNumber, _lastAppliedCompositionSequence)) return;
             // This is recorded before any entry is applied, so an exception thrown partway through
             // the loop still marks the sequence as applied.
             _lastAppliedCompositionSequence = batch.SequenceNumber;

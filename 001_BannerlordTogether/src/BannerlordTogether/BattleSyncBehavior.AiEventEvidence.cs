@@ -360,7 +360,7 @@ namespace BannerlordTogether
 
             // When this check passes the batch is dropped and the last applied sequence is left as
             // it is, so a rejected packet never moves the sequence cursor.
-            if (BandTable.IsValidRange(packet.SequenceNumber, _lastAppliedHostAiEventEvidenceSequence))
+            if (BandTable.IsStaleSequence(packet.SequenceNumber, _lastAppliedHostAiEventEvidenceSequence))
             {
                 if (DiagnosticLog.IsVerbose())
                     DiagnosticLog.LogVerbose($"[CLIENT AI EVENT EVIDENCE] Rejected seq={packet.SequenceNumber} " +

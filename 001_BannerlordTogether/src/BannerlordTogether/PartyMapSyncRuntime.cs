@@ -698,11 +698,11 @@ namespace BannerlordTogether
 
         public void ApplyPartyMapSyncBatch(PartyMapSyncBatch batch)
         {
-            // A batch is dropped as stale whenever BandTable.IsValidRange reports true for the
+            // A batch is dropped as stale whenever BandTable.IsStaleSequence reports true for the
             // incoming sequence against the last applied one. The rejection log is rate-limited
             // per event and reason, so repeated stale batches produce at most one line every 30
             // seconds.
-            if (BandTable.IsValidRange(batch.SequenceNumber, _lastAppliedPartyMapRewriteSequence))
+            if (BandTable.IsStaleSequence(batch.SequenceNumber, _lastAppliedPartyMapRewriteSequence))
             {
                 LogBatchRejected(
                     "ClientPartyRewriteRejected",

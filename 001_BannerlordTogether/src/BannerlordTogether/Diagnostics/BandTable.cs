@@ -78,16 +78,17 @@ namespace BannerlordTogether.Diagnostics
         }
 
         /// <summary>
-        /// Zero always counts as invalid. A current value lower than previous is rejected, so a
-        /// counter that has wrapped is never accepted. The gap must stay below 2^31-1.
+        /// True when the incoming sequence is not newer than the last applied one, so its batch is
+        /// stale and dropped. An incoming 0 is never stale. When the last applied sequence is
+        /// 2^31-1 or more ahead, the counter is taken to have wrapped and the incoming one is newer.
         /// </summary>
-        public static bool IsValidRange(uint previous, uint current)
+        public static bool IsStaleSequence(uint incoming, uint lastApplied)
         {
-            if (previous == 0)
+            if (incoming == 0)
                 return false;
-            if (previous > current)
+            if (incoming > lastApplied)
                 return false;
-            return (current - previous) < 0x7FFFFFFFu;
+            return (lastApplied - incoming) < 0x7FFFFFFFu;
         }
     }
 }
