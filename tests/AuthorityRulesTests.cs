@@ -108,14 +108,14 @@ namespace BannerlordTogether.Tests
 
             // The pending proxy binds to the party its hero leads on the first lookup; the client
             // leader outranks the party's own leader as the owner id.
-            Assert.Equal("client_hero|1", PartyIdResolver.ResolvePartyId(party));
+            Assert.Equal("client_hero|1", PartyIdResolver.ResolveLeaderHeroId(party));
             string saved = PartyRegistry.ExportMetadata();
 
             PartyRegistry.Clear();
-            Assert.Equal("bt_proxy_1", PartyIdResolver.ResolvePartyId(party));
+            Assert.Equal("bt_proxy_1", PartyIdResolver.ResolveLeaderHeroId(party));
 
             Assert.Equal(1, PartyRegistry.RestorePersistentMetadata(saved + "\nnot-a-record", "load"));
-            Assert.Equal("client_hero|1", PartyIdResolver.ResolvePartyId(party));
+            Assert.Equal("client_hero|1", PartyIdResolver.ResolveLeaderHeroId(party));
             CoopSession.IsHost = true;
             Assert.Equal("bt_proxy_1", PartyIdResolver.ResolveSyncId(party, "host_owner", 3, 4));
             Assert.Equal("host_owner", PartyIdResolver.ResolveSyncId(party, "host_owner", 3, 2));

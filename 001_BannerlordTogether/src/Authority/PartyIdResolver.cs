@@ -6,10 +6,11 @@ namespace Authority
     internal static class PartyIdResolver
     {
         /// <summary>
-        /// Owner order: the registry's client leader, then a war-party label, then a caravan owner,
-        /// then the leader hero; empty string when none applies.
+        /// The leader hero id, in this order: the registry's client leader, then a war-party label,
+        /// then a caravan's client leader, then the party's leader hero; empty string when none
+        /// applies.
         /// </summary>
-        internal static string ResolvePartyId(MobileParty party)
+        internal static string ResolveLeaderHeroId(MobileParty party)
         {
             if (party == null)
             {

@@ -324,7 +324,7 @@ namespace BannerlordTogether
                     WorldPartySyncId = hasWorldPartyIdentity ? worldPartySyncId : 0UL,
                     WorldPartyKind = hasWorldPartyIdentity ? (byte)worldPartyKind : (byte)0,
                     PartyId = includePartyId ? party.StringId : "",
-                    LeaderHeroId = isIntro ? PartyIdResolver.ResolvePartyId(party) : "",
+                    LeaderHeroId = isIntro ? PartyIdResolver.ResolveLeaderHeroId(party) : "",
                     VillageStringId = isIntro
                         ? (party.PartyComponent as VillagerPartyComponent)?.Village.Settlement.StringId ?? ""
                         : "",
@@ -708,7 +708,7 @@ namespace BannerlordTogether
                 WorldPartySyncId = hasWorldPartyIdentity ? worldPartySyncId : 0UL,
                 WorldPartyKind = hasWorldPartyIdentity ? (byte)worldPartyKind : (byte)0,
                 PartyId = party.StringId,
-                LeaderHeroId = PartyIdResolver.ResolvePartyId(party),
+                LeaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party),
                 CaravanOwnerHeroId = isPlayerCaravan
                     ? Hero.MainHero?.StringId ?? "main_hero"
                     : (party.PartyComponent as CaravanPartyComponent)?.Owner?.StringId ?? "",

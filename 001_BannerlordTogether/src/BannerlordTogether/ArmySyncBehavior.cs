@@ -389,7 +389,7 @@ public class ArmySyncBehavior : CampaignBehaviorBase
             WorldPartySyncId = hasWorldRef ? syncId : 0,
             WorldPartyKind = hasWorldRef ? (byte)kind : (byte)0,
             PartyId = party.StringId,
-            LeaderHeroId = PartyIdResolver.ResolvePartyId(party),
+            LeaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party),
             CaravanOwnerHeroId = caravan?.Owner?.StringId ?? "",
             CaravanHomeSettlementId = caravan?.Settlement?.StringId ?? "",
             VillageStringId = villager?.Village?.Settlement.StringId ?? "",

@@ -458,7 +458,7 @@ namespace BannerlordTogether
             }
 
             // Fall back to the leader-hero index when the party id itself has no evidence.
-            var leaderHeroId = PartyIdResolver.ResolvePartyId(party);
+            var leaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party);
             if (!string.IsNullOrEmpty(leaderHeroId) &&
                 _clientHostAiEventEvidencePartyIdByLeaderHeroId.TryGetValue(leaderHeroId, out var evidencePartyId) &&
                 _clientHostAiEventEvidenceByPartyId.TryGetValue(evidencePartyId, out partyEvidence))

@@ -256,7 +256,7 @@ namespace BannerlordTogether
             partyRef.WorldPartySyncId = hasWorldIdentity ? worldPartySyncId : 0UL;
             partyRef.WorldPartyKind = hasWorldIdentity ? (byte)worldPartyKind : (byte)0;
             partyRef.PartyId = party.StringId;
-            partyRef.LeaderHeroId = global::Authority.PartyIdResolver.ResolvePartyId(party);
+            partyRef.LeaderHeroId = global::Authority.PartyIdResolver.ResolveLeaderHeroId(party);
             partyRef.CaravanOwnerHeroId = caravan?.Owner?.StringId ?? "";
             partyRef.CaravanHomeSettlementId = caravan?.Settlement?.StringId ?? "";
             partyRef.VillageStringId = villager?.Village?.Settlement.StringId ?? "";

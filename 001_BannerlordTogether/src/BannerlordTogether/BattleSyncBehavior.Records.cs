@@ -584,7 +584,7 @@ namespace BannerlordTogether
                         current = new HostAiEventEvidenceEntry
                         {
                             PartyId = mobileParty.StringId,
-                            LeaderHeroId = global::Authority.PartyIdResolver.ResolvePartyId(mobileParty),
+                            LeaderHeroId = global::Authority.PartyIdResolver.ResolveLeaderHeroId(mobileParty),
                             EventType = (byte)sourceEvent.EventType,
                             Side = (byte)sourceSide.MissionSide,
                             SettlementId = settlementId,

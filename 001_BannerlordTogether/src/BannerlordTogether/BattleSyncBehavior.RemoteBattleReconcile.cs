@@ -854,7 +854,7 @@ namespace BannerlordTogether
             return new HostAiEventEvidenceEntry
             {
                 PartyId = party.StringId,
-                LeaderHeroId = global::Authority.PartyIdResolver.ResolvePartyId(party),
+                LeaderHeroId = global::Authority.PartyIdResolver.ResolveLeaderHeroId(party),
                 EventType = (byte)mapEvent.EventType,
                 Side = (byte)side.MissionSide,
                 SettlementId = GetBattleStartSettlementId(mapEvent),

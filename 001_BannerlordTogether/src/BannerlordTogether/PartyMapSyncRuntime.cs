@@ -461,7 +461,7 @@ namespace BannerlordTogether
                     WorldPartyKind = introStructural && hasWorldPartyIdentity ? (byte)worldPartyKind : (byte)0,
                     PartyId = includePartyId ? party.StringId : "",
                     LeaderHeroId = introStructural
-                        ? PartyIdResolver.ResolvePartyId(party)
+                        ? PartyIdResolver.ResolveLeaderHeroId(party)
                         : "",
                     CaravanOwnerHeroId = introStructural
                         ? isPlayerAsset
@@ -591,7 +591,7 @@ namespace BannerlordTogether
                 WorldPartySyncId = hasWorldPartyIdentity ? worldPartySyncId : 0ul,
                 WorldPartyKind = hasWorldPartyIdentity ? (byte)worldPartyKind : (byte)0,
                 PartyId = party.StringId,
-                LeaderHeroId = PartyIdResolver.ResolvePartyId(party),
+                LeaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party),
                 CaravanOwnerHeroId = isPlayerAsset
                     ? Hero.MainHero?.StringId ?? "main_hero"
                     : (party.PartyComponent as CaravanPartyComponent)?.Owner?.StringId ?? "",

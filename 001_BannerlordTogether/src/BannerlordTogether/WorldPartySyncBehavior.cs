@@ -470,7 +470,7 @@ namespace BannerlordTogether
                     if (Authority.PartyRegistry.TryGetRecord(party, out var warRecord))
                     {
                         packet.OwnerSlot = (byte)LayerKind.Value2;
-                        packet.LeaderHeroId = PartyIdResolver.ResolvePartyId(party);
+                        packet.LeaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party);
                         packet.OwnerHeroId = warRecord.HostProxy();
                         packet.LeaderName = ResolveWarPartyLeaderName(party);
                     }

@@ -3424,7 +3424,7 @@ namespace TestCommands
                         result = Fail($"client war-party missing syncId={wantedClientWarPartyVisibleSyncId}");
                         return false;
                     }
-                    result = Text(PartyIdResolver.ResolvePartyId(clientVisibleWarParty));
+                    result = Text(PartyIdResolver.ResolveLeaderHeroId(clientVisibleWarParty));
                     return true;
                 case "client_warparty_actual_clan_id":
                     if (!TryParseNonZeroULong(request.TargetId, out var wantedClientWarPartyActualSyncId))

@@ -114,7 +114,7 @@ namespace TestCommands
             var caravanSettlement = comp?.Settlement?.StringId ?? "";
             var villagerHomeSettlement = villager?.Village?.Settlement?.StringId ?? "";
             var militiaHomeSettlement = militia?.Settlement?.StringId ?? "";
-            var syncId = PartyIdResolver.ResolvePartyId(party);
+            var resolvedLeaderHeroId = PartyIdResolver.ResolveLeaderHeroId(party);
             PartyMapSyncRuntime.TryGetPartyMapRewriteDiagnostics(party, out string writerMode, out string ownerMode, out string committingSource, out string dueSeq, out string maxSeq, out string leaseDecision, out string staleQuarantines);
             PartyMapSyncRuntime.GetPartyMapRewriteTelemetry(party, out string committed, out string deferred, out string superseded, out string lastRole, out string lastState, out string lastHost, out string lastClient, out string lastSource, out string lastDecision, out string lastApplied, out string lastSeqSkew, out string lastResult, out string lastDrift);
             BattleMembership.TryGetBattle(party.StringId, out uint battleId);
@@ -204,7 +204,7 @@ namespace TestCommands
                 SimulationTimeHours = (float)CampaignTime.Now.ToHours,
                 PartyId = party.StringId ?? "",
                 Family = ClassifyPartyRole(party),
-                LifecycleFamily = ClassifyPartyKind(party, campaignNumeric, wp, syncId, owner, caravanSettlement, villagerHomeSettlement, militiaHomeSettlement),
+                LifecycleFamily = ClassifyPartyKind(party, campaignNumeric, wp, resolvedLeaderHeroId, owner, caravanSettlement, villagerHomeSettlement, militiaHomeSettlement),
                 ComponentKind = party.PartyComponent?.GetType().Name ?? "",
                 LeaderHeroId = party.LeaderHero?.StringId ?? "",
                 WorldPartySyncId = campaignId,
@@ -410,7 +410,7 @@ namespace TestCommands
             return "ordinary-ai";
         }
 
-        private static string ClassifyPartyKind(MobileParty party, ulong campaignId, WorldPartyKind kind, string syncId, string owner, string caravanSettlement, string villagerHome, string militiaHome)
+        private static string ClassifyPartyKind(MobileParty party, ulong campaignId, WorldPartyKind kind, string leaderHeroId, string owner, string caravanSettlement, string villagerHome, string militiaHome)
         {
             // Registry kinds win over component-based labels; a tracked kind outside these four
             // falls through to the checks below.
@@ -427,7 +427,7 @@ namespace TestCommands
             if (party.IsLordParty || party.PartyComponent is LordPartyComponent) return "lord";
             if (party.PartyComponent is MilitiaPartyComponent) return "militia";
             if (party.IsBandit) return "bandit";
-            return PartyResolver.PartyKindLabel(campaignId, (byte)kind, party.StringId ?? "", syncId, owner, caravanSettlement, villagerHome, militiaHome);
+            return PartyResolver.PartyKindLabel(campaignId, (byte)kind, party.StringId ?? "", leaderHeroId, owner, caravanSettlement, villagerHome, militiaHome);
         }
 
         /// <summary>
