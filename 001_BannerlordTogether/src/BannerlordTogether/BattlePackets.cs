@@ -43,20 +43,20 @@ public struct BattlePartyOutcome
         {
             TroopTypeIds = value.Select(t => t.TroopId).ToArray();
             TroopCounts = value.Select(t => t.Remaining).ToArray();
-            TroopWounded = value.Select(t => t.Remaining - t.Wounded).ToArray();
+            TroopWounded = value.Select(t => t.Remaining - t.Healthy).ToArray();
         }
     }
 }
 
 /// <summary>
-/// One troop stack of a battle outcome. Wounded is the count of the stack's members that are not
-/// wounded, as BuildBattleResult fills it.
+/// One troop stack of a battle outcome. Healthy is the count of the stack's members that are not
+/// wounded.
 /// </summary>
 public struct TroopResult
 {
     public string TroopId;
     public int Remaining;
-    public int Wounded;
+    public int Healthy;
 }
 
 /// <summary>A hero's health after a battle.</summary>

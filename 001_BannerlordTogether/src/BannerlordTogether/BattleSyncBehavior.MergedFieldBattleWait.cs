@@ -397,11 +397,11 @@ namespace BannerlordTogether
                         if (!isHeroLocal)
                         {
                             int cnt = m.Number;
-                            // Wounded is filled with the count of troops in this stack that are
-                            // not wounded, not with the wounded count. For example, 12 troops with
-                            // 4 wounded gives Remaining 12 and Wounded 8.
-                            int wnd = m.Number - m.WoundedNumber;
-                            troops.Add(new TroopResult { TroopId = id, Remaining = cnt, Wounded = wnd });
+                            // Healthy is the count of troops in this stack that are not wounded.
+                            // For example, 12 troops with 4 wounded gives Remaining 12 and
+                            // Healthy 8.
+                            int healthy = m.Number - m.WoundedNumber;
+                            troops.Add(new TroopResult { TroopId = id, Remaining = cnt, Healthy = healthy });
                         }
                     }
 
