@@ -2296,9 +2296,9 @@ namespace BannerlordTogether
                 ClanRenown = dormantState.Renown,
                 ClanInfluence = dormantState.Influence,
                 CultureId = dormantState.Culture,
-                ClanColor = dormantState.Strength,
-                ClanColor2 = dormantState.Wealth,
-                CurrentStrength = dormantState.Gold,
+                ClanColor = dormantState.Color,
+                ClanColor2 = dormantState.Color2,
+                CurrentStrength = dormantState.CurrentStrength,
                 BlockingReasonCount = blockers.Count,
                 BlockingReasons = blockers.ToArray(),
                 ResultLines = canApply
@@ -3293,9 +3293,9 @@ namespace BannerlordTogether
                 ClanRenown = baseline.Renown,
                 ClanInfluence = baseline.Influence,
                 CultureId = baseline.Culture,
-                ClanColor = baseline.Strength,
-                ClanColor2 = baseline.Wealth,
-                CurrentStrength = baseline.Gold,
+                ClanColor = baseline.Color,
+                ClanColor2 = baseline.Color2,
+                CurrentStrength = baseline.CurrentStrength,
                 BlockingReasonCount = 1,
                 BlockingReasons = new[] { reason ?? "" },
                 CleanupCandidateCount = 0,
@@ -3916,9 +3916,9 @@ namespace BannerlordTogether
                     b.Renown.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
                     b.Influence.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
                     b.Culture,
-                    b.Strength.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    b.Wealth.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                    b.Gold.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
+                    b.Color.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.Color2.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                    b.CurrentStrength.ToString("R", System.Globalization.CultureInfo.InvariantCulture)
                 }));
             }
 
@@ -3947,9 +3947,9 @@ namespace BannerlordTogether
                     !int.TryParse(f[9], System.Globalization.NumberStyles.Integer, inv, out int tier) ||
                     !float.TryParse(f[10], System.Globalization.NumberStyles.Float, inv, out float renown) ||
                     !float.TryParse(f[11], System.Globalization.NumberStyles.Float, inv, out float influence) ||
-                    !uint.TryParse(f[13], System.Globalization.NumberStyles.Integer, inv, out uint strength) ||
-                    !uint.TryParse(f[14], System.Globalization.NumberStyles.Integer, inv, out uint wealth) ||
-                    !float.TryParse(f[15], System.Globalization.NumberStyles.Float, inv, out float gold))
+                    !uint.TryParse(f[13], System.Globalization.NumberStyles.Integer, inv, out uint color) ||
+                    !uint.TryParse(f[14], System.Globalization.NumberStyles.Integer, inv, out uint color2) ||
+                    !float.TryParse(f[15], System.Globalization.NumberStyles.Float, inv, out float currentStrength))
                 {
                     continue;
                 }
@@ -3957,7 +3957,7 @@ namespace BannerlordTogether
                 var baseline = new ClanSnapshot(
                     (FormKind)sessionMode, (LayerKind)slot,
                     f[3], f[4], f[5], f[6], f[7], f[8],
-                    tier, renown, influence, f[12], strength, wealth, gold);
+                    tier, renown, influence, f[12], color, color2, currentStrength);
                 Record(baseline, f[0]);
             }
 

@@ -80,9 +80,9 @@ namespace BannerlordTogether.Marriage
                 ClanRenown = dormant.Renown,
                 ClanInfluence = dormant.Influence,
                 CultureId = dormant.Culture,
-                ClanColor = dormant.Strength,
-                ClanColor2 = dormant.Wealth,
-                CurrentStrength = dormant.Gold,
+                ClanColor = dormant.Color,
+                ClanColor2 = dormant.Color2,
+                CurrentStrength = dormant.CurrentStrength,
                 BlockingReasonCount = decision.Reasons.Count,
                 BlockingReasons = decision.Reasons.ToArray(),
                 PreviewLines = BuildPreviewLines(decision)

@@ -20,9 +20,9 @@ internal readonly struct ClanSnapshot
         float renown,
         float influence,
         string culture,
-        uint strength,
-        uint wealth,
-        float gold)
+        uint color,
+        uint color2,
+        float currentStrength)
     {
         SessionMode = sessionMode;
         Slot = slot;
@@ -36,9 +36,9 @@ internal readonly struct ClanSnapshot
         Renown = renown;
         Influence = influence;
         Culture = culture ?? "";
-        Strength = strength;
-        Wealth = wealth;
-        Gold = gold;
+        Color = color;
+        Color2 = color2;
+        CurrentStrength = currentStrength;
     }
 
     /// <summary>
@@ -71,11 +71,11 @@ internal readonly struct ClanSnapshot
 
     public string Culture { get; }
 
-    public uint Strength { get; }
+    public uint Color { get; }
 
-    public uint Wealth { get; }
+    public uint Color2 { get; }
 
-    public float Gold { get; }
+    public float CurrentStrength { get; }
 
     /// <summary>
     /// Complete needs a session mode, an owner slot, a hero name or id, and a clan name. Tier,

@@ -68,8 +68,8 @@ internal static class NativeLeaveRestorer
         ClanBannerSync.ApplyClanVisuals(
             clan,
             snapshot.TierText,
-            snapshot.Strength,
-            snapshot.Wealth,
+            snapshot.Color,
+            snapshot.Color2,
             "NativeLeaveRestoreProbe");
 
         clan.Renown = snapshot.Renown;
@@ -77,7 +77,7 @@ internal static class NativeLeaveRestorer
         // If a reflected field is missing, the matching value is not restored and the method still
         // reports "applied".
         _clanTierField?.SetValue(clan, snapshot.Tier);
-        _clanRenownField?.SetValue(clan, snapshot.Gold);
+        _clanRenownField?.SetValue(clan, snapshot.CurrentStrength);
 
         reason = "applied";
         // The log includes the snapshot owner slot and hero id so a restore can be matched to its
