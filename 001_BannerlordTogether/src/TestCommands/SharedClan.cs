@@ -445,9 +445,9 @@ namespace TestCommands
         /// classification that value falls to the blocking default branches. The packet has no
         /// spouse plan field, so any spouse plan has to be added with WithSpouseMigration.
         /// </summary>
-        internal static PreflightRequest ToPreflightRequest(SharedClanPreflightRequestPacket request, PartyInfo localPlayer, PartyInfo hostPlayer)
+        internal static PreflightRequest ToPreflightRequest(SharedClanPreflightRequestPacket request, PartyInfo localPlayer, PartyInfo remotePlayer)
         {
-            return new PreflightRequest(localPlayer, hostPlayer, (LayerKind)request.JoiningSlot, (LayerKind)request.TargetSlot, (request.Assets ?? new SharedClanTransitionAssetPacket[0]).Select(ToAsset).ToArray(), request.ScaryConfirmationAccepted, (FiefPolicy)request.FiefPolicy);
+            return new PreflightRequest(localPlayer, remotePlayer, (LayerKind)request.JoiningSlot, (LayerKind)request.TargetSlot, (request.Assets ?? new SharedClanTransitionAssetPacket[0]).Select(ToAsset).ToArray(), request.ScaryConfirmationAccepted, (FiefPolicy)request.FiefPolicy);
         }
 
         /// <summary>
