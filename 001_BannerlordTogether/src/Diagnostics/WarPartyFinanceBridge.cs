@@ -76,7 +76,7 @@ namespace Diagnostics
             return _cache.TryGetExpense(syncId, consume, out expense);
         }
 
-        internal static bool TryGetOwnerIncome(MobileParty party, out int wage)
+        internal static bool TryGetWage(MobileParty party, out int wage)
         {
             wage = 0;
             UInt64 syncId;

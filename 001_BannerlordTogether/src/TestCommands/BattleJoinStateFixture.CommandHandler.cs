@@ -3517,7 +3517,7 @@ namespace TestCommands
                         wantedClientWarPartyFinanceSyncId,
                         BannerlordTogether.WorldPartyKind.WarParty);
                     var clientWarPartyFinanceCached = clientWarPartyForFinance != null
-                        && (WarPartyFinanceBridge.TryGetOwnerIncome(clientWarPartyForFinance, out _)
+                        && (WarPartyFinanceBridge.TryGetWage(clientWarPartyForFinance, out _)
                             || WarPartyFinanceBridge.TryGetIncome(clientWarPartyForFinance, false, out _)
                             || WarPartyFinanceBridge.TryGetExpense(clientWarPartyForFinance, false, out _));
                     result = Ok(clientWarPartyFinanceCached ? 1 : 0, clientWarPartyForFinance?.StringId ?? "");

@@ -310,17 +310,15 @@ namespace BannerlordTogether.Patches
 				return true;
 			}
 
-			// A caravan cached wage wins. Otherwise the war-party owner-income value is used as
-			// the wage, and otherwise 0.
+			// A caravan cached wage wins. Otherwise the war-party cached wage is used, and
+			// otherwise 0.
 			if (CaravanFinanceCache.GetWage(__instance, out __result))
 			{
 				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: true, __instance, __instance?.ActualClan, "client-caravan-proxy");
 				return false;
 			}
 
-			// The war-party value is read through TryGetOwnerIncome even though the result is
-			// returned as the wage.
-			if (WarPartyFinanceBridge.TryGetOwnerIncome(__instance, out __result))
+			if (WarPartyFinanceBridge.TryGetWage(__instance, out __result))
 			{
 				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "MobileParty.TotalWage", didMutate: true, __instance, __instance?.ActualClan, "client-warparty-proxy");
 				return false;
@@ -363,7 +361,7 @@ namespace BannerlordTogether.Patches
 				return false;
 			}
 
-			if (WarPartyFinanceBridge.TryGetOwnerIncome(mobileParty, out value))
+			if (WarPartyFinanceBridge.TryGetWage(mobileParty, out value))
 			{
 				__result = new ExplainedNumber(value, includeDescriptions);
 				CoopFinanceHelper.RecordFinancePerf(startTimestamp, "DefaultPartyWageModel.GetTotalWage", didMutate: true, mobileParty, mobileParty?.ActualClan, "client-warparty-proxy");
