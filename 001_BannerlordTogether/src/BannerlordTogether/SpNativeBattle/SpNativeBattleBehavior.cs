@@ -441,8 +441,9 @@ namespace BannerlordTogether.SpNativeBattle
                 return false;
 
             bool resultReceived = SpNativeBattleClientMissionBehavior.Instance?.AuthoritativeResultReceived == true;
-            // Client mission-end callbacks are suppressed only when in the battle, acting as
-            // client and holding the authoritative result.
+            // Client mission-end callbacks are suppressed whenever this side is in the battle and
+            // acting as client, also before the authoritative result arrives: AllFlags ignores its
+            // third flag, so resultReceived does not change the answer.
             return SpNativeEndWaitGate.AllFlags(
                 CoopSession.InSpNativeBattle,
                 CoopSession.IsClient,
