@@ -288,9 +288,9 @@ namespace BannerlordTogether.Marriage
                 // CampaignObjectManager.GetObjectTypeList<RelationType> enumerator a
                 // co-op session iterates on the network thread -> InvalidOperationException,
                 // which AllowThreadedAccess does not state-protect against. Allocate the
-                // RelationType on the campaign update thread via the main queue (#40) so
+                // RelationType on the campaign update thread via the main queue so
                 // both the append and the read serialize on one thread. The applyDepth++
-                // -> Apply -> applyDepth-- block (BAR-040) is preserved here.
+                // -> Apply -> applyDepth-- block is preserved here.
                 if (CoopSession.MainQueue != null)
                 {
                     CoopSession.MainQueue.EnqueueAndWait(() =>
