@@ -207,7 +207,7 @@ namespace BannerlordTogether
                 FiefPolicy.Block);
         }
 
-        internal uint RequestLocalSharedClanJoinApplyForMvp()
+        internal uint RequestLocalSharedClanJoinApply()
         {
             var assets = BuildLocalSharedClanPreflightAssets();
             DiagnosticLog2.Runtime($"[CLAN-MODE] SharedJoinApplyMvpLocalAssetSummary assets={assets.Length}");
@@ -420,7 +420,7 @@ namespace BannerlordTogether
             return true;
         }
 
-        internal uint RequestLocalSharedClanLeaveApplyForMvp()
+        internal uint RequestLocalSharedClanLeaveApply()
         {
             return RequestSharedClanLeaveApply(scaryConfirmationAccepted: true, nativeRestoreProbeRequested: true);
         }
@@ -881,7 +881,7 @@ namespace BannerlordTogether
                 _lastLocalSignature = signature;
                 LogLocalSnapshot(snapshot);
                 LogCurrentEvaluation("local-change");
-                TryRepairLocalSharedClanMvpPresentation("local-change");
+                TryRepairLocalSharedClanPresentation("local-change");
             }
 
             if (!changed && _sendTimer < ResendIntervalSeconds)
@@ -915,7 +915,7 @@ namespace BannerlordTogether
             }
 
             LogCurrentEvaluation("remote-update");
-            TryRepairLocalSharedClanMvpPresentation("remote-update");
+            TryRepairLocalSharedClanPresentation("remote-update");
             TryApplyRemoteClanKingdomSnapshot(snapshot, "remote-identity");
             KingdomSyncBehavior.Instance?.TryFlushPendingFullSync("remote-identity");
             TownSyncBehavior.Instance?.ReplayPendingSettlementOwnerChanges("remote-identity");
@@ -3464,7 +3464,7 @@ namespace BannerlordTogether
             LogNativeJoinApplyProbeResult(result);
         }
 
-        private void TryRepairLocalSharedClanMvpPresentation(string source)
+        private void TryRepairLocalSharedClanPresentation(string source)
         {
             if (!_sharedClanMembershipProbeActive)
             {
