@@ -130,7 +130,7 @@ namespace TaleWorlds.CampaignSystem.Party
             set => _actualClan = value;
         }
 
-        public IFaction MapFaction => ActualClan?.MapFaction ?? (IFaction)HomeSettlement?.MapFaction;
+        public IFaction MapFaction => ActualClan?.MapFaction ?? HomeSettlement?.MapFaction;
         public Settlement HomeSettlement => PartyComponent?.HomeSettlement;
 
         public bool IsMainParty => this == MainParty;

@@ -105,7 +105,7 @@ namespace TaleWorlds.CampaignSystem.Settlements
         }
 
         public Hero Owner => OwnerClan?.Leader;
-        public IFaction MapFaction => (IFaction)OwnerClan?.MapFaction;
+        public IFaction MapFaction => OwnerClan?.MapFaction;
 
         // Who is inside.
         public MBReadOnlyList<MobileParty> Parties => _partiesCache;

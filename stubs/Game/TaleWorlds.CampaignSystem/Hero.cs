@@ -142,7 +142,7 @@ namespace TaleWorlds.CampaignSystem
         }
 
         public Clan CompanionOf { get; set; }
-        public IFaction MapFaction => (IFaction)Clan?.MapFaction ?? CompanionOf?.MapFaction;
+        public IFaction MapFaction => Clan?.MapFaction ?? CompanionOf?.MapFaction;
         public Banner ClanBanner => Clan?.Banner;
         public CultureObject Culture { get; set; }
         public bool IsFemale { get; set; }

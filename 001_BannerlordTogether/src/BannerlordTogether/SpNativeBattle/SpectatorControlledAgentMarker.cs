@@ -21,7 +21,7 @@ public readonly struct SpectatorControlledAgentMarker
     /// player-owned.
     /// </summary>
     public SpectatorControlledAgentMarker(ushort hostIndex, Agent agent, string displayName)
-        : this(hostIndex, agent, displayName, (byte)byte.MaxValue, BattleSideEnum.None)
+        : this(hostIndex, agent, displayName, byte.MaxValue, BattleSideEnum.None)
     {
     }
 
