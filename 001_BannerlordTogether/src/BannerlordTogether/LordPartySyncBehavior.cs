@@ -1404,8 +1404,7 @@ namespace BannerlordTogether
                 // encounter joining radius, or 8 when there is no campaign.
                 var position = settlement?.GatePosition ?? GetAccessiblePosition(packet.X, packet.Y);
 
-                var creationSettlement = settlement;
-                var party = LordPartyComponent.CreateLordParty(
+                return LordPartyComponent.CreateLordParty(
                     DerivePartyBaseId(packet),
                     hero,
                     position,
@@ -1414,9 +1413,8 @@ namespace BannerlordTogether
                             ? 8f
                             : Campaign.Current.Models.EncounterModel.GetEncounterJoiningRadius * 2f)
                         : 0f,
-                    creationSettlement,
+                    settlement,
                     hero);
-                return party;
             }
             catch (Exception ex)
             {

@@ -342,8 +342,7 @@ namespace TaleWorlds.CampaignSystem.MapEvents
     {
         public static RaidEventComponent CreateRaidEvent(PartyBase attackerParty, PartyBase defenderParty)
         {
-            RaidEventComponent component = Create(new RaidEventComponent(), attackerParty, defenderParty, MapEvent.BattleTypes.Raid);
-            return component;
+            return Create(new RaidEventComponent(), attackerParty, defenderParty, MapEvent.BattleTypes.Raid);
         }
 
         public Settlement MapEventSettlement => MapEvent?.MapEventSettlement;

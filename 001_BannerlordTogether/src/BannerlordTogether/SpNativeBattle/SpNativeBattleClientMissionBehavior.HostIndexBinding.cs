@@ -474,8 +474,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
 
         if (_fallbackClientMainAgentSpawned)
         {
-            Agent existing = FindLocalHeroAgent(mission, 1);
-            return existing;
+            return FindLocalHeroAgent(mission, 1);
         }
 
         // Without host-authoritative spawning, the first packet only starts a 1.25 s grace window
