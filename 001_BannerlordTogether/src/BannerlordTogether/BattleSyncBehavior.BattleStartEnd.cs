@@ -878,7 +878,7 @@ namespace BannerlordTogether
             // A completion counts as recent for ten seconds only; after that the guard no longer
             // blocks encounter holds.
             if ((DateTime.UtcNow - _lastLocalSettlementBattleCompletedUtc) >
-                TimeSpan.FromSeconds(10.0))
+                TimeSpan.FromSeconds(RecentLocalSettlementBattleCompletionSeconds))
             {
                 return false;
             }

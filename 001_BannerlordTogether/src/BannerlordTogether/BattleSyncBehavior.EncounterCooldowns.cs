@@ -196,12 +196,12 @@ namespace BannerlordTogether
             _clientPeaceGraceUntilUtc = DateTime.UtcNow.AddSeconds(ClientPeaceGraceSeconds);
             // The captor-specific grace is fixed at 8 seconds of wall time, separate from the
             // general client peace grace above.
-            _clientRecentCaptivityCaptorGraceUntilUtc[captor.StringId] = DateTime.UtcNow.AddSeconds(8.0);
+            _clientRecentCaptivityCaptorGraceUntilUtc[captor.StringId] = DateTime.UtcNow.AddSeconds(ClientRecentCaptivityCaptorGraceSeconds);
 
             try { captor.Ai?.SetDoNotAttackMainParty(6); }
             catch (Exception ex) { LogFreezeOperationFailureOnce(captor, "captivity-release-grace:set-main-party-grace", ex); }
 
-            try { captor.IgnoreByOtherPartiesTill(CampaignTime.HoursFromNow(6f)); }
+            try { captor.IgnoreByOtherPartiesTill(CampaignTime.HoursFromNow(PeaceGraceHours)); }
             catch (Exception ex) { LogFreezeOperationFailureOnce(captor, "captivity-release-grace:set-ignore", ex); }
 
             ApplyClientLocalPeaceGrace();
@@ -507,7 +507,7 @@ namespace BannerlordTogether
             // The cooldown lasts one in-game hour and is re-armed on every call, so a party that
             // keeps heading for a held encounter stays cooled down for an hour after its most
             // recent block.
-            var cooldownUntil = CampaignTime.HoursFromNow(1f);
+            var cooldownUntil = CampaignTime.HoursFromNow(BlockedEncounterCooldownHours);
             BlockedCooldownEntry entry;
             // The pre-cooldown ignore time and decision flag are captured only on first entry, so
             // a repeated cooldown never overwrites them with the values this method itself

@@ -705,7 +705,7 @@ namespace BannerlordTogether
                     !string.Equals(_hostMissionFreezeKind, kind, StringComparison.Ordinal) ||
                     !string.Equals(_hostMissionFreezeMapEventId, mapEventId, StringComparison.Ordinal) ||
                     !_hostMissionFrozenPartyIds.SetEquals(targetPartyIds) ||
-                    (DateTime.UtcNow - _hostMissionFreezeLastRefreshLogUtc).TotalSeconds >= 5.0;
+                    (DateTime.UtcNow - _hostMissionFreezeLastRefreshLogUtc).TotalSeconds >= HostMissionFreezeRefreshLogIntervalSeconds;
                 _hostMissionFreezeKind = kind;
                 _hostMissionFreezeMapEventId = mapEventId;
                 _hostMissionFreezeSettlementId = settlementId;

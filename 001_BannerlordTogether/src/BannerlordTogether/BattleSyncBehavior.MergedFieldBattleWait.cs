@@ -598,7 +598,7 @@ namespace BannerlordTogether
             _clientMergedFieldBattleWaitId = waitId;
             _clientMergedFieldBattleWaitStartedUtc = now;
             // This is a hard limit: the panel clears itself 30 minutes after it is armed.
-            _clientMergedFieldBattleWaitExpiresUtc = now.AddMinutes(30);
+            _clientMergedFieldBattleWaitExpiresUtc = now.AddMinutes(MergedFieldBattleWaitMaxMinutes);
             // A hold release left over from an earlier wait must not cancel this new one.
             ResetClientMergedFieldBattleRemoteHoldRelease();
             _clientMergedFieldBattleWaitTitle = title;

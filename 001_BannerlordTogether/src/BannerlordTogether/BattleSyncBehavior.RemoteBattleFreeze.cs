@@ -115,7 +115,7 @@ namespace BannerlordTogether
                 }
                 try { mp.Ai?.SetDoNotAttackMainParty(6); }
                 catch (Exception ex) { LogFreezeOperationFailureOnce(mp, "client-local-peace-grace:set-main-party-grace", ex); }
-                try { mp.IgnoreByOtherPartiesTill(CampaignTime.HoursFromNow(6f)); }
+                try { mp.IgnoreByOtherPartiesTill(CampaignTime.HoursFromNow(PeaceGraceHours)); }
                 catch (Exception ex) { LogFreezeOperationFailureOnce(mp, "client-local-peace-grace:set-ignore", ex); }
                 DiagnosticLog2.Info(string.Format("  PeaceGrace nearby hostile: {0} dist={1:F2}", mp.StringId, dist));
                 gracedCount++;
@@ -425,7 +425,7 @@ namespace BannerlordTogether
                 // A release needs at least 12 campaign hours with no strong evidence. For example,
                 // with EndProgress 100.0 and now 111.9 the entry is kept, and at 112.0 it is
                 // released.
-                if (orphanedHours < 12.0)
+                if (orphanedHours < FrozenPartyWatchdogOrphanHours)
                 {
                     continue;
                 }

@@ -48,7 +48,7 @@ namespace BannerlordTogether
             else if (reasons == IgnoreReason.Verified)
             {
                 _ignoreReasons[party.StringId] = reasons;
-                var graceTime = CampaignTime.HoursFromNow(6f);
+                var graceTime = CampaignTime.HoursFromNow(PeaceGraceHours);
                 _peaceGraceExpiry[party.StringId] = graceTime;
                 try { party.IgnoreByOtherPartiesTill(graceTime); }
                 catch (Exception ex) { LogFreezeOperationFailureOnce(party, $"set-ignore:{reason}:peace-grace", ex); }

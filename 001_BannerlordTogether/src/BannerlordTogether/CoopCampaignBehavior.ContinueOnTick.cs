@@ -590,7 +590,7 @@ public partial class CoopCampaignBehavior : CampaignBehaviorBase
 
         // Before the first send: every 2 s. Afterwards: the regular interval, or 1 s during a siege.
         var compositionInterval = _ghostCompositionFirstSent
-            ? GhostCompositionInterval : 2f;
+            ? GhostCompositionInterval : GhostCompositionInitialDelay;
         if (_ghostCompositionFirstSent)
         {
             var inCurrentSiege = MobileParty.MainParty?.BesiegerCamp?.SiegeEvent != null;
@@ -633,7 +633,7 @@ public partial class CoopCampaignBehavior : CampaignBehaviorBase
             _heroStatsTimer += dt;
             // A failed build in the periodic path still resets the timer, so the next attempt
             // comes 5 s later, not on the next tick.
-            if (_heroStatsTimer >= 5.0f)
+            if (_heroStatsTimer >= HeroStatsInterval)
             {
                 _heroStatsTimer = 0f;
                 if (TryBuildGhostHeroStats(out var statsPacket))

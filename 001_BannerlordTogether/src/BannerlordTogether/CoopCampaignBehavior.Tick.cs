@@ -207,7 +207,7 @@ namespace BannerlordTogether
                     continue;
                 }
 
-                _residentSettlementInvariantLogUtc[partyId] = now.AddSeconds(5.0);
+                _residentSettlementInvariantLogUtc[partyId] = now.AddSeconds(ResidentSettlementInvariantPartyLogSeconds);
                 // A zero battle id is treated as no battle in the line below.
                 BattleMembership.TryGetBattle(partyId, out var battleId);
                 var battleTracked = BattleMembership.IsTrackedParty(partyId);

@@ -42,8 +42,8 @@ public class CoopClientPlayerStateBehavior : CampaignBehaviorBase
     /// Upload cadence: a full resend every 5 s, a changed state at most once per second, and state
     /// rebuilt at most every 250 ms.
     /// </summary>
-    private static readonly TimeSpan PeriodicUploadInterval = TimeSpan.FromSeconds(5);
-    private static readonly TimeSpan ChangeUploadInterval = TimeSpan.FromSeconds(1);
+    private static readonly TimeSpan PeriodicUploadInterval = TimeSpan.FromSeconds(PeriodicUploadIntervalSeconds);
+    private static readonly TimeSpan ChangeUploadInterval = TimeSpan.FromSeconds(ChangeUploadIntervalSeconds);
     private static readonly TimeSpan PassiveSnapshotPollInterval = TimeSpan.FromMilliseconds(250);
     /// <summary>
     /// Static, so it is shared across campaign instances and not saved.
@@ -55,7 +55,7 @@ public class CoopClientPlayerStateBehavior : CampaignBehaviorBase
     private const string RestoreSuppressedKey = "bt_client_player_state_restore_suppressed";
     private const string UnsafeStateMarkerKey = "bt_client_player_state_unsafe_marker";
     /// <summary>
-    /// These float constants duplicate the TimeSpan intervals above. The tick logic uses the
+    /// The TimeSpan intervals above are built from these float constants. The tick logic uses the
     /// TimeSpans.
     /// </summary>
     private const float PeriodicUploadIntervalSeconds = 5f;

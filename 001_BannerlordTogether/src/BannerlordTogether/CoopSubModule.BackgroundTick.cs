@@ -554,7 +554,7 @@ namespace BannerlordTogether {
                 _backgroundTickWasActive = false;
                 // After the third consecutive failure, ticking stops for the rest of the session.
                 // The retry flag is cleared so the cooldown branch never revives it.
-                if (_backgroundTickConsecutiveFailureCount >= 3)
+                if (_backgroundTickConsecutiveFailureCount >= BackgroundTickMaxConsecutiveFailures)
                 {
                     _backgroundTickDisabledDueToException = false;
                     _backgroundTickPermanentlyDisabled = true;

@@ -509,7 +509,7 @@ namespace BannerlordTogether
                         loadingStatePresent,
                         campaignActive,
                         _pendingHostSaveLoadCancelElapsed,
-                        0.75))
+                        HostSaveLoadCancelDebounceSeconds))
             {
                 case PartyCategory.StopTracking:
                     _pendingHostSaveLoadScreen = null;

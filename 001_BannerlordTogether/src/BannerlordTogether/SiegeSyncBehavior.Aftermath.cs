@@ -699,7 +699,7 @@ namespace BannerlordTogether
                     // A failed preflight blocks retries for five seconds. In a playable defender
                     // scenario the defender menu repair is also queued.
                     _clientSiegeStartPreflightDeferredUntilUtc[pkt.SettlementStringId] =
-                        DateTime.UtcNow.AddSeconds(5);
+                        DateTime.UtcNow.AddSeconds(ClientSiegePreflightDeferSeconds);
                     DiagnosticLog2.WriteLine(
                         $"[SIEGE] Client: siege start deferred " +
                         $"settlement={pkt.SettlementStringId} reason={preflightReason} " +

@@ -202,7 +202,7 @@ namespace BannerlordTogether
             // this settlement and battle; until both are met the merged state stays active. For
             // example, two quick calls keep it pending whatever the elapsed time, and a third call
             // before the delay has passed also stays pending.
-            if (_hostEmptyKeepOwnerNotAttackerRetryCount < 3 || elapsed < HostEmptyKeepOwnerNotAttackerRecoveryDelay)
+            if (_hostEmptyKeepOwnerNotAttackerRetryCount < HostEmptyKeepOwnerNotAttackerRecoveryMinRetries || elapsed < HostEmptyKeepOwnerNotAttackerRecoveryDelay)
             {
                 // Pending-retry messages are written at most once per second.
                 if (now >= _nextHostEmptyKeepOwnerNotAttackerRetryLogUtc)

@@ -567,7 +567,7 @@ namespace BannerlordTogether
                 return false;
             }
 
-            _nextClientMissingSiegeLordRepairUtc[repairKey] = now.AddSeconds(2.0);
+            _nextClientMissingSiegeLordRepairUtc[repairKey] = now.AddSeconds(ClientMissingSiegeLordRepairIntervalSeconds);
 
             bool requested = LordPartySyncBehavior.Instance?.RequestFullSyncFromHost(
                 heroId,
