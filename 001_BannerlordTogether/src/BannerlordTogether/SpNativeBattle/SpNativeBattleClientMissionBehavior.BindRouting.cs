@@ -178,7 +178,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         private bool ShouldLogHostCommandRelocationProof(int movedTotal)
         {
-            if (this._hostCommandRelocationProofLogs++ < 32)
+            if (this._hostCommandRelocationProofLogs++ < HostCommandRelocationProofLogLimit)
             {
                 return true;
             }
@@ -234,7 +234,7 @@ namespace BannerlordTogether.SpNativeBattle
                 }
 
                 // At most 64 of these binds are logged per behaviour instance.
-                if (this._spectatorSideOwnerBindLogs++ < 64)
+                if (this._spectatorSideOwnerBindLogs++ < SpectatorSideOwnerBindLogLimit)
                 {
                     DiagnosticLog2.WriteLine(
                         $"[BT SPECTATOR BIND] side-owner compatibility bind hostIdx={packet.AgentIndex} " +
@@ -297,7 +297,7 @@ namespace BannerlordTogether.SpNativeBattle
         private static bool IsLikelyReinforcementSpawnPacket(BattleAgentSpawnPacket packet)
         {
             float missionTime = Mission.Current?.CurrentTime ?? 0f;
-            return missionTime >= 20f && packet.SpawnContext == 0;
+            return missionTime >= ReinforcementTraceLikelyMissionTimeFloor && packet.SpawnContext == 0;
         }
 
         /// <summary>
@@ -308,11 +308,11 @@ namespace BannerlordTogether.SpNativeBattle
             switch (role)
             {
                 case SpNativeCommandTeamRole.HostPlayerCommand:
-                    return this._formationRouteProofHostLogs++ < 32;
+                    return this._formationRouteProofHostLogs++ < FormationRouteProofPerRoleLogLimit;
                 case SpNativeCommandTeamRole.GameplayClientCommand:
-                    return this._formationRouteProofClientLogs++ < 32;
+                    return this._formationRouteProofClientLogs++ < FormationRouteProofPerRoleLogLimit;
                 case SpNativeCommandTeamRole.PlayerSideAiAlly:
-                    return this._formationRouteProofAiAllyLogs++ < 32;
+                    return this._formationRouteProofAiAllyLogs++ < FormationRouteProofPerRoleLogLimit;
                 default:
                     return false;
             }

@@ -393,7 +393,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             float now = mission.CurrentTime;
             if (_lastEarlyRemoteHostRelocationSec >= 0.0f
-                && now - _lastEarlyRemoteHostRelocationSec < 0.2f)
+                && now - _lastEarlyRemoteHostRelocationSec < EarlyRemoteHostRelocationIntervalSec)
             {
                 return;
             }
@@ -480,7 +480,7 @@ namespace BannerlordTogether.SpNativeBattle
                 catch (Exception ex)
                 {
                     failed++;
-                    if (_earlyRemoteHostRelocationProofLogs++ < 24)
+                    if (_earlyRemoteHostRelocationProofLogs++ < EarlyRemoteHostRelocationProofLogLimit)
                     {
                         DiagnosticLog2.Debug("[CLIENT SPNATIVE TEAM-ROUTE] early remote-host relocation target formation failed "
                                   + $"reason={reason} localIdx={agent.Index} class={klass} "
@@ -508,7 +508,7 @@ namespace BannerlordTogether.SpNativeBattle
                 catch (Exception ex)
                 {
                     failed++;
-                    if (_earlyRemoteHostRelocationProofLogs++ < 24)
+                    if (_earlyRemoteHostRelocationProofLogs++ < EarlyRemoteHostRelocationProofLogLimit)
                     {
                         DiagnosticLog2.Debug("[CLIENT SPNATIVE TEAM-ROUTE] early remote-host relocation move failed "
                                   + $"reason={reason} localIdx={agent.Index} "
@@ -535,7 +535,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 // Proof logging is capped at the first 24 attempts, plus a few milestone totals.
                 // The counter is shared with the per-agent failure logs above.
-                if (_earlyRemoteHostRelocationProofLogs++ < 24
+                if (_earlyRemoteHostRelocationProofLogs++ < EarlyRemoteHostRelocationProofLogLimit
                     || _earlyRemoteHostRelocationTotal == 50
                     || _earlyRemoteHostRelocationTotal == SpawnBindBudgetPerTick
                     || _earlyRemoteHostRelocationTotal == 250
@@ -798,7 +798,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             if (maskChanged || added > 0 || cleared > 0 || DiagnosticLog2.IsVerbose())
             {
-                if (_selectionContourProofLogs++ < 24)
+                if (_selectionContourProofLogs++ < SelectionVisualRefreshProofLogLimit)
                 {
                     DiagnosticLog2.Proof("[CLIENT SPNATIVE SELECT-VIS] contour bridge " +
                               $"reason=tick maskChanged={maskChanged} " +
@@ -906,7 +906,7 @@ namespace BannerlordTogether.SpNativeBattle
             _clientSelectionContourAgents.Clear();
             _lastSelectionContourMask = 0;
             _lastSelectionContourRefreshSec = -1.0f;
-            if (_selectionContourProofLogs++ < 24 || DiagnosticLog2.IsVerbose())
+            if (_selectionContourProofLogs++ < SelectionVisualRefreshProofLogLimit || DiagnosticLog2.IsVerbose())
             {
                 DiagnosticLog2.Proof("[CLIENT SPNATIVE SELECT-VIS] contour bridge cleared "
                           + $"reason={reason} tracked={tracked} cleared={cleared}");

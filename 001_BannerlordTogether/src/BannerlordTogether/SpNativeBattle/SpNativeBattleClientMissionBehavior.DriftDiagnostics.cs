@@ -283,7 +283,7 @@ namespace BannerlordTogether.SpNativeBattle
                 LogDriftBucket(sequenceNumber, missionNow);
                 // The next window starts at the previous end, not at missionNow, which keeps edges
                 // aligned to multiples of 10 s.
-                _driftBucket.Reset(_driftBucket.WindowEndSec, _driftBucket.WindowEndSec + 10f);
+                _driftBucket.Reset(_driftBucket.WindowEndSec, _driftBucket.WindowEndSec + DriftBucketIntervalSec);
             }
 
             foreach (var sample in samples)
@@ -336,8 +336,8 @@ namespace BannerlordTogether.SpNativeBattle
             if (_driftBucket.HasWindow)
                 return;
 
-            var bucketStart = (float)Math.Floor(missionNow / 10f) * 10f;
-            _driftBucket.Reset(bucketStart, bucketStart + 10f);
+            var bucketStart = (float)Math.Floor(missionNow / DriftBucketIntervalSec) * DriftBucketIntervalSec;
+            _driftBucket.Reset(bucketStart, bucketStart + DriftBucketIntervalSec);
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // reinforcement. This caps reinforcement proof logs at 128 per behavior instance.
         if (commandBoundRuntime &&
             (ShouldLogFormationRouteProof(commandTeamRole) ||
-             reinforcementPacket && _formationRouteProofReinforcementLogs++ < 128))
+             reinforcementPacket && _formationRouteProofReinforcementLogs++ < FormationRouteProofReinforcementLogLimit))
         {
             Team expectedTeam;
             string expectedRoute;
@@ -492,7 +492,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
                 return null;
             }
 
-            if (now - _clientMainSpawnPacketFirstSeenTime < 1.25f)
+            if (now - _clientMainSpawnPacketFirstSeenTime < ClientMainAgentFallbackDelaySec)
             {
                 return null;
             }

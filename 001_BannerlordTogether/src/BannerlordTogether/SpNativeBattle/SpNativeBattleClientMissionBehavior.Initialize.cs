@@ -562,7 +562,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return;
 
             _siegeMachinePlayerUseGuardRetryElapsed += dt;
-            if (_siegeMachinePlayerUseGuardRetryElapsed < 0.25f)
+            if (_siegeMachinePlayerUseGuardRetryElapsed < SiegeMachinePlayerUseGuardRetryIntervalSec)
                 return;
 
             // The timer is reset before the attempt, so a failed attempt waits a full interval

@@ -293,7 +293,7 @@ namespace BannerlordTogether.SpNativeBattle
             // Host velocity is extrapolated by at most 0.25 s of receive age. For example, 4 m/s
             // at 0.1 s age gives 0.4 m ahead, and at 0.6 s age the age clamps to 0.25, giving 1.0
             // m. Height is not extrapolated.
-            float sampleAgeSec = ClampFloat(receiveAgeSec, 0.0f, 0.25f);
+            float sampleAgeSec = ClampFloat(receiveAgeSec, 0.0f, TaldarixFootMaxExtrapolateSec);
             Vec3 replayPosition = new Vec3(
                 entry.PositionX + entry.VelocityX * sampleAgeSec,
                 entry.PositionY + entry.VelocityY * sampleAgeSec,
@@ -308,7 +308,7 @@ namespace BannerlordTogether.SpNativeBattle
             correctionDistance = distance;
             // At 6 m or more the agent snaps straight to the replay point. Any pending soft
             // correction is dropped so it cannot push on past the new position.
-            if (distance >= 6.0f)
+            if (distance >= TaldarixFootHardCorrectionDistance)
             {
                 _taldarixSoftCorrectionByHostIndex.Remove(entry.AgentIndex);
                 NativeBreadcrumbs.LogCall("client", "StateBatch.TaldarixFoot.HardTeleport", agent, entry.AgentIndex, "", false);
@@ -320,7 +320,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Each soft step asks for 35% of the gap, capped. For example, a 2 m drift
                 // requests 0.7 m when the cap allows it. Height is corrected in full in the same
                 // nudge.
-                float correctionMagnitude = MathF.Min(distance * 0.35f, TaldarixFootSoftCorrectionMaxMeters);
+                float correctionMagnitude = MathF.Min(distance * TaldarixFootSoftCorrectionRatio, TaldarixFootSoftCorrectionMaxMeters);
                 // Guards the division below against a near-zero distance.
                 if (distance > 0.001f && correctionMagnitude > 0.0f)
                 {
@@ -382,7 +382,7 @@ namespace BannerlordTogether.SpNativeBattle
                 nowSec,
                 "StateBatch.TaldarixMounted.SoftSmoothTeleport"
             );
-            float sampleAgeSec = ClampFloat(receiveAgeSec, 0.0f, 0.25f);
+            float sampleAgeSec = ClampFloat(receiveAgeSec, 0.0f, TaldarixFootMaxExtrapolateSec);
             Vec3 replayPosition = new Vec3(
                 entry.PositionX + entry.VelocityX * sampleAgeSec,
                 entry.PositionY + entry.VelocityY * sampleAgeSec,
@@ -394,7 +394,7 @@ namespace BannerlordTogether.SpNativeBattle
             float dy = replayPosition.y - currentPosition.y;
             float distance = MathF.Sqrt(dx * dx + dy * dy);
             correctionDistance = distance;
-            if (distance >= 6.0f)
+            if (distance >= TaldarixFootHardCorrectionDistance)
             {
                 _taldarixSoftCorrectionByHostIndex.Remove(entry.AgentIndex);
                 NativeBreadcrumbs.LogCall("client", "StateBatch.TaldarixMounted.HardTeleport", mount, entry.AgentIndex, "", false);
@@ -406,7 +406,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             else if (distance >= TaldarixFootIgnoreCorrectionDistance)
             {
-                float correctionMagnitude = MathF.Min(distance * 0.35f, TaldarixFootSoftCorrectionMaxMeters);
+                float correctionMagnitude = MathF.Min(distance * TaldarixFootSoftCorrectionRatio, TaldarixFootSoftCorrectionMaxMeters);
                 if (distance > 0.001f && correctionMagnitude > 0.0f)
                 {
                     Vec3 correction = new Vec3(
@@ -487,7 +487,7 @@ namespace BannerlordTogether.SpNativeBattle
             _taldarixSoftCorrectionByHostIndex[hostIndex] = new SoftCorrectionState
             {
                 Location = correction,
-                Rate = 0.12f,
+                Rate = TaldarixSoftCorrectionSmoothSec,
                 Yaw = nowSec - 0.016666668f
             };
             return true;
@@ -690,7 +690,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return false;
 
             float drift = MathF.Sqrt(driftSq);
-            if (drift < 0.5f)
+            if (drift < EarlyFootRunMinDriftDistance)
                 return false;
 
             float hostSpeedSq = velocityX * velocityX + velocityY * velocityY;
@@ -702,7 +702,7 @@ namespace BannerlordTogether.SpNativeBattle
             // Projects the host offset onto the host's travel direction. Half a meter or more
             // ahead triggers a run at once.
             float diagnosticAhead = (dxHost * velocityX + dyHost * velocityY) / hostSpeed;
-            if (diagnosticAhead >= 0.5f)
+            if (diagnosticAhead >= EarlyFootRunBehindDistance)
                 return true;
 
             // With no previous sample the drift counts as unchanged, so only the ahead test can
@@ -724,7 +724,7 @@ namespace BannerlordTogether.SpNativeBattle
             // Slower leaves neither bit set.
             if (speedSq > GaitRunSpeedSquared)
                 eventFlags |= Agent.EventControlFlag.Run;
-            else if (speedSq > 0.25f)
+            else if (speedSq > GaitWalkSpeedSquared)
                 eventFlags |= Agent.EventControlFlag.Walk;
             agent.EventControlFlags = eventFlags;
         }

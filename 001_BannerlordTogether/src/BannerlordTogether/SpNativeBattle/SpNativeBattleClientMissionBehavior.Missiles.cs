@@ -418,7 +418,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // Entries older than 2 seconds of mission time are dropped without replay. For
                 // example, a shot queued at 10.0 and still unmatched at 12.1 is discarded, while
                 // one queued at 11.0 is still kept at 12.1.
-                if (now0 - entry.Item2 > 2f)
+                if (now0 - entry.Item2 > PendingMissileMaxAgeSec)
                 {
                     _pendingMissiles.RemoveAt(i);
                     continue;
@@ -649,7 +649,7 @@ namespace BannerlordTogether.SpNativeBattle
                     $"result=ok packetMissileIdx={packet.MissileIndex} localMissileIdx={localMissileIndex} weaponIdx={(byte)weaponEquipmentIndex} damageBonus={clientDamageBonus:F2}", true);
                 // This sets a deadline 0.12 seconds of mission time ahead for this shooter's wield
                 // visuals, keyed by host index.
-                _missileWieldVisualDelayUntilByHostIndex[packet.ShooterAgentIndex] = (Mission.Current?.CurrentTime ?? 0f) + 0.12f;
+                _missileWieldVisualDelayUntilByHostIndex[packet.ShooterAgentIndex] = (Mission.Current?.CurrentTime ?? 0f) + MissileWieldVisualDelaySec;
             }
             catch (Exception ex)
             {

@@ -107,10 +107,10 @@ namespace BannerlordTogether.SpNativeBattle
                 // accumulator resets to 0 rather than subtracting, so any overshoot is dropped and
                 // the period drifts slightly longer than 1 s.
                 _driftDiagnosticAccumulator += dt;
-                if (_driftDiagnosticAccumulator >= 1.0f)
+                if (_driftDiagnosticAccumulator >= DriftDiagnosticIntervalSec)
                 {
                     _driftDiagnosticAccumulator = 0f;
-                    _driftDiagnosticWindowUntil = missionTime + 0.12f;
+                    _driftDiagnosticWindowUntil = missionTime + DriftCheckWindowSec;
                 }
             }
 
@@ -118,10 +118,10 @@ namespace BannerlordTogether.SpNativeBattle
             _driftCorrectionAccumulator += dt;
             // The window stays open for 0.12 s out of roughly every 0.2 s. For example, a tick at
             // t=5.00 s opens it until 5.12 s, and the next one opens around 5.20 s.
-            if (_driftCorrectionAccumulator >= 0.200f)
+            if (_driftCorrectionAccumulator >= DriftCorrectionIntervalSec)
             {
                 _driftCorrectionAccumulator = 0f;
-                _driftCorrectionWindowUntil = missionTime + 0.12f;
+                _driftCorrectionWindowUntil = missionTime + DriftCheckWindowSec;
             }
 
             // This keeps accumulating even when no mount intent exists.
@@ -131,7 +131,7 @@ namespace BannerlordTogether.SpNativeBattle
                 _dismountDiagAccumulator += dt;
                 // The pending-state log is emitted at most once per 0.5 s across all riders, not
                 // once per rider.
-                bool doPeriodicDiag = _dismountDiagAccumulator >= 0.5f;
+                bool doPeriodicDiag = _dismountDiagAccumulator >= DismountDiagIntervalSec;
                 if (doPeriodicDiag)
                 {
                     _dismountDiagAccumulator = 0f;
@@ -166,7 +166,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                     // Retry-window force-detach: at 0.75s into the dismount, if the
                     // engine still reports HasMount=True, detach the mount directly.
-                    if (!intent.Confirmed && intent.StartedAtSec >= 0.75f && rider.HasMount)
+                    if (!intent.Confirmed && intent.StartedAtSec >= DismountForceDetachAfterSec && rider.HasMount)
                     {
                         intent.Confirmed = true;
                         if (TryForceDetachDismount(intent, "retry-window"))
@@ -179,7 +179,7 @@ namespace BannerlordTogether.SpNativeBattle
 
                     // The hard limit is 4 s. The rider is stopped only if the mount is actually
                     // gone, so a rider who is still mounted is left moving.
-                    if (intent.StartedAtSec >= 4f)
+                    if (intent.StartedAtSec >= DismountTimeoutSec)
                     {
                         FinishPendingDismount(intent, "timeout", riderPaused: !rider.HasMount);
                         toDrop.Add(rider);
@@ -356,7 +356,7 @@ namespace BannerlordTogether.SpNativeBattle
             if (EnableArcherDiagnostics)
             {
                 _archerDiagAccumulator += dt;
-                if (_archerDiagAccumulator >= 1.0f)
+                if (_archerDiagAccumulator >= ArcherDiagIntervalSec)
                 {
                     _archerDiagAccumulator = 0f;
                     DumpArcherDiagnostics();
@@ -581,7 +581,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // explicit trigger transitions. This avoids carrying the entire
                 // equipment payload on every 30Hz update while still healing any
                 // missed client snapshot.
-                bool equipmentHeartbeatDue = _clientPlayerEquipmentHeartbeatAccumulator >= 2f;
+                bool equipmentHeartbeatDue = _clientPlayerEquipmentHeartbeatAccumulator >= PlayerEquipmentHeartbeatSec;
                 // This return sits inside the second try, so it skips only the equipment send. The
                 // combat state has already gone out.
                 if (!forceReliable && !equipmentRosterChanged && !equipmentHeartbeatDue)
@@ -624,7 +624,7 @@ namespace BannerlordTogether.SpNativeBattle
         private void LogCompositionDiagnostics(float dt)
         {
             _compositionDiagnosticAccumulator += dt;
-            if (_compositionDiagnosticAccumulator < 1f)
+            if (_compositionDiagnosticAccumulator < CompositionDiagnosticIntervalSec)
             {
                 return;
             }
@@ -717,7 +717,7 @@ namespace BannerlordTogether.SpNativeBattle
             // This throttle only advances while the composition matches, so the first composition
             // report goes out at least 0.5 s after the match.
             _e2eCompositionReportAccumulator += dt;
-            if (_e2eCompositionReportAccumulator < 0.5f)
+            if (_e2eCompositionReportAccumulator < E2ECompositionReportIntervalSec)
             {
                 return;
             }

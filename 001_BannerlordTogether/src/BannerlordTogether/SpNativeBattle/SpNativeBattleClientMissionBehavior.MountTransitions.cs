@@ -52,7 +52,7 @@ namespace BannerlordTogether.SpNativeBattle {
                 StopAgentForDismount(mount, pauseAi: true);
             }
 
-            if (mount != null && rider.HasMount && pending.LastDriftSec >= 0.1f) {
+            if (mount != null && rider.HasMount && pending.LastDriftSec >= DismountRetryIntervalSec) {
                 pending.LastDriftSec = 0f;
                 pending.Attempts++;
                 rider.Mount(mount);
@@ -251,14 +251,14 @@ namespace BannerlordTogether.SpNativeBattle {
 
             // Allow native completion first in the first 1.25s, then force the
             // local agent pair into the mounted state after that retry window.
-            if (!pending.Accepted && pending.ExpiresAtSec >= 1.25f) {
+            if (!pending.Accepted && pending.ExpiresAtSec >= MountForceAttachAfterSec) {
                 pending.Accepted = true;
                 if (TryForceAttachMount(pending, "retry-window")) {
                     FinishPendingMount(pending, "force-completed", forceRecovery: true);
                     _mountIntent.Remove(rider);
                     return;
                 }
-            } else if (pending.ExpiresAtSec >= 4f) {
+            } else if (pending.ExpiresAtSec >= MountTimeoutSec) {
                 FinishPendingMount(pending, "timeout", forceRecovery: false);
                 _mountIntent.Remove(rider);
             }
@@ -549,7 +549,7 @@ namespace BannerlordTogether.SpNativeBattle {
             _clientMountTopologyAccumulator += dt;
             // A change is sent at once. Otherwise a keep-alive goes out every 0.25 s, so at 60 fps
             // (dt about 0.0167 s) that is roughly one packet per 15 ticks.
-            if (!changed && _clientMountTopologyAccumulator < 0.25f) {
+            if (!changed && _clientMountTopologyAccumulator < ClientMountTopologySendIntervalSec) {
                 return;
             }
 

@@ -84,7 +84,7 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 // Success and failure logs are each capped at 24 messages by their own counters.
                 // Failures can still log past the cap in verbose mode.
-                if (_selectionVisualRefreshProofLogs++ < 24)
+                if (_selectionVisualRefreshProofLogs++ < SelectionVisualRefreshProofLogLimit)
                 {
                     DiagnosticLog2.Log("[CLIENT SPNATIVE SELECT-VIS] label refresh reason=" + reason +
                                   " " + $"selectedMask=0x{selectedMask:X4} detail={detail}");
@@ -999,7 +999,7 @@ namespace BannerlordTogether.SpNativeBattle
             // time past the second is dropped. Snapshots go out roughly once per second, or less
             // often at low frame rates.
             _formationMembershipSnapshotAccumulator += dt;
-            if (_formationMembershipSnapshotAccumulator < 1f)
+            if (_formationMembershipSnapshotAccumulator < FormationMembershipDeploymentIntervalSec)
             {
                 return;
             }

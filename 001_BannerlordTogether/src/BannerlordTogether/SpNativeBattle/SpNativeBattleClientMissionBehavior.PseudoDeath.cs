@@ -285,11 +285,11 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         Agent? parkedMount = _localMainPseudoDeathMountAgent;
         bool mountNeedsHold = parkedMount != null &&
                               parkedMount.IsActive() &&
-                              (parkedMount.Position - GetLocalMainPseudoDeathMountHoldPosition()).LengthSquared > 25f;
+                              (parkedMount.Position - GetLocalMainPseudoDeathMountHoldPosition()).LengthSquared > LocalMainPseudoDeathReparkDistanceSquared;
         // 25 is a squared distance, so a body or mount is teleported back only after it drifts
         // more than 5 units from its hold spot. Smaller jitter is left alone, which avoids a
         // teleport every tick.
-        if (delta.LengthSquared > 25f || mountNeedsHold)
+        if (delta.LengthSquared > LocalMainPseudoDeathReparkDistanceSquared || mountNeedsHold)
         {
             try
             {
@@ -534,13 +534,13 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // First try the corner moved 6 units toward the centre. If that lies outside the mission
         // boundary, retry from the closest boundary point. If both fail or throw, the last nudged
         // point is returned anyway.
-        Vec2 inside = NudgeToward(candidate, center, 6f);
+        Vec2 inside = NudgeToward(candidate, center, LocalMainPseudoDeathParkBoundaryInset);
         try
         {
             if (mission.IsPositionInsideBoundaries(inside))
                 return inside;
 
-            inside = NudgeToward(mission.GetClosestBoundaryPosition(candidate), center, 6f);
+            inside = NudgeToward(mission.GetClosestBoundaryPosition(candidate), center, LocalMainPseudoDeathParkBoundaryInset);
             if (mission.IsPositionInsideBoundaries(inside))
                 return inside;
         }
@@ -580,7 +580,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
                     // The spot is lifted 0.35 units above the ground so the teleported body does
                     // not sink into terrain. If both height queries fail, the agent's own z is
                     // kept.
-                    candidate.z = groundHeight + 0.35f;
+                    candidate.z = groundHeight + LocalMainPseudoDeathParkGroundOffset;
                 }
                 else
                 {
@@ -602,8 +602,8 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // The mount is parked 2 units along both x and y, about 2.83 units diagonally from the
         // rider, so the two bodies do not overlap at the same spot.
         Vec3 mountHold = _localMainPseudoDeathHoldPosition;
-        mountHold.x += 2f;
-        mountHold.y += 2f;
+        mountHold.x += LocalMainPseudoDeathMountParkOffset;
+        mountHold.y += LocalMainPseudoDeathMountParkOffset;
         return mountHold;
     }
 
@@ -647,7 +647,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
     {
         if (!force &&
             _localMainPseudoDeathLastMessageTime >= 0f &&
-            missionNow - _localMainPseudoDeathLastMessageTime < 2f)
+            missionNow - _localMainPseudoDeathLastMessageTime < LocalMainPseudoDeathMessageIntervalSec)
         {
             return;
         }
@@ -667,7 +667,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // is forced by the caller.
         if (!force &&
             _localMainPseudoDeathLastSergeantReleaseTime >= 0f &&
-            missionNow - _localMainPseudoDeathLastSergeantReleaseTime < 0.5f)
+            missionNow - _localMainPseudoDeathLastSergeantReleaseTime < LocalMainPseudoDeathSergeantReleaseIntervalSec)
         {
             return;
         }

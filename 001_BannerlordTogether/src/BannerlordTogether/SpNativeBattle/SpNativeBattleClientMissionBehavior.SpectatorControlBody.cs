@@ -18,7 +18,7 @@ namespace BannerlordTogether.SpNativeBattle
         private void LogSpectatorHeroEligibilityRejectOnce(string lane, Agent agent, ushort hostIndex, string reason)
         {
             if (!(CoopSession.IsSpectator && agent != null && agent.Character?.IsHero == true) ||
-                _spectatorHeroEligibilityRejectLogs.Count >= 64)
+                _spectatorHeroEligibilityRejectLogs.Count >= MaxSpectatorHeroEligibilityRejectLogs)
                 return;
 
             string key = $"{lane}:{hostIndex}:{reason}";
@@ -65,7 +65,7 @@ namespace BannerlordTogether.SpNativeBattle
             // With no current mission, "now" equals lastSeenAt, so the gap is 0 and the claim is
             // kept.
             float now = Mission.Current?.CurrentTime ?? lastSeenAt;
-            if (now - lastSeenAt <= 2.00f)
+            if (now - lastSeenAt <= SpectatorRemoteControlClaimTtlSec)
                 return false;
 
             _spectatorControlledHostAgentIndices.Remove(hostIndex);

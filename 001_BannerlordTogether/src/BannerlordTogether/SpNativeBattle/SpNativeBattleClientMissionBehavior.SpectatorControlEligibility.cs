@@ -522,7 +522,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
     {
         // Clearing the whole set at 128 keys caps memory; rejects logged before the clear can be
         // logged again afterwards.
-        if (_spectatorTakeoverPreflightRejectLogs.Count >= 128)
+        if (_spectatorTakeoverPreflightRejectLogs.Count >= MaxSpectatorTakeoverPreflightRejectLogs)
             _spectatorTakeoverPreflightRejectLogs.Clear();
 
         // The key includes the reason, so the same troop is logged again when it is rejected for a
@@ -702,7 +702,7 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         // different Mission instance forces a rebuild, so entries never carry over between
         // missions.
         if (ReferenceEquals(_spectatorStandingPointRiskMission, mission) &&
-            currentTime - _spectatorStandingPointRiskRefreshTime < 0.1f)
+            currentTime - _spectatorStandingPointRiskRefreshTime < SpectatorSiegeStandingPointRiskCacheSeconds)
         {
             return;
         }

@@ -49,7 +49,7 @@ namespace BannerlordTogether.SpNativeBattle
             Scene missionScene = Mission.Current?.Scene;
             // The mounted diagnostic fires once _mountedDiagAccumulator reaches 5, then resets it
             // to zero. After that, only the first mounted entry in this batch logs.
-            bool logMountedBatchDiag = _mountedDiagAccumulator >= 5f;
+            bool logMountedBatchDiag = _mountedDiagAccumulator >= MountedDiagIntervalSec;
             if (logMountedBatchDiag)
                 _mountedDiagAccumulator = 0f;
             bool mountedBatchLogged = false;
@@ -276,14 +276,14 @@ namespace BannerlordTogether.SpNativeBattle
                         // Thresholds are compared as squares. 36 is 6 m of drift and 4 is a host
                         // speed of 2 m/s, so a fighting agent is chased only when it is more than
                         // 6 m behind a target moving faster than 2 m/s.
-                        bool farBehindInCombat = inCombat && ownedDriftSq > 36f && hostSpeedSq > 4f;
+                        bool farBehindInCombat = inCombat && ownedDriftSq > 36f && hostSpeedSq > FootCatchupRunSpeedSquared;
                         // Catch-up needs a scene, no mount, a host speed above 2 m/s and drift
                         // above 1.25 m, since 1.5625 is 1.25 squared. In combat it additionally
                         // needs the far-behind case.
                         bool wantsCatchup = missionScene != null &&
                             !agent.HasMount &&
                             (!inCombat || farBehindInCombat) &&
-                            hostSpeedSq > 4f &&
+                            hostSpeedSq > FootCatchupRunSpeedSquared &&
                             ownedDriftSq > 1.5625f;
                         bool useCatchup = wantsCatchup && !CoopSession.DisableSpNativeFootCatchup;
                         if (wantsCatchup && CoopSession.DisableSpNativeFootCatchup)
@@ -375,7 +375,7 @@ namespace BannerlordTogether.SpNativeBattle
                             float ownedPostDx = ownedLocalPosition.x - ownedHostPosition.x;
                             float ownedPostDy = ownedLocalPosition.y - ownedHostPosition.y;
                             float ownedPostDriftSq = ownedPostDx * ownedPostDx + ownedPostDy * ownedPostDy;
-                            if (ownedPostDriftSq > 9f)
+                            if (ownedPostDriftSq > LargeDriftThresholdSquared)
                             {
                                 // With emergency teleport disabled, the entry is still counted as
                                 // applied, but the glide is skipped.
@@ -583,7 +583,7 @@ namespace BannerlordTogether.SpNativeBattle
                             // Drift above 3 m queues a glide first, ahead of scripted movement.
                             // Scripted movement handles anything smaller, and the direct-teleport
                             // fallback is reached only with no script and no glide available.
-                            if (driftSq > 9f && !CoopSession.DisableSpNativeEmergencyTeleport)
+                            if (driftSq > LargeDriftThresholdSquared && !CoopSession.DisableSpNativeEmergencyTeleport)
                             {
                                 mountedPath = "large-drift";
                                 QueueEmergencyGlide(
@@ -638,7 +638,7 @@ namespace BannerlordTogether.SpNativeBattle
                                     ApplyReplicatedMountMotionIntent(agent.MountAgent, entry, 0f);
                                 usedTorchCatchupBoost = driftSq > 36f && mountedHostSpeedSq > 4f;
                             }
-                            else if (driftSq > 9f && !CoopSession.DisableSpNativeEmergencyTeleport)
+                            else if (driftSq > LargeDriftThresholdSquared && !CoopSession.DisableSpNativeEmergencyTeleport)
                             {
                                 mountedPath = "direct-large-drift";
                                 QueueEmergencyGlide(
@@ -794,7 +794,7 @@ namespace BannerlordTogether.SpNativeBattle
                         float footDriftSq = foot_dx * foot_dx + foot_dy * foot_dy;
                         // For foot agents that are not client-owned, drift above 3 m is glided.
                         // Anything smaller is corrected with an immediate teleport.
-                        if (footDriftSq > 9f && !CoopSession.DisableSpNativeEmergencyTeleport)
+                        if (footDriftSq > LargeDriftThresholdSquared && !CoopSession.DisableSpNativeEmergencyTeleport)
                         {
                             QueueEmergencyGlide(
                                 agent,
@@ -844,11 +844,11 @@ namespace BannerlordTogether.SpNativeBattle
                         // This block is entered only when post-apply drift exceeds 5 m (25
                         // squared). The nested 9-squared checks are always true here, so their
                         // alternative branches are never reached.
-                        if (postDriftSq > 25f)
+                        if (postDriftSq > DriftThresholdSquared)
                         {
                             if (hasMountedAgent && missionScene != null && !isForceRemounted)
                             {
-                                if (postDriftSq > 9f)
+                                if (postDriftSq > LargeDriftThresholdSquared)
                                 {
                                     if (CoopSession.DisableSpNativeEmergencyTeleport)
                                     {
@@ -888,7 +888,7 @@ namespace BannerlordTogether.SpNativeBattle
                             else if (isForceRemounted && missionScene != null &&
                                 agent.MountAgent != null)
                             {
-                                if (postDriftSq > 9f && !CoopSession.DisableSpNativeEmergencyTeleport)
+                                if (postDriftSq > LargeDriftThresholdSquared && !CoopSession.DisableSpNativeEmergencyTeleport)
                                 {
                                     QueueEmergencyGlide(
                                         agent,
@@ -916,7 +916,7 @@ namespace BannerlordTogether.SpNativeBattle
                                         ref wp, entry.LookAngle, true);
                                 }
                             }
-                            else if (postDriftSq > 9f)
+                            else if (postDriftSq > LargeDriftThresholdSquared)
                             {
                                 if (CoopSession.DisableSpNativeEmergencyTeleport)
                                 {
@@ -1093,7 +1093,7 @@ namespace BannerlordTogether.SpNativeBattle
             // The catch-up summary is logged only inside the correction window, when something
             // happened, and at most once per second.
             if (shouldTrackDriftCorrections && correctionOccurred &&
-                missionNowForBatchDiagnostics - _catchupSummaryLastLogSec >= 1f)
+                missionNowForBatchDiagnostics - _catchupSummaryLastLogSec >= CatchupSummaryLogIntervalSec)
             {
                 _catchupSummaryLastLogSec = missionNowForBatchDiagnostics;
                 DiagnosticLog2.WriteLine(

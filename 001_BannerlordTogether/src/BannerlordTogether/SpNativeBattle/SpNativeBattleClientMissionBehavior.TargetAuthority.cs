@@ -645,7 +645,7 @@ namespace BannerlordTogether.SpNativeBattle
             float dy = threat.y - main.y;
             // 36 is 6 m squared. For example, an enemy 4 m east and 4 m north is at 32 and counts
             // as a threat, while one 5 m by 5 m away is at 50 and does not.
-            if ((dx * dx) + (dy * dy) <= 36.0f)
+            if ((dx * dx) + (dy * dy) <= LocalMainThreatProximityDistanceSquared)
             {
                 reason = "proximity";
                 return true;
@@ -715,7 +715,7 @@ namespace BannerlordTogether.SpNativeBattle
                              missionNow > hadHoldUntil;
             // Each refresh extends the hold to 1.5 s from now. For example, a refresh at 10.0 s
             // holds until 11.5 s.
-            _localMainThreatHoldUntil[agent] = missionNow + 1.5f;
+            _localMainThreatHoldUntil[agent] = missionNow + LocalMainThreatHoldSeconds;
             return newlyHeld;
         }
 
