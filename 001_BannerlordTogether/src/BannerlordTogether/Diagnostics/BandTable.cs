@@ -34,7 +34,7 @@ namespace BannerlordTogether.Diagnostics
                     NearRange,
                     ShortWeight),
                 new DistanceBand(
-                    100f,
+                    MidRange,
                     MediumWeight),
                 new DistanceBand(
                     FarRange,

@@ -450,7 +450,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             // Only one retry is sent. After the second wait expires, or if the retry send fails,
             // the battle starts anyway with whatever roster is stored.
-            if (pending.AttemptCount < 1)
+            if (pending.AttemptCount < PreOpenRosterFreshnessMaxRetries)
             {
                 pending.AttemptCount++;
                 pending.StartedUtc = DateTime.UtcNow.AddSeconds(PreOpenRosterFreshnessWaitSeconds);

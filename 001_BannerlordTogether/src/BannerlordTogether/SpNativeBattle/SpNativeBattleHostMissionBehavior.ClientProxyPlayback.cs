@@ -495,11 +495,11 @@ namespace BannerlordTogether.SpNativeBattle
 
             // At most 8 samples are kept. Beyond the first 3, samples older than 0.35 s are also
             // dropped, so at least 3 always remain for interpolation.
-            while (_clientTransformSamples.Count > 8)
+            while (_clientTransformSamples.Count > ClientTransformMaxBufferedSamples)
             {
                 _clientTransformSamples.RemoveAt(0);
             }
-            while (_clientTransformSamples.Count > 3 && nowSec - _clientTransformSamples[0].Time > 0.35f)
+            while (_clientTransformSamples.Count > 3 && nowSec - _clientTransformSamples[0].Time > ClientTransformSampleRetentionSec)
             {
                 _clientTransformSamples.RemoveAt(0);
             }

@@ -46,7 +46,7 @@ namespace BannerlordTogether.SpNativeBattle
             int targetingReference = 0;
             int combatAction = 0;
             int mounted = 0;
-            int[] bandCounts = new int[9];
+            int[] bandCounts = new int[LodDistanceBandCount];
 
             foreach (Agent other in m.Agents)
             {
@@ -312,7 +312,7 @@ namespace BannerlordTogether.SpNativeBattle
         private static string FormatDistanceBands(int[] bandCounts, int total)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder(160);
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < LodDistanceBandCount; i++)
             {
                 if (i > 0) sb.Append(',');
                 sb.Append(GetDistanceBandLabel(i));
@@ -499,7 +499,7 @@ namespace BannerlordTogether.SpNativeBattle
                     equipment.WieldedMainSlot,
                     equipment.WieldedOffSlot,
                     equipment.WieldedMainUsageIndex);
-                bool heartbeatDue = _hostPlayerEquipmentHeartbeatAccumulator >= 2.0f;
+                bool heartbeatDue = _hostPlayerEquipmentHeartbeatAccumulator >= PlayerEquipmentHeartbeatSec;
                 if (!equipmentChanged && !heartbeatDue)
                 {
                     return;
@@ -546,7 +546,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
 
             _commandAssignmentAccumulator += dt;
-            if (_commandAssignmentAccumulator < 0.5f && _lastClientCommandAssignmentMask != ushort.MaxValue)
+            if (_commandAssignmentAccumulator < CommandAssignmentBroadcastIntervalSec && _lastClientCommandAssignmentMask != ushort.MaxValue)
             {
                 return;
             }
@@ -715,7 +715,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             else
             {
-                _commandAssignmentAccumulator = 0.5f;
+                _commandAssignmentAccumulator = CommandAssignmentBroadcastIntervalSec;
                 BroadcastClientCommandAssignment(0f);
             }
         }

@@ -139,7 +139,7 @@ public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
 
         float now = mission.CurrentTime;
         if (!usesNativeProxyAgent &&
-            now - _lastClientProxyNativeMissileTime <= 0.20f)
+            now - _lastClientProxyNativeMissileTime <= ClientProxyNativeMissileDuplicateSuppressSeconds)
         {
             RelayClientMissileSpawnToSpectators(packet);
 
@@ -787,7 +787,7 @@ public sealed partial class SpNativeBattleHostMissionBehavior : MissionLogic
             {
                 recoveries.Add(new KeyValuePair<int, string>(peerId, "peer-record-missing"));
             }
-            else if (state.ControlTime >= 0.0f && now - state.ControlTime > 5.0f)
+            else if (state.ControlTime >= 0.0f && now - state.ControlTime > SpectatorControlLivenessTimeoutSec)
             {
                 recoveries.Add(new KeyValuePair<int, string>(
                     peerId,

@@ -200,7 +200,7 @@ namespace BannerlordTogether.SpNativeBattle
             // The index was found in the state map, so a missing time reads as 0, which forces a
             // full resend once now reaches 0.50.
             _lastStateBroadcastTimeByIndex.TryGetValue(idx, out float lastTime);
-            if (now - lastTime >= 0.50f)
+            if (now - lastTime >= StateHeartbeatSec)
             {
                 wireEntry.FieldMask = 63;
                 _lastBroadcastStateByIndex[idx] = fullEntry;
@@ -319,7 +319,7 @@ namespace BannerlordTogether.SpNativeBattle
             _targetDiagnosticAccumulator += dt;
             // The interval goes through the relay-pressure adjustment, so the 0.20 s base can
             // stretch when the relay is under load.
-            if (_targetDiagnosticAccumulator < GetSteamRelayPressureAdjustedInterval(0.20f))
+            if (_targetDiagnosticAccumulator < GetSteamRelayPressureAdjustedInterval(TargetDiagnosticIntervalSec))
             {
                 return;
             }
@@ -427,7 +427,7 @@ namespace BannerlordTogether.SpNativeBattle
         private void BroadcastCompositionDiagnostics(float dt)
         {
             _compositionDiagnosticAccumulator += dt;
-            if (_compositionDiagnosticAccumulator < 1.0f)
+            if (_compositionDiagnosticAccumulator < CompositionDiagnosticIntervalSec)
             {
                 return;
             }
@@ -464,7 +464,7 @@ namespace BannerlordTogether.SpNativeBattle
         private void BroadcastMountTopologySnapshot(float dt)
         {
             _mountTopologyAccumulator += dt;
-            if (_mountTopologyAccumulator < GetSteamRelayPressureAdjustedInterval(1.0f))
+            if (_mountTopologyAccumulator < GetSteamRelayPressureAdjustedInterval(MountTopologyBroadcastIntervalSec))
             {
                 return;
             }
@@ -797,7 +797,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return true;
             }
 
-            if (now - state.LastRelayTime >= 5f)
+            if (now - state.LastRelayTime >= RemoteControlMountRelayRefreshSec)
             {
                 reason = $"refresh-{now - state.LastRelayTime:F1}s";
                 return true;

@@ -97,7 +97,7 @@ namespace BannerlordTogether.SpNativeBattle
         private string _lastNativeReinforcementDetail = "";
         private float _reinforcementTraceUntilMissionTime = -1f;
         private BattleSideEnum _reinforcementTraceSide = BattleSideEnum.None;
-        private readonly List<ClientTransformSample> _clientTransformSamples = new List<ClientTransformSample>(8);
+        private readonly List<ClientTransformSample> _clientTransformSamples = new List<ClientTransformSample>(ClientTransformMaxBufferedSamples);
         private float _lastHostGhostTeleportDiagTime = -1f;
         /// <summary>
         /// Keyed by a pair of ints so each pair is logged only once.
@@ -190,7 +190,7 @@ namespace BannerlordTogether.SpNativeBattle
         private void LogSpNativePressureInterval(float dt)
         {
             _pressureDiagnosticAccumulator += dt;
-            if (_pressureDiagnosticAccumulator < 5f)
+            if (_pressureDiagnosticAccumulator < PressureDiagnosticIntervalSec)
             {
                 return;
             }
@@ -650,7 +650,7 @@ namespace BannerlordTogether.SpNativeBattle
             /// Pre-sized so filling a window does not reallocate, and Clear keeps the capacity.
             /// </summary>
             public readonly List<float> Samples = new List<float>(4096);
-            public readonly int[] BandHistogram = new int[9];
+            public readonly int[] BandHistogram = new int[LodDistanceBandCount];
             public int SampleCount;
             public int InRangeCount;
             public int ClosestCount;
@@ -682,7 +682,7 @@ namespace BannerlordTogether.SpNativeBattle
         private sealed class LodAgentMetricAggregate
         {
             public readonly List<float> Samples = new List<float>(4096);
-            public readonly int[] BandHistogram = new int[9];
+            public readonly int[] BandHistogram = new int[LodDistanceBandCount];
             public int SampleCount;
             public int InRangeCount;
             public int ClosestCount;

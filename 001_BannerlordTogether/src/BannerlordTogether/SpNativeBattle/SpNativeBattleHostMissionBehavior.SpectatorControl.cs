@@ -466,8 +466,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // group of event bits removed before edge detection.
                 if (ShouldFilterRepeatedAiEvents(agent))
                 {
-                    const uint repeatedAiEventMask = 0x75800u;
-                    currentFlags &= ~repeatedAiEventMask;
+                    currentFlags &= ~NoisyRepeatedAiEventFlags;
                 }
                 _lastBroadcastEventFlags.TryGetValue(idx, out uint prevFlags);
                 // Only bits that are set now and were clear on the previous poll are sent, so a
