@@ -623,7 +623,7 @@ namespace BannerlordTogether.Patches
             // Ambush reinforcements are host-placed only for side 0, spawn context 1, and a
             // controller other than player 1.
             return packet.TeamSide == 0
-                && packet.SpawnContext == 1
+                && packet.SpawnContext == BattleAgentSpawnContexts.HideoutAmbushReinforcement
                 && packet.ControllingPlayerId != 1
                 && SuppressHideoutAmbushReinforcement;
         }

@@ -991,7 +991,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return;
             }
 
-            if (packet.SpawnContext != 1)
+            if (packet.SpawnContext != BattleAgentSpawnContexts.HideoutAmbushReinforcement)
             {
                 return;
             }

@@ -317,7 +317,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // When validation returns true, the order is dropped. The return still passes
                 // through the finally below, so CloseDeployment runs on every exit path.
                 if (DeploymentGate.ValidateDeploymentOrder(
-                        (packet.ContextFlags & 1) != 0,
+                        (packet.ContextFlags & BattleOrderPacket.ContextDeployment) != 0,
                         out previewCooldownReason))
                 {
                     DiagnosticLog2.WriteLine($"[{role} SPNATIVE] Order packet ignored reason={previewCooldownReason} " +

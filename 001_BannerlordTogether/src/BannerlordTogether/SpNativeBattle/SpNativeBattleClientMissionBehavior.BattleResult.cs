@@ -119,7 +119,7 @@ namespace BannerlordTogether.SpNativeBattle
             _lastAppliedMountTopologySequence = 0;
             _mountTopologySequenceSeen = false;
             _lastClientMountTopologyHasMount = false;
-            _lastClientMountTopologyMountIndex = 65535;
+            _lastClientMountTopologyMountIndex = BattleAgentMountTopologyEntry.NoMountAgentIndex;
             _lastFootDriftSqByHostIndex.Clear();
             _visualWieldStateByHostIndex.Clear();
             _driftDiagnosticAccumulator = 0f;

@@ -297,7 +297,7 @@ namespace BannerlordTogether.SpNativeBattle
         private static bool IsLikelyReinforcementSpawnPacket(BattleAgentSpawnPacket packet)
         {
             float missionTime = Mission.Current?.CurrentTime ?? 0f;
-            return missionTime >= ReinforcementTraceLikelyMissionTimeFloor && packet.SpawnContext == 0;
+            return missionTime >= ReinforcementTraceLikelyMissionTimeFloor && packet.SpawnContext == BattleAgentSpawnContexts.Normal;
         }
 
         /// <summary>

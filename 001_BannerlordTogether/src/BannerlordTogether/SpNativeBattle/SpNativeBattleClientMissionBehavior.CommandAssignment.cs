@@ -21,7 +21,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             // Only kind 0, the host's assignment, is applied here. Kind 1 is the client's ack and
             // kind 2 is the replay request, both of which this client sends itself.
-            if (packet.MessageKind != 0)
+            if (packet.MessageKind != BattleCommandAssignmentPacket.KindAssignment)
             {
                 DiagnosticLog2.Debug($"[CLIENT SPNATIVE COMMAND] ignored assignment control kind={packet.MessageKind} "
                           + $"battleId={packet.BattleId} reason=not-host-assignment");
@@ -126,7 +126,7 @@ namespace BannerlordTogether.SpNativeBattle
             // The packet is a value type copied by assignment here, so changing MessageKind on the
             // copy leaves the caller's packet untouched. Only kind 0 is ever applied.
             BattleCommandAssignmentPacket ack = assignment;
-            ack.MessageKind = 1;
+            ack.MessageKind = BattleCommandAssignmentPacket.KindAck;
             byte[] raw = PacketSerializer.SerializeSpNativeBattleCommandAssignment(ack);
             CoopSession.Client.SendRaw(raw);
 
@@ -181,7 +181,7 @@ namespace BannerlordTogether.SpNativeBattle
             }
             BattleCommandAssignmentPacket request = new BattleCommandAssignmentPacket
             {
-                MessageKind = 2,
+                MessageKind = BattleCommandAssignmentPacket.KindReplayRequest,
                 BattleId = CoopSession.SpNativeBattleId ?? "",
                 PlayerId = 1,
                 Side = side,

@@ -92,7 +92,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // that report no mismatch is judged at all.
                 var hasHostTarget = _latestHostTargetByAgentIndex.TryGetValue(entry.AgentIndex, out var hostTargetIndex);
                 if (!hasHostTarget)
-                    hostTargetIndex = 0xFFFF;
+                    hostTargetIndex = BattleAgentTargetEntry.NoTargetAgentIndex;
                 var targetMismatch = false;
                 // If the host says "no target" (0xFFFF), a mismatch means the local agent still
                 // has one. Otherwise the local target's host index must equal the host's target
@@ -100,7 +100,7 @@ namespace BannerlordTogether.SpNativeBattle
                 // target.
                 if (hasHostTarget)
                 {
-                    targetMismatch = hostTargetIndex == 0xFFFF
+                    targetMismatch = hostTargetIndex == BattleAgentTargetEntry.NoTargetAgentIndex
                         ? targetLocalIndex >= 0
                         : targetHostIndex != hostTargetIndex;
                 }
@@ -874,7 +874,7 @@ namespace BannerlordTogether.SpNativeBattle
             source = "none";
 
             // 0xFFFF means the host named no affector.
-            if (packet.AffectorAgentIndex != 0xFFFF &&
+            if (packet.AffectorAgentIndex != BattleAgentDeathPacket.NoAffectorAgentIndex &&
                 _agentsByHostIndex.TryGetValue(packet.AffectorAgentIndex, out var packetAffectorAgent) &&
                 IsUsableSyntheticDeathAffector(victim, packetAffectorAgent))
             {
@@ -888,7 +888,7 @@ namespace BannerlordTogether.SpNativeBattle
                 if (!IsUsableSyntheticDeathAffector(victim, candidate))
                     continue;
                 affectorAgent = candidate;
-                source = packet.AffectorAgentIndex == 0xFFFF
+                source = packet.AffectorAgentIndex == BattleAgentDeathPacket.NoAffectorAgentIndex
                     ? "fallback-no-packet-affector"
                     : "fallback-packet-affector-unusable";
                 return true;

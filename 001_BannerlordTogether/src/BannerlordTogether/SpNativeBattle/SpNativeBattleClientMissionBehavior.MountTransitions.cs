@@ -542,7 +542,7 @@ namespace BannerlordTogether.SpNativeBattle {
             // example, index 70000 is sent as 65534.
             var mountIndex = hasMount
                 ? (ushort)Math.Min(65534, Math.Max(0, localMain.MountAgent.Index))
-                : (ushort)65535;
+                : BattleAgentMountTopologyEntry.NoMountAgentIndex;
             var changed = hasMount != _lastClientMountTopologyHasMount ||
                           mountIndex != _lastClientMountTopologyMountIndex;
 
@@ -593,7 +593,7 @@ namespace BannerlordTogether.SpNativeBattle {
                 HasMount = hasMount,
                 MountAgentIndex = hasMount
                     ? (ushort)Math.Min(65534, Math.Max(0, mount.Index))
-                    : (ushort)65535,
+                    : BattleAgentMountTopologyEntry.NoMountAgentIndex,
                 AgentX = agentPosition.x,
                 AgentY = agentPosition.y,
                 AgentZ = agentPosition.z,

@@ -909,7 +909,7 @@ namespace BannerlordTogether.SpNativeBattle
                     FormationMask = mask,
                     CommandTeamRole = TeamRouter.ToSideRelationCode(1),
                     IssuerPlayerId = 1,
-                    ContextFlags = (byte)(issuedDuringDeployment ? 0x01 : 0x00),
+                    ContextFlags = (byte)(issuedDuringDeployment ? BattleOrderPacket.ContextDeployment : 0x00),
                     PosX1 = posX1, PosY1 = posY1, PosZ1 = posZ1,
                     PosX2 = posX2, PosY2 = posY2, PosZ2 = posZ2,
                     TargetFormationClass = targetForm,
@@ -934,7 +934,7 @@ namespace BannerlordTogether.SpNativeBattle
                 SendFormationMembershipSnapshot(
                     issuedDuringDeployment ? "before-deployment-order" : "before-live-order",
                     forceConnectedAgents: true,
-                    packetFlags: (byte)((issuedDuringDeployment ? 0x01 : 0x00) | 0x02));
+                    packetFlags: (byte)((issuedDuringDeployment ? BattleFormationMembershipPacket.ContextDeployment : 0x00) | BattleFormationMembershipPacket.ContextBeforeOrder));
 
                 // The order is serialized only after the membership snapshot above has been sent.
                 var bytes = PacketSerializer.SerializeSpNativeBattleOrder(packet);
@@ -1009,7 +1009,7 @@ namespace BannerlordTogether.SpNativeBattle
             SendFormationMembershipSnapshot(
                 "deployment-tick",
                 forceConnectedAgents: false,
-                packetFlags: 0x01);
+                packetFlags: BattleFormationMembershipPacket.ContextDeployment);
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // its target. Resolving it would put the selection back on the
                     // corpse, so treat a dead host target as no target and release any
                     // attacker that was already snapshot-owned by this client.
-                    if (entry.TargetAgentIndex != 65535
+                    if (entry.TargetAgentIndex != BattleAgentTargetEntry.NoTargetAgentIndex
                         && _deadHostAgentIndices.Contains(entry.TargetAgentIndex))
                     {
                         // The snapshot entry is removed instead of set to 65535, so the attacker
@@ -114,7 +114,7 @@ namespace BannerlordTogether.SpNativeBattle
                     // 65535 is stored as well. A cleared target is a real assignment in this batch
                     // and must replace any earlier value.
                     _latestHostTargetByAgentIndex[entry.AgentIndex] = entry.TargetAgentIndex;
-                    if (entry.TargetAgentIndex != 65535) targeted++;
+                    if (entry.TargetAgentIndex != BattleAgentTargetEntry.NoTargetAgentIndex) targeted++;
                     // Local-main targets are counted even for spectators. This counter is
                     // diagnostic only and does not decide whether the entry is applied.
                     if (TargetHostIndexIsLocalMain(entry.TargetAgentIndex)) localThreatTargets++;
@@ -212,7 +212,7 @@ namespace BannerlordTogether.SpNativeBattle
 
             // 65535 means the host has no target for this agent. It is handled as a release, not a
             // lookup, because it never maps to an agent.
-            if (entry.TargetAgentIndex == 65535)
+            if (entry.TargetAgentIndex == BattleAgentTargetEntry.NoTargetAgentIndex)
             {
                 outcome = ReleaseHostTargetAuthority(agent, "no-host-target") ? "released" : "skipped";
                 return;
@@ -517,7 +517,7 @@ namespace BannerlordTogether.SpNativeBattle
         /// </summary>
         private bool TargetHostIndexIsLocalMain(ushort targetHostIndex)
         {
-            if (targetHostIndex == 65535)
+            if (targetHostIndex == BattleAgentTargetEntry.NoTargetAgentIndex)
                 return false;
             Agent localMain = GetLocalMainAgentForHostDrivenSkip(Mission.Current);
             return localMain != null
@@ -532,7 +532,7 @@ namespace BannerlordTogether.SpNativeBattle
             out string reason)
         {
             reason = "";
-            if (entry.TargetAgentIndex == 65535)
+            if (entry.TargetAgentIndex == BattleAgentTargetEntry.NoTargetAgentIndex)
                 return false;
             if (agent == null || !agent.IsActive() || agent.IsMount)
                 return false;

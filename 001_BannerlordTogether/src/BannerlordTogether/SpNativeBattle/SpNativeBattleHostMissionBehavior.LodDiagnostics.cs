@@ -617,7 +617,7 @@ namespace BannerlordTogether.SpNativeBattle
                 return;
             }
 
-            packet.MessageKind = 0;
+            packet.MessageKind = BattleCommandAssignmentPacket.KindAssignment;
             CoopSession.Server.BroadcastRawReliable(PacketSerializer.SerializeSpNativeBattleCommandAssignment(packet));
             if (string.Equals(reason, "changed", StringComparison.Ordinal))
             {
@@ -653,11 +653,11 @@ namespace BannerlordTogether.SpNativeBattle
             {
                 return;
             }
-            if (packet.MessageKind == 1)
+            if (packet.MessageKind == BattleCommandAssignmentPacket.KindAck)
             {
                 HandleClientCommandAssignmentAck(packet, peerId);
             }
-            else if (packet.MessageKind == 2)
+            else if (packet.MessageKind == BattleCommandAssignmentPacket.KindReplayRequest)
             {
                 HandleClientCommandAssignmentReplayRequest(packet, peerId);
             }
@@ -762,7 +762,7 @@ namespace BannerlordTogether.SpNativeBattle
             bool isAssignedSergeant = hasAssignedFormation && isArmyCommandMode && !isNativePlayerGeneral;
             return new BattleCommandAssignmentPacket
             {
-                MessageKind = 0,
+                MessageKind = BattleCommandAssignmentPacket.KindAssignment,
                 BattleId = CoopSession.SpNativeBattleId ?? "",
                 PlayerId = 1,
                 Side = side,

@@ -346,7 +346,7 @@ namespace BannerlordTogether.SpNativeBattle
                     ushort agentIndex = (ushort)Math.Max(0, agent.Index);
                     // 65535 means "no target" on the wire, so real target indexes are capped at
                     // 65534 to keep them apart from it.
-                    ushort targetIndex = 65535;
+                    ushort targetIndex = BattleAgentTargetEntry.NoTargetAgentIndex;
                     try
                     {
                         Agent target = agent.GetTargetAgent();
@@ -553,7 +553,7 @@ namespace BannerlordTogether.SpNativeBattle
                 HasMount = hasMount,
                 MountAgentIndex = hasMount
                     ? (ushort)Math.Min(65534, Math.Max(0, mount.Index))
-                    : (ushort)65535,
+                    : BattleAgentMountTopologyEntry.NoMountAgentIndex,
                 AgentX = agentPosition.x,
                 AgentY = agentPosition.y,
                 AgentZ = agentPosition.z,
@@ -772,7 +772,7 @@ namespace BannerlordTogether.SpNativeBattle
             float now = Mission?.CurrentTime ?? 0f;
             ushort mountIndex = entry.HasMount
                 ? entry.MountAgentIndex
-                : (ushort)65535;
+                : BattleAgentMountTopologyEntry.NoMountAgentIndex;
 
             if (!_remoteControlMountRelayByHostIndex.TryGetValue(hostIndex, out MountRelayState state))
             {
@@ -830,7 +830,7 @@ namespace BannerlordTogether.SpNativeBattle
         {
             ushort mountIndex = entry.HasMount
                 ? entry.MountAgentIndex
-                : (ushort)65535;
+                : BattleAgentMountTopologyEntry.NoMountAgentIndex;
             _remoteControlMountRelayByHostIndex[hostIndex] = new MountRelayState
             {
                 IsRelayActive = entry.HasMount,

@@ -349,7 +349,7 @@ namespace BannerlordTogether.SpNativeBattle
                 {
                     // SpawnContext 1 marks a hideout reinforcement spawn. The area index then
                     // replaces the default -1.
-                    packet.SpawnContext = 1;
+                    packet.SpawnContext = BattleAgentSpawnContexts.HideoutAmbushReinforcement;
                     packet.HideoutReinforcementAreaIndex = hideoutReinforcementAreaIndex;
                     DiagnosticLog2.WriteLine(
                         $"[HOST SPNATIVE HIDEOUT REINF] spawn packet area={hideoutReinforcementAreaIndex} " +
@@ -638,7 +638,7 @@ namespace BannerlordTogether.SpNativeBattle
                 MountCharacterStringId = mountId,
                 ControllingPlayerId  = controllingPlayerId,
                 OwnerPlayerId        = ownerPlayerId,
-                SpawnContext         = 0,
+                SpawnContext         = BattleAgentSpawnContexts.Normal,
                 HideoutReinforcementAreaIndex = -1,
                 Equipment            = equipment.ToArray()
             };

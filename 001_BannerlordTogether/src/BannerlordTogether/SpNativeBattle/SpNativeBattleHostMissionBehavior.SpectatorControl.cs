@@ -1014,7 +1014,7 @@ namespace BannerlordTogether.SpNativeBattle
                     FormationMask = mask,
                     CommandTeamRole = TeamRouter.ToSideRelationCode((byte)0),
                     IssuerPlayerId = 0,
-                    ContextFlags = (byte)(deployment ? 1 : 0),
+                    ContextFlags = (byte)(deployment ? BattleOrderPacket.ContextDeployment : 0),
                     PosX1 = pos1.x,
                     PosY1 = pos1.y,
                     PosZ1 = pos1.z,
