@@ -12,7 +12,7 @@ namespace BannerlordTogether.Marriage;
 /// </summary>
 internal static class MarriageApplier
 {
-    private const byte MarriedRomanceLevel = 7;
+    private const byte MarriedRomanceLevel = (byte)Romance.RomanceLevelEnum.Marriage;
 
     internal static bool ApplyPreflightMarriage(
         MarriageCompletionState state,

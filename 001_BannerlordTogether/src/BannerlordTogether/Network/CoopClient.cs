@@ -79,7 +79,7 @@ namespace BannerlordTogether.Network
             };
             bool started = _netManager.Start();
             DiagnosticLog2.Log($"[BT] Client network start started={started} transport=direct port={47770}");
-            _netManager.Connect(ip, 47770, "BTCoop");
+            _netManager.Connect(ip, CoopSession.Port, "BTCoop");
             DiagnosticLog2.Log($"[BT] Client connect requested transport=direct port={47770}");
         }
 
