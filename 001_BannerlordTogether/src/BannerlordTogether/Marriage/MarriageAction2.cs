@@ -9,7 +9,7 @@ namespace BannerlordTogether.Marriage
         StartCourtship,
         RequestBetrothal,
         Apply,
-        // Other names the callers use for the actions above.
+        // Other names for the actions above.
         Marry = Apply,
         iT = StartCourtship,
         iU = RequestBetrothal,

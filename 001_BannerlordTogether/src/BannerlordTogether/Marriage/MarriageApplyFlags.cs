@@ -25,7 +25,7 @@ namespace BannerlordTogether.Marriage
         RelationApplied = RelationReconciliation,
         RomanceMarried = NativeCourtshipCleanup,
         StateVerified = NativeSelfMirrorSnapshot,
-        // Other names the planner uses for the steps above.
+        // Other names for the steps above.
         iJ = None,
         ij = SpouseAssignmentReconciliation,
         ik = RelationReconciliation,

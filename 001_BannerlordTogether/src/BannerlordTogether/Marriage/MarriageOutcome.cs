@@ -8,7 +8,7 @@ namespace BannerlordTogether.Marriage
     {
         Blocked,
         Planned,
-        // Other names the callers use for the outcomes above.
+        // Other names for the outcomes above.
         ValidatedDryRun = Planned,
         iV = Planned,
         iu = Blocked
