@@ -124,14 +124,10 @@ public sealed partial class SpNativeBattleClientMissionBehavior : MissionBehavio
         {
             if (!TryGetValidSpectatorControlledAgent(hostIndex, out var agent))
             {
-                // The controlled mark is dropped only when the claim is stale; the label entry is
-                // kept for sequence checks. An agent that is briefly invalid keeps its mark and is
-                // just left out of this pass.
-                if (IsStaleSpectatorControlClaim(hostIndex))
-                {
-                    _spectatorControlledHostAgentIndices.Remove(hostIndex);
-                    _spectatorControlledHostAgentLastSeenSec.Remove(hostIndex);
-                }
+                // The staleness check drops the controlled mark of a stale claim; the label entry
+                // is kept for sequence checks. An agent that is briefly invalid keeps its mark and
+                // is just left out of this pass.
+                IsStaleSpectatorControlClaim(hostIndex);
                 continue;
             }
 
