@@ -229,6 +229,11 @@ namespace BannerlordTogether.Tests
             // The client's main party is its ghost on the host.
             MobileParty.MainParty = campaign.Ghost;
             Hero.MainHero = campaign.Ghost.LeaderHero;
+            // Host and guest lead clans at peace; the guest's is at war with the enemy's.
+            campaign.Host.LeaderHero.Clan = Clan.CreateClan("host_clan");
+            Hero.MainHero.Clan = Clan.CreateClan("guest_clan");
+            campaign.Enemy.LeaderHero.Clan = Clan.CreateClan("enemy_clan");
+            FactionManager.DeclareWar(Hero.MainHero.Clan, campaign.Enemy.LeaderHero.Clan);
             var result = new BattleLinkResult
             {
                 BattleId = "b2",
@@ -237,6 +242,8 @@ namespace BannerlordTogether.Tests
                 XpPerSurvivor = 5,
                 PartyResults =
                 {
+                    // As the battle server lists them: the attackers (host, ghost), then the defenders.
+                    new PartyResultExport { PartyId = "host_party" },
                     new PartyResultExport
                     {
                         PartyId = "ghost_party",
@@ -261,7 +268,7 @@ namespace BannerlordTogether.Tests
             Assert.Equal(4, archers.Number);
             Assert.Equal(4, archers.WoundedNumber);
             Assert.Equal(20, campaign.Xp(campaign.Ghost, campaign.Archer));
-            // The host's side lost: the client's hero is taken by the other party of the result.
+            // The host's side lost: the client's hero is taken by the party at war with it, not the host's.
             Hero guest = Hero.Find("guest_lord");
             Assert.True(guest.IsPrisoner);
             Assert.Equal(campaign.Enemy.Party, guest.PartyBelongedToAsPrisoner);

@@ -151,9 +151,11 @@ public class BattleLinkResultApplier : CampaignBehaviorBase
                 var captorPartyId = partyResult?.CaptorPartyId ?? "";
                 if (string.IsNullOrEmpty(captorPartyId))
                 {
-                    // Fall back: use any other party in the result as the captor.
+                    // Fall back: use another party in the result that is at war with the main
+                    // hero's faction as the captor.
                     captorPartyId = result.PartyResults.Where(pr => pr.PartyId != ghostPartyId)
-                        .Select(pr => pr.PartyId).FirstOrDefault() ?? "";
+                        .Select(pr => pr.PartyId)
+                        .FirstOrDefault(id => MobileParty.All.FirstOrDefault(p => p.StringId == id)?.MapFaction?.IsAtWarWith(Hero.MainHero.MapFaction) == true) ?? "";
                 }
                 var captorParty = !string.IsNullOrEmpty(captorPartyId)
                     ? MobileParty.All.FirstOrDefault(p => p.StringId == captorPartyId)
